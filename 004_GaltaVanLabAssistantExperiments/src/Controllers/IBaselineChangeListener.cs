@@ -1,0 +1,10 @@
+namespace GaltaVan.LabAssistant.Experiments.Controllers
+{
+    /// <summary>
+    /// Listener notified when the baseline changes.
+    /// </summary>
+    public interface IBaselineChangeListener: GaltaVan.Util.IEventListener
+    {
+        void baselineChanged();
+    }
+}

@@ -1,0 +1,13 @@
+using System;
+
+
+namespace GaltaVan.LabAssistant.Experiments
+{
+	/// <summary>
+	/// Class to hold the event arguments for event PendingResumeExperimentsEvent.
+	/// </summary>
+	[Serializable]
+	public class PendingResumeExperimentsEventArgs : EventArgs
+	{
+	}
+}

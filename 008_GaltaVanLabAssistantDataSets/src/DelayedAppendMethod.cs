@@ -1,0 +1,11 @@
+namespace GaltaVan.LabAssistant.DataSets
+{
+	/// <summary>
+	/// Ways to handle appends that are delayed.
+	/// </summary>
+	public enum DelayedAppendMethod {
+		All,
+		Latest,
+		Regularly,
+	}
+}

@@ -1,0 +1,89 @@
+using System;
+
+using GaltaVan.DataSets;
+
+using GaltaVan.Diagnostics;
+using GaltaVan.Com.Socket;
+
+using GaltaVan.LabAssistant.Devices.Com;
+using GaltaVan.LabAssistant.Devices.Implementations.HP.Multimeters;
+using GaltaVan.LabAssistant.Devices.Protocols.Scpi;
+
+using GaltaVan.LabAssistant.Server.Device;
+
+namespace GaltaVan.LabAssistant.Devices.Implementations.HP.Multimeters.HP34401a {
+    /// <summary>
+    /// Device-side view of a 34401A that reads channel data through its server device; the channel
+    /// setters do nothing.
+    /// </summary>
+    public class HP34401ADeviceImpl : HP34401Device {
+		private HP34401AServerDevice serverDevice;
+
+        public HP34401ADeviceImpl(HP34401AServerDevice serverDevice)
+            : base(serverDevice, serverDevice.HPData) {
+            this.serverDevice = serverDevice;
+		}
+
+        protected HP34401AServerDevice ServerDevice {
+            get { return serverDevice; }
+        }
+
+        #region IServerDeviceBase Members
+
+        /// <summary>
+        /// Delegates to ServerSideDevice so container devices are resolved from the server device.
+        /// </summary>
+        public override Device[] GetContainerDevices()
+        {
+            return ServerSideDevice.GetContainerDevices(ServerDevice);
+        }
+
+        #endregion
+        #region IDevice Members
+        internal void ReportNameChanged(string name, string shortName) {
+            OnNameChanged(name, shortName);
+        }
+		#endregion
+        #region ChannelController Members
+        /// <summary>
+        /// Reads the server device's data sets directly, so changes show up on both sides.
+        /// </summary>
+        protected override DataSet GetChannelData(int chIndex)
+        {
+            return ServerDevice.InternalGetChannelData(chIndex);
+        }
+
+        public override void SetChannelFunction(int channel, String function, double range, double resolution)
+        {
+        }
+
+        public override void SetChannelDelay(int channel, double delay)
+        {
+        }
+
+        public override void SetChannelScaling(int channel, double gain, double offset, String unit)
+        {
+        }
+
+        public override void SetChannelScalingEnabled(int channel, bool enabled)
+        {
+        }
+
+        public override void SetScanInclude(int channel, bool include)
+        {
+        }
+
+        public override void SetScanAlways(Boolean enable)
+        {
+        }
+
+        public override void SetTrigTimer(Double trigTimer)
+        {
+        }
+
+        public override void RestartScan()
+        {
+        }
+        #endregion
+    }
+}

@@ -1,0 +1,26 @@
+namespace GaltaVan.LabAssistant.Security
+{
+	using System;
+
+	/// <summary>
+	/// Determines of users, groups or both should be returned by an search.
+	/// </summary>
+	[Flags]
+	public enum SearchEntity
+	{
+		/// <summary>
+		/// Only users should be returned.
+		/// </summary>
+		Users = 1,
+
+		/// <summary>
+		/// Only groups should be returned.
+		/// </summary>
+		Groups = 2,
+
+		/// <summary>
+		/// Both users and groups should be returned.
+		/// </summary>
+		All = 3
+	}
+}

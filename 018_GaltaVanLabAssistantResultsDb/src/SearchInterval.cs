@@ -1,0 +1,14 @@
+namespace GaltaVan.LabAssistant.ResultsDb
+{
+	/// <summary>
+	/// The numeric values may be persisted in search definitions, so keep them stable.
+	/// </summary>
+	public	enum SearchInterval : int
+	{
+		Between=0,
+
+		Above=1,
+
+		Below=2
+	}
+}

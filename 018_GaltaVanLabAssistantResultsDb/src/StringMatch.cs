@@ -1,0 +1,16 @@
+namespace GaltaVan.LabAssistant.ResultsDb
+{
+	/// <summary>
+	/// The numeric values may be persisted in search definitions, so keep them stable.
+	/// </summary>
+	public	enum StringMatch : int
+	{
+		Equals=0,
+
+		PartialMatch=1,
+
+		EqualsAnyWord=2,
+
+		PartialMatchAnyWord=3
+	}
+}

@@ -1,0 +1,8 @@
+namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.TAMAir
+{
+
+    public partial class TAMAirServerDevice
+    {
+    }
+
+}

@@ -1,0 +1,6 @@
+namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.TAMAir
+{
+    public partial class TAMAirServerDevice
+    {
+    }
+}

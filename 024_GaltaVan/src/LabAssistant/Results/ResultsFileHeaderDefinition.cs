@@ -1,0 +1,7 @@
+namespace GaltaVan.LabAssistant.Results
+{
+	public class ResultsFileHeaderDefinition
+	{
+		public const string ResultsFileHeader = "Lab Assistant Results";
+	}
+}

@@ -1,0 +1,46 @@
+using System.Collections;
+using GaltaVan.LabAssistant.Devices.Implementations.Calorimetry;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal.Configurator;
+using GaltaVan.LabAssistant.Devices.Com.Rpc ; 
+
+namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal
+{
+#pragma warning disable 1591
+
+	// The MultiCal product
+	public class MultiCalorimeterServerProduct : GaltaVan.LabAssistant.Server.Device.ServerRPCProduct
+    {
+        static MultiCalorimeterServerProduct()
+        {
+		    // The static constructor registers both client types with their numeric identifiers
+		    // before any instance exists, so connecting clients can be matched to these classes.
+		    RPCDatabase.registerRPCClientClass(typeof(TAM3MultiCalorimeterRPC), 5184);
+            RPCDatabase.registerRPCClientClass(typeof(TAM3MultiCalorimeterSupervisorRPC), 5185);
+        }
+
+        private ArrayList pendingDevices = new ArrayList();
+
+        public override void rpcClientConnected(RPCClient rpcClient)
+        {
+			try
+			{
+				// Only multicalorimeter clients are handed on; supervisor clients, though
+				// registered, return here without further handling.
+				if (!(rpcClient is TAM3MultiCalorimeterRPC))
+					return;
+
+				TAM3MultiCalorimeterRPC MultiCalRpcClient = (TAM3MultiCalorimeterRPC) rpcClient ;
+
+					MultiCalConfiguratorImpl.Instance.ProcessRPC(MultiCalRpcClient);
+			}
+			catch (RPCException)
+			{ }
+            catch (GaltaVan.DataSets.DataSetException dExc)
+            {
+				GaltaVan.Util.Unexpected.exception(dExc);
+            }
+        }
+    }
+#pragma warning restore 1591
+
+}

@@ -1,0 +1,44 @@
+using GaltaVan.LabAssistant.Argument;
+using GaltaVan.LabAssistant.Server.Device;
+using GaltaVan.LabAssistant.Devices.Com.Rpc;
+using GaltaVan.LabAssistant.Data;
+using GaltaVan.DataSets;
+using GaltaVan.DataSets.Util;
+
+namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
+{
+	public class ThermostatServerProduct : ServerRPCProduct
+	{
+		static ThermostatServerProduct()
+		{
+			// Ties each client class to a numeric identifier; the supervisor is registered here
+			// but only regulator connections get a server-side device.
+			RPCDatabase.registerRPCClientClass(typeof(TAM3BathRegulatorRPC), 5140);
+			RPCDatabase.registerRPCClientClass(typeof(TAM3BathSupervisorRPC), 5142);
+		}
+
+		public override void rpcClientConnected(RPCClient rpcClient)
+		{
+			try
+			{
+				// Registration of the device:
+				if (!(rpcClient is TAM3BathRegulatorRPC))
+					return;
+
+				int idDevice = ThermostatServerDevice.getIdDevice(rpcClient);
+				// Zero or negative means the device has no registration, so no device is created.
+				if (idDevice <= 0)
+					return; // not registered
+
+				// Not stored here; whatever the constructor does is its only effect.
+				new ThermostatServerDevice(idDevice, (TAM3BathRegulatorRPC)rpcClient);
+			}
+			catch (RPCException)
+			{
+			}
+			catch (DataSetException)
+			{
+			}
+		}
+	}
+}

@@ -1,0 +1,9 @@
+namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Ampoule.SignalProcessor
+{
+	class ModeledReferenceAnalyzer
+	{
+		public ModeledReferenceAnalyzer()
+		{
+		}
+	}
+}

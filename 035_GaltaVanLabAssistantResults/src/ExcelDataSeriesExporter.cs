@@ -1,0 +1,13 @@
+using GaltaVan.DataSets;
+using GaltaVan.LabAssistant.UI.DataSets;
+
+namespace GaltaVan.LabAssistant.Results
+{
+	public class ExcelDataSeriesExporter
+	{
+	    public ExcelDataSeriesExporter()
+		{
+				
+		}
+	}
+}

@@ -1,0 +1,6 @@
+using GaltaVan.Util.Mathematics;
+using GaltaVan.LabAssistant.Util;
+
+namespace GaltaVan.LabAssistant.Util.HugeHistory
+{
+}

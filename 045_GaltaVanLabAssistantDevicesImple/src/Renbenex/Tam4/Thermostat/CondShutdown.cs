@@ -1,0 +1,13 @@
+namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat {
+	/// <summary>
+	/// Reason for a conditional shutdown, or None.
+	/// </summary>
+	internal enum CondShutdown {
+
+		None,
+
+		CommWatchdog,
+		PtMin,
+		PtMax
+	}
+}

@@ -1,0 +1,9 @@
+namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat {
+	internal interface RTParametersFunction {
+
+		/// <summary>
+		/// Parameters that apply at a given temperature.
+		/// </summary>
+		RTParameters getParameters(double temperature);
+	}
+}

@@ -1,0 +1,257 @@
+using System;
+using System.Runtime.Remoting;
+using System.Xml.Serialization;
+using GaltaVan;
+using GaltaVan.Diagnostics;
+using GaltaVan.Util;
+using GaltaVan.LabAssistant.Core;
+using GaltaVan.LabAssistant.Devices.Com.Client;
+using GaltaVan.LabAssistant.Security;
+using GaltaVan.LabAssistant.Util;
+using GaltaVan.LabAssistant.DataSets;
+
+namespace GaltaVan.LabAssistant.Devices
+{
+	#region Interfaces
+
+	public interface IDeviceInterfaceFactory
+	{
+		DeviceInterface GetInterface( ServerConnection connection, Device device, ISubIdDeviceInterface subIdDeviceInterface, string interfaceTypeId );
+
+		string GetInterfaceId( Device device, ISubIdDeviceInterface subIdDeviceInterface, string interfaceTypeId );
+
+		string GetInterfaceName( Device device, ISubIdDeviceInterface subIdDeviceInterface );
+
+		/// <summary>
+		/// Returns the sub-ids for which an interface of the given type, capabilities and lock can
+		/// be made, leaving out the listed interfaces.
+		/// </summary>
+		SubIdDeviceInterfaceCollection CanCreateInterface( Device device, string interfaceTypeId, DeviceCapabilityId[] capabilities, DeviceInterface[] excludeInterfaces, DeviceInterfaceLockType wantedLock );
+	}
+
+	public interface ISignalFitDataProvider
+	{
+		SignalFitHelper.SignalFit GetSignalFit( int index );
+	}
+
+	public interface IDeviceValueCacheManager
+	{
+		/// <summary>
+		/// Gets the value cache for the specified device.
+		/// </summary>
+		DataSets.IValueCache GetValueCache( Device device );
+	}
+
+	public interface IExtractedHistoriesProvider
+	{
+		ExtractedHistoriesEventHandlerCollection ExtractedHistoriesChanged { get; }
+
+		ExtractedHistory[] GetExtractedHistories();
+
+		ExtractedHistory GetExtractedHistory( string key );
+	}
+
+	public interface ContainerDevice
+	{
+		Device[] getContainedDevices();
+
+		DeviceSetEventHandlerCollection ContainedDeviceSetChanged { get; }
+	}
+
+	public interface IServerDeviceBase
+	{
+		string IdDevice { get; }
+
+		string SerialNumber { get; set; }
+
+		DeviceFileReadError DeviceFileReadError { get; }
+
+		void PermitFileCreation();
+
+		void SaveSettingsNow();
+
+		string GetPersistentDataString();
+
+		TamAirThermostatNode[] GetDeviceMapTAMAirThermostatNodes( string idDevice, string containedDevice, string serialNumber, bool reload );
+
+		TamAirCalorimeterNode[] GetDeviceMapTAMAirCalorimeterNodes( string idDevice, string serialNumber, bool reload );
+
+		string Name { get; set; }
+
+		void ClearAssignedName();
+
+		string ShortName { get; set; }
+
+		bool HasDeviceAcoId( string internalId );
+
+		AcoId GetDeviceAcoId( string internalId );
+
+		IDetailedLogger GetStandardLogger( string internalId );
+
+		IDetailedLogger GetSecurityLogger( string internalId );
+
+		string[] GetInternalIds();
+
+		void InitSecurity( AcoId deviceCategorySecurityId, string name, int sortOrder, bool showChildren );
+
+		/// <summary>
+		/// Takes a lock of the given type on one internal part of the device; the returned object
+		/// represents that held lock.
+		/// </summary>
+		AcquiredRemoteLock Lock( string internalId, string description, DeviceInterfaceLockType lockType );
+
+		bool GetDeviceLockOwner( string internalId, out SessionId lockOwner );
+
+		SessionId[] GetDeviceLockOwners( string internalId );
+
+		/// <summary>
+		/// Gets the lock state of this device.
+		/// </summary>
+		DeviceLockState LockState
+		{ get; }
+
+
+		/// <summary>
+		/// State of the reader/writer lock for one internal id, as opposed to LockState for the
+		/// whole device.
+		/// </summary>
+		ReaderWriterLockState GetLockState( string internalId );
+
+		event LockStateEventHandler LockStateChanged;
+
+		event InternalLockStateEventHandler InternalLockStateChanged;
+
+		TrackedMonitor SyncRoot { get; }
+	}
+
+	#endregion
+
+	#region Class definitions
+
+	/// <summary>
+	/// Used to indicate the device categories.
+	/// </summary>
+	public enum DeviceCategory
+	{
+		/// <summary>
+		/// A value of 100.
+		/// </summary>
+		System = 100,
+		/// <summary>
+		/// A value of 200.
+		/// </summary>
+		Standard = 200,
+		/// <summary>
+		/// A value of 300.
+		/// </summary>
+		Accessory = 300,
+		/// <summary>
+		/// A value of 400.
+		/// </summary>
+		Unknown = 400
+	}
+	
+	/// <summary>
+	/// Used to indicate the device file read errors.
+	/// </summary>
+	[ Serializable() ]
+	public enum DeviceFileReadError
+	{
+		/// <summary>
+		/// No error occured.
+		/// </summary>
+		None = 0,
+		/// <summary>
+		/// An attempt to read the device data file failed because the file did not exist.
+		/// </summary>
+		FileDidNotExist = 1,
+		/// <summary>
+		/// An attempt to read the device data failed because the file could not be read or parsed correctly.
+		/// </summary>
+		ParseFailed = 2
+	}
+
+	/// <summary>
+	/// Ordered by strength: ReadWrite includes Read.
+	/// </summary>
+	public enum DeviceInterfaceLockType
+	{
+		None = 0,
+		Read = 1,
+		ReadWrite = 2
+	}
+
+	/// <summary>
+	/// Partial means that only some internal parts of the device are locked.
+	/// </summary>
+	public enum DeviceLockState
+	{
+		NoLock = 0,
+		PartialReadLock = 1,
+		PartialWriteLock = 2,
+		FullReadLock = 3,
+		FullWriteLock = 4
+	}
+	
+	/// <summary>
+    /// Indicates the calibration state of a device.
+	/// </summary>
+	[Serializable()]
+	public enum CalibrationState
+	{
+		Yes,
+		Partially,
+		No,
+		NotApplicable
+	}
+
+	#endregion
+
+	#region Delegates
+
+	public delegate void DeviceEventHandler( object source, DeviceEventArgs e );
+
+	public delegate void DeviceNameEventHandler( object source, DeviceNameEventArgs e );
+
+	public delegate void DeviceSetEventHandler( object source, DeviceSetEventArgs e );
+
+	public delegate void ExtractedHistoriesEventHandler( object source, ExtractedHistoriesEventArgs e );
+
+	public delegate void DeviceLockStateEventHandler( object source, DeviceLockStateEventArgs e );
+
+	public delegate void InternalLockStateEventHandler( object sender, InternalLockStateEventArgs e );
+
+	#endregion
+}
+
+namespace GaltaVan.LabAssistant.Devices.DeviceTypes.Common
+{
+	public interface ISignalConditionsProvider
+	{
+		SignalConditionsSettings GetSignalConditionsSettings( SignalConditionsLevel level );
+	}
+
+	/// <summary>
+	/// Possible signal conditions settings levels.
+	/// </summary>
+	public enum SignalConditionsLevel
+	{
+		Undefined,
+		/// <summary>
+		/// Very loose.
+		/// </summary>
+		Loose,
+		/// <summary>
+		/// Reasonablely tight.
+		/// </summary>
+		Medium,
+		/// <summary>
+		/// Quite tight.
+		/// </summary>
+		Tight,
+		/// <summary>
+		/// Advanced.
+		/// </summary>
+		Advanced
+	}
+}

@@ -1,0 +1,15 @@
+namespace GaltaVan.DataSets
+{
+	/*=
+	interface {public DataSetStreamable}
+	{
+		datasets.DataSet toDataSet()
+	}
+	=*/
+
+	public interface DataSetStreamable
+	{
+		DataSet toDataSet();
+
+	}
+}

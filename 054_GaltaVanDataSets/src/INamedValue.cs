@@ -1,0 +1,11 @@
+namespace GaltaVan.DataSets
+{
+	public interface INamedValue
+	{
+		string Key {get;}
+
+		string LocalizedName {get;}
+
+		Value Value {get;}
+	}
+}

@@ -1,0 +1,7 @@
+namespace GaltaVan.DataSets
+{
+	public interface KeyFilter
+	{
+		bool accept(string key);
+	}
+}

@@ -1,0 +1,14 @@
+namespace GaltaVan.DataSets
+{
+	/*=
+	interface {public KeyedCollection}
+	{
+		keyEnumerator enumerateKeys()
+	}
+	=*/
+	public interface KeyedCollection
+	{
+		KeyEnumerator enumerateKeys();
+
+	}
+}

@@ -1,0 +1,6 @@
+namespace GaltaVan.DataSets
+{
+    public class SecurityContext
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace GaltaVan.DataSets.Serialization
+{
+	public interface IDataSetSerializable
+	{
+		Value ToDataSet(DataSetSerializer serializer);
+	}
+}

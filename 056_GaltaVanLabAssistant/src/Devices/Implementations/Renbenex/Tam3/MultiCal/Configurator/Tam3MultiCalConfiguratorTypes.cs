@@ -1,0 +1,81 @@
+using System;
+using GaltaVan.LabAssistant.TAM3Communication;
+using GaltaVan.LabAssistant.RPC;
+
+
+namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal.Configurator
+{
+    /// <summary>
+    /// Both lookups return null when no serial number is known for the id.
+    /// </summary>
+    public interface IMiniCalSNDatabase
+    {
+        int? GetCalorimeterSN(MiniCalHardwareId id);
+        int? GetADSN(MiniCalHardwareId id);
+    }
+
+    /// <summary>
+    /// A slot's AD numbers, each 1 or more; the array is private so callers see it only through the
+    /// indexer.
+    /// </summary>
+    [Serializable]
+    public class MiniCalUnitOfADs
+    {
+        public readonly int? SN;
+        public readonly int Slot;
+
+        private readonly int[] m_ads;
+
+        public MiniCalUnitOfADs(int? sn, int slot)
+        {
+            this.SN = sn;
+            this.Slot = slot;
+            
+            // With a serial number the unit gets 12 ADs numbered 1 to 12; without one it has none.
+            m_ads = new int[sn.HasValue ? 12 : 0];
+
+            for (int i = 0; i < m_ads.Length; i++)
+                m_ads[i] = i + 1;
+        }
+
+        public MiniCalUnitOfADs(int? sn, int slot, int[] ads)
+        {
+            this.SN = sn;
+            this.Slot = slot;
+
+            // Cloned so later changes to the caller's array do not alter this unit.
+            m_ads = (int[])ads.Clone();
+
+            // Zero or negative AD numbers are rejected after copying; a null array throws before
+            // this check.
+            foreach (int a in m_ads)
+                if (a <= 0)
+                    throw new ArgumentException("AD must be greater or equal to 1.", "ads");
+        }
+
+        public int Count
+        {
+            get { return m_ads.Length; }
+        }
+
+        public int this[int index]
+        {
+            get { return m_ads[index]; }
+        }
+
+        /// <summary>
+        /// SN.Value throws when SN is null, unless Count is 0 and the loop never runs.
+        /// </summary>
+        public MiniCalHardwareIdList ToIdList()
+        {
+            MiniCalHardwareId[] ids = new MiniCalHardwareId[this.Count];
+
+            for (int i = 0; i < ids.Length; i++)
+                ids[i] = new MiniCalHardwareId(SN.Value, m_ads[i]);
+
+            return new MiniCalHardwareIdList(ids);
+        }
+    }
+
+    public enum MiniCalGrouping { Unknown, _3, _6, _24, _48 }
+}

@@ -1,0 +1,70 @@
+namespace GaltaVan.LabAssistant.WatchDog
+{
+    public enum ShutDownAction { Exit, Restart, PowerOff }
+
+    public enum ClientType { Router, Application }
+
+    /// <summary>
+    /// None is the default value, so an unset field reads as no failure.
+    /// </summary>
+    public enum ThermostatModuleFailure
+    {
+        None,
+        TempLow,
+        TempHigh,
+        CommunicationError
+    }
+
+    public enum ThermostatServerFailure
+    {
+        None,
+        RegulationFailed,
+        TempLow,
+        TempHigh,
+        SecondaryTempLow,
+        SecondaryTempHigh,
+        SecondaryTempDiscrepancy,
+        IllegalReferenceVoltage,
+        IllegalFuseVoltage,
+        HardwareTempMonitor,
+        OilLevel,
+        IllegalFanRate,
+        IllegalElectronicsTemperature,
+        TempIllegalCorr
+    }
+
+    /// <summary>
+    /// Normal is 0, the default; members map roughly one to one onto module and server failures,
+    /// with the Server prefix added.
+    /// </summary>
+    public enum ShutDownType
+    {
+        Normal,
+        Unknown,
+        RepeatedUnknown,
+        ModuleTempLow,
+        ModuleTempHigh,
+        ModuleCommunicationError,
+        ServerFailedToStart,
+        ServerThermostatNotFound,
+		ServerCommunicationError,
+        ServerRegulationFailed,
+        ServerTempLow,
+        ServerTempHigh,
+        ServerSecondaryTempLow,
+        ServerSecondaryTempHigh,
+        ServerSecondaryTempDiscrepancy,
+        ServerIllegalReferenceVoltage,
+        ServerIllegalFuseVoltage,
+        ServerTerminated,
+        ApplicationFailedToStart,
+        ApplicationTimeOut,
+        ApplicationTerminated,
+        ServerDeadLock,
+        HardwareTempMonitor,
+        OilLevel,
+        ServerIllegalFanRate,
+        ServerIllegalElectronicsTemperature,
+        ServerTempIllegalCorr
+    }
+}
