@@ -1,0 +1,6 @@
+namespace GaltaVan.Util
+{
+	public class Prefix
+	{
+	}
+}
