@@ -1,0 +1,58 @@
+// Stand-in for DevComponents.DotNetBar (outside UI library): the items of a bar, each over a
+// Windows Forms ToolStripItem whose Click it raises as its own.
+using System;
+using System.ComponentModel;
+using System.Windows.Forms;
+
+namespace DevComponents.DotNetBar
+{
+    public abstract class BaseItem : Component
+    {
+        internal readonly ToolStripItem Item;
+
+        protected BaseItem(ToolStripItem item, string name, string text)
+        {
+            Item = item;
+            item.Name = name;
+            item.Text = text;
+            item.Click += delegate(object sender, EventArgs e) { OnClick(e); };
+        }
+
+        public string Name
+        {
+            get { return Item.Name; }
+            set { Item.Name = value; }
+        }
+
+        public string Text
+        {
+            get { return Item.Text; }
+            set { Item.Text = value; }
+        }
+
+        public event EventHandler Click;
+
+        protected virtual void OnClick(EventArgs e)
+        {
+            EventHandler handler = Click;
+            if (handler != null)
+                handler(this, e);
+        }
+    }
+
+    /// <summary>A button of a tool bar or an entry of a menu bar.</summary>
+    public class ButtonItem : BaseItem
+    {
+        public ButtonItem() : this("", "") { }
+        public ButtonItem(string name) : this(name, "") { }
+        public ButtonItem(string name, string text) : base(new ToolStripMenuItem(), name, text) { }
+    }
+
+    /// <summary>A text shown on a bar, such as a status field.</summary>
+    public class LabelItem : BaseItem
+    {
+        public LabelItem() : this("", "") { }
+        public LabelItem(string name) : this(name, "") { }
+        public LabelItem(string name, string text) : base(new ToolStripLabel(), name, text) { }
+    }
+}
