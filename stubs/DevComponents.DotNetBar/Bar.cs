@@ -18,7 +18,7 @@ namespace DevComponents.DotNetBar
 
         public Bar()
         {
-            items = new SubItemsCollection(Strip);
+            items = new SubItemsCollection(Strip.Items);
         }
 
         public Bar(string text) : this()
@@ -66,15 +66,16 @@ namespace DevComponents.DotNetBar
         }
     }
 
-    /// <summary>The items of a bar, in order.</summary>
+    /// <summary>The items of a bar or of a menu item, in order.</summary>
     public class SubItemsCollection
     {
-        readonly ToolStrip strip;
+        readonly ToolStripItemCollection shownIn;
         readonly List<BaseItem> list = new List<BaseItem>();
 
-        internal SubItemsCollection(ToolStrip strip)
+        /// <summary>Items shown in those Windows Forms items; with null, items only listed.</summary>
+        internal SubItemsCollection(ToolStripItemCollection shownIn)
         {
-            this.strip = strip;
+            this.shownIn = shownIn;
         }
 
         public int Count { get { return list.Count; } }
@@ -87,7 +88,8 @@ namespace DevComponents.DotNetBar
         public int Add(BaseItem item)
         {
             list.Add(item);
-            strip.Items.Add(item.Item);
+            if (shownIn != null)
+                shownIn.Add(item.Item);
             return list.Count - 1;
         }
     }

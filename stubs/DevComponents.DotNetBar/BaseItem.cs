@@ -40,12 +40,28 @@ namespace DevComponents.DotNetBar
         }
     }
 
-    /// <summary>A button of a tool bar or an entry of a menu bar.</summary>
+    /// <summary>A button of a tool bar or an entry of a menu; with sub-items it opens a drop-down menu.</summary>
     public class ButtonItem : BaseItem
     {
+        readonly SubItemsCollection subItems;
+
         public ButtonItem() : this("", "") { }
         public ButtonItem(string name) : this(name, "") { }
-        public ButtonItem(string name, string text) : base(new ToolStripMenuItem(), name, text) { }
+
+        public ButtonItem(string name, string text) : base(new ToolStripMenuItem(), name, text)
+        {
+            subItems = new SubItemsCollection(((ToolStripMenuItem)Item).DropDownItems);
+        }
+
+        public SubItemsCollection SubItems { get { return subItems; } }
+
+        /// <summary>Shows the sub-items as a pop-up menu at a point of a control.</summary>
+        internal void ShowPopup(Control control, System.Drawing.Point location)
+        {
+            ToolStripMenuItem item = (ToolStripMenuItem)Item;
+            if (item.HasDropDownItems)
+                item.DropDown.Show(control, location);
+        }
     }
 
     /// <summary>A text shown on a bar, such as a status field.</summary>
