@@ -1,6 +1,199 @@
+using System;
+using System.Globalization;
+using System.Text;
+
 namespace GaltaVan.Util
 {
-	public class NumberConvert
+	/// <summary>
+	/// Number formatting and parsing. Besides the .NET custom formats, DoubleToString reads:
+	/// a duration ("##h ##m ##s": hours, minutes and seconds, leading zero parts left out);
+	/// a trailing "p" (or " p"): the value shown with the SI prefix that suits it ("1.5 m");
+	/// a trailing "e": scientific notation with as many significant digits as the format has 0 and #;
+	/// a trailing "." after 0 and # only ("000###."): that many significant digits, of which the 0s are kept
+	/// as trailing zeros; a "*" is dropped.
+	/// </summary>
+	public static class NumberConvert
 	{
+		private static CultureInfo s_secondaryCulture = CultureInfo.InvariantCulture;
+
+		/// <summary>The culture that parsing tries after the current one.</summary>
+		public static void SetSecondaryCulture(CultureInfo culture)
+		{
+			s_secondaryCulture = culture ?? CultureInfo.InvariantCulture;
+		}
+
+		public static string DoubleToString(double value)
+		{
+			return value.ToString("G", CultureInfo.CurrentCulture);
+		}
+
+		public static string DoubleToString(double value, string format)
+		{
+			return DoubleToString(value, format, (Unit)null);
+		}
+
+		public static void DoubleToString(double value, string format, StringBuilder destination)
+		{
+			destination.Append(DoubleToString(value, format, (Unit)null));
+		}
+
+		/// <summary>The value in <paramref name="format"/>; a prefix format takes no prefix for a unit that takes none.</summary>
+		public static string DoubleToString(double value, string format, Unit unit)
+		{
+			if (string.IsNullOrEmpty(format))
+				return DoubleToString(value);
+			if (double.IsNaN(value) || double.IsInfinity(value))
+				return value.ToString(CultureInfo.CurrentCulture);
+			format = format.Replace("*", "");
+			if (IsDuration(format))
+				return FormatDuration(value, format);
+			if (format.EndsWith("p", StringComparison.Ordinal))
+			{
+				string numberFormat = format.Substring(0, format.Length - 1);
+				bool space = numberFormat.EndsWith(" ", StringComparison.Ordinal);
+				Prefix prefix = Prefix.CalcPrefix(value, unit);
+				string number = DoubleToString(value * prefix.Multiplier, numberFormat.TrimEnd(' '), (Unit)null);
+				return number + (space ? " " : "") + Prefix.GetStr(prefix);
+			}
+			if (format.EndsWith("e", StringComparison.Ordinal) && OnlyDigits(format.Substring(0, format.Length - 1)))
+				return value.ToString("E" + Math.Max(0, CountDigits(format) - 1), CultureInfo.CurrentCulture);
+			if (format.EndsWith(".", StringComparison.Ordinal) && OnlyDigits(format.Substring(0, format.Length - 1)))
+				return FormatSignificant(value, format);
+			return value.ToString(format, CultureInfo.CurrentCulture);
+		}
+
+		/// <summary>As <see cref="DoubleToString(double, string, Unit)"/>, with the value shown in <paramref name="prefix"/> when it is valid.</summary>
+		public static string DoubleToStringUI(double value, string format, Unit unit, Prefix prefix)
+		{
+			if (!prefix.Valid)
+				return DoubleToString(value, format, unit);
+			if (format != null && format.EndsWith("p", StringComparison.Ordinal))
+				format = format.Substring(0, format.Length - 1).TrimEnd(' ');
+			return DoubleToString(value * prefix.Multiplier, format, (Unit)null) + Prefix.GetStr(prefix);
+		}
+
+		/// <summary>Appends the value in the invariant culture, exactly enough to be read back.</summary>
+		public static void AppendDouble(StringBuilder destination, double value)
+		{
+			destination.Append(value.ToString("R", CultureInfo.InvariantCulture));
+		}
+
+		private static bool OnlyDigits(string s)
+		{
+			if (s.Length == 0)
+				return false;
+			foreach (char c in s)
+				if (c != '0' && c != '#')
+					return false;
+			return true;
+		}
+
+		private static int CountDigits(string s)
+		{
+			int n = 0;
+			foreach (char c in s)
+				if (c == '0' || c == '#')
+					n++;
+			return n;
+		}
+
+		private static string FormatSignificant(double value, string format)
+		{
+			int digits = CountDigits(format);
+			int kept = format.IndexOf('#') < 0 ? digits : format.IndexOf('#');
+			if (value == 0)
+				return 0.0.ToString("F" + Math.Max(0, kept - 1), CultureInfo.CurrentCulture);
+			int magnitude = (int)Math.Floor(Math.Log10(Math.Abs(value)));
+			int decimals = Math.Max(0, digits - 1 - magnitude);
+			int keptDecimals = Math.Max(0, kept - 1 - magnitude);
+			double rounded = Math.Round(value, Math.Min(decimals, 15));
+			string pattern = "0" + (decimals > 0 ? "." + new string('0', keptDecimals) + new string('#', decimals - keptDecimals) : "");
+			return rounded.ToString(pattern, CultureInfo.CurrentCulture);
+		}
+
+		private static bool IsDuration(string format)
+		{
+			return format.IndexOf('#') >= 0 && (format.IndexOf('h') >= 0 || format.IndexOf('s') >= 0);
+		}
+
+		/// <summary>Each run of # or 0 followed by h, m or s (spaces between allowed) takes that part of the duration.</summary>
+		private static string FormatDuration(double seconds, string format)
+		{
+			bool negative = seconds < 0;
+			long total = (long)Math.Round(Math.Abs(seconds));
+			bool hasHours = format.IndexOf('h') >= 0, hasMinutes = format.IndexOf('m') >= 0;
+			long hours = hasHours ? total / 3600 : 0;
+			long minutes = hasMinutes ? (total - hours * 3600) / 60 : 0;
+			long secs = total - hours * 3600 - minutes * 60;
+			StringBuilder result = new StringBuilder();
+			bool started = false;
+			int i = 0;
+			while (i < format.Length)
+			{
+				if (format[i] != '#' && format[i] != '0')
+				{
+					if (started)
+						result.Append(format[i]);
+					i++;
+					continue;
+				}
+				int j = i;
+				while (j < format.Length && (format[j] == '#' || format[j] == '0'))
+					j++;
+				int k = j;
+				while (k < format.Length && format[k] == ' ')
+					k++;
+				char part = k < format.Length ? format[k] : 's';
+				long number = part == 'h' ? hours : part == 'm' ? minutes : secs;
+				bool last = format.IndexOfAny(new[] { '#', '0' }, k) < 0;
+				if (number != 0 || started || last)
+				{
+					result.Append(started ? number.ToString("00", CultureInfo.InvariantCulture) : number.ToString(CultureInfo.InvariantCulture));
+					result.Append(format, j, Math.Min(k + 1, format.Length) - j);
+					started = true;
+				}
+				i = Math.Min(k + 1, format.Length);
+			}
+			return (negative ? "-" : "") + result.ToString().TrimEnd(' ');
+		}
+
+		/// <summary>Reads the number that starts at <paramref name="start"/> (invariant form: digits, sign, '.', exponent).</summary>
+		public static double FastStringToDouble(string text, int start)
+		{
+			return FastStringToDouble(text, ref start);
+		}
+
+		/// <summary>As <see cref="FastStringToDouble(string, int)"/>; <paramref name="position"/> is moved past the number.</summary>
+		public static double FastStringToDouble(string text, ref int position)
+		{
+			int end = NumberEnd(i => i < text.Length ? text[i] : '\0', position);
+			double value = double.Parse(text.Substring(position, end - position), NumberStyles.Float, CultureInfo.InvariantCulture);
+			position = end;
+			return value;
+		}
+
+		/// <summary>As <see cref="FastStringToDouble(string, ref int)"/>, on ASCII bytes.</summary>
+		public static double FastStringToDouble(byte[] text, ref int position)
+		{
+			int end = NumberEnd(i => i < text.Length ? (char)text[i] : '\0', position);
+			double value = double.Parse(Encoding.ASCII.GetString(text, position, end - position), NumberStyles.Float, CultureInfo.InvariantCulture);
+			position = end;
+			return value;
+		}
+
+		private static int NumberEnd(Func<int, char> at, int i)
+		{
+			if (at(i) == '-' || at(i) == '+')
+				i++;
+			while (char.IsDigit(at(i)) || at(i) == '.')
+				i++;
+			if ((at(i) == 'e' || at(i) == 'E') && (char.IsDigit(at(i + 1)) || ((at(i + 1) == '-' || at(i + 1) == '+') && char.IsDigit(at(i + 2)))))
+			{
+				i += 2;
+				while (char.IsDigit(at(i)))
+					i++;
+			}
+			return i;
+		}
 	}
 }
