@@ -9,7 +9,7 @@ namespace GaltaVan.LabAssistant.DataSets {
       DataSet tableinfo = table.getInfo();
       
       if(tableinfo != null && tableinfo.exists("isHistory")) {
-        Util.CBoolean cborchestra = tableinfo.getBoolean("isHistory");
+        GaltaVan.Util.CBoolean cborchestra = tableinfo.getBoolean("isHistory");
 
         if(cborchestra != null)
           return
@@ -91,7 +91,7 @@ namespace GaltaVan.LabAssistant.DataSets {
                 columninfoinfo.getString("integralOf");
 
             if(columninfoinfo.exists("expectedNoise")) {
-              Util.CDouble cv = columninfoinfo.getFloat("expectedNoise");
+              GaltaVan.Util.CDouble cv = columninfoinfo.getFloat("expectedNoise");
 
               if(cv != null)
                 columninfo.expectedNoise = cv.doubleValue();
@@ -102,7 +102,7 @@ namespace GaltaVan.LabAssistant.DataSets {
         return columninfo;
       }
       catch(DataSetException e) {
-        Util.Unexpected.exception(e);
+        GaltaVan.Util.Unexpected.exception(e);
         return null;
       }
     }

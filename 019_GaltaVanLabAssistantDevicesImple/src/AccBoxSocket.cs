@@ -332,7 +332,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories {
 						for (int t = hSocket; t > 0 || tmpLength == 0; t /= 10) {
 							int digit = t % 10;
 							if (tmpLength >= tmpByteArray.Length) {
-								tmpByteArray = MemUtilities.realloc(tmpByteArray);
+								tmpByteArray = GaltaVan.Util.MemUtilities.realloc(tmpByteArray);
 							}
 							tmpByteArray[tmpLength++] = (byte)(digit + '0');
 						}

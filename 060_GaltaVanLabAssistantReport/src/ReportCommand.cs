@@ -87,7 +87,7 @@ namespace GaltaVan.LabAssistant.Report
 				int endx = str.Length;
 				// endx starts at the end of the string; the number is read from its start, so
 				// "150%" gives 150.
-				double zoom = NumberConvert.FastStringToDouble(str, ref endx);
+				double zoom = GaltaVan.Util.NumberConvert.FastStringToDouble(str, ref endx);
 				
 				// Accepts values from 10 up to but not including 400; anything else gives null.
 				// Fractions are cut off, so 33.9 becomes 33.

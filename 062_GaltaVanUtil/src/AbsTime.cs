@@ -87,6 +87,11 @@ namespace GaltaVan.Util
 			return seconds.Valid ? new AbsTime(seconds.Value) : Undefined;
 		}
 
+		public static implicit operator AbsTime(DoubleEx seconds)
+		{
+			return FromDoubleEx(seconds);
+		}
+
 		/// <summary>Seconds since the epoch; NaN when undefined.</summary>
 		public double ToDouble()
 		{

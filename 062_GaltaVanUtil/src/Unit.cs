@@ -56,7 +56,7 @@ namespace GaltaVan.Util
 			m_factors = factors;
 		}
 
-		/// <summary>Reads a unit from its text; null for null.</summary>
+		/// <summary>Reads a unit from its text; null for null. A null unit counts as dimensionless in products and quotients.</summary>
 		public static Unit Create(string text)
 		{
 			if (text == null)
@@ -74,6 +74,17 @@ namespace GaltaVan.Util
 				start = i + 1;
 			}
 			return new Unit(factors);
+		}
+
+		public static Unit Create(string text, UnitTransform transform)
+		{
+			Unit unit = Create(text);
+			return unit == null ? null : Combine(unit, new Unit(new List<KeyValuePair<string, int>>()), 1, transform);
+		}
+
+		public static implicit operator Unit(string text)
+		{
+			return Create(text);
 		}
 
 		private static void AddFactor(List<KeyValuePair<string, int>> factors, string factor, int sign)
@@ -130,16 +141,18 @@ namespace GaltaVan.Util
 		private static Unit Combine(Unit a, Unit b, int sign, UnitTransform transform)
 		{
 			List<KeyValuePair<string, int>> factors = new List<KeyValuePair<string, int>>();
-			foreach (KeyValuePair<string, int> f in a.m_factors)
-				Add(factors, f.Key, f.Value);
-			foreach (KeyValuePair<string, int> f in b.m_factors)
-				Add(factors, f.Key, sign * f.Value);
-			if (transform == UnitTransform.InvertUnit)
+			if (a != null)
+				foreach (KeyValuePair<string, int> f in a.m_factors)
+					Add(factors, f.Key, f.Value);
+			if (b != null)
+				foreach (KeyValuePair<string, int> f in b.m_factors)
+					Add(factors, f.Key, sign * f.Value);
+			if ((transform & UnitTransform.InvertUnit) != 0)
 			{
 				for (int i = 0; i < factors.Count; i++)
 					factors[i] = new KeyValuePair<string, int>(factors[i].Key, -factors[i].Value);
 			}
-			else if (transform == UnitTransform.StripNonPositivePowerOffsetUnits)
+			if ((transform & UnitTransform.StripNonPositivePowerOffsetUnits) != 0)
 			{
 				// A negative power of the offset unit is a change per degree: per kelvin.
 				int index = factors.FindIndex(f => f.Key == OffsetSymbol);
@@ -171,7 +184,11 @@ namespace GaltaVan.Util
 		/// </summary>
 		public Conversion WantUnit(string wanted)
 		{
-			Unit want = Create(wanted);
+			return WantUnit(Create(wanted));
+		}
+
+		public Conversion WantUnit(Unit want)
+		{
 			if (want == null)
 				return null;
 			Dictionary<string, int> mine, theirs;

@@ -111,7 +111,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 					bathControl = null;
 					// Clearing the bath temperature and breaking the history keeps the trace from
 					// joining readings from two different baths.
-					server.device.prethermostatBathTemperatureSetter.Value.Set(Util.DoubleEx.Undefined);
+					server.device.prethermostatBathTemperatureSetter.Value.Set(GaltaVan.Util.DoubleEx.Undefined);
 					server.device.prethermostatBathTemperatureHistory.Break();
 				}
 				bathControl = newBathControl;
@@ -138,7 +138,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 				// when the server has none and the bath reports a usable value.
 				if( (prethermostatState.GetFloat("targetTemperature").Valid) == false )
 				{
-					Util.DoubleEx prethermostatTemperature = bathControl.TargetTemperature;
+					GaltaVan.Util.DoubleEx prethermostatTemperature = bathControl.TargetTemperature;
 					if( prethermostatTemperature.Valid && 
 						Util.DoubleUtilities.IsValid(prethermostatTemperature.Value) )
 					{
@@ -156,8 +156,8 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 		{
 			ValueParentValue valPar = dataset.getValue(path);
 			BooleanValue val = (BooleanValue)valPar;
-			Util.BooleanEx alarmState = Util.CBoolean.ToBooleanEx(val.Get());
-			if( ((Util.BooleanEx)newVal) == alarmState )
+			GaltaVan.Util.BooleanEx alarmState = GaltaVan.Util.CBoolean.ToBooleanEx(val.Get());
+			if( ((GaltaVan.Util.BooleanEx)newVal) == alarmState )
 				return;
 			val.Set(newVal);
 		}
@@ -189,7 +189,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 				
 				if( bathControl != null )
 				{
-					Util.DoubleEx targetTemperature = prethermostatState.GetFloat("targetTemperature");
+					GaltaVan.Util.DoubleEx targetTemperature = prethermostatState.GetFloat("targetTemperature");
 					if( targetTemperature.Valid )
 						bathControl.TargetTemperature = (double)targetTemperature;
 					alarm = bathControl.AlarmState;
@@ -248,7 +248,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 		}
 		
 		private Util.TickCount tickLastReadTemperature;
-		private Util.DoubleEx currentTargetTemperature;
+		private GaltaVan.Util.DoubleEx currentTargetTemperature;
 		
 		private void bathControl_TemperatureRead(object sender, SingleDataEventArgs e)
 		{
@@ -257,7 +257,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 			server.device.prethermostatBathTemperatureSetter.Set(e.Data);
 			// Uses the last target set through SetTargetTemperature, not the stored state, and
 			// records NaN when none has been set, so both histories share the same time stamps.
-			Util.DoubleEx tempTarget = this.currentTargetTemperature;
+			GaltaVan.Util.DoubleEx tempTarget = this.currentTargetTemperature;
 			double tempTargetDbl = (tempTarget.Valid) ? 
 				tempTarget.Value : double.NaN;
 			server.device.prethermostatTargetTemperatureHistory.Append(e.Time, 

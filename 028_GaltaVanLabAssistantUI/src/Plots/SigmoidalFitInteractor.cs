@@ -258,11 +258,11 @@ namespace GaltaVan.LabAssistant.UI.Plots {
                     if (!CheckSolutionValidity(solution, xMin, xMax)) return null;
 
                     FitResults result = new FitResults(solution);
-                    result.Parameters["C"].Value = Util.DoubleEx.FromNullable(solution.C);
-                    result.Parameters["k"].Value = Util.DoubleEx.FromNullable(solution.k);
-                    result.Parameters["A"].Value = Util.DoubleEx.FromNullable(solution.A);
-                    result.Parameters["tau"].Value = Util.DoubleEx.FromNullable(solution.Tau);
-                    result.Parameters["xMid"].Value = Util.DoubleEx.FromNullable(solution.XMid);
+                    result.Parameters["C"].Value = GaltaVan.Util.DoubleEx.FromNullable(solution.C);
+                    result.Parameters["k"].Value = GaltaVan.Util.DoubleEx.FromNullable(solution.k);
+                    result.Parameters["A"].Value = GaltaVan.Util.DoubleEx.FromNullable(solution.A);
+                    result.Parameters["tau"].Value = GaltaVan.Util.DoubleEx.FromNullable(solution.Tau);
+                    result.Parameters["xMid"].Value = GaltaVan.Util.DoubleEx.FromNullable(solution.XMid);
                     
                     return result;
                 } catch (Util.StdMath.CalculationFailedException) {
@@ -284,20 +284,20 @@ namespace GaltaVan.LabAssistant.UI.Plots {
                     Analysis.SigmoidFitter.EstimatedErrors errors = this.fitter.EstimateErrors(solution);
 
                     FitResults result = new FitResults(solution);
-                    result.Parameters["C"].Value = Util.DoubleEx.FromNullable(solution.C);
-                    result.Parameters["C"].Error = Util.DoubleEx.FromNullable(errors.CErr);
-                    result.Parameters["k"].Value = Util.DoubleEx.FromNullable(solution.k);
-                    result.Parameters["k"].Error = Util.DoubleEx.FromNullable(errors.kErr);
-                    result.Parameters["A"].Value = Util.DoubleEx.FromNullable(solution.A);
-                    result.Parameters["A"].Error = Util.DoubleEx.FromNullable(errors.AErr);
-                    result.Parameters["tau"].Value = Util.DoubleEx.FromNullable(solution.Tau);
-                    result.Parameters["tau"].Error = Util.DoubleEx.FromNullable(errors.TauErr);
-                    result.Parameters["xMid"].Value = Util.DoubleEx.FromNullable(solution.XMid);
-                    result.Parameters["xMid"].Error = Util.DoubleEx.FromNullable(errors.XMidErr);
+                    result.Parameters["C"].Value = GaltaVan.Util.DoubleEx.FromNullable(solution.C);
+                    result.Parameters["C"].Error = GaltaVan.Util.DoubleEx.FromNullable(errors.CErr);
+                    result.Parameters["k"].Value = GaltaVan.Util.DoubleEx.FromNullable(solution.k);
+                    result.Parameters["k"].Error = GaltaVan.Util.DoubleEx.FromNullable(errors.kErr);
+                    result.Parameters["A"].Value = GaltaVan.Util.DoubleEx.FromNullable(solution.A);
+                    result.Parameters["A"].Error = GaltaVan.Util.DoubleEx.FromNullable(errors.AErr);
+                    result.Parameters["tau"].Value = GaltaVan.Util.DoubleEx.FromNullable(solution.Tau);
+                    result.Parameters["tau"].Error = GaltaVan.Util.DoubleEx.FromNullable(errors.TauErr);
+                    result.Parameters["xMid"].Value = GaltaVan.Util.DoubleEx.FromNullable(solution.XMid);
+                    result.Parameters["xMid"].Error = GaltaVan.Util.DoubleEx.FromNullable(errors.XMidErr);
                     // Assumes StdDev and NDF are set whenever the estimate succeeds. The casts
                     // throw if they are null.
-                    result.Parameters["stdDev"].Value = (Util.DoubleEx)(double)errors.StdDev;
-                    result.Parameters["NDF"].Value = (Util.DoubleEx)(double)errors.NDF;
+                    result.Parameters["stdDev"].Value = (GaltaVan.Util.DoubleEx)(double)errors.StdDev;
+                    result.Parameters["NDF"].Value = (GaltaVan.Util.DoubleEx)(double)errors.NDF;
                     return result;
                 } catch (Util.StdMath.CalculationFailedException) {
                 } catch (Util.StdMath.CalculationInterruptedException) {

@@ -573,7 +573,7 @@ namespace GaltaVan.LabAssistant.Devices.RunSequences
                 }
                 catch (Exception ex)
                 {
-                    if (!ExceptionManager.IsCommunicationException(ex))
+                    if (!GaltaVan.Util.ExceptionManager.IsCommunicationException(ex))
                         throw;
                 }
             }
@@ -942,7 +942,7 @@ namespace GaltaVan.LabAssistant.Devices.RunSequences
                 }
                 catch (Exception ex)
                 {
-                    if (!ExceptionManager.IsCommunicationException(ex))
+                    if (!GaltaVan.Util.ExceptionManager.IsCommunicationException(ex))
                         throw;
                 }
             }
@@ -977,7 +977,7 @@ namespace GaltaVan.LabAssistant.Devices.RunSequences
                 }
                 catch (Exception ex)
                 {
-                    if (!ExceptionManager.IsCommunicationException(ex))
+                    if (!GaltaVan.Util.ExceptionManager.IsCommunicationException(ex))
                         throw;
                 }
             }

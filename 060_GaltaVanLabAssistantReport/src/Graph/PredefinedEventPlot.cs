@@ -42,7 +42,7 @@ namespace GaltaVan.LabAssistant.Report.Graph
 			}
 			catch(DataSetException e)
 			{
-				Util.Unexpected.exception(e);
+				GaltaVan.Util.Unexpected.exception(e);
 			}
 		}
 	}

@@ -177,7 +177,7 @@ namespace GaltaVan.LabAssistant.Analysis.StandardCompliance.STANAG4582
                     GaltaVan.Util.CDouble doubleManufacture = sample.getTime("dateManufacture");
                     if (doubleManufacture != null)
                     {
-                        dateManufacture = Util.AbsTime.FromDouble(doubleManufacture.doubleValue()).ToDateTime();
+                        dateManufacture = GaltaVan.Util.AbsTime.FromDouble(doubleManufacture.doubleValue()).ToDateTime();
                     }
                 }
 

@@ -132,7 +132,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal
             }
         }
 
-        private AbsTime ToAbsTime(double time)
+        private GaltaVan.Util.AbsTime ToAbsTime(double time)
         {
             return this.server.device.SupervisorRPC.toAbsTime(time);
         }
@@ -161,7 +161,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal
             // ASSUMPTION: time vector is synchronized with OnRaw() being called
             using (GaltaVan.LabAssistant.Util.TrackedMonitorLock lo = server.SyncRoot.Lock())
             {
-                AbsTime absTime = ToAbsTime(time);
+                GaltaVan.Util.AbsTime absTime = ToAbsTime(time);
 
                 double ad = IntADToDouble(intADDiff);
 
@@ -196,7 +196,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal
             // ASSUMPTION: time vector is synchronized with OnSeparateRaw() being called
             using (GaltaVan.LabAssistant.Util.TrackedMonitorLock lo = server.SyncRoot.Lock())
             {
-                AbsTime absTime = ToAbsTime(time);
+                GaltaVan.Util.AbsTime absTime = ToAbsTime(time);
 
                 //
                 //  Get raw A/D values in range 0-1.0.

@@ -180,10 +180,10 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.HP.Multimeters.HP34970a 
 					if(isAuto)
 						buff.Append("AUTO");
 					else
-						Util.NumberConvert.AppendDouble(buff, range);
+						GaltaVan.Util.NumberConvert.AppendDouble(buff, range);
 					if(needsResolution) {
 						firstParameter = appendParameter(buff,"",firstParameter);
-						Util.NumberConvert.AppendDouble(buff, resolution);
+						GaltaVan.Util.NumberConvert.AppendDouble(buff, resolution);
 					}
 				}
 			

@@ -100,7 +100,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Ampoule
                 {
                     return false;
                 }
-                IntEx value = ds.GetIntEx("measurementType");
+                GaltaVan.Util.IntEx value = ds.GetIntEx("measurementType");
                 if (!value.Valid || value.Value != (int)GaltaVan.LabAssistant.Devices.MeasurementType.ReferenceCorrectedDifferential)
                 {
                     return false;
@@ -458,7 +458,7 @@ Experiment.RestorePendingResumeExperimentState();
         /// </summary>
         public double getEquilibrationTimeLeft()
         {
-            return startOfEquilibration + getEquilibrationDuration() - Util.AbsTime.GetDoubleAbsoluteTime();
+            return startOfEquilibration + getEquilibrationDuration() - GaltaVan.Util.AbsTime.GetDoubleAbsoluteTime();
         }
 
         /// <summary>
@@ -468,7 +468,7 @@ Experiment.RestorePendingResumeExperimentState();
         public double getSignalCorrectTimeLeft()
         {
             if (!signalCorrect)
-                return System.Math.Max(0.0, startOfMeasuring + getSignalCorrectWaitDuration() - Util.AbsTime.GetDoubleAbsoluteTime());
+                return System.Math.Max(0.0, startOfMeasuring + getSignalCorrectWaitDuration() - GaltaVan.Util.AbsTime.GetDoubleAbsoluteTime());
             else
                 return 0.0;
         }
@@ -477,17 +477,17 @@ Experiment.RestorePendingResumeExperimentState();
         /// Example: a start at t=1000 s, a duration of 3600 s and now at t=4000 s leave 600 s. Past
         /// the end it returns 0.
         /// </summary>
-        public Util.DoubleEx GetMainTimeLeft(Util.DoubleEx mainDuration)
+        public GaltaVan.Util.DoubleEx GetMainTimeLeft(GaltaVan.Util.DoubleEx mainDuration)
         {
             if (!mainDuration.Valid || !startOfMain.Valid)
-                return Util.DoubleEx.Undefined;
+                return GaltaVan.Util.DoubleEx.Undefined;
 
-            return System.Math.Max(0.0, startOfMain.ToDouble() + mainDuration.Value - Util.AbsTime.GetDoubleAbsoluteTime());
+            return System.Math.Max(0.0, startOfMain.ToDouble() + mainDuration.Value - GaltaVan.Util.AbsTime.GetDoubleAbsoluteTime());
         }
 
-        public Util.DoubleEx GetMainTimeLeft()
+        public GaltaVan.Util.DoubleEx GetMainTimeLeft()
         {
-            Util.DoubleEx mainDuration = this.WizardSettings.GetFloat("durationMain");
+            GaltaVan.Util.DoubleEx mainDuration = this.WizardSettings.GetFloat("durationMain");
             return this.GetMainTimeLeft(mainDuration);
         }
 
@@ -525,7 +525,7 @@ Experiment.RestorePendingResumeExperimentState();
         /// Takes the read lock and then calls hasTimeMarker and getTimeMarker, which take the same
         /// lock again. Returns Undefined when there is no marker or no valid time.
         /// </summary>
-        public Util.AbsTime GetTimeMarkerTime(int id)
+        public GaltaVan.Util.AbsTime GetTimeMarkerTime(int id)
         {
             AcquiredLock markersLock = timeMarkers.Lock(ReadOnlyValue.LockType.Read);
             try
@@ -536,10 +536,10 @@ Experiment.RestorePendingResumeExperimentState();
                     TimeValue timeValue = timeMarker.getValueWeak("time") as TimeValue;
                     if (timeValue != null)
                     {
-                        Util.DoubleEx time = timeValue.Get();
+                        GaltaVan.Util.DoubleEx time = timeValue.Get();
                         if (time.Valid)
                         {
-                            return Util.AbsTime.FromDouble(timeValue.Get().Value);
+                            return GaltaVan.Util.AbsTime.FromDouble(timeValue.Get().Value);
                         }
                     }
                 }
@@ -548,7 +548,7 @@ Experiment.RestorePendingResumeExperimentState();
             {
                 if (markersLock != null) markersLock.Dispose();
             }
-            return Util.AbsTime.Undefined;
+            return GaltaVan.Util.AbsTime.Undefined;
         }
 
         public DataSet getTimeMarker(int id)
@@ -971,7 +971,7 @@ Experiment.RestorePendingResumeExperimentState();
                 // not Main. This keeps a repeated call from splitting the main run in two.
                 if (numSections <= 0 || sections.Get(numSections - 1).getType() != GaltaVan.LabAssistant.DataSets.SectionType.Main)
                 {
-                    double time = Util.AbsTime.GetDoubleAbsoluteTime();
+                    double time = GaltaVan.Util.AbsTime.GetDoubleAbsoluteTime();
                     sections.addSection(new GaltaVan.LabAssistant.DataSets.TableSection(GaltaVan.LabAssistant.DataSets.SectionType.Main, Core.LabAssistantResources.GetDefaultString("main"), time));
 
                     DataSet marker = GaltaVan.LabAssistant.DataSets.DataSetUtil.createEvent(time, Core.LabAssistantResources.GetDefaultString("signalCorrect"));
@@ -999,12 +999,12 @@ Experiment.RestorePendingResumeExperimentState();
         {
             if (!this.hasTimeMarker(MARKER_REACTION_START))
             {
-                this.startOfEquilibration = Util.AbsTime.GetDoubleAbsoluteTime();
+                this.startOfEquilibration = GaltaVan.Util.AbsTime.GetDoubleAbsoluteTime();
                 DataSet marker = GaltaVan.LabAssistant.DataSets.DataSetUtil.createEvent(startOfEquilibration, Core.LabAssistantResources.GetDefaultString("reactionStart"));
                 marker.setInteger("markerId", MARKER_REACTION_START);
                 addTimeMarker(marker);
 
-                Experiment.ExtractedSignalsTimeOrigin = new Util.DoubleEx(startOfEquilibration);
+                Experiment.ExtractedSignalsTimeOrigin = new GaltaVan.Util.DoubleEx(startOfEquilibration);
 
                 Experiment.Autosave(false);
             }
@@ -1040,7 +1040,7 @@ Experiment.RestorePendingResumeExperimentState();
                     {
                         if (!hasTimeMarker(MARKER_REACTION_START))
                         {
-                            startOfMeasuring = Util.AbsTime.GetDoubleAbsoluteTime();
+                            startOfMeasuring = GaltaVan.Util.AbsTime.GetDoubleAbsoluteTime();
                             DataSet marker = GaltaVan.LabAssistant.DataSets.DataSetUtil.createEvent(startOfMeasuring, Core.LabAssistantResources.GetDefaultString("reactionStart"));
                             marker.setInteger("markerId", MARKER_REACTION_START);
                             addTimeMarker(marker);
@@ -1053,7 +1053,7 @@ Experiment.RestorePendingResumeExperimentState();
                         // not restart the 45 minute wait.
                         if (!hasTimeMarker(MARKER_MEASURING))
                         {
-                            startOfMeasuring = Util.AbsTime.GetDoubleAbsoluteTime();
+                            startOfMeasuring = GaltaVan.Util.AbsTime.GetDoubleAbsoluteTime();
                             DataSet marker = GaltaVan.LabAssistant.DataSets.DataSetUtil.createEvent(startOfMeasuring, Core.LabAssistantResources.GetDefaultString("measuringPosition"));
                             marker.setInteger("markerId", MARKER_MEASURING);
                             addTimeMarker(marker);
@@ -1096,7 +1096,7 @@ Experiment.RestorePendingResumeExperimentState();
                 // existing-marker check is made here.
                 case PAGE_FINAL_BASELINE_SELECT:
                     {
-                        DataSet marker = GaltaVan.LabAssistant.DataSets.DataSetUtil.createEvent(Util.AbsTime.GetDoubleAbsoluteTime(), Core.LabAssistantResources.GetDefaultString("ampouleRemoved"));
+                        DataSet marker = GaltaVan.LabAssistant.DataSets.DataSetUtil.createEvent(GaltaVan.Util.AbsTime.GetDoubleAbsoluteTime(), Core.LabAssistantResources.GetDefaultString("ampouleRemoved"));
                         marker.setInteger("markerId", MARKER_AMPOULE_REMOVED);
                         addTimeMarker(marker);
                         base.OnPageReached(forward, firstTime);
@@ -1130,7 +1130,7 @@ Experiment.RestorePendingResumeExperimentState();
                 // not stay open-ended.
                 case PAGE_EXPERIMENT:
                     // make sure last section of the tableValue histories ends when the experiment ends
-                    double endTime = Util.AbsTime.GetDoubleAbsoluteTime();
+                    double endTime = GaltaVan.Util.AbsTime.GetDoubleAbsoluteTime();
                     DataSets.TableSectionsValue sections = getSections();
 
                     int numSections = sections.getNumSections();
@@ -1189,7 +1189,7 @@ Experiment.RestorePendingResumeExperimentState();
                 // An undefined time left, with no duration or no start of main, leaves the page
                 // running until the user moves on.
                 case PAGE_EXPERIMENT:
-                    Util.DoubleEx timeLeft = this.GetMainTimeLeft();
+                    GaltaVan.Util.DoubleEx timeLeft = this.GetMainTimeLeft();
                     if (timeLeft.Valid && timeLeft.Value <= 0.0)
                     {
                         Next();
@@ -1211,7 +1211,7 @@ Experiment.RestorePendingResumeExperimentState();
         double startOfMeasuring = 0.0;
         bool signalCorrect = false;
         bool equilibrationTimeElapsed = false;
-        Util.AbsTime startOfMain;
+        GaltaVan.Util.AbsTime startOfMain;
 
         /// <summary>
         /// Writes a polynomial baseline definition into each calorimeter signal table. Every

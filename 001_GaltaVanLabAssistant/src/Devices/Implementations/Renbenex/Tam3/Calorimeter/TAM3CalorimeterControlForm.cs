@@ -828,7 +828,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimete
                     // Pulses from this button always pass thermopile as true.
                     bool thermopile = true;
 
-                    Util.DoubleEx duration = this.duration.ValueEx;
+                    GaltaVan.Util.DoubleEx duration = this.duration.ValueEx;
                     this.device.StartHeaterPulse(heater, targetPower,
                         duration, thermopile, null);
                     // Flips the button to "stop" at once, without waiting for the device state
@@ -2292,7 +2292,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimete
                 // each label's visibility gates whether the device is queried at all, which saves
                 // a round trip while no calibration or pulse is running.
                 if ((bool)this.mainThreadMarshaller.GetProperty(this.labelGainCalTimeRemainingLabel, "Visible")) {
-                    Util.DoubleEx gainTime = device.GetRemainingDurationCalibration();
+                    GaltaVan.Util.DoubleEx gainTime = device.GetRemainingDurationCalibration();
                     if (gainTime.Valid) {
                         gainTimeStr = TimeLeftToString(gainTime.Value);
                     } else {
@@ -2303,7 +2303,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimete
                 if ((bool)this.mainThreadMarshaller.GetProperty(this.labelPulseTimeRemainingLabel, "Visible")) {
                     // Both the gain and the pulse countdown ask the device the same question, so
                     // when both labels are visible they show the same remaining time.
-                    Util.DoubleEx pulseTime = device.GetRemainingDurationCalibration();
+                    GaltaVan.Util.DoubleEx pulseTime = device.GetRemainingDurationCalibration();
                     if (pulseTime.Valid) {
                         pulseTimeStr = TimeLeftToString(pulseTime.Value);
                     } else {
@@ -2420,8 +2420,8 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimete
             try {
                 using (DynCorrTimeConstantsDialog d = new DynCorrTimeConstantsDialog(device)) {
                     if (d.ShowDialog() == System.Windows.Forms.DialogResult.OK) {
-                        Util.DoubleEx tau1PlusTau2 = d.editTau1PlusTau2.ValueEx;
-                        Util.DoubleEx tau1MulTau2 = d.editTau1MulTau2.ValueEx;
+                        GaltaVan.Util.DoubleEx tau1PlusTau2 = d.editTau1PlusTau2.ValueEx;
+                        GaltaVan.Util.DoubleEx tau1MulTau2 = d.editTau1MulTau2.ValueEx;
                         // Both time constants must parse; otherwise the dialog result is ignored
                         // without a message.
                         if (tau1PlusTau2.Valid && tau1MulTau2.Valid) {
@@ -2443,8 +2443,8 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimete
             
             public void CalculateAndSetOffset(double from, double to) {
                 try {
-                    Util.AbsTime fromAbs = Util.AbsTime.FromDouble(from);
-                    Util.AbsTime toAbs = Util.AbsTime.FromDouble(to);
+                    GaltaVan.Util.AbsTime fromAbs = GaltaVan.Util.AbsTime.FromDouble(from);
+                    GaltaVan.Util.AbsTime toAbs = GaltaVan.Util.AbsTime.FromDouble(to);
                     owner.device.CalculateAndSetOffset(fromAbs, toAbs);
                 } catch (Exception ex) {
                     DeviceExceptionManager.ActionFailed(ex);
@@ -2453,8 +2453,8 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimete
 
             public void CalculateAndSetGain(double from, double to, double expectedSignal) {
                 try {
-                    Util.AbsTime fromAbs = Util.AbsTime.FromDouble(from);
-                    Util.AbsTime toAbs = Util.AbsTime.FromDouble(to);
+                    GaltaVan.Util.AbsTime fromAbs = GaltaVan.Util.AbsTime.FromDouble(from);
+                    GaltaVan.Util.AbsTime toAbs = GaltaVan.Util.AbsTime.FromDouble(to);
                     owner.device.CalculateAndDefineGain(fromAbs, toAbs, expectedSignal);
                 } catch (Exception ex) {
                     DeviceExceptionManager.ActionFailed(ex);
@@ -2465,14 +2465,14 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimete
             /// Returns Undefined rather than throwing while the device is offline or unreachable,
             /// so the interactive calculator can keep running.
             /// </summary>
-            public Util.DoubleEx GetCommonOutputPower() {
+            public GaltaVan.Util.DoubleEx GetCommonOutputPower() {
                 try {
                     return owner.device.GetCurrentHeaterOutput();
                 } catch (Exception ex) {
                     if ((ex is UnauthorizedAccessException) ||
                         GaltaVan.Util.ExceptionManager.IsCommunicationException(ex)) {
 
-                        return Util.DoubleEx.Undefined;
+                        return GaltaVan.Util.DoubleEx.Undefined;
                     }
                     throw;
                 }

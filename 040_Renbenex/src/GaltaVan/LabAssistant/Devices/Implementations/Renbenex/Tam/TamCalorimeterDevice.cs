@@ -169,7 +169,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam {
         /// <summary>
         /// The offset is computed over the interval between the two given times.
         /// </summary>
-        public abstract void CalculateAndSetOffset(Util.AbsTime from, Util.AbsTime to);
+        public abstract void CalculateAndSetOffset(GaltaVan.Util.AbsTime from, GaltaVan.Util.AbsTime to);
         /// <summary>
         /// Takes the sum and the product of the two time constants rather than the constants
         /// themselves.

@@ -1,6 +1,0 @@
-namespace GaltaVan.Util
-{
-	public class TextConvert
-	{
-	}
-}
