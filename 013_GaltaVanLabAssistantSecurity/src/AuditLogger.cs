@@ -78,7 +78,7 @@ namespace GaltaVan.LabAssistant.Security
 		/// <summary>
 		/// Static and shared by all instances; the methods shown never write to it.
 		/// </summary>
-		private static readonly Com.IDetailedLogger dbgLogger = Com.LoggerManager.GetLogger(typeof(AuditLogger));
+		private static readonly Com::IDetailedLogger dbgLogger = Com::LoggerManager.GetLogger(typeof(AuditLogger));
 
 		/// <summary>
 		/// The object, type and category are fixed for the logger's lifetime; no setter changes
@@ -217,9 +217,9 @@ namespace GaltaVan.LabAssistant.Security
 		/// Returns the first AuditLogger among the leaf loggers of a possibly composite logger, or
 		/// null when there is none, so callers must check for null.
 		/// </summary>
-		public static AuditLogger GetAuditLogger(Com.IDetailedLogger logger)
+		public static AuditLogger GetAuditLogger(Com::IDetailedLogger logger)
 		{
-			IEnumerator enumer = Com.MultiLogger.GetLeafLoggers(logger).GetEnumerator();
+			IEnumerator enumer = Com::MultiLogger.GetLeafLoggers(logger).GetEnumerator();
 			while( enumer.MoveNext() )
 			{
 				if( enumer.Current is AuditLogger )

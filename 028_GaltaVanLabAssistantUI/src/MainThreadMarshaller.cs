@@ -18,7 +18,7 @@ namespace GaltaVan.LabAssistant.UI
 		private bool enabled;
 		private System.Collections.ArrayList pendingJobs = new System.Collections.ArrayList();
 
-		private static GaltaVan.Diagnostics.Logger dbgLogger = GaltaVan.Diagnostics.LoggerManager.GetLogger(typeof(MainThreadMarshaller));
+		private static GaltaVan.Diagnostics.IDetailedLogger dbgLogger = GaltaVan.Diagnostics.LoggerManager.GetLogger(typeof(MainThreadMarshaller));
 
 		private static System.Reflection.PropertyInfo GetPropertyInfo( System.Windows.Forms.Control control, string propertyName )
 		{

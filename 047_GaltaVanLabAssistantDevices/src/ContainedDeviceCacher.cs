@@ -27,7 +27,7 @@ namespace GaltaVan.LabAssistant.Devices {
         // Protected by syncRoot
         private static DeviceData[] deviceDatas = new DeviceData[0];
 
-        private static readonly Logger dbgLogger = LoggerManager.GetLogger(typeof(ContainedDeviceCacher));
+        private static readonly IDetailedLogger dbgLogger = LoggerManager.GetLogger(typeof(ContainedDeviceCacher));
         
         /// <summary>
         /// Lists only type names for the log; a null element prints as "null".
