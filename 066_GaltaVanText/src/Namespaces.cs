@@ -1,0 +1,8 @@
+// The parts import these namespaces (using directives) but use none of their classes; the
+// declarations let those using directives compile.
+namespace GaltaVan.Text
+{
+}
+namespace GaltaVan.Text.Rtf
+{
+}

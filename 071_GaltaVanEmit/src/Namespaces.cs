@@ -1,0 +1,5 @@
+// The parts import these namespaces (using directives) but use none of their classes; the
+// declarations let those using directives compile.
+namespace GaltaVan.Emit
+{
+}
