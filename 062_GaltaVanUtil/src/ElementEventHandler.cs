@@ -1,0 +1,4 @@
+namespace GaltaVan.Util
+{
+	public delegate void ElementEventHandler(object sender, ElementEventArgs e);
+}

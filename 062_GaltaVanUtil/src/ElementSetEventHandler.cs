@@ -1,0 +1,4 @@
+namespace GaltaVan.Util
+{
+	public delegate void ElementSetEventHandler(object sender, ElementSetEventArgs e);
+}
