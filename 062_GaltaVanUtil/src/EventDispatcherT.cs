@@ -6,7 +6,7 @@ namespace GaltaVan.Util
 	/// A <see cref="DelegateDispatcher"/> for EventHandler&lt;T&gt; events. A subclass may hand
 	/// out a collection type of its own by overriding CreateCollection.
 	/// </summary>
-	public class EventDispatcher<T> : DelegateDispatcher where T : EventArgs
+	public class EventDispatcher<T> : DelegateDispatcher
 	{
 		private EventHandlerCollection<T> collection;
 

@@ -4,7 +4,7 @@ namespace GaltaVan.Util
 {
 	/// <summary>The handler collection of an <see cref="EventDispatcher{T}"/>.</summary>
 	[Serializable]
-	public class EventHandlerCollection<T> : DelegateCollection where T : EventArgs
+	public class EventHandlerCollection<T> : DelegateCollection
 	{
 		protected internal EventHandlerCollection(EventDispatcher<T> dispatcher) : base(dispatcher)
 		{

@@ -54,6 +54,7 @@ namespace GaltaVan.Util.Event
 				list.Add(listener);
 				listeners = list.ToArray();
 			}
+			listenerAdded(listener);
 		}
 
 		/// <summary>
@@ -62,6 +63,7 @@ namespace GaltaVan.Util.Event
 		/// </summary>
 		public void removeListener(IEventListener listener)
 		{
+			IEventListener removed;
 			lock (syncObject)
 			{
 				List<IEventListener> list = new List<IEventListener>(listeners);
@@ -71,9 +73,33 @@ namespace GaltaVan.Util.Event
 				});
 				if (i < 0)
 					return;
+				removed = list[i];
 				list.RemoveAt(i);
 				listeners = list.ToArray();
 			}
+			listenerRemoved(removed);
+		}
+
+		public void removeAllListeners()
+		{
+			IEventListener[] removed;
+			lock (syncObject)
+			{
+				removed = listeners;
+				listeners = new IEventListener[0];
+			}
+			foreach (IEventListener listener in removed)
+				listenerRemoved(listener);
+		}
+
+		/// <summary>Called after a listener has been added.</summary>
+		protected virtual void listenerAdded(IEventListener listener)
+		{
+		}
+
+		/// <summary>Called after a listener (or the wrapper holding it) has been removed.</summary>
+		protected virtual void listenerRemoved(IEventListener listener)
+		{
 		}
 
 		/// <summary>
