@@ -248,8 +248,8 @@ namespace GaltaVan.LabAssistant.Devices.Com.Rpc{
 		private class Smoother {
 			private double timeConstant;
 
-			private Filter.RCFilter dydxFilter;
-			private Filter.RCFilter dydxWeightFilter;
+			private LabAssistant.Util.Filter.RCFilter dydxFilter;
+			private LabAssistant.Util.Filter.RCFilter dydxWeightFilter;
 
 			private double x;
 			private double y = Double.NaN;
