@@ -6,7 +6,7 @@ namespace GaltaVan.Util
 {
 	/// <summary>
 	/// Number formatting and parsing. Besides the .NET custom formats, DoubleToString reads:
-	/// a duration ("##h ##m ##s": hours, minutes and seconds, leading zero parts left out);
+	/// a duration ("##h ##m ##s", "#d #h #m #s": days, hours, minutes and seconds, leading zero parts left out);
 	/// a trailing "p" (or " p"): the value shown with the SI prefix that suits it ("1.5 m");
 	/// a trailing "e": scientific notation with as many significant digits as the format has 0 and #;
 	/// a trailing "." after 0 and # only ("000###."): that many significant digits, of which the 0s are kept
@@ -116,15 +116,17 @@ namespace GaltaVan.Util
 			return format.IndexOf('#') >= 0 && (format.IndexOf('h') >= 0 || format.IndexOf('s') >= 0);
 		}
 
-		/// <summary>Each run of # or 0 followed by h, m or s (spaces between allowed) takes that part of the duration.</summary>
+		/// <summary>Each run of # or 0 followed by d, h, m or s (spaces between allowed) takes that part of the duration;
+		/// after the first part shown, a part has at least as many digits as its run.</summary>
 		private static string FormatDuration(double seconds, string format)
 		{
 			bool negative = seconds < 0;
 			long total = (long)Math.Round(Math.Abs(seconds));
-			bool hasHours = format.IndexOf('h') >= 0, hasMinutes = format.IndexOf('m') >= 0;
-			long hours = hasHours ? total / 3600 : 0;
-			long minutes = hasMinutes ? (total - hours * 3600) / 60 : 0;
-			long secs = total - hours * 3600 - minutes * 60;
+			bool hasDays = format.IndexOf('d') >= 0, hasHours = format.IndexOf('h') >= 0, hasMinutes = format.IndexOf('m') >= 0;
+			long days = hasDays ? total / 86400 : 0;
+			long hours = hasHours ? (total - days * 86400) / 3600 : 0;
+			long minutes = hasMinutes ? (total - days * 86400 - hours * 3600) / 60 : 0;
+			long secs = total - days * 86400 - hours * 3600 - minutes * 60;
 			StringBuilder result = new StringBuilder();
 			bool started = false;
 			int i = 0;
@@ -144,11 +146,11 @@ namespace GaltaVan.Util
 				while (k < format.Length && format[k] == ' ')
 					k++;
 				char part = k < format.Length ? format[k] : 's';
-				long number = part == 'h' ? hours : part == 'm' ? minutes : secs;
+				long number = part == 'd' ? days : part == 'h' ? hours : part == 'm' ? minutes : secs;
 				bool last = format.IndexOfAny(new[] { '#', '0' }, k) < 0;
 				if (number != 0 || started || last)
 				{
-					result.Append(started ? number.ToString("00", CultureInfo.InvariantCulture) : number.ToString(CultureInfo.InvariantCulture));
+					result.Append(number.ToString(started ? new string('0', j - i) : "0", CultureInfo.InvariantCulture));
 					result.Append(format, j, Math.Min(k + 1, format.Length) - j);
 					started = true;
 				}

@@ -70,6 +70,7 @@ namespace GaltaVan.Tests.Util
 			Assert.AreEqual("1h 02m 03s", NumberConvert.DoubleToString(3723, "##h ##m ##s"));
 			Assert.AreEqual("2m05s", NumberConvert.DoubleToString(125, "##h##m##s"));
 			Assert.AreEqual("7s", NumberConvert.DoubleToString(7, "##h ##m ##s"));
+			Assert.AreEqual("1d 0h 0m 5s", NumberConvert.DoubleToString(86405, "#d #h #m #s"));
 		}
 
 		[Test]
