@@ -61,6 +61,11 @@ namespace GaltaVan.Util
 			return new DoubleEx(value);
 		}
 
+		public static explicit operator double(DoubleEx value)
+		{
+			return value.Value;
+		}
+
 		public static bool operator ==(DoubleEx a, DoubleEx b) { return a.Equals(b); }
 		public static bool operator !=(DoubleEx a, DoubleEx b) { return !a.Equals(b); }
 

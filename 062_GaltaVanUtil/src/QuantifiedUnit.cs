@@ -4,18 +4,22 @@ namespace GaltaVan.Util
 {
 	/// <summary>A physical quantity ("Time", "mass") with its <see cref="Util.Unit"/>; Empty has neither.</summary>
 	[Serializable]
-	public struct QuantifiedUnit
+	public class QuantifiedUnit
 	{
-		public static readonly QuantifiedUnit Empty = new QuantifiedUnit();
+		public static readonly QuantifiedUnit Empty = new QuantifiedUnit(null, (Unit)null);
 
 		private readonly string m_quantity;
 		private readonly Unit m_unit;
 
 		/// <summary>The quantity and the unit's text (read by <see cref="Util.Unit.Create(string)"/>; null for none).</summary>
-		public QuantifiedUnit(string quantity, string unit)
+		public QuantifiedUnit(string quantity, string unit) : this(quantity, Unit.Create(unit))
+		{
+		}
+
+		public QuantifiedUnit(string quantity, Unit unit)
 		{
 			m_quantity = quantity;
-			m_unit = Unit.Create(unit);
+			m_unit = unit;
 		}
 
 		public string PhysicalQuantity
