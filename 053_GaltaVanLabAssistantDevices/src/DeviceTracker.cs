@@ -190,7 +190,7 @@ namespace GaltaVan.LabAssistant.Devices
 		{
 			// Each new cache is pre-cached on its own below-normal-priority thread. Completion
 			// comes back through PreCacheFinished, which runs UpdateDeviceSet again.
-			Thread t = new ThreadEx(new ThreadStart(new PreCacher(deviceCache).Run));
+			Thread t = new ThreadEx(new ThreadStart(new PreCacher(deviceCache).Run)).Thread;
 			t.Priority = ThreadPriority.BelowNormal;
 			t.Start();
 		}

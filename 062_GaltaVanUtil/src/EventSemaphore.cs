@@ -49,7 +49,7 @@ namespace GaltaVan.Util
 			}
 		}
 
-		public void Reset()
+		public void clear()
 		{
 			lock (this)
 			{

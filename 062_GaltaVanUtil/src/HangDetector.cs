@@ -15,17 +15,17 @@ namespace GaltaVan.Util
 		public static readonly TimeSpan HangTimeout = TimeSpan.FromSeconds(10);
 
 		private static readonly IDetailedLogger dbgLogger = LoggerManager.GetLogger(typeof(HangDetector));
-		private static readonly List<Section> active = new List<Section>();
+		private static readonly List<Commence> active = new List<Commence>();
 		private static readonly Timer watchTimer = new Timer(Watch, null, 1000, 1000);
 
-		public IDisposable CommenceDetection()
+		public Commence CommenceDetection()
 		{
 			return CommenceDetection(null);
 		}
 
-		public IDisposable CommenceDetection(string name)
+		public Commence CommenceDetection(string name)
 		{
-			Section section = new Section(name, Thread.CurrentThread.Name ?? Thread.CurrentThread.ManagedThreadId.ToString());
+			Commence section = new Commence(name, Thread.CurrentThread.Name ?? Thread.CurrentThread.ManagedThreadId.ToString());
 			lock (active)
 				active.Add(section);
 			return section;
@@ -35,7 +35,7 @@ namespace GaltaVan.Util
 		{
 			lock (active)
 			{
-				foreach (Section section in active)
+				foreach (Commence section in active)
 				{
 					if (!section.reported && TickCount.Now - section.start > HangTimeout)
 					{
@@ -47,14 +47,17 @@ namespace GaltaVan.Util
 			}
 		}
 
-		private sealed class Section : IDisposable
+		/// <summary>
+		/// One detected section: disposing it marks the section as left.
+		/// </summary>
+		public sealed class Commence : IDisposable
 		{
 			internal readonly string name;
 			internal readonly string thread;
 			internal readonly TickCount start = TickCount.Now;
 			internal bool reported;
 
-			internal Section(string name, string thread)
+			internal Commence(string name, string thread)
 			{
 				this.name = name;
 				this.thread = thread;

@@ -12,6 +12,7 @@ namespace GaltaVan.Util
 	public class ObjectPool
 	{
 		private readonly IObjectCreator creator;
+		private readonly CreateObjectHandler createHandler;
 		private readonly Type type;
 		private readonly bool checkReturns;
 		private readonly Stack<object> free = new Stack<object>();
@@ -32,10 +33,18 @@ namespace GaltaVan.Util
 			checkReturns = true;
 		}
 
+		public ObjectPool(CreateObjectHandler createHandler)
+		{
+			this.createHandler = createHandler;
+			checkReturns = true;
+		}
+
 		public object getObject()
 		{
 			if (free.Count > 0)
 				return free.Pop();
+			if (createHandler != null)
+				return createHandler();
 			return creator != null ? creator.newInstance() : Activator.CreateInstance(type);
 		}
 

@@ -54,6 +54,11 @@ namespace GaltaVan.Util
 			return ThreadPool.QueueUserWorkItem(new Wrapper(callback).Guarded, state);
 		}
 
+		public static bool QueueUserWorkItem(Wrapper wrapper)
+		{
+			return ThreadPool.QueueUserWorkItem(wrapper.Guarded, null);
+		}
+
 		public static bool UnsafeQueueUserWorkItem(Wrapper wrapper)
 		{
 			return UnsafeQueueUserWorkItem(wrapper, null);

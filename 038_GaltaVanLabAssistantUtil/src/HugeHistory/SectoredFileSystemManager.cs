@@ -841,7 +841,7 @@ namespace GaltaVan.LabAssistant.Util.HugeHistory
 				Monitor.PulseAll(terminateObject);
 			}
 
-			eventCleanerHasExited.Await();
+			eventCleanerHasExited.await();
 		}
 
 		/// <exception cref="System.IO.IOException">Occurs if the file still is in use.</exception>
