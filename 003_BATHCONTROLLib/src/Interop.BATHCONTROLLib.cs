@@ -9,7 +9,7 @@ namespace BATHCONTROLLib {
     [global::System.Runtime.InteropServices.GuidAttribute("0B0AB3E5-2A87-11D5-8D14-5254ABDD2299")]
     [global::System.Runtime.InteropServices.ComImportAttribute()]
     [global::System.Runtime.InteropServices.TypeLibTypeAttribute(((short)(34)))]
-    public class BathControlClass : _DBathControl, BathControl, _DBathControlEvents_Event {
+    public partial class BathControlClass : _DBathControl, BathControl, _DBathControlEvents_Event {
         /// <summary>
         /// PreserveSig with InternalCall makes the runtime dispatch through COM, and the bool comes
         /// back as the component's own result, not as a thrown exception.
@@ -101,7 +101,7 @@ namespace BATHCONTROLLib {
     [global::System.Runtime.InteropServices.ComImportAttribute()]
     [global::System.Runtime.InteropServices.TypeLibTypeAttribute(((short)(4112)))]
     [global::System.Runtime.InteropServices.InterfaceTypeAttribute(global::System.Runtime.InteropServices.ComInterfaceType.InterfaceIsIDispatch)]
-    public interface _DBathControl {
+    public partial interface _DBathControl {
         
         /// <summary>
         /// Dispatch IDs 11 to 13 must match the IDs on the class, because the IDispatch interface
