@@ -3,10 +3,8 @@ namespace GaltaVan.Util
 	/// <summary>
 	/// A read-only indexed list of doubles.
 	/// </summary>
-	public interface IDoubleArray
+	public interface IDoubleArray : IPrimitiveArray
 	{
-		/// <summary>Number of elements.</summary>
-		int Count { get; }
 		/// <summary>The element at index.</summary>
 		double this[int index] { get; }
 	}

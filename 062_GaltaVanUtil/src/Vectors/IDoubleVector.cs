@@ -5,8 +5,6 @@ namespace GaltaVan.Util
 	/// </summary>
 	public interface IDoubleVector : IPrimitiveVector, IDoubleArray
 	{
-		/// <summary>Number of elements held.</summary>
-		new int Count { get; }
 		/// <summary>The element at index.</summary>
 		new double this[int index] { get; set; }
 		/// <summary>Appends value and returns its index.</summary>

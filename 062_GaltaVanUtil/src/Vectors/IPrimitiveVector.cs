@@ -4,10 +4,8 @@ namespace GaltaVan.Util
 	/// A growable vector of primitive values, seen apart from the type of its elements: the part of
 	/// the double, bool and string vectors that table columns handle alike.
 	/// </summary>
-	public interface IPrimitiveVector
+	public interface IPrimitiveVector : IPrimitiveArray
 	{
-		/// <summary>Number of elements held.</summary>
-		int Count { get; }
 		/// <summary>Number of elements that fit before the storage grows.</summary>
 		int Capacity { get; set; }
 		/// <summary>Removes every element.</summary>
