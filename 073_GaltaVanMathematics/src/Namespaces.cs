@@ -1,0 +1,8 @@
+// The parts import these namespaces (using directives) but take none of their classes from them
+// yet; the declarations let those using directives compile.
+namespace GaltaVan.Mathematics
+{
+}
+namespace GaltaVan.Mathematics.Linear
+{
+}
