@@ -39,7 +39,7 @@ namespace GaltaVan.LabAssistant.Analysis.TableAlgebra {
             //getDoubleColumn is not quite enough since it throws an exception when there are mixed number types.
             //GetColumnType won't work either since it returns vector(any) when there are mixed number types.
             try {
-              IDoubleVector doubleColumn = table.getDoubleColumn(key);
+              GaltaVan.Util.IDoubleVector doubleColumn = table.getDoubleColumn(key);
               if (doubleColumn == null)
                 continue;
 
