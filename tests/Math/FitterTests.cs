@@ -30,6 +30,19 @@ namespace GaltaVan.Tests.Math
 		}
 
 		[Test]
+		public void PolyFitterFitsParabola() {
+			// y = 2 - x + 0.5 x^2 through five exact points
+			PolyFitter fitter = new PolyFitter(2);
+			fitter.BeginFit();
+			for (int x = -2; x <= 2; x++)
+				fitter.Add(x, 2 - x + 0.5 * x * x);
+			double[] c = fitter.Solve();
+			Assert.AreEqual(2, c[0], 1e-12);
+			Assert.AreEqual(-1, c[1], 1e-12);
+			Assert.AreEqual(0.5, c[2], 1e-12);
+		}
+
+		[Test]
 		public void TooFewPointsGiveNoSolution() {
 			Assert.IsNull(LineFitter(new double[] { 2, 2 }, new double[] { 1, 3 }).solve());
 			Assert.IsNull(new LeastSquareFitter(1).solveAndRate());
