@@ -2,7 +2,7 @@ using System;
 using NUnit.Framework;
 using GaltaVan.Util;
 
-namespace GaltaVan.Tests.Math
+namespace GaltaVan.Tests.Numerics
 {
 	[TestFixture]
 	public class VectorTests

@@ -3,7 +3,7 @@ using NUnit.Framework;
 using GaltaVan.Util;
 using GaltaVan.LabAssistant.Util;
 
-namespace GaltaVan.Tests.Math
+namespace GaltaVan.Tests.Numerics
 {
 	[TestFixture]
 	public class LinearAlgebraTests

@@ -4,7 +4,7 @@ using GaltaVan.Util;
 using GaltaVan.Util.StdMath;
 using GaltaVan.LabAssistant.Util;
 
-namespace GaltaVan.Tests.Math
+namespace GaltaVan.Tests.Numerics
 {
 	[TestFixture]
 	public class FitterTests
