@@ -1,0 +1,265 @@
+using System;
+using System.Collections.Generic;
+using System.Windows.Forms;
+
+namespace GaltaVan.UI
+{
+    /// <summary>
+    /// Builds the menu and tool bar items of command sets, runs their commands when they are
+    /// chosen, and updates the state of every item shown whenever the application is idle.
+    /// </summary>
+    internal static class CommandItems
+    {
+        /// <summary>What an item shows and whom it asks.</summary>
+        private sealed class Binding
+        {
+            internal CommandData Data;
+            internal UICommand Command;
+            internal Control Owner;
+            internal IUICommandListener Listener;
+
+            internal List<IUICommandListener> Listeners()
+            {
+                return UICommandManager.GetListeners(Owner, Listener);
+            }
+        }
+
+        private static readonly List<ToolStripItem> shown = new List<ToolStripItem>();
+        private static bool idleHooked;
+
+        internal static void Fill(ToolStripItemCollection items, CommandSet set, Control owner,
+            IUICommandListener listener, bool menu)
+        {
+            if (set == null)
+                return;
+            foreach (CommandData data in set.Entries)
+            {
+                ToolStripItem item = CreateItem(data, owner, listener, menu);
+                if (item != null)
+                    items.Add(item);
+            }
+            HookIdle();
+        }
+
+        private static ToolStripItem CreateItem(CommandData data, Control owner, IUICommandListener listener, bool menu)
+        {
+            UICommand command = data.getCommand();
+            if (command == null)
+                return null;
+            if (command == UICommand.SEPARATOR)
+                return new ToolStripSeparator();
+
+            Binding binding = new Binding { Data = data, Command = command, Owner = owner, Listener = listener };
+            ToolStripItem item;
+            CommandSet subSet = command as CommandSet;
+            if (subSet != null)
+                item = CreateSubSetItem(subSet, binding, menu);
+            else if (data is ComboBoxCommandData)
+                item = CreateComboBox((ComboBoxCommandData)data, binding);
+            else if (data is ItemsCommandData)
+                item = CreateItemsButton(binding, menu);
+            else
+            {
+                item = menu ? (ToolStripItem)new ToolStripMenuItem() : new ToolStripButton();
+                item.Click += delegate { UICommandManager.Invoke(binding.Listeners(), command, new CommandState(command)); };
+            }
+            item.Name = command.getId();
+            item.Text = data.Text;
+            item.ToolTipText = data.ToolTipText;
+            item.Image = data.Image;
+            if (!menu && item.Image != null)
+                item.DisplayStyle = ToolStripItemDisplayStyle.Image;
+            ToolStripMenuItem menuItem = item as ToolStripMenuItem;
+            if (menuItem != null && data.Shortcut != Keys.None)
+                menuItem.ShortcutKeys = data.Shortcut;
+            item.Tag = binding;
+            lock (shown)
+                shown.Add(item);
+            item.Disposed += delegate { lock (shown) shown.Remove(item); };
+            return item;
+        }
+
+        private static ToolStripItem CreateSubSetItem(CommandSet subSet, Binding binding, bool menu)
+        {
+            ToolStripDropDownItem item;
+            if (menu)
+                item = new ToolStripMenuItem();
+            else if (subSet is AutoDefaultCommandSet || HasDefault(subSet))
+            {
+                ToolStripSplitButton split = new ToolStripSplitButton();
+                split.ButtonClick += delegate
+                {
+                    CommandData entry = DefaultEntry(subSet);
+                    if (entry != null && entry.getCommand() != null)
+                        UICommandManager.Invoke(binding.Listeners(), entry.getCommand(), new CommandState(entry.getCommand()));
+                };
+                item = split;
+            }
+            else
+                item = new ToolStripDropDownButton();
+            // The entries are made when the drop-down opens, so a dynamic set shows them as they are then.
+            item.DropDownItems.Add(new ToolStripSeparator());
+            item.DropDownOpening += delegate
+            {
+                ClearItems(item.DropDownItems);
+                Fill(item.DropDownItems, subSet, binding.Owner, binding.Listener, true);
+                UpdateAll(item.DropDownItems);
+            };
+            return item;
+        }
+
+        private static bool HasDefault(CommandSet set)
+        {
+            return DefaultEntry(set) != null;
+        }
+
+        private static CommandData DefaultEntry(CommandSet set)
+        {
+            foreach (CommandData entry in set.Entries)
+                if (entry.IsDefaultCommand)
+                    return entry;
+            return null;
+        }
+
+        private static ToolStripItem CreateComboBox(ComboBoxCommandData data, Binding binding)
+        {
+            ToolStripComboBox box = new ToolStripComboBox();
+            box.Items.AddRange(data.Items);
+            box.SelectedItem = data.DefaultItem;
+            box.DropDownStyle = data.Editor != null ? ComboBoxStyle.DropDown : ComboBoxStyle.DropDownList;
+            if (data.Width > 0)
+                box.Size = new System.Drawing.Size(data.Width, box.Height);
+            if (data.DropDownWidth > 0)
+                box.DropDownWidth = data.DropDownWidth;
+            box.Tag = binding;
+            box.SelectedIndexChanged += delegate
+            {
+                if (box.Tag != null && box.SelectedItem != null)
+                    UICommandManager.Invoke(binding.Listeners(), binding.Command,
+                        new ComboBoxCommandState(binding.Command, box.SelectedItem));
+            };
+            if (data.Editor != null)
+            {
+                box.KeyPress += delegate(object sender, KeyPressEventArgs e)
+                {
+                    if (e.KeyChar == '\r')
+                    {
+                        object item = data.Editor.parseString(box.Text);
+                        if (item != null)
+                            UICommandManager.Invoke(binding.Listeners(), binding.Command,
+                                new ComboBoxCommandState(binding.Command, item));
+                        e.Handled = true;
+                    }
+                    else if (!char.IsControl(e.KeyChar) && !data.Editor.filterChar(e.KeyChar))
+                        e.Handled = true;
+                };
+            }
+            return box;
+        }
+
+        private static ToolStripItem CreateItemsButton(Binding binding, bool menu)
+        {
+            ToolStripDropDownItem item = menu ? (ToolStripDropDownItem)new ToolStripMenuItem() : new ToolStripDropDownButton();
+            item.DropDownItems.Add(new ToolStripSeparator());
+            item.DropDownOpening += delegate
+            {
+                ClearItems(item.DropDownItems);
+                ItemsCommandUpdater updater = new ItemsCommandUpdater(binding.Command);
+                UICommandManager.Update(binding.Listeners(), updater, binding.Command);
+                foreach (object entry in updater.getItems())
+                {
+                    object chosen = entry;
+                    ToolStripMenuItem entryItem = new ToolStripMenuItem(Convert.ToString(entry));
+                    entryItem.Enabled = updater.Enabled;
+                    entryItem.Click += delegate
+                    {
+                        UICommandManager.Invoke(binding.Listeners(), binding.Command,
+                            new ItemsCommandState(binding.Command, chosen));
+                    };
+                    item.DropDownItems.Add(entryItem);
+                }
+            };
+            return item;
+        }
+
+        private static void ClearItems(ToolStripItemCollection items)
+        {
+            ToolStripItem[] old = new ToolStripItem[items.Count];
+            items.CopyTo(old, 0);
+            items.Clear();
+            foreach (ToolStripItem item in old)
+                item.Dispose();
+        }
+
+        private static void HookIdle()
+        {
+            if (idleHooked)
+                return;
+            idleHooked = true;
+            Application.Idle += delegate { UpdateShown(); };
+        }
+
+        /// <summary>Updates every item shown in a visible menu or bar.</summary>
+        internal static void UpdateShown()
+        {
+            ToolStripItem[] items;
+            lock (shown)
+                items = shown.ToArray();
+            foreach (ToolStripItem item in items)
+            {
+                ToolStrip strip = item.Owner;
+                if (strip != null && strip.Visible && !item.IsDisposed)
+                    Update(item);
+            }
+        }
+
+        internal static void UpdateAll(ToolStripItemCollection items)
+        {
+            foreach (ToolStripItem item in items)
+                Update(item);
+        }
+
+        /// <summary>Asks the listeners of the item's command for its state and shows it.</summary>
+        internal static void Update(ToolStripItem item)
+        {
+            Binding binding = item.Tag as Binding;
+            if (binding == null || binding.Command is CommandSet)
+                return;
+            CommandUpdater updater = binding.Data is ComboBoxCommandData
+                ? new ComboBoxCommandUpdater(binding.Command)
+                : binding.Data is ItemsCommandData ? new ItemsCommandUpdater(binding.Command) : new CommandUpdater(binding.Command);
+            UICommandManager.Update(binding.Listeners(), updater, binding.Command);
+            if (item.Enabled != updater.Enabled)
+                item.Enabled = updater.Enabled;
+            string text = updater.Text ?? binding.Data.Text;
+            if (item.Text != text && !(item is ToolStripComboBox))
+                item.Text = text;
+            string toolTip = updater.ToolTipText ?? binding.Data.ToolTipText;
+            if (item.ToolTipText != toolTip)
+                item.ToolTipText = toolTip;
+            ToolStripMenuItem menuItem = item as ToolStripMenuItem;
+            if (menuItem != null && menuItem.CheckState != updater.CheckState)
+                menuItem.CheckState = updater.CheckState;
+            ToolStripButton button = item as ToolStripButton;
+            if (button != null && button.CheckState != updater.CheckState)
+                button.CheckState = updater.CheckState;
+            ComboBoxCommandUpdater comboUpdater = updater as ComboBoxCommandUpdater;
+            ToolStripComboBox box = item as ToolStripComboBox;
+            if (comboUpdater != null && box != null && comboUpdater.SelectedItemSet && !box.Focused)
+            {
+                if (!box.Items.Contains(comboUpdater.SelectedItem) && comboUpdater.SelectedItem != null)
+                    box.Text = comboUpdater.SelectedItem.ToString();
+                else if (box.SelectedItem != comboUpdater.SelectedItem)
+                    SetSelectedQuietly(box, comboUpdater.SelectedItem);
+            }
+        }
+
+        private static void SetSelectedQuietly(ToolStripComboBox box, object selected)
+        {
+            Binding binding = (Binding)box.Tag;
+            box.Tag = null;
+            box.SelectedItem = selected;
+            box.Tag = binding;
+        }
+    }
+}
