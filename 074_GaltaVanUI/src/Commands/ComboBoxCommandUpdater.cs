@@ -17,6 +17,12 @@ namespace GaltaVan.UI
             selectedItemSet = true;
         }
 
+        /// <summary>Shows the item whose text is the string (or the string itself when no item has it).</summary>
+        public void SetSelectedString(string text)
+        {
+            SetSelectedItem(text);
+        }
+
         internal bool SelectedItemSet
         {
             get { return selectedItemSet; }

@@ -136,7 +136,7 @@ namespace GaltaVan.UI
             {
                 if (box.Tag != null && box.SelectedItem != null)
                     UICommandManager.Invoke(binding.Listeners(), binding.Command,
-                        new ComboBoxCommandState(binding.Command, box.SelectedItem));
+                        new ComboBoxCommandState(binding.Command, box.SelectedItem, box.ComboBox));
             };
             if (data.Editor != null)
             {
@@ -147,7 +147,7 @@ namespace GaltaVan.UI
                         object item = data.Editor.parseString(box.Text);
                         if (item != null)
                             UICommandManager.Invoke(binding.Listeners(), binding.Command,
-                                new ComboBoxCommandState(binding.Command, item));
+                                new ComboBoxCommandState(binding.Command, item, box.ComboBox));
                         e.Handled = true;
                     }
                     else if (!char.IsControl(e.KeyChar) && !data.Editor.filterChar(e.KeyChar))
@@ -247,10 +247,15 @@ namespace GaltaVan.UI
             ToolStripComboBox box = item as ToolStripComboBox;
             if (comboUpdater != null && box != null && comboUpdater.SelectedItemSet && !box.Focused)
             {
-                if (!box.Items.Contains(comboUpdater.SelectedItem) && comboUpdater.SelectedItem != null)
-                    box.Text = comboUpdater.SelectedItem.ToString();
-                else if (box.SelectedItem != comboUpdater.SelectedItem)
-                    SetSelectedQuietly(box, comboUpdater.SelectedItem);
+                object selected = comboUpdater.SelectedItem;
+                if (selected is string)
+                    foreach (object entry in box.Items)
+                        if (entry.ToString() == (string)selected)
+                            selected = entry;
+                if (!box.Items.Contains(selected) && selected != null)
+                    box.Text = selected.ToString();
+                else if (box.SelectedItem != selected)
+                    SetSelectedQuietly(box, selected);
             }
         }
 
