@@ -16,7 +16,6 @@ using GaltaVan.Drawing.Primitives;
 using GaltaVan.Drawing.Requests;
 using GaltaVan.UI;
 
-using GaltaVan.Math;
 using GaltaVan.Util;
 
 using GaltaVan.LabAssistant.Core;

@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Windows.Forms;
 
 using GaltaVan;
-using GaltaVan.Math;
 using GaltaVan.DataSets;
 using GaltaVan.Util;
 

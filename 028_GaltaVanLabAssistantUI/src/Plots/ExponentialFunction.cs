@@ -2,7 +2,6 @@ using System;
 
 using GaltaVan.Util.StdMath.Function;
 
-using GaltaVan.Math.Numeric;
  
 namespace GaltaVan.LabAssistant.UI.Plots
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using GaltaVan.Math;
 using GaltaVan.Util.StdMath;
 
 namespace GaltaVan.LabAssistant.Util.Dynamics {

@@ -1,4 +1,3 @@
-using GaltaVan.Math;
 using System;
 using System.Runtime.InteropServices;
 

@@ -1,6 +1,5 @@
 namespace GaltaVan.LabAssistant.Report.Generator {
 	using GaltaVan.Util;
-	using GaltaVan.Math;
 	using GaltaVan.UI.Documents;
 	using GaltaVan.UI.Plots;
 	using GaltaVan.DataSets;

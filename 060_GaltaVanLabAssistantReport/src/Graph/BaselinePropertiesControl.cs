@@ -3,7 +3,6 @@ namespace GaltaVan.LabAssistant.Report.Graph {
 	using System.ComponentModel;
 	using System.Windows.Forms;
 	using GaltaVan.DataSets;
-	using GaltaVan.Math;
 	using GaltaVan.UI;
 	using GaltaVan.LabAssistant.UI;
 	using GaltaVan.UI.Plots;

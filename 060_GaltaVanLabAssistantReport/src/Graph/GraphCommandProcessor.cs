@@ -6,7 +6,6 @@ using System.Collections;
 
 using GaltaVan;
 using GaltaVan.Collections;
-using GaltaVan.Math;
 using GaltaVan.Drawing;
 using GaltaVan.DataSets;
 using GaltaVan.UI;

@@ -1,6 +1,5 @@
 namespace GaltaVan.LabAssistant.Report.Graph {
 	using DataSets=GaltaVan.DataSets;
-	using GaltaVan.Math;
 	using GaltaVan.UI;
 	using GaltaVan.UI.Plots;
 	using GaltaVan.UI.TableParts;

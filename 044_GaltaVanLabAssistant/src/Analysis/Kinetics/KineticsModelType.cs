@@ -1,5 +1,4 @@
 using GaltaVan;
-using GaltaVan.Math;
 using GaltaVan.Statistics;
 using GaltaVan.LabAssistant.Analysis.ChemModel;
 

@@ -5,7 +5,6 @@ using GaltaVan.LabAssistant.Results;
 using GaltaVan.LabAssistant.Analysis.Calorimetric;
 using GaltaVan.LabAssistant.Analysis.Tablemath;
 using GaltaVan.DataSets;
-using GaltaVan.Math;
 using GaltaVan.Util;
 
 namespace GaltaVan.LabAssistant.Analysis.Kinetics

@@ -1,7 +1,6 @@
 using System.Collections;
 
 using GaltaVan.DataSets;
-using GaltaVan.Math;
 using GaltaVan.Util;
 using GaltaVan.Util.StdMath;
 using GaltaVan.Util.StdMath.Optimizer;

@@ -5,7 +5,6 @@ using System.Windows.Forms;
 using GaltaVan.Core;
 using GaltaVan.Util;
 using GaltaVan.UI;
-using GaltaVan.Math;
 using GaltaVan.DataSets;
 
 using GaltaVan.LabAssistant.Experiments;

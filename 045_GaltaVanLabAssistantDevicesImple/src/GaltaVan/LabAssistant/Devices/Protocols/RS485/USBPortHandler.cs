@@ -1,5 +1,4 @@
 using GaltaVan.Services.Scripting;
-using GaltaVan.Math;
 using GaltaVan.Util;
 using GaltaVan.DataSets;
 using GaltaVan.Com;

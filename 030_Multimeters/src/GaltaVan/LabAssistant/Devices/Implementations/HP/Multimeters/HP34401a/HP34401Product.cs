@@ -1,6 +1,5 @@
 using GaltaVan;
 using GaltaVan.Util;
-using GaltaVan.Math;
 using GaltaVan.DataSets;
 
 using GaltaVan.LabAssistant.Devices;
