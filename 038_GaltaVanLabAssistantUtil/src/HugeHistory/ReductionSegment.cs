@@ -2,18 +2,21 @@ namespace GaltaVan.LabAssistant.Util.HugeHistory
 {
 	/// <summary>
 	/// A time span that AdaptiveReducer reduces on its own: a section of the data, or with
-	/// blocked set, the gap between two sections.
+	/// ignore set, the gap between two sections, which gets no points of its own.
 	/// </summary>
 	public class ReductionSegment
 	{
 		public readonly double start;
 		public readonly double end;
-		public readonly bool blocked;
+		public readonly bool ignore;
 
-		public ReductionSegment(double start, double end, bool blocked) {
+		public ReductionSegment(double start, double end, bool ignore) {
 			this.start = start;
 			this.end = end;
-			this.blocked = blocked;
+			this.ignore = ignore;
 		}
+
+		public double Start { get { return start; } }
+		public double End { get { return end; } }
 	}
 }
