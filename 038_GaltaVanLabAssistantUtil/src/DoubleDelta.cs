@@ -1,5 +1,7 @@
 namespace GaltaVan.LabAssistant.Util
 {
+	using DoubleEx = GaltaVan.Util.DoubleEx;
+
 	/// <summary>
 	/// Turns a series of absolute values (usually times) into the steps between them. The first
 	/// value after construction or reset gives a step of 0.
@@ -8,9 +10,9 @@ namespace GaltaVan.LabAssistant.Util
 	{
 		private double lastValue = double.NaN;
 
-		/// <summary>The last value given to delta; NaN before the first.</summary>
-		public double LastValue {
-			get { return lastValue; }
+		/// <summary>The last value given to delta; undefined before the first.</summary>
+		public DoubleEx LastValue {
+			get { return double.IsNaN(lastValue) ? DoubleEx.Undefined : new DoubleEx(lastValue); }
 		}
 
 		/// <summary>value less the previous value (0 for the first), and remembers value.</summary>
