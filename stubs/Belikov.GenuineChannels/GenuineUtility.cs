@@ -12,8 +12,9 @@ namespace Belikov.GenuineChannels
 	public static class GenuineUtility
 	{
 		/// <summary>
-		/// The remote channel URI ("gtcp://host:port") of a proxy and the transport context of the
-		/// channel that reaches it; both null for a local object or one not reached over "gtcp".
+		/// The remote channel URI ("gtcp://host:port" or "gshmem://name") of a proxy and the transport
+		/// context of the channel that reaches it; both null for a local object or one not reached over
+		/// a stand-in channel.
 		/// </summary>
 		public static void FetchChannelUriFromMbr(MarshalByRefObject mbr, out string uri, out ITransportContext iTransportContext)
 		{
@@ -44,7 +45,7 @@ namespace Belikov.GenuineChannels
 			foreach (IChannel channel in ChannelServices.RegisteredChannels)
 			{
 				BasicChannelWithSecurity genuine = channel as BasicChannelWithSecurity;
-				if (genuine != null)
+				if (genuine != null && GenuineUrl.IsGenuine(url, genuine.Scheme))
 				{
 					uri = GenuineUrl.ChannelPart(url);
 					iTransportContext = genuine.ITransportContext;
@@ -53,7 +54,7 @@ namespace Belikov.GenuineChannels
 			}
 		}
 
-		/// <summary>The remote host of a proxy; null for a local object or one not reached over "gtcp".</summary>
+		/// <summary>The remote host of a proxy; null for a local object or one not reached over a stand-in channel.</summary>
 		public static HostInformation FetchHostInformationFromMbr(MarshalByRefObject mbr)
 		{
 			string uri;

@@ -93,7 +93,7 @@ namespace Belikov.GenuineChannels.Security
 			catch (Exception e)
 			{
 				if (e is SocketException || e is IOException)
-					this.channel.RaiseEvent(GenuineEventType.ChannelFailed, e, GenuineUrl.ChannelPart(GenuineUrl.FromTcp(this.url)));
+					this.channel.RaiseEvent(GenuineEventType.ChannelFailed, e, GenuineUrl.ChannelPart(GenuineUrl.FromTransport(this.url)));
 				throw;
 			}
 		}
