@@ -3,6 +3,7 @@
 using System;
 using System.Text;
 using NPOI.SS.UserModel;
+using NPOI.SS.Util;
 
 namespace GemBox.ExcelLite
 {
@@ -102,14 +103,55 @@ namespace GemBox.ExcelLite
         }
     }
 
-    /// <summary>A range of cells; here always the whole sheet.</summary>
+    /// <summary>A range of cells: the whole sheet, or a block of it that may be merged.</summary>
     public class CellRange
     {
         readonly ExcelWorksheet sheet;
+        readonly CellRangeAddress block;
 
         internal CellRange(ExcelWorksheet sheet)
         {
             this.sheet = sheet;
+        }
+
+        CellRange(ExcelWorksheet sheet, CellRangeAddress block)
+        {
+            this.sheet = sheet;
+            this.block = block;
+        }
+
+        /// <summary>The block from the first to the last zero-based row and column, both included.</summary>
+        public CellRange GetSubrangeAbsolute(int firstRow, int firstColumn, int lastRow, int lastColumn)
+        {
+            return new CellRange(sheet, new CellRangeAddress(firstRow, lastRow, firstColumn, lastColumn));
+        }
+
+        /// <summary>Whether the block is one merged cell; setting it merges or splits the block.</summary>
+        public bool Merged
+        {
+            get { return MergedIndex() >= 0; }
+            set
+            {
+                if (block == null)
+                    throw new InvalidOperationException("Only a block of the sheet can be merged.");
+                int index = MergedIndex();
+                if (value && index < 0)
+                    sheet.Sheet.AddMergedRegion(block);
+                else if (!value && index >= 0)
+                    sheet.Sheet.RemoveMergedRegion(index);
+            }
+        }
+
+        int MergedIndex()
+        {
+            for (int i = 0; block != null && i < sheet.Sheet.NumMergedRegions; i++)
+            {
+                CellRangeAddress region = sheet.Sheet.GetMergedRegion(i);
+                if (region.FirstRow == block.FirstRow && region.LastRow == block.LastRow
+                    && region.FirstColumn == block.FirstColumn && region.LastColumn == block.LastColumn)
+                    return i;
+            }
+            return -1;
         }
 
         /// <summary>The cell at an address such as "B3".</summary>
