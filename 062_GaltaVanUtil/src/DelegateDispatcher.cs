@@ -12,6 +12,8 @@ namespace GaltaVan.Util
 	/// thread; handlers whose target is a remote object are called asynchronously, one by one,
 	/// through DoBeginInvoke, so a slow or lost client cannot block the raiser. A remote handler
 	/// whose call fails is dropped, together with the other handlers of the same recipient.
+	/// When the dispatcher gains its first handler or loses its last, HandlersChangedSynchronized
+	/// is raised under a lock that orders these notifications with the changes, then HandlersChanged.
 	/// </summary>
 	public abstract class DelegateDispatcher
 	{
@@ -22,8 +24,15 @@ namespace GaltaVan.Util
 
 		private readonly bool allowSynchronous;
 		private readonly object handlersLock = new object();
+		private readonly object changeLock = new object();
 		private Delegate localHandlers;
 		private Delegate[] remoteHandlers = new Delegate[0];
+
+		/// <summary>Raised after the dispatcher became empty or stopped being empty.</summary>
+		public event EventHandler HandlersChanged;
+
+		/// <summary>As <see cref="HandlersChanged"/>, raised before it, one at a time and before any later change.</summary>
+		public event EventHandler HandlersChangedSynchronized;
 
 		protected DelegateDispatcher(bool allowSynchronous)
 		{
@@ -69,32 +78,55 @@ namespace GaltaVan.Util
 			return handler.Target != null && RemotingServices.IsTransparentProxy(handler.Target);
 		}
 
+		/// <summary>Runs a change of the handlers and raises the change events if it flipped IsEmpty.</summary>
+		private bool Change(Func<bool> change)
+		{
+			bool changed, flipped;
+			lock (changeLock)
+			{
+				bool wasEmpty = IsEmpty;
+				lock (handlersLock)
+					changed = change();
+				flipped = wasEmpty != IsEmpty;
+				EventHandler synchronizedHandlers = HandlersChangedSynchronized;
+				if (flipped && synchronizedHandlers != null)
+					synchronizedHandlers(this, EventArgs.Empty);
+			}
+			EventHandler handlers = HandlersChanged;
+			if (flipped && handlers != null)
+				handlers(this, EventArgs.Empty);
+			return changed;
+		}
+
 		internal void AddLocal(Delegate handler)
 		{
-			lock (handlersLock)
+			Change(delegate {
 				localHandlers = Delegate.Combine(localHandlers, handler);
+				return true;
+			});
 		}
 
 		internal void RemoveLocal(Delegate handler)
 		{
-			lock (handlersLock)
+			Change(delegate {
 				localHandlers = Delegate.Remove(localHandlers, handler);
+				return true;
+			});
 		}
 
 		internal void AddRemote(Delegate handler)
 		{
-			lock (handlersLock)
-			{
+			Change(delegate {
 				List<Delegate> list = new List<Delegate>(remoteHandlers);
 				list.Add(handler);
 				remoteHandlers = list.ToArray();
-			}
+				return true;
+			});
 		}
 
 		internal bool RemoveRemote(Delegate handler)
 		{
-			lock (handlersLock)
-			{
+			return Change(delegate {
 				List<Delegate> list = new List<Delegate>(remoteHandlers);
 				int i = list.IndexOf(handler);
 				if (i < 0)
@@ -102,7 +134,7 @@ namespace GaltaVan.Util
 				list.RemoveAt(i);
 				remoteHandlers = list.ToArray();
 				return true;
-			}
+			});
 		}
 
 		/// <summary>Begins a call of every remote handler with args and returns without waiting.</summary>
@@ -139,14 +171,14 @@ namespace GaltaVan.Util
 		{
 			dbgLogger.Warn("Remote event handler failed and is removed", e);
 			object recipient = RecipientOf(failed);
-			lock (handlersLock)
-			{
+			Change(delegate {
 				List<Delegate> list = new List<Delegate>(remoteHandlers);
 				list.RemoveAll(delegate(Delegate d) {
 					return d == failed || (recipient != null && recipient.Equals(RecipientOf(d)));
 				});
 				remoteHandlers = list.ToArray();
-			}
+				return true;
+			});
 		}
 
 		private static object RecipientOf(Delegate handler)

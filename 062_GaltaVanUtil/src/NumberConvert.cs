@@ -159,6 +159,38 @@ namespace GaltaVan.Util
 			return (negative ? "-" : "") + result.ToString().TrimEnd(' ');
 		}
 
+		/// <summary>
+		/// Reads text as <see cref="DoubleToString(double, string, Unit)"/> writes it: a number, then
+		/// optionally an SI prefix (for a unit that takes one) and the unit's symbol ("5.2 mg" for grams
+		/// is 0.0052). A number without a prefix is multiplied by <paramref name="defaultMultiplier"/>.
+		/// The number is read in the current culture, else in the secondary one; <paramref name="result"/>
+		/// is left undefined when neither reads it.
+		/// </summary>
+		public static void StringToDouble(string text, int defaultMultiplier, ExtDouble result, Unit unit)
+		{
+			result.setUndefined();
+			if (text == null)
+				return;
+			string number = text.Trim();
+			string symbol = unit == null ? "" : unit.GetSymbolString(false);
+			if (symbol.Length > 0 && number.EndsWith(symbol, StringComparison.Ordinal))
+				number = number.Substring(0, number.Length - symbol.Length).TrimEnd();
+			double multiplier = defaultMultiplier;
+			if (number.Length > 1 && (unit == null || unit.AcceptsPrefix))
+			{
+				Prefix prefix = Prefix.FromChar(number[number.Length - 1]);
+				if (prefix.Valid && prefix.Exponent != 0)
+				{
+					multiplier = Math.Pow(10, prefix.Exponent);
+					number = number.Substring(0, number.Length - 1).TrimEnd();
+				}
+			}
+			double value;
+			if (double.TryParse(number, NumberStyles.Float, CultureInfo.CurrentCulture, out value)
+				|| double.TryParse(number, NumberStyles.Float, s_secondaryCulture, out value))
+				result.setDouble(value * multiplier);
+		}
+
 		/// <summary>Reads the number that starts at <paramref name="start"/> (invariant form: digits, sign, '.', exponent).</summary>
 		public static double FastStringToDouble(string text, int start)
 		{

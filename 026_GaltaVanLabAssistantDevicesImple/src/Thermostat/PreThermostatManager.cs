@@ -140,7 +140,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 				{
 					GaltaVan.Util.DoubleEx prethermostatTemperature = bathControl.TargetTemperature;
 					if( prethermostatTemperature.Valid && 
-						Util.DoubleUtilities.IsValid(prethermostatTemperature.Value) )
+						global::GaltaVan.Util.DoubleUtilities.IsValid(prethermostatTemperature.Value) )
 					{
 						prethermostatState.setFloat("targetTemperature", 
 							prethermostatTemperature);

@@ -886,7 +886,7 @@ namespace GaltaVan.LabAssistant.Devices.RunSequences
                 m_removeButton.Visible = !readOnly;
 
                 // Fills the item combo and the using text from the operands the item already has.
-                IRunSequenceOperand[] operands = ArrayUtilities.ToArray<IRunSequenceOperand>(item.Operands);
+                IRunSequenceOperand[] operands = GaltaVan.Util.ArrayUtilities.ToArray<IRunSequenceOperand>(item.Operands);
 
                 UpdateSelectedOperands(operands);
                 
@@ -1106,7 +1106,7 @@ namespace GaltaVan.LabAssistant.Devices.RunSequences
             /// </summary>
             internal void OnSelectedOperandsChanged(IRunSequenceOperand[] newOperands)
             {
-                IRunSequenceOperand[] currentOperands = ArrayUtilities.ToArray<IRunSequenceOperand>(m_item.Operands);
+                IRunSequenceOperand[] currentOperands = GaltaVan.Util.ArrayUtilities.ToArray<IRunSequenceOperand>(m_item.Operands);
 
                 if (!SameOperands(currentOperands, newOperands))
                 {
@@ -1165,7 +1165,7 @@ namespace GaltaVan.LabAssistant.Devices.RunSequences
             private void OnSelectedItemChanged()
             {
                 SequenceItemDescription desc = m_itemsCombo.SelectedItem as SequenceItemDescription;
-                IRunSequenceOperand[] operands = ArrayUtilities.ToArray<IRunSequenceOperand>(m_item.Operands);
+                IRunSequenceOperand[] operands = GaltaVan.Util.ArrayUtilities.ToArray<IRunSequenceOperand>(m_item.Operands);
 
                 SequenceItemId id = desc != null ? desc.Id : SequenceItemId.Empty;
                 if (id == m_item.Identifier)

@@ -207,7 +207,7 @@ namespace GaltaVan.LabAssistant.Analysis.StandardCompliance.STANAG4582
                                 builder.Append("\r\n");
 
                             if (componentMass.HasValue)
-                                builder.Append(Util.DoubleUtilities.toString((double)componentMass) + "% - ");
+                                builder.Append(global::GaltaVan.Util.DoubleUtilities.toString((double)componentMass) + "% - ");
 
                             builder.Append(componentName);
                         }
