@@ -3867,7 +3867,7 @@ namespace GaltaVan.LabAssistant.Experiments
         }
 		public ExpDeviceInterfacesEventHandlerCollection DeviceInterfacesChanged {
 			get {
-				return deviceInterfacesChangedDispatcher.Collection;
+				return (ExpDeviceInterfacesEventHandlerCollection)deviceInterfacesChangedDispatcher.Collection;
 			}
 		}
 
@@ -4266,7 +4266,7 @@ namespace GaltaVan.LabAssistant.Experiments
 
 		public ExperimentFileEventHandlerCollection FileChanged {
 			get {
-				return fileChanged.Collection;
+				return (ExperimentFileEventHandlerCollection)fileChanged.Collection;
 			}
 		}
 

@@ -14,7 +14,7 @@ namespace GaltaVan.Util
 		/// <summary>How the file is opened; the names of one mode share its value.</summary>
 		public enum Permissions
 		{
-			ReadOnly = 0, READ = ReadOnly, READONLY = ReadOnly, READ_ONLY = ReadOnly,
+			ReadOnly = 0, Read = ReadOnly, READ = ReadOnly, READONLY = ReadOnly, READ_ONLY = ReadOnly,
 			ReadWrite = 1
 		}
 

@@ -5,7 +5,7 @@ namespace GaltaVan.Util
 {
 	/// <summary>A growable list of strings; the changing members are virtual so that an owner can watch them.</summary>
 	[Serializable]
-	public class StringVector : IEnumerable<string>
+	public class StringVector : IEnumerable<string>, IPrimitiveVector
 	{
 		private readonly List<string> m_items;
 
@@ -22,6 +22,13 @@ namespace GaltaVan.Util
 		public int Count
 		{
 			get { return m_items.Count; }
+		}
+
+		/// <summary>Number of strings that fit before the storage grows.</summary>
+		public int Capacity
+		{
+			get { return m_items.Capacity; }
+			set { m_items.Capacity = value; }
 		}
 
 		public virtual string this[int index]

@@ -27,9 +27,14 @@ namespace GaltaVan.Util
 
 	/// <summary>Compares by reference identity; used by the reference-keyed collections.</summary>
 	[Serializable]
-	internal sealed class ReferenceComparer<T> : IEqualityComparer<T> where T : class
+	public sealed class ReferenceComparer<T> : IEqualityComparer<T> where T : class
 	{
 		internal static readonly ReferenceComparer<T> Instance = new ReferenceComparer<T>();
+
+		public static ReferenceComparer<T> Comparer
+		{
+			get { return Instance; }
+		}
 
 		public bool Equals(T x, T y)
 		{

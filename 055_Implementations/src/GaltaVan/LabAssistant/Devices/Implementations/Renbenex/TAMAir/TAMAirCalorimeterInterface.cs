@@ -671,17 +671,17 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.TAMAir
 			}
 		}
 
-		public EventHandlerCollection<Util.AbsTimeEventArgs> DynamicCalibrationStarted
+		public EventHandlerCollection<global::GaltaVan.Util.AbsTimeEventArgs> DynamicCalibrationStarted
 		{
 			get { return m_dynamicCalibrationStarted.Collection; }
 		}
 
-		public EventHandlerCollection<Util.AbsTimeEventArgs> DynamicCalibrationEnded
+		public EventHandlerCollection<global::GaltaVan.Util.AbsTimeEventArgs> DynamicCalibrationEnded
 		{
 			get { return m_dynamicCalibrationEnded.Collection; }
 		}
 
-		public EventHandlerCollection<Util.AbsTimeEventArgs> DynamicCalibrationFailed
+		public EventHandlerCollection<global::GaltaVan.Util.AbsTimeEventArgs> DynamicCalibrationFailed
 		{
 			get { return m_dynamicCalibrationFailed.Collection; }
 		}

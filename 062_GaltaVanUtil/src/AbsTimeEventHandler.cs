@@ -1,0 +1,4 @@
+namespace GaltaVan.Util
+{
+	public delegate void AbsTimeEventHandler(object sender, AbsTimeEventArgs e);
+}

@@ -1,0 +1,13 @@
+using System;
+
+namespace GaltaVan.Util
+{
+	/// <summary>The handler collection of an <see cref="AbsTimeEventDispatcher"/>.</summary>
+	[Serializable]
+	public sealed class AbsTimeEventHandlerCollection : EventHandlerCollection<AbsTimeEventArgs>
+	{
+		internal AbsTimeEventHandlerCollection(AbsTimeEventDispatcher dispatcher) : base(dispatcher)
+		{
+		}
+	}
+}
