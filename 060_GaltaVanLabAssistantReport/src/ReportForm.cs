@@ -163,7 +163,7 @@ namespace GaltaVan.LabAssistant.Report
 		{
 			if (cmd == ReportCommand.REFINE_ANALYSIS)
 			{
-				if (reportDocument.IsModified)
+				if (reportDocument.IsDirty)
 				{
 					// Cancelling keeps the window open; the command is still reported as handled.
 					if (Outlook.MessageBox.Show(this, "Discard changes?", "TAM Assistant", 
