@@ -1,4 +1,3 @@
 // Namespaces that the parts import but take no class from.
-namespace GaltaVan.Serialization { }
 namespace GaltaVan.DataSetSerialization { }
 namespace GaltaVan.DataSetSerialization.Binary { }
