@@ -24,7 +24,7 @@ namespace Results
 					// The extension is embedded and the product title is written into the file
 					// header that the reader checks.
 					HeadedValue.WriteHeadedValue(filePath, resultsDoc.HeadedRoot, "Lab Assistant Results", resultsDoc.IsExternallyModified, embedExtension);
-					return new DiskSourceFileInterface((DiskFile)document.File, this.FilesDescription, this.Extension);
+					return new DiskSourceFileInterface((DiskFile)document.File, this.Extension, this.FilesDescription);
 				}
 				else if(document.File is DbFile) {
 					HeadedValue headedValue=resultsDoc.HeadedRoot;
@@ -34,7 +34,7 @@ namespace Results
 						HeadedValue.WriteHeadedValue(s, headedValue, null, "Lab Assistant Results", resultsDoc.IsExternallyModified, null, true);
 					}
 
-					return new DbSourceFileInterface((DbFile)document.File, this.FilesDescription, this.Extension);
+					return new DbSourceFileInterface((DbFile)document.File, this.Extension, this.FilesDescription);
 				}
 				else
 					throw new NotImplementedException();

@@ -97,7 +97,7 @@ namespace GaltaVan.LabAssistant.Results
                     if (diskFile != null)
                     {
                         // A disk file that does not exist is accepted without asking.
-                        return !File.Exists(diskFile.FilePath) || this.PromptFileOverwrite(file.NameWithoutExtension);
+                        return !System.IO.File.Exists(diskFile.FilePath) || this.PromptFileOverwrite(file.NameWithoutExtension);
                     }
                     else
                     {

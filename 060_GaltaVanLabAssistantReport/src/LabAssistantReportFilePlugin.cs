@@ -21,7 +21,7 @@ namespace GaltaVan.LabAssistant.Report
                 // The header tag written here must match the one the reader expects.
                 HeadedValue.writeHeadedValue(filePath,
                     report.getHeadedData(), "Lab Assistant Report", report.getIsExternallyModified());
-                return new DiskSourceFileInterface((DiskFile)document.File, FilesDescription, Extension);
+                return new DiskSourceFileInterface((DiskFile)document.File, Extension, FilesDescription);
             }
             else
             {

@@ -142,7 +142,14 @@ namespace GaltaVan.Documents
 			file = ValidateFile(destFile, fileIsCopy);
 			try
 			{
-				sourceFileInterface = documentWriter.WriteDocument(this);
+				// An unchanged document saved elsewhere in its source's format, to the same kind
+				// of file, gets its stored content copied as it is.
+				SourceFileInterface source = sourceFileInterface;
+				if (!isDirty && source != null && source.Extension == documentWriter.Extension
+					&& source.SourceFile.GetType() == file.GetType() && !source.SourceFile.Equals(file))
+					sourceFileInterface = source.CopyTo(file);
+				else
+					sourceFileInterface = documentWriter.WriteDocument(this);
 			}
 			catch
 			{
