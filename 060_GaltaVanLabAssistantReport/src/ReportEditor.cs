@@ -886,7 +886,7 @@ namespace GaltaVan.LabAssistant.Report
 		private LayoutInteractorRefEnumeration tmpHitInteractorRefEnum = new LayoutInteractorRefEnumeration();
 		private CommandUpdater tmpCommandUpdater = new CommandUpdater();
 		private Region tmpScrollInvalidationRegion = new Region();
-		private Margins tmpZoomMargins = new Margins();
+		private GaltaVan.UI.Margins tmpZoomMargins = new GaltaVan.UI.Margins();
 		private ArrayList tmpVector = new ArrayList();
 
 		#endregion

@@ -1,0 +1,9 @@
+using System;
+using System.Drawing;
+
+namespace GaltaVan.Util
+{
+	public class RichString
+	{
+	}
+}
