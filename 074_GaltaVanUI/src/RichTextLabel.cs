@@ -1,9 +1,133 @@
 using System;
+using System.ComponentModel;
 using System.Drawing;
+using System.Windows.Forms;
+using GaltaVan.Drawing;
+using GaltaVan.UI.RichTexts;
 
 namespace GaltaVan.UI
 {
-	public class RichTextLabel : System.Windows.Forms.Control
+	/// <summary>
+	/// A label that shows rich text, given as RTF (a document or a fragment such as
+	/// "A{\sub 1}"), in its Font and ForeColor where the RTF sets none; it wraps the text to its
+	/// width when WordWrap is set, and with AutoTrim it sizes itself to the text.
+	/// </summary>
+	public partial class RichTextLabel : Control
 	{
+		private string rtf = "";
+		private bool wordWrap = true;
+		private bool autoTrim;
+		private RichTextCore core;
+
+		public RichTextLabel()
+		{
+			SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer
+				| ControlStyles.ResizeRedraw | ControlStyles.UserPaint | ControlStyles.SupportsTransparentBackColor, true);
+			SetStyle(ControlStyles.Selectable, false);
+		}
+
+		[DefaultValue("")]
+		public string RTF
+		{
+			get { return rtf; }
+			set
+			{
+				rtf = value ?? "";
+				TextChangedLayout();
+			}
+		}
+
+		[DefaultValue(true)]
+		public bool WordWrap
+		{
+			get { return wordWrap; }
+			set
+			{
+				wordWrap = value;
+				TextChangedLayout();
+			}
+		}
+
+		[DefaultValue(false)]
+		public bool AutoTrim
+		{
+			get { return autoTrim; }
+			set
+			{
+				autoTrim = value;
+				TextChangedLayout();
+			}
+		}
+
+		private void TextChangedLayout()
+		{
+			core = null;
+			if (autoTrim)
+				trim();
+			Invalidate();
+		}
+
+		protected override void OnFontChanged(EventArgs e)
+		{
+			base.OnFontChanged(e);
+			TextChangedLayout();
+		}
+
+		private RichTextArea CreateArea(Graphics g, float widthInPixels)
+		{
+			if (core == null)
+				core = new RichTextCore(RichText.Parse(rtf, Font));
+			RichTextArea area = new RichTextArea(core);
+			float pointsPerPixel = 72f / g.DpiX;
+			area.LayoutRectangle = new RectangleF(0, 0, wordWrap ? widthInPixels * pointsPerPixel : float.PositiveInfinity, float.PositiveInfinity);
+			area.DefaultTextColor = ForeColor;
+			return area;
+		}
+
+		private Size MeasureText(Graphics g, int widthInPixels)
+		{
+			g.PageUnit = GraphicsUnit.Pixel;
+			SizeF size = CreateArea(g, widthInPixels).CalculateSize(new HybridGraphics(g, GraphicsType.Screen), true);
+			float k = g.DpiX / 72f;
+			return new Size((int) Math.Ceiling(size.Width * k) + Padding.Horizontal, (int) Math.Ceiling(size.Height * k) + Padding.Vertical);
+		}
+
+		/// <summary>The size the text takes, padding included, wrapped to the present width when WordWrap is set.</summary>
+		public Size CalculateTextSize()
+		{
+			using (Graphics g = CreateGraphics())
+				return MeasureText(g, ClientSize.Width - Padding.Horizontal);
+		}
+
+		/// <summary>Sizes the label to its text: the height to the wrapped text, and the width too when it does not wrap.</summary>
+		public void trim()
+		{
+			Size size = CalculateTextSize();
+			Size border = Size - ClientSize;
+			if (wordWrap)
+				Height = size.Height + border.Height;
+			else
+				Size = size + border;
+		}
+
+		protected override void OnResize(EventArgs e)
+		{
+			base.OnResize(e);
+			if (autoTrim && wordWrap)
+			{
+				int height = CalculateTextSize().Height + Height - ClientSize.Height;
+				if (height != Height)
+					Height = height;
+			}
+		}
+
+		protected override void OnPaint(PaintEventArgs e)
+		{
+			base.OnPaint(e);
+			Graphics g = e.Graphics;
+			g.PageUnit = GraphicsUnit.Pixel;
+			Rectangle rect = new Rectangle(Padding.Left, Padding.Top, ClientSize.Width - Padding.Horizontal, ClientSize.Height - Padding.Vertical);
+			CreateArea(g, rect.Width).Draw(new HybridGraphics(g, GraphicsType.Screen), rect);
+		}
 	}
 }
