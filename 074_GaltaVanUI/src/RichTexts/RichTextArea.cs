@@ -23,6 +23,8 @@ namespace GaltaVan.UI.RichTexts
 			public string Text;
 			public CharFormat Format;
 			public float X, Width, Ascent, Height;
+			/// <summary>How far the glyphs' baseline lies below the line's (subscript) or above it (superscript, negative).</summary>
+			public float Shift, DrawAscent;
 		}
 
 		private class Line
@@ -98,11 +100,7 @@ namespace GaltaVan.UI.RichTexts
 						using (Font font = piece.Format.CreateFont())
 						using (Brush brush = new SolidBrush(piece.Format.HasColor && piece.Format.Color != Color.Empty ? piece.Format.Color : defaultTextColor))
 						{
-							float y = line.Y + line.Ascent - piece.Ascent;
-							if (piece.Format.Offset == CharOffset.Subscript)
-								y += piece.Height / 3;
-							else if (piece.Format.Offset == CharOffset.Superscript)
-								y -= piece.Height / 2;
+							float y = line.Y + line.Ascent + piece.Shift - piece.DrawAscent;
 							graphics.DrawString(piece.Text, font, brush, line.Left + piece.X, y, Format);
 						}
 					}
@@ -259,9 +257,17 @@ namespace GaltaVan.UI.RichTexts
 				piece.Text = text;
 				piece.Format = format;
 				piece.Width = text.Length == 0 ? 0 : graphics.MeasureString(text, font, new PointF(0, 0), Format).Width;
-				piece.Height = font.GetHeight(graphics);
+				// The line takes the metrics of the full size, also for a sub- or superscript.
 				FontFamily family = font.FontFamily;
-				piece.Ascent = piece.Height * family.GetCellAscent(font.Style) / family.GetLineSpacing(font.Style);
+				float em = family.GetEmHeight(font.Style);
+				float size = format.Height;
+				piece.Height = size * family.GetLineSpacing(font.Style) / em;
+				piece.Ascent = size * family.GetCellAscent(font.Style) / em;
+				piece.DrawAscent = font.Size * family.GetCellAscent(font.Style) / em;
+				if (format.Offset == CharOffset.Subscript)
+					piece.Shift = size * 0.2f;
+				else if (format.Offset == CharOffset.Superscript)
+					piece.Shift = -size * 0.35f;
 				return piece;
 			}
 		}

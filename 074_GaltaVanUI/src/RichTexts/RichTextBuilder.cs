@@ -21,12 +21,15 @@ namespace GaltaVan.UI.RichTexts
 			public CharFormat Char;
 			public bool Skip;
 			public bool Symbol;
+			public bool FontSet;
 			public string Destination;
 			public int UnicodeSkip = 1;
 
 			public State Copy()
 			{
-				return (State) MemberwiseClone();
+				State copy = (State) MemberwiseClone();
+				copy.Char = new CharFormat(Char);
+				return copy;
 			}
 		}
 
@@ -40,6 +43,7 @@ namespace GaltaVan.UI.RichTexts
 		private StringBuilder fontName = new StringBuilder();
 		private int fontNumber;
 		private Color? pendingColor;
+		private int? defaultFontNumber;
 
 		public RichTextData RichTextData
 		{
@@ -155,6 +159,7 @@ namespace GaltaVan.UI.RichTexts
 			CharFormat cf = state.Char;
 			switch (word)
 			{
+				case "deff": defaultFontNumber = p; break;
 				case "fonttbl": state.Destination = "fonttbl"; state.Skip = true; break;
 				case "colortbl": state.Destination = "colortbl"; state.Skip = true; colors.Clear(); break;
 				case "info": case "stylesheet": case "pict": case "header": case "footer":
@@ -170,6 +175,7 @@ namespace GaltaVan.UI.RichTexts
 					}
 					else
 					{
+						state.FontSet = true;
 						string name;
 						if (!fonts.TryGetValue(p, out name))
 							name = p == 1 ? SymbolFont : null;
@@ -260,7 +266,11 @@ namespace GaltaVan.UI.RichTexts
 			}
 			if (state.Skip)
 				return;
-			data.Append(state.Symbol ? FromSymbol(s) : s, new CharFormat(state.Char));
+			CharFormat format = new CharFormat(state.Char);
+			string name;
+			if (!state.FontSet && defaultFontNumber.HasValue && fonts.TryGetValue(defaultFontNumber.Value, out name) && name != SymbolFont)
+				format.FontFamily = new FontFamily(name);
+			data.Append(state.Symbol ? FromSymbol(s) : s, format);
 		}
 
 		/// <summary>The letters of the Symbol font as the Greek letters they show.</summary>
