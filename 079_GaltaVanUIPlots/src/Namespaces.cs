@@ -1,0 +1,7 @@
+// Namespaces that the parts import without using a class of them.
+namespace GaltaVan.UI.Plots.Drawables { }
+namespace GaltaVan.Plots { }
+namespace GaltaVan.Plots.Axes { }
+namespace GaltaVan.Plots.Drawing { }
+namespace GaltaVan.Plot { }
+namespace GaltaVan.Plot.Collections { }
