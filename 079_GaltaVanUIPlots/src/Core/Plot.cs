@@ -324,7 +324,7 @@ namespace GaltaVan.UI.Plots
 		public void layout(Graphics g, Rectangle bounds)
 		{
 			this.bounds = bounds;
-			int left = 0, bottom = 0, right = 10, top = 10;
+			int left = 0, bottom = 0, right = 16, top = 10;
 			foreach (Axis axis in axes)
 			{
 				int depth = axis.measureDepth(g, style);
