@@ -25,7 +25,7 @@ namespace GaltaVan.UI.Plots
 		void saveZoomState(int id, bool merge);
 		void ContinuousScroll(float xSpeed, float ySpeed);
 		void invalidateAutoscale(AxisType axisType);
-		IPlotInteractor[] SetInteractors(IPlotInteractor[] interactors);
+		IPlotInteractor[] SetInteractors(params IPlotInteractor[] interactors);
 		void AddInteractor(IPlotInteractor interactor, bool first);
 		PlotPart[] getSelectedPlotParts();
 		void setSelectedPlotParts(PlotPart[] plotParts);

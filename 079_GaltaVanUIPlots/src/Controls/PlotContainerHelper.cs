@@ -94,7 +94,7 @@ namespace GaltaVan.UI.Plots
 		public IPlotInteractor[] getInteractors() { return interactors.ToArray(); }
 
 		/// <summary>Stops the current interactors and starts the given ones; returns the old ones.</summary>
-		public IPlotInteractor[] SetInteractors(IPlotInteractor[] newInteractors)
+		public IPlotInteractor[] SetInteractors(params IPlotInteractor[] newInteractors)
 		{
 			IPlotInteractor[] old = interactors.ToArray();
 			foreach (IPlotInteractor interactor in old)
@@ -395,7 +395,7 @@ namespace GaltaVan.UI.Plots
 			public void saveZoomState(int id, bool merge) { helper.saveZoomState(id, merge); }
 			public void ContinuousScroll(float xSpeed, float ySpeed) { helper.ContinuousScroll(xSpeed, ySpeed); }
 			public void invalidateAutoscale(AxisType axisType) { helper.plot.invalidateAutoscale(axisType); }
-			public IPlotInteractor[] SetInteractors(IPlotInteractor[] interactors) { return helper.SetInteractors(interactors); }
+			public IPlotInteractor[] SetInteractors(params IPlotInteractor[] interactors) { return helper.SetInteractors(interactors); }
 			public void AddInteractor(IPlotInteractor interactor, bool first) { helper.AddInteractor(interactor, first); }
 			public PlotPart[] getSelectedPlotParts() { return helper.getSelectedPlotParts(); }
 			public void setSelectedPlotParts(PlotPart[] plotParts) { helper.setSelectedPlotParts(plotParts); }

@@ -12,7 +12,7 @@ namespace GaltaVan.UI.Plots
 	/// parts with System.Drawing, autoscales the axes to the data, and hands the mouse to its
 	/// interactors (a ZoomInteractor in the zoom mode). It is its own IPlotContainer.
 	/// </summary>
-	public class PlotControl : UserControl, IPlotContainer
+	public class PlotControl : UserControl, IPlotContainer, IUICommandListener
 	{
 		private readonly Plot plot;
 		private readonly PlotContainerHelper helper;
@@ -131,7 +131,14 @@ namespace GaltaVan.UI.Plots
 		/// <summary>Redraws with the axes fitted again to the (changed) data.</summary>
 		public void updatePlot()
 		{
-			plot.invalidateAutoscale();
+			updatePlot(true);
+		}
+
+		/// <summary>Redraws; with rescale the autoscaling axes fit the data again first.</summary>
+		public void updatePlot(bool rescale)
+		{
+			if (rescale)
+				plot.invalidateAutoscale();
 			Invalidate();
 		}
 
@@ -172,7 +179,7 @@ namespace GaltaVan.UI.Plots
 
 		public ModeTracker ModeTracker { get { return helper.getModeTracker(); } }
 
-		public IPlotInteractor[] SetInteractors(IPlotInteractor[] interactors)
+		public IPlotInteractor[] SetInteractors(params IPlotInteractor[] interactors)
 		{
 			IPlotInteractor[] old = helper.SetInteractors(interactors);
 			if (plotMode == StandardPlotMode.Zoom && !helper.HasInteractor(zoomInteractor))
@@ -281,6 +288,9 @@ namespace GaltaVan.UI.Plots
 		public void enterMode(IUIMode mode) { helper.enterMode(mode); }
 		public void leaveMode() { helper.leaveMode(); }
 		public IUIMode getCurrentMode() { return helper.getCurrentMode(); }
+
+		public bool updateCommand(UICommand cmd, CommandUpdater cu) { return helper.updateCommand(cmd, cu); }
+		public bool processCommand(UICommand cmd, CommandState cmdState) { return helper.processCommand(cmd, cmdState); }
 
 		protected override void Dispose(bool disposing)
 		{
