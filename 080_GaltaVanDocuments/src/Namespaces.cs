@@ -12,3 +12,5 @@ namespace GaltaVan.ImportExport { }
 namespace GaltaVan.Archival { }
 namespace GaltaVan.Storage { }
 namespace GaltaVan.Persistence { }
+namespace GaltaVan.LabAssistant.Documents { }
+namespace GaltaVan.LabAssistant.Documents.DocumentTypes { }
