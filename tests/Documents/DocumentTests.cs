@@ -22,6 +22,16 @@ namespace GaltaVan.Tests.Documents
 			get { return text; }
 			set { text = value; SetIsDirty(true); }
 		}
+
+		/// <summary>When set, files are tied to this revision, as documents tie files to their ids.</summary>
+		public Guid Revision;
+		public bool? LastValidatedAsCopy;
+
+		protected override AbstractFile ValidateFile(AbstractFile file, bool fileIsCopy)
+		{
+			LastValidatedAsCopy = fileIsCopy;
+			return Revision == Guid.Empty ? file : file.SetRevisionId(Revision);
+		}
 	}
 
 	class NoteWriter : IDocumentWriter
@@ -125,6 +135,23 @@ namespace GaltaVan.Tests.Documents
 
 			Assert.IsFalse(doc.IsDirty);
 			Assert.AreEqual("new", File.ReadAllText(file.FilePath));
+		}
+
+		[Test]
+		public void TheDocumentBelongsToTheFileItsValidationGives()
+		{
+			NoteDocument doc = new NoteDocument(new UnqualifiedFile("Note 4"), "", null);
+			doc.Revision = Guid.NewGuid();
+			DiskFile file = NoteFile("j.note");
+
+			doc.SaveAs(file, NoteDocument.DefaultWriter);
+			Assert.AreEqual(true, doc.LastValidatedAsCopy);
+			Assert.AreEqual(file.SetRevisionId(doc.Revision), doc.File);
+
+			doc.Text = "changed";
+			doc.Commit();
+			Assert.AreEqual(false, doc.LastValidatedAsCopy);
+			Assert.AreEqual("changed", File.ReadAllText(file.FilePath));
 		}
 
 		[Test]
