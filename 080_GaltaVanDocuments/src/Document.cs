@@ -70,11 +70,13 @@ namespace GaltaVan.Documents
 			get { return writer; }
 		}
 
+		/// <summary>Raised when the document moves to another file.</summary>
 		public DocumentFileEventHandlerCollection FileChanged
 		{
 			get { return fileChanged.Collection; }
 		}
 
+		/// <summary>Raised when a document without unsaved changes gets some.</summary>
 		public DocumentFileEventHandlerCollection DocumentDirtied
 		{
 			get { return documentDirtied.Collection; }

@@ -23,12 +23,6 @@ namespace GaltaVan.Documents
 		/// <summary>The writer that <see cref="Commit"/> uses.</summary>
 		IDocumentWriter Writer { get; }
 
-		/// <summary>Raised when the document moves to another file.</summary>
-		DocumentFileEventHandlerCollection FileChanged { get; }
-
-		/// <summary>Raised when a document without unsaved changes gets some.</summary>
-		DocumentFileEventHandlerCollection DocumentDirtied { get; }
-
 		/// <summary>Writes the document to its own file with its writer.</summary>
 		void Commit();
 
