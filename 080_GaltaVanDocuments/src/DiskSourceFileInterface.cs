@@ -13,7 +13,7 @@ namespace GaltaVan.Documents
 		{
 		}
 
-		public DiskFile DiskFile
+		private DiskFile DiskFile
 		{
 			get { return (DiskFile) SourceFile; }
 		}

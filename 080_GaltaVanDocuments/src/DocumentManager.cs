@@ -57,7 +57,7 @@ namespace GaltaVan.Documents
 			RegisterReader((IDocumentReader) Activator.CreateInstance(readerType));
 		}
 
-		public static void RegisterReader(IDocumentReader reader)
+		private static void RegisterReader(IDocumentReader reader)
 		{
 			lock (syncRoot)
 				readers.Add(reader);
@@ -69,7 +69,7 @@ namespace GaltaVan.Documents
 			RegisterWriter((IDocumentWriter) Activator.CreateInstance(writerType));
 		}
 
-		public static void RegisterWriter(IDocumentWriter writer)
+		private static void RegisterWriter(IDocumentWriter writer)
 		{
 			lock (syncRoot)
 				writers.Add(writer);

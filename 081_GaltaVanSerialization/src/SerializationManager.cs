@@ -15,7 +15,7 @@ namespace GaltaVan.Serialization
 		private const string RevisionKey = ", Revision=";
 
 		/// <summary>The revision a type's <see cref="SerializableRevisionAttribute"/> names; 0 without one.</summary>
-		public static int GetRevision(Type type)
+		private static int GetRevision(Type type)
 		{
 			SerializableRevisionAttribute attribute = (SerializableRevisionAttribute)
 				Attribute.GetCustomAttribute(type, typeof(SerializableRevisionAttribute), true);
