@@ -123,6 +123,11 @@ namespace GaltaVan.Util
 			get { return m_factors.Count > 0 && !Equals(PERCENT) && !Equals(CELCIUS) && !Equals(HOUR); }
 		}
 
+		public static Unit MultiplyUnits(Unit a, Unit b)
+		{
+			return Combine(a, b, 1, UnitTransform.None);
+		}
+
 		public static Unit MultiplyUnits(Unit a, Unit b, UnitTransform transform)
 		{
 			return Combine(a, b, 1, transform);

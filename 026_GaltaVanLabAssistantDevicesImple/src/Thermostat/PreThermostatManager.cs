@@ -26,7 +26,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 		
 		private System.DateTime dbgTimeStart = System.DateTime.Now;
 
-		private Util.VanillaTimer timer;
+		private global::GaltaVan.Util.VanillaTimer timer;
 		
 		private bool isUpdatePending;
 		private bool isUpdateInProgress;
@@ -40,14 +40,14 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 		public PreThermostatManager(BathSupervisorServer server)
 		{
 			this.server = server;
-			timer = new Util.VanillaTimer(new EventHandler(this.timer_Tick), 1000);
+			timer = new global::GaltaVan.Util.VanillaTimer(new EventHandler(this.timer_Tick), 1000);
 		}
 		
 		internal void Start()
 		{
 			// Starts the missing-bath countdown here, so an absent bath is flagged only after a
 			// full ReadTimeout and not on the first tick.
-			tickLastReadTemperature = Util.TickCount.Now;
+			tickLastReadTemperature = global::GaltaVan.Util.TickCount.Now;
 			timer.Enabled = true;
 		}
 		
@@ -194,7 +194,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 						bathControl.TargetTemperature = (double)targetTemperature;
 					alarm = bathControl.AlarmState;
 				}
-				else if( Util.TickCount.Now - tickLastReadTemperature > ReadTimeout )
+				else if( global::GaltaVan.Util.TickCount.Now - tickLastReadTemperature > ReadTimeout )
 				{
 					alarm = PreThermostatAlarm.Missing;
 				}
@@ -247,12 +247,12 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 			this.TrigPreThermostatUpdate();
 		}
 		
-		private Util.TickCount tickLastReadTemperature;
+		private global::GaltaVan.Util.TickCount tickLastReadTemperature;
 		private GaltaVan.Util.DoubleEx currentTargetTemperature;
 		
 		private void bathControl_TemperatureRead(object sender, SingleDataEventArgs e)
 		{
-			tickLastReadTemperature = Util.TickCount.Now;
+			tickLastReadTemperature = global::GaltaVan.Util.TickCount.Now;
 			server.device.prethermostatBathTemperatureHistory.Append(e.Time, e.Data, true);
 			server.device.prethermostatBathTemperatureSetter.Set(e.Data);
 			// Uses the last target set through SetTargetTemperature, not the stored state, and

@@ -7,6 +7,7 @@ namespace GaltaVan.LabAssistant.Server.Server.RS485
     using Com;
     using Com.Socket;
     using Util;
+    using global::GaltaVan.Util;
 
     /// <remarks>
     /// <para>
