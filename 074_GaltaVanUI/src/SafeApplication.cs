@@ -1,23 +1,32 @@
 using System;
 using System.Collections.Generic;
+using System.Threading;
 using System.Windows.Forms;
 using GaltaVan.Util;
 
 namespace GaltaVan.UI
 {
 	/// <summary>
-	/// Application.Idle made safe for the forms that subscribe to it: a handler is held once however
-	/// often it is added (several delayed requests give one pass), a handler removed while Idle runs
-	/// is not called in that pass, and an exception from a handler is reported to
-	/// <see cref="ExceptionManager"/> instead of ending the message loop; the other handlers still run.
+	/// Application.Idle made safe for the forms that subscribe to it: a handler runs only on the
+	/// thread that added it (Mono raises Application.Idle for the message loops of all threads), it
+	/// is held once however often it is added (several delayed requests give one pass), a handler
+	/// removed while Idle runs is not called in that pass, and an exception from a handler is
+	/// reported to <see cref="ExceptionManager"/> instead of ending the message loop; the other
+	/// handlers still run.
 	/// </summary>
 	public static class SafeApplication
 	{
+		private struct Entry
+		{
+			internal EventHandler Handler;
+			internal Thread Thread;
+		}
+
 		private static readonly object syncRoot = new object();
-		private static readonly List<EventHandler> handlers = new List<EventHandler>();
+		private static readonly List<Entry> entries = new List<Entry>();
 		private static bool idleHooked;
 
-		/// <summary>Raised, like Application.Idle, when the application's message queue is empty.</summary>
+		/// <summary>Raised, like Application.Idle, when the message queue of the subscribing thread is empty.</summary>
 		public static event EventHandler Idle
 		{
 			add
@@ -26,8 +35,8 @@ namespace GaltaVan.UI
 					return;
 				lock (syncRoot)
 				{
-					if (!handlers.Contains(value))
-						handlers.Add(value);
+					if (IndexOf(value, Thread.CurrentThread) < 0)
+						entries.Add(new Entry { Handler = value, Thread = Thread.CurrentThread });
 					if (!idleHooked)
 					{
 						Application.Idle += OnApplicationIdle;
@@ -38,20 +47,36 @@ namespace GaltaVan.UI
 			remove
 			{
 				lock (syncRoot)
-					handlers.Remove(value);
+				{
+					int index = IndexOf(value, Thread.CurrentThread);
+					if (index < 0)
+						index = entries.FindIndex(e => e.Handler == value);
+					if (index >= 0)
+						entries.RemoveAt(index);
+				}
 			}
+		}
+
+		private static int IndexOf(EventHandler handler, Thread thread)
+		{
+			return entries.FindIndex(e => e.Handler == handler && e.Thread == thread);
 		}
 
 		private static void OnApplicationIdle(object sender, EventArgs e)
 		{
-			EventHandler[] current;
+			Thread thread = Thread.CurrentThread;
+			List<EventHandler> current = new List<EventHandler>();
 			lock (syncRoot)
-				current = handlers.ToArray();
+			{
+				foreach (Entry entry in entries)
+					if (entry.Thread == thread)
+						current.Add(entry.Handler);
+			}
 			foreach (EventHandler handler in current)
 			{
 				lock (syncRoot)
 				{
-					if (!handlers.Contains(handler))
+					if (IndexOf(handler, thread) < 0)
 						continue;
 				}
 				try

@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Windows.Forms;
 using GaltaVan.UI;
 using NUnit.Framework;
@@ -9,38 +10,85 @@ namespace GaltaVan.Tests.Util
 	public class SafeApplicationTests
 	{
 		private int calls;
+		private int idles;
+
+		private Thread testThread;
 
 		private void Count(object sender, EventArgs e) { calls++; }
+
+		private void CountIdle(object sender, EventArgs e) { if (Thread.CurrentThread == testThread) idles++; }
+
+		[SetUp]
+		public void SetUp()
+		{
+			testThread = Thread.CurrentThread;
+			calls = 0;
+		}
+
+		/// <summary>Raises Idle once and tells how many Idle events the application saw meanwhile.</summary>
+		private int RaiseIdle()
+		{
+			idles = 0;
+			Application.Idle += CountIdle;
+			try
+			{
+				Application.RaiseIdle(EventArgs.Empty);
+			}
+			finally
+			{
+				Application.Idle -= CountIdle;
+			}
+			return idles;
+		}
 
 		[Test]
 		public void AHandlerAddedTwiceRunsOncePerIdle()
 		{
-			calls = 0;
 			SafeApplication.Idle += Count;
 			SafeApplication.Idle += Count;
+			int seen;
 			try
 			{
-				Application.RaiseIdle(EventArgs.Empty);
-				Assert.AreEqual(1, calls);
+				seen = RaiseIdle();
+				Assert.AreNotEqual(0, seen);
+				Assert.AreEqual(seen, calls);
 			}
 			finally
 			{
 				SafeApplication.Idle -= Count;
 			}
-			Application.RaiseIdle(EventArgs.Empty);
-			Assert.AreEqual(1, calls);
+			RaiseIdle();
+			Assert.AreEqual(seen, calls);
+		}
+
+		[Test]
+		public void AHandlerRunsOnlyOnTheThreadThatAddedIt()
+		{
+			SafeApplication.Idle += Count;
+			try
+			{
+				Thread other = new Thread(() => Application.RaiseIdle(EventArgs.Empty));
+				other.Start();
+				other.Join();
+				Assert.AreEqual(0, calls);
+				Assert.AreNotEqual(0, RaiseIdle());
+				Assert.AreNotEqual(0, calls);
+			}
+			finally
+			{
+				SafeApplication.Idle -= Count;
+			}
 		}
 
 		[Test]
 		public void AHandlerRemovedDuringIdleIsNotCalledInThatPass()
 		{
-			calls = 0;
 			EventHandler remover = delegate { SafeApplication.Idle -= Count; };
 			SafeApplication.Idle += remover;
 			SafeApplication.Idle += Count;
 			try
 			{
-				Application.RaiseIdle(EventArgs.Empty);
+				RaiseIdle();
 				Assert.AreEqual(0, calls);
 			}
 			finally
@@ -53,14 +101,14 @@ namespace GaltaVan.Tests.Util
 		[Test]
 		public void AThrowingHandlerDoesNotStopTheOthers()
 		{
-			calls = 0;
 			EventHandler thrower = delegate { throw new InvalidOperationException("idle failure"); };
 			SafeApplication.Idle += thrower;
 			SafeApplication.Idle += Count;
 			try
 			{
-				Assert.DoesNotThrow(() => Application.RaiseIdle(EventArgs.Empty));
-				Assert.AreEqual(1, calls);
+				int seen = 0;
+				Assert.DoesNotThrow(() => seen = RaiseIdle());
+				Assert.AreEqual(seen, calls);
 			}
 			finally
 			{
