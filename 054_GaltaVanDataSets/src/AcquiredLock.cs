@@ -74,7 +74,7 @@ namespace GaltaVan.DataSets {
 
 		}
 
-		void IDisposable.Dispose() {
+		public void Dispose() {
 			Unlock();
 		}
 

@@ -198,10 +198,10 @@ namespace GaltaVan.DataSets
       {
          switch (blockCode)
          {
-            case (byte)'{': return DataStreams.BlockCurly;
-            case (byte)'(': return DataStreams.BlockParen;
-            case (byte)'[': return DataStreams.BlockSquare;
-            case (byte)DataStreams.QuoteChar: return DataStreams.BlockQuote;
+            case (byte)'{': return DATA;
+            case (byte)'(': return COMMENT;
+            case (byte)'[': return INDEX;
+            case BinaryDataSetStreamCommon.ChBlockBeginQuote: return QUOTE;
             default:
                return 0;
          }
@@ -211,10 +211,10 @@ namespace GaltaVan.DataSets
       {
          switch (blockCode)
          {
-            case (byte)'}': return DataStreams.BlockCurly;
-            case (byte)')': return DataStreams.BlockParen;
-            case (byte)']': return DataStreams.BlockSquare;
-            case (byte)DataStreams.QuoteChar: return DataStreams.BlockQuote;
+            case (byte)'}': return DATA;
+            case (byte)')': return COMMENT;
+            case (byte)']': return INDEX;
+            case BinaryDataSetStreamCommon.ChBlockBeginQuote: return QUOTE;
             default:
                return 0;
          }
@@ -229,34 +229,34 @@ namespace GaltaVan.DataSets
          StringBuilder sb = new StringBuilder();
          bool isFirst = false;
 
-         if ((blockMask & DataStreams.BlockCurly) != 0)
+         if ((blockMask & DATA) != 0)
          {
             if (isFirst)
                sb.Append(" or ");
             sb.Append("'" + (begin ? '{' : '}') + "'");
             isFirst = true;
          }
-         if ((blockMask & DataStreams.BlockParen) != 0)
+         if ((blockMask & COMMENT) != 0)
          {
             if (isFirst)
                sb.Append(" or ");
             sb.Append("'" + (begin ? '(' : ')') + "'");
             isFirst = true;
          }
-         if ((blockMask & DataStreams.BlockSquare) != 0)
+         if ((blockMask & INDEX) != 0)
          {
             if (isFirst)
                sb.Append(" or ");
             sb.Append("'" + (begin ? '[' : ']') + "'");
             isFirst = true;
          }
-         if ((blockMask & DataStreams.BlockQuote) != 0)
+         if ((blockMask & QUOTE) != 0)
          {
             if (isFirst)
                sb.Append(" or ");
             // The quote has the same character at the start and the end, so both branches give the
             // same result.
-            sb.Append("'" + (begin ? DataStreams.QuoteChar: DataStreams.QuoteChar) + "'");
+            sb.Append("'" + (begin ? '"': '"') + "'");
             isFirst = true;
          }
 
@@ -300,7 +300,7 @@ namespace GaltaVan.DataSets
       {
          verifyNotEndOfStream();
          byte bytecode = this.source.readByte();
-         if (bytecode != (byte)ByteCode.IntegerByteCode)
+         if (bytecode != BinaryDataSetStreamCommon.ByteCodeInteger)
             throwException("integer expected");
          int data = this.source.readInt32();
          return data;
@@ -314,9 +314,9 @@ namespace GaltaVan.DataSets
          byte bytecode = this.source.readByte();
          switch (bytecode)
          {
-            case (byte)ByteCode.NullByteCode:
+            case BinaryDataSetStreamCommon.ByteCodeInvalid:
                return null;
-            case (byte)ByteCode.IntegerByteCode:
+            case BinaryDataSetStreamCommon.ByteCodeInteger:
                {
                   int data = this.source.readInt32();
                   return new CInteger(data);
@@ -331,9 +331,9 @@ namespace GaltaVan.DataSets
          byte bytecode = this.source.readByte();
          switch (bytecode)
          {
-            case (byte)ByteCode.NullByteCode:
+            case BinaryDataSetStreamCommon.ByteCodeInvalid:
                return LongEx.Undefined;
-            case (byte)ByteCode.LongByteCode:
+            case BinaryDataSetStreamCommon.ByteCodeLong:
                {
                   long data = this.source.readLong64();
                   return new LongEx(data);
@@ -348,11 +348,11 @@ namespace GaltaVan.DataSets
          byte bytecode = this.source.readByte();
          switch (bytecode)
          {
-            case (byte)ByteCode.FalseByteCode:
+            case BinaryDataSetStreamCommon.ByteCodeBooleanFalse:
                return CBoolean.FALSE;
-            case (byte)ByteCode.TrueByteCode:
+            case BinaryDataSetStreamCommon.ByteCodeBooleanTrue:
                return CBoolean.TRUE;
-            case (byte)ByteCode.NullByteCode:
+            case BinaryDataSetStreamCommon.ByteCodeInvalid:
                return null;
             default:
                throw createException("CBoolean expected");
@@ -364,9 +364,9 @@ namespace GaltaVan.DataSets
          byte bytecode = this.source.readByte();
          switch (bytecode)
          {
-            case (byte)ByteCode.NullByteCode:
+            case BinaryDataSetStreamCommon.ByteCodeInvalid:
                return DoubleEx.Undefined;
-            case (byte)ByteCode.DoubleByteCode:
+            case BinaryDataSetStreamCommon.ByteCodeDouble:
                {
                   double data = this.source.readDouble();
                   return new DoubleEx(data);
@@ -379,7 +379,7 @@ namespace GaltaVan.DataSets
       public override double readRawDouble()
       {
          byte bytecode = this.source.readByte();
-         if (bytecode != (byte)ByteCode.DoubleByteCode)
+         if (bytecode != BinaryDataSetStreamCommon.ByteCodeDouble)
             throwException("double expected");
          double data = this.source.readDouble();
          return data;
@@ -393,7 +393,7 @@ namespace GaltaVan.DataSets
       public override double readRawTime()
       {
          byte bytecode = this.source.readByte();
-         if (bytecode != (byte)ByteCode.DoubleByteCode)
+         if (bytecode != BinaryDataSetStreamCommon.ByteCodeDouble)
             throwException("double expected");
          double data = this.source.readDouble();
          return data;
@@ -407,7 +407,7 @@ namespace GaltaVan.DataSets
          if (getSourceVersion() >= 0.93)
          {
             byte bytecode = this.source.readByte();
-            if (bytecode != (byte)ByteCode.QuoteByteCode)
+            if (bytecode != BinaryDataSetStreamCommon.ByteCodeQuote)
                throwException("quote expected");
          }
          String data = this.source.readString();
@@ -419,7 +419,7 @@ namespace GaltaVan.DataSets
          byte bytecode = this.source.readByte();
          switch (bytecode)
          {
-            case (byte)ByteCode.TokenByteCode:
+            case BinaryDataSetStreamCommon.ByteCodeToken:
                String data = this.source.readString();
                return data;
          }
@@ -441,14 +441,14 @@ namespace GaltaVan.DataSets
             byte bytecode = this.source.readByte();
             switch (bytecode)
             {
-               case (byte)ByteCode.TokenByteCode:
+               case BinaryDataSetStreamCommon.ByteCodeToken:
                   String data = this.source.readString();
                   return data;
             }
 
             // A bytecode below Range is a valid non-token value and gives null; anything else
             // means the data is corrupt.
-            if (bytecode >= (byte)ByteCode.Range)
+            if (bytecode >= BinaryDataSetStreamCommon.ByteCodeInvalidRangeStart)
                throw createException("Unrecognised bytecode when peeking for token");
             return null;
          }
@@ -480,7 +480,7 @@ namespace GaltaVan.DataSets
       public override void expectBlockBegin(int blockMask)
       {
          byte bytecode = this.source.readByte();
-         if (bytecode != (byte)ByteCode.BeginBlockByteCode)
+         if (bytecode != BinaryDataSetStreamCommon.ByteCodeBlockBegin)
             throwException("Expected " + blockMaskToText(blockMask, true));
 
          byte blockCode = this.source.readByte();
@@ -495,7 +495,7 @@ namespace GaltaVan.DataSets
       public override void expectBlockEnd(int blockMask)
       {
          byte bytecode = this.source.readByte();
-         if (bytecode != (byte)ByteCode.EndBlockByteCode)
+         if (bytecode != BinaryDataSetStreamCommon.ByteCodeBlockEnd)
             throwException("Expected " + blockMaskToText(blockMask, false));
 
          byte blockCode = this.source.readByte();
@@ -522,10 +522,10 @@ namespace GaltaVan.DataSets
          {
             byte bytecode = this.source.readByte();
 
-            if (bytecode >= (byte)ByteCode.Range)
+            if (bytecode >= BinaryDataSetStreamCommon.ByteCodeInvalidRangeStart)
                throwException("Unrecognized bytecode when peeking for block begin");
 
-            if (bytecode != (byte)ByteCode.BeginBlockByteCode) 
+            if (bytecode != BinaryDataSetStreamCommon.ByteCodeBlockBegin) 
                return 0;
 
             byte blockCode = this.source.readByte();
@@ -549,10 +549,10 @@ namespace GaltaVan.DataSets
          {
             byte bytecode = this.source.readByte();
 
-            if (bytecode >= (byte)ByteCode.Range)
+            if (bytecode >= BinaryDataSetStreamCommon.ByteCodeInvalidRangeStart)
                throwException("Unrecognized bytecode when peeking for block end");
 
-            if (bytecode != (byte)ByteCode.EndBlockByteCode) 
+            if (bytecode != BinaryDataSetStreamCommon.ByteCodeBlockEnd) 
                return 0;
 
             byte blockCode = this.source.readByte();
@@ -574,31 +574,31 @@ namespace GaltaVan.DataSets
 				
          switch (bytecode)
          {
-            case (byte)ByteCode.NullByteCode:
+            case BinaryDataSetStreamCommon.ByteCodeInvalid:
                // readDouble accepts the null bytecode, so a null value is consumed through it.
                readDouble();
                break;
-            case (byte)ByteCode.TokenByteCode:
+            case BinaryDataSetStreamCommon.ByteCodeToken:
                readToken();
                break;
-            case (byte)ByteCode.BeginBlockByteCode:
+            case BinaryDataSetStreamCommon.ByteCodeBlockBegin:
                // A mask of -1 accepts any block kind.
                expectBlockBegin(-1);
                break;
-            case (byte)ByteCode.EndBlockByteCode:
+            case BinaryDataSetStreamCommon.ByteCodeBlockEnd:
                expectBlockEnd(-1);
                break;
-            case (byte)ByteCode.DoubleByteCode:
+            case BinaryDataSetStreamCommon.ByteCodeDouble:
                readRawDouble();
                break;
-            case (byte)ByteCode.IntegerByteCode:
+            case BinaryDataSetStreamCommon.ByteCodeInteger:
                readInt();
                break;
-            case (byte)ByteCode.TrueByteCode:
-            case (byte)ByteCode.FalseByteCode:
+            case BinaryDataSetStreamCommon.ByteCodeBooleanTrue:
+            case BinaryDataSetStreamCommon.ByteCodeBooleanFalse:
                readBoolean();
                break;
-            case (byte)ByteCode.QuoteByteCode:
+            case BinaryDataSetStreamCommon.ByteCodeQuote:
                readQuote();
                break;
             default:

@@ -57,7 +57,7 @@ namespace GaltaVan.DataSets
 		#region The class BooleanVectorType
 		public class BooleanVectorType : DataType
 		{
-			internal BooleanVectorType() : base("bool[]", TypeBooleanVector)
+			internal BooleanVectorType() : base("bool[]", BOOLEANVECTOR)
 			{
 			}
 
@@ -68,8 +68,8 @@ namespace GaltaVan.DataSets
 			internal override void WriteTo(DatasetOutputStream output)
 			{
 				output.writeToken("bool");
-				output.beginBlock(TypeParameterList);
-				output.endBlock(TypeParameterList);
+				output.beginBlock(DatasetStream.INDEX);
+				output.endBlock(DatasetStream.INDEX);
 			}
 
 			protected internal override Value readValue(DatasetInputStream input, CreationContext context)
@@ -138,7 +138,7 @@ namespace GaltaVan.DataSets
 		{
 			get 
 			{ 
-				AcquiredLock l = lockNonRecursive(LockRead);
+				AcquiredLock l = lockNonRecursive(LockType.READ);
 				try 
 				{
 					return boolVector.Count;
@@ -154,7 +154,7 @@ namespace GaltaVan.DataSets
         {
             // Unlike the indexer this takes a recursive lock without try/finally, so an
             // out-of-range index leaves the lock held.
-            AcquiredLock l = Lock(LockRead);
+            AcquiredLock l = Lock(LockType.READ);
             bool val = boolVector[index];
             l.Unlock();
             return val;
@@ -164,7 +164,7 @@ namespace GaltaVan.DataSets
 		{
 			get 
 			{
-                AcquiredLock l = lockNonRecursive(LockRead);
+                AcquiredLock l = lockNonRecursive(LockType.READ);
                 try
                 {
                     return boolVector[index];
@@ -176,7 +176,7 @@ namespace GaltaVan.DataSets
 			}
 			set 
 			{
-                AcquiredLock l = lockNonRecursive(LockWrite);
+                AcquiredLock l = lockNonRecursive(LockType.WRITE);
                 try
                 {
                     flagModified();
@@ -191,7 +191,7 @@ namespace GaltaVan.DataSets
 
         public void setElementAt(bool value, int index, AbsTime time)
         {	
-            AcquiredLock l = Lock(LockWrite);
+            AcquiredLock l = Lock(LockType.WRITE);
             flagModified();
             boolVector[index] = value;
             // The time is handed to Unlock so the change is stamped with it; Undefined is used
@@ -206,7 +206,7 @@ namespace GaltaVan.DataSets
         
         public void Insert(int index, AbsTime time, bool value)
         {	
-            AcquiredLock l = Lock(LockWrite);
+            AcquiredLock l = Lock(LockType.WRITE);
             flagModified();
             boolVector.Insert(index, value);
             l.Unlock(time);
@@ -219,7 +219,7 @@ namespace GaltaVan.DataSets
 
         public void Add(bool value, AbsTime time)
         {	
-            AcquiredLock l = Lock(LockWrite);
+            AcquiredLock l = Lock(LockType.WRITE);
             flagModified();
             boolVector.Add(value);
             l.Unlock(time);
@@ -232,7 +232,7 @@ namespace GaltaVan.DataSets
 
         public void RemoveAt(int index, AbsTime time)
         {
-            AcquiredLock l = Lock(LockWrite);
+            AcquiredLock l = Lock(LockType.WRITE);
             flagModified();
             boolVector.RemoveAt(index);
             l.Unlock(time);
@@ -246,7 +246,7 @@ namespace GaltaVan.DataSets
 		public void copyInto(bool[] dest)
 		{
 			// The destination must have room for Count elements, starting at index 0.
-			AcquiredLock l = lockNonRecursive(LockRead);
+			AcquiredLock l = lockNonRecursive(LockType.READ);
 			boolVector.CopyTo(dest, 0);
 			l.Unlock();
 		}

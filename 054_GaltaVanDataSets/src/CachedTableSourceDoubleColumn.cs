@@ -357,6 +357,11 @@ namespace GaltaVan.DataSets
 			int cookie
 		}
 		=*/
+		/// <summary>What RetrieveParameters gathers for CommitParameters.</summary>
+		public interface IParameters
+		{
+		}
+
 		protected class BaseParameters : IParameters
 		{
 			public readonly IDoubleVector TimeVector;

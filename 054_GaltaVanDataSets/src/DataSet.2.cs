@@ -973,6 +973,10 @@ namespace GaltaVan.DataSets {
 
 		}
 
+		/// <summary>One entry of a DataSetChange.</summary>
+		public interface ChangeData {
+		}
+
 		public class ChildSetChange : ChangeData {
 			protected NamedValue namedValue;
 

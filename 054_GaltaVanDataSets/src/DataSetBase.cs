@@ -6,7 +6,7 @@ namespace GaltaVan.DataSets {
 	/// <summary>
 	/// Base class for both read only datasets and (mutable) datasets.
 	/// </summary>
-	public abstract class DataSetBase : ValueParentValue, GaltaVan.Util.KeyedCollection {
+	public abstract class DataSetBase : ValueParentValue, KeyedCollection {
 		/// <summary>
 		/// Block type passed to beginBlock and endBlock when this dataset is serialized; the copy
 		/// constructor carries it over and subclasses change it through setBlockType.
@@ -133,7 +133,7 @@ namespace GaltaVan.DataSets {
 			// Only the dataset doing the current step is locked, and the lock is released before
 			// this method returns, after the recursive call into the child has finished.
 			if (this.ShouldAutoWriteLock) {
-				mutualLock = this.lockNonRecursive(Value.Lock.READ_WRITE);
+				mutualLock = this.lockNonRecursive(LockType.WRITE);
 			}
 			try {
 				int localKeyLength = ValuePathDiver.ExtractFirstKey(path, start);

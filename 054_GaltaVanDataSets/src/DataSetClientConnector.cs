@@ -2,7 +2,7 @@ using System.Threading;
 using GaltaVan.Util;
 using GaltaVan.Com;
 using GaltaVan.Com.Socket;
-using GaltaVan.Com.StreamSubChannel;
+using static GaltaVan.Com.StreamSubChannel;
 
 namespace GaltaVan.DataSets
 {

@@ -11,7 +11,7 @@ using GaltaVan.Util;
 using GaltaVan.Net;
 using GaltaVan.Com;
 using GaltaVan.Com.Socket;
-using GaltaVan.Com.StreamSubChannel;
+using static GaltaVan.Com.StreamSubChannel;
 using GaltaVan.Com.LinkChannel;
 using GaltaVan.Com.ProxyChannel;
 using GaltaVan.Com.MultiChannel;

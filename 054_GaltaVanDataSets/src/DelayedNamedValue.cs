@@ -21,7 +21,7 @@ namespace GaltaVan.DataSets
             this.invalid = true;
             this.key = null;
             this.localizedName = null;
-            this.delayedValue = new DelayedValue(null);
+            this.delayedValue = new DelayedValue((Value)null);
         }
 
         public static readonly DelayedNamedValue Invalid = new DelayedNamedValue(true);

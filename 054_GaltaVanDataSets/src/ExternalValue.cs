@@ -126,7 +126,7 @@ namespace GaltaVan.DataSets
 		/// </summary>
         public void UpdateReferencedValue(bool allowUI)
         {
-            using (this.Lock(LOCK_READ))
+            using (this.Lock(LockType.READ))
             {
                 if (root != null)
                 {
@@ -163,7 +163,7 @@ namespace GaltaVan.DataSets
 		/// </summary>
         public void AutoUpdateReferencedValue(bool allowUI)
         {
-            using (this.Lock())
+            using (this.Lock(LockType.READ))
             {
                 // Runs once after a change; with updateAutomatically it also refreshes an internal
                 // copy, once per instance.
@@ -181,7 +181,7 @@ namespace GaltaVan.DataSets
 
         public Value GetReferencedValue(bool allowUI)
         {      
-            using (this.Lock())
+            using (this.Lock(LockType.READ))
             {
                 AutoUpdateReferencedValue(allowUI);
                 return referencedValue;
@@ -196,7 +196,7 @@ namespace GaltaVan.DataSets
         {
             get
             {
-                using (this.Lock())
+                using (this.Lock(LockType.READ))
                 {
                     AutoUpdateReferencedValue(false);
                     return usingInternalValue;
@@ -213,7 +213,7 @@ namespace GaltaVan.DataSets
 		/// </summary>
         public RootReference GetRootReference(bool allowUI)
         {
-            using (this.Lock())
+            using (this.Lock(LockType.READ))
             {
                 AutoUpdateReferencedValue(allowUI);
                 if (root != null)
@@ -229,7 +229,7 @@ namespace GaltaVan.DataSets
 		/// </summary>
         public void SetRootReference(RootReference rootRef)
         {
-            using (this.Lock(LOCK_WRITE))
+            using (this.Lock(LockType.WRITE))
             {
                 RootReference oldRoot = null;
                 if (this.root != null)
@@ -251,7 +251,7 @@ namespace GaltaVan.DataSets
         {
             get
             {
-                using (this.Lock())
+                using (this.Lock(LockType.READ))
                 {
                     AutoUpdateReferencedValue(false); // To make sure RootValue is up to date.
                     return root;
@@ -259,7 +259,7 @@ namespace GaltaVan.DataSets
             }
             set
             {
-                using (this.Lock(LOCK_WRITE))
+                using (this.Lock(LockType.WRITE))
                 {
                     if (this.root != value)
                     {
@@ -278,7 +278,7 @@ namespace GaltaVan.DataSets
         {
             get
             {
-                using(this.Lock())
+                using(this.Lock(LockType.READ))
                 {
                     AutoUpdateReferencedValue(false);
                     if (root != null)
@@ -296,7 +296,7 @@ namespace GaltaVan.DataSets
             }
             set
             {
-                using (this.Lock(LOCK_WRITE))
+                using (this.Lock(LockType.WRITE))
                 {
                     if (!string.Equals(path, value))
                     {
@@ -318,7 +318,7 @@ namespace GaltaVan.DataSets
             }
             set
             {
-                using (this.Lock(LOCK_WRITE))
+                using (this.Lock(LockType.WRITE))
                 {
                     if (!string.Equals(localizedPath, value))
                     {
@@ -337,7 +337,7 @@ namespace GaltaVan.DataSets
             }
             set
             {
-                using (this.Lock(LOCK_WRITE))
+                using (this.Lock(LockType.WRITE))
                 {
                     // Ignored when there is no root, since without one the value is always saved
                     // internally.
@@ -362,7 +362,7 @@ namespace GaltaVan.DataSets
 		/// </summary>
         public void SetReferencedValue(Value value)
         {
-            using (this.Lock(LOCK_WRITE))
+            using (this.Lock(LockType.WRITE))
             {
                 // Detect any real change anyway
                 if (this.referencedValue != value)
@@ -393,7 +393,7 @@ namespace GaltaVan.DataSets
 			}
 			set
 			{
-                using (this.Lock(LOCK_WRITE))
+                using (this.Lock(LockType.WRITE))
                 {
                     if (value != updateAutomatically)
                     {
@@ -406,7 +406,7 @@ namespace GaltaVan.DataSets
 
         public void Set(ExternalValue other)
         {
-            using (this.Lock(LOCK_WRITE))
+            using (this.Lock(LockType.WRITE))
             {
                 this.referencedValue = other.referencedValue;
                 this.saveInternally = other.saveInternally;

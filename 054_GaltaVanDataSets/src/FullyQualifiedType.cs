@@ -29,7 +29,7 @@ namespace GaltaVan.DataSets
 		
 		private System.Type valueClass;
 		
-		public FullyQualifiedType(System.String typeName):base(typeName, DataType.FullyQualifiedTypeId)
+		public FullyQualifiedType(System.String typeName):base(typeName, DataType.CUSTOM)
 		{
 			try
 			{

@@ -145,7 +145,7 @@ namespace GaltaVan.DataSets {
     public DataSet GetDataSetClone() {
       // Copies under a read lock so the clone is never taken in the middle of a write.
       DataSet clone;
-      using (dataset.Lock(GroupLock.READ)) {
+      using (dataset.Lock(LockType.READ)) {
 	clone = (DataSet) dataset.Clone();
       }
       return clone;
@@ -173,7 +173,7 @@ namespace GaltaVan.DataSets {
     /// </summary>
     public DataSet GetSubclassDataClone() {
       DataSet clone;
-      using (subclassData.Lock(GroupLock.READ)) {
+      using (subclassData.Lock(LockType.READ)) {
 	clone = (DataSet) subclassData.Clone();
       }
       return clone;

@@ -194,7 +194,7 @@ namespace GaltaVan.DataSets
                     return;
                 }
 
-                using (info.Lock(AccessType.READ_ACCESS))
+                using (info.Lock(LockType.READ))
                 {
                     try
                     {
@@ -296,7 +296,7 @@ namespace GaltaVan.DataSets
                 enumConstants = (EnumConstant[])ArrayUtilities.Add(
                     enumConstants, enumConstant);
                 info = createInfo();
-                AcquiredLock infoLock = info.Lock(AccessType.READ_ACCESS);
+                AcquiredLock infoLock = info.Lock(LockType.READ);
                 try
                 {
                     try

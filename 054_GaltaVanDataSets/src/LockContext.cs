@@ -15,6 +15,11 @@ namespace GaltaVan.DataSets
 	public class LockContext
 	{
 		/// <summary>
+		/// The lock type of a placeholder that a client holds while another client writes through the server.
+		/// </summary>
+		public const int Server = LockType.WRITE;
+
+		/// <summary>
 		/// Private class to handle owned locks
 		/// </summary>
 		private class LockInitedValue

@@ -108,7 +108,7 @@ namespace GaltaVan.DataSets
 
 		public LongEx Get()
 		{
-			using (lockNonRecursive(LockRead))
+			using (lockNonRecursive(LockType.READ))
 			{
 				return data;
 			}
@@ -128,7 +128,7 @@ namespace GaltaVan.DataSets
 
 		public void Set(LongEx val)
 		{
-			using (lockNonRecursive(LockWrite))
+			using (lockNonRecursive(LockType.WRITE))
 			{
 				// Flags the modification inside the write lock so listeners see the change tied to
 				// this lock.

@@ -40,7 +40,7 @@ namespace GaltaVan.DataSets
 		public int Get()
 		{
 			// lck may be null, so it is only disposed when one was acquired.
-			AcquiredLock lck = lockNonRecursive(AcquireType.Reference);
+			AcquiredLock lck = lockNonRecursive(LockType.READ);
 			try
 			{
 				return tag;
@@ -59,7 +59,7 @@ namespace GaltaVan.DataSets
 		public class ReferenceType : DataType
 		{
 			internal static ReferenceType refType = new ReferenceType();
-			private ReferenceType() : base("reference", DataType.ReferenceTypeId)
+			private ReferenceType() : base("reference", DataType.REFERENCE)
 			{
 			}
 			

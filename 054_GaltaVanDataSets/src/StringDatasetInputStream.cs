@@ -311,20 +311,20 @@ public class StringDatasetInputStream : DatasetInputStream {
 
     static int decodeBlockBegin(char ch) {
         switch (ch) {
-        case chBlockBeginData: return BLOCK_DATA;
-        case chBlockBeginComment: return BLOCK_COMMENT;
-        case chBlockBeginIndex: return BLOCK_INDEX;
-        case chBlockBeginQuote: return BLOCK_QUOTE;
+        case chBlockBeginData: return DATA;
+        case chBlockBeginComment: return COMMENT;
+        case chBlockBeginIndex: return INDEX;
+        case chBlockBeginQuote: return QUOTE;
         default: return 0;
         }
     }
 
     static int decodeBlockEnd(char ch) {
         switch (ch) {
-        case chBlockEndData: return BLOCK_DATA;
-        case chBlockEndComment: return BLOCK_COMMENT;
-        case chBlockEndIndex: return BLOCK_INDEX;
-        case chBlockEndQuote: return BLOCK_QUOTE;
+        case chBlockEndData: return DATA;
+        case chBlockEndComment: return COMMENT;
+        case chBlockEndIndex: return INDEX;
+        case chBlockEndQuote: return QUOTE;
         default: return 0;
         }
     }
@@ -336,7 +336,7 @@ public class StringDatasetInputStream : DatasetInputStream {
     static string blockMaskToText(int blockMask, bool begin) {
         StringBuilder buf = new StringBuilder();
         bool first = false;
-        if ((blockMask & BLOCK_DATA) != 0)
+        if ((blockMask & DATA) != 0)
         {
             if (first)
             {
@@ -347,7 +347,7 @@ public class StringDatasetInputStream : DatasetInputStream {
             first = true;
         }
 
-        if ((blockMask & BLOCK_COMMENT) != 0)
+        if ((blockMask & COMMENT) != 0)
         {
             if (first)
             {
@@ -358,7 +358,7 @@ public class StringDatasetInputStream : DatasetInputStream {
             first = true;
         }
 
-        if ((blockMask & BLOCK_INDEX) != 0)
+        if ((blockMask & INDEX) != 0)
         {
             if (first)
             {
@@ -369,7 +369,7 @@ public class StringDatasetInputStream : DatasetInputStream {
             first = true;
         }
 
-        if ((blockMask & BLOCK_QUOTE) != 0)
+        if ((blockMask & QUOTE) != 0)
         {
             if (first)
             {
@@ -886,7 +886,7 @@ public class StringDatasetInputStream : DatasetInputStream {
             throwException("Expected " + blockMaskToText(blockMask, true));
         }
 
-        if (blockBegin == BLOCK_QUOTE)
+        if (blockBegin == QUOTE)
         {
             insideQuote = true;
         }
@@ -904,7 +904,7 @@ public class StringDatasetInputStream : DatasetInputStream {
             throwException("Expected " + blockMaskToText(blockMask, false));
         }
 
-        if (blockEnd == BLOCK_QUOTE)
+        if (blockEnd == QUOTE)
         {
             insideQuote = false;
         }

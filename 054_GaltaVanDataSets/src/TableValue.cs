@@ -2203,7 +2203,7 @@ namespace GaltaVan.DataSets {
     /// example, with "connect" at 0, a destination of 2 becomes index 3.
     /// </summary>
     public bool MoveColumnTo(string keyColumn, int destIndex, bool includingConnect) {
-      using (var l = lockNonRecursive(Lock.ValueNode.RECURSION_CERTAIN)) {
+      using (var l = lockNonRecursive(LockType.WRITE)) {
         this.SetModificationFull();
         int srcIndex = findColumn(keyColumn);
         if (srcIndex < 0)
@@ -2663,7 +2663,7 @@ namespace GaltaVan.DataSets {
     }
 
     public void Process(RegisteredProcessor regdProcessor, String data) {
-      using (lockNonRecursive(Lock.ValueNode.RECURSION_CERTAIN)) {
+      using (lockNonRecursive(LockType.WRITE)) {
         DoProcess(regdProcessor, data);
       }
     }
@@ -2760,7 +2760,7 @@ namespace GaltaVan.DataSets {
     /// another run rather than being lost.
     /// </summary>
     void PerformQueuedThoroughUpdate(object state) {
-      using (AcquiredLock l = placeholderLockNonRecursive(Lock.ValueNode.RECURSION_CERTAIN, null)) {
+      using (AcquiredLock l = placeholderLockNonRecursive(LockType.WRITE, null)) {
         lock (columns) {
           isThoroughUpdateQueued = false;
         }

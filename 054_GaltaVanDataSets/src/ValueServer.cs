@@ -132,7 +132,7 @@ namespace GaltaVan.DataSets
 
         public void  infectTree(Value value)
 		{
-			using (value.Lock(Value.LOCK_READ))
+			using (value.Lock(LockType.READ))
 			{
 				// Registration walks the tree under a read lock on the root, so the tree cannot
 				// change while ids are assigned.

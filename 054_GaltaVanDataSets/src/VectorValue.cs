@@ -218,7 +218,7 @@ namespace GaltaVan.DataSets {
     Value elementAt(int index, bool autolock) {
       AcquiredLock rLock = null;
       if (autolock && ShouldAutoReadLock)
-	rLock = lockNonRecursive(GroupLock.READ);
+	rLock = lockNonRecursive(LockType.READ);
       try {
 	Value val = (Value) values[index];
 	return val;
@@ -240,7 +240,7 @@ namespace GaltaVan.DataSets {
       get {
 	AcquiredLock rLock = null;
 	if (ShouldAutoReadLock)
-	  rLock = lockNonRecursive(GroupLock.READ);
+	  rLock = lockNonRecursive(LockType.READ);
 	try {
 	  Value val = (Value) values[index];
 	  val.ThrowIfNotCompleted();
@@ -257,7 +257,7 @@ namespace GaltaVan.DataSets {
     
       AcquiredLock rLock = null;
       if (ShouldAutoReadLock)
-	rLock = lockNonRecursive(GroupLock.READ);
+	rLock = lockNonRecursive(LockType.READ);
       try {
 	Value val = (Value) values[values.Count - 1];
 	val.ThrowIfNotCompleted();
@@ -273,7 +273,7 @@ namespace GaltaVan.DataSets {
     
       AcquiredLock rLock = null;
       if (ShouldAutoReadLock)
-	rLock = lockNonRecursive(GroupLock.READ);
+	rLock = lockNonRecursive(LockType.READ);
       try {
 	Value val = (Value) values[0];
 	val.ThrowIfNotCompleted();
@@ -324,7 +324,7 @@ namespace GaltaVan.DataSets {
     void RemoveAt(int index, bool autolock) {
       AcquiredLock wLock = null;
       if (autolock && ShouldAutoWriteLock)
-	wLock = lockNonRecursive(GroupLock.WRITE);
+	wLock = lockNonRecursive(LockType.WRITE);
       flagModified();
 
       // Any removal rules out an append delta.
@@ -355,7 +355,7 @@ namespace GaltaVan.DataSets {
     public void Clear() {
       AcquiredLock wLock = null;
       if (ShouldAutoWriteLock)
-	wLock = lockNonRecursive(GroupLock.WRITE);
+	wLock = lockNonRecursive(LockType.WRITE);
       using (GroupLock.StaticSyncRoot.Lock()) {
 	int max = values.Count;
 	int i = max;
@@ -421,6 +421,10 @@ namespace GaltaVan.DataSets {
       public ChangeData GetChange(int index) {
 	return (ChangeData) (changes[index]);
       }
+    }
+
+    /// <summary>One entry of a VectorValue change.</summary>
+    public interface ChangeData {
     }
 
     public class InsertedValue : ChangeData {

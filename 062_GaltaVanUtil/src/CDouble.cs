@@ -27,6 +27,12 @@ namespace GaltaVan.Util
 			return new CDouble(value);
 		}
 
+		/// <summary>An undefined DoubleEx gives null; a double argument then prefers a DoubleEx overload.</summary>
+		public static implicit operator CDouble(DoubleEx value)
+		{
+			return FromDoubleEx(value);
+		}
+
 		public static CDouble FromNullable(double? value)
 		{
 			return value.HasValue ? new CDouble(value.Value) : null;

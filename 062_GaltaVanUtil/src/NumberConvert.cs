@@ -78,6 +78,12 @@ namespace GaltaVan.Util
 			destination.Append(value.ToString("R", CultureInfo.InvariantCulture));
 		}
 
+		/// <summary>Appends the value in the invariant culture: precision decimals with fixedDecimals, else precision significant digits.</summary>
+		public static void AppendDouble(StringBuilder destination, double value, int precision, bool fixedDecimals)
+		{
+			destination.Append(value.ToString((fixedDecimals ? "F" : "G") + precision, CultureInfo.InvariantCulture));
+		}
+
 		private static bool OnlyDigits(string s)
 		{
 			if (s.Length == 0)

@@ -217,7 +217,7 @@ namespace GaltaVan.DataSets.Lock {
       if (writeLockSet == null)
 	return false;
       GroupLockSet.LockOwnership ownership =
-	thread != null ? GroupLockSet.LockOwnership.IsOwnedBy :
+	thread != null ? GroupLockSet.LockOwnership.Owns :
 			 GroupLockSet.LockOwnership.Owns;
       return writeLockSet.HasBlockee(thread, ownership);
     }
@@ -226,7 +226,7 @@ namespace GaltaVan.DataSets.Lock {
       if (writeLockSet == null)
 	return false;
       GroupLockSet.LockOwnership ownership =
-	thread != null ? GroupLockSet.LockOwnership.IsOwnedBy :
+	thread != null ? GroupLockSet.LockOwnership.Owns :
 			 GroupLockSet.LockOwnership.Owns;
       return writeLockSet.HasBlocker(thread, ownership);
     }

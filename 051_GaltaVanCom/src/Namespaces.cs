@@ -1,0 +1,4 @@
+// Sub-namespaces of GaltaVan.Com that files import without taking a class from them.
+namespace GaltaVan.Com.LinkChannel { }
+namespace GaltaVan.Com.ProxyChannel { }
+namespace GaltaVan.Com.MultiChannel { }
