@@ -3,12 +3,12 @@ using System.IO;
 using System.Text;
 using GaltaVan.Util;
 
-namespace GaltaVan.DataSets;
+namespace GaltaVan.DataSets {
 
 public class StringDatasetInputStream : DatasetInputStream {
-    private Stream? inputStream;
-    private IOException? inputStreamException;
-    private IntVector? quoteStartStack;
+    private Stream inputStream;
+    private IOException inputStreamException;
+    private IntVector quoteStartStack;
     public const char chBlockBeginData = '{';
     public const char chBlockBeginComment = '(';
     public const char chBlockBeginIndex = '[';
@@ -83,7 +83,7 @@ public class StringDatasetInputStream : DatasetInputStream {
             return str;
         }
 
-        string? opt = string.IsInterned(str);
+        string opt = string.IsInterned(str);
         if (opt != null)
         {
             return opt;
@@ -95,7 +95,7 @@ public class StringDatasetInputStream : DatasetInputStream {
     /// <summary>
     /// Returns the first stored read failure from ensure, or null when none occurred.
     /// </summary>
-    public override IOException? close() {
+    public override IOException close() {
         base.close();
         if (inputStream != null)
         {
@@ -120,7 +120,7 @@ public class StringDatasetInputStream : DatasetInputStream {
                 throw new InternalErrorException("Position of outmost quote undefined when not quoting");
             }
 
-            return quoteStartStack![0];
+            return quoteStartStack[0];
         }
     }
 
@@ -505,7 +505,7 @@ public class StringDatasetInputStream : DatasetInputStream {
         }
     }
 
-    public override CInteger? readInteger() {
+    public override CInteger readInteger() {
         if (matchAndEat(undefined))
         {
             return null;
@@ -536,7 +536,7 @@ public class StringDatasetInputStream : DatasetInputStream {
         return new LongEx(readRawLong());
     }
 
-    public override CBoolean? readBoolean() {
+    public override CBoolean readBoolean() {
         string str = readToken();
         if (str.Equals(undefined))
         {
@@ -770,7 +770,7 @@ public class StringDatasetInputStream : DatasetInputStream {
     /// A peek must not change state, so the line count bumped by skipWhitespace is restored. The
     /// skipped whitespace itself stays consumed.
     /// </summary>
-    private string? readToken(bool peek) {
+    private string readToken(bool peek) {
         int savedLineCount = this.lineCount;
         if (peek)
         {
@@ -796,14 +796,14 @@ public class StringDatasetInputStream : DatasetInputStream {
         return str;
     }
 
-    public override string? readToken() {
-        string? t = readToken(false);
+    public override string readToken() {
+        string t = readToken(false);
         t = optimizeString(t);
         return t;
     }
 
-    public override string? peekToken() {
-        string? t = readToken(true);
+    public override string peekToken() {
+        string t = readToken(true);
         return t;
     }
 
@@ -1009,7 +1009,7 @@ public class StringDatasetInputStream : DatasetInputStream {
     /// Records the start position; calls nest, and each EndQuotation pops the most recent one.
     /// </summary>
     public override void BeginQuotation() {
-        quoteStartStack ??= new IntVector();
+        if (quoteStartStack == null) quoteStartStack = new IntVector();
 
         quoteStartStack.Add(currentPosition);
     }
@@ -1042,7 +1042,7 @@ public class StringDatasetInputStream : DatasetInputStream {
             throwException("endQuotation had no matching beginQuotation");
         }
 
-        int obj = quoteStartStack![stackSize - 1];
+        int obj = quoteStartStack[stackSize - 1];
         quoteStartStack.RemoveAt(stackSize - 1);
         int pop = obj;
 
@@ -1106,4 +1106,5 @@ public class StringDatasetInputStream : DatasetInputStream {
 
         return checksummer.getChecksum();
     }
+}
 }

@@ -11,6 +11,14 @@ namespace GaltaVan.DataSets {
 	    public ValueChangedEventDispatcher(bool allowSynchronous) : base(allowSynchronous) {
         }
 
+		/// <summary>
+		/// The lock that a value's subscriber state is kept under; HandlersChangedSynchronized
+		/// handlers take it too.
+		/// </summary>
+		public object SyncRoot {
+			get { return this; }
+		}
+
 	    public ValueChangedEventHandlerCollection Collection {
             get {
                 lock(this) {
