@@ -1,0 +1,51 @@
+using System.IO;
+using GaltaVan.DataSets;
+using GaltaVan.Util;
+using NUnit.Framework;
+
+namespace GaltaVan.Tests.DataSets
+{
+	public class DataSetFileTests
+	{
+		[Test]
+		public void DataSetWithTableIsWrittenToFileAndReadBack()
+		{
+			PrimitiveTypes.registerTypes();
+			DataSet written = new DataSet();
+			written.setFloat("temperature", 25.125);
+			written.setInteger("channel", 3);
+			written.setString("sample", null, "Glycine \"A\"");
+			TableValue table = new TableValue();
+			IDoubleVector time = table.addDoubleColumn("time");
+			StringVector note = table.addStringColumn("note");
+			IDoubleVector power = table.addDoubleColumn("power");
+			for (int i = 0; i < 3; i++)
+			{
+				time.Add(i * 0.5);
+				note.Add("row " + i);
+				power.Add(-1.25e-6 * i);
+			}
+			written.addValue(table, "signal");
+
+			string path = Path.GetTempFileName();
+			try
+			{
+				DataSetFile.writeDataSetFile(path, written);
+				DataSet read = DataSetFile.readDataSetFile(path);
+
+				Assert.AreEqual(25.125, read.getRawFloat("temperature"));
+				Assert.AreEqual(3, read.getRawInteger("channel"));
+				Assert.AreEqual("Glycine \"A\"", read.getString("sample"));
+				TableValue readTable = (TableValue)read.getValue("signal");
+				Assert.AreEqual(3, readTable.getHeight());
+				Assert.AreEqual(1.0, readTable.getDoubleColumn("time")[2]);
+				Assert.AreEqual("row 1", readTable.getStringColumn("note")[1]);
+				Assert.AreEqual(-2.5e-6, readTable.getDoubleColumn("power")[2], 1e-18);
+			}
+			finally
+			{
+				File.Delete(path);
+			}
+		}
+	}
+}
