@@ -453,7 +453,7 @@ namespace GaltaVan.LabAssistant.Experiments
 			if(!UserManagerProxy.Current.NoSecurity && sid != SessionId.Empty && session != null && sid != session.SessionId) {
 				AccessToken acc = UserManagerProxy.Current.GetAccessToken(sid);
 				if(acc != null && acc.UserId != this.experimentOwner && changeUsers != null) {
-					using(changeUsers.lockNonRecursive(LockMode.Write)) {
+					using(changeUsers.lockNonRecursive(LockType.WRITE)) {
 						string u = acc.UserId.ToString();
 						if(!changeUsers.Contains(u)) {
 							changeUsers.Add(u);
@@ -913,9 +913,9 @@ namespace GaltaVan.LabAssistant.Experiments
 				}
 
 				if (includeExperimentState) {
-					using(res.lockNonRecursive(LockMode.Write)) {
+					using(res.lockNonRecursive(LockType.WRITE)) {
 						DataSet resumeData = res.addDataSet(null, "resumeData");
-						using(resumeData.Lock(LockMode.Write)) {
+						using(resumeData.Lock(LockType.WRITE)) {
 							resumeData.setString("sessionId", SessionId.ToString());
 							resumeData.addValue(AbstractFileConverter.CreateDataSet(File), "name");
 							resumeData.setString("saveClientGuid", SaveClientGuid.ToString());
@@ -1192,7 +1192,7 @@ namespace GaltaVan.LabAssistant.Experiments
 					operatorValue, UserInfo, userSettingsInfo);
 				// The results stay write-locked until the outer update ends. EndExperimentUpdate
 				// releases this lock.
-				this.acquiredResultsLock = res.Lock(LockMode.Write);
+				this.acquiredResultsLock = res.Lock(LockType.WRITE);
 				DataSet expInfo = res.getDataSet("experimentInfo");
 				this.expInfo = new ExperimentInfo(this, expInfo);
 						// The owner and the list of changing users are stored only with security
@@ -1402,7 +1402,7 @@ namespace GaltaVan.LabAssistant.Experiments
 			// The results write lock is taken only by the outermost update. Nested updates just
 			// raise the count.
 			if (experimentUpdateCount == 0 && headedResults != null)
-				this.acquiredResultsLock = this.headedResults.Value.Lock(LockMode.Write);
+				this.acquiredResultsLock = this.headedResults.Value.Lock(LockType.WRITE);
 			experimentUpdateCount++;
 			return new UpdateLock(this);
 		}
@@ -2489,7 +2489,7 @@ namespace GaltaVan.LabAssistant.Experiments
 					set.addValue(vec, "comments", LabAssistantResources.GetDefaultString("comments") );
 				}
 				// The vector is locked for write only while the comment is appended.
-				AcquiredLock ac = vec.lockNonRecursive(LockMode.Write);
+				AcquiredLock ac = vec.lockNonRecursive(LockType.WRITE);
 				DataSetEvent commentEvent = new DataSetEvent(absTime);
 				DataSetUtil.addLocalStringValue(commentEvent, "text", LabAssistantResources.GetDefaultString("text"), comment);
 				vec.Add(commentEvent);
@@ -2518,7 +2518,7 @@ namespace GaltaVan.LabAssistant.Experiments
 
 
 		private static bool isEmpty(Value value) {
-			using (AcquiredLock l = value.lockNonRecursive(LockMode.AllowLocks)) {
+			using (AcquiredLock l = value.lockNonRecursive(LockType.READ)) {
 				if (value is TableValue) {
 					return ((TableValue)value).getHeight() == 0;
 				} else if (value is VectorValue) {
@@ -2914,7 +2914,7 @@ namespace GaltaVan.LabAssistant.Experiments
 				// If a value already exists under this key from an earlier run or a resume, it is
 				// reused when its type fits the new source. That keeps already collected rows
 				// instead of starting an empty table.
-				using (AcquiredLock l = owner.dataSeries.lockNonRecursive(LockMode.Write)) {
+				using (AcquiredLock l = owner.dataSeries.lockNonRecursive(LockType.WRITE)) {
 					if (owner.dataSeries.exists(av.UniqueKey)) {
 						Value prevValue = owner.dataSeries.getValue(av.UniqueKey);
 						owner.dataSeries.removeValue(av.UniqueKey);
@@ -3041,7 +3041,7 @@ namespace GaltaVan.LabAssistant.Experiments
 					av.Hidden = true;
 				
 				// Update the dataseries
-				using (owner.dataSeries.lockNonRecursive(LockMode.Write)) {
+				using (owner.dataSeries.lockNonRecursive(LockType.WRITE)) {
 					if (!av.Hidden) {
 						owner.dataSeries.replaceValue(av.Value, av.UniqueKey);
 					}

@@ -37,7 +37,7 @@ namespace GaltaVan.LabAssistant.Experiments {
       double delta = args.delta;
 
 			TableValue history = History;
-			using ( history.lockNonRecursive(LockEnum.ReadWrite) ) {
+			using ( history.lockNonRecursive(LockType.WRITE) ) {
 				// Adds delta to every recorded value in the column while the history is
 				// write-locked. For example, a delta of 0.5 turns 1.0 into 1.5.
 				IDoubleVector doubleVector = ((IDoubleVector)destVectors[args.indexYColumn]);

@@ -137,7 +137,7 @@ namespace GaltaVan.LabAssistant.Experiments
 
         public void FlushDestination()
         {
-            using (dstTable.lockNonRecursive(Locking.WRITE))
+            using (dstTable.lockNonRecursive(LockType.WRITE))
             {
                 KeyEnumerator enumKeys = dstTable.enumerateKeys();
                 while (enumKeys.hasMoreKeys())
@@ -247,7 +247,7 @@ namespace GaltaVan.LabAssistant.Experiments
 
         protected void prepareDestination(ColumnData[] columns)
         {
-            using ( dstTable.Lock(Locking.WRITE) )
+            using ( dstTable.Lock(LockType.WRITE) )
             {
                 // Columns are stored before flushing and before the appender is built, because
                 // both addLine and Shift index into them.
@@ -323,7 +323,7 @@ namespace GaltaVan.LabAssistant.Experiments
 
         void doAddLine(object[] line, bool connectWithNext)
         {
-            using (dstTable.lockNonRecursive(Locking.WRITE))
+            using (dstTable.lockNonRecursive(LockType.WRITE))
             {
                 for (int i = 0; i < columns.Length; i++)
                 {
@@ -384,7 +384,7 @@ namespace GaltaVan.LabAssistant.Experiments
                 delayedAppender.Shift(indexColumn - 1, delta);
                 return;
             }
-            using (dstTable.lockNonRecursive(Locking.WRITE))
+            using (dstTable.lockNonRecursive(LockType.WRITE))
             {
                 ColumnData columnData = columns[indexColumn];
                 string key = columnData.key; 

@@ -60,12 +60,12 @@ namespace GaltaVan.LabAssistant.Experiments {
 		/// or no template.
 		/// </summary>
 		public static void addVectorEntry(VectorValue vector) {
-			using ( vector.lockNonRecursive(LockEnum.ReadWrite) ) {
+			using ( vector.lockNonRecursive(LockType.WRITE) ) {
 				try {
 					DataSet info = vector.getInfo();
 
 					if ( info != null ) {
-						using ( info.Lock(LockEnum.Read) ) {
+						using ( info.Lock(LockType.READ) ) {
 							DataSet template = null;
 							if ( info.exists("template") ) {
 								template = info.getDataSet("template");
@@ -87,13 +87,13 @@ namespace GaltaVan.LabAssistant.Experiments {
 
 		// returns true if an entry was removed, false if the vector already contained the minimum number of entries
 		public static bool removeVectorEntry(VectorValue vector) {
-			using ( vector.lockNonRecursive(LockEnum.ReadWrite) )
+			using ( vector.lockNonRecursive(LockType.WRITE) )
 				try {
 					DataSet info = vector.getInfo();
 
 					// A null resource in a using block is allowed, so a vector without info still
 					// checks against the default minimum of one entry.
-					using ( info == null ? null : info.Lock(LockEnum.Read) ) {
+					using ( info == null ? null : info.Lock(LockType.READ) ) {
 						int minEntries = 1;
 						if ( info != null && info.exists("minEntries") ) {
 							minEntries = info.getRawInteger("minEntries");
@@ -445,7 +445,7 @@ namespace GaltaVan.LabAssistant.Experiments {
             DataSet template = null;
             DataSet dataSet = vector.getInfo();
             if ( dataSet != null ) {
-                using ( dataSet.Lock(LockEnum.Read) ) {
+                using ( dataSet.Lock(LockType.READ) ) {
                     if ( dataSet.exists("template") ) {
                         template = dataSet.getDataSet("template");
                     } else if ( dataSet.exists("templates") ) {
@@ -619,7 +619,7 @@ namespace GaltaVan.LabAssistant.Experiments {
 
 			// The destination is write-locked and the template read-locked for the whole merge, so
 			// neither can change partway through.
-			using ( AcquiredLock destLock = dest.Lock(LockEnum.ReadWrite), templateLock = templateDataSet.Lock(LockEnum.Read) ) {
+			using ( AcquiredLock destLock = dest.Lock(LockType.READWrite), templateLock = templateDataSet.Lock(LockEnum.Read) ) {
 				try {
 					mergeDataSets(dest, templateDataSet, true);
 					mergeInfos(dest, templateDataSet);
@@ -638,7 +638,7 @@ namespace GaltaVan.LabAssistant.Experiments {
 		internal static void addGeneralInfo(DataSet dest, InfoCollection infoCollection) {
 			DataSet templateDataSet = infoCollection.getDataSet();
 
-			using ( AcquiredLock destLock = dest.Lock(LockEnum.ReadWrite), templateLock = templateDataSet.Lock(LockEnum.Read) ) {
+			using ( AcquiredLock destLock = dest.Lock(LockType.READWrite), templateLock = templateDataSet.Lock(LockEnum.Read) ) {
 				try {
 					mergeDataSets(dest, templateDataSet, true);
 					mergeInfos(dest, templateDataSet);

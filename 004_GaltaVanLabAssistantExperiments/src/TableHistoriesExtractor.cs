@@ -157,7 +157,7 @@ namespace GaltaVan.LabAssistant.Experiments {
 			// Start always begins from fresh buffers.
 			prepareDestination();
 			bool dstIsEmpty = true;
-			using( AcquiredLock dstLock = DstTable.lockNonRecursive( LockingFlags.INSERTION ) ) {
+			using( AcquiredLock dstLock = DstTable.lockNonRecursive( LockType.WRITE ) ) {
 				IDoubleVector dstTimes		= DstTable.getTimeColumn( timeColumn.key );
 				// When resuming into a non-empty table, never start before its last row, and mark
 				// that row as disconnected.
@@ -590,7 +590,7 @@ namespace GaltaVan.LabAssistant.Experiments {
 				return;
 			}
 		
-			using( AcquiredLock dstLock = DstTable.lockNonRecursive( LockingFlags.INSERTION ) ) {
+			using( AcquiredLock dstLock = DstTable.lockNonRecursive( LockType.WRITE ) ) {
 				int i		= FindDestKey( dstKey );
 				if( i < 0 ) 
 					throw new ArgumentException( "Unknown destination column: \"" + dstKey + "\"" );

@@ -205,8 +205,8 @@ namespace GaltaVan.LabAssistant.Experiments
         {
             TableValue srcTable = sourceHistory.Table;
 
-             using (srcTable.Lock(Locking.READ))
-             using (DstTable.Lock(Locking.WRITE))
+             using (srcTable.Lock(LockType.READ))
+             using (DstTable.Lock(LockType.WRITE))
              {
                  // Preparing again under both locks picks up source column changes and may flush
                  // the destination.
@@ -368,7 +368,7 @@ namespace GaltaVan.LabAssistant.Experiments
                 }
             }
 
-            using (DstTable.lockNonRecursive(Locking.WRITE))
+            using (DstTable.lockNonRecursive(LockType.WRITE))
             {
 
                 int indexColumn = FindDestKey(dstKey);

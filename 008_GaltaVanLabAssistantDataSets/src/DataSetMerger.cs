@@ -160,10 +160,10 @@ namespace GaltaVan.LabAssistant.DataSets {
 
 				// The combined set is write-locked and every input read-locked for the whole
 				// merge; locks are released in the finally block even after an error.
-				AcquiredLock rlCo = combinedData.Lock(DataSetLock.LockMode.WRITE);
+				AcquiredLock rlCo = combinedData.Lock(LockType.WRITE);
 				AcquiredLock[] rlSubs = new AcquiredLock[dataSets.Length];
 				for(int c = 0; c < dataSets.Length; c++)
-					rlSubs[c] = dataSets[c].Lock(DataSetLock.LockMode.READ);
+					rlSubs[c] = dataSets[c].Lock(LockType.READ);
 				try {
 					mergeDataSets(combinedData, dataSets);
 				} catch (DataSetException e) {
@@ -280,10 +280,10 @@ namespace GaltaVan.LabAssistant.DataSets {
 		/// merge: combined read, inputs write.
 		/// </summary>
 		public void split() {
-			AcquiredLock rlCo = combinedData.Lock(DataSetLock.LockMode.READ);
+			AcquiredLock rlCo = combinedData.Lock(LockType.READ);
 			AcquiredLock[] rlSubs = new AcquiredLock[dataSets.Length];
 			for(int c = 0; c < dataSets.Length; c++)
-				rlSubs[c] = dataSets[c].Lock(DataSetLock.LockMode.WRITE);
+				rlSubs[c] = dataSets[c].Lock(LockType.WRITE);
 			try {
 				split(combinedData, dataSets);
 			} catch (DataSetException e) {

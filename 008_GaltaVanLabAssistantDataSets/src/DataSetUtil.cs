@@ -423,7 +423,7 @@ namespace GaltaVan.LabAssistant.DataSets
 			    return;
 		    // The write lock covers the whole read-trim-append sequence, so the time, y and
 		    // connection columns keep the same length for other readers.
-		    using(AcquiredLock Lock = table.lockNonRecursive(AcquiredLock.LockMode.LOCK_FOR_WRITE))
+		    using(AcquiredLock Lock = table.lockNonRecursive(LockType.WRITE))
 		    {
                 try
                 {
@@ -487,7 +487,7 @@ namespace GaltaVan.LabAssistant.DataSets
 			    return;
 		    // The lock is released by an explicit Unlock and not by using, so an exception from
 		    // getConnectionColumn leaves the lock held.
-		    AcquiredLock Lock = table.lockNonRecursive(AcquiredLock.LockMode.LOCK_FOR_WRITE);
+		    AcquiredLock Lock = table.lockNonRecursive(LockType.WRITE);
 		    IBoolVector connections = table.getConnectionColumn();
 		    int count = connections.Count;
 		    // Only the last sample is marked, so the next appended point starts a new line. An
@@ -520,7 +520,7 @@ namespace GaltaVan.LabAssistant.DataSets
 		    if(dataSet.exists(tableName))
 		    {
 			    TableValue found = dataSet.getTable(tableName);
-                using (found.lockNonRecursive(AcquiredLock.LockMode.LOCK_FOR_WRITE))
+                using (found.lockNonRecursive(LockType.WRITE))
                 {
                     bool breakTable = (flags & AT_CLEAR_ALWAYS) != 0;
                     // A table that lacks the requested y column is always rebuilt, whatever the
@@ -719,7 +719,7 @@ namespace GaltaVan.LabAssistant.DataSets
 	     */
 	    public static void removeTimeInterval(TableValue table, double time, bool after)
 	    {
-		    using(AcquiredLock table_lock = table.lockNonRecursive(AcquiredLock.LockMode.LOCK_FOR_WRITE))
+		    using(AcquiredLock table_lock = table.lockNonRecursive(LockType.WRITE))
 		    {
                 try
                 {
@@ -1695,8 +1695,8 @@ namespace GaltaVan.LabAssistant.DataSets
         {
 	        // The source read lock is taken before the destination write lock. Keeping this order
 	        // in other callers avoids two locks being taken in opposite order.
-	        using(source.Lock(AcquiredLock.LockMode.LOCK_FOR_READ))
-	        using(dest.Lock(AcquiredLock.LockMode.LOCK_FOR_WRITE))
+	        using(source.Lock(LockType.READ))
+	        using(dest.Lock(LockType.WRITE))
 	        {
                 foreach (string key in source.getKeys())
                 {
@@ -1776,7 +1776,7 @@ namespace GaltaVan.LabAssistant.DataSets
 	    {
 		    // The three gains are written under one write lock and released with the given time,
 		    // so they change together as one step.
-		    AcquiredLock Lock = dataSet.Lock(AcquiredLock.LockMode.LOCK_FOR_WRITE);
+		    AcquiredLock Lock = dataSet.Lock(LockType.WRITE);
 		    dataSet.setFloat("p", p);
 		    dataSet.setFloat("i", i);
 		    dataSet.setFloat("d", d);

@@ -33,7 +33,7 @@ namespace GaltaVan.LabAssistant.DataSets
 
         private void Init()
         {
-            using (m_floatValue.lockNonRecursive(LockType.Read)) {
+            using (m_floatValue.lockNonRecursive(LockType.READ)) {
                 // The listener must be added before we read the value, to enusre that we
                 // cannot loose any values.
                 m_floatValue.ValueChanged.Add(floatValue_ValueChanged);

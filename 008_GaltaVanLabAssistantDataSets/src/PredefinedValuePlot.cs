@@ -21,7 +21,7 @@ namespace GaltaVan.LabAssistant.DataSets
 
             if (info != null)
             {
-                AcquiredLock lck = info.Lock(LockType.Write);
+                AcquiredLock lck = info.Lock(LockType.WRITE);
                 try
                 {
                     if (info.exists("plots"))
@@ -51,7 +51,7 @@ namespace GaltaVan.LabAssistant.DataSets
         {
             DataSet info = (DataSet)dest.createInfo();
 
-            AcquiredLock lck = info.Lock(LockType.Write);
+            AcquiredLock lck = info.Lock(LockType.WRITE);
             try
             {
                 DataSet plots;
@@ -113,10 +113,10 @@ namespace GaltaVan.LabAssistant.DataSets
         /// </summary>
         public static void CopyPlotInfos(Value dest, Value src)
         {
-            AcquiredLock srcLck = src.Lock(LockType.Read);
+            AcquiredLock srcLck = src.Lock(LockType.READ);
             try
             {
-                AcquiredLock lck = dest.Lock(LockType.Write);
+                AcquiredLock lck = dest.Lock(LockType.WRITE);
                 try
                 {
                     // Search for a plots DataSet and get it.
@@ -329,7 +329,7 @@ namespace GaltaVan.LabAssistant.DataSets
         /// </summary>
         public static PlotInfo[] getPlotInfos(Value value, bool createIfMissing)
         {
-            AcquiredLock lck = value.lockNonRecursive(LockType.Read);
+            AcquiredLock lck = value.lockNonRecursive(LockType.READ);
             try
             {
                 ArrayList plotInfoList = new ArrayList();
@@ -341,14 +341,14 @@ namespace GaltaVan.LabAssistant.DataSets
                     DataSet info = (DataSet)value.getInfo();
                     if (info != null)
                     {
-                        AcquiredLock iLck = info.lockNonRecursive(LockType.Read);
+                        AcquiredLock iLck = info.lockNonRecursive(LockType.READ);
                         try
                         {
                             if (info.exists("plots"))
                             {
                                 foundPredefined = true;
                                 DataSet plotInfos = info.getDataSet("plots");
-                                AcquiredLock plLck = plotInfos.Lock(LockType.Read);
+                                AcquiredLock plLck = plotInfos.Lock(LockType.READ);
                                 try
                                 {
                                     KeyEnumerator plotNames = plotInfos.enumerateKeys();

@@ -57,7 +57,7 @@ namespace GaltaVan.LabAssistant.DataSets
 		{
 			try
 			{
-				using (table.lockNonRecursive(Value.READLOCK))
+				using (table.lockNonRecursive(LockType.READ))
 				{
 					// The read lock is released before the write lock is taken below, so another
 					// thread may add sections in between.
@@ -71,7 +71,7 @@ namespace GaltaVan.LabAssistant.DataSets
 					{
 						TableSection[] sections = new TableSection[0];
 						TableSectionsValue newSections = new TableSectionsValue(sections);
-						using (table.lockNonRecursive(Value.READLOCK|Value.WRITELOCK))
+						using (table.lockNonRecursive(LockType.WRITE))
 						{
 							table.createInfo().addValue(newSections, "sections");
 						}
@@ -88,7 +88,7 @@ namespace GaltaVan.LabAssistant.DataSets
 		
 		public static void setTableSections(TableValue table, TableSectionsValue sections)
 		{
-			AcquiredLock l = table.Lock(Value.READLOCK|Value.WRITELOCK);
+			AcquiredLock l = table.Lock(LockType.WRITE);
 			try
 			{
 				DataSet info = table.createInfo();
@@ -116,7 +116,7 @@ namespace GaltaVan.LabAssistant.DataSets
 		/// </summary>
 		public void Set(int index, TableSection section)
 		{
-			AcquiredLock l = base.Lock(Value.READLOCK|Value.WRITELOCK);
+			AcquiredLock l = base.Lock(LockType.WRITE);
 			try
 			{
 				flagModified();
@@ -148,7 +148,7 @@ namespace GaltaVan.LabAssistant.DataSets
 		/// </summary>
 		public void remove(int index)
 		{
-			AcquiredLock l = base.Lock(Value.READLOCK|Value.WRITELOCK);
+			AcquiredLock l = base.Lock(LockType.WRITE);
 			try
 			{
 				int n = tableSections.Length;
@@ -187,7 +187,7 @@ namespace GaltaVan.LabAssistant.DataSets
 				return tableSections[index + 1].getStart();
 			else
 			{
-				AcquiredLock l = table.lockNonRecursive(Value.READLOCK);
+				AcquiredLock l = table.lockNonRecursive(LockType.READ);
 				try
 				{
 					if (table.hasColumn("time"))
@@ -228,7 +228,7 @@ namespace GaltaVan.LabAssistant.DataSets
 		/// </summary>
 		public bool addSection(TableSection section)
 		{
-			AcquiredLock l = base.Lock(Value.READLOCK|Value.WRITELOCK);
+			AcquiredLock l = base.Lock(LockType.WRITE);
 			try
 			{
 				// Flags the value modified even when the section is then refused.
@@ -263,7 +263,7 @@ namespace GaltaVan.LabAssistant.DataSets
 		/// </summary>
 		public bool setLastSectionStart(double startTime)
 		{
-			AcquiredLock l = base.Lock(Value.READLOCK|Value.WRITELOCK);
+			AcquiredLock l = base.Lock(LockType.WRITE);
 			try
 			{
 				int n = tableSections.Length;
@@ -294,7 +294,7 @@ namespace GaltaVan.LabAssistant.DataSets
 		
 		public bool setLastSectionEnd(double endTime)
 		{
-			AcquiredLock l = base.Lock(Value.READLOCK|Value.WRITELOCK);
+			AcquiredLock l = base.Lock(LockType.WRITE);
 			try
 			{
 				int n = tableSections.Length;
@@ -317,7 +317,7 @@ namespace GaltaVan.LabAssistant.DataSets
 		
 		public bool setLastSectionEnd(CDouble endTime)
 		{
-			AcquiredLock l = base.Lock(Value.READLOCK|Value.WRITELOCK);
+			AcquiredLock l = base.Lock(LockType.WRITE);
 			try
 			{
 				int n = tableSections.Length;

@@ -54,7 +54,7 @@ namespace Results
 			this.filePath=filePath;
 			this.fileId=headedValue.FileId;
 			Value rootValue=headedValue.Value;
-			AcquiredLock al=rootValue.Lock(Value.READ);
+			AcquiredLock al=rootValue.Lock(LockType.READ);
 			try {
 				try {
 					startTime=AbsTime.Undefined;
@@ -122,7 +122,7 @@ namespace Results
 		}
 		
 		internal ResultsInfo(DataSet ds) {
-			using(AcquiredLock al=ds.Lock(Value.READ)) {
+			using(AcquiredLock al=ds.Lock(LockType.READ)) {
 				this.name=ds.getString("name");
 				if(ds.exists("filePath"))
 					this.filePath=ds.getString("filePath");
@@ -172,7 +172,7 @@ namespace Results
 		
 		internal void UpdateResultsDataSet(DataSet resultsData) {
 			DataSet ds=resultsData;
-			using(AcquiredLock al=resultsData.Lock(Value.READ|Value.WRITE)) {
+			using(AcquiredLock al=resultsData.Lock(LockType.WRITE)) {
 				ds.setString("name", this.name);
 				ds.setString("filePath", this.filePath);
 				ds.setString("fileId", this.fileId.ToString());

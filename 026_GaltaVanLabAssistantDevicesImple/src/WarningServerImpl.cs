@@ -82,7 +82,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3 {
 		{
 			// The list lock is taken before m_listSyncRoot, in the same order as Add, so the two
 			// cannot deadlock on each other.
-			using (AcquiredLock lck = m_warningList.Lock(Lock.Read)) {
+			using (AcquiredLock lck = m_warningList.Lock(LockType.READ)) {
 				lock (m_listSyncRoot) {
 					m_entryIndices.Clear();
 
@@ -111,7 +111,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3 {
 		{
 			WarningEntry warning = new WarningEntry(AbsTime.Now, logLevel, message);
 			// Add has no permission check, unlike Remove and RemoveAll, and it is internal.
-			using (AcquiredLock lck = m_warningList.lockNonRecursive(Lock.Write)) {
+			using (AcquiredLock lck = m_warningList.lockNonRecursive(LockType.WRITE)) {
 				EntryKey key = new EntryKey(logLevel, message);
 
 				lock (m_listSyncRoot) {
@@ -152,7 +152,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3 {
 			
 			bool removed = false;
 
-			using(AcquiredLock lck = m_warningList.lockNonRecursive(Lock.Write)) {
+			using(AcquiredLock lck = m_warningList.lockNonRecursive(LockType.WRITE)) {
 							
 				int i = m_warningList.Count;
 				// Walks backwards so that RemoveAt does not shift entries still to be visited.
@@ -191,7 +191,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3 {
 
 			// The cache is not rebuilt here. It is refreshed when the change event triggers
 			// BroadcastUpdate.
-			using (m_warningList.lockNonRecursive(Lock.Write)) {
+			using (m_warningList.lockNonRecursive(LockType.WRITE)) {
 				m_warningList.Clear();
 			}
 			m_serverDevice.ActionSuccess(string.Format("All warnings removed"));
@@ -201,7 +201,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3 {
 			bool pendingReport;
 			// The pending flag is read and cleared under the lock, so an add that lands after the
 			// rebuild is reported on the next run.
-			using (m_warningList.lockNonRecursive(Lock.Read)) {
+			using (m_warningList.lockNonRecursive(LockType.READ)) {
 				UpdateList();
 				pendingReport = m_pendingAddReport;
 				m_pendingAddReport = false;

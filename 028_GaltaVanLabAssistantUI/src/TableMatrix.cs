@@ -310,7 +310,7 @@ namespace GaltaVan.LabAssistant.UI
                 if (!(value is TableValue))
                     return;
 
-                AcquiredLock l = value.Lock(Value.READ);
+                AcquiredLock l = value.Lock(LockType.READ);
                 try
                 {
                     TableValue table = (TableValue)value;
@@ -1075,7 +1075,7 @@ namespace GaltaVan.LabAssistant.UI
         {
             lock (this)
             {
-                AcquiredLock l = table.Lock(Value.READ);
+                AcquiredLock l = table.Lock(LockType.READ);
                 try
                 {
                     int columnIndex = table.getColumnTypeId(columnName);
@@ -1338,7 +1338,7 @@ namespace GaltaVan.LabAssistant.UI
 
                 int nIntermediates = 0;
 
-                AcquiredLock l = table.Lock(Value.WRITE_LOCK);
+                AcquiredLock l = table.Lock(LockType.WRITE);
                 try
                 {
                     if (table.hasColumn(columnName))
@@ -1453,7 +1453,7 @@ namespace GaltaVan.LabAssistant.UI
         public void setColumnDefaultValue(TableValue table, string columnName,
                                           object defaultValue)
         {
-            AcquiredLock l = table.Lock(Value.READ);
+            AcquiredLock l = table.Lock(LockType.READ);
 
             int columnIndex = table.getColumnTypeId(columnName);
 
@@ -1496,7 +1496,7 @@ namespace GaltaVan.LabAssistant.UI
                         for (int i = 0; i < tables.Length; i++)
                         {
                             TableInfo info = tables [ i ];
-                            info.lockStack.Push(info.table.Lock(Value.READ));
+                            info.lockStack.Push(info.table.Lock(LockType.READ));
                         }
 
                         for (int i = 0; i < columns.Length; i++)
@@ -1607,7 +1607,7 @@ namespace GaltaVan.LabAssistant.UI
             {
                 TableValue table = tables [ i ].table;
 
-                AcquiredLock l = table.Lock(Value.WRITE_LOCK);
+                AcquiredLock l = table.Lock(LockType.WRITE);
                 try
                 {
                     EditState editState = getEditState(table);
@@ -1745,7 +1745,7 @@ namespace GaltaVan.LabAssistant.UI
             if (info.readOnly)
                 return false;
 
-            AcquiredLock l = table.Lock(Value.WRITE_LOCK);
+            AcquiredLock l = table.Lock(LockType.WRITE);
             try
             {
                 if (table.getHeight() != editState.tableHeight)
@@ -1977,7 +1977,7 @@ namespace GaltaVan.LabAssistant.UI
         {
             TableValue table = tables [ tableIndex ].table;
 
-            AcquiredLock l = table.Lock(Value.WRITE_LOCK);
+            AcquiredLock l = table.Lock(LockType.WRITE);
 
             KeyEnumerator ke = table.enumerateKeys();
 
@@ -2160,7 +2160,7 @@ namespace GaltaVan.LabAssistant.UI
         {
             TableValue table = tables [ tableIndex ].table;
 
-            using (AcquiredLock l = table.Lock(Value.WRITE_LOCK))
+            using (AcquiredLock l = table.Lock(LockType.WRITE))
             {
 
                 int colIndex = 0;
@@ -2416,7 +2416,7 @@ namespace GaltaVan.LabAssistant.UI
                     TableInfo tInfo = tables [ i ];
 
                     ReleaseExclusive(tInfo);
-                    tInfo.lockStack.Push(tInfo.table.Lock(Value.READ));
+                    tInfo.lockStack.Push(tInfo.table.Lock(LockType.READ));
                 }
 
                 for (int i = 0; i < columns.Length; i++)
@@ -2487,7 +2487,7 @@ namespace GaltaVan.LabAssistant.UI
                     {
                         TableValue table = info.table;
 
-                        AcquiredLock l = table.Lock(Value.READ);
+                        AcquiredLock l = table.Lock(LockType.READ);
                         try
                         {
                             switch (columns [ x ].type)
@@ -2643,7 +2643,7 @@ namespace GaltaVan.LabAssistant.UI
                                 TableInfo info = tables [ col.tableIndex ];
                                 TableValue table = info.table;
 
-                                AcquiredLock l = table.Lock(Value.WRITE_LOCK);
+                                AcquiredLock l = table.Lock(LockType.WRITE);
                                 try
                                 {
                                     // STRING cells are not written back in place by this switch.
@@ -3160,7 +3160,7 @@ namespace GaltaVan.LabAssistant.UI
                 AcquiredLock[] locks = new AcquiredLock [ tables.Length ];
                 for (int i = 0; i < tables.Length; i++)
                 {
-                    locks [ i ] = tables [ i ].table.Lock(Value.READ);
+                    locks [ i ] = tables [ i ].table.Lock(LockType.READ);
                     tables [ i ].table.subscribe(new GaltaVan.Util.Event.MainThreadListener(subscriber));
                 }
 
@@ -3367,7 +3367,7 @@ namespace GaltaVan.LabAssistant.UI
             {
                 // Missing keys or wrong value types in the data set are reported as
                 // DataSetException.
-                AcquiredLock l = dataSet.Lock(Value.READ);
+                AcquiredLock l = dataSet.Lock(LockType.READ);
                 try
                 {
                     ArrayList cols = new ArrayList();

@@ -35,7 +35,7 @@ namespace GaltaVan.LabAssistant.Analysis {
 
         public static RawCurveData GetBaselineCorrectedData(TableValue table, string yColumn, 
                 string timeColumn, Range range, double timeSubtract, bool acceptOnlyMains) {
-            using (table.lockNonRecursive(GaltaVan.DataSets.LockModeFlags.Read)) {
+            using (table.lockNonRecursive(LockType.READ)) {
                 IDoubleVector yVector = table.getDoubleColumn(yColumn);
                 IDoubleVector timeVector = table.getTimeColumn(timeColumn);
                 IBoolVector connections = table.getConnectionColumn();
@@ -134,7 +134,7 @@ namespace GaltaVan.LabAssistant.Analysis {
 
         public static TableValue SubtractBaseline(TableValue srcTable, string timeColumnName, bool acceptOnlyMains) {
             TableValue table = new TableValue();
-            using (table.lockNonRecursive(LockModeFlags.Write)) {
+            using (table.lockNonRecursive(LockType.WRITE)) {
 
                 string timeName = srcTable.getLocalizedName(timeColumnName);
 

@@ -49,7 +49,7 @@ namespace GaltaVan.LabAssistant.Analysis
         {
             if (polyFitter != null) return true;
 
-            AcquiredLock xLocker = table.Lock(DSLockFlags.Read);
+            AcquiredLock xLocker = table.Lock(LockType.READ);
 
             try
             {
@@ -132,7 +132,7 @@ namespace GaltaVan.LabAssistant.Analysis
 
             hasCurrentSegment = false;
 
-            AcquiredLock xLocker = table.Lock(DSLockFlags.Read);
+            AcquiredLock xLocker = table.Lock(LockType.READ);
 
             try
             {

@@ -44,7 +44,7 @@ namespace GaltaVan.LabAssistant.Analysis {
         public double integrate(double from, double to) 
         {
 			try {
-				using (table.Lock(GaltaVan.DataSets.LockModeFlags.Read)) {
+				using (table.Lock(LockType.READ)) {
                     IDoubleVector xVector = table.getDoubleColumn(xColumnName);
                     IDoubleVector yVector = table.getDoubleColumn(yColumnName);
                     IBoolVector breakVector = table.getConnectionColumn();
@@ -69,7 +69,7 @@ namespace GaltaVan.LabAssistant.Analysis {
         /// <returns>integrated value</returns>
         public double calculateAverage(double from, double to) {
             try {
-                using (table.Lock(GaltaVan.DataSets.LockModeFlags.Read)) {
+                using (table.Lock(LockType.READ)) {
                     IDoubleVector xVector = table.getDoubleColumn(xColumnName);
                     IDoubleVector yVector = table.getDoubleColumn(yColumnName);
                     IBoolVector breakVector = table.getConnectionColumn();
@@ -181,7 +181,7 @@ namespace GaltaVan.LabAssistant.Analysis {
             outPair.x = new ArrayDoubleVector();
             outPair.y = new ArrayDoubleVector();
 
-            AcquiredLock tableLock = table.Lock(GaltaVan.DataSets.LockModeFlags.Read);
+            AcquiredLock tableLock = table.Lock(LockType.READ);
             try {
                 IDoubleVector xVector = table.getDoubleColumn(xColumnName);
                 IDoubleVector yVector = table.getDoubleColumn(yColumnName);

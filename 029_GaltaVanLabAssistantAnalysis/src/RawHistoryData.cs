@@ -89,7 +89,7 @@ namespace GaltaVan.LabAssistant.Analysis {
             IBoolVector vecConnect;
             // Columns are read and copied under a read lock, so the returned arrays are snapshots
             // not tied to the table.
-            using (table.lockNonRecursive(AcquisitionMode.Read)) {
+            using (table.lockNonRecursive(LockType.READ)) {
                 vecY = table.getDoubleColumn(yColumn);
                 vecX = table.getTimeColumn(timeColumn);
                 vecConnect = table.getConnectionColumn();
@@ -126,7 +126,7 @@ namespace GaltaVan.LabAssistant.Analysis {
             // The result is discarded; the copy below takes whole columns and ignores the range.
             GetRawCurveData(table, timeColumn, yColumn, range, 0);
             TableValue output = new TableValue();
-            using (output.lockNonRecursive(AcquisitionMode.Write)) {
+            using (output.lockNonRecursive(LockType.WRITE)) {
                 TableValue.CopyColumn(table, timeColumn, output, timeColumn, true);
                 TableValue.CopyColumn(table, yColumn, output, yColumn, true);
                 IBoolVector connect1 = table.getConnectionColumn();

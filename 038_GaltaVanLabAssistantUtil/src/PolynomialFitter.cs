@@ -166,7 +166,7 @@ namespace GaltaVan.LabAssistant.Util
 				if (acquireVectorsFromTable)
 				{
 					// The table stays read-locked from here until endFit releases it.
-					acquiredLock = table.Lock(AccessMode.Read);
+					acquiredLock = table.Lock(LockType.READ);
 					xVector = table.getDoubleColumn(xColumnName);
 					yVector = table.getDoubleColumn(yColumnName);
 				}

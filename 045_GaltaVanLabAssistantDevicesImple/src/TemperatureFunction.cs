@@ -86,7 +86,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations
         private void extractData()
         {
             // A read lock keeps Count and the entries consistent while they are copied.
-            AcquiredLock lck = this.vector.lockNonRecursive(Value.READ);
+            AcquiredLock lck = this.vector.lockNonRecursive(LockType.READ);
             try
             {
                 this.values = new double[this.vector.Count];

@@ -161,7 +161,7 @@ namespace GaltaVan.LabAssistant.Experiments
             bool handled = false;
             if( deviceSelectorData != null )
             {
-                using( AcquiredLock readLock = deviceSelectorData.Lock( DataSetAllowedAccess.Read ) )
+                using( AcquiredLock readLock = deviceSelectorData.Lock( LockType.READ ) )
                 {
                     String interfaceType = devWizard.getInterfaceType();
                     if( interfaceType != null && deviceSelectorData.exists( interfaceType ) )
@@ -365,7 +365,7 @@ namespace GaltaVan.LabAssistant.Experiments
         {
             if( deviceSelectorData != null )
             {
-                using( AcquiredLock dataLock = deviceSelectorData.Lock( DataSetAllowedAccess.ReadWrite ) )
+                using( AcquiredLock dataLock = deviceSelectorData.Lock( LockType.WRITE ) )
                 {
                     try
                     {

@@ -244,7 +244,7 @@ namespace GaltaVan.LabAssistant.Experiments
 		TableValue HackClone(TableValue src)
 		{
 			TableValue ret = new TableValue();
-			using (AcquiredLock l = ret.lockNonRecursive(DataSetLockFlags.ModifyProtect | DataSetLockFlags.NoValueUpdatedEvent))
+			using (AcquiredLock l = ret.lockNonRecursive(LockType.WRITE))
 			{
 				foreach (string path in src.GetKeys(false))
 				{
@@ -330,7 +330,7 @@ namespace GaltaVan.LabAssistant.Experiments
 			{
 				TableValue source = signalTables[i];
 				TableValue clone;
-				using (source.Lock(DataSetLockFlags.NoValueUpdatedEvent))
+				using (source.Lock(LockType.WRITE))
 				{
 					clone = HackClone(source);
 				}

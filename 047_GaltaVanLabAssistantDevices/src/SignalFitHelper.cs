@@ -88,7 +88,7 @@ namespace GaltaVan.LabAssistant.Devices
          TableValue signalTable = signalTables[index];
          // Takes the table's write lock, which must not be re-entered, before this object's lock
          // so the table cannot change during the refill.
-         using (AcquiredLock al = signalTable.lockNonRecursive(EventType.WRITE_EVENT))
+         using (AcquiredLock al = signalTable.lockNonRecursive(LockType.WRITE))
          {
             lock (this)
             {

@@ -89,7 +89,7 @@ namespace GaltaVan.LabAssistant.Devices
             TableValue signalTable = signalTables[index];
             // Takes the table's write lock before this object's lock so no rows are appended while
             // the checker is refilled from the columns.
-            using (AcquiredLock al = signalTable.Lock(EventType.WRITE_EVENT))
+            using (AcquiredLock al = signalTable.Lock(LockType.WRITE))
             {
                 lock (this)
                 {

@@ -33,7 +33,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers
             // Returns null when there are no sections; a using block on null is allowed, so
             // callers need no separate check.
             if (tableSectionsValue == null) return null;
-            return tableSectionsValue.Lock(Locking.READ);
+            return tableSectionsValue.Lock(LockType.READ);
         }
 
         protected override void OnStarted()

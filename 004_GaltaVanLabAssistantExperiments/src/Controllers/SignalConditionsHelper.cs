@@ -198,7 +198,7 @@ public class SignalConditionsHelper : ISignalConditionsDataProvider, ISignalFitD
     {
         // The write lock keeps readers from seeing the new child dataset before its values are
         // added.
-        using (AcquiredLock l = dest.Lock(LockType.READ_WRITE))
+        using (AcquiredLock l = dest.Lock(LockType.WRITE))
         {
             DataSet cSettings = DataSetUtil.addDataSet(dest,
                 settingsName);
@@ -223,7 +223,7 @@ public class SignalConditionsHelper : ISignalConditionsDataProvider, ISignalFitD
         DoubleEx stdDevLess,
         DoubleEx maxWaitDuration)
     {
-        using (AcquiredLock l = dest.Lock(LockType.READ_WRITE))
+        using (AcquiredLock l = dest.Lock(LockType.WRITE))
         {
             DataSet cSettings = DataSetUtil.addDataSet(dest,
                 settingsName);
@@ -304,7 +304,7 @@ public class SignalConditionsHelper : ISignalConditionsDataProvider, ISignalFitD
     {
         // Device settings are read and the subscription is made under one read lock, so a level
         // change cannot slip in between them unnoticed.
-        using (conditionsSettings.Lock(LockType.READ_LOCK))
+        using (conditionsSettings.Lock(LockType.READ))
         {
             UpdateDeviceConditionsSettings();
             // Ensure notification
@@ -330,7 +330,7 @@ public class SignalConditionsHelper : ISignalConditionsDataProvider, ISignalFitD
     /// </summary>
     void UpdateDeviceConditionsSettings()
     {
-        using (conditionsSettings.Lock(LockType.READ_LOCK))
+        using (conditionsSettings.Lock(LockType.READ))
         {
             SignalConditionsLevel level = (SignalConditionsLevel)levelValue.Get().intValue();
             // The array is rebuilt on every call, so per-device lookups always match the current
@@ -406,7 +406,7 @@ public class SignalConditionsHelper : ISignalConditionsDataProvider, ISignalFitD
 
     void UpdateWindowLength()
     {
-        using (conditionsSettings.Lock(LockType.READ_LOCK))
+        using (conditionsSettings.Lock(LockType.READ))
         {
             SignalConditionsLevel level = (SignalConditionsLevel)levelValue.Get().intValue();
             if (level == SignalConditionsLevel.ADVANCED || onlyAdvanced)
@@ -437,7 +437,7 @@ public class SignalConditionsHelper : ISignalConditionsDataProvider, ISignalFitD
     public DoubleEx GetSlopeCondition(int index)
     {
         DataSet ds = conditionsSettings;
-        using (ds.Lock(LockType.READ_LOCK))
+        using (ds.Lock(LockType.READ))
         {
             SignalConditionsLevel level =
                 (SignalConditionsLevel)ds.getInteger("level").intValue();
@@ -483,7 +483,7 @@ public class SignalConditionsHelper : ISignalConditionsDataProvider, ISignalFitD
     public DoubleEx GetStdDevCondition(int index)
     {
         DataSet ds = conditionsSettings;
-        using (ds.Lock(LockType.READ_LOCK))
+        using (ds.Lock(LockType.READ))
         {
             SignalConditionsLevel level = (SignalConditionsLevel)ds.getInteger("level").intValue();
             if (level == SignalConditionsLevel.ADVANCED || onlyAdvanced)
@@ -506,7 +506,7 @@ public class SignalConditionsHelper : ISignalConditionsDataProvider, ISignalFitD
     SignalConditionsSettings GetAdvancedSignalConditions()
     {
         DataSet ds = conditionsSettings;
-        using (ds.Lock(LockType.READ_LOCK))
+        using (ds.Lock(LockType.READ))
         {
             DoubleEx initialSlopeLess = ds.GetFloat("initialSlopeLess");
             DoubleEx slopeLess = ds.GetFloat("slopeLess");
@@ -532,7 +532,7 @@ public class SignalConditionsHelper : ISignalConditionsDataProvider, ISignalFitD
     public SignalConditionsSettings GetSignalConditions(int[] indices)
     {
         DataSet ds = conditionsSettings;
-        using (ds.Lock(LockType.READ_LOCK))
+        using (ds.Lock(LockType.READ))
         {
             SignalConditionsLevel level = (SignalConditionsLevel)ds.getInteger("level").intValue();
             if (level == SignalConditionsLevel.ADVANCED || onlyAdvanced)
@@ -643,7 +643,7 @@ public class SignalConditionsHelper : ISignalConditionsDataProvider, ISignalFitD
         DataSet ds = conditionsSettings;
         try
         {
-            using (ds.Lock(LockType.READ_LOCK))
+            using (ds.Lock(LockType.READ))
             {
                 CDouble maxWaitDuration = ds.getFloat("maxWaitDuration");
                 // Once the maximum wait has passed, conditions count as met whatever the signals
@@ -681,7 +681,7 @@ public class SignalConditionsHelper : ISignalConditionsDataProvider, ISignalFitD
             DataSet ds = conditionsSettings;
             try
             {
-                using (ds.Lock(LockType.READ_LOCK))
+                using (ds.Lock(LockType.READ))
                 {
                     // A maximum wait alone counts as having conditions, even at level NONE.
                     if (ds.getFloat("maxWaitDuration") != null)

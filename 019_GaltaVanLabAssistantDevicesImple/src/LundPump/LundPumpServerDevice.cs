@@ -358,7 +358,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Lun
 			DataSet d = GetStirrerPersistentData(indexStirrer);
 			
 			bool result;
-			using (d.Lock(ReadWriteFlags.Read)) {
+			using (d.Lock(LockType.READ)) {
 				result = d.getRawBoolean("regulationPreference");
 			}
 			return result;
@@ -372,7 +372,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Lun
 					throw new ArgumentException("Illegal stirrer index");
 
 				DataSet pd = GetStirrerPersistentData(indexStirrer);
-				using (pd.Lock(ReadWriteFlags.Update)) {
+				using (pd.Lock(LockType.WRITE)) {
 					pd.setBoolean("regulationPreference", regulated);
 				}
 				ActionSuccess("Set stirrer #" + indexStirrer + " regulation preference to " + regulated);
@@ -402,7 +402,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Lun
 				lpu.SetStirrerApproximateUnregulatedRate(indexStirrer, rate);
 			
 			DataSet pd = GetStirrerPersistentData(indexStirrer);
-			using (pd.Lock(ReadWriteFlags.Update)) {
+			using (pd.Lock(LockType.WRITE)) {
 				pd.setFloat("targetRate", rate);
 				pd.setBoolean("targetRegulated", regulated);
 				// A zero rate stores its target but keeps the previous regulation preference, so
@@ -412,7 +412,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Lun
 			}
 
 			DataSet vd = GetStirrerVolatileData(indexStirrer);
-			using (pd.Lock(ReadWriteFlags.Update)) {
+			using (pd.Lock(LockType.WRITE)) {
 				vd.setFloat("targetRate", rate);
 				vd.setBoolean("targetRegulated", regulated);
 			}

@@ -353,7 +353,7 @@ namespace Results
 		                           string columnSeparator, 
 		                           bool wrapStringsInQuotes) {
 			// The read lock is held for the whole export so the table cannot change between rows.
-			using(AcquiredLock al=table.lockNonRecursive(Value.READ)) {
+			using(AcquiredLock al=table.lockNonRecursive(LockType.READ)) {
 				
 				Destination dest=new Destination();
 				dest.excludeUndefined=excludeUndefined;

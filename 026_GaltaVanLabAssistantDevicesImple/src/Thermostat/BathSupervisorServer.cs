@@ -991,7 +991,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 				DataSet thermostatData = device.thermostatData;
 				DataSet containedDevices = thermostatData.getDataSet("persistentData.publicData.containedDevices");
 
-                using (containedDevices.Lock(Value.FLAG_READ))
+                using (containedDevices.Lock(LockType.READ))
                 {
                     int numDevices = containedDevices.getRawInteger("numDevices"); 
 
@@ -1056,7 +1056,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 
                 double pValue, iValue, dValue;
 				DataSet regulation = thermostatData.getDataSet("persistentData.publicData.regulation.post");
-                using (regulation.Lock(Value.FLAG_READ))
+                using (regulation.Lock(LockType.READ))
                 {
                     bool slowMode = pumpController.IsPumpSpeedLow;
                     bool slowEnable = regulation.getRawBoolean("slow.enable");
@@ -1646,7 +1646,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
                 } 
 
 		        DataSet safetyData = device.ThermostatData.getDataSet("persistentData.publicData.platinum.rangeCheck");
-		        using (safetyData.Lock(Value.FLAG_WRITE))
+		        using (safetyData.Lock(LockType.WRITE))
 		        {
 		            safetyData.setFloat("lowTemperatureLimit", minTemperature);
 		            safetyData.setFloat("highTemperatureLimit", maxTemperature);
@@ -2154,7 +2154,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 		private void setScan(DataSet scanData, double startTemp, double endTemp, double duration, bool speedInHours)
 		{
 			double speed;
-			using (scanData.Lock(Value.FLAG_WRITE))
+			using (scanData.Lock(LockType.WRITE))
 			{
 				scanData.setFloat("duration", duration);
 				scanData.setFloat("end", endTemp);
@@ -2173,7 +2173,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 			try
 			{
 				DataSet activeTempScan = device.thermostatData.getDataSet("volatileData.publicData.activeTemperatureScan");
-				using (activeTempScan.Lock(Value.FLAG_WRITE))
+				using (activeTempScan.Lock(LockType.WRITE))
 				{
 					activeTempScan.setFloat("duration", null);
 					activeTempScan.setFloat("end", null);
@@ -2253,7 +2253,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 			{
 				this.absoluteBathRegulator.startHarmonicOscillation(period, amplitude);
 				DataSet harmonicData = device.thermostatData.getDataSet("volatileData.publicData.harmonic");	
-				using (harmonicData.Lock(Value.FLAG_WRITE))
+				using (harmonicData.Lock(LockType.WRITE))
 				{
 					// A period or amplitude of zero or below clears the stored oscillation values.
 					if (period > 0 && amplitude > 0)
@@ -2358,7 +2358,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 
 		    VectorValue calibrationPoints = device.thermostatData.getVector("persistentData.privateData.platinum.calibrationPoints");
 
-		    using (calibrationPoints.Lock(Value.FLAG_WRITE))
+		    using (calibrationPoints.Lock(LockType.WRITE))
 		    {
                 // Walks backwards so RemoveAt keeps the remaining indices valid. Any existing
                 // point within 2 °C of the new one is replaced.
@@ -2402,7 +2402,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
             DataSet thermostatData = device.thermostatData;
             VectorValue calibrationPoints = thermostatData.getVector("persistentData.privateData.platinum.calibrationPoints");
 
-            using (calibrationPoints.Lock(Value.FLAG_READ))
+            using (calibrationPoints.Lock(LockType.READ))
             {
                 int numPoints = calibrationPoints.Count;
                 List<PtCalibrationPoint> retPoints = new List<PtCalibrationPoint>();
@@ -2561,7 +2561,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
             DataSet thermostatData = device.thermostatData;
             VectorValue calibrationPoints = thermostatData.getVector("persistentData.privateData.platinum.calibrationPoints");
 
-            using (calibrationPoints.Lock(Value.FLAG_READ))
+            using (calibrationPoints.Lock(LockType.READ))
             {
                 int numPoints = calibrationPoints.Count;
                 List<PtCalibrationPoint> retPoints = new List<PtCalibrationPoint>();
@@ -2695,7 +2695,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 				DataSet platinum = device.thermostatData.getDataSet("persistentData.privateData.platinum");
 				// The whole add-and-refit runs under the platinum write lock, so no reader sees
 				// the point list and the constants out of step.
-				using (platinum.Lock(Value.FLAG_WRITE))
+				using (platinum.Lock(LockType.WRITE))
 				{
 					addPtCalibrationPoint(measuredTemperature);
 					CalculateAndSetPtConstants();
@@ -2997,7 +2997,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 
 			TableValue data = history.History;
 			String columnName = history.FirstYColumnName;
-			using (data.lockNonRecursive(Value.FLAG_READ))
+			using (data.lockNonRecursive(LockType.READ))
 			{
 				IDoubleVector yValues = data.getDoubleColumn(columnName);
 				IDoubleVector timeValues = data.getDoubleColumn("time");
@@ -3045,7 +3045,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 		{
 			TableValue data = history.History;
 			String columnName = history.FirstYColumnName;
-			using (data.lockNonRecursive(Value.FLAG_READ))
+			using (data.lockNonRecursive(LockType.READ))
 			{
 				Integrator integrator = new Integrator(data, columnName, "time");
 				double average = integrator.calculateAverage(startTime.ToDouble(), endTime.ToDouble());
@@ -3151,7 +3151,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 			try
 			{
 				VectorValue vector =  device.thermostatData.getVector("persistentData.privateData.heatflow.calibrationPoints");
-				using (vector.Lock(Value.FLAG_WRITE))
+				using (vector.Lock(LockType.WRITE))
 				{
 					double ptDTemperatureDTime = pt.DTemperatureDTime;
 					// Points are kept apart by the sign of dT/dt (heating, cooling, isothermal). A
@@ -3204,7 +3204,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 		internal HeatflowCalibrationPoint[] GetHeatflowCalibrationPoints()
 		{
 			VectorValue vector = device.thermostatData.getVector("persistentData.privateData.heatflow.calibrationPoints");
-            using (vector.lockNonRecursive(Value.FLAG_READ))
+            using (vector.lockNonRecursive(LockType.READ))
 			{
 				HeatflowCalibrationPoint[] res = new HeatflowCalibrationPoint[vector.Count];
 				for (int i = 0; i < res.Length; i++)
@@ -3225,7 +3225,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 				VectorValue vector = device.thermostatData.getVector("persistentData.privateData.heatflow.calibrationPoints");
 				// Walks backwards so removals keep the remaining indices valid. All equal entries
 				// are removed.
-				using (vector.lockNonRecursive(Value.FLAG_WRITE | Value.FLAG_READ))
+				using (vector.lockNonRecursive(LockType.WRITE))
 				{
 					for (int i = vector.Count; --i >= 0;)
 					{
@@ -3256,7 +3256,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 		private void SetCoolerParameters(ParameterSet parameterSet)
 		{
 			DataSet coolerParameters = this.device.ThermostatData.getDataSet("persistentData.publicData.regulationParameters.coolerParameters");
-		    using (coolerParameters.Lock(Value.FLAG_WRITE))
+		    using (coolerParameters.Lock(LockType.WRITE))
 		    {
 		        foreach (string key in parameterSet.Keys)
 		        {
@@ -3449,7 +3449,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 			try
 			{
 				DataSet coupler = device.thermostatData.getDataSet("persistentData.publicData.coupler");
-				using (coupler.Lock(Value.FLAG_WRITE))
+				using (coupler.Lock(LockType.WRITE))
 				{
 					coupler.setFloat("tau", tau);
 				}
@@ -3738,7 +3738,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
             DataSet thermostatData = device.thermostatData;
             VectorValue calibrationPoints = thermostatData.getVector("persistentData.privateData.platinum.calibrationPoints");
 
-            using (calibrationPoints.lockNonRecursive(Value.FLAG_READ))
+            using (calibrationPoints.lockNonRecursive(LockType.READ))
             {
                 FullPtCalibrationPoint[] res = new FullPtCalibrationPoint[calibrationPoints.Count];
                 for (int i = 0; i < res.Length; i++)
@@ -3759,7 +3759,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
                 DataSet thermostatData = device.thermostatData;
                 VectorValue calibrationPoints = thermostatData.getVector("persistentData.privateData.platinum.calibrationPoints");
 
-                using (calibrationPoints.lockNonRecursive(Value.FLAG_WRITE | Value.FLAG_READ))
+                using (calibrationPoints.lockNonRecursive(LockType.WRITE))
                 {
                     for (int i = calibrationPoints.Count; --i >= 0; )
                     {
@@ -3800,7 +3800,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 			DataSet thermostatData = device.thermostatData;
 			VectorValue calibrationPoints = thermostatData.getVector("persistentData.privateData.platinum.calibrationPoints");
 
-			using (calibrationPoints.lockNonRecursive(Value.FLAG_READ))
+			using (calibrationPoints.lockNonRecursive(LockType.READ))
 			{
 				if (index >= calibrationPoints.Count)
 				{
@@ -3817,7 +3817,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
             DataSet thermostatData = device.thermostatData;
             VectorValue calibrationPoints = thermostatData.getVector("persistentData.privateData.platinum.calibrationPoints");
 
-            using (calibrationPoints.lockNonRecursive(Value.FLAG_READ))
+            using (calibrationPoints.lockNonRecursive(LockType.READ))
             {
                 if (index >= calibrationPoints.Count)
                 {
@@ -3836,7 +3836,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
                 DataSet thermostatData = device.thermostatData;
                 VectorValue calibrationPoints = thermostatData.getVector("persistentData.privateData.platinum.calibrationPoints");
             
-                using (calibrationPoints.lockNonRecursive(Value.FLAG_WRITE))
+                using (calibrationPoints.lockNonRecursive(LockType.WRITE))
                 {
                     if (index >= calibrationPoints.Count)
                     {

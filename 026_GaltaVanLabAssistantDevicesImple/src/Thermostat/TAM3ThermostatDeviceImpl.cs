@@ -265,7 +265,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 			double tMax;
 			// The read lock covers only the emptiness and window checks; the integrator reads the
 			// table after the lock is released.
-			using (ts.lockNonRecursive(LockMode.Read))
+			using (ts.lockNonRecursive(LockType.READ))
 			{
 				int count = ts.getHeight();
 				// An empty history has no last time to anchor the window, so no average can be
@@ -383,7 +383,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 				"persistentData.publicData.platinum.rangeCheck");
 			// Both limits are written under one write lock so readers never see a new low limit
 			// paired with an old high limit.
-			using (rangeCheck.Lock(LockMode.ReadWrite))
+			using (rangeCheck.Lock(LockType.WRITE))
 			{
 				// A null minimum is stored as an undefined value, meaning no lower limit.
 				rangeCheck.setFloat("lowOverride",
@@ -571,7 +571,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 				return null;
 			}
 			StringDatasetOutputStream result = new StringDatasetOutputStream();
-			using (val.Lock(LockMode.ReadWrite))
+			using (val.Lock(LockType.WRITE))
 			{
 				val.write(result, PlainWriteContext.WriteContext, "root", null);
 			}

@@ -747,7 +747,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 			string idDevice = device.IdDevice;
 			DataSet publicData_containedDevices = thermostatData.getDataSet("persistentData.publicData.containedDevices");
 
-			using (AcquiredLock acquiredLock = publicData_containedDevices.Lock(DataSet.DataSetLockKind.Reader))
+			using (AcquiredLock acquiredLock = publicData_containedDevices.Lock(LockType.READ))
 			{
 				int numIdDevice = publicData_containedDevices.getRawInteger("numDevices");
 				for (int i = 0; i < numIdDevice; ++i)

@@ -131,7 +131,7 @@ namespace GaltaVan.LabAssistant.UI.DataSets
             if (rootValue != null) {
                 // The read lock keeps the data set from changing while the tree is built and the
                 // listener attached.
-                using (rootValue.Lock(GaltaVan.DataSets.AccessTypeFlags.LockRead)) {
+                using (rootValue.Lock(LockType.READ)) {
                     BuildTree();
                     if (rootListener == null) {
                         rootListener = new RootListener(this);

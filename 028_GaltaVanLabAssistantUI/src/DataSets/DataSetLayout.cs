@@ -2301,7 +2301,7 @@ namespace GaltaVan.LabAssistant.UI.DataSets
             int size = int.MaxValue;
             for (int i = 0; i < vectors.Length; i++)
             {
-                lockers[i] = vectors[i].lockNonRecursive(DataSetLock.LOCK_WRITE);
+                lockers[i] = vectors[i].lockNonRecursive(LockType.WRITE);
                 size = System.Math.Min(size, vectors[i].Count);
             }
             try
@@ -2313,7 +2313,7 @@ namespace GaltaVan.LabAssistant.UI.DataSets
                     if (vInfo != null)
                     {
                         using
-                        (vInfo.Lock(DataSetLock.LOCK_READ))
+                        (vInfo.Lock(LockType.READ))
                         {
                             DataSet template = null;
                             if (vInfo.exists("template"))
@@ -2360,7 +2360,7 @@ namespace GaltaVan.LabAssistant.UI.DataSets
 
             for (int i = 0; i < vectors.Length; i++)
             {
-                lockers[i] = vectors[i].lockNonRecursive(DataSetLock.LOCK_WRITE);
+                lockers[i] = vectors[i].lockNonRecursive(LockType.WRITE);
             }
             try
             {
@@ -2374,7 +2374,7 @@ namespace GaltaVan.LabAssistant.UI.DataSets
                     if (info != null)
                     {
                         using
-                        (info.Lock(DataSetLock.LOCK_READ))
+                        (info.Lock(LockType.READ))
                         {
 
                             if (info.exists("minEntries"))
@@ -2415,7 +2415,7 @@ namespace GaltaVan.LabAssistant.UI.DataSets
 
             for (int i = 0; i < lockers.Length; i++)
             {
-                lockers[i] = vectors[i].lockNonRecursive(DataSetLock.LOCK_READ);
+                lockers[i] = vectors[i].lockNonRecursive(LockType.READ);
             }
             try
             {
@@ -2713,7 +2713,7 @@ namespace GaltaVan.LabAssistant.UI.DataSets
 
             for (i = 0; i < dataSets.Length; i++)
             {
-                lockers[i] = dataSets[i].lockNonRecursive(DataSetLock.LOCK_READ);
+                lockers[i] = dataSets[i].lockNonRecursive(LockType.READ);
             }
 
             try

@@ -211,9 +211,9 @@ namespace GaltaVan.LabAssistant.UI.DataSets
             GaltaVan.DataSets.TableValue table = tmpTable;
 
             // Remove all columns
-            using (GaltaVan.DataSets.AcquiredLock lock1 = this.vector.Lock(LockType.Read))
+            using (GaltaVan.DataSets.AcquiredLock lock1 = this.vector.Lock(LockType.READ))
             {
-                using (GaltaVan.DataSets.AcquiredLock lock2 = table.Lock(LockType.Write))
+                using (GaltaVan.DataSets.AcquiredLock lock2 = table.Lock(LockType.WRITE))
                 {
                     // The table is reused on every rebuild, so all existing columns are removed
                     // before the new set is added.
@@ -340,7 +340,7 @@ namespace GaltaVan.LabAssistant.UI.DataSets
         {
             // The read lock is held until the grid has its new matrix, so the set of columns and
             // the rows copied by BuildTable come from the same state of the vector.
-            using (GaltaVan.DataSets.AcquiredLock dataSetLock = this.vector.Lock(LockType.Read))
+            using (GaltaVan.DataSets.AcquiredLock dataSetLock = this.vector.Lock(LockType.READ))
             {
                 // found[i] is set when any event has the key of columnInfos[i]. A preset column is
                 // shown only if at least one event carries it and its Show flag is set.

@@ -50,7 +50,7 @@ namespace GaltaVan.LabAssistant.UI.Plots
 		/// </summary>
 		private void BuildIntervals()
 		{
-			AcquiredLock l = table.Lock(LockFlags.READ);
+			AcquiredLock l = table.Lock(LockType.READ);
 			try
 			{
 				TableSectionsValue sections = TableSectionsValue.getSectionsFromTable(table, false);
@@ -193,7 +193,7 @@ namespace GaltaVan.LabAssistant.UI.Plots
 
 				if (!gotXOrigin)
 				{
-					using (AcquiredLock l = table.lockNonRecursive(LockFlags.READ))
+					using (AcquiredLock l = table.lockNonRecursive(LockType.READ))
 					{
 						IDoubleVector timeVector = table.getDoubleColumn("time");
 						string columnName = ColumnName;

@@ -372,7 +372,7 @@ namespace GaltaVan.LabAssistant.UI.Plots {
 			{
 				// timeOrigin is written only when the table's info set does not already have one.
 				// The first integral added to a table fixes the table's origin.
-				using (dataSet.lockNonRecursive(DataSetLock.Write))
+				using (dataSet.lockNonRecursive(LockType.WRITE))
 				{
 
 				if (!dataSet.isDefined("timeOrigin"))

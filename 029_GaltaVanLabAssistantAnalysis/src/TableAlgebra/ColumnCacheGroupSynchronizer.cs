@@ -88,7 +88,7 @@ namespace GaltaVan.LabAssistant.Analysis.TableAlgebra {
 			internal void Update() {
 				// All tables of one context are read-locked together, once, and each column is
 				// then filled from the cache under that single lock.
-				using (m_valueLockSet.Lock(LockMode.Read)) {
+				using (m_valueLockSet.Lock(LockType.READ)) {
 					for (int i = 0; i < m_groupedCols.Count; i++) {
 						var groupedCol = m_groupedCols[i];
 						groupedCol.Update();

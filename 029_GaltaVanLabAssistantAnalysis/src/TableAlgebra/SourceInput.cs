@@ -60,7 +60,7 @@ namespace GaltaVan.LabAssistant.Analysis.TableAlgebra
 		/// </summary>
 		public static void SetSource(DataSet dataset, string path, ExternalValue sourceTable, string keyColumn)
 		{
-			using (dataset.Lock(AccessLock.WRITE))
+			using (dataset.Lock(LockType.WRITE))
 			{
 				SetRefTable(dataset, path, sourceTable);
 				string keyColumnPath = ValuePathDiver.AppendPath(path, "keyColumn");
@@ -152,7 +152,7 @@ namespace GaltaVan.LabAssistant.Analysis.TableAlgebra
 		/// </summary>
 		public static void SetCoordSource(DataSet dataset, string path, ExternalValue sourceTable, string keyCoordColumn, string keyValueColumn, bool subtractBaseline)
 		{
-			using (dataset.Lock(AccessLock.WRITE))
+			using (dataset.Lock(LockType.WRITE))
 			{
 
 				TableSource.SetRefTable(dataset, path, sourceTable);

@@ -111,7 +111,7 @@ namespace GaltaVan.LabAssistant.Analysis.TableAlgebra {
 
 		public static void InitializeTable(TableValue table, String idEvaluator, DataSet evaluatorData,
 			ColumnInfo valueColumnInfo, ColumnInfo coordColumnInfo) {
-			using (AcquiredLock l = table.Lock(LockOptions.NonRecursive | LockOptions.Write)) {
+			using (AcquiredLock l = table.Lock(LockType.WRITE)) {
 
 				// Remove all columns
 				String[] oldKeys = table.GetKeys(false);
@@ -173,7 +173,7 @@ namespace GaltaVan.LabAssistant.Analysis.TableAlgebra {
 
 		public static void SetCoordColumnInfo(TableValue table, ColumnInfo coordColumnInfo) {
 
-			using (AcquiredLock l = table.Lock(LockOptions.NonRecursive | LockOptions.Write)) {
+			using (AcquiredLock l = table.Lock(LockType.WRITE)) {
 				// Find coordinate column
 				string keyCoordCol = GetKeyCoordColumn(table);
 				if (keyCoordCol == null) {
@@ -463,7 +463,7 @@ namespace GaltaVan.LabAssistant.Analysis.TableAlgebra {
 
 			// Swapping the evaluator and cache under the destination's write lock keeps readers
 			// from seeing arrays of one evaluator with the row count of another.
-			using (table.lockNonRecursive(LockOptions.Write)) {
+			using (table.lockNonRecursive(LockType.WRITE)) {
 				SetEvaluator(evaluatorCreation);
 
 				NotifyThoroughChange();
@@ -544,7 +544,7 @@ namespace GaltaVan.LabAssistant.Analysis.TableAlgebra {
 				return origin;
 			}
 
-			using (AcquiredLock l = coordSourceTable.lockNonRecursive(LockOptions.Read)) {
+			using (AcquiredLock l = coordSourceTable.lockNonRecursive(LockType.READ)) {
 				IDoubleVector coordColumn = coordSourceTable.getDoubleColumn(source.CoordSource.KeyColumn);
 				// An empty coordinate column has no first point, so the origin is unknown.
 				if (coordColumn.Count == 0) {
@@ -1169,7 +1169,7 @@ namespace GaltaVan.LabAssistant.Analysis.TableAlgebra {
 
 				EvaluatorModificationConsequence consequence;
 
-				using (m_lockSet.Lock(LockOptions.Read)) {
+				using (m_lockSet.Lock(LockType.READ)) {
 					// Append is used unless some source had a thorough change; one thorough change
 					// among the sources makes the whole update thorough.
 					SourceModificationType modType = (m_unionChange == TableChange.Thorough) ?
@@ -1205,7 +1205,7 @@ namespace GaltaVan.LabAssistant.Analysis.TableAlgebra {
 				}
 
 				// Do the modification (must be done with the table locked in WRITE mode).
-				using (AcquiredLock l = m_owner.m_destTable.Lock(LockOptions.NonRecursive | LockOptions.Write)) {
+				using (AcquiredLock l = m_owner.m_destTable.Lock(LockType.WRITE)) {
 					switch (consequence) {
 						case EvaluatorModificationConsequence.Append:
 							CommitUpdateColumns(consequence);

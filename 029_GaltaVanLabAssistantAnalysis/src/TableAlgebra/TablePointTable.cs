@@ -27,7 +27,7 @@ namespace GaltaVan.LabAssistant.Analysis.TableAlgebra {
     /// </summary>
     private static string FindYColumn(TableValue table) {
       // Holds a read lock for the whole scan, so the column types cannot change between checks.
-      using (table.lockNonRecursive(AcquisitionMode.Read)) {
+      using (table.lockNonRecursive(LockType.READ)) {
         string[] keys = table.GetKeys(false);
         List<string> doubleColumns = new List<string>();
         for (int i = 0; i < keys.Length; i++) {

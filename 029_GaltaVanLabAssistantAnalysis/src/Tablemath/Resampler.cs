@@ -27,7 +27,7 @@ namespace GaltaVan.LabAssistant.Analysis.Tablemath
 		protected void LockDestination()
 		{
 			if (this.acquiredLock == null)
-				this.acquiredLock = destinationTable.Lock(GaltaVan.Rtc.LockMode.ExclusiveLock);
+				this.acquiredLock = destinationTable.Lock(LockType.WRITE);
 		}
 
 		protected void UnlockDestination()

@@ -18,7 +18,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex
             {
                 if (append)
                 {
-                    using (AcquiredLock acquiredLock = temperatureCalibrationVector.Lock(AccessType.WRITE))
+                    using (AcquiredLock acquiredLock = temperatureCalibrationVector.Lock(LockType.WRITE))
                     {
                         int size = temperatureCalibrationVector.Count;
                         // The loop runs backward so RemoveAt does not shift entries that have not
@@ -52,7 +52,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex
 
         public static void AddSingleValuePoint(VectorValue singleValueTemperatureCalibrationVector, double temperature, double val)
         {
-            using (AcquiredLock acquiredLock = singleValueTemperatureCalibrationVector.Lock(AccessType.WRITE))
+            using (AcquiredLock acquiredLock = singleValueTemperatureCalibrationVector.Lock(LockType.WRITE))
             {
                 // A new point replaces any existing point within 2 degrees, so there is at most
                 // one point per neighbourhood.
@@ -67,7 +67,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex
 
         public static TemperatureCalibrationPoint[] GetCalibrationPoints(VectorValue singleValueTemperatureCalibrationVector)
         {
-            using (AcquiredLock acquiredLock = singleValueTemperatureCalibrationVector.Lock(AccessType.READ))
+            using (AcquiredLock acquiredLock = singleValueTemperatureCalibrationVector.Lock(LockType.READ))
             {
                 TemperatureCalibrationPoint[] points = new TemperatureCalibrationPoint[singleValueTemperatureCalibrationVector.Count];
 
@@ -88,7 +88,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex
         {
             bool result = false;
 
-            using (AcquiredLock acquiredLock = singleValueTemperatureCalibrationVector.Lock(AccessType.WRITE))
+            using (AcquiredLock acquiredLock = singleValueTemperatureCalibrationVector.Lock(LockType.WRITE))
             {
                 int size = singleValueTemperatureCalibrationVector.Count;
                 while (--size >= 0)
@@ -121,7 +121,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex
         {
             StringBuilder stringBuilder = new StringBuilder();
 
-            using (AcquiredLock acquiredLock = singleValueTemperatureCalibrationVector.Lock(AccessType.READ))
+            using (AcquiredLock acquiredLock = singleValueTemperatureCalibrationVector.Lock(LockType.READ))
             {
                 for (int i = 0; i < singleValueTemperatureCalibrationVector.Count; i++)
                 {
@@ -148,7 +148,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex
         public static VectorValue GetStringRepCalibrationVec(String stringRep)
         {
             VectorValue vec = new VectorValue();
-            using (AcquiredLock acquiredLock = vec.Lock(AccessType.WRITE))
+            using (AcquiredLock acquiredLock = vec.Lock(LockType.WRITE))
             {
                 StringDatasetInputStream @in = new StringDatasetInputStream(stringRep);
                 bool firstTime = true;

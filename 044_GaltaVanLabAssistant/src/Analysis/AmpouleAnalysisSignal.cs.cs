@@ -256,7 +256,7 @@ namespace GaltaVan.LabAssistant.Analysis
 
 			TableValue newTable = new TableValue();
 			// All columns and info are built while holding the write lock on the new table.
-			using (newTable.lockNonRecursive(LockType.Write))
+			using (newTable.lockNonRecursive(LockType.WRITE))
 			{
 				String lname = inputTable.getLocalizedName(this.YColumn);
 				String unit = inputTable.getColumnUnit(this.YColumn);

@@ -621,7 +621,7 @@ namespace GaltaVan.LabAssistant.Results
 		private SignalInfo[] GetSignalInfos(ResultsDocument resDoc) {
 			ArrayList res = new ArrayList();
 			DataSet root = resDoc.RootData;
-			using (root.Lock(Value.Read)) {
+			using (root.Lock(LockType.READ)) {
 				DataSet experimentInfo = root.getValueWeak("experimentInfo") as DataSet;
 				DataSet samples = experimentInfo == null ? null : experimentInfo.getValueWeak("samples") as DataSet;
 				DataSet series = root.getValueWeak("dataSeries") as DataSet;
@@ -821,7 +821,7 @@ namespace GaltaVan.LabAssistant.Results
 			if (sections.Length == 0)
 				return;
 			TableValue signalTable = signalInfo.SignalTable;
-			using (signalTable.Lock(Value.Read)) {
+			using (signalTable.Lock(LockType.READ)) {
 				IDoubleVector timeColumn = signalTable.getTimeColumn("time");
 				IDoubleVector yColumn = signalTable.getDoubleColumn(signalInfo.YColumnKey);
 

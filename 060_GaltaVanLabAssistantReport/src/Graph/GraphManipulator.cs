@@ -457,7 +457,7 @@ namespace GaltaVan.LabAssistant.Report.Graph
 		public string getAxisName(string axisId, bool includeAxisType)
 		{
 			// Returns null if the axis does not exist; the read lock is always released.
-			AcquiredLock axesLock = axesData.Lock(GaltaVan.DataSets.DataEditMode.READ);
+			AcquiredLock axesLock = axesData.Lock(LockType.READ);
 			try
 			{
 			try
@@ -680,7 +680,7 @@ namespace GaltaVan.LabAssistant.Report.Graph
 			}
 
 			ArrayList matches = new ArrayList();
-			AcquiredLock axesLock = axesData.Lock(GaltaVan.DataSets.DataEditMode.READ);
+			AcquiredLock axesLock = axesData.Lock(LockType.READ);
 			try
 			{
 			try
@@ -815,7 +815,7 @@ namespace GaltaVan.LabAssistant.Report.Graph
 				unit = "s";
 			}
 
-			AcquiredLock axesLock = axesData.Lock(GaltaVan.DataSets.DataEditMode.READ);
+			AcquiredLock axesLock = axesData.Lock(LockType.READ);
 			try
 			{
 			try
@@ -836,7 +836,7 @@ namespace GaltaVan.LabAssistant.Report.Graph
 					DataSet axis = axesData.getDataSet(matchId);
 					QuantityAndUnitSetting setting = (QuantityAndUnitSetting)axis.getRawInteger("quantityAndUnit.quantityAndUnit");
 					bool constantlyModified = setting == QuantityAndUnitSetting.OBTAIN_FROM_FIRST_PLOT && !isPlotUsingAxis(matchId); 
-					AcquiredLock axisLock = axis.Lock(GaltaVan.DataSets.DataEditMode.READ_WRITE);
+					AcquiredLock axisLock = axis.Lock(LockType.WRITE);
 					try
 					{
 						if (constantlyModified)
@@ -1176,7 +1176,7 @@ namespace GaltaVan.LabAssistant.Report.Graph
 				DataSet rootData = rootRef.RootData;
 				if (rootData != null)
 				{
-					using(AcquiredLock la = rootData.Lock(GaltaVan.DataSets.DataEditMode.READ))
+					using(AcquiredLock la = rootData.Lock(LockType.READ))
 					{
 						string sampleKey = ResultsDataSetHelper.GetSampleKeyFromSignal(rootData, source.Path);
 						if (sampleKey != null)
@@ -1789,7 +1789,7 @@ namespace GaltaVan.LabAssistant.Report.Graph
 		{
 			try
 			{
-				using (plotsData.Lock(GaltaVan.DataSets.DataEditMode.READ_WRITE))
+				using (plotsData.Lock(LockType.WRITE))
 				{
 					// Create a map from keys to indices
 					GaltaVan.DataSets.DataSet[] plots = new GaltaVan.DataSets.DataSet[plotIds.Length];

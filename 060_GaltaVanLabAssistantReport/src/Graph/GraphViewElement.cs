@@ -269,7 +269,7 @@ namespace GaltaVan.LabAssistant.Report.Graph
 
             // The read lock is held for the whole key enumeration and released in the finally
             // block, even when reading an axis throws.
-            AcquiredLock l = (AcquiredLock)axesData.Lock(ReadWriteLock.READ_LOCK);
+            AcquiredLock l = (AcquiredLock)axesData.Lock(LockType.READ);
             KeyEnumerator enumerator = axesData.enumerateKeys();
             try
             {
@@ -1425,7 +1425,7 @@ namespace GaltaVan.LabAssistant.Report.Graph
         internal DataSet GetClonedGraphData()
         {
             retrieveRanges();
-            using (graphData.Lock(ReadWriteLock.READ_LOCK))
+            using (graphData.Lock(LockType.READ))
             {
                 return (DataSet)graphData.Clone();
             }

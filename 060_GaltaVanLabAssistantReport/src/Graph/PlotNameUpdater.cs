@@ -288,7 +288,7 @@ namespace GaltaVan.LabAssistant.Report.Graph {
 
 				if(root != null) {
 					// The root is read-locked while sample and table names are looked up.
-					using(root.Lock(Lock.LOCK_READ)) {
+					using(root.Lock(LockType.READ)) {
 
 						// Find sample
 						string sampleKey = ResultsDataSetHelper.GetSampleKeyFromSignal(root, path);

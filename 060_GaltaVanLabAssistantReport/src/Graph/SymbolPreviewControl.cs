@@ -71,7 +71,7 @@ namespace GaltaVan.LabAssistant.Report.Graph
             GaltaVan.DataSets.TableValue table = new GaltaVan.DataSets.TableValue();
             // Columns are filled under a write lock. x and y are added in pairs so the two columns
             // always stay the same length.
-            using( table.lockNonRecursive( GaltaVan.DataSets.LockType.Write ) )
+            using( table.lockNonRecursive( GaltaVan.DataSets.LockType.WRITE ) )
             {
                 IDoubleVector xData = table.addTimeColumn( "time" );
                 IDoubleVector yData = table.addDoubleColumn( "y" );

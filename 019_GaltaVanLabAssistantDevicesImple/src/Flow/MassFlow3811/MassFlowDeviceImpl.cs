@@ -102,7 +102,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Flo
 				DataSet d = FlowData.getDataSet("persistentData.publicData.mode");
 				// The lock keeps the mode flag and its indexes consistent for other readers of the
 				// same data set while both are written.
-				using (d.Lock(AccessMode.ReadWrite))
+				using (d.Lock(LockType.WRITE))
 				{
 					d.setBoolean("useMassflow", false);
 					d.setInteger("indexFlowswitchMassflow", indexMassflow);
@@ -126,7 +126,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Flo
 			try
 			{
 				DataSet d = FlowData.getDataSet("persistentData.publicData.mode");
-				using (d.Lock(AccessMode.ReadWrite))
+				using (d.Lock(LockType.WRITE))
 				{
 					d.setBoolean("useMassflow", true);
 					d.setInteger("indexDryMassflow", indexDryMassflow);

@@ -70,7 +70,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Flo
             try
             {
                 DataSet modeSettings = FlowData.getDataSet("persistentData.publicData.mode");
-                using (modeSettings.Lock(AccessType.READ_WRITE))
+                using (modeSettings.Lock(LockType.WRITE))
                 {
                     modeSettings.setBoolean("useReference", true);
                     modeSettings.setInteger("indexAliteaDry", indexAliteaDry);
@@ -119,7 +119,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Flo
             {
                 DataSet modeSettings = FlowData.getDataSet("persistentData.publicData.mode");
                 int indexAliteaReference;
-                using (modeSettings.Lock(AccessType.READ_WRITE))
+                using (modeSettings.Lock(LockType.WRITE))
                 {
 
                     // With useReference false, the reference channel is driven by the explicit

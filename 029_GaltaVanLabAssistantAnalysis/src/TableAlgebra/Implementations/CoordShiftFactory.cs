@@ -136,7 +136,7 @@ namespace GaltaVan.LabAssistant.Analysis.TableAlgebra.Implementations
 		/// </summary>
 		public static void SetShift(TableValue table, double shift)
 		{
-			using (table.Lock(DataLockTypes.WRITE))
+			using (table.Lock(LockType.WRITE))
 			{
 				DataSet evaluatorData = TableCalculator.GetEvaluatorData(table);
 				evaluatorData.setFloat("coordShift", (DoubleEx) shift);
@@ -150,7 +150,7 @@ namespace GaltaVan.LabAssistant.Analysis.TableAlgebra.Implementations
 		/// </summary>
 		public static void SetOrigin(TableValue table, double origin)
 		{
-			using (table.Lock(DataLockTypes.WRITE))
+			using (table.Lock(LockType.WRITE))
 			{
 				DataSet evaluatorData = TableCalculator.GetEvaluatorData(table);
 				evaluatorData.setFloat("coordOrigin", (DoubleEx) origin);

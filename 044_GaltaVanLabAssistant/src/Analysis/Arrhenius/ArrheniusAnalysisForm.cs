@@ -255,7 +255,7 @@ namespace GaltaVan.LabAssistant.Analysis.Arrhenius
 			// loop takes its length from p0 and expects the temperature column to have the same
 			// number of rows.
 			using(GaltaVan.DataSets.AcquiredLock accessor
-				= heatFlowTable.Lock(LockType.Read)) {
+				= heatFlowTable.Lock(LockType.READ)) {
 				GaltaVan.Util.IDoubleVector p0DataVector
 					= heatFlowTable.getDoubleColumn("p0");
 				GaltaVan.Util.IDoubleVector temperatureDataVector
@@ -500,7 +500,7 @@ namespace GaltaVan.LabAssistant.Analysis.Arrhenius
 			// The table is cleared under a write lock even when rate constants are not requested.
 			// The grid therefore never shows results from an earlier setting.
 			using(GaltaVan.DataSets.AcquiredLock accessor
-					  = this.calcedRateConstantsTable.Lock(LockType.Write)) {
+					  = this.calcedRateConstantsTable.Lock(LockType.WRITE)) {
 				GaltaVan.Util.IDoubleVector cachedRcTempVector
 					= calcedRateConstantsTable.getDoubleColumn("temperature");
 				GaltaVan.Util.IDoubleVector cachedRcVector = 

@@ -487,7 +487,7 @@ namespace GaltaVan.LabAssistant.Analysis.Balance
         {
             List<TableColumn> columns = new List<TableColumn>();
 
-            using (dataSet.Lock(LockType.Readonly))
+            using (dataSet.Lock(LockType.READ))
             {
                 FindHeatflowColumns(dataSet, "", columns);
             }
@@ -1251,7 +1251,7 @@ namespace GaltaVan.LabAssistant.Analysis.Balance
 
             // The write lock groups the flag changes and value writes. The value is written into
             // every field, not only the active one.
-            using (AcquiredLock l = fields.Lock(LockType.Write))
+            using (AcquiredLock l = fields.Lock(LockType.WRITE))
             {
                 for (int i = 0; i < keys.Length; i++)
                 {

@@ -125,7 +125,7 @@ namespace GaltaVan.LabAssistant.Analysis.Compatibility
         {
             TableValue table = new TableValue();
 
-            using (table.Lock(DataSyncMode.Write))
+            using (table.Lock(LockType.WRITE))
             {
                 IDoubleVector t = table.addTimeColumn("time", LabAssistantResources.GetDefaultString("time"));
                 IDoubleVector y = table.addDoubleColumn("heatFlow", LabAssistantResources.GetDefaultString("heatFlow"), LabAssistantResources.GetDefaultString("heatFlow"), "W");
@@ -200,7 +200,7 @@ namespace GaltaVan.LabAssistant.Analysis.Compatibility
         
         private void AddNormalizedColumn(TableValue srcTable, string yColumnName, double amount, Unit amountUnit, TableValue destTable)
         {
-            using (destTable.Lock(DataSyncMode.Write))
+            using (destTable.Lock(LockType.WRITE))
             {
                 IDoubleVector heatflow = srcTable.getDoubleColumn(yColumnName);
                 Unit normalizedHeatflowUnit = GetNormalizedHeatflowUnit(amountUnit);
@@ -223,7 +223,7 @@ namespace GaltaVan.LabAssistant.Analysis.Compatibility
         {
             TableValue newTable = new TableValue();
             
-            using (newTable.Lock(DataSyncMode.Write))
+            using (newTable.Lock(LockType.WRITE))
             {
                 IDoubleVector time = table.getDoubleColumn(timeColumnName);
                 IBoolVector connect = table.getConnectionColumn();

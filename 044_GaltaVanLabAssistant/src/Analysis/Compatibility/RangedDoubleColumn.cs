@@ -93,7 +93,7 @@ namespace GaltaVan.LabAssistant.Analysis.Compatibility
 			{
 				DataSet thisData = getSubclassData();
 
-				using (thisData.Lock(SynchronizationMode.ReadOnly))
+				using (thisData.Lock(LockType.READ))
 				{
 					// Any previous write-block values are cleared first, so that a repeated init
 					// does not register the bounds twice.
@@ -285,7 +285,7 @@ namespace GaltaVan.LabAssistant.Analysis.Compatibility
 			if (!isInited)
 				init();
 
-			using (getSource().Lock(SynchronizationMode.ReadOnly))
+			using (getSource().Lock(LockType.READ))
 			{
 				UpdateRange();
 				setModificationThorough();

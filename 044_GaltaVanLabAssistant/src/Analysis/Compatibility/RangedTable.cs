@@ -25,7 +25,7 @@ namespace GaltaVan.LabAssistant.Analysis.Compatibility
 		public static TableValue ApplyRange(TableValue table, double rangeStart, double rangeEnd, double timeOrigin)
 		{
 			// The read lock keeps the column set and info from changing while the view is built.
-			using (table.lockNonRecursive(SynchronizationMode.ReadOnly))
+			using (table.lockNonRecursive(LockType.READ))
 			{
 				TimeValue rangeStartVal = new TimeValue(rangeStart);
 				TimeValue rangeEndVal = new TimeValue(rangeEnd);

@@ -254,14 +254,14 @@ namespace GaltaVan.LabAssistant.Analysis.HeatCapacity
 				TableValue rawTable = new TableValue();
 				TableValue filteredTable = new TableValue();
 
-				using (rawTable.Lock(LockMode.Setup))
+				using (rawTable.Lock(LockType.WRITE))
 				{
 					rawTable.addTimeColumn("time", "Time");
 					rawTable.addDoubleColumn("temperature", "Temperature", "Temperature", "°C");
 					this.TransferFnToTable(data.rawTemperatures, rawTable, timeOrigin);
 				}
 
-				using (filteredTable.Lock(LockMode.Setup))
+				using (filteredTable.Lock(LockType.WRITE))
 				{
 					filteredTable.addTimeColumn("time", "Time");
 					filteredTable.addDoubleColumn("temperature", "Temperature", "Temperature", "°C");
@@ -343,7 +343,7 @@ namespace GaltaVan.LabAssistant.Analysis.HeatCapacity
 				HeatCapacityData hcData = analysisResults.heatCapacityDatas[i];
 
 				TableValue table = new TableValue();
-				using (table.Lock(LockMode.Setup))
+				using (table.Lock(LockType.WRITE))
 				{
 					IDoubleVector temperatureColumn = table.addDoubleColumn("temperature", "T", "Temperature", "°C");
 					IDoubleVector heatCapacityColumn = table.addDoubleColumn("apparentHeatCap", @"dQ/dT", @"{\i {\f1 f}}C{\sub p}", "J/K");

@@ -1442,7 +1442,7 @@ namespace GaltaVan.LabAssistant.Analysis.Ligand
                 try
                 {
                     TableValue table = new TableValue();
-                    using (AcquiredLock lck = table.Lock(DataSetLock.WRITE))
+                    using (AcquiredLock lck = table.Lock(LockType.WRITE))
                     {
                         IBoolVector ignoredColumn = null;
                         if (meh)
@@ -2441,7 +2441,7 @@ namespace GaltaVan.LabAssistant.Analysis.Ligand
 				owner.sourceMatrix.Unlock();
 				if (owner.minusTable != null)
 				{
-					using (AcquiredLock lck = owner.minusTable.Lock(DataSetLock.WRITE))
+					using (AcquiredLock lck = owner.minusTable.Lock(LockType.WRITE))
 					{
 						try
 						{
@@ -2520,7 +2520,7 @@ namespace GaltaVan.LabAssistant.Analysis.Ligand
 				// The optimized values are written back to the analysis dataset under the same
 				// paths that were recorded as optimizedParameters values, for example
 				// "reactions[0].k". The lock is released in finally.
-				AcquiredLock lck = analysisDataSet.Lock(DataSetLock.WRITE);
+				AcquiredLock lck = analysisDataSet.Lock(LockType.WRITE);
 				try
 				{
 					for (int index = 0; index < parameters.Length; ++index)
@@ -2537,7 +2537,7 @@ namespace GaltaVan.LabAssistant.Analysis.Ligand
                 
                 ErrorEstimator errorEstimator = new ErrorEstimator(linearOptimizer,parameters);
                 ErrorEstimator.ErrorEstimate errorEstimate = errorEstimator.estimateError(parameterValues);
-                lck = resultsDataSet.Lock(DataSetLock.WRITE);
+                lck = resultsDataSet.Lock(LockType.WRITE);
 
                 try
                 {

@@ -257,7 +257,7 @@ namespace GaltaVan.LabAssistant.Analysis.Ligand {
 			List<TableColumn> columns = new List<TableColumn>();
 			// The read lock is held for the whole recursive walk so the key sets cannot change
 			// during it.
-			using(dataSet.Lock(DataSetBase.DATASET_IS_BEING_READ)) {
+			using(dataSet.Lock(LockType.READ)) {
 				FindIntegralColumns(dataSet,"",columns);
 			}
 			return columns.ToArray();
@@ -359,7 +359,7 @@ namespace GaltaVan.LabAssistant.Analysis.Ligand {
             // Slot 0 is always null and shows as "<None>". This keeps combo indexes equal to
             // indexes in injectionData.
             data.Add(null);
-            using(dataSet.Lock(DataSetBase.DATASET_IS_BEING_READ)) {
+            using(dataSet.Lock(LockType.READ)) {
                 findInjectionData(dataSet,"",data);
             }
 			Object[] finalData = new Object[data.Count];
@@ -625,7 +625,7 @@ namespace GaltaVan.LabAssistant.Analysis.Ligand {
 
             // The read lock is released in finally even when extraction throws. A DataSetException
             // leaves the previous arrays unchanged.
-            AcquiredLock dataLock = currentDataSet.Lock(DataSetBase.DATASET_IS_BEING_READ);
+            AcquiredLock dataLock = currentDataSet.Lock(LockType.READ);
             try {
                 try {
                     int dataIndex = integralsList.SelectedIndex;

@@ -235,7 +235,7 @@ namespace GaltaVan.LabAssistant.Analysis.Ligand
         private DataSet getParameterData(DataSet resultsData, string path)
         {
             VectorValue parVec = resultsData.getVector("parameters");
-            AcquiredLock l = parVec.Lock(AcquiredLock.READ_LOCK);
+            AcquiredLock l = parVec.Lock(LockType.READ);
             try
             {
                 for (int i = 0; i < parVec.Count; i++)
@@ -312,7 +312,7 @@ namespace GaltaVan.LabAssistant.Analysis.Ligand
         {
             VectorValue parVec = resultsData.getVector("parameters");
             ArrayList list = new ArrayList();
-            AcquiredLock l = parVec.Lock(AcquiredLock.READ_LOCK);
+            AcquiredLock l = parVec.Lock(LockType.READ);
             try
             {
                 for (int i = 0; i < parVec.Count; i++)
@@ -687,7 +687,7 @@ namespace GaltaVan.LabAssistant.Analysis.Ligand
             titration = new Titration(parameters);
             int nMeasurements = 1000;
             TableValue table = new TableValue();
-            using (AcquiredLock l = table.lockNonRecursive(AcquiredLock.WRITE_LOCK))
+            using (AcquiredLock l = table.lockNonRecursive(LockType.WRITE))
             {
                 IDoubleVector dQdVec = table.addDoubleColumn("dQd", "dQ/dVolume", "heat/injection", "J");
                 IDoubleVector weightRatioVec = table.addDoubleColumn("concentrationRatio",
@@ -815,8 +815,8 @@ namespace GaltaVan.LabAssistant.Analysis.Ligand
                 IDoubleVector weightRatioIgnVec = symTableIgn.addDoubleColumn("concentrationRatio",
                     "Syringe injection/Vessel vol", "molar ratio (mol injected/mol in cell)", null);
 
-                using (symTable.Lock(AcquiredLock.WRITE_LOCK))
-                using (symTableIgn.Lock(AcquiredLock.WRITE_LOCK))
+                using (symTable.Lock(LockType.WRITE))
+                using (symTableIgn.Lock(LockType.WRITE))
                 {
                     double prevWeightRatio = 0;
                     for (int i = 0; i < nMeasurements; i++)
@@ -1186,18 +1186,18 @@ namespace GaltaVan.LabAssistant.Analysis.Ligand
                     GraphInterface plotInterface = graphSourceInterface.print("Graph " + (sourceNum + 1));
 
                     TableValue tab = new TableValue();
-                    AcquiredLock l = tab.Lock(AcquiredLock.WRITE_LOCK);
+                    AcquiredLock l = tab.Lock(LockType.WRITE);
                     IDoubleVector volumes = tab.addDoubleColumn("volume", "Volume", "Volume", "l");
                     IDoubleVector heats = tab.addDoubleColumn("qMeasured", "Q measured", "Accumulated heat", "J");
 
                     TableValue tabCalc = new TableValue();
-                    AcquiredLock lCalc = tabCalc.Lock(AcquiredLock.WRITE_LOCK);
+                    AcquiredLock lCalc = tabCalc.Lock(LockType.WRITE);
                     IDoubleVector volumesCalc = tabCalc.addDoubleColumn("volume", "Volume", "Volume", "l");
                     IDoubleVector heatsCalc = tabCalc.addDoubleColumn("qCalculated", "Q calculated", "Accumulated heat", "J");
 
 
                     TableValue tabIgn = new TableValue();
-                    AcquiredLock lIgn = tabIgn.lockNonRecursive(AcquiredLock.WRITE_LOCK);
+                    AcquiredLock lIgn = tabIgn.lockNonRecursive(LockType.WRITE);
                     IDoubleVector volumesIgn = tabIgn.addDoubleColumn("volume", "Volume", "Volume", "l");
                     IDoubleVector heatsIgn = tabIgn.addDoubleColumn("qMeasured", "Q measured", "Accumulated heat", "J");
 

@@ -395,7 +395,7 @@ namespace GaltaVan.LabAssistant.Analysis.Performance
 
 		internal static DataSet GetTimeMarker(int id, VectorValue timeMarkers)
 		{
-			using (timeMarkers.Lock(Value.Lock_READ))
+			using (timeMarkers.Lock(LockType.READ))
 			{
 				for ( int i=0; i<timeMarkers.Count; i++ )
 				{
@@ -438,7 +438,7 @@ namespace GaltaVan.LabAssistant.Analysis.Performance
 
 		internal static TableSection GetSection(SectionType type, int count, TableSectionsValue tsv)
 		{
-			using (tsv.Lock(Value.Lock_READ))
+			using (tsv.Lock(LockType.READ))
 			{
 				int numSections = tsv.getNumSections();
 				for (int i = 0; i < numSections; i++)
@@ -690,7 +690,7 @@ namespace GaltaVan.LabAssistant.Analysis.Performance
 		{
 			double time_Start = GetTimeOfEvent(indexMarkerStart, _timeMarkers);
 			double time_End = GetTimeOfEvent(indexMarkerEnd, _timeMarkers);
-			using (table.lockNonRecursive(Value.Lock_READ))
+			using (table.lockNonRecursive(LockType.READ))
 			{
 				IDoubleVector xv = table.getTimeColumn("time");
 				IncrementalVectorScanner scanner = new IncrementalVectorScanner(xv);

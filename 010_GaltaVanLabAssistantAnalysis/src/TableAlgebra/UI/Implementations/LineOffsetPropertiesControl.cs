@@ -158,7 +158,7 @@ namespace GaltaVan.LabAssistant.Analysis.TableAlgebra.UI.Implementations
 
 				// Reads the preview table's evaluator data under a read lock, as the source pair
 				// and its origin come from it.
-				using (AcquiredLock acq = m_previewTable.lockNonRecursive(GaltaVan.DataSets.AccessMode.Read))
+				using (AcquiredLock acq = m_previewTable.lockNonRecursive(LockType.READ))
 				{
 					DataSet evalData = TableCalculator.GetEvaluatorData(m_previewTable);
 					TableSourcePair pair = TableSourcePair.GetCoordSource(evalData, "source");
@@ -349,7 +349,7 @@ namespace GaltaVan.LabAssistant.Analysis.TableAlgebra.UI.Implementations
 				valid &= (coordOrigin != null);
 			}
 
-			using (m_evaluatorData.Lock(AccessMode.ReadWrite))
+			using (m_evaluatorData.Lock(LockType.WRITE))
 			{
 				if (valid)
 				{

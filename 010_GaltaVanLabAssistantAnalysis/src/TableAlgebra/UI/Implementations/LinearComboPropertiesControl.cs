@@ -273,7 +273,7 @@ namespace GaltaVan.LabAssistant.Analysis.TableAlgebra.UI.Implementations {
 
             // Operands are read under a lock that includes a backup or snapshot, so the count and
             // items stay consistent during the loop.
-            using (operands.Lock(SnapshotBehavior.IncludeBackupOrSnapshot)) {
+            using (operands.Lock(LockType.READ)) {
                 List<TermRecord> terms = new List<TermRecord>();
                 for (int iOperand = 0; iOperand < operands.Count; iOperand++) {
                     DataSet operandData = (DataSet)operands[iOperand];
@@ -403,7 +403,7 @@ namespace GaltaVan.LabAssistant.Analysis.TableAlgebra.UI.Implementations {
         void ITableCalculatorPropertiesInterface.ApplyProperties() {
             VectorValue operands = m_evaluatorData.getVector("operands");
 
-            using (operands.Lock(SnapshotBehavior.IncludeBackupOrSnapshot)) {
+            using (operands.Lock(LockType.READ)) {
                 for (int i = 0; i < m_terms.Count; i++) {
                     TermRecord record = m_terms[i];
 

@@ -1650,7 +1650,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.TAMAir
             DataSet dynamicData = hwData.getDataSet("dynamicCorrection");
             // A read lock keeps the time constant and the two model terms consistent with each
             // other while they are read.
-            AcquiredLock l = dynamicData.Lock(AcquirePolicy.ReadOnly);
+            AcquiredLock l = dynamicData.Lock(LockType.READ);
             try
             {
                 double diffTc = dynamicData.getRawFloat("diffTimeConstant");
@@ -1673,7 +1673,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.TAMAir
             {
                 DataSet hardwareData = GetHardwareDataset(indexCalorimeter);
                 DataSet dynamicData = hardwareData.getDataSet("dynamicCorrection");
-                using (AcquiredLock l = dynamicData.Lock(AcquirePolicy.Writeable))
+                using (AcquiredLock l = dynamicData.Lock(LockType.WRITE))
                 {
                     dynamicData.setFloat("tau1PlusTau2", tau1PlusTau2);
                     dynamicData.setFloat("tau1MulTau2", tau1MulTau2);

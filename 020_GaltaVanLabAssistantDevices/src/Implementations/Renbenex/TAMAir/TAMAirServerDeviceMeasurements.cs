@@ -79,7 +79,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.TAMAir
                 if (now <= lastHeaterChange)
                 {
                     // Very unlikely.
-                    using (GaltaVan.DataSets.AcquiredLock al = history.lockNonRecursive(GaltaVan.DataSets.AcquirePolicy.ReadOnly))
+                    using (GaltaVan.DataSets.AcquiredLock al = history.lockNonRecursive(LockType.READ))
                     {
                         IDoubleVector uVector = history.getDoubleColumn("voltage");
                         if (uVector.Count == 0)

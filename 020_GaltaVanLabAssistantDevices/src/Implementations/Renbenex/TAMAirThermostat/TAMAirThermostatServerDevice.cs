@@ -321,7 +321,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.TAMAirThermosta
         internal TemperatureCalibrationPoint[] GetTemperatureCalibrationPoints()
         {
             VectorValue points = ThermostatData.getVector("persistentData.privateData.temperatureCalibration.calibrationPoints");
-            using (points.Lock(LockMode.Read))
+            using (points.Lock(LockType.READ))
             {
                 int count = points.Count;
                 List<TemperatureCalibrationPoint> arr = new List<TemperatureCalibrationPoint>();

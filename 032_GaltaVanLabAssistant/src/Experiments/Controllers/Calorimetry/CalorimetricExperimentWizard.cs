@@ -187,7 +187,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry
     {
       // Every column and plot change happens under a non-recursive write lock, which is always
       // released in finally.
-      AcquiredLock l = signalTable.lockNonRecursive(LockType.ReadWrite);
+      AcquiredLock l = signalTable.lockNonRecursive(LockType.WRITE);
       try
       {
         try
@@ -272,7 +272,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry
     /// <param name="signalTable">The signal table that should be cleaned up.</param>
     protected virtual void CleanUpSignalTable(TableValue signalTable)
     {
-      AcquiredLock l = signalTable.lockNonRecursive(LockType.ReadWrite);
+      AcquiredLock l = signalTable.lockNonRecursive(LockType.WRITE);
       try
       {
         try
@@ -1012,7 +1012,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry
       TableSectionsValue sections = getSections();
       // The read lock is held only while the interval is found. It is released before the device
       // calls, whose listener takes the signal table's write lock.
-      AcquiredLock l = sections.Lock(LockType.ReadOnly);
+      AcquiredLock l = sections.Lock(LockType.READ);
       try {
         TableSection baselineSection = null;
         for (int i = 0; i < sections.getNumSections(); i++) {
@@ -1422,7 +1422,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry
           if (heatFlowKey == null) {
             return;
           }
-          using (AcquiredLock l = signalTable.lockNonRecursive(LockType.ReadWrite)) {
+          using (AcquiredLock l = signalTable.lockNonRecursive(LockType.WRITE)) {
             // The device moved its offset from oldOffset to newOffset, so already-recorded samples
             // are moved by the same amount in the opposite direction to stay consistent with new
             // readings. Example: old 0.002 W, new 0.005 W gives shift 0.003 and each stored value

@@ -211,7 +211,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry
 			{
 				DataSet subclassData = getSubclassData();
 				TableValue source;
-				using (subclassData.Lock(AcquireLockMode.Write))
+				using (subclassData.Lock(LockType.WRITE))
 				{
 					removeAllWriteBlockValues();
 					source = getSource();
@@ -523,7 +523,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry
 			{
 				// The source write lock is held while the ranges are rebuilt so that the table
 				// does not change during the scan.
-				AcquiredLock sourceLock = getSource().Lock(AcquireLockMode.Write);
+				AcquiredLock sourceLock = getSource().Lock(LockType.WRITE);
 				try
 				{
 					try {

@@ -22,7 +22,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry
 		{
 			// The read lock is held only while the reference and the cached value are taken; the
 			// dataset itself is kept and shared, not copied.
-			using( normalizeData.Lock( ReadWrite.Read ) )
+			using( normalizeData.Lock( LockType.READ ) )
 			{
 				this.normalizeData = normalizeData;
 
@@ -75,7 +75,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry
 		/// <summary>Clones this normalization definition.</summary>
 		public NormalizeData Clone()
 		{
-			using( normalizeData.Lock( ReadWrite.Read ) )
+			using( normalizeData.Lock( LockType.READ ) )
 			{
 				DataSet sampleInfo = (DataSet)normalizeData.getDataSet( "sampleInfo" );
 				string normValuePath = normalizeData.getString( "normValuePath" );
@@ -151,7 +151,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry
 		public AcquiredLock Lock()
 		{
 			// Callers must dispose the returned lock to release the read lock.
-			return normalizeData.Lock( ReadWrite.Read );
+			return normalizeData.Lock( LockType.READ );
 		}
 	}
 }

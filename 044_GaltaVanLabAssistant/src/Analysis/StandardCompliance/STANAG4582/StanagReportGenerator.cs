@@ -422,7 +422,7 @@ namespace GaltaVan.LabAssistant.Analysis.StandardCompliance.STANAG4582
       /// <param name="amountUnit"></param>
       /// <param name="destTable"></param>
       private void AddNormalizedColumn(TableValue srcTable, String yColumnName, double amount, Unit amountUnit, TableValue destTable) {
-         using(destTable.Lock(LockType.Write)) {
+         using(destTable.Lock(LockType.WRITE)) {
             IDoubleVector srcColumn = srcTable.getDoubleColumn(yColumnName);
             Unit normalizedUnit = GetNormalizedHeatflowUnit(amountUnit);
             IDoubleVector destColumn = destTable.addDoubleColumn("normalizedHeatFlow",
@@ -437,7 +437,7 @@ namespace GaltaVan.LabAssistant.Analysis.StandardCompliance.STANAG4582
       private TableValue Normalize(TableValue table, String timeColumnName, String yColumnName, double amount, Unit amountUnit) {
          // Create new table
          TableValue normalizedCopy = new TableValue();
-         using (normalizedCopy.Lock(LockType.Write)) {
+         using (normalizedCopy.Lock(LockType.WRITE)) {
             // Copy all time data to new table
             IDoubleVector timeSource = table.getDoubleColumn(timeColumnName);
             IBoolVector connectionSource = table.getConnectionColumn();
@@ -480,7 +480,7 @@ namespace GaltaVan.LabAssistant.Analysis.StandardCompliance.STANAG4582
 
       private TableValue ShiftTable(double timeReactionTrusted, TableValue table) {
          TableValue shiftedCopy = new TableValue();
-         using(shiftedCopy.Lock(LockType.Write)) {
+         using(shiftedCopy.Lock(LockType.WRITE)) {
             // Copy time data to new table shifted.
             IDoubleVector timeSource = table.getDoubleColumn("time");
             IBoolVector connectionSource = table.getConnectionColumn();

@@ -348,7 +348,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry {
         private void normalizeList_selectedIndexChanged(object source, EventArgs e) {
             // The shared read-write lock keeps reading the old path and writing the new one
             // together; finally releases it even after a data-set error.
-            AcquiredLock l = normalizeDataSet.Lock(AcquireLockType.SharedReadWrite);
+            AcquiredLock l = normalizeDataSet.Lock(LockType.WRITE);
             try {
                 int selIndex = normalizeList.SelectedIndex;
                 Value newNormValue = null;

@@ -1493,7 +1493,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
 			// since we're overwriting one we should know that we're doing it.
 			if ( oldVal == val ) return;
 			
-			using ( ds.Lock( DataSetLockType.Write ) )
+			using ( ds.Lock( LockType.WRITE ) )
 			{
 				ds.replaceValue( val, path );
 			}

@@ -393,7 +393,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
 						// The device sync ID and time are updated only after EndAdditionalData
 						// succeeds, and any ignore flag is cleared because the flash now matches
 						// the device.
-						using(transferInfo.Lock(AccessMode.Write))
+						using(transferInfo.Lock(LockType.WRITE))
 						{
 							transferInfo.setString("guidSync", guidSync.ToString());
 							transferInfo.setTime("timeSync", timeSync.ToDouble());
@@ -804,7 +804,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
 						
 						/* The data is stored here for rudimentary recovery */
 						VectorValue deviceTempCalVec=root.getVector("persistentData.privateData.temperatureCalibrationVector");
-						using(deviceTempCalVec.Lock(AccessMode.Write))
+						using(deviceTempCalVec.Lock(LockType.WRITE))
 						{
 							deviceTempCalVec.Clear();
 							
@@ -816,7 +816,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
 						
 						if(flashTempCalVec.Count>0)
 						{
-							using(flashTempCalVec.lockNonRecursive(AccessMode.Read))
+							using(flashTempCalVec.lockNonRecursive(LockType.READ))
 							{
 								// Only the last entry of the calibration vector feeds the heater,
 								// AD and dynamics values, together with its temperature.

@@ -265,7 +265,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
 						CalibrationLogger.LogComment(calibrationLog, "gain=" + gain + ", adAdditionalOffset=" + results.adOffsetLoGain	);
 
 						DataSet set = root.getDataSet("persistentData.publicData.adCoefficients.loGainData");
-						using (set.Lock(DataSet.LockType.WRITE)) {
+						using (set.Lock(LockType.WRITE)) {
 							set.setFloat("gain", gain);
 							set.setFloat("adAdditionalOffset", results.adOffsetLoGain);
 							set.setTime("timeLastCalibration", this.timeCalibrationStarted.ToDouble(), AbsTime.Undefined);

@@ -292,7 +292,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
 					// to partly written constants.
 					heaterAdData.setTime( "timeLastCalibration", (CDouble)null );
 
-					using(AcquiredLock l = heaterAdData.Lock( heaterAdData.Write ))
+					using(AcquiredLock l = heaterAdData.Lock( LockType.WRITE ))
 					{
 						StringBuilder sb = new StringBuilder();
 

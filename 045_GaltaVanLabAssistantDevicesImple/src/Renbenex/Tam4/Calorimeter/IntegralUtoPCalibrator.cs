@@ -470,7 +470,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
 							}
 							else
 							{
-								using(calData.Lock(DataSetBase.AccessType.Write))
+								using(calData.Lock(LockType.WRITE))
 								{
 									calData.setFloat("uToP", results.UToP);
 									calData.setFloat("offset", 0.5);

@@ -1344,7 +1344,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal
 			{
 				return;
 			}
-			using (ds.Lock(DataSetLockType.RD_WR))
+			using (ds.Lock(LockType.WRITE))
 			{
 				ds.replaceValue(val, path);
 			}

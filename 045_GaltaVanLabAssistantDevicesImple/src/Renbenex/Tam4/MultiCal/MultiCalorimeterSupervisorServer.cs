@@ -1233,7 +1233,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal
 			var adHardwareData = device.GetPublicADHardwareData( indexCalorimeter );
 			var linTransformDataset = adHardwareData.getDataSet( "linTransformData" );
 			
-			using( linTransformDataset.Lock( Value.Single.Write ) ) 
+			using( linTransformDataset.Lock( LockType.WRITE ) ) 
 			{
 				linTransformDataset.setFloat( "gain", newGain );
 				if( measurementType == MultiMeasurementType.Feedback )
@@ -1290,7 +1290,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal
 				{
 					// update dataset
 					DataSet pubADHardwareData = getADDataset( indexCalorimeter );
-					using( pubADHardwareData.Lock( Value.Single.Write ) ) 
+					using( pubADHardwareData.Lock( LockType.WRITE ) ) 
 					{
 						pubADHardwareData.setFloat( "uToP", uToP );
 						pubADHardwareData.setFloat( "offset", adOffset );
@@ -1781,7 +1781,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal
 
                 AbsTime time = AbsTime.Undefined;
 
-				using( daDataset.Lock( Value.Single.Write ) ) 
+				using( daDataset.Lock( LockType.WRITE ) ) 
 				{
 					daSideDataset.setFloat( "daSpan", daSpan );
 					daSideDataset.setFloat( "resistance", resistance );
@@ -3101,7 +3101,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal
 
             // The read lock is held while the differentiator and the model constants are read, so
             // that all three come from one consistent dataset state.
-            var dynamicCorrectionLock = dynamicCorrection.Lock( Value.Single.Read );
+            var dynamicCorrectionLock = dynamicCorrection.Lock( LockType.READ );
             try
             {
                 double diffTimeConstant = dynamicCorrection.getRawFloat( "diffTimeConstant" );
@@ -3132,7 +3132,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal
 				DataSet publicADHardwareData = device.GetPublicADHardwareData( indexCalorimeter );
 				DataSet dynamicCorrection = publicADHardwareData.getDataSet("dynamicCorrection");
 
-				using( dynamicCorrection.Lock( Value.Single.Write ) )
+				using( dynamicCorrection.Lock( LockType.WRITE ) )
 				{
 					dynamicCorrection.setFloat( "tau1PlusTau2", tau1PlusTau2 );
 					dynamicCorrection.setFloat( "tau1MulTau2", tau1MulTau2 );
@@ -3275,7 +3275,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal
 					var publicADHardwareData = device.GetPublicADHardwareData( indexCalorimeter );
 					var daDataset = publicADHardwareData.getDataSet( "daData" ); 
 
-					using( daDataset.Lock( Value.Single.Write ) )
+					using( daDataset.Lock( LockType.WRITE ) )
 					{
 						daDataset.setFloat( "A.gain", gain );
 						var relGainEx = daDataset.GetFloat( "B.relativeGain" );
@@ -3383,7 +3383,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal
 					var publicADHardwareData = device.GetPublicADHardwareData( indexCalorimeter );
 					var daDataset = publicADHardwareData.getDataSet( "daData" ); 
 
-					using( daDataset.Lock( Value.Single.Write ) )
+					using( daDataset.Lock( LockType.WRITE ) )
 					{
 						daDataset.setFloat( "B.relativeGain", bOverAHeaterGain );
 						double aHeaterGain = (double) daDataset.getRawFloat( "A.gain" );

@@ -397,7 +397,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal {
                     
                     DataSet adPublic = server.device.GetPublicADHardwareData(ix);
                     DataSet temperatureDynamicsDataset = adPublic.getDataSet("temperatureDynamics");
-                    using (AcquiredLock a = temperatureDynamicsDataset.Lock(AcquiredLock.READ_WRITE)) {
+                    using (AcquiredLock a = temperatureDynamicsDataset.Lock(LockType.WRITE)) {
                         int dynamicsResolution = 5;
                         temperatureDynamicsDataset.setFloat("uAToDT", DoubleUtilities.StripInsignificantDigits(temperatureDynamics.uAToDT, dynamicsResolution));
                         temperatureDynamicsDataset.setFloat("uBToDT", DoubleUtilities.StripInsignificantDigits(temperatureDynamics.uBToDT, dynamicsResolution));
@@ -598,7 +598,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal {
 
         private static TableValue CreateTable(double[] data) {
             TableValue t = new TableValue();
-            using (AcquiredLock a = t.Lock(AcquiredLock.READ_WRITE)) {
+            using (AcquiredLock a = t.Lock(LockType.WRITE)) {
                 IDoubleVector x = t.addDoubleColumn("x", "X", "Time", "s");
                 IDoubleVector y = t.addDoubleColumn("y", "Y", "Voltage", "V");
                 for (int i = 0; i < data.Length; i++) {

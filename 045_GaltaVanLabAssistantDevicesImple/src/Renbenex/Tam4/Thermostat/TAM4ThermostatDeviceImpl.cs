@@ -625,7 +625,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat
             double lastTime;
             // The history is read under a read lock only long enough to take the row count and the
             // last time. The integrator then works on the table outside this lock.
-            using (tab.lockNonRecursive(LockType.Read))
+            using (tab.lockNonRecursive(LockType.READ))
             {
                 int height = tab.getHeight();
                 // An empty table has no last sample to anchor the window to.
@@ -743,7 +743,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat
             DataSet overrideRange = ThermostatData.getDataSet("persistentData.publicData.platinum.rangeCheck");
             // Both bounds are written under one write lock, so that readers never see a new low
             // value paired with an old high value.
-            using (overrideRange.Lock(LockType.Write))
+            using (overrideRange.Lock(LockType.WRITE))
             {
                 overrideRange.setFloat("lowOverride", DoubleEx.FromNullable(minTemperature));
                 overrideRange.setFloat("highOverride", maxTemperature);
@@ -929,7 +929,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat
             StringDatasetOutputStream sdos = new StringDatasetOutputStream();
             // A write lock is taken, which keeps other writers away while the value is being
             // serialized into the stream.
-            using (val.Lock(LockType.Write))
+            using (val.Lock(LockType.WRITE))
             {
                 val.write(sdos, PlainWriteContext.WriteContext, "root", null);
             }

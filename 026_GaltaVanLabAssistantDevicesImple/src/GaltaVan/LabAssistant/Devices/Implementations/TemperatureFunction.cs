@@ -69,7 +69,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations
 		//
 		private void extractData() {
 			// Held for the whole read so the count and entries stay consistent while copying.
-			AcquiredLock lock2 = vector.lockNonRecursive(Lock.Read);
+			AcquiredLock lock2 = vector.lockNonRecursive(LockType.READ);
 			try {
 				try {
 					values = new double[vector.Count];

@@ -58,7 +58,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Ampoule
 			DataSet data = getSubclassData();
 			// Values and monitored children are cleared first, so repeated Init calls do not
 			// register the time markers twice.
-			using (data.Lock(AccessType.ACCESS_READ)) {
+			using (data.Lock(LockType.READ)) {
 				// remove all values, so we can add them again
 				removeAllWriteBlockValues();
 				RemoveAllMonitoredChildren();
@@ -82,7 +82,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Ampoule
 		{
 			if (timeMarkers == null)
 				return null;
-			using (AcquiredLock lck = timeMarkers.Lock(AccessType.ACCESS_READ)) {
+			using (AcquiredLock lck = timeMarkers.Lock(LockType.READ)) {
 				for (int i = 0; i < timeMarkers.Count; i++) {
 					// A marker that is not a DataSet or has no integer "markerId" throws here and
 					// is skipped instead of ending the search.

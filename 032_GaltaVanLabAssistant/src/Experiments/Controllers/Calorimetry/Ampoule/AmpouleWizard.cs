@@ -502,7 +502,7 @@ Experiment.RestorePendingResumeExperimentState();
         /// </summary>
         public static DataSet getTimeMarker(VectorValue timeMarkers, int id)
         {
-            AcquiredLock markersLock = timeMarkers.Lock(ReadOnlyValue.LockType.Read);
+            AcquiredLock markersLock = timeMarkers.Lock(LockType.READ);
 
             try
             {
@@ -527,7 +527,7 @@ Experiment.RestorePendingResumeExperimentState();
         /// </summary>
         public GaltaVan.Util.AbsTime GetTimeMarkerTime(int id)
         {
-            AcquiredLock markersLock = timeMarkers.Lock(ReadOnlyValue.LockType.Read);
+            AcquiredLock markersLock = timeMarkers.Lock(LockType.READ);
             try
             {
                 if (this.hasTimeMarker(id))
@@ -561,7 +561,7 @@ Experiment.RestorePendingResumeExperimentState();
         /// </summary>
         public static bool hasTimeMarker(VectorValue timeMarkers, int id)
         {
-            AcquiredLock vecLock = timeMarkers.Lock(ReadOnlyValue.LockType.Read);
+            AcquiredLock vecLock = timeMarkers.Lock(LockType.READ);
             try
             {
                 for (int i = 0; i < timeMarkers.Count; i++)
@@ -962,7 +962,7 @@ Experiment.RestorePendingResumeExperimentState();
 
             DataSets.TableSectionsValue sections = getSections();
 
-            AcquiredLock secLock = sections.Lock(ReadOnlyValue.LockType.Read);
+            AcquiredLock secLock = sections.Lock(LockType.READ);
             try
             {
                 // Mark signal correct as a section break, ie as multiple tableValues and a new section in the info histories
@@ -1233,7 +1233,7 @@ Experiment.RestorePendingResumeExperimentState();
                 {
                     // Section indices are collected under a read lock so the count and the types
                     // come from one consistent state before any table is write-locked.
-                    AcquiredLock sectionLock = sectionsValue.Lock(ReadOnlyValue.LockType.Read);
+                    AcquiredLock sectionLock = sectionsValue.Lock(LockType.READ);
                     try
                     {
                         int numSections = sectionsValue.getNumSections();
@@ -1269,7 +1269,7 @@ Experiment.RestorePendingResumeExperimentState();
                         // Each table is locked for write only while its info is replaced, and the
                         // sections lock is already released, so the two locks are never held
                         // together.
-                        AcquiredLock tableLock = table.lockNonRecursive(GaltaVan.DataSets.Value.LockType.Write);
+                        AcquiredLock tableLock = table.lockNonRecursive(LockType.WRITE);
                         try
                         {
                             GaltaVan.LabAssistant.Results.PolynomialBaselineDefinition def = new GaltaVan.LabAssistant.Results.PolynomialBaselineDefinition();

@@ -146,7 +146,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Ampoule {
 
             DataSet corrData = m_corrColumn.CorrectionData;
             // Written under one write lock so the column never sees a half-updated correction set.
-            using ( corrData.Lock( LockModes.WRITE_NONRECURSIVE ) ) {
+            using ( corrData.Lock( LockType.WRITE ) ) {
                 corrData.setBoolean( "useKleinGordonFilter", solution.UseKleinGordonFilter );
                 corrData.setFloat( "tauReferenceFilter", (DoubleEx)solution.SmearTimeConstant );
                 SetRefCorr( corrData, "preSampleInsertedCorr", beforeInsert );
@@ -264,7 +264,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Ampoule {
 
             // The write lock holds the table height and columns steady while rows are read by
             // index.
-            using ( m_table.lockNonRecursive( LockModes.WRITE_NONRECURSIVE ) ) {
+            using ( m_table.lockNonRecursive( LockType.WRITE ) ) {
                 int nPoint = m_table.getHeight();
                 while ( m_nAddedPoints < nPoint ) {
                     double time = m_timeVec[m_nAddedPoints];

@@ -349,7 +349,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration
 			// change events.
 			if( !parSet.Matches( m_modelData ) )
 			{
-				using( m_modelData.Lock( Lock.ReadWrite ) )
+				using( m_modelData.Lock( LockType.WRITE ) )
 					parSet.SetDataSet( m_modelData );
 			}
 		}

@@ -563,7 +563,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration
 		private double? GetGreatestInjectionDuration()
 		{
 			IDoubleVector durations;
-			using (Titrations.lockNonRecursive(AcquiredLock.READ_LOCK))
+			using (Titrations.lockNonRecursive(LockType.READ))
 			{
 				durations = Titrations.getDoubleColumn("duration");
 				double? greatestDuration = null;
@@ -782,7 +782,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration
 					titrations = new TableValue();
 					wizardSettings.addValue(titrations, "titrations");
 
-				    using (titrations.Lock(Value.WRITE_LOCK))
+				    using (titrations.Lock(LockType.WRITE))
 				    {
                         titrations.addDoubleColumn("volume", LabAssistantResources.GetDefaultString("volume"),
                                                       LabAssistantResources.GetDefaultString("volume"), "l");
@@ -793,7 +793,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration
 				{
 					titrations = wizardSettings.getTable("titrations");
 
-				    using (titrations.Lock(Value.WRITE_LOCK))
+				    using (titrations.Lock(LockType.WRITE))
 				    {
 				        // Tables saved before the duration column existed get one, filled with 10
 				        // s per row so each row still has a duration.
@@ -841,7 +841,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration
 			// titration table.
 			if (pageId == PAGE_BASELINE || pageId == PAGE_TITRATION)
 			{
-				using (titrations.Lock(Value.READ_LOCK))
+				using (titrations.Lock(LockType.READ))
 				{
 					int volumeHeight = titrations.getHeight();
 					return volumeHeight;
@@ -933,7 +933,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration
 					case PAGE_TITRATIONS:
 					{
 						int volumeHeight;
-						using (titrations.Lock(Value.READ_LOCK))
+						using (titrations.Lock(LockType.READ))
 						{
 							 volumeHeight = titrations.getHeight();
 						}
@@ -1190,7 +1190,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration
 			TableSectionsValue sections = getSections();
 			int nSections;
 			
-			using (sections.Lock(Value.WRITE_LOCK))
+			using (sections.Lock(LockType.WRITE))
 			{
 				nSections = sections.getNumSections();
 
@@ -1505,7 +1505,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration
 			
 			IDoubleArray times = tab.getTimeColumn("time");
 			GaltaVan.Util.StdMath.IncrementalVectorScanner scanner = new GaltaVan.Util.StdMath.IncrementalVectorScanner(times);
-			using (sections.Lock(Value.WRITE_LOCK))
+			using (sections.Lock(LockType.WRITE))
 			{
 				
 				for (int i = 0; i < sections.getNumSections(); i++)
@@ -1655,7 +1655,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration
 					nTitrationsPerformed++;
 
 					double currentInjectionDuration;
-					using (titrations.Lock(AcquiredLock.READ_LOCK))
+					using (titrations.Lock(LockType.READ))
 					{
 						titrations.getDoubleColumn("volume");
 						IDoubleVector durationList = titrations.getDoubleColumn("duration");
@@ -1678,7 +1678,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration
 						}
 					}
 
-					using (titrations.Lock(AcquiredLock.READ_LOCK))
+					using (titrations.Lock(LockType.READ))
 					{
 						IDoubleVector volumeList = titrations.getDoubleColumn("volume");
 						titrations.getDoubleColumn("duration");
@@ -1981,7 +1981,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration
 						return PAGE_TITRATION_INTERVALS_AND_MEASUREMEN_TYPE;
 					}
 					int volumeHeight;
-				    using (titrations.Lock(Value.READ_LOCK))
+				    using (titrations.Lock(LockType.READ))
 					{
 						volumeHeight = titrations.getHeight();
 					}
@@ -2062,7 +2062,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration
 				case PAGE_WELCOME_TITRATING:
 					return PAGE_TITRATION;
 				case PAGE_TITRATION:
-					using (titrations.lockNonRecursive(AcquiredLock.READ_LOCK))
+					using (titrations.lockNonRecursive(LockType.READ))
 					{
 						int height = titrations.getHeight();
 						// Loops back to PAGE_TITRATION until every table row has been injected.
@@ -2161,7 +2161,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration
 				TableValue tab = calorimeterTables[i];
 				if (tab != null)
 				{
-					using (tab.Lock(Value.WRITE_LOCK))
+					using (tab.Lock(LockType.WRITE))
 					{
 						// Drops data recorded before the experiment start.
 						DataSetUtil.removeTimeInterval(tab, Experiment.getExperimentStart(), false);

@@ -71,7 +71,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Ampoule
 			// the same values back into the markers.
 			changingMarker = true;
 
-			AcquiredLock timeMarkersLock = clientCache.TimeMarkers.Lock(DataSetLockMode.Read);
+			AcquiredLock timeMarkersLock = clientCache.TimeMarkers.Lock(LockType.READ);
 			try {
 
 				eqTimeEdit.AbsTimeValue = GetTimeMarkerTime(EQ_TIME_ID);
@@ -162,7 +162,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Ampoule
 					nextId = REMOVE_TIME_ID;
 					break;
 				case REMOVE_TIME_ID:
-					using (clientCache.Sections.Lock(DataSetLockMode.Read)) {
+					using (clientCache.Sections.Lock(LockType.READ)) {
 						int nSections = clientCache.Sections.getNumSections();
 						if (nSections > 0) {
 							TableSection lastSection = clientCache.Sections.Get(nSections - 1);
@@ -205,7 +205,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Ampoule
 			// For the lowering marker, the end of a first Reaction section is also a lower bound,
 			// and the later of the two wins.
 			if (id == MEASURING_TIME_ID) {
-				using (clientCache.Sections.Lock(DataSetLockMode.Read)) {
+				using (clientCache.Sections.Lock(LockType.READ)) {
 					int nSections = clientCache.Sections.getNumSections();
 					if (nSections > 0) {
 						TableSection firstSection = clientCache.Sections.Get(0);
@@ -269,7 +269,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Ampoule
 			changingMarker = true;
 
 			GaltaVan.DataSets.VectorValue timeMarkers = clientCache.TimeMarkers;
-			using (timeMarkers.Lock(DataSetLockMode.ReadWrite)) {
+			using (timeMarkers.Lock(LockType.WRITE)) {
 				DoubleEx adjustmentStart = DoubleEx.Undefined;
 				DoubleEx adjustmentEnd = DoubleEx.Undefined;
 
@@ -337,7 +337,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Ampoule
 				// as its start and end respectively. Other sections are left as they are.
 				if (adjustmentStart.Valid || adjustmentEnd.Valid) {
 					TableSectionsValue sections = clientCache.Sections;
-					using (sections.Lock(DataSetLockMode.ReadWrite)) {
+					using (sections.Lock(LockType.WRITE)) {
 						for (int i = 0; i < sections.getNumSections(); i++) {
 							TableSection section = sections.Get(i);
 							if (section.getType() == SectionType.Adjustment) {
@@ -357,7 +357,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Ampoule
 
 		private void eventMover_eventMoved(object source, EventMoveEventArgs e) {
 			GaltaVan.DataSets.VectorValue timeMarkers = clientCache.TimeMarkers;
-			AcquiredLock timeMarkersLock = timeMarkers.Lock(DataSetLockMode.ReadWrite);
+			AcquiredLock timeMarkersLock = timeMarkers.Lock(LockType.WRITE);
 			try {
 
                 // The event index refers to the position in the marker vector, not the marker id,

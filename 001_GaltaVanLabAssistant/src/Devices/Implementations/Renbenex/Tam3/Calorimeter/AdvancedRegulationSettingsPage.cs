@@ -1501,7 +1501,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimete
 				// Both setFloat calls run inside a single write lock. Readers of the set therefore
 				// see both new taus or neither, never one old and one new. The lock is released by
 				// the using block even if a write throws.
-				using ( set.Lock( LockMode.Write ) )
+				using ( set.Lock( LockType.WRITE ) )
 				{
 					set.setFloat( "qualityTau", qualityTau.Value );
 					set.setFloat( "qualityPeakTau", qualityPeakTau.Value );

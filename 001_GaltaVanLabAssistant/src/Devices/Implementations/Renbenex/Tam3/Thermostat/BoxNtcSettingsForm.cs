@@ -284,7 +284,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 				{
 					GaltaVan.DataSets.DataSet pidDataSet = (GaltaVan.DataSets.DataSet)device.GetValue("persistentData.publicData.boxNtcRegulation.PID");
 
-					using (pidDataSet.Lock(GaltaVan.DataSets.Value.LockType.Write))
+					using (pidDataSet.Lock(GaltaVan.DataSets.LockType.WRITE))
 					{
 						p.TransferToDataSet();
 						i.TransferToDataSet();

@@ -651,7 +651,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 			DataSet overflow=(DataSet)device.GetValue("persistentData.publicData.overflowPump");
 			// The lock groups the four writes, so the pump's settings go to the data set together
 			// rather than one field at a time.
-			using (overflow.Lock(DataSetLockMode.WriteBarrier)) {
+			using (overflow.Lock(LockType.WRITE)) {
 				subscriberEditLowPwmCycleTime.TransferToDataSet();
 				subscriberEditLowPwmMaxCountMultiplier.TransferToDataSet();
 				subscriberEditLowMinimumPumpOnTime.TransferToDataSet();
@@ -671,7 +671,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 				return;
 
 			DataSet overflow=(DataSet)device.GetValue("persistentData.publicData.overflowPump");
-			using (overflow.Lock(DataSetLockMode.WriteBarrier)) {
+			using (overflow.Lock(LockType.WRITE)) {
 				subscriberEditHighPwmCycleTime.TransferToDataSet();
 				subscriberEditHighPwmMaxCountMultiplier.TransferToDataSet();
 				subscriberEditHighMinimumPumpOnTime.TransferToDataSet();

@@ -177,7 +177,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration.Si
 
 			DataSet subData = getSubclassData();
 
-			using(subData.Lock(LockMode.Reading)) {
+			using(subData.Lock(LockType.READ)) {
 				DataSet fabData = subData.getDataSet("fabricationData");
 
 				AddMonitoredChildValue(fabData);
@@ -231,7 +231,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration.Si
 			}
 
 			DataSet fabData = subData.getDataSet("fabricationData");
-			using(fabData.Lock(LockMode.Reading)) {
+			using(fabData.Lock(LockType.READ)) {
 				outPars.m_tauFilter = fabData.getRawFloat("tauFilter");
 				// The RC path runs two equal first-order stages in series, each with time constant
 				// tauFilter/2, so the rate stored here is 2/tauFilter. For tauFilter = 10 s, each

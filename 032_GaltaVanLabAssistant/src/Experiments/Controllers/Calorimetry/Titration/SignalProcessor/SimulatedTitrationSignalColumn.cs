@@ -130,7 +130,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration.Si
 
 			DataSet cd = getSubclassData();
 
-			using (cd.Lock(LockTypes.Share)){
+			using (cd.Lock(LockType.READ)){
 				DataSet fitter = cd.getDataSet("fitParameters");
 				// Changes to the model data set now trigger a fresh retrieval, so edited fit
 				// parameters flow through into the simulated signal.
@@ -162,7 +162,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration.Si
 			TitrationModelParameterSet model;
 			// The shared lock keeps the model data set from changing while
 			// TitrationModelParameterSet is built from it.
-			using (fitter_set.Lock(LockTypes.Share)) {
+			using (fitter_set.Lock(LockType.READ)) {
 				// get the model data structure
 				model = TitrationModelParameterSet.FromDataSet(fitter_set);
 			}

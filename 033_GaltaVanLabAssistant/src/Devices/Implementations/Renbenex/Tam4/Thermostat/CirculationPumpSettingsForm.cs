@@ -44,7 +44,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat
                         device.GetValue("persistentData.publicData.regulation.pump");
                     // The read-write lock is held only while the edit writes its value into the
                     // pump data set. SetPumpDAC runs after the lock is released.
-                    using (pumpData.Lock(GaltaVan.DataSets.DataSetAccess.ReadWrite)) {
+                    using (pumpData.Lock(GaltaVan.DataSets.LockType.WRITE)) {
                         this.subscriberEditPumpOutput.TransferToDataSet();
                     }
                     // If the text is not a number, the exception is swallowed by the catch below
@@ -73,7 +73,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat
                         device.GetValue("persistentData.publicData.regulation.post.pump");
                     // All four PID values are written under one lock, so subscribers never see a
                     // partial set of P, I, D and setpoint.
-                    using (pumpData.Lock(GaltaVan.DataSets.DataSetAccess.ReadWrite)) {
+                    using (pumpData.Lock(GaltaVan.DataSets.LockType.WRITE)) {
                         editP.TransferToDataSet();
                         editI.TransferToDataSet();
                         editD.TransferToDataSet();
@@ -154,7 +154,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat
                         device.GetValue("persistentData.publicData.regulation.pump");
                     // This uses the same pump data set as the manual pump output. The valve value
                     // sits beside pumpdac under the same node.
-                    using (pumpData.Lock(GaltaVan.DataSets.DataSetAccess.ReadWrite)) {
+                    using (pumpData.Lock(GaltaVan.DataSets.LockType.WRITE)) {
                         this.subscriberEditValveOutput.TransferToDataSet();
                     }
                     device.SetValveDAC(double.Parse(this.subscriberEditValveOutput.Text));

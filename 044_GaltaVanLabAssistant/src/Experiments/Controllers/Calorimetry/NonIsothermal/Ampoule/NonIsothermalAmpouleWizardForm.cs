@@ -169,7 +169,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.NonIsotherma
 		{
 			// A read lock is held while the settings are read, so the flags and the enabled states
 			// come from one consistent snapshot.
-			using ( GaltaVan.DataSets.AcquiredLock iLock = WizardSettings.Lock( LockType.Read ) )
+			using ( GaltaVan.DataSets.AcquiredLock iLock = WizardSettings.Lock( LockType.READ ) )
 			{
 				bool wantInitialBaseline = WizardSettings.getRawBoolean( "initialBaseline.wantBaseline" );
 				bool baselineWithSample = WizardSettings.getRawBoolean( "initialBaseline.collectWithSample" );
@@ -662,7 +662,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.NonIsotherma
 			if ( refDocument != null )
 			{
 				DataSet refData = refDocument.RootData;
-				using ( GaltaVan.DataSets.AcquiredLock iLock = refData.Lock( LockType.Read ) )
+				using ( GaltaVan.DataSets.AcquiredLock iLock = refData.Lock( LockType.READ ) )
 				{
 					// Only results documents that contain an executed profile are used. Other
 					// documents are ignored without any message.

@@ -429,7 +429,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 
 			// The cache check above is made outside this read lock, so two callers may both
 			// rebuild the array; each builds the same result and the last one to store it wins.
-			using( AcquiredLock lck = ContainedDevicesData.lockNonRecursive(LockTypes.Read) )
+			using( AcquiredLock lck = ContainedDevicesData.lockNonRecursive(LockType.READ) )
 			{
 				try
 				{
@@ -522,7 +522,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 				cachedContainedDevices = null;
 			}
 
-			using( AcquiredLock lck = ContainedDevicesData.Lock(LockTypes.ReadWrite) )
+			using( AcquiredLock lck = ContainedDevicesData.Lock(LockType.WRITE) )
 			{
 				int n = devices.Length;
 				// Throws for any length other than 1 or 4 before any id is written, so a rejected

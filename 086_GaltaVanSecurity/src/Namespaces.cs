@@ -1,0 +1,3 @@
+// GaltaVan.Security: namespaces that files import.
+namespace GaltaVan.Security { }
+namespace GaltaVan.Security.Impl { }
