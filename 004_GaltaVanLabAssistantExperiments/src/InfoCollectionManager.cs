@@ -619,7 +619,7 @@ namespace GaltaVan.LabAssistant.Experiments {
 
 			// The destination is write-locked and the template read-locked for the whole merge, so
 			// neither can change partway through.
-			using ( AcquiredLock destLock = dest.Lock(LockType.READWrite), templateLock = templateDataSet.Lock(LockEnum.Read) ) {
+			using ( AcquiredLock destLock = dest.Lock(LockType.WRITE), templateLock = templateDataSet.Lock(LockType.READ) ) {
 				try {
 					mergeDataSets(dest, templateDataSet, true);
 					mergeInfos(dest, templateDataSet);
@@ -638,7 +638,7 @@ namespace GaltaVan.LabAssistant.Experiments {
 		internal static void addGeneralInfo(DataSet dest, InfoCollection infoCollection) {
 			DataSet templateDataSet = infoCollection.getDataSet();
 
-			using ( AcquiredLock destLock = dest.Lock(LockType.READWrite), templateLock = templateDataSet.Lock(LockEnum.Read) ) {
+			using ( AcquiredLock destLock = dest.Lock(LockType.WRITE), templateLock = templateDataSet.Lock(LockType.READ) ) {
 				try {
 					mergeDataSets(dest, templateDataSet, true);
 					mergeInfos(dest, templateDataSet);
