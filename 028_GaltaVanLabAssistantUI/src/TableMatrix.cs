@@ -327,7 +327,7 @@ namespace GaltaVan.LabAssistant.UI
 
                     TableValue.TableValueChange tvc = (TableValue.TableValueChange)change;
                     TableValue.TableElementChange tec = null;
-                    if (tvc.getModificationType() == TableValue.ELEMENT_CHANGED)
+                    if (tvc.getModificationType() == TableValue.MODIFICATION_ELEMENTCHANGE)
                         tec = (TableValue.TableElementChange)tvc;
 
                     // something has changed, size has changed at least for some columns 
@@ -337,7 +337,7 @@ namespace GaltaVan.LabAssistant.UI
 
                     // Anything other than a single element change may alter the row count, so
                     // listeners are told the size changed.
-                    if (tvc.getModificationType() != TableValue.ELEMENT_CHANGED)
+                    if (tvc.getModificationType() != TableValue.MODIFICATION_ELEMENTCHANGE)
                     {
                         updateAll = true;
                         if (updateAll)
@@ -348,7 +348,7 @@ namespace GaltaVan.LabAssistant.UI
                     // addIndex onward. This avoids rescanning the whole column. Zero, NaN and
                     // infinite values are left out of the statistics, the same as in
                     // calculatePrefix.
-                    if (tvc.getModificationType() == TableValue.VALUES_ADDED)
+                    if (tvc.getModificationType() == TableValue.MODIFICATION_APPEND)
                     {
                         int addIndex = tvc.getIndexFirstChangedValue();
 
@@ -420,7 +420,7 @@ namespace GaltaVan.LabAssistant.UI
                     // The height is read after the change. For VALUES_ADDED, oldHeight - addIndex
                     // is therefore the number of new rows. For example, with a height of 12 and
                     // addIndex 10, rows 10 and 11 are reported.
-                    if (tvc.getModificationType() == TableValue.VALUES_ADDED)
+                    if (tvc.getModificationType() == TableValue.MODIFICATION_APPEND)
                     {
                         int addIndex = tvc.getIndexFirstChangedValue();
 
@@ -433,7 +433,7 @@ namespace GaltaVan.LabAssistant.UI
                                                               oldHeight - addIndex, 1);
                         }
                     }
-                    else if (tvc.getModificationType() == TableValue.ELEMENT_CHANGED)
+                    else if (tvc.getModificationType() == TableValue.MODIFICATION_ELEMENTCHANGE)
                     {
                         for (int i = 0; i < owner.columns.Length; i++)
                         {
@@ -468,20 +468,20 @@ namespace GaltaVan.LabAssistant.UI
             }
         }
 
-        // <summary> Convert a table column type (Value.DOUBLE, Value.STRING, Value.BOOLEAN or Value.TIME) to a 
+        // <summary> Convert a table column type (TableValue.TYPE_DOUBLE, TableValue.TYPE_STRING, TableValue.TYPE_BOOLEAN or TableValue.TYPE_TIME) to a 
         // cell type (CellType.DOUBLE, CellType.STRING, CellType.BOOLEAN or CellType.TIME).
         // </summary>
         private static CellType dsTypeToCellType(int dsType)
         {
             switch (dsType)
             {
-                case Value.BOOLEAN:
+                case TableValue.TYPE_BOOLEAN:
                     return CellType.BOOLEAN;
-                case Value.DOUBLE:
+                case TableValue.TYPE_DOUBLE:
                     return CellType.DOUBLE;
-                case Value.STRING:
+                case TableValue.TYPE_STRING:
                     return CellType.STRING;
-                case Value.TIME:
+                case TableValue.TYPE_TIME:
                     return CellType.TIME;
                 default:
                     return (CellType) ( - 1);
@@ -1084,16 +1084,16 @@ namespace GaltaVan.LabAssistant.UI
 
                     switch (columnIndex)
                     {
-                        case Value.DOUBLE:
+                        case TableValue.TYPE_DOUBLE:
                             type = CellType.DOUBLE;
                             break;
-                        case Value.TIME:
+                        case TableValue.TYPE_TIME:
                             type = CellType.TIME;
                             break;
-                        case Value.BOOLEAN:
+                        case TableValue.TYPE_BOOLEAN:
                             type = CellType.BOOLEAN;
                             break;
-                        case Value.STRING:
+                        case TableValue.TYPE_STRING:
                             type = CellType.STRING;
                             break;
                     }
@@ -1506,16 +1506,16 @@ namespace GaltaVan.LabAssistant.UI
 
                             switch (table.getColumnTypeId(col.name))
                             {
-                                case Value.DOUBLE:
+                                case TableValue.TYPE_DOUBLE:
                                     col.dData = table.getDoubleColumn(col.name);
                                     break;
-                                case Value.BOOLEAN:
+                                case TableValue.TYPE_BOOLEAN:
                                     col.bData = table.getBooleanColumn(col.name);
                                     break;
-                                case Value.STRING:
+                                case TableValue.TYPE_STRING:
                                     col.sData = table.getStringColumn(col.name);
                                     break;
-                                case Value.TIME:
+                                case TableValue.TYPE_TIME:
                                     col.dData = table.getTimeColumn(col.name);
                                     break;
                             }
@@ -2070,12 +2070,12 @@ namespace GaltaVan.LabAssistant.UI
 
                     switch (type)
                     {
-                        case Value.DOUBLE:
-                        case Value.TIME:
+                        case TableValue.TYPE_DOUBLE:
+                        case TableValue.TYPE_TIME:
                             try
                             {
                                 IDoubleVector v;
-                                if (type == Value.TIME)
+                                if (type == TableValue.TYPE_TIME)
                                     v = table.getTimeColumn(key);
                                 else
                                     v = table.getDoubleColumn(key);
@@ -2087,7 +2087,7 @@ namespace GaltaVan.LabAssistant.UI
                                 Unexpected.exception(e);
                             }
                             break;
-                        case Value.BOOLEAN:
+                        case TableValue.TYPE_BOOLEAN:
                             try
                             {
                                 IBoolVector v = table.getBooleanColumn(key);
@@ -2099,7 +2099,7 @@ namespace GaltaVan.LabAssistant.UI
                                 Unexpected.exception(e);
                             }
                             break;
-                        case Value.STRING:
+                        case TableValue.TYPE_STRING:
                             try
                             {
                                 StringVector v = table.getStringColumn(key);
@@ -2210,12 +2210,12 @@ namespace GaltaVan.LabAssistant.UI
 
                     switch (type)
                     {
-                        case Value.DOUBLE:
-                        case Value.TIME:
+                        case TableValue.TYPE_DOUBLE:
+                        case TableValue.TYPE_TIME:
                             try
                             {
                                 IDoubleVector v;
-                                if (type == Value.TIME)
+                                if (type == TableValue.TYPE_TIME)
                                     v = table.getTimeColumn(key);
                                 else
                                     v = table.getDoubleColumn(key);
@@ -2229,7 +2229,7 @@ namespace GaltaVan.LabAssistant.UI
                                 Unexpected.exception(e);
                             }
                             break;
-                        case Value.BOOLEAN:
+                        case TableValue.TYPE_BOOLEAN:
                             try
                             {
                                 IBoolVector v = table.getBooleanColumn(key);
@@ -2243,7 +2243,7 @@ namespace GaltaVan.LabAssistant.UI
                                 Unexpected.exception(e);
                             }
                             break;
-                        case Value.STRING:
+                        case TableValue.TYPE_STRING:
                             try
                             {
                                 StringVector v = table.getStringColumn(key);

@@ -139,7 +139,7 @@ namespace GaltaVan.LabAssistant.Analysis {
                 string timeName = srcTable.getLocalizedName(timeColumnName);
 
                 IDoubleVector timeVector;
-                if (srcTable.getColumnTypeId(timeColumnName) == DataSetBase.TYPE_TIME) {
+                if (srcTable.getColumnTypeId(timeColumnName) == TableValue.TYPE_TIME) {
                     timeVector = table.addTimeColumn(timeColumnName, timeName);
                 } else {
                     string timeUnit = srcTable.getColumnUnit(timeColumnName);

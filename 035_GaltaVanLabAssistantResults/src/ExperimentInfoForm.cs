@@ -212,7 +212,7 @@ namespace GaltaVan.LabAssistant.Results
 				// Reads the sample keys, ids, names and data sets under one read lock, so the set
 				// stays consistent while it is collected. The finally block releases the lock even
 				// when a DataSetException escapes.
-				GaltaVan.DataSets.AcquiredLock l = expInfo != null ? expInfo.LockData(GaltaVan.DataSets.LockType.READ_LOCK) : null;
+				GaltaVan.DataSets.AcquiredLock l = expInfo != null ? expInfo.LockData(GaltaVan.DataSets.LockType.READ) : null;
 				
 				try
 				{

@@ -46,10 +46,10 @@ namespace GaltaVan.LabAssistant.Results
 					TableValue tv = val as TableValue;
 					// Only tables with an absolute time column and at least one double column in
 					// watts can be exported; GetSignalInfos applies the same test.
-					if ((tv != null) && (tv.hasColumn("time")) && (tv.getColumnType("time").Type == Value.Type_AbsTime)) {
+					if ((tv != null) && (tv.hasColumn("time")) && (tv.getColumnType("time").Type == DataType.TIME)) {
 						foreach (string colKey in tv.ColumnKeys) {
 							TypeUnit tu = tv.getColumnType(colKey);
-							if ((tu.Type == Value.Type_Double) && (tv.getColumnUnit(colKey) == "W")) {
+							if ((tu.Type == DataType.FLOAT) && (tv.getColumnUnit(colKey) == "W")) {
 								return true;
 							}
 						}
@@ -497,7 +497,7 @@ namespace GaltaVan.LabAssistant.Results
 		private string GetFieldStringRep(Value val) {
 			string res = null;
 			switch (val.getType().Type) {
-				case Value.Type_Float:
+				case DataType.FLOAT:
 					FloatValue fv = (FloatValue) val;
 					DoubleEx num = fv.Get();
 					if (num.Valid && (!Double.IsNaN(num.Value))) {
@@ -528,7 +528,7 @@ namespace GaltaVan.LabAssistant.Results
 						res = "";
 					}
 					break;
-				case Value.Type_AbsTime:
+				case DataType.TIME:
 					DoubleEx d = ((FloatValue) val).Get();
 					if (d.Valid && (!Double.IsNaN(d.Value))) {
 						CInteger maxTimeBase = GetInfoInt(val, "maxTimeBase");
@@ -541,7 +541,7 @@ namespace GaltaVan.LabAssistant.Results
 						res = "";
 					}
 					break;
-				case Value.Type_String:
+				case DataType.STRING:
 					res = ((StringValue) val).Get();
 					break;
 			}
@@ -648,9 +648,9 @@ namespace GaltaVan.LabAssistant.Results
 					if (sigTable != null) {
 						// At least two rows are needed so that a section can have both a start and
 						// an end.
-						if (sigTable.getHeight() >= 2 && sigTable.hasColumn("time") && sigTable.getColumnType("time").Type == Value.Type_AbsTime) {
+						if (sigTable.getHeight() >= 2 && sigTable.hasColumn("time") && sigTable.getColumnType("time").Type == DataType.TIME) {
 							foreach (string yCol in sigTable.ColumnKeys) {
-								if (sigTable.getColumnType(yCol).Type == Value.Type_Double &&
+								if (sigTable.getColumnType(yCol).Type == DataType.FLOAT &&
 									sigTable.getColumnUnit(yCol) == "W") {
 									int ch = -1;
 									// The channel number is the text after the last '-' in the

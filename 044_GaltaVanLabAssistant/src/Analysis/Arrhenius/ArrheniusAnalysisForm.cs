@@ -389,7 +389,7 @@ namespace GaltaVan.LabAssistant.Analysis.Arrhenius
 				double enthalpy = enthalpyEx.Value;
 				GaltaVan.DataSets.TableValue rateTable = new GaltaVan.DataSets.TableValue();
 				using(GaltaVan.DataSets.AcquiredLock accessLock = rateTable.lockNonRecursive(
-						  GaltaVan.DataSets.LockType.Write)) {
+						  GaltaVan.DataSets.LockType.WRITE)) {
 					GaltaVan.DataSets.TableValue.CopyColumn(p0VsTTable, "temperature"
 						, rateTable, "temperature", false);
 					GaltaVan.Util.IDoubleVector rateVector = rateTable.addDoubleColumn(
@@ -417,7 +417,7 @@ namespace GaltaVan.LabAssistant.Analysis.Arrhenius
 			, GaltaVan.Util.DoubleEx enthalpy) {
 			GaltaVan.DataSets.TableValue retVal = new GaltaVan.DataSets.TableValue();
 			using(GaltaVan.DataSets.AcquiredLock accessLock = retVal.lockNonRecursive(
-					  GaltaVan.DataSets.LockType.Write)) {
+					  GaltaVan.DataSets.LockType.WRITE)) {
 				// The columns are copied to inherit their definitions, then cleared. The table
 				// keeps names and units but is refilled only with the calculated points.
 				GaltaVan.DataSets.TableValue.CopyColumn(srcTable, "temperature"

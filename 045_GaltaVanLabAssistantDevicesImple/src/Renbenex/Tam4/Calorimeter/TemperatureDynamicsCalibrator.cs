@@ -476,7 +476,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
 					DataSet tdData=volatileData.getDataSet( "persistentData.publicData.temperatureDynamics" );
 					// Holding the write lock makes all the temperature dynamics fields change
 					// together for readers.
-					using(tdData.Lock(DataSet.RWL.Writing))
+					using(tdData.Lock(LockType.WRITE))
 					{
 						tdData.setFloat( "uAToDT", DoubleUtilities.StripInsignificantDigits( results.uAToDT, ROUNDOUT ) );
 						tdData.setFloat( "uBToDT", DoubleUtilities.StripInsignificantDigits( results.uBToDT, ROUNDOUT ) );
