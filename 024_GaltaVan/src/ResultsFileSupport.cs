@@ -120,7 +120,7 @@ namespace Results
 					DbFile dbFile=(DbFile)file;
 					
 					Stream strm=file.OpenInputStream();
-					HeadedValue.ReadHeadedValue rhv=HeadedValue.ReadHeadedValueFromStream(strm, "Lab Assistant Results");
+					HeadedValue.ReadHeadedValue rhv=HeadedValue.ReadHeadedValueFromStream(strm, "Lab Assistant Results", DataSetStreamType.Detect);
 					
 					DbSourceFileInterface sourceFile=new DbSourceFileInterface(dbFile,
 						extensions[0], descriptions[0]);
@@ -129,7 +129,7 @@ namespace Results
 				}
 				else {
 					Stream strm=file.OpenInputStream();
-					HeadedValue.ReadHeadedValue rhv=HeadedValue.ReadHeadedValueFromStream(strm, "Lab Assistant Results");
+					HeadedValue.ReadHeadedValue rhv=HeadedValue.ReadHeadedValueFromStream(strm, "Lab Assistant Results", DataSetStreamType.Detect);
 
 					return new ResultsDocument(file, rhv.HeadedValue, null, false);
 				}
