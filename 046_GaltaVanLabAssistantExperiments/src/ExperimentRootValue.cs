@@ -2,7 +2,7 @@ using System;
 
 using GaltaVan.Util;
 using GaltaVan.DataSets;
-using GaltaVan.DataSets.WrappedValue;
+using static GaltaVan.DataSets.WrappedValue;
 
 namespace GaltaVan.LabAssistant.Experiments
 {

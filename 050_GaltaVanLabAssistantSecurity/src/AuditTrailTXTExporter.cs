@@ -15,7 +15,7 @@ namespace GaltaVan.LabAssistant.Security {
 		///   settings to use. </param>
 		/// <param name="securityDataProvider">Provides access to security data, e.g.
 		///   to look up user names from IDs. </param>
-		public AuditTrailTXTExporter(AuditTrailSettings settings, GaltaVan.Security.ISecurityDataProvider securityDataProvider)
+		public AuditTrailTXTExporter(AuditTrailSettings settings, GaltaVan.LabAssistant.Security.ISecurityDataProvider securityDataProvider)
 			: base(settings, securityDataProvider)
 		{
 			lineBuilder = new PseudoTabbedLineBuilder();

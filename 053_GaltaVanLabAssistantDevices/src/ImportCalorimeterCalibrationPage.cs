@@ -1,7 +1,7 @@
 using System;
 using System.Windows.Forms;
 using GaltaVan.DataSets;
-using GaltaVan.DataSets.HeadedValue;
+using static GaltaVan.DataSets.HeadedValue;
 using GaltaVan.LabAssistant.Core;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.TAMAir;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.TAMAirThermostat;

@@ -237,7 +237,7 @@ namespace GaltaVan.DataSets
                     }
                     catch (DataSetException ex)
                     {
-                        Util.Unexpected.exception(ex);
+                        GaltaVan.Util.Unexpected.exception(ex);
                     }
                     finally
                     {
@@ -315,7 +315,7 @@ namespace GaltaVan.DataSets
                     }
                     catch (DataSetException ex)
                     {
-                        Util.Unexpected.exception(ex);
+                        GaltaVan.Util.Unexpected.exception(ex);
                     }
                 }
                 finally

@@ -8,7 +8,7 @@ using System.Threading;
 using GaltaVan;
 using GaltaVan.Util;
 using GaltaVan.DataSets;
-using GaltaVan.DataSets.ValueServer;
+using static GaltaVan.DataSets.ValueServer;
 using GaltaVan.DataSets.Lock;
 using GaltaVan.Com.Socket;
 using GaltaVan.WinInterop;

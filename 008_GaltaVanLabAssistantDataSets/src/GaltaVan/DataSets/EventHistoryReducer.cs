@@ -39,7 +39,7 @@ namespace GaltaVan.DataSets
 
             reducerRunner = new ReducerRunner(this);
             
-            Util.ThreadEx thread = new Util.ThreadEx(reducerRunner.run);
+            GaltaVan.Util.ThreadEx thread = new GaltaVan.Util.ThreadEx(reducerRunner.run);
             thread.Start();
         }
 
@@ -50,7 +50,7 @@ namespace GaltaVan.DataSets
                 this.owner = owner;
             }
 
-            public override void valueChanged(Value value, ValueChange valueChange, Util.AbsTime time) {
+            public override void valueChanged(Value value, ValueChange valueChange, GaltaVan.Util.AbsTime time) {
                 if(value != owner.vector)
                     return;
 
