@@ -293,7 +293,7 @@ namespace GaltaVan.LabAssistant.Results {
 					if (dataSet.getLocalizedName(key) != null) {
 						GaltaVan.DataSets.Value val = dataSet.getValue(key);
 
-						if (val.getType().Type == GaltaVan.DataSets.Type.TABLE) {
+						if (val.getType().Type == GaltaVan.DataSets.DataType.TABLE) {
 							GaltaVan.DataSets.TableValue tv = (GaltaVan.DataSets.TableValue)val;
 							GaltaVan.LabAssistant.DataSets.TableSectionsValue.tableHasSections(tv);
 							GaltaVan.DataSets.KeyEnumerator tke = tv.enumerateKeys();
@@ -303,7 +303,7 @@ namespace GaltaVan.LabAssistant.Results {
 									columns.Add(tkey);
 								}
 							}
-						} else if (val.getType().Type == GaltaVan.DataSets.Type.DATASET) {
+						} else if (val.getType().Type == GaltaVan.DataSets.DataType.DATASET) {
 							FindColumns((GaltaVan.DataSets.DataSet)val, CombineKeys(baseKey, key), columns, colNameSearch);
 						}
 					}

@@ -473,7 +473,7 @@ namespace GaltaVan.LabAssistant.UI.DataSets
         /// </summary>
         private void UpdateDataSetNodes (DataSet ds)
         {
-            using (ds.Lock (GaltaVan.DataSets.AccessTypeFlags.LockRead))
+            using (ds.Lock (GaltaVan.DataSets.LockType.READ))
             {
                 ArrayList found = new ArrayList ();
 

@@ -750,7 +750,7 @@ namespace GaltaVan.LabAssistant.Analysis.HeatCapacity
 		/// unit string exactly equal to the Celsius symbol.
 		/// </summary>
 		private bool IsTemperatureColumn(TableValue table, string columnName) {
-			if (table.getColumnType(columnName).Type == GaltaVan.DataSets.Type.FLOAT) {
+			if (table.getColumnType(columnName).Type == GaltaVan.DataSets.DataType.FLOAT) {
 				string columnUnitStr = table.getColumnUnit(columnName);
 				Unit columnUnit = null;
 				if (columnUnitStr != null)
@@ -777,7 +777,7 @@ namespace GaltaVan.LabAssistant.Analysis.HeatCapacity
 					if (dataSet.getLocalizedName(subKey) != null) {
 						Value subValue = dataSet.getValue(subKey);
 
-						if (subValue.getType().Type == GaltaVan.DataSets.Type.TABLE) {
+						if (subValue.getType().Type == GaltaVan.DataSets.DataType.TABLE) {
 							TableValue table = (TableValue)subValue;
 							TableSectionsValue.tableHasSections(table);
 							
@@ -801,7 +801,7 @@ namespace GaltaVan.LabAssistant.Analysis.HeatCapacity
 							keys = table.enumerateKeys();
 							while (keys.hasMoreKeys()) {
 								string key = keys.nextKey();
-								if (table.getColumnType(key).Type == GaltaVan.DataSets.Type.FLOAT) {
+								if (table.getColumnType(key).Type == GaltaVan.DataSets.DataType.FLOAT) {
 									string columnUnitStr = table.getColumnUnit(key);
 									Unit columnUnit = null;
 									if (columnUnitStr != null)
@@ -815,7 +815,7 @@ namespace GaltaVan.LabAssistant.Analysis.HeatCapacity
 									}
 								}
 							}
-						} else if (subValue.getType().Type == GaltaVan.DataSets.Type.DATA_SET) {
+						} else if (subValue.getType().Type == GaltaVan.DataSets.DataType.DATASET) {
 							findHeatflowColumns((DataSet)subValue, combineKeys(baseKey, subKey), columns);
 						}
 					}
@@ -851,7 +851,7 @@ namespace GaltaVan.LabAssistant.Analysis.HeatCapacity
 					if (dataSet.getLocalizedName(subKey) != null) {
 						Value subValue = dataSet.getValue(subKey);
 
-						if (subValue.getType().Type == GaltaVan.DataSets.Type.TABLE) {
+						if (subValue.getType().Type == GaltaVan.DataSets.DataType.TABLE) {
 							TableValue table = (TableValue)subValue;
 
 							// Tables whose temperature is already paired with a heat-flow column
@@ -867,7 +867,7 @@ namespace GaltaVan.LabAssistant.Analysis.HeatCapacity
 									}
 								}
 							}
-						} else if (subValue.getType().Type == GaltaVan.DataSets.Type.DATA_SET) {
+						} else if (subValue.getType().Type == GaltaVan.DataSets.DataType.DATASET) {
 							findTemperatureColumns((DataSet)subValue, combineKeys(baseKey, subKey), columns, associates);
 						}
 					}
