@@ -67,7 +67,7 @@ namespace GaltaVan.LabAssistant.Experiments {
 			get { return samples; }
 		}
 
-		public void AddValue(DataSets.Value value, String path) {
+		public void AddValue(GaltaVan.DataSets.Value value, String path) {
 			expInfo.addValue(value, path);
 		}
 
@@ -272,7 +272,7 @@ namespace GaltaVan.LabAssistant.Experiments {
         /// </summary>
         public static KeyIdPair[] GetSampleKeyAndIds(DataSet samples)
         {
-            using (DataSets.AcquiredLock dataLock = samples.lockNonRecursive(1))
+            using (GaltaVan.DataSets.AcquiredLock dataLock = samples.lockNonRecursive(1))
             {
                 string[] sampleDataKeys = samples.getKeys();
                 KeyIdPair[] pairs = new KeyIdPair[sampleDataKeys.Length];

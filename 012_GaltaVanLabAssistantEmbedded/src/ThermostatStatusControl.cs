@@ -23,10 +23,10 @@ namespace GaltaVan.LabAssistant.Embedded {
         private TablePlotter plotter ;
 
         private TAM3ThermostatDevice device;
-        private DataSets.FloatValue currentTempValue ;
-        private DataSets.TableValue tempTable ;
-        private DataSets.BooleanValue isScanning ;
-        private DataSets.BooleanValue isStable ;
+        private GaltaVan.DataSets.FloatValue currentTempValue ;
+        private GaltaVan.DataSets.TableValue tempTable ;
+        private GaltaVan.DataSets.BooleanValue isScanning ;
+        private GaltaVan.DataSets.BooleanValue isStable ;
         private PreThermostatAlarmForm.Checker prethermostatChecker ;
 
         /// <summary> Constructs the status control.</summary>

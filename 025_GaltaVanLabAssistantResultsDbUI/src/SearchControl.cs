@@ -852,8 +852,8 @@ namespace GaltaVan.LabAssistant.ResultsDb.UI
       // Each criterion is stored together with a copy of its searchable item. When loading, the
       // item is re-matched against the current collection by its description rather than by a
       // possibly changed id.
-      DataSets.DataSet searchableData = (DataSets.DataSet)searchableCollection.ToDataSet();
-      DataSets.VectorValue criterionsData = new GaltaVan.DataSets.VectorValue();
+      GaltaVan.DataSets.DataSet searchableData = (GaltaVan.DataSets.DataSet)searchableCollection.ToDataSet();
+      GaltaVan.DataSets.VectorValue criterionsData = new GaltaVan.DataSets.VectorValue();
 
       for (int i = 0; i < criterionCollection.Count; i++)
       {
@@ -862,9 +862,9 @@ namespace GaltaVan.LabAssistant.ResultsDb.UI
         {
           SearchFieldCriterion fieldCriterion = (SearchFieldCriterion)criterion;
           SearchableField field = searchableCollection.GetField(fieldCriterion.FieldId);
-          DataSets.Value criterionData = fieldCriterion.ToDataSet();
-          DataSets.Value fieldData = field.ToDataSet();
-          DataSets.DataSet fieldDataSet = new DataSets.DataSet();
+          GaltaVan.DataSets.Value criterionData = fieldCriterion.ToDataSet();
+          GaltaVan.DataSets.Value fieldData = field.ToDataSet();
+          GaltaVan.DataSets.DataSet fieldDataSet = new GaltaVan.DataSets.DataSet();
           fieldDataSet.addValue(criterionData, "criterion");
           fieldDataSet.addValue(fieldData, "searchable");
           criterionsData.Add(fieldDataSet);
@@ -874,12 +874,12 @@ namespace GaltaVan.LabAssistant.ResultsDb.UI
           SearchCriterionCollection subCollection = (SearchCriterionCollection)criterion;
           SearchableCollection searchableSubCollection = searchableCollection.GetCollection(subCollection.CollectionId);
 
-          DataSets.Value subCollectionData = CollectionToDataSet(subCollection, searchableSubCollection);
+          GaltaVan.DataSets.Value subCollectionData = CollectionToDataSet(subCollection, searchableSubCollection);
           criterionsData.Add(subCollectionData);
         }
       }
 
-      DataSets.DataSet collectionData = new GaltaVan.DataSets.DataSet();
+      GaltaVan.DataSets.DataSet collectionData = new GaltaVan.DataSets.DataSet();
       collectionData.addValue(searchableData, "searchable");
       collectionData.addValue(criterionsData, "criterions");
 
@@ -889,17 +889,17 @@ namespace GaltaVan.LabAssistant.ResultsDb.UI
 
     #region CreateSearchDataSet()
 
-    private DataSets.DataSet CreateSearchDataSet(SearchDefinition searchDefinition,
+    private GaltaVan.DataSets.DataSet CreateSearchDataSet(SearchDefinition searchDefinition,
       SearchableCollection searchableCollection, FieldLayoutEntry[] fieldLayout)
     {
       SearchCriterionCollection searchItems = searchDefinition.SearchItems;
 
-      DataSets.Value searchItemsData = CollectionToDataSet(searchItems, searchableCollection);
+      GaltaVan.DataSets.Value searchItemsData = CollectionToDataSet(searchItems, searchableCollection);
 
-      DataSets.DataSet searchDataSet = new DataSets.DataSet();
+      GaltaVan.DataSets.DataSet searchDataSet = new GaltaVan.DataSets.DataSet();
       searchDataSet.addValue(searchItemsData, "searchItems");
 
-      DataSets.VectorValue requestedFieldsData = new GaltaVan.DataSets.VectorValue();
+      GaltaVan.DataSets.VectorValue requestedFieldsData = new GaltaVan.DataSets.VectorValue();
       searchDataSet.addValue(requestedFieldsData, "requestedFields");
 
       int[] requestedFields = searchDefinition.RequestedFields;
@@ -911,7 +911,7 @@ namespace GaltaVan.LabAssistant.ResultsDb.UI
         SearchableField requestedField = searchableCollection.GetField(fieldId, true);
         if (requestedField != null)
         {
-          DataSets.DataSet requestedData = new GaltaVan.DataSets.DataSet();
+          GaltaVan.DataSets.DataSet requestedData = new GaltaVan.DataSets.DataSet();
           requestedData.addValue(requestedField.ToDataSet(), "fieldData");
 
           FieldLayoutEntry entry = fieldLayout[i];
@@ -936,23 +936,23 @@ namespace GaltaVan.LabAssistant.ResultsDb.UI
 
     #region CreateSearchDefinition()
 
-    private SearchDefinition CreateSearchDefinition(DataSets.DataSet searchData,
+    private SearchDefinition CreateSearchDefinition(GaltaVan.DataSets.DataSet searchData,
       SearchableCollection currentCollection, out FieldLayoutEntry[] fieldLayout)
     {
       try
       {
         SearchCriterionCollection searchItems = new SearchCriterionCollection();
-        DataSets.VectorValue criterionsData = (DataSets.VectorValue)searchData.getValue("searchItems.criterions");
+        GaltaVan.DataSets.VectorValue criterionsData = (GaltaVan.DataSets.VectorValue)searchData.getValue("searchItems.criterions");
         InitCriterionCollection(criterionsData, searchItems, currentCollection);
 
-        DataSets.VectorValue requestedFieldsData = searchData.getVector("requestedFields");
+        GaltaVan.DataSets.VectorValue requestedFieldsData = searchData.getVector("requestedFields");
         int[] requestedFields = new int[requestedFieldsData.Count];
         fieldLayout = new FieldLayoutEntry[requestedFields.Length];
 
         ArrayList searchableCollections = new ArrayList();
         for (int i = 0; i < requestedFields.Length; i++)
         {
-          DataSets.DataSet fieldData = (DataSets.DataSet)requestedFieldsData[i];
+          GaltaVan.DataSets.DataSet fieldData = (GaltaVan.DataSets.DataSet)requestedFieldsData[i];
           SearchableField searchableField = (SearchableField)SearchableItem.FromDataSet(fieldData.getValue("fieldData"));
 
           searchableCollections.Clear();
@@ -1014,7 +1014,7 @@ namespace GaltaVan.LabAssistant.ResultsDb.UI
       }
       catch (InvalidCastException e)
       {
-        throw new DataSets.DataSetException("Invalid format", e);
+        throw new GaltaVan.DataSets.DataSetException("Invalid format", e);
       }
     }
     #endregion
@@ -1074,9 +1074,9 @@ namespace GaltaVan.LabAssistant.ResultsDb.UI
     /// Collects the full panel state for the per-application settings file. The title is stored
     /// only for a named filter; when it is missing, loading selects "(custom)".
     /// </summary>
-    public DataSets.DataSet CreateSearchControlData()
+    public GaltaVan.DataSets.DataSet CreateSearchControlData()
     {
-      DataSets.DataSet searchControlData = new DataSets.DataSet();
+      GaltaVan.DataSets.DataSet searchControlData = new GaltaVan.DataSets.DataSet();
 
       AppDataFile filter = this.filterComboBox.SelectedItem as AppDataFile;
       if (filter != null && filter != this.customFilter)
@@ -1117,9 +1117,9 @@ namespace GaltaVan.LabAssistant.ResultsDb.UI
         if (appPath == null)
           return;
 
-        DataSets.DataSet searchControlData = CreateSearchControlData();
+        GaltaVan.DataSets.DataSet searchControlData = CreateSearchControlData();
 
-        DataSets.HeadedValue wrappedData = new GaltaVan.DataSets.HeadedValue(searchControlData);
+        GaltaVan.DataSets.HeadedValue wrappedData = new GaltaVan.DataSets.HeadedValue(searchControlData);
         GaltaVan.DataSets.HeadedValue.writeHeadedValue(appPath, wrappedData, null, false);
         
       }
@@ -1166,7 +1166,7 @@ namespace GaltaVan.LabAssistant.ResultsDb.UI
     /// end, from ResumeSearch. Any failure is reported through UnexpectedException and not
     /// rethrown.
     /// </summary>
-    public void ParseSearchControlData(DataSets.Value value, bool includeProject, bool includeLayout)
+    public void ParseSearchControlData(GaltaVan.DataSets.Value value, bool includeProject, bool includeLayout)
     {
       this.SuspendSearch();
       try
@@ -1174,23 +1174,23 @@ namespace GaltaVan.LabAssistant.ResultsDb.UI
         // Stops filterComboBox_SelectedIndexChanged from loading the chosen filter over the
         // definition restored here. If an exception skips the reset below, the flag stays true.
         updatingFilters = true;
-        DataSets.DataSet searchControlData = (DataSets.DataSet)value;
+        GaltaVan.DataSets.DataSet searchControlData = (GaltaVan.DataSets.DataSet)value;
         FieldLayoutEntry[] fieldLayout;
-        DataSets.DataSet searchData = searchControlData.getDataSet("searchDefinition");
+        GaltaVan.DataSets.DataSet searchData = searchControlData.getDataSet("searchDefinition");
         this.searchDefinition = CreateSearchDefinition(searchData, searchableCollection, out fieldLayout);
         
         this.cbOnlySignedFiles.Checked = searchDefinition.OnlySignedDocuments;
 
         if (includeProject)
         {
-          DataSets.StringValue selectedProjectPath = searchControlData.getValueWeak("selectedProject") as DataSets.StringValue;
+          GaltaVan.DataSets.StringValue selectedProjectPath = searchControlData.getValueWeak("selectedProject") as GaltaVan.DataSets.StringValue;
           if (selectedProjectPath != null && selectedProjectPath.Get() != null)
           {
             string selectedProjectPathStr = selectedProjectPath.Get();
 
             // Recursion is applied before the project, so that the project is added with the saved
             // flag.
-            DataSets.BooleanValue recurseProjectBool = searchControlData.getValueWeak("recurseProject") as DataSets.BooleanValue;
+            GaltaVan.DataSets.BooleanValue recurseProjectBool = searchControlData.getValueWeak("recurseProject") as GaltaVan.DataSets.BooleanValue;
             if (recurseProjectBool != null && recurseProjectBool.Get() != null)
             {
               this.Recursive = recurseProjectBool.Get().booleanValue();
@@ -1204,7 +1204,7 @@ namespace GaltaVan.LabAssistant.ResultsDb.UI
           }
         }
 
-        DataSets.StringValue filterTitle = searchControlData.getValueWeak("filterTitle") as DataSets.StringValue;
+        GaltaVan.DataSets.StringValue filterTitle = searchControlData.getValueWeak("filterTitle") as GaltaVan.DataSets.StringValue;
         if (filterTitle != null)
         {
           for (int i = 0; i < filterComboBox.Items.Count; i++)
@@ -1309,7 +1309,7 @@ namespace GaltaVan.LabAssistant.ResultsDb.UI
     /// Rebuilds criteria recursively. Each stored item is re-matched in currentCollection, so a
     /// field keeps working if its id changed between sessions.
     /// </summary>
-    private void InitCriterionCollection(DataSets.VectorValue criterionsData,
+    private void InitCriterionCollection(GaltaVan.DataSets.VectorValue criterionsData,
       SearchCriterionCollection criterionCollection,
       SearchableCollection currentCollection)
     {
@@ -1317,15 +1317,15 @@ namespace GaltaVan.LabAssistant.ResultsDb.UI
       {
         for (int i = 0; i < criterionsData.Count; i++)
         {
-          DataSets.DataSet subData = (DataSets.DataSet)criterionsData[i];
-          DataSets.Value searchableData = subData.getValue("searchable");
+          GaltaVan.DataSets.DataSet subData = (GaltaVan.DataSets.DataSet)criterionsData[i];
+          GaltaVan.DataSets.Value searchableData = subData.getValue("searchable");
           SearchableItem searchableItem = SearchableItem.FromDataSet(searchableData);
 
           searchableItem = currentCollection.MatchChild(searchableItem);
 
           if (searchableItem is SearchableField)
           {
-            DataSets.Value criterionData = subData.getValue("criterion");
+            GaltaVan.DataSets.Value criterionData = subData.getValue("criterion");
 
             SearchFieldCriterion fieldCriterion = SearchFieldCriterion.FromDataSet(
               ((SearchableField)searchableItem).FieldId, criterionData);
@@ -1334,7 +1334,7 @@ namespace GaltaVan.LabAssistant.ResultsDb.UI
           }
           else if (searchableItem is SearchableCollection)
           {
-            DataSets.VectorValue subCollection = subData.getVector("criterions");
+            GaltaVan.DataSets.VectorValue subCollection = subData.getVector("criterions");
             SearchCriterionCollection subCriterionCollection = new SearchCriterionCollection(((SearchableCollection)searchableItem).CollectionId);
             InitCriterionCollection(subCollection, subCriterionCollection, (SearchableCollection)searchableItem);
             criterionCollection.Add(subCriterionCollection);
@@ -3211,8 +3211,8 @@ namespace GaltaVan.LabAssistant.ResultsDb.UI
           selectedFile = form.SelectedFile;
 
           FieldLayoutEntry[] fieldLayout = GetCurrentFieldLayout();
-          DataSets.DataSet searchControlData = CreateSearchDataSet(searchDefinition, searchableCollection, fieldLayout);
-          DataSets.HeadedValue data = new DataSets.HeadedValue(searchControlData);
+          GaltaVan.DataSets.DataSet searchControlData = CreateSearchDataSet(searchDefinition, searchableCollection, fieldLayout);
+          GaltaVan.DataSets.HeadedValue data = new GaltaVan.DataSets.HeadedValue(searchControlData);
           try
           {
             this.updatingFilters = true;
@@ -3259,7 +3259,7 @@ namespace GaltaVan.LabAssistant.ResultsDb.UI
         if (selectedFile != this.customFilter)
           this.filterComboBox.Items.Remove(this.customFilter);
 
-        DataSets.HeadedValue data = this.filterFileset.GetData(selectedFile);
+        GaltaVan.DataSets.HeadedValue data = this.filterFileset.GetData(selectedFile);
         FieldLayoutEntry[] fieldLayout;
         searchDefinition = CreateSearchDefinition(
           data.Value, searchableCollection, out fieldLayout);

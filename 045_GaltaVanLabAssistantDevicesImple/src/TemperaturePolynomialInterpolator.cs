@@ -14,7 +14,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations {
 		double rangeStart;
 		double rangeEnd;
 
-		public TemperaturePolynomialInterpolator(DataSets.VectorValue vector, string path, int maxPolyDegree) : base(vector, path) {
+		public TemperaturePolynomialInterpolator(GaltaVan.DataSets.VectorValue vector, string path, int maxPolyDegree) : base(vector, path) {
 			this.maxPolyDegree=maxPolyDegree;
 		}
 

@@ -379,7 +379,7 @@ namespace GaltaVan.LabAssistant.Core
         {
             public bool IsRemotingException(Exception e)
             {
-                if (e is DataSets.DataSetDisconnectedException)
+                if (e is GaltaVan.DataSets.DataSetDisconnectedException)
                     return true;
                 if (e is System.Runtime.Remoting.RemotingException)
                 {

@@ -33,7 +33,7 @@ namespace GaltaVan.LabAssistant.Devices
         /// Set by ReadFile and read again by IdDeviceMatch and MergeData, so both depend on
         /// ReadFile having succeeded first.
         /// </summary>
-        private DataSets.HeadedValue.ReadHeadedValue _readHeadedValue;
+        private GaltaVan.DataSets.HeadedValue.ReadHeadedValue _readHeadedValue;
         private DeviceCache _deviceCache = null;
 
 		/// <summary> 
@@ -179,13 +179,13 @@ namespace GaltaVan.LabAssistant.Devices
             // Disabled first, so every failed or aborted read leaves the button off until the path
             // text changes again.
             importBtn.Enabled = false;
-            DataSets.DataSet dataSet = null;
+            GaltaVan.DataSets.DataSet dataSet = null;
 
             try
             {
                 // A null result means the file was not accepted with this header name. That is
                 // reported as a read failure.
-                _readHeadedValue = DataSets.HeadedValue.readHeadedValue(textBoxImportPath.Text, "Lab Assistant Server Device");
+                _readHeadedValue = GaltaVan.DataSets.HeadedValue.readHeadedValue(textBoxImportPath.Text, "Lab Assistant Server Device");
                 if (_readHeadedValue == null)
                     return false;
 
@@ -221,7 +221,7 @@ namespace GaltaVan.LabAssistant.Devices
             try
             {
                 Implementations.Renbenex.TAMAirThermostat.TAMAirThermostatDevice device = (Implementations.Renbenex.TAMAirThermostat.TAMAirThermostatDevice)_deviceCache.Device;
-                DataSets.DataSet dataSet = _readHeadedValue.HeadedValue.Value;
+                GaltaVan.DataSets.DataSet dataSet = _readHeadedValue.HeadedValue.Value;
 
                 if (device == null || dataSet == null)
                     return false;
@@ -251,7 +251,7 @@ namespace GaltaVan.LabAssistant.Devices
         private bool MergeData()
         {
             Implementations.Renbenex.TAMAirThermostat.TAMAirThermostatDevice device = (Implementations.Renbenex.TAMAirThermostat.TAMAirThermostatDevice)_deviceCache.Device;
-            DataSets.DataSet dataSet = _readHeadedValue.HeadedValue.Value;
+            GaltaVan.DataSets.DataSet dataSet = _readHeadedValue.HeadedValue.Value;
 
             if (device == null || dataSet == null)
                 return false;
@@ -285,7 +285,7 @@ namespace GaltaVan.LabAssistant.Devices
 
             for (int i = 0; i < _calibrationPoints.Count; ++i)
             {
-                DataSets.DataSet calibrationPoint = (DataSets.DataSet)_calibrationPoints[i];
+                GaltaVan.DataSets.DataSet calibrationPoint = (GaltaVan.DataSets.DataSet)_calibrationPoints[i];
                 double calibrationPointTemperature = calibrationPoint.getRawFloat("temperature");
                 AbsTime calibrationPointTime = calibrationPoint.GetTime("timeLastCalibration");
                 double calibrationPointVoltage = calibrationPoint.getRawFloat("uSensor");

@@ -63,7 +63,7 @@ namespace GaltaVan.LabAssistant.Experiments.RunSequences {
 		/// Only the operands are written here; the controllers are not stored and are rebuilt from
 		/// each operand's experiment on load.
 		/// </summary>
-		protected override DataSets.Value ToDataSet(DataSets.Serialization.DataSetSerializer serializer) {
+		protected override GaltaVan.DataSets.Value ToDataSet(GaltaVan.DataSets.Serialization.DataSetSerializer serializer) {
 			DataSet ds = (DataSet)base.ToDataSet(serializer);
 
 			VectorValue operandsValue = new VectorValue();
@@ -80,7 +80,7 @@ namespace GaltaVan.LabAssistant.Experiments.RunSequences {
 		/// Must mirror ToDataSet: the "operands" value is read back as a vector, and the controller
 		/// list is rebuilt the same way as in the constructor.
 		/// </summary>
-		protected override void InitFromDataSet(DataSets.Serialization.DataSetDeserializer deserializer, DataSets.Value data, Serialization.SerializableVersion version) {
+		protected override void InitFromDataSet(GaltaVan.DataSets.Serialization.DataSetDeserializer deserializer, GaltaVan.DataSets.Value data, Serialization.SerializableVersion version) {
 			base.InitFromDataSet(deserializer, data, version);
 			DataSet ds = (DataSet)data;
 

@@ -82,11 +82,11 @@ namespace GaltaVan.LabAssistant.Experiments.RunSequences
         /// The base state is restored first; the experiment reference is then read from the
         /// "experiment" entry written by ToDataSet.
         /// </summary>
-        protected override void InitFromDataSet(DataSetDeserializer deserializer, DataSets.Value data, SerializableVersion version)
+        protected override void InitFromDataSet(DataSetDeserializer deserializer, GaltaVan.DataSets.Value data, SerializableVersion version)
         {
             base.InitFromDataSet(deserializer, data, version);
 
-            DataSets.DataSet dsData = (DataSets.DataSet)data;
+            GaltaVan.DataSets.DataSet dsData = (GaltaVan.DataSets.DataSet)data;
             try
             {
                 m_experiment = deserializer.Deserialize<Experiment>(dsData.getValue("experiment"));
@@ -99,10 +99,10 @@ namespace GaltaVan.LabAssistant.Experiments.RunSequences
             }
         }
 
-        protected override DataSets.Value ToDataSet(DataSetSerializer serializer)
+        protected override GaltaVan.DataSets.Value ToDataSet(DataSetSerializer serializer)
         {
-            DataSets.Value ret = base.ToDataSet(serializer);
-            DataSets.DataSet dsRetData = (DataSets.DataSet)ret;
+            GaltaVan.DataSets.Value ret = base.ToDataSet(serializer);
+            GaltaVan.DataSets.DataSet dsRetData = (GaltaVan.DataSets.DataSet)ret;
 
             // Stored under "experiment" so InitFromDataSet can reattach the same experiment on
             // load.

@@ -41,7 +41,7 @@ namespace GaltaVan.LabAssistant.Experiments.RunSequences {
 
 		#region IDataSetSerializable Members
 
-		public DataSets.Value ToDataSet(DataSets.Serialization.DataSetSerializer serializer) {
+		public GaltaVan.DataSets.Value ToDataSet(GaltaVan.DataSets.Serialization.DataSetSerializer serializer) {
 			DataSet ds = new DataSet();
 			ds.addValue(serializer.SerializeObject(m_experiment), "experiment");
 			return ds;
@@ -51,7 +51,7 @@ namespace GaltaVan.LabAssistant.Experiments.RunSequences {
 
 		#region IDataSetDeserializable Members
 
-		public void InitFromDataSet(DataSets.Serialization.DataSetDeserializer deserializer, DataSets.Value data, Serialization.SerializableVersion version) {
+		public void InitFromDataSet(GaltaVan.DataSets.Serialization.DataSetDeserializer deserializer, GaltaVan.DataSets.Value data, Serialization.SerializableVersion version) {
 			DataSet ds = (DataSet)data;
 			try {
 				// Only InvalidOperationException is swallowed; the experiment then stays null, and

@@ -92,7 +92,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.TAMAir
 
         private void AddTable(string name, string path)
         {
-            DataSets.RootedValue tableRef = new DataSets.RootedValue(rootReference, path, name);
+            GaltaVan.DataSets.RootedValue tableRef = new GaltaVan.DataSets.RootedValue(rootReference, path, name);
             TablePlotter.TablePlotEntry entry = new TablePlotter.TablePlotEntry(name);
             entry.TableReference = tableRef;
             entry.Selected = false;
@@ -123,8 +123,8 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.TAMAir
                         device.GetHistory(path);	// Throws exception if invalid
                         string label = device.GetHistoryLocalizedName(path);
 
-                        DataSets.RootedValue tableRef =
-                            new DataSets.RootedValue(deviceRefRoot, path, label);
+                        GaltaVan.DataSets.RootedValue tableRef =
+                            new GaltaVan.DataSets.RootedValue(deviceRefRoot, path, label);
 
                         TablePlotter.TablePlotEntry entry =
                             TablePlotter.ExtractDefaultTablePlot(tableRef, null);
@@ -151,7 +151,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.TAMAir
                     }
                 }
             }
-            catch (DataSets.DataSetException e)
+            catch (GaltaVan.DataSets.DataSetException e)
             {
                 Unexpected.exception(e);
             }

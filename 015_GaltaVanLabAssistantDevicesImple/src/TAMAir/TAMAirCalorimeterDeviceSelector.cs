@@ -101,11 +101,11 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.TAMAir
             return null;
         }
 
-        public DataSets.Value getSelectionData()
+        public GaltaVan.DataSets.Value getSelectionData()
         {
             if (selectedIndices != null)
             {
-                return new DataSets.IntegerVectorValue(selectedIndices);
+                return new GaltaVan.DataSets.IntegerVectorValue(selectedIndices);
             }
 
             return null;
@@ -115,12 +115,12 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.TAMAir
         /// Keeps only the indices whose interface identifier appears in allowedDeviceInterfaces; a
         /// null list accepts every index. Selection data of any other type is ignored.
         /// </summary>
-        public void setSelectionData(DataSets.Value selectionData, string[] allowedDeviceInterfaces)
+        public void setSelectionData(GaltaVan.DataSets.Value selectionData, string[] allowedDeviceInterfaces)
         {
-            if (selectionData is DataSets.IntegerVectorValue)
+            if (selectionData is GaltaVan.DataSets.IntegerVectorValue)
             {
                 IntVector newSelectedIndices = new IntVector();
-                DataSets.IntegerVectorValue v = (DataSets.IntegerVectorValue)selectionData;
+                GaltaVan.DataSets.IntegerVectorValue v = (GaltaVan.DataSets.IntegerVectorValue)selectionData;
                 for (int i = 0; i < v.Count; i++)
                 {
                     int index = v[i];

@@ -114,7 +114,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.TAMAir
                 // All curves start hidden; UpdatePlots sets the real state from the plot settings.
                 selectableCalorimeter.Selected = false;
 
-                DataSets.TableValue table = deviceCache.GetHistory("channels[" + i + "].signal");
+                GaltaVan.DataSets.TableValue table = deviceCache.GetHistory("channels[" + i + "].signal");
 
 
                 TablePlotter.TablePlotEntry entry = new TablePlotter.TablePlotEntry(null, table, "time", "heatFlow");

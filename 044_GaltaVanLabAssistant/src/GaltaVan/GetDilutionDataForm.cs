@@ -335,7 +335,7 @@ public class GetDilutionDataForm : System.Windows.Forms.Form
 	
 				UpdateResultsSources();
 			} 
-			catch (DataSets.DataSetException ex)
+			catch (GaltaVan.DataSets.DataSetException ex)
 			{
 				GaltaVan.Util.Unexpected.exception(ex);
 			}

@@ -142,7 +142,7 @@ namespace GaltaVan.LabAssistant.Devices.RunSequences {
 
         #region IDataSetSerializable Members
 
-        protected override DataSets.Value ToDataSet(DataSetSerializer serializer) {
+        protected override GaltaVan.DataSets.Value ToDataSet(DataSetSerializer serializer) {
             DataSet data = (DataSet)base.ToDataSet(serializer);
             VectorValue vvCond = new VectorValue();
             foreach(ISequenceCondition exec in m_items) {
@@ -156,7 +156,7 @@ namespace GaltaVan.LabAssistant.Devices.RunSequences {
             return data;
         }
 
-        protected override void InitFromDataSet(DataSetDeserializer deserializer, DataSets.Value data, GaltaVan.Serialization.SerializableVersion version) {
+        protected override void InitFromDataSet(DataSetDeserializer deserializer, GaltaVan.DataSets.Value data, GaltaVan.Serialization.SerializableVersion version) {
             base.InitFromDataSet(deserializer, data, version);
 
             DataSet dataSet = (DataSet)data;

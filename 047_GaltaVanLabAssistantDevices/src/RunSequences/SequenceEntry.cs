@@ -158,7 +158,7 @@ namespace GaltaVan.LabAssistant.Devices.RunSequences {
 		/// </summary>
 		/// <param name="serializer">The DataSet serializer</param>
 		/// <returns>A DataSet representation of this instance.</returns>
-		protected virtual DataSets.Value ToDataSet(DataSetSerializer serializer) {
+		protected virtual GaltaVan.DataSets.Value ToDataSet(DataSetSerializer serializer) {
 			DataSet data = new DataSet();
 			// The parent is serialised along with the entry, so the serializer must be able to
 			// handle the back reference from parent to child.
@@ -167,7 +167,7 @@ namespace GaltaVan.LabAssistant.Devices.RunSequences {
 			return data;
 		}
 
-		protected virtual void InitFromDataSet(DataSetDeserializer deserializer, DataSets.Value data,
+		protected virtual void InitFromDataSet(DataSetDeserializer deserializer, GaltaVan.DataSets.Value data,
 			GaltaVan.Serialization.SerializableVersion version) {
 
 			DataSet dataSet = (DataSet)data;
@@ -184,7 +184,7 @@ namespace GaltaVan.LabAssistant.Devices.RunSequences {
 
 		#region IDataSetSerializable Members
 
-		DataSets.Value IDataSetSerializable.ToDataSet(DataSetSerializer serializer) {
+		GaltaVan.DataSets.Value IDataSetSerializable.ToDataSet(DataSetSerializer serializer) {
 			return ToDataSet(serializer);
 		}
 

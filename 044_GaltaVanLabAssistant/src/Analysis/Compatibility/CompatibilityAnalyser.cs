@@ -235,7 +235,7 @@ namespace GaltaVan.LabAssistant.Analysis.Compatibility
 		{
 		}
 
-		public void RunAnalyser(ResultsDocument results, DataSets.Value chosenValue)
+		public void RunAnalyser(ResultsDocument results, GaltaVan.DataSets.Value chosenValue)
 		{
 			using (CompatibilityAnalysisForm form = new CompatibilityAnalysisForm())
 			{
@@ -243,7 +243,7 @@ namespace GaltaVan.LabAssistant.Analysis.Compatibility
 			}
 		}
 
-		public bool CanUseInput(ResultsDocument results, DataSets.Value chosenValue)
+		public bool CanUseInput(ResultsDocument results, GaltaVan.DataSets.Value chosenValue)
 		{
 			return true;
 		}

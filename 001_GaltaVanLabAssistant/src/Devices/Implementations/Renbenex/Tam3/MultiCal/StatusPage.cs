@@ -91,7 +91,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal
 		/// Answers from the device cache rather than the device, and returns null for paths the
 		/// cache does not hold.
 		/// </summary>
-		public DataSets.Value GetValue(string path)
+		public GaltaVan.DataSets.Value GetValue(string path)
 		{
 			if(!deviceCache.HasValue(path))
 				return null;

@@ -233,8 +233,8 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat
                     // otherwise the click does nothing.
                     if (!this.editP.Undefined && !this.editI.Undefined && !
                     this.editD.Undefined && !this.editSetpoint.Undefined) {
-                        DataSets.DataSet persistentCoolerSettings =
-                            (DataSets.DataSet)device.GetValue("persistentData.publicData.regulation.post.cooler");
+                        GaltaVan.DataSets.DataSet persistentCoolerSettings =
+                            (GaltaVan.DataSets.DataSet)device.GetValue("persistentData.publicData.regulation.post.cooler");
 
                         // The edits write into this data set while its lock is held, so P, I, D
                         // and the setpoint are stored as one set rather than one at a time.

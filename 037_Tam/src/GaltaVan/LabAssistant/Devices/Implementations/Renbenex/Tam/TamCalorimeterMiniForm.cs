@@ -70,7 +70,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam
         // same series.
         const string historyKey = "signal";
         string localizedName = deviceCache.GetHistoryLocalizedName(historyKey); // name given by the device
-        DataSets.RootedValue value = new DataSets.RootedValue(rootRef, historyKey, localizedName);
+        GaltaVan.DataSets.RootedValue value = new GaltaVan.DataSets.RootedValue(rootRef, historyKey, localizedName);
         TablePlotter.TablePlotEntry tablePlotEntry = 
           TablePlotter.ExtractDefaultTablePlot(value, localizedName);
         plotter.AddEntry(tablePlotEntry);

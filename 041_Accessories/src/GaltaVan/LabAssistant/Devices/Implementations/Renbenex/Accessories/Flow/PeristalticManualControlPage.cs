@@ -169,7 +169,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Flo
             UpdateReferenceFlow();
         }
 
-        private void manualOverrideEnabledValue_ValueChanged(object sender, DataSets.ValueChangedEventArgs e)
+        private void manualOverrideEnabledValue_ValueChanged(object sender, GaltaVan.DataSets.ValueChangedEventArgs e)
         {
             UpdateManualOverride();
         }
