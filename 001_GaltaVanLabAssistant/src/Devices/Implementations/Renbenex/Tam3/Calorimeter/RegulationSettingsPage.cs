@@ -287,7 +287,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimete
     
                 // Both fields are written under one write lock so readers never see a new
                 // regulation heater paired with the old counter heater.
-                using (Value.WriteLock value_lock = heaterData.Lock(LockType.WRITE))
+                using (AcquiredLock value_lock = heaterData.Lock(LockType.WRITE))
                     {
 					heaterData.setInteger( "regulationHeater", regHeater );
 					heaterData.setInteger( "counterHeater", counterHeater );
