@@ -19,7 +19,7 @@ namespace GaltaVan.LabAssistant.DataSets {
 		/// </summary>
 		public DataSetEditHelper (Value orgValue) {
 			this.orgValue = orgValue;
-			using (orgValue.Lock (ValueLockMode.Read)) {
+			using (orgValue.Lock (LockType.READ)) {
 				editValue = (DataSet) orgValue.Clone ();
 				subscriber = new Subscriber (this);
 				editValue.subscribe (subscriber);
@@ -54,8 +54,8 @@ namespace GaltaVan.LabAssistant.DataSets {
 		/// that have no mapped original are skipped.
 		/// </summary>
 		public void Commit () {
-			using (orgValue.Lock (ValueLockMode.Strict)) {
-				using (editValue.Lock (ValueLockMode.Read)) {
+			using (orgValue.Lock (LockType.WRITE)) {
+				using (editValue.Lock (LockType.READ)) {
 					foreach (Value editedValue in changedValues) {
 						Value orgValue = (Value) editToOrgValues [editedValue];
 						if (orgValue != null)

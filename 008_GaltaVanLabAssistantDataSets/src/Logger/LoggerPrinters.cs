@@ -314,7 +314,7 @@ namespace GaltaVan.LabAssistant.DataSets.Logger
 		protected void EnumerateChanges (IAuditFilter filter)
 		{
 			// A strict lock is taken, since the replay writes into the values of root.
-			using (root.Lock (ValueLockMode.Strict)) {
+			using (root.Lock (LockType.WRITE)) {
 				if (changeHistory == null)
 					return;
 				int size = changeHistory.Count;
@@ -407,7 +407,7 @@ namespace GaltaVan.LabAssistant.DataSets.Logger
 		{
 			// Only a read lock is taken here, though the Modified case still writes old values
 			// back into the tree.
-			using (root.Lock (ValueLockMode.Read)) {
+			using (root.Lock (LockType.READ)) {
 				if (changeHistory == null || changeHistory.Count == 0)
 					return;
 				DataSet nextEntry = (DataSet) changeHistory [changeHistory.Count - 1];

@@ -147,7 +147,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimete
     public void SetPlainPID (double p, double i, double d, double filterTimeConstant) {
       DemandChangeAdvancedSettings ();
       DataSet dsRegData = CalData.getDataSet ("persistentData.publicData.regulationData.plainPID");
-      using (dsRegData.Lock (BaseTransaction.Context.Write)) {
+      using (dsRegData.Lock (LockType.WRITE)) {
         dsRegData.setFloat ("p", (double) p);
         dsRegData.setFloat ("i", (double) i);
         dsRegData.setFloat ("d", (double) d);
@@ -177,7 +177,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimete
 
       DemandChangeAdvancedSettings ();
       DataSet dsPressureSensor = CalData.getDataSet ("persistentData.publicData.pressureSensor");
-      using (dsPressureSensor.Lock (BaseTransaction.Context.Write)) {
+      using (dsPressureSensor.Lock (LockType.WRITE)) {
         dsPressureSensor.setFloat ("uZeroBar", (double) uZeroBar);
         dsPressureSensor.setFloat ("uOneBar", (double) uOneBar);
         // A null coefficient is converted, not skipped, so an earlier value is overwritten.
@@ -209,7 +209,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimete
 
       DemandChangeAdvancedSettings ();
       DataSet dsPressureSensor = CalData.getDataSet ("persistentData.publicData.ampoulePressureSensor");
-      using (dsPressureSensor.Lock (BaseTransaction.Context.Write)) {
+      using (dsPressureSensor.Lock (LockType.WRITE)) {
         dsPressureSensor.setFloat ("uZeroBar", (double) uZeroBar);
         dsPressureSensor.setFloat ("uOneBar", (double) uOneBar);
         dsPressureSensor.setFloat ("P_A", CDouble.FromNullable (P_A));
@@ -499,7 +499,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimete
       DemandChangeAdvancedSettings ();
       DataSet ds = CalData;
       DataSet dsReg = ds.getDataSet ("persistentData.publicData.peltierRegulationData");
-      using (dsReg.Lock (BaseTransaction.Context.Write)) {
+      using (dsReg.Lock (LockType.WRITE)) {
         dsReg.setFloat ("durationWaitBeforeMeasurement", durationWaitBeforeMeasurement);
         dsReg.setFloat ("durationMeasurement", durationMeasurement);
         dsReg.setFloat ("regulationTimeConstant", regulationTimeConstant);
@@ -551,7 +551,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimete
       DemandChangeAdvancedSettings ();
       DataSet ds = CalData;
       DataSet dsPeltier = ds.getDataSet ("persistentData.publicData.peltierRegulationData");
-      using (dsPeltier.Lock (BaseTransaction.Context.Write)) {
+      using (dsPeltier.Lock (LockType.WRITE)) {
         dsPeltier.setFloat ("heatsinkIntrinsicTimeConstant", heatsinkIntrinsicTimeConstant);
         dsPeltier.setFloat ("heatsinkUnregulatedTimeConstant", heatsinkExternalTimeConstant);
         dsPeltier.setFloat ("peltierSeebeck", peltierSeebeck);
@@ -572,7 +572,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimete
       DemandChangeAdvancedSettings ();
       DataSet ds = CalData;
       DataSet dsPeltier = ds.getDataSet ("persistentData.publicData.peltierRegulationData");
-      using (dsPeltier.Lock (BaseTransaction.Context.Write)) {
+      using (dsPeltier.Lock (LockType.WRITE)) {
         dsPeltier.setFloat ("integralTimeConstant", integralTimeConstant);
         dsPeltier.setFloat ("outputFilterTimeConstant", outputFilterTimeConstant);
       }
@@ -592,7 +592,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimete
       DemandChangeAdvancedSettings ();
       DataSet ds = CalData;
       DataSet dsPeltier = ds.getDataSet ("persistentData.publicData.peltierRegulationData");
-      using (dsPeltier.Lock (BaseTransaction.Context.Write)) {
+      using (dsPeltier.Lock (LockType.WRITE)) {
         dsPeltier.setFloat ("perseverance", perseverance);
         dsPeltier.setFloat ("thresholdTempDeactivation", tempDeactivation);
         dsPeltier.setFloat ("thresholdDADeactivation", daDeactivation);
@@ -605,7 +605,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimete
       DemandChangeAdvancedSettings ();
       DataSet ds = CalData;
       DataSet dsPeltier = ds.getDataSet ("persistentData.publicData.peltierRegulationData");
-      using (dsPeltier.Lock (BaseTransaction.Context.Write)) {
+      using (dsPeltier.Lock (LockType.WRITE)) {
         dsPeltier.setBoolean ("slackerEnabled", enabled);
         dsPeltier.setFloat ("slackerRegulationTimeConstant", regTau);
         dsPeltier.setFloat ("slackerCorrectionTimeConstant", corrTau);
