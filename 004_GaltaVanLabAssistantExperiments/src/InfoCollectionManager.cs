@@ -304,7 +304,7 @@ namespace GaltaVan.LabAssistant.Experiments {
 		/// </summary>
 		private static bool isPrimitive(Value val) {
 			int type = val.getType().Type;
-			return type == DataSetTypeEnum.StringValue || type == DataSetTypeEnum.IntegerValue || type == DataSetTypeEnum.TimeValue || type == DataSetTypeEnum.BooleanValue || type == DataSetTypeEnum.FloatValue;
+			return type == DataType.STRING || type == DataType.INTEGER || type == DataType.TIME || type == DataType.BOOLEAN || type == DataType.FLOAT;
 		}
 
 		/// <summary>
@@ -325,7 +325,7 @@ namespace GaltaVan.LabAssistant.Experiments {
 				}
 
 				switch (type) {
-					case DataSetTypeEnum.BooleanValue:
+					case DataType.BOOLEAN:
 						CBoolean booleanWrapper1 = ((BooleanValue)val1).Get();
 						CBoolean booleanWrapper2 = ((BooleanValue)val2).Get();
 						if ( booleanWrapper1 == booleanWrapper2 ) {
@@ -335,7 +335,7 @@ namespace GaltaVan.LabAssistant.Experiments {
 						} else {
 							return booleanWrapper1.booleanValue() == booleanWrapper2.booleanValue();
 						}
-					case DataSetTypeEnum.IntegerValue:
+					case DataType.INTEGER:
 						CInteger intWrapper1 = ((IntegerValue)val1).Get();
 						CInteger intWrapper2 = ((IntegerValue)val2).Get();
 						if ( intWrapper1 == intWrapper2 ) {
@@ -345,15 +345,15 @@ namespace GaltaVan.LabAssistant.Experiments {
 						} else {
 							return intWrapper1.intValue() == intWrapper2.intValue();
 						}
-					case DataSetTypeEnum.FloatValue:
+					case DataType.FLOAT:
 						return ((FloatValue)val1).Get() == ((FloatValue)val2).Get();
-					case DataSetTypeEnum.TimeValue:
+					case DataType.TIME:
 						return ((TimeValue)val1).Get() == ((TimeValue)val2).Get();
-					case DataSetTypeEnum.StringValue:
+					case DataType.STRING:
 						string string1 = ((StringValue)val1).Get();
 						string string2 = ((StringValue)val2).Get();
 						return StringUtilities.Equals(string1, string2);
-					case DataSetTypeEnum.BooleanVectorValue: {
+					case DataType.BOOLEANVECTOR: {
 							BooleanVectorValue boolVector1 = (BooleanVectorValue)val1;
 							BooleanVectorValue boolVector2 = (BooleanVectorValue)val2;
 
@@ -369,7 +369,7 @@ namespace GaltaVan.LabAssistant.Experiments {
 
 							return true;
 						}
-					case DataSetTypeEnum.IntegerVectorValue: {
+					case DataType.INTEGERVECTOR: {
 							IntegerVectorValue intVector1 = (IntegerVectorValue)val1;
 							IntegerVectorValue intVector2 = (IntegerVectorValue)val2;
 
@@ -385,7 +385,7 @@ namespace GaltaVan.LabAssistant.Experiments {
 
 							return true;
 						}
-					case DataSetTypeEnum.FloatVectorValue: {
+					case DataType.FLOATVECTOR: {
 							FloatVectorValue floatVector1 = (FloatVectorValue)val1;
 							FloatVectorValue floatVector2 = (FloatVectorValue)val2;
 
@@ -401,7 +401,7 @@ namespace GaltaVan.LabAssistant.Experiments {
 
 							return true;
 						}
-					case DataSetTypeEnum.StringVectorValue: {
+					case DataType.STRINGVECTOR: {
 							StringVectorValue stringVector1 = (StringVectorValue)val1;
 							StringVectorValue stringVector2 = (StringVectorValue)val2;
 
@@ -417,7 +417,7 @@ namespace GaltaVan.LabAssistant.Experiments {
 
 							return true;
 						}
-					case DataSetTypeEnum.DataSetVector: {
+					case DataType.VECTOR: {
 							VectorValue vector1 = (VectorValue)val1;
 							VectorValue vector2 = (VectorValue)val2;
 
@@ -575,11 +575,11 @@ namespace GaltaVan.LabAssistant.Experiments {
 						// Values of the same type are merged in place, which keeps the stored
 						// data. A value whose type changed is removed and replaced by a fresh
 						// clone of the template value.
-						if ( sourceType == DataSetTypeEnum.DataSet ) {
+						if ( sourceType == DataType.DATASET ) {
 							mergeDataSets((DataSet)destVal, (DataSet)sourceVal, hideUnmatched);
 							mergeInfos(destVal, sourceVal);
 							continue;
-						} else if ( sourceType == DataSetTypeEnum.DataSetVector ) {
+						} else if ( sourceType == DataType.VECTOR ) {
 							mergeVectors((VectorValue)destVal, (VectorValue)sourceVal, hideUnmatched);
 							mergeInfos(destVal, sourceVal);
 							continue;

@@ -278,7 +278,7 @@ namespace GaltaVan.LabAssistant.DataSets
                         string column0 = columnList[0];
                         // With no multiInt X and several columns, the first column is X only if it
                         // is float; otherwise no plots are made.
-                        if (table.getColumnType(column0).Type == DataSetValueType.floatt)
+                        if (table.getColumnType(column0).Type == DataType.FLOAT)
                         { // if it is a float
                             xColumn = column0;
                             xColumnFound = true;
@@ -299,7 +299,7 @@ namespace GaltaVan.LabAssistant.DataSets
                         { // If Y is not the same as X
                             PlotInfo pi;
                             // Float columns become line plots and any other type an event plot.
-                            if (table.getColumnType(yColumn).Type == DataSetValueType.floatt)
+                            if (table.getColumnType(yColumn).Type == DataType.FLOAT)
                             {
                                 pi = new LineScatterInfo(null, localizedPlotName, xColumn, yColumn, (count == 0), null);
                             }

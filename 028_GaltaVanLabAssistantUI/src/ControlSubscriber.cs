@@ -521,35 +521,35 @@ namespace GaltaVan.LabAssistant.UI {
 					// InvalidCastException, which is reported through Unexpected.exception. Values
 					// already set before that stay changed.
 					switch ( values[0].getType().Type ) {
-						case DataSetValueType.FLOAT: {
+						case DataType.FLOAT: {
 								DoubleEx dval = toDouble(val);
 								for ( int i = 0; i < values.Length; i++ ) {
 									((FloatValue)values[i]).Set(dval);
 								}
 								break;
 							}
-						case DataSetValueType.TIME: {
+						case DataType.TIME: {
 								DoubleEx dval = toDouble(val);
 								for ( int i = 0; i < values.Length; i++ ) {
 									((FloatValue)((TimeValue)values[i])).Set(dval);
 								}
 								break;
 							}
-						case DataSetValueType.INTEGER: {
+						case DataType.INTEGER: {
 								CInteger ival = toInteger(val);
 								for ( int i = 0; i < values.Length; i++ ) {
 									((IntegerValue)values[i]).Set(ival);
 								}
 								break;
 							}
-						case DataSetValueType.BOOLEAN: {
+						case DataType.BOOLEAN: {
 								CBoolean bval = toBoolean(val);
 								for ( int i = 0; i < values.Length; i++ ) {
 									((BooleanValue)values[i]).Set(bval);
 								}
 								break;
 							}
-						case DataSetValueType.STRING: {
+						case DataType.STRING: {
 								String sval = ToString(val);
 								for ( int i = 0; i < values.Length; i++ ) {
 									((StringValue)values[i]).Set(sval);

@@ -440,7 +440,7 @@ namespace GaltaVan.LabAssistant.Analysis.Balance
                     {
                         Value value = dataSet.getValue(key);
 
-                        if (value.getType().Type == DataSetValueType.TABLE)
+                        if (value.getType().Type == DataType.TABLE)
                         {
                             TableValue table = (TableValue)value;
 							TableSectionsValue.tableHasSections(table);
@@ -448,7 +448,7 @@ namespace GaltaVan.LabAssistant.Analysis.Balance
                             while (columnIter.hasMoreKeys())
                             {
                                 string column = columnIter.nextKey();
-                                if (table.getColumnType(column).Type == DataSetValueType.FLOAT)
+                                if (table.getColumnType(column).Type == DataType.FLOAT)
                                 {
                                     string unitName = table.getColumnUnit(column);
                                     Unit testValue = null;
@@ -465,7 +465,7 @@ namespace GaltaVan.LabAssistant.Analysis.Balance
                                 }
                             }
                         }
-                        else if (value.getType().Type == DataSetValueType.DATASET)
+                        else if (value.getType().Type == DataType.DATASET)
                         {
                             FindHeatflowColumns((DataSet)value, CombineKeys(baseKey, key), columns);
                         }
