@@ -158,7 +158,7 @@ namespace GaltaVan.LabAssistant.Experiments {
 
                 // The table is written only under its lock, and only after all sampling is done,
                 // so readers never see a partly filled table.
-                using (AcquiredLock rLock = destTable.lockNonRecursive()) {
+                using (AcquiredLock rLock = destTable.lockNonRecursive(LockType.WRITE)) {
                     IDoubleVector timeColumn = destTable.getTimeColumn("time");
                     timeColumn.Set(timeData, 0, nPoints);
 
@@ -630,7 +630,7 @@ namespace GaltaVan.LabAssistant.Experiments {
                     }
                 }
 
-                using (AcquiredLock rLock = destTable.lockNonRecursive()) {
+                using (AcquiredLock rLock = destTable.lockNonRecursive(LockType.WRITE)) {
                     IDoubleVector timeColumn = destTable.getTimeColumn("time");
                     timeColumn.Set(timeData, 0, nSamples);
 
@@ -749,7 +749,7 @@ namespace GaltaVan.LabAssistant.Experiments {
 
                 if (abortQuerier != null && abortQuerier.ShouldAbort) return false;
                 int numSamples = timeColumn.Count;
-                using (AcquiredLock rLock = destTable.lockNonRecursive()) {
+                using (AcquiredLock rLock = destTable.lockNonRecursive(LockType.WRITE)) {
                     IDoubleVector reducedTime = destTable.getTimeColumn("time");
                     // The time column is rebuilt element by element, while the data and connection
                     // columns are replaced whole.

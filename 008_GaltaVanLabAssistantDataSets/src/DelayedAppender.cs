@@ -622,7 +622,7 @@ namespace GaltaVan.LabAssistant.DataSets
 		/// </summary>
 		private void AddChunk(Chunk chunk)
 		{
-			AcquiredLock tableLock = history.lockNonRecursive();
+			AcquiredLock tableLock = history.lockNonRecursive(LockType.WRITE);
 			try
 			{
 				if (isSingleDoubleColumn)
@@ -708,7 +708,7 @@ namespace GaltaVan.LabAssistant.DataSets
 			}				
 			else
 			{
-				AcquiredLock tableLock = history.lockNonRecursive();
+				AcquiredLock tableLock = history.lockNonRecursive(LockType.WRITE);
 				try
 				{
 					double time = point.time.ToDouble();
@@ -773,7 +773,7 @@ namespace GaltaVan.LabAssistant.DataSets
 			}				
 			else
 			{
-				using (history.lockNonRecursive())
+				using (history.lockNonRecursive(LockType.WRITE))
 				{						
 					AddRow(point.time.ToDouble(), point.columnValues, point.silentAutoOrder);
 				}

@@ -148,7 +148,7 @@ namespace GaltaVan.LabAssistant.Analysis {
                 }
                 IBoolVector connections = table.getConnectionColumn();
 
-                string[] keys = srcTable.GetKeys();
+                string[] keys = srcTable.GetKeys(false);
                 // Despite its name this flag is true after the first column has been processed;
                 // only that column fills the time and connection columns.
                 bool firstTime = false;

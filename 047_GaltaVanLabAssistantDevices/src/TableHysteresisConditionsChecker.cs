@@ -108,7 +108,7 @@ namespace GaltaVan.LabAssistant.Devices
             if (table == null) {
                 return;
             }
-            using (AcquiredLock readLock = table.lockNonRecursive()) // Lock reads: We don't want the table to be modified while we present it
+            using (AcquiredLock readLock = table.lockNonRecursive(LockType.READ)) // Lock reads: We don't want the table to be modified while we present it
             {
                 lock (this) // Lock TableHysteresisConditionsChecker: We don't want the conditions to be modified while we access them
                 {

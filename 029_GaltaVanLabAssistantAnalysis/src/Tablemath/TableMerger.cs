@@ -319,7 +319,7 @@ namespace GaltaVan.LabAssistant.Analysis.Tablemath
 			IBoolVector connectionColumn = tempTable.getConnectionColumn();
 
 			using (eventVector.Lock())
-			using (tempTable.lockNonRecursive())
+			using (tempTable.lockNonRecursive(LockType.WRITE))
 			{
 				for (int i = 0; i < eventVector.Count; i++)
 				{

@@ -675,7 +675,7 @@ namespace GaltaVan.LabAssistant.Util.HugeHistory
 
 
                     TableValue table = new TableValue();
-                    using (AcquiredLock acq = table.lockNonRecursive())
+                    using (AcquiredLock acq = table.lockNonRecursive(LockType.WRITE))
                     {
                         IDoubleVector timeVector = table.addTimeColumn("time", "Time");
                         IDoubleVector[] DoubleVectors = new IDoubleVector[nColumns];

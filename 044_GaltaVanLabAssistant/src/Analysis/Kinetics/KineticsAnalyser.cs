@@ -67,7 +67,7 @@ namespace GaltaVan.LabAssistant.Analysis.Kinetics
             TableValue table = new TableValue();
             // The new table is locked while columns and rows are added so it is not read
             // half-built.
-            using (var _ = table.lockNonRecursive())
+            using (var _ = table.lockNonRecursive(LockType.WRITE))
             {
                 AmpouleAnalysisSignal signal = measurement.Signal;
                 TableValue origTv = (TableValue)signal.SignalReference

@@ -347,7 +347,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.TAMAirThermosta
             try
             {
                 VectorValue points = ThermostatData.getVector("persistentData.privateData.temperatureCalibration.calibrationPoints");
-                using (points.lockNonRecursive())
+                using (points.lockNonRecursive(LockType.WRITE))
                 {
                     for (int pos = points.Count; --pos >= 0; )
                     {
@@ -395,7 +395,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.TAMAirThermosta
             try
             {
                 VectorValue points = ThermostatData.getVector("persistentData.privateData.temperatureCalibration.calibrationPoints");
-                using (points.lockNonRecursive())
+                using (points.lockNonRecursive(LockType.WRITE))
                 {
                     for (int pos = points.Count; --pos >= 0; )
                     {
