@@ -1144,11 +1144,11 @@ namespace GaltaVan.LabAssistant.UI.DataSets
         {
             int valueType = val.getType().Type;
 
-            return valueType == DataSetType.Integer
-                    || valueType == DataSetType.Float
-                    || valueType == DataSetType.Time
-                    || valueType == DataSetType.String
-                    || valueType == DataSetType.Boolean;
+            return valueType == DataType.INTEGER
+                    || valueType == DataType.FLOAT
+                    || valueType == DataType.TIME
+                    || valueType == DataType.STRING
+                    || valueType == DataType.BOOLEAN;
         }
 
         private Control addTime(string name, Value[] vals,
@@ -1593,7 +1593,7 @@ namespace GaltaVan.LabAssistant.UI.DataSets
                 // from the others.
                 int type = valuesPerKey[0].getType().Type;
 
-                if (type != DataSetType.Float)
+                if (type != DataType.FLOAT)
                 {
                     isLabel = false;
                 }
@@ -2909,7 +2909,7 @@ namespace GaltaVan.LabAssistant.UI.DataSets
                 Value val = ((ValueParentValue)dataSets[0]).getValue(key);
                 int type = val.getType().Type;
                 string unit = null;
-                if (type == DataSetType.Float
+                if (type == DataType.FLOAT
                         && val is ReadOnlyFloatValue)
                 {
                     unit = ((ReadOnlyFloatValue)val).Unit;
@@ -2930,7 +2930,7 @@ namespace GaltaVan.LabAssistant.UI.DataSets
                                                             getLocalizedName(key);
                         if (string.Equals(subName, name))
                         {
-                            if (type == DataSetType.Float)
+                            if (type == DataType.FLOAT)
                             {
                                 string subUnit = null;
                                 if (nextVal is ReadOnlyFloatValue)
