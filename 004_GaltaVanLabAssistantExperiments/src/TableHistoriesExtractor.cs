@@ -119,20 +119,20 @@ namespace GaltaVan.LabAssistant.Experiments {
 						s.sourceTimeKey = timeKey;
 						if( dstColumnKey != null ) s.key = dstColumnKey;
 						switch( srcHistory.getColumnTypeId( columnKey ) ) {
-							case TableValue.TYPEID_DBL	: {
+							case TableValue.TYPE_DOUBLE	: {
 								s.dataVector = new ArrayDoubleVector();
 								break;
 							}
-							// Integer columns are buffered as doubles so they can be interpolated.
-							case TableValue.TYPEID_INT	: {
+							// Time columns are buffered as doubles so they can be interpolated.
+							case TableValue.TYPE_TIME	: {
 								s.dataVector = new ArrayDoubleVector();
 								break;
 							}
-							case TableValue.TYPEID_STR	: {
+							case TableValue.TYPE_STRING	: {
 								s.dataVector = new StringVector();
 								break;
 							}
-							case TableValue.TYPEID_BOOL	: {
+							case TableValue.TYPE_BOOLEAN	: {
 								s.dataVector = new ArrayBoolVector();
 								break;
 							}
@@ -272,7 +272,7 @@ namespace GaltaVan.LabAssistant.Experiments {
 				// Notifications for any other value are ignored.
 				if( value != (Value)srcTable ) return;
 				TableValue.TableValueChange c = (TableValue.TableValueChange) change;
-				if( c.getModificationType() == TableValue.VALUE_PARTIAL_MODIFICATION ) {
+				if( c.getModificationType() == TableValue.MODIFICATION_APPEND ) {
 					// Same lock object as transferToDestination, so appending and emitting do not
 					// interleave.
 					lock( owner.sourceColumns ) {

@@ -56,7 +56,7 @@ namespace GaltaVan.LabAssistant.Experiments
                 TableValue.TableValueChange tableChange =
                     (TableValue.TableValueChange)change;
 
-                if (tableChange.getModificationType() == TableValue.ValueModification.MOD_ROW)
+                if (tableChange.getModificationType() == TableValue.MODIFICATION_APPEND)
                 {
                     try
                     {
