@@ -60,12 +60,12 @@ namespace GaltaVan.LabAssistant.Experiments {
 		/// or no template.
 		/// </summary>
 		public static void addVectorEntry(VectorValue vector) {
-			using ( vector.lockNonRecursive(LockEnum.ReadWrite) ) {
+			using ( vector.lockNonRecursive(LockType.WRITE) ) {
 				try {
 					DataSet info = vector.getInfo();
 
 					if ( info != null ) {
-						using ( info.Lock(LockEnum.Read) ) {
+						using ( info.Lock(LockType.READ) ) {
 							DataSet template = null;
 							if ( info.exists("template") ) {
 								template = info.getDataSet("template");
@@ -87,13 +87,13 @@ namespace GaltaVan.LabAssistant.Experiments {
 
 		// returns true if an entry was removed, false if the vector already contained the minimum number of entries
 		public static bool removeVectorEntry(VectorValue vector) {
-			using ( vector.lockNonRecursive(LockEnum.ReadWrite) )
+			using ( vector.lockNonRecursive(LockType.WRITE) )
 				try {
 					DataSet info = vector.getInfo();
 
 					// A null resource in a using block is allowed, so a vector without info still
 					// checks against the default minimum of one entry.
-					using ( info == null ? null : info.Lock(LockEnum.Read) ) {
+					using ( info == null ? null : info.Lock(LockType.READ) ) {
 						int minEntries = 1;
 						if ( info != null && info.exists("minEntries") ) {
 							minEntries = info.getRawInteger("minEntries");
@@ -304,7 +304,7 @@ namespace GaltaVan.LabAssistant.Experiments {
 		/// </summary>
 		private static bool isPrimitive(Value val) {
 			int type = val.getType().Type;
-			return type == DataSetTypeEnum.StringValue || type == DataSetTypeEnum.IntegerValue || type == DataSetTypeEnum.TimeValue || type == DataSetTypeEnum.BooleanValue || type == DataSetTypeEnum.FloatValue;
+			return type == DataType.STRING || type == DataType.INTEGER || type == DataType.TIME || type == DataType.BOOLEAN || type == DataType.FLOAT;
 		}
 
 		/// <summary>
@@ -325,7 +325,7 @@ namespace GaltaVan.LabAssistant.Experiments {
 				}
 
 				switch (type) {
-					case DataSetTypeEnum.BooleanValue:
+					case DataType.BOOLEAN:
 						CBoolean booleanWrapper1 = ((BooleanValue)val1).Get();
 						CBoolean booleanWrapper2 = ((BooleanValue)val2).Get();
 						if ( booleanWrapper1 == booleanWrapper2 ) {
@@ -335,7 +335,7 @@ namespace GaltaVan.LabAssistant.Experiments {
 						} else {
 							return booleanWrapper1.booleanValue() == booleanWrapper2.booleanValue();
 						}
-					case DataSetTypeEnum.IntegerValue:
+					case DataType.INTEGER:
 						CInteger intWrapper1 = ((IntegerValue)val1).Get();
 						CInteger intWrapper2 = ((IntegerValue)val2).Get();
 						if ( intWrapper1 == intWrapper2 ) {
@@ -345,15 +345,15 @@ namespace GaltaVan.LabAssistant.Experiments {
 						} else {
 							return intWrapper1.intValue() == intWrapper2.intValue();
 						}
-					case DataSetTypeEnum.FloatValue:
+					case DataType.FLOAT:
 						return ((FloatValue)val1).Get() == ((FloatValue)val2).Get();
-					case DataSetTypeEnum.TimeValue:
+					case DataType.TIME:
 						return ((TimeValue)val1).Get() == ((TimeValue)val2).Get();
-					case DataSetTypeEnum.StringValue:
+					case DataType.STRING:
 						string string1 = ((StringValue)val1).Get();
 						string string2 = ((StringValue)val2).Get();
 						return StringUtilities.Equals(string1, string2);
-					case DataSetTypeEnum.BooleanVectorValue: {
+					case DataType.BOOLEANVECTOR: {
 							BooleanVectorValue boolVector1 = (BooleanVectorValue)val1;
 							BooleanVectorValue boolVector2 = (BooleanVectorValue)val2;
 
@@ -369,7 +369,7 @@ namespace GaltaVan.LabAssistant.Experiments {
 
 							return true;
 						}
-					case DataSetTypeEnum.IntegerVectorValue: {
+					case DataType.INTEGERVECTOR: {
 							IntegerVectorValue intVector1 = (IntegerVectorValue)val1;
 							IntegerVectorValue intVector2 = (IntegerVectorValue)val2;
 
@@ -385,7 +385,7 @@ namespace GaltaVan.LabAssistant.Experiments {
 
 							return true;
 						}
-					case DataSetTypeEnum.FloatVectorValue: {
+					case DataType.FLOATVECTOR: {
 							FloatVectorValue floatVector1 = (FloatVectorValue)val1;
 							FloatVectorValue floatVector2 = (FloatVectorValue)val2;
 
@@ -401,7 +401,7 @@ namespace GaltaVan.LabAssistant.Experiments {
 
 							return true;
 						}
-					case DataSetTypeEnum.StringVectorValue: {
+					case DataType.STRINGVECTOR: {
 							StringVectorValue stringVector1 = (StringVectorValue)val1;
 							StringVectorValue stringVector2 = (StringVectorValue)val2;
 
@@ -417,7 +417,7 @@ namespace GaltaVan.LabAssistant.Experiments {
 
 							return true;
 						}
-					case DataSetTypeEnum.DataSetVector: {
+					case DataType.VECTOR: {
 							VectorValue vector1 = (VectorValue)val1;
 							VectorValue vector2 = (VectorValue)val2;
 
@@ -445,7 +445,7 @@ namespace GaltaVan.LabAssistant.Experiments {
             DataSet template = null;
             DataSet dataSet = vector.getInfo();
             if ( dataSet != null ) {
-                using ( dataSet.Lock(LockEnum.Read) ) {
+                using ( dataSet.Lock(LockType.READ) ) {
                     if ( dataSet.exists("template") ) {
                         template = dataSet.getDataSet("template");
                     } else if ( dataSet.exists("templates") ) {
@@ -575,11 +575,11 @@ namespace GaltaVan.LabAssistant.Experiments {
 						// Values of the same type are merged in place, which keeps the stored
 						// data. A value whose type changed is removed and replaced by a fresh
 						// clone of the template value.
-						if ( sourceType == DataSetTypeEnum.DataSet ) {
+						if ( sourceType == DataType.DATASET ) {
 							mergeDataSets((DataSet)destVal, (DataSet)sourceVal, hideUnmatched);
 							mergeInfos(destVal, sourceVal);
 							continue;
-						} else if ( sourceType == DataSetTypeEnum.DataSetVector ) {
+						} else if ( sourceType == DataType.VECTOR ) {
 							mergeVectors((VectorValue)destVal, (VectorValue)sourceVal, hideUnmatched);
 							mergeInfos(destVal, sourceVal);
 							continue;
@@ -619,7 +619,7 @@ namespace GaltaVan.LabAssistant.Experiments {
 
 			// The destination is write-locked and the template read-locked for the whole merge, so
 			// neither can change partway through.
-			using ( AcquiredLock destLock = dest.Lock(LockEnum.ReadWrite), templateLock = templateDataSet.Lock(LockEnum.Read) ) {
+			using ( AcquiredLock destLock = dest.Lock(LockType.WRITE), templateLock = templateDataSet.Lock(LockType.READ) ) {
 				try {
 					mergeDataSets(dest, templateDataSet, true);
 					mergeInfos(dest, templateDataSet);
@@ -638,7 +638,7 @@ namespace GaltaVan.LabAssistant.Experiments {
 		internal static void addGeneralInfo(DataSet dest, InfoCollection infoCollection) {
 			DataSet templateDataSet = infoCollection.getDataSet();
 
-			using ( AcquiredLock destLock = dest.Lock(LockEnum.ReadWrite), templateLock = templateDataSet.Lock(LockEnum.Read) ) {
+			using ( AcquiredLock destLock = dest.Lock(LockType.WRITE), templateLock = templateDataSet.Lock(LockType.READ) ) {
 				try {
 					mergeDataSets(dest, templateDataSet, true);
 					mergeInfos(dest, templateDataSet);

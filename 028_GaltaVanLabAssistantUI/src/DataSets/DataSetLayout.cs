@@ -1144,11 +1144,11 @@ namespace GaltaVan.LabAssistant.UI.DataSets
         {
             int valueType = val.getType().Type;
 
-            return valueType == DataSetType.Integer
-                    || valueType == DataSetType.Float
-                    || valueType == DataSetType.Time
-                    || valueType == DataSetType.String
-                    || valueType == DataSetType.Boolean;
+            return valueType == DataType.INTEGER
+                    || valueType == DataType.FLOAT
+                    || valueType == DataType.TIME
+                    || valueType == DataType.STRING
+                    || valueType == DataType.BOOLEAN;
         }
 
         private Control addTime(string name, Value[] vals,
@@ -1593,7 +1593,7 @@ namespace GaltaVan.LabAssistant.UI.DataSets
                 // from the others.
                 int type = valuesPerKey[0].getType().Type;
 
-                if (type != DataSetType.Float)
+                if (type != DataType.FLOAT)
                 {
                     isLabel = false;
                 }
@@ -2301,7 +2301,7 @@ namespace GaltaVan.LabAssistant.UI.DataSets
             int size = int.MaxValue;
             for (int i = 0; i < vectors.Length; i++)
             {
-                lockers[i] = vectors[i].lockNonRecursive(DataSetLock.LOCK_WRITE);
+                lockers[i] = vectors[i].lockNonRecursive(LockType.WRITE);
                 size = System.Math.Min(size, vectors[i].Count);
             }
             try
@@ -2313,7 +2313,7 @@ namespace GaltaVan.LabAssistant.UI.DataSets
                     if (vInfo != null)
                     {
                         using
-                        (vInfo.Lock(DataSetLock.LOCK_READ))
+                        (vInfo.Lock(LockType.READ))
                         {
                             DataSet template = null;
                             if (vInfo.exists("template"))
@@ -2360,7 +2360,7 @@ namespace GaltaVan.LabAssistant.UI.DataSets
 
             for (int i = 0; i < vectors.Length; i++)
             {
-                lockers[i] = vectors[i].lockNonRecursive(DataSetLock.LOCK_WRITE);
+                lockers[i] = vectors[i].lockNonRecursive(LockType.WRITE);
             }
             try
             {
@@ -2374,7 +2374,7 @@ namespace GaltaVan.LabAssistant.UI.DataSets
                     if (info != null)
                     {
                         using
-                        (info.Lock(DataSetLock.LOCK_READ))
+                        (info.Lock(LockType.READ))
                         {
 
                             if (info.exists("minEntries"))
@@ -2415,7 +2415,7 @@ namespace GaltaVan.LabAssistant.UI.DataSets
 
             for (int i = 0; i < lockers.Length; i++)
             {
-                lockers[i] = vectors[i].lockNonRecursive(DataSetLock.LOCK_READ);
+                lockers[i] = vectors[i].lockNonRecursive(LockType.READ);
             }
             try
             {
@@ -2713,7 +2713,7 @@ namespace GaltaVan.LabAssistant.UI.DataSets
 
             for (i = 0; i < dataSets.Length; i++)
             {
-                lockers[i] = dataSets[i].lockNonRecursive(DataSetLock.LOCK_READ);
+                lockers[i] = dataSets[i].lockNonRecursive(LockType.READ);
             }
 
             try
@@ -2909,7 +2909,7 @@ namespace GaltaVan.LabAssistant.UI.DataSets
                 Value val = ((ValueParentValue)dataSets[0]).getValue(key);
                 int type = val.getType().Type;
                 string unit = null;
-                if (type == DataSetType.Float
+                if (type == DataType.FLOAT
                         && val is ReadOnlyFloatValue)
                 {
                     unit = ((ReadOnlyFloatValue)val).Unit;
@@ -2930,7 +2930,7 @@ namespace GaltaVan.LabAssistant.UI.DataSets
                                                             getLocalizedName(key);
                         if (string.Equals(subName, name))
                         {
-                            if (type == DataSetType.Float)
+                            if (type == DataType.FLOAT)
                             {
                                 string subUnit = null;
                                 if (nextVal is ReadOnlyFloatValue)
