@@ -3,7 +3,6 @@ using System.Drawing;
 using GaltaVan;
 using GaltaVan.UI;
 using GaltaVan.UI.Plots;
-using GaltaVan.UI.Graphics;
 using GaltaVan.Documents;
 using GaltaVan.Drawing;
 using GaltaVan.DataSets;

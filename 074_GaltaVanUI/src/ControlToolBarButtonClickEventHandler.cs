@@ -1,0 +1,4 @@
+namespace GaltaVan.UI
+{
+	public delegate void ControlToolBarButtonClickEventHandler(object source, ControlToolBarButtonClickEventArgs e);
+}
