@@ -52,7 +52,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3
 
             bool multiSelect = chSel.getMultiSelect();
             calorimeterSelector.SelectionMode = (multiSelect ?
-                ElementSelectionMode.Multiple : ElementSelectionMode.Single);
+                GaltaVan.UI.ElementSelectionMode.Multiple : GaltaVan.UI.ElementSelectionMode.Single);
 
             // Multi-select uses the checked drop-down list and single select the combo box; only
             // one is ever visible.
