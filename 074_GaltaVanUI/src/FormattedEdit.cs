@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Globalization;
 using System.Text;
 using System.Windows.Forms;
+using GaltaVan.Util;
 
 namespace GaltaVan.UI
 {
@@ -55,6 +56,14 @@ namespace GaltaVan.UI
 		{
 			get { return double.IsNaN(value); }
 			set { if (value) setValue(double.NaN); }
+		}
+
+		/// <summary>The number, undefined while the text holds none.</summary>
+		[Browsable(false), DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
+		public DoubleEx ValueEx
+		{
+			get { return Undefined ? DoubleEx.Undefined : new DoubleEx(value); }
+			set { setValue(value.Valid ? value.Value : double.NaN); }
 		}
 
 		public bool Valid
