@@ -12,6 +12,11 @@ namespace GaltaVan.LabAssistant.Devices.RunSequences {
 
         public ValidationErrors() { }
 
+        /// <summary>A container holding one error, keyed by its message.</summary>
+        public ValidationErrors(string error) {
+            AddError(error, error);
+        }
+
         /// <summary>
         /// One message per key; adding a second error for the same key overwrites the first.
         /// </summary>

@@ -7,6 +7,7 @@ using GaltaVan.LabAssistant.UI;
 using GaltaVan.Util;
 using System.ComponentModel;
 using GaltaVan.LabAssistant.AnalysisCore;
+using GaltaVan.LabAssistant.Devices.RunSequences;
 using GaltaVan.UI.ObjectEditing;
 
 namespace GaltaVan.LabAssistant.Analysis.TableAlgebra.UI {

@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Windows.Forms;
 
 using GaltaVan.LabAssistant.Core;
+using GaltaVan.LabAssistant.Devices.RunSequences;
 
 namespace GaltaVan.LabAssistant.Analysis.TableAlgebra.UI
 {

@@ -9,6 +9,7 @@ using GaltaVan.LabAssistant.UI.Plots;
 using GaltaVan.LabAssistant.Analysis.TableAlgebra.Implementations;
 using GaltaVan.LabAssistant.Analysis.TableAlgebra.UI;
 using GaltaVan.LabAssistant.DataSets;
+using GaltaVan.LabAssistant.Devices.RunSequences;
 
 namespace GaltaVan.LabAssistant.Analysis.TableAlgebra.UI.Implementations
 {

@@ -25,6 +25,7 @@ using GaltaVan.LabAssistant.Analysis.TableAlgebra.UI.Implementations;
 using GaltaVan.LabAssistant.DataSets.TableAlgebra;
 using GaltaVan.LabAssistant.UI.Plots;
 using GaltaVan.LabAssistant.UI.TableParser;
+using GaltaVan.LabAssistant.Devices.RunSequences;
 using GaltaVan.Documents;
 
 #endregion

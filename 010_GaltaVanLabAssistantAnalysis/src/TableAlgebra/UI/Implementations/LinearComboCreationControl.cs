@@ -3,6 +3,7 @@ using System.Windows.Forms;
 using GaltaVan.DataSets;
 using GaltaVan.LabAssistant.Analysis.TableAlgebra.UI;
 using GaltaVan.LabAssistant.Analysis.TableAlgebra.Implementations;
+using GaltaVan.LabAssistant.Devices.RunSequences;
 
 namespace GaltaVan.LabAssistant.Analysis.TableAlgebra.UI.Implementations
 {

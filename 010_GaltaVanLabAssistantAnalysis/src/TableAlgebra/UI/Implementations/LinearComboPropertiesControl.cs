@@ -27,6 +27,7 @@ using GaltaVan.LabAssistant.Diagram;
 using GaltaVan.LabAssistant.Elements;
 using GaltaVan.LabAssistant.UI;
 using GaltaVan.LabAssistant.UI.Plots;
+using GaltaVan.LabAssistant.Devices.RunSequences;
 
 using DevExpress.XtraGrid;
 
