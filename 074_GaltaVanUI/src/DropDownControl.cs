@@ -5,12 +5,17 @@ using System.Windows.Forms;
 namespace GaltaVan.UI
 {
 	/// <summary>
-	/// Combo-like control: closed, it draws its selection (drawSelected) beside a drop-down button;
-	/// a click opens the control that getDropDownControl gives under it, until it loses the focus.
+	/// Combo-like control: closed, it draws its selection (drawSelected) beside a drop-down button,
+	/// or holds the edit control that a subclass gives; a click on the button opens the control that
+	/// getDropDownControl gives under it, until a choice is done or the focus goes elsewhere (a
+	/// dropped-down control that is an IFocusedDropDown reports where the focus went).
 	/// </summary>
-	public abstract class DropDownControl : BorderedControl
+	public abstract class DropDownControl : BorderedControl, IFocusTracker
 	{
 		private ToolStripDropDown dropDown;
+		private Control dropDownContents;
+		private int enforcedHeight = -1;
+		private Control editControl;
 
 		protected DropDownControl()
 		{
@@ -25,6 +30,74 @@ namespace GaltaVan.UI
 
 		/// <summary>Draws the selection into the closed control's text area.</summary>
 		protected abstract void drawSelected(Graphics g, Rectangle rect, Color textColor, Color backColor, bool drawFocused, bool drawDisabled);
+
+		/// <summary>Whether the text area holds an edit control (getEditControl) instead of the drawn selection.</summary>
+		protected virtual bool hasEditControl()
+		{
+			return false;
+		}
+
+		/// <summary>The edit control, placed within the given bounds of the text area.</summary>
+		protected virtual Control getEditControl(Rectangle bounds)
+		{
+			return null;
+		}
+
+		/// <summary>Keeps the control at this height whatever its size is set to.</summary>
+		protected void setEnforcedHeight(int height)
+		{
+			enforcedHeight = height;
+			Height = height;
+		}
+
+		protected override void SetBoundsCore(int x, int y, int width, int height, BoundsSpecified specified)
+		{
+			if (enforcedHeight >= 0)
+				height = enforcedHeight;
+			base.SetBoundsCore(x, y, width, height, specified);
+		}
+
+		/// <summary>Closes the drop-down once the choice in it is made.</summary>
+		protected void dropDownDone()
+		{
+			DroppedDown = false;
+		}
+
+		/// <summary>Closes the drop-down when the focus went to a window that is neither this control nor part of the drop-down.</summary>
+		public void NewFocusWindow(IntPtr hwnd)
+		{
+			Control target = Control.FromChildHandle(hwnd);
+			for (Control c = target; c != null; c = c.Parent)
+				if (c == this || c == dropDownContents)
+					return;
+			dropDownDone();
+		}
+
+		protected Rectangle TextRectangle
+		{
+			get
+			{
+				Rectangle text = DisplayRectangle;
+				text.Width -= ButtonRectangle.Width;
+				return text;
+			}
+		}
+
+		protected override void OnLayout(LayoutEventArgs e)
+		{
+			base.OnLayout(e);
+			if (!hasEditControl())
+				return;
+			Control edit = getEditControl(TextRectangle);
+			if (edit != editControl)
+			{
+				if (editControl != null)
+					Controls.Remove(editControl);
+				editControl = edit;
+				if (edit != null)
+					Controls.Add(edit);
+			}
+		}
 
 		public bool DroppedDown
 		{
@@ -66,6 +139,8 @@ namespace GaltaVan.UI
 			Control contents = getDropDownControl();
 			if (contents == null)
 				return;
+			dropDownContents = contents;
+			setFocusTracker(contents);
 			if (dropDown == null)
 				dropDown = new ToolStripDropDown();
 			dropDown.Items.Clear();
@@ -79,12 +154,28 @@ namespace GaltaVan.UI
 			contents.Focus();
 		}
 
+		private void setFocusTracker(Control control)
+		{
+			IFocusedDropDown focused = control as IFocusedDropDown;
+			if (focused != null)
+				focused.SetFocusTracker(this);
+			foreach (Control child in control.Controls)
+				setFocusTracker(child);
+		}
+
 		protected override void OnMouseDown(MouseEventArgs e)
 		{
 			base.OnMouseDown(e);
+			if (e.Button != MouseButtons.Left || !Enabled)
+				return;
+			if (hasEditControl() && !ButtonRectangle.Contains(e.Location))
+			{
+				if (editControl != null)
+					editControl.Focus();
+				return;
+			}
 			Focus();
-			if (e.Button == MouseButtons.Left && Enabled)
-				DroppedDown = !DroppedDown;
+			DroppedDown = !DroppedDown;
 		}
 
 		protected override void OnKeyDown(KeyEventArgs e)
@@ -101,10 +192,9 @@ namespace GaltaVan.UI
 		{
 			base.OnPaint(e);
 			Rectangle button = ButtonRectangle;
-			Rectangle text = DisplayRectangle;
-			text.Width -= button.Width;
 			bool focused = Focused && !DroppedDown;
-			drawSelected(e.Graphics, text, focused ? SystemColors.HighlightText : ForeColor, focused ? SystemColors.Highlight : BackColor, focused, !Enabled);
+			if (!hasEditControl())
+				drawSelected(e.Graphics, TextRectangle, focused ? SystemColors.HighlightText : ForeColor, focused ? SystemColors.Highlight : BackColor, focused, !Enabled);
 			ControlPaint.DrawComboButton(e.Graphics, button, Enabled ? ButtonState.Normal : ButtonState.Inactive);
 		}
 

@@ -21,7 +21,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.TAMAir
 	/// Image handler for a calorimeter selector. Used to control background, and channel active states.
 	/// </summary>
     [Designer(typeof(TAMAirCalorimeterSelector.Designer))]
-    public class TAMAirCalorimeterSelector : UI.ImageElementSelector, IFocusedDropDown
+    public class TAMAirCalorimeterSelector : GaltaVan.UI.ImageElementSelector, IFocusedDropDown
 	{
         /// <summary>
         /// Set from the "channels" section by InitImagesEx and shared by every instance; the hit

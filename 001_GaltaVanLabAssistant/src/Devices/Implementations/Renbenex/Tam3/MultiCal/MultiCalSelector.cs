@@ -347,7 +347,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal
          // Only when a tracker is set does focus loss get reported. The base handler runs first.
          if (tracker != null)
          {
-            if (msg.Msg == WindowMessages.WM_KILLFOCUS)
+            if (msg.Msg == NativeMethods.WM_KILLFOCUS)
             {
                // For WM_KILLFOCUS, WParam is the handle of the window receiving focus.
                tracker.NewFocusWindow(msg.WParam);
