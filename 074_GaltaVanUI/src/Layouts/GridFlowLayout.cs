@@ -13,9 +13,8 @@ namespace GaltaVan.UI.Layouts
 	/// left over, the last child of a filled row stretches to the right margin, and the target may
 	/// be resized to the grid. It lays out again whenever the target does.
 	/// </summary>
-	public class GridFlowLayout : Component
+	public class GridFlowLayout : Layout
 	{
-		private Control target;
 		private GridRow[] rows = new GridRow[0];
 		private GridColumn[] columns = new GridColumn[0];
 		private FlowDirection flowDirection = FlowDirection.Horizontal;
@@ -25,7 +24,6 @@ namespace GaltaVan.UI.Layouts
 		private int minColumns = 1, maxColumns, minRows = 1, maxRows;
 		private int horizontalGap = 4, verticalGap = 4, horizontalMargin = 4, topMargin = 4, bottomMargin = 4;
 		private bool fillRows, fillColumns, fixedWidth, fixedHeight, trimChildren;
-		private bool layingOut;
 
 		public GridFlowLayout()
 		{
@@ -34,24 +32,6 @@ namespace GaltaVan.UI.Layouts
 		public GridFlowLayout(IContainer container)
 		{
 			container.Add(this);
-		}
-
-		/// <summary>The control whose children are placed.</summary>
-		[DefaultValue(null)]
-		public Control Target
-		{
-			get { return target; }
-			set
-			{
-				if (target != null)
-					target.Layout -= new LayoutEventHandler(target_Layout);
-				target = value;
-				if (target != null)
-				{
-					target.Layout += new LayoutEventHandler(target_Layout);
-					target.PerformLayout();
-				}
-			}
 		}
 
 		public GridRow[] Rows
@@ -110,34 +90,7 @@ namespace GaltaVan.UI.Layouts
 		/// <summary>Children that can trim themselves to their contents do so before they are placed.</summary>
 		public bool TrimChildren { get { return trimChildren; } set { trimChildren = value; relayout(); } }
 
-		private void relayout()
-		{
-			if (target != null)
-				target.PerformLayout();
-		}
-
-		private void target_Layout(object sender, LayoutEventArgs e)
-		{
-			layout();
-		}
-
-		/// <summary>Places the target's children now.</summary>
-		public void layout()
-		{
-			if (target == null || layingOut)
-				return;
-			layingOut = true;
-			try
-			{
-				doLayout();
-			}
-			finally
-			{
-				layingOut = false;
-			}
-		}
-
-		private void doLayout()
+		protected override void doLayout(Control target)
 		{
 			int n = 0;
 			foreach (Control c in target.Controls)
@@ -286,13 +239,6 @@ namespace GaltaVan.UI.Layouts
 		{
 			for (int i = 0; i < values.Length; i++)
 				values[i] = value;
-		}
-
-		protected override void Dispose(bool disposing)
-		{
-			if (disposing)
-				Target = null;
-			base.Dispose(disposing);
 		}
 	}
 }

@@ -1,0 +1,4 @@
+namespace GaltaVan.LabAssistant.UI
+{
+    public delegate void SelectedPageChangingEventHandler(object sender, SelectedPageChangingEventArgs e);
+}
