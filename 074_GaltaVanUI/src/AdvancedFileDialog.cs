@@ -33,6 +33,7 @@ namespace GaltaVan.UI
 		private bool checkFileExists;
 		private string defaultExt = "";
 		private string initialDir = "";
+		private bool showFileEdit = true;
 
 		public event EventHandler SelectionChanged;
 		public event EventHandler FolderChanged;
@@ -116,8 +117,8 @@ namespace GaltaVan.UI
 
 		public bool ShowFileEdit
 		{
-			get { return fileEdit.Visible; }
-			set { fileEdit.Visible = value; }
+			get { return showFileEdit; }
+			set { showFileEdit = value; fileEdit.Visible = value; }
 		}
 
 		/// <summary>"Description|*.a;*.b|..." pairs.</summary>
@@ -357,13 +358,13 @@ namespace GaltaVan.UI
 				}
 				paths.Add(withExtension(path));
 			}
-			else if (!fileEdit.Visible)
+			else if (!showFileEdit)
 			{
 				foreach (ListViewItem item in list.SelectedItems)
 					if (item.Tag is FileInfo)
 						paths.Add(((FileInfo)item.Tag).FullName);
 			}
-			if (fileEdit.Visible && paths.Count == 0 || !acceptFiles(paths.ToArray()))
+			if (showFileEdit && paths.Count == 0 || !acceptFiles(paths.ToArray()))
 				return;
 			fileNames = paths.ToArray();
 			fileName = fileNames.Length > 0 ? fileNames[0] : "";

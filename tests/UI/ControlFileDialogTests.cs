@@ -21,21 +21,31 @@ namespace GaltaVan.Tests.UI
         /// <summary>Types the name into the shown dialog's file edit and presses OK, twice if asked.</summary>
         private static DialogResult ShowAndType(AdvancedFileDialog dialog, string name, int presses)
         {
-            Timer timer = new Timer();
-            timer.Interval = 50;
-            timer.Tick += delegate
+            Form template = new Form();
+            template.ClientSize = new System.Drawing.Size(200, 20);
+            dialog.SetTemplateForm(template);
+            EventHandler idle = null;
+            idle = delegate
             {
-                timer.Stop();
-                Form form = Application.OpenForms[Application.OpenForms.Count - 1];
-                TextBox edit = FindFileEdit(form);
-                edit.Text = name;
+                Form form = template.Parent == null ? null : template.Parent.FindForm();
+                if (form == null || !form.Visible)
+                    return;
+                Application.Idle -= idle;
+                FindFileEdit(form).Text = name;
                 for (int i = 0; i < presses && form.DialogResult == DialogResult.None; i++)
                     ((Button)form.AcceptButton).PerformClick();
                 if (form.DialogResult == DialogResult.None)
                     form.DialogResult = DialogResult.Cancel;
             };
-            timer.Start();
-            return dialog.ShowDialog(null);
+            Application.Idle += idle;
+            try
+            {
+                return dialog.ShowDialog(null);
+            }
+            finally
+            {
+                Application.Idle -= idle;
+            }
         }
 
         private static TextBox FindFileEdit(Control parent)
@@ -47,7 +57,7 @@ namespace GaltaVan.Tests.UI
                         if (inner is TextBox)
                             return (TextBox)inner;
             }
-            throw new InvalidOperationException("no file edit");
+            return null;
         }
 
         [Test]
