@@ -150,6 +150,27 @@ namespace GaltaVan.Tests.UI
         }
 
         [Test]
+        public void CheckboxLabelTogglesTheCheckBoxLeftOfIt()
+        {
+            using (Form form = new Form())
+            {
+                CheckBox box = new CheckBox();
+                box.Bounds = new System.Drawing.Rectangle(0, 0, 16, 16);
+                CheckBox other = new CheckBox();
+                other.Bounds = new System.Drawing.Rectangle(0, 40, 16, 16);
+                CheckboxLabel label = new CheckboxLabel();
+                label.Bounds = new System.Drawing.Rectangle(16, 0, 60, 16);
+                form.Controls.AddRange(new Control[] { other, box, label });
+                form.Show();
+
+                typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                    .Invoke(label, new object[] { EventArgs.Empty });
+                Assert.IsTrue(box.Checked);
+                Assert.IsFalse(other.Checked);
+            }
+        }
+
+        [Test]
         public void IPAddressEditGivesPlainAddressOrEmpty()
         {
             using (IPAddressEdit edit = new IPAddressEdit())
