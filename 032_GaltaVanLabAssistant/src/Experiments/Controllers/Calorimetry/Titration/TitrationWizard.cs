@@ -196,7 +196,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration
                 return baseFormat;
             }
 
-            public override IGridCell startEdit(int x, int y)
+            public override GaltaVan.UI.IGridCell startEdit(int x, int y)
             {
                 // Returning null refuses the edit for rows already dispensed. When getTitrIndex
                 // returns -1, no row is below it, so every row stays editable.
