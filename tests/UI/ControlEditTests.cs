@@ -150,6 +150,66 @@ namespace GaltaVan.Tests.UI
         }
 
         [Test]
+        public void DateTimePickerGivesAbsTimeSecondsAndIsUndefinedWhenCleared()
+        {
+            using (Form form = new Form())
+            {
+                FormattedDateTimePicker picker = new FormattedDateTimePicker();
+                form.Controls.Add(picker);
+                form.Show();
+                DateTime date = new DateTime(2020, 5, 17, 10, 30, 0);
+                double seconds = GaltaVan.Util.AbsTime.FromDateTime(date).ToDouble();
+
+                picker.setDoubleValue(seconds);
+                Assert.AreEqual(date, picker.Value);
+                Assert.AreEqual(seconds, picker.getDoubleValue(), 1e-6);
+                Assert.IsTrue(picker.Modified);
+
+                picker.Modified = false;
+                picker.Undefined = true;
+                Assert.IsTrue(double.IsNaN(picker.getDoubleValue()));
+                Assert.IsFalse(picker.AbsTimeValue.Valid);
+            }
+        }
+
+        [Test]
+        public void ReadOnlyDateTimePickerTakesBackAChange()
+        {
+            using (FormattedDateTimePicker picker = new FormattedDateTimePicker())
+            {
+                DateTime date = new DateTime(2021, 1, 2);
+                picker.Value = date;
+                picker.ReadOnly = true;
+                typeof(DateTimePicker).GetProperty("Value").SetValue(picker, date.AddDays(3), null);
+                Assert.AreEqual(date, picker.Value);
+            }
+        }
+
+        [Test]
+        public void EditUnitSelectorShowsTheQuantityOfTheChosenUnit()
+        {
+            using (FormattedEdit edit = new FormattedEdit())
+            using (Label label = new Label())
+            using (EditUnitSelector selector = new EditUnitSelector())
+            {
+                selector.Edit = edit;
+                selector.QuantityLabel = label;
+                selector.QuantityStrings = new[] { "Mass", "Volume" };
+                selector.UnitStrings = new[] { "g", "l" };
+                int changes = 0;
+                selector.CurrentUnitChanged += delegate { changes++; };
+
+                selector.CurrentUnit = "l";
+                edit.Value = 2;
+                Assert.AreEqual("Volume", selector.CurrentQuantity);
+                Assert.AreEqual("Volume", label.Text);
+                Assert.AreEqual("2 l", edit.Text);
+                selector.CurrentUnit = "l";
+                Assert.AreEqual(1, changes);
+            }
+        }
+
+        [Test]
         public void CheckboxLabelTogglesTheCheckBoxLeftOfIt()
         {
             using (Form form = new Form())
