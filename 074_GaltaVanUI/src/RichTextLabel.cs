@@ -12,7 +12,7 @@ namespace GaltaVan.UI
 	/// "A{\sub 1}"), in its Font and ForeColor where the RTF sets none; it wraps the text to its
 	/// width when WordWrap is set, and with AutoTrim it sizes itself to the text.
 	/// </summary>
-	public partial class RichTextLabel : Control
+	public partial class RichTextLabel : ScrollableControl
 	{
 		private string rtf = "";
 		private bool wordWrap = true;
@@ -64,6 +64,7 @@ namespace GaltaVan.UI
 			core = null;
 			if (autoTrim)
 				trim();
+			UpdateScrolling();
 			Invalidate();
 		}
 
@@ -73,21 +74,21 @@ namespace GaltaVan.UI
 			TextChangedLayout();
 		}
 
-		private RichTextArea CreateArea(Graphics g, float widthInPixels)
+		private RichTextArea CreateArea(Graphics g, float widthInPixels, bool wrap)
 		{
 			if (core == null)
 				core = new RichTextCore(RichText.Parse(rtf, Font));
 			RichTextArea area = new RichTextArea(core);
 			float pointsPerPixel = 72f / g.DpiX;
-			area.LayoutRectangle = new RectangleF(0, 0, wordWrap ? widthInPixels * pointsPerPixel : float.PositiveInfinity, float.PositiveInfinity);
+			area.LayoutRectangle = new RectangleF(0, 0, wrap ? widthInPixels * pointsPerPixel : float.PositiveInfinity, float.PositiveInfinity);
 			area.DefaultTextColor = ForeColor;
 			return area;
 		}
 
-		private Size MeasureText(Graphics g, int widthInPixels)
+		private Size MeasureText(Graphics g, int widthInPixels, bool wrap)
 		{
 			g.PageUnit = GraphicsUnit.Pixel;
-			SizeF size = CreateArea(g, widthInPixels).CalculateSize(new HybridGraphics(g, GraphicsType.Screen), true);
+			SizeF size = CreateArea(g, widthInPixels, wrap).CalculateSize(new HybridGraphics(g, GraphicsType.Screen), true);
 			float k = g.DpiX / 72f;
 			return new Size((int) Math.Ceiling(size.Width * k) + Padding.Horizontal, (int) Math.Ceiling(size.Height * k) + Padding.Vertical);
 		}
@@ -96,29 +97,25 @@ namespace GaltaVan.UI
 		public Size CalculateTextSize()
 		{
 			using (Graphics g = CreateGraphics())
-				return MeasureText(g, ClientSize.Width - Padding.Horizontal);
+				return MeasureText(g, ClientSize.Width - 2 * BorderWidth - Padding.Horizontal, wordWrap);
 		}
 
-		/// <summary>Sizes the label to its text: the height to the wrapped text, and the width too when it does not wrap.</summary>
+		/// <summary>Sizes the label to its text in the AutoTrimDirection.</summary>
 		public void trim()
 		{
-			Size size = CalculateTextSize();
-			Size border = Size - ClientSize;
-			if (wordWrap)
-				Height = size.Height + border.Height;
-			else
-				Size = size + border;
+			Trim(autoTrimDirection);
 		}
 
 		protected override void OnResize(EventArgs e)
 		{
 			base.OnResize(e);
-			if (autoTrim && wordWrap)
+			if (autoTrim && wordWrap && (autoTrimDirection & TrimDirection.Vertical) != 0)
 			{
-				int height = CalculateTextSize().Height + Height - ClientSize.Height;
+				int height = CalculateTextSize().Height + Height - ClientSize.Height + 2 * BorderWidth;
 				if (height != Height)
 					Height = height;
 			}
+			UpdateScrolling();
 		}
 
 		protected override void OnPaint(PaintEventArgs e)
@@ -126,8 +123,11 @@ namespace GaltaVan.UI
 			base.OnPaint(e);
 			Graphics g = e.Graphics;
 			g.PageUnit = GraphicsUnit.Pixel;
-			Rectangle rect = new Rectangle(Padding.Left, Padding.Top, ClientSize.Width - Padding.Horizontal, ClientSize.Height - Padding.Vertical);
-			CreateArea(g, rect.Width).Draw(new HybridGraphics(g, GraphicsType.Screen), rect);
+			int border = BorderWidth;
+			Rectangle rect = new Rectangle(border + Padding.Left + AutoScrollPosition.X, border + Padding.Top + AutoScrollPosition.Y,
+				ClientSize.Width - 2 * border - Padding.Horizontal, ClientSize.Height - 2 * border - Padding.Vertical);
+			CreateArea(g, rect.Width, wordWrap).Draw(new HybridGraphics(g, GraphicsType.Screen), rect);
+			PaintBorder(g);
 		}
 	}
 }

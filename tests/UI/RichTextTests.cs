@@ -220,5 +220,24 @@ namespace GaltaVan.Tests.UI
 				Assert.AreEqual(120, label.Width);
 			}
 		}
+
+		[Test]
+		public void LabelTrimmedHorizontallyTakesTheWidthOfItsTextAndKeepsItsHeight()
+		{
+			using (Form form = new Form())
+			using (RichTextLabel label = new RichTextLabel())
+			{
+				form.Controls.Add(label);
+				label.Size = new Size(50, 40);
+				label.BorderStyle = ControlBorderStyle.FixedSingle;
+				label.RTF = "x";
+				label.Trim(TrimDirection.Horizontal);
+				int narrow = label.Width;
+				label.RTF = @"{\b a longer text}";
+				label.Trim(TrimDirection.Horizontal);
+				Assert.Greater(label.Width, narrow * 5);
+				Assert.AreEqual(40, label.Height);
+			}
+		}
 	}
 }
