@@ -7,9 +7,5 @@ namespace GaltaVan.Util.StdMath.Optimizer
 	{
 		/// <summary>Gives the parameter its value.</summary>
 		void Set(double value);
-		/// <summary>True once a value has been set.</summary>
-		bool Valid { get; }
-		/// <summary>The value last set.</summary>
-		double Value { get; }
 	}
 }
