@@ -119,6 +119,11 @@ namespace GaltaVan.LabAssistant.Util.Filter
             return destData;
         }
 
+        private static double[] Filter(double[] sourceData, IndexFunctionCache cache, double negativeCoordWeight)
+        {
+            return Filter(sourceData, new ConvolutionIndexFunction(cache.Value), negativeCoordWeight);
+        }
+
         public static double[] Filter(double[] sourceData, ConvolutionIndexFunction fn)
         {
 			return Filter(sourceData, fn, 0.5);
@@ -132,6 +137,22 @@ namespace GaltaVan.LabAssistant.Util.Filter
 			public IndexFunctionCache(ConvolutionIndexFunction fn)
 			{
 				Fn = fn;
+			}
+
+			/// <summary>Fn(index), computed once per index (slots 0, -1, 1, -2, ...).</summary>
+			internal double Value(int index)
+			{
+				int slot = index >= 0 ? 2 * index : -2 * index - 1;
+				if (m_cachedEntries == null || slot >= m_cachedEntries.Length)
+				{
+					int oldLength = m_cachedEntries == null ? 0 : m_cachedEntries.Length;
+					System.Array.Resize(ref m_cachedEntries, System.Math.Max(slot + 1, 2 * oldLength));
+					for (int i = oldLength; i < m_cachedEntries.Length; i++)
+						m_cachedEntries[i] = double.NaN;
+				}
+				if (double.IsNaN(m_cachedEntries[slot]))
+					m_cachedEntries[slot] = Fn(index);
+				return m_cachedEntries[slot];
 			}
 		}
 

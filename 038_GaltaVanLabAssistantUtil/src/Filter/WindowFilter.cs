@@ -5,7 +5,7 @@ namespace GaltaVan.LabAssistant.Util.Filter {
 	/// Moving-window mean over time-stamped samples, kept in a ring buffer with running slot
 	/// integrals so Get stays cheap; each slot spans two neighbouring samples.
 	/// </summary>
-	public class WindowFilter : Filters.Filter {
+	public class WindowFilter : Filter {
 
 		private const int INITIAL_HISTORY_LENGTH = 16;
 
