@@ -3,6 +3,7 @@ using GaltaVan.DataSets;
 using GaltaVan.LabAssistant.DataSets;
 using GaltaVan.LabAssistant.Util;
 using GaltaVan.Util;
+using StdMath = GaltaVan.Util.StdMath;
 
 namespace GaltaVan.LabAssistant.Analysis
 {

@@ -5,7 +5,6 @@ using GaltaVan.ComponentModel;
 using GaltaVan.Numerics;
 using GaltaVan.Storage;
 using GaltaVan.Configuration;
-using GaltaVan.Random;
 using GaltaVan.Threading;
 namespace GaltaVan.LabAssistant.Util {
   // magnitude (arbitrary)

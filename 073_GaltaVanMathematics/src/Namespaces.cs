@@ -6,3 +6,12 @@ namespace GaltaVan.Mathematics
 namespace GaltaVan.Mathematics.Linear
 {
 }
+namespace GaltaVan.MathAlgorithms.DataSmoothing
+{
+}
+namespace GaltaVan.Numerics
+{
+}
+namespace GaltaVan.Dynamics
+{
+}

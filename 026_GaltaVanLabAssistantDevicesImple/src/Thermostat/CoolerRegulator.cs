@@ -12,6 +12,7 @@ using GaltaVan.LabAssistant.Devices.Com.Rpc;
 using GaltaVan.LabAssistant.Devices.Com.Rpc.Client;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Thermostat;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Periphery;
+using StdMath = GaltaVan.Util.StdMath;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 {

@@ -7,6 +7,7 @@ using GaltaVan.LabAssistant.Server.Device;
 using GaltaVan.LabAssistant.Devices.Com.Rpc;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat.Grant;
 using GaltaVan.Util.StdMath;
+using EstimatorData = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat.EstimatorData;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 {

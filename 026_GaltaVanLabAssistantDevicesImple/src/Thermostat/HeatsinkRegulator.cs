@@ -7,6 +7,7 @@ using GaltaVan.LabAssistant.Util;
 using GaltaVan.LabAssistant.Util.Filter;
 
 using GaltaVan.Util;
+using StdMath = GaltaVan.Util.StdMath;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat {
 

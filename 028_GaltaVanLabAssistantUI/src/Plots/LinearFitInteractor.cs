@@ -11,6 +11,7 @@ using GaltaVan.LabAssistant.Analysis.TableAlgebra;
 using GaltaVan.LabAssistant.Analysis;
 using GaltaVan.LabAssistant.Analysis.TableAlgebra.Implementations;
 using GaltaVan.LabAssistant.Analysis.TableAlgebra.MetaData;
+using StdMath = GaltaVan.Util.StdMath;
 
 namespace GaltaVan.LabAssistant.UI.Plots
 {

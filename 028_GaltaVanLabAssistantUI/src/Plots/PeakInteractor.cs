@@ -10,6 +10,7 @@ using GaltaVan.UI.Plots;
 using GaltaVan.Util;
 using GaltaVan.Drawing;
 using GaltaVan.LabAssistant.Analysis;
+using StdMath = GaltaVan.Util.StdMath;
 
 namespace GaltaVan.LabAssistant.UI.Plots
 {

@@ -265,8 +265,8 @@ namespace GaltaVan.LabAssistant.UI.Plots {
                     result.Parameters["xMid"].Value = GaltaVan.Util.DoubleEx.FromNullable(solution.XMid);
                     
                     return result;
-                } catch (Util.StdMath.CalculationFailedException) {
-                } catch (Util.StdMath.CalculationInterruptedException) {
+                } catch (global::GaltaVan.Util.StdMath.CalculationFailedException) {
+                } catch (global::GaltaVan.Util.StdMath.CalculationInterruptedException) {
                     FitResults result = new FitResults(null);
                     lastSolution = null;
                     return result;
@@ -299,8 +299,8 @@ namespace GaltaVan.LabAssistant.UI.Plots {
                     result.Parameters["stdDev"].Value = (GaltaVan.Util.DoubleEx)(double)errors.StdDev;
                     result.Parameters["NDF"].Value = (GaltaVan.Util.DoubleEx)(double)errors.NDF;
                     return result;
-                } catch (Util.StdMath.CalculationFailedException) {
-                } catch (Util.StdMath.CalculationInterruptedException) {
+                } catch (global::GaltaVan.Util.StdMath.CalculationFailedException) {
+                } catch (global::GaltaVan.Util.StdMath.CalculationInterruptedException) {
                     FitResults result = new FitResults(null);
                     return result;
                 }

@@ -7,7 +7,7 @@ namespace GaltaVan.LabAssistant.Util.Dynamics {
 		/// <summary>
 		/// History information that was used to construct histories.
 		/// </summary>
-		private readonly GaltaVan.LabAssistant.Util.MultiColumnFullHistory m_sourceHistory;
+		private readonly MultiColumnFullHistory m_sourceHistory;
 		/// <summary>
 		/// Histories individually where one history is one column in a multi-column full history.
 		/// </summary>

@@ -155,6 +155,19 @@ namespace GaltaVan.Util.StdMath
 			Add(src);
 		}
 
+		/// <summary>
+		/// Makes this fitter hold the normal equations matrix * x = rightVec, as getMatrix and
+		/// getRightVec give them (a saved fit read back).
+		/// </summary>
+		public void Set(double[,] matrix, double[] rightVec) {
+			beginFit();
+			for (int i = 0; i < n; i++)
+				for (int j = 0; j < n; j++)
+					if (matrix[i, j] != 0)
+						addTo(i, j, matrix[i, j]);
+			Array.Copy(rightVec, this.rightVec, n);
+		}
+
 		/// <summary>Adds the lines that src holds.</summary>
 		public void Add(LeastSquareFitter src) {
 			checkSize(src);

@@ -19,6 +19,7 @@ using GaltaVan.DataSets;
 using GaltaVan.UI;
 using GaltaVan.UI.Plots;
 using GaltaVan.LabAssistant.UI.Plots;
+using StdMath = GaltaVan.Util.StdMath;
 
 namespace GaltaVan.LabAssistant.Analysis.Kinetics {
 	public class KineticsAnalysisForm3 : GaltaVan.UI.TopLevelForm {

@@ -2,6 +2,7 @@ using System;
 using GaltaVan.DataSets;
 using GaltaVan.UI.Plots;
 using GaltaVan.Util;
+using StdMath = GaltaVan.Util.StdMath;
 
 namespace GaltaVan.LabAssistant.Analysis.Kinetics
 {

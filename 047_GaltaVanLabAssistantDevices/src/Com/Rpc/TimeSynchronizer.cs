@@ -4,6 +4,7 @@ using GaltaVan.LabAssistant.Util;
 using GaltaVan.Com.Socket;
 using GaltaVan.Com;
 using GaltaVan.LabAssistant.DataSets; 
+using StdMath = GaltaVan.Util.StdMath;
 
 namespace GaltaVan.LabAssistant.Devices.Com.Rpc{
 	/// <summary>

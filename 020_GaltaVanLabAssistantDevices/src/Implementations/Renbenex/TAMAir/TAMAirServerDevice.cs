@@ -15,6 +15,7 @@ using GaltaVan.LabAssistant.Util.Filter;
 using GaltaVan.Util;
 using System;
 using System.Collections.Generic;
+using StdMath = GaltaVan.Util.StdMath;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.TAMAir
 {

@@ -1,4 +1,5 @@
 using GaltaVan.LabAssistant.Util;
+using StdMath = GaltaVan.Util.StdMath;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.TAMAirThermostat
 {

@@ -18,6 +18,7 @@ using GaltaVan.LabAssistant.Experiments.RunSequences;
 using GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Ampoule;
 using GaltaVan.LabAssistant.DataSets;
 using GaltaVan.LabAssistant.Analysis;
+using StdMath = GaltaVan.Util.StdMath;
 
 
 namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry

@@ -8,6 +8,7 @@ using GaltaVan.LabAssistant.Core;
 using GaltaVan.LabAssistant.Core.Analysis;
 using GaltaVan.LabAssistant.Analysis.StandardCompliance.STANAG4582;
 using System.Collections.Generic;
+using StdMath = GaltaVan.Util.StdMath;
 
 namespace GaltaVan.LabAssistant.Analysis.StandardCompliance.STANAG4582
 {

@@ -16,6 +16,7 @@ using GaltaVan.LabAssistant.Devices;
 using GaltaVan.LabAssistant.Devices.Instruments;
 using GaltaVan.LabAssistant.Devices.DeviceTypes.Common;
 using GaltaVan.LabAssistant.Devices.DeviceTypes.Calorimeters;
+using StdMath = GaltaVan.Util.StdMath;
 	
 #endregion
 

@@ -16,6 +16,7 @@ using GaltaVan.LabAssistant.Experiments.Controllers;
 using GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry;
 using GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Validation;
 using GaltaVan.LabAssistant.Analysis;
+using StdMath = GaltaVan.Util.StdMath;
 
 namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Validation
 {

@@ -22,6 +22,7 @@ using GaltaVan.LabAssistant.Devices.DeviceTypes.Common;
 using GaltaVan.LabAssistant.Devices.DeviceTypes.Calorimeters;
 
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3;
+using StdMath = GaltaVan.Util.StdMath;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimeter {
     public class CalorimeterDeviceInterfaceControl : System.Windows.Forms.UserControl, IDisplayStateListener, IMultiDataSetProvider {

@@ -19,6 +19,7 @@ using GaltaVan.LabAssistant.Devices.DeviceTypes.Common;
 
 using GaltaVan.LabAssistant.Core;
 using GaltaVan.LabAssistant.Analysis;
+using StdMath = GaltaVan.Util.StdMath;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal
 {
