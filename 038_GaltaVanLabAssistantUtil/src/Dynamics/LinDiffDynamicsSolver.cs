@@ -377,6 +377,8 @@ namespace GaltaVan.LabAssistant.Util.Dynamics {
             return true;
         }
 
+        private interface IVariableSpecifier { }
+
         private class ParameterSpecifier : IVariableSpecifier {
             internal readonly int Index;
             internal ParameterSpecifier(int index) {
