@@ -3,6 +3,7 @@ using GaltaVan.DataSets;
 using GaltaVan.LabAssistant.Util;
 using GaltaVan.Util;
 using System.Diagnostics;
+using LeastSquareFitter = GaltaVan.Util.StdMath.LeastSquareFitter;
 
 namespace GaltaVan.LabAssistant.Devices
 {

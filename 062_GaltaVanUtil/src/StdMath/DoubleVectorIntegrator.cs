@@ -12,18 +12,18 @@ namespace GaltaVan.Util.StdMath
 	/// </summary>
 	public class DoubleVectorIntegrator
 	{
-		public static double integrate(double from, double to, IDoubleVector x, IDoubleVector y)
+		public static double integrate(double from, double to, IDoubleArray x, IDoubleArray y)
 		{
 			return integrate(from, to, x, y, null, null, true, true);
 		}
 
-		public static double integrate(double from, double to, IDoubleVector x, IDoubleVector y,
+		public static double integrate(double from, double to, IDoubleArray x, IDoubleArray y,
 			bool interpolateStart, bool interpolateEnd)
 		{
 			return integrate(from, to, x, y, null, null, interpolateStart, interpolateEnd);
 		}
 
-		public static double integrate(double from, double to, IDoubleVector x, IDoubleVector y,
+		public static double integrate(double from, double to, IDoubleArray x, IDoubleArray y,
 			IBoolVector validity, IBoolVector connections, bool interpolateStart, bool interpolateEnd)
 		{
 			if (from > to)

@@ -32,6 +32,22 @@ namespace GaltaVan.Util.StdMath
 			setVector(new ArrayView(vector));
 		}
 
+		/// <summary>
+		/// In ascending values, the index of the last element below x, so that
+		/// values[index] &lt; x &lt;= values[index + 1]; -1 when no element is below x.
+		/// </summary>
+		public static int FindLastLower(double x, double[] values) {
+			int low = -1, high = values.Length;
+			while (high - low > 1) {
+				int middle = (low + high) / 2;
+				if (values[middle] < x)
+					low = middle;
+				else
+					high = middle;
+			}
+			return low;
+		}
+
 		/// <summary>The index of the last element at most x, or -1 if every element is above x.</summary>
 		public int findLastLower(double x) {
 			int n = vector.Count;

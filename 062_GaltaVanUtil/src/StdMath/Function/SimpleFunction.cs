@@ -26,6 +26,9 @@ namespace GaltaVan.Util.StdMath.Function
 			protected bool maxIncluded;
 			protected bool areBoundsLenient;
 
+			/// <summary>The whole real line.</summary>
+			protected Interval() : this(double.NegativeInfinity, false, double.PositiveInfinity, false) {}
+
 			protected Interval(double min, bool minIncluded, double max, bool maxIncluded) {
 				this.min = min;
 				this.minIncluded = minIncluded;
