@@ -310,7 +310,7 @@ namespace GaltaVan.LabAssistant.UI
                 if (!(value is TableValue))
                     return;
 
-                AcquiredLock l = value.Lock(Value.READ);
+                AcquiredLock l = value.Lock(LockType.READ);
                 try
                 {
                     TableValue table = (TableValue)value;
@@ -327,7 +327,7 @@ namespace GaltaVan.LabAssistant.UI
 
                     TableValue.TableValueChange tvc = (TableValue.TableValueChange)change;
                     TableValue.TableElementChange tec = null;
-                    if (tvc.getModificationType() == TableValue.ELEMENT_CHANGED)
+                    if (tvc.getModificationType() == TableValue.MODIFICATION_ELEMENTCHANGE)
                         tec = (TableValue.TableElementChange)tvc;
 
                     // something has changed, size has changed at least for some columns 
@@ -337,7 +337,7 @@ namespace GaltaVan.LabAssistant.UI
 
                     // Anything other than a single element change may alter the row count, so
                     // listeners are told the size changed.
-                    if (tvc.getModificationType() != TableValue.ELEMENT_CHANGED)
+                    if (tvc.getModificationType() != TableValue.MODIFICATION_ELEMENTCHANGE)
                     {
                         updateAll = true;
                         if (updateAll)
@@ -348,7 +348,7 @@ namespace GaltaVan.LabAssistant.UI
                     // addIndex onward. This avoids rescanning the whole column. Zero, NaN and
                     // infinite values are left out of the statistics, the same as in
                     // calculatePrefix.
-                    if (tvc.getModificationType() == TableValue.VALUES_ADDED)
+                    if (tvc.getModificationType() == TableValue.MODIFICATION_APPEND)
                     {
                         int addIndex = tvc.getIndexFirstChangedValue();
 
@@ -420,7 +420,7 @@ namespace GaltaVan.LabAssistant.UI
                     // The height is read after the change. For VALUES_ADDED, oldHeight - addIndex
                     // is therefore the number of new rows. For example, with a height of 12 and
                     // addIndex 10, rows 10 and 11 are reported.
-                    if (tvc.getModificationType() == TableValue.VALUES_ADDED)
+                    if (tvc.getModificationType() == TableValue.MODIFICATION_APPEND)
                     {
                         int addIndex = tvc.getIndexFirstChangedValue();
 
@@ -433,7 +433,7 @@ namespace GaltaVan.LabAssistant.UI
                                                               oldHeight - addIndex, 1);
                         }
                     }
-                    else if (tvc.getModificationType() == TableValue.ELEMENT_CHANGED)
+                    else if (tvc.getModificationType() == TableValue.MODIFICATION_ELEMENTCHANGE)
                     {
                         for (int i = 0; i < owner.columns.Length; i++)
                         {
@@ -468,20 +468,20 @@ namespace GaltaVan.LabAssistant.UI
             }
         }
 
-        // <summary> Convert a table column type (Value.DOUBLE, Value.STRING, Value.BOOLEAN or Value.TIME) to a 
+        // <summary> Convert a table column type (TableValue.TYPE_DOUBLE, TableValue.TYPE_STRING, TableValue.TYPE_BOOLEAN or TableValue.TYPE_TIME) to a 
         // cell type (CellType.DOUBLE, CellType.STRING, CellType.BOOLEAN or CellType.TIME).
         // </summary>
         private static CellType dsTypeToCellType(int dsType)
         {
             switch (dsType)
             {
-                case Value.BOOLEAN:
+                case TableValue.TYPE_BOOLEAN:
                     return CellType.BOOLEAN;
-                case Value.DOUBLE:
+                case TableValue.TYPE_DOUBLE:
                     return CellType.DOUBLE;
-                case Value.STRING:
+                case TableValue.TYPE_STRING:
                     return CellType.STRING;
-                case Value.TIME:
+                case TableValue.TYPE_TIME:
                     return CellType.TIME;
                 default:
                     return (CellType) ( - 1);
@@ -1075,7 +1075,7 @@ namespace GaltaVan.LabAssistant.UI
         {
             lock (this)
             {
-                AcquiredLock l = table.Lock(Value.READ);
+                AcquiredLock l = table.Lock(LockType.READ);
                 try
                 {
                     int columnIndex = table.getColumnTypeId(columnName);
@@ -1084,16 +1084,16 @@ namespace GaltaVan.LabAssistant.UI
 
                     switch (columnIndex)
                     {
-                        case Value.DOUBLE:
+                        case TableValue.TYPE_DOUBLE:
                             type = CellType.DOUBLE;
                             break;
-                        case Value.TIME:
+                        case TableValue.TYPE_TIME:
                             type = CellType.TIME;
                             break;
-                        case Value.BOOLEAN:
+                        case TableValue.TYPE_BOOLEAN:
                             type = CellType.BOOLEAN;
                             break;
-                        case Value.STRING:
+                        case TableValue.TYPE_STRING:
                             type = CellType.STRING;
                             break;
                     }
@@ -1338,7 +1338,7 @@ namespace GaltaVan.LabAssistant.UI
 
                 int nIntermediates = 0;
 
-                AcquiredLock l = table.Lock(Value.WRITE_LOCK);
+                AcquiredLock l = table.Lock(LockType.WRITE);
                 try
                 {
                     if (table.hasColumn(columnName))
@@ -1453,7 +1453,7 @@ namespace GaltaVan.LabAssistant.UI
         public void setColumnDefaultValue(TableValue table, string columnName,
                                           object defaultValue)
         {
-            AcquiredLock l = table.Lock(Value.READ);
+            AcquiredLock l = table.Lock(LockType.READ);
 
             int columnIndex = table.getColumnTypeId(columnName);
 
@@ -1496,7 +1496,7 @@ namespace GaltaVan.LabAssistant.UI
                         for (int i = 0; i < tables.Length; i++)
                         {
                             TableInfo info = tables [ i ];
-                            info.lockStack.Push(info.table.Lock(Value.READ));
+                            info.lockStack.Push(info.table.Lock(LockType.READ));
                         }
 
                         for (int i = 0; i < columns.Length; i++)
@@ -1506,16 +1506,16 @@ namespace GaltaVan.LabAssistant.UI
 
                             switch (table.getColumnTypeId(col.name))
                             {
-                                case Value.DOUBLE:
+                                case TableValue.TYPE_DOUBLE:
                                     col.dData = table.getDoubleColumn(col.name);
                                     break;
-                                case Value.BOOLEAN:
+                                case TableValue.TYPE_BOOLEAN:
                                     col.bData = table.getBooleanColumn(col.name);
                                     break;
-                                case Value.STRING:
+                                case TableValue.TYPE_STRING:
                                     col.sData = table.getStringColumn(col.name);
                                     break;
-                                case Value.TIME:
+                                case TableValue.TYPE_TIME:
                                     col.dData = table.getTimeColumn(col.name);
                                     break;
                             }
@@ -1607,7 +1607,7 @@ namespace GaltaVan.LabAssistant.UI
             {
                 TableValue table = tables [ i ].table;
 
-                AcquiredLock l = table.Lock(Value.WRITE_LOCK);
+                AcquiredLock l = table.Lock(LockType.WRITE);
                 try
                 {
                     EditState editState = getEditState(table);
@@ -1745,7 +1745,7 @@ namespace GaltaVan.LabAssistant.UI
             if (info.readOnly)
                 return false;
 
-            AcquiredLock l = table.Lock(Value.WRITE_LOCK);
+            AcquiredLock l = table.Lock(LockType.WRITE);
             try
             {
                 if (table.getHeight() != editState.tableHeight)
@@ -1977,7 +1977,7 @@ namespace GaltaVan.LabAssistant.UI
         {
             TableValue table = tables [ tableIndex ].table;
 
-            AcquiredLock l = table.Lock(Value.WRITE_LOCK);
+            AcquiredLock l = table.Lock(LockType.WRITE);
 
             KeyEnumerator ke = table.enumerateKeys();
 
@@ -2070,12 +2070,12 @@ namespace GaltaVan.LabAssistant.UI
 
                     switch (type)
                     {
-                        case Value.DOUBLE:
-                        case Value.TIME:
+                        case TableValue.TYPE_DOUBLE:
+                        case TableValue.TYPE_TIME:
                             try
                             {
                                 IDoubleVector v;
-                                if (type == Value.TIME)
+                                if (type == TableValue.TYPE_TIME)
                                     v = table.getTimeColumn(key);
                                 else
                                     v = table.getDoubleColumn(key);
@@ -2087,7 +2087,7 @@ namespace GaltaVan.LabAssistant.UI
                                 Unexpected.exception(e);
                             }
                             break;
-                        case Value.BOOLEAN:
+                        case TableValue.TYPE_BOOLEAN:
                             try
                             {
                                 IBoolVector v = table.getBooleanColumn(key);
@@ -2099,7 +2099,7 @@ namespace GaltaVan.LabAssistant.UI
                                 Unexpected.exception(e);
                             }
                             break;
-                        case Value.STRING:
+                        case TableValue.TYPE_STRING:
                             try
                             {
                                 StringVector v = table.getStringColumn(key);
@@ -2160,7 +2160,7 @@ namespace GaltaVan.LabAssistant.UI
         {
             TableValue table = tables [ tableIndex ].table;
 
-            using (AcquiredLock l = table.Lock(Value.WRITE_LOCK))
+            using (AcquiredLock l = table.Lock(LockType.WRITE))
             {
 
                 int colIndex = 0;
@@ -2210,12 +2210,12 @@ namespace GaltaVan.LabAssistant.UI
 
                     switch (type)
                     {
-                        case Value.DOUBLE:
-                        case Value.TIME:
+                        case TableValue.TYPE_DOUBLE:
+                        case TableValue.TYPE_TIME:
                             try
                             {
                                 IDoubleVector v;
-                                if (type == Value.TIME)
+                                if (type == TableValue.TYPE_TIME)
                                     v = table.getTimeColumn(key);
                                 else
                                     v = table.getDoubleColumn(key);
@@ -2229,7 +2229,7 @@ namespace GaltaVan.LabAssistant.UI
                                 Unexpected.exception(e);
                             }
                             break;
-                        case Value.BOOLEAN:
+                        case TableValue.TYPE_BOOLEAN:
                             try
                             {
                                 IBoolVector v = table.getBooleanColumn(key);
@@ -2243,7 +2243,7 @@ namespace GaltaVan.LabAssistant.UI
                                 Unexpected.exception(e);
                             }
                             break;
-                        case Value.STRING:
+                        case TableValue.TYPE_STRING:
                             try
                             {
                                 StringVector v = table.getStringColumn(key);
@@ -2416,7 +2416,7 @@ namespace GaltaVan.LabAssistant.UI
                     TableInfo tInfo = tables [ i ];
 
                     ReleaseExclusive(tInfo);
-                    tInfo.lockStack.Push(tInfo.table.Lock(Value.READ));
+                    tInfo.lockStack.Push(tInfo.table.Lock(LockType.READ));
                 }
 
                 for (int i = 0; i < columns.Length; i++)
@@ -2487,7 +2487,7 @@ namespace GaltaVan.LabAssistant.UI
                     {
                         TableValue table = info.table;
 
-                        AcquiredLock l = table.Lock(Value.READ);
+                        AcquiredLock l = table.Lock(LockType.READ);
                         try
                         {
                             switch (columns [ x ].type)
@@ -2643,7 +2643,7 @@ namespace GaltaVan.LabAssistant.UI
                                 TableInfo info = tables [ col.tableIndex ];
                                 TableValue table = info.table;
 
-                                AcquiredLock l = table.Lock(Value.WRITE_LOCK);
+                                AcquiredLock l = table.Lock(LockType.WRITE);
                                 try
                                 {
                                     // STRING cells are not written back in place by this switch.
@@ -3160,7 +3160,7 @@ namespace GaltaVan.LabAssistant.UI
                 AcquiredLock[] locks = new AcquiredLock [ tables.Length ];
                 for (int i = 0; i < tables.Length; i++)
                 {
-                    locks [ i ] = tables [ i ].table.Lock(Value.READ);
+                    locks [ i ] = tables [ i ].table.Lock(LockType.READ);
                     tables [ i ].table.subscribe(new GaltaVan.Util.Event.MainThreadListener(subscriber));
                 }
 
@@ -3367,7 +3367,7 @@ namespace GaltaVan.LabAssistant.UI
             {
                 // Missing keys or wrong value types in the data set are reported as
                 // DataSetException.
-                AcquiredLock l = dataSet.Lock(Value.READ);
+                AcquiredLock l = dataSet.Lock(LockType.READ);
                 try
                 {
                     ArrayList cols = new ArrayList();

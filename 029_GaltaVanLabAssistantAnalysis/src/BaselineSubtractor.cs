@@ -35,7 +35,7 @@ namespace GaltaVan.LabAssistant.Analysis {
 
         public static RawCurveData GetBaselineCorrectedData(TableValue table, string yColumn, 
                 string timeColumn, Range range, double timeSubtract, bool acceptOnlyMains) {
-            using (table.lockNonRecursive(GaltaVan.DataSets.LockModeFlags.Read)) {
+            using (table.lockNonRecursive(LockType.READ)) {
                 IDoubleVector yVector = table.getDoubleColumn(yColumn);
                 IDoubleVector timeVector = table.getTimeColumn(timeColumn);
                 IBoolVector connections = table.getConnectionColumn();
@@ -134,12 +134,12 @@ namespace GaltaVan.LabAssistant.Analysis {
 
         public static TableValue SubtractBaseline(TableValue srcTable, string timeColumnName, bool acceptOnlyMains) {
             TableValue table = new TableValue();
-            using (table.lockNonRecursive(LockModeFlags.Write)) {
+            using (table.lockNonRecursive(LockType.WRITE)) {
 
                 string timeName = srcTable.getLocalizedName(timeColumnName);
 
                 IDoubleVector timeVector;
-                if (srcTable.getColumnTypeId(timeColumnName) == DataSetBase.TYPE_TIME) {
+                if (srcTable.getColumnTypeId(timeColumnName) == TableValue.TYPE_TIME) {
                     timeVector = table.addTimeColumn(timeColumnName, timeName);
                 } else {
                     string timeUnit = srcTable.getColumnUnit(timeColumnName);
@@ -148,7 +148,7 @@ namespace GaltaVan.LabAssistant.Analysis {
                 }
                 IBoolVector connections = table.getConnectionColumn();
 
-                string[] keys = srcTable.GetKeys();
+                string[] keys = srcTable.GetKeys(false);
                 // Despite its name this flag is true after the first column has been processed;
                 // only that column fills the time and connection columns.
                 bool firstTime = false;

@@ -50,7 +50,7 @@ namespace GaltaVan.LabAssistant.Analysis
         {
             if (polyFitter != null) return true;
 
-            AcquiredLock xLocker = table.Lock(DSLockFlags.Read);
+            AcquiredLock xLocker = table.Lock(LockType.READ);
 
             try
             {
@@ -133,7 +133,7 @@ namespace GaltaVan.LabAssistant.Analysis
 
             hasCurrentSegment = false;
 
-            AcquiredLock xLocker = table.Lock(DSLockFlags.Read);
+            AcquiredLock xLocker = table.Lock(LockType.READ);
 
             try
             {

@@ -131,7 +131,7 @@ namespace GaltaVan.LabAssistant.UI.DataSets
             if (rootValue != null) {
                 // The read lock keeps the data set from changing while the tree is built and the
                 // listener attached.
-                using (rootValue.Lock(GaltaVan.DataSets.AccessTypeFlags.LockRead)) {
+                using (rootValue.Lock(LockType.READ)) {
                     BuildTree();
                     if (rootListener == null) {
                         rootListener = new RootListener(this);
@@ -473,7 +473,7 @@ namespace GaltaVan.LabAssistant.UI.DataSets
         /// </summary>
         private void UpdateDataSetNodes (DataSet ds)
         {
-            using (ds.Lock (GaltaVan.DataSets.AccessTypeFlags.LockRead))
+            using (ds.Lock (GaltaVan.DataSets.LockType.READ))
             {
                 ArrayList found = new ArrayList ();
 

@@ -255,7 +255,7 @@ namespace GaltaVan.LabAssistant.Analysis.Arrhenius
 			// loop takes its length from p0 and expects the temperature column to have the same
 			// number of rows.
 			using(GaltaVan.DataSets.AcquiredLock accessor
-				= heatFlowTable.Lock(LockType.Read)) {
+				= heatFlowTable.Lock(LockType.READ)) {
 				GaltaVan.Util.IDoubleVector p0DataVector
 					= heatFlowTable.getDoubleColumn("p0");
 				GaltaVan.Util.IDoubleVector temperatureDataVector
@@ -389,7 +389,7 @@ namespace GaltaVan.LabAssistant.Analysis.Arrhenius
 				double enthalpy = enthalpyEx.Value;
 				GaltaVan.DataSets.TableValue rateTable = new GaltaVan.DataSets.TableValue();
 				using(GaltaVan.DataSets.AcquiredLock accessLock = rateTable.lockNonRecursive(
-						  GaltaVan.DataSets.LockType.Write)) {
+						  GaltaVan.DataSets.LockType.WRITE)) {
 					GaltaVan.DataSets.TableValue.CopyColumn(p0VsTTable, "temperature"
 						, rateTable, "temperature", false);
 					GaltaVan.Util.IDoubleVector rateVector = rateTable.addDoubleColumn(
@@ -417,7 +417,7 @@ namespace GaltaVan.LabAssistant.Analysis.Arrhenius
 			, GaltaVan.Util.DoubleEx enthalpy) {
 			GaltaVan.DataSets.TableValue retVal = new GaltaVan.DataSets.TableValue();
 			using(GaltaVan.DataSets.AcquiredLock accessLock = retVal.lockNonRecursive(
-					  GaltaVan.DataSets.LockType.Write)) {
+					  GaltaVan.DataSets.LockType.WRITE)) {
 				// The columns are copied to inherit their definitions, then cleared. The table
 				// keeps names and units but is refilled only with the calculated points.
 				GaltaVan.DataSets.TableValue.CopyColumn(srcTable, "temperature"
@@ -500,7 +500,7 @@ namespace GaltaVan.LabAssistant.Analysis.Arrhenius
 			// The table is cleared under a write lock even when rate constants are not requested.
 			// The grid therefore never shows results from an earlier setting.
 			using(GaltaVan.DataSets.AcquiredLock accessor
-					  = this.calcedRateConstantsTable.Lock(LockType.Write)) {
+					  = this.calcedRateConstantsTable.Lock(LockType.WRITE)) {
 				GaltaVan.Util.IDoubleVector cachedRcTempVector
 					= calcedRateConstantsTable.getDoubleColumn("temperature");
 				GaltaVan.Util.IDoubleVector cachedRcVector = 
