@@ -31,7 +31,7 @@ namespace GaltaVan.LabAssistant.Experiments
 
 			// Entry 0 carries the start position and entry 1 the label; only entry 1 gets an
 			// explicit type.
-			dataTypes[1]=PlotDataType.VERTICAL_INDEX;
+			dataTypes[1]=PlotDataType.Label;
 
 			return dataTypes;
 		}

@@ -162,8 +162,8 @@ namespace GaltaVan.LabAssistant.UI.Plots
             AreaPlotPart plotPart = new AreaPlotPart( XAxisScaler, YAxisScaler) ;
             plotPart.setAreaRange( horzRange.Min, horzRange.Max) ;
 
-            SetCurve( positiveBoundary, horzRange, CurveType.positive, plotPart) ;
-            SetCurve( negativeBoundary, horzRange, CurveType.negative, plotPart) ;
+            SetCurve( positiveBoundary, horzRange, CurveType.TwoComponentPositive, plotPart) ;
+            SetCurve( negativeBoundary, horzRange, CurveType.TwoComponentNegative, plotPart) ;
 
             plotPart.PositiveColor = PositiveColor ;
             plotPart.NegativeColor = NegativeColor ;

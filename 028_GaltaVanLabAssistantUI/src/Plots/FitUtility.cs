@@ -42,11 +42,11 @@ namespace GaltaVan.LabAssistant.UI.Plots
             PlotDataType[] dataTypes = data.getDataTypes();
             for (int i = 0; i < dataTypes.Length; ++i)
             {
-                if (dataTypes[i] == PlotDataType.x && xIndex == -1)
+                if (dataTypes[i] == PlotDataType.X && xIndex == -1)
                 {
                     xIndex = i;
                 }
-                else if (dataTypes[i] == PlotDataType.y && yIndex == -1)
+                else if (dataTypes[i] == PlotDataType.Y && yIndex == -1)
                 {
                     yIndex = i;
                 }

@@ -17,7 +17,7 @@ namespace GaltaVan.LabAssistant.UI.Plots
 		private FunctionPlotDataArray.IntervalData[] intervals = new FunctionPlotDataArray.IntervalData[0];
 		
 		protected PlotDataType[] dataTypes = 
-			{PlotDataType.ABSCISSA, PlotDataType.ORDINATE};
+			{PlotDataType.X, PlotDataType.Y};
 			
 		private class IntervalData
 		{

@@ -89,8 +89,8 @@ namespace GaltaVan.LabAssistant.UI.Plots {
 			IAreaBoundary positiveBoundary, IAreaBoundary negativeBoundary) 
 		{
 			otherFiller.init(XAxisScaler,YAxisScaler,horzRange.Min,horzRange.Max);
-			InternalPaintCurve(positiveBoundary,horzRange,CurveType.POSITIVE,otherFiller);
-			InternalPaintCurve(negativeBoundary,horzRange,CurveType.NEGATIVE,otherFiller);
+			InternalPaintCurve(positiveBoundary,horzRange,CurveType.TwoComponentPositive,otherFiller);
+			InternalPaintCurve(negativeBoundary,horzRange,CurveType.TwoComponentNegative,otherFiller);
 			using(HybridGraphics g = PlotContainer.CreateGraphics()) {
 				// With nothing shown yet there is nothing to diff against, so the whole area is
 				// drawn.

@@ -730,12 +730,12 @@ namespace GaltaVan.LabAssistant.UI.Plots {
 			// swapping the argument order changes the result.
 			for (int i = 0; i < types.Length; i++)
 			{
-				if (types[i] == PlotDataType.X_COR)
+				if (types[i] == PlotDataType.X)
 				{
 					if (vector == null)
 						vector = new PlotDataDoubleVector(plotArray, i);
 				}
-				else if (types[i] == PlotDataType.Y_COR)
+				else if (types[i] == PlotDataType.Y)
 				{
 					if (time == null)
 						time = new PlotDataDoubleVector(plotArray, i);
@@ -762,12 +762,12 @@ namespace GaltaVan.LabAssistant.UI.Plots {
 					// the negative array uses the same column layout.
 					for (int i = 0; i < types.Length; i++)
 					{
-						if (types[i] == PlotDataType.X_COR)
+						if (types[i] == PlotDataType.X)
 						{
 							if (negVector == null)
 								negVector = new PlotDataDoubleVector(negativeArray, i);
 						}
-						else if (types[i] == PlotDataType.Y_COR)
+						else if (types[i] == PlotDataType.Y)
 						{
 							if (negTime == null)
 								negTime = new PlotDataDoubleVector(negativeArray, i);

@@ -91,7 +91,7 @@ namespace GaltaVan.LabAssistant.UI.Plots
                         case LinearFitType.Constant:
                             sol = fitter.FitConstant(xMin, xMax);
                             break;
-                        case LinearFitType.Sloped:
+                        case LinearFitType.Slope:
                             sol = fitter.FitSloped(xMin, xMax);
                             break;
                         default:

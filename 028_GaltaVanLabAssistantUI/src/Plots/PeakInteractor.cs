@@ -28,8 +28,8 @@ namespace GaltaVan.LabAssistant.UI.Plots
 
         IPeakAnalysisListener listener;
 
-        PlotDataDoubleArray xArray;
-        PlotDataDoubleArray yArray;
+        PlotColumnArray xArray;
+        PlotColumnArray yArray;
 
         InteractiveAreaManager interactiveAreaManager;
         InteractiveLineManager baselinePainter;
@@ -85,19 +85,19 @@ namespace GaltaVan.LabAssistant.UI.Plots
 
         void Init(PlotDataArray data)
         {
-            // The first d1 column is taken as x and the first d2 column as y. Later columns of
+            // The first X column is taken as x and the first Y column as y. Later columns of
             // either type are ignored.
             int i_xData = -1;
             int i_yData = -1;
             PlotDataType[] dataTypes = data.getDataTypes();
             for (int i = 0; i < dataTypes.Length; i++)
             {
-                if (dataTypes[i] == PlotDataType.d1
+                if (dataTypes[i] == PlotDataType.X
                     && i_xData == -1)
                 {
                     i_xData = i;
                 }
-                else if (dataTypes[i] == PlotDataType.d2
+                else if (dataTypes[i] == PlotDataType.Y
                         && i_yData == -1)
                 {
                     i_yData = i;
@@ -109,8 +109,8 @@ namespace GaltaVan.LabAssistant.UI.Plots
             if (i_xData == -1 || i_yData == -1)
                 throw new ArgumentException("The supplied PlotDataArray must contain both x- and y-data.", "data");
 
-            xArray = new PlotDataDoubleArray(dataArray, i_xData);
-            yArray = new PlotDataDoubleArray(dataArray, i_yData);
+            xArray = new PlotColumnArray(dataArray, i_xData);
+            yArray = new PlotColumnArray(dataArray, i_yData);
         }
 
         #region LineInteractor Members

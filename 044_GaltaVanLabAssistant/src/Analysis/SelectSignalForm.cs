@@ -479,7 +479,7 @@ namespace GaltaVan.LabAssistant.Analysis
          {
             // Reaction start, range from, range to (x), plus name (string - info)
             PlotDataType[] types = new PlotDataType[2];
-            types[1] = PlotDataType.String;
+            types[1] = PlotDataType.Label;
             return types;
          }
          #endregion Implementation of PlotDataArray

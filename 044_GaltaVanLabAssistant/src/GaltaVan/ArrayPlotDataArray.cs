@@ -54,7 +54,7 @@ namespace GaltaVan
 			{
 				PlotDataType[] types = new PlotDataType[2];
 
-				types[1] = PlotDataType.NORMAL;
+				types[1] = PlotDataType.Y;
 
 				return types;
 			}

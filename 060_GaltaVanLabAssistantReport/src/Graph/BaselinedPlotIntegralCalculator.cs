@@ -48,7 +48,7 @@ namespace GaltaVan.LabAssistant.Report.Graph
 
         public IReportPlotCalculatorMode CreateMode(ReportEditor reportEditor)
         {
-            return new Integrator(reportEditor, IntegrationType.VS_BASELINE);
+            return new Integrator(reportEditor, IntegrationType.BaselinedSingle);
         }
 
         public int Priority

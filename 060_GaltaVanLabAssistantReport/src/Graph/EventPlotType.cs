@@ -25,7 +25,7 @@ namespace GaltaVan.LabAssistant.Report.Graph
 		public override void initializeDataSet( DataSet plotData, DataSet templatePlotData )
 		{
 			// The plot type is always written, overriding any value in the template.
-			plotData.setInteger( "plotType", (int) PlotType.EVENT );
+			plotData.setInteger( "plotType", (int) PlotType.EventVec );
 
 			// Each value is taken from the template when present, else the given default, such as
 			// "<noname>".
@@ -116,7 +116,7 @@ namespace GaltaVan.LabAssistant.Report.Graph
 
 		public override PlotType getId()
 		{
-			return PlotType.EVENT;
+			return PlotType.EventVec;
 		}
 
 		/// <summary>

@@ -156,7 +156,7 @@ namespace GaltaVan.LabAssistant.Report.Graph
 
 		public override PlotType getId()
 		{
-			return PlotType.function;
+			return PlotType.Function;
 		}
 
 		public override GaltaVan.DataSets.ExternalValue getSourceValue(DataSet plotData)

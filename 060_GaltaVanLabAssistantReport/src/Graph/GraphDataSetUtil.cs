@@ -728,8 +728,8 @@ namespace GaltaVan.LabAssistant.Report.Graph
 
 			DataSet curveData = plotData.getDataSet("curve");
 			DataSet negativeCurveData = plotData.getDataSet("negativeCurve");
-			ParseAreaCurveAndSet(curve, curveData, sax, say, CurveType.Positive);
-			ParseAreaCurveAndSet(curve, negativeCurveData, sax, say, CurveType.Negative);
+			ParseAreaCurveAndSet(curve, curveData, sax, say, CurveType.TwoComponentPositive);
+			ParseAreaCurveAndSet(curve, negativeCurveData, sax, say, CurveType.TwoComponentNegative);
 
 			return curve;
 		}
@@ -749,10 +749,10 @@ namespace GaltaVan.LabAssistant.Report.Graph
 				case PlotType.LineScatter:
 					plotPart = parseLineScatterData(plotData, axesDictionary);
 					break;
-				case PlotType.Event:
+				case PlotType.EventVec:
 					plotPart = ParseEventData(plotData, axesDictionary);
 					break;
-				case PlotType.Area:
+				case PlotType.ProtXY:
 					plotPart = parseAreaData(plotData, axesDictionary);
 					break;
 			}

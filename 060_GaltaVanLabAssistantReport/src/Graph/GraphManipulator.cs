@@ -905,13 +905,13 @@ namespace GaltaVan.LabAssistant.Report.Graph
 			int matchLevel = 0; // Means the plot matches, but less than any other template plot
 
 			// Examine plot type
-			if (templatePlotData.getRawInteger("plotType") != (int)PlotType.XYCURVE)
+			if (templatePlotData.getRawInteger("plotType") != (int)PlotType.LineScatter)
 				return -1;
 
-			bool symbolPresent = info.curveAppearance.symbol != null && info.curveAppearance.symbol.Type != SymbolType.NULL;
-			bool templateSymbolPresent = templatePlotData.getRawInteger("symbol.type") != (int)SymbolType.NULL;
-			bool linePresent = info.curveAppearance.dataConnect != (int)SectionConnectMode.NONE;
-			bool templateLinePresent = templatePlotData.getRawInteger("appearance.lineType") != (int)SectionConnectMode.NONE;
+			bool symbolPresent = info.curveAppearance.symbol != null && info.curveAppearance.symbol.Type != SymbolType.None;
+			bool templateSymbolPresent = templatePlotData.getRawInteger("symbol.type") != (int)SymbolType.None;
+			bool linePresent = info.curveAppearance.dataConnect != GaltaVan.UI.Plots.DataConnect.None;
+			bool templateLinePresent = templatePlotData.getRawInteger("appearance.lineType") != GaltaVan.UI.Plots.DataConnect.None;
 
 			// Examine symbol/line status
 			if (symbolPresent == templateSymbolPresent && linePresent == templateLinePresent)

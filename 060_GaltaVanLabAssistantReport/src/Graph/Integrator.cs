@@ -73,7 +73,7 @@ namespace GaltaVan.LabAssistant.Report.Graph {
 
 		private void updateMsgLabel() {
 			string msg = null;
-			if (integrationType == IntegrationType.INBETWEEN) {
+			if (integrationType == IntegrationType.Double) {
 				if (positiveXYCurve == null) {
 					msg = LabAssistantResources.GetDefaultString("pi_choosePositiveCurve");
 				} else if (negativeXYCurve == null) {
@@ -133,7 +133,7 @@ namespace GaltaVan.LabAssistant.Report.Graph {
 				// curves sets ERROR_TOO_MANY_CURVES. The curves already gathered are still
 				// accepted (true).
 				if (positiveXYCurve != null) {
-					if (integrationType != IntegrationType.INBETWEEN
+					if (integrationType != IntegrationType.Double
 						|| negativeXYCurve != null) {
 						extractError = ERROR_TOO_MANY_CURVES;
 						return true;
@@ -144,7 +144,7 @@ namespace GaltaVan.LabAssistant.Report.Graph {
 
 				if (plotPart is XYCurve && ((XYCurve)plotPart).getPlotDataArray() != null) {
 					XYCurve xyCurve = (XYCurve)plotPart;
-					if (integrationType == IntegrationType.BASELINE) {
+					if (integrationType == IntegrationType.BaselinedSingle) {
 						PlotDataArray pda = xyCurve.getPlotDataArray();
 						if (pda is TablePlotDataArray) {
 							TablePlotDataArray tablePlotDataArray = (TablePlotDataArray)pda;
@@ -174,7 +174,7 @@ namespace GaltaVan.LabAssistant.Report.Graph {
 							}
 						}
 						positiveXYCurve = xyCurve;
-					} else if (integrationType == IntegrationType.INBETWEEN) {
+					} else if (integrationType == IntegrationType.Double) {
 						if (positiveXYCurve == null) {
 							positiveXYCurve = xyCurve;
 						} else if (positiveXYCurve != xyCurve) {
@@ -195,7 +195,7 @@ namespace GaltaVan.LabAssistant.Report.Graph {
 			}
 
 			if (positiveXYCurve != null) {
-				if (integrationType != IntegrationType.INBETWEEN
+				if (integrationType != IntegrationType.Double
 					|| negativeXYCurve != null) {
 					return true;
 				}
@@ -234,9 +234,9 @@ namespace GaltaVan.LabAssistant.Report.Graph {
 				// excluded from the intervals.
 				IBoolVector displayYVector = new PlotDataConnectVector(positivePda);
 				for (int i = 0; i < dataTypes.Length; ++i) {
-					if (dataTypes[i] == PlotDataType.GENERIC && xVector == null) {
+					if (dataTypes[i] == PlotDataType.X && xVector == null) {
 						xVector = new PlotDataDoubleVector(positivePda, i);
-					} else if (dataTypes[i] == PlotDataType.GENERIC_Y && yVector == null) {
+					} else if (dataTypes[i] == PlotDataType.Y && yVector == null) {
 						yVector = new PlotDataDoubleVector(positivePda, i);
 					}
 				}
@@ -251,9 +251,9 @@ namespace GaltaVan.LabAssistant.Report.Graph {
 					negativePda.Lock();
 					negDisplayYVector = new PlotDataConnectVector(negativePda);
 					for (int i = 0; i < dataTypes.Length; ++i) {
-						if (dataTypes[i] == PlotDataType.GENERIC && negXVector == null) {
+						if (dataTypes[i] == PlotDataType.X && negXVector == null) {
 							negXVector = new PlotDataDoubleVector(negativePda, i);
-						} else if (dataTypes[i] == PlotDataType.GENERIC_Y && negYVector == null) {
+						} else if (dataTypes[i] == PlotDataType.Y && negYVector == null) {
 							negYVector = new PlotDataDoubleVector(negativePda, i);
 						}
 					}
@@ -267,13 +267,13 @@ namespace GaltaVan.LabAssistant.Report.Graph {
 				intervalCounter.beginCount(start.x, end.x);
 				intervalCounter.addCurve(xVector, false, null, displayYVector, true);
 				switch (integrationType) {
-					case IntegrationType.BASELINE:
+					case IntegrationType.BaselinedSingle:
 						intervalCounter.addCurve(baselineFunction, true);
 						break;
-					case IntegrationType.INBETWEEN:
+					case IntegrationType.Double:
 						intervalCounter.addCurve(negXVector, true, null, negDisplayYVector, true);
 						break;
-					case IntegrationType.RECTANGULAR:
+					case IntegrationType.Single:
 						// For the drawn line, the whole selected span counts as valid, limited
 						// only by the positive curve's own gaps.
 						intervalCounter.addInterval(Math.Min(start.x, end.x), Math.Max(start.x, end.x), true);
@@ -287,7 +287,7 @@ namespace GaltaVan.LabAssistant.Report.Graph {
 					double endX = intervalCounter.getIntervalEnd(i);
 					integral += DoubleVectorIntegrator.integrate(startX, endX, xVector, yVector, true, true);
 					switch (integrationType) {
-						case IntegrationType.RECTANGULAR:
+						case IntegrationType.Single:
 							double startY = calculateIntersectionY(start, end, startX);
 							double endY = calculateIntersectionY(start, end, endX);
 
@@ -297,10 +297,10 @@ namespace GaltaVan.LabAssistant.Report.Graph {
 							integral -= (startY + endY)*(endX - startX)/2.0;
 
 							break;
-						case IntegrationType.BASELINE:
+						case IntegrationType.BaselinedSingle:
 							integral -= ((IIntegratableFunction)baselineFunction).integrate(startX, endX, true);
 							break;
-						case IntegrationType.INBETWEEN:
+						case IntegrationType.Double:
 							integral -= DoubleVectorIntegrator.integrate(startX, endX, negXVector, negYVector, true, true);
 							break;
 					}
@@ -415,13 +415,13 @@ namespace GaltaVan.LabAssistant.Report.Graph {
 
 			AreaCurveType curveType = AreaCurveType.Table; // Set to eliminate compiler warning
 			switch (integrationType) {
-				case IntegrationType.RECTANGULAR:
+				case IntegrationType.Single:
 					curveType = AreaCurveType.Line;
 					break;
-				case IntegrationType.BASELINE:
+				case IntegrationType.BaselinedSingle:
 					curveType = AreaCurveType.Baseline;
 					break;
-				case IntegrationType.INBETWEEN:
+				case IntegrationType.Double:
 					curveType = AreaCurveType.Table;
 					break;
 			}
@@ -455,12 +455,12 @@ namespace GaltaVan.LabAssistant.Report.Graph {
 
 			// Set-up negative curve dependent on the type of integration
 			switch (integrationType) {
-				case IntegrationType.RECTANGULAR:
+				case IntegrationType.Single:
 					integralPlotData.setFloat("negativeCurve.yLeft", start.y);
 					integralPlotData.setFloat("negativeCurve.yRight", end.y);
 					break;
 
-				case IntegrationType.BASELINE:
+				case IntegrationType.BaselinedSingle:
 					// Subtracted baseline curve will be used as negative curve
 					integralPlotData.replaceValue(plotValues.getValue("source"),
 						"negativeCurve.source");
@@ -468,7 +468,7 @@ namespace GaltaVan.LabAssistant.Report.Graph {
 					integralPlotData.setString("negativeCurve.yColumn", plotValues.getString("yColumn"));
 					integralPlotData.setBoolean("negativeCurve.baseline.subtract", plotValues.getRawBoolean("baseline.subtract"));
 					break;
-				case IntegrationType.INBETWEEN:
+				case IntegrationType.Double:
 					// Source curve will be used as negative curve
 					ReportPlotData plotDataRefPlot = (ReportPlotData)((PlotPart)negativeXYCurve).getCustomData();
 					DataSet plotDataRef = plotDataRefPlot.getPlotData();
@@ -807,9 +807,9 @@ namespace GaltaVan.LabAssistant.Report.Graph {
 			} else {
 				integralInteractor.setPositiveCurve(null);
 			}
-			if (integrationType == IntegrationType.BASELINE) {
+			if (integrationType == IntegrationType.BaselinedSingle) {
 				integralInteractor.setNegativeCurve(baselineFunction);
-			} else if (integrationType == IntegrationType.INBETWEEN) {
+			} else if (integrationType == IntegrationType.Double) {
 				integralInteractor.setNegativeCurve(negativeXYCurve.getPlotDataArray());
 			}
 		}

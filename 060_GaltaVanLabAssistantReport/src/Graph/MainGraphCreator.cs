@@ -166,7 +166,7 @@ namespace GaltaVan.LabAssistant.Report.Graph {
 				GaltaVan.UI.Plots.PlotType plotType = info.plotType;
 
 				switch(plotType) {
-					case GaltaVan.UI.Plots.PlotType.Curve:
+					case GaltaVan.UI.Plots.PlotType.LineScatter:
 						{
 							// Assumes the default plot info for a Curve is always LineScatterInfo;
 							// any other subtype throws InvalidCastException here.

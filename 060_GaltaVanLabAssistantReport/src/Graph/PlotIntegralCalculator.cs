@@ -31,7 +31,7 @@ namespace GaltaVan.LabAssistant.Report.Graph
         }
 		public IReportPlotCalculatorMode CreateMode( ReportEditor reportEditor)
 		{
-			return new Integrator( reportEditor, IntegrationType.NormalIntegration ); 
+			return new Integrator( reportEditor, IntegrationType.Single ); 
 		}
 		public int Priority
 		{

@@ -202,7 +202,7 @@ namespace GaltaVan.LabAssistant.Report.Graph {
 			if(polynomDegree<2) {
 				// Transform curve
 				double xscale=3600;
-                LinearFitType linearFitType = (polynomDegree == 1) ? LinearFitType.KC : LinearFitType.C;
+                LinearFitType linearFitType = (polynomDegree == 1) ? LinearFitType.Slope : LinearFitType.Constant;
 				return new LinearFitInteractor(
 					PlotContainer,
 					FitXyCurve.XAxisScaler,

@@ -129,7 +129,7 @@ namespace GaltaVan.LabAssistant.Report.Graph
                 canMerge = true;
                 break;
 
-            case ScalingType.LOG: {
+            case ScalingType.LOGARITHMIC: {
                 LogAxis logAxis=new LogAxis( axisType);
 
                 axis =logAxis;
@@ -364,7 +364,7 @@ namespace GaltaVan.LabAssistant.Report.Graph
 	 /// </summary>
 	 public ScalingType GetScaling( DataSet axisData )
         {
-            ScalingType scaling=ScalingType.FIRST;
+            ScalingType scaling=ScalingType.LINEAR;
             int c;
             try {
                 c = axisData.getRawInteger("scaling.scalingType" );

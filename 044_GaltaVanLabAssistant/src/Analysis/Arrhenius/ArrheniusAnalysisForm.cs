@@ -560,7 +560,7 @@ namespace GaltaVan.LabAssistant.Analysis.Arrhenius
 				GaltaVan.UI.Plots.DataConnect.NoneHorDrop;
 			dataCurve.curveAppearance.symbol = 
 				new GaltaVan.UI.Plots.DataSymbol(
-				GaltaVan.UI.Plots.StdDataSymbol.Circle,
+				GaltaVan.UI.Plots.SymbolType.Circle,
 				new Size(4,4),
 				new GaltaVan.UI.Plots.PenDescr(
 					System.Drawing.Color.Cyan,1.0f,System.Drawing.GraphicsUnit.Point));
@@ -578,7 +578,7 @@ namespace GaltaVan.LabAssistant.Analysis.Arrhenius
 					GaltaVan.UI.Plots.DataConnect.NoneHorDrop;
 				rateCurve.curveAppearance.symbol = 
 					new GaltaVan.UI.Plots.DataSymbol(
-					GaltaVan.UI.Plots.StdDataSymbol.Star,
+					GaltaVan.UI.Plots.SymbolType.Star,
 					new Size(4,4),
 					new GaltaVan.UI.Plots.PenDescr(
 						System.Drawing.Color.Magenta,1.0f,System.Drawing.GraphicsUnit.Point));

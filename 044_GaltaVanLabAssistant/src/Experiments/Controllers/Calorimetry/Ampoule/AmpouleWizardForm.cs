@@ -123,8 +123,8 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Ampoule
             public override PlotDataType[] getDataTypes()
             {
                 PlotDataType[] plotDataTypes = new PlotDataType[2];
-                plotDataTypes[0] = PlotDataType.PLOT_DATA_X;
-                plotDataTypes[1] = PlotDataType.PLOT_DATA_LABEL;
+                plotDataTypes[0] = PlotDataType.X;
+                plotDataTypes[1] = PlotDataType.Label;
                 return plotDataTypes;
             }
 

@@ -498,7 +498,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.FlowControl
 		{
 			// Only the y entry is given a type; the x entry is left at the default value.
 			PlotDataType[] res = new PlotDataType[2];
-			res[1] = PlotDataType.MEASUREMENT_Y;
+			res[1] = PlotDataType.Y;
 			return res;
 		}
 

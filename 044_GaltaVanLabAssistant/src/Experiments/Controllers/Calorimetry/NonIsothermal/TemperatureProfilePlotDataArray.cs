@@ -574,8 +574,8 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.NonIsotherma
 
 		public override PlotDataType[] getDataTypes() {
 			return new PlotDataType[] {
-										  PlotDataType.Value,
-										  PlotDataType.TimeSeconds
+										  PlotDataType.X,
+										  PlotDataType.Y
 									  };
 		}
 

@@ -318,7 +318,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Validation {
 			}
 
 			public override PlotDataType[] getDataTypes() {
-				PlotDataType[] types = { PlotDataType.Double, PlotDataType.String_TEXT };
+				PlotDataType[] types = { PlotDataType.X, PlotDataType.Label };
 				return types;
 			}
 

@@ -683,7 +683,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal
 			public override PlotDataType[] getDataTypes()
 			{
 				PlotDataType[] types = new PlotDataType[2];
-				types[1] = PlotDataType.VALUE;
+				types[1] = PlotDataType.Y;
 				return types;
 			}
 
