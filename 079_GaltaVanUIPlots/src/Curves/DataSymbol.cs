@@ -10,6 +10,7 @@ namespace GaltaVan.UI.Plots
 	/// of its outline and the colour that fills it. initGraphics sizes the pen and shape for a
 	/// graphics scale; draw then draws the mark centred on a point.
 	/// </summary>
+	[Serializable]
 	public class DataSymbol
 	{
 		private int type;
@@ -18,7 +19,9 @@ namespace GaltaVan.UI.Plots
 		private PenDescr pen;
 		private Color fillColor = Color.Transparent;
 
+		[NonSerialized]
 		private SizeF drawSize;
+		[NonSerialized]
 		private HybridPen drawPen;
 
 		public DataSymbol() : this(SymbolType.None, new Size(0, 0), new PenDescr(Color.Black, 0, GraphicsUnit.Point))

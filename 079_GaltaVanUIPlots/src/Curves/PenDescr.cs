@@ -9,6 +9,7 @@ namespace GaltaVan.UI.Plots
 	/// A pen described by its colour, its width in a physical unit and its dash style, so that
 	/// it draws alike on screen and paper; CreatePen makes the pen for one graphics scale.
 	/// </summary>
+	[System.Serializable]
 	public class PenDescr
 	{
 		public Color Color;
