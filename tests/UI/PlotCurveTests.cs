@@ -204,5 +204,56 @@ namespace GaltaVan.Tests.UI
 				Assert.AreEqual(7, curve.distanceFromPoint(above), 0.5);
 			}
 		}
+
+		[Test]
+		public void AreaIsFilledBetweenItsCurveAndTheBaseInTheColourOfItsSide()
+		{
+			using (PlotControl plot = MakePlot())
+			{
+				plot.setStandardAutoscaleY(StandardAutoscale.NONE);
+				plot.getDefaultYAxis().setRange(new Range(-10, 10));
+				AreaPlotPart area = new AreaPlotPart(plot.getDefaultXAxis(), plot.getDefaultYAxis());
+				area.setAreaRange(0, 10);
+				area.SetLine(0, -5, 10, 5, CurveType.TwoComponentPositive);
+				area.PositiveColor = Color.Green;
+				area.NegativeColor = Color.Blue;
+				plot.addPlotPart(area);
+				using (Bitmap bmp = Draw(plot))
+				{
+					Assert.AreEqual(new Range(0, 10), plot.getDefaultXAxis().AxisRange);
+					Assert.IsTrue(ColorNear(bmp, plot, 8, 1.5, Color.Green), "above the base");
+					Assert.IsTrue(ColorNear(bmp, plot, 2, -1.5, Color.Blue), "below the base");
+					Assert.IsFalse(ColorNear(bmp, plot, 8, -1.5, Color.Green) || ColorNear(bmp, plot, 8, -1.5, Color.Blue),
+						"nothing between the curve and the base on the other side");
+				}
+				Assert.AreEqual(new Range(-5, 5), area.getDataRange(plot.getDefaultYAxis()));
+			}
+		}
+
+		[Test]
+		public void EventsAreLinesAcrossThePlotAtTheirCoordinate()
+		{
+			PointsArray events = new PointsArray
+			{
+				X = new double[] { 3, 7 }, Y = new double[] { 0, 0 }, Joined = new[] { false, false },
+			};
+			using (PlotControl plot = MakePlot())
+			{
+				plot.setStandardAutoscaleX(StandardAutoscale.NONE);
+				plot.getDefaultXAxis().setRange(new Range(0, 10));
+				AddCurve(plot, new LinePlotDataArray());
+				EventPlotPart part = new EventPlotPart(plot.getDefaultXAxis(), AxisType.X, events);
+				part.setEventLinePenColor(Color.Magenta);
+				plot.addPlotPart(part);
+				using (Bitmap bmp = Draw(plot))
+				{
+					Rectangle area = plot.getPlot().PlotPartArea;
+					int x = plot.getDefaultXAxis().AxisToScreen(7);
+					Assert.AreEqual(Color.Magenta.ToArgb(), bmp.GetPixel(x, area.Top + area.Height / 3).ToArgb());
+					Assert.AreNotEqual(Color.Magenta.ToArgb(), bmp.GetPixel(plot.getDefaultXAxis().AxisToScreen(5), area.Top + area.Height / 3).ToArgb());
+				}
+				Assert.AreEqual(new Range(3, 7), part.getDataRange(plot.getDefaultXAxis()));
+			}
+		}
 	}
 }
