@@ -1,4 +1,4 @@
-namespace GaltaVan.UI.Plots
+namespace GaltaVan.LabAssistant.UI.Plots
 {
 	/// <summary>
 	/// How an area under or between curves is integrated.
