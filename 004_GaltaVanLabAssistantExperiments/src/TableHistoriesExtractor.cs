@@ -119,20 +119,20 @@ namespace GaltaVan.LabAssistant.Experiments {
 						s.sourceTimeKey = timeKey;
 						if( dstColumnKey != null ) s.key = dstColumnKey;
 						switch( srcHistory.getColumnTypeId( columnKey ) ) {
-							case TableValue.TYPEID_DBL	: {
+							case TableValue.TYPE_DOUBLE	: {
 								s.dataVector = new ArrayDoubleVector();
 								break;
 							}
-							// Integer columns are buffered as doubles so they can be interpolated.
-							case TableValue.TYPEID_INT	: {
+							// Time columns are buffered as doubles so they can be interpolated.
+							case TableValue.TYPE_TIME	: {
 								s.dataVector = new ArrayDoubleVector();
 								break;
 							}
-							case TableValue.TYPEID_STR	: {
+							case TableValue.TYPE_STRING	: {
 								s.dataVector = new StringVector();
 								break;
 							}
-							case TableValue.TYPEID_BOOL	: {
+							case TableValue.TYPE_BOOLEAN	: {
 								s.dataVector = new ArrayBoolVector();
 								break;
 							}
@@ -157,7 +157,7 @@ namespace GaltaVan.LabAssistant.Experiments {
 			// Start always begins from fresh buffers.
 			prepareDestination();
 			bool dstIsEmpty = true;
-			using( AcquiredLock dstLock = DstTable.lockNonRecursive( LockingFlags.INSERTION ) ) {
+			using( AcquiredLock dstLock = DstTable.lockNonRecursive( LockType.WRITE ) ) {
 				IDoubleVector dstTimes		= DstTable.getTimeColumn( timeColumn.key );
 				// When resuming into a non-empty table, never start before its last row, and mark
 				// that row as disconnected.
@@ -272,7 +272,7 @@ namespace GaltaVan.LabAssistant.Experiments {
 				// Notifications for any other value are ignored.
 				if( value != (Value)srcTable ) return;
 				TableValue.TableValueChange c = (TableValue.TableValueChange) change;
-				if( c.getModificationType() == TableValue.VALUE_PARTIAL_MODIFICATION ) {
+				if( c.getModificationType() == TableValue.MODIFICATION_APPEND ) {
 					// Same lock object as transferToDestination, so appending and emitting do not
 					// interleave.
 					lock( owner.sourceColumns ) {
@@ -590,7 +590,7 @@ namespace GaltaVan.LabAssistant.Experiments {
 				return;
 			}
 		
-			using( AcquiredLock dstLock = DstTable.lockNonRecursive( LockingFlags.INSERTION ) ) {
+			using( AcquiredLock dstLock = DstTable.lockNonRecursive( LockType.WRITE ) ) {
 				int i		= FindDestKey( dstKey );
 				if( i < 0 ) 
 					throw new ArgumentException( "Unknown destination column: \"" + dstKey + "\"" );

@@ -21,7 +21,7 @@ namespace GaltaVan.LabAssistant.DataSets
 
             if (info != null)
             {
-                AcquiredLock lck = info.Lock(LockType.Write);
+                AcquiredLock lck = info.Lock(LockType.WRITE);
                 try
                 {
                     if (info.exists("plots"))
@@ -51,7 +51,7 @@ namespace GaltaVan.LabAssistant.DataSets
         {
             DataSet info = (DataSet)dest.createInfo();
 
-            AcquiredLock lck = info.Lock(LockType.Write);
+            AcquiredLock lck = info.Lock(LockType.WRITE);
             try
             {
                 DataSet plots;
@@ -113,10 +113,10 @@ namespace GaltaVan.LabAssistant.DataSets
         /// </summary>
         public static void CopyPlotInfos(Value dest, Value src)
         {
-            AcquiredLock srcLck = src.Lock(LockType.Read);
+            AcquiredLock srcLck = src.Lock(LockType.READ);
             try
             {
-                AcquiredLock lck = dest.Lock(LockType.Write);
+                AcquiredLock lck = dest.Lock(LockType.WRITE);
                 try
                 {
                     // Search for a plots DataSet and get it.
@@ -278,7 +278,7 @@ namespace GaltaVan.LabAssistant.DataSets
                         string column0 = columnList[0];
                         // With no multiInt X and several columns, the first column is X only if it
                         // is float; otherwise no plots are made.
-                        if (table.getColumnType(column0).Type == DataSetValueType.floatt)
+                        if (table.getColumnType(column0).Type == DataType.FLOAT)
                         { // if it is a float
                             xColumn = column0;
                             xColumnFound = true;
@@ -299,7 +299,7 @@ namespace GaltaVan.LabAssistant.DataSets
                         { // If Y is not the same as X
                             PlotInfo pi;
                             // Float columns become line plots and any other type an event plot.
-                            if (table.getColumnType(yColumn).Type == DataSetValueType.floatt)
+                            if (table.getColumnType(yColumn).Type == DataType.FLOAT)
                             {
                                 pi = new LineScatterInfo(null, localizedPlotName, xColumn, yColumn, (count == 0), null);
                             }
@@ -329,7 +329,7 @@ namespace GaltaVan.LabAssistant.DataSets
         /// </summary>
         public static PlotInfo[] getPlotInfos(Value value, bool createIfMissing)
         {
-            AcquiredLock lck = value.lockNonRecursive(LockType.Read);
+            AcquiredLock lck = value.lockNonRecursive(LockType.READ);
             try
             {
                 ArrayList plotInfoList = new ArrayList();
@@ -341,14 +341,14 @@ namespace GaltaVan.LabAssistant.DataSets
                     DataSet info = (DataSet)value.getInfo();
                     if (info != null)
                     {
-                        AcquiredLock iLck = info.lockNonRecursive(LockType.Read);
+                        AcquiredLock iLck = info.lockNonRecursive(LockType.READ);
                         try
                         {
                             if (info.exists("plots"))
                             {
                                 foundPredefined = true;
                                 DataSet plotInfos = info.getDataSet("plots");
-                                AcquiredLock plLck = plotInfos.Lock(LockType.Read);
+                                AcquiredLock plLck = plotInfos.Lock(LockType.READ);
                                 try
                                 {
                                     KeyEnumerator plotNames = plotInfos.enumerateKeys();

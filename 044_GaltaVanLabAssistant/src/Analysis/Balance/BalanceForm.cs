@@ -440,7 +440,7 @@ namespace GaltaVan.LabAssistant.Analysis.Balance
                     {
                         Value value = dataSet.getValue(key);
 
-                        if (value.getType().Type == DataSetValueType.TABLE)
+                        if (value.getType().Type == DataType.TABLE)
                         {
                             TableValue table = (TableValue)value;
 							TableSectionsValue.tableHasSections(table);
@@ -448,7 +448,7 @@ namespace GaltaVan.LabAssistant.Analysis.Balance
                             while (columnIter.hasMoreKeys())
                             {
                                 string column = columnIter.nextKey();
-                                if (table.getColumnType(column).Type == DataSetValueType.FLOAT)
+                                if (table.getColumnType(column).Type == DataType.FLOAT)
                                 {
                                     string unitName = table.getColumnUnit(column);
                                     Unit testValue = null;
@@ -465,7 +465,7 @@ namespace GaltaVan.LabAssistant.Analysis.Balance
                                 }
                             }
                         }
-                        else if (value.getType().Type == DataSetValueType.DATASET)
+                        else if (value.getType().Type == DataType.DATASET)
                         {
                             FindHeatflowColumns((DataSet)value, CombineKeys(baseKey, key), columns);
                         }
@@ -487,7 +487,7 @@ namespace GaltaVan.LabAssistant.Analysis.Balance
         {
             List<TableColumn> columns = new List<TableColumn>();
 
-            using (dataSet.Lock(LockType.Readonly))
+            using (dataSet.Lock(LockType.READ))
             {
                 FindHeatflowColumns(dataSet, "", columns);
             }
@@ -1251,7 +1251,7 @@ namespace GaltaVan.LabAssistant.Analysis.Balance
 
             // The write lock groups the flag changes and value writes. The value is written into
             // every field, not only the active one.
-            using (AcquiredLock l = fields.Lock(LockType.Write))
+            using (AcquiredLock l = fields.Lock(LockType.WRITE))
             {
                 for (int i = 0; i < keys.Length; i++)
                 {
