@@ -64,6 +64,11 @@ namespace GaltaVan.UI.Plots
 			get { return axisType == AxisType.X; }
 		}
 
+		public override PlotPartInfo getPlotPartInfo()
+		{
+			return new EventPlotPartInfo(this);
+		}
+
 		private void dataChanged(object sender, EventArgs e)
 		{
 			changed();

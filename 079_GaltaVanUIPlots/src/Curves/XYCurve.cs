@@ -179,6 +179,11 @@ namespace GaltaVan.UI.Plots
 			return AbsTime.Undefined;
 		}
 
+		public override PlotPartInfo getPlotPartInfo()
+		{
+			return new XYCurveInfo(this);
+		}
+
 		private void dataChanged(object sender, EventArgs e)
 		{
 			changed();
