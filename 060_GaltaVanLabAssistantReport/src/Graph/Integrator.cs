@@ -805,7 +805,7 @@ namespace GaltaVan.LabAssistant.Report.Graph {
 			if (positiveXYCurve != null) {
 				integralInteractor.setPositiveCurve(positiveXYCurve.getPlotDataArray());
 			} else {
-				integralInteractor.setPositiveCurve(null);
+				integralInteractor.setPositiveCurve((PlotDataArray)null);
 			}
 			if (integrationType == IntegrationType.BaselinedSingle) {
 				integralInteractor.setNegativeCurve(baselineFunction);
