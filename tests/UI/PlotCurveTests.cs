@@ -255,5 +255,31 @@ namespace GaltaVan.Tests.UI
 				Assert.AreEqual(new Range(3, 7), part.getDataRange(plot.getDefaultXAxis()));
 			}
 		}
+
+		/// <summary>Times on x, shown relative to the origin when it is subtracted.</summary>
+		private class TimesArray : RelativeCoordPlotDataArray
+		{
+			internal TimesArray() : base(null) { }
+			public override int getNumData() { return 0; }
+			public override bool getDataAt(int pos, PlotData plotData) { return false; }
+			public override PlotDataType[] getDataTypes() { return new[] { PlotDataType.X, PlotDataType.Y }; }
+			protected override bool IsAxisTimeAxis(AxisType axisType) { return axisType == AxisType.X; }
+		}
+
+		[Test]
+		public void CurveCountsTimesFromItsDataOriginOnlyWhereTheDataSubtractsIt()
+		{
+			TimesArray data = new TimesArray();
+			using (PlotControl plot = MakePlot())
+			{
+				XYCurve curve = AddCurve(plot, data);
+				data.TimeOriginX = 1000;
+				Assert.IsFalse(curve.GetTimeOrigin(AxisType.X).Valid, "absolute times while the origin is not subtracted");
+
+				data.setSubtractTimeOriginX(true);
+				Assert.AreEqual(new AbsTime(1000), curve.GetTimeOrigin(AxisType.X));
+				Assert.IsFalse(curve.GetTimeOrigin(AxisType.Y).Valid, "y is not this data's time axis");
+			}
+		}
 	}
 }

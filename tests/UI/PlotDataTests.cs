@@ -14,7 +14,7 @@ namespace GaltaVan.Tests.UI
         {
             public double[] X = { 3, -1, double.NaN, 7 };
             public double[] Y = { 1, 2, 3, 4 };
-            public int SourceLocks, SourceUnlocks;
+            public int SourceLocks, SourceUnlocks, ActiveChanges;
 
             public override int getNumData() { return X.Length; }
 
@@ -28,6 +28,7 @@ namespace GaltaVan.Tests.UI
             public override PlotDataType[] getDataTypes() { return new[] { PlotDataType.X, PlotDataType.Y }; }
             protected override void doLock() { ++SourceLocks; }
             protected override void doUnlock() { ++SourceUnlocks; }
+            protected override void OnActiveChanged(EventArgs e) { ++ActiveChanges; }
         }
 
         [Test]
@@ -71,9 +72,6 @@ namespace GaltaVan.Tests.UI
         public void ActiveWhileReferenced()
         {
             CountingArray array = new CountingArray();
-            int activeChanges = 0;
-            array.ActiveChanged += delegate { ++activeChanges; };
-
             array.AddReference();
             array.AddReference();
             Assert.IsTrue(array.Active);
@@ -82,7 +80,7 @@ namespace GaltaVan.Tests.UI
             array.RemoveReference();
 
             Assert.IsFalse(array.Active);
-            Assert.AreEqual(2, activeChanges, "raised on the first reference and on the last release only");
+            Assert.AreEqual(2, array.ActiveChanges, "raised on the first reference and on the last release only");
             Assert.Throws<InvalidOperationException>(array.RemoveReference);
         }
 

@@ -74,11 +74,6 @@ namespace GaltaVan.UI.Plots
 			set { fillColor = value; }
 		}
 
-		public PenDescr getPen()
-		{
-			return pen;
-		}
-
 		public void setPen(PenDescr pen)
 		{
 			this.pen = pen;

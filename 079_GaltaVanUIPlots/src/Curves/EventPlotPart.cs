@@ -44,9 +44,7 @@ namespace GaltaVan.UI.Plots
 		public PlotDataArray getPlotDataArray() { return plotDataArray; }
 
 		public void setEventLinePenColor(Color color) { eventLinePenColor = color; changed(); }
-		public Color getEventLinePenColor() { return eventLinePenColor; }
 		public void setTextColor(Color color) { textColor = color; changed(); }
-		public Color getTextColor() { return textColor; }
 
 		/// <summary>Text direction in tenths of a degree (TextOrientation).</summary>
 		public void setOrientation(int orientation) { this.orientation = orientation; changed(); }

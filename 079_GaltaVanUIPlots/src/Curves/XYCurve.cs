@@ -172,8 +172,13 @@ namespace GaltaVan.UI.Plots
 			set { minRangeLengthY = value; changed(); }
 		}
 
+		/// <summary>The data's time origin along the axis, else timeOrigin along x.</summary>
 		public override AbsTime GetTimeOrigin(AxisType axisType)
 		{
+			RelativeCoordPlotDataArray relative = plotDataArray as RelativeCoordPlotDataArray;
+			AbsTime origin = relative == null ? AbsTime.Undefined : relative.GetTimeOrigin(axisType);
+			if (origin.Valid)
+				return origin;
 			if (timeOrigin != 0 && xAxis != null && axisType == xAxis.AxisType)
 				return new AbsTime(timeOrigin);
 			return AbsTime.Undefined;

@@ -19,8 +19,6 @@ namespace GaltaVan.UI.Plots
 		public event EventHandler Changed;
 		/// <summary>Raised by DataAppended: points were added at the end, the others stay.</summary>
 		public event EventHandler Appended;
-		/// <summary>Raised when Active changes.</summary>
-		public event EventHandler ActiveChanged;
 
 		public abstract int getNumData();
 
@@ -116,11 +114,9 @@ namespace GaltaVan.UI.Plots
 			get { return references > 0; }
 		}
 
+		/// <summary>Called when Active changes; sources subscribe to their data or unsubscribe here.</summary>
 		protected virtual void OnActiveChanged(EventArgs e)
 		{
-			EventHandler handler = ActiveChanged;
-			if (handler != null)
-				handler(this, e);
 		}
 
 		/// <summary>The first column of the given type, or -1.</summary>

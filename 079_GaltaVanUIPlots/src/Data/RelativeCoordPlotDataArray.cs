@@ -1,4 +1,5 @@
 using GaltaVan.DataSets;
+using GaltaVan.Util;
 
 namespace GaltaVan.UI.Plots
 {
@@ -28,11 +29,6 @@ namespace GaltaVan.UI.Plots
 		protected void SetExternalValue(RootedValue value)
 		{
 			externalValue = value;
-		}
-
-		protected RootedValue ExternalValue
-		{
-			get { return externalValue; }
 		}
 
 		public double TimeOriginX
@@ -78,16 +74,17 @@ namespace GaltaVan.UI.Plots
 		}
 
 		/// <summary>
-		/// The time origin that an axis of the given type is shown against: the origin when the
-		/// array subtracts it on that axis' coordinate, else 0.
+		/// The time that the coordinates along an axis of the given type count from: the origin
+		/// when the axis shows this array's time and the array subtracts it there, else Undefined.
 		/// </summary>
-		public double GetAxisTimeOrigin(AxisType axisType, bool isXAxis)
+		public AbsTime GetTimeOrigin(AxisType axisType)
 		{
 			if (!IsAxisTimeAxis(axisType))
-				return 0.0;
-			if (isXAxis)
-				return m_subtractTimeOriginX ? m_timeOriginX : 0.0;
-			return m_subtractTimeOriginY ? m_timeOriginY : 0.0;
+				return AbsTime.Undefined;
+			bool x = axisType == AxisType.X;
+			if (!(x ? m_subtractTimeOriginX : m_subtractTimeOriginY))
+				return AbsTime.Undefined;
+			return new AbsTime(x ? m_timeOriginX : m_timeOriginY);
 		}
 	}
 }
