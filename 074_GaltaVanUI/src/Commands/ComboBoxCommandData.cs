@@ -47,5 +47,11 @@ namespace GaltaVan.UI
         {
             get { return dropDownWidth; }
         }
+
+        /// <summary>The combo box that shows the command; null for a plain one.</summary>
+        protected internal virtual System.Windows.Forms.ComboBox CreateComboBox()
+        {
+            return null;
+        }
     }
 }

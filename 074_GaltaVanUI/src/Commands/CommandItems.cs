@@ -64,7 +64,8 @@ namespace GaltaVan.UI
                 item.Click += delegate { UICommandManager.Invoke(binding.Listeners(), command, new CommandState(command)); };
             }
             item.Name = command.getId();
-            item.Text = data.Text;
+            if (ComboOf(item) == null)
+                item.Text = data.Text;
             item.ToolTipText = data.ToolTipText;
             item.Image = data.Image;
             if (!menu && item.Image != null)
@@ -123,38 +124,58 @@ namespace GaltaVan.UI
 
         private static ToolStripItem CreateComboBox(ComboBoxCommandData data, Binding binding)
         {
-            ToolStripComboBox box = new ToolStripComboBox();
-            box.Items.AddRange(data.Items);
-            box.SelectedItem = data.DefaultItem;
-            box.DropDownStyle = data.Editor != null ? ComboBoxStyle.DropDown : ComboBoxStyle.DropDownList;
-            if (data.Width > 0)
-                box.Size = new System.Drawing.Size(data.Width, box.Height);
-            if (data.DropDownWidth > 0)
-                box.DropDownWidth = data.DropDownWidth;
-            box.Tag = binding;
-            box.SelectedIndexChanged += delegate
+            // A command whose data makes its own combo box (such as a FaceNameEdit) gets it hosted as it is.
+            ComboBox combo = data.CreateComboBox();
+            ToolStripItem item;
+            if (combo == null)
             {
-                if (box.Tag != null && box.SelectedItem != null)
+                ToolStripComboBox box = new ToolStripComboBox();
+                combo = box.ComboBox;
+                item = box;
+            }
+            else
+                item = new ToolStripControlHost(combo);
+            combo.Items.AddRange(data.Items);
+            combo.SelectedItem = data.DefaultItem;
+            combo.DropDownStyle = data.Editor != null || data.Items.Length == 0 ? ComboBoxStyle.DropDown : ComboBoxStyle.DropDownList;
+            if (data.Width > 0)
+                item.Size = new System.Drawing.Size(data.Width, item.Height);
+            if (data.DropDownWidth > 0)
+                combo.DropDownWidth = data.DropDownWidth;
+            item.Tag = binding;
+            combo.SelectedIndexChanged += delegate
+            {
+                if (item.Tag != null && combo.SelectedItem != null)
                     UICommandManager.Invoke(binding.Listeners(), binding.Command,
-                        new ComboBoxCommandState(binding.Command, box.SelectedItem, box.ComboBox));
+                        new ComboBoxCommandState(binding.Command, combo.SelectedItem, combo));
             };
             if (data.Editor != null)
             {
-                box.KeyPress += delegate(object sender, KeyPressEventArgs e)
+                combo.KeyPress += delegate(object sender, KeyPressEventArgs e)
                 {
                     if (e.KeyChar == '\r')
                     {
-                        object item = data.Editor.parseString(box.Text);
-                        if (item != null)
+                        object entry = data.Editor.parseString(combo.Text);
+                        if (entry != null)
                             UICommandManager.Invoke(binding.Listeners(), binding.Command,
-                                new ComboBoxCommandState(binding.Command, item, box.ComboBox));
+                                new ComboBoxCommandState(binding.Command, entry, combo));
                         e.Handled = true;
                     }
                     else if (!char.IsControl(e.KeyChar) && !data.Editor.filterChar(e.KeyChar))
                         e.Handled = true;
                 };
             }
-            return box;
+            return item;
+        }
+
+        /// <summary>The combo box of a combo box command's item; null for other items.</summary>
+        internal static ComboBox ComboOf(ToolStripItem item)
+        {
+            ToolStripComboBox box = item as ToolStripComboBox;
+            if (box != null)
+                return box.ComboBox;
+            ToolStripControlHost host = item as ToolStripControlHost;
+            return host != null ? host.Control as ComboBox : null;
         }
 
         private static ToolStripItem CreateItemsButton(Binding binding, bool menu)
@@ -232,7 +253,8 @@ namespace GaltaVan.UI
             if (item.Enabled != updater.Enabled)
                 item.Enabled = updater.Enabled;
             string text = updater.Text ?? binding.Data.Text;
-            if (item.Text != text && !(item is ToolStripComboBox))
+            ComboBox box = ComboOf(item);
+            if (item.Text != text && box == null)
                 item.Text = text;
             string toolTip = updater.ToolTipText ?? binding.Data.ToolTipText;
             if (item.ToolTipText != toolTip)
@@ -244,7 +266,6 @@ namespace GaltaVan.UI
             if (button != null && button.CheckState != updater.CheckState)
                 button.CheckState = updater.CheckState;
             ComboBoxCommandUpdater comboUpdater = updater as ComboBoxCommandUpdater;
-            ToolStripComboBox box = item as ToolStripComboBox;
             if (comboUpdater != null && box != null && comboUpdater.SelectedItemSet && !box.Focused)
             {
                 object selected = comboUpdater.SelectedItem;
@@ -255,16 +276,16 @@ namespace GaltaVan.UI
                 if (!box.Items.Contains(selected) && selected != null)
                     box.Text = selected.ToString();
                 else if (box.SelectedItem != selected)
-                    SetSelectedQuietly(box, selected);
+                    SetSelectedQuietly(item, box, selected);
             }
         }
 
-        private static void SetSelectedQuietly(ToolStripComboBox box, object selected)
+        private static void SetSelectedQuietly(ToolStripItem item, ComboBox box, object selected)
         {
-            Binding binding = (Binding)box.Tag;
-            box.Tag = null;
+            Binding binding = (Binding)item.Tag;
+            item.Tag = null;
             box.SelectedItem = selected;
-            box.Tag = binding;
+            item.Tag = binding;
         }
     }
 }
