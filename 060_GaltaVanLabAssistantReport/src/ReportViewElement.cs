@@ -4,7 +4,6 @@ using GaltaVan.UI;
 using GaltaVan.Drawing;
 
 using LabAssistant;
-using VisitLocation = GaltaVan.UI.VisitLocation;
 
 namespace GaltaVan.LabAssistant.Report {
 	/// <summary>

@@ -9,7 +9,6 @@ using GaltaVan.Util;
 using GaltaVan.Drawing;
 using GaltaVan.DataSets;
 using GaltaVan.Triggers;
-using Label = GaltaVan.UI.Label;
 using GaltaVan.UI;
 using GaltaVan.UI.RichTexts;
 using WinLabel = System.Windows.Forms.Label;
