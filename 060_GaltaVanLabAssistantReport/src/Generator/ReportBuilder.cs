@@ -7,7 +7,6 @@ using GaltaVan.Documents;
 using GaltaVan.Util;
 using GaltaVan.Drawing;
 using GaltaVan.UI.Embedded;
-using CharGraphicsInterface=GaltaVan.Drawing.CharGraphicsInterfaceGDI;
 
 namespace GaltaVan.LabAssistant.Report.Generator{
 /// <summary>

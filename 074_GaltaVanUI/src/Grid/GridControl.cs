@@ -15,7 +15,7 @@ namespace GaltaVan.UI
 	/// leaving the cell ends the edit. A check cell toggles when clicked. The grid is the default
 	/// properties provider of its formats.
 	/// </summary>
-	public class GridControl : UserControl, IDefaultGridPropertiesProvider
+	public class GridControl : BorderedControl, IDefaultGridPropertiesProvider
 	{
 		/// <summary>The position of a cell; not Valid where no cell is meant.</summary>
 		public struct CellReference
@@ -96,7 +96,7 @@ namespace GaltaVan.UI
 			hScroll.Dock = DockStyle.Bottom;
 			vScroll.ValueChanged += delegate { setTopLeft(vScroll.Value, leftColumn); };
 			hScroll.ValueChanged += delegate { setTopLeft(topRow, hScroll.Value); };
-			textEditor.BorderStyle = BorderStyle.None;
+			textEditor.BorderStyle = System.Windows.Forms.BorderStyle.None;
 			textEditor.Visible = false;
 			textEditor.KeyDown += textEditor_KeyDown;
 			textEditor.LostFocus += delegate { if (editPos.Valid && customEditor == null) endEditing(true); };
@@ -303,9 +303,10 @@ namespace GaltaVan.UI
 		{
 			get
 			{
-				int width = ClientSize.Width - (vScroll.Visible ? vScroll.Width : 0);
-				int height = ClientSize.Height - (hScroll.Visible ? hScroll.Height : 0);
-				return new Rectangle(rowHeaderWidth, columnHeaderHeight,
+				Rectangle inner = DisplayRectangle;
+				int width = inner.Width - (vScroll.Visible ? vScroll.Width : 0);
+				int height = inner.Height - (hScroll.Visible ? hScroll.Height : 0);
+				return new Rectangle(inner.Left + rowHeaderWidth, inner.Top + columnHeaderHeight,
 					Math.Max(0, width - rowHeaderWidth), Math.Max(0, height - columnHeaderHeight));
 			}
 		}
@@ -325,9 +326,9 @@ namespace GaltaVan.UI
 			vScroll.LargeChange = Math.Max(1, visibleRows());
 			hScroll.Maximum = Math.Max(0, columns - 1);
 			vScroll.Visible = verticalVisible == ScrollBarVisible.Always
-				|| (verticalVisible == ScrollBarVisible.Automatic && contentHeight() > ClientSize.Height);
+				|| (verticalVisible == ScrollBarVisible.Automatic && contentHeight() > DisplayRectangle.Height);
 			hScroll.Visible = horizontalVisible == ScrollBarVisible.Always
-				|| (horizontalVisible == ScrollBarVisible.Automatic && contentWidth() > ClientSize.Width);
+				|| (horizontalVisible == ScrollBarVisible.Automatic && contentWidth() > DisplayRectangle.Width);
 		}
 
 		private int contentWidth()
@@ -396,11 +397,10 @@ namespace GaltaVan.UI
 		/// <summary>Sizes the control to its content in the directions given.</summary>
 		public void Trim(TrimDirection direction)
 		{
-			int border = Width - ClientSize.Width;
 			if ((direction & TrimDirection.Horizontal) != 0)
-				Width = contentWidth() + border + (vScroll.Visible ? vScroll.Width : 0);
+				Width = contentWidth() + Width - DisplayRectangle.Width + (vScroll.Visible ? vScroll.Width : 0);
 			if ((direction & TrimDirection.Vertical) != 0)
-				Height = contentHeight() + (Height - ClientSize.Height) + (hScroll.Visible ? hScroll.Height : 0);
+				Height = contentHeight() + Height - DisplayRectangle.Height + (hScroll.Visible ? hScroll.Height : 0);
 		}
 
 		// ------------------------------------------------------------------ drawing
@@ -463,10 +463,14 @@ namespace GaltaVan.UI
 
 		protected override void OnPaint(PaintEventArgs e)
 		{
+			paintCells(e.Graphics);
 			base.OnPaint(e);
+		}
+
+		private void paintCells(Graphics g)
+		{
 			if (updateCount > 0)
 				return;
-			Graphics g = e.Graphics;
 			Rectangle area = cellArea;
 			g.FillRectangle(outsideCellPattern, area);
 			if (matrix == null)
@@ -478,12 +482,12 @@ namespace GaltaVan.UI
 				SizeI size = matrix.getSize();
 				for (int x = leftColumn, left = area.Left; x < columns && left < area.Right; left += columnWidth(x), x++)
 				{
-					Rectangle header = new Rectangle(left, 0, columnWidth(x), columnHeaderHeight);
+					Rectangle header = new Rectangle(left, area.Top - columnHeaderHeight, columnWidth(x), columnHeaderHeight);
 					drawHeader(g, header, x < size.Width ? headerText(matrix.ColHeaderAt(x)) : "");
 				}
 				for (int y = topRow, top = area.Top; y < rows && top < area.Bottom; top += rowHeight(y), y++)
 				{
-					drawHeader(g, new Rectangle(0, top, rowHeaderWidth, rowHeight(y)),
+					drawHeader(g, new Rectangle(area.Left - rowHeaderWidth, top, rowHeaderWidth, rowHeight(y)),
 						y < size.Height ? headerText(matrix.RowHeaderAt(y)) : "*");
 					for (int x = leftColumn, left = area.Left; x < columns && left < area.Right; left += columnWidth(x), x++)
 					{

@@ -1,0 +1,188 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Windows.Forms;
+using NUnit.Framework;
+using GaltaVan.UI;
+using GaltaVan.Util;
+
+namespace GaltaVan.Tests.UI
+{
+    public class GridControlTests
+    {
+        /// <summary>Columns of cells of one type; row y of a column beyond its values is empty and, when edited, appends.</summary>
+        class Matrix : IGridMatrix, IGridFormatProvider
+        {
+            public readonly List<object>[] Columns;
+            public readonly CellType[] Types;
+            public readonly MatrixMulticaster Data = new MatrixMulticaster();
+            public readonly SimpleCellFormat Format = new SimpleCellFormat("0.00");
+            public readonly List<IGridCell> Ended = new List<IGridCell>();
+            Point editing;
+
+            public Matrix(params CellType[] types)
+            {
+                Types = types;
+                Columns = new List<object>[types.Length];
+                for (int i = 0; i < types.Length; i++)
+                    Columns[i] = new List<object>();
+                Data.setUseSynchronEvents(true);
+            }
+
+            public int Height
+            {
+                get { int h = 0; foreach (List<object> c in Columns) h = Math.Max(h, c.Count); return h; }
+            }
+
+            public void Lock() { }
+            public void Unlock() { }
+
+            public IGridCell elementAt(int x, int y)
+            {
+                return new SimpleGridCell(Types[x], y < Columns[x].Count ? Columns[x][y] : null);
+            }
+
+            public RichString ColHeaderAt(int x) { return RichString.FromPlainText("c" + x); }
+            public RichString RowHeaderAt(int y) { return RichString.FromPlainText((y + 1).ToString()); }
+            public SizeI getSize() { return new SizeI(Columns.Length, Height); }
+            public bool getExpandHorizontally() { return false; }
+            public bool getExpandVertically() { return true; }
+
+            public IGridCell startEdit(int x, int y)
+            {
+                editing = new Point(x, y);
+                return elementAt(x, y);
+            }
+
+            public void endEdit(IGridCell cell)
+            {
+                Ended.Add(cell);
+                List<object> column = Columns[editing.X];
+                while (column.Count <= editing.Y)
+                    column.Add(null);
+                column[editing.Y] = cell.getData();
+                Data.dataChanged(editing.Y, editing.X, 1, 1);
+            }
+
+            public bool startUpdate() { return false; }
+            public void endUpdate() { }
+            public void AddMatrixListener(IEventListener listener) { Data.addListener(listener); }
+            public void RemoveMatrixListener(IEventListener listener) { Data.removeListener(listener); }
+
+            public void setDefaultFormatProvider(IDefaultGridPropertiesProvider provider) { }
+            public ICellFormat cellFormatAt(int x, int y) { return Format; }
+            public ICellFormat cellEditFormatAt(int x, int y) { return Format; }
+            public float columnWidthAt(int x) { return -1; }
+            public float rowHeightAt(int y) { return -1; }
+            public void AddFormatListener(IEventListener listener) { }
+            public void RemoveFormatListener(IEventListener listener) { }
+        }
+
+        static GridControl ShowGrid(Form form, IGridMatrix matrix)
+        {
+            GridControl grid = new GridControl();
+            grid.Dock = DockStyle.Fill;
+            form.Controls.Add(grid);
+            form.Show();
+            grid.setMatrix(matrix);
+            return grid;
+        }
+
+        [Test]
+        public void TypedNumberIsWrittenBackToTheMatrixAndShownInTheCellFormat()
+        {
+            Matrix matrix = new Matrix(CellType.DOUBLE);
+            matrix.Columns[0].Add(new CDouble(1));
+            using (Form form = new Form())
+            {
+                GridControl grid = ShowGrid(form, matrix);
+                Assert.AreEqual(1.0.ToString("0.00"), grid.cellText(0, 0, matrix.elementAt(0, 0)));
+
+                grid.setSelectedCellPosition(0, 0);
+                Assert.IsTrue(grid.beginEdit("2.5"));
+                grid.endEditing(true);
+
+                Assert.AreEqual(2.5, ((CDouble)matrix.Columns[0][0]).doubleValue());
+                Assert.AreEqual(2.5.ToString("0.00"), grid.cellText(0, 0, matrix.elementAt(0, 0)));
+            }
+        }
+
+        [Test]
+        public void CancelledEditHandsTheMatrixItsCellUnchanged()
+        {
+            Matrix matrix = new Matrix(CellType.STRING);
+            matrix.Columns[0].Add("old");
+            using (Form form = new Form())
+            {
+                GridControl grid = ShowGrid(form, matrix);
+                grid.setSelectedCellPosition(0, 0);
+                grid.beginEdit("new");
+                grid.endEditing(false);
+
+                Assert.AreEqual("old", matrix.Columns[0][0]);
+                Assert.AreEqual(1, matrix.Ended.Count);
+            }
+        }
+
+        [Test]
+        public void EditOfCheckCellAtItsPlaceTogglesItInTheMatrix()
+        {
+            Matrix matrix = new Matrix(CellType.STRING, CellType.BOOLEAN);
+            matrix.Columns[0].Add("a");
+            matrix.Columns[1].Add(CBoolean.FALSE);
+            using (Form form = new Form())
+            {
+                GridControl grid = ShowGrid(form, matrix);
+                Rectangle cell = grid.cellBounds(1, 0);
+                Point centre = new Point(cell.X + cell.Width / 2, cell.Y + cell.Height / 2);
+                Assert.AreEqual(1, grid.cellAt(centre).X);
+
+                grid.setSelectedCellPosition(1, 0);
+                grid.beginEdit(null);
+
+                Assert.IsTrue(((CBoolean)matrix.Columns[1][0]).booleanValue());
+            }
+        }
+
+        [Test]
+        public void ColumnDataIsWrittenDownFromTheRowAndClearingEmptiesEveryCell()
+        {
+            Matrix matrix = new Matrix(CellType.DOUBLE, CellType.DOUBLE);
+            matrix.Columns[0].AddRange(new object[] { new CDouble(1), new CDouble(2), new CDouble(3) });
+            using (Form form = new Form())
+            {
+                GridControl grid = ShowGrid(form, matrix);
+                grid.setColumnData(1, 1, CellType.DOUBLE, new object[] { new CDouble(5), new CDouble(6) });
+
+                Assert.IsNull(matrix.Columns[1][0]);
+                Assert.AreEqual(5.0, ((CDouble)matrix.Columns[1][1]).doubleValue());
+                Assert.AreEqual(6.0, ((CDouble)matrix.Columns[1][2]).doubleValue());
+
+                grid.clearColumn(0);
+                Assert.AreEqual(new object[] { null, null, null }, matrix.Columns[0].ToArray());
+            }
+        }
+
+        [Test]
+        public void GridFollowingTheBottomRowScrollsAsTheMatrixGrows()
+        {
+            Matrix matrix = new Matrix(CellType.DOUBLE);
+            using (Form form = new Form())
+            {
+                form.ClientSize = new Size(200, 120);
+                GridControl grid = ShowGrid(form, matrix);
+                grid.FollowBottomRow = true;
+                Assert.AreEqual(0, grid.TopRow);
+                int topLeftChanges = 0;
+                grid.TopLeftChanged += delegate { topLeftChanges++; };
+
+                for (int i = 0; i < 50; i++)
+                    matrix.Columns[0].Add(new CDouble(i));
+                matrix.Data.sizeChanged();
+
+                Assert.Greater(grid.TopRow, 40);
+                Assert.AreEqual(1, topLeftChanges);
+            }
+        }
+    }
+}
