@@ -245,7 +245,9 @@ namespace GaltaVan.UI
                 state = new CommandState(command);
             foreach (IUICommandListener listener in listeners)
             {
-                CommandUpdater updater = new CommandUpdater(command);
+                // The updater is of the kind the command shows as, since listeners cast it so.
+                CommandUpdater updater = state is ComboBoxCommandState ? new ComboBoxCommandUpdater(command)
+                    : state is ItemsCommandState ? new ItemsCommandUpdater(command) : new CommandUpdater(command);
                 if (listener.updateCommand(command, updater))
                 {
                     if (!updater.Enabled)
