@@ -14,7 +14,10 @@ namespace GaltaVan.UI
 			AutoCompleteSource = AutoCompleteSource.ListItems;
 			using (InstalledFontCollection fonts = new InstalledFontCollection())
 				foreach (FontFamily family in fonts.Families)
+				{
 					Items.Add(family.Name);
+					family.Dispose();
+				}
 		}
 
 		/// <summary>The font of the chosen face, or of the typed name where none is chosen, at the edit's own font size.</summary>

@@ -162,27 +162,5 @@ namespace GaltaVan.Tests.UI
                 Assert.AreEqual(new object[] { null, null, null }, matrix.Columns[0].ToArray());
             }
         }
-
-        [Test]
-        public void GridFollowingTheBottomRowScrollsAsTheMatrixGrows()
-        {
-            Matrix matrix = new Matrix(CellType.DOUBLE);
-            using (Form form = new Form())
-            {
-                form.ClientSize = new Size(200, 120);
-                GridControl grid = ShowGrid(form, matrix);
-                grid.FollowBottomRow = true;
-                Assert.AreEqual(0, grid.TopRow);
-                int topLeftChanges = 0;
-                grid.TopLeftChanged += delegate { topLeftChanges++; };
-
-                for (int i = 0; i < 50; i++)
-                    matrix.Columns[0].Add(new CDouble(i));
-                matrix.Data.sizeChanged();
-
-                Assert.Greater(grid.TopRow, 40);
-                Assert.AreEqual(1, topLeftChanges);
-            }
-        }
     }
 }

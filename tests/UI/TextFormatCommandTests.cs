@@ -86,12 +86,12 @@ namespace GaltaVan.Tests.UI
                 ToolStrip bar = ShowBar(form, text, TextFormatCommand.FACE_NAME);
                 ComboBox combo = ComboOf(bar.Items[0]);
                 Assert.IsInstanceOf<FaceNameEdit>(combo);
-                Assume.That(combo.Items.Count, Is.GreaterThan(1));
 
-                string face = (string)combo.Items[combo.Items.Count - 1];
+                string face = FontFamily.GenericMonospace.Name;
+                Assume.That(combo.Items.Contains(face) && face != text.Font.FontFamily.Name);
                 combo.SelectedItem = face;
 
-                Assert.AreEqual(new FontFamily(face).Name, text.Font.FontFamily.Name);
+                Assert.AreEqual(face, text.Font.FontFamily.Name);
             }
         }
 
@@ -106,7 +106,6 @@ namespace GaltaVan.Tests.UI
                 float before = text.Font.Size;
 
                 combo.Text = "abc";
-                combo.Focus();
                 SendReturn(combo);
                 Assert.AreEqual(before, text.Font.Size);
 

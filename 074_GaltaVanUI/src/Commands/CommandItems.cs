@@ -137,7 +137,7 @@ namespace GaltaVan.UI
                 item = new ToolStripControlHost(combo);
             combo.Items.AddRange(data.Items);
             combo.SelectedItem = data.DefaultItem;
-            combo.DropDownStyle = data.Editor != null || data.Items.Length == 0 ? ComboBoxStyle.DropDown : ComboBoxStyle.DropDownList;
+            combo.DropDownStyle = data.Editor != null ? ComboBoxStyle.DropDown : ComboBoxStyle.DropDownList;
             if (data.Width > 0)
                 item.Size = new System.Drawing.Size(data.Width, item.Height);
             if (data.DropDownWidth > 0)

@@ -4,7 +4,7 @@ using System.Windows.Forms;
 namespace GaltaVan.UI
 {
     /// <summary>
-    /// The commands of text formatting: the face name (a <see cref="FaceNameEdit"/>), the font size
+    /// The commands of text formatting: the face name (chosen in a <see cref="FaceNameEdit"/>), the font size
     /// in points (a combo box of sizes that also takes a typed size), and bold, italic and underline,
     /// which toggle. The text that has the focus carries them out as an IUICommandListener.
     /// </summary>
@@ -22,7 +22,7 @@ namespace GaltaVan.UI
         static TextFormatCommand()
         {
             UICommandManager.addDefaultCommandData(FACE_NAME,
-                new FaceNameCommandData(FACE_NAME, "Font", new FaceNameEditor()));
+                new FaceNameCommandData(FACE_NAME, "Font"));
             UICommandManager.addDefaultCommandData(FONT_SIZE,
                 new ComboBoxCommandData(FONT_SIZE, fontSizes, "10", "Font Size", new FontSizeEditor(), 45, 0));
             UICommandManager.addDefaultCommandData(BOLD, new CommandData(BOLD, "Bold", "Bold"));
@@ -33,29 +33,14 @@ namespace GaltaVan.UI
         /// <summary>Shows the face name command in a FaceNameEdit, whose chosen font the listeners read.</summary>
         private sealed class FaceNameCommandData : ComboBoxCommandData
         {
-            internal FaceNameCommandData(UICommand command, string toolTipText, IItemsEditor editor)
-                : base(command, new object[0], null, toolTipText, editor, 140, 0)
+            internal FaceNameCommandData(UICommand command, string toolTipText)
+                : base(command, new object[0], null, toolTipText, null, 140, 0)
             {
             }
 
             protected internal override ComboBox CreateComboBox()
             {
                 return new FaceNameEdit();
-            }
-        }
-
-        /// <summary>Takes a typed face name as it is.</summary>
-        private sealed class FaceNameEditor : IItemsEditor
-        {
-            public object parseString(string str)
-            {
-                string text = (str ?? "").Trim();
-                return text.Length > 0 ? text : null;
-            }
-
-            public bool filterChar(char ch)
-            {
-                return true;
             }
         }
 

@@ -76,11 +76,11 @@ namespace GaltaVan.UI
 		private double? relativeTimeOrigin;
 		private ScrollBarVisible horizontalVisible = ScrollBarVisible.Automatic;
 		private ScrollBarVisible verticalVisible = ScrollBarVisible.Automatic;
-		private Pen defaultBrdr = new Pen(SystemColors.ControlDark);
-		private Pen intermediateCellBrdr = new Pen(SystemColors.ControlLight);
-		private Brush defaultCellPattern = new SolidBrush(SystemColors.Window);
-		private Brush outsideCellPattern = new SolidBrush(SystemColors.AppWorkspace);
-		private Brush intermediateCellPattern = new SolidBrush(SystemColors.Info);
+		private Pen defaultBrdr = SystemPens.ControlDark;
+		private Pen intermediateCellBrdr = SystemPens.ControlLight;
+		private Brush defaultCellPattern = SystemBrushes.Window;
+		private Brush outsideCellPattern = SystemBrushes.AppWorkspace;
+		private Brush intermediateCellPattern = SystemBrushes.Info;
 
 		/// <summary>Raised when the top row or the left column shown changes.</summary>
 		public event EventHandler TopLeftChanged;
