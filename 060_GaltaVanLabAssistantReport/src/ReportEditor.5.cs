@@ -515,7 +515,7 @@ namespace GaltaVan.LabAssistant.Report
 						// Offsetting by the negated top-left corner of the bounds moves the
 						// selection to the origin, so the metafile starts at the selection and not
 						// at the page corner.
-						TransformXY transform = new GaltaVan.Drawing.TransformXY(
+						TransformXY transform = new TransformXY(
 							xscale, -bounds.Left, yscale, -bounds.Top);
 						v.Transform = transform;
 						v.updateLayout();

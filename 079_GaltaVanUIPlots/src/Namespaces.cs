@@ -5,3 +5,5 @@ namespace GaltaVan.Plots.Axes { }
 namespace GaltaVan.Plots.Drawing { }
 namespace GaltaVan.Plot { }
 namespace GaltaVan.Plot.Collections { }
+namespace GaltaVan.UI.Plots.Axes { }
+namespace GaltaVan.UI.Plots.Drawing { }

@@ -138,7 +138,7 @@ namespace GaltaVan.LabAssistant.Report.Generator
 		{
 		}
 
-		public GaltaVan.UI.Plots.TransformXY getTransform()
+		public TransformXY getTransform()
 		{
 			return null;
 		}

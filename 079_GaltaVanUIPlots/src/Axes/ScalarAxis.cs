@@ -44,6 +44,24 @@ namespace GaltaVan.UI.Plots
 		public Color AxisTextColor = Color.Black;
 		public Color TickTextColor = Color.Black;
 		public Color AxisLineColor = Color.Black;
+		private PenDescr axisLinePenDescr;
+
+		/// <summary>The pen of the axis line (its colour is AxisLineColor); a set width replaces the style's.</summary>
+		public PenDescr axisLinePen
+		{
+			get
+			{
+				PenDescr pen = axisLinePenDescr == null ? new PenDescr(AxisLineColor, 0, GraphicsUnit.Pixel) : new PenDescr(axisLinePenDescr);
+				pen.Color = AxisLineColor;
+				return pen;
+			}
+			set
+			{
+				axisLinePenDescr = value == null ? null : new PenDescr(value);
+				if (value != null)
+					AxisLineColor = value.Color;
+			}
+		}
 
 		/// <summary>Raised when the range changes (set by a caller, a zoom or autoscaling).</summary>
 		public event EventHandler AxisRangeChanged;
@@ -324,8 +342,8 @@ namespace GaltaVan.UI.Plots
 			bool x = AxisType == AxisType.X;
 			double[] major = getMajorTickValues();
 			double[] minor = getMinorTickValues();
-			using (Pen gridPen = new Pen(style.MajorGridLineColor))
-			using (Pen minorGridPen = new Pen(style.MinorGridLineColor))
+			using (Pen gridPen = new Pen(majorTicks.PlotPartAreaPen != null ? majorTicks.PlotPartAreaPen.Color : style.MajorGridLineColor))
+			using (Pen minorGridPen = new Pen(minorTicks.PlotPartAreaPen != null ? minorTicks.PlotPartAreaPen.Color : style.MinorGridLineColor))
 			{
 				if (style.DrawMinorGridLines || minorTicks.LinesInPlotPartArea)
 					foreach (double v in minor)
@@ -337,9 +355,9 @@ namespace GaltaVan.UI.Plots
 			// the axis line and its ticks at the bottom (x) or left (y) side, moved out by offset
 			int basePos = x ? area.Bottom + offset : area.Left - offset;
 			int sign = x ? 1 : -1;
-			using (Pen axisPen = new Pen(AxisLineColor, style.AxisLineWidth))
-			using (Pen majorPen = new Pen(style.MajorTickColor))
-			using (Pen minorPen = new Pen(style.MinorTickColor))
+			using (Pen axisPen = new Pen(AxisLineColor, axisLinePenDescr != null && axisLinePenDescr.Width > 0 ? (float)axisLinePenDescr.GetWidth(plot == null ? null : plot.GraphicsScale) : style.AxisLineWidth))
+			using (Pen majorPen = new Pen(majorTicks.TickOutPen != null ? majorTicks.TickOutPen.Color : style.MajorTickColor))
+			using (Pen minorPen = new Pen(minorTicks.TickOutPen != null ? minorTicks.TickOutPen.Color : style.MinorTickColor))
 			using (Font tickFont = MakeFont(this.tickFont, style.TickFont))
 			using (Font textFont = MakeFont(this.axisTextFont, style.AxisTextFont))
 			using (Brush tickBrush = new SolidBrush(style.TickTextColor))

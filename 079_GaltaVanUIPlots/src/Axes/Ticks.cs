@@ -14,6 +14,10 @@ namespace GaltaVan.UI.Plots
 		public bool LinesInPlotPartArea;
 		public Color Color = Color.Black;
 		public Color GridColor = Color.LightGray;
+		/// <summary>The pens of the ticks drawn inwards and outwards and of the grid lines; null: the plot's colours.</summary>
+		public PenDescr TickInPen;
+		public PenDescr TickOutPen;
+		public PenDescr PlotPartAreaPen;
 
 		public Ticks(int numWanted, float size)
 		{

@@ -32,5 +32,6 @@ namespace GaltaVan.UI.Plots
 		void enterMode(IUIMode mode);
 		void leaveMode();
 		IUIMode getCurrentMode();
+		IPlotInteractionManager PlotInteractorManager { get; }
 	}
 }

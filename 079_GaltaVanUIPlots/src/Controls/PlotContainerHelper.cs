@@ -20,6 +20,7 @@ namespace GaltaVan.UI.Plots
 		private ModeTracker modeTracker = new ModeTracker();
 		private readonly List<IPlotInteractor> interactors = new List<IPlotInteractor>();
 		private PlotPart[] selected = new PlotPart[0];
+		private readonly PlotInteractionManager interactionManager = new PlotInteractionManager();
 		private readonly Stack<KeyValuePair<ScalarAxis, GaltaVan.Util.Range>[]> zoomStates = new Stack<KeyValuePair<ScalarAxis, GaltaVan.Util.Range>[]>();
 		private HScrollBar horizontalScroller;
 		private VScrollBar verticalScroller;
@@ -178,6 +179,15 @@ namespace GaltaVan.UI.Plots
 			return true;
 		}
 
+		/// <summary>Hands a key to the interactors in turn until one handles it.</summary>
+		public bool OnKeyDown(KeyEventArgs e)
+		{
+			foreach (IPlotInteractor interactor in interactors.ToArray())
+				if (interactor.keyDown(e))
+					return true;
+			return false;
+		}
+
 		public bool OnMouseEnter()
 		{
 			bool handled = false;
@@ -234,6 +244,7 @@ namespace GaltaVan.UI.Plots
 		public void enterMode(IUIMode mode) { modeTracker.enterMode(mode, false); }
 		public void leaveMode() { modeTracker.leaveMode(false); }
 		public IUIMode getCurrentMode() { return modeTracker.getCurrentMode(); }
+		public IPlotInteractionManager PlotInteractorManager { get { return interactionManager; } }
 
 		// ---- zoom history and scrolling
 
@@ -317,14 +328,85 @@ namespace GaltaVan.UI.Plots
 
 		// ---- commands
 
+		/// <summary>
+		/// Runs the plot commands that act on the plot itself: the zoom history and how the axes
+		/// follow the data. An autoscale command gives the axes of its direction its mode, or,
+		/// when the default axis has that mode already, turns autoscaling off (NONE).
+		/// </summary>
 		public bool processCommand(UICommand cmd, CommandState cs)
 		{
-			return false;
+			if (cmd == PlotCommand.UNDO_ZOOM)
+			{
+				undoZoom();
+				return true;
+			}
+			if (cmd == PlotCommand.RESET_ZOOM)
+			{
+				while (zoomStates.Count > 1)
+					zoomStates.Pop();
+				undoZoom();
+				return true;
+			}
+			if (cmd == PlotCommand.SCALE_TO_SHOW_ALL || cmd == PlotCommand.AUTOSCALE_ALL)
+			{
+				setAutoscale(AxisType.X, StandardAutoscale.MIN_MAX_ALL);
+				setAutoscale(AxisType.Y, StandardAutoscale.MIN_MAX_ALL);
+				return true;
+			}
+			AxisType axisType;
+			StandardAutoscale mode;
+			if (!autoscaleCommand(cmd, out axisType, out mode))
+				return false;
+			ScalarAxis axis = plot.getDefaultAxis(axisType);
+			setAutoscale(axisType, axis != null && axis.getStandardAutoScale() == mode ? StandardAutoscale.NONE : mode);
+			return true;
 		}
 
 		public bool updateCommand(UICommand cmd, CommandUpdater cu)
 		{
-			return false;
+			if (cmd == PlotCommand.UNDO_ZOOM || cmd == PlotCommand.RESET_ZOOM)
+			{
+				cu.Enabled = zoomStates.Count > 0;
+				return true;
+			}
+			if (cmd == PlotCommand.SCALE_TO_SHOW_ALL || cmd == PlotCommand.AUTOSCALE_ALL)
+			{
+				cu.Enabled = plot.getAxes().Length > 0;
+				return true;
+			}
+			AxisType axisType;
+			StandardAutoscale mode;
+			if (!autoscaleCommand(cmd, out axisType, out mode))
+				return false;
+			ScalarAxis axis = plot.getDefaultAxis(axisType);
+			cu.Enabled = axis != null;
+			cu.Checked = axis != null && axis.getStandardAutoScale() == mode;
+			return true;
+		}
+
+		private static bool autoscaleCommand(UICommand cmd, out AxisType axisType, out StandardAutoscale mode)
+		{
+			axisType = cmd == PlotCommand.AUTOSCALE_Y ? AxisType.Y : AxisType.X;
+			if (cmd == PlotCommand.AUTOSCALE_X || cmd == PlotCommand.AUTOSCALE_Y)
+				mode = StandardAutoscale.MIN_MAX_ALL;
+			else if (cmd == PlotCommand.AUTOSCALE_X_RIGHT)
+				mode = StandardAutoscale.MAX_X;
+			else if (cmd == PlotCommand.LOCK_XAXIS_RANGE)
+				mode = StandardAutoscale.LOCKED_X;
+			else
+			{
+				mode = StandardAutoscale.NONE;
+				return false;
+			}
+			return true;
+		}
+
+		private void setAutoscale(AxisType axisType, StandardAutoscale mode)
+		{
+			foreach (Axis axis in plot.getAxes())
+				if (axis.AxisType == axisType)
+					axis.setStandardAutoscale(mode);
+			plot.invalidateAutoscale(axisType);
 		}
 
 		public void Dispose()
@@ -402,6 +484,7 @@ namespace GaltaVan.UI.Plots
 			public void enterMode(IUIMode mode) { helper.enterMode(mode); }
 			public void leaveMode() { helper.leaveMode(); }
 			public IUIMode getCurrentMode() { return helper.getCurrentMode(); }
+			public IPlotInteractionManager PlotInteractorManager { get { return helper.PlotInteractorManager; } }
 		}
 	}
 }

@@ -18,12 +18,17 @@ namespace GaltaVan.UI.Plots
 		private readonly PlotContainerHelper helper;
 		private readonly ZoomInteractor zoomInteractor;
 		private StandardPlotMode plotMode = StandardPlotMode.NoInteraction;
-		private BorderStyle borderStyle = BorderStyle.None;
+		private ControlBorderStyle borderStyle = ControlBorderStyle.None;
+		private ScalarAxis draggedAxis;
+		private ScaleEnd draggedEnd;
+		private double draggedValue;
 		private bool autoScaleX = true;
 		private bool autoScaleY = true;
 
 		public event EventHandler AutoScaleChanged;
 		public event EventHandler InteractorsChanged;
+		/// <summary>Raised when the user has dragged one end of an axis (in its tick band) to a new value.</summary>
+		public event SingleEndScaleChangeEventHandler SingleEndScaleChange;
 
 		public PlotControl()
 		{
@@ -171,6 +176,13 @@ namespace GaltaVan.UI.Plots
 			set { zoomInteractor.ZoomDirection = value; }
 		}
 
+		/// <summary>The upper end of the default x axis's range.</summary>
+		public double EndX
+		{
+			get { return getDefaultXAxis().AxisRange.To; }
+			set { plot.setAxisRange(getDefaultXAxis(), new GaltaVan.Util.Range(getDefaultXAxis().AxisRange.From, value)); }
+		}
+
 		public bool EnableManualZoom
 		{
 			get { return plotMode == StandardPlotMode.Zoom; }
@@ -196,7 +208,7 @@ namespace GaltaVan.UI.Plots
 		public bool DrawSizeGrip { get; set; }
 		public bool ShowDataReaderIndices { get; set; }
 
-		public new BorderStyle BorderStyle
+		public new ControlBorderStyle BorderStyle
 		{
 			get { return borderStyle; }
 			set { borderStyle = value; Invalidate(); }
@@ -239,22 +251,94 @@ namespace GaltaVan.UI.Plots
 		protected override void OnPaint(PaintEventArgs e)
 		{
 			DrawTo(e.Graphics, ClientRectangle);
-			if (borderStyle != BorderStyle.None)
+			if (borderStyle != ControlBorderStyle.None)
 				ControlPaint.DrawBorder(e.Graphics, ClientRectangle, SystemColors.ControlDark, ButtonBorderStyle.Solid);
 		}
 
-		protected override void OnMouseDown(MouseEventArgs e) { base.OnMouseDown(e); helper.OnMouseDown(e, ModifierKeys); }
-		protected override void OnMouseUp(MouseEventArgs e) { base.OnMouseUp(e); helper.OnMouseUp(e, ModifierKeys); }
+		protected override void OnMouseDown(MouseEventArgs e)
+		{
+			base.OnMouseDown(e);
+			if (!startScaleEndDrag(e))
+				helper.OnMouseDown(e, ModifierKeys);
+		}
+
+		protected override void OnMouseUp(MouseEventArgs e)
+		{
+			base.OnMouseUp(e);
+			if (draggedAxis == null)
+			{
+				helper.OnMouseUp(e, ModifierKeys);
+				return;
+			}
+			dragScaleEnd(e);
+			SingleEndScaleChangeEventArgs args = new SingleEndScaleChangeEventArgs(draggedAxis, draggedEnd);
+			draggedAxis = null;
+			Capture = false;
+			if (SingleEndScaleChange != null)
+				SingleEndScaleChange(this, args);
+			if (!args.Handled)
+				args.Axis.setStandardAutoscale(StandardAutoscale.NONE);
+			Invalidate();
+		}
+
+		/// <summary>
+		/// A left press in the tick band of an axis (below the plot part area for x, left of it
+		/// for y) takes hold of the nearer end of that axis's range.
+		/// </summary>
+		private bool startScaleEndDrag(MouseEventArgs e)
+		{
+			Rectangle area = plot.PlotPartArea;
+			if (e.Button != MouseButtons.Left || area.Contains(e.X, e.Y))
+				return false;
+			AxisType axisType;
+			if (e.Y > area.Bottom && e.X >= area.Left && e.X <= area.Right)
+				axisType = AxisType.X;
+			else if (e.X < area.Left && e.Y >= area.Top && e.Y <= area.Bottom)
+				axisType = AxisType.Y;
+			else
+				return false;
+			ScalarAxis axis = plot.getDefaultAxis(axisType);
+			if (axis == null)
+				return false;
+			int pixel = axisType == AxisType.X ? e.X : e.Y;
+			GaltaVan.Util.Range r = axis.AxisRange;
+			draggedEnd = Math.Abs(pixel - axis.AxisToScreenDouble(r.From)) <= Math.Abs(pixel - axis.AxisToScreenDouble(r.To)) ? ScaleEnd.Lower : ScaleEnd.Upper;
+			draggedValue = axis.ScreenToAxis(pixel);
+			draggedAxis = axis;
+			Capture = true;
+			return true;
+		}
+
+		/// <summary>Moves the held end so that the value pressed on lies under the mouse; the other end stays.</summary>
+		private void dragScaleEnd(MouseEventArgs e)
+		{
+			GaltaVan.Util.Range r = draggedAxis.AxisRange;
+			double pixel = draggedAxis.AxisType == AxisType.X ? e.X : e.Y;
+			double fixedEnd = draggedEnd == ScaleEnd.Lower ? r.To : r.From;
+			double p0 = draggedAxis.AxisToScreenDouble(fixedEnd);
+			if (Math.Abs(pixel - p0) < 2 || draggedAxis is LogAxis)
+				return;
+			// linear: value(p) = fixedEnd + (p - p0) * k, with value(pixel) = draggedValue
+			double k = (draggedValue - fixedEnd) / (pixel - p0);
+			double moved = fixedEnd + (draggedAxis.AxisToScreenDouble(draggedEnd == ScaleEnd.Lower ? r.From : r.To) - p0) * k;
+			plot.setAxisRange(draggedAxis, draggedEnd == ScaleEnd.Lower ? new GaltaVan.Util.Range(moved, fixedEnd) : new GaltaVan.Util.Range(fixedEnd, moved));
+		}
 
 		protected override void OnMouseMove(MouseEventArgs e)
 		{
 			base.OnMouseMove(e);
+			if (draggedAxis != null)
+			{
+				dragScaleEnd(e);
+				return;
+			}
 			helper.OnMouseMove(e, ModifierKeys);
 			Cursor c = helper.getCursor(e.X, e.Y);
 			Cursor = c ?? Cursors.Default;
 		}
 
 		protected override void OnMouseWheel(MouseEventArgs e) { base.OnMouseWheel(e); helper.OnMouseWheel(e, ModifierKeys); }
+		protected override void OnKeyDown(KeyEventArgs e) { base.OnKeyDown(e); e.Handled |= helper.OnKeyDown(e); }
 		protected override void OnMouseEnter(EventArgs e) { base.OnMouseEnter(e); helper.OnMouseEnter(); }
 		protected override void OnMouseLeave(EventArgs e) { base.OnMouseLeave(e); helper.OnMouseLeave(); }
 		protected override void OnGotFocus(EventArgs e) { base.OnGotFocus(e); helper.OnGotFocus(); }
@@ -288,9 +372,36 @@ namespace GaltaVan.UI.Plots
 		public void enterMode(IUIMode mode) { helper.enterMode(mode); }
 		public void leaveMode() { helper.leaveMode(); }
 		public IUIMode getCurrentMode() { return helper.getCurrentMode(); }
+		public IPlotInteractionManager PlotInteractorManager { get { return helper.PlotInteractorManager; } }
 
-		public bool updateCommand(UICommand cmd, CommandUpdater cu) { return helper.updateCommand(cmd, cu); }
-		public bool processCommand(UICommand cmd, CommandState cmdState) { return helper.processCommand(cmd, cmdState); }
+		/// <summary>The mode command's plot mode; false for another command.</summary>
+		private static bool modeCommand(UICommand cmd, out StandardPlotMode mode)
+		{
+			mode = cmd == PlotCommand.ZOOM_MODE ? StandardPlotMode.Zoom
+				: cmd == PlotCommand.SELECTION_MODE ? StandardPlotMode.Selection
+				: cmd == PlotCommand.DATA_READER ? StandardPlotMode.Cursor : StandardPlotMode.NoInteraction;
+			return mode != StandardPlotMode.NoInteraction;
+		}
+
+		public bool updateCommand(UICommand cmd, CommandUpdater cu)
+		{
+			StandardPlotMode mode;
+			if (!modeCommand(cmd, out mode))
+				return helper.updateCommand(cmd, cu);
+			cu.Enabled = true;
+			cu.Checked = plotMode == mode;
+			return true;
+		}
+
+		/// <summary>The mode commands set the plot mode; the helper runs the other plot commands.</summary>
+		public bool processCommand(UICommand cmd, CommandState cmdState)
+		{
+			StandardPlotMode mode;
+			if (!modeCommand(cmd, out mode))
+				return helper.processCommand(cmd, cmdState);
+			PlotMode = mode;
+			return true;
+		}
 
 		protected override void Dispose(bool disposing)
 		{

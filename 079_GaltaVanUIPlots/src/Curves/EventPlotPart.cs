@@ -180,16 +180,33 @@ namespace GaltaVan.UI.Plots
 		/// <summary>Pixel distance from pt to the nearest event line.</summary>
 		public override float distanceFromPoint(PointF pt)
 		{
+			float best;
+			nearestEvent(pt, out best);
+			return best;
+		}
+
+		/// <summary>The index of the event whose line lies nearest to pt (-1 when none), and its pixel distance.</summary>
+		internal int nearestEvent(PointF pt, out float distance)
+		{
+			distance = float.MaxValue;
 			if (plotDataArray == null)
-				return float.MaxValue;
+				return -1;
 			double[] coords;
 			string[] texts;
 			read(out coords, out texts);
-			float best = float.MaxValue;
-			foreach (double c in coords)
-				if (!double.IsNaN(c))
-					best = Math.Min(best, Math.Abs((float) axis.AxisToScreenDouble(c) - (vertical ? pt.X : pt.Y)));
-			return best;
+			int index = -1;
+			for (int i = 0; i < coords.Length; ++i)
+			{
+				if (double.IsNaN(coords[i]))
+					continue;
+				float d = Math.Abs((float) axis.AxisToScreenDouble(coords[i]) - (vertical ? pt.X : pt.Y));
+				if (d < distance)
+				{
+					distance = d;
+					index = i;
+				}
+			}
+			return index;
 		}
 	}
 }
