@@ -22,7 +22,7 @@ namespace GaltaVan.UI.Plots
 		private PlotPart[] selected = new PlotPart[0];
 		private readonly PlotInteractionManager interactionManager = new PlotInteractionManager();
 		private readonly Stack<KeyValuePair<ScalarAxis, GaltaVan.Util.Range>[]> zoomStates = new Stack<KeyValuePair<ScalarAxis, GaltaVan.Util.Range>[]>();
-		private HScrollBar horizontalScroller;
+		private PlotScrollBar horizontalScroller;
 		private VScrollBar verticalScroller;
 		private bool capture;
 		private bool active;
@@ -299,7 +299,7 @@ namespace GaltaVan.UI.Plots
 			set
 			{
 				if (value && horizontalScroller == null)
-					horizontalScroller = new HScrollBar();
+					horizontalScroller = new PlotScrollBar();
 				else if (!value && horizontalScroller != null)
 				{
 					horizontalScroller.Dispose();
@@ -323,7 +323,7 @@ namespace GaltaVan.UI.Plots
 			}
 		}
 
-		public HScrollBar HorizontalScroller { get { return horizontalScroller; } }
+		public PlotScrollBar HorizontalScroller { get { return horizontalScroller; } }
 		public VScrollBar VerticalScroller { get { return verticalScroller; } }
 
 		// ---- commands

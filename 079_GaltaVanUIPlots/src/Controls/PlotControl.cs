@@ -303,6 +303,9 @@ namespace GaltaVan.UI.Plots
 			int pixel = axisType == AxisType.X ? e.X : e.Y;
 			GaltaVan.Util.Range r = axis.AxisRange;
 			draggedEnd = Math.Abs(pixel - axis.AxisToScreenDouble(r.From)) <= Math.Abs(pixel - axis.AxisToScreenDouble(r.To)) ? ScaleEnd.Lower : ScaleEnd.Upper;
+			ScaleEnd activeEnd = axisType == AxisType.X && HorizontalScroller != null ? HorizontalScroller.ActiveEnd : ScaleEnd.Both;
+			if ((activeEnd & draggedEnd) == 0)
+				draggedEnd = activeEnd;
 			draggedValue = axis.ScreenToAxis(pixel);
 			draggedAxis = axis;
 			Capture = true;
@@ -346,7 +349,7 @@ namespace GaltaVan.UI.Plots
 
 		public bool HasHorizontalScroller { get { return helper.HasHorizontalScroller; } set { helper.HasHorizontalScroller = value; } }
 		public bool HasVerticalScroller { get { return helper.HasVerticalScroller; } set { helper.HasVerticalScroller = value; } }
-		public HScrollBar HorizontalScroller { get { return helper.HorizontalScroller; } }
+		public PlotScrollBar HorizontalScroller { get { return helper.HorizontalScroller; } }
 
 		// ---- IPlotContainer
 
