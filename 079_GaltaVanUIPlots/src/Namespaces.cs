@@ -7,3 +7,4 @@ namespace GaltaVan.Plot { }
 namespace GaltaVan.Plot.Collections { }
 namespace GaltaVan.UI.Plots.Axes { }
 namespace GaltaVan.UI.Plots.Drawing { }
+namespace GaltaVan.UI.PlotControl { }
