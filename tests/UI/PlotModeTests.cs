@@ -120,5 +120,51 @@ namespace GaltaVan.Tests.UI
 			Assert.IsFalse(manager.HasPosteriorCurve);
 			Assert.IsNull(manager.CreatePosteriorCurve());
 		}
+		[Test]
+		public void ASelectorClickSelectsThePartUnderTheMouseAndReportsIt()
+		{
+			using (MousePlot plot = MakePlot())
+			{
+				ScalarAxis x = plot.getDefaultXAxis();
+				LinePlotDataArray events = new LinePlotDataArray();
+				events.SetLine(3, 0, 7, 0);
+				EventPlotPart part = new EventPlotPart(x, AxisType.X, events);
+				plot.addPlotPart(part);
+				PlotPartSelector selector = new PlotPartSelector(plot.getPlotContainer());
+				PlotPart[] hovered = null, selected = null;
+				selector.PlotPartsHovered += delegate(object s, PlotPartsEventArgs e) { hovered = e.PlotParts; };
+				selector.PlotPartsSelected += delegate(object s, PlotPartsEventArgs e) { selected = e.PlotParts; };
+				plot.SetInteractors(selector);
+
+				plot.Move(x.AxisToScreen(3) + 2, 100);
+				CollectionAssert.AreEqual(new PlotPart[] { part }, hovered);
+				plot.Press(x.AxisToScreen(5), 100);
+				Assert.IsNull(selected, "nothing under the mouse");
+				plot.Press(x.AxisToScreen(7) - 2, 100);
+				CollectionAssert.AreEqual(new PlotPart[] { part }, selected);
+				CollectionAssert.AreEqual(new PlotPart[] { part }, plot.getSelectedPlotParts());
+			}
+		}
+
+		[Test]
+		public void DrawnTickTextsNameTheirAxisAndLieAtTheirTick()
+		{
+			using (MousePlot plot = MakePlot())
+			{
+				ScalarAxis x = plot.getDefaultXAxis();
+				int found = 0;
+				foreach (DrawnPlotText text in plot.getPlot().getDrawnPlotTexts())
+				{
+					TickTextObjectId id = text.getPlotTextObjectId() as TickTextObjectId;
+					if (id == null || id.getAxis() != x)
+						continue;
+					found++;
+					float middle = text.Rectangle.Left + text.Rectangle.Width / 2;
+					Assert.AreEqual(x.AxisToScreen(double.Parse(text.Text)), middle, 1.5);
+					Assert.That(text.Rectangle.Top, Is.GreaterThan(plot.getPlot().PlotPartArea.Bottom));
+				}
+				Assert.That(found, Is.GreaterThan(2));
+			}
+		}
 	}
 }

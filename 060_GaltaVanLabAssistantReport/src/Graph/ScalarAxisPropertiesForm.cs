@@ -118,9 +118,9 @@ namespace GaltaVan.LabAssistant.Report.Graph {
         };
 
         // Merge type constants
-        static readonly EnumConstant MT_NONE          = new EnumConstant((int)MergeType.NONE          , "None");
-        static readonly EnumConstant MT_MULTIOFFSET   = new EnumConstant((int)MergeType.MULITPLEOFFSET , "Multiple Offsets");
-        static readonly EnumConstant MT_MULTISCALE    = new EnumConstant((int)MergeType.MULTISCALE    , "Multiple Scales");
+        static readonly EnumConstant MT_NONE          = new EnumConstant((int)AxisMergeType.NONE          , "None");
+        static readonly EnumConstant MT_MULTIOFFSET   = new EnumConstant((int)AxisMergeType.MULITPLEOFFSET , "Multiple Offsets");
+        static readonly EnumConstant MT_MULTISCALE    = new EnumConstant((int)AxisMergeType.MULTISCALE    , "Multiple Scales");
 
         static readonly EnumConstant [] allMergeTypeConstants = new EnumConstant[] {
             MT_NONE,

@@ -385,35 +385,36 @@ namespace GaltaVan.UI.Plots
 						string text = FormatTick(v);
 						SizeF size = g.MeasureString(text, tickFont);
 						int p = AxisToScreen(v);
-						if (x)
-						{
-							g.DrawString(text, tickFont, tickBrush, p - size.Width / 2, basePos + majorLen + 1);
-							textExtent = Math.Max(textExtent, size.Height);
-						}
-						else
-						{
-							g.DrawString(text, tickFont, tickBrush, basePos - majorLen - 1 - size.Width, p - size.Height / 2);
-							textExtent = Math.Max(textExtent, size.Width);
-						}
+						PointF at = x ? new PointF(p - size.Width / 2, basePos + majorLen + 1)
+							: new PointF(basePos - majorLen - 1 - size.Width, p - size.Height / 2);
+						g.DrawString(text, tickFont, tickBrush, at);
+						textExtent = Math.Max(textExtent, x ? size.Height : size.Width);
+						if (plot != null)
+							plot.addDrawnText(new DrawnPlotText(new TickTextObjectId(this), text, new RectangleF(at, size)));
 					}
 				}
 				string axisText = getAxisText();
 				if (style.DrawAxisTexts && axisText.Length > 0)
 				{
 					SizeF size = g.MeasureString(axisText, textFont);
+					RectangleF drawn;
 					if (x)
 					{
-						g.DrawString(axisText, textFont, textBrush, (area.Left + area.Right - size.Width) / 2,
-							basePos + majorLen + 2 + textExtent);
+						drawn = new RectangleF((area.Left + area.Right - size.Width) / 2, basePos + majorLen + 2 + textExtent, size.Width, size.Height);
+						g.DrawString(axisText, textFont, textBrush, drawn.Location);
 					}
 					else
 					{
+						float left = basePos - majorLen - 3 - textExtent - size.Height, bottom = (area.Top + area.Bottom + size.Width) / 2;
+						drawn = new RectangleF(left, bottom - size.Width, size.Height, size.Width);
 						var state = g.Save();
-						g.TranslateTransform(basePos - majorLen - 3 - textExtent - size.Height, (area.Top + area.Bottom + size.Width) / 2);
+						g.TranslateTransform(left, bottom);
 						g.RotateTransform(-90);
 						g.DrawString(axisText, textFont, textBrush, 0, 0);
 						g.Restore(state);
 					}
+					if (plot != null)
+						plot.addDrawnText(new DrawnPlotText(new AxisTextObjectId(this), axisText, drawn));
 				}
 			}
 		}

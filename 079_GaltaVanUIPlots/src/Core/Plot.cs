@@ -364,12 +364,7 @@ namespace GaltaVan.UI.Plots
 			using (Brush partBack = new SolidBrush(style.PlotPartBackColor))
 				gr.FillRectangle(partBack, plotPartArea);
 			foreach (Axis axis in axes)
-			{
 				axis.draw(gr, plotPartArea, style);
-				ScalarAxis s = axis as ScalarAxis;
-				if (s != null)
-					drawnTexts.Add(new DrawnPlotText(axis, s.getAxisText(), s.GetAxisArea(Axis.Left, true, true)));
-			}
 			var state = gr.Save();
 			gr.SetClip(plotPartArea);
 			foreach (PlotPart part in parts)
@@ -380,6 +375,9 @@ namespace GaltaVan.UI.Plots
 				using (Pen pen = new Pen(style.BoundingRectColor))
 					gr.DrawRectangle(pen, plotPartArea);
 		}
+
+		/// <summary>An axis notes a text that it drew.</summary>
+		internal void addDrawnText(DrawnPlotText text) { drawnTexts.Add(text); }
 
 		/// <summary>The texts drawn at the last paint, for hit tests.</summary>
 		public DrawnPlotText[] getDrawnPlotTexts() { return drawnTexts.ToArray(); }
