@@ -91,5 +91,29 @@ namespace GaltaVan.Tests.UI
 				Assert.AreEqual(4, x.AxisRange.To, 0.05);
 			}
 		}
+		[Test]
+		public void TheDataReaderCommandReadsTheCurveUnderTheMouse()
+		{
+			using (PlotControl plot = MakePlot())
+			{
+				ScalarAxis x = plot.getDefaultXAxis(), y = plot.getDefaultYAxis();
+				LinePlotDataArray line = new LinePlotDataArray();
+				line.SetLine(0, 0, 10, 3);
+				XYCurve curve = new XYCurve(x, y, line);
+				curve.setName("line");
+				plot.addPlotPart(curve);
+				Draw(plot);
+				Assert.IsTrue(plot.processCommand(PlotCommand.DATA_READER, null));
+				DataReaderInteractor reader = Array.Find(plot.getHelper().getInteractors(),
+					delegate(IPlotInteractor i) { return i is DataReaderInteractor; }) as DataReaderInteractor;
+				Assert.IsNotNull(reader, "the data reader mode reads data");
+
+				int px = x.AxisToScreen(5), py = y.AxisToScreen(1.5);
+				plot.getHelper().OnMouseMove(new MouseEventArgs(MouseButtons.None, 0, px, py, 0), Keys.None);
+				Assert.AreEqual(string.Format("line: x = {0:G6}, y = {1:G6}", x.ScreenToAxis(px), y.ScreenToAxis(py)), reader.Reading);
+				plot.getHelper().OnMouseMove(new MouseEventArgs(MouseButtons.None, 0, px, y.AxisToScreen(0.2), 0), Keys.None);
+				Assert.IsNull(reader.Reading, "away from the curve");
+			}
+		}
 	}
 }

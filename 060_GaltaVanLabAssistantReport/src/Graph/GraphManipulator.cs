@@ -228,7 +228,7 @@ namespace GaltaVan.LabAssistant.Report.Graph
 			axisData.setInteger("scaling.logBase", 2);
 			axisData.setInteger("scaling.absoluteTimeScaling", (int)TimeScaling.RELATIVE_TIME);
 			axisData.setInteger("scaling.relativeTimeScaling", (int)TimeScaling.RELATIVE_TIME);
-			axisData.setInteger("scaling.mergeType", (int)MergeType.NOTHING);
+			axisData.setInteger("scaling.mergeType", (int)AxisMergeType.NOTHING);
 			
 			axisData.setInteger("quantityAndUnit.quantityAndUnit", (int)QuantityAndUnitSetting.OBTAIN_FROM_FIRST_PLOT);
 			axisData.setBoolean("quantityAndUnit.showLeftBottom", true);
@@ -586,8 +586,8 @@ namespace GaltaVan.LabAssistant.Report.Graph
 				data.removeValue("axisLines.alternating");
 				// The stored rescale value is the enum value minus one; TransferSourceAxisScaling
 				// uses the same offset.
-				data.setInteger("scaling.rescale", ((int)((axisType == AxisType.X_AXIS) ? (AxisRescalingType.EXACT) : AxisRescalingType.EXACT_BASELINE_ZERO)) - 1);
-				data.setInteger("scaling.mergeType", (int)MergeType.NOTHING);
+				data.setInteger("scaling.rescale", ((int)((axisType == AxisType.X_AXIS) ? (StandardAutoscale.EXACT) : StandardAutoscale.EXACT_BASELINE_ZERO)) - 1);
+				data.setInteger("scaling.mergeType", (int)AxisMergeType.NOTHING);
 				if (absoluteTime || relativeTime)
 				{
 					if (absoluteTime)

@@ -7,6 +7,7 @@ namespace GaltaVan.UI.Plots
 	public enum AxisMergeType
 	{
 		NONE = 0,
+		NOTHING = NONE,
 		SCALE = 1,
 		OFFSET = 2,
 

@@ -26,6 +26,7 @@ namespace GaltaVan.UI.Plots
 		Yes = MIN_MAX_ALL, FitData = MIN_MAX_ALL, FitXY = MIN_MAX_ALL, ALL_X = MIN_MAX_ALL,
 		ALL_Y = MIN_MAX_ALL, Both = MIN_MAX_ALL, AsSoonAsPossible = MIN_MAX_ALL, Primary = MIN_MAX_ALL,
 		Unrestricted = MIN_MAX_ALL, Present = MIN_MAX_ALL, FORCED = MIN_MAX_ALL, IncludeZero = MIN_MAX_ALL,
+		EXACT = MIN_MAX_ALL, EXACT_BASELINE_ZERO = MIN_MAX_ALL,
 
 		VISIBLE = MIN_MAX_SCREEN, PartialAutoscale = MIN_MAX_SCREEN,
 

@@ -17,6 +17,7 @@ namespace GaltaVan.UI.Plots
 		private readonly Plot plot;
 		private readonly PlotContainerHelper helper;
 		private readonly ZoomInteractor zoomInteractor;
+		private readonly DataReaderInteractor dataReader;
 		private StandardPlotMode plotMode = StandardPlotMode.NoInteraction;
 		private ControlBorderStyle borderStyle = ControlBorderStyle.None;
 		private ScalarAxis draggedAxis;
@@ -38,6 +39,7 @@ namespace GaltaVan.UI.Plots
 			helper.setScreenInterface(new Screen(this));
 			helper.InteractorsChanged += delegate { if (InteractorsChanged != null) InteractorsChanged(this, EventArgs.Empty); };
 			zoomInteractor = new ZoomInteractor(this);
+			dataReader = new DataReaderInteractor(this, this, true);
 			plot.addAxis(new LinearAxis(AxisType.X));
 			plot.addAxis(new LinearAxis(AxisType.Y));
 			PlotMode = StandardPlotMode.Zoom;
@@ -162,11 +164,12 @@ namespace GaltaVan.UI.Plots
 			{
 				if (plotMode == value)
 					return;
-				if (plotMode == StandardPlotMode.Zoom)
-					helper.RemoveInteractor(zoomInteractor);
+				helper.RemoveInteractor(plotMode == StandardPlotMode.Cursor ? (IPlotInteractor)dataReader : zoomInteractor);
 				plotMode = value;
 				if (plotMode == StandardPlotMode.Zoom)
 					helper.AddInteractor(zoomInteractor, false);
+				else if (plotMode == StandardPlotMode.Cursor)
+					helper.AddInteractor(dataReader, false);
 			}
 		}
 
@@ -196,6 +199,8 @@ namespace GaltaVan.UI.Plots
 			IPlotInteractor[] old = helper.SetInteractors(interactors);
 			if (plotMode == StandardPlotMode.Zoom && !helper.HasInteractor(zoomInteractor))
 				helper.AddInteractor(zoomInteractor, false);
+			else if (plotMode == StandardPlotMode.Cursor && !helper.HasInteractor(dataReader))
+				helper.AddInteractor(dataReader, false);
 			return old;
 		}
 
