@@ -87,7 +87,7 @@ namespace GaltaVan.Tests.UI
 		}
 
 		[Test]
-		public void DraggingInTheXTickBandMovesTheNearerEndOnly()
+		public void DraggingInTheXTickBandOfAScrolledPlotMovesTheNearerEndOnly()
 		{
 			using (MousePlot plot = MakePlot())
 			{
@@ -95,6 +95,10 @@ namespace GaltaVan.Tests.UI
 				SingleEndScaleChangeEventArgs change = null;
 				plot.SingleEndScaleChange += delegate(object s, SingleEndScaleChangeEventArgs e) { change = e; };
 				int band = plot.getPlot().PlotPartArea.Bottom + 5;
+				plot.Press(x.AxisToScreen(2), band);
+				plot.Release(x.AxisToScreen(4), band);
+				Assert.IsNull(change, "without a scroller the range stays");
+				plot.HasHorizontalScroller = true;
 
 				// the value 2 is dragged to where 4 was: the lower end moves, 10 stays
 				plot.Press(x.AxisToScreen(2), band);

@@ -288,7 +288,8 @@ namespace GaltaVan.UI.Plots
 
 		/// <summary>
 		/// A left press in the tick band of an axis (below the plot part area for x, left of it
-		/// for y) takes hold of the nearer end of that axis's range.
+		/// for y) takes hold of the nearer end of that axis's range, where the control has a
+		/// scroller in that direction (the user may change the range there).
 		/// </summary>
 		private bool startScaleEndDrag(MouseEventArgs e)
 		{
@@ -301,6 +302,8 @@ namespace GaltaVan.UI.Plots
 			else if (e.X < area.Left && e.Y >= area.Top && e.Y <= area.Bottom)
 				axisType = AxisType.Y;
 			else
+				return false;
+			if (axisType == AxisType.X ? !HasHorizontalScroller : !HasVerticalScroller)
 				return false;
 			ScalarAxis axis = plot.getDefaultAxis(axisType);
 			if (axis == null)
