@@ -690,7 +690,7 @@ namespace GaltaVan.LabAssistant.Experiments {
             try {
 
                 dbgLogger.Info("Reading experiment state data");
-                DataSet expStateData = HeadedValue.ReadHeadedValueFromStream(stateStream, ExperimentManager.ExperimentStateHeader, DataSetStreamType.Xml).HeadedValue.Value;
+                DataSet expStateData = HeadedValue.ReadHeadedValueFromStream(stateStream, ExperimentManager.ExperimentStateHeader, DataSetStreamType.Binary).HeadedValue.Value;
 
                 dbgLogger.Info("Experiment state data read, creating controller");
                 ExperimentController controller = ExperimentControllerFactory.CreateResumedController(expStateData, transferData);

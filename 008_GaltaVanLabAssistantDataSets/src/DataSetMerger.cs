@@ -55,7 +55,7 @@ namespace GaltaVan.LabAssistant.DataSets {
 								hasInfo = false;
 
 							switch (val.getType().Type) {
-							case DataTypeEnum.BOOLEAN:
+							case DataType.BOOLEAN:
 								CBoolean val1 = ((BooleanValue)val).Get();
 								CBoolean val2 = ((BooleanValue)o).Get();
 
@@ -64,7 +64,7 @@ namespace GaltaVan.LabAssistant.DataSets {
 
 								sameValue = false;
 								break;
-							case DataTypeEnum.INTEGER:
+							case DataType.INTEGER:
 								// Caveat. Can't be a column, so no data.
 								CInteger ival1 = ((IntegerValue)val).Get();
 								CInteger ival2 = ((IntegerValue)o).Get();
@@ -74,7 +74,7 @@ namespace GaltaVan.LabAssistant.DataSets {
 
 								sameValue = false;
 								break;
-							case DataTypeEnum.FLOAT:
+							case DataType.FLOAT:
 								// Caveat. Can't be a column, so no data.
 								DoubleEx dval1 = ((FloatValue)val).Get();
 								DoubleEx dval2 = ((FloatValue)o).Get();
@@ -83,7 +83,7 @@ namespace GaltaVan.LabAssistant.DataSets {
 
 								sameValue = false;
 								break;
-							case DataTypeEnum.STRING:
+							case DataType.STRING:
 								// Caveat. Can't be a column, so no data.
 								string sval1 = ((StringValue)val).Get();
 								string sval2 = ((StringValue)o).Get();
@@ -94,7 +94,7 @@ namespace GaltaVan.LabAssistant.DataSets {
 									break;
 							// Nested data sets are never equal here; their contents are merged key
 							// by key further down.
-							case DataTypeEnum.DATASET:
+							case DataType.DATASET:
 								sameValue = false;
 								break;
 							default:
@@ -111,19 +111,19 @@ namespace GaltaVan.LabAssistant.DataSets {
 				if(commonVal) {
 					Value nVal = null;
 					switch (val.getType().Type) {
-					case DataTypeEnum.BOOLEAN:
+					case DataType.BOOLEAN:
 						nVal = new BooleanValue(sameValue?((BooleanValue)val).Get():null, heritage);
 						break;
-					case DataTypeEnum.INTEGER:
+					case DataType.INTEGER:
 						nVal = new IntegerValue(sameValue?((IntegerValue)val).Get():null, heritage);
 						break;
-					case DataTypeEnum.FLOAT:
+					case DataType.FLOAT:
 						nVal = new FloatValue(sameValue?((FloatValue)val).Get():DoubleEx.Undefined, heritage);
 						break;
-					case DataTypeEnum.STRING:
+					case DataType.STRING:
 						nVal = new StringValue(sameValue?((StringValue)val).Get():null, heritage);
 						break;
-					case DataTypeEnum.DATASET:
+					case DataType.DATASET:
 						nVal = new DataSet(heritage);
 						
 						DataSet[] subDatas = new DataSet[dataSets.Length];
@@ -133,7 +133,7 @@ namespace GaltaVan.LabAssistant.DataSets {
 						break;
 					// A TIME value leaves nVal null, so the hasInfo step or addValue below
 					// receives null.
-					case DataTypeEnum.TIME:
+					case DataType.TIME:
 						// Caveat. Can't be a column, so no data.
 						break;
 					}
@@ -192,7 +192,7 @@ namespace GaltaVan.LabAssistant.DataSets {
 				Heritage heritage = val.getHeritage();
 				string locName = combinedData.getLocalizedName(key);
 				switch (val.getType().Type) {
-				case DataTypeEnum.DATASET: {
+				case DataType.DATASET: {
 					DataSet[] subDatas = new DataSet[dataSets.Length];
 					for(int c = 0; c < dataSets.Length; c++) {
 						if(dataSets[c].exists(key)) {
@@ -208,7 +208,7 @@ namespace GaltaVan.LabAssistant.DataSets {
 				default: {
 					for(int c = 0; c < dataSets.Length; c++) {
 						switch (val.getType().Type) {
-						case DataTypeEnum.BOOLEAN: {
+						case DataType.BOOLEAN: {
 													 CBoolean sameValB = ((BooleanValue)val).Get();
 													 if(dataSets[c].exists(key)) {
 														 // An empty combined value leaves existing entries
@@ -223,7 +223,7 @@ namespace GaltaVan.LabAssistant.DataSets {
 														 dataSets[c].addValue(nVal, key, locName);
 													 }
 												 }break;
-						case DataTypeEnum.INTEGER: {
+						case DataType.INTEGER: {
 													 CInteger sameValI = ((IntegerValue)val).Get();
 													 if(dataSets[c].exists(key)) {
 														 if(sameValI == null)
@@ -235,7 +235,7 @@ namespace GaltaVan.LabAssistant.DataSets {
 														 dataSets[c].addValue(nVal, key, locName);
 													 }
 												 }break;
-						case DataTypeEnum.FLOAT: {
+						case DataType.FLOAT: {
 													 DoubleEx sameValD = ((FloatValue)val).Get();
 													 if(dataSets[c].exists(key)) {
 														 // An undefined float is treated like a null value
@@ -249,7 +249,7 @@ namespace GaltaVan.LabAssistant.DataSets {
 														 dataSets[c].addValue(nVal, key, locName);
 													 }
 												 }break;
-						case DataTypeEnum.STRING: {
+						case DataType.STRING: {
 													 string sameValS = ((StringValue)val).Get();
 													 if(dataSets[c].exists(key)) {
 														 if(sameValS != null)

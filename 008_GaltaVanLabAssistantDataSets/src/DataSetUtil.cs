@@ -20,7 +20,7 @@ using GaltaVan.DataSets;
 namespace GaltaVan.LabAssistant.DataSets
 {
     //! Data set utility routines
-    public sealed class DataSetUtil
+    public static class DataSetUtil
     {
         //! Bit flags to be used with addTimedTable and addTimedHistory.
         /**
@@ -237,7 +237,7 @@ namespace GaltaVan.LabAssistant.DataSets
          * @param key The final key in the input data set.
          * @param value The boolean to set (or null).
          */
-        public static void SetBooleanIfDiff(DataSet parent, string key, Nullable<bool> value)
+        public static void SetBooleanIfDiff(this DataSet parent, string key, Nullable<bool> value)
         {
             // Unlike SetBoolean, an existing value of another type is not replaced. It throws, as
             // documented above.
@@ -345,7 +345,7 @@ namespace GaltaVan.LabAssistant.DataSets
          * @return Returns true if the value does not exist as a float value or
          * if it differs from the given value.
          */
-        public static bool IsFloatDiff(DataSet parent, string key, Nullable<double> value)
+        public static bool IsFloatDiff(this DataSet parent, string key, Nullable<double> value)
 		{
 			// A missing value and a value of another type both count as different, so the caller
 			// will write the value.
@@ -363,7 +363,7 @@ namespace GaltaVan.LabAssistant.DataSets
 		 * If the value is already equal it is not rewritten, so no change
 		 * is signalled. Throws if the existing value is not a float value.
 		 */
-		public static void SetFloatIfDiff(DataSet parent, string key, Nullable<double> value)
+		public static void SetFloatIfDiff(this DataSet parent, string key, Nullable<double> value)
 		{
 			Value val = parent.getValueWeak(key);
 			if(val == null)
@@ -386,7 +386,7 @@ namespace GaltaVan.LabAssistant.DataSets
 	     * Returns an optional int value. It is null if the value
 	     * does not exist.
 	     */
-	    public static Nullable<int> GetOptionalInt(DataSet parent, string key)
+	    public static Nullable<int> GetOptionalInt(this DataSet parent, string key)
 	    {
 		    // A value of a type other than integer also gives null, not only a missing key.
 		    IntegerValue val = parent.getValueWeak(key) as IntegerValue;
@@ -399,7 +399,7 @@ namespace GaltaVan.LabAssistant.DataSets
 	     * Returns an optional boolean value. It is null if the value
 	     * does not exist.
 	     */
-	    public static Nullable<bool> GetOptionalBool(DataSet parent, string key)
+	    public static Nullable<bool> GetOptionalBool(this DataSet parent, string key)
 	    {
 		    BooleanValue val = parent.getValueWeak(key) as BooleanValue;
 		    if(val == null)
@@ -920,20 +920,20 @@ namespace GaltaVan.LabAssistant.DataSets
 
 
 
-	    public static FloatValue addFloatValue(DataSet dataSet, string valueName, 
+	    public static FloatValue addFloatValue(this DataSet dataSet, string valueName, 
 			      CDouble defaultValue, string unit, Prefix defaultPrefix)
 	    {
 		    return AddFloatValue(dataSet, valueName, CDouble.ToDoubleEx(defaultValue),
                 unit, defaultPrefix, IntEx.Undefined);
 	    }
 
-	    public static FloatValue addFloatValue(DataSet dataSet, string valueName, 
+	    public static FloatValue addFloatValue(this DataSet dataSet, string valueName, 
 			      double defaultValue, string unit, Prefix defaultPrefix)
 	    {
 		    return addFloatValue(dataSet, valueName, new CDouble(defaultValue), unit, defaultPrefix);
 	    }
 
-	    public static FloatValue addFloatValue(DataSet dataSet, string valueName, 
+	    public static FloatValue addFloatValue(this DataSet dataSet, string valueName, 
 			      double defaultValue, string unit)
 	    {
 		    return addFloatValue(dataSet, valueName, new CDouble(defaultValue), 
@@ -945,18 +945,18 @@ namespace GaltaVan.LabAssistant.DataSets
 		    return AddFloatValue(dataSet, valueName, defaultValue, unit, Prefix.NONE, valueVersion);
 	    }
 
-	    public static FloatValue addFloatValue(DataSet dataSet, string valueName, string unit)
+	    public static FloatValue addFloatValue(this DataSet dataSet, string valueName, string unit)
 	    {
 		    return addFloatValue(dataSet, valueName, (CDouble)null, unit, Prefix.NONE);
 	    }
 
-	    public static FloatValue addFloatValue(DataSet dataSet, string valueName, 
+	    public static FloatValue addFloatValue(this DataSet dataSet, string valueName, 
 			      string unit, Prefix defaultPrefix)
 	    {
 		    return addFloatValue(dataSet, valueName, (CDouble)null, unit, defaultPrefix);
 	    }
 
-	    public static FloatValue addFloatValue(DataSet dataSet, string valueName, Nullable<double> defaultValue)
+	    public static FloatValue addFloatValue(this DataSet dataSet, string valueName, Nullable<double> defaultValue)
 	    {
 		    return addFloatValue(dataSet, valueName, CDouble.FromNullable(defaultValue), null, Prefix.NONE);
 	    }
@@ -966,7 +966,7 @@ namespace GaltaVan.LabAssistant.DataSets
 		    return AddFloatValue(dataSet, valueName, defaultValue, null, Prefix.NONE, valueVersion);
 	    }
 
-	    public static FloatValue addFloatValue(DataSet dataSet, string valueName)
+	    public static FloatValue addFloatValue(this DataSet dataSet, string valueName)
 	    {
 		    return addFloatValue(dataSet, valueName, (CDouble)null, null, Prefix.NONE);
 	    }
@@ -979,7 +979,7 @@ namespace GaltaVan.LabAssistant.DataSets
 	     * default.
 	     * @return Returns true if the value is copied from srcValue
 	     */
-	    public static bool addFloatValue(DataSet dataSet, string valueName, 
+	    public static bool addFloatValue(this DataSet dataSet, string valueName, 
 			      DataSet srcDataSet, CDouble defaultValue, string unit)
 	    {
 		    bool value_updated = false;
@@ -1008,13 +1008,13 @@ namespace GaltaVan.LabAssistant.DataSets
 		    return value_updated;
 	    }
 
-	    public static bool addFloatValue(DataSet dataSet, string valueName, 
+	    public static bool addFloatValue(this DataSet dataSet, string valueName, 
 			      DataSet srcDataSet, double defaultValue, string unit)
 	    {
 		    return addFloatValue(dataSet, valueName, srcDataSet, new CDouble(defaultValue), unit);
 	    }
 
-	    public static bool addFloatValue(DataSet dataSet, string valueName, 
+	    public static bool addFloatValue(this DataSet dataSet, string valueName, 
 			      DataSet srcDataSet, double defaultValue)
 	    {
 		    return addFloatValue(dataSet, valueName, srcDataSet, 
@@ -1123,7 +1123,7 @@ namespace GaltaVan.LabAssistant.DataSets
 						    new CDouble(defaultValue), unit);
 	    }
 
-	    public static FloatValue addTimeValue(DataSet dataSet, string valueName)
+	    public static FloatValue addTimeValue(this DataSet dataSet, string valueName)
 	    {
 		    TimeValue val = (TimeValue)dataSet.getValueWeak(valueName);
 		    if(val == null)
@@ -1133,7 +1133,7 @@ namespace GaltaVan.LabAssistant.DataSets
 		    return val;
 	    }
 
-	    public static IntegerValue addIntegerValue(DataSet dataSet, string valueName, int defaultValue)
+	    public static IntegerValue addIntegerValue(this DataSet dataSet, string valueName, int defaultValue)
 	    {
 		    IntegerValue val = (IntegerValue)dataSet.getValueWeak(valueName);
 		    if(val == null)
@@ -1143,7 +1143,7 @@ namespace GaltaVan.LabAssistant.DataSets
 		    return val;
 	    }
 
-	    public static IntegerValue addIntegerValue(DataSet dataSet, string valueName)
+	    public static IntegerValue addIntegerValue(this DataSet dataSet, string valueName)
 	    {
 		    IntegerValue val = (IntegerValue)dataSet.getValueWeak(valueName);
 		    if(val == null)
@@ -1163,7 +1163,7 @@ namespace GaltaVan.LabAssistant.DataSets
 	     * @param defaultValue The default value is no present.
 	     * @return True if the value is present in srcDataSet.
 	     */
-	    public static bool addIntegerValue(DataSet dataSet, string valueName, 
+	    public static bool addIntegerValue(this DataSet dataSet, string valueName, 
 			      DataSet srcDataSet, CInteger defaultValue)
 	    {
 		    bool val_found = false;
@@ -1187,7 +1187,7 @@ namespace GaltaVan.LabAssistant.DataSets
 		    return val_found;
 	    }
 
-	    public static bool addIntegerValue(DataSet dataSet, string valueName, 
+	    public static bool addIntegerValue(this DataSet dataSet, string valueName, 
 			      DataSet srcDataSet, int defaultValue)
 	    {
 		    bool val_found = false;
@@ -1335,12 +1335,12 @@ namespace GaltaVan.LabAssistant.DataSets
 		    return val;
 	    }
 
-	    public static BooleanValue addBooleanValue(DataSet dataSet, string valueName, bool defaultValue)
+	    public static BooleanValue addBooleanValue(this DataSet dataSet, string valueName, bool defaultValue)
 	    {
 		    return AddBooleanValue(dataSet, valueName, defaultValue, IntEx.Undefined);
 	    }
 
-	    public static BooleanValue addBooleanValue(DataSet dataSet, string valueName)
+	    public static BooleanValue addBooleanValue(this DataSet dataSet, string valueName)
 	    {
 		    BooleanValue val = (BooleanValue)dataSet.getValueWeak(valueName);
 		    if(val == null)
@@ -1350,7 +1350,7 @@ namespace GaltaVan.LabAssistant.DataSets
 		    return val;
 	    }
 
-	    public static bool addBooleanValue(DataSet dataSet, string valueName, DataSet srcDataSet, 
+	    public static bool addBooleanValue(this DataSet dataSet, string valueName, DataSet srcDataSet, 
 			      CBoolean defaultValue)
 	    {
 		    bool val_found = false;
@@ -1373,7 +1373,7 @@ namespace GaltaVan.LabAssistant.DataSets
 		    return val_found;
 	    }
 
-	    public static bool addBooleanValue(DataSet dataSet, string valueName, DataSet srcDataSet, 
+	    public static bool addBooleanValue(this DataSet dataSet, string valueName, DataSet srcDataSet, 
 			      bool defaultValue)
 	    {
 		    return addBooleanValue(dataSet, valueName, srcDataSet, 
@@ -1440,7 +1440,7 @@ namespace GaltaVan.LabAssistant.DataSets
 		    return ret_val;
 	    }
 
-	    public static StringValue addStringValue(DataSet dataSet, 
+	    public static StringValue addStringValue(this DataSet dataSet, 
 			      string valueName, string defaultValue)
 	    {
 		    StringValue val = (StringValue)dataSet.getValueWeak(valueName);
@@ -1449,7 +1449,7 @@ namespace GaltaVan.LabAssistant.DataSets
 		    return val;
 	    }
 
-	    public static bool addStringValue(DataSet dataSet, 
+	    public static bool addStringValue(this DataSet dataSet, 
 			      string valueName, DataSet srcDataSet, 
 			      string defaultValue)
 	    {
@@ -1577,7 +1577,7 @@ namespace GaltaVan.LabAssistant.DataSets
 	     * Creates a vector value or finds a already existing value
 	     * with the same name. The create value is not added to the sequence.
 	     */
-	    public static VectorValue addVector(DataSet dataSet, string name)
+	    public static VectorValue addVector(this DataSet dataSet, string name)
 	    {
 		    if(dataSet.exists(name))
 		    {
@@ -1647,7 +1647,7 @@ namespace GaltaVan.LabAssistant.DataSets
 	    /**
 	     * Modifies the value version to include the user modified bit.
 	     */
-	    public static void FlagUserModified(DataSet dataset, string key)
+	    public static void FlagUserModified(this DataSet dataset, string key)
 	    {
 		    Value val = dataset.getValue(key);
 		    FlagUserModified(val);

@@ -356,7 +356,7 @@ namespace GaltaVan.LabAssistant.DataSets
 				}
 				else
 				{
-					if (appendMethod != DelayedAppendMethod.Direct)
+					if (appendMethod != DelayedAppendMethod.All)
 					{
 						pendingChunk = currentChunk;
 						hasPendingAppend = true;
@@ -437,7 +437,7 @@ namespace GaltaVan.LabAssistant.DataSets
 					PointData newPoint = AllocatePoint(time, value, silentAutoOrder);
 					// In Direct mode nothing is kept pending, so every sample is posted as its own
 					// job.
-					if (appendMethod != DelayedAppendMethod.Direct)
+					if (appendMethod != DelayedAppendMethod.All)
 					{
 						pendingPoint = newPoint;
 						hasPendingAppend = true;
@@ -494,7 +494,7 @@ namespace GaltaVan.LabAssistant.DataSets
 						else
 						{
 							MultiPointData newPoint = new MultiPointData(time, (object[]) columnValues.Clone(), silentAutoOrder);
-							if (appendMethod != DelayedAppendMethod.Direct)
+							if (appendMethod != DelayedAppendMethod.All)
 							{
 								pendingMultiPoint = newPoint;
 								hasPendingAppend = true;

@@ -23,7 +23,7 @@ namespace GaltaVan.LabAssistant.DataSets {
       DataType type = table.getColumnType(name);
     
       // The column type is looked up twice; a missing column yields a null type and so false.
-      if(type != null && table.getColumnType(name).Type == DataTypeEnum.TIME)
+      if(type != null && table.getColumnType(name).Type == DataType.TIME)
         return true;
       
       return false;
@@ -76,9 +76,9 @@ namespace GaltaVan.LabAssistant.DataSets {
         columninfo.name = name;
         columninfo.quantity = table.getColumnQuantity(name);
         columninfo.unit = table.getColumnUnit(name);
-        columninfo.isFloatColumn = (type.Type==DataTypeEnum.FLOAT);
-        columninfo.isStringColumn = (type.Type==DataTypeEnum.STRING);
-        columninfo.isTimeColumn = (type.Type==DataTypeEnum.TIME);
+        columninfo.isFloatColumn = (type.Type==DataType.FLOAT);
+        columninfo.isStringColumn = (type.Type==DataType.STRING);
+        columninfo.isTimeColumn = (type.Type==DataType.TIME);
         columninfo.dataType = type;
         DataSet columninfoinfo = table.getColumnInfo(name);
 
@@ -152,7 +152,7 @@ namespace GaltaVan.LabAssistant.DataSets {
       for(int i = 0; i < info.ColumnInfos.Length; i++) {
         ColumnInfo colinfo = info.ColumnInfos[i];
 
-        if(colinfo.dataType.Type == DataTypeEnum.TIME) {
+        if(colinfo.dataType.Type == DataType.TIME) {
           if(!info.HasTimeColumn) {
             info.IndexSingleTimeColumn = i;
             info.HasTimeColumn = true;
@@ -162,7 +162,7 @@ namespace GaltaVan.LabAssistant.DataSets {
             info.IndexSingleTimeColumn = -1;
           }
         }
-        else if(colinfo.dataType.Type == DataTypeEnum.FLOAT) {
+        else if(colinfo.dataType.Type == DataType.FLOAT) {
           if(!info.HasFloatColumn) {
             info.IndexSingleFloatColumn = i;
             info.HasFloatColumn = true;

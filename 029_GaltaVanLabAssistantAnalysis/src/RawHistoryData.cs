@@ -41,11 +41,11 @@ namespace GaltaVan.LabAssistant.Analysis {
             switch (table.getColumnTypeId(yColumn)) {
                 case TableValue.CurveVectorId:
                     throw new NotSupportedException("Curve columns are not supported");
-                case TableValue.DoubleVectorId:
+                case TableValue.TYPE_DOUBLE:
                 case TableValue.ExternalVectorId:  //when in doubt, we get the double values
                     // No time shift is applied here, so the x-values keep their table values.
                     return RawCurveData.GetRawCurveData(table, timeColumn, yColumn, range, 0);
-                case TableValue.VectorVectorId:
+                case TableValue.TYPE_VALUE:
                     throw new NotSupportedException("Vector columns are not supported");
                 default:
                     throw new NotSupportedException("Column type is not supported");

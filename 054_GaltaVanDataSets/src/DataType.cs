@@ -24,7 +24,7 @@ namespace GaltaVan.DataSets {
   public abstract class DataType {
     
     /// <summary>
-    /// Values up to 7 are structural kinds, 16 to 21 scalars and 32 to 35 vectors of scalars.
+    /// Values up to 9 are structural kinds, 16 to 21 scalars and 32 to 35 vectors of scalars.
     /// </summary>
     public const int UNKNOWN = 0;
     public const int OTHER = 1;
@@ -34,6 +34,8 @@ namespace GaltaVan.DataSets {
     public const int REFERENCE = 5;
     public const int REFERENCE_BY_ID = 6;
     public const int CUSTOM = 7;
+    public const int DESTINATION = 8;
+    public const int SOURCE = 9;
 
     public const int INTEGER = 16;
     public const int FLOAT = 17;

@@ -391,6 +391,11 @@ namespace GaltaVan.DataSets {
     public const int TYPE_STRING = 3;
     public const int TYPE_BOOLEAN = 4;
     public const int TYPE_VALUE = 5;
+    /// <summary>
+    /// Curve and external columns are kinds that no column of this table holds: no column reports them.
+    /// </summary>
+    public const int CurveVectorId = 6;
+    public const int ExternalVectorId = 7;
 
     public const int TYPE_VIRTUAL_DOUBLE = 17; // TYPE_DOUBLE | TYPE_VIRTUAL_FLAG.
     public const int TYPE_VIRTUAL_TIME = 18; // TYPE_TIME | TYPE_VIRTUAL_FLAG.

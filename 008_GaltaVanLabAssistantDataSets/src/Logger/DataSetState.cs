@@ -21,8 +21,8 @@ namespace GaltaVan.LabAssistant.DataSets.Logger {
 			public void Created(Value val, string path, IntEx assignedId) {
 				int valType = val.DataType.Type;
 				// Destination and source values are never tracked.
-				if(valType == DataTypeEnum.DESTINATION ||
-					valType == DataTypeEnum.SOURCE)
+				if(valType == DataType.DESTINATION ||
+					valType == DataType.SOURCE)
 					return; // Ignore
 
 				ValueData data =
@@ -66,8 +66,8 @@ namespace GaltaVan.LabAssistant.DataSets.Logger {
 			/// </summary>
 			public void Written(Value val, string path, IntEx assignedId) {
 				int valType = val.DataType.Type;
-				if(valType == DataTypeEnum.DESTINATION ||
-					valType == DataTypeEnum.SOURCE)
+				if(valType == DataType.DESTINATION ||
+					valType == DataType.SOURCE)
 					return; // Ignore
 
 				Value canonVal = owner.rootValue.getValueWeak(path);
@@ -112,8 +112,8 @@ namespace GaltaVan.LabAssistant.DataSets.Logger {
 			/// </summary>
 			public void Created(Value val, string path, IntEx assignedId) {
 				int valType = val.DataType.Type;
-				if(valType == DataTypeEnum.DESTINATION ||
-					valType == DataTypeEnum.SOURCE)
+				if(valType == DataType.DESTINATION ||
+					valType == DataType.SOURCE)
 					return; // Ignore
 
 				Value canonVal = owner.rootValue.getValueWeak(path);
@@ -175,7 +175,7 @@ namespace GaltaVan.LabAssistant.DataSets.Logger {
 			HeadedValue.ReadHeadedValue readVal;
 			readVal = HeadedValue.ReadHeadedValueFromStream
 				(streamedValue, filter, listener, null,
-				 DataSetStreamType.SAVED);
+				 DataSetStreamType.Detect);
 			rootValue = readVal.HeadedValue.Value;
 		}
 
@@ -190,7 +190,7 @@ namespace GaltaVan.LabAssistant.DataSets.Logger {
 			HeadedValue.ReadHeadedValue readVal;
 			readVal = HeadedValue.ReadHeadedValueFromStream
 				(streamedValue, filter, listener, null,
-				 DataSetStreamType.SAVED);
+				 DataSetStreamType.Detect);
 		}
 
 		/// <summary>
@@ -230,7 +230,7 @@ namespace GaltaVan.LabAssistant.DataSets.Logger {
 				HeadedValue.ReadHeadedValue readVal;
 				readVal = HeadedValue.ReadHeadedValueFromStream
 					(inStream, filter, listener, null,
-					 DataSetStreamType.NORMAL);
+					 DataSetStreamType.Binary);
 				inStream.Close();
 			}
 		}

@@ -143,7 +143,7 @@ namespace GaltaVan.LabAssistant.DataSets.Logger {
                                 res.Prepend(new HistoryEntry(changeType, date, guidUser, oldValue, modelValue));
 								break;
                             }
-							case ValueChangeEntryType.Removed:
+							case ValueChangeEntryType.RemovedSpecific:
 								// We can't do much with it.
 								break;
                         }

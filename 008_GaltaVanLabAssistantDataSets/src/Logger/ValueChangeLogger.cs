@@ -305,7 +305,7 @@ namespace GaltaVan.LabAssistant.DataSets.Logger {
 
 							// Mark that the id was removed in recording
 							DataSet changeEntry = new DataSet();
-							changeEntry.setInteger("change", (int)ValueChangeEntryType.Removed);
+							changeEntry.setInteger("change", (int)ValueChangeEntryType.RemovedSpecific);
 							changeEntry.setInteger("id", id);
 							changeEntry.addValue(lastVal, "oldValue");
 
@@ -368,7 +368,7 @@ namespace GaltaVan.LabAssistant.DataSets.Logger {
 						
 									// Mark that the path was removed in recording
 									DataSet changeEntry = new DataSet();
-									changeEntry.setInteger("change", (int)ValueChangeEntryType.Removed);
+									changeEntry.setInteger("change", (int)ValueChangeEntryType.RemovedSpecific);
 									changeEntry.setInteger("id", id.Value);
 									changeEntry.addValue(lastVal, "oldValue");
 						

@@ -220,14 +220,14 @@ namespace GaltaVan.LabAssistant.Analysis.Ligand {
 					// lists.
 					if(dataSet.getLocalizedName(key) != null) {
 						Value value = dataSet.getValue(key);
-						if(value.getType().Type == ValueType.TABLE) {
+						if(value.getType().Type == DataType.TABLE) {
 							TableValue table = (TableValue) value;
 							bool sections = TableSectionsValue.tableHasSections(table) || hasCommonSections;
 
 							KeyEnumerator tableKeyEnum = table.enumerateKeys();
 							while(tableKeyEnum.hasMoreKeys()) {
 								String tableKey = tableKeyEnum.nextKey();
-								if(table.getColumnType(tableKey).Type == ValueType.FLOAT) {
+								if(table.getColumnType(tableKey).Type == DataType.FLOAT) {
 									String unit = table.getColumnUnit(tableKey);
 									Unit baseUnit = null;
 									if(unit != null)
@@ -242,7 +242,7 @@ namespace GaltaVan.LabAssistant.Analysis.Ligand {
 								}
 							}
 						}
-						else if(value.getType().Type == ValueType.DATA_SET) {
+						else if(value.getType().Type == DataType.DATASET) {
 							FindIntegralColumns((DataSet) value,combineKeys(baseKey,key),columns);
 						}
 					}
@@ -265,7 +265,7 @@ namespace GaltaVan.LabAssistant.Analysis.Ligand {
 
 		private bool valueIsVolume(Value value) {
             try {
-                if(value.getType().Type == ValueType.FLOAT) {
+                if(value.getType().Type == DataType.FLOAT) {
                     FloatValue floatValue = (FloatValue) value;
 					string unit = floatValue.Unit;
 					Unit baseUnit = Unit.Create(unit);
@@ -304,12 +304,12 @@ namespace GaltaVan.LabAssistant.Analysis.Ligand {
 					String key = keyEnum.nextKey();
 					if(dataSet.getLocalizedName(key) != null) {
 						Value value = dataSet.getValue(key);
-						if(value.getType().Type == ValueType.TABLE) {
+						if(value.getType().Type == DataType.TABLE) {
 							TableValue table = (TableValue) value;
 							KeyEnumerator tableKeyEnum = table.enumerateKeys();
 							while(tableKeyEnum.hasMoreKeys()) {
 								String tableKey = tableKeyEnum.nextKey();
-								if(table.getColumnType(tableKey).Type == ValueType.FLOAT) {
+								if(table.getColumnType(tableKey).Type == DataType.FLOAT) {
 									String unit = table.getColumnUnit(tableKey);
 									Unit baseUnit = null;
 									if(unit != null)
@@ -320,17 +320,17 @@ namespace GaltaVan.LabAssistant.Analysis.Ligand {
 								}
 							}
 						} 
-						else if(value.getType().Type == ValueType.VECTOR) {
+						else if(value.getType().Type == DataType.VECTOR) {
 							VectorValue vector = (VectorValue) value;
 							for(int i = 0; i < vector.Count;i++) {
 								Value element = vector[i];
-								if(element.getType().Type == ValueType.FLOAT) {
+								if(element.getType().Type == DataType.FLOAT) {
                                     if(!valueIsVolume(element))
                                        continue;
 									data.Add(combineKeys(baseKey,key));
 									break;
                                 }
-                                else if(element.getType().Type == ValueType.DATA_SET) {
+                                else if(element.getType().Type == DataType.DATASET) {
                                     if(!datasetContainsVolume((DataSet) element)) {
                                         continue;
                                     }
@@ -339,11 +339,11 @@ namespace GaltaVan.LabAssistant.Analysis.Ligand {
                                 }
 							}
 						}
-						else if(value.getType().Type == ValueType.DATA_SET) {
+						else if(value.getType().Type == DataType.DATASET) {
 							DataSet childDataSet = (DataSet) value;
 							findInjectionData(childDataSet,combineKeys(baseKey,key),data);
 						}
-                        else if(value.getType().Type == ValueType.FLOAT_VECTOR) {
+                        else if(value.getType().Type == DataType.FLOATVECTOR) {
 							data.Add(combineKeys(baseKey,key));
                         }
                     }
@@ -566,13 +566,13 @@ namespace GaltaVan.LabAssistant.Analysis.Ligand {
                     VectorValue vector = (VectorValue) value;
                     for(int i=0;i<vector.Count;++i) {
                         Value vectorValue = vector[i];
-                        if(vectorValue.getType().Type == ValueType.FLOAT) {
+                        if(vectorValue.getType().Type == DataType.FLOAT) {
                             FloatValue f = (FloatValue) vectorValue;
                             DoubleEx d = f.Get();
                             if(d.Valid)
                                 dataList.Add(new IntervalData(null,null,d.Value));
                         }
-                        if(vectorValue.getType().Type == ValueType.DATA_SET) {
+                        if(vectorValue.getType().Type == DataType.DATASET) {
                             DataSet dataset = (DataSet) vectorValue;
                             String volumeKey = FindVolume(dataset);
                             if(volumeKey != null) {

@@ -117,7 +117,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Ampoule
 
 			base.Init();
 			DataSet columnData = getSubclassData();
-			using(columnData.Lock(1, UploaderLenience.None)) {
+			using(columnData.Lock(1, UploaderLenience.ThrowIfUploader)) {
 				// The path is resolved only once; once "normValuePath" exists, later Init calls
 				// keep it as it stands.
 				DataSet normalizeData = getSubclassData().getDataSet("normalizeData");
