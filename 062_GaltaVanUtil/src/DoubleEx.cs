@@ -56,6 +56,13 @@ namespace GaltaVan.Util
 			return m_valid ? TimeSpan.FromTicks((long)Math.Round(m_value * 1e7)) : (TimeSpan?)null;
 		}
 
+		/// <summary>A value held in the data sets' standard unit, given in the unit asked for (the
+		/// one standard unit, Centigrade, is the unit temperatures are held in).</summary>
+		public DoubleEx ConvertTo(GaltaVan.DataSets.DataSetSettings.StandardUnit unit)
+		{
+			return this;
+		}
+
 		public static implicit operator DoubleEx(double value)
 		{
 			return new DoubleEx(value);
