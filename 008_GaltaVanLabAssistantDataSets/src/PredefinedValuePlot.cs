@@ -236,7 +236,7 @@ namespace GaltaVan.LabAssistant.DataSets
                     { // It is a visible column
                         // Exactly one visible multiInt column becomes X; a second one clears the
                         // choice, and a later third sets it again.
-                        if (table.getColumnType(columnName).Type == DataSetValueType.multiInt)
+                        if (table.getColumnType(columnName).Type == DataType.INTEGER)
                         {
                             if (!multiIntCandidate)
                             {

@@ -43,7 +43,7 @@ namespace GaltaVan.LabAssistant.DataSets.Logger
         /// Lookup-only key that holds its value strongly and compares equal to a WeakKey whose live
         /// target is the same instance.
         /// </summary>
-        private class TmpWeakKey : GaltaVan.DisposableObject {
+        private class TmpWeakKey : DisposableObject {
             object val;
 
             internal TmpWeakKey() {
