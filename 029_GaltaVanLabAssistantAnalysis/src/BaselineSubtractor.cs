@@ -91,7 +91,7 @@ namespace GaltaVan.LabAssistant.Analysis {
                                 currSectionEnd = sections.getSectionEnd(table, currSectionIndex);
                                 currSectionType = currSection.getType();
                                 bFunc = currSection.getBaselineFunction(table, yColumn);
-                                if (acceptOnlyMains && currSectionType != SectionType.Main) {
+                                if (acceptOnlyMains && currSectionType != SectionType.MAIN) {
                                     foundAnyResult = true;
                                 }
                             }
@@ -102,7 +102,7 @@ namespace GaltaVan.LabAssistant.Analysis {
                                 foundAnyResult = true;
                                 continue;
                             }
-                            if (acceptOnlyMains && currSectionType != SectionType.Main) {
+                            if (acceptOnlyMains && currSectionType != SectionType.MAIN) {
                                 continue;
                             }
                             double yOrg = yVector[i];

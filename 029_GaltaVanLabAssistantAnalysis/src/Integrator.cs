@@ -353,7 +353,7 @@ namespace GaltaVan.LabAssistant.Analysis {
             if (section == null) return DoubleEx.Undefined;
             // Only baseline-type sections give anchor levels; any other neighbour makes the
             // baselinelet undefined.
-            if (section.getType() != SectionType.Baseline) {
+            if (section.getType() != SectionType.BASELINE) {
                 return DoubleEx.Undefined;
             }
             return CalculatePointAverage(indexSection);

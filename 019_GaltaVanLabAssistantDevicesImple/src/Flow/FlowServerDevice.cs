@@ -286,7 +286,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Flo
                 {
                     measuredTemperatureVal = DataSetUtil.addFloatValue( volData, "publicData.measuredTemperature" );
                     measuredTemperatureSetter = new DelayedSetter(
-                        workPostponer, measuredTemperatureVal, DelayedSetMethod.Last);
+                        workPostponer, measuredTemperatureVal, DelayedSetMethod.Latest);
                 }
 
                 DataSet rampData = DataSetUtil.addDataSet( persData, "publicData.ramp" );
@@ -567,11 +567,11 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Flo
                 this.owner = owner;
                 rhValue = (FloatValue)owner.FlowData.getValue("volatileData.publicData.currentRH");
                 rhValueSetter = new DelayedSetter(
-                    owner.workPostponer, rhValue, DelayedSetMethod.Last);
+                    owner.workPostponer, rhValue, DelayedSetMethod.Latest);
 
                 measuredRHValue = (FloatValue)owner.FlowData.getValue("volatileData.publicData.measuredRH");
                 measuredRHValueSetter = new DelayedSetter(
-                    owner.workPostponer, measuredRHValue, DelayedSetMethod.Last);
+                    owner.workPostponer, measuredRHValue, DelayedSetMethod.Latest);
             }
 
             public void OnTemperature(double time, double temperature)

@@ -315,8 +315,8 @@ namespace GaltaVan.LabAssistant.UI.Plots {
 
         private Color getSectionColor(TableSection section) {
             switch(section.getType()) {
-                case SectionType.Baseline: return baselineColor;
-                case SectionType.Main: return mainColor;
+                case SectionType.BASELINE: return baselineColor;
+                case SectionType.MAIN: return mainColor;
                 // Sections that are neither Baseline nor Main are drawn transparent.
                 default: return Color.Transparent;
             }
@@ -324,8 +324,8 @@ namespace GaltaVan.LabAssistant.UI.Plots {
         
         private Color getSectionIgnoreColor(TableSection section) {
             switch(section.getType()) {
-                case SectionType.Baseline: return ignoredBaselineColor;
-                case SectionType.Main: return ignoredMainColor;
+                case SectionType.BASELINE: return ignoredBaselineColor;
+                case SectionType.MAIN: return ignoredMainColor;
                 default: return Color.Transparent;
             }
         }

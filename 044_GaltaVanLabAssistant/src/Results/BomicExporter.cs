@@ -155,7 +155,7 @@ namespace GaltaVan.LabAssistant.Results
 				tsvIndex++;
 				while (tsvIndex < tsv.getNumSections()) {
 					TableSection sec = tsv.Get(tsvIndex);
-					if (sec.getType() == SectionType.Main) {
+					if (sec.getType() == SectionType.MAIN) {
 						// Main sections that have already ended before this time are passed over;
 						// the first one still open decides whether the time is inside.
 						if (!sec.getHasEnd() || (sec.getEnd() > time)) {

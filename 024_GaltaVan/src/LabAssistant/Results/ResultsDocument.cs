@@ -401,7 +401,7 @@ namespace GaltaVan.LabAssistant.Results
 			{
 				if (this.file is DbFile && this.Writer is ISignedDocumentWriter)
 				{
-					return RequestedSignature.OnCommit;
+					return RequestedSignature.Optional;
 				}
 				else
 				{

@@ -1017,7 +1017,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry
         TableSection baselineSection = null;
         for (int i = 0; i < sections.getNumSections(); i++) {
           TableSection section = sections.Get(i);
-          if (section.getType() == SectionType.Baseline) {
+          if (section.getType() == SectionType.BASELINE) {
             baselineSection = section;
             break;
           }
@@ -1149,8 +1149,8 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry
             double startTime = AbsTime.GetDoubleAbsoluteTime();
             // A baseline section is added only if the last section is not already a baseline. When
             // the page is reached again, the existing open baseline and its start time are reused.
-            if (n <= 0 || sec.Get(n - 1).getType() != SectionType.Baseline) {
-              sec.addSection(new TableSection(SectionType.Baseline, LabAssistantResources.GetDefaultString("initialBaseline"), startTime));
+            if (n <= 0 || sec.Get(n - 1).getType() != SectionType.BASELINE) {
+              sec.addSection(new TableSection(SectionType.BASELINE, LabAssistantResources.GetDefaultString("initialBaseline"), startTime));
             } else {
               startTime = sec.Get(n - 1).getStart();
             }
@@ -1168,8 +1168,8 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry
             TableSectionsValue sec2 = sections;
             int n2 = sec2.getNumSections();
             double bl2StartTime = AbsTime.GetDoubleAbsoluteTime();
-            if (n2 <= 0 || sec2.Get(n2 - 1).getType() != SectionType.Baseline) {
-              sec2.addSection(new TableSection(SectionType.Baseline, LabAssistantResources.GetDefaultString("finalBaseline"), bl2StartTime));
+            if (n2 <= 0 || sec2.Get(n2 - 1).getType() != SectionType.BASELINE) {
+              sec2.addSection(new TableSection(SectionType.BASELINE, LabAssistantResources.GetDefaultString("finalBaseline"), bl2StartTime));
             } else {
               bl2StartTime = sec2.Get(n2 - 1).getStart();
             }

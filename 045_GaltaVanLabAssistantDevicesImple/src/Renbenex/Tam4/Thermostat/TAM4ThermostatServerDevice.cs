@@ -566,7 +566,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat
 
                 // bathTemperature uses ONLYLAST, so if several values queue before the worker
                 // runs, only the newest is written.
-                this.bathTemperature = new DelayedSetter(workPostponer, DataSetUtil.addFloatValue(stateData, "bathTemperature"), DelayedSetMethod.ONLYLAST);
+                this.bathTemperature = new DelayedSetter(workPostponer, DataSetUtil.addFloatValue(stateData, "bathTemperature"), DelayedSetMethod.Latest);
 
                 //
                 // Histories

@@ -969,10 +969,10 @@ Experiment.RestorePendingResumeExperimentState();
                 int numSections = sections.getNumSections();
                 // A new Main section is appended only when no sections exist or the last one is
                 // not Main. This keeps a repeated call from splitting the main run in two.
-                if (numSections <= 0 || sections.Get(numSections - 1).getType() != GaltaVan.LabAssistant.DataSets.SectionType.Main)
+                if (numSections <= 0 || sections.Get(numSections - 1).getType() != GaltaVan.LabAssistant.DataSets.SectionType.MAIN)
                 {
                     double time = GaltaVan.Util.AbsTime.GetDoubleAbsoluteTime();
-                    sections.addSection(new GaltaVan.LabAssistant.DataSets.TableSection(GaltaVan.LabAssistant.DataSets.SectionType.Main, Core.LabAssistantResources.GetDefaultString("main"), time));
+                    sections.addSection(new GaltaVan.LabAssistant.DataSets.TableSection(GaltaVan.LabAssistant.DataSets.SectionType.MAIN, Core.LabAssistantResources.GetDefaultString("main"), time));
 
                     DataSet marker = GaltaVan.LabAssistant.DataSets.DataSetUtil.createEvent(time, Core.LabAssistantResources.GetDefaultString("signalCorrect"));
                     marker.setInteger("markerId", MARKER_SIGNAL_CORRECT);
@@ -1134,7 +1134,7 @@ Experiment.RestorePendingResumeExperimentState();
                     DataSets.TableSectionsValue sections = getSections();
 
                     int numSections = sections.getNumSections();
-                    if (numSections > 0 && sections.Get(numSections - 1).getType() == GaltaVan.LabAssistant.DataSets.SectionType.Main)
+                    if (numSections > 0 && sections.Get(numSections - 1).getType() == GaltaVan.LabAssistant.DataSets.SectionType.MAIN)
                     {
                         sections.setLastSectionEnd(endTime);
                     }
@@ -1244,7 +1244,7 @@ Experiment.RestorePendingResumeExperimentState();
                         {
                             // The list is named for main sections but collects Baseline sections;
                             // these are the indices the polynomial is fitted to.
-                            if (sectionsValue.Get(elemIx).getType() == GaltaVan.LabAssistant.DataSets.SectionType.Baseline)
+                            if (sectionsValue.Get(elemIx).getType() == GaltaVan.LabAssistant.DataSets.SectionType.BASELINE)
                             {
                                 mainSections.Add(elemIx);
                             }

@@ -1200,7 +1200,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration
 				double newBaselineStart = calculateBaselineStart(baselineStart, baselineEnd);
 
 				string name = string.Format(LabAssistantResources.GetDefaultString("baseline#"), nTitrationsPerformed);
-				TableSection section = new TableSection(SectionType.SECTION_BASELINE, name, newBaselineStart);
+				TableSection section = new TableSection(SectionType.BASELINE, name, newBaselineStart);
 				sections.addSection(section);
 			}
 		}
@@ -2175,7 +2175,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration
 							
 							for (int j = 0; j < sectionCount; j++)
 							{
-								if (sections.Get(j).getType() == SectionType.SECTION_BASELINE)
+								if (sections.Get(j).getType() == SectionType.BASELINE)
 								{
 									baselinePieces.Add(j);
 								}

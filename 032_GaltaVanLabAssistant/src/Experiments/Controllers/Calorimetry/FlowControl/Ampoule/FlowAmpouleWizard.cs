@@ -991,7 +991,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.FlowControl.
                                 TableSectionsValue sections = getSections();
 
                                 sections.add(new TableSection(
-                                              SectionType.Main,
+                                              SectionType.MAIN,
                                               GaltaVan.LabAssistant.Core.LabAssistantResources.GetDefaultString("main"),
                                               this.profileIterator.StartTime));
                             }
@@ -1026,7 +1026,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.FlowControl.
                                     // A main section that is still open continues across this
                                     // phase change, so no new section is added. bAddNew is true
                                     // exactly when adding is suppressed.
-                                    if (prevSectionType == SectionType.Main && !prevSection.getHasEnd())
+                                    if (prevSectionType == SectionType.MAIN && !prevSection.getHasEnd())
                                     {
                                         bAddNew = true;
                                     }
@@ -1055,7 +1055,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.FlowControl.
                                     if (addSection)
                                     {
                                         sections.add(new TableSection(
-                                            SectionType.Main,
+                                            SectionType.MAIN,
                                             GaltaVan.LabAssistant.Core.LabAssistantResources.GetDefaultString("main"),
                                           this.profileIterator.CurrentPhaseStartTime));
                                     }
@@ -1118,10 +1118,10 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.FlowControl.
 
                         // Re-entering the page while a baseline section is open reuses that
                         // section instead of adding a second one.
-                        if (numSections <= 0 || sections.Get(numSections - 1).getType() != SectionType.Baseline)
+                        if (numSections <= 0 || sections.Get(numSections - 1).getType() != SectionType.BASELINE)
                         {
                             sections.addSection(
-                              new TableSection(SectionType.Baseline,
+                              new TableSection(SectionType.BASELINE,
                                           GaltaVan.LabAssistant.Core.LabAssistantResources.GetDefaultString("baseline"),
                                           currentTime));
                         }
@@ -1255,7 +1255,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.FlowControl.
                     // baseline section becomes the final baseline. Intermediate baseline sections
                     // are therefore not used as fit sections. With only the final baseline wanted,
                     // the last baseline section is used.
-                    if (sectionType == SectionType.Baseline)
+                    if (sectionType == SectionType.BASELINE)
                     {
                         if (setInitialBaseline && initialBaselineSection < 0)
                         {

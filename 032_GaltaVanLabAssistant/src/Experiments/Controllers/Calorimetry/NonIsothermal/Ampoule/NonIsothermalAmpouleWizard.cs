@@ -679,7 +679,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.NonIsotherma
                             int n = sections.getNumSections();
                             // After an intermediate baseline, a new signal section begins at the
                             // phase start; otherwise the current section goes on.
-                            if (n > 0 && sections.Get(n-1).getType() == SectionType.Baseline)
+                            if (n > 0 && sections.Get(n-1).getType() == SectionType.BASELINE)
                                 sections.add(new TableSection(SectionType.Signal, 
                                                       LabAssistantResources.GetDefaultString("main"),
                                                       profileIterator.CurrentPhaseStartTime));
@@ -728,8 +728,8 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.NonIsotherma
                 double startTime = AbsTime.GetDoubleAbsoluteTime();
                 // Returning to the page while a baseline section is still open reuses it instead
                 // of adding a second one.
-                if (n <= 0 || sectionsValue.Get(n-1).getType() != SectionType.Baseline)
-                    sectionsValue.addSection(new TableSection(SectionType.Baseline,
+                if (n <= 0 || sectionsValue.Get(n-1).getType() != SectionType.BASELINE)
+                    sectionsValue.addSection(new TableSection(SectionType.BASELINE,
                                                  LabAssistantResources.GetDefaultString("baseline"),
                                                  startTime));
                 else
@@ -809,7 +809,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.NonIsotherma
                     TableSection sec = sectionsValue.Get(i);
                     allSections.Add(i);
                     SectionType type = sec.getType();
-                    if (type == SectionType.Baseline) {
+                    if (type == SectionType.BASELINE) {
                         if (initBase && initBaseline < 0) initBaseline = i;
                         else if (finalBase) finalBaseline = i;
                     }
