@@ -11,6 +11,7 @@ using GaltaVan.LabAssistant.Analysis.TableAlgebra;
 using GaltaVan.LabAssistant.Analysis;
 using GaltaVan.LabAssistant.Analysis.TableAlgebra.Implementations;
 using GaltaVan.LabAssistant.Analysis.TableAlgebra.MetaData;
+using StdMath = GaltaVan.Util.StdMath;
 
 namespace GaltaVan.LabAssistant.UI.Plots
 {
@@ -91,7 +92,7 @@ namespace GaltaVan.LabAssistant.UI.Plots
                         case LinearFitType.Constant:
                             sol = fitter.FitConstant(xMin, xMax);
                             break;
-                        case LinearFitType.Sloped:
+                        case LinearFitType.Slope:
                             sol = fitter.FitSloped(xMin, xMax);
                             break;
                         default:
