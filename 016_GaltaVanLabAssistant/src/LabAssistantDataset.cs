@@ -1,7 +1,6 @@
 using System;
 using System.Data;
 using GaltaVan.DataSets;
-using GaltaVan.Application;
 using GaltaVan.Remoting;
 
 namespace GaltaVan.LabAssistant

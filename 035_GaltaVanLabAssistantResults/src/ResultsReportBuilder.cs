@@ -11,8 +11,6 @@ using GaltaVan.Export.Core;
 using GaltaVan.Export.Summary;
 using GaltaVan.Parse;
 using GaltaVan.Documents;
-using GaltaVan.Graphics.Plotting;
-using GaltaVan.Graphics.BarCode;
 using GaltaVan.Windows;
 
 using GaltaVan.LabAssistant.Report;

@@ -7,7 +7,6 @@ using System.ServiceProcess;
 
 using GaltaVan;
 using GaltaVan.Collections;
-using GaltaVan.Application;
 using GaltaVan.ComponentModel;
 using GaltaVan.Remoting;
 using GaltaVan.Remoting.Channels;

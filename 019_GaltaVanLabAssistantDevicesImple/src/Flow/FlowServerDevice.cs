@@ -33,7 +33,6 @@ using GaltaVan.LabAssistant.Server.ComputerSystems;
 using GaltaVan.LabAssistant.Server.Device;
 using GaltaVan.LabAssistant.Util;
 
-using TAM = GaltaVan.Renbenex.Calorimetry.Accessories;
 
 #endregion // Using directives
 

@@ -1,6 +1,5 @@
 using System;
 using GaltaVan.DataSets;
-using GaltaVan.Graphics;
 using GaltaVan.Core;
 
 namespace GaltaVan.LabAssistant.Report.Generator

@@ -5,7 +5,6 @@ using System.Windows.Forms;
 using GaltaVan.Collections;
 using GaltaVan.Plots;
 using GaltaVan.Util;
-using GaltaVan.Graphics;
 using GaltaVan.UI;
 using GaltaVan.DataSets;
 using GaltaVan.Plots.Drawing;

@@ -2,7 +2,6 @@ using System;
 using GaltaVan;
 using GaltaVan.Util;
 using STU = GaltaVan.Util;
-using M = GaltaVan.Math;
 
 using GaltaVan.LabAssistant.Util.Dynamics;
 
