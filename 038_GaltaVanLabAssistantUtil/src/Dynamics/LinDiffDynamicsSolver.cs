@@ -1262,7 +1262,7 @@ namespace GaltaVan.LabAssistant.Util.Dynamics {
         }
 
         private ILaplaceIntegralSet DifferentiationLaplaceIntegralSet {
-            get { return UseApproximation ? currentLaplaceIntegralSet : bruteNumericLaplaceIntegralSet; }
+            get { return UseApproximation ? (ILaplaceIntegralSet)currentLaplaceIntegralSet : bruteNumericLaplaceIntegralSet; }
         }
 
         private ExpSolvedEquationSet ExpOptiSolveDiff(int indexCoordinate, bool positive) {

@@ -14,7 +14,7 @@ namespace GaltaVan.LabAssistant.Util.Dynamics {
 	 *
 	 * See also ApproximateLaplaceIntegrator2.
 	 */
-	public class RecallingApproxLaplaceIntegrator2 : ApproximateLaplaceIntegrator2 {
+	public partial class RecallingApproxLaplaceIntegrator2 : ApproximateLaplaceIntegrator2 {
 		/// <summary>
 		/// Its Count is recorded whenever this integrator is wiped or copied.
 		/// </summary>

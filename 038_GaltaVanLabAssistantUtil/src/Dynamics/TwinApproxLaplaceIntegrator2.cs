@@ -389,7 +389,7 @@ namespace GaltaVan.LabAssistant.Util.Dynamics {
 			}
 		}
 
-		private class ExpAvgRecaller {
+		private partial class ExpAvgRecaller {
 			private readonly RecallingApproxLaplaceIntegrator2 Integrator;
 
 			private int indexExpAvgFirst;

@@ -67,13 +67,16 @@ namespace GaltaVan.Util
 		/// Writes P (eigenvectors as columns), its inverse pInv and the eigenvalues diag, in
 		/// ascending order, with matrix = P * diag * pInv. Handles matrices that a positive
 		/// diagonal scaling makes symmetric (symmetric ones, and C^-1 K with C diagonal positive and
-		/// K symmetric, as linear heat-flow networks give); false for any other matrix.
+		/// K symmetric, as linear heat-flow networks give) by Jacobi rotations, and any other matrix
+		/// with real eigenvalues and independent eigenvectors (such as a chain of first-order lags)
+		/// by QR iteration and inverse iteration; false for complex eigenvalues or a defective
+		/// matrix.
 		/// </summary>
 		public bool Diagonalize(double[,] matrix, double[,] pInv, double[] diag, double[,] p) {
 			int n = diag.Length;
 			double[] s = symmetrizingScales(matrix, n);
 			if (s == null)
-				return false;
+				return diagonalizeGeneral(matrix, pInv, diag, p);
 			double[,] b = new double[n, n];
 			for (int i = 0; i < n; i++)
 				for (int j = 0; j < n; j++)
@@ -114,6 +117,122 @@ namespace GaltaVan.Util
 						sum += op1[i, k] * op2[k, j];
 					result[i, j] = sum;
 				}
+		}
+
+		// Eigenvalues by realEigenvalues, each eigenvector by inverse iteration just beside its
+		// eigenvalue, pInv by solving P x = e_j for every column.
+		private bool diagonalizeGeneral(double[,] matrix, double[,] pInv, double[] diag, double[,] p) {
+			int n = diag.Length;
+			double[] values = realEigenvalues(matrix, n);
+			if (values == null)
+				return false;
+			Array.Sort(values);
+			double scale = 0;
+			foreach (double v in matrix)
+				scale = Math.Max(scale, Math.Abs(v));
+			if (scale == 0)
+				scale = 1;
+			double[,] shifted = new double[n, n];
+			double[] x = new double[n], y = new double[n];
+			for (int k = 0; k < n; k++) {
+				double shift = values[k] + 1e-9 * scale;
+				for (int i = 0; i < n; i++) {
+					for (int j = 0; j < n; j++)
+						shifted[i, j] = matrix[i, j] - (i == j ? shift : 0);
+					x[i] = 1 + 0.1 * i;
+				}
+				for (int iteration = 0; iteration < 3; iteration++) {
+					if (!Solve(shifted, x, y))
+						return false;
+					double norm = 0;
+					foreach (double v in y)
+						norm += v * v;
+					norm = Math.Sqrt(norm);
+					if (!(norm > 0) || double.IsInfinity(norm))
+						return false;
+					for (int i = 0; i < n; i++)
+						x[i] = y[i] / norm;
+				}
+				diag[k] = values[k];
+				for (int i = 0; i < n; i++)
+					p[i, k] = x[i];
+			}
+			double[] unit = new double[n], column = new double[n];
+			for (int j = 0; j < n; j++) {
+				for (int i = 0; i < n; i++)
+					unit[i] = (i == j) ? 1 : 0;
+				if (!Solve(p, unit, column))
+					return false;
+				for (int i = 0; i < n; i++)
+					pInv[i, j] = column[i];
+			}
+			return true;
+		}
+
+		// Shifted QR iteration (Givens rotations, Wilkinson shifts) on the leading block that is
+		// not yet split off: a last row that is zero left of the diagonal yields one eigenvalue.
+		// Null when the values do not come out real.
+		private static double[] realEigenvalues(double[,] matrix, int n) {
+			double[,] a = (double[,])matrix.Clone();
+			double[] values = new double[n];
+			double norm = 0;
+			foreach (double v in a)
+				norm = Math.Max(norm, Math.Abs(v));
+			double[] cs = new double[n * n], sn = new double[n * n];
+			int[] rows = new int[n * n];
+			for (int m = n; m > 0; m--) {
+				for (int iteration = 0; ; iteration++) {
+					double off = 0;
+					for (int j = 0; j < m - 1; j++)
+						off = Math.Max(off, Math.Abs(a[m - 1, j]));
+					if (off <= 1e-14 * norm || m == 1)
+						break;
+					if (iteration >= 200 || double.IsNaN(off))
+						return null;
+					// The eigenvalue of the trailing 2x2 block nearer its last diagonal entry.
+					double a11 = a[m - 2, m - 2], a12 = a[m - 2, m - 1], a21 = a[m - 1, m - 2], a22 = a[m - 1, m - 1];
+					double half = 0.5 * (a11 - a22);
+					double disc = half * half + a12 * a21;
+					double mu = a22;
+					if (disc >= 0) {
+						double root = Math.Sqrt(disc);
+						mu = a22 - a12 * a21 / (half + (half >= 0 ? root : -root));
+						if (double.IsNaN(mu) || double.IsInfinity(mu))
+							mu = a22;
+					}
+					for (int i = 0; i < m; i++)
+						a[i, i] -= mu;
+					int numRotations = 0;
+					for (int j = 0; j < m - 1; j++)
+						for (int i = m - 1; i > j; i--) {
+							double f = a[i - 1, j], g = a[i, j];
+							if (g == 0)
+								continue;
+							double r = Math.Sqrt(f * f + g * g), c = f / r, s = g / r;
+							for (int k = 0; k < m; k++) {
+								double u = a[i - 1, k], w = a[i, k];
+								a[i - 1, k] = c * u + s * w;
+								a[i, k] = -s * u + c * w;
+							}
+							cs[numRotations] = c;
+							sn[numRotations] = s;
+							rows[numRotations++] = i;
+						}
+					for (int q = 0; q < numRotations; q++) {
+						int i = rows[q];
+						double c = cs[q], s = sn[q];
+						for (int k = 0; k < m; k++) {
+							double u = a[k, i - 1], w = a[k, i];
+							a[k, i - 1] = c * u + s * w;
+							a[k, i] = -s * u + c * w;
+						}
+					}
+					for (int i = 0; i < m; i++)
+						a[i, i] += mu;
+				}
+				values[m - 1] = a[m - 1, m - 1];
+			}
+			return values;
 		}
 
 		// Positive s with s_i a_ij / s_j = s_j a_ji / s_i, or null when there is none.

@@ -74,8 +74,8 @@ namespace GaltaVan.LabAssistant.Util.Dynamics.Test {
 			HandleLinearTerm hMeasured = asm.AddInput("Measured");
 			asm.AddState(hState,
 				delegate(double[] parameters) {
-					double tau = parameters[0];
-					return (1 / tau) * (hInput - hState);
+					double tauState = parameters[0];
+					return (1 / tauState) * (hInput - hState);
 				},
 				null);
 			double[] pars = new double[] { 3500d };
