@@ -60,11 +60,11 @@ namespace GaltaVan.LabAssistant.Util.Dynamics {
 			int maxTausPerSignage =
 				Math.Max(ApproxExpData.NumPositiveTimeConstants,
 				         ApproxExpData.NumNegativeTimeConstants);
-			// The cutoff is the largest time constant divided by Interval raised to the larger of
-			// the two per-sign counts, e.g. a maximum of 100 s, an interval of 10 and 2 constants
-			// give 1 s.
+			// The cutoff (the shortest exact time constant) is the largest time constant divided by
+			// Interval raised to one less than the larger of the two per-sign counts, e.g. a maximum
+			// of 100 s, an interval of 10 and 3 constants give 1 s (and 10 s, 100 s).
 			m_absTauCutOff = ApproxExpData.AbsMaxTimeConstant /
-				Math.Exp(maxTausPerSignage * m_logInterval);
+				Math.Exp((maxTausPerSignage - 1) * m_logInterval);
 			m_ooAbsTauCutOff = 1.0 / m_absTauCutOff;
 			int numSlots = 0;
 			// NumSlots starts at one for the integral slot and adds count + 1 per sign present,
@@ -225,8 +225,8 @@ namespace GaltaVan.LabAssistant.Util.Dynamics {
 				if (epsilonLoops == 0)
 					return 0.0;
 				if (ooTau > 0.0)
-					return m_ooAbsTauCutOff * Math.Exp(m_logInterval * ApproxExpData.NumPositiveTimeConstants);
-				return -m_ooAbsTauCutOff * Math.Exp(m_logInterval * ApproxExpData.NumNegativeTimeConstants);
+					return m_ooAbsTauCutOff * Math.Exp(-m_logInterval * (ApproxExpData.NumPositiveTimeConstants - 1));
+				return -m_ooAbsTauCutOff * Math.Exp(-m_logInterval * (ApproxExpData.NumNegativeTimeConstants - 1));
 			}
 			if (absOoTau > m_ooAbsTauCutOff) {
 				if (ooTau > 0.0)
@@ -236,8 +236,8 @@ namespace GaltaVan.LabAssistant.Util.Dynamics {
 			double logTerm = Math.Log(m_ooAbsTauCutOff / absOoTau) / m_logInterval;
 			int loops = (int) Math.Round(logTerm);
 			if (ooTau > 0.0)
-				return m_ooAbsTauCutOff * Math.Exp(m_logInterval * loops);
-			return -m_ooAbsTauCutOff * Math.Exp(m_logInterval * loops);
+				return m_ooAbsTauCutOff * Math.Exp(-m_logInterval * loops);
+			return -m_ooAbsTauCutOff * Math.Exp(-m_logInterval * loops);
 		}
 
 		/// <summary>
@@ -254,13 +254,13 @@ namespace GaltaVan.LabAssistant.Util.Dynamics {
 				if (indexSlot == m_indexEpsilon.Value)
 					return double.PositiveInfinity;
 				loops = indexSlot - 1;
-				return m_ooAbsTauCutOff * Math.Exp(m_logInterval * loops);
+				return m_ooAbsTauCutOff * Math.Exp(-m_logInterval * loops);
 			}
 			if (indexSlot > m_indexIntegral) {
 				if (indexSlot == m_indexNegEpsilon.Value)
 					return Double.NegativeInfinity;
 				loops = m_indexNegEpsilon.Value - indexSlot - 1;
-				return -m_ooAbsTauCutOff * Math.Exp(m_logInterval * loops);
+				return -m_ooAbsTauCutOff * Math.Exp(-m_logInterval * loops);
 			}
 			return 0.0;
 		}
@@ -325,8 +325,10 @@ namespace GaltaVan.LabAssistant.Util.Dynamics {
 			double exPart = Math.Exp(-ooTau * dt) - 1.0;
 			double expleft = CalculateExponent(ooTau, sumDeltaTimePre);
 			double procpart = CalculateExponent(ooTau, sumDeltaTimePre + dt);
-			double wIntegral = Math.Exp(-expleft) * exPart;
-			double wInput = wIntegral;
+			// The old normalised average keeps its share of the norm, decayed over dt; the weights
+			// sum to one.
+			double wIntegral = Math.Exp(expleft - procpart) * (exPart + 1.0);
+			double wInput = 1.0 - wIntegral;
 			return new AppendWeights(wInput, wIntegral);
 		}
 

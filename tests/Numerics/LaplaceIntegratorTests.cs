@@ -1,0 +1,77 @@
+using System;
+using NUnit.Framework;
+using GaltaVan.LabAssistant.Util.Dynamics;
+
+namespace GaltaVan.Tests.Numerics
+{
+	/// <summary>
+	/// The approximate Laplace integrators keep normalised exponential averages per slot; at a
+	/// slot's own time constant the convolution they give is that of the held samples.
+	/// </summary>
+	[TestFixture]
+	public class LaplaceIntegratorTests
+	{
+		// Slots of 100 s, 50 s, 25 s and 12.5 s, and the plain integral.
+		static readonly double[] ooTaus = { 0, 0.01, 0.02, 0.04, 0.08 };
+
+		static double Source1(int t) { return Math.Sin(t / 15.0) + (t % 7) * 0.1; }
+		static double Source2(int t) { return Math.Cos(t / 40.0); }
+
+		// Convolutions of samples held over each step: C' = exp(-a dt) C + x (1 - exp(-a dt)) / a.
+		static void Convolve(double[] c, double x, double dt) {
+			for (int k = 0; k < ooTaus.Length; k++) {
+				double a = ooTaus[k];
+				if (a == 0) {
+					c[k] += x * dt;
+				} else {
+					double e = Math.Exp(-a * dt);
+					c[k] = e * c[k] + x * (1 - e) / a;
+				}
+			}
+		}
+
+		[Test]
+		public void ConvolutionAtExactSlotsMatchesHeldSamples() {
+			ApproximateLaplaceIntegrator2 integrator = new ApproximateLaplaceIntegrator2(new ApproxExpData2(100, 2, 4, 0));
+			double[] c = new double[ooTaus.Length];
+			for (int t = 0; t <= 200; t++) {
+				integrator.Input(t, Source1(t));
+				Convolve(c, Source1(t), t == 0 ? 0 : 1);
+			}
+			for (int k = 0; k < ooTaus.Length; k++) {
+				Assert.AreEqual(c[k], integrator.CalculateApproxConvolution(ooTaus[k]), 1e-9 * Math.Abs(c[k]), "1/tau " + ooTaus[k]);
+			}
+		}
+
+		[TestCase(false)]
+		[TestCase(true)]
+		public void TwinIntegralIsIntegralOfConvolutionProducts(bool recalling) {
+			// Stepped on every input, or (recalling) brought up to date from the full history when
+			// read, here once half way through as well.
+			ApproxExpData2 data = new ApproxExpData2(100, 2, 4, 0);
+			MultiColumnFullHistory history = new MultiColumnFullHistory(2);
+			ApproximateLaplaceIntegrator2 integrator1 = recalling ? new RecallingApproxLaplaceIntegrator2(data, history[0]) : new ApproximateLaplaceIntegrator2(data);
+			ApproximateLaplaceIntegrator2 integrator2 = recalling ? new RecallingApproxLaplaceIntegrator2(data, history[1]) : new ApproximateLaplaceIntegrator2(data);
+			TwinApproxLaplaceIntegrator2 twin = new TwinApproxLaplaceIntegrator2(integrator1, integrator2);
+			int n = ooTaus.Length;
+			double[] c1 = new double[n], c2 = new double[n];
+			double[,] q = new double[n, n];
+			for (int t = 0; t <= 300; t++) {
+				history.Add(t, new double[] { Source1(t), Source2(t) });
+				integrator1.Input(t, Source1(t));
+				integrator2.Input(t, Source2(t));
+				double dt = t == 0 ? 0 : 1;
+				Convolve(c1, Source1(t), dt);
+				Convolve(c2, Source2(t), dt);
+				for (int k = 0; k < n; k++)
+					for (int l = 0; l < n; l++)
+						q[k, l] += dt * c1[k] * c2[l];
+				if (t == 150)
+					twin.CalculateApproxConvolution(0.02, 0.04);
+			}
+			for (int k = 0; k < n; k++)
+				for (int l = 0; l < n; l++)
+					Assert.AreEqual(q[k, l], twin.CalculateApproxConvolution(ooTaus[k], ooTaus[l]), 1e-9 * Math.Abs(q[k, l]));
+		}
+	}
+}
