@@ -338,7 +338,8 @@ namespace GaltaVan.LabAssistant.Util.Dynamics
             // Default interval is sqrt(2) when recording history, otherwise 2. A user value must
             // be greater than 1.
             double interval = m_interval.HasValue ? m_interval.Value : recordHistory ? Math.Sqrt(2) : 2;
-            int numSources = equationInfo.NumSources;
+            // The impulse column that carries the initial states comes after the sources.
+            int numSources = equationInfo.NumSources + 1;
             double packetTime = 1.0;
             ApproxExpData2 approxExpData = ApproxExpData2.FromRange(timeConstantRange.Max, timeConstantRange.Min, interval, packetTime);
             MultiColumnFullHistory fullHistory = null;
@@ -353,7 +354,10 @@ namespace GaltaVan.LabAssistant.Util.Dynamics
 
         private SelectLaplaceIntegralSet2 AllocateLaplaceIntegralSet(LinDiffEquationSet eqSet, bool subscribe)
         {
-            SelectLaplaceIntegralSet2 laplaceIntegralSet = new SelectLaplaceIntegralSet2(m_approxLaplaceIntegralSet, eqSet.A, subscribe);
+            // One time constant more than the states, zero, as SetTimeConstants sets them.
+            double[] tau = new double[eqSet.NumStates + 1];
+            Array.Copy( eqSet.A, tau, eqSet.NumStates );
+            SelectLaplaceIntegralSet2 laplaceIntegralSet = new SelectLaplaceIntegralSet2(m_approxLaplaceIntegralSet, tau, subscribe);
             return laplaceIntegralSet;
         }
 
@@ -1559,6 +1563,7 @@ namespace GaltaVan.LabAssistant.Util.Dynamics
             {
                 fullSourceHistory.Add( time, extendedSourceVec );
             }
+            m_approxLaplaceIntegralSet.Input( time, extendedSourceVec );
         }
 
         /// <summary>

@@ -306,8 +306,11 @@ namespace GaltaVan.LabAssistant.Util.Dynamics {
                 util2.CalculateExponent (m_ooCurrTimeConstant2, m_sumDeltaTimes) - 
                 util2.CalculateExponent (m_ooCurrTimeConstant2, m_sumDeltaTimes + tauOfDeltaTime));
 
+			// Before any time has accumulated the old integral has no weight (the evolutions are
+			// then 0, or NaN for an empty step).
+			double carried = m_sumDeltaTimes == 0 ? 0 : m_integral * evolution1 * evolution2;
 			double newIntegral = 
-				m_integral * evolution1 * evolution2 + 
+				carried + 
 				tauOfDeltaTime * approximatedNeighbourSignalConv1 * approximatedNeighbourSignalConv2;
 
 			m_integral = newIntegral;
