@@ -82,6 +82,14 @@ namespace GaltaVan.Util
 			m_items.AddRange(copy);
 		}
 
+		/// <summary>Replaces the strings by <paramref name="length"/> strings of <paramref name="array"/> from <paramref name="start"/> on, through Set(StringVector).</summary>
+		public void Set(string[] array, int start, int length)
+		{
+			StringVector source = new StringVector();
+			source.m_items.AddRange(new ArraySegment<string>(array, start, length));
+			Set(source);
+		}
+
 		public bool Contains(string value)
 		{
 			return m_items.Contains(value);
