@@ -7,10 +7,13 @@ namespace GaltaVan.UI.Plots
 	public enum AxisMergeType
 	{
 		NONE = 0,
+		NOTHING = NONE,
 		SCALE = 1,
 		OFFSET = 2,
 
 		MERGE_SCALING = SCALE,
 		MERGE_OFFSET = OFFSET,
+		MULTISCALE = SCALE,
+		MULITPLEOFFSET = OFFSET,
 	}
 }

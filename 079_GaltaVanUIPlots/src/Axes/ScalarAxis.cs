@@ -44,6 +44,24 @@ namespace GaltaVan.UI.Plots
 		public Color AxisTextColor = Color.Black;
 		public Color TickTextColor = Color.Black;
 		public Color AxisLineColor = Color.Black;
+		private PenDescr axisLinePenDescr;
+
+		/// <summary>The pen of the axis line (its colour is AxisLineColor); a set width replaces the style's.</summary>
+		public PenDescr axisLinePen
+		{
+			get
+			{
+				PenDescr pen = axisLinePenDescr == null ? new PenDescr(AxisLineColor, 0, GraphicsUnit.Pixel) : new PenDescr(axisLinePenDescr);
+				pen.Color = AxisLineColor;
+				return pen;
+			}
+			set
+			{
+				axisLinePenDescr = value == null ? null : new PenDescr(value);
+				if (value != null)
+					AxisLineColor = value.Color;
+			}
+		}
 
 		/// <summary>Raised when the range changes (set by a caller, a zoom or autoscaling).</summary>
 		public event EventHandler AxisRangeChanged;
@@ -324,8 +342,8 @@ namespace GaltaVan.UI.Plots
 			bool x = AxisType == AxisType.X;
 			double[] major = getMajorTickValues();
 			double[] minor = getMinorTickValues();
-			using (Pen gridPen = new Pen(style.MajorGridLineColor))
-			using (Pen minorGridPen = new Pen(style.MinorGridLineColor))
+			using (Pen gridPen = new Pen(majorTicks.PlotPartAreaPen != null ? majorTicks.PlotPartAreaPen.Color : style.MajorGridLineColor))
+			using (Pen minorGridPen = new Pen(minorTicks.PlotPartAreaPen != null ? minorTicks.PlotPartAreaPen.Color : style.MinorGridLineColor))
 			{
 				if (style.DrawMinorGridLines || minorTicks.LinesInPlotPartArea)
 					foreach (double v in minor)
@@ -337,9 +355,9 @@ namespace GaltaVan.UI.Plots
 			// the axis line and its ticks at the bottom (x) or left (y) side, moved out by offset
 			int basePos = x ? area.Bottom + offset : area.Left - offset;
 			int sign = x ? 1 : -1;
-			using (Pen axisPen = new Pen(AxisLineColor, style.AxisLineWidth))
-			using (Pen majorPen = new Pen(style.MajorTickColor))
-			using (Pen minorPen = new Pen(style.MinorTickColor))
+			using (Pen axisPen = new Pen(AxisLineColor, axisLinePenDescr != null && axisLinePenDescr.Width > 0 ? (float)axisLinePenDescr.GetWidth(plot == null ? null : plot.GraphicsScale) : style.AxisLineWidth))
+			using (Pen majorPen = new Pen(majorTicks.TickOutPen != null ? majorTicks.TickOutPen.Color : style.MajorTickColor))
+			using (Pen minorPen = new Pen(minorTicks.TickOutPen != null ? minorTicks.TickOutPen.Color : style.MinorTickColor))
 			using (Font tickFont = MakeFont(this.tickFont, style.TickFont))
 			using (Font textFont = MakeFont(this.axisTextFont, style.AxisTextFont))
 			using (Brush tickBrush = new SolidBrush(style.TickTextColor))
@@ -367,35 +385,36 @@ namespace GaltaVan.UI.Plots
 						string text = FormatTick(v);
 						SizeF size = g.MeasureString(text, tickFont);
 						int p = AxisToScreen(v);
-						if (x)
-						{
-							g.DrawString(text, tickFont, tickBrush, p - size.Width / 2, basePos + majorLen + 1);
-							textExtent = Math.Max(textExtent, size.Height);
-						}
-						else
-						{
-							g.DrawString(text, tickFont, tickBrush, basePos - majorLen - 1 - size.Width, p - size.Height / 2);
-							textExtent = Math.Max(textExtent, size.Width);
-						}
+						PointF at = x ? new PointF(p - size.Width / 2, basePos + majorLen + 1)
+							: new PointF(basePos - majorLen - 1 - size.Width, p - size.Height / 2);
+						g.DrawString(text, tickFont, tickBrush, at);
+						textExtent = Math.Max(textExtent, x ? size.Height : size.Width);
+						if (plot != null)
+							plot.addDrawnText(new DrawnPlotText(new TickTextObjectId(this), text, new RectangleF(at, size)));
 					}
 				}
 				string axisText = getAxisText();
 				if (style.DrawAxisTexts && axisText.Length > 0)
 				{
 					SizeF size = g.MeasureString(axisText, textFont);
+					RectangleF drawn;
 					if (x)
 					{
-						g.DrawString(axisText, textFont, textBrush, (area.Left + area.Right - size.Width) / 2,
-							basePos + majorLen + 2 + textExtent);
+						drawn = new RectangleF((area.Left + area.Right - size.Width) / 2, basePos + majorLen + 2 + textExtent, size.Width, size.Height);
+						g.DrawString(axisText, textFont, textBrush, drawn.Location);
 					}
 					else
 					{
+						float left = basePos - majorLen - 3 - textExtent - size.Height, bottom = (area.Top + area.Bottom + size.Width) / 2;
+						drawn = new RectangleF(left, bottom - size.Width, size.Height, size.Width);
 						var state = g.Save();
-						g.TranslateTransform(basePos - majorLen - 3 - textExtent - size.Height, (area.Top + area.Bottom + size.Width) / 2);
+						g.TranslateTransform(left, bottom);
 						g.RotateTransform(-90);
 						g.DrawString(axisText, textFont, textBrush, 0, 0);
 						g.Restore(state);
 					}
+					if (plot != null)
+						plot.addDrawnText(new DrawnPlotText(new AxisTextObjectId(this), axisText, drawn));
 				}
 			}
 		}
