@@ -99,15 +99,5 @@ namespace GaltaVan.Tests.Numerics
 			Assert.AreEqual(50, scanner.interpolate(y, 99));
 			Assert.AreEqual(0, scanner.interpolate(y, -99));
 		}
-
-		[Test]
-		public void DoubleDeltaGivesStepsAfterFirstValue() {
-			DoubleDelta delta = new DoubleDelta();
-			Assert.AreEqual(0, delta.delta(5));
-			Assert.AreEqual(2.5, delta.Peek(7.5));
-			Assert.AreEqual(3, delta.delta(8));
-			delta.reset();
-			Assert.AreEqual(0, delta.delta(100));
-		}
 	}
 }

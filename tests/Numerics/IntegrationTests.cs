@@ -32,18 +32,6 @@ namespace GaltaVan.Tests.Numerics
 			Assert.AreEqual(4.0, DoubleVectorIntegrator.integrate(0, 3, x, vector(double.NaN, 1, 2, 3)), 1e-12);
 		}
 
-		[Test]
-		public void IntervalCounterSplitsTheRangeAtEveryCurvesGaps() {
-			IntegralIntervalCounter counter = new IntegralIntervalCounter(true);
-			counter.beginCount(3.5, 0.5);
-			counter.addCurve(vector(0, 1, 2, 3, 4), false, null, new ArrayBoolVector(new bool[] { true, false, true, true, true }), true);
-			counter.addInterval(0, 3, true);
-			counter.endCount();
-			Assert.AreEqual(2, counter.getNumIntervals());
-			Assert.AreEqual(new double[] { 0.5, 1, 2, 3 }, new double[] {
-				counter.getIntervalStart(0), counter.getIntervalEnd(0), counter.getIntervalStart(1), counter.getIntervalEnd(1) });
-		}
-
 		private class Bowl : MinimizedFunction
 		{
 			public double evaluate(double[] p) {

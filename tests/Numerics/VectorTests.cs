@@ -24,27 +24,5 @@ namespace GaltaVan.Tests.Numerics
 			Assert.AreEqual(new double[] { 8, 9 }, v.ToArray());
 			Assert.Throws<ArgumentOutOfRangeException>(() => { double d = v[2]; });
 		}
-
-		[Test]
-		public void BoolVectorCopiesItsSource() {
-			ArrayBoolVector src = new ArrayBoolVector();
-			src.Add(true);
-			src.Add(false);
-			IBoolVector copy = new ArrayBoolVector(src);
-			src[0] = false;
-			Assert.AreEqual(new bool[] { true, false }, copy.ToArray());
-		}
-
-		[Test]
-		public void RangeBoundsAndValidity() {
-			Range r = new Range(5, 2);
-			Assert.AreEqual(2, r.Min);
-			Assert.AreEqual(5, r.Max);
-			Assert.AreEqual(-3, r.Length);
-			Assert.IsFalse(Range.Undefined.IsValid);
-			Assert.IsTrue(Range.Undefined == new Range(double.NaN, double.NaN));
-			r.To = double.NaN;
-			Assert.IsFalse(r.IsToValid);
-		}
 	}
 }

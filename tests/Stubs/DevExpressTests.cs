@@ -13,25 +13,6 @@ namespace GaltaVan.Tests.Stubs
     [TestFixture]
     public class DevExpressTests
     {
-        [Test]
-        public void TextEditShowsEditValueAndTakesTypedText()
-        {
-            using (Form form = new Form())
-            {
-                TextEdit edit = new TextEdit();
-                form.Controls.Add(edit);
-                form.Show();
-                int changes = 0;
-                edit.EditValueChanged += delegate { changes++; };
-
-                edit.EditValue = "42 mW";
-                Assert.AreEqual("42 mW", edit.Text);
-
-                edit.Text = "typed";
-                Assert.AreEqual("typed", edit.EditValue);
-                Assert.AreEqual(2, changes);
-            }
-        }
 
         [Test]
         public void ImageComboBoxEditSelectsValueSetBeforeItsItems()

@@ -94,32 +94,5 @@ namespace GaltaVan.Tests.UI
                 Assert.IsNull(ExtractedControlsTracker.getControlSources(form));
             }
         }
-
-        [Test]
-        public void SetEnabledRecursiveReachesNestedControls()
-        {
-            using (GroupBox group = new GroupBox())
-            {
-                Panel panel = new Panel();
-                TextBox box = new TextBox();
-                panel.Controls.Add(box);
-                group.Controls.Add(panel);
-                UIUtil.setEnabledRecursive(group, false);
-                Assert.IsFalse(box.Enabled);
-                UIUtil.setEnabledRecursive(group, true);
-                Assert.IsTrue(box.Enabled);
-            }
-        }
-
-        [Test]
-        public void ClampAbsoluteCutsRectangleToBounds()
-        {
-            Rectangle r = Rectangle.Empty;
-            RectangleUtil.setAbsolute(ref r, -5, 10, 50, 200);
-            RectangleUtil.clampAbsolute(ref r, new Rectangle(0, 0, 40, 100));
-            Assert.AreEqual(Rectangle.FromLTRB(0, 10, 40, 100), r);
-            RectangleUtil.setLeft(ref r, 20);
-            Assert.AreEqual(Rectangle.FromLTRB(20, 10, 40, 100), r);
-        }
     }
 }

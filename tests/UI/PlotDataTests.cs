@@ -114,6 +114,14 @@ namespace GaltaVan.Tests.UI
             counter.addInterval(6, 8, true);
             counter.endCount();
             Assert.AreEqual(0, counter.getNumIntervals());
+
+            counter.beginCount(3.5, 0.5);
+            counter.addCurve(new ArrayDoubleVector(new double[] { 0, 1, 2, 3, 4 }), false, null, new ArrayBoolVector(new bool[] { true, false, true, true, true }), true);
+            counter.addInterval(0, 3, true);
+            counter.endCount();
+            Assert.AreEqual(2, counter.getNumIntervals());
+            Assert.AreEqual(new double[] { 0.5, 1, 2, 3 }, new double[] {
+                counter.getIntervalStart(0), counter.getIntervalEnd(0), counter.getIntervalStart(1), counter.getIntervalEnd(1) });
         }
     }
 }

@@ -51,11 +51,6 @@ namespace GaltaVan.Tests.Util
 			Assert.AreSame(keys, ArrayUtilities.Remove(keys, equal, true));
 			Assert.AreEqual(1, ArrayUtilities.Remove(keys, equal, false).Length);
 			Assert.IsFalse(ArrayUtilities.Contains(keys, new Key("none")));
-		}
-
-		[Test]
-		public void RemoveTakesOnlyTheFirstEqualElement()
-		{
 			CollectionAssert.AreEqual(new[] { 1, 2, 1 }, ArrayUtilities.Remove(new[] { 2, 1, 2, 1 }, 2));
 		}
 

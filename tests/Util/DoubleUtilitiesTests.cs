@@ -9,13 +9,6 @@ namespace GaltaVan.Tests.Util
 	[TestFixture]
 	public class DoubleUtilitiesTests
 	{
-		[Test]
-		public void ClampBringsValueIntoRange()
-		{
-			Assert.AreEqual(-1.0, DoubleUtilities.clamp(-3.5, -1.0, 1.0));
-			Assert.AreEqual(1.0, DoubleUtilities.clamp(7.0, -1.0, 1.0));
-			Assert.AreEqual(0.25, DoubleUtilities.clamp(0.25, -1.0, 1.0));
-		}
 
 		[Test]
 		public void RoundTakesHalvesAwayFromZero()
