@@ -38,7 +38,7 @@ namespace GaltaVan.LabAssistant.Analysis.Compatibility
 		/// </summary>
 		private System.ComponentModel.IContainer components = null;
 		private RepositoryItemTextEdit repositoryItemTextEdit1;
-		private GridControl gridControl;
+		private DevExpress.XtraGrid.GridControl gridControl;
 		private GridView gridView;
 		private GridColumn gcComponent;
 		private GridColumn gcSignal;
