@@ -11,17 +11,17 @@ namespace GaltaVan.UI
         public const string addDevice = "addDevice";
         public const string addReportGraph = "addReportGraph";
         public const string addSignature = "addSignature";
-        public const string autoscaleAll = "autoscaleAll";
-        public const string autoscaleX = "autoscaleX";
-        public const string autoscaleXRight = "autoscaleXRight";
-        public const string autoscaleY = "autoscaleY";
+        public const string autoscaleAll = "plotAutoscaleAll";
+        public const string autoscaleX = "plotAutoscaleX";
+        public const string autoscaleXRight = "plotAutoscaleXRight";
+        public const string autoscaleY = "plotAutoscaleY";
         public const string biMainAddToGraph = "biMainAddToGraph";
         public const string changePassword = "changePassword";
         public const string connectDevices = "connectDevices";
         public const string copy = "copy";
         public const string customizeController = "customizeController";
         public const string cut = "cut";
-        public const string dataReader = "dataReader";
+        public const string dataReader = "plotDataReader";
         public const string defineSections = "defineSections";
         public const string deleteResults = "deleteResults";
         public const string downloadResults = "downloadResults";
@@ -34,7 +34,7 @@ namespace GaltaVan.UI
         public const string fileSecurity = "fileSecurity";
         public const string hack = "hack";
         public const string helpContents = "helpContents";
-        public const string lockXAxisRange = "lockXAxisRange";
+        public const string lockXAxisRange = "plotLockXAxisRange";
         public const string login = "login";
         public const string logout = "logout";
         public const string miniCalConfig = "miniCalConfig";
@@ -67,11 +67,11 @@ namespace GaltaVan.UI
         public const string resultsReport = "resultsReport";
         public const string save = "save";
         public const string saveAs = "saveAs";
-        public const string scaleToShowAll = "scaleToShowAll";
-        public const string scalingLog = "scalingLog";
+        public const string scaleToShowAll = "plotScaleToShowAll";
+        public const string scalingLog = "plotScalingLog";
         public const string securityManager = "securityManager";
         public const string securitySettings = "securitySettings";
-        public const string selectionMode = "selectionMode";
+        public const string selectionMode = "plotSelectionMode";
         public const string separator = "separator";
         public const string setDataToCollect = "setDataToCollect";
         public const string setExpStart = "setExpStart";
@@ -83,13 +83,13 @@ namespace GaltaVan.UI
         public const string suspend = "suspend";
         public const string systemInfo = "systemInfo";
         public const string systemSettings = "systemSettings";
-        public const string undoZoom = "undoZoom";
+        public const string undoZoom = "plotUndoZoom";
         public const string uploadControllers = "uploadControllers";
         public const string userInformation = "userInformation";
         public const string viewDevices = "viewDevices";
         public const string viewExperiments = "viewExperiments";
         public const string viewReports = "viewReports";
         public const string viewResultsFiles = "viewResults";
-        public const string zoomMode = "zoomMode";
+        public const string zoomMode = "plotZoomMode";
     }
 }
