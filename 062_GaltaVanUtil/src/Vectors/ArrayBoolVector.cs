@@ -6,17 +6,11 @@ namespace GaltaVan.Util
 	/// A growable vector of booleans held in an array that doubles its size as it fills.
 	/// </summary>
 	[Serializable]
-	public class ArrayBoolVector : IBoolVector
+	public class ArrayBoolVector : ArrayVector<bool>, IBoolVector
 	{
-		/// <summary>The storage; its first nElements entries are the elements.</summary>
-		protected bool[] elements;
-		/// <summary>Number of elements held.</summary>
-		protected int nElements;
-
 		public ArrayBoolVector() : this(16) {}
 
-		public ArrayBoolVector(int capacity) {
-			elements = new bool[Math.Max(capacity, 0)];
+		public ArrayBoolVector(int capacity) : base(capacity) {
 		}
 
 		public ArrayBoolVector(bool[] src) : this(src.Length) {
@@ -27,102 +21,8 @@ namespace GaltaVan.Util
 			Set(src);
 		}
 
-		public virtual int Count {
-			get { return nElements; }
-		}
-
-		public virtual int Capacity {
-			get { return elements.Length; }
-			set {
-				if (value < nElements)
-					throw new ArgumentOutOfRangeException("value", "Capacity below Count");
-				if (value != elements.Length)
-					Array.Resize(ref elements, value);
-			}
-		}
-
-		public virtual bool this[int index] {
-			get {
-				checkIndex(index);
-				return elements[index];
-			}
-			set {
-				checkIndex(index);
-				elements[index] = value;
-			}
-		}
-
-		public virtual void Clear() {
-			nElements = 0;
-		}
-
-		public virtual int Add(bool value) {
-			ensureCapacity(nElements + 1);
-			elements[nElements] = value;
-			return nElements++;
-		}
-
-		public virtual void Insert(int index, bool value) {
-			if (index < 0 || index > nElements)
-				throw new ArgumentOutOfRangeException("index");
-			ensureCapacity(nElements + 1);
-			Array.Copy(elements, index, elements, index + 1, nElements - index);
-			elements[index] = value;
-			nElements++;
-		}
-
-		public virtual void RemoveAt(int index) {
-			removeElements(index, 1);
-		}
-
-		public virtual void removeElements(int index, int nRemovedElements) {
-			if (index < 0 || nRemovedElements < 0 || index + nRemovedElements > nElements)
-				throw new ArgumentOutOfRangeException("index");
-			Array.Copy(elements, index + nRemovedElements, elements, index, nElements - index - nRemovedElements);
-			nElements -= nRemovedElements;
-		}
-
-		public virtual bool lastElement() {
-			return this[Count - 1];
-		}
-
-		public virtual bool firstElement() {
-			return this[0];
-		}
-
-		public virtual bool[] getElementArray() {
-			bool[] result = new bool[Count];
-			for (int i = 0; i < result.Length; i++)
-				result[i] = this[i];
-			return result;
-		}
-
 		public virtual void Set(IBoolVector source) {
 			Set(source.ToArray(), 0, source.Count);
-		}
-
-		public virtual void Set(bool[] array, int start, int length) {
-			ensureCapacity(length);
-			Array.Copy(array, start, elements, 0, length);
-			nElements = length;
-		}
-
-		public void CopyTo(bool[] dest, int index) {
-			Array.Copy(getElementArray(), 0, dest, index, Count);
-		}
-
-		public bool[] ToArray() {
-			return getElementArray();
-		}
-
-		private void checkIndex(int index) {
-			if (index < 0 || index >= nElements)
-				throw new ArgumentOutOfRangeException("index");
-		}
-
-		private void ensureCapacity(int needed) {
-			if (needed > elements.Length)
-				Array.Resize(ref elements, Math.Max(needed, elements.Length * 2));
 		}
 	}
 }

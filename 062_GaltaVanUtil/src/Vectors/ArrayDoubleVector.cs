@@ -6,17 +6,11 @@ namespace GaltaVan.Util
 	/// A growable vector of doubles held in an array that doubles its size as it fills.
 	/// </summary>
 	[Serializable]
-	public class ArrayDoubleVector : IDoubleVector
+	public class ArrayDoubleVector : ArrayVector<double>, IDoubleVector
 	{
-		/// <summary>The storage; its first nElements entries are the elements.</summary>
-		protected double[] elements;
-		/// <summary>Number of elements held.</summary>
-		protected int nElements;
-
 		public ArrayDoubleVector() : this(16) {}
 
-		public ArrayDoubleVector(int capacity) {
-			elements = new double[Math.Max(capacity, 0)];
+		public ArrayDoubleVector(int capacity) : base(capacity) {
 		}
 
 		public ArrayDoubleVector(double[] src) : this(src.Length) {
@@ -29,102 +23,8 @@ namespace GaltaVan.Util
 			nElements = src.Count;
 		}
 
-		public virtual int Count {
-			get { return nElements; }
-		}
-
-		public virtual int Capacity {
-			get { return elements.Length; }
-			set {
-				if (value < nElements)
-					throw new ArgumentOutOfRangeException("value", "Capacity below Count");
-				if (value != elements.Length)
-					Array.Resize(ref elements, value);
-			}
-		}
-
-		public virtual double this[int index] {
-			get {
-				checkIndex(index);
-				return elements[index];
-			}
-			set {
-				checkIndex(index);
-				elements[index] = value;
-			}
-		}
-
-		public virtual void Clear() {
-			nElements = 0;
-		}
-
-		public virtual int Add(double value) {
-			ensureCapacity(nElements + 1);
-			elements[nElements] = value;
-			return nElements++;
-		}
-
-		public virtual void Insert(int index, double value) {
-			if (index < 0 || index > nElements)
-				throw new ArgumentOutOfRangeException("index");
-			ensureCapacity(nElements + 1);
-			Array.Copy(elements, index, elements, index + 1, nElements - index);
-			elements[index] = value;
-			nElements++;
-		}
-
-		public virtual void RemoveAt(int index) {
-			removeElements(index, 1);
-		}
-
-		public virtual void removeElements(int index, int nRemovedElements) {
-			if (index < 0 || nRemovedElements < 0 || index + nRemovedElements > nElements)
-				throw new ArgumentOutOfRangeException("index");
-			Array.Copy(elements, index + nRemovedElements, elements, index, nElements - index - nRemovedElements);
-			nElements -= nRemovedElements;
-		}
-
-		public virtual double lastElement() {
-			return this[Count - 1];
-		}
-
-		public virtual double firstElement() {
-			return this[0];
-		}
-
-		public virtual double[] getElementArray() {
-			double[] result = new double[Count];
-			for (int i = 0; i < result.Length; i++)
-				result[i] = this[i];
-			return result;
-		}
-
 		public virtual void Set(IDoubleVector source) {
 			Set(source.ToArray(), 0, source.Count);
-		}
-
-		public virtual void Set(double[] array, int start, int length) {
-			ensureCapacity(length);
-			Array.Copy(array, start, elements, 0, length);
-			nElements = length;
-		}
-
-		public void CopyTo(double[] dest, int index) {
-			Array.Copy(getElementArray(), 0, dest, index, Count);
-		}
-
-		public double[] ToArray() {
-			return getElementArray();
-		}
-
-		private void checkIndex(int index) {
-			if (index < 0 || index >= nElements)
-				throw new ArgumentOutOfRangeException("index");
-		}
-
-		private void ensureCapacity(int needed) {
-			if (needed > elements.Length)
-				Array.Resize(ref elements, Math.Max(needed, elements.Length * 2));
 		}
 	}
 }
