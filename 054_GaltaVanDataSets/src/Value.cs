@@ -1054,6 +1054,13 @@ namespace GaltaVan.DataSets{
       return ResolveLockContext(this, lockType, lockContext);
     }
 
+    /// <summary>
+    /// A recursive write lock, as most callers take it to change several entries as one.
+    /// </summary>
+    public AcquiredLock Lock() {
+      return Lock(LockType.WRITE);
+    }
+
     public AcquiredLock Lock(int lockType) {
       return Lock(lockType, true, false, false, null);
     }

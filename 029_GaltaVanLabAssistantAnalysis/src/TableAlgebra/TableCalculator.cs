@@ -1095,13 +1095,13 @@ namespace GaltaVan.LabAssistant.Analysis.TableAlgebra {
 				IColumn[] dataColumns = new IColumn[sources.Length];
 
 				SourceColumnOptions baseOptions;
-				baseOptions = absolute ? SourceColumnOptions.None : SourceColumnOptions.MakeRelative;
+				baseOptions = absolute ? SourceColumnOptions.None : SourceColumnOptions.SubtractOrigin;
 
 				for (int i = 0; i < sources.Length; i++) {
 					TableSourcePair iSource = sources[i];
 
 					// The coordinate and data columns of one source are fetched in the same cache
-					// group so they match. Coordinates also get MakeRelative when not absolute;
+					// group so they match. Coordinates also get SubtractOrigin when not absolute;
 					// data gets only the baseline option.
 					using (ColumnCacheGroupSynchronizer.Instance.BeginGroup()) {
 						SourceColumnOptions iOptions = iSource.SubtractBaseline ? SourceColumnOptions.SubtractBaseline : SourceColumnOptions.None;
@@ -1337,10 +1337,10 @@ namespace GaltaVan.LabAssistant.Analysis.TableAlgebra {
 				get { return m_owner.m_cachedCount; }
 			}
 
-			protected override void addValueParent(ValueParent parent) {
+			protected internal override void addValueParent(ValueParent parent) {
 			}
 
-			protected override void removeValueParent(ValueParent parent) {
+			protected internal override void removeValueParent(ValueParent parent) {
 			}
 
 			protected abstract override FunctionalColumn cloneMe();
@@ -1415,7 +1415,7 @@ namespace GaltaVan.LabAssistant.Analysis.TableAlgebra {
 				m_owner = GetTableCalculator(calcData);
 			}
 
-			protected override bool this[int index] {
+			protected internal override bool this[int index] {
 				get {
 					if (m_owner.m_cacheCookies[index] != m_owner.m_cookieCounter) {
 						m_owner.UpdateOutputCacheEntry(index);
@@ -1429,10 +1429,10 @@ namespace GaltaVan.LabAssistant.Analysis.TableAlgebra {
 				get { return m_owner.m_cachedCount; }
 			}
 
-			protected override void addValueParent(ValueParent parent) {
+			protected internal override void addValueParent(ValueParent parent) {
 			}
 
-			protected override void removeValueParent(ValueParent parent) {
+			protected internal override void removeValueParent(ValueParent parent) {
 			}
 
 			protected override FunctionalColumn cloneMe() {

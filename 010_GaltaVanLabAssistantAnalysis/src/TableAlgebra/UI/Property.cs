@@ -159,13 +159,13 @@ namespace GaltaVan.LabAssistant.Analysis.TableAlgebra.UI
     /// <summary>
     /// Utility methods for setting read-write properties.
     /// </summary>
-    public class PropertySetter
+    public static class PropertySetter
     {
         /// <summary>
         /// No-op if the <paramref name="value"/> would not change the value of the
         /// <paramref name="property"/>.  Throws an exception if the property is read-only.
         /// </summary>
-        public static void Set(ReadWriteProperty<bool> property, bool value)
+        public static void Set(this ReadWriteProperty<bool> property, bool value)
         {
             if (value == property.Value) return;
             property.Value = value;
@@ -175,7 +175,7 @@ namespace GaltaVan.LabAssistant.Analysis.TableAlgebra.UI
         /// No-op if the <paramref name="value"/> would not change the value of the
         /// <paramref name="property"/>.  Throws an exception if the property is read-only.
         /// </summary>
-        public static void Set(ReadWriteProperty<int> property, int value)
+        public static void Set(this ReadWriteProperty<int> property, int value)
         {
             if (value == property.Value) return;
             property.Value = value;
@@ -185,7 +185,7 @@ namespace GaltaVan.LabAssistant.Analysis.TableAlgebra.UI
         /// No-op if the <paramref name="value"/> would not change the value of the
         /// <paramref name="property"/>.  Throws an exception if the property is read-only.
         /// </summary>
-        public static void Set(ReadWriteProperty<string> property, string value)
+        public static void Set(this ReadWriteProperty<string> property, string value)
         {
             // string == compares contents, unlike the generic overload, which compares identity.
             if (value == property.Value) return;
@@ -198,7 +198,7 @@ namespace GaltaVan.LabAssistant.Analysis.TableAlgebra.UI
         /// but instead checks for object identity).
         /// Throws an exception if the property is read-only.
         /// </summary>
-        public static void Set<T>(ReadWriteProperty<T> property, T value) where T : class
+        public static void Set<T>(this ReadWriteProperty<T> property, T value) where T : class
         {
             if ((object)value == (object)property.Value) return;
             property.Value = value;

@@ -134,8 +134,8 @@ namespace GaltaVan.LabAssistant.Analysis.Arrhenius {
             get { return "Arrhenius"; }
         }
 
-        public DevicesCommon.ResultsAnalyserInput ExpectedInput {
-            get { return DevicesCommon.ResultsAnalyserInput.Calorimetry; }
+        public ResultsAnalyserInput ExpectedInput {
+            get { return ResultsAnalyserInput.Calorimetry; }
         }
 
         #endregion Properties 

@@ -670,9 +670,9 @@ namespace GaltaVan.LabAssistant.Analysis.TableAlgebra.UI.Implementations
         /// <summary>
         /// Builds a new exponential-offset table from a chosen value column and coordinate column.
         /// </summary>
-        private class Processor : GaltaVan.LabAssistant.AnalysisCore.TableAlgebra.Interface.ITableColumnPairProcessor
+        private class Processor : ITableColumnPairProcessor
         {
-            TableValue GaltaVan.LabAssistant.AnalysisCore.TableAlgebra.Interface.ITableColumnPairProcessor.Process(TableSourcePair source)
+            TableValue ITableColumnPairProcessor.Process(TableSourcePair source)
             {
                 TableValue output = LabAssistant.Analysis.TableAlgebra.Implementations.ExpOffsetFactory.CreateExpOffset (
                     source.ValueSource.Table, source.ValueSource.KeyColumn, source.CoordSource.KeyColumn, 
