@@ -842,8 +842,8 @@ namespace GaltaVan.LabAssistant.UI {
 			UpdateReadonly();
 		}
         
-        internal int getSubscribeError(){
-            return this.subscribeError;
+        internal SubscribeError getSubscribeError(){
+            return (SubscribeError)this.subscribeError;
         }
 
         //preparing the dataset subscriber to be garbage-collected

@@ -309,7 +309,7 @@ namespace GaltaVan.LabAssistant.UI
 				base.OnCheckStateChanged(e);
 				return;
 			}
-			if(subscriber.getSubscribeError() != ControlSubscriber.SUBSCRIBE_ERROR.NONE) 
+			if(subscriber.getSubscribeError() != SubscribeError.None) 
 			{
 				// While the subscription is in error, any click is reset to undefined.
 				this.Undefined = true;

@@ -109,11 +109,11 @@ namespace GaltaVan.LabAssistant.UI {
 		protected void convertValueToColor() {
 			lock (this) {
 			switch (subscriber.getSubscribeError()) {
-				case ControlSubscriber.SubscribeError.OK:
+				case SubscribeError.OK:
 					break;
-				case ControlSubscriber.SubscribeError.Illegal:
+				case SubscribeError.Illegal:
 					break;
-				case ControlSubscriber.SubscribeError.NoCoop:
+				case SubscribeError.NoCoop:
 					break;
 				default:
 					break;
@@ -205,7 +205,7 @@ namespace GaltaVan.LabAssistant.UI {
 		protected override void OnColorChanged(System.EventArgs e) {
 		    // With a failed subscription, nothing is transferred and change listeners are not
 		    // notified.
-		    if ( subscriber.getSubscribeError() != ControlSubscriber.SubscribeError.OK) {			    
+		    if ( subscriber.getSubscribeError() != SubscribeError.OK) {			    
 	            convertValueToColor();
 	            return;
 	        }

@@ -332,7 +332,7 @@ namespace GaltaVan.LabAssistant.UI {
                 return;
 			convertingValue = true;
 			switch (subscriber.getSubscribeError()) {
-				case ControlSubscriber.SubscribeError.OK:
+				case SubscribeError.OK:
 					if ( enumConstants != null) {
 						if ( m_Undefined ) {
 							SelectIndex( -1);							
@@ -352,14 +352,14 @@ namespace GaltaVan.LabAssistant.UI {
 						}
 					}
 					break;
-				case ControlSubscriber.SubscribeError.Illegal:
+				case SubscribeError.Illegal:
 					if ( this.DesignMode) {
 						SetText( "");
 					} else {
 						SetText( "<Illegal subscription key>");
 					}
 					break;
-				case ControlSubscriber.SubscribeError.NoCoop:
+				case SubscribeError.NoCoop:
 					if ( this.DesignMode) {
 						SetText( "");
 					} else {
@@ -569,7 +569,7 @@ namespace GaltaVan.LabAssistant.UI {
 				}
 		    }
 			if ( !convertingValue) {
-			    if ( subscriber.getSubscribeError() != ControlSubscriber.SubscribeError.OK) {			    
+			    if ( subscriber.getSubscribeError() != SubscribeError.OK) {			    
 		            convertValueToString();
 		        } else {
 					// Programmatic changes while another control has focus are not treated as user
@@ -623,7 +623,7 @@ namespace GaltaVan.LabAssistant.UI {
 		        return;
 		    }
 			if ( !convertingValue) {
-			    if ( subscriber.getSubscribeError() != ControlSubscriber.SubscribeError.OK) {			    
+			    if ( subscriber.getSubscribeError() != SubscribeError.OK) {			    
 		            convertValueToString();
 		        } else {
 					if ( Focused) // Only propagate if we focused when we changed

@@ -5,7 +5,6 @@ using GaltaVan.DataSets;
 using GaltaVan.UI;
 using GaltaVan.Util;
 
-using GaltaVan.LabAssistant.Unit;
 
 namespace GaltaVan.LabAssistant.UI {
 	/// <summary>
@@ -62,7 +61,7 @@ namespace GaltaVan.LabAssistant.UI {
 		/// int is treated as value 0.
 		/// </summary>
 		protected void updateValue() {
-			bool haveError = !(subscriber.getSubscribeError() == ValueError.Ok);
+			bool haveError = !(subscriber.getSubscribeError() == SubscribeError.OK);
 			// Setting Checked below raises each button's CheckedChanged; the flag makes
 			// checkedChanged ignore those so a programmatic update is not taken for a user click.
 			updatingValue = true;
@@ -279,7 +278,7 @@ namespace GaltaVan.LabAssistant.UI {
 			if(!m_readonly) {
 				if(!(button.Tag is int)) return;
 				
-				if(subscriber.getSubscribeError() != ValueError.Ok )
+				if(subscriber.getSubscribeError() != SubscribeError.OK )
 					Undefined = true;
 				else {
 					modified = true;

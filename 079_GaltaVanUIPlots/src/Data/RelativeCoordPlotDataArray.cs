@@ -31,6 +31,12 @@ namespace GaltaVan.UI.Plots
 			externalValue = value;
 		}
 
+		/// <summary>The rooted value that the array shows; null when it was made from a value alone.</summary>
+		public RootedValue ExternalValue
+		{
+			get { return externalValue; }
+		}
+
 		public double TimeOriginX
 		{
 			get { return m_timeOriginX; }

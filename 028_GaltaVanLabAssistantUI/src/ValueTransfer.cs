@@ -1,0 +1,75 @@
+using System;
+
+namespace GaltaVan.LabAssistant.UI {
+	/// <summary>
+	/// When a subscriber control writes its value back to its data set value: never by itself
+	/// (the owner calls TransferToDataSet), on each change, or when the control is left or Return
+	/// is pressed. The designer files spell these several ways; each spelling is an alias of one of
+	/// the three. Bit flags: a label's designer code stores all flags (-1), which labels ignore.
+	/// </summary>
+	[Flags]
+	public enum ValueTransfer {
+		None = 0,
+		NONE = None,
+		Undefined = None,
+		TransferToNone = None,
+		Read = None,
+		ReadOnce = None,
+		GetFromDataSet = None,
+		DataSetToControl = None,
+		TransferToControls = None,
+		ConvertToCtrlAlways = None,
+		ToGui = None,
+		Subscribe = None,
+		SUBSCRIBE = None,
+		NotifySubscribe = None,
+		NotifyPublish = None,
+		Publish = None,
+		Offer = None,
+		CreateServer = None,
+		DisplayName = None,
+		Value = None,
+		Indefinite = None,
+		Copy = None,
+		CopyText = None,
+		CopyValue = None,
+		PasteText = None,
+		PasteValue = None,
+		Drop = None,
+
+		OnChange = 1,
+		Immediate = OnChange,
+		OnStateChange = OnChange,
+		OnValueChange = OnChange,
+		DIRECT = OnChange,
+		Automatic = OnChange,
+		Set = OnChange,
+		SET = OnChange,
+		SetToDataSet = OnChange,
+		Write = OnChange,
+		FromGui = OnChange,
+		GuiToData = OnChange,
+		GuiToDataSet = OnChange,
+		Data = OnChange,
+		Default = OnChange,
+		IntBoolean = OnChange,
+		IntColor = OnChange,
+		Inverse = OnChange,
+		Up = OnChange,
+
+		OnLeaveOrReturn = 2,
+		OnValidate = OnLeaveOrReturn,
+		Both = OnLeaveOrReturn,
+		All = OnLeaveOrReturn,
+		Bidirectional = OnLeaveOrReturn,
+		ReadWrite = OnLeaveOrReturn,
+		GuiAndData = OnLeaveOrReturn,
+		ToFromForm = OnLeaveOrReturn,
+		EditAll = OnLeaveOrReturn,
+		Transfer = OnLeaveOrReturn,
+		RetrieveAndTransfer = OnLeaveOrReturn,
+		WeakToStrong = OnLeaveOrReturn,
+		WhenVisible = OnLeaveOrReturn,
+		CommitPublish = OnLeaveOrReturn
+	}
+}
