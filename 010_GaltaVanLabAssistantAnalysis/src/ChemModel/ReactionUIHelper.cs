@@ -1484,7 +1484,7 @@ namespace GaltaVan.LabAssistant.Analysis.ChemModel
 						string key = ke.nextKey ();
 						if (merged.exists (key))
 							merged.removeValue (key);
-						merged.addValue (mergeReactionData.getValue (key).Clone (), key);
+						merged.addValue ((Value) mergeReactionData.getValue (key).Clone (), key);
 					}
 				} else
 					reactionsData.Add ( (DataSet) ((Value) mergeReactionData).Clone ());
@@ -1510,7 +1510,7 @@ namespace GaltaVan.LabAssistant.Analysis.ChemModel
 								string tag2 = ke2.nextKey ();
 								if (molecules.exists (tag2))
 									molecules.removeValue (tag2);
-								molecules.addValue (mergeMolecules.getValue (tag2).Clone (), tag2);
+								molecules.addValue ((Value) mergeMolecules.getValue (tag2).Clone (), tag2);
 							}
 						} else
 							merged.addValue (mergeMolecules, path);

@@ -24,6 +24,14 @@ namespace GaltaVan.LabAssistant.Analysis.TableAlgebra
 		/// <summary>
 		/// Two-dimensional combination.
 		/// </summary>
-		Generic
+		Generic,
+
+		// The names that the linear combination editor gives the same types: its source columns
+		// are combined by row index, by interpolation on the absolute time, by a relative
+		// coordinate, or on a generic coordinate.
+		ByOrdinal = Index,
+		ByInterpolation = Absolute,
+		ByCoord = Relative,
+		SubBaseline = Generic
 	}
 }

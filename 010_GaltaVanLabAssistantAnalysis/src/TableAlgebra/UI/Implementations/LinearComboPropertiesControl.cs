@@ -30,6 +30,7 @@ using GaltaVan.LabAssistant.UI.Plots;
 using GaltaVan.LabAssistant.Devices.RunSequences;
 
 using DevExpress.XtraGrid;
+using DataSet = GaltaVan.DataSets.DataSet;
 
 namespace GaltaVan.LabAssistant.Analysis.TableAlgebra.UI.Implementations {
     public class LinearComboPropertiesControl : UserControl, IDataSetProvider,
