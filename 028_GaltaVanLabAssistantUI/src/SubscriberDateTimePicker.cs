@@ -107,7 +107,7 @@ namespace GaltaVan.LabAssistant.UI {
 		public void TransferToDataSet() {
 			if(base.Modified) {
 				if(base.getUndefined()) {
-					subscriber.transferToDataSet(null);
+					subscriber.transferToDataSet((CDouble)null);
 				} else {
 					subscriber.transferToDataSet(new CDouble(base.getDoubleValue()));
 				}
@@ -229,5 +229,24 @@ namespace GaltaVan.LabAssistant.UI {
 		private ControlSubscriber subscriber;
 		private AcceptEventHandler checkoutHandler;
 		private ValueTransfer m_valueTransfer = ValueTransfer.None;
+
+		/// <summary>The largest and the finest unit of time shown (the values' "maxTimeBase" and "precision").</summary>
+		public TimeBase MaxTimeBase {
+			get { return maxTimeBase; }
+			set { maxTimeBase = value; showTimeBases(); }
+		}
+
+		public TimeBase Precision {
+			get { return precision; }
+			set { precision = value; showTimeBases(); }
+		}
+
+		private void showTimeBases() {
+			base.CustomFormat = TimeConvert.GetTimeFormatString(new TimeFormat(DateTimeFormat.DateAndTime, maxTimeBase, precision), System.Globalization.CultureInfo.CurrentCulture);
+			base.Format = System.Windows.Forms.DateTimePickerFormat.Custom;
+		}
+
+		private TimeBase maxTimeBase = TimeBase.None;
+		private TimeBase precision = TimeBase.None;
 	}
 }

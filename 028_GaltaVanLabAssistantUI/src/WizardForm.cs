@@ -907,11 +907,11 @@ namespace GaltaVan.LabAssistant.UI {
 		}
 
 		private sealed class PageEnumerator : IEnumerator {
-			ControlCollection controls;
+			Control.ControlCollection controls;
 			int nWizardPages;
 			int index = -1;
 
-			internal PageEnumerator(ControlCollection controls,
+			internal PageEnumerator(Control.ControlCollection controls,
 				int nWizardPages) 
 			{
 				this.controls = controls;

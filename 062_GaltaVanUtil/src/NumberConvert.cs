@@ -72,6 +72,20 @@ namespace GaltaVan.Util
 			return DoubleToString(value * prefix.Multiplier, format, (Unit)null) + Prefix.GetStr(prefix);
 		}
 
+		/// <summary>
+		/// As <see cref="DoubleToStringUI"/>, the value first rounded to at most maxPrecision significant
+		/// digits.
+		/// </summary>
+		public static string DoubleToString(double value, string format, Unit unit, Prefix prefix, int maxPrecision)
+		{
+			if (maxPrecision < 15 && value != 0 && !double.IsNaN(value) && !double.IsInfinity(value))
+			{
+				double scale = Math.Pow(10, Math.Floor(Math.Log10(Math.Abs(value))) + 1 - Math.Max(1, maxPrecision));
+				value = Math.Round(value / scale) * scale;
+			}
+			return DoubleToStringUI(value, format, unit, prefix);
+		}
+
 		/// <summary>Appends the value in the invariant culture, exactly enough to be read back.</summary>
 		public static void AppendDouble(StringBuilder destination, double value)
 		{

@@ -13,6 +13,7 @@ namespace GaltaVan.UI
 	{
 		private Color color = Color.Black;
 		private bool undefined;
+		private bool readOnly;
 
 		public event EventHandler ColorChanged;
 
@@ -47,6 +48,14 @@ namespace GaltaVan.UI
 			}
 		}
 
+		/// <summary>A read-only picker opens no colour dialog.</summary>
+		[DefaultValue(false)]
+		public bool ReadOnly
+		{
+			get { return readOnly; }
+			set { readOnly = value; }
+		}
+
 		protected virtual void OnColorChanged(EventArgs e)
 		{
 			if (ColorChanged != null)
@@ -56,6 +65,8 @@ namespace GaltaVan.UI
 		protected override void OnClick(EventArgs e)
 		{
 			base.OnClick(e);
+			if (readOnly)
+				return;
 			using (ColorDialog dialog = new ColorDialog())
 			{
 				dialog.Color = color;

@@ -3,8 +3,6 @@ namespace GaltaVan.UI.Plots.Drawables { }
 namespace GaltaVan.Plots { }
 namespace GaltaVan.Plots.Axes { }
 namespace GaltaVan.Plots.Drawing { }
-namespace GaltaVan.Plot { }
-namespace GaltaVan.Plot.Collections { }
 namespace GaltaVan.UI.Plots.Axes { }
 namespace GaltaVan.UI.Plots.Drawing { }
 namespace GaltaVan.UI.PlotControl { }

@@ -7,7 +7,7 @@ using GaltaVan.UI;
 using GaltaVan.DataSets;
 using GaltaVan.Util;
 
-using LabAssistant.UI.DataSets;
+using GaltaVan.LabAssistant.UI.DataSets;
 
 
 namespace GaltaVan.LabAssistant.UI.DataSets

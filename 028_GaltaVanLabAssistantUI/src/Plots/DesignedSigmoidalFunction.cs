@@ -28,6 +28,11 @@ namespace GaltaVan.LabAssistant.UI.Plots {
 			private readonly DesignedSigmoidalFunction Owner;	
 			private double[] m_smoothBumpIntegral;		
 
+			public DesignInterval(DesignedSigmoidalFunction owner) {
+				Owner = owner;
+				m_smoothBumpIntegral = GetSmoothBumpIntegral();
+			}
+
 			public override double evaluate(double x) {
 				return DesignedSigmoidalFunction.Evaluate(x, Owner.m_sigmoidDesign, 
 														  m_smoothBumpIntegral	);

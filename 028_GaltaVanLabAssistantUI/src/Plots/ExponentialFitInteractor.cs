@@ -2,7 +2,6 @@ using GaltaVan.LabAssistant.Analysis;
 using GaltaVan.LabAssistant.Analysis.TableAlgebra;
 using GaltaVan.DataSets;
 using GaltaVan.DataSets.Util;
-using GaltaVan.Plot;
 using GaltaVan.UI.Plots;
 using GaltaVan.Util.StdMath;
 using GaltaVan.Util;

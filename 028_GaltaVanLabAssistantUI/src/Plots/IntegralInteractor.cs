@@ -200,7 +200,7 @@ public class IntegralInteractor : GaltaVan.UI.Plots.PlotInteractorAdapter {
 
             Plot plot = plotContainer.getPlot();
             PointF convertedPt = new PointF(e.X, e.Y);
-            if (plot.PlotPartArea.Contains(convertedPt)) {
+            if (((RectangleF)plot.PlotPartArea).Contains(convertedPt)) {
                 integralOrigin = new Point2d(xAxisScaler.ScreenToPlot(convertedPt.X),
                     yAxisScaler.ScreenToPlot(convertedPt.Y));
                 plotContainer.setCapture(true);

@@ -80,7 +80,7 @@ namespace GaltaVan.LabAssistant.UI.Plots {
 
 				User.SetWindowPos(hWnd, User.HWND_TOPMOST,
 					0,0,0,0,flags);
-				User.ShowWindow(m_infoForm.Handle, ShowWindowCommand.SW_SHOWNOACTIVATE);
+				User.ShowWindow(m_infoForm.Handle, User.SW_SHOWNOACTIVATE);
 				m_infoForm.Update();
 				this.m_infoFormShown = true;
                 // Idle polling of the focus count runs only while the window is shown. Each hide

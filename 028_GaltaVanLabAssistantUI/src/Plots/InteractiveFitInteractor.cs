@@ -511,7 +511,7 @@ namespace GaltaVan.LabAssistant.UI.Plots {
         Plot plot = plotContainer.getPlot();
         PointF pt = new PointF(e.X, e.Y);
 
-        if (plot.PlotPartArea.Contains(pt)) {
+        if (((RectangleF)plot.PlotPartArea).Contains(pt)) {
           fitDrawn = false;
           fitStart = xAxisScaler.ScreenToPlot(pt.X);
           ptFitStart = new PointD(fitStart.Value, yAxisScaler.ScreenToPlot(pt.Y));

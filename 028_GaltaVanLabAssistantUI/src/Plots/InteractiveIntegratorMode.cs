@@ -363,7 +363,7 @@ namespace GaltaVan.LabAssistant.UI.Plots {
 			appender.SetEntry("integral", integral);
 			appender.EndAppend();
 
-			DataSet dataSet = table.getInfo();
+			GaltaVan.DataSets.DataSet dataSet = table.getInfo();
 			if (dataSet == null)
 			{
 				dataSet = table.createInfo();

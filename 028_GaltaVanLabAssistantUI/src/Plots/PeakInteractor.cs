@@ -447,7 +447,7 @@ namespace GaltaVan.LabAssistant.UI.Plots
 
                 Plot plot = plotContainer.getPlot();
                 PointF p = e.Location;
-                if (plot.PlotPartArea.Contains(p))
+                if (((RectangleF)plot.PlotPartArea).Contains(p))
                 {
                     // fitStart is stored in plot coordinates, so it stays valid if the plot
                     // scrolls during the drag.

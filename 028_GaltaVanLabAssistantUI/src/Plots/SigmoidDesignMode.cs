@@ -7,7 +7,6 @@ using GaltaVan.UI.Plots;
 
 using GaltaVan.LabAssistant.Analysis;
 using GaltaVan.LabAssistant.Fitting;
-using GaltaVan.LabAssistant.Unit;
 using GaltaVan.LabAssistant.Util;
 using GaltaVan.Util;
 

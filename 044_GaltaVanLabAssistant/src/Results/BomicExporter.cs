@@ -9,8 +9,6 @@ using GaltaVan;
 using GaltaVan.IO;
 using GaltaVan.Util;
 using GaltaVan.Util.StdMath;
-using GaltaVan.Plot;
-using GaltaVan.Plot.Collections;
 using GaltaVan.DataSets;
 using GaltaVan.Documents;
 using GaltaVan.UI;
