@@ -17,6 +17,17 @@ namespace GaltaVan.LabAssistant.ResultsDb
 
 		TimeValue		= 5,
 
-		BoolValue		= 6
+		BoolValue		= 6,
+
+		// The names that the database server and the search UI use for the same values.
+		Empty			= Unknown,
+		Collection		= CollectionValue,
+		Group			= ContainerValue,
+		Dataset			= ContainerValue,
+		String			= StringValue,
+		Text			= StringValue,
+		Float			= FloatValue,
+		Time			= TimeValue,
+		Bool			= BoolValue
 	}
 }

@@ -9,6 +9,13 @@ namespace GaltaVan.LabAssistant.ResultsDb
 
 		Above=1,
 
-		Below=2
+		Below=2,
+
+		// The names that the database server and the search UI use for the same values.
+		Both=Between,
+		Min=Above,
+		GreaterThanOrEqual=Above,
+		Max=Below,
+		LessThanOrEqual=Below
 	}
 }

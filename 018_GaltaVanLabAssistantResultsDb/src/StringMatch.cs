@@ -11,6 +11,12 @@ namespace GaltaVan.LabAssistant.ResultsDb
 
 		EqualsAnyWord=2,
 
-		PartialMatchAnyWord=3
+		PartialMatchAnyWord=3,
+
+		// The names that the database server uses for the same values.
+		Begins=Equals,
+		Contains=PartialMatch,
+		Words=EqualsAnyWord,
+		ContainsWords=PartialMatchAnyWord
 	}
 }

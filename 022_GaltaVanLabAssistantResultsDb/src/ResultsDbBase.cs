@@ -13,7 +13,6 @@ namespace GaltaVan.LabAssistant.ResultsDb
 	using IP=GaltaVan.LabAssistant.Core.NetworkSettings;
 	
 	using Xceed.Zip;
-	using Database=GaltaVan.LabAssistant.ResultsDb.Server.Database;
 	
 	/// <summary>
 	/// Process-wide startup and shutdown for the results database server. All state is static, so

@@ -1198,7 +1198,7 @@ namespace GaltaVan.LabAssistant.Results
 			// skips the posting while the handle does not exist yet, since BeginInvoke needs a
 			// window handle.
 			if (this.Created)
-				BeginInvoke(new MethodInvoker(retrieveChecksAndUpdatePlotSet), new object[0]);	
+				BeginInvoke(new System.Windows.Forms.MethodInvoker(retrieveChecksAndUpdatePlotSet), new object[0]);	
 		}
 	}
 }

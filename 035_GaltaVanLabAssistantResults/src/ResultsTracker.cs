@@ -403,7 +403,7 @@ namespace GaltaVan.LabAssistant.Results
 		{
 			if (pendingSignatureFiles.Count > 0 && currentSignForm == null)
 			{
-				DelegateDispatcher.MainThreadInvoker.BeginInvoke(new MethodInvoker(CheckPendingSignatures), null);
+				DelegateDispatcher.MainThreadInvoker.BeginInvoke(new System.Windows.Forms.MethodInvoker(CheckPendingSignatures), null);
 			}
 		}
 

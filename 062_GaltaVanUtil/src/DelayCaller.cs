@@ -25,6 +25,14 @@ namespace GaltaVan.Util
 			m_timer = new Timer(OnTimer, null, Timeout.Infinite, Timeout.Infinite);
 		}
 
+		/// <summary>
+		/// Takes any parameterless void delegate: the parts each declare a MethodInvoker of their own.
+		/// </summary>
+		public DelayCaller(TimeSpan delay, Delegate method)
+			: this(delay, (MethodInvoker)Delegate.CreateDelegate(typeof(MethodInvoker), method.Target, method.Method))
+		{
+		}
+
 		/// <summary>Asks for a call after the delay, unless one is pending already.</summary>
 		public void Trig()
 		{

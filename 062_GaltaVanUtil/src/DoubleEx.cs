@@ -95,5 +95,10 @@ namespace GaltaVan.Util
 		{
 			return m_valid ? m_value.ToString(CultureInfo.CurrentCulture) : "";
 		}
+
+		public string ToString(IFormatProvider provider)
+		{
+			return m_valid ? m_value.ToString(provider) : "";
+		}
 	}
 }

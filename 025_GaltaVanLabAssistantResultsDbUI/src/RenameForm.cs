@@ -1,0 +1,102 @@
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace GaltaVan.LabAssistant.ResultsDb.UI
+{
+	/// <summary>
+	/// Asks for a new name, starting from the current one. OK is enabled only while the name is
+	/// not empty.
+	/// </summary>
+	public class RenameForm : Form
+	{
+		private Label nameLabel;
+		private TextBox nameTextBox;
+		private Button okButton;
+		private Button cancelButton;
+
+		public RenameForm(string name)
+		{
+			InitializeComponent();
+			this.nameTextBox.Text = name;
+			this.nameTextBox.SelectAll();
+		}
+
+		/// <summary>
+		/// The name entered, trimmed.
+		/// </summary>
+		public string NewName
+		{
+			get { return this.nameTextBox.Text.Trim(); }
+		}
+
+		private void nameTextBox_TextChanged(object sender, EventArgs e)
+		{
+			this.okButton.Enabled = this.NewName.Length > 0;
+		}
+
+		private void InitializeComponent()
+		{
+			this.nameLabel = new Label();
+			this.nameTextBox = new TextBox();
+			this.okButton = new Button();
+			this.cancelButton = new Button();
+			this.SuspendLayout();
+			//
+			// nameLabel
+			//
+			this.nameLabel.AutoSize = true;
+			this.nameLabel.Location = new Point(12, 15);
+			this.nameLabel.Name = "nameLabel";
+			this.nameLabel.Text = "Name:";
+			//
+			// nameTextBox
+			//
+			this.nameTextBox.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
+			this.nameTextBox.Location = new Point(60, 12);
+			this.nameTextBox.Name = "nameTextBox";
+			this.nameTextBox.Size = new Size(260, 20);
+			this.nameTextBox.TabIndex = 0;
+			this.nameTextBox.TextChanged += new EventHandler(this.nameTextBox_TextChanged);
+			//
+			// okButton
+			//
+			this.okButton.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
+			this.okButton.DialogResult = DialogResult.OK;
+			this.okButton.Location = new Point(164, 46);
+			this.okButton.Name = "okButton";
+			this.okButton.Size = new Size(75, 23);
+			this.okButton.TabIndex = 1;
+			this.okButton.Text = "OK";
+			//
+			// cancelButton
+			//
+			this.cancelButton.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
+			this.cancelButton.DialogResult = DialogResult.Cancel;
+			this.cancelButton.Location = new Point(245, 46);
+			this.cancelButton.Name = "cancelButton";
+			this.cancelButton.Size = new Size(75, 23);
+			this.cancelButton.TabIndex = 2;
+			this.cancelButton.Text = "Cancel";
+			//
+			// RenameForm
+			//
+			this.AcceptButton = this.okButton;
+			this.CancelButton = this.cancelButton;
+			this.ClientSize = new Size(332, 81);
+			this.Controls.Add(this.nameLabel);
+			this.Controls.Add(this.nameTextBox);
+			this.Controls.Add(this.okButton);
+			this.Controls.Add(this.cancelButton);
+			this.FormBorderStyle = FormBorderStyle.FixedDialog;
+			this.MaximizeBox = false;
+			this.MinimizeBox = false;
+			this.Name = "RenameForm";
+			this.ShowInTaskbar = false;
+			this.StartPosition = FormStartPosition.CenterParent;
+			this.Text = "Rename";
+			this.ResumeLayout(false);
+			this.PerformLayout();
+		}
+	}
+}
