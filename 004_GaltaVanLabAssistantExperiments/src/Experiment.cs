@@ -9,7 +9,8 @@ using System.Runtime.Remoting.Lifetime;
 using System.Threading;
 using System.Diagnostics;
 
-using StringHistory = GaltaVan.LabAssistant.Util.StringHistory;
+using StringHistory = GaltaVan.LabAssistant.Util.IStringHistory;
+using DataSet = GaltaVan.DataSets.DataSet;
 using GaltaVan.DataSets;
 using GaltaVan.DataSets.Serialization;
 using GaltaVan.Diagnostics;
@@ -1150,7 +1151,7 @@ namespace GaltaVan.LabAssistant.Experiments
 			using(UpdateLock l = BeginExperimentUpdate()) {
 			// Outside customizing, the experiment needs a persistent session unless security is
 			// off. Security is then checked against the owner taken from the access token.
-			if (ExperimentState != ExperimentState.Customizing || ExperimentState == ExperimentState.None)
+			if (ExperimentState != ExperimentState.Customizing || ExperimentState == ExperimentState.Initialising)
 			{
 				// Obtain a Persistent Session if there is a current access token
 				SessionId sessionId = SessionTracker.CurrentSession;
@@ -1870,7 +1871,7 @@ namespace GaltaVan.LabAssistant.Experiments
 		private void NotifyExperimentInitialised()
 		{
 			lock (this.SyncRoot) {
-			if (experimentState != ExperimentState.None)
+			if (experimentState != ExperimentState.Initialising)
 				throw new InvalidOperationException("Experiment is not being initialized");
 			experimentState = ExperimentState.Initialised;
 				controller.InvokeOnExperimentInitialised();			
@@ -1893,7 +1894,7 @@ namespace GaltaVan.LabAssistant.Experiments
 		public void StartExperiment()
 		{
 			lock(this.SyncRoot) {
-				if(experimentState == ExperimentState.None)
+				if(experimentState == ExperimentState.Initialising)
 					this.GoStateInitialised();
 			if (experimentState == ExperimentState.Initialised) {
 				// A resumed run keeps its original start time, so the collected histories stay on
@@ -2003,7 +2004,7 @@ namespace GaltaVan.LabAssistant.Experiments
 		public void RestorePendingResumeExperimentState()
 		{
 			lock(this.SyncRoot) {
-			if (experimentState != ExperimentState.None)
+			if (experimentState != ExperimentState.Initialising)
 				throw new InvalidOperationException();
 			experimentState = pendingResumeExpState;
 			AbsTime start = (resumeTimes != null) ? AbsTime.FromDouble(resumeTimes.startTime) : AbsTime.Now;
@@ -2269,7 +2270,7 @@ namespace GaltaVan.LabAssistant.Experiments
 				// to be signed per experiment, and the file's database matches the one currently
 				// connected. In every other case the code falls back to a plain results file
 				// below.
-				if(AllowServerSave && requestedSignature == RequestedSignature.ExperimentsSign) {
+				if(AllowServerSave && requestedSignature == RequestedSignature.Mandatory) {
 					DbFile dbExpFile = expFile as DbFile;
 					if(dbExpFile != null) {
 						using(ResultsDbConnector dbCon = ResultsDbConnector.Create()) {
@@ -3975,8 +3976,8 @@ namespace GaltaVan.LabAssistant.Experiments
 					accessor = new NullDataAccessor(deviceInterface);
 				} else {
 				AcquiredDeviceLock deviceLock = null;
-				if (requestLock == DeviceInterfaceLockType.Resource ||
-					requestLock == DeviceInterfaceLockType.Exclusive) {
+				if (requestLock == DeviceInterfaceLockType.Read ||
+					requestLock == DeviceInterfaceLockType.ReadWrite) {
 					// Locks handed over by a transfer are used first, and each is removed once
 					// taken so that it is used only once. A fresh lock is requested only when none
 					// was handed over.

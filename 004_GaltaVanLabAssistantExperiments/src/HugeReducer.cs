@@ -6,6 +6,7 @@ namespace GaltaVan.LabAssistant.Experiments {
     using GaltaVan.LabAssistant.Util.HugeHistory;
     using GaltaVan.LabAssistant.DataSets;
     using GaltaVan.LabAssistant.Experiments.Controllers;
+    using GaltaVan.LabAssistant.Devices;
     using GaltaVan.Util;
     using GaltaVan.DataSets;
     using GaltaVan.Documents;

@@ -8,7 +8,7 @@ namespace GaltaVan.LabAssistant.Experiments {
 	[System.Serializable]
 	public class SimpleGeneralInfoCollection : InfoCollection {
 		public SimpleGeneralInfoCollection() : base( "simpleGeneral" ) {
-			addString( "additionalInfo", -1, LockingFlags.USER_DOCUMENT );
+			addString( "additionalInfo", -1, 3 );
 		}
 		/// <summary>
 		/// Serialization constructor; all state, including the additionalInfo entry, is restored by

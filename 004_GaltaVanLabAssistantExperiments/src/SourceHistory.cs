@@ -14,5 +14,15 @@ namespace GaltaVan.LabAssistant.Experiments {
 			this.Table = table;
 			this.KeyColumn = keyColumn;
 		}
+
+		/// <summary>
+		/// The column type ids of a history table, as the extractors store them per column.
+		/// </summary>
+		public enum STOREDTYPE {
+			DOUBLE = DataTypeConstants.ALG_DOUBLE,
+			DATETIME = DataTypeConstants.ALG_TIME,
+			STRING = DataTypeConstants.ALG_STRING,
+			BOOL = DataTypeConstants.ALG_BOOL
+		}
 	}
 }

@@ -88,7 +88,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers {
 			this.m_interfaceTypeId = "";
 			this.m_wantedCapabilities = EmptyCapabilityArray;
 			this.m_multiSelect = true;
-			this.m_requestLock = DeviceInterfaceLockType.Exclusive;
+			this.m_requestLock = DeviceInterfaceLockType.ReadWrite;
 			m_description = "";
 		}
 

@@ -330,7 +330,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers
 				{
 				    // Groups can change only before the experiment is set up or while customizing.
 				    // Every other state refuses adds and removes.
-				    rv= ExperimentState == ExperimentState.Undefined ||
+				    rv= ExperimentState == ExperimentState.Initialising ||
 				        ExperimentState == ExperimentState.Customizing;
 				}
 				return rv;

@@ -118,7 +118,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers {
                     string filename = filees[i].FullName;
                     try {
                         HeadedValue hv = HeadedValue.readHeadedValue(filename, "Lab Assistant Autosaved Experiment").HeadedValue;
-                        string fileid = hv.FileId;
+                        string fileid = hv.FileId.ToString();
                         InterruptedExperimentFile ef = (InterruptedExperimentFile)latestVersions[fileid];
 
                         string removeThisFile = null;

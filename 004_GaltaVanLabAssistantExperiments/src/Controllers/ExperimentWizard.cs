@@ -180,8 +180,8 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers
 			get {
 				using (BeginView()) {
 					return IsCustomizing
-					       || (this.ExperimentState == ExperimentStates.
-					                                   	STATE_NEW
+					       || (this.ExperimentState == ExperimentState.
+					                                   	Initialising
 					           && !m_additionalDevicesSelected);
 				}
 			}

@@ -120,7 +120,7 @@ public class SignalConditionsHelper : ISignalConditionsDataProvider, ISignalFitD
     {
         // The level defaults to MEDIUM, so new settings use device presets until the user picks
         // ADVANCED.
-        DataSetUtil.addIntegerValue(cSettings, "level", (int)SignalConditionsLevel.MEDIUM);
+        DataSetUtil.addIntegerValue(cSettings, "level", (int)SignalConditionsLevel.Medium);
         DataSetUtil.addFloatValue(cSettings, "windowLength", DefaultWindowLength);
         // Slope limits get unit per second and the scatter limit the bare signal unit; the window
         // and maximum wait carry no unit.
@@ -338,7 +338,7 @@ public class SignalConditionsHelper : ISignalConditionsDataProvider, ISignalFitD
             deviceConditionsSettings = new SignalConditionsSettings[devInterfaces.Length];
             // ADVANCED or a device lacking presets uses one user condition for all signals;
             // otherwise each device supplies presets for the level.
-            if (level != SignalConditionsLevel.ADVANCED && !onlyAdvanced)
+            if (level != SignalConditionsLevel.Advanced && !onlyAdvanced)
             {
                 for (int i = 0; i < devInterfaces.Length; ++i)
                 {
@@ -409,7 +409,7 @@ public class SignalConditionsHelper : ISignalConditionsDataProvider, ISignalFitD
         using (conditionsSettings.Lock(LockType.READ))
         {
             SignalConditionsLevel level = (SignalConditionsLevel)levelValue.Get().intValue();
-            if (level == SignalConditionsLevel.ADVANCED || onlyAdvanced)
+            if (level == SignalConditionsLevel.Advanced || onlyAdvanced)
             {
                 double windowLength = windowLengthValue.Get().Value;
                 tableSignalConditionsChecker.SetAllWindowLengths(windowLength);
@@ -443,7 +443,7 @@ public class SignalConditionsHelper : ISignalConditionsDataProvider, ISignalFitD
                 (SignalConditionsLevel)ds.getInteger("level").intValue();
             // Only ADVANCED returns a value here; any other level, even with onlyAdvanced, returns
             // Undefined.
-            if (level == SignalConditionsLevel.ADVANCED)
+            if (level == SignalConditionsLevel.Advanced)
             {
                 // Once the checker reports a signal satisfied, the steady slope limit applies;
                 // before that, the initial one.
@@ -486,7 +486,7 @@ public class SignalConditionsHelper : ISignalConditionsDataProvider, ISignalFitD
         using (ds.Lock(LockType.READ))
         {
             SignalConditionsLevel level = (SignalConditionsLevel)ds.getInteger("level").intValue();
-            if (level == SignalConditionsLevel.ADVANCED || onlyAdvanced)
+            if (level == SignalConditionsLevel.Advanced || onlyAdvanced)
             {
                 CDouble cd = ds.getFloat("stdDevLess");
                 if (cd != null)
@@ -535,7 +535,7 @@ public class SignalConditionsHelper : ISignalConditionsDataProvider, ISignalFitD
         using (ds.Lock(LockType.READ))
         {
             SignalConditionsLevel level = (SignalConditionsLevel)ds.getInteger("level").intValue();
-            if (level == SignalConditionsLevel.ADVANCED || onlyAdvanced)
+            if (level == SignalConditionsLevel.Advanced || onlyAdvanced)
             {
                 return GetAdvancedSignalConditions();
             }
@@ -690,17 +690,17 @@ public class SignalConditionsHelper : ISignalConditionsDataProvider, ISignalFitD
                         (SignalConditionsLevel)ds.getInteger("level").intValue();
                     switch (level)
                     {
-                        case SignalConditionsLevel.NONE:
+                        case SignalConditionsLevel.Undefined:
                             return false;
 
-                        case SignalConditionsLevel.ADVANCED:
+                        case SignalConditionsLevel.Advanced:
                             // ADVANCED counts if either a slope limit is set, or both a scatter
                             // limit and a window are set.
                             return ds.GetFloat("slopeLess").Valid ||
                                 (ds.GetFloat("stdDevLess").Valid && ds.GetFloat("windowLength").Valid);
-                        case SignalConditionsLevel.LOW:
-                        case SignalConditionsLevel.MEDIUM:
-                        case SignalConditionsLevel.HIGH:
+                        case SignalConditionsLevel.Loose:
+                        case SignalConditionsLevel.Medium:
+                        case SignalConditionsLevel.Tight:
                             // Preset levels report no conditions defined here, even though they
                             // supply device presets.
                             return false;

@@ -534,7 +534,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers
 
         private void showSignalsState_StateChanged(object sender, EventArgs e)
         {
-            tablePlotter.ShowSections = ((showSignalsState.State.Flags & ShowSignalsStateFlags.ShowSections) != 0);
+            tablePlotter.ShowSections = ((showSignalsState.State.Flags & PlotterStateFlags.ShowSections) != 0);
 
             UpdateTimeAxis();
         }

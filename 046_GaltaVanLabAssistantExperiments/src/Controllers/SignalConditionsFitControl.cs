@@ -8,7 +8,7 @@ using GaltaVan.UI;
 using GaltaVan.DataSets;
 using GaltaVan.Util;
 using GaltaVan.LabAssistant.Devices;
-using GaltaVan.LabAssistant.Devices.SignalFitHelper;
+using SignalFit = GaltaVan.LabAssistant.Devices.SignalFitHelper.SignalFit;
 using GaltaVan.LabAssistant.Devices.DeviceTypes.Common;
 using GaltaVan.LabAssistant.UI;
 

@@ -487,16 +487,16 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry
             DeviceInterface th = calIntf.GetContainer(ThermostatGroup, new DeviceCapabilityId[0], DeviceInterfaceLockType.ReadOnly);
             if (th == null) {
               if (RequireThermostat) {
-                throw new Experiments.WizardException(LabAssistantResources.GetDefaultString("cw_NoThermostat"));
+                throw new WizardException(LabAssistantResources.GetDefaultString("cw_NoThermostat"));
               } else if (!calIntf.IsContainerConfigured(ThermostatGroup, new DeviceCapabilityId[0])) {
-                throw new Experiments.WizardException(LabAssistantResources.GetDefaultString("cw_NoThermostat"));
+                throw new WizardException(LabAssistantResources.GetDefaultString("cw_NoThermostat"));
               }
             }
             // The first thermostat found is the reference; every later calorimeter must report the
             // same interface.
             if (foundTh != null) {
               if (!foundTh.IsSameInterface(th)) {
-                throw new Experiments.WizardException(LabAssistantResources.GetDefaultString("cw_ThermostatsDontMatch"));
+                throw new WizardException(LabAssistantResources.GetDefaultString("cw_ThermostatsDontMatch"));
               }
             } else {
               foundTh = th;
@@ -511,7 +511,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry
               Experiment.AddDeviceInterface(foundTh, false, false, DeviceInterfaceLockType.ReadOnly, ThermostatGroup);
             }
             if (thermostatInterface == null && mustBeAdded) {
-              throw new Experiments.WizardException(LabAssistantResources.GetDefaultString("cw_FailedToAddThermostat"));
+              throw new WizardException(LabAssistantResources.GetDefaultString("cw_FailedToAddThermostat"));
             }
           } catch (UnauthorizedAccessException) {
             throw new WizardException("Failed to add thermostat because you don't have permissions to access it.");
