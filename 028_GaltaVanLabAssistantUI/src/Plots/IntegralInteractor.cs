@@ -13,7 +13,7 @@ public class IntegralInteractor : GaltaVan.UI.Plots.PlotInteractorAdapter {
     /// Raster op R2_XOR: drawing the same line twice restores the pixels, which is how the vertical
     /// cursor is erased.
     /// </summary>
-    private const int RopXOR = 7;
+    private const RasterOP RopXOR = RasterOP.R2_XORPEN;
     static readonly Cursor IntegrateCursor = new Cursor(typeof(IntegralInteractor), "integrate.cur");
 
     protected IPlotContainer plotContainer;
@@ -163,7 +163,7 @@ public class IntegralInteractor : GaltaVan.UI.Plots.PlotInteractorAdapter {
         IntPtr hdc = g.GetHdc();
         IntPtr hOldObject = Gdi.SelectObject(hdc, Gdi.GetStockObject(StockObject.WHITE_PEN));
         RectangleF plotClipArea = plot.PlotPartArea;
-        int oldRopMode = Gdi.SetROP2(hdc, RopXOR);
+        RasterOP oldRopMode = Gdi.SetROP2(hdc, RopXOR);
         Gdi.MoveToEx(hdc, (int) pos, (int) plotClipArea.Top, null);
         Gdi.LineTo(hdc, (int) pos, (int) plotClipArea.Bottom + 1);
         Gdi.SetROP2(hdc, oldRopMode);
