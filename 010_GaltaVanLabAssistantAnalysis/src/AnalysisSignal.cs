@@ -48,6 +48,13 @@ namespace GaltaVan.LabAssistant.Analysis
 		public int Add(AnalysisSignal signal) {
             return List.Add(signal);
 		}
+
+		/// <summary>
+		/// Copies the signals into an array (of AnalysisSignal or a subclass that they all are).
+		/// </summary>
+		public void CopyTo(Array array, int index) {
+		    InnerList.CopyTo(array, index);
+		}
 						
 		protected override void OnInsert(int index, object value) {
             if (!(value is AnalysisSignal))

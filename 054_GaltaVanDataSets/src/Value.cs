@@ -2225,6 +2225,10 @@ namespace GaltaVan.DataSets{
       get {
         return valueChanged.Collection;
       }
+      // += and -= add and remove through the collection's operators and assign back this same
+      // collection, so there is nothing to store.
+      set {
+      }
     }
 
     protected internal void addParent(ValueParent parent){

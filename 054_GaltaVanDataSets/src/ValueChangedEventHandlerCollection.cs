@@ -45,5 +45,19 @@ namespace GaltaVan.DataSets {
 	    public void Remove(ValueChangedEventHandler eventHandler) {
             base.Remove(eventHandler);
 	    }
+
+        /// <summary>
+        /// Lets callers write value.ValueChanged += handler (and -=): the handler is added to
+        /// (removed from) this collection, which is returned as it is.
+        /// </summary>
+        public static ValueChangedEventHandlerCollection operator +(ValueChangedEventHandlerCollection collection, ValueChangedEventHandler eventHandler) {
+            collection.Add(eventHandler);
+            return collection;
+        }
+
+        public static ValueChangedEventHandlerCollection operator -(ValueChangedEventHandlerCollection collection, ValueChangedEventHandler eventHandler) {
+            collection.Remove(eventHandler);
+            return collection;
+        }
     }
 }

@@ -267,7 +267,7 @@ namespace GaltaVan.LabAssistant.Analysis
 				IDoubleVector timeValues;
 				// Time-typed columns are copied as time columns, and any other column is copied as
 				// a double column with its unit and quantity.
-				if (inputTable.getColumnTypeId(this.TimeColumn) == TableColTypeTimeID.ID)
+				if (inputTable.getColumnTypeId(this.TimeColumn) == TableValue.TYPE_TIME)
 				{
 					timeValues = newTable.addTimeColumn(this.TimeColumn, lname);
 				}

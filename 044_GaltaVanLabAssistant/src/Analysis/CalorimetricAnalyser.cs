@@ -143,7 +143,7 @@ namespace GaltaVan.LabAssistant.Analysis
 						resultColumns.Clear();
 						for (int i = 0; i < columns.Length; i++)
 							{
-							if (columns[i].dataType.Type == DataTypeID.FLOAT)
+							if (columns[i].dataType.Type == DataType.FLOAT)
 								{
 								Unit unit = Unit.Create(columns[i].unit);
 								// Only float columns whose unit derives from watt count as power

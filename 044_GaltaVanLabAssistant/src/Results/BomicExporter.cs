@@ -18,6 +18,7 @@ using GaltaVan.LabAssistant.Administration;
 using GaltaVan.LabAssistant.ExperimentsClient;
 using GaltaVan.LabAssistant.DataSets;
 using GaltaVan.LabAssistant.Analysis.Calibration;
+using DataSet = GaltaVan.DataSets.DataSet;
 
 namespace GaltaVan.LabAssistant.Results
 {
@@ -46,7 +47,7 @@ namespace GaltaVan.LabAssistant.Results
 					// watts can be exported; GetSignalInfos applies the same test.
 					if ((tv != null) && (tv.hasColumn("time")) && (tv.getColumnType("time").Type == DataType.TIME)) {
 						foreach (string colKey in tv.ColumnKeys) {
-							TypeUnit tu = tv.getColumnType(colKey);
+							DataType tu = tv.getColumnType(colKey);
 							if ((tu.Type == DataType.FLOAT) && (tv.getColumnUnit(colKey) == "W")) {
 								return true;
 							}

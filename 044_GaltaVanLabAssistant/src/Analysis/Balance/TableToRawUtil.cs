@@ -28,7 +28,7 @@ namespace GaltaVan.LabAssistant.Analysis.Balance
             double first = tcolumn[0];
             double last = tcolumn[tcolumn.Count - 1];
 
-            RawCurveData curveData = RawCurveData.GetRawCurveData(table, keyXColumn, keyYColumn, new Range(first, last));
+            RawCurveData curveData = RawCurveData.GetRawCurveData(table, keyXColumn, keyYColumn, new Range(first, last), 0);
       
             return curveData;
         }

@@ -309,7 +309,7 @@ namespace GaltaVan.LabAssistant.Analysis.Compatibility
         
         private string Localize(ExternalValue externalValue, string columnName)
         {
-            TableValue table = (TableValue)externalValue.GetReferencedValue();
+            TableValue table = (TableValue)externalValue.GetReferencedValue(false);
             string localizedPath = externalValue.LocalizedPath + " [" + table.getLocalizedName(columnName) + "]";
             return localizedPath;
         }

@@ -193,7 +193,7 @@ namespace GaltaVan.LabAssistant.Analysis.Compatibility
 		}
 
 		#region Overrides of TableSourceFunctionalColumn
-		protected override void addValueParent(ValueParent parent)
+		protected internal override void addValueParent(ValueParent parent)
 		{
 			base.addValueParent(parent);
 
@@ -205,7 +205,7 @@ namespace GaltaVan.LabAssistant.Analysis.Compatibility
 			}
 		}
 
-		protected override void removeValueParent(ValueParent parent)
+		protected internal override void removeValueParent(ValueParent parent)
 		{
 			if (isSubscribing)
 			{

@@ -534,7 +534,7 @@ namespace GaltaVan.LabAssistant.Analysis.Kinetics
             for (int index = 0; index < nSamples; ++index)
             {
                 double power = sys.CalculatePower((double)index * deltaTime + startTime, dH);
-                curve.Add((DoubleEx)power);
+                curve.Add(power);
             }
             return curve;
         }
@@ -877,12 +877,12 @@ namespace GaltaVan.LabAssistant.Analysis.Kinetics
             {
                 double time = (double)index * timeStep;
                 double power = sys.CalculatePower(time, dH);
-                powers.Add((DoubleEx)power);
-                times.Add((DoubleEx)time);
+                powers.Add(power);
+                times.Add(time);
                 if (index != 0)
                 {
                     double derivative = (power - previousPower) / timeStep;
-                    derivatives.Add((DoubleEx)derivative);
+                    derivatives.Add(derivative);
                 }
                 previousPower = power;
             }

@@ -371,14 +371,14 @@ namespace GaltaVan.LabAssistant.Analysis.Lab {
                 for (int items = 0; items < currInt.incrementalPOfQ.xVec.Count; items++) {
                     // Q is normalised by the total heat so the polynomial works on 0..1 and stays
                     // well conditioned for higher degrees.
-                    double x = currInt.incrementalPOfQ.xVec[items] / totQ;
+                    double xNorm = currInt.incrementalPOfQ.xVec[items] / totQ;
                     double y = currInt.incrementalPOfQ.yVec[items];
 
                     double xDeg = 1;
                     for (int fitDeg = 0; fitDeg <= degree; fitDeg++) {
                         degreeArr[fitDeg] = xDeg;
 
-                        xDeg *= x;
+                        xDeg *= xNorm;
                     }
 
                     // Weight 1/y assumes y is non-zero; a zero heat flow sample gives an infinite

@@ -2367,8 +2367,8 @@ namespace GaltaVan.LabAssistant.Analysis.Ligand
 			{
 				sourceMatrix.addColumn(energyTable, "ignored", false);
 			}
-			sourceMatrix.addColumn(energyTable, "injection", null, false, Prefix.MICRO);
-            sourceMatrix.addColumn(energyTable, "heat", null, false, Prefix.MICRO);
+			sourceMatrix.addColumn(energyTable, "injection", (string)null, false, Prefix.MICRO);
+            sourceMatrix.addColumn(energyTable, "heat", (string)null, false, Prefix.MICRO);
 			
 			CBoolean useDilutionExperiment = sourceDataSet.getBoolean("useDilutionExperiment");
             if (useDilutionExperiment.booleanValue())
@@ -2381,7 +2381,7 @@ namespace GaltaVan.LabAssistant.Analysis.Ligand
 				// The "minus" column only shows a "-" sign between heat and dilution heat.
 				// Listener.sizeChanged keeps its height equal to the grid's.
 				sourceMatrix.addColumn(minusTable, "minus" ,"");
-                sourceMatrix.addColumn(energyTable, "dilutionHeat", null, false,
+                sourceMatrix.addColumn(energyTable, "dilutionHeat", (string)null, false,
 					Prefix.MICRO);
 			}
 			else
@@ -2577,8 +2577,8 @@ namespace GaltaVan.LabAssistant.Analysis.Ligand
                     sourceResultsVector.Clear();
                     for (int sourceIndex = 0; sourceIndex < sourceVector.Count; ++sourceIndex)
                     {
-                        DataSet source = (DataSet)sourceVector[sourceIndex];
-                        TableValue energyTable = source.getTable("energiesAndInjections");
+                        DataSet sourceEntry = (DataSet)sourceVector[sourceIndex];
+                        TableValue energyTable = sourceEntry.getTable("energiesAndInjections");
                         IDoubleVector injectionVec = energyTable.getDoubleColumn("injection");
 
                         DataSet sourceResultsData = new DataSet();
@@ -2950,9 +2950,9 @@ namespace GaltaVan.LabAssistant.Analysis.Ligand
                     DataSet analysisData = analysisDataSet.getDataSet("contents");
                     // This writes into the currently selected source. It requires that a source is
                     // selected.
-                    DataSet source = (DataSet)sourceVector[selectedSourceIndex];
-                    DataSet contents = source.getDataSet("contents");
-                    extractExpInfo(getBindingDataForm.getExperimentInfo(), analysisData, contents, source);
+                    DataSet sourceEntry = (DataSet)sourceVector[selectedSourceIndex];
+                    DataSet contents = sourceEntry.getDataSet("contents");
+                    extractExpInfo(getBindingDataForm.getExperimentInfo(), analysisData, contents, sourceEntry);
 				}
 				catch (DataSetException ex)
 				{

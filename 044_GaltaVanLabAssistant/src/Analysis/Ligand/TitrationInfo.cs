@@ -11,7 +11,12 @@ namespace GaltaVan.LabAssistant.Analysis.Ligand
 	{
 		No,
 		Delayed,
-		Immediate
+		Immediate,
+		/// <summary>
+		/// The name that the binding simulation gives No: nothing leaves the vessel, so the weight
+		/// of its first contents stays fixed while the injections add to its volume.
+		/// </summary>
+		Weight = No
 	}
 	#endregion
 

@@ -546,7 +546,7 @@ namespace GaltaVan.LabAssistant.Analysis.StandardCompliance.STANAG4582
                maxTimeTrusted.setString("text", "Uppermost higher time limit");
             timeEvents.Add(maxTimeTrusted);
          }
-         String eventCurve = graphInterface.AddEventVector(timeEvents, GraphInterface.Axis.X1, "time", "Time limits", "s", "Time");
+         String eventCurve = graphInterface.AddEventVector(timeEvents, GraphInterface.Axis.X, "time", "Time limits", "s", "Time");
 
          // Do not show time limits in legend/file columns.
          graphInterface.GraphManipulator.SetShowInLegend(eventCurve, false);
@@ -566,7 +566,7 @@ namespace GaltaVan.LabAssistant.Analysis.StandardCompliance.STANAG4582
             "STANAG 4582 Higher heat flow limit at {0}ºC", temperature));
          heatFlowEvents.Add(maxTimeTrusted);
 
-         String eventCurve = graphInterface.AddEventVector(heatFlowEvents, GraphInterface.Axis.Y1,
+         String eventCurve = graphInterface.AddEventVector(heatFlowEvents, GraphInterface.Axis.Y,
              "heatFlow", "Heat flow limit", "W/g", "Normalized heat flow");
 
          // Do not show color in legend/file column
