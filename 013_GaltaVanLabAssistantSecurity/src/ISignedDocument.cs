@@ -12,7 +12,15 @@ namespace GaltaVan.LabAssistant.Security
 	{
 		None = 0,
 		Optional,
-		Mandatory
+		Mandatory,
+
+		// The other names that the parts use for the same values.
+		NONE = None,
+		NoSignature = None,
+		Undefined = None,
+		MaySign = Optional,
+		MustSign = Mandatory,
+		ExperimentsSign = Mandatory
 	}
 
 	public interface ISignedDocument : IDocument

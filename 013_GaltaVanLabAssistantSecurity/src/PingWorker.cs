@@ -180,7 +180,7 @@ namespace GaltaVan.LabAssistant.Security
                                 string serverName = extractBuffer.readString();
                                 string ipAddress = epServer.Address.ToString();
 
-                                Int16 numberOfPorts = extractBuffer.readInt16();
+                                Int16 numberOfPorts = (Int16)extractBuffer.readInt16();
                                 for (int n = 0; n < numberOfPorts; n++)
                                 {
                                     int remotingPort = (int)extractBuffer.readInt32();

@@ -21,6 +21,14 @@ namespace GaltaVan.LabAssistant.Security
 		/// <summary>
 		/// Both users and groups should be returned.
 		/// </summary>
-		All = 3
+		All = 3,
+
+		/// <summary>
+		/// The other names that the parts use for the same values.
+		/// </summary>
+		User = Users,
+		AllUsers = Users,
+		Group = Groups,
+		AllGroups = Groups
 	}
 }

@@ -46,7 +46,7 @@ namespace GaltaVan.LabAssistant.Security
 			SessionStack.Pop();
 		}
 
-		private static SessionId globalSessionId = null;
+		private static SessionId globalSessionId = SessionId.Empty;
 		private static UserInfo globalUserInfo = null;
 
 		private static void OnGlobalSessionChanged(EventArgs e) {

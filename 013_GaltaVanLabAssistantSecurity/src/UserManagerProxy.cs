@@ -26,6 +26,7 @@ using GaltaVan.Diagnostics;
 using GaltaVan.Threading;
 using GaltaVan.Util;
 using GaltaVan.LabAssistant.Security.Internal;
+using TimedCache = GaltaVan.Util.TimedCache;
 
 namespace GaltaVan.LabAssistant.Security {
     /// <summary>

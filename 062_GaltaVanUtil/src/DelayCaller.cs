@@ -25,6 +25,14 @@ namespace GaltaVan.Util
 			m_timer = new Timer(OnTimer, null, Timeout.Infinite, Timeout.Infinite);
 		}
 
+		/// <summary>
+		/// For a parameterless delegate of another type (the parts declare their own MethodInvoker).
+		/// </summary>
+		public DelayCaller(TimeSpan delay, Delegate method)
+			: this(delay, delegate { method.DynamicInvoke(); })
+		{
+		}
+
 		/// <summary>Asks for a call after the delay, unless one is pending already.</summary>
 		public void Trig()
 		{
