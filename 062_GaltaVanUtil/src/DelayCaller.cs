@@ -26,10 +26,10 @@ namespace GaltaVan.Util
 		}
 
 		/// <summary>
-		/// For a parameterless delegate of another type (the parts declare their own MethodInvoker).
+		/// Takes any parameterless void delegate: the parts each declare a MethodInvoker of their own.
 		/// </summary>
 		public DelayCaller(TimeSpan delay, Delegate method)
-			: this(delay, delegate { method.DynamicInvoke(); })
+			: this(delay, (MethodInvoker)Delegate.CreateDelegate(typeof(MethodInvoker), method.Target, method.Method))
 		{
 		}
 
