@@ -1366,7 +1366,7 @@ namespace GaltaVan.LabAssistant.Security
         }
         
 
-        public void RegisterRoles(EntityRole[] roles)
+        public void RegisterRoles(params EntityRole[] roles)
         {
             lock (SyncRoot)
             {

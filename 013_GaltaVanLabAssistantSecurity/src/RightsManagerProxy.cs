@@ -298,7 +298,7 @@ namespace GaltaVan.LabAssistant.Security {
 		}
 
 
-		public void RegisterRoles(EntityRole[] roles) {
+		public void RegisterRoles(params EntityRole[] roles) {
 			try {
 				RealRightsManager.RegisterRoles(roles);
 				// RegisterRolesCore is used here, as in the server event handler, rather than

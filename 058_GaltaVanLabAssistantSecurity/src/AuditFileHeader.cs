@@ -7,7 +7,7 @@ namespace GaltaVan.LabAssistant.Security
 	// just a helper class that has the file id.
 	internal sealed class AuditFileHeader
 	{
-		private const int FileIdentifier = 2142904273;
+		internal const int FileIdentifier = 2142904273;
 
 		private string filePath;
 		private string auditName;

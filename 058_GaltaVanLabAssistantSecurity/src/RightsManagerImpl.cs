@@ -53,6 +53,10 @@ namespace GaltaVan.LabAssistant.Security
 			userManager.PropertyValueChanged.Add(
 				new PropertyValueChangedEventHandler(userManager_PropertyValueChanged));
 
+			// Changes of access control lists from here on go to the security log (the audit
+			// trail); the lists loaded above are not changes.
+			AccessControlChanged.Add(new AccessControlEventHandler(this_AccessControlChanged));
+
 			// Set only after the save callers exist, because the Delay methods and the callers
 			// check this flag before touching them.
 			ServerSponsoredMbrObject.AddSponsorTo(this);
@@ -608,6 +612,42 @@ namespace GaltaVan.LabAssistant.Security
 		}
 
 
+
+		/// <summary>
+		/// Logs a changed access control list with its entries, each entity and role or
+		/// permission by name.
+		/// </summary>
+		private void this_AccessControlChanged(object source, AccessControlEventArgs e)
+		{
+			AcoInfo aco = GetObjectInfo(e.AcoId);
+			System.Text.StringBuilder details = new System.Text.StringBuilder();
+			if(!e.AccessControlList.InheritFromParent)
+				details.Append("Not inherited from the parent.").Append(Environment.NewLine);
+			foreach(RoleEntry roleEntry in e.AccessControlList.GetRoleEntries())
+			{
+				EntityRole role = GetRoleInfo(roleEntry.RoleId);
+				details.AppendFormat("{0}: role {1}", GetEntityName(roleEntry.EntityId),
+					role != null ? role.Name : roleEntry.RoleId.ToString()).Append(Environment.NewLine);
+			}
+			foreach(ACE ace in e.AccessControlList.GetEntries())
+			{
+				details.AppendFormat("{0}: {1}", GetEntityName(ace.EntityId), ace.EntryType);
+				foreach(PermissionId permission in ace.GetPermissions())
+				{
+					PermissionInfo info = GetPermissionInfo(permission);
+					details.Append(' ').Append(info != null ? info.Name : permission.ToString());
+				}
+				details.Append(Environment.NewLine);
+			}
+			securityLogger.Info(string.Format("Permissions of '{0}' changed.", aco != null ? aco.Name : e.AcoId.ToString()),
+				details.ToString());
+		}
+
+		private string GetEntityName(UserId entityId)
+		{
+			DomainEntityInfo info = UserManager.GetDomainEntityInfo(entityId);
+			return info != null ? info.Name : entityId.ToString();
+		}
 
 		// IDisposable
 		public void Dispose()
