@@ -1,0 +1,9 @@
+namespace GaltaVan.LabAssistant.Devices.Com.Rpc {
+    /// <summary>
+    /// Common base of the handlers that an RPC function table holds: the local call invokers
+    /// (<see cref="RPC.SynchronCallInvoker"/>, <see cref="RPC.AsynchronCallInvoker"/>) and the
+    /// callback invokers of remote functions. Each kind adds its own invoke method.
+    /// </summary>
+    public interface Invoker {
+    }
+}
