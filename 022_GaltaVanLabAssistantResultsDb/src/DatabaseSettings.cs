@@ -153,7 +153,7 @@ namespace GaltaVan.LabAssistant.ResultsDb {
 			get{
 				// The value is stored in the invariant format yyyy-MM-dd HH:mm:ss, which the
 				// setter uses as well. A missing value gives DateTime.MinValue.
-				string val = settings.Get("LastBackupTime", null);
+				string val = settings.Get("LastBackupTime", (string)null);
 				if(val != null)
 					return DateTime.ParseExact(val, "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
 				else

@@ -4253,7 +4253,7 @@ namespace GaltaVan.LabAssistant.ResultsDb.UI
                 strData[i] = this.data[i].ToString();
             }
             this.editor.Items.AddRange(strData);
-            editor.TextEditStyle = TextEditStyles.DisableTextEditor;
+            editor.TextEditStyle = DevExpress.XtraEditors.Controls.TextEditStyles.DisableTextEditor;
             editor.AllowFocused = false;
             editor.AutoHeight = false;
           }

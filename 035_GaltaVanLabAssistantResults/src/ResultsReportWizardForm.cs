@@ -113,7 +113,7 @@ namespace GaltaVan.LabAssistant.Results
 			bool samplesInfoInGraphs	= checkBoxGraphs.Checked && expOptions.Graphs;
 			bool samplesInSummary		= checkBoxSampleInfo.Checked && expOptions.SampleInfo;
 
-			WizardPage		nextPage	= null;
+			GaltaVan.LabAssistant.UI.WizardPage		nextPage	= null;
 			
             switch (CurrentPageId)
             {
@@ -138,7 +138,7 @@ namespace GaltaVan.LabAssistant.Results
 
 		public override void		Previous()
 		{
-			WizardPage		nextPage	= null;
+			GaltaVan.LabAssistant.UI.WizardPage		nextPage	= null;
 
 			switch (CurrentPageId)
 			{

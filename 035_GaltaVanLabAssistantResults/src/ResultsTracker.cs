@@ -17,7 +17,7 @@ using GaltaVan.LabAssistant.ResultsDb;
 using GaltaVan.LabAssistant.Security;
 
 
-using ConnectionInfo = GaltaVan.LabAssistant.Security.ConnectionInfo;
+using ConnectionInfo = GaltaVan.LabAssistant.Security.ServerConnectionInfo;
 
 
 namespace GaltaVan.LabAssistant.Results

@@ -63,7 +63,7 @@ namespace GaltaVan.Documents
 		public abstract Stream OpenInputStream(string streamName);
 
 		/// <summary>Opens the main stream for reading.</summary>
-		public Stream OpenInputStream()
+		public virtual Stream OpenInputStream()
 		{
 			return OpenInputStream(MainStreamName);
 		}

@@ -13,6 +13,10 @@ namespace GaltaVan.Documents
 		{
 		}
 
+		protected FileWithId()
+		{
+		}
+
 		public abstract Guid FileId { get; }
 
 		/// <summary>Returns a handle to the file with the given id.</summary>

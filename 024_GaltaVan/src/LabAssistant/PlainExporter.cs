@@ -246,7 +246,10 @@ namespace Results
 		}
 
 		public enum ConnectExport {
-			NONE, AS_COLUMN, AS_GAP
+			NONE, AS_COLUMN, AS_GAP,
+			// The names that the export forms use for the same choices.
+			IGNORE = NONE, CONNECT_COLUMN = AS_COLUMN, INSERT_EMPTY = AS_GAP,
+			do_not_connect = NONE, separate_collumns = AS_COLUMN, column_with_gaps = AS_GAP
 		}
 
 		public class ColumnSelection {
