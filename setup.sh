@@ -1,0 +1,63 @@
+#!/usr/bin/env bash
+# Setup: writes the registry settings and the data folders that the suite's programs read, after the
+# build (README, "Starting the programs"). Mono keeps the registry in files: HKEY_LOCAL_MACHINE under
+# /etc/mono/registry (so run this as root), HKEY_CURRENT_USER under ~/.mono/registry. Running it
+# again writes the same values again.
+#
+# Each area of the suite has its block below; a line there is one of:
+#   reg HIVE 'KEY' NAME VALUE [TYPE]   a value; HIVE is HKLM or HKCU, TYPE string (the default),
+#                                      dword, or multi (a comma-separated list of strings)
+#   addon NAME Server|Client FILE      an add-on assembly (FILE relative to the project root) that
+#                                      the server or the client loads at start
+#   folder PATH                        a data folder that must exist
+set -euo pipefail
+cd "$(dirname "$0")"
+root=$(pwd)
+# The machine-wide data folder: Mono's common application data folder, as the programs find it.
+data=/usr/share/GaltaVan/LabAssistant
+lab='Software\GaltaVan\LabAssistant'
+
+list=$(mktemp)
+trap 'rm -f "$list"' EXIT
+reg() { printf '%s\t%s\t%s\t%s\t%s\n' "$1" "$2" "$3" "$4" "${5:-string}" >> "$list"; }
+addon() { reg HKLM "$lab\\AddOns\\$1" "$2" "$root/$3"; }
+folder() { mkdir -p "$1"; }
+
+# --- core: folders, the server's settings, this machine's network settings ---
+folder "$data/Router/Devices"
+reg HKLM "$lab\\Folders" CommonApplicationData "$data"
+# The program's own data that ships with it (the emulation's configuration, templates, ...).
+reg HKLM "$lab\\Folders" InternalApplicationData "$root/Application data"
+# The server's RS485 bus is the emulated one (the mock bus with emulated instruments).
+reg HKLM "$lab\\Router" RpcPorts e
+# Windows keeps the host's name here; the server reads it for its network settings.
+reg HKLM 'SYSTEM\CurrentControlSet\Services\TcpIp\Parameters' Hostname "$(hostname)"
+reg HKLM 'SYSTEM\CurrentControlSet\Services\TcpIp\Parameters' Domain ""
+
+# --- devices ---
+
+# --- security ---
+
+# --- client ---
+
+# --- results ---
+
+# --- tam4 ---
+
+# --- tam3 ---
+
+# --- accessories ---
+
+# --- updater ---
+
+SETUP_LIST="$list" csharp -e '
+foreach (string line in System.IO.File.ReadAllLines(System.Environment.GetEnvironmentVariable("SETUP_LIST"))) {
+  string[] f = line.Split((char)9);
+  Microsoft.Win32.RegistryKey hive = f[0] == "HKCU" ? Microsoft.Win32.Registry.CurrentUser : Microsoft.Win32.Registry.LocalMachine;
+  using (Microsoft.Win32.RegistryKey key = hive.CreateSubKey(f[1])) {
+    if (f[4] == "dword") key.SetValue(f[2], int.Parse(f[3]));
+    else if (f[4] == "multi") key.SetValue(f[2], f[3].Split((char)44));
+    else key.SetValue(f[2], f[3]);
+  }
+}'
+echo "setup: $(wc -l < "$list") registry values written"
