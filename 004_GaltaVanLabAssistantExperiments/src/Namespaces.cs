@@ -4,3 +4,4 @@ namespace GaltaVan.LabAssistant.Commands { }
 namespace GaltaVan.LabAssistant.Experiments.CommonEvents { }
 namespace GaltaVan.LabAssistant.Experiments.CommonReductions { }
 namespace GaltaVan.LabAssistant.Experiments.Histories { }
+namespace GaltaVan.LabAssistant.Experiments.Schema { }

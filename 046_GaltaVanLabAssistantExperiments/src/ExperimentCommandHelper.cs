@@ -77,8 +77,8 @@ namespace GaltaVan.LabAssistant.Experiments {
         internal static void EndExperiment(Form owner, ExperimentControllerClientCache controllerCache) {
             // An experiment in standby can only be discarded, so the user confirms with a plain
             // yes/no instead of the end query.
-            if (controllerCache.ExperimentState == ExperimentState.StandBy ||
-                controllerCache.ExperimentState == ExperimentState.StandByRepeatable) {
+            if (controllerCache.ExperimentState == ExperimentState.Initialised ||
+                controllerCache.ExperimentState == ExperimentState.Initialised) {
                 DialogResult res = MessageBox.Show(owner, string.Format(
                     LabAssistantResources.GetDefaultString("exp_endingStandby"), controllerCache.ExperimentName), LabAssistantCore.ApplicationName, MessageBoxButtons.YesNo, MessageBoxIcon.Warning);
 

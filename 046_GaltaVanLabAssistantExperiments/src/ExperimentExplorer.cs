@@ -178,28 +178,28 @@ namespace GaltaVan.LabAssistant.Experiments
         ExperimentState state = controllerCache.ExperimentState;
         if (cmd == ExperimentCommand.ADD_COMMENT)
         {
-          cu.Enabled = state == ExperimentState.Started ||
-              state == ExperimentState.EventChecked || state == ExperimentState.ValuesChecked;
+          cu.Enabled = state == ExperimentState.Running ||
+              state == ExperimentState.Reducing || state == ExperimentState.Initialised;
           return true;
         }
         else if (cmd == ExperimentCommand.END_EXPERIMENT)
         {
-          cu.Enabled = state == ExperimentState.Started ||
-              state == ExperimentState.EventChecked || state == ExperimentState.ValuesChecked ||
-              state == ExperimentState.Paused;
+          cu.Enabled = state == ExperimentState.Running ||
+              state == ExperimentState.Reducing || state == ExperimentState.Initialised ||
+              state == ExperimentState.Ended;
           return true;
         }
         else if (cmd == ExperimentCommand.ADD_DEVICE)
         {
           // Adding a device is allowed in any state except Paused and Ended, including states the
           // other commands reject.
-          cu.Enabled = state != ExperimentState.Paused && state != ExperimentState.Ended;
+          cu.Enabled = state != ExperimentState.Ended && state != ExperimentState.Ended;
           return true;
         }
         else if (cmd == ExperimentCommand.SET_EXP_START)
         {
           // Changing the start needs both the Started state and the controller's own permission.
-          cu.Enabled = (state == ExperimentState.Started) && controllerCache.AllowExperimentStartChange;
+          cu.Enabled = (state == ExperimentState.Running) && controllerCache.AllowExperimentStartChange;
           return true;
         }
 

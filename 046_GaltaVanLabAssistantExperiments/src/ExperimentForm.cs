@@ -184,7 +184,7 @@ namespace GaltaVan.LabAssistant.Experiments
         private void UpdateReductionProgressDisplay()
         {   
             bool hugeReductionState = 
-                controllerCache.ExperimentState == ExperimentState.ReductionProgress;
+                controllerCache.ExperimentState == ExperimentState.Reducing;
             bool reductionProgressVisible = m_hasWizard ? true : hugeReductionState;
 
             bool wizardVisible = WizardPageVisible;
@@ -281,7 +281,7 @@ namespace GaltaVan.LabAssistant.Experiments
 
                 // Discards only when the experiment is still in Standby and the user chose Yes in
                 // CanClose.
-                if (controllerCache.ExperimentState == ExperimentState.Standby && discardOnClose)
+                if (controllerCache.ExperimentState == ExperimentState.Initialised && discardOnClose)
 				{
 					controllerCache.Experiment.DiscardExperiment();
 				}
@@ -381,7 +381,7 @@ namespace GaltaVan.LabAssistant.Experiments
 		/// </summary>
 		public bool CanClose()
 		{
-            if (controllerCache.ExperimentState == ExperimentState.Standby)
+            if (controllerCache.ExperimentState == ExperimentState.Initialised)
 			{
 				DialogResult r = LabAssistantMessage.Show(
 					BaseUIProvider.MainForm,
@@ -566,29 +566,29 @@ namespace GaltaVan.LabAssistant.Experiments
 
                     if (cmd == ExperimentCommand.ADD_COMMENT)
                     {
-                        cu.Enabled = state == ExperimentState.ReductionProgress ||
-                            state == ExperimentState.Progress || state == ExperimentState.Standby;
+                        cu.Enabled = state == ExperimentState.Reducing ||
+                            state == ExperimentState.Running || state == ExperimentState.Initialised;
                         return true;
                     }
                     else if (cmd == ExperimentCommand.END_EXPERIMENT)
                     {
-                        cu.Enabled = state == ExperimentState.ReductionProgress ||
-                            state == ExperimentState.Progress || state == ExperimentState.Standby ||
-                            state == ExperimentState.ReductionEnd;
+                        cu.Enabled = state == ExperimentState.Reducing ||
+                            state == ExperimentState.Running || state == ExperimentState.Initialised ||
+                            state == ExperimentState.Ended;
                         return true;
                     }
                     else if (cmd == ExperimentCommand.ADD_DEVICE || cmd == ExperimentCommand.SET_DATA_TO_COLLECT)
                     {
                         // Devices and data collection can be changed in every state except
                         // ReductionEnd.
-                        cu.Enabled = state != ExperimentState.ReductionEnd;
+                        cu.Enabled = state != ExperimentState.Ended;
                         return true;
                     }
                     else if (cmd == ExperimentCommand.SET_EXP_START)
                     {
                         // The start can be moved only while the experiment is running and the
                         // controller allows it.
-                        cu.Enabled = (state == ExperimentState.Progress &&
+                        cu.Enabled = (state == ExperimentState.Running &&
                             controllerCache.AllowExperimentStartChange);
                         return true;
                     }
@@ -637,7 +637,7 @@ namespace GaltaVan.LabAssistant.Experiments
                     }
                     else if (cmd == LabAssistantCommand.RENAME)
                     {
-                        cu.Enabled = controllerCache.ExperimentState != ExperimentState.ReductionEnd;
+                        cu.Enabled = controllerCache.ExperimentState != ExperimentState.Ended;
                         cu.Text = "Move/Rename";
                         return true;
                     }

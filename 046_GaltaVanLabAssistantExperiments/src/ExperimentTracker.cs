@@ -84,15 +84,15 @@ namespace GaltaVan.LabAssistant.Experiments
 
         private object syncRoot = new object();
 
-        public event ExperimentEventHandler? ExperimentAdded;
+        public event ExperimentEventHandler ExperimentAdded;
 
-        public event ExperimentEventHandler? ExperimentRemoved;
+        public event ExperimentEventHandler ExperimentRemoved;
 
-        public event System.EventHandler? ExperimentSetChanged;
+        public event System.EventHandler ExperimentSetChanged;
 
-        public event ExperimentMovedEventHandler? ExperimentMoved;
+        public event ExperimentMovedEventHandler ExperimentMoved;
 
-        public event System.EventHandler? ResumeExperimentsChanged;
+        public event System.EventHandler ResumeExperimentsChanged;
         
 		private ExperimentTracker(GaltaVan.LabAssistant.Devices.ServerConnectionTracker tracker)
 		{
@@ -122,7 +122,7 @@ namespace GaltaVan.LabAssistant.Experiments
             return pendingResumeExps;
         }
         
-        private PendingResumeExperimentEntry? GetPendingResumeEntry( PendingResumeExperiment exp )
+        private PendingResumeExperimentEntry GetPendingResumeEntry( PendingResumeExperiment exp )
         {
             for ( int i = 0; i < pendingResumeEntries.Length; i++ )
                 if ( pendingResumeEntries[i].experiment == exp )
@@ -131,7 +131,7 @@ namespace GaltaVan.LabAssistant.Experiments
             return null;
         }
 
-        public Experiment? GetExperimentWithId( Guid id )
+        public Experiment GetExperimentWithId( Guid id )
         {
             int index;
             lock ( syncRoot )
@@ -144,7 +144,7 @@ namespace GaltaVan.LabAssistant.Experiments
 			}
         }
 
-        public ExperimentController? GetExperimentController( Experiment? experiment )
+        public ExperimentController GetExperimentController( Experiment experiment )
         {
             int index;
             lock ( syncRoot )
@@ -157,7 +157,7 @@ namespace GaltaVan.LabAssistant.Experiments
 			}         
         }
 
-        public ExperimentManager? GetExperimentManager( Experiment? experiment )
+        public ExperimentManager GetExperimentManager( Experiment experiment )
         {
             int index;
             lock ( syncRoot )
@@ -182,7 +182,7 @@ namespace GaltaVan.LabAssistant.Experiments
 			}
         }
 
-        private int IndexOfExperiment( Experiment? exp )
+        private int IndexOfExperiment( Experiment exp )
         {
 			lock ( syncRoot )
 			{
@@ -196,7 +196,7 @@ namespace GaltaVan.LabAssistant.Experiments
 
 		private void AddExperiment( ExperimentManager expManager, Experiment exp )
         {
-            ExperimentEntry? newEntry = null;
+            ExperimentEntry newEntry = null;
             lock ( syncRoot )
 			{
                 // Matching is by experiment reference, so a duplicate notification for an
@@ -214,10 +214,10 @@ namespace GaltaVan.LabAssistant.Experiments
             ThreadPoolEx.QueueUserWorkItem(new WaitCallback(AddExperimentWorker), newEntry);
         }
 		
-        private void AddExperimentWorker(Object? state)
+        private void AddExperimentWorker(Object state)
         {
             // The state is always the ExperimentEntry queued by AddExperiment.
-            ExperimentEntry entry = (ExperimentEntry)state!;
+            ExperimentEntry entry = (ExperimentEntry)state;
             Experiment exp = entry.experiment;
 
             try
@@ -232,7 +232,7 @@ namespace GaltaVan.LabAssistant.Experiments
                     if ( alreadyInList )
                         return;
                     
-                    ExperimentControllerClientCache? cache = 
+                    ExperimentControllerClientCache cache = 
                         ExperimentControllerClientManager.GetClientCache( exp );
                     if ( cache != null )
                     {
@@ -380,7 +380,7 @@ namespace GaltaVan.LabAssistant.Experiments
         /// It returns true if any entry was added or removed. When resumeExps is null, the list is
         /// fetched from the manager.
         /// </summary>
-        private bool UpdatePendingResumeExperiments( ExperimentManager expManager, Guid expManagerId, PendingResumeExperiment[]? resumeExps )
+        private bool UpdatePendingResumeExperiments( ExperimentManager expManager, Guid expManagerId, PendingResumeExperiment[] resumeExps )
         {
             if ( resumeExps == null )
                 resumeExps = expManager.GetPendingResumeExperiments();
@@ -397,7 +397,7 @@ namespace GaltaVan.LabAssistant.Experiments
             {
                 // Lookup is by reference across all managers. An experiment already listed is only
                 // marked, not re-added.
-                PendingResumeExperimentEntry? existingEntry = GetPendingResumeEntry( resumeExp );
+                PendingResumeExperimentEntry existingEntry = GetPendingResumeEntry( resumeExp );
                 if ( existingEntry == null )
                 {
                     PendingResumeExperimentEntry entry =
@@ -406,7 +406,7 @@ namespace GaltaVan.LabAssistant.Experiments
                     updated = true;
                 }
                 
-                PendingResumeExperimentEntry? entry2 = GetPendingResumeEntry( resumeExp );
+                PendingResumeExperimentEntry entry2 = GetPendingResumeEntry( resumeExp );
                 if ( entry2 != null )
                     entry2.inUse = true;
             }
@@ -429,7 +429,7 @@ namespace GaltaVan.LabAssistant.Experiments
         /// Swaps the watched manager set. Experiments reported by no manager in the new set are
         /// removed, and change events are raised once at the end.
         /// </summary>
-        private void SetExpManagers( ExperimentManager[]? newExpManagers )
+        private void SetExpManagers( ExperimentManager[] newExpManagers )
         {
             if ( expManagers == null )
                 return;
@@ -456,7 +456,7 @@ namespace GaltaVan.LabAssistant.Experiments
                 }
 			}
             
-            expManagers = newExpManagers!;
+            expManagers = newExpManagers;
             // Keyed by reference. Whatever is still in here after all managers have reported is
             // treated as gone.
             System.Collections.Specialized.ListDictionary oldExps = 
@@ -575,7 +575,7 @@ namespace GaltaVan.LabAssistant.Experiments
             UpdateServerSet();
 		}
 
-		GaltaVan.LabAssistant.Devices.ServerConnectionTracker? serverTracker;
+		GaltaVan.LabAssistant.Devices.ServerConnectionTracker serverTracker;
 
 		public void Dispose()
 		{
@@ -592,7 +592,7 @@ namespace GaltaVan.LabAssistant.Experiments
                 }
                 // From here on, SetExpManagers returns early and manager notifications are
                 // ignored.
-                expManagers = null!;
+                expManagers = null;
 
                 // ExperimentRemoved is raised for each entry still held, followed by
                 // ExperimentSetChanged after each one.

@@ -93,6 +93,17 @@ namespace GaltaVan.Util
 				AddLocal(eventHandler, eventHandler.Target as ISynchronizeInvoke, asynchronous);
 		}
 
+		/// <summary>Adds a handler that is called on the thread of <paramref name="syncInvoke"/> (directly when it is null).</summary>
+		protected void Add(Delegate eventHandler, ISynchronizeInvoke syncInvoke, bool asynchronous)
+		{
+			if (eventHandler == null)
+				return;
+			if (DelegateDispatcher.IsRemote(eventHandler))
+				dispatcher.AddRemote(eventHandler);
+			else
+				AddLocal(eventHandler, syncInvoke, asynchronous);
+		}
+
 		/// <summary>Adds a handler that is always called on the main thread.</summary>
 		protected void AddMainThread(Delegate eventHandler, bool asynchronous)
 		{

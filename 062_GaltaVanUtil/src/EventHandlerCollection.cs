@@ -20,6 +20,12 @@ namespace GaltaVan.Util
 			base.Add(eventHandler, true);
 		}
 
+		/// <summary>Adds a handler that is called on the thread of <paramref name="syncInvoke"/>.</summary>
+		public void Add(EventHandler eventHandler, System.ComponentModel.ISynchronizeInvoke syncInvoke)
+		{
+			base.Add(eventHandler, syncInvoke, true);
+		}
+
 		public void AddMainThread(EventHandler eventHandler)
 		{
 			base.AddMainThread(eventHandler, true);

@@ -28,10 +28,11 @@ namespace GaltaVan.Util
 		/// <summary>Raised for an unexpected exception that the user is to be told of.</summary>
 		public static event ThreadExceptionEventHandler UnhandledException;
 
-		/// <summary>Logs an unexpected exception.</summary>
-		public static void UnexpectedException(Exception e)
+		/// <summary>Logs an unexpected exception; true when it is fatal (<see cref="IsFatalException"/>), so that the caller rethrows it.</summary>
+		public static bool UnexpectedException(Exception e)
 		{
 			UnexpectedException(e, false);
+			return IsFatalException(e);
 		}
 
 		/// <summary>Logs an unexpected exception and, if <paramref name="notify"/>, raises <see cref="UnhandledException"/>.</summary>

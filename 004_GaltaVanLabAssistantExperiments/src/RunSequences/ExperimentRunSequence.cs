@@ -2,7 +2,7 @@ using GaltaVan.Documents;
 using GaltaVan.DataSets;
 using GaltaVan.DataSets.Serialization;
 using GaltaVan.LabAssistant.Experiments.Controllers;
-using GaltaVan.LabAssistant.Experiments.Results;
+using GaltaVan.LabAssistant.Results;
 using GaltaVan.LabAssistant.Security;
 using GaltaVan.LabAssistant.Devices.RunSequences;
 using GaltaVan.Serialization;

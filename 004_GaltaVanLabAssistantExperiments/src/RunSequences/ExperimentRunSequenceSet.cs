@@ -47,7 +47,7 @@ namespace GaltaVan.LabAssistant.Experiments.RunSequences
             m_syncRoot = experiment.SyncRoot;
         }
 
-        protected override object SyncRoot
+        protected internal override object SyncRoot
         {
             get { return m_syncRoot; }
         }
@@ -56,7 +56,7 @@ namespace GaltaVan.LabAssistant.Experiments.RunSequences
         /// Change scopes are delegated to the experiment; a set with no experiment, for example
         /// after a failed deserialization, cannot begin a change.
         /// </summary>
-        protected override IDisposable BeginChange(bool lockSyncRoot)
+        protected internal override IDisposable BeginChange(bool lockSyncRoot)
         {
             if (m_experiment == null)
                 throw new InvalidOperationException();
@@ -280,7 +280,7 @@ namespace GaltaVan.LabAssistant.Experiments.RunSequences
                     string groupDescription = group.Description;
                     // Wizard list groups get a marker in their description so they can be told
                     // apart in the list.
-                    if (group.GroupType == S.DeviceInterfaceGroupTypes.wizardList)
+                    if (group.GroupType == N.DeviceInterfaceGroupType.Wizard)
                     {
                         groupDescription = String.Format(CultureInfo.CurrentCulture,
                             "{0} (wizard)", groupDescription);

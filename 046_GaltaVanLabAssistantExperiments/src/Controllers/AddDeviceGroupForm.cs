@@ -104,7 +104,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers
                 }
                 else if (readLockRadioButton.Checked)
                 {
-                    return DeviceInterfaceLockType.ReadOnly;
+                    return DeviceInterfaceLockType.Read;
                 }
                 else
                 {

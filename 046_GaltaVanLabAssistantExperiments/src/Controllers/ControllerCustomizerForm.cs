@@ -245,9 +245,9 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers {
 			this.sequencesEditor = new GaltaVan.LabAssistant.Experiments.RunSequences.ExperimentSequencesEditor();
 			this.expInfoPage = new System.Windows.Forms.TabPage();
 			this.tabPage3 = new System.Windows.Forms.TabPage();
-			this.deviceGroupsControl = new GaltaVan.LabAssistant.Experiments.DeviceGroupsControl();
+			this.deviceGroupsControl = new GaltaVan.LabAssistant.Experiments.Controllers.DeviceGroupsControl();
 			this.splitContainerControl1 = new DevExpress.XtraEditors.SplitContainerControl();
-			this.deviceGroupsSelector = new GaltaVan.LabAssistant.Experiments.DeviceGroupsSelector();
+			this.deviceGroupsSelector = new GaltaVan.LabAssistant.Experiments.Controllers.DeviceGroupsSelector();
 			this.tabControl.SuspendLayout();
 			this.wizardPage.SuspendLayout();
 			this.tabPage1.SuspendLayout();

@@ -57,9 +57,9 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers
 
             // Designer items carry null values; these lines map them by position to lock types, so
             // item order here must match the designer.
-            lockRadioGroup.Properties.Items[0].Value = DeviceInterfaceLockType.NoLock;
-            lockRadioGroup.Properties.Items[1].Value = DeviceInterfaceLockType.ReadLock;
-            lockRadioGroup.Properties.Items[2].Value = DeviceInterfaceLockType.WriteLock;
+            lockRadioGroup.Properties.Items[0].Value = DeviceInterfaceLockType.None;
+            lockRadioGroup.Properties.Items[1].Value = DeviceInterfaceLockType.Read;
+            lockRadioGroup.Properties.Items[2].Value = DeviceInterfaceLockType.ReadWrite;
         }
 
         public DeviceInterfaceGroup SelectedDeviceGroup
@@ -156,10 +156,10 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers
             {
                 if (m_selectedDeviceGroup != null)
                 {
-                    if (m_selectedDeviceGroup.GroupType == DeviceInterfaceGroupType.Standard)
+                    if (m_selectedDeviceGroup.GroupType == DeviceInterfaceGroupType.RunSequence)
                     {
                         this.m_canEdit = m_experimentCache != null &&
-                            (m_experimentCache.ExperimentState == ExperimentState.Setup ||
+                            (m_experimentCache.ExperimentState == ExperimentState.Initialising ||
                                 m_experimentCache.IsCustomizing);
                     }
 
@@ -169,7 +169,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers
                     // Bindings are cleared and rebuilt on each refresh because wizard groups show
                     // a decorated text instead of a bound description.
                     this.descriptionEdit.DataBindings.Clear();
-                    if (m_selectedDeviceGroup.GroupType == DeviceInterfaceGroupType.FromWizard)
+                    if (m_selectedDeviceGroup.GroupType == DeviceInterfaceGroupType.Wizard)
                     {
                         // A wizard group shows its description with a " (Wizard)" suffix, unbound,
                         // so the suffix never flows back into the group.

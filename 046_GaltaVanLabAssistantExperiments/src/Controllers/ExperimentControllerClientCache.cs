@@ -1218,7 +1218,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers {
         /// PerformPendingUpdates.
         /// </summary>
         void controller_ExperimentStarted(Object source, EventArgs e) {
-            this.experimentState = ExperimentState.Started;
+            this.experimentState = ExperimentState.Running;
             this.actualExperimentStart = this.experiment.getActualExperimentStart();
             m_sequencesCache.SequenceExecutorSet = this.controller.SequenceExecutorSet;
             this.OnExperimentStarted(EventArgs.Empty);
@@ -1235,7 +1235,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers {
         }
 
         void controller_ReductionStarted(object sender, EventArgs e) {
-            this.experimentState = ExperimentState.ReducingData;
+            this.experimentState = ExperimentState.Reducing;
             this.OnExperimentStateChanged(e);
         }
 

@@ -54,14 +54,14 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers {
 				
 				foreach(DeviceInterfaceGroup group in clientCache.GetDeviceInterfaceGroups()) {
 
-					if 	(group.GroupType == DeviceInterfaceGroupType.RUN_SEQUENCE_GROUP) {
+					if 	(group.GroupType == DeviceInterfaceGroupType.Wizard) {
 						DeviceInterfaceSelectorWizard inst = new DeviceInterfaceSelectorWizard(deviceSelectorListener, group.InterfaceTypeId, group.GetWantedCapabilities());
 						inst.MultiSelect = group.MultiSelect;
 						// Build is suspended so that setting auto-select and the lock does not
 						// trigger intermediate rebuilds.
 						inst.suspendBuild();
 						inst.setAutoSelect(clientCache.IsCustomizing ? false : true);
-						inst.WantedLock = clientCache.IsCustomizing ? DeviceInterfaceLockType.none : group.RequestLock;
+						inst.WantedLock = clientCache.IsCustomizing ? DeviceInterfaceLockType.None : group.RequestLock;
 						inst.resumeBuild();
 						inst.Id = group.Id;
 						inst.GroupKey = group.GroupKey;
@@ -358,7 +358,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers {
 				// Get the device group that is run sequence only and add them to the additional devices wizard
 				DeviceInterfaceGroup[] groups = clientCache.GetDeviceInterfaceGroups();
 				foreach (DeviceInterfaceGroup group in groups) {
-					if (group.GroupType == DeviceInterfaceGroupType.GROUP) {
+					if (group.GroupType == DeviceInterfaceGroupType.RunSequence) {
 						DeviceCapabilityId[] requiredCapabilities = GetRequiredRunSequencesCapabilities(group.GroupKey);
 						m_additionalDevicesWizard.AddDeviceGroup(group, requiredCapabilities);
 					}
@@ -445,7 +445,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers {
 				// Page 2 shows a wait label. A prepared experiment offers skip instead of next.
 				if (CurrentPage == 2)
 					return LabAssistantResources.GetDefaultString("wait...");
-				if (ExperimentState == ExperimentState.PREPARED)
+				if (ExperimentState == ExperimentState.Initialised)
 					return LabAssistantResources.GetDefaultString("skip"); 
 				return LabAssistantResources.GetDefaultString("next>>");
 			}

@@ -74,7 +74,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers
 
 			if ( signalConditionsData != null )
 			{
-				DataSet dataset = signalConditionsData.GetSignalConditionsData();
+				DataSet dataset = signalConditionsData.GetSignalConditionsData() as DataSet;
 				string unit = GetUnit(dataset, "slopeLess");
 				if (unit != null)
 				{

@@ -261,8 +261,8 @@ namespace GaltaVan.LabAssistant.Experiments.RunSequences
             {
                 switch (m_controllerCache.ExperimentState)
                 {
-                    case ExperimentState.Active_Sync:
-                    case ExperimentState.Active_Transfer:
+                    case ExperimentState.Running:
+                    case ExperimentState.Initialised:
                         updateMode = SettingsUpdateMode.Apply;
                         break;
                 }

@@ -29,7 +29,7 @@ namespace GaltaVan.LabAssistant.Experiments.RunSequences
             m_sequence.SequenceChanged += sequence_SequenceChanged;
 
             m_validationStateProvider = new ValidationStateProvider(m_owner.ErrorProvider);
-            m_validationStateProvider.ValidationType = ValidationType.Validate;
+            m_validationStateProvider.ValidationType = ValidationType.Full;
             sequenceSettingsControl.ValidationStateProvider = m_validationStateProvider;
 
             m_sequencesCache = m_owner.SequencesCache;
@@ -155,22 +155,22 @@ namespace GaltaVan.LabAssistant.Experiments.RunSequences
                             bool allConditions = true;
                             switch (executionState.EntryType)
                             {
-                                case SequenceEntryType.WaitForCondition:
+                                case SequenceEntryType.WaitAnyCondition:
                                     waitingLabel.Text =
                                         (multipleItems) ? "Waiting any condition:" : "Waiting for condition:";
                                     allConditions = false;
                                     break;
-                                case SequenceEntryType.WaitForAllConditions:
+                                case SequenceEntryType.WaitAllConditions:
                                     waitingLabel.Text =
                                         (multipleItems) ? "Waiting for all conditions:" : "Waiting for condition:";
                                     break;
-                                case SequenceEntryType.Actions:
+                                case SequenceEntryType.Action:
                                     waitingLabel.Text =
                                         (multipleItems) ? "Performing actions:" : "Performing action:";
                                     break;
                             }
 
-                            if (executionState.EntryType == SequenceEntryType.Actions)
+                            if (executionState.EntryType == SequenceEntryType.Action)
                             {
                                 statusLabel.Text = "Action status:\r\n(partial)";
                             }
@@ -334,7 +334,7 @@ namespace GaltaVan.LabAssistant.Experiments.RunSequences
                 // During Apply, the settings controls only display the errors computed above and
                 // do not validate on their own. The finally block restores normal validation even
                 // if applying throws.
-                m_validationStateProvider.ValidationType = ValidationType.ProgrammaticOnly;
+                m_validationStateProvider.ValidationType = ValidationType.Partial;
                 try
                 {
                     string errorMessage = null;
@@ -377,7 +377,7 @@ namespace GaltaVan.LabAssistant.Experiments.RunSequences
                 }
                 finally
                 {
-                    m_validationStateProvider.ValidationType = ValidationType.Validate;
+                    m_validationStateProvider.ValidationType = ValidationType.Full;
                 }
             }
             catch (Exception x)

@@ -36,7 +36,7 @@ namespace GaltaVan.LabAssistant.Experiments.RunSequences
             // these lines.
             this.selectionGroup.Properties.Items[0].Value = WizardPageSelection.Next;
             this.selectionGroup.Properties.Items[1].Value = WizardPageSelection.First;
-            this.selectionGroup.Properties.Items[2].Value = WizardPageSelection.Number;
+            this.selectionGroup.Properties.Items[2].Value = WizardPageSelection.HitCount;
             this.selectionGroup.Properties.Items[3].Value = WizardPageSelection.Last;
 
             // Assigned after the item values are set, so the bound PageSelection can match an

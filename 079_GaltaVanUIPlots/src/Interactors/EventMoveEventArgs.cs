@@ -8,8 +8,8 @@ namespace GaltaVan.UI.Plots
 		public readonly EventPlotPart eventPlotPart;
 		/// <summary>The event's index in its part's data.</summary>
 		public readonly int eventIndex;
-		/// <summary>The new coordinate along the part's axis.</summary>
-		public readonly double pos;
+		/// <summary>The new coordinate along the part's axis; a handler of EventMoving may change it, to hold the event back.</summary>
+		public double pos;
 
 		public EventMoveEventArgs(EventPlotPart eventPlotPart, int eventIndex, double pos)
 		{

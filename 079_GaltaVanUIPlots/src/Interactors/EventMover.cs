@@ -106,7 +106,11 @@ namespace GaltaVan.UI.Plots
 			}
 			draggedPos = draggedPart.getAxis().ScreenToAxis(vertical ? e.X : e.Y);
 			if (EventMoving != null)
-				EventMoving(this, new EventMoveEventArgs(draggedPart, draggedIndex, draggedPos));
+			{
+				EventMoveEventArgs args = new EventMoveEventArgs(draggedPart, draggedIndex, draggedPos);
+				EventMoving(this, args);
+				draggedPos = args.pos;
+			}
 			container.Redraw();
 			return true;
 		}

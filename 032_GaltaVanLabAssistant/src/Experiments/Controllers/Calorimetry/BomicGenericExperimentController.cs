@@ -26,7 +26,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry
 			}
 		}
 
-		protected override void InitNew(DataSet defaultData, DeviceInterface[] startupInterfaces, bool isCustomizing)
+		protected internal override void InitNew(DataSet defaultData, DeviceInterface[] startupInterfaces, bool isCustomizing)
 		{
 			base.InitNew(defaultData, startupInterfaces, isCustomizing);
 

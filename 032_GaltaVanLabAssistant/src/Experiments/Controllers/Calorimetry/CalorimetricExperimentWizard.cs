@@ -165,13 +165,13 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry
       }
     }
 
-    protected override void OnExperimentAdded()
+    protected internal override void OnExperimentAdded()
     {
       base.OnExperimentAdded();
       ServerSponsoredMbrObject.AddSponsorTo(commonDeviceSignalConditionsProvider);
     }
 
-    protected override void OnExperimentRemoved()
+    protected internal override void OnExperimentRemoved()
     {
       base.OnExperimentRemoved();
       ServerSponsoredMbrObject.RemoveSponsorFrom(commonDeviceSignalConditionsProvider);
@@ -617,7 +617,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry
       return false;
     }
 
-    protected override void InitDeviceInterface(Experiment.DeviceInterfaceEntry entry) {
+    protected internal override void InitDeviceInterface(Experiment.DeviceInterfaceEntry entry) {
       base.InitDeviceInterface(entry);
       string gKey = entry.GroupKey;
       IDeviceInterfaceDataAccessor accessor = entry.Accessor;
@@ -683,7 +683,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry
       }
     }
 
-    protected override void OnDeviceInterfaceAdded(Experiment.DeviceInterfaceEntry entry) {
+    protected internal override void OnDeviceInterfaceAdded(Experiment.DeviceInterfaceEntry entry) {
       base.OnDeviceInterfaceAdded(entry);
       string gKey = entry.GroupKey;
       IDeviceInterfaceDataAccessor accessor = entry.Accessor;
@@ -721,7 +721,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry
       return null;
     }
 
-    protected override void DeInitDeviceInterface(Experiment.DeviceInterfaceEntry entry) {
+    protected internal override void DeInitDeviceInterface(Experiment.DeviceInterfaceEntry entry) {
       base.DeInitDeviceInterface(entry);
       string gKey = entry.GroupKey;
       IDeviceInterfaceDataAccessor accessor = entry.Accessor;
@@ -744,7 +744,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry
       }
     }
 
-    protected override void OnDeviceInterfaceRemoved(Experiment.DeviceInterfaceEntry entry) {
+    protected internal override void OnDeviceInterfaceRemoved(Experiment.DeviceInterfaceEntry entry) {
       base.OnDeviceInterfaceRemoved(entry);
       string gKey = entry.GroupKey;
       IDeviceInterfaceDataAccessor accessor = entry.Accessor;
@@ -762,7 +762,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry
       }
     }
 
-    protected override void OnDeviceInterfacesChanged() {
+    protected internal override void OnDeviceInterfacesChanged() {
       base.OnDeviceInterfacesChanged();
       if (calorimetersHasChanged) {
         NotifyCalorimetersChanged();
@@ -772,7 +772,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry
       calorimetersHasChanged = false;
     }
 
-    protected override void OnDeviceInterfacesRecreated() {
+    protected internal override void OnDeviceInterfacesRecreated() {
       base.OnDeviceInterfacesRecreated();
 
       // reinitialize our lists of calorimeters.
@@ -1301,19 +1301,19 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry
       }
     }
 
-    protected override void OnExperimentStarted() {
+    protected internal override void OnExperimentStarted() {
       // The critical range is applied before the base start handling; it is discarded after the
       // base end or discard handling.
       ApplyCriticalTemperatureRange();
       base.OnExperimentStarted();
     }
 
-    protected override void OnExperimentEnded(bool forcedEnd) {
+    protected internal override void OnExperimentEnded(bool forcedEnd) {
       base.OnExperimentEnded(forcedEnd);
       DiscardCriticalTemperatureRange();
     }
 
-    protected override void OnExperimentDiscarded() {
+    protected internal override void OnExperimentDiscarded() {
       base.OnExperimentDiscarded();
       DiscardCriticalTemperatureRange();
     }

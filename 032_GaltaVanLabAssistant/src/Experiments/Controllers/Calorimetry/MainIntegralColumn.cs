@@ -376,7 +376,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry
 		}
 
 
-		protected override void addValueParent(ValueParent parent)
+		protected internal override void addValueParent(ValueParent parent)
 		{
 			base.addValueParent (parent);
 			isAdded = true;
@@ -384,7 +384,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry
 				isSubscribing = true;
 		}
 
-		protected override void removeValueParent(ValueParent parent)
+		protected internal override void removeValueParent(ValueParent parent)
 		{
 			if (isSubscribing)
 			{

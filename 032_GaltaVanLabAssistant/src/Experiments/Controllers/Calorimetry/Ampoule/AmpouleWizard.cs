@@ -89,6 +89,25 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Ampoule
         public const int PAGE_FINAL_BASELINE_SELECT = 117;
         public const int PAGE_ADJUST_TIMES = 118;
         public const int PAGE_MAIN_DURATION_SELECT = 119;
+
+        /// <summary>
+        /// The pages of the base wizards that the ampoule experiment passes through, by the step
+        /// that each is to it: the calorimeters, their sample information, the additional devices
+        /// (accessories), the thermostat, the critical temperature range, the about-to-start page
+        /// (leaving it transfers the experiment), the initial baseline, the removal of the sample
+        /// before the final baseline, the reduction of huge histories and the last page.
+        /// </summary>
+        public const int PAGE_DEVICES_SELECT_MULTI = PAGE_CALORIMETER_DEVICE;
+        public const int PAGE_CALORIMETER_SELECT = PAGE_EXPERIMENT_INFO;
+        public const int PAGE_ACCESSORY_SELECT = PAGE_ADDITIONAL_DEVICE;
+        public const int PAGE_THERMOSTAT_SELECT = ID_THERMOSTAT_DEVICE;
+        public const int PAGE_CRITICAL_TEMPERATURE_RANGE_SELECT = PAGE_DEFINE_CRITICAL_TEMPERATURE_RANGE;
+        public const int PAGE_CHESSBOARD_SUMMARY = PAGE_ABOUT_TO_START;
+        public const int PAGE_CHESSBOARD_SUMMARY_FINAL_BASELINE = PAGE_INITIAL_BASELINE;
+        public const int PAGE_SAMPLE_REMOVE = PAGE_REMOVE_SAMPLE;
+        public const int PAGE_EXPORTING = PAGE_HUGEHISTORY_REDUCTION;
+        public const int PAGE_SAVING = PAGE_PERFORM_HUGEHISTORY_REDUCTION;
+        public const int PAGE_ASK_RESULTS = PAGE_DONE;
         protected const int PAGE_LAST = 205;
 
         private bool IsMeasurementTypeReferenceCorrection
@@ -196,7 +215,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Ampoule
 
         private GaltaVan.LabAssistant.Experiments.RunSequences.ExperimentRunSequence m_mainRunSequence;
 
-        protected override GaltaVan.LabAssistant.Devices.RunSequences.RunSequenceSet CreateRunSequenceSet()
+        protected internal override GaltaVan.LabAssistant.Devices.RunSequences.RunSequenceSet CreateRunSequenceSet()
         {
             GaltaVan.LabAssistant.Devices.RunSequences.RunSequenceSet runSequenceSet = base.CreateRunSequenceSet();
 
@@ -376,7 +395,7 @@ Experiment.RestorePendingResumeExperimentState();
         /// Only the current page is saved; every other timing value is rebuilt from the time
         /// markers.
         /// </summary>
-        protected override GaltaVan.DataSets.Value CreateResumeData()
+        protected internal override GaltaVan.DataSets.Value CreateResumeData()
         {
             DataSet resumeData = new DataSet();
             resumeData.setInteger("currentPage", CurrentPage);
@@ -768,13 +787,13 @@ Experiment.RestorePendingResumeExperimentState();
                     }
                     else
                     {
-                        return PAGE_REMOVE_SAMPLE;
+                        return PAGE_FINAL_BASELINE;
                     }
 
                 case PAGE_CHESSBOARD_SUMMARY_FINAL_BASELINE:
                     return PageLower;
 
-                case PAGE_REMOVE_SAMPLE:
+                case PAGE_FINAL_BASELINE:
                     return PAGE_ADJUST_TIMES;
 
                 case PAGE_LOWER_INTO_EQULIBRATION:
@@ -855,7 +874,7 @@ Experiment.RestorePendingResumeExperimentState();
 
                         case PAGE_INITIAL_BASELINE_WAIT:
                         case PAGE_CHESSBOARD_SUMMARY_FINAL_BASELINE:
-                        case PAGE_REMOVE_SAMPLE:
+                        case PAGE_FINAL_BASELINE:
                         case PAGE_LOWER_INTO_EQULIBRATION:
                         case PAGE_WAIT_FOR_EQUILIBRATION:
                         case PAGE_LOWER_INTO_MEASURING:

@@ -9,7 +9,7 @@ using GaltaVan.DataSets;
 
 using GaltaVan.LabAssistant.Core;
 using GaltaVan.LabAssistant.DataSets;
-using GaltaVan.LabAssistant.Experiments.Results;
+using GaltaVan.LabAssistant.Results;
 
 using GaltaVan.LabAssistant.Data;
 using GaltaVan.LabAssistant.Devices;
@@ -55,6 +55,17 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Performance
 		public const int PAGE_COLLECTING_BASELINE = 117;
 		public const int PAGE_FAILED = 204;
 		protected const int PAGE_LAST = 205;
+
+		/// <summary>
+		/// The pages of the base wizards that this wizard passes through: the calorimeter selection
+		/// (whose leaving builds the channel info), the reduction of the collected data, and the end.
+		/// </summary>
+		protected enum Pages
+		{
+			InitialBaseline = PAGE_CALORIMETER_DEVICE,
+			Sample = PAGE_PERFORM_HUGEHISTORY_REDUCTION,
+			Final = PAGE_DONE
+		}
 
 		private const int COLLECT_DURATION = 60 * 5; // 5 min.
 

@@ -67,6 +67,21 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration
 		public const int PAGE_BASELINE = 114;
 		public const int PAGE_CALIBRATING_PARAMETERS = 115;
 		public const int PAGE_OPTIMIZING_FIT = 116;
+
+		/// <summary>
+		/// The pages of the base wizards that the titration passes through, by the step that each
+		/// is to the titration: calorimeter selection, the about-to-start page (leaving it
+		/// transfers the experiment), the signal calibration, the initial baseline wait and
+		/// baseline (the start of the injections), the final baseline wait and baseline, and done.
+		/// </summary>
+		public const int PAGE_CHOOSE_CALORIMETER = PAGE_CALORIMETER_DEVICE;
+		public const int PAGE_POSITION_CALORIMETER = PAGE_ABOUT_TO_START;
+		public const int PAGE_CALIBRATION = PAGE_SIGNAL_CALIBRATION;
+		public const int PAGE_WELCOME_SEALING = PAGE_INITIAL_BASELINE_WAIT;
+		public const int PAGE_WELCOME_TITRATING = PAGE_INITIAL_BASELINE;
+		public const int PAGE_WELCOME_FINISHING = PAGE_FINAL_BASELINE_WAIT;
+		public const int PAGE_FINISHING = PAGE_FINAL_BASELINE;
+		public const int PAGE_SIGN_OFF = PAGE_DONE;
         
 		/// <summary>
 		/// PAGE_LAST is the highest custom page id, not the last page shown. The page order comes
@@ -291,7 +306,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration
 		
 		#region void InitExperimentInfo(ExperimentInfo experimentInfo)
 
-		protected override void InitExperimentInfo (ExperimentInfo experimentInfo)
+		protected internal override void InitExperimentInfo (ExperimentInfo experimentInfo)
 		{
 			base.InitExperimentInfo(experimentInfo);
 

@@ -48,6 +48,14 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Validation
         private const int PAGE_AFTER_BASELINE = 7;
 
         /// <summary>
+        /// The pages of the base wizards that the validation passes through: the calorimeter
+        /// selection, the wait before the baseline (whose settings are set here) and the last page.
+        /// </summary>
+        public const int PAGE_HARDWARE_SELECTION = PAGE_CALORIMETER_DEVICE;
+        public const int PAGE_MEASURE_BASELINE = PAGE_INITIAL_BASELINE_WAIT;
+        public const int PAGE_ADJUST_DATA_SIGNALS = PAGE_DONE;
+
+        /// <summary>
         /// Starts at the welcome page. DoResume overwrites it with the saved page, so a resumed run
         /// reopens where it stopped.
         /// </summary>
@@ -187,7 +195,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Validation
             return IsDeviceInterfacesRecreated;
         }
 
-        protected override Value CreateResumeData()
+        protected internal override Value CreateResumeData()
         {
             DataSet resumeData = new DataSet();
             // Must stay in step with DoResume, which reads this same "currentPage" key.

@@ -42,6 +42,19 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.FlowControl.
         public const int PAGE_INSERT_SAMPLE = 115;
         public const int PAGE_INTERMEDIATETEMP_STABILITY_WAIT = 116;
         public const int PAGE_INTERMEDIATE_BASELINE = 117;
+        public const int PAGE_PLACE_SAMPLE = 111;
+
+        /// <summary>
+        /// The pages of the base wizards that this wizard passes through: the results files, the
+        /// sample information, the about-to-start page (leaving it transfers the experiment), the
+        /// end of the data collection, the reduction and the last page.
+        /// </summary>
+        public const int PAGE_RECALIBRATION_CHOICE = PAGE_DECIDE_ON_RESULTS;
+        public const int PAGE_SAMPLE_INFO = PAGE_EXPERIMENT_INFO;
+        public const int PAGE_INITIAL_CHOICE = PAGE_ABOUT_TO_START;
+        public const int PAGE_FINAL_CHOICE = PAGE_HUGEHISTORY_REDUCTION;
+        public const int PAGE_EVALUATION = PAGE_PERFORM_HUGEHISTORY_REDUCTION;
+        public const int PAGE_DEFINE_OUTPUT = PAGE_DONE;
 
         protected const int PAGE_LAST = 205;
 
@@ -192,7 +205,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.FlowControl.
         }
 
 
-        protected override void InitExperimentInfo(GaltaVan.LabAssistant.Experiments.ExperimentInfo experimentInfo)
+        protected internal override void InitExperimentInfo(GaltaVan.LabAssistant.Experiments.ExperimentInfo experimentInfo)
         {
             base.InitExperimentInfo(experimentInfo);
         }
@@ -472,7 +485,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.FlowControl.
         }
 
 
-        protected override void UpdateControllerSettings()
+        protected internal override void UpdateControllerSettings()
         {
             base.UpdateControllerSettings();
         }
@@ -687,7 +700,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.FlowControl.
         /// scan and isothermal times, and the scan start RH and time, but the latter only during a
         /// timed scan on the running page.
         /// </summary>
-        protected override Value CreateResumeData()
+        protected internal override Value CreateResumeData()
         {
             GaltaVan.DataSets.DataSet resumeData = new GaltaVan.DataSets.DataSet();
 

@@ -51,6 +51,24 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.NonIsotherma
         // same as before
         public const int PAGE_INTERMEDIATE_BASELINE          = 117;
 
+        // pages of the base wizards that this wizard passes through: the calorimeters, the sample
+        // information, the results files, the about-to-start page (leaving it transfers the
+        // experiment), the initial baseline (wait, then collect), the removal of the sample and
+        // the final baseline (wait, then collect), the end of the data collection, the reduction
+        // and the last page
+        public const int PAGE_CHOOSE_CONDITIONS_TYPE        = PAGE_CALORIMETER_DEVICE;
+        public const int PAGE_ENTER_SAMPLE_INFO             = PAGE_EXPERIMENT_INFO;
+        public const int PAGE_SELECT_CALORIMETER            = PAGE_DECIDE_ON_RESULTS;
+        public const int PAGE_START_EXPERIMENT              = PAGE_ABOUT_TO_START;
+        public const int PAGE_COLLECT_BASELINE_WITH_SAMPLE  = PAGE_INITIAL_BASELINE_WAIT;
+        public const int PAGE_PREPARE_SAMPLE                = PAGE_INITIAL_BASELINE;
+        public const int PAGE_DEFINE_FINAL_BASELINE         = PAGE_REMOVE_SAMPLE;
+        public const int PAGE_PREPARE_FINAL_BASELINE        = PAGE_FINAL_BASELINE_WAIT;
+        public const int PAGE_COLLECT_FINAL_BASELINE        = PAGE_FINAL_BASELINE;
+        public const int PAGE_DEFINE_FINISH                 = PAGE_HUGEHISTORY_REDUCTION;
+        public const int PAGE_FINISH                        = PAGE_PERFORM_HUGEHISTORY_REDUCTION;
+        public const int PAGE_ENTER_EXPERIMENT_NAME         = PAGE_DONE;
+
         // last page
         protected const int PAGE_LAST                        = 205;
 
@@ -283,7 +301,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.NonIsotherma
             WizardSettings.setString("temperatureTableKey", Experiment.getUniqueKeyOfValue("currentTemperature", ThermostatInterface));
         }
 
-        protected override void UpdateControllerSettings() {
+        protected internal override void UpdateControllerSettings() {
             base.UpdateControllerSettings();
         }
 
@@ -457,7 +475,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.NonIsotherma
             return IsDeviceInterfacesRecreated;
         }
 
-        protected override Value CreateResumeData() {
+        protected internal override Value CreateResumeData() {
             DataSet resumeData = new DataSet();
             resumeData.setInteger("currentPage", CurrentPage);
             if (refTemperatureTable != null) resumeData.addValue(refTemperatureTable, "refTemperatureTable");

@@ -1,6 +1,6 @@
 using System;
 using GaltaVan.DataSets;
-using GaltaVan.LabAssistant.Experiments.Results;
+using GaltaVan.LabAssistant.Results;
 using GaltaVan.LabAssistant.Util;
 using GaltaVan.LabAssistant.Util.Filter;
 using GaltaVan.LabAssistant.Util.Dynamics;

@@ -47,7 +47,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.NonIsotherma
 			this.decideAboutBaselinesPage.Id = (int) NonIsothermalAmpouleWizardPage.DecideAboutBaselines;
 			this.defineSignalConditionsPage.Id = (int) NonIsothermalAmpouleWizardPage.DefineSignalStabilityConditions;
 			this.decideAboutBaselinesPage.Id = (int) NonIsothermalAmpouleWizardPage.DecideAboutBaselines;
-			this.donePage.Id = (int) WizardPage.Done;
+			this.donePage.Id = (int) CalorimetricPage.Main_Done;
 
 			// The cache outlives the form. These subscriptions must be removed in Dispose, or the
 			// cache will keep calling into a disposed form.
@@ -254,6 +254,21 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.NonIsotherma
 			// only on the shared signal page.
 			timer.Start();
 			UpdateTime();
+		}
+
+		/// <summary>
+		/// Shows the time left of the isothermal hold while the profile runs; the wait and baseline
+		/// controls keep the time edit up to date themselves.
+		/// </summary>
+		private void UpdateTime()
+		{
+			if ( !( currentSignalControl is ShowSignalsControl ) )
+				return;
+			DoubleEx timeLeft = clientCache.Wizard.GetIsothermalTimeLeft();
+			if ( timeLeft.Valid )
+				timeEdit.Value = timeLeft.Value;
+			else
+				timeEdit.Undefined = true;
 		}
 
 		private void InitSettingInitialPage()
@@ -612,7 +627,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.NonIsotherma
 			{
 				switch ( CurrentPage )
 				{
-					case (int) WizardPage.AboutToStart:
+					case (int) CalorimetricPage.Main_AboutToStart:
 						return LabAssistantResources.GetDefaultString( "start" );
 					case (int) NonIsothermalAmpouleWizardPage.RunningTemperatureProfile:
 
@@ -656,7 +671,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.NonIsotherma
 
 		private void BrowseReference()
 		{
-			ResultsDocument refDocument = UIProvider.DocumentBrowser.BrowseAndOpenDocument( this,
+			ResultsDocument refDocument = BaseUIProvider.DocumentBrowser.BrowseAndOpenDocument( this,
 				new Type[] { typeof( ResultsDocument ) }, "ResultsBrowser" ) as ResultsDocument;
 
 			if ( refDocument != null )
