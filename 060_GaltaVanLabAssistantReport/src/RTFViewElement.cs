@@ -17,7 +17,6 @@ using GaltaVan.LabAssistant.DataSets;
 using GaltaVan.LabAssistant.UI;
 using GaltaVan.LabAssistant.UI.Plots;
 using GaltaVan.LabAssistant.UI.Preview;
-using GaltaVan.LabAssistant.Model;
 
 namespace GaltaVan.LabAssistant.Report {
 	/// <summary>

@@ -248,7 +248,7 @@ namespace GaltaVan.LabAssistant.Report
     {
       if (isPaperEnabled)
       {
-        TransformXY xyTransform = g.Transform;
+        TransformXY xyTransform = getTransform(g);
                 
         g.DrawRectangle(blackPen, (float) paperRectangle.X, (float) paperRectangle.Y, 
             (float) paperRectangle.Width, (float) paperRectangle.Height);

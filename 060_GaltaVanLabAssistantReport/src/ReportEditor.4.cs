@@ -1071,7 +1071,7 @@ namespace GaltaVan.LabAssistant.Report
         /// The first found name replaces the selection and later ones are added; unknown names are
         /// skipped, and if none is found the selection is unchanged.
         /// </summary>
-        public void SetSelectedObjects(string[] objectNames) {
+        public void SetSelectedObjects(params string[] objectNames) {
             int refCount = 0;
             for (int i = 0; i < objectNames.Length; i++) {
                 string name = objectNames[i];

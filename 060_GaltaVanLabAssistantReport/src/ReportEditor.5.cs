@@ -917,10 +917,10 @@ namespace GaltaVan.LabAssistant.Report
 			// what we want to do here is sort the z-order, so that we handle the objects in
 			// decreasing order. here we just move them as necessary....
 			LowLevelReportManager.DestinationPosition dir = zMove == 0 ?
-				LowLevelReportManager.DestinationPosition.below :
-				LowLevelReportManager.DestinationPosition.above; // to top!
+				LowLevelReportManager.DestinationPosition.First :
+				LowLevelReportManager.DestinationPosition.Last; // to top!
 
-			ZDestination destination = zMove == 0 ? ZDestination.Down : ZDestination.Up;
+			ZDestination destination = zMove == 0 ? ZDestination.Back : ZDestination.Front;
 
 			for (int refNum = 0; refNum < references.Length; refNum++)
 			{

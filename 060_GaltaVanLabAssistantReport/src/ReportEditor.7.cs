@@ -868,10 +868,10 @@ namespace GaltaVan.LabAssistant.Report
                     return;
 
                 // Notify that change has been done to sub-interactors
-                if (owner.subInteractorSetHandler != null)
+                if (owner.SubInteractorSetSwapped != null)
                 {
                     LayoutInteractorIndexReference refParent = new LayoutInteractorIndexReference(owner, reportElement.index);
-                    owner.subInteractorSetHandler.Invoke(owner, new SubInteractorSetEventArgs(refParent, interactors));
+                    owner.SubInteractorSetSwapped.Invoke(owner, new SubInteractorSetEventArgs(refParent, interactors));
                 }
 
                 // Update the refZoomedObjects; if any of the old sub-interactors are gone;

@@ -51,6 +51,25 @@ namespace GaltaVan.LabAssistant.Report
 		private const int ZOOM_TOP = 1;
 		private const int ZOOM_BOTTOM = 2;
 
+		// The zoom modes as updateZoom names them. ZOOM_MODE_BOTH and ZOOM_MODE_VERTICAL are also
+		// how zoomRectangleToPage fits each axis (centred, or top aligned); as a mode BOTH is the
+		// zoom that the user set, which nothing refits. NONE is a mode that zoomMode never takes.
+		private const int ZOOM_MODE_BOTH = ZOOM_CENTER;
+		private const int ZOOM_MODE_VERTICAL = ZOOM_TOP;
+		private const int ZOOM_MODE_NONE = -1;
+		private const int ZOOM_MODE_PAPER = ZOOMMODE_PAGE;
+		private const int ZOOM_MODE_PAPER_WIDTH = ZOOMMODE_WIDTH;
+		private const int ZOOM_MODE_OBJECTS = ZOOMMODE_OBJECTS;
+
+		/// <summary>The fit modes as the scrollbar rules name them; no command fits the height
+		/// alone, so FitHeight is a mode that zoomMode never takes.</summary>
+		private static class ZoomModes
+		{
+			internal const int FitWindow = ZOOMMODE_PAGE;
+			internal const int FitWidth = ZOOMMODE_WIDTH;
+			internal const int FitHeight = -2;
+		}
+
 		private const int INDEX_RELATIVE_NONE = -1;
 		private const int INDEX_RELATIVE_REPORT = -2;
 
@@ -781,7 +800,7 @@ namespace GaltaVan.LabAssistant.Report
 			for(int i = 0; i<reportElements.Length; i++) {
 				RectangleDEx zoomRect = getLayoutObjectInteractor(i).getZoomRectangle();
 				if(zoomRect.Valid)
-					RectangleDUtil.includeIn(ref workAreaRectangle,zoomRect);
+					RectangleDUtil.includeIn(ref workAreaRectangle,(RectangleD)zoomRect);
 			}
 
 			TransformXY transform = viewer.Transform;
@@ -920,7 +939,6 @@ namespace GaltaVan.LabAssistant.Report
 		Brush testBrushWhite = new SolidBrush(Color.White);
 
         #region Delegates
-        public delegate void SubInteractorSetEventHandler(object sender, SubIndexedLayoutObjectInteractor subInteractor, SubInteractorSetType setType);
 		#region Events
 		private event SubInteractorSetEventHandler SubInteractorSetSwapped;
 		internal event EventHandler LayoutChanged;

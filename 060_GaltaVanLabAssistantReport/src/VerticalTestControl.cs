@@ -16,9 +16,9 @@ namespace GaltaVan.LabAssistant.Report
 	/// Vertical ruler that paints the paper area: grey outside the paper, a dark grey strip inside
 	/// the margins, and a white strip between the margins.
 	/// </summary>
-	internal class VerticalTestControl : Ruler
+	internal class VerticalRuler : Ruler
 	{
-		internal VerticalTestControl(ReportEditor editor) : base(editor, false) {
+		internal VerticalRuler(ReportEditor editor) : base(editor, false) {
 		}
 
 		public int getDefaultWidth() {
@@ -59,6 +59,7 @@ namespace GaltaVan.LabAssistant.Report
 			fillAbsRect(g, stripLeft, pt, stripRight, mt, darkGreyBrush);
 			fillAbsRect(g, stripLeft, mb, stripRight, pb, darkGreyBrush);
 			drawCoordsAndTicks(g, paintRect);
+			drawMarkers(axisData.markers, g, paintRect);
 		}
 		
 	}

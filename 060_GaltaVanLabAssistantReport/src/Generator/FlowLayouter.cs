@@ -559,7 +559,7 @@ namespace GaltaVan.LabAssistant.Report.Generator {
                                 VerticalRange range = laidOutObject[j];
                                 HandledName slaveKey = NamingThreadContext.getNamingContext().createUniqueName("slave");
 
-                                DataSet dataSet = box.toDataSet();
+                                DataSet dataSet = ((DataSetStreamable) box).toDataSet();
                                 dataSet.setString("name", slaveKey.Name);
                                 PaperSpaceLayoutBox slaveBox = new PaperSpaceLayoutBox(dataSet);
                                 slaveBox.SetIndexPage(range.IndexPage);

@@ -9,6 +9,7 @@ using GaltaVan.Drawing;
 using GaltaVan.UI.Embedded;
 
 namespace GaltaVan.LabAssistant.Report.Generator{
+using Tab = GaltaVan.UI.RichTexts.Tab;
 /// <summary>
 /// ReportBuilder provides simple routines to print to an RTF interface.
 /// </summary>

@@ -103,7 +103,7 @@ namespace GaltaVan.LabAssistant.Report.Graph
                 if (dataSets != null)
                 {
                     bool commonValues = false;
-                    string xColumn = DataSetUtil.GetCommonString(dataSets, "xColumn", ref commonValues);
+                    string xColumn = DataSetUtil.GetCommonString(dataSets, "xColumn", out commonValues);
                     int index = findColumnIndex(xColumnList, xColumn);
 
                     // A default X column is written only when all data sets agree (commonValues).
@@ -124,7 +124,7 @@ namespace GaltaVan.LabAssistant.Report.Graph
                     
                     // commonValues is reused here and reflects only the yColumn lookup from this
                     // point on.
-                    string yColumn = DataSetUtil.GetCommonString(dataSets, "yColumn", ref commonValues);
+                    string yColumn = DataSetUtil.GetCommonString(dataSets, "yColumn", out commonValues);
                     index = findColumnIndex(yColumnList, yColumn);
 
                     // If there is no Y column, pick the first column that is different than the X column, or
@@ -279,7 +279,7 @@ namespace GaltaVan.LabAssistant.Report.Graph
 			if (!noKey && dataSets != null && columnKey != null)
 			{
 				bool commonValue = false;
-				String currentAxis = DataSetUtil.GetCommonString(dataSets, axisKey, ref commonValue);
+				String currentAxis = DataSetUtil.GetCommonString(dataSets, axisKey, out commonValue);
 
 				if (commonValue)
 				{

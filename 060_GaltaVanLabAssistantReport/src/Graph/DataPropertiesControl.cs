@@ -10,7 +10,7 @@ namespace GaltaVan.LabAssistant.Report.Graph
 	using GaltaVan.LabAssistant.Core;
 	using GaltaVan.LabAssistant.Results;
 	using GaltaVan.LabAssistant.UI;
-	using GaltaVan.LabAssistant.DataSets.DataSetUtil;
+	using static GaltaVan.LabAssistant.DataSets.DataSetUtil;
 	using GaltaVan.Util;
 	using GaltaVan.UI;
 

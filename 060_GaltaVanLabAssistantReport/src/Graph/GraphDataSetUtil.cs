@@ -327,7 +327,7 @@ namespace GaltaVan.LabAssistant.Report.Graph
 
 
 				// Time coordinate compensation
-				ColumnType columnType = tableValue.getColumnType(xColumn);
+				DataType columnType = tableValue.getColumnType(xColumn);
 				// A TIME column drawn on a non-time axis is shifted to start at the time origin.
 				// The cast holds because both branches produce a TablePlotDataArray.
 				if (columnType.Type == DataType.TIME && sax.UnitType != AxisUnitType.Time)

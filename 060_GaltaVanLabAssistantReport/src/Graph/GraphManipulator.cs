@@ -709,7 +709,7 @@ namespace GaltaVan.LabAssistant.Report.Graph
 							matchedQAndUAlways = quantity.Length == 0;
 							matchedUnitAlways = quantity.Length == 0;
 						}
-						else if (setting == QuantityAndUnitSetting.ALWAYS)
+						else if (setting == QuantityAndUnitSetting.USE_SPECIFIED)
 						{
 							matchedQAndUAlways = quantity.Equals(axisQuantity);
 							matchedUnitAlways = unit.Equals(axisUnit);
@@ -739,7 +739,7 @@ namespace GaltaVan.LabAssistant.Report.Graph
 								if (preference)
 									matchLevel = GaltaVan.LabAssistant.Report.Graph.GraphManipulator.MATCH_LEVEL_NO_Q_AND_U_PREFERENCE;
 						}
-						else if (axisUse == AxisUse.SAME_Q_AND_U)
+						else if (axisUse == AxisUse.SAME_QUANTITY_AND_UNIT)
 						{
 							if (matchedQAndUAlways && matchedUnitAlways)
 							{

@@ -269,7 +269,7 @@ namespace GaltaVan.LabAssistant.Report.Graph {
 			if (zDestination == ZDestination.Back) {
 				addDesination = GraphManipulator.AddDestination.Back;
 			} else {
-				addDesination = GraphManipulator.AddDestination.Top;
+				addDesination = GraphManipulator.AddDestination.Front;
 			}
 			manipulator.ReAddPlot(plotId, addDesination);
 			graphViewElement.buildGraph();

@@ -1319,7 +1319,7 @@ namespace GaltaVan.LabAssistant.Report.Graph
             this.backgroundPage = new System.Windows.Forms.TabPage();
             this.colorPickerPlotArea = new GaltaVan.LabAssistant.UI.SubscriberColorPicker();
             this.checkboxOpaquePlotArea = new GaltaVan.LabAssistant.UI.SubscriberCheckbox();
-            this.boxPropertiesControl = new GaltaVan.LabAssistant.Report.Graph.BoxPropertiesControl();
+            this.boxPropertiesControl = new BoxPropertiesControl();
             this.axesPage = new System.Windows.Forms.TabPage();
             this.axisTabControl = new System.Windows.Forms.TabControl();
             this.panel2 = new System.Windows.Forms.Panel();

@@ -7,19 +7,12 @@ using GaltaVan.Drawing;
 using GaltaVan.UI;
 using GaltaVan.Util;
 
-using GaltaVan.LabAssistant.Analysis.Plot;
 using GaltaVan.LabAssistant.Core;
 using GaltaVan.LabAssistant.DataSets;
 using GaltaVan.LabAssistant.UI;
 
 namespace GaltaVan.LabAssistant.Report.Graph
 {
-	enum ZDestination
-	{
-		Back,
-		Front
-	};
-	
 	/// <summary>
 	/// One legend entry of a graph, found by its plot id. It draws the selection or highlight
 	/// outline, shows a "show" checkbox while it has focus, and supports removal, z-ordering and
@@ -251,9 +244,9 @@ namespace GaltaVan.LabAssistant.Report.Graph
 			if (!rect.Valid) return false;
 
 			if (contains)
-				return boundingRect.Contains(rect);
+				return boundingRect.Contains((RectangleD)rect);
 			else
-				return boundingRect.IntersectsWith(rect);
+				return boundingRect.IntersectsWith((RectangleD)rect);
 		}
 
 		internal string PlotId {
@@ -332,8 +325,8 @@ namespace GaltaVan.LabAssistant.Report.Graph
 			GraphViewElement graphElement = legendViewElement.GraphViewElement;
 			GraphManipulator manip = graphElement.getGraphManipulator();
 			GraphManipulator.AddDestination destination = (zDestination == ZDestination.Back)
-				? GraphManipulator.AddDestination.BEGIN
-				: GraphManipulator.AddDestination.END;
+				? GraphManipulator.AddDestination.Back
+				: GraphManipulator.AddDestination.Front;
 			manip.ReAddPlot(plotId, destination);
 			graphElement.buildGraph();
 		}

@@ -185,7 +185,7 @@ namespace GaltaVan.LabAssistant.Report.Graph {
 
 			private void componentValue_ValueChanged(object sender, ValueChangedEventArgs e) {
                 // CASE: Backup in case value events don't occur on the main thread
-				DelegateDispatcher.MainThreadInvoker.BeginInvoke(new MethodInvoker(this.UpdatePlotName));
+				DelegateDispatcher.MainThreadInvoker.BeginInvoke(new MethodInvoker(this.UpdatePlotName), null);
 			}
 
 			#endregion

@@ -1,5 +1,4 @@
 using GaltaVan.DataSets;
-using GaltaVan.LabAssistant.Plot;
 
 namespace GaltaVan.LabAssistant.Report.Graph
 {

@@ -547,12 +547,12 @@ namespace GaltaVan.LabAssistant.Report.Graph {
                     if( quantityUse.Valid ) {
                         QuantityAndUnitSetting quant = (QuantityAndUnitSetting)quantityUse.Value;
                         // While obtained from a plot the unit stays locked; the quantity may still
-                        // be edited unless the axis use is NEVER.
-                        if( quant == QuantityAndUnitSetting.OBTAIN_UNIT_AND_QUANTITY ) {
+                        // be edited unless the axis must keep the same quantity and unit.
+                        if( quant == QuantityAndUnitSetting.OBTAIN_FROM_FIRST_PLOT ) {
                             allowNone = false;
 
                             allowUnit = false;
-                            if( axisUse == AxisUse.NEVER ) {
+                            if( axisUse == AxisUse.SAME_QUANTITY_AND_UNIT ) {
                                 allowQuantity = false;
                             }
                         } else {

@@ -28,7 +28,7 @@ namespace GaltaVan.UI
         private static readonly object syncRoot = new object();
 
         private static Form mainForm;
-        private static Form activeForm;
+        private static ContainerControl activeForm;
         private static DotNetBarManager mainBarManager;
         private static MdiDocumentFormTracker documentFormTracker;
 
@@ -103,7 +103,7 @@ namespace GaltaVan.UI
         }
 
         /// <summary>A form (such as a modeless dialog) whose controls get the main commands before the active document.</summary>
-        public static Form ActiveForm
+        public static ContainerControl ActiveForm
         {
             get { return activeForm; }
             set { activeForm = value; }
@@ -173,7 +173,7 @@ namespace GaltaVan.UI
             }
             else
             {
-                Form form = activeForm;
+                ContainerControl form = activeForm;
                 if (form != null && !form.IsDisposed)
                     AddChain(result, FocusedControl(form));
                 Form document = documentFormTracker != null ? documentFormTracker.ActiveDocumentForm
@@ -186,7 +186,7 @@ namespace GaltaVan.UI
             return result;
         }
 
-        private static Control FocusedControl(Form form)
+        private static Control FocusedControl(ContainerControl form)
         {
             Control control = form;
             ContainerControl container = form;

@@ -1,0 +1,14 @@
+using GaltaVan.DataSets;
+
+namespace GaltaVan.LabAssistant.Report.Graph
+{
+	/// <summary>
+	/// The kinds of table columns that can be plotted, by their type ids
+	/// (TableValue.getColumnTypeId): numbers, and vectors of numbers (value columns).
+	/// </summary>
+	public static class ColumnTypes
+	{
+		public const int NUMERIC = TableValue.TYPE_DOUBLE;
+		public const int NUMERIC_VECTOR = TableValue.TYPE_VALUE;
+	}
+}
