@@ -261,7 +261,11 @@ namespace GaltaVan.LabAssistant.AppBase
         /// <summary>ShutDown, with Windows shutdown following upon confirmed exit.</summary>
         Shutdown,
         /// <summary>Restart the domain for the current application.</summary>
-        Restart
+        Restart,
+        /// <summary>The main window is closed: exit.</summary>
+        CloseForms = Exit,
+        /// <summary>Every domain is shut down.</summary>
+        ShutDownAll = Shutdown
     }
 
     /// <summary>Interface used by the surrounding DomainManager to communicate with the

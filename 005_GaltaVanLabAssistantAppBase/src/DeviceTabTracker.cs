@@ -1,0 +1,125 @@
+using System;
+using System.Collections;
+using System.Drawing;
+using System.Windows.Forms;
+
+using GaltaVan.LabAssistant.Devices;
+using GaltaVan.LabAssistant.Security;
+using GaltaVan.LabAssistant.UI;
+using GaltaVan.UI;
+
+namespace GaltaVan.LabAssistant.AppBase
+{
+    /// <summary>
+    /// Keeps one tab of the side bar for each device server that the client knows
+    /// (ServerConnectionTracker): named after the server, holding a tool bar with a DeviceExplorer
+    /// of that server's devices. The device tabs come first in the side bar; a server that goes
+    /// away takes its tab with it.
+    /// </summary>
+    public class DeviceTabTracker : IDisposable
+    {
+        private sealed class DevicePage
+        {
+            internal ServerConnectionInfo connectionInfo;
+            internal OutlookTabPage page;
+            internal DeviceExplorer explorer;
+        }
+
+        private readonly OutlookTabControl outlookBar;
+        private readonly int imageIndex;
+        private readonly ArrayList pages = new ArrayList();
+        private bool disposed;
+
+        public DeviceTabTracker(OutlookTabControl outlookBar, int imageIndex)
+        {
+            this.outlookBar = outlookBar;
+            this.imageIndex = imageIndex;
+            ServerConnectionTracker.Current.ServerConnectionSetChanged += tracker_ServerConnectionSetChanged;
+            UpdatePages();
+        }
+
+        public int DevicePagesCount
+        {
+            get { return pages.Count; }
+        }
+
+        public OutlookTabPage[] GetDevicePages()
+        {
+            OutlookTabPage[] result = new OutlookTabPage[pages.Count];
+            for (int i = 0; i < result.Length; i++)
+                result[i] = ((DevicePage)pages[i]).page;
+            return result;
+        }
+
+        private void tracker_ServerConnectionSetChanged(object sender, EventArgs e)
+        {
+            if (outlookBar.IsHandleCreated && outlookBar.InvokeRequired)
+                outlookBar.BeginInvoke(new Action(UpdatePages));
+            else
+                UpdatePages();
+        }
+
+        /// <summary>Adds a tab for each new server and removes the tabs of servers that are gone.</summary>
+        private void UpdatePages()
+        {
+            if (disposed)
+                return;
+            ServerConnectionInfo[] servers = ServerConnectionTracker.Current.GetAllServers();
+            for (int i = pages.Count - 1; i >= 0; i--)
+            {
+                DevicePage devicePage = (DevicePage)pages[i];
+                if (Array.IndexOf(servers, devicePage.connectionInfo) < 0)
+                {
+                    pages.RemoveAt(i);
+                    outlookBar.TabPages.Remove(devicePage.page);
+                    devicePage.page.Dispose();
+                }
+            }
+            foreach (ServerConnectionInfo server in servers)
+            {
+                if (Find(server) == null)
+                    AddPage(server);
+            }
+        }
+
+        private DevicePage Find(ServerConnectionInfo server)
+        {
+            foreach (DevicePage devicePage in pages)
+            {
+                if (devicePage.connectionInfo.Equals(server))
+                    return devicePage;
+            }
+            return null;
+        }
+
+        private void AddPage(ServerConnectionInfo server)
+        {
+            DevicePage devicePage = new DevicePage();
+            devicePage.connectionInfo = server;
+            devicePage.page = new OutlookTabPage();
+            devicePage.page.Text = server.ToString();
+            devicePage.page.ImageIndex = imageIndex;
+            ControlToolBar toolBar = new ControlToolBar();
+            toolBar.AutoResize = AutoResize.FitToFill;
+            toolBar.ButtonContentsSize = new Size(LabAssistantBase.ListButtonWidth, LabAssistantBase.ListButtonDevicesHeight);
+            devicePage.page.Controls.Add(toolBar);
+            devicePage.explorer = new DeviceExplorer(toolBar, BaseUIProvider.DocumentFormShower, server);
+            outlookBar.TabPages.Insert(pages.Count, devicePage.page);
+            pages.Add(devicePage);
+        }
+
+        public void Dispose()
+        {
+            if (disposed)
+                return;
+            disposed = true;
+            ServerConnectionTracker.Current.ServerConnectionSetChanged -= tracker_ServerConnectionSetChanged;
+            foreach (DevicePage devicePage in pages)
+            {
+                outlookBar.TabPages.Remove(devicePage.page);
+                devicePage.page.Dispose();
+            }
+            pages.Clear();
+        }
+    }
+}
