@@ -13,7 +13,6 @@ using GaltaVan.Security;
 using GaltaVan.Util;
 
 using ExceptionMangerBase=GaltaVan.Util.ExceptionManager;
-using LabAssistant;
 using GaltaVan.LabAssistant.Analysis;
 using GaltaVan.LabAssistant.Core;
 using GaltaVan.LabAssistant.Devices;

@@ -30,7 +30,7 @@ namespace GaltaVan.LabAssistant.AppBase
         private IDomainLoginInterface loginInterface;		
         private string[] initialArgs;
         private string[] args;
-		private SessionId initialSession = null;
+		private SessionId initialSession = SessionId.Empty;
 		private LabAssistantDomainSharedResources sharedResources;
 
         public DomainRunner()

@@ -88,7 +88,7 @@ namespace GaltaVan.LabAssistant.AppBase
 
         private static bool ExceptionManagerIsCommunication(Exception ex)
         {
-            return ex is UnauthorizedAccessException || GaltaVan.Diagnostics.ExceptionManager.IsCommunicationException(ex);
+            return ex is UnauthorizedAccessException || GaltaVan.Util.ExceptionManager.IsCommunicationException(ex);
         }
 
         private void saveButton_Click(object sender, EventArgs e)

@@ -47,6 +47,7 @@ using GaltaVan.LabAssistant.Security;
 using GaltaVan.LabAssistant.Experiments.Controllers;
 using GaltaVan.LabAssistant.UI.Wizards;
 using System.Runtime.InteropServices;
+using MethodInvoker = System.Windows.Forms.MethodInvoker;
 
 #endregion
 

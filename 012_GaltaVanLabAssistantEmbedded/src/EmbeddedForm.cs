@@ -121,7 +121,7 @@ namespace GaltaVan.LabAssistant.Embedded
 		/// </summary>
 		private void UpdateEmbeddedControlToolBar()
 		{
-			if( LabAssistantSettings.UserLevel >= LabAssistantUserLevel.Experimentalist )
+			if( LabAssistantSettings.UserLevel >= UserLevel.Experimentalist )
 			{
 				if( !embeddedControlToolBarAdded )
 				{

@@ -66,6 +66,9 @@ namespace GaltaVan.LabAssistant.UI
 			Center,
 			Right,
 			None,
+			IDYES = Yes,
+			eButton1 = Top,
+			eButton2 = Middle,
 		}
 
 		/// <summary> The following is a list of Canned Button Constants
@@ -117,6 +120,11 @@ namespace GaltaVan.LabAssistant.UI
 			MB_BOTTOM = 0x00040000,
 			MB_BOTTOMMIDDLE = (MB_BOTTOM | MB_MIDDLE),
 			MB_BOTTOMMIDDLETOP = (MB_BOTTOM | MB_MIDDLE | MB_TOP),
+
+			OK = MB_OK,
+			eOK = MB_OK,
+			OK_CANCEL = MB_OKCANCEL,
+			eOK_Cancel = MB_OKCANCEL,
 		}
 
 		/// <summary>
@@ -133,6 +141,9 @@ namespace GaltaVan.LabAssistant.UI
 			MB_ICONINFORMATION,
 			MB_ICONERROR,
 			MB_ICONQUESTION,
+			Exclamation = MB_ICONEXCLAMATION,
+			Information = MB_ICONINFORMATION,
+			Question = MB_ICONQUESTION,
 		}
 
 		/// <summary>
@@ -157,6 +168,10 @@ namespace GaltaVan.LabAssistant.UI
 			/// Any null field means the run inherits that setting from the text before it (see
 			/// AppendText).
 			/// </summary>
+			public TextParam(string text) : this(text, null, null, null, null)
+			{
+			}
+
 			public TextParam(string text, Color? textColor, Color? backColor, float? textSize, FontStyle? fontStyle)
 			{
 				this.text = text;

@@ -110,7 +110,7 @@ namespace GaltaVan.LabAssistant.App
             // deviceTabTracker through its ref argument.
             LabAssistantBase.SetMainForm(this, true);
             LabAssistantBase.InitOutlookBar(this.outlookTabControl,
-                                            ref this.deviceTabTracker);
+                                            out this.deviceTabTracker);
 
             UpdateLoginStatus();
 

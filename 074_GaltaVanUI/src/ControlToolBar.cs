@@ -32,6 +32,13 @@ namespace GaltaVan.UI
 					buttons[i] = (ControlToolBarButton)Controls[i];
 				return buttons;
 			}
+			set
+			{
+				SuspendLayout();
+				Controls.Clear();
+				Controls.AddRange(value);
+				ResumeLayout();
+			}
 		}
 
 		/// <summary>Size of the contents area of every button.</summary>

@@ -65,6 +65,14 @@ namespace GaltaVan.LabAssistant.WatchDog
         OilLevel,
         ServerIllegalFanRate,
         ServerIllegalElectronicsTemperature,
-        ServerTempIllegalCorr
+        ServerTempIllegalCorr,
+
+        // The embedded panel's names: no recorded shutdown, and the three that the thermostat
+        // module starts itself (the only ones with an information text there).
+        NotDefined = Normal,
+        NotSet = Normal,
+        Demanded = ModuleTempLow,
+        IdleTimeOut = ModuleTempHigh,
+        KeyBoxKeyPull = ModuleCommunicationError
     }
 }

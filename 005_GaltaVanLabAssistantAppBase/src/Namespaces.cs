@@ -1,0 +1,3 @@
+// Namespaces that part 005's files import without using a class of them.
+namespace GaltaVan.LabAssistant.Permissions { }
+namespace GaltaVan.LabAssistant.ResultsApi { }
