@@ -265,7 +265,8 @@ namespace GaltaVan.LabAssistant.AppBase
         /// <summary>The main window is closed: exit.</summary>
         CloseForms = Exit,
         /// <summary>Every domain is shut down.</summary>
-        ShutDownAll = Shutdown
+        ShutDownAll = Shutdown,
+        ShutDown = Shutdown
     }
 
     /// <summary>Interface used by the surrounding DomainManager to communicate with the

@@ -1,0 +1,69 @@
+using System;
+using System.Windows.Forms;
+
+using GaltaVan.ApplicationFramework;
+using GaltaVan.Diagnostics;
+using GaltaVan.Util;
+
+using GaltaVan.LabAssistant.AppBase;
+
+namespace GaltaVan.LabAssistant.Embedded
+{
+  /// <summary>
+  /// The embedded panel's start (LabAssistantEmbedded.exe), as LabAssistantApplication starts the
+  /// client: one instance a user; its main domain is an EmbeddedDomainLoginTracker, which starts
+  /// the panel's domains (EmbeddedDomainRunner, whose main window is the EmbeddedForm).
+  /// </summary>
+  public class EmbeddedApplication : SingletonApplicationContext
+  {
+    private static readonly IDetailedLogger dbgLogger =
+      LoggerManager.GetLogger(typeof(EmbeddedApplication));
+
+    [STAThread]
+    public static void Main(string[] args)
+    {
+      Application.EnableVisualStyles();
+
+      LoggerManager.Init();
+
+      dbgLogger.Info("Starting singleton context.");
+
+      try
+      {
+        Run(args, typeof(EmbeddedApplication), @"GaltaVan\LabAssistantEmbedded");
+      }
+      catch (Exception ex)
+      {
+        ExceptionManager.UnexpectedException(ex);
+      }
+
+      LabAssistantBase.StartProcessKiller();
+    }
+
+    private EmbeddedApplication()
+    {
+    }
+
+    protected override void OnInitialStartup(StartupArgumentsEventArgs e)
+    {
+      base.OnInitialStartup(e);
+
+      string[] args = e.Arguments.ToArray();
+      LabAssistantBase.GetApplicationArguments(args);
+
+      LabAssistantDomainSharedResources sharedResources =
+        LabAssistantBase.CreateDomainSharedResources("AdapRedCln");
+
+      DomainLoginTracker.Init(new EmbeddedDomainLoginTracker());
+
+      DomainLoginTracker.Current.OnInitialStartup(e, sharedResources);
+    }
+
+    protected override void OnStartupArguments(StartupArgumentsEventArgs e)
+    {
+      base.OnStartupArguments(e);
+
+      DomainLoginTracker.Current.OnStartupArguments(e);
+    }
+  }
+}
