@@ -30,7 +30,7 @@ namespace GaltaVan.LabAssistant.AppBase
         private IDomainLoginInterface loginInterface;		
         private string[] initialArgs;
         private string[] args;
-		private SessionId initialSession = null;
+		private SessionId initialSession = SessionId.Empty;
 		private LabAssistantDomainSharedResources sharedResources;
 
         public DomainRunner()
@@ -261,7 +261,12 @@ namespace GaltaVan.LabAssistant.AppBase
         /// <summary>ShutDown, with Windows shutdown following upon confirmed exit.</summary>
         Shutdown,
         /// <summary>Restart the domain for the current application.</summary>
-        Restart
+        Restart,
+        /// <summary>The main window is closed: exit.</summary>
+        CloseForms = Exit,
+        /// <summary>Every domain is shut down.</summary>
+        ShutDownAll = Shutdown,
+        ShutDown = Shutdown
     }
 
     /// <summary>Interface used by the surrounding DomainManager to communicate with the
