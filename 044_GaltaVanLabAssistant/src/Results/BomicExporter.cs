@@ -9,8 +9,6 @@ using GaltaVan;
 using GaltaVan.IO;
 using GaltaVan.Util;
 using GaltaVan.Util.StdMath;
-using GaltaVan.Plot;
-using GaltaVan.Plot.Collections;
 using GaltaVan.DataSets;
 using GaltaVan.Documents;
 using GaltaVan.UI;
@@ -20,6 +18,7 @@ using GaltaVan.LabAssistant.Administration;
 using GaltaVan.LabAssistant.ExperimentsClient;
 using GaltaVan.LabAssistant.DataSets;
 using GaltaVan.LabAssistant.Analysis.Calibration;
+using DataSet = GaltaVan.DataSets.DataSet;
 
 namespace GaltaVan.LabAssistant.Results
 {
@@ -48,7 +47,7 @@ namespace GaltaVan.LabAssistant.Results
 					// watts can be exported; GetSignalInfos applies the same test.
 					if ((tv != null) && (tv.hasColumn("time")) && (tv.getColumnType("time").Type == DataType.TIME)) {
 						foreach (string colKey in tv.ColumnKeys) {
-							TypeUnit tu = tv.getColumnType(colKey);
+							DataType tu = tv.getColumnType(colKey);
 							if ((tu.Type == DataType.FLOAT) && (tv.getColumnUnit(colKey) == "W")) {
 								return true;
 							}
