@@ -39,6 +39,16 @@ reg HKLM 'SYSTEM\CurrentControlSet\Services\TcpIp\Parameters' Domain ""
 # --- security ---
 
 # --- client ---
+# The client's own settings (per user): the login dialog at start, the devices connected after login,
+# no Windows login; its security server is the one on this machine; it starts no services itself.
+reg HKCU "$lab\\Client" LoginAtStartup 1 dword
+reg HKCU "$lab\\Client" ConnectAtLogin 1 dword
+reg HKCU "$lab\\Client" UseWindowsCredentials 0 dword
+reg HKCU "$lab\\Client\\UserManagerConnection" DisplayName "Security server"
+reg HKCU "$lab\\Client\\UserManagerConnection" Protocol TcpIp
+reg HKCU "$lab\\Client\\UserManagerConnection" HostName 127.0.0.1
+reg HKCU "$lab\\Client\\UserManagerConnection" RemotingPort 4712 dword
+reg HKLM "$lab" ManageServices 0 dword
 
 # --- results ---
 
