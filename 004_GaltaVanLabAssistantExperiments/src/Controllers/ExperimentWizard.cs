@@ -506,6 +506,10 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers
 
 		private GaltaVan.Util.TimerEx timer;
 		private int m_timerInterval;
+		/// <summary>Starts the timer on the wizard's own timer thread.</summary>
+		protected void StartTimer(int interval) {
+			StartTimer(interval, false);
+		}
 		protected void StartTimer(int interval, bool separateThread) {
 			lock (SyncRoot) {
 				StopTimer();

@@ -79,7 +79,7 @@ namespace GaltaVan.LabAssistant.Devices.RunSequence {
 					baseDescription=string.Format("Stability of {0}",rtfDeviceList);				
 				}
 				else {
-					if(Settings.Level==SignalConditionsLevel.Custom) {
+					if(Settings.Level==SignalConditionsLevel.Advanced) {
 						baseDescription=string.Format("Specified stability of {0}",rtfDeviceList);
 					}
 					else {
@@ -87,13 +87,13 @@ namespace GaltaVan.LabAssistant.Devices.RunSequence {
 						// below.
 						string levelName="Unknown";
 						switch(Settings.Level) {
-							case SignalConditionsLevel.Low:
+							case SignalConditionsLevel.Loose:
 								levelName="Low";
 								break;
-							case SignalConditionsLevel.Moderate:
+							case SignalConditionsLevel.Medium:
 								levelName="Moderate";
 								break;
-							case SignalConditionsLevel.High:
+							case SignalConditionsLevel.Tight:
 								levelName="High";
 								break;
 						}
@@ -129,7 +129,7 @@ namespace GaltaVan.LabAssistant.Devices.RunSequence {
 			if(Settings.Level!=null) {
 				// Window, slope and standard deviation limits are checked only for Custom; the
 				// preset levels supply their own values.
-				if(Settings.Level==SignalConditionsLevel.Custom) {
+				if(Settings.Level==SignalConditionsLevel.Advanced) {
 					if(Settings.WindowLength==null) {
 						errors.AddError("windowLength","Window length not specified.");
 					}

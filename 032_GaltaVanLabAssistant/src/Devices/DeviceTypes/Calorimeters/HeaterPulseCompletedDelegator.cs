@@ -12,7 +12,7 @@ namespace GaltaVan.LabAssistant.Devices.DeviceTypes.Calorimeters {
         /// The handler is registered once here and cannot be removed through this class.
         /// </summary>
         public HeaterPulseCompletedDelegator(HeaterPulseCompletedEventHandler handler) {
-            dispatcher.Add(handler, true);
+            dispatcher.Collection.Add(handler);
         }
 
         /// <summary>

@@ -114,7 +114,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry
             "Baseline started",
             "Waits for baseline to be started.",
             StdPageConditionIds.BaselineStart),
-          PageConditionKind.Start,
+          PageConditionKind.Enter,
           new int[] { PAGE_INITIAL_BASELINE, PAGE_FINAL_BASELINE },
           "baseline",
           true));
@@ -125,7 +125,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry
             "Baseline ended",
             "Waits for baseline to be ended.",
             StdPageConditionIds.BaselineEnd),
-          PageConditionKind.End,
+          PageConditionKind.Leave,
           new int[] { PAGE_INITIAL_BASELINE, PAGE_FINAL_BASELINE },
           "baseline",
           true));
@@ -484,7 +484,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry
           DeviceInterface foundTh = null;
           for (int i = 0; i < devInterfaces.Length; i++) {
             DeviceInterface calIntf = devInterfaces[i];
-            DeviceInterface th = calIntf.GetContainer(ThermostatGroup, new DeviceCapabilityId[0], DeviceInterfaceLockType.ReadOnly);
+            DeviceInterface th = calIntf.GetContainer(ThermostatGroup, new DeviceCapabilityId[0], DeviceInterfaceLockType.Read);
             if (th == null) {
               if (RequireThermostat) {
                 throw new WizardException(LabAssistantResources.GetDefaultString("cw_NoThermostat"));
@@ -508,7 +508,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry
             if (foundTh != null) {
               // Adding the thermostat is expected to set thermostatInterface through
               // OnDeviceInterfaceAdded. The check below relies on that to detect a failed add.
-              Experiment.AddDeviceInterface(foundTh, false, false, DeviceInterfaceLockType.ReadOnly, ThermostatGroup);
+              Experiment.AddDeviceInterface(foundTh, false, false, DeviceInterfaceLockType.Read, ThermostatGroup);
             }
             if (thermostatInterface == null && mustBeAdded) {
               throw new WizardException(LabAssistantResources.GetDefaultString("cw_FailedToAddThermostat"));
@@ -730,13 +730,13 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry
         // Only entries still in the calorimeter list are cleaned. A completed experiment keeps its
         // tables and samples unchanged.
         if (FindCalorimeterEntry(entry).HasValue) {
-          if (ExperimentState != ExperimentState.Completed) {
+          if (ExperimentState != ExperimentState.Ended) {
             CleanUpSignalTable(GetSignalTable(entry));
           }
           signalTables.Remove(entry);
         }
 
-        if (ExperimentState != ExperimentState.Completed) {
+        if (ExperimentState != ExperimentState.Ended) {
           string calIndentifer = entry.DeviceInterface.getIdentifier();
           ExperimentInfo.RemoveSample("sample", calIndentifer);
         }
@@ -989,7 +989,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry
         return;
       }
 
-      NonDifferentialMeasurement measurement = nonDifferentialMeasurement.Value ? NonDifferentialMeasurement.Enabled : NonDifferentialMeasurement.Disabled;
+      NonDifferentialMeasurement measurement = nonDifferentialMeasurement.Value ? NonDifferentialMeasurement.SeparateAndDifferential : NonDifferentialMeasurement.OnlyDifferential;
       for (int i = 0; i < getNumCalorimeters(); i++) {
         DeviceInterface calIntf = getCalorimeterAccessor(i).getInterface();
         if (calIntf is IDefineNonDifferentialMeasurementInterface) {
@@ -1081,7 +1081,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry
       FloatValue[] devSignalValuesemp = new FloatValue[calEntries.Count];
       string[] calorimeterNamesemp = new string[calEntries.Count];
       for (int i = 0; i < calEntries.Count; i++) {
-        if (ExperimentState != ExperimentState.Completed) {
+        if (ExperimentState != ExperimentState.Ended) {
           heatFlowHistoryTablesemp[i] = (TableValue)calEntries[i].DeviceInterface.getHistory("signal");
         } else {
           heatFlowHistoryTablesemp[i] = getCalorimeterSignalTable(i);
@@ -1142,7 +1142,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry
           case PAGE_INITIAL_BASELINE:
             // A completed experiment is not started again; the baseline section handling below
             // still runs.
-            if (ExperimentState != ExperimentState.Completed) {
+            if (ExperimentState != ExperimentState.Ended) {
               Experiment.StartExperiment();
             }
             TableSectionsValue sec = sections;

@@ -113,8 +113,8 @@ namespace GaltaVan.LabAssistant.Devices.DeviceTypes.Calorimeters.RunSequence
 					}
 
 					// add subscription
-					ddci.DynamicCalibrationEnded += ddci_DynamicCalibrationEnded;
-					ddci.DynamicCalibrationFailed += ddci_DynamicCalibrationFailed;
+					ddci.DynamicCalibrationEnded.Add(ddci_DynamicCalibrationEnded);
+					ddci.DynamicCalibrationFailed.Add(ddci_DynamicCalibrationFailed);
 
 					// kick it off
 					ddci.StartDynamicCalibration();
@@ -124,8 +124,8 @@ namespace GaltaVan.LabAssistant.Devices.DeviceTypes.Calorimeters.RunSequence
 			private void KillSubscription(IDefineDynamicCorrectionInterface ddci)
 			{
 				// del subscription
-				ddci.DynamicCalibrationEnded -= ddci_DynamicCalibrationEnded;
-				ddci.DynamicCalibrationFailed -= ddci_DynamicCalibrationFailed;
+				ddci.DynamicCalibrationEnded.Remove(ddci_DynamicCalibrationEnded);
+				ddci.DynamicCalibrationFailed.Remove(ddci_DynamicCalibrationFailed);
 			}
 
 			void ddci_DynamicCalibrationEnded(object sender, AbsTimeEventArgs e)

@@ -81,7 +81,7 @@ namespace GaltaVan.LabAssistant.Devices.DeviceTypes.Calorimeters.RunSequence
 				settingsValidation.AddError("heaterId", "Heater not specified.");
 
 			// Only one missing-heater error is added, even if several devices lack the heater.
-			var resolved = ResolveDeviceInterfaces<IHeaterPulseInterface>(operandsProvider, fixAssignments: true);
+			var resolved = ResolveDeviceInterfaces<IHeaterPulseInterface>(operandsProvider, allowEmptyOperands: true);
 			foreach (var device in resolved)
 			{
 				// Heater presence is only checked once a heater is chosen; otherwise the error

@@ -172,7 +172,9 @@ namespace GaltaVan.LabAssistant.Devices.DeviceTypes.FlowControllers.RunSequence
 		{
             // Stored in l/s. The info entries ask the editor to show the value in l/h with a milli
             // prefix, that is ml/h.
-            SettingsData.setFloat("totalFlow", "Total flow", null, "l/s").setInfoString("wantedUnit", "l/h").SetInfoInt("defaultPrefix", GaltaVan.Util.Prefix.MILLI.Exponent);
+            GaltaVan.DataSets.Value totalFlow = SettingsData.setFloat("totalFlow", "Total flow", null, "l/s");
+            totalFlow.setInfoString("wantedUnit", "l/h");
+            totalFlow.SetInfoInt("defaultPrefix", GaltaVan.Util.Prefix.MILLI.Exponent);
 		}
 
         private SetTotalFlowActionSettings(SetTotalFlowActionSettings other)

@@ -146,7 +146,7 @@ namespace GaltaVan.LabAssistant.Devices.DeviceTypes.Thermostats.RunSequence
                 foreach (DeviceInterface di in m_resolvedInterfaces)
                 {
                     ISetTargetTemperatureInterface stti = (ISetTargetTemperatureInterface)di;
-                    stti.TargetTemperatureReached += stti_TargetTemperatureReached;
+                    stti.TargetTemperatureReached.Add(stti_TargetTemperatureReached);
                     // Counts one outstanding event per device; the action completes only after
                     // every device has reported reaching its target.
                     m_numPendingTargetTemperatureReached++;
@@ -167,7 +167,7 @@ namespace GaltaVan.LabAssistant.Devices.DeviceTypes.Thermostats.RunSequence
                 ISetTargetTemperatureInterface stti = (ISetTargetTemperatureInterface)sender;
                 // Unsubscribes so a later target change on the same device cannot decrement the
                 // counter again.
-                stti.TargetTemperatureReached -= stti_TargetTemperatureReached;
+                stti.TargetTemperatureReached.Remove(stti_TargetTemperatureReached);
                 m_numPendingTargetTemperatureReached--;
             }
 
@@ -453,7 +453,7 @@ namespace GaltaVan.LabAssistant.Devices.DeviceTypes.Thermostats.RunSequence
                 foreach (DeviceInterface di in m_resolvedInterfaces)
                 {
                     IScanTemperatureInterface sti = (IScanTemperatureInterface)di;
-                    sti.TargetTemperatureReached += sti_TargetTemperatureReached;
+                    sti.TargetTemperatureReached.Add(sti_TargetTemperatureReached);
                     m_numPendingTargetTemperatureReached++;
 
                     // Stays 0 when the rate cannot be used because the current set point is
@@ -486,7 +486,7 @@ namespace GaltaVan.LabAssistant.Devices.DeviceTypes.Thermostats.RunSequence
             private void sti_TargetTemperatureReached(object sender, TemperatureSetEventArgs e)
             {
                 IScanTemperatureInterface sti = (IScanTemperatureInterface)sender;
-                sti.TargetTemperatureReached -= sti_TargetTemperatureReached;
+                sti.TargetTemperatureReached.Remove(sti_TargetTemperatureReached);
                 // Unsubscribes so a later target change on this device cannot decrement the
                 // counter again.
                 m_numPendingTargetTemperatureReached--;

@@ -5,11 +5,6 @@ using GaltaVan.Util;
 using GaltaVan.DataSets;
 using GaltaVan.LabAssistant.Experiments;
 using GaltaVan.LabAssistant.DataSets;
-using BCS = GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.CalorimetryTableSourceColumn;
-using TiForm = GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.TiForm;
-using BaseControllerConstants = GaltaVan.LabAssistant.Experiments.Controllers.BaseController.BaseControllerConstants;
-using TiControllerConstants = GaltaVan.LabAssistant.Experiments.Controllers.BaseController.TiControllerConstants;
-using CalorimetryControllerConstants = GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.CalorimetryControllerConstants;
 
 using GaltaVan.LabAssistant.Results;
 using GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.ControllerData;

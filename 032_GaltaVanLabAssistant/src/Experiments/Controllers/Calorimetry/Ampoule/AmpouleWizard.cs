@@ -40,7 +40,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Ampoule
                 new GaltaVan.LabAssistant.Devices.RunSequences.SequenceItemDescription("Equilibration position reached",
                                         "Waits until the samples are in equilibration position.",
                                         GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Ampoule.AmpouleWizard.AmpoulePageConditionIds.EquilibrationPosition),
-                GaltaVan.LabAssistant.Experiments.RunSequences.PageConditionKind.DevicesReady,
+                GaltaVan.LabAssistant.Experiments.RunSequences.PageConditionKind.Reached,
                 new int[] { AmpouleWizard.PAGE_WAIT_FOR_EQUILIBRATION },
                 "equilibration position",
                 false));
@@ -50,7 +50,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Ampoule
                 new GaltaVan.LabAssistant.Devices.RunSequences.SequenceItemDescription("Measuring position reached",
                                         "Waits until the samples are in measuring position.",
                                         GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Ampoule.AmpouleWizard.AmpoulePageConditionIds.MeasuringPosition),
-                GaltaVan.LabAssistant.Experiments.RunSequences.PageConditionKind.DevicesReady,
+                GaltaVan.LabAssistant.Experiments.RunSequences.PageConditionKind.Reached,
                 new int[] { AmpouleWizard.PAGE_WAIT_FOR_SIGNAL_CORRECT },
                 "measuring position",
                 false));
@@ -120,7 +120,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Ampoule
                     return false;
                 }
                 GaltaVan.Util.IntEx value = ds.GetIntEx("measurementType");
-                if (!value.Valid || value.Value != (int)GaltaVan.LabAssistant.Devices.MeasurementType.ReferenceCorrectedDifferential)
+                if (!value.Valid || value.Value != (int)MeasurementTypeExt.ReferenceCorrection)
                 {
                     return false;
                 }
@@ -455,7 +455,7 @@ Experiment.RestorePendingResumeExperimentState();
         /// </summary>
         protected override void SetMeasurementType(GaltaVan.LabAssistant.Devices.MeasurementType measurementType)
         {
-            if (measurementType == GaltaVan.LabAssistant.Devices.MeasurementType.ReferenceCorrectedDifferential)
+            if (measurementType == (GaltaVan.LabAssistant.Devices.MeasurementType)MeasurementTypeExt.ReferenceCorrection)
             {
                 measurementType = GaltaVan.LabAssistant.Devices.MeasurementType.HeatFlow;
             }

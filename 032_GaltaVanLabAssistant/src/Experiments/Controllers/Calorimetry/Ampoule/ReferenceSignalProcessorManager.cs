@@ -206,9 +206,9 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Ampoule {
             SectionType type = m_activeSection.getType();
             // Only calibration sections feed the fit; points in any other section type are
             // skipped.
-            if ( type == SectionType.CALIBRATION_MAIN ) {
+            if ( type == SectionType.MAIN ) {
                 return analyzeContext.HMain;
-            } else if ( type == SectionType.CALIBRATION_ZERO ) {
+            } else if ( type == SectionType.BASELINE ) {
                 return analyzeContext.HBaseline;
             }
 

@@ -115,7 +115,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.FlowControl 
                     throw new InvalidOperationException( "The profile iterator has not been started yet" );
                 }
 
-                if ( phase == FlowProfilePhase.Baseline ) {
+                if ( phase == FlowProfilePhase.Scanning ) {
                     phase = FlowProfilePhase.Isothermal;
                 } else {
                     // Throws before incrementing when already at the last entry, so currIndex
@@ -300,7 +300,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.FlowControl 
                         throw new InvalidOperationException( "Cannot retrieve HasMoreEntries from an iterator that is not started." );
                     }
 
-                    if ( phase == FlowProfilePhase.Baseline ) {
+                    if ( phase == FlowProfilePhase.Scanning ) {
                         return true;
                     }
 

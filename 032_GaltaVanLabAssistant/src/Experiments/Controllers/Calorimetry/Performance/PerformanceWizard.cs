@@ -124,7 +124,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Performance
 			{
 				SignalConditionsHelper.AddConditionsSettings( wizardSettings, "initialStability",
 					"W",
-					SignalConditionsLevel.high,
+					SignalConditionsLevel.Tight,
 					DoubleEx.Undefined,
 					DoubleEx.Undefined,
 					DoubleEx.Undefined,
@@ -144,7 +144,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Performance
 					baselineSettings.setFloat("signalConditions.maxWaitDuration", MaxWaitDuration);
 				}
 				
-				LabAssistant.DataSets.DataSetUtil.addFloatValue( wizardSettings, "durationInitialPause", null );
+				LabAssistant.DataSets.DataSetUtil.addFloatValue( wizardSettings, "durationInitialPause", (double?) null );
 
 				LabAssistant.DataSets.DataSetUtil.addBooleanValue( wizardSettings, "nonDifferentialMeasurement", false );
 				
@@ -155,7 +155,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Performance
 					LabAssistantResources.GetDefaultString( "timeMarkers" ) );
 
 				// Reduction is turned off, but the point counts are still stored for later use.
-				wizardSettings.setInteger("hugeReduction.reductionMethod", (int) ReductionMethod.none);
+				wizardSettings.setInteger("hugeReduction.reductionMethod", (int) HugeReducer.Method.None);
 				wizardSettings.setInteger("hugeReduction.numDatapoints", 7000);
 				
 				wizardSettings.setInteger("hugeReduction.numDatapointsPerSection", 3000);
@@ -797,7 +797,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Performance
 		{
 			base.OnDeviceInterfaceAdded (entry);
 			
-			if (entry.GroupKey == ExperimentController.ThermostatGroup )
+			if (entry.GroupKey == CalorimetricExperimentWizard.ThermostatGroup )
 			{
 				IDeviceInterfaceDataAccessor thermostatAccessor = ThermostatAccessor;
 				
@@ -915,7 +915,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Performance
 						// Before the experiment runs, the device's stored signal history is used.
 						// Once it runs, the live tables are used. Both arrays are indexed in the
 						// same calorimeter order.
-						if ( ExperimentState != ExperimentState.RUNNING )
+						if ( ExperimentState != ExperimentState.Running )
 						{
 							signalTables[i] = (TableValue) calInterfaces[ i ].DeviceInterface.getHistory( "signal" );
 						}
@@ -979,7 +979,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Performance
 					
 					TableSectionsValue sections = getSections();
 
-					sections.addSection( new TableSection( SectionType.GAIN_CHECK, "Gain test", pulseStartTime.ToDouble( ) ) );
+					sections.addSection( new TableSection( SectionType.OTHER, "Gain test", pulseStartTime.ToDouble( ) ) );
 					StartTimer(1000, true );
 					break;
 				}
@@ -1039,7 +1039,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Performance
 					
 					for (int i = 0; i < calInterfaces.Length; i++)
 					{
-						if ( ExperimentState != ExperimentState.RUNNING )
+						if ( ExperimentState != ExperimentState.Running )
 						{
 							signalTables[i] = (TableValue) calInterfaces[ i ].DeviceInterface.getHistory( "signal" );
 						}

@@ -249,12 +249,12 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration
 				new PageConditionInfo(
 					typeof(TitrationWizard),
 					new SequenceItemDescription("Titration started", "Waits until a titration has started.", TitrationPageConditionIds.TitrationStarted),
-					PageConditionKind.Entered, new int[] { PAGE_TITRATION }, "titration", true));
+					PageConditionKind.Enter, new int[] { PAGE_TITRATION }, "titration", true));
 			WizardPageConditionFactory.RegisterPageCondition(
 				new PageConditionInfo(
 					typeof(TitrationWizard),
 					new SequenceItemDescription("Titration ended", "Waits until a titration has ended.", TitrationPageConditionIds.TitrationEnded),
-					PageConditionKind.Left, new int[] { PAGE_TITRATION }, "titration", true));
+					PageConditionKind.Leave, new int[] { PAGE_TITRATION }, "titration", true));
         }
 
         public TitrationWizard()
@@ -266,7 +266,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration
 			// The pump gets its own device page and stays locked while the experiment runs, so no
 			// other use can dispense during injections.
 			InternalAddDeviceInterfaceGroup(new DeviceInterfaceGroup(PAGE_PUMP_DEVICE, PumpGroup, "accessory.pump",
-                    null, null, null, null, false, DeviceInterfaceLockType.WhileExperimentRuns, false, 1));
+                    null, null, null, null, false, DeviceInterfaceLockType.ReadWrite, false, 1));
 		}
 
         #endregion
@@ -382,7 +382,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration
         }
 
 		/// <summary>
-		/// Treats HeatFlow and SimulatedFeedback as feedback as well as ControlledFeedback. These
+		/// Treats HeatFlow and ModeledFeedback as feedback as well as ControlledFeedback. These
 		/// are the types for which GetFeedbackControl hands out a controller.
 		/// </summary>
 		private bool IsMeasurementTypeFeedback
@@ -396,7 +396,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration
 					return false;
 				}
 				if (val.Value == (int) MeasurementType.HeatFlow ||
-				    val.Value == (int) MeasurementTypeExt.SimulatedFeedback ||
+				    val.Value == (int) MeasurementTypeExt.ModeledFeedback ||
 				    val.Value == (int) MeasurementType.ControlledFeedback)
 				{
 					return true;
@@ -421,7 +421,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration
 					return false;
 				}
 
-				if (val.Value == (int)MeasurementTypeExt.MeasuredFeedback ||
+				if (val.Value == (int)MeasurementType.ControlledFeedback ||
 					 val.Value == (int)MeasurementTypeExt.ModeledFeedback)
 				{
 					return true;
@@ -1250,16 +1250,16 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration
 		#region void SetMeasurementType(MeasurementType measurementType)
 
 		/// <summary>
-		/// The base class only knows base types. ModeledHeatFlow is stored as HeatFlow, and
-		/// SimulatedFeedback as ControlledFeedback.
+		/// The base class only knows base types. ModeledCorrection is stored as HeatFlow, and
+		/// ModeledFeedback as ControlledFeedback.
 		/// </summary>
 		protected override void SetMeasurementType(MeasurementType measurementType)
 		{
-			if (measurementType == (MeasurementType) MeasurementTypeExt.ModeledHeatFlow)
+			if (measurementType == (MeasurementType) MeasurementTypeExt.ModeledCorrection)
 			{
 				measurementType = MeasurementType.HeatFlow;
 			}
-			if (measurementType == (MeasurementType) MeasurementTypeExt.SimulatedFeedback)
+			if (measurementType == (MeasurementType) MeasurementTypeExt.ModeledFeedback)
 			{
 				measurementType = MeasurementType.ControlledFeedback;
 			}
@@ -1440,11 +1440,11 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration
 					{
 						if (isUsingDynamicCorrection)
 						{
-							newMeasurementType = new CInteger((int) MeasurementType.Corrected);
+							newMeasurementType = new CInteger((int) MeasurementType.DynamicCorrection);
 						}
 					}
 				}
-				else if (measurementTypeBox != null && measurementTypeBox.intValue() == (int)MeasurementType.Corrected)
+				else if (measurementTypeBox != null && measurementTypeBox.intValue() == (int)MeasurementType.DynamicCorrection)
 				{
 					newMeasurementType = null;
 				}
@@ -1462,11 +1462,11 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration
 					{
 						if (isUsingRawHeatFlow)
 						{
-							newMeasurementType = new CInteger((int) MeasurementType.Calibrated);
+							newMeasurementType = new CInteger((int) MeasurementType.HeatFlow);
 						}
 					}
 				}
-				else if (measurementTypeBox != null && measurementTypeBox.intValue() == (int) MeasurementType.Calibrated)
+				else if (measurementTypeBox != null && measurementTypeBox.intValue() == (int) MeasurementType.HeatFlow)
 				{
 					newMeasurementType = null;
 				}
@@ -1489,7 +1489,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration
 				{
 					// Raw heat flow is not enabled
 					if (measurementTypeBox != null &&
-					    measurementTypeBox.intValue() == (int) MeasurementTypeExt.ModeledHeatFlow)
+					    measurementTypeBox.intValue() == (int) MeasurementTypeExt.ModeledCorrection)
 					{
 						newMeasurementType = null;
 					}
@@ -1526,7 +1526,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration
 				for (int i = 0; i < sections.getNumSections(); i++)
 				{
 					TableSection section = sections.Get(i);
-					if (section.getType() == SectionType.SECTION_INJECTION)
+					if (section.getType() == SectionType.MAIN)
 					{
 						double injectionEnd = section.getStart();
 						int highestMeasurement = scanner.findLastLower(injectionEnd);
@@ -1716,7 +1716,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration
 						
 						string name = string.Format(LabAssistantResources.GetDefaultString("titration#"), nTitrationsPerformed);
 						TableSectionsValue sections = getSections();
-						sections.addSection(new TableSection(SectionType.SECTION_INJECTION, name, before));
+						sections.addSection(new TableSection(SectionType.MAIN, name, before));
 
 						OnWizardStateChanged();
 						const double interval = 120;
@@ -2223,7 +2223,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration
 
 		public override ExperimentResumeOption[] GetResumeOptions() 
 		{
-			if (Experiment.PendingResumeExperimentState == ExperimentState.EXPERIMENT_FINISHED)
+			if (Experiment.PendingResumeExperimentState == ExperimentState.Ended)
 			{
 				return new ExperimentResumeOption[] { optDone };
 			}

@@ -314,7 +314,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.FlowControl
 					entry = this.currentEditCell.newEntry;
 				}
 
-				if (phase == FlowProfilePhase.IsoThermal)
+				if (phase == FlowProfilePhase.Isothermal)
 				{
 					return this.getIsoThermalElement(entry, x);
 				}
@@ -345,7 +345,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.FlowControl
 				{
 					if (x == 0)
 					{
-						if (phase == FlowProfilePhase.IsoThermal)
+						if (phase == FlowProfilePhase.Isothermal)
 						{
 							return PhaseIsothermalCell;
 						}
@@ -480,7 +480,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.FlowControl
 						currentEditCell = new CustomEditCell(entry, prevEntry, x, y, phase);
 						break;
 					case COL_RATE:
-						if (phase == FlowProfilePhase.IsoThermal)
+						if (phase == FlowProfilePhase.Isothermal)
 						{
 							return null;
 						}
@@ -673,7 +673,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.FlowControl
 				bool updateFormat = false;
 
 				FlowProfileEntry entry = this.cell.newEntry;
-				if (this.cell.phase == FlowProfilePhase.IsoThermal && this.cell.col == FlowProfileMatrix.COL_MIXTURE)
+				if (this.cell.phase == FlowProfilePhase.Isothermal && this.cell.col == FlowProfileMatrix.COL_MIXTURE)
 				{
 					bool empty = entry.IsEmpty;
 					bool rhSet = false;
@@ -760,7 +760,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.FlowControl
 					// repaints the other.
 					this.owner.matrixMulticaster.dataChanged(this.cell.row, FlowProfileMatrix.COL_RATE, 1, 1);
 				}
-				else if (this.cell.phase == FlowProfilePhase.IsoThermal && this.cell.col == FlowProfileMatrix.COL_DURATION)
+				else if (this.cell.phase == FlowProfilePhase.Isothermal && this.cell.col == FlowProfileMatrix.COL_DURATION)
 				{
 					if (this.cellComboBox.SelectedIndex < 0)
 					{
@@ -814,7 +814,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.FlowControl
 					int row = this.cell.row;
 					// For a hold row, the refresh starts one row higher so the change row above is
 					// also updated.
-					if (this.cell.phase == FlowProfilePhase.IsoThermal)
+					if (this.cell.phase == FlowProfilePhase.Isothermal)
 					{
 						if (row > 0)
 						{
@@ -1061,7 +1061,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.FlowControl
 					// elementAt. The rows above and below get a matching edge so the thick outline
 					// closes around it.
 					int currentRow = this.iteratorState.CurrentIndex * 2 - 1;
-					if (this.iteratorState.CurrentPhase == FlowProfilePhase.IsoThermal)
+					if (this.iteratorState.CurrentPhase == FlowProfilePhase.Isothermal)
 					{
 						currentRow++;
 					}
@@ -1102,7 +1102,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.FlowControl
 				switch (x)
 				{
 					case COL_PHASE:
-						if (phase == FlowProfilePhase.IsoThermal)
+						if (phase == FlowProfilePhase.Isothermal)
 						{
 							cellFormat = ISOTHERMAL_CELL_FORMAT;
 						}
@@ -1112,7 +1112,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.FlowControl
 						}
 						break;
 					case COL_MIXTURE:
-						if (phase == FlowProfilePhase.IsoThermal)
+						if (phase == FlowProfilePhase.Isothermal)
 						{
 							cellFormat = TEMPERATURE_CELL_FORMAT;
 						}
@@ -1125,7 +1125,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.FlowControl
 						cellFormat = DURATION_CELL_FORMAT;
 						break;
 					case COL_RATE:
-						if (phase == FlowProfilePhase.IsoThermal)
+						if (phase == FlowProfilePhase.Isothermal)
 						{
 							cellFormat = NA_CELL_FORMAT;
 						}
@@ -1309,7 +1309,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.FlowControl
 			switch (editCell.col)
 			{
 				case COL_MIXTURE:
-					if (editCell.phase == FlowProfilePhase.IsoThermal)
+					if (editCell.phase == FlowProfilePhase.Isothermal)
 					{
 						// Only the very first step offers the "Initial" option, which keeps the
 						// mixture present at start. Later steps use a plain numeric edit.

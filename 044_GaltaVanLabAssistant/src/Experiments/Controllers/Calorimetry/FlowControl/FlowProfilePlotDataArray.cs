@@ -282,7 +282,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.FlowControl
 						iteratorState.IsStarted &&
 						i == iteratorState.CurrentIndex) {
 						double now = AbsTime.GetDoubleAbsoluteTime();
-						if(iteratorState.CurrentPhase == FlowProfilePhase.RampToRH) {
+						if(iteratorState.CurrentPhase == FlowProfilePhase.Scanning) {
 							// Assumes there is a previous entry, meaning the ramp phase never
 							// happens on index 0.
 							double prevRH = lastEntry.RH;

@@ -311,7 +311,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.NonIsotherma
 
 					double absTime = AbsTime.GetDoubleAbsoluteTime();
 
-					if (iteratorState.CurrentPhase == TemperatureProfilePhase.Heating) {
+					if (iteratorState.CurrentPhase == TemperatureProfilePhase.Scanning) {
 						// Here prevEntry must be non-null and have a temperature, so heating is
 						// never the first step.
 						double startTemp = prevEntry.Temperature;

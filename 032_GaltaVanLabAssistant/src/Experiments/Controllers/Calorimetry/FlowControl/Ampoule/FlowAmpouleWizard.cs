@@ -15,7 +15,6 @@ using GaltaVan.LabAssistant.Devices.DeviceTypes.FlowControllers;
 using GaltaVan.LabAssistant.Experiments;
 using GaltaVan.LabAssistant.Experiments.Controllers;
 using GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry;
-using GaltaVan.LabAssistant.Experiments.Devices;
 
 
 namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.FlowControl.Ampoule
@@ -189,7 +188,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.FlowControl.
                                                                           null,
                                                                           null,
                                                                           false,
-                                                                          DeviceInterfaceLockType.ReadLock,
+                                                                          DeviceInterfaceLockType.Read,
                                                                           false,
                                                                           1));
 
@@ -621,7 +620,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.FlowControl.
 
                                 FlowProfileEntry resumeEntry = this.profileIterator.CurrentEntry;
 
-                                if (this.profileIterator.CurrentPhase == FlowProfilePhase.Scan)
+                                if (this.profileIterator.CurrentPhase == FlowProfilePhase.Scanning)
                                 {
                                     // After a resume, the RH flag is not trusted either. The 180 s
                                     // guard starts again from now.
@@ -787,7 +786,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.FlowControl.
                 this.executedProfile.Entries[this.executedProfile.Entries.Count - 1] = this.executedEntry;
                 this.executedEntry = null;
             }
-            else if (this.profileIterator.CurrentPhase == FlowProfilePhase.Scan)
+            else if (this.profileIterator.CurrentPhase == FlowProfilePhase.Scanning)
             {
                 // A new scan begins where the previous isothermal phase stopped. Its start is also
                 // kept as lastScanStart, so the next isothermal entry can compute the executed
@@ -918,7 +917,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.FlowControl.
                         // tables are used instead of the live device history.
                         for (int i = 0; i < calorimeterEntries.Length; i++)
                         {
-                            if (ExperimentState != ExperimentState.EndedNoData)
+                            if (ExperimentState != ExperimentState.Ended)
                             {
                                 signalTables[i] = (GaltaVan.DataSets.TableValue)
                                                              calorimeterEntries[i].DeviceInterface.getHistory("signal");
@@ -976,7 +975,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.FlowControl.
                             // the scan start when this is valid.
                             this.currentScanStartTime = AbsTime.Undefined;
 
-                            if (ExperimentState != ExperimentState.EndedNoData)
+                            if (ExperimentState != ExperimentState.Ended)
                             {
                                 this.Experiment.StartExperiment();
                             }
@@ -1018,7 +1017,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.FlowControl.
 
                                 // A scan phase closes the previous section at the scan start. The
                                 // open main section is then ended before a new one is added.
-                                if (this.profileIterator.CurrentPhase == FlowProfilePhase.Scan && numSections > 0)
+                                if (this.profileIterator.CurrentPhase == FlowProfilePhase.Scanning && numSections > 0)
                                 {
                                     TableSection prevSection = sections.Get(numSections - 1);
                                     using (sections.Lock(3))
@@ -1048,7 +1047,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.FlowControl.
                                 if (!bAddNew)
                                 {
                                     bool addSection = false;
-                                    if (this.profileIterator.CurrentPhase == FlowProfilePhase.Scan)
+                                    if (this.profileIterator.CurrentPhase == FlowProfilePhase.Scanning)
                                     {
                                         // With transitions omitted, a scan gets its own section
                                         // only when its duration is set.
@@ -1080,7 +1079,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.FlowControl.
 
                             FlowProfileEntry entry = this.profileIterator.CurrentEntry;
 
-                            if (this.profileIterator.CurrentPhase == FlowProfilePhase.Scan)
+                            if (this.profileIterator.CurrentPhase == FlowProfilePhase.Scanning)
                             {
                                 this.timeRHSet = AbsTime.Now;
 
@@ -1524,7 +1523,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.FlowControl.
                     Experiment.AddDeviceInterface(flowControlInterface,
                                         false,
                                         false,
-                                        DeviceInterfaceLockType.ReadLock,
+                                        DeviceInterfaceLockType.Read,
                                         FlowControlGroup);
 
                     // Theoretically, this could fail just as well, we should catch that also

@@ -4,10 +4,8 @@ using GaltaVan.LabAssistant.Core;
 using GaltaVan.LabAssistant.Devices;
 using GaltaVan.LabAssistant.Devices.DeviceCapabilities;
 using GaltaVan.LabAssistant.Experiments;
-using GaltaVan.LabAssistant.Experiments.UI;
 using GaltaVan.LabAssistant.Experiments.Controllers;
 using GaltaVan.LabAssistant.DataSets;
-using GaltaVan.LabAssistant.Analysis.Core;
 using GaltaVan.DataSets;
 using GaltaVan.LabAssistant.Results;
 
@@ -424,7 +422,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.NonIsotherma
                             
                         // Note: Here is presupposed that the only problem was a broken thermostat connection
                         // therefore we have to start a new scan
-                        if (profileIterator.CurrentPhase == TemperatureProfilePhase.Scan) {
+                        if (profileIterator.CurrentPhase == TemperatureProfilePhase.Scanning) {
                             if (currentEntry.UseShortestScanDuration) {
                                 temperatureReached = false;
                                 ((IScanTemperatureInterface)ThermostatInterface).
@@ -525,7 +523,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.NonIsotherma
                 executedEntry.IsoThermalDuration = profileIterator.EndTime - lastIsothermalStart;
                 executedProfile.Entries[executedProfile.Entries.Count - 1] = executedEntry;
                 executedEntry = null;
-            } else if (profileIterator.CurrentPhase == TemperatureProfilePhase.Scan) {
+            } else if (profileIterator.CurrentPhase == TemperatureProfilePhase.Scanning) {
                 // When a scan begins, the previous hold ends at the scan's start, and that time is
                 // also kept as the start of the scan.
                 executedEntry.IsoThermalDuration = profileIterator.CurrentPhaseStartTime - lastIsothermalStart;
@@ -687,7 +685,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.NonIsotherma
                         Experiment.ExtractedSignalsTimeOrigin = profileIterator.StartTime;
 
                         TableSectionsValue sections = getSections();
-                        sections.add(new TableSection(SectionType.Signal, 
+                        sections.add(new TableSection(SectionType.MAIN, 
                                                       LabAssistantResources.GetDefaultString("main"),
                                                       profileIterator.StartTime));
                     } else {
@@ -698,7 +696,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.NonIsotherma
                             // After an intermediate baseline, a new signal section begins at the
                             // phase start; otherwise the current section goes on.
                             if (n > 0 && sections.Get(n-1).getType() == SectionType.BASELINE)
-                                sections.add(new TableSection(SectionType.Signal, 
+                                sections.add(new TableSection(SectionType.MAIN, 
                                                       LabAssistantResources.GetDefaultString("main"),
                                                       profileIterator.CurrentPhaseStartTime));
                         }
@@ -709,7 +707,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.NonIsotherma
                     TemperatureProfileEntry entry = profileIterator.CurrentEntry;
                     // Isothermal phases need no new command, because the previous scan has already
                     // reached the target.
-                    if (profileIterator.CurrentPhase == TemperatureProfilePhase.Scan) {
+                    if (profileIterator.CurrentPhase == TemperatureProfilePhase.Scanning) {
                         HeatsinkId[] heatsinks = GetHeatsinkIds();
                         if (entry.UseShortestScanDuration) {
                             temperatureReached = false;
@@ -989,7 +987,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.NonIsotherma
                     // once for the group.
                     DeviceInterface iface = devInterfaces[i].GetContainer(ThermostatGroup,
                                                                           new DeviceCapabilityId[] { ThermostatCapabilityIds.ScanTemperature },
-                                                                          DeviceInterfaceLockType.SharedReadLock);
+                                                                          DeviceInterfaceLockType.Read);
                     if (iface == null) 
                         throw new WizardException(LabAssistantResources.GetDefaultString("nia_NoThermostat"));
                     if (thermostatIface != null) {
@@ -998,7 +996,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.NonIsotherma
                     } else
                         thermostatIface = iface;
                 }
-                Experiment.AddDeviceInterface(thermostatIface, false, false, DeviceInterfaceLockType.SharedReadLock,
+                Experiment.AddDeviceInterface(thermostatIface, false, false, DeviceInterfaceLockType.Read,
                                               ThermostatGroup);
                 if (ThermostatInterface == null)
                     throw new WizardException(LabAssistantResources.GetDefaultString("nia_FailedToAddThermostat"));

@@ -400,7 +400,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration.Si
 					baselineSubbed[indexEntry] = entry - P_base;
 				}
 			}
-			var onePole = new IntegralSmoothBumpFilter(tau, SmoothBumpShift.TriaHalf);
+			var onePole = new IntegralSmoothBumpFilter(tau, SmoothBumpShift.Positive);
 			// The bump filter runs over the whole series at once and replaces the array. It
 			// therefore returns the same length as the source count, not its capacity.
 			filtMeasured = onePole.Filter(timeArray, baselineSubbed);
@@ -511,7 +511,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration.Si
 				entryArray[indexEntry] = filtSim.EvaluateP(time0, time1);
 			}
 
-			var bumpFilter = new IntegralSmoothBumpFilter(m_activePars.m_tauFilter, SmoothBumpShift.TriaHalf);
+			var bumpFilter = new IntegralSmoothBumpFilter(m_activePars.m_tauFilter, SmoothBumpShift.Positive);
 			double[] timeArray = timeVector.ToArray();
 			m_bumpFilteredP_sim = bumpFilter.Filter(timeArray, entryArray);
 			isBumpFilteredP_simValid = true;

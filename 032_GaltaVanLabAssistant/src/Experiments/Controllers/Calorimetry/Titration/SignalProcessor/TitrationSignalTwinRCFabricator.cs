@@ -47,8 +47,8 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration.Si
 
             //Create the intermediate filter states
             if (reSmearWidth > 0) {
-                P_filt1 = simulator.AddState("P_filt1", simulator_dP_filt1dtProvider);
-                P_filt2 = simulator.AddState("P_filt2", simulator_dP_filt2dtProvider);
+                P_filt1 = simulator.AddState("P_filt1", simulator_dP_filt1dtProvider, 0.0);
+                P_filt2 = simulator.AddState("P_filt2", simulator_dP_filt2dtProvider, 0.0);
             } else {
                 P_filt1 = P_filt2 = null;
             }
