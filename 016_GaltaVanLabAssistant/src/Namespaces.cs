@@ -55,3 +55,6 @@ namespace GaltaVan.LabAssistant.Server.Core
 namespace GaltaVan.LabAssistant.Util.DataSets
 {
 }
+namespace NullableClasses
+{
+}

@@ -494,18 +494,14 @@ namespace GaltaVan.LabAssistant.Core
 		}
 
 		/// <summary>
-		/// Writes a REG_SZ value through the native API instead of RegistryKey.SetValue. The key
+		/// Writes a REG_SZ value to the key of the same name, reopened for writing. The key
 		/// passed in is used only for its name, so it may be a read-only handle.
 		/// </summary>
 		static void SetString(Microsoft.Win32.RegistryKey key, string valueName, string data)
 		{
-			const int kSz = 2;
-			const int REG_SZ = 1;
-			const int KEY_READ_WRITE = 0x2001F;
-
 			// RegistryKey.Name is the full path, such as "HKEY_CURRENT_USER\Software\...". The
-			// root prefix is stripped and mapped to its predefined handle so the native calls can
-			// reopen the same key; keys under any other root are rejected.
+			// root prefix is stripped and mapped to its predefined handle so that the same key can
+			// be reopened; keys under any other root are rejected.
 			string name = key.Name;
 			IntPtr baseKey = IntPtr.Zero;
 			int index;
@@ -521,17 +517,11 @@ namespace GaltaVan.LabAssistant.Core
 			if(baseKey == IntPtr.Zero)
 				throw new NotSupportedException("Cannot set string value for the specified key.");
 
-			IntPtr subKey = IntPtr.Zero;
-
-			// The key is reopened natively with read/write access, and the value is written only
-			// when that succeeds. The return code of RegSetValueEx is not checked.
-			if(RegCreateKeyEx(baseKey, name, 0, IntPtr.Zero, 0, KEY_READ_WRITE, IntPtr.Zero, ref subKey, IntPtr.Zero) == 0)
-			{
-				// cbData is in bytes: two bytes per UTF-16 character plus the terminating null, so
-				// "abc" is passed as (3 + 1) * 2 = 8.
-				RegSetValueEx(subKey, valueName, 0, REG_SZ, data, (data.Length + 1) * kSz);
- 				RegCloseKey(subKey);
-			}
+			// The key is reopened with read/write access through the runtime's registry (the native
+			// Advapi32 calls have no library to answer them here), and the value written as REG_SZ.
+			Microsoft.Win32.RegistryKey root = (baseKey == HKEY_LOCAL_MACHINE) ? Microsoft.Win32.Registry.LocalMachine : Microsoft.Win32.Registry.CurrentUser;
+			using(Microsoft.Win32.RegistryKey subKey = root.CreateSubKey(name))
+				subKey.SetValue(valueName, data, Microsoft.Win32.RegistryValueKind.String);
 		}
 
 		/// <summary>

@@ -856,7 +856,7 @@ namespace GaltaVan.LabAssistant.Server
 			{ 
 				return 
 					GaltaVan.LabAssistant.Devices.Implementations.Renbenex.
-					Tam3.MultiCal.Configurator.MultiCalConfiguratorImpl.Instance; 
+					Tam4.MultiCal.Configurator.MultiCalConfiguratorImpl.Instance; 
 			}
 		}
 		

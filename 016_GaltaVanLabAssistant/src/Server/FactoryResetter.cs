@@ -193,7 +193,7 @@ namespace GaltaVan.LabAssistant.Server
             // Waits for saves already in progress so none can overwrite the restored files after
             // the copy.
             GaltaVan.LabAssistant.Server.Device.ServerDevice.WaitTillNoActiveSaves();
-            GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal.Configurator.MultiCalConfiguratorImpl.Instance.InhibitSave();
+            GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal.Configurator.MultiCalConfiguratorImpl.Instance.InhibitSave();
         }
 
         /// <summary>

@@ -66,7 +66,7 @@ namespace GaltaVan.LabAssistant.Server
         private SystemMonitor systemMonitor;
         private DebugPipeWriter m_debugPipeWriter;
 
-        private Dictionary<int, Devices.Implementations.Renbenex.Tam3.Calorimeter.ISimulatedVessel> vesselCache = new Dictionary<int, Devices.Implementations.Renbenex.Tam3.Calorimeter.ISimulatedVessel>();
+        private Dictionary<int, Devices.Implementations.Renbenex.ISimulatedVessel> vesselCache = new Dictionary<int, Devices.Implementations.Renbenex.ISimulatedVessel>();
 
         bool isTerminating = false;
 
@@ -553,10 +553,10 @@ namespace GaltaVan.LabAssistant.Server
 
 
 
-        private Devices.Implementations.Renbenex.Tam3.Calorimeter.ISimulatedVessel GetSimulatedVessel(int key)
+        private Devices.Implementations.Renbenex.ISimulatedVessel GetSimulatedVessel(int key)
         {
  
-            Devices.Implementations.Renbenex.Tam3.Calorimeter.ISimulatedVessel vessel;
+            Devices.Implementations.Renbenex.ISimulatedVessel vessel;
             // The lock is needed because the mock bus and the mock accessory box are built from
             // separate OpenPort/CreateSocket calls. Two callers must never get different vessels
             // for the same key.
@@ -593,7 +593,7 @@ namespace GaltaVan.LabAssistant.Server
 
             // The emulated temperature follows the mock thermostat, with noise amplitude 0.001 and
             // a period parameter of 12 * 60 * 60 = 43200.
-            Devices.Implementations.SimulatedTemperatureSource temperatureSource = new Devices.Implementations.Renbenex.Tam3.MultiCal.NoisedTemperatureSource(thermostat, 0.001, 12 * 60 * 60);
+            Devices.Implementations.SimulatedTemperatureSource temperatureSource = new Devices.Implementations.Renbenex.Tam4.MultiCal.NoisedTemperatureSource(thermostat, 0.001, 12 * 60 * 60);
 
             switch (config)
             {
@@ -603,7 +603,7 @@ namespace GaltaVan.LabAssistant.Server
                         // Each is created with 12 channels, so 4 * 12 = 48.
                         for (int i = 0; i < 4; ++i)
                         {
-                            Devices.Implementations.Renbenex.Tam3.MultiCal.MockMultiCalorimeter.createCalorimeter(emulator, 610 + i, 6010, i, 12, temperatureSource);
+                            Devices.Implementations.Renbenex.Tam4.MultiCal.MockMultiCalorimeter.createCalorimeter(emulator, 610 + i, 6010, i, 12, temperatureSource);
                         }
                     }
                     break;
@@ -611,16 +611,16 @@ namespace GaltaVan.LabAssistant.Server
                 // one twin unit at address 604.
                 case EmulationDeviceSetConfig._2By6Plus2:
                     {
-                        Devices.Implementations.Renbenex.Tam3.Calorimeter.MockCalorimeter.createCalorimeter(emulator, 600, 6000, thermostat);
-                        Devices.Implementations.Renbenex.Tam3.Calorimeter.MockCalorimeter.createCalorimeter(emulator, 602, 8010, thermostat);
-                        Devices.Implementations.Renbenex.Tam3.MultiCal.MockMultiCalorimeter.createTwinCalorimeter(emulator, 604, 6004, 6005, temperatureSource);
+                        Devices.Implementations.Renbenex.Tam4.Calorimeter.MockCalorimeter.createCalorimeter(emulator, 600, 6000, thermostat);
+                        Devices.Implementations.Renbenex.Tam4.Calorimeter.MockCalorimeter.createCalorimeter(emulator, 602, 8010, thermostat);
+                        Devices.Implementations.Renbenex.Tam4.MultiCal.MockMultiCalorimeter.createTwinCalorimeter(emulator, 604, 6004, 6005, temperatureSource);
                     }
                     break;
                 case EmulationDeviceSetConfig._SingleNano:
                     {
-                        Devices.Implementations.Renbenex.Tam3.Calorimeter.MockCalorimeter cal = Devices.Implementations.Renbenex.Tam3.Calorimeter.MockCalorimeter.createCalorimeter(emulator, 250, 250, thermostat);
+                        Devices.Implementations.Renbenex.Tam4.Calorimeter.MockCalorimeter cal = Devices.Implementations.Renbenex.Tam4.Calorimeter.MockCalorimeter.createCalorimeter(emulator, 250, 250, thermostat);
                         // attach a mock vessel
-                        Devices.Implementations.Renbenex.Tam3.Calorimeter.ISimulatedVessel vessel = GetSimulatedVessel(250);
+                        Devices.Implementations.Renbenex.ISimulatedVessel vessel = GetSimulatedVessel(250);
                         cal.SimulatedHeatProducer = vessel;
                     }
                     break;
@@ -639,7 +639,7 @@ namespace GaltaVan.LabAssistant.Server
                 new Devices.Implementations.Renbenex.Accessories.AccBoxEmulator();
 
             // Vessel for the pump - calorimeter pair with address 250
-            Devices.Implementations.Renbenex.Tam3.Calorimeter.ISimulatedVessel vessel =
+            Devices.Implementations.Renbenex.ISimulatedVessel vessel =
                 GetSimulatedVessel(250);
 
             // The pump is given the same vessel as calorimeter 250, so pumping and the measured

@@ -150,7 +150,7 @@ namespace GaltaVan.LabAssistant.Server
         /// <param name="regObj">The registry object (a string on comma seperated format).</param>
         /// <param name="dictionary">A dictionary with constants used as values in the comma seperated list.</param>
         /// <returns>The returned array.</returns>
-		internal static int[] ParseRegistryIntSet(object regObj, IntEnum[] dictionary) {
+		internal static int[] ParseRegistryIntSet(object regObj, params IntEnum[] dictionary) {
 			IntVector res = new IntVector();
 			if (regObj is string) {
 				string rs = (string)regObj;
@@ -191,7 +191,7 @@ namespace GaltaVan.LabAssistant.Server
 		/// The inverse of ParseRegistryIntSet: values that have a dictionary key are written as
 		/// that key, and the rest as numbers, so the result reads back the same.
 		/// </summary>
-		internal static void WriteRegistryIntSet(RegistryKey regKey, string path, int[] intSet, IntEnum[] dictionary) {
+		internal static void WriteRegistryIntSet(RegistryKey regKey, string path, int[] intSet, params IntEnum[] dictionary) {
 			StringBuilder sb = new StringBuilder();
 			for (int i = 0; i < intSet.Length; i++) {
 				if (i != 0) {
@@ -612,7 +612,7 @@ namespace GaltaVan.LabAssistant.Server
 				if (hasOverriddenUserManagerConnection) {
 					return overriddenUserManagerConnection;
 				} else {
-					return LabAssistant.Core.RouterSettings.UserManagerConnectionInfo;
+					return RouterSettings.UserManagerConnectionInfo;
 				}
 			}
 		}
@@ -634,7 +634,7 @@ namespace GaltaVan.LabAssistant.Server
 							return sci;
 					} catch (ProxyDisconnectedException) {
 					}
-					return LabAssistant.Core.RouterSettings.ResultsDbConnectionInfo;
+					return RouterSettings.ResultsDbConnectionInfo;
 				}
 			}
 		}
