@@ -56,6 +56,11 @@ namespace GaltaVan.UI
 			set { readOnly = value; }
 		}
 
+		/// <summary>Offers "Transparent" beside the colour dialog, in a menu that a click opens; a
+		/// transparent colour shows as an empty swatch.</summary>
+		[DefaultValue(false)]
+		public bool EnableTransparent { get; set; }
+
 		protected virtual void OnColorChanged(EventArgs e)
 		{
 			if (ColorChanged != null)
@@ -67,6 +72,19 @@ namespace GaltaVan.UI
 			base.OnClick(e);
 			if (readOnly)
 				return;
+			if (EnableTransparent)
+			{
+				ContextMenuStrip menu = new ContextMenuStrip();
+				menu.Items.Add("Transparent", null, delegate { Color = Color.Transparent; });
+				menu.Items.Add("Other colour...", null, delegate { ChooseColor(); });
+				menu.Show(this, 0, Height);
+				return;
+			}
+			ChooseColor();
+		}
+
+		private void ChooseColor()
+		{
 			using (ColorDialog dialog = new ColorDialog())
 			{
 				dialog.Color = color;

@@ -28,7 +28,7 @@ namespace GaltaVan.UI.Plots
 		private int updateDepth;
 		private bool settingRange;
 		private GraphicsScale graphicsScale;
-		private float deviceUnitSize = 1;
+		private double deviceUnitSize = 1;
 		private bool active = true;
 
 		/// <summary>Raised when the plot's parts, axes or ranges change; the container redraws.</summary>
@@ -61,7 +61,7 @@ namespace GaltaVan.UI.Plots
 		}
 
 		/// <summary>Size of one device unit in the drawing's units (1 on screen).</summary>
-		public float DeviceUnitSize
+		public double DeviceUnitSize
 		{
 			get { return deviceUnitSize; }
 			set { deviceUnitSize = value; }
