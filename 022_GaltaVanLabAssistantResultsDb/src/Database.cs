@@ -2982,6 +2982,54 @@ namespace GaltaVan.LabAssistant.ResultsDb
                 throw;
             }
         }
+
+        /// <summary>
+        /// Deletes the files of a project and its sub-projects as DeleteFiles does, then the
+        /// projects: permanently their rows go and the project tree is read again, else they are
+        /// marked deleted.
+        /// </summary>
+        public void DeleteProject(DbProjectId projectId, bool deletePermanently)
+        {
+            if(projectId == DbProjectId.Empty || projectId == DbProjectId.Root)
+                throw new ArgumentException("Illegal projectId supplied.");
+
+            using(DbReadWrite dbReadWrite = BeginDbWrite()) {
+                DbProjectInfo proj = InternalGetProject(projectId);
+                DemandPermission(projectId, deletePermanently ? ResultsDbRights.DeletePermanently : ResultsDbRights.Delete, "delete project");
+                DemandPermission(proj.Parent.ProjectId, deletePermanently ? ResultsDbRights.DeleteChildrenPermanently : ResultsDbRights.DeleteChildren, "delete project");
+
+                ArrayList fileIds = new ArrayList();
+                ArrayList projectIds = new ArrayList();
+                projectIds.Add(projectId);
+                foreach(object child in GetChildren(projectId, true)) {
+                    if(child is DbFileId)
+                        fileIds.Add(child);
+                    else
+                        projectIds.Add(child);
+                }
+                DeleteFiles((DbFileId[])fileIds.ToArray(typeof(DbFileId)), deletePermanently);
+
+                using(IDbConnection dbConn = dbConnector.OpenConnection()) {
+                    using(CommandBuilder cmdBuilder = new CommandBuilder(dbConn)) {
+                        cmdBuilder.Append(deletePermanently ? "DELETE FROM Projects" : "UPDATE Projects SET Projects.Deleted=1");
+                        cmdBuilder.Append(" WHERE Id IN (");
+                        cmdBuilder.BeginParameterList();
+                        foreach(DbProjectId id in projectIds)
+                            cmdBuilder.AppendParameter(id.ToGuid());
+                        cmdBuilder.EndParameterList();
+                        cmdBuilder.Append(")");
+                        cmdBuilder.ExecuteNonQuery();
+                    }
+                }
+                if(deletePermanently) {
+                    lock(this) {
+                        cachedProjectRoot = null;
+                    }
+                }
+                LogInfo(projectId, string.Format("Project '{0}' deleted.", proj.Name), "");
+                projectsChanged.Invoke(this,EventArgs.Empty);
+            }
+        }
         #endregion
 
         #region CreateFileSearchString, SearchItem methods
