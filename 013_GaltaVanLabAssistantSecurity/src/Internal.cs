@@ -6,3 +6,6 @@ namespace GaltaVan.LabAssistant.Security.Internal
 namespace GaltaVan.LabAssistant.ResultsDb
 {
 }
+namespace GaltaVan.LabAssistant.Rights
+{
+}

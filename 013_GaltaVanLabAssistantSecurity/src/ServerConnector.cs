@@ -609,7 +609,7 @@ namespace GaltaVan.LabAssistant.Security {
 		/// <returns></returns>
 		public static ServerConnection Connect(
 			ServerConnectionInfo connectionInfo,
-			string[] wantedServices) {
+			params string[] wantedServices) {
 			return Connect(connectionInfo, wantedServices, null);
 		}
 

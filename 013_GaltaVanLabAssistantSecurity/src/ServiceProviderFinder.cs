@@ -53,7 +53,7 @@ namespace GaltaVan.LabAssistant.Security
 			}
 		}
 
-		public ServiceProviderFinder(ServerConnectionInfoEventHandler serviceProviderListener, string[] requiredServices)
+		public ServiceProviderFinder(ServerConnectionInfoEventHandler serviceProviderListener, params string[] requiredServices)
 			: this(serviceProviderListener)
 		{
 			// A copy is kept so that later changes to the caller's array do not change which

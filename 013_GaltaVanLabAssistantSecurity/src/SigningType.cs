@@ -12,6 +12,11 @@ namespace GaltaVan.LabAssistant.Security
 	{
 		Creation = 0,
 		Change,
-		Custom
+		Custom,
+
+		// The other names that the parts use for a signature of the signer's own meaning.
+		Signing = Custom,
+		AnySignature = Custom,
+		BatchReleaseSignature = Custom
 	}
 }

@@ -1889,7 +1889,7 @@ namespace GaltaVan.LabAssistant.Security
 		/// </summary>
 		private class PermissionData
 		{
-			internal PermissionId permission = null;
+			internal PermissionId permission = PermissionId.Empty;
 			internal PermissionSetting permissionSetting = PermissionSetting.Undefined;
 			internal BooleanEx hasPermission = false;
 

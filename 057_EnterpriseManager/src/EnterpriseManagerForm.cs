@@ -19,6 +19,8 @@ using GaltaVan.LabAssistant.ResultsDb;
 using GaltaVan.LabAssistant.UI;
 
 using Microsoft.Win32;
+using PropertyValueChangedEventArgs = GaltaVan.LabAssistant.Security.PropertyValueChangedEventArgs;
+using PropertyValueChangedEventHandler = GaltaVan.LabAssistant.Security.PropertyValueChangedEventHandler;
 
 namespace EnterpriseManager
 {
