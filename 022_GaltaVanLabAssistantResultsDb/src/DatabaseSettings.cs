@@ -39,12 +39,13 @@ namespace GaltaVan.LabAssistant.ResultsDb {
 		}
 		public static string DbConnectionString{
 			get{
-				// Only host, integrated security and catalog are included, for example "Data
-				// Source=h;Integrated Security=SSPI;Initial Catalog=d;". DbUser and DbPassword are
-				// not added.
+				// For example "Data Source=h;Integrated Security=SSPI;Initial Catalog=d;"; without
+				// integrated security the server's login is DbUser with DbPassword.
 				string result = "Data Source="+DbHost+";";
 				if(DbIntegratedSecurity){
 					result += "Integrated Security=SSPI;";
+				} else {
+					result += "User ID="+DbUser+";Password="+DbPassword+";";
 				}
 				result += "Initial Catalog="+DbDatabaseName+";";
 				return result;
