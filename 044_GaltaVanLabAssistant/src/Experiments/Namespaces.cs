@@ -35,3 +35,4 @@ namespace GaltaVan.LabAssistant.Settings { }
 namespace GaltaVan.LabAssistant.UI.Localization { }
 namespace GaltaVan.LabAssistant.UI.Preferences { }
 namespace GaltaVan.LabAssistant.UI.Wizards { }
+namespace GaltaVan.LabAssistant.Util.DataGrouping { }

@@ -33,7 +33,7 @@ namespace GaltaVan.LabAssistant.Devices.DeviceTypes.Calorimeters
 			// Required for Windows Form Designer support
 			//
 			InitializeComponent();
-			pictureBox.Image = AdvMessageBoxForm.InfoBitmap;
+			pictureBox.Image = System.Drawing.SystemIcons.Information.ToBitmap();
 		}
 
 		/// <summary>

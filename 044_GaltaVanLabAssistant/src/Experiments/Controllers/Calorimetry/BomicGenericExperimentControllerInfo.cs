@@ -31,7 +31,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry {
             this.initializer = delegate(ExperimentController expController) {
                 ExperimentControllerClientCache clientCache = Controllers.ExperimentControllerClientManager.GetClientCache(expController);
                 using (AddDeviceWizard w = new AddDeviceWizard(clientCache)) {
-                    w.WantedLock = DeviceInterfaceLockType.Write;
+                    w.WantedLock = DeviceInterfaceLockType.ReadWrite;
                     w.UserSelectLock = true; // have them specify a lock type
                     w.WantedInterfaceTypeId = "calorimeter";
                     DisplayStateTracker.TrackForm(w);

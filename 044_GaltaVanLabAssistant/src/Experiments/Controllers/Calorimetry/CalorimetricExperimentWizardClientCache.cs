@@ -255,8 +255,8 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry
 		{
 			// If we are in the acquiring or stopping state, then we need to get the signal table(s) through
 			// the device interface engine, rather than e.g. the experiment controller.
-			if (ExperimentState == ExperimentState.Acquiring ||
-				ExperimentState == ExperimentState.Stopping)
+			if (ExperimentState == ExperimentState.Running ||
+				ExperimentState == ExperimentState.Reducing)
 			{
 				TableValue[] dataTables = new TableValue[calEntries.Length];
 				for (int i = 0; i < calEntries.Length; i++)

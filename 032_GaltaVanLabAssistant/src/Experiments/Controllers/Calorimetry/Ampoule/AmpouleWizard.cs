@@ -407,7 +407,7 @@ Experiment.RestorePendingResumeExperimentState();
             return true;
         }
 
-        protected override void OnDeviceInterfaceAdded(Experiment.DeviceInterfaceEntry entry)
+        protected internal override void OnDeviceInterfaceAdded(Experiment.DeviceInterfaceEntry entry)
         {
             base.OnDeviceInterfaceAdded(entry);
         }
@@ -416,7 +416,7 @@ Experiment.RestorePendingResumeExperimentState();
         /// Outside a running experiment, removing a calorimeter also removes its sample entry so
         /// the info does not list a device that is gone.
         /// </summary>
-        protected override void OnDeviceInterfaceRemoved(Experiment.DeviceInterfaceEntry entry)
+        protected internal override void OnDeviceInterfaceRemoved(Experiment.DeviceInterfaceEntry entry)
         {
             base.OnDeviceInterfaceRemoved(entry);
             if (entry.GroupKey == CalorimeterGroup && ExperimentState != ExperimentState.Running)
@@ -429,7 +429,7 @@ Experiment.RestorePendingResumeExperimentState();
             }
         }
 
-        protected override void OnDeviceInterfacesRecreated()
+        protected internal override void OnDeviceInterfacesRecreated()
         {
             base.OnDeviceInterfacesRecreated();
         }
@@ -1221,7 +1221,7 @@ Experiment.RestorePendingResumeExperimentState();
             }
         }
 
-        protected override void OnExperimentStarted()
+        protected internal override void OnExperimentStarted()
         {
             base.OnExperimentStarted();
         }
@@ -1238,7 +1238,7 @@ Experiment.RestorePendingResumeExperimentState();
         /// more baseline sections the fit is linear, otherwise order zero, so one baseline gives a
         /// constant offset and none still gives a definition.
         /// </summary>
-        protected override void OnExperimentEnded(bool forcedEnd)
+        protected internal override void OnExperimentEnded(bool forcedEnd)
         {
             this.StopTimer();
 
@@ -1295,7 +1295,7 @@ Experiment.RestorePendingResumeExperimentState();
                             // Example: initial and final baseline both taken gives two baseline
                             // sections and a linear fit. An initial baseline alone gives one
                             // section and order zero.
-                            def.addPolynomSegment(mainSectionIxs.Length > 1 ? AnalysisCore.BaselinePolynomial.PolynomialOrder.Linear : AnalysisCore.BaselinePolynomial.PolynomialOrder.Zero, mainSectionIxs, sectionsIxs);
+                            def.addPolynomSegment(mainSectionIxs.Length > 1 ? 1 : 0, mainSectionIxs, sectionsIxs);
 
                             DataSet info = table.createInfo();
                             info.addValue(def, "baselineDefinition");

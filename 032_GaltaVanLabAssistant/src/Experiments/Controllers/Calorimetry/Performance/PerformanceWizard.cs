@@ -793,7 +793,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Performance
 			}
 		}
 
-		protected override void OnDeviceInterfaceAdded(Experiment.DeviceInterfaceEntry entry)
+		protected internal override void OnDeviceInterfaceAdded(Experiment.DeviceInterfaceEntry entry)
 		{
 			base.OnDeviceInterfaceAdded (entry);
 			
@@ -1388,12 +1388,12 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Performance
 		
 		private bool pulseBFinished = false;
 		
-		protected override void OnExperimentStarted ()
+		protected internal override void OnExperimentStarted ()
 		{
 			base.OnExperimentStarted ();
 		}
 
-		protected override void OnExperimentEnded ( bool forcedEnd )
+		protected internal override void OnExperimentEnded ( bool forcedEnd )
 		{
 			// The timer is stopped first, so no page tick runs against an experiment that has
 			// ended.

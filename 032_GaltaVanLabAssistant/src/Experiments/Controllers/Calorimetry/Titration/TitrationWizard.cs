@@ -82,6 +82,22 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration
 		public const int PAGE_WELCOME_FINISHING = PAGE_FINAL_BASELINE_WAIT;
 		public const int PAGE_FINISHING = PAGE_FINAL_BASELINE;
 		public const int PAGE_SIGN_OFF = PAGE_DONE;
+
+		/// <summary>
+		/// The same pages as the stages that the mini viewer shows: the pages that wait for the
+		/// user's input, the start, the baseline waits and baselines and the injections.
+		/// </summary>
+		public const int STATE_WAITING_FOR_USER_INPUT = PAGE_WELCOME;
+		public const int STATE_WAITING_FOR_CONT_BUFF_BL_READY = PAGE_PUMP_DEVICE;
+		public const int STATE_WAITING_FOR_BASELINE_READY = PAGE_ENTER_SAMPLE_INFO;
+		public const int STATE_WAITING_FOR_TITRATION_READY = PAGE_TITRATIONS;
+		public const int STATE_WAITING_FOR_UPDATE = PAGE_TITRATION_INTERVALS_AND_MEASUREMEN_TYPE;
+		public const int STATE_ABOUT_TO_START = PAGE_POSITION_CALORIMETER;
+		public const int STATE_INITIAL_MEASURE_WAIT = PAGE_WELCOME_SEALING;
+		public const int STATE_INITIAL_BASELINE = PAGE_WELCOME_TITRATING;
+		public const int STATE_TITRATION = PAGE_TITRATION;
+		public const int STATE_FINAL_MEASURE_WAIT = PAGE_WELCOME_FINISHING;
+		public const int STATE_FINAL_BASELINE = PAGE_FINISHING;
         
 		/// <summary>
 		/// PAGE_LAST is the highest custom page id, not the last page shown. The page order comes
@@ -2166,7 +2182,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration
 		
 		#region OnExperimentEnded(bool forcedEnd)
 
-		protected override void OnExperimentEnded(bool forcedEnd)
+		protected internal override void OnExperimentEnded(bool forcedEnd)
 		{
 			StopTimer();
 			

@@ -208,12 +208,12 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Validation
             return true;
         }
 
-        protected override void OnDeviceInterfaceAdded( Experiment.DeviceInterfaceEntry entry )
+        protected internal override void OnDeviceInterfaceAdded( Experiment.DeviceInterfaceEntry entry )
         {
             base.OnDeviceInterfaceAdded( entry );
         }
 
-        protected override void OnDeviceInterfaceRemoved( Experiment.DeviceInterfaceEntry entry )
+        protected internal override void OnDeviceInterfaceRemoved( Experiment.DeviceInterfaceEntry entry )
         {
             base.OnDeviceInterfaceRemoved( entry );
 
@@ -574,12 +574,12 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Validation
 
         // We are notified that the all open hardware interfaces that are used in the experiment
         // have been resumed.
-        protected override void
+        protected internal override void
         OnExperimentStarted()
         {
             base.OnExperimentStarted();
         }
-        protected override void OnExperimentEnded( bool forcedEnd )
+        protected internal override void OnExperimentEnded( bool forcedEnd )
         {
             // On any end, forced or normal, the polling stops and the heater is switched off.
             StopTimer();

@@ -172,8 +172,8 @@ namespace GaltaVan.LabAssistant.Devices.DeviceTypes.FlowControllers.RunSequence
 			
 			// Each radio button's tag is the enum value it writes to the shared
 			// "definingScanParameter" key.
-			this.radioDuration.Tag = (int) ScanParameterEnum.Duration;
-			this.radioRate.Tag = (int) ScanParameterEnum.Rate;
+			this.radioDuration.Tag = (int) ScanParameter.Duration;
+			this.radioRate.Tag = (int) ScanParameter.Rate;
 
 			// Read-only is applied after InitializeComponent, which sets every ReadOnlyDefault to
 			// false.

@@ -353,7 +353,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Ampoule
                 // id goes to the base implementation.
                 case ADJUST_MAIN_SECTION_TIMES:
                     {
-                        ShowPage( new AwAdjustTimesPage( clientCache ) );
+                        ShowPage( new AwAdjustTimesPage( clientCache ), true );
                         break;
                     }
                 default:

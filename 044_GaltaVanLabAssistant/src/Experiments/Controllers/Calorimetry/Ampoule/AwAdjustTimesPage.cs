@@ -166,7 +166,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Ampoule
 						int nSections = clientCache.Sections.getNumSections();
 						if (nSections > 0) {
 							TableSection lastSection = clientCache.Sections.Get(nSections - 1);
-							if (lastSection.getType() == SectionType.Reaction)
+							if (lastSection.getType() == SectionType.MAIN)
 								return AbsTime.FromDouble(lastSection.getStart());
 						}
 					}
@@ -209,7 +209,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Ampoule
 					int nSections = clientCache.Sections.getNumSections();
 					if (nSections > 0) {
 						TableSection firstSection = clientCache.Sections.Get(0);
-						if ((firstSection.getType() == SectionType.Reaction) && firstSection.getHasEnd()) {
+						if ((firstSection.getType() == SectionType.MAIN) && firstSection.getHasEnd()) {
 							if ((!prevTime.Valid) || (firstSection.getEnd() > prevTime.ToDouble()))
 								prevTime = AbsTime.FromDouble(firstSection.getEnd());
 						}
@@ -333,18 +333,18 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Ampoule
 						break;
 				}
 
-				// Only the correct-signal and removal markers move the first Adjustment section,
+				// Only the correct-signal and removal markers move the first Main section,
 				// as its start and end respectively. Other sections are left as they are.
 				if (adjustmentStart.Valid || adjustmentEnd.Valid) {
 					TableSectionsValue sections = clientCache.Sections;
 					using (sections.Lock(LockType.WRITE)) {
 						for (int i = 0; i < sections.getNumSections(); i++) {
 							TableSection section = sections.Get(i);
-							if (section.getType() == SectionType.Adjustment) {
+							if (section.getType() == SectionType.MAIN) {
 								if (adjustmentStart.Valid)
-									sections.Set(i, new TableSection(SectionType.Adjustment, section.getName(), adjustmentStart.Value, section.getEnd()));
+									sections.Set(i, new TableSection(SectionType.MAIN, section.getName(), adjustmentStart.Value, section.getEnd()));
 								else
-									sections.Set(i, new TableSection(SectionType.Adjustment, section.getName(), section.getStart(), adjustmentEnd.Value));
+									sections.Set(i, new TableSection(SectionType.MAIN, section.getName(), section.getStart(), adjustmentEnd.Value));
 								break;
 							}
 						}

@@ -33,7 +33,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration
             // per the unit strings.
             ColumnInfo[] columnInfos = new ColumnInfo[] {
 				new ColumnInfo("time", "Time", true, ColumnType.Time), 
-				new ColumnInfo("text", "Text", false, ColumnType.Text), 
+				new ColumnInfo("text", "Text", false, ColumnType.String), 
 				new FloatColumnInfo("volume", "Volume", "l"), 
 				new FloatColumnInfo("duration", "Duration", "s")};
 

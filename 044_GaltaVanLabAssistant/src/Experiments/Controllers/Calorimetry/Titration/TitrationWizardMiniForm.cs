@@ -66,7 +66,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration {
 			plotter.DefaultTimeAxisRangeLength = MiniViewerPlotRange;
 			ShowSignalsState = showSignalsState;
 
-			ArrayList signals = ClientCache.GetShowSignals();
+			int[] signals = ClientCache.GetShowSignals();
 			foreach( int id in signals ) {
 				// Only the stability wait before the initial baseline plots stored history; every
 				// other stage plots the live signal table.
@@ -164,7 +164,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration {
 					EnableTimer = ( baselineData != null );
 					break;
 
-				case DefaultExperimentClientCache.Stopped:
+				case (int) CalorimetricPage.Main_Done:
 					Title = LabAssistantResources.GetDefaultString( "done" );
 					InfoText = "Titration experiment";
 					ShowPlotter = false;

@@ -443,7 +443,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.FlowControl.
             DataSetUtil.addBooleanValue(dataSet, "coaxCalorimeters", false);
         }
 
-        protected override void OnExperimentDiscarded()
+        protected internal override void OnExperimentDiscarded()
         {
             base.OnExperimentDiscarded();
         }
@@ -453,7 +453,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.FlowControl.
         /// again. Then the RH history table is recreated and its key stored. FlowControlAccessor
         /// must be set at this point.
         /// </summary>
-        protected override void OnDeviceInterfacesRecreated()
+        protected internal override void OnDeviceInterfacesRecreated()
         {
             base.OnDeviceInterfacesRecreated();
 
@@ -1229,7 +1229,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.FlowControl.
         /// calorimeter signal table. The definition is built from the sections recorded during the
         /// run.
         /// </summary>
-        protected override void OnExperimentEnded(bool forcedEnd)
+        protected internal override void OnExperimentEnded(bool forcedEnd)
         {
             this.StopTimer();
 
@@ -1319,13 +1319,13 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.FlowControl.
             base.OnExperimentEnded(forcedEnd);
         }
 
-        protected override void OnExperimentAdded()
+        protected internal override void OnExperimentAdded()
         {
             base.OnExperimentAdded();
 
             ServerSponsoredMbrObject.AddSponsorTo(this.profileIterator);
         }
-        protected override void OnExperimentRemoved()
+        protected internal override void OnExperimentRemoved()
         {
             base.OnExperimentRemoved();
 
@@ -1561,7 +1561,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.FlowControl.
             }
         }
 
-        protected override void OnDeviceInterfaceAdded(GaltaVan.LabAssistant.Experiments.Experiment.DeviceInterfaceEntry entry)
+        protected internal override void OnDeviceInterfaceAdded(GaltaVan.LabAssistant.Experiments.Experiment.DeviceInterfaceEntry entry)
         {
             base.OnDeviceInterfaceAdded(entry);
 
@@ -1600,7 +1600,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.FlowControl.
             }
         }
 
-        protected override void OnDeviceInterfaceRemoved(GaltaVan.LabAssistant.Experiments.Experiment.DeviceInterfaceEntry entry)
+        protected internal override void OnDeviceInterfaceRemoved(GaltaVan.LabAssistant.Experiments.Experiment.DeviceInterfaceEntry entry)
         {
             base.OnDeviceInterfaceRemoved(entry);
 

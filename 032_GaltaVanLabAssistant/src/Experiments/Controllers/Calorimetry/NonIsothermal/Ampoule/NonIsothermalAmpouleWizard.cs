@@ -286,11 +286,11 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.NonIsotherma
             DataSetUtil.addBooleanValue(dataSet, "coaxCalorimeters", false);
         }
 
-        protected override void OnExperimentDiscarded() {
+        protected internal override void OnExperimentDiscarded() {
             base.OnExperimentDiscarded();
         }
 
-        protected override void OnDeviceInterfacesRecreated() {
+        protected internal override void OnDeviceInterfacesRecreated() {
             base.OnDeviceInterfacesRecreated();
             temperatureTable = (TableValue)ThermostatAccessor.AddExtractedHistory("currentTemperature",
                                          LabAssistantResources.GetDefaultString("temperature"),
@@ -805,7 +805,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.NonIsotherma
             base.OnLeavingPage(forward, initiatedByController);
         }
 
-        protected override void OnExperimentEnded(bool forcedEnd) {
+        protected internal override void OnExperimentEnded(bool forcedEnd) {
             StopTimer();
 
             if (ThermostatInterface != null) StopThermostatListener();
@@ -854,12 +854,12 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.NonIsotherma
         }
 
 
-        protected override void OnExperimentAdded() {
+        protected internal override void OnExperimentAdded() {
             base.OnExperimentAdded();
             ServerSponsoredMbrObject.AddSponsorTo(profileIterator);
         }
 
-        protected override void OnExperimentRemoved() {
+        protected internal override void OnExperimentRemoved() {
             base.OnExperimentRemoved();
             ServerSponsoredMbrObject.RemoveSponsorFrom(profileIterator);
         }
@@ -1032,7 +1032,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.NonIsotherma
             }
         }
 
-        protected override void OnDeviceInterfaceAdded(
+        protected internal override void OnDeviceInterfaceAdded(
                                         Experiment.DeviceInterfaceEntry entry) {
             base.OnDeviceInterfaceAdded(entry);
 

@@ -295,7 +295,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.NonIsotherma
 				// Entries flagged UseInitialTemperature take the thermostat's current target
 				// rather than the stored temperature.
 				if ( entry.UseInitialTemperature )
-					isoTemperature = clientCache.ThermostatInterface.getTargetTemperature();
+					isoTemperature = ( (IReadTargetTemperatureInterface) clientCache.ThermostatInterface ).getTargetTemperature();
 				else
 					isoTemperature = entry.Temperature;
 
