@@ -1,4 +1,3 @@
-using GaltaVan.LabAssistant.Devices.Server;
 using GaltaVan.Com.Socket;
 
 namespace GaltaVan.LabAssistant.Server.Device

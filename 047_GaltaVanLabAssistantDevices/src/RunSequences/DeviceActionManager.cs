@@ -1,7 +1,6 @@
 using System;
 using GaltaVan.DataSets;
 using GaltaVan.Diagnostics;
-using GaltaVan.LabAssistant.Devices.View;
 using GaltaVan.LabAssistant.Security;
 
 namespace GaltaVan.LabAssistant.Devices.RunSequences

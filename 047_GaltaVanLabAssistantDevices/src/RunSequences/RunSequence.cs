@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using GaltaVan.Collections;
 using GaltaVan.DataSets;
 using GaltaVan.DataSets.Serialization;
-using GaltaVan.LabAssistant.Devices.View;
 
 
 namespace GaltaVan.LabAssistant.Devices.RunSequences

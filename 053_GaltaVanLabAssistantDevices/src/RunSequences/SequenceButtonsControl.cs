@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
 
-using GaltaVan.LabAssistant.Devices.Action;
 using DevExpress.XtraEditors;
 
 namespace GaltaVan.LabAssistant.Devices.RunSequences {

@@ -13,7 +13,6 @@ namespace GaltaVan.LabAssistant.Devices.RunSequences
     using GaltaVan.Collections;
     using System.ComponentModel;
     using System.Globalization;
-    using GaltaVan.LabAssistant.Devices.Core;
     using DevExpress.XtraEditors.DXErrorProvider;
     using System.Collections.ObjectModel;
 

@@ -12,7 +12,6 @@ using GaltaVan.LabAssistant.Analysis;
 using GaltaVan.LabAssistant.Security;
 using GaltaVan.LabAssistant.Server.Device;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal.Supervisor;
-using GaltaVan.LabAssistant.Devices.Server;
 using GaltaVan.LabAssistant.Devices.Server.Implementations;
 using GaltaVan.LabAssistant.Devices.Com.Rpc;
 

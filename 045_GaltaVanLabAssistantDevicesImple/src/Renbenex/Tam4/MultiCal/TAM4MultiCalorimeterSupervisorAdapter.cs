@@ -13,7 +13,6 @@ using GaltaVan.LabAssistant.DataSets;
 using GaltaVan.LabAssistant.Methods;
 using GaltaVan.LabAssistant.Devices;
 using GaltaVan.LabAssistant.Devices.Com;
-using GaltaVan.LabAssistant.Devices.Server;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal
 {
