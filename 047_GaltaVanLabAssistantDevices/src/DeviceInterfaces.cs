@@ -148,7 +148,16 @@ namespace GaltaVan.LabAssistant.Devices
 		/// <summary>
 		/// A value of 400.
 		/// </summary>
-		Unknown = 400
+		Unknown = 400,
+		// The device parts name their categories in these ways too: thermostats are system
+		// devices, calorimeters standard devices, multimeters accessories.
+		Thermostat = System,
+		Calorimeter = Standard,
+		ChannelDevice = Standard,
+		TAMAir = Standard,
+		DeviceCategoryRenbenex = Standard,
+		multimeter = Accessory,
+		DC_HPMultimeter = Accessory
 	}
 	
 	/// <summary>
@@ -168,7 +177,9 @@ namespace GaltaVan.LabAssistant.Devices
 		/// <summary>
 		/// An attempt to read the device data failed because the file could not be read or parsed correctly.
 		/// </summary>
-		ParseFailed = 2
+		ParseFailed = 2,
+		NONE = None,
+		FILE_NOT_FOUND = FileDidNotExist
 	}
 
 	/// <summary>

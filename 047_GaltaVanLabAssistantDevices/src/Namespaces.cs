@@ -1,8 +1,9 @@
 // The device parts import these namespaces (using directives) but use none of their classes; the
 // declarations let those using directives compile. GaltaVan.LabAssistant.Devices.View, .Core,
-// .Action and .Server are not declared: they would hide System.Windows.Forms.View,
-// GaltaVan.LabAssistant.Core, System.Action and GaltaVan.LabAssistant.Server from the device code,
-// so the using directives that named them are gone.
+// .Action and .Server, and GaltaVan.LabAssistant.Server.Com, are not declared: they would hide
+// System.Windows.Forms.View, GaltaVan.LabAssistant.Core, System.Action, GaltaVan.LabAssistant.Server
+// and GaltaVan.Com from the code inside those namespaces, so the using directives that named them
+// are gone.
 namespace GaltaVan.LabAssistant.Calibrations
 {
 }
@@ -27,9 +28,6 @@ namespace GaltaVan.LabAssistant.Util.Device
 namespace GaltaVan.LabAssistant.Devices.Configuration
 {
 }
-namespace GaltaVan.LabAssistant.Devices.DeviceTypes.Instruments
-{
-}
 namespace GaltaVan.LabAssistant.Devices.Implementations.Common
 {
 }
@@ -40,9 +38,6 @@ namespace GaltaVan.LabAssistant.Devices.Maxum
 {
 }
 namespace GaltaVan.LabAssistant.Devices.Siemens95
-{
-}
-namespace GaltaVan.LabAssistant.Server.Com
 {
 }
 namespace GaltaVan.LabAssistant.Server.Device.Maxum

@@ -1,6 +1,5 @@
 namespace GaltaVan.LabAssistant.Server.Device
 {
-	using GaltaVan.LabAssistant.Server.Com;
 	using GaltaVan.LabAssistant.Devices.ISP;
 	using GaltaVan.Persistence;
 

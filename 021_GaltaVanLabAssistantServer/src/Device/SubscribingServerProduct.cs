@@ -2,7 +2,6 @@ namespace GaltaVan.LabAssistant.Server.Device
 {
 using GaltaVan.LabAssistant.Util;
 using GaltaVan.LabAssistant.Devices.Com;
-using GaltaVan.LabAssistant.Server.Com;
 using GaltaVan.Util;
 
 /// <summary>

@@ -5,7 +5,6 @@ using System.Threading;
 using GaltaVan.Com;
 using GaltaVan.Com.Socket;
 using GaltaVan.LabAssistant.Devices.Com;
-using GaltaVan.LabAssistant.Server.Com;
 using GaltaVan.LabAssistant.Util;
 using GaltaVan.LabAssistant.Devices.Siemens95;
 using GaltaVan.LabAssistant.Server.Device.Siemens95;
