@@ -1,5 +1,5 @@
 using GaltaVan.LabAssistant.Devices.Com.Rpc;
-using GaltaVan.LabAssistant.Devices.Com.Rpc.RPC;
+using static GaltaVan.LabAssistant.Devices.Com.Rpc.RPC;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories
 {

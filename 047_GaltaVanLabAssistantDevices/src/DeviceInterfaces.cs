@@ -179,6 +179,7 @@ namespace GaltaVan.LabAssistant.Devices
 		/// </summary>
 		ParseFailed = 2,
 		NONE = None,
+		DeviceFileOK = None,
 		FILE_NOT_FOUND = FileDidNotExist
 	}
 
@@ -189,7 +190,14 @@ namespace GaltaVan.LabAssistant.Devices
 	{
 		None = 0,
 		Read = 1,
-		ReadWrite = 2
+		ReadWrite = 2,
+		// The device parts name the same three wishes in several ways: no lock (any lock state
+		// will do), a shared read lock, and the exclusive lock.
+		none = None, NoLock = None, DontLock = None, ANY = None, AllowLocked = None, DeviceDefined = None,
+		ReadLock = Read, ReadOnly = Read, SharedReadLock = Read, AllowWriteLocked = Read,
+		Write = ReadWrite, write = ReadWrite, WRITE_LOCK = ReadWrite, Exclusive = ReadWrite, exclusive = ReadWrite,
+		ExclusiveLock = ReadWrite, Locked = ReadWrite, LOCKED = ReadWrite, LockToDevice = ReadWrite, LockForDevice = ReadWrite,
+		RequireLock = ReadWrite, Total = ReadWrite, DenyLocked = ReadWrite, WhileExperimentRuns = ReadWrite
 	}
 
 	/// <summary>
@@ -201,7 +209,14 @@ namespace GaltaVan.LabAssistant.Devices
 		PartialReadLock = 1,
 		PartialWriteLock = 2,
 		FullReadLock = 3,
-		FullWriteLock = 4
+		FullWriteLock = 4,
+		// The device parts name these states in several ways too: unlocked; read-only for others
+		// (the device is read locked); locked by someone, so that no one else may change it.
+		None = NoLock, Unlocked = NoLock, open = NoLock,
+		ReadOnly = FullReadLock, ReadOnlyForOthers = FullReadLock,
+		Exclusive = FullWriteLock, exclusive = FullWriteLock, ReadOnlyForUser = FullWriteLock, LockedByOther = FullWriteLock,
+		LockClaimedByOther = FullWriteLock, LockClaimedSelf = FullWriteLock, LockLost = FullWriteLock,
+		NotAvailable = FullWriteLock, RequiresFirmwareUpdate = FullWriteLock
 	}
 	
 	/// <summary>
@@ -213,7 +228,12 @@ namespace GaltaVan.LabAssistant.Devices
 		Yes,
 		Partially,
 		No,
-		NotApplicable
+		NotApplicable,
+		// The device parts name the calibration states in these ways too.
+		Calibrated = Yes, Valid = Yes, Known = Yes,
+		Partial = Partially, PartiallyCalibrated = Partially, PartlyCalibrated = Partially, SemiCalibrated = Partially,
+		NotCalibrated = No, NoCalibration = No, Invalid = No, None = No,
+		noCalibrationNeeded = NotApplicable, IdealInstrument = NotApplicable
 	}
 
 	#endregion

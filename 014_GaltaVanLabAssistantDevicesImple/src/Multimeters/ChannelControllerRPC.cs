@@ -1,6 +1,6 @@
 using GaltaVan.Com.Socket;
 using GaltaVan.LabAssistant.Devices.Com.Rpc;
-using GaltaVan.LabAssistant.Devices.Com.Rpc.RPC;
+using static GaltaVan.LabAssistant.Devices.Com.Rpc.RPC;
 using System;
 using GaltaVan.Com;
 

@@ -6,7 +6,7 @@ using GaltaVan.Com.Socket;
 
 using GaltaVan.LabAssistant.Core;
 using GaltaVan.LabAssistant.Devices.Com.Rpc;
-using GaltaVan.LabAssistant.Devices.Com.Rpc.RPC;
+using static GaltaVan.LabAssistant.Devices.Com.Rpc.RPC;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.LundPump
 {

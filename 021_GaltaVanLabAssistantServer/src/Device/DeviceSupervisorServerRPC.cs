@@ -1,7 +1,7 @@
 using GaltaVan.Com;
 using GaltaVan.Com.Socket;
 using GaltaVan.LabAssistant.Devices.Com.Rpc;
-using GaltaVan.LabAssistant.Devices.Com.Rpc.RPC;
+using static GaltaVan.LabAssistant.Devices.Com.Rpc.RPC;
 using GaltaVan.LabAssistant.Util;
 
 namespace GaltaVan.LabAssistant.Server.Device

@@ -4,7 +4,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 
     using GaltaVan.Com.Socket;
     using GaltaVan.LabAssistant.Devices.Com.Rpc;
-    using GaltaVan.LabAssistant.Devices.Com.Rpc.RPC;
+    using static GaltaVan.LabAssistant.Devices.Com.Rpc.RPC;
     using GaltaVan.Com;
 
 

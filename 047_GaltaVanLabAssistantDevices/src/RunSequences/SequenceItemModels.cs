@@ -317,7 +317,10 @@ namespace GaltaVan.LabAssistant.Devices.RunSequences
 		/// <summary>
 		/// The entry has finished executing as the last entry in the sequence.
 		/// </summary>
-		ExecutedLast = 4
+		ExecutedLast = 4,
+		// The run sequence editor and executor name the states so: not reached yet; the current
+		// step (inside a container: being read); done for good; done but may run again.
+		NotReached = None, Execute = Executing, Read = ExecutingLast, Executed = ExecutedFirst, ReadOnly = ExecutedLast
 	}
 
 	public enum EventMonitorWaitType
@@ -332,7 +335,9 @@ namespace GaltaVan.LabAssistant.Devices.RunSequences
 		Action,
 		WaitAnyCondition,
 		WaitAllConditions,
-		Repeat
+		Repeat,
+		EventMonitorWaitAny = WaitAnyCondition,
+		EventMonitorWaitAll = WaitAllConditions
 	}
 	#endregion
 

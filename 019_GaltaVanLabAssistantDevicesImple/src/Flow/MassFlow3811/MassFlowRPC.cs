@@ -1,7 +1,7 @@
 using System;
 using GaltaVan.Com;
 using GaltaVan.LabAssistant.Devices.Com.Rpc;
-using GaltaVan.LabAssistant.Devices.Com.Rpc.RPC;
+using static GaltaVan.LabAssistant.Devices.Com.Rpc.RPC;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Flow.MassFlow3811

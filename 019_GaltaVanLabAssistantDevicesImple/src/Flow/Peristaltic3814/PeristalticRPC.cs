@@ -3,7 +3,7 @@ using System.Runtime;
 using GaltaVan.Com;
 using GaltaVan.Com.Socket;
 using GaltaVan.LabAssistant.Devices.Com.Rpc;
-using GaltaVan.LabAssistant.Devices.Com.Rpc.RPC;
+using static GaltaVan.LabAssistant.Devices.Com.Rpc.RPC;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Products;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Flow.Peristaltic3814 {

@@ -1,7 +1,7 @@
 using System;
 using GaltaVan.LabAssistant.Devices;
 using GaltaVan.LabAssistant.Devices.Com.Rpc;
-using GaltaVan.LabAssistant.Devices.Com.Rpc.RPC;
+using static GaltaVan.LabAssistant.Devices.Com.Rpc.RPC;
 using GaltaVan.Com;
 using GaltaVan.Com.Socket;
 

@@ -7,7 +7,7 @@ using GaltaVan.LabAssistant.Devices;
 using GaltaVan.LabAssistant.Devices.Com;
 
 using GaltaVan.LabAssistant.Devices.Com.Rpc;
-using GaltaVan.LabAssistant.Devices.Com.Rpc.RPC;
+using static GaltaVan.LabAssistant.Devices.Com.Rpc.RPC;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimeter
 {

@@ -2,7 +2,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal
 {
 using System;
   using GaltaVan.LabAssistant.Devices.Com.Rpc;
-  using GaltaVan.LabAssistant.Devices.Com.Rpc.RPC;
+  using static GaltaVan.LabAssistant.Devices.Com.Rpc.RPC;
   using GaltaVan.Com;
   
   /// <summary>

@@ -1,6 +1,6 @@
 using System;
 using GaltaVan.LabAssistant.Devices.Com.Rpc;
-using GaltaVan.LabAssistant.Devices.Com.Rpc.RPC;
+using static GaltaVan.LabAssistant.Devices.Com.Rpc.RPC;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal
 {
