@@ -12,7 +12,7 @@ namespace GaltaVan.LabAssistant.Devices.RunSequences {
 	/// and it passes property changes on to the containing sequence.
 	/// </summary>
 	[Serializable]
-	public abstract class SequenceEntry : INotifyPropertyChanged, IDataSetSerializable {
+	public abstract class SequenceEntry : INotifyPropertyChanged, IDataSetSerializable, IDataSetDeserializable {
 
 		#region Fields
 

@@ -6,7 +6,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex
     /// <summary>
     /// This class defines the known productIds of the Renbenex devices.
     /// </summary>
-    public class DeviceProductIds
+    public partial class DeviceProductIds
     {
         /// <summary>
         /// Product ids are compared as exact strings, so case and the "TM0x" prefix both matter

@@ -1,7 +1,7 @@
 using GaltaVan.LabAssistant.Devices;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex {
-    public class DeviceProductIds {
+    public partial class DeviceProductIds {
         /// <summary>
         /// Product id string for the TAM family, kept as a constant so all code compares against
         /// one spelling.
