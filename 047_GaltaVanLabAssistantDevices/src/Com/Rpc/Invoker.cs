@@ -1,9 +1,11 @@
 namespace GaltaVan.LabAssistant.Devices.Com.Rpc {
-    /// <summary>
-    /// Common base of the handlers that an RPC function table holds: the local call invokers
-    /// (<see cref="RPC.SynchronCallInvoker"/>, <see cref="RPC.AsynchronCallInvoker"/>) and the
-    /// callback invokers of remote functions. Each kind adds its own invoke method.
-    /// </summary>
-    public interface Invoker {
+    public partial class RPC {
+        /// <summary>
+        /// Common base of the handlers that an RPC function table holds: the local call invokers
+        /// (<see cref="SynchronCallInvoker"/>, <see cref="AsynchronCallInvoker"/>) and the
+        /// callback invokers of remote functions. Each kind adds its own invoke method.
+        /// </summary>
+        public interface Invoker {
+        }
     }
 }

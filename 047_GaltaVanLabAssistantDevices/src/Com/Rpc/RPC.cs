@@ -249,6 +249,13 @@ namespace GaltaVan.LabAssistant.Devices.Com.Rpc
             public SynchronRemoteFunction( String name, String returnType, String[] arguments, CallbackInvoker callbackInvoker )
                 : base( name, returnType, arguments, callbackInvoker ) {
             }
+
+            /// <summary>
+            /// A function whose callbacks nobody handles.
+            /// </summary>
+            public SynchronRemoteFunction( String name, String returnType, String[] arguments )
+                : base( name, returnType, arguments, null ) {
+            }
             #endregion // Constructors
         };
         public class AsynchronRemoteFunction : RemoteFunction {
@@ -259,6 +266,10 @@ namespace GaltaVan.LabAssistant.Devices.Com.Rpc
 
             public AsynchronRemoteFunction( String name, String[] arguments, CallbackInvoker callbackInvoker )
                 : base( name, null, arguments, callbackInvoker ) {
+            }
+
+            public AsynchronRemoteFunction( String name, String[] arguments )
+                : base( name, null, arguments, null ) {
             }
             #endregion // Constructors
         };
