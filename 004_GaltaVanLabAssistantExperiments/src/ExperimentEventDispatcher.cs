@@ -144,7 +144,7 @@ namespace GaltaVan.LabAssistant.Experiments
     // ***************
     //
     [Serializable]
-    public class PendingResumeExperimentsEventArgs : EventArgs
+    public partial class PendingResumeExperimentsEventArgs : EventArgs
     {
         private System.Guid expManagerId;
 

@@ -6,8 +6,7 @@ namespace GaltaVan.LabAssistant.Experiments
 	/// <summary>
 	/// Class to hold the event arguments for event PendingResumeExperimentsEvent.
 	/// </summary>
-	[Serializable]
-	public class PendingResumeExperimentsEventArgs : EventArgs
+	public partial class PendingResumeExperimentsEventArgs : EventArgs
 	{
 	}
 }

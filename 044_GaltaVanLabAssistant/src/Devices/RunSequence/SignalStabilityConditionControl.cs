@@ -3,6 +3,7 @@ using System.Drawing;
 using System.Windows.Forms;
 
 using GaltaVan.DataSets;
+using GaltaVan.LabAssistant.Devices.DeviceTypes;
 using GaltaVan.LabAssistant.Devices.DeviceTypes.Common;
 using GaltaVan.LabAssistant.Devices.RunSequences;
 using GaltaVan.LabAssistant.UI;
