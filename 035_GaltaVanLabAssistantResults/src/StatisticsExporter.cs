@@ -104,6 +104,11 @@ namespace GaltaVan.LabAssistant.Results
 			return keys.ToArray();
 		}
 
+		internal void OutputHeader(Settings settings, string headerColumn)
+		{
+			OutputHeader(settings, new string[] { headerColumn });
+		}
+
 		internal void OutputHeader(Settings settings, string[] headerColumns)
 		{
 			string[] infoColumnsKeys = GetInfoColumnsKeys(settings);
