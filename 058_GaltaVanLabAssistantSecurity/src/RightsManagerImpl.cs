@@ -53,8 +53,8 @@ namespace GaltaVan.LabAssistant.Security
 			userManager.PropertyValueChanged.Add(
 				new PropertyValueChangedEventHandler(userManager_PropertyValueChanged));
 
-			// Changes of access control lists from here on go to the security log (the audit
-			// trail); the lists loaded above are not changes.
+			// Changes of access control lists from here on go to the audit trail; the lists loaded
+			// above are not changes.
 			AccessControlChanged.Add(new AccessControlEventHandler(this_AccessControlChanged));
 
 			// Set only after the save callers exist, because the Delay methods and the callers
@@ -639,8 +639,9 @@ namespace GaltaVan.LabAssistant.Security
 				}
 				details.Append(Environment.NewLine);
 			}
-			securityLogger.Info(string.Format("Permissions of '{0}' changed.", aco != null ? aco.Name : e.AcoId.ToString()),
-				details.ToString());
+			UserManagerImpl.AddSecurityEntry(e.AcoId.ToGuid(), ObjectIdType.AcoId,
+				string.Format("Permissions of '{0}' changed.", aco != null ? aco.Name : e.AcoId.ToString()),
+				details.ToString(), UserId.Empty);
 		}
 
 		private string GetEntityName(UserId entityId)

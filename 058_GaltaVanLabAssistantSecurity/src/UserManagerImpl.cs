@@ -507,16 +507,31 @@ namespace GaltaVan.LabAssistant.Security
 			rightsManager.DemandPermission(rightsManager.RootObjectInfo.Id, permission);
 		}
 
-		/// <summary>
-		/// Writes a security entry to the audit trail, made by the caller's user.
-		/// </summary>
 		private void AddAuditEntry(Guid objectId, ObjectIdType objectIdType, string text, string details)
 		{
-			AuditManager auditManager = AuditManager.Current;
-			if(auditManager != null)
+			AddSecurityEntry(objectId, objectIdType, text, details, UserId.Empty);
+		}
+
+		/// <summary>
+		/// Writes a security entry to the audit trail, made by the given user or else by the user
+		/// of the caller's session. The local audit manager is used where there is one: it knows
+		/// this user manager, and so the sessions' users.
+		/// </summary>
+		internal static void AddSecurityEntry(Guid objectId, ObjectIdType objectIdType, string text, string details, UserId userId)
+		{
+			AuditManager auditManager = AuditManager.Local != null ? AuditManager.Local : AuditManager.Current;
+			UserId previousUserId = auditManager.CurrentUserId;
+			if(userId != UserId.Empty)
+				auditManager.CurrentUserId = userId;
+			try
 			{
 				auditManager.AddEntry(AbsTime.Now, StandardAuditCategoryIds.Security, AuditEntryType.Standard,
 					objectId, objectIdType, text, details, AuditLevel.Info);
+			}
+			finally
+			{
+				if(userId != UserId.Empty)
+					auditManager.CurrentUserId = previousUserId;
 			}
 		}
 
@@ -1401,15 +1416,7 @@ namespace GaltaVan.LabAssistant.Security
 				userId = user.Info.UserId;
 				loginSession = AcquireSession(StartSession(userId));
 			}
-			AuditManager.Current.CurrentUserId = userId;
-			try
-			{
-				AddAuditEntry(userId.ToGuid(), ObjectIdType.User, "User '" + name + "' logged in.", null);
-			}
-			finally
-			{
-				AuditManager.Current.CurrentUserId = UserId.Empty;
-			}
+			AddSecurityEntry(userId.ToGuid(), ObjectIdType.User, "User '" + name + "' logged in.", null, userId);
 			return loginSession;
 		}
 
