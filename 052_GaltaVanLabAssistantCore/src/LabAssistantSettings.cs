@@ -65,6 +65,18 @@ namespace GaltaVan.LabAssistant.Core
 
 		public const string PENDING_DOWNLOADS_BASE_FOLDER = "PendingDownloads";
 
+		/// <summary>
+		/// The starts of the keys of an experiment's data series that hold a device's history: the
+		/// history's key followed by the device interface's identifier.
+		/// </summary>
+		public const string SIGNAL_PREFIX = "signal";
+		public const string PT_T_PREFIX = "ptT";
+		public const string FILTERED_PT_T_PREFIX = "filtPtT";
+
+		/// <summary>The user level from which the expert's settings are shown.</summary>
+		public const UserLevel TEXPERT = UserLevel.Expert;
+		public const UserLevel UserLevelExpert = UserLevel.Expert;
+
 		public const string BaseFolderName = @"GaltaVan\LabAssistant";
 		public const string BaseKeyName = @"Software\GaltaVan\LabAssistant";
 		private static System.Collections.Hashtable userSettings = new System.Collections.Hashtable();
