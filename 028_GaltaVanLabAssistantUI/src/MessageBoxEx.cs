@@ -684,6 +684,18 @@ namespace GaltaVan.LabAssistant.UI
 			return Show(owner, title, textParams, icon, cannedButtons, (FontFamily)null, "", "", "");
 		}
 
+		/// <summary>As the TextParam[] form, with the text's runs given one by one.</summary>
+		public static DlgResult Show(Form owner, string title, TextParam text, MB_ICONS icon, MB_BTNS cannedButtons)
+		{
+			return Show(owner, title, new TextParam[] { text }, icon, cannedButtons);
+		}
+
+		public static DlgResult Show(Form owner, string title, TextParam text1, TextParam text2, TextParam text3,
+			MB_ICONS icon, MB_BTNS cannedButtons)
+		{
+			return Show(owner, title, new TextParam[] { text1, text2, text3 }, icon, cannedButtons);
+		}
+
 		/// <summary>
 		/// This function is used with the pre-defined buttons. Any combination of the
 		/// built in buttons can be used or any of the non pre-defined buttons

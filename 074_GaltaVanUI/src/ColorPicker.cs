@@ -14,6 +14,7 @@ namespace GaltaVan.UI
 		private Color color = Color.Black;
 		private bool undefined;
 		private bool readOnly;
+		private bool enableTransparent;
 
 		public event EventHandler ColorChanged;
 
@@ -56,6 +57,14 @@ namespace GaltaVan.UI
 			set { readOnly = value; }
 		}
 
+		/// <summary>Whether the user may also choose Transparent (a click then offers it beside the colour dialog).</summary>
+		[DefaultValue(false)]
+		public bool EnableTransparent
+		{
+			get { return enableTransparent; }
+			set { enableTransparent = value; }
+		}
+
 		protected virtual void OnColorChanged(EventArgs e)
 		{
 			if (ColorChanged != null)
@@ -67,6 +76,19 @@ namespace GaltaVan.UI
 			base.OnClick(e);
 			if (readOnly)
 				return;
+			if (enableTransparent)
+			{
+				ContextMenu menu = new ContextMenu();
+				menu.MenuItems.Add("Transparent", delegate { Color = Color.Transparent; });
+				menu.MenuItems.Add("Other colour...", delegate { chooseColor(); });
+				menu.Show(this, new Point(0, Height));
+				return;
+			}
+			chooseColor();
+		}
+
+		private void chooseColor()
+		{
 			using (ColorDialog dialog = new ColorDialog())
 			{
 				dialog.Color = color;
