@@ -14,7 +14,6 @@ namespace GaltaVan.UI
 		private Color color = Color.Black;
 		private bool undefined;
 		private bool readOnly;
-		private bool enableTransparent;
 
 		public event EventHandler ColorChanged;
 
@@ -57,13 +56,10 @@ namespace GaltaVan.UI
 			set { readOnly = value; }
 		}
 
-		/// <summary>Whether the user may also choose Transparent (a click then offers it beside the colour dialog).</summary>
+		/// <summary>Offers "Transparent" beside the colour dialog, in a menu that a click opens; a
+		/// transparent colour shows as an empty swatch.</summary>
 		[DefaultValue(false)]
-		public bool EnableTransparent
-		{
-			get { return enableTransparent; }
-			set { enableTransparent = value; }
-		}
+		public bool EnableTransparent { get; set; }
 
 		protected virtual void OnColorChanged(EventArgs e)
 		{
@@ -76,18 +72,18 @@ namespace GaltaVan.UI
 			base.OnClick(e);
 			if (readOnly)
 				return;
-			if (enableTransparent)
+			if (EnableTransparent)
 			{
-				ContextMenu menu = new ContextMenu();
-				menu.MenuItems.Add("Transparent", delegate { Color = Color.Transparent; });
-				menu.MenuItems.Add("Other colour...", delegate { chooseColor(); });
-				menu.Show(this, new Point(0, Height));
+				ContextMenuStrip menu = new ContextMenuStrip();
+				menu.Items.Add("Transparent", null, delegate { Color = Color.Transparent; });
+				menu.Items.Add("Other colour...", null, delegate { ChooseColor(); });
+				menu.Show(this, 0, Height);
 				return;
 			}
-			chooseColor();
+			ChooseColor();
 		}
 
-		private void chooseColor()
+		private void ChooseColor()
 		{
 			using (ColorDialog dialog = new ColorDialog())
 			{
