@@ -42,7 +42,9 @@ namespace GaltaVan.LabAssistant.Analysis
 	{
 		Logistic,
 		Pythagorean,
-		Change
+		Change,
+		LogisticSigmoid = Logistic,
+		PythagoreanSigmoid = Pythagorean
 	}
 
 	/// <summary>
@@ -52,6 +54,11 @@ namespace GaltaVan.LabAssistant.Analysis
 	{
 		Eternal,
 		Pulse,
-		SlopedPulse
+		SlopedPulse,
+		// The names 028's fitters use: the eternal form has no trigger before which it is zero, and
+		// the two pulse forms are the peak-shaped ones.
+		HasTrigger = Eternal,
+		PositivePeakPlusConstant = Pulse,
+		GaussianPlusConstant = SlopedPulse
 	}
 }
