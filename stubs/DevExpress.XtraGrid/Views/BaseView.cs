@@ -16,7 +16,7 @@ namespace DevExpress.XtraGrid.Views.Base
         public string Name { get; set; }
 
         /// <summary>The grid control that shows this view.</summary>
-        public GridControl GridControl { get; internal set; }
+        public GridControl GridControl { get; set; }
 
         public event EventHandler DoubleClick;
 
