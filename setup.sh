@@ -37,6 +37,17 @@ reg HKLM 'SYSTEM\CurrentControlSet\Services\TcpIp\Parameters' Domain ""
 # --- devices ---
 
 # --- security ---
+# The security server (LabAssistantSecurityService): its users, permissions and audit files, and its
+# port; EnterpriseManager connects to it on this machine.
+folder "$data/Security"
+folder "$data/Security/Audit"
+reg HKLM "$lab\\SecurityServer" SecurityFilesRoot "$data/Security"
+reg HKLM "$lab\\SecurityServer" AuditFilesFolder "$data/Security/Audit"
+reg HKLM "$lab\\SecurityServer" SecurityRemotingPort 4712 dword
+reg HKCU "$lab\\EnterpriseManager\\SecurityServer" DisplayName "Security server"
+reg HKCU "$lab\\EnterpriseManager\\SecurityServer" Protocol TcpIp
+reg HKCU "$lab\\EnterpriseManager\\SecurityServer" HostName 127.0.0.1
+reg HKCU "$lab\\EnterpriseManager\\SecurityServer" RemotingPort 4712 dword
 
 # --- client ---
 # The client's own settings (per user): the login dialog at start, the devices connected after login,
