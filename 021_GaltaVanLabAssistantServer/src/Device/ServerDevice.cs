@@ -263,6 +263,7 @@ namespace GaltaVan.LabAssistant.Server.Device
 				persistentData.setString("publicData.serialNumber", serialNumber);
 			else
 				serialNumber = persistentData.getString("publicData.serialNumber") ?? String.Empty;
+			GetDeviceAcoId(null);
 		}
 
 		/// <summary>
@@ -404,6 +405,8 @@ namespace GaltaVan.LabAssistant.Server.Device
 				internalIds = (string[])ids.Clone();
 				foreach (string id in ids)
 				{
+					if (persistentData != null)
+						GetDeviceAcoId(id);
 					if (!internalLocks.ContainsKey(id))
 					{
 						string internalId = id;
@@ -431,8 +434,8 @@ namespace GaltaVan.LabAssistant.Server.Device
 		}
 
 		/// <summary>
-		/// The security object of the device (internalId null) or of one of its parts; made once and
-		/// kept in the persistent data, so it stays the same across restarts.
+		/// The security object of the device (internalId null) or of one of its parts; made with the
+		/// data set or the part and kept in the persistent data, so it stays the same across restarts.
 		/// </summary>
 		public AcoId GetDeviceAcoId(string internalId)
 		{
