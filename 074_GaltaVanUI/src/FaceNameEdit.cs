@@ -13,10 +13,11 @@ namespace GaltaVan.UI
 			AutoCompleteMode = AutoCompleteMode.SuggestAppend;
 			AutoCompleteSource = AutoCompleteSource.ListItems;
 			using (InstalledFontCollection fonts = new InstalledFontCollection())
-				// The families are not disposed: under Mono they are the installed collection's own,
-				// and disposing one breaks the later fonts of that face.
 				foreach (FontFamily family in fonts.Families)
+				{
 					Items.Add(family.Name);
+					family.Dispose();
+				}
 		}
 
 		/// <summary>The font of the chosen face, or of the typed name where none is chosen, at the edit's own font size.</summary>
