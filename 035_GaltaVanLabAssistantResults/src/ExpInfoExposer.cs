@@ -435,9 +435,17 @@ namespace GaltaVan.LabAssistant.Results
 		}
 
 		/// <summary>
-		/// The text of a plain value, in this exposer's culture; null for any other value.
+		/// The text of a plain value in this exposer's culture, wrapped for the output (so a
+		/// decimal comma stays inside its field); "" for an undefined value, null for any other
+		/// value.
 		/// </summary>
 		private string GetFieldString(Value val)
+		{
+			string str = GetPlainFieldString(val);
+			return str == null || str.Length == 0 ? str : WrapString(str);
+		}
+
+		private string GetPlainFieldString(Value val)
 		{
 			CultureInfo previous = Thread.CurrentThread.CurrentCulture;
 			Thread.CurrentThread.CurrentCulture = cultureInfo;
@@ -451,7 +459,7 @@ namespace GaltaVan.LabAssistant.Results
 						return GetTimeString((FloatValue)val);
 					case DataType.STRING:
 						string str = ((StringValue)val).Get();
-						return str == null || str.Length == 0 ? "" : WrapString(str);
+						return str == null ? "" : str;
 					case DataType.BOOLEAN:
 						CBoolean b = ((BooleanValue)val).Get();
 						return b == null ? "" : (b.booleanValue() ? "Yes" : "No");
