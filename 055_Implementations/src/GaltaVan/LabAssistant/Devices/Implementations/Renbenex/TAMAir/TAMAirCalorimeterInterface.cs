@@ -373,14 +373,14 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.TAMAir
 		// IHeaterPulseInterface implementation
 		public bool HasHeater(CalibrationHeater heater)
 		{
-			return heater == DeviceTypes.Calorimeters.CalibrationHeater.InternalHeater;
+			return heater == DeviceTypes.Calorimeters.CalibrationHeater.A;
 		}
 
 		public double StartHeaterPulse(double power, double duration, CalibrationHeater heater, HeaterPulseCompletedListener completionListener)
 		{
 			// Unsupported requests report completion immediately with zero values, so a caller
 			// waiting on the listener is not left hanging.
-			if (heater != DeviceTypes.Calorimeters.CalibrationHeater.InternalHeater || power == 0.0)
+			if (heater != DeviceTypes.Calorimeters.CalibrationHeater.A || power == 0.0)
 			{
 				// External heaters and zero power heater pulses are not supported
 				completionListener.HeaterPulseCompleted(this, new HeaterPulseCompletedEventArgs(0, 0, heater));
