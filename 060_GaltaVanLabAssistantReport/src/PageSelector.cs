@@ -301,6 +301,10 @@ namespace GaltaVan.LabAssistant.Report
 
 		private void tabPageSelector_SelectedIndexChanged(object sender, System.EventArgs e)
 		{
+			// Mono raises this while the constructor clears the designer tabs; the strip is not
+			// set up until the Add tab is there.
+			if(m_pageAddNew == null)
+				return;
 			// Choosing Add never changes the current page, and update() returns the selection to
 			// it.
 			if(tabPageSelector.SelectedTab == m_pageAddNew) {

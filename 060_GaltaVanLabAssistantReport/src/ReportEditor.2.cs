@@ -548,8 +548,9 @@ namespace GaltaVan.LabAssistant.Report
                 
                 IntPtr hdcMem = memGraphics.GetHdc();
                 hdc = hybridGraphics.GetHdc();
+                // The memory graphics draws on hMemDC, so hMemDC is the DC that is copied from.
                 Gdi.BitBlt(hdc, 0, 0, width, height,
-                  hdcMem, 0, 0, RasterOP.SRCCOPY);
+                  hMemDC, 0, 0, RasterOP.SRCCOPY);
                 hybridGraphics.ReleaseHdc(hdc);
                 memGraphics.ReleaseHdc(hdcMem);
                 

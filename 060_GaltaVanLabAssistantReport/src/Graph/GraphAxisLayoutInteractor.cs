@@ -243,7 +243,7 @@ namespace GaltaVan.LabAssistant.Report.Graph
 			if(manipulator.isPlotUsingAxis(axisId)) {
 				if(trying) {
 					LabAssistantMessage.Show(this.getParentContainer().getControl(),
-						"axisInUse");
+						"axisInUse", MessageBoxButtons.OK, MessageBoxIcon.Information, MessageBoxDefaultButton.Button1);
 				}
 				return false;
 			}
@@ -257,7 +257,7 @@ namespace GaltaVan.LabAssistant.Report.Graph
 			// Checked again because the axis may have come into use since CanBeRemoved was called.
 			if(manipulator.isPlotUsingAxis(axisId)) {
 				LabAssistantMessage.Show(this.getParentContainer().getControl(),
-					"axisInUse");
+					"axisInUse", MessageBoxButtons.OK, MessageBoxIcon.Information, MessageBoxDefaultButton.Button1);
 				return false;
 			}
 			manipulator.RemoveAxis(axisId);

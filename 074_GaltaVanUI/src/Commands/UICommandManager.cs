@@ -334,10 +334,14 @@ namespace GaltaVan.UI
             return AddDocumentBar(form, setId, true);
         }
 
-        /// <summary>Adds a tool bar of the set to the document form; its commands start at the form.</summary>
+        /// <summary>Adds a tool bar of the set to the document form; its commands start at the form.
+        /// A set that the application has not made gives no bar (null).</summary>
         public static object AddDocumentBar(Form form, string setId, bool visible)
         {
-            ToolStrip strip = CreateBar(getCommandSet(setId), form, null);
+            CommandSet set = getCommandSet(setId);
+            if (set == null)
+                return null;
+            ToolStrip strip = CreateBar(set, form, null);
             strip.Visible = visible;
             form.Controls.Add(strip);
             return strip;
@@ -346,6 +350,8 @@ namespace GaltaVan.UI
         /// <summary>Adds a menu bar of the set to the document form (merged into the main menu of an MDI parent).</summary>
         public static object AddDocumentMenu(Form form, string setId)
         {
+            if (getCommandSet(setId) == null)
+                return null;
             MenuStrip strip = new MenuStrip();
             strip.Name = setId;
             CommandItems.Fill(strip.Items, getCommandSet(setId), form, null, true);
