@@ -1,5 +1,4 @@
 using GaltaVan.LabAssistant.Dsp;
-using GaltaVan.LabAssistant.RPC;
 using GaltaVan.LabAssistant.TAM3Communication;
 
 

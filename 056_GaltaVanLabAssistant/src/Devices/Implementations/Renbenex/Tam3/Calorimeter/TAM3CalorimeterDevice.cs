@@ -75,7 +75,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimete
 
     public override DeviceCategory Category {
       get {
-        return CalorimetryDeviceCategories.Calorimeter;
+        return DeviceCategory.Calorimeter;
       }
     }
 

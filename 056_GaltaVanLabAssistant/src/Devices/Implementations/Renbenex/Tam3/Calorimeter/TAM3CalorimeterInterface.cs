@@ -473,10 +473,10 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimete
 			BooleanValue ndValue = device.GetValue("persistentData.publicData.differentialMeasurement") as BooleanValue;
 
 			switch (nonDifferentialMeasurement) {
-				case NonDifferentialMeasurement.NONDIFFERENTIAL:
+				case NonDifferentialMeasurement.SeparateAndDifferential:
 					ndValue.Set(true);
 					break;
-				case NonDifferentialMeasurement.POSITIVE:
+				case NonDifferentialMeasurement.OnlyDifferential:
 					ndValue.Set(false);
 					break;
 			}
@@ -536,14 +536,14 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimete
 		public bool HasHeater(CalibrationHeater heater) {
 			// Only these two heaters are supported. StartHeaterPulse maps the first to heater A
 			// and any other value to heater B.
-			return heater == CalibrationHeater.ElectricalCalibrationHeater76k 
-				|| heater == CalibrationHeater.PausePulseCharacterizationHeater;
+			return heater == CalibrationHeater.A 
+				|| heater == CalibrationHeater.B;
 		}
 		
 		// Asynch call, return duration of power pulse
 		public double StartHeaterPulse(double power, double duration, CalibrationHeater heater, HeaterPulseCompletedListener completionListener) {
 			try {
-				HeaterId heaterId = heater == CalibrationHeater.ElectricalCalibrationHeater76k ? HeaterId.A : HeaterId.B;
+				HeaterId heaterId = heater == CalibrationHeater.A ? HeaterId.A_INTERNAL : HeaterId.B_INTERNAL;
 				// The pulse runs asynchronously, and completionListener is passed to the device,
 				// which reports when the pulse is done.
 				device.StartHeaterPulse(heaterId, power, duration, true, completionListener);

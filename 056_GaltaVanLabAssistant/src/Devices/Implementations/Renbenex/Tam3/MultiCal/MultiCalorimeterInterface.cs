@@ -614,14 +614,14 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal {
 		//------------------------------------------------------------------------------
 
 		public void SelectNonDifferentialMeasurement (NonDifferentialMeasurement nonDifferentialMeasurement) {
-			// Left writes 1 and Right writes 0 into the channel's measurementSelection setting;
+			// SeparateAndDifferential writes 1 and OnlyDifferential writes 0 into the channel's measurementSelection setting;
 			// any other value leaves it untouched.
 			IntegerValue v = (IntegerValue) device.GetValue ("persistentData.publicData.settings[" + index + "].measurementSelection");
 			switch (nonDifferentialMeasurement) {
-			case NonDifferentialMeasurement.Left:
+			case NonDifferentialMeasurement.SeparateAndDifferential:
 				v.Set (1);
 				break;
-			case NonDifferentialMeasurement.Right:
+			case NonDifferentialMeasurement.OnlyDifferential:
 				v.Set (0);
 				break;
 			}

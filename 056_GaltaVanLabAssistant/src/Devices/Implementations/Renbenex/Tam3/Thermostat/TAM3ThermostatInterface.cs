@@ -70,11 +70,11 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
         private TAM3ThermostatDevice device;
 		private bool isListening;
 
-			internal static readonly DeviceCapabilityCollection DefaultCapabilities = new DeviceCapabilityCollection(
+			internal static readonly DeviceCapabilityCollection DefaultCapabilities = new DeviceCapabilityCollection(new DeviceCapabilityId[] {
 				ThermostatCapabilityIds.ReadTargetTemperature,
 				ThermostatCapabilityIds.SetTargetTemperature,
 				ThermostatCapabilityIds.ScanTemperature,
-				ThermostatCapabilityIds.ReadCurrentTemperature);
+				ThermostatCapabilityIds.ReadCurrentTemperature });
 
 			/// <summary>
 			/// Used when the device object is already at hand; both constructors must end in Init

@@ -1,6 +1,5 @@
 using System;
 using GaltaVan.LabAssistant.TAM3Communication;
-using GaltaVan.LabAssistant.RPC;
 
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal.Configurator
