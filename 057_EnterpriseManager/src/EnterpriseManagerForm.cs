@@ -631,6 +631,12 @@ namespace EnterpriseManager
                 typeof(SecurityServerGeneralSettingsForm),
                 100);
 
+            // The users and groups of the security server have their page beside the general one.
+            SecuritySettingsManager.RegisterSettingsEditor(
+                StandardAcoTypeIds.SecurityServer,
+                typeof(DefineUsersForm),
+                150);
+
             SecuritySettingsManager.RegisterSettingsEditor(
                 StandardAcoTypeIds.ResultsDb,
                 typeof(ResultsDbSettingsForm),

@@ -22,7 +22,15 @@ namespace GaltaVan.UI
 			BorderStyle = ControlBorderStyle.Sunken;
 			BackColor = SystemColors.Window;
 			SetStyle(ControlStyles.Selectable, true);
-			Size = new Size(121, 21);
+		}
+
+		/// <summary>
+		/// The size a new control gets (given here, not set in the constructor, so that a subclass's
+		/// resize handling does not run before the subclass's constructor).
+		/// </summary>
+		protected override Size DefaultSize
+		{
+			get { return new Size(121, 21); }
 		}
 
 		/// <summary>The control shown while dropped down.</summary>

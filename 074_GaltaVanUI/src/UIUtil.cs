@@ -21,6 +21,14 @@ namespace GaltaVan.UI
 			parent.Controls.Clear();
 			if (child != null)
 			{
+				// A form (a page written as a form) becomes a borderless child window.
+				Form form = child as Form;
+				if (form != null && form.TopLevel)
+				{
+					form.TopLevel = false;
+					form.FormBorderStyle = FormBorderStyle.None;
+					form.Visible = true;
+				}
 				child.Dock = DockStyle.Fill;
 				parent.Controls.Add(child);
 			}
