@@ -296,7 +296,9 @@ namespace GaltaVan.LabAssistant.Devices.RunSequences
 		Wait = 1,
 		Repeat = 2,
 		If = 4,
-		All = 7
+		All = 7,
+		WaitForBeingMet = Wait,
+		BranchIf = If
 	}
 	
 	public enum SequenceEntryExecuteState
@@ -326,7 +328,10 @@ namespace GaltaVan.LabAssistant.Devices.RunSequences
 	public enum EventMonitorWaitType
 	{
 		WaitForAll = 0,
-		WaitForAny = 1
+		WaitForAny = 1,
+		WaitUntilAllConditionsAreMet = WaitForAll,
+		WaitWhileAll = WaitForAll,
+		WaitWhileAny = WaitForAny
 	}
 
 	public enum SequenceEntryType
