@@ -62,6 +62,22 @@ reg HKCU "$lab\\Client\\UserManagerConnection" RemotingPort 4712 dword
 reg HKLM "$lab" ManageServices 0 dword
 
 # --- results ---
+# The results database server: its SQL Server at 127.0.0.1 (the stand-in of stubs/SqlServer) with a
+# SQL Server login, the folder of its files, and the security server on this machine. Its temporary
+# files go to the fixed folder its code names (c:\LabAssistant data, without the drive under Mono).
+folder "$data/ResultsDb"
+reg HKLM "$lab\\ResultsDb" DbHost 127.0.0.1
+reg HKLM "$lab\\ResultsDb" DbDatabaseName LabAssistantResults
+reg HKLM "$lab\\ResultsDb" DbIntegratedSecurity 0 dword
+reg HKLM "$lab\\ResultsDb" DbUser labassistant
+reg HKLM "$lab\\ResultsDb" DbPassword labassistant
+reg HKLM "$lab\\ResultsDb" DbFilesRoot "$data/ResultsDb"
+reg HKLM "$lab\\ResultsDb\\UserManagerConnection" DisplayName "Security server"
+reg HKLM "$lab\\ResultsDb\\UserManagerConnection" Protocol TcpIp
+reg HKLM "$lab\\ResultsDb\\UserManagerConnection" HostName 127.0.0.1
+reg HKLM "$lab\\ResultsDb\\UserManagerConnection" RemotingPort 4712 dword
+folder "/LabAssistant data/Database/Temporary files"
+chmod 1777 "/LabAssistant data/Database/Temporary files" "$data/ResultsDb"
 
 # --- tam4 ---
 
