@@ -6,6 +6,7 @@ using GaltaVan.DataSets;
 using GaltaVan.LabAssistant.Devices.Implementations.Calorimetry;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4;
 using GaltaVan.Diagnostics;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex
 {

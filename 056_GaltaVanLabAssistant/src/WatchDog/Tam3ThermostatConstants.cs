@@ -2,7 +2,7 @@ namespace GaltaVan.LabAssistant.WatchDog
 {
     public enum ShutDownAction { Exit, Restart, PowerOff }
 
-    public enum ClientType { Router, Application, Embedded = Application }
+    public enum ClientType { Router, Application, Embedded = Application, Worker = Router }
 
     /// <summary>
     /// None is the default value, so an unset field reads as no failure.

@@ -21,16 +21,9 @@ using GaltaVan.LabAssistant.Communication;
 using GaltaVan.LabAssistant.Server.Core;
 using GaltaVan.LabAssistant.Server.Core.Devices;
 using GaltaVan.LabAssistant.Security;
-using GaltaVan.LabAssistant.Security.Client.Providers;
 using GaltaVan.LabAssistant.Devices.Com.Rpc;
 using GaltaVan.LabAssistant.Devices;
-using GaltaVan.LabAssistant.Devices.Controllers;
 using GaltaVan.LabAssistant.Devices.Clients;
-using GaltaVan.LabAssistant.Devices.Clients.Server;
-using GaltaVan.LabAssistant.Devices.Clients.Controllers;
-using GaltaVan.LabAssistant.Devices.DataSets;
-using GaltaVan.LabAssistant.Devices.DataSets.Admin;
-using GaltaVan.LabAssistant.Devices.DataSets.DataStructureLoaders;
 using GaltaVan.LabAssistant.Util;
 
 

@@ -2,9 +2,9 @@ using System;
 using System.Linq;
 using System.Text;
 using GaltaVan.LabAssistant.Devices.Implementations;
-using GaltaVan.LabAssistant.Devices.Renbenex.Tam4.tam4;
 using GaltaVan.DataSets;
 using GaltaVan.Util;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4
 {

@@ -14,6 +14,9 @@ using GaltaVan.Diagnostics.Collections;
 using GaltaVan.LabAssistant.Devices.Implementations;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4;
 using GaltaVan.LabAssistant.Devices.DeviceTypes.Thermostats;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimeter;
+using TAM4CalorimeterMeasurementType = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimeter.TAM3CalorimeterMeasurementType;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimeter
 {
@@ -686,7 +689,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
 
 		internal void ReportMetaPeltierRegulatorEnabledChanged()
 		{
-			metaPeltierRegulatorEnabledChanged( this, EventArgs.Empty );
+			metaPeltierRegulatorEnabledChanged.Invoke( this, EventArgs.Empty );
 		}
 
 		public override bool MetaPeltierRegulatorEnabled

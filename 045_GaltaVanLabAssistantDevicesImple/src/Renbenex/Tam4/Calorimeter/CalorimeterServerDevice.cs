@@ -16,10 +16,13 @@ using GaltaVan.LabAssistant.Server.Device;
 using GaltaVan.LabAssistant.Server.Server;
 using GaltaVan.LabAssistant.Devices;
 using GaltaVan.LabAssistant.Devices.Com.Rpc;
-using GaltaVan.LabAssistant.Devices.Com.Socket;
 using GaltaVan.LabAssistant.Devices.Implementations;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4;
 using GaltaVan.LabAssistant.Devices.DeviceTypes.Calorimeters;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimeter;
+using TAM4CalorimeterMeasurementType = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimeter.TAM3CalorimeterMeasurementType;
+using GainMode = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimeter.HeaterGainMode;
                  
          
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimeter

@@ -8,10 +8,8 @@ using System.Net.Sockets;
 using GaltaVan.LabAssistant.ServerCore;
 using GaltaVan.Data.SqlClient;
 using GaltaVan.Configuration;
-using GaltaVan.LabAssistant.Core.Device;
 using GaltaVan.Configuration.Com;
 using GaltaVan.Util;
-using GaltaVan.LabAssistant.Server.ServiceProvider;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimeter
 {

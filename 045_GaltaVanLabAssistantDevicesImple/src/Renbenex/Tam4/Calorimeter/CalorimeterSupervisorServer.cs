@@ -5,7 +5,6 @@ using GaltaVan.Util;
 using GaltaVan.Com.Socket;
 using GaltaVan.Com;
 using GaltaVan.LabAssistant;
-using GaltaVan.LabAssistant.Com.Rpc;
 using GaltaVan.DataSets;
 using GaltaVan.LabAssistant.DataSets;
 using GaltaVan.LabAssistant.Analysis;
@@ -25,6 +24,9 @@ using GaltaVan.LabAssistant.Util.Tasks;
 
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimeter;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimeter.Api;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimeter;
+using TAM4CalorimeterMeasurementType = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimeter.TAM3CalorimeterMeasurementType;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimeter
 {

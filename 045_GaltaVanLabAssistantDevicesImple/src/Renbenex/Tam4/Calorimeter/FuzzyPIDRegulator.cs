@@ -7,6 +7,7 @@ using GaltaVan.LabAssistant.Devices.Com.Rpc;
 using GaltaVan.LabAssistant.Devices.DeviceTypes.Calorimeters;
 using GaltaVan.LabAssistant.Devices.Instrument;
 using GaltaVan.LabAssistant.Devices.DeviceTypes.DEIHHeatsinks;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimeter;
 using Util = GaltaVan.LabAssistant.Util;
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimeter{
 	

@@ -5,6 +5,7 @@ using GaltaVan.DataSets;
 using GaltaVan.LabAssistant.Util;
 using GaltaVan.LabAssistant.Devices.Com.Rpc;
 using GaltaVan.LabAssistant.Devices.Implementations;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimeter;
 
 
 

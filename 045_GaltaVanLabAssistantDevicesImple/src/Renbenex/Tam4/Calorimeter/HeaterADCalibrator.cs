@@ -7,6 +7,7 @@ using GaltaVan.LabAssistant.Devices.Implementations.Renbenex;
 using GaltaVan.LabAssistant.ServerCore;
 using GaltaVan.LabAssistant.Util;
 using GaltaVan.Util;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimeter;
 using DataSet=GaltaVan.DataSets.DataSet;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimeter

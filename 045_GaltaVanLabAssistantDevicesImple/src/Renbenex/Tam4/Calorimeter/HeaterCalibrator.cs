@@ -3,6 +3,7 @@ using GaltaVan.Util;
 using GaltaVan.DataSets;
 using GaltaVan.LabAssistant.Util;
 using GaltaVan.LabAssistant.Devices.Com.Rpc;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimeter;
 using StdMath = GaltaVan.Util.StdMath;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimeter

@@ -4,6 +4,7 @@ using GaltaVan.LabAssistant.Util;
 using GaltaVan.DataSets;
 using GaltaVan.LabAssistant.Security;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimeter;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimeter
 {

@@ -5,6 +5,7 @@ using GaltaVan.LabAssistant.Util;
 using GaltaVan.LabAssistant.Util.Filter;
 using GaltaVan.Util;
 using GaltaVan.Util.StdMath;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimeter;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimeter {
 	// Controls the calorimeter for automatic determination of the bath/heatsink temperature, or rather

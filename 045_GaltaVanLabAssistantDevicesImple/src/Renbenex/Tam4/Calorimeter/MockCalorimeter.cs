@@ -13,6 +13,7 @@ using GaltaVan.LabAssistant.Devices.Com;
 using GaltaVan.LabAssistant.Devices.Com.PCMeasurement;
 using GaltaVan.LabAssistant.Devices.Com.Rpc;
 using GaltaVan.LabAssistant.Devices.Implementations;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimeter;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimeter
 {

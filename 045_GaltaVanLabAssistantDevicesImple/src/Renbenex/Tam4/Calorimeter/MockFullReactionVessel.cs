@@ -4,7 +4,6 @@ using GaltaVan.LabAssistant.Util;
 using GaltaVan.Diagnostics;
 using GaltaVan.LabAssistant.ComponentLifetime;
 using GaltaVan.LabAssistant.ServerCore;
-using GaltaVan.LabAssistant.Security.Server;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex;
 using GaltaVan.LabAssistant.Devices.Implementations.SimulatedCalorimeter;
 

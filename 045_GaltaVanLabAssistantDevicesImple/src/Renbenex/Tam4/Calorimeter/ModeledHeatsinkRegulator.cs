@@ -5,6 +5,7 @@ using GaltaVan.LabAssistant.Util;
 using GaltaVan.LabAssistant.Util.Dynamics;
 using GaltaVan.LabAssistant.Util.Filter;
 using GaltaVan.Util;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimeter;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimeter
 {

@@ -8,6 +8,7 @@ using GaltaVan.LabAssistant.Devices.Implementations;
 using GaltaVan.Util;
 using GaltaVan.Util.StdMath;
 using GaltaVan.LabAssistant.AnalysisCore.Measurements.Heatsink;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimeter;
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimeter {
 	class PeltierRegulator {
 		private CalorimeterSupervisorServer server;

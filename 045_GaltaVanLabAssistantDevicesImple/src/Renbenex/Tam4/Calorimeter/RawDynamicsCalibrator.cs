@@ -6,6 +6,7 @@ using GaltaVan.LabAssistant.Util;
 using GaltaVan.LabAssistant.Security;
 using GaltaVan.LabAssistant.Devices.Com.Rpc;
 using GaltaVan.DataSets;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimeter;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimeter
 {

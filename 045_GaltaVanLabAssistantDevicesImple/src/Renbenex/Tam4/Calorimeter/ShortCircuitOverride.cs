@@ -3,7 +3,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
 	/// Whether the short circuit is forced internally, forced externally, or not overridden.
 	/// </summary>
 	public enum ShortCircuitOverride {
-		NONE,
+		NONE, Normal = NONE,
 		INTERNAL,
 		EXTERNAL
 	}

@@ -2,8 +2,9 @@ using System;
 using System.IO;
 using GaltaVan.DataSets;
 using GaltaVan.LabAssistant.Util;
-using GaltaVan.LabAssistant.Devices.Renbenex;
 using GaltaVan.Util;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimeter;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimeter
 {

@@ -6,6 +6,8 @@ using GaltaVan.LabAssistant.Util.Filter;
 using GaltaVan.Util;
 
 using System;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimeter;
+using TAM4CalorimeterMeasurementType = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimeter.TAM3CalorimeterMeasurementType;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimeter {
     /// <summary>

@@ -11,6 +11,7 @@ using GaltaVan.LabAssistant.Devices;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4;
 
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal
 {

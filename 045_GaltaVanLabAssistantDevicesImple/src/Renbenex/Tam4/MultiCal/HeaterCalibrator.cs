@@ -9,6 +9,7 @@ using GaltaVan.LabAssistant.Devices.Implementations.Renbenex;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4;
 using GaltaVan.LabAssistant.Util;
 using GaltaVan.Util;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal;
 using CalibrationLog = GaltaVan.LabAssistant.Devices.Implementations.CalibrationLog;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using GaltaVan.LabAssistant.Util;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal
 {

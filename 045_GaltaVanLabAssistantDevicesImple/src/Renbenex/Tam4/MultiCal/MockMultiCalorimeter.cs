@@ -11,6 +11,7 @@ using GaltaVan.LabAssistant.Server.Server;
 using GaltaVan.LabAssistant.Util;
 using GaltaVan.LabAssistant.Util.Filter;
 using GaltaVan.Util;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal {
     public class MockMultiCalorimeter : MockRemoteDevice {

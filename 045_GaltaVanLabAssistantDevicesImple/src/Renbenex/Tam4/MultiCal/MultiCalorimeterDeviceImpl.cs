@@ -12,11 +12,12 @@ using GaltaVan.LabAssistant.Analysis;
 using GaltaVan.LabAssistant.Security;
 using GaltaVan.LabAssistant.Server.Device;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal.Supervisor;
-using GaltaVan.LabAssistant.Devices.Server.Implementations;
 using GaltaVan.LabAssistant.Devices.Com.Rpc;
 
 using GaltaVan.LabAssistant.Devices.DeviceTypes.Calorimeters;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal.Configurator;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal.Configurator;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal {
 	/// <summary>
@@ -352,7 +353,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal {
 			}
 		}
 
-		public override Implementations.Renbenex.Tam4.WarningServer WarningServer {
+		public override Implementations.Renbenex.Tam3.WarningServer WarningServer {
 			get {
 				return serverDevice.WarningServer;
 			}
@@ -375,7 +376,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal {
 
 		internal void NotifyHasAmpoulePressureSensorChanged( int indexCalorimeter ) 
 		{
-			hasAmpoulePressureSensorsChanged( this, EventArgs.Empty );
+			hasAmpoulePressureSensorsChanged.Invoke( this, EventArgs.Empty );
 		}
 		
 		

@@ -11,7 +11,6 @@ using GaltaVan.Diagnostics;
 using GaltaVan.DataSets;
 using GaltaVan.LabAssistant.Core;
 using GaltaVan.LabAssistant.DataSets;
-using GaltaVan.LabAssistant.Analysis.Util;
 
 using GaltaVan.LabAssistant.Analysis;
 
@@ -26,6 +25,10 @@ using GaltaVan.LabAssistant.Devices.Com.Rpc;
 using GaltaVan.LabAssistant.Devices.Implementations;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal.Configurator;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal.Configurator;
+using MeasurementSelection = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal.MultiMeasurementSelection;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal
 {
@@ -1067,7 +1070,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal
 		{
 			m_deviceConfig = deviceConfig;
 
-			MiniCalConfigurator configurator = MultiCalConfiguratorImpl.Instance;
+			MultiCalConfigurator configurator = MultiCalConfiguratorImpl.Instance;
 			bool isConfigured = configurator.IsConfigured(IdDevice);
 
 			// Serials are sorted only when the configurator already knows the device, and are
@@ -1568,11 +1571,11 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal
 			}
 		}
 
-		internal GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal.Configurator.MiniCalHardwareId GetCalorimeterHardwareId(int indexCalorimeter)
+		internal GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal.Configurator.MiniCalHardwareId GetCalorimeterHardwareId(int indexCalorimeter)
 		{
 			if (indexCalorimeter < 0 || indexCalorimeter >= NumCalorimeters)
 			{
-				return new GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal.Configurator.MiniCalHardwareId();
+				return new GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal.Configurator.MiniCalHardwareId();
 			}
 
 			if (m_deviceConfig != null)
@@ -1580,7 +1583,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal
 				return m_deviceConfig.IdList[indexCalorimeter];
 			}
 
-			return new GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal.Configurator.MiniCalHardwareId();
+			return new GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal.Configurator.MiniCalHardwareId();
 		}
 
 		internal ADReference GetADReference(int indexCalorimeter)

@@ -5,14 +5,13 @@ using GaltaVan.LabAssistant;
 using GaltaVan.LabAssistant.Util;
 using GaltaVan.Util;
 using GaltaVan.Util.StdMath;
-using GaltaVan.Util.Filter;
+using GaltaVan.LabAssistant.Util.Filter;
 using GaltaVan.Com;
 using GaltaVan.DataSets;
 using GaltaVan.Com.Socket;
 using GaltaVan.LabAssistant.DataSets;
 using GaltaVan.LabAssistant.Server;
 using GaltaVan.LabAssistant.Server.Device;
-using GaltaVan.LabAssistant.Trace;
 using GaltaVan.LabAssistant.Security;
 using GaltaVan.LabAssistant.Devices.Implementations;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex;
@@ -21,6 +20,9 @@ using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal.Confi
 using GaltaVan.LabAssistant.Devices.Com.Rpc;
 using GaltaVan.LabAssistant.HPCommon;
 using GaltaVan.LabAssistant.Devices.DeviceTypes.Calorimeters;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal.Configurator;
 
 
 

@@ -11,6 +11,8 @@ using GaltaVan.LabAssistant.Core;
 using GaltaVan.Util;
 using GaltaVan.DataSets;
 using GaltaVan.LabAssistant.Util;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal {
     public class TemperatureDynamicsCalibrator {

@@ -1,6 +1,7 @@
 using System;
 using GaltaVan.Util;
 using GaltaVan.LabAssistant.Util;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat
 {

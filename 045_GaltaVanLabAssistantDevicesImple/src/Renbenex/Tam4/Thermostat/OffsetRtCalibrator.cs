@@ -2,6 +2,7 @@ using System;
 using GaltaVan.Util.StdMath;
 using GaltaVan.LabAssistant.Util.Filter;
 using Tam4Common;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat {
 	

@@ -1,4 +1,5 @@
 using GaltaVan.IThermostat;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat
 {

@@ -22,8 +22,8 @@ using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4;
 using GaltaVan.LabAssistant.Devices.DeviceTypes.Thermostats;
 using GaltaVan.LabAssistant.Devices.Tam4TypedProperties;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex;
-using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Thermostat;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat
 {    

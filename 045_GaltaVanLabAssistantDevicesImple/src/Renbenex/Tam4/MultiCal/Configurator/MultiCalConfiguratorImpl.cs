@@ -9,6 +9,9 @@ using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4;
 using GaltaVan.Util;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal.Configurator;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal.Configurator
 {
@@ -216,7 +219,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal.C
         private int[] ExtractLegacySNs(DataSet persistentData)
         {
             VectorValue unitVec = persistentData.getVector(
-                MiniCalorimeterServerDevice.unitHardwareVectorPath);
+                MultiCalorimeterServerDevice.unitHardwareVectorPath);
             int nRPCs = unitVec.Count;
 
             // Limit the number of RPCs to the nRPCs setting, if present
@@ -270,7 +273,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal.C
         {
             int[] legacySns = ExtractLegacySNs(persistentData);
             VectorValue allVec = persistentData.getVector(
-                        MiniCalorimeterServerDevice.publicADHardwareVectorPath);
+                        MultiCalorimeterServerDevice.publicADHardwareVectorPath);
 
             List<MiniCalHardwareId> ids = new List<MiniCalHardwareId>();
             bool wasUseful = false;
@@ -624,7 +627,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal.C
                 {
                     // Constructing the device is what registers it, so the instance is not stored
                     // here.
-                    MiniCalorimeterServerDevice msd = new MiniCalorimeterServerDevice(devCfg);
+                    MultiCalorimeterServerDevice msd = new MultiCalorimeterServerDevice(devCfg);
                 }
                 catch (Exception x)
                 {
@@ -681,7 +684,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal.C
                 m_pendingSNRetrievals.Add(new PendingSNRetrieval(rpc, unitOfAds));
                 // The event is raised while syncRoot is held, so handlers must not block on
                 // another thread that needs this lock.
-                availableUnitsChanged(this, new MiniCalUnitSetEventArgs(AvailableUnits));
+                availableUnitsChanged.Invoke(this, new MiniCalUnitSetEventArgs(AvailableUnits));
             }
 
             // A unit with no parsed serial number cannot match any setup, so it always gets a
@@ -689,7 +692,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal.C
             if (sn == null)
             {
                 int idTemporary = AllocateTemporaryDeviceId(rpc);
-                MiniCalorimeterServerDevice msd = new MiniCalorimeterServerDevice(rpc, idTemporary);
+                MultiCalorimeterServerDevice msd = new MultiCalorimeterServerDevice(rpc, idTemporary);
                 return;
             }
 
@@ -711,7 +714,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal.C
             int idTemporary2 = AllocateTemporaryDeviceId(rpc);
             try
             {
-                MiniCalorimeterServerDevice msd = new MiniCalorimeterServerDevice(rpc, idTemporary2);
+                MultiCalorimeterServerDevice msd = new MultiCalorimeterServerDevice(rpc, idTemporary2);
             }
             catch (Exception x)
             {
@@ -798,7 +801,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal.C
                                 dict[id] = newSerialNoDatabase[id];
                             m_serialNoDatabase = new SerialNoDatabase(dict);
                         }
-                        serialNoDatabaseChanged(this, new SerialNoDatabaseEventArgs(m_serialNoDatabase));
+                        serialNoDatabaseChanged.Invoke(this, new SerialNoDatabaseEventArgs(m_serialNoDatabase));
                     }
                     catch (Exception x)
                     {
@@ -864,7 +867,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal.C
                     m_deviceConfigs = l;
                     TrigSave();
                 }
-                deviceConfigsChanged(this, EventArgs.Empty);
+                deviceConfigsChanged.Invoke(this, EventArgs.Empty);
             }
         }
 

@@ -77,5 +77,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal.C
         }
     }
 
-    public enum MiniCalGrouping { Unknown, _3, _6, _24, _48 }
+    public enum MiniCalGrouping { Unknown, _3, _6, _24, _48,
+        // The TAM4 server's names, and its groupings of three-channel units
+        LEGACY = Unknown, SixChannel = _6, CompactFourUnits = _48, Quad3_Config1 = 5, Quad3_Config2 = 6, AC = 7, ABC = 8 }
 }
