@@ -260,6 +260,13 @@ namespace GaltaVan.DataSets {
 			return addDataSet(type, name, null);
 		}
 
+		/// <summary>
+		/// Adds an untyped data set at the path, making the data sets that the path implies.
+		/// </summary>
+		public DataSet addDataSet(String path) {
+			return addDataSet(null, path, null);
+		}
+
 		public DataSet getDataSet(String path) {
 			return (DataSet)getValue(path);
 		}

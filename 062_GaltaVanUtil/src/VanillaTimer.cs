@@ -37,6 +37,11 @@ namespace GaltaVan.Util
 			interval = msInterval;
 		}
 
+		public VanillaTimer(EventHandler eventHandler, TimeSpan interval)
+			: this(eventHandler, (int)interval.TotalMilliseconds)
+		{
+		}
+
 		public MonitorBase SyncRootMonitor
 		{
 			get { return syncRootMonitor; }

@@ -15,6 +15,7 @@ using GaltaVan.LabAssistant.Persistence;
 using GaltaVan.LabAssistant.Server.Device;
 using GaltaVan.LabAssistant.Server.Server;
 using GaltaVan.LabAssistant.Devices;
+using GaltaVan.LabAssistant.Devices.Com;
 using GaltaVan.LabAssistant.Devices.Com.Rpc;
 using GaltaVan.LabAssistant.Devices.Implementations;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4;

@@ -148,9 +148,9 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal {
 
 			// The sub data sets are cloned, so the returned value does not share instances with
 			// the live hardware data.
-			deviceInfoData.addValue ( adHardwareData.getValue ( "adData" ).Clone(), "adData", "AD data" );
-			deviceInfoData.addValue ( adHardwareData.getValue ( "linTransformData" ).Clone(), "linTransformData", "Linear transformation" );
-			deviceInfoData.addValue ( adHardwareData.getValue ( "daData" ).Clone(), "daData", "DA Data" );
+			deviceInfoData.addValue ( (Value)adHardwareData.getValue ( "adData" ).Clone(), "adData", "AD data" );
+			deviceInfoData.addValue ( (Value)adHardwareData.getValue ( "linTransformData" ).Clone(), "linTransformData", "Linear transformation" );
+			deviceInfoData.addValue ( (Value)adHardwareData.getValue ( "daData" ).Clone(), "daData", "DA Data" );
 			return new SerializableValue ( deviceInfoData, false );
 		}
 

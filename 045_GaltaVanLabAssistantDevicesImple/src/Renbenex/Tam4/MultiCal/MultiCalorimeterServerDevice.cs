@@ -1070,7 +1070,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal
 		{
 			m_deviceConfig = deviceConfig;
 
-			MultiCalConfigurator configurator = MultiCalConfiguratorImpl.Instance;
+			MultiCalConfiguratorImpl configurator = MultiCalConfiguratorImpl.Instance;
 			bool isConfigured = configurator.IsConfigured(IdDevice);
 
 			// Serials are sorted only when the configurator already knows the device, and are

@@ -419,7 +419,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat
         /// yValuesName doubles as the column the appender writes to.
         /// </summary>
         private DelayedAppender addAdditionalHistory(DataSet histories, string tableName, string localizedTableName, string yValuesName, string localizedYValuesName, string unit) {
-            DataSet histAdditionalValues = DataSetUtil.addTimedHistory(histories, tableName, localizedTableName, yValuesName, localizedYValuesName, unit);
+            TableValue histAdditionalValues = DataSetUtil.addTimedHistory(histories, tableName, localizedTableName, yValuesName, localizedYValuesName, unit);
             DelayedAppender delayedHistory = new DelayedAppender(workPostponer, histAdditionalValues, yValuesName);
             return delayedHistory;
         }

@@ -23,7 +23,6 @@ using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4;
 
 using QuantityObject = GaltaVan.LabAssistant.DataSets.QuantityObject;
-using Unit = GaltaVan.LabAssistant.DataSets.Unit;
 using ScheduledSystemCalibrationPoint = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat.ScheduledSystemCalibrationPoint;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat

@@ -9,6 +9,7 @@ using GaltaVan.UI;
 using GaltaVan.Util;
 using GaltaVan.DataSets;
 using GaltaVan.LabAssistant.UI;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimeter;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimeter {
     /// <summary>

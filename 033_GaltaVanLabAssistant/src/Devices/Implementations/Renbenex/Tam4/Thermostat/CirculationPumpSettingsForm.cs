@@ -21,8 +21,8 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat
 
             Boolean manual = false;
             Boolean useOverflow = false;
-            device.GetUseManualPumpControl(ref manual);
-            device.GetUseOverflowPump(ref useOverflow);
+            device.GetUseManualPumpControl(out manual);
+            device.GetUseOverflowPump(out useOverflow);
 
             // Setting Checked here raises radioButton_CheckedChanged. That handler sends the mode
             // back to the device and sets which controls are enabled. Exactly one of the two radio

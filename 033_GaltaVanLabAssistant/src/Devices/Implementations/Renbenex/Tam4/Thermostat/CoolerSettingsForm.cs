@@ -174,10 +174,10 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat
             bool coolingFans = false;
             // The locals keep their defaults of zero if a getter leaves them unchanged, and 0 + 0
             // is then reset to inner 100 and outer 0 by the check below.
-            device.GetInnerCooler(ref innerCooler);
-            device.GetOuterCooler(ref outerCooler);
-            device.GetUseManualCoolersControl(ref useManualControl);
-            device.GetUseCoolingFans(ref coolingFans);
+            device.GetInnerCooler(out innerCooler);
+            device.GetOuterCooler(out outerCooler);
+            device.GetUseManualCoolersControl(out useManualControl);
+            device.GetUseCoolingFans(out coolingFans);
             // The two cooler shares are treated as percentages that must add up to 100; any other
             // pair read from the device, such as 40 and 50, is replaced by inner 100 and outer 0
             // before the track bars are set.

@@ -33,11 +33,11 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat
             bool manual = false;
             bool highEnable = false;
             bool useAltADC = false;
-            device.GetFineHeater(ref fine);
-            device.GetCourseHeater(ref course);
-            device.GetUseManualHeaterControl(ref manual);
-            device.GetUsePIDHighHeater(ref highEnable);
-            device.GetUseAltADC(ref useAltADC);
+            device.GetFineHeater(out fine);
+            device.GetCourseHeater(out course);
+            device.GetUseManualHeaterControl(out manual);
+            device.GetUsePIDHighHeater(out highEnable);
+            device.GetUseAltADC(out useAltADC);
             
             // update form
             this.trackBarFineHeater.Value = (int) fine;

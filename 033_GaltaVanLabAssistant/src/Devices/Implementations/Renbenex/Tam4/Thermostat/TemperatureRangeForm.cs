@@ -2,6 +2,7 @@ using GaltaVan.DataSets;
 using GaltaVan.UI;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex;
 using GaltaVan.LabAssistant.UI;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat;
 using System;
 using System.Collections.Generic; using System.Linq;
 using System.Windows.Forms;

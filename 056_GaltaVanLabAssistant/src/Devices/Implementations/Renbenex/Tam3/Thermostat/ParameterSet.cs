@@ -42,7 +42,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
         /// Initialize
         /// </summary>
         /// <param name="parameters">Parameters</param>
-        public ParameterSet(Parameter[] parameters)
+        public ParameterSet(params Parameter[] parameters)
             : base()
         {
             this.parameters = parameters;
