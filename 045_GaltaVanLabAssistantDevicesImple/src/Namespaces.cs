@@ -37,3 +37,4 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.BoardUtil.
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.EmulationOutput { }
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal.Supervisor { }
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimeter.Api { }
+namespace GaltaVan.LabAssistant.Devices.Impl { }

@@ -3,18 +3,8 @@ using GaltaVan.LabAssistant.Devices.Com.Rpc;
 using GaltaVan.Util;
 
 using GaltaVan.LabAssistant.Util;
-using TAM3BathRegulatorRPC = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat.TAM4BathRegulatorRPC;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat {
-	/// <summary>
-	/// seebeck, tau and rtUOffset are not read anywhere in this file.
-	/// </summary>
-	class RTParameters {
-		public double seebeck;
-		public double tau;
-		public double rtUOffset;
-	}
-
 	/// <summary>
 	/// Adds external noise to the system, for identification.
 	/// 

@@ -6,10 +6,8 @@ using GaltaVan.LabAssistant.Devices.Protocols.Scpi;
 using GaltaVan.LabAssistant.Devices.Com.Rpc;
 
 using GaltaVan.LabAssistant.Server.Server;
-using GaltaVan.LabAssistant.Devices.Com.Server;
 
 using GaltaVan.Com.Socket;
-using GaltaVan.LabAssistant.Com;
 using GaltaVan.DataSets;
 using GaltaVan.Com.Rpc;
 using GaltaVan.Rpc;

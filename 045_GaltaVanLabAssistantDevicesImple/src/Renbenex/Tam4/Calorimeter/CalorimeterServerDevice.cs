@@ -565,7 +565,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
 				DataSetUtil.addBooleanValue( gainCalibrationData, "usePulseCalibration", true );
 				
 				currentSignalValue = DataSetUtil.addFloatValue( volatileData, "publicData.currentSignal", "W" );
-				currentSignal = new DelayedSetter( workPostponer, currentSignalValue, DelayedSetMethod.Lazy );
+				currentSignal = new DelayedSetter( workPostponer, currentSignalValue, DelayedSetMethod.Latest );
 				
 				DataSetUtil.addPIDParameters( persistentData, "publicData.slowRegulationPID", 5.0, 0.2, 0.0 );
 				

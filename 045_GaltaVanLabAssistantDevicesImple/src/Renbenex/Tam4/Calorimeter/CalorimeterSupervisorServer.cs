@@ -3603,14 +3603,14 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
 					switch (heaterId) {
 					case HeaterId.INTERNAL_A:
 					case HeaterId.EXTERNAL_A:
-						calibrationHeater = CalibrationHeater.SIDE_A;
+						calibrationHeater = CalibrationHeater.A;
 						break;
 					case HeaterId.INTERNAL_B:
 					case HeaterId.EXTERNAL_B:
-						calibrationHeater = CalibrationHeater.SIDE_B;
+						calibrationHeater = CalibrationHeater.B;
 						break;
 					case HeaterId.EXTERNAL:
-						calibrationHeater = CalibrationHeater.INTERNAL;
+						calibrationHeater = CalibrationHeater.External;
 						break;
 					}
 					listener.HeaterPulseCompleted(

@@ -368,12 +368,12 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
 
                 // Writes are handed to the device's work postponer and happen only when a value
                 // changes, so calling this every control step does not flood the data set.
-                k_daSetter = new DelayedSetter(delayer, (FloatValue)activePars.getValue(@"k_da"), DelayedSetMethod.SetOnDifference);
-                k_drSetter = new DelayedSetter(delayer, (FloatValue)activePars.getValue(@"k_dr"), DelayedSetMethod.SetOnDifference);
-                tauHeatsinkToRegSetter = new DelayedSetter(delayer, (FloatValue)activePars.getValue(@"tauHeatsinkToReg"), DelayedSetMethod.SetOnDifference);
-                tauRegToHeatsinkSetter = new DelayedSetter(delayer, (FloatValue)activePars.getValue(@"tauRegToHeatsink"), DelayedSetMethod.SetOnDifference);
-                tauHeatsinkToAmpouleSetter = new DelayedSetter(delayer, (FloatValue)activePars.getValue(@"tauHeatsinkToAmpoule"), DelayedSetMethod.SetOnDifference);
-                uHeatsinkOffsetSetter = new DelayedSetter(delayer, (FloatValue)activePars.getValue(@"uHeatsinkOffset"), DelayedSetMethod.SetOnDifference);
+                k_daSetter = new DelayedSetter(delayer, (FloatValue)activePars.getValue(@"k_da"), DelayedSetMethod.Latest);
+                k_drSetter = new DelayedSetter(delayer, (FloatValue)activePars.getValue(@"k_dr"), DelayedSetMethod.Latest);
+                tauHeatsinkToRegSetter = new DelayedSetter(delayer, (FloatValue)activePars.getValue(@"tauHeatsinkToReg"), DelayedSetMethod.Latest);
+                tauRegToHeatsinkSetter = new DelayedSetter(delayer, (FloatValue)activePars.getValue(@"tauRegToHeatsink"), DelayedSetMethod.Latest);
+                tauHeatsinkToAmpouleSetter = new DelayedSetter(delayer, (FloatValue)activePars.getValue(@"tauHeatsinkToAmpoule"), DelayedSetMethod.Latest);
+                uHeatsinkOffsetSetter = new DelayedSetter(delayer, (FloatValue)activePars.getValue(@"uHeatsinkOffset"), DelayedSetMethod.Latest);
             }
 
             internal void Set(HeatsinkRegulationDynamicsParameters dynPars)

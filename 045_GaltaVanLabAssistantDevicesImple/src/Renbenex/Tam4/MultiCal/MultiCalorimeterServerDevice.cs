@@ -684,7 +684,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal
 
 					currentSignals[i] = new DelayedSetter(GetChannelWorkPostponer(i), 
 						DataSetUtil.addFloatValue(channelDataset, "currentSignal", "W"),
-						DelayedSetMethod.ValueCopy);
+						DelayedSetMethod.All);
 				}
 
 				// Hardware data

@@ -1,5 +1,4 @@
 using GaltaVan.Util;
-using GaltaVan.LabAssistant.Utilities;
 using GaltaVan.LabAssistant.Devices;
 using GaltaVan.LabAssistant.Devices.Com.Rpc;
 using GaltaVan.LabAssistant.Core;
