@@ -10,7 +10,7 @@ namespace GaltaVan.LabAssistant.Devices.DeviceTypes.Calorimeters.RunSequence {
     /// <summary>
     /// Same pattern as the flow controller factory, with one capability per calorimeter action.
     /// </summary>
-    public class CalorimeterActionFactory :  DeviceActionFactory, ISequenceActionFactory {
+    public class CalorimeterActionFactory :  DeviceActionFactory, ISequenceActionFactory, IActionExecutorFactory {
 		private static readonly SequenceItemDescription HeaterPulseActionDescr = new SequenceItemDescription("Heater pulse", "Applies power to the heater of selected calorimeters", CalorimeterActionIds.HeaterPulse);
 		private static readonly SequenceItemDescription DynamicCalibrationActionDescr = new SequenceItemDescription("Dynamic calibration", "Calibrates the dynamic correction of selected calorimeters", CalorimeterActionIds.DynamicCalibration);
 		private static readonly SequenceItemDescription GainCalibrationActionDescr = new SequenceItemDescription("Gain calibration", "Calibrates the gain of selected calorimeters", CalorimeterActionIds.GainCalibration);

@@ -10,7 +10,7 @@ namespace GaltaVan.LabAssistant.Devices.DeviceTypes.FlowControllers.RunSequence 
     /// Maps action ids to capability checks, descriptions, action objects and executors. These four
     /// places must stay in step when an action is added.
     /// </summary>
-    public class FlowControllerActionFactory :  DeviceActionFactory, ISequenceActionFactory {
+    public class FlowControllerActionFactory :  DeviceActionFactory, ISequenceActionFactory, IActionExecutorFactory {
 		private static readonly SequenceItemDescription SetRHAction = new SequenceItemDescription("Set RH", "Sets the RH of selected flow controllers", FlowControllerActionIds.SetRH);
 		private static readonly SequenceItemDescription StepRHAction = new SequenceItemDescription("Step RH", "Steps the RH of selected flow controllers", FlowControllerActionIds.StepRH);
 		private static readonly SequenceItemDescription ScanRHAction = new SequenceItemDescription("Scan RH", "Scans the RH of selected flow controllers", FlowControllerActionIds.ScanRH);

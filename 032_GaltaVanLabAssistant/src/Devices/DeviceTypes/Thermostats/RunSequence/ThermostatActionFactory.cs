@@ -35,7 +35,7 @@ namespace GaltaVan.LabAssistant.Devices.DeviceTypes.Thermostats.RunSequence {
 	/// <summary>
 	/// A factory for the actions of a thermostat interface.
 	/// </summary>
-	public class ThermostatActionFactory : DeviceActionFactory {
+	public class ThermostatActionFactory : DeviceActionFactory, ISequenceActionFactory, IActionExecutorFactory {
 
 		/// <summary>
 		/// Creates an instance of the factory.
