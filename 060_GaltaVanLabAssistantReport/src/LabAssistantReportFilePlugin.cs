@@ -18,9 +18,10 @@ namespace GaltaVan.LabAssistant.Report
             {
                 string filePath = ((DiskFile)document.File).FilePath;
                 ReportDocument report = (ReportDocument)document;
-                // The header tag written here must match the one the reader expects.
+                // The header tag written here must match the one the reader expects. The data is
+                // rebuilt from the layout first, so a report saved under a new name has its content.
                 HeadedValue.writeHeadedValue(filePath,
-                    report.getHeadedData(), "Lab Assistant Report", report.getIsExternallyModified());
+                    report.getCommitData(), "Lab Assistant Report", report.getIsExternallyModified());
                 return new DiskSourceFileInterface((DiskFile)document.File, Extension, FilesDescription);
             }
             else

@@ -47,12 +47,12 @@ namespace GaltaVan.WinInterop {
 		/// message loop takes, before it is dispatched.</summary>
 		private class HookFilter : IMessageFilter {
 			internal int idHook;
-			internal MouseProc proc;
+			internal Delegate proc;
 
 			public bool PreFilterMessage(ref Message m) {
 				bool mouse = m.Msg >= 0x0200 && m.Msg <= 0x020E, keyboard = m.Msg >= 0x0100 && m.Msg <= 0x0109;
 				if (idHook == WH_MOUSE ? mouse : idHook == WH_KEYBOARD && keyboard)
-					proc(0, m.WParam, m.LParam);
+					proc.DynamicInvoke(0, m.WParam, m.LParam);
 				return false;
 			}
 		}
