@@ -47,7 +47,7 @@ namespace GaltaVan.LabAssistant.Server
 					BASE_KEY_NAME_LABASSISTANT + @"\Folders")) {
 						if (locationKey != null) {
 							commonApplicationDataFolder = (string)locationKey.GetValue("CommonApplicationData");
-							internalApplicationDataFolder = (string)locationKey.GetValue("InternalApplicationDataFolder");
+							internalApplicationDataFolder = (string)locationKey.GetValue("InternalApplicationData");
 							embeddedResultsFolder = (string)locationKey.GetValue("EmbeddedResults");
 							embeddedResultsBackupFolder = (string)locationKey.GetValue("EmbeddedResultsBackup");
 						}

@@ -220,7 +220,8 @@ namespace GaltaVan.UI
             Application.Idle += delegate { UpdateShown(); };
         }
 
-        /// <summary>Updates every item shown in a visible menu or bar.</summary>
+        /// <summary>Updates every item shown in a visible menu or bar of the calling thread (Mono raises
+        /// Application.Idle on the message loops of all threads).</summary>
         internal static void UpdateShown()
         {
             ToolStripItem[] items;
@@ -229,7 +230,7 @@ namespace GaltaVan.UI
             foreach (ToolStripItem item in items)
             {
                 ToolStrip strip = item.Owner;
-                if (strip != null && strip.Visible && !item.IsDisposed)
+                if (strip != null && strip.Visible && !item.IsDisposed && !strip.InvokeRequired)
                     Update(item);
             }
         }
