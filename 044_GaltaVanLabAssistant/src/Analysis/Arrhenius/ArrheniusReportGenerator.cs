@@ -73,7 +73,7 @@ namespace GaltaVan.LabAssistant.Analysis.Arrhenius
 
             this.OutputFloatFieldWithError("Ea", result.EA, result.EAErr, Unit.Create("J/mol"));
             this.OutputFloatFieldWithError("dH A", result.DHA, result.DHAErr, heatFlowUnit);
-            this.OutputFloatField("Standard deviation", result.StdDev, heatFlowUnit);
+            this.OutputFloatField("Standard deviation", result.StdDev, heatFlowUnit, null);
             this.OutputField("NDF", result.NDF.ToString());
 
             this.EndText();
@@ -159,8 +159,8 @@ namespace GaltaVan.LabAssistant.Analysis.Arrhenius
             this.rtfRange.CharFormat = cfNormal;
 
             Unit rateConstantUnit = GetRateConstantUnit(heatFlowUnit);
-            this.OutputFloatField("k(Tref)", enthalpyFromRefRate.rateConstantAtRef, rateConstantUnit);
-            this.OutputFloatField("Tref", enthalpyFromRefRate.refTemperature, Unit.CELCIUS);
+            this.OutputFloatField("k(Tref)", enthalpyFromRefRate.rateConstantAtRef, rateConstantUnit, null);
+            this.OutputFloatField("Tref", enthalpyFromRefRate.refTemperature, Unit.CELCIUS, null);
 
             this.PrintHeader(LabAssistantResources.GetDefaultString("ar_enthalpyResults"), hfHeader2);
             this.rtfRange.ParagraphFormat = pfNormal;
@@ -193,7 +193,7 @@ namespace GaltaVan.LabAssistant.Analysis.Arrhenius
                 {
                     ArrheniusCalculator.RateConstantsFromDH fromDH = (ArrheniusCalculator.RateConstantsFromDH)rateConstants;
                     Unit dhUnit = GetDHUnit(heatFlowUnit);
-                    this.OutputFloatField("dH", fromDH.dH, dhUnit);
+                    this.OutputFloatField("dH", fromDH.dH, dhUnit, null);
                 }
             }
 

@@ -15,6 +15,7 @@ using GaltaVan.LabAssistant.Experiments;
 using GaltaVan.LabAssistant.Core;
 
 using DataSet = GaltaVan.DataSets.DataSet;
+using Tab = GaltaVan.UI.RichTexts.Tab;
 
 namespace GaltaVan.LabAssistant.Analysis.Balance {
 	class BalanceReportGenerator : ReportBuilder {

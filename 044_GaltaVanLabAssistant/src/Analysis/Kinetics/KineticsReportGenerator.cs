@@ -217,7 +217,7 @@ namespace GaltaVan.LabAssistant.Analysis.Kinetics
             Unit conc_mpms = Unit.DivideUnits(Unit.MOLE, amountUnit.Unit, UnitTransform.SimplifyTransform);
 
             string amount_mg = GetAmountQuantity(amountUnit);
-            OutputFloatField(amount_mg, measurement.Amount.Value, amountUnit.Unit); 
+            OutputFloatField(amount_mg, measurement.Amount.Value, amountUnit.Unit, null); 
 
             KineticsParameterDictionary d = measurement.Parameters;
             OutputInput(d, "A0", "[A]o", conc_mpms);
@@ -272,7 +272,7 @@ namespace GaltaVan.LabAssistant.Analysis.Kinetics
 
 
             double Po = CalculateP0(result);
-            OutputFloatField("Po", Po, YColumnUnit);
+            OutputFloatField("Po", Po, YColumnUnit, null);
 
             KineticsModelType type = model.Type;
 
@@ -382,7 +382,7 @@ namespace GaltaVan.LabAssistant.Analysis.Kinetics
                     OutputFloatFieldWithError("n", ngin.n, ngmin.n, null);
             }
 
-            OutputFloatField("Standard deviation", result.output.stdDev, YColumnUnit);
+            OutputFloatField("Standard deviation", result.output.stdDev, YColumnUnit, null);
             OutputField("NDF", result.NDF.ToString());
           
             this.EndText();

@@ -5,6 +5,7 @@ namespace GaltaVan.LabAssistant.Analysis.Performance
 	using GaltaVan.LabAssistant.Report;
 	using GaltaVan.LabAssistant.Report.Generator;
 	using GaltaVan.UI.RichTexts;
+	using Tab = GaltaVan.UI.RichTexts.Tab;
 	using GaltaVan.LabAssistant.DataSets;
 	using GaltaVan.DataSets;
 	using GaltaVan.LabAssistant.Devices.DeviceTypes.Calorimeters;
