@@ -6,15 +6,6 @@ using GaltaVan.LabAssistant.Util;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat {
 	/// <summary>
-	/// seebeck, tau and rtUOffset are not read anywhere in this file.
-	/// </summary>
-	class RTParameters {
-		public double seebeck;
-		public double tau;
-		public double rtUOffset;
-	}
-
-	/// <summary>
 	/// Adds external noise to the system, for identification.
 	/// 
 	/// Injection points:

@@ -15,11 +15,15 @@ using GaltaVan.LabAssistant.Persistence;
 using GaltaVan.LabAssistant.Server.Device;
 using GaltaVan.LabAssistant.Server.Server;
 using GaltaVan.LabAssistant.Devices;
+using GaltaVan.LabAssistant.Devices.Com;
 using GaltaVan.LabAssistant.Devices.Com.Rpc;
-using GaltaVan.LabAssistant.Devices.Com.Socket;
 using GaltaVan.LabAssistant.Devices.Implementations;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4;
 using GaltaVan.LabAssistant.Devices.DeviceTypes.Calorimeters;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimeter;
+using TAM4CalorimeterMeasurementType = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimeter.TAM3CalorimeterMeasurementType;
+using GainMode = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimeter.HeaterGainMode;
                  
          
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimeter
@@ -561,7 +565,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
 				DataSetUtil.addBooleanValue( gainCalibrationData, "usePulseCalibration", true );
 				
 				currentSignalValue = DataSetUtil.addFloatValue( volatileData, "publicData.currentSignal", "W" );
-				currentSignal = new DelayedSetter( workPostponer, currentSignalValue, DelayedSetMethod.Lazy );
+				currentSignal = new DelayedSetter( workPostponer, currentSignalValue, DelayedSetMethod.Latest );
 				
 				DataSetUtil.addPIDParameters( persistentData, "publicData.slowRegulationPID", 5.0, 0.2, 0.0 );
 				
