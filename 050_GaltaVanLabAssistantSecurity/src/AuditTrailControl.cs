@@ -2237,7 +2237,7 @@ namespace GaltaVan.LabAssistant.Security
         /// Keeps one filtered "entry added" subscription for the control. BeginNewSearch disposes
         /// the previous listener before creating a new one, so only one is active at a time.
         /// </summary>
-        private sealed class AuditEntryListener : IDisposable
+        private sealed class AuditEntryListener : MarshalByRefObject, IDisposable
         {
             AuditTrailControl owner;
 
@@ -2266,6 +2266,13 @@ namespace GaltaVan.LabAssistant.Security
 
             private void auditTrail_AuditEntryAdded(object source, AuditEntryEventArgs e)
             {
+                // The trail calls back on a remoting thread (the listener is reached through
+                // remoting), so the entry is handed to the control's thread.
+                if (this.owner.InvokeRequired)
+                {
+                    this.owner.BeginInvoke(new AuditEntryEventHandler(this.auditTrail_AuditEntryAdded), new object[] { source, e });
+                    return;
+                }
                 // Callbacks that are still queued after Dispose find the collection cleared and do
                 // nothing.
                 if (this.collection != null)
