@@ -64,6 +64,9 @@ reg HKLM "$lab" ManageServices 0 dword
 # --- results ---
 
 # --- tam4 ---
+# The TAM4 server add-on: the USB thermostat's bus, and the calorimeters and multi-calorimeters
+# (part 045), which the server's emulation (the mock bus) runs.
+addon Tam4 Server 045_GaltaVanLabAssistantDevicesImple/bin/Debug/net48/Tam4ServerAddOn.dll
 
 # --- tam3 ---
 

@@ -1,4 +1,5 @@
 using System;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimeter;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimeter
 {

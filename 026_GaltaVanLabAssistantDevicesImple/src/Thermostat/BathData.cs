@@ -1,3 +1,4 @@
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat;
 // Ambient Thermostat Server - Bath Data
 //
 // This class holds all the variables used to describe a Bath

@@ -1,3 +1,7 @@
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat;
+using TAM3BathRegulatorListener = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat.TAM4BathRegulatorListener;
+using TAM3BathRegulatorRPC = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat.TAM4BathRegulatorRPC;
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 {
 	using System;

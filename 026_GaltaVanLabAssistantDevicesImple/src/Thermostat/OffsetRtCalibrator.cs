@@ -1,6 +1,7 @@
 using System;
 using GaltaVan.Diagnostics;
 using GaltaVan.Util;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat;
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat {
 	/** This class creates an estimation of the true sample temperature using a linear
 	 * combination of weighted calibrated time points.

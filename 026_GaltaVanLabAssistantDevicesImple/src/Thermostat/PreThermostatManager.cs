@@ -12,6 +12,7 @@ using GaltaVan.LabAssistant.Util;
 using GaltaVan.Logging;
 
 using ThreadPool = GaltaVan.Util.ThreadPoolEx;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 {

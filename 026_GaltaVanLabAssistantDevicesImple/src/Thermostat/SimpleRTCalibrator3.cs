@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using GaltaVan.LabAssistant.Common;
 using GaltaVan.LabAssistant.Util.Filter;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 {

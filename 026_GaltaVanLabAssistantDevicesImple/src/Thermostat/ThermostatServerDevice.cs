@@ -18,6 +18,11 @@ using GaltaVan.LabAssistant.Server.Server;
 using GaltaVan.LabAssistant.WatchDog;
 using GaltaVan.Diagnostics;
 using GaltaVan.Util;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat;
+using TAM3BathRegulatorListener = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat.TAM4BathRegulatorListener;
+using TAM3BathRegulatorRPC = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat.TAM4BathRegulatorRPC;
+using TAM3BathSupervisorListener = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat.TAM4BathSupervisorListener;
+using TAM3BathSupervisorRPC = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat.TAM4BathSupervisorRPC;
 
 #endregion
 

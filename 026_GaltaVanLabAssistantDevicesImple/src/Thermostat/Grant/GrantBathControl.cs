@@ -1,3 +1,4 @@
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat;
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat.Grant {
     using System;
 

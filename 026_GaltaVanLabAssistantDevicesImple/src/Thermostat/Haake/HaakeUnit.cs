@@ -11,6 +11,7 @@ using GaltaVan.LabAssistant.Server.Server;
 using System.IO.Ports;
 using GaltaVan.LabAssistant.Commands.Renbenex;
 using System.IO;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat.Haake
 {
