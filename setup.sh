@@ -80,6 +80,9 @@ folder "/LabAssistant data/Database/Temporary files"
 chmod 1777 "/LabAssistant data/Database/Temporary files" "$data/ResultsDb"
 
 # --- tam4 ---
+# The TAM4 server add-on: the USB thermostat's bus, and the calorimeters and multi-calorimeters
+# (part 045), which the server's emulation (the mock bus) runs.
+addon Tam4 Server 045_GaltaVanLabAssistantDevicesImple/bin/Debug/net48/Tam4ServerAddOn.dll
 
 # --- tam3 ---
 
