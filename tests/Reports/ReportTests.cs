@@ -1,0 +1,155 @@
+using System.Drawing;
+using System.IO;
+using GaltaVan.DataSets;
+using GaltaVan.Documents;
+using GaltaVan.LabAssistant.Report;
+using GaltaVan.LabAssistant.Report.Generator;
+using GaltaVan.LabAssistant.Report.Graph;
+using GaltaVan.UI;
+using GaltaVan.Util;
+using NUnit.Framework;
+using Assert = NUnit.Framework.Assert;
+
+namespace GaltaVan.Tests.Reports
+{
+	public class ReportTests
+	{
+		/// <summary>A box of the layout, as the editor makes it, on the first page.</summary>
+		static PaperSpaceLayoutBox AddBox(ReportLayout layout, string name, LayoutObjectInfo info, double top)
+		{
+			PaperSpaceLayoutBox box = new PaperSpaceLayoutBox();
+			box.topLeft = new PointD(UnitUtil.fromMM(25), UnitUtil.fromMM(top));
+			box.currentExtent = new PointD(UnitUtil.fromMM(160), UnitUtil.fromMM(40));
+			box.SetIndexPage(0);
+			box.HandledKey = layout.getNamingContext().getHandledName(name);
+			box.SetInfo(info);
+			box.appearance = new BoxAppearance();
+			layout.layoutObjects = (LayoutObject[]) ArrayUtilities.Add(layout.layoutObjects, box);
+			return box;
+		}
+
+		/// <summary>The layout that a results report is generated from: a text box "text" above a
+		/// graph "commonGraph".</summary>
+		static ReportLayout ResultsLayout()
+		{
+			ReportLayout layout = new ReportLayout();
+			RTFLabelLayoutObjectInfo text = new RTFLabelLayoutObjectInfo();
+			text.defaultFont = new FontDescr(new Font("Times New Roman", 12));
+			text.rtfLabel = " ";
+			AddBox(layout, "text", text, 25);
+			AddBox(layout, "commonGraph", new GraphLayoutObjectInfo(new GraphManipulator().getGraphData()), 80);
+			return layout;
+		}
+
+		static TableValue HeatFlow()
+		{
+			PrimitiveTypes.registerTypes();
+			TableValue table = new TableValue();
+			IDoubleVector time = table.addTimeColumn("time", "Time");
+			IDoubleVector heatflow = table.addDoubleColumn("heatflow", "Heat flow", "Heat flow", "W");
+			for (int i = 0; i < 5; i++)
+			{
+				time.Add(10.0 * i);
+				heatflow.Add(0.001 * i);
+			}
+			return table;
+		}
+
+		[Test]
+		public void ReportGeneratedFromATableIsSavedAndReadBack()
+		{
+			DataSet results = new DataSet();
+			results.addValue(HeatFlow(), "heatflow");
+			ReportGenerator generator = new ReportGenerator(ResultsLayout());
+			generator.begin();
+			generator.getRTF("text").print(@"{\rtf1 Sample A}");
+			GraphInterface graph = generator.getGraph("commonGraph").print("Graph 1");
+			string plotId = graph.AddTable(new ExternalValue(results.getValue("heatflow")), "time", "heatflow", "Sample A");
+			ReportDocument document = generator.end();
+
+			string path = Path.Combine(Path.GetTempPath(), "report-" + System.Guid.NewGuid() + ".larpt");
+			try
+			{
+				document.SaveAs(new DiskFile(path), document.Writer);
+				DocumentManager.RegisterReader(typeof(LabAssistantReportFileReader));
+				ReportDocument read = (ReportDocument) DocumentManager.ReadDocument(new DiskFile(path), typeof(ReportDocument));
+
+				LayoutObject[] objects = read.getReportLayout().layoutObjects;
+				Assert.AreEqual(2, objects.Length);
+				StringAssert.Contains("Sample A", ((RTFLabelLayoutObjectInfo) objects[0].Info).rtfLabel);
+				GraphManipulator readGraph = new GraphManipulator(((GraphLayoutObjectInfo) objects[1].Info).getGraphData());
+				DataSet plot = readGraph.getPlotData(plotId);
+				Assert.AreEqual("time", plot.getString("xColumn"));
+				Assert.AreEqual("heatflow", plot.getString("yColumn"));
+				Assert.AreEqual(0, ((PaperSpaceLayoutBox) objects[1]).IndexPage.Value, "the graph stays on the first page below the text");
+			}
+			finally
+			{
+				File.Delete(path);
+			}
+		}
+
+		[Test]
+		public void ABoxThatFlowsPastThePageBottomGoesToTheNextPage()
+		{
+			ReportLayout layout = ResultsLayout();
+			PaperSpaceLayoutBox graphBox = (PaperSpaceLayoutBox) layout.layoutObjects[1];
+			graphBox.currentExtent.Y = UnitUtil.fromMM(240);
+			DataSet generationData = new DataSet();
+			generationData.newVector("flowDependencies").Add(
+				new FlowDependency(layout.layoutObjects[0].HandledKey, (int) UnitUtil.fromMM(5), false).toDataSet());
+			graphBox.generationData = new InitialBoxGenerationData(generationData);
+
+			ReportGenerator generator = new ReportGenerator(layout);
+			generator.begin();
+			generator.getRTF("text").print(@"{\rtf1 Sample A}");
+			generator.getGraph("commonGraph").print("Graph 1");
+			ReportLayout generated = generator.end().getReportLayout();
+
+			PaperSpaceLayoutBox text = (PaperSpaceLayoutBox) generated.layoutObjects[0];
+			PaperSpaceLayoutBox graph = (PaperSpaceLayoutBox) generated.layoutObjects[1];
+			Assert.AreEqual(0, text.IndexPage.Value);
+			Assert.AreEqual(1, graph.IndexPage.Value, "240 mm below the text do not fit on the first page");
+			Assert.AreEqual(generated.PaperInfo.topLeftMargin.Y, graph.topLeft.Y, 1e-9, "it starts at the top margin");
+			Assert.AreEqual(2, generated.nPages);
+		}
+
+		static void Mouse(System.Windows.Forms.Control control, string handler, int x, int y)
+		{
+			typeof(System.Windows.Forms.Control).GetMethod(handler, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+				.Invoke(control, new object[] { new System.Windows.Forms.MouseEventArgs(System.Windows.Forms.MouseButtons.Left, 1, x, y, 0) });
+			System.Windows.Forms.Application.DoEvents();
+		}
+
+		[Test]
+		public void ABoxDraggedNearATabSnapsToItAndTheMoveIsUndoneAndRedone()
+		{
+			using (ReportForm form = new ReportForm(new ReportDocument(new ReportLayout(), new ReportData())))
+			{
+				form.Show();
+				System.Windows.Forms.Application.DoEvents();
+				ReportEditor editor = form.getEditor();
+				editor.CommandListener.processCommand(ReportCommand.SELECT_MODE, null);
+				editor.addRTFElement(@"{\rtf1 Sample A}");
+				PaperSpaceLayoutBox box = (PaperSpaceLayoutBox) editor.ReportManager.getLayoutObject(0);
+				double left = box.topLeft.X;
+				double tab = left + UnitUtil.fromMM(20);
+				editor.ReportManager.addTab(new Tab(tab), true);
+
+				TransformXY transform = editor.getTransformXY();
+				int x = (int) transform.TransformX(left + box.currentExtent.X / 2), y = (int) transform.TransformY(box.topLeft.Y + box.currentExtent.Y / 2);
+				int dx = (int) System.Math.Round(transform.ScaleX(UnitUtil.fromMM(20))) + 3;
+				Mouse(editor, "OnMouseDown", x, y);
+				Mouse(editor, "OnMouseMove", x + dx / 2, y);
+				Mouse(editor, "OnMouseMove", x + dx, y);
+				Mouse(editor, "OnMouseUp", x + dx, y);
+				Assert.AreEqual(tab, box.topLeft.X, 1e-9, "dropped 3 pixels past the tab, the box snaps onto it");
+
+				editor.undo();
+				Assert.AreEqual(left, ((PaperSpaceLayoutBox) editor.ReportManager.getLayoutObject(0)).topLeft.X, 1e-9);
+				editor.redo();
+				Assert.AreEqual(tab, ((PaperSpaceLayoutBox) editor.ReportManager.getLayoutObject(0)).topLeft.X, 1e-9);
+			}
+		}
+	}
+}
