@@ -1022,6 +1022,9 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories
 		protected const int CT_DEFAULT = 0;
 		protected const int CT_FLOAT = 1;
 		protected const int CT_INTEGER = 2;
+		// The names the pump units give the integer and default value types.
+		protected const int COM_INT = CT_INTEGER;
+		protected const int COM_BASE = CT_DEFAULT;
 
 		private static Random rnd = new Random(123);
 

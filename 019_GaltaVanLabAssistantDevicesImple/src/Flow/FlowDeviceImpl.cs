@@ -216,7 +216,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Flo
 		/// </summary>
 		internal void ReportRampStarted(RampStatus rampStatus)
 		{
-			rampStarted(this, new RampEventArgs(rampStatus));
+			rampStarted.Invoke(this, new RampEventArgs(rampStatus));
 		}
 	
 		/// <summary>
@@ -224,7 +224,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Flo
 		/// </summary>
 		internal void ReportRampEnded(RampStatus rampStatus)
 		{
-			rampEnded(this, new RampEventArgs(rampStatus));
+			rampEnded.Invoke(this, new RampEventArgs(rampStatus));
 		}
 	
 		/// <summary>
@@ -232,7 +232,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Flo
 		/// </summary>
 		internal void ReportRampAborted()
 		{
-			rampAborted(this, EventArgs.Empty);
+			rampAborted.Invoke(this, EventArgs.Empty);
 		}
 	
 		/// <summary>
@@ -249,7 +249,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Flo
 		/// </summary>
 		internal void ReportTargetSet(AbsTime time, double rh)
 		{
-			targetSet(this, new SingleDataEventArgs(time, rh));
+			targetSet.Invoke(this, new SingleDataEventArgs(time, rh));
 		}
 	
 		/// <summary>
@@ -257,7 +257,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Flo
 		/// </summary>
 		internal void ReportTargetReached(AbsTime time, double rh)
 		{
-			targetReached(this, new SingleDataEventArgs(time, rh));
+			targetReached.Invoke(this, new SingleDataEventArgs(time, rh));
 		}
 	
 		/// <summary>

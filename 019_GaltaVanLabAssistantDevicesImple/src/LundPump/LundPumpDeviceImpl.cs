@@ -54,7 +54,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Lun
         answer.setInteger("version", "Version", unit3812_5.Version);      
       }
       
-      AcoId acoId = GetDeviceAcoId();
+      AcoId acoId = GetDeviceAcoId(null);
       // Stored without a description, unlike the other fields.
       answer.setString("acoId", acoId.ToGuid().ToString());
 

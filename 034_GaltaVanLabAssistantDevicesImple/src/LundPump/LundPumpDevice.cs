@@ -344,7 +344,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Lun
             PumpPositionEventHandler handler = (PumpPositionEventHandler)LocalHandlers;
             if (handler != null) handler(sender, e);
 
-            if (HasRemoteHandlers) InvokeRemoteHandlers(sender, e);
+            if (HasRemoteHandlers) InvokeRemoteHandlers(new object[] { sender, e });
         }
 
         protected override IAsyncResult DoBeginInvoke(Delegate d, object[] args, AsyncCallback ac, object state)
@@ -486,7 +486,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Lun
             TimedPumpPositionEventHandler handler = (TimedPumpPositionEventHandler)LocalHandlers;
             if (handler != null) handler(sender, e);
 
-            if (HasRemoteHandlers) InvokeRemoteHandlers(sender, e);
+            if (HasRemoteHandlers) InvokeRemoteHandlers(new object[] { sender, e });
         }
 
         protected override IAsyncResult DoBeginInvoke(Delegate d, object[] args, AsyncCallback ac, object state)
@@ -610,7 +610,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Lun
             PumpActionEventHandler handler = (PumpActionEventHandler)LocalHandlers;
             if (handler != null) handler(sender, e);
 
-            if (HasRemoteHandlers) InvokeRemoteHandlers(sender, e);
+            if (HasRemoteHandlers) InvokeRemoteHandlers(new object[] { sender, e });
         }
 
         protected override IAsyncResult DoBeginInvoke(Delegate d, object[] args, AsyncCallback ac, object state)

@@ -6,6 +6,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Flo
 		/// Explicit values 0 and 1 keep the numeric mapping fixed.
 		/// </summary>
 		MassFlow = 0,
-		FlowSwitch = 1
+		FlowSwitch = 1,
+		ModeMassflow = MassFlow, ModeFlowswitch = FlowSwitch
 	}
 }
