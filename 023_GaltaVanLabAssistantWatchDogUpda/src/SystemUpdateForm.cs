@@ -727,7 +727,7 @@ namespace GaltaVan.LabAssistant.WatchDog.Updater
         {
           // The output path equals the input path, so conversion writes to the file it reads; no
           // connection is opened for local conversion.
-          systemUpdater.Convert(localTextBox.Text, DataSetFileConversion.ASCIIToBinary, localTextBox.Text);
+          DataSetFileConverter.DataSetFileConverter.Convert(localTextBox.Text, DataSetFileConversion.ASCIIToBinary, localTextBox.Text);
         }
         finally
         {
@@ -748,7 +748,7 @@ namespace GaltaVan.LabAssistant.WatchDog.Updater
         Cursor.Current = Cursors.WaitCursor;
         try
         {
-          systemUpdater.Convert(localTextBox.Text, DataSetFileConversion.BinaryToASCII, localTextBox.Text);
+          DataSetFileConverter.DataSetFileConverter.Convert(localTextBox.Text, DataSetFileConversion.BinaryToASCII, localTextBox.Text);
         }
         finally
         {

@@ -14,12 +14,16 @@ namespace GaltaVan.Util
 		/// <summary>Whether window titles and lists show file names with their extension.</summary>
 		public static bool ShowExtensions = true;
 
-		/// <summary>The folder joined with a name, with one separator between.</summary>
+		/// <summary>
+		/// The folder joined with a name, with one separator between: '\' where the folder is a
+		/// Windows path (one with a '\', such as an instrument's), else this system's separator.
+		/// </summary>
 		public static string appendToPath(string folder, string name)
 		{
 			if (string.IsNullOrEmpty(folder))
 				return name;
-			return folder.TrimEnd(Separators) + Path.DirectorySeparatorChar + name.TrimStart(Separators);
+			char separator = folder.IndexOf('\\') >= 0 ? '\\' : Path.DirectorySeparatorChar;
+			return folder.TrimEnd(Separators) + separator + name.TrimStart(Separators);
 		}
 
 		/// <summary>The name after the last separator, its extension left out if <paramref name="stripExtension"/>.</summary>

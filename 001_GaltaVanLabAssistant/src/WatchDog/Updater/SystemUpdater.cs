@@ -10,6 +10,7 @@ using System.Windows.Forms;
 using Microsoft.Win32;
 using GaltaVan;
 using GaltaVan.Util;
+using GaltaVan.DataSets;
 
 namespace GaltaVan.LabAssistant.WatchDog.Updater
 {
@@ -586,10 +587,10 @@ namespace GaltaVan.LabAssistant.WatchDog.Updater
             try
             {
                 Connect();
+                bool change;
                 try
                 {
-                    bool change = Update();
-                    action.End(change ? "System updated." : "System already updated");
+                    change = Update();
                 }
                 finally
                 {
@@ -601,6 +602,7 @@ namespace GaltaVan.LabAssistant.WatchDog.Updater
                            String.Format("Returned."));
                 
                 }
+                action.End(change ? "System updated." : "System already updated");
             }
             catch (Exception e)
             {
@@ -1122,6 +1124,67 @@ namespace GaltaVan.LabAssistant.WatchDog.Updater
                 ZIPBuilder.BuildZIP(zipMap, destFileName);
                 action.End(String.Format("Log files downloaded to {0}.", destFileName));
 
+            }
+            catch (Exception e)
+            {
+                RaiseError(e, action);
+            }
+        }
+
+        public void DownloadThermostatCalibrationFiles(string destFileName, bool convertToAscii)
+        {
+            DownloadDeviceFiles(destFileName, "Thermostat", convertToAscii);
+        }
+
+        public void DownloadCalorimeterCalibrationFiles(string destFileName, bool convertToAscii)
+        {
+            DownloadDeviceFiles(destFileName, "Calorimeter", convertToAscii);
+        }
+
+        public void DownloadMultiCalorimeterCalibrationFiles(string destFileName, bool convertToAscii)
+        {
+            DownloadDeviceFiles(destFileName, "Multicalorimeter", convertToAscii);
+        }
+
+        /// <summary>
+        /// Zips into destFileName the instrument's files of one kind of device: its device files
+        /// ("Thermostat 1[123].dat") and the calibration data files named after them, all in the
+        /// server's Router\Devices folder. With convertToAscii the device files (data set files) are
+        /// written as ASCII data set files.
+        /// </summary>
+        private void DownloadDeviceFiles(string destFileName, string productName, bool convertToAscii)
+        {
+            Action action = StartAction(String.Format("Downloading {0} files to {1}...", productName, destFileName), null);
+
+            try
+            {
+                CheckConnected();
+
+                string folder = @"C:\Documents and Settings\All Users\Application Data\GaltaVan\LabAssistant\Router\Devices\";
+                List<FileRef> files = new List<FileRef>();
+
+                foreach (string filename in DownloadDirectoryFilenames(folder))
+                {
+                    if (filename.StartsWith(productName + " ", StringComparison.OrdinalIgnoreCase))
+                    {
+                        string tmpFileName = Path.GetTempFileName();
+                        DownloadFile(tmpFileName, folder + filename);
+                        if (convertToAscii && filename.EndsWith(".dat", StringComparison.OrdinalIgnoreCase))
+                        {
+                            HeadedValue.ReadHeadedValue reader = HeadedValue.readHeadedValue(tmpFileName, null, null);
+                            HeadedValue.writeHeadedValue(tmpFileName, reader.HeadedValue, reader.FileHeader, reader.IsExternallyModified);
+                        }
+                        files.Add(new FileRef(tmpFileName, filename));
+                    }
+                }
+
+                FF.DirCreate(FF.GetFilePath(destFileName));
+                FF.FileDelete(destFileName);
+                ZIPBuilder.BuildZIP(files.ToArray(), destFileName);
+                foreach (FileRef file in files)
+                    File.Delete(file.FilePath);
+
+                action.End(String.Format("{0} files downloaded to {1}.", productName, destFileName));
             }
             catch (Exception e)
             {
@@ -2081,7 +2144,6 @@ namespace GaltaVan.LabAssistant.WatchDog.Updater
                 try
                 {
                     UpdateWindowsEmbedded(imageSetSourceFolder);
-                    action.End("Windows Embedded updated");
                     _log.LogInfo("SystemUpdater.cs", "RunUpdateWindowsEmbedded",
                                   String.Format("Returned."));
                 }
@@ -2089,6 +2151,7 @@ namespace GaltaVan.LabAssistant.WatchDog.Updater
                 {
                     Disconnect(true);
                 }
+                action.End("Windows Embedded updated");
             }
             catch (Exception e)
             {
