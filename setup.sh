@@ -89,6 +89,8 @@ addon Tam4 Server 045_GaltaVanLabAssistantDevicesImple/bin/Debug/net48/Tam4Serve
 # --- accessories ---
 
 # --- updater ---
+# None: the system updater installs the update package of its own folder (Embedded/), and its
+# instrument is the watchdog stand-in on this machine (README).
 
 SETUP_LIST="$list" csharp -e '
 foreach (string line in System.IO.File.ReadAllLines(System.Environment.GetEnvironmentVariable("SETUP_LIST"))) {

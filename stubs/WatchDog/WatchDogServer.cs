@@ -3,9 +3,9 @@
 // 25000 of this machine and keeps the instrument's drives in a folder: C:\ is <folder>/c, D:\ is
 // <folder>/d, a name matched whatever its case, as on Windows. Files sent to it are written there,
 // with folders made as needed; their attributes are not kept. Commands, service installs and
-// restarts are logged, not run: a restart ends the connection, as the instrument's would. The
-// versions it reports are the last ones set (kept in its Watchdog folder), else its own and the
-// runtime's. Start: mono WatchDog.exe [folder]; Enter stops it.
+// restarts are logged (on the console and in C:\WatchDogLog.txt), not run: a restart ends the
+// connection, as the instrument's would. The versions it reports are the last ones set (kept in its
+// Watchdog folder), else its own and the runtime's. Start: mono WatchDog.exe [folder]; Enter stops it.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -24,6 +24,7 @@ namespace WatchDog
 		private readonly List<TcpClient> clients = new List<TcpClient>();
 		private TcpListener listener;
 		private int logLevel = 1;
+		private bool console;
 
 		public WatchDogServer(string root)
 		{
@@ -36,6 +37,7 @@ namespace WatchDog
 		{
 			listener = new TcpListener(IPAddress.Loopback, Port);
 			listener.Start();
+			Log("watchdog started");
 			new Thread(Accept) { IsBackground = true }.Start();
 		}
 
@@ -77,7 +79,7 @@ namespace WatchDog
 			catch (Exception e)
 			{
 				if (!(e is IOException || e is ObjectDisposedException))
-					Console.WriteLine(e);
+					Log(e.ToString());
 			}
 			finally
 			{
@@ -107,17 +109,17 @@ namespace WatchDog
 					return Answer(writer, () => WriteFile(VersionsPath, Encoding.UTF8.GetBytes(text)));
 				case 0x7AFB:
 				case 0x7AFC:
-					Console.WriteLine(command == 0x7AFB ? "update mode entered" : "update mode left");
+					Log(command == 0x7AFB ? "update mode entered" : "update mode left");
 					return Answer(writer, () => { });
 				case 0x7AFD:
 				case 0x7AFE:
-					Console.WriteLine("restart");
+					Log("restart");
 					Answer(writer, () => { });
 					return false;
 				case 0x7AFF:
 					byte[] watchDog = ReadData(reader);
 					Answer(writer, () => WriteFile(MapPath(@"C:\Program files\GaltaVan\Watchdog\WatchDog.exe"), watchDog));
-					Console.WriteLine("restart with the new watchdog");
+					Log("restart with the new watchdog");
 					return false;
 				case 0:
 				case 8:
@@ -143,7 +145,7 @@ namespace WatchDog
 				case 13:
 					string commandLine = ReadString(reader);
 					reader.ReadInt32();
-					Console.WriteLine((command == 3 ? "execute " : command == 12 ? "install service " : "uninstall service ") + commandLine);
+					Log((command == 3 ? "execute " : command == 12 ? "install service " : "uninstall service ") + commandLine);
 					Answer(writer, () => { });
 					writer.Write(0);
 					return true;
@@ -181,9 +183,21 @@ namespace WatchDog
 					}
 					return true;
 				default:
-					Console.WriteLine("unknown command {0}", command);
+					Log("unknown command " + command);
 					return false;
 			}
+		}
+
+		/// <summary>
+		/// Writes to the watchdog's log on the instrument, C:\WatchDogLog.txt, and to the console where
+		/// the program runs on its own.
+		/// </summary>
+		private void Log(string text)
+		{
+			if (console)
+				Console.WriteLine(text);
+			lock (clients)
+				File.AppendAllText(Path.Combine(root, "c/WatchDogLog.txt"), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss ") + text + Environment.NewLine);
 		}
 
 		private string VersionsPath
@@ -205,7 +219,7 @@ namespace WatchDog
 			}
 			catch (Exception e)
 			{
-				Console.WriteLine(e.Message);
+				Log(e.Message);
 				writer.Write((byte)0);
 				writer.Write(e is FileNotFoundException ? 2 : e is DirectoryNotFoundException ? 3 : e is UnauthorizedAccessException ? 5 : 31);
 				return false;
@@ -216,7 +230,7 @@ namespace WatchDog
 		{
 			Directory.CreateDirectory(Path.GetDirectoryName(path));
 			File.WriteAllBytes(path, data);
-			Console.WriteLine("written {0} ({1} bytes)", path, data.Length);
+			Log("written " + path + " (" + data.Length + " bytes)");
 		}
 
 		/// <summary>
@@ -264,6 +278,7 @@ namespace WatchDog
 		public static void Main(string[] args)
 		{
 			WatchDogServer server = new WatchDogServer(args.Length > 0 ? args[0] : ".");
+			server.console = true;
 			server.Start();
 			Console.WriteLine("Watchdog stand-in on port {0}, instrument drives in {1}; Enter stops it.", Port, server.root);
 			if (Console.ReadLine() == null)

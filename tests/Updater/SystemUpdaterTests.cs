@@ -37,7 +37,21 @@ namespace GaltaVan.Tests.Updater
 		{
 			instrument = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
 			watchDog = new WatchDogServer(instrument);
-			watchDog.Start();
+			// The updater's port is fixed: wait while another run holds it.
+			for (int attempt = 0; ; attempt++)
+			{
+				try
+				{
+					watchDog.Start();
+					return;
+				}
+				catch (System.Net.Sockets.SocketException)
+				{
+					if (attempt == 120)
+						throw;
+					Thread.Sleep(1000);
+				}
+			}
 		}
 
 		[TearDown]
@@ -53,6 +67,11 @@ namespace GaltaVan.Tests.Updater
 		/// </summary>
 		static string Update(bool force, out SystemUpdaterErrorEventArgs error)
 		{
+			return Update(force, null, out error);
+		}
+
+		static string Update(bool force, string imageSet, out SystemUpdaterErrorEventArgs error)
+		{
 			SystemUpdater updater = new SystemUpdater("127.0.0.1");
 			updater.ThrowActionException = false;
 			string status = null;
@@ -62,7 +81,10 @@ namespace GaltaVan.Tests.Updater
 			updater.UpdateCompleted += (source, e) => done.Set();
 			updater.ErrorOccured += (source, e) => { reported = e; done.Set(); };
 
-			updater.BeginUpdate(force);
+			if (imageSet == null)
+				updater.BeginUpdate(force);
+			else
+				updater.BeginUpdateWindowsEmbedded(imageSet);
 
 			Assert.IsTrue(done.WaitOne(60000), "the update did not end");
 			error = reported;
@@ -115,6 +137,31 @@ namespace GaltaVan.Tests.Updater
 			Assert.AreEqual("System updated.", Update(true, out error));
 			Assert.IsTrue(File.Exists(InstrumentFile(@"C:\Program files\GaltaVan\LabAssistant\GaltaVan.dll")));
 			Assert.AreEqual(VersionChange.Same, CheckVersions().GetVersionChange(EmbeddedProgram.LabAssistant));
+		}
+
+		[Test]
+		public void WindowsImageSetGoesToBothPartitionsAndTheSystemStartsFromThePrimaryOne()
+		{
+			string imageSet = Path.Combine(instrument, "images");
+			foreach (string drive in new string[] { "C", "D" })
+			{
+				string image = Path.Combine(imageSet, drive);
+				Directory.CreateDirectory(Path.Combine(image, "Windows"));
+				Directory.CreateDirectory(Path.Combine(image, "Program files/GaltaVan/Watchdog"));
+				File.WriteAllText(Path.Combine(image, "boot.ini"), "[boot loader]\r\ntimeout=0\r\ndefault=multi(0)disk(0)rdisk(0)partition(" +
+					(drive == "C" ? 1 : 2) + ")\\WINDOWS\r\n[operating systems]\r\n");
+				File.WriteAllText(Path.Combine(image, "Windows/explorer.exe"), drive);
+				File.WriteAllText(Path.Combine(image, "Program files/GaltaVan/Watchdog/Watchdog.exe"), drive);
+			}
+			File.Copy(Path.Combine(imageSet, "C/boot.ini"), InstrumentFile(@"C:\boot.ini"));
+
+			SystemUpdaterErrorEventArgs error;
+			Assert.AreEqual("Windows Embedded updated", Update(false, imageSet, out error));
+
+			Assert.AreEqual("D", File.ReadAllText(InstrumentFile(@"D:\Windows\explorer.exe")));
+			Assert.AreEqual("C", File.ReadAllText(InstrumentFile(@"C:\Windows\explorer.exe")));
+			FileAssert.AreEqual(Path.Combine(imageSet, "C/boot.ini"), InstrumentFile(@"C:\boot.ini"));
+			Assert.IsTrue(File.Exists(InstrumentFile(@"C:\Program files\GaltaVan\LabAssistant\GaltaVan.dll")));
 		}
 
 		[Test]
