@@ -113,7 +113,8 @@ namespace GaltaVan.LabAssistant.ResultsDb
                 projId.ToGuid(),
                 ObjectIdType.Folder,
                 message,
-                detailsText
+                detailsText,
+                GaltaVan.LabAssistant.Security.AuditLevel.Info
                 );
         }
 
@@ -126,7 +127,8 @@ namespace GaltaVan.LabAssistant.ResultsDb
                 fileId.ToGuid(),
                 ObjectIdType.Document,
                 message,
-                detailsText
+                detailsText,
+                GaltaVan.LabAssistant.Security.AuditLevel.Info
                 );
         }
 
