@@ -3142,7 +3142,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
                     sb.Append("High pump speed" + Environment.NewLine);
                 }
                 sb.AppendFormat("Prethermostat temperature:\t{0} °C", prethermostatTemperature.ToString());
-                device.AdvancedActionSuccess(string.Format("Thermostat heat flow calibrated at {0} °C.", temperature), sb.ToString());
+                device.AdvancedActionSuccess(string.Format("Thermostat heat flow calibrated at {0} °C.", temperature) + Environment.NewLine + sb.ToString());
             }
             catch (Exception exc)
             {
@@ -3297,7 +3297,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 
                 SetCoolerParameters(parameterSet);
 
-                device.AdvancedActionSuccess("Cooler parameters committed.", parameterSet.ToString());
+                device.AdvancedActionSuccess("Cooler parameters committed." + Environment.NewLine + parameterSet.ToString());
             }
             catch (Exception e)
             {

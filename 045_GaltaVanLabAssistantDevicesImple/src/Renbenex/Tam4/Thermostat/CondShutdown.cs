@@ -4,7 +4,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat
 	/// </summary>
 	internal enum CondShutdown {
 
-		None,
+		None, Clear = None,
 
 		CommWatchdog,
 		PtMin,
