@@ -458,7 +458,7 @@ namespace GaltaVan.LabAssistant.Analysis.HeatCapacity
 			return builderObject;
 		}
 		
-		private string FindBathTemperature(GaltaVan.DataSets.DataSet dataset)
+		internal static string FindBathTemperature(GaltaVan.DataSets.DataSet dataset)
 		{
 			GaltaVan.DataSets.DataSet dataseries = dataset.getDataSet("dataSeries");
 			string[] keys = dataseries.getKeys();
