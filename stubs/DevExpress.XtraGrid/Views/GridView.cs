@@ -124,6 +124,9 @@ namespace DevExpress.XtraGrid.Views.Grid
                 int displayIndex = 0;
                 foreach (GridColumn column in VisibleColumns) gridColumns[column].DisplayIndex = displayIndex++;
                 ApplyOptions(grid);
+                // A plain list tells no one of its changes: its rows are read again, as a layout change does.
+                if (grid.DataSource is IList && !(grid.DataSource is IBindingList) && grid.BindingContext != null)
+                    ((CurrencyManager)grid.BindingContext[grid.DataSource]).Refresh();
             }
             finally
             {
