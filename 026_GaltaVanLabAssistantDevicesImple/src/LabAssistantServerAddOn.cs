@@ -8,6 +8,7 @@ using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat.Gra
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat.Haake;
 using GaltaVan.LabAssistant.Server.Device;
 using GaltaVan.LabAssistant.WatchDog;
+using CalorimeterServerProduct = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimeter.CalorimeterServerProduct;
 
 public class LabAssistantServerAddOn
 {

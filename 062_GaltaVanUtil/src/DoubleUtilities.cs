@@ -21,7 +21,7 @@ namespace GaltaVan.Util
 		}
 
 		/// <summary>False for NaN and the infinities.</summary>
-		public static bool IsValid(double value)
+		public static bool IsValid(this double value)
 		{
 			return !double.IsNaN(value) && !double.IsInfinity(value);
 		}

@@ -1,4 +1,5 @@
 using System;
+using IMockHeatProducer = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimeter.IMockHeatProducer;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimeter
 {

@@ -6,6 +6,8 @@ using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3;
 using GaltaVan.LabAssistant.Devices.Com.Rpc;
 using GaltaVan.LabAssistant.Util;
 using GaltaVan.LabAssistant.Server.Device;
+using TAM3MultiCalorimeterRPC = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal.TAM4MultiCalorimeterRPC;
+using TAM3MultiCalorimeterSupervisorRPC = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal.TAM4MultiCalorimeterSupervisorRPC;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal
 {

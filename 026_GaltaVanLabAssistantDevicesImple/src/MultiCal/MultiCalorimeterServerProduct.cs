@@ -2,6 +2,9 @@ using System.Collections;
 using GaltaVan.LabAssistant.Devices.Implementations.Calorimetry;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal.Configurator;
 using GaltaVan.LabAssistant.Devices.Com.Rpc ; 
+using MultiCalConfiguratorImpl = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal.Configurator.MultiCalConfiguratorImpl;
+using TAM3MultiCalorimeterRPC = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal.TAM4MultiCalorimeterRPC;
+using TAM3MultiCalorimeterSupervisorRPC = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal.TAM4MultiCalorimeterSupervisorRPC;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal
 {

@@ -9,6 +9,9 @@ using GaltaVan.DataSets;
 using GaltaVan.LabAssistant.Core;
 using GaltaVan.LabAssistant.Devices.Com.Rpc;
 using GaltaVan.LabAssistant.Devices.DeviceTypes.Calorimeters;
+using TAM3BathRegulatorRPC = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat.TAM4BathRegulatorRPC;
+using TempAndSlope = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat.TempAndSlope;
+using TempAndSlopeEx = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat.TempAndSlopeEx;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 {

@@ -1,3 +1,4 @@
+using PtData = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat.PtData;
 // Ambient Thermostat Server - Bath Data
 //
 // This class holds all the variables used to describe a Bath

@@ -1,3 +1,9 @@
+using C167P5Utilities = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.C167P5Utilities;
+using CriticalTempRangeOverrideManager = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat.CriticalTempRangeOverrideManager;
+using PtData = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat.PtData;
+using RTParametersFunction = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat.RTParametersFunction;
+using TAM3BathRegulatorListener = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat.TAM4BathRegulatorListener;
+using TAM3BathRegulatorRPC = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat.TAM4BathRegulatorRPC;
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 {
 	using System;

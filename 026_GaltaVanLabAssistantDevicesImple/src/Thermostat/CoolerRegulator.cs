@@ -9,10 +9,9 @@ using GaltaVan.LabAssistant.Util.Filter;
 
 using GaltaVan.LabAssistant.Devices;
 using GaltaVan.LabAssistant.Devices.Com.Rpc;
-using GaltaVan.LabAssistant.Devices.Com.Rpc.Client;
-using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Thermostat;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Periphery;
 using StdMath = GaltaVan.Util.StdMath;
+using TAM3BathRegulatorRPC = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat.TAM4BathRegulatorRPC;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 {

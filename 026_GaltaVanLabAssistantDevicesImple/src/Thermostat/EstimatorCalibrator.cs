@@ -8,6 +8,7 @@ using GaltaVan.LabAssistant.Devices.Com.Rpc;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat.Grant;
 using GaltaVan.Util.StdMath;
 using EstimatorData = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat.EstimatorData;
+using TAM3BathRegulatorRPC = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat.TAM4BathRegulatorRPC;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 {

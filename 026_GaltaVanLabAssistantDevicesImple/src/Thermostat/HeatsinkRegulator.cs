@@ -8,6 +8,7 @@ using GaltaVan.LabAssistant.Util.Filter;
 
 using GaltaVan.Util;
 using StdMath = GaltaVan.Util.StdMath;
+using TempAndSlopeEx = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat.TempAndSlopeEx;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat {
 

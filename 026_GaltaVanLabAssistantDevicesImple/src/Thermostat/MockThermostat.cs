@@ -14,6 +14,7 @@ using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3;
 using GaltaVan.LabAssistant.Devices.Com.Rpc;
 using GaltaVan.LabAssistant.Server.MockBus;
 using GaltaVan.LabAssistant.Server.Server;
+using PtData = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat.PtData;
 
 #endregion
 

@@ -3,6 +3,7 @@ using GaltaVan.LabAssistant.Devices.Com.Rpc;
 using GaltaVan.Util;
 
 using GaltaVan.LabAssistant.Util;
+using TAM3BathRegulatorRPC = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat.TAM4BathRegulatorRPC;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat {
 	/// <summary>

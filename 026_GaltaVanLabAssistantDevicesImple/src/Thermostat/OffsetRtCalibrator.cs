@@ -1,6 +1,8 @@
 using System;
 using GaltaVan.Diagnostics;
 using GaltaVan.Util;
+using RTParametersFunction = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat.RTParametersFunction;
+using RtCalibratorBase = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat.RtCalibratorBase;
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat {
 	/** This class creates an estimation of the true sample temperature using a linear
 	 * combination of weighted calibrated time points.

@@ -12,6 +12,9 @@ using GaltaVan.LabAssistant.Util;
 using GaltaVan.Logging;
 
 using ThreadPool = GaltaVan.Util.ThreadPoolEx;
+using IPreThermostat = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat.IPreThermostat;
+using PreThermostatAlarm = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat.PreThermostatAlarm;
+using SingleDataEventHandler = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat.SingleDataEventHandler;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 {
@@ -154,7 +157,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 		/// </summary>
 		private void SetBoolean(DataSet dataset, string path, bool newVal)
 		{
-			ValueParentValue valPar = dataset.getValue(path);
+			Value valPar = dataset.getValue(path);
 			BooleanValue val = (BooleanValue)valPar;
 			GaltaVan.Util.BooleanEx alarmState = GaltaVan.Util.CBoolean.ToBooleanEx(val.Get());
 			if( ((GaltaVan.Util.BooleanEx)newVal) == alarmState )

@@ -1,7 +1,10 @@
 using System;
 using System.Diagnostics;
-using GaltaVan.LabAssistant.Common;
 using GaltaVan.LabAssistant.Util.Filter;
+using FullRtCalibrator = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat.FullRtCalibrator;
+using RTParameterConstants = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat.RTParameterConstants;
+using RTParametersFunction = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat.RTParametersFunction;
+using RtCalibratorBase = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat.RtCalibratorBase;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 {

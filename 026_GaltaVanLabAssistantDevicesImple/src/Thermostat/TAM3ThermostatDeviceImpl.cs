@@ -704,7 +704,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 		internal void ReportHeatflowCalibrationPointSetChanged()
 		{
 			// Raises the event directly on this instance as sender.
-			heatflowCalibrationPointSetChanged(this, EventArgs.Empty);
+			heatflowCalibrationPointSetChanged.Invoke(this, EventArgs.Empty);
 		}
 
 		/// <summary>
@@ -854,7 +854,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 		internal void ReportTemperatureRangeCalibrationScheduleChanged()
 		{
 			// Raises the event directly on this instance as sender.
-			temperatureRangeCalibrationScheduleChanged(this, EventArgs.Empty);
+			temperatureRangeCalibrationScheduleChanged.Invoke(this, EventArgs.Empty);
 		}
 
 		/// <summary>

@@ -18,6 +18,11 @@ using GaltaVan.LabAssistant.Server.Server;
 using GaltaVan.LabAssistant.WatchDog;
 using GaltaVan.Diagnostics;
 using GaltaVan.Util;
+using CondShutdown = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat.CondShutdown;
+using TAM3BathRegulatorListener = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat.TAM4BathRegulatorListener;
+using TAM3BathRegulatorRPC = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat.TAM4BathRegulatorRPC;
+using TAM3BathSupervisorListener = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat.TAM4BathSupervisorListener;
+using TAM3BathSupervisorRPC = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat.TAM4BathSupervisorRPC;
 
 #endregion
 
@@ -506,7 +511,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 
 				bool implementsResetRestartCondition = m_bathRegulatorRPC.implements("resetRestartCondition");
 
-				if (condShutdown != CondShutdown.Clear)
+				if (condShutdown != CondShutdown.None)
 				{
 					bool noInternalCondition = true;
 					// A regulator that cannot reset its restart condition, and reports rst 0,
@@ -518,7 +523,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 					if (noInternalCondition)
 					{
 						// Only the communication watchdog and the Pt low and high limits map to a
-						// shutdown cause. Any other non-Clear condition is passed over without a
+						// shutdown cause. Any other condition but None is passed over without a
 						// report.
 						switch (condShutdown)
 						{

@@ -1,9 +1,10 @@
-using GaltaVan.LabAssistant.Argument;
 using GaltaVan.LabAssistant.Server.Device;
 using GaltaVan.LabAssistant.Devices.Com.Rpc;
 using GaltaVan.LabAssistant.Data;
 using GaltaVan.DataSets;
 using GaltaVan.DataSets.Util;
+using TAM3BathRegulatorRPC = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat.TAM4BathRegulatorRPC;
+using TAM3BathSupervisorRPC = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat.TAM4BathSupervisorRPC;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 {

@@ -1,8 +1,8 @@
 namespace GaltaVan.LabAssistant.WatchDog
 {
-    public enum ShutDownAction { Exit, Restart, PowerOff }
+    public enum ShutDownAction { Exit, Restart, PowerOff, PowerDown = PowerOff }
 
-    public enum ClientType { Router, Application, Embedded = Application }
+    public enum ClientType { Router, Application, Embedded = Application, Worker = Router }
 
     /// <summary>
     /// None is the default value, so an unset field reads as no failure.
@@ -12,7 +12,12 @@ namespace GaltaVan.LabAssistant.WatchDog
         None,
         TempLow,
         TempHigh,
-        CommunicationError
+        CommunicationError,
+
+        // The thermostat server's names for the same failures
+        ThermostatModuleLowerLimitCondition = TempLow,
+        ThermostatModuleUpperLimitCondition = TempHigh,
+        ThermostatModuleCommWatchdogShutDown = CommunicationError
     }
 
     public enum ThermostatServerFailure
@@ -30,7 +35,22 @@ namespace GaltaVan.LabAssistant.WatchDog
         OilLevel,
         IllegalFanRate,
         IllegalElectronicsTemperature,
-        TempIllegalCorr
+        TempIllegalCorr,
+
+        // The thermostat watchdog's names for the same failures
+        TemperatureRegulationFailure = RegulationFailed,
+        LowPtReadout = TempLow,
+        HighPtReadout = TempHigh,
+        LowSlavePtReadout = SecondaryTempLow,
+        HighSlavePtReadout = SecondaryTempHigh,
+        SlavePtReadoutOutOfRange = SecondaryTempDiscrepancy,
+        PtReferenceOutOfRange = IllegalReferenceVoltage,
+        FuseReferenceOutOfRange = IllegalFuseVoltage,
+        OvertemperatureAlarm = HardwareTempMonitor,
+        LevelAlarm = OilLevel,
+        FanRpsOutOfRange = IllegalFanRate,
+        ElectronicsTemperatureOutOfRange = IllegalElectronicsTemperature,
+        PtReadoutCorrectionOverflow = TempIllegalCorr
     }
 
     /// <summary>

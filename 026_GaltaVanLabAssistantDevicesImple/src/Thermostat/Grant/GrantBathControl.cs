@@ -1,3 +1,6 @@
+using IPreThermostat = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat.IPreThermostat;
+using PreThermostatAlarm = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat.PreThermostatAlarm;
+using SingleDataEventHandler = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat.SingleDataEventHandler;
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat.Grant {
     using System;
 
@@ -65,7 +68,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
         /// </summary>
         private void CreateAndRunControl() {
             try {
-                idMsgPumpThread = WinInterop.Kernel.GetCurrentThreadId();
+                idMsgPumpThread = (int)WinInterop.Kernel.GetCurrentThreadId();
 
                 System.Windows.Forms.Panel panel = new System.Windows.Forms.Panel();
                 axBathControl = new AxBATHCONTROLLib.AxBathControl();

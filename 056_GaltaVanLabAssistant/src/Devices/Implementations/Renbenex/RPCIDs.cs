@@ -3,7 +3,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex {
   /// Protocol identifiers for device communication; the values are wire-level ids, so changing one
   /// breaks talking to devices already using it.
   /// </summary>
-  public class RPCIds {
+  public partial class RPCIds {
     public const int PID_TAM2_THERMOSTAT = 5140;
     public const int PID_TAM2_THERMOSTAT_SUPERVISOR = 5142;
     public const int PID_TAM2_CALORIMETER = 5143;

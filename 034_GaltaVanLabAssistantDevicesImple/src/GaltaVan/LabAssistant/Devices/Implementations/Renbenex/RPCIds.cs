@@ -1,6 +1,6 @@
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex
 {
-    public class RPCIds
+    public partial class RPCIds
     {
         public const int PID_TAM2_FLOWCONTROLLER = 5200;
         public const int PID_TAM2_LUNDPUMP = 5201;
