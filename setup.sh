@@ -37,6 +37,17 @@ reg HKLM 'SYSTEM\CurrentControlSet\Services\TcpIp\Parameters' Domain ""
 # --- devices ---
 
 # --- security ---
+# The security server (LabAssistantSecurityService): its users, permissions and audit files, and its
+# port; EnterpriseManager connects to it on this machine.
+folder "$data/Security"
+folder "$data/Security/Audit"
+reg HKLM "$lab\\SecurityServer" SecurityFilesRoot "$data/Security"
+reg HKLM "$lab\\SecurityServer" AuditFilesFolder "$data/Security/Audit"
+reg HKLM "$lab\\SecurityServer" SecurityRemotingPort 4712 dword
+reg HKCU "$lab\\EnterpriseManager\\SecurityServer" DisplayName "Security server"
+reg HKCU "$lab\\EnterpriseManager\\SecurityServer" Protocol TcpIp
+reg HKCU "$lab\\EnterpriseManager\\SecurityServer" HostName 127.0.0.1
+reg HKCU "$lab\\EnterpriseManager\\SecurityServer" RemotingPort 4712 dword
 
 # --- client ---
 # The client's own settings (per user): the login dialog at start, the devices connected after login,
@@ -51,6 +62,22 @@ reg HKCU "$lab\\Client\\UserManagerConnection" RemotingPort 4712 dword
 reg HKLM "$lab" ManageServices 0 dword
 
 # --- results ---
+# The results database server: its SQL Server at 127.0.0.1 (the stand-in of stubs/SqlServer) with a
+# SQL Server login, the folder of its files, and the security server on this machine. Its temporary
+# files go to the fixed folder its code names (c:\LabAssistant data, without the drive under Mono).
+folder "$data/ResultsDb"
+reg HKLM "$lab\\ResultsDb" DbHost 127.0.0.1
+reg HKLM "$lab\\ResultsDb" DbDatabaseName LabAssistantResults
+reg HKLM "$lab\\ResultsDb" DbIntegratedSecurity 0 dword
+reg HKLM "$lab\\ResultsDb" DbUser labassistant
+reg HKLM "$lab\\ResultsDb" DbPassword labassistant
+reg HKLM "$lab\\ResultsDb" DbFilesRoot "$data/ResultsDb"
+reg HKLM "$lab\\ResultsDb\\UserManagerConnection" DisplayName "Security server"
+reg HKLM "$lab\\ResultsDb\\UserManagerConnection" Protocol TcpIp
+reg HKLM "$lab\\ResultsDb\\UserManagerConnection" HostName 127.0.0.1
+reg HKLM "$lab\\ResultsDb\\UserManagerConnection" RemotingPort 4712 dword
+folder "/LabAssistant data/Database/Temporary files"
+chmod 1777 "/LabAssistant data/Database/Temporary files" "$data/ResultsDb"
 
 # --- tam4 ---
 
