@@ -82,6 +82,9 @@ chmod 1777 "/LabAssistant data/Database/Temporary files" "$data/ResultsDb"
 # --- tam4 ---
 
 # --- tam3 ---
+# The TAM3 server add-on: the TAM3 thermostat (the emulated one on the mock bus), calorimeter and
+# multi-calorimeter products.
+addon Tam3 Server 026_GaltaVanLabAssistantDevicesImple/bin/Debug/net48/Tam3ServerAddOn.dll
 
 # --- accessories ---
 

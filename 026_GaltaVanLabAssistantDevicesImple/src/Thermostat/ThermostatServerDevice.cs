@@ -171,6 +171,15 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 				return hasPostDetectorVeryLowGain;
 			}
 		}
+
+		/// <summary>
+		/// Logs an advanced setting that was changed, with the details (such as a calibration's
+		/// values) that the advanced log shows beside it.
+		/// </summary>
+		internal void AdvancedActionSuccess(string message, string detailsText)
+		{
+			AdvancedLogger.Info(message, detailsText);
+		}
 		#endregion
 
 		#region ***  Overriden methods  ***
@@ -306,10 +315,10 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 				// numDevices must match how many idDeviceN entries are read. IsDeviceContained
 				// reads idDevice1 up to idDevice{numDevices}.
 				publicData_containedDevices.addIntegerValue("numDevices", 4); //default is to contain all devices
-				publicData_containedDevices.addStringValue("idDevice1");
-				publicData_containedDevices.addStringValue("idDevice2");
-				publicData_containedDevices.addStringValue("idDevice3");
-				publicData_containedDevices.addStringValue("idDevice4");
+				publicData_containedDevices.addStringValue("idDevice1", null);
+				publicData_containedDevices.addStringValue("idDevice2", null);
+				publicData_containedDevices.addStringValue("idDevice3", null);
+				publicData_containedDevices.addStringValue("idDevice4", null);
 
 				persistentData.addFloatValue("publicData.finalTemperature", 25.0);
 				persistentData.addFloatValue("publicData.targetTemperature");
@@ -437,7 +446,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 				stateData.addBooleanValue("isStillScanning", false);
 				stateData.addBooleanValue("isOverflowPumpActive", false);
 				stateData.addBooleanValue("hasRegulationFailed", false);
-				bathTemperature = new DelayedSetter(workPostponer, stateData.addFloatValue("bathTemperature"), DelayedSetMethod.DelayOldValue);
+				bathTemperature = new DelayedSetter(workPostponer, stateData.addFloatValue("bathTemperature"), DelayedSetMethod.Latest);
 
 				DataSet fuseData = volatileData.addDataSet("publicData.fuseData");
 				// Six fuse values, fuse1 to fuse6, to match the six fuses in the regulator's fuse
@@ -446,7 +455,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 
 				for (int i = 0; i < 6; ++i)
 				{
-					fuseSetters[i] = new DelayedSetter(workPostponer, fuseData.addFloatValue("fuse" + (i + 1), 0.0), DelayedSetMethod.DelayOldValue);
+					fuseSetters[i] = new DelayedSetter(workPostponer, fuseData.addFloatValue("fuse" + (i + 1), 0.0), DelayedSetMethod.Latest);
 				}
 
 				DataSet fuseSettings = persistentData.addDataSet("publicData.fuseSettings");
@@ -459,7 +468,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 
 				for (int i = 0; i < fanSetters.Length; i++)
 				{
-					fanSetters[i] = new DelayedSetter(workPostponer, fanData.addFloatValue("fan" + (i + 1)), DelayedSetMethod.DelayOldValue);
+					fanSetters[i] = new DelayedSetter(workPostponer, fanData.addFloatValue("fan" + (i + 1)), DelayedSetMethod.Latest);
 				}
 
 				DataSet fanSettings = persistentData.addDataSet("publicData.fanSettings");
@@ -469,16 +478,16 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 				fanSettings.addBooleanValue("enableFanWatchdog", supportsFanWatchDog && false);
 
 				DataSet alarmData = volatileData.addDataSet("publicData.alarmData");
-				m_overtempAlarmSetter = new DelayedBoolSetter(workPostponer, alarmData.addBooleanValue("overtemp"), DelayedSetMethod.DelayOldValue);
-				m_leakageAlarmSetter = new DelayedBoolSetter(workPostponer, alarmData.addBooleanValue("leakage"), DelayedSetMethod.DelayOldValue);
+				m_overtempAlarmSetter = new DelayedBoolSetter(workPostponer, alarmData.addBooleanValue("overtemp"), DelayedSetMethod.Latest);
+				m_leakageAlarmSetter = new DelayedBoolSetter(workPostponer, alarmData.addBooleanValue("leakage"), DelayedSetMethod.Latest);
 
 				DataSet postDetectorDynamicParameters = volatileData.addDataSet("publicData.postDetectorDynPars");
-				postDetectorSeebeckSetter = new DelayedSetter(workPostponer, postDetectorDynamicParameters.addFloatValue("seebeck", "V/K"), DelayedSetMethod.DelayOldValue);
-				postDetectorTauSetter = new DelayedSetter(workPostponer, postDetectorDynamicParameters.addFloatValue("tau", "s"), DelayedSetMethod.DelayOldValue);
-				postDetectorUOffsetSetter = new DelayedSetter(workPostponer, postDetectorDynamicParameters.addFloatValue("rtUOffset", "V"), DelayedSetMethod.DelayOldValue);
+				postDetectorSeebeckSetter = new DelayedSetter(workPostponer, postDetectorDynamicParameters.addFloatValue("seebeck", "V/K"), DelayedSetMethod.Latest);
+				postDetectorTauSetter = new DelayedSetter(workPostponer, postDetectorDynamicParameters.addFloatValue("tau", "s"), DelayedSetMethod.Latest);
+				postDetectorUOffsetSetter = new DelayedSetter(workPostponer, postDetectorDynamicParameters.addFloatValue("rtUOffset", "V"), DelayedSetMethod.Latest);
 
 				DataSet prethermostatState = volatileData.addDataSet("publicData.prethermostatState");
-				prethermostatBathTemperatureSetter = new DelayedSetter(workPostponer, prethermostatState.addFloatValue("bathTemperature", "°C"), DelayedSetMethod.DelayOldValue);
+				prethermostatBathTemperatureSetter = new DelayedSetter(workPostponer, prethermostatState.addFloatValue("bathTemperature", "°C"), DelayedSetMethod.Latest);
 				prethermostatState.addFloatValue("targetTemperature", null, "°C", GaltaVan.Util.Prefix.NONE);
 				prethermostatState.addBooleanValue("alarmCooling", false);
 				prethermostatState.addBooleanValue("alarmMotorOverload", false);
