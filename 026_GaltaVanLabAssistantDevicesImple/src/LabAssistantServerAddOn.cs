@@ -9,6 +9,7 @@ using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat.Haa
 using GaltaVan.LabAssistant.Server.Device;
 using GaltaVan.LabAssistant.WatchDog;
 using CalorimeterServerProduct = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimeter.CalorimeterServerProduct;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimeter;
 
 public class LabAssistantServerAddOn
 {

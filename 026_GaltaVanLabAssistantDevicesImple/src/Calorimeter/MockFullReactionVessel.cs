@@ -1,5 +1,6 @@
 using System;
 using IMockHeatProducer = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimeter.IMockHeatProducer;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimeter;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimeter
 {

@@ -1,4 +1,5 @@
 using PtData = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat.PtData;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat;
 // Ambient Thermostat Server - Bath Data
 //
 // This class holds all the variables used to describe a Bath

@@ -5,6 +5,7 @@ using FullRtCalibrator = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.
 using RTParameterConstants = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat.RTParameterConstants;
 using RTParametersFunction = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat.RTParametersFunction;
 using RtCalibratorBase = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat.RtCalibratorBase;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 {

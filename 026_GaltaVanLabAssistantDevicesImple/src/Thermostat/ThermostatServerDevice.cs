@@ -19,6 +19,7 @@ using GaltaVan.LabAssistant.WatchDog;
 using GaltaVan.Diagnostics;
 using GaltaVan.Util;
 using CondShutdown = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat.CondShutdown;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat;
 using TAM3BathRegulatorListener = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat.TAM4BathRegulatorListener;
 using TAM3BathRegulatorRPC = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat.TAM4BathRegulatorRPC;
 using TAM3BathSupervisorListener = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat.TAM4BathSupervisorListener;

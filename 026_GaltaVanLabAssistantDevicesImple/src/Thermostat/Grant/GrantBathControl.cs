@@ -1,6 +1,7 @@
 using IPreThermostat = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat.IPreThermostat;
 using PreThermostatAlarm = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat.PreThermostatAlarm;
 using SingleDataEventHandler = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat.SingleDataEventHandler;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat;
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat.Grant {
     using System;
 
