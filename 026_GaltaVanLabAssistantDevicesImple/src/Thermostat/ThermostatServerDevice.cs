@@ -521,7 +521,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 
 				bool implementsResetRestartCondition = m_bathRegulatorRPC.implements("resetRestartCondition");
 
-				if (condShutdown != CondShutdown.None)
+				if (condShutdown != CondShutdown.Clear)
 				{
 					bool noInternalCondition = true;
 					// A regulator that cannot reset its restart condition, and reports rst 0,
@@ -533,7 +533,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 					if (noInternalCondition)
 					{
 						// Only the communication watchdog and the Pt low and high limits map to a
-						// shutdown cause. Any other condition but None is passed over without a
+						// shutdown cause. Any other non-Clear condition is passed over without a
 						// report.
 						switch (condShutdown)
 						{
