@@ -1,3 +1,7 @@
+using C167P5Utilities = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.C167P5Utilities;
+using CriticalTempRangeOverrideManager = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat.CriticalTempRangeOverrideManager;
+using PtData = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat.PtData;
+using RTParametersFunction = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat.RTParametersFunction;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat;
 using TAM3BathRegulatorListener = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat.TAM4BathRegulatorListener;
@@ -3142,7 +3146,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
                     sb.Append("High pump speed" + Environment.NewLine);
                 }
                 sb.AppendFormat("Prethermostat temperature:\t{0} °C", prethermostatTemperature.ToString());
-                device.AdvancedActionSuccess(string.Format("Thermostat heat flow calibrated at {0} °C.", temperature) + Environment.NewLine + sb.ToString());
+                device.AdvancedActionSuccess(string.Format("Thermostat heat flow calibrated at {0} °C.", temperature), sb.ToString());
             }
             catch (Exception exc)
             {
@@ -3297,7 +3301,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 
                 SetCoolerParameters(parameterSet);
 
-                device.AdvancedActionSuccess("Cooler parameters committed." + Environment.NewLine + parameterSet.ToString());
+                device.AdvancedActionSuccess("Cooler parameters committed.", parameterSet.ToString());
             }
             catch (Exception e)
             {

@@ -18,6 +18,7 @@ using GaltaVan.LabAssistant.Server.Server;
 using GaltaVan.LabAssistant.WatchDog;
 using GaltaVan.Diagnostics;
 using GaltaVan.Util;
+using CondShutdown = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat.CondShutdown;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat;
 using TAM3BathRegulatorListener = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat.TAM4BathRegulatorListener;
 using TAM3BathRegulatorRPC = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat.TAM4BathRegulatorRPC;
@@ -170,6 +171,15 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 			{
 				return hasPostDetectorVeryLowGain;
 			}
+		}
+
+		/// <summary>
+		/// Logs an advanced setting that was changed, with the details (such as a calibration's
+		/// values) that the advanced log shows beside it.
+		/// </summary>
+		internal void AdvancedActionSuccess(string message, string detailsText)
+		{
+			AdvancedLogger.Info(message, detailsText);
 		}
 		#endregion
 

@@ -1,4 +1,3 @@
-using GaltaVan.LabAssistant.Argument;
 using GaltaVan.LabAssistant.Server.Device;
 using GaltaVan.LabAssistant.Devices.Com.Rpc;
 using GaltaVan.LabAssistant.Data;

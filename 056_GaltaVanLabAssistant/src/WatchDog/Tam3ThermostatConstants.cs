@@ -14,7 +14,7 @@ namespace GaltaVan.LabAssistant.WatchDog
         TempHigh,
         CommunicationError,
 
-        // The thermostat server's names
+        // The thermostat server's names for the same failures
         ThermostatModuleLowerLimitCondition = TempLow,
         ThermostatModuleUpperLimitCondition = TempHigh,
         ThermostatModuleCommWatchdogShutDown = CommunicationError
@@ -37,7 +37,7 @@ namespace GaltaVan.LabAssistant.WatchDog
         IllegalElectronicsTemperature,
         TempIllegalCorr,
 
-        // The thermostat server's names
+        // The thermostat watchdog's names for the same failures
         TemperatureRegulationFailure = RegulationFailed,
         LowPtReadout = TempLow,
         HighPtReadout = TempHigh,
