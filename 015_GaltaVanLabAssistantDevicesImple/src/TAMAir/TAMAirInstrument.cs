@@ -15,9 +15,12 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.TAMAir
         BitPassiveActive = 0x0010,
         BitDoingOtherStuff = 0x0020,
         /// <summary>
-        /// The highest bit is 0x0040; a new flag needs the next unused power of two, 0x0080.
+        /// The highest bit is 0x0100; a new flag needs the next unused power of two, 0x0200.
         /// </summary>
         BitReadonly = 0x0040,
+        // The control form also asks for the scanning and enabled states.
+        BitScanning = 0x0080,
+        BitEnabled = 0x0100,
     }
     #endregion
 

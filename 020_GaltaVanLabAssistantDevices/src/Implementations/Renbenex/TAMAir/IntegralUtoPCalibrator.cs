@@ -6,6 +6,7 @@ using GaltaVan.LabAssistant.Devices.Implementations;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex;
 using GaltaVan.LabAssistant.Security;
 using GaltaVan.LabAssistant.Trainers;
+using GaltaVan.DataSets;
 using GaltaVan.LabAssistant.Util;
 using GaltaVan.Util;
 

@@ -468,11 +468,11 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.TAMAir {
 		}
 
 		internal void ReportCalibrationPowerEnabledChanged(bool newState) {
-			calibrationPowerEnabled(this, EventArgs.Empty);
+			calibrationPowerEnabled.Invoke(this, EventArgs.Empty);
 		}
 
 		internal void ReportOutputOverrideBitsChanged(int newState) {
-			outputOverrideBitsChanged(this, EventArgs.Empty);
+			outputOverrideBitsChanged.Invoke(this, EventArgs.Empty);
 		}
 
 		internal void ReportRawDynamicsCalibrationStarted(int indexChannel, AbsTime absTime) {

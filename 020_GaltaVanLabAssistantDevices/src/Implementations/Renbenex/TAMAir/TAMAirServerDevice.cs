@@ -1122,7 +1122,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.TAMAir
         /// container that is not a TAMAir thermostat makes the cast null, and the
         /// NullReferenceException that follows is not caught here.
         /// </summary>
-        public override double GetCalibratedVoltage()
+        public double GetCalibratedVoltage()
         {
             try
             {
@@ -1140,7 +1140,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.TAMAir
             return 23.125;
         }
 
-        public override double GetCalibratedResistance()
+        public double GetCalibratedResistance()
         {
             try
             {
@@ -1162,7 +1162,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.TAMAir
         /// Writes only when the value already exists, so this never creates the old calibration
         /// entries.
         /// </summary>
-        public override void SetCalibratedVoltage(double uHeaters)
+        public void SetCalibratedVoltage(double uHeaters)
         {
             try
             {
@@ -1176,7 +1176,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.TAMAir
             }
         }
 
-        public override void SetCalibratedResistance(double rRef)
+        public void SetCalibratedResistance(double rRef)
         {
             try
             {
@@ -1195,7 +1195,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.TAMAir
         /// containing thermostat, then saves both sides so a later load does not restore the old
         /// values. It does nothing unless both values are present.
         /// </summary>
-        public override void TransferOldVoltageAndResistanceCalibrationValuesToThermostat()
+        public void TransferOldVoltageAndResistanceCalibrationValuesToThermostat()
         {
             var oldVoltage = 0.0;
             var oldResistance = 0.0;
@@ -1244,7 +1244,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.TAMAir
             }
         }
 
-        public override void TransferNewVoltageAndResistanceCalibrationValuesToCalorimeter(double uHeaters, double rRef)
+        public void TransferNewVoltageAndResistanceCalibrationValuesToCalorimeter(double uHeaters, double rRef)
         {
             try
             {

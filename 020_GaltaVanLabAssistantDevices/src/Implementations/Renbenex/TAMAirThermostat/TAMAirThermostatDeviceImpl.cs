@@ -148,7 +148,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.TAMAirThermosta
 		}
 
 		internal void ReportTemperatureRangeCalibrationScheduleChanged() {
-			temperatureRangeCalibrationScheduleChanged(this, EventArgs.Empty);
+			temperatureRangeCalibrationScheduleChanged.Invoke(this, EventArgs.Empty);
 		}
 
 		public override ScheduledSystemCalibrationPoint[] GetTemperatureRangeCalibrationSchedule() {
@@ -199,7 +199,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.TAMAirThermosta
 		}
 
 		internal void ReportUseNonLinearTemperatureCorrectionChanged() {
-			useNonLinearTemperatureCorrectionChanged(this, EventArgs.Empty);
+			useNonLinearTemperatureCorrectionChanged.Invoke(this, EventArgs.Empty);
 		}
 
 		public override bool UseNonLinearTemperatureCorrection {

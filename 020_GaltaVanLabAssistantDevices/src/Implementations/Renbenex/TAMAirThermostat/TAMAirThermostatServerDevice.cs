@@ -497,7 +497,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.TAMAirThermosta
         private string ScheduledPointToString(ScheduledSystemCalibrationPoint pt)
         {
             System.Text.StringBuilder s = new System.Text.StringBuilder();
-            s.AppendFormat("{0} °C: ", pt.Temperature.toString());
+            s.AppendFormat("{0} °C: ", pt.Temperature.ToString());
             bool first = true;
             if (pt.CalibrateTemperature)
             {
