@@ -1,3 +1,4 @@
+using PtData = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat.PtData;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat;
 // Ambient Thermostat Server - Bath Data
 //
