@@ -6,6 +6,9 @@ namespace GaltaVan.LabAssistant.Security {
 		Sign,
 		DontSign,
 		ShowResults,
-		Cancelled
+		Cancelled,
+		// The client's names for a signature given (added, or changed in place of one)
+		Added = Sign,
+		Updated = Sign
 	}
 }
