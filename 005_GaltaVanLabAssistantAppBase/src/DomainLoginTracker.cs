@@ -23,6 +23,7 @@ using GaltaVan.LabAssistant.ResultsCommon;
 using GaltaVan.LabAssistant.Security;
 using UserSid=GaltaVan.Security.Sid;
 using UserSidComparer = GaltaVan.Security.SidStringComparer;
+using MethodInvoker = System.Windows.Forms.MethodInvoker;
 
 namespace GaltaVan.LabAssistant.AppBase
 {

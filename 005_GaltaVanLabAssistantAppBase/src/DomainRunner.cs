@@ -16,6 +16,7 @@ using GaltaVan.LabAssistant.Security;
 using GaltaVan.LabAssistant.Core;
 using GaltaVan.LabAssistant.Experiments;
 using GaltaVan.LabAssistant.UI;
+using MethodInvoker = System.Windows.Forms.MethodInvoker;
 
 
 namespace GaltaVan.LabAssistant.AppBase

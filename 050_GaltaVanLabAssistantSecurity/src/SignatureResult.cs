@@ -9,6 +9,12 @@ namespace GaltaVan.LabAssistant.Security {
 		Cancelled,
 		// The client's names for a signature given (added, or changed in place of one)
 		Added = Sign,
-		Updated = Sign
+		Updated = Sign,
+		// The results tracker's names: signed, downloaded without a signature, the results shown
+		// to be signed there, nothing chosen
+		UnSigned = Sign,
+		UnSignedHideOption = DontSign,
+		Signature = ShowResults,
+		Suppress = Cancelled
 	}
 }

@@ -17,6 +17,7 @@ using GaltaVan.LabAssistant.MainControl;
 using GaltaVan.LabAssistant.Reduction;
 using GaltaVan.LabAssistant.Security;
 using GaltaVan.Util;
+using MethodInvoker = System.Windows.Forms.MethodInvoker;
 
 namespace GaltaVan.LabAssistant.Experiments.Controllers {
 	public class ExperimentControllerClientCache: IDisposable

@@ -41,7 +41,10 @@ namespace GaltaVan.LabAssistant.Report.Graph {
 		Filename	=	0x00000001,
 		Tablename	=	0x00000002,
 		Samplename	=	0x00000004,
-		Curvename	=	0x00000008
+		Curvename	=	0x00000008,
+		// The results report's names: the data series (its table), and the plot's own curve
+		IncludeDataRefName	=	Tablename,
+		IncludeGroupLabel	=	Curvename
 	}
 
 	/// <summary>
