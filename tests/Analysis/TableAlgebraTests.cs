@@ -1,0 +1,78 @@
+using System;
+using NUnit.Framework;
+using GaltaVan.DataSets;
+using GaltaVan.Util;
+using GaltaVan.LabAssistant.Analysis.TableAlgebra;
+using GaltaVan.LabAssistant.Analysis.TableAlgebra.Implementations;
+
+namespace GaltaVan.Tests.Analysis
+{
+	[TestFixture]
+	public class TableAlgebraTests
+	{
+		[OneTimeSetUp]
+		public void Register() {
+			TableAlgebraImplRegistrator.RegisterAlgebraImplementations();
+			TableCalculator.RegisterFunctions();
+		}
+
+		static TableValue Source(double[] times, double[] values) {
+			TableValue table = new TableValue();
+			using (table.Lock(LockType.WRITE)) {
+				IDoubleVector time = table.addTimeColumn("time", "Time");
+				IDoubleVector value = table.addDoubleColumn("value", "Value", "Heat flow", "W");
+				for (int i = 0; i < times.Length; i++) {
+					time.Add(times[i]);
+					value.Add(values[i]);
+					table.getConnectionColumn().Add(true);
+				}
+			}
+			return table;
+		}
+
+		static double[][] Calculated(TableValue table) {
+			TableCalculator calculator = TableCalculator.GetTableCalculator(table);
+			if (calculator != null)
+				calculator.WaitForIdleUpdateDone();
+			using (table.Lock(LockType.READ)) {
+				return new double[][] {
+					table.getDoubleColumn(TableCalculator.GetKeyCoordColumn(table)).ToArray(),
+					table.getDoubleColumn(TableCalculator.GetKeyDataColumn(table)).ToArray() };
+			}
+		}
+
+		[Test]
+		public void LinearCombinationOfTwoTablesInterpolatedOnTheirTimes() {
+			TableValue a = Source(new double[] { 0, 10, 20 }, new double[] { 1, 2, 3 });
+			TableValue b = Source(new double[] { 0, 20 }, new double[] { 10, 30 });
+			TableValue sum = LinearComboFactory.CreateLinearCombination(TableCalculator.DefaultColumnInfoData,
+				TableCalculator.DefaultColumnInfoTime, new ExternalValue(a), 2, "value", "time",
+				new ExternalValue(b), -1, "value", "time", false);
+			double[][] rows = Calculated(sum);
+			// 2a - b, with b = 20 interpolated at 10; the last time waits for a later point of
+			// every source, as live tables grow.
+			Assert.AreEqual(new double[] { 0, 10 }, rows[0]);
+			Assert.AreEqual(new double[] { -8, -16 }, rows[1]);
+		}
+
+		[Test]
+		public void ShiftedTableFollowsItsSource() {
+			TableValue source = Source(new double[] { 100, 110, 120 }, new double[] { 1, 2, 3 });
+			TableValue shifted = CoordShiftFactory.CreateShift(new ExternalValue(source), "value", "time", false);
+			CoordShiftFactory.SetShift(shifted, 100);
+			double[][] rows = Calculated(shifted);
+			Assert.AreEqual(new double[] { 0, 10, 20 }, rows[0]);
+			Assert.AreEqual(new double[] { 1, 2, 3 }, rows[1]);
+
+			// A row appended to the source appears, shifted, in the calculated table.
+			using (source.Lock(LockType.WRITE)) {
+				source.getTimeColumn("time").Add(130);
+				source.getDoubleColumn("value").Add(4);
+				source.getConnectionColumn().Add(true);
+			}
+			rows = Calculated(shifted);
+			Assert.AreEqual(new double[] { 0, 10, 20, 30 }, rows[0]);
+			Assert.AreEqual(new double[] { 1, 2, 3, 4 }, rows[1]);
+		}
+	}
+}
