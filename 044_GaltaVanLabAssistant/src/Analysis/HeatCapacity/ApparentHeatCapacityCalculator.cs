@@ -1258,14 +1258,14 @@ namespace GaltaVan.LabAssistant.Analysis.HeatCapacity
 						for ( int i = 0; i < tableSections.getNumSections(); i++ )
 						{
 							TableSection section = tableSections.Get( i );
-							if ( section.getType() == SectionType.TempTransition )
+							if ( section.getType() == SectionType.MAIN )
 							{
 								timeStart = section.getStart();
 								break;
 							}
 						}
 					}
-					// Pass 2: Find transition spans, starting at the first TempTransition section.
+					// Pass 2: Find transition spans, starting at the first MAIN (temperature scan) section.
 					Span[] transitionSpans = findTransitions( timeVec, temperatureVec, timeStart );
 
 					// Pass 3: Process transition data.

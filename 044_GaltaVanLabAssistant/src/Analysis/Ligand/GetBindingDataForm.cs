@@ -497,13 +497,13 @@ namespace GaltaVan.LabAssistant.Analysis.Ligand {
                     TableSectionsValue sections = GetTableSections(dataSet,column);
                     
                     // For a non-energy unit, the values are integrated per section against the
-                    // baseline. Only UNIT sections that give a valid integral produce an entry,
+                    // baseline. Only MAIN (injection) sections that give a valid integral produce an entry,
                     // and sections whose calculation fails are dropped.
                     Integrator integrate = new BaselinedIntegrator(table,integralKey,timeKey,sections);
 
                     for(int sectionIndex = 0; sectionIndex < sections.getNumSections();sectionIndex++) {
                         TableSection section = sections.Get(sectionIndex);
-                        if(section.getType() == SectionType.UNIT) {
+                        if(section.getType() == SectionType.MAIN) {
                             try {
                                 DoubleEx integral = integrate.IntegrateSectionToBaselinelet(sectionIndex);
                                 if(integral.Valid) {

@@ -220,12 +220,12 @@ namespace GaltaVan.LabAssistant.Analysis.Validation
 
 			Integrator integrator = new Integrator(signalTable, "heatFlow", "time");
 
-			// Only the first BASELINE section and the first EQUILIBRATION section are used. The
+			// Only the first BASELINE section and the first MAIN (equilibration) section are used. The
 			// average heat flow over each is integrated against time.
 			TableSection section0 = GetSection(SectionType.BASELINE, 0, signalTable);
 			double baseline0Start = section0.getStart();
 			double baseline0End = section0.GetEffectiveEnd(signalTable);
-			TableSection section1 = GetSection(SectionType.EQUILIBRATION, 0, signalTable);
+			TableSection section1 = GetSection(SectionType.MAIN, 0, signalTable);
 			double equilibrationStart = section1.getStart();
 			double equilibrationEnd = section1.GetEffectiveEnd(signalTable);			
 
