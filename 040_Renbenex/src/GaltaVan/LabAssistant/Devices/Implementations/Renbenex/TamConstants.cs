@@ -14,7 +14,9 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam {
 
     /* Enums used by different levels of TAM implementations: */
       
-    public enum TamCalorimeterMeasurementType { Raw, Corrected };
+    // The calorimeter control form names the raw measurement the heat flow and the corrected one
+    // the dynamic correction; those names share the values.
+    public enum TamCalorimeterMeasurementType { Raw, Corrected, HeatFlow = Raw, DynamicCorrection = Corrected };
 
     /// <summary>
     /// Names the two heaters that StartHeaterPulse can drive.

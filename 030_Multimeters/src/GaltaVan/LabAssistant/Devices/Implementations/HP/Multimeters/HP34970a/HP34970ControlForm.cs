@@ -167,7 +167,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.HP.Multimeters.HP34970a
 			channelGrid.Invalidate();
 		}
 
-		private sealed class Subscriber : GaltaVan.DataSets.ValueSubscriber, Util.IEventListener
+		private sealed class Subscriber : GaltaVan.DataSets.ValueSubscriber, GaltaVan.Util.IEventListener
 		{
 			private HP34970ControlForm owner;
 

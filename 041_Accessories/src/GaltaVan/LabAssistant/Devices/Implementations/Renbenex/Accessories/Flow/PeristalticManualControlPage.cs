@@ -4,7 +4,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Flo
     using System.Collections.Generic;
     using System.Data;
     using System.Windows.Forms;
-    using DataSets;
+    using GaltaVan.DataSets;
 
     using GaltaVan.UI;
     using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Flow.Peristaltic3814;
