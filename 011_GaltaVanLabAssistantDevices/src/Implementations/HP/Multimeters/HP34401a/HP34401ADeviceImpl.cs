@@ -14,7 +14,7 @@ using GaltaVan.LabAssistant.Server.Device;
 namespace GaltaVan.LabAssistant.Devices.Implementations.HP.Multimeters.HP34401a {
     /// <summary>
     /// Device-side view of a 34401A that reads channel data through its server device; the channel
-    /// setters do nothing.
+    /// setters go to the meter through the server device's channel controller.
     /// </summary>
     public class HP34401ADeviceImpl : HP34401Device {
 		private HP34401AServerDevice serverDevice;
@@ -55,34 +55,42 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.HP.Multimeters.HP34401a 
 
         public override void SetChannelFunction(int channel, String function, double range, double resolution)
         {
+            ServerDevice.getChannelControllerRPC().setChannelFunction(channel, function, range, resolution);
         }
 
         public override void SetChannelDelay(int channel, double delay)
         {
+            ServerDevice.getChannelControllerRPC().setChannelDelay(channel, delay);
         }
 
         public override void SetChannelScaling(int channel, double gain, double offset, String unit)
         {
+            ServerDevice.getChannelControllerRPC().setChannelScaling(channel, gain, offset, unit);
         }
 
         public override void SetChannelScalingEnabled(int channel, bool enabled)
         {
+            ServerDevice.getChannelControllerRPC().setChannelScalingEnabled(channel, enabled);
         }
 
         public override void SetScanInclude(int channel, bool include)
         {
+            ServerDevice.getChannelControllerRPC().setScanInclude(channel, include);
         }
 
         public override void SetScanAlways(Boolean enable)
         {
+            ServerDevice.getChannelControllerRPC().setScanAlways(enable);
         }
 
         public override void SetTrigTimer(Double trigTimer)
         {
+            ServerDevice.getChannelControllerRPC().setTrigTimer(trigTimer);
         }
 
         public override void RestartScan()
         {
+            ServerDevice.getChannelControllerRPC().restartScan();
         }
         #endregion
     }
