@@ -90,11 +90,14 @@ addon Tam4 Server 045_GaltaVanLabAssistantDevicesImple/bin/Debug/net48/Tam4Serve
 addon Tam3 Server 026_GaltaVanLabAssistantDevicesImple/bin/Debug/net48/Tam3ServerAddOn.dll
 
 # --- accessories ---
-# The HP multimeters' server add-on. The serial instruments' stand-ins (stubs/SerialInstruments)
+# The HP multimeters' server add-on. The serial instruments' stand-ins (stubs/Instruments/SerialInstruments)
 # answer on the ports COM4 to COM7 of the server's working folder, which the server probes for SCPI
 # instruments.
 addon HPMultimeters Server 011_GaltaVanLabAssistantDevices/bin/Debug/net48/HPMultimetersServerAddOn.dll
 reg HKLM "$lab\\Router" ScpiPorts "4,5,6,7"
+# The accessory box's stand-in (stubs/Instruments/AccessoryBox, with the mass flow controller)
+# answers on COM8.
+reg HKLM "$lab\\Router" AccBoxPorts 8
 
 # --- updater ---
 

@@ -1,0 +1,213 @@
+// Stand-in for the 3811 mass flow controller that these machines lack: it mixes a dry and a
+// saturated gas flow to the relative humidity set, which it reaches with a time constant of 20 s
+// (or follows a linear ramp), keeps its temperature at the target with a time constant of 60 s, and
+// reports humidity, temperature and the two flows every second, on the accessory box's stream bus.
+using System;
+using GaltaVan.Com;
+using GaltaVan.Com.Socket;
+using GaltaVan.LabAssistant.Devices.Com.Rpc;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories;
+using GaltaVan.LabAssistant.Server.MockBus;
+using GaltaVan.LabAssistant.Server.Server;
+
+namespace AccessoryBox
+{
+	public class MockMassFlow : MockRemoteDevice
+	{
+		private const double HumidityTimeConstant = 20;
+		private const double TemperatureTimeConstant = 60;
+
+		private readonly object syncRoot = new object();
+		private MassFlowServer rpc;
+		private string info;
+		private string type = "";
+		private double setRH;
+		private double rh;
+		private double totalFlow = 2.777777777777778e-05;
+		private double targetTemperature = 25;
+		private double temperature = 25;
+		private double rampStart, rampEnd, rampDuration, rampTime = -1;
+		private bool reporting;
+		private double timeLastReport;
+
+		public MockMassFlow(TokenBus bus, int address, int idDevice)
+			: base(bus, address, typeof(MassFlowServer), CreateRPCInfo())
+		{
+			info = "adr:" + address + ",devId:" + idDevice + ",sn:" + idDevice;
+			IdleInterval = TimeSpan.FromMilliseconds(250);
+		}
+
+		public static MockMassFlow Create(AccBoxEmulator accBox, int address, int idDevice)
+		{
+			MockMassFlow massFlow = new MockMassFlow(accBox.StreamBus.AddClient(address), address, idDevice);
+			accBox.AddRemoteDevice(massFlow);
+			massFlow.start();
+			return massFlow;
+		}
+
+		private static ExtensiveRPCInfo CreateRPCInfo()
+		{
+			ExtensiveRPCInfo info = new ExtensiveRPCInfo();
+			info.idProduct = RPCIds.PID_TAM2_FLOWCONTROLLER;
+			info.version = 0x10000;
+			info.location = 1;
+			info.rpcProtocolVersion = 0x10001;
+			return info;
+		}
+
+		/// <summary>The relative humidity of the mixed flow, as a fraction.</summary>
+		public double RH
+		{
+			get { lock (syncRoot) return rh; }
+		}
+
+		private double lastStep = double.NaN;
+
+		protected override void idle()
+		{
+			double now = GaltaVan.Util.AbsTime.GetDoubleAbsoluteTime();
+			lock (syncRoot)
+			{
+				double dt = double.IsNaN(lastStep) ? 0 : Math.Min(now - lastStep, 10);
+				lastStep = now;
+				if (rampTime >= 0)
+				{
+					rampTime += dt;
+					double f = Math.Min(1, rampTime / rampDuration);
+					setRH = rampStart + f * (rampEnd - rampStart);
+					if (f >= 1)
+					{
+						rampTime = -1;
+						if (rpc != null)
+							rpc.Send("onRampEnded", now, setRH);
+					}
+					else if (rpc != null)
+						rpc.Send("onRampData", now, rampDuration - rampTime);
+				}
+				rh += (setRH - rh) * (1 - Math.Exp(-dt / HumidityTimeConstant));
+				temperature += (targetTemperature - temperature) * (1 - Math.Exp(-dt / TemperatureTimeConstant));
+				if (rpc == null || !reporting || now - timeLastReport < 1)
+					return;
+				timeLastReport = now;
+				rpc.Send("onRH", now, rh);
+				rpc.Send("onTemperature", now, temperature);
+				rpc.Send("OnMeasuredFlow", now, totalFlow * (1 - rh), totalFlow * rh);
+			}
+		}
+
+		/// <summary>The controller's RPC server: the calls its driver makes and the reports it sends.</summary>
+		private sealed class MassFlowServer : RPCServer
+		{
+			private readonly MockMassFlow owner;
+
+			public MassFlowServer(MockRemoteDevice owner, ReceiverSocket receiver) : base(receiver)
+			{
+				this.owner = (MockMassFlow)owner;
+				Synchron("readInfo", "TStr", new[] { "int16", "board" }, a => this.owner.info);
+				Synchron("writeInfo", "void", new[] { "int16", "board", "TStr", "info" }, a => { a.readInt16(); this.owner.info = a.readString(); return null; });
+				Synchron("readType", "TStr", new[] { "int16", "board" }, a => this.owner.type);
+				Synchron("writeType", "void", new[] { "int16", "board", "TStr", "info" }, a => { a.readInt16(); this.owner.type = a.readString(); return null; });
+				Asynchron("setReportEnable", new[] { "TStr", "name", "bool", "enable" }, a => { a.readString(); this.owner.reporting = a.readBoolean(); });
+				Asynchron("setModeFlowswitch", new[] { "int16", "indexMassflow" }, a => { });
+				Asynchron("setModeMassflow", new[] { "int16", "indexDryMassflow", "int16", "indexSaturatedMassflow" }, a => { });
+				Asynchron("setRH", new[] { "float", "rh" }, a => { this.owner.setRH = a.readFloat(); this.owner.rampTime = -1; });
+				Asynchron("startRHRamp", new[] { "float", "start", "float", "end", "float", "duration" }, a =>
+				{
+					this.owner.rampStart = a.readFloat();
+					this.owner.rampEnd = a.readFloat();
+					this.owner.rampDuration = Math.Max(1, a.readFloat());
+					this.owner.rampTime = 0;
+				});
+				Asynchron("stopRHRamp", new string[0], a => this.owner.rampTime = -1);
+				Asynchron("setVaporPressure", new[] { "float", "vaporPressureOverP0" }, a => { });
+				Asynchron("setTotalMassflow", new[] { "float", "totalMassflow" }, a => this.owner.totalFlow = a.readFloat());
+				Asynchron("setFlowswitchInterval", new[] { "float", "interval" }, a => { });
+				Asynchron("setTargetTemperature", new[] { "float", "temperature" }, a => this.owner.targetTemperature = a.readFloat());
+				Asynchron("setTemperaturePID", new[] { "float", "p", "float", "i", "float", "d" }, a => { });
+				Asynchron("setMassflowOutput", new[] { "int16", "ch", "float", "daOutput" }, a => { });
+				Report("onTemperature", "temperature");
+				Report("onRH", "rh");
+				Report("OnMeasuredFlow", "flow1", "flow2");
+				Report("onRampData", "timeLeft");
+				Report("onRampEnded", "finalRH");
+				this.owner.rpc = this;
+			}
+
+			private readonly System.Collections.Generic.Dictionary<string, int> reports = new System.Collections.Generic.Dictionary<string, int>();
+
+			private void Report(string name, params string[] values)
+			{
+				string[] parameters = new string[2 + 2 * values.Length];
+				parameters[0] = "double";
+				parameters[1] = "time";
+				for (int i = 0; i < values.Length; i++)
+				{
+					parameters[2 + 2 * i] = "float";
+					parameters[3 + 2 * i] = values[i];
+				}
+				reports[name] = addFunction(new AsynchronRemoteFunction(name, parameters, null));
+			}
+
+			internal void Send(string name, double time, params double[] values)
+			{
+				BuildBuffer args = new BuildBuffer();
+				args.appendDouble(time);
+				foreach (double value in values)
+					args.appendFloat((float)value);
+				sendAsynchronCall(reports[name], args);
+			}
+
+			private void Synchron(string name, string result, string[] parameters, Func<ExtractBuffer, string> call)
+			{
+				addFunction(new SynchronLocalFunction(name, result, parameters, new SynchronCall(this, call, result), false));
+			}
+
+			private void Asynchron(string name, string[] parameters, Action<ExtractBuffer> call)
+			{
+				addFunction(new AsynchronLocalFunction(name, parameters, new AsynchronCall(this, call), false));
+			}
+
+			private class SynchronCall : SynchronCallInvoker, Invoker
+			{
+				private readonly MassFlowServer server;
+				private readonly Func<ExtractBuffer, string> call;
+				private readonly string result;
+
+				internal SynchronCall(MassFlowServer server, Func<ExtractBuffer, string> call, string result)
+				{
+					this.server = server;
+					this.call = call;
+					this.result = result;
+				}
+
+				public void invoke(ExtractBuffer input, BuildBuffer output)
+				{
+					string value;
+					lock (server.owner.syncRoot)
+						value = call(input);
+					if (result == "TStr")
+						output.appendString(value);
+				}
+			}
+
+			private class AsynchronCall : AsynchronCallInvoker, Invoker
+			{
+				private readonly MassFlowServer server;
+				private readonly Action<ExtractBuffer> call;
+
+				internal AsynchronCall(MassFlowServer server, Action<ExtractBuffer> call)
+				{
+					this.server = server;
+					this.call = call;
+				}
+
+				public void invoke(ExtractBuffer input)
+				{
+					lock (server.owner.syncRoot)
+						call(input);
+				}
+			}
+		}
+	}
+}
