@@ -33,6 +33,12 @@ namespace GaltaVan.LabAssistant.Security
 		/// <summary>
 		/// A connection was lost.
 		/// </summary>
-		ConnectionLost
+		ConnectionLost,
+
+		// The other names that the client's connection tracker and server set form give the states.
+		Unknown = None,
+		NotConnected = ConnectionFailed,
+		Failed = ConnectionFailed,
+		Lost = ConnectionLost
 	}
 }

@@ -8,8 +8,6 @@ using GaltaVan.LabAssistant.Security;
 namespace GaltaVan.LabAssistant.Devices
 {
 
-	public delegate void StringProcessorCallback(string str);
-
 	/// <summary>
 	/// Used to cache frequently retrieved values from a device proxy.
 	/// </summary>
@@ -32,7 +30,7 @@ namespace GaltaVan.LabAssistant.Devices
         static SimpleThreadPool threadPool = new SimpleThreadPool(10, false);
         volatile bool isPreCached = false;
         Device device = null;
-        AcoId deviceAcoId = null;
+        AcoId deviceAcoId = AcoId.Empty;
         string idDevice = null;
         string idDeviceType = null;
         string serialNumber = null;

@@ -7,6 +7,7 @@ using GaltaVan.Com.Socket;
 using GaltaVan.LabAssistant.Core;
 using GaltaVan.LabAssistant.Devices.Com;
 using GaltaVan.LabAssistant.Devices.Com.Rpc;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.LundPump;
 using GaltaVan.LabAssistant.Server.Device;
 using GaltaVan.LabAssistant.Server.MockBus;
 using GaltaVan.LabAssistant.Server.Server;
@@ -14,7 +15,8 @@ using GaltaVan.LabAssistant.Server.Server;
 namespace GaltaVan.Tests.Devices
 {
 	/// <summary>
-	/// A device call from a client through the server to an instrument on the mock bus: the client
+	/// A device call from a client through the server to the emulated Lund pump (the project's own mock
+	/// instrument, <see cref="MockLundPump"/>) on the mock bus: the client
 	/// (its own application domain, as a program) calls the server's RPC commander over .NET
 	/// Remoting on 127.0.0.1; the commander calls the instrument through the RPC client that the
 	/// server's RPC connector made when the instrument announced itself on the bus; the mock
@@ -23,35 +25,8 @@ namespace GaltaVan.Tests.Devices
 	public class DeviceRpcTests
 	{
 		private const int RemotingPort = 28086;
-		private const int ProductId = 7001;
-		private const int InstrumentAddress = 601;
+		private const int PumpAddress = 205;
 		private const int ServerAddress = 1;
-
-		/// <summary>The RPC server of a mock thermometer on the bus: channel n reads 20 + n °C.</summary>
-		public class ThermometerServer : RPCServer
-		{
-			public ThermometerServer(MockRemoteDevice device, ReceiverSocket receiver) : base(receiver)
-			{
-				addFunction(new SynchronLocalFunction("readTemperature", "double", new[] { "int16", "channel" }, new ReadTemperature(), false));
-			}
-
-			private class ReadTemperature : SynchronCallInvoker, Invoker
-			{
-				public void invoke(ExtractBuffer input, BuildBuffer output)
-				{
-					output.appendDouble(20.0 + input.readInt16());
-				}
-			}
-		}
-
-		/// <summary>The server's RPC client of such a thermometer, made by the RPC factory.</summary>
-		public class ThermometerRPC : RPCClient
-		{
-			public ThermometerRPC(ReceiverSocket receiver, ExtensiveRPCInfo info) : base(receiver, info)
-			{
-				addFunction(new SynchronRemoteFunction("readTemperature", "double", new[] { "int16", "channel" }));
-			}
-		}
 
 		/// <summary>Catches the RPC client that the server announces when the instrument has connected.</summary>
 		private class ClientCatcher : RPCSubscriberAdapter
@@ -107,18 +82,15 @@ namespace GaltaVan.Tests.Devices
 		private static void StartServer()
 		{
 			LabAssistantCore.InitRemotingServer(RemotingPort);
-			RPCDatabase.registerRPCClientClass(typeof(ThermometerRPC), ProductId);
+			// As the Lund pump's server product registers its RPC client.
+			RPCDatabase.registerRPCClientClass(typeof(LundPumpRPC), 5201);
 			ClientCatcher catcher = new ClientCatcher();
 			RemoteDeviceManager.addSubscriber(catcher);
 
-			ExtensiveRPCInfo info = new ExtensiveRPCInfo();
-			info.idProduct = ProductId;
-			info.version = 1;
-			info.location = ExtensiveRPCInfo.LOCATION_485SLOT;
 			emulator = new BusEmulator();
-			MockRemoteDevice instrument = new MockRemoteDevice(emulator.createClient(InstrumentAddress), InstrumentAddress, typeof(ThermometerServer), info);
-			emulator.AddRemoteDevice(instrument);
-			instrument.start();
+			MockLundPump pump = new MockLundPump(emulator.createClient(PumpAddress), PumpAddress, PumpAddress, null);
+			emulator.AddRemoteDevice(pump);
+			pump.start();
 
 			rs485Server = new RS485Server(emulator.createServer(ServerAddress), true);
 			connector = RPCConnector.create(rs485Server);
@@ -127,7 +99,7 @@ namespace GaltaVan.Tests.Devices
 			((SenderSocket)connector).senderOpen(true);
 
 			Assert.IsTrue(catcher.connected.WaitOne(TimeSpan.FromSeconds(30)), "the instrument was not found on the bus");
-			RemotingServices.Marshal(new RPCCommander(catcher.client), "Thermometer");
+			RemotingServices.Marshal(new RPCCommander(catcher.client), "LundPump");
 		}
 
 		private static void StopServer()
@@ -141,10 +113,12 @@ namespace GaltaVan.Tests.Devices
 		{
 			LabAssistantCore.InitRemotingClient();
 			RPCCommander commander = (RPCCommander)Activator.GetObject(typeof(RPCCommander),
-				"tcp://127.0.0.1:" + RemotingPort + "/Thermometer");
+				"tcp://127.0.0.1:" + RemotingPort + "/LundPump");
 			Assert.IsTrue(RemotingServices.IsTransparentProxy(commander));
 
-			Assert.AreEqual(23.0, double.Parse(commander.Execute("readTemperature( 3 )")[0], System.Globalization.CultureInfo.InvariantCulture));
+			Assert.AreEqual(new[] { "\"adr:205,devId:205,sn:205\"" }, commander.Execute("ReadInfo( 0 )"));
+			commander.Execute("SetThreadPitch( 1.25 )");
+			Assert.AreEqual(1.25, double.Parse(commander.Execute("GetThreadPitch( )")[0], System.Globalization.CultureInfo.InvariantCulture));
 			Assert.AreEqual(new[] { "Unknown function" }, commander.Execute("readPressure( 3 )"));
 		}
 	}

@@ -66,7 +66,7 @@ namespace GaltaVan.LabAssistant.Server
         private SystemMonitor systemMonitor;
         private DebugPipeWriter m_debugPipeWriter;
 
-        private Dictionary<int, Devices.Implementations.Renbenex.ISimulatedVessel> vesselCache = new Dictionary<int, Devices.Implementations.Renbenex.ISimulatedVessel>();
+        private Dictionary<int, Devices.Implementations.Renbenex.Tam3.Calorimeter.ISimulatedVessel> vesselCache = new Dictionary<int, Devices.Implementations.Renbenex.Tam3.Calorimeter.ISimulatedVessel>();
 
         bool isTerminating = false;
 
@@ -553,10 +553,10 @@ namespace GaltaVan.LabAssistant.Server
 
 
 
-        private Devices.Implementations.Renbenex.ISimulatedVessel GetSimulatedVessel(int key)
+        private Devices.Implementations.Renbenex.Tam3.Calorimeter.ISimulatedVessel GetSimulatedVessel(int key)
         {
  
-            Devices.Implementations.Renbenex.ISimulatedVessel vessel;
+            Devices.Implementations.Renbenex.Tam3.Calorimeter.ISimulatedVessel vessel;
             // The lock is needed because the mock bus and the mock accessory box are built from
             // separate OpenPort/CreateSocket calls. Two callers must never get different vessels
             // for the same key.
@@ -620,7 +620,7 @@ namespace GaltaVan.LabAssistant.Server
                     {
                         Devices.Implementations.Renbenex.Tam4.Calorimeter.MockCalorimeter cal = Devices.Implementations.Renbenex.Tam4.Calorimeter.MockCalorimeter.createCalorimeter(emulator, 250, 250, thermostat);
                         // attach a mock vessel
-                        Devices.Implementations.Renbenex.ISimulatedVessel vessel = GetSimulatedVessel(250);
+                        Devices.Implementations.Renbenex.Tam3.Calorimeter.ISimulatedVessel vessel = GetSimulatedVessel(250);
                         cal.SimulatedHeatProducer = vessel;
                     }
                     break;
@@ -639,7 +639,7 @@ namespace GaltaVan.LabAssistant.Server
                 new Devices.Implementations.Renbenex.Accessories.AccBoxEmulator();
 
             // Vessel for the pump - calorimeter pair with address 250
-            Devices.Implementations.Renbenex.ISimulatedVessel vessel =
+            Devices.Implementations.Renbenex.Tam3.Calorimeter.ISimulatedVessel vessel =
                 GetSimulatedVessel(250);
 
             // The pump is given the same vessel as calorimeter 250, so pumping and the measured

@@ -552,6 +552,11 @@ namespace GaltaVan.LabAssistant.Server.Device
 			advancedLogger.Info(message);
 		}
 
+		protected internal void AdvancedActionSuccess(string message, string detailsText)
+		{
+			advancedLogger.Info(message, detailsText);
+		}
+
 		protected internal void AdvancedActionFailure(string message, Exception e)
 		{
 			advancedLogger.Error(message, e);

@@ -5,6 +5,7 @@ using GaltaVan.Diagnostics;
 using GaltaVan.LabAssistant.ComponentLifetime;
 using GaltaVan.LabAssistant.ServerCore;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimeter;
 using GaltaVan.LabAssistant.Devices.Implementations.SimulatedCalorimeter;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimeter
