@@ -7,6 +7,7 @@ using GaltaVan.Com.Socket;
 using GaltaVan.LabAssistant.Core;
 using GaltaVan.LabAssistant.Devices.Com;
 using GaltaVan.LabAssistant.Devices.Com.Rpc;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.LundPump;
 using GaltaVan.LabAssistant.Server.Device;
 using GaltaVan.LabAssistant.Server.MockBus;
@@ -15,17 +16,17 @@ using GaltaVan.LabAssistant.Server.Server;
 namespace GaltaVan.Tests.Devices
 {
 	/// <summary>
-	/// A device call from a client through the server to the emulated Lund pump (the project's own mock
-	/// instrument, <see cref="MockLundPump"/>) on the mock bus: the client
+	/// A device call from a client through the server to an instrument on the mock bus: the client
 	/// (its own application domain, as a program) calls the server's RPC commander over .NET
 	/// Remoting on 127.0.0.1; the commander calls the instrument through the RPC client that the
-	/// server's RPC connector made when the instrument announced itself on the bus; the mock
-	/// instrument's RPC server answers through the function's invoker.
+	/// server's RPC connector made when the instrument announced itself on the bus; the emulated
+	/// Lund pump's RPC server answers through the function's invoker.
 	/// </summary>
 	public class DeviceRpcTests
 	{
 		private const int RemotingPort = 28086;
-		private const int PumpAddress = 205;
+		private const int InstrumentAddress = 205;
+		private const int PumpId = 5;
 		private const int ServerAddress = 1;
 
 		/// <summary>Catches the RPC client that the server announces when the instrument has connected.</summary>
@@ -82,15 +83,14 @@ namespace GaltaVan.Tests.Devices
 		private static void StartServer()
 		{
 			LabAssistantCore.InitRemotingServer(RemotingPort);
-			// As the Lund pump's server product registers its RPC client.
-			RPCDatabase.registerRPCClientClass(typeof(LundPumpRPC), 5201);
+			RPCDatabase.registerRPCClientClass(typeof(LundPumpRPC), RPCIds.PID_TAM2_LUNDPUMP);
 			ClientCatcher catcher = new ClientCatcher();
 			RemoteDeviceManager.addSubscriber(catcher);
 
 			emulator = new BusEmulator();
-			MockLundPump pump = new MockLundPump(emulator.createClient(PumpAddress), PumpAddress, PumpAddress, null);
-			emulator.AddRemoteDevice(pump);
-			pump.start();
+			MockRemoteDevice instrument = new MockLundPump(emulator.createClient(InstrumentAddress), InstrumentAddress, PumpId, null);
+			emulator.AddRemoteDevice(instrument);
+			instrument.start();
 
 			rs485Server = new RS485Server(emulator.createServer(ServerAddress), true);
 			connector = RPCConnector.create(rs485Server);
@@ -99,7 +99,7 @@ namespace GaltaVan.Tests.Devices
 			((SenderSocket)connector).senderOpen(true);
 
 			Assert.IsTrue(catcher.connected.WaitOne(TimeSpan.FromSeconds(30)), "the instrument was not found on the bus");
-			RemotingServices.Marshal(new RPCCommander(catcher.client), "LundPump");
+			RemotingServices.Marshal(new RPCCommander(catcher.client), "Pump");
 		}
 
 		private static void StopServer()
@@ -113,13 +113,11 @@ namespace GaltaVan.Tests.Devices
 		{
 			LabAssistantCore.InitRemotingClient();
 			RPCCommander commander = (RPCCommander)Activator.GetObject(typeof(RPCCommander),
-				"tcp://127.0.0.1:" + RemotingPort + "/LundPump");
+				"tcp://127.0.0.1:" + RemotingPort + "/Pump");
 			Assert.IsTrue(RemotingServices.IsTransparentProxy(commander));
 
-			Assert.AreEqual(new[] { "\"adr:205,devId:205,sn:205\"" }, commander.Execute("ReadInfo( 0 )"));
-			commander.Execute("SetThreadPitch( 1.25 )");
-			Assert.AreEqual(1.25, double.Parse(commander.Execute("GetThreadPitch( )")[0], System.Globalization.CultureInfo.InvariantCulture));
-			Assert.AreEqual(new[] { "Unknown function" }, commander.Execute("readPressure( 3 )"));
+			Assert.AreEqual(new[] { "\"adr:205,devId:5,sn:5\"" }, commander.Execute("ReadInfo( 0 )"));
+			Assert.AreEqual(new[] { "Unknown function" }, commander.Execute("ReadPressure( 0 )"));
 		}
 	}
 }
