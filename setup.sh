@@ -35,6 +35,9 @@ reg HKLM 'SYSTEM\CurrentControlSet\Services\TcpIp\Parameters' Hostname "$(hostna
 reg HKLM 'SYSTEM\CurrentControlSet\Services\TcpIp\Parameters' Domain ""
 
 # --- devices ---
+# The calorimetry server add-on (part 036): the calorimetry data set functions, run sequence actions
+# and device capabilities that the server's experiments use.
+addon Calorimetry Server 036_GaltaVanLabAssistantDevicesImple/bin/Debug/net48/CalorimetryServerAddOn.dll
 
 # --- security ---
 # The security server (LabAssistantSecurityService): its users, permissions and audit files, and its
