@@ -283,6 +283,12 @@ namespace GaltaVan.LabAssistant.Devices.DeviceTypes.Common
 		/// <summary>
 		/// Advanced.
 		/// </summary>
-		Advanced
+		Advanced,
+		// The calorimeters' controls name the levels in these ways too: no stability indicated;
+		// the three levels of signal (or boundary) conditions; the level a status view indicates.
+		None = Undefined, Off = Undefined,
+		LooseSignalConditions = Loose, LooseBoundaryCondition = Loose,
+		MediumSignalConditions = Medium, Good = Medium, Monthly = Medium,
+		TightSignalConditions = Tight, TightBoundaryCondition = Tight
 	}
 }

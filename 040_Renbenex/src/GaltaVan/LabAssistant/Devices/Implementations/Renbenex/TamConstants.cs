@@ -14,7 +14,9 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam {
 
     /* Enums used by different levels of TAM implementations: */
       
-    public enum TamCalorimeterMeasurementType { Raw, Corrected };
+    public enum TamCalorimeterMeasurementType { Raw, Corrected,
+        // The calorimeter's control form names them by what they show.
+        HeatFlow = Raw, DynamicCorrection = Corrected };
 
     /// <summary>
     /// Names the two heaters that StartHeaterPulse can drive.
