@@ -103,6 +103,8 @@ reg HKLM "$lab\\Router" ScpiPorts "4,5,6,7"
 reg HKLM "$lab\\Router" AccBoxPorts 8
 
 # --- updater ---
+# None: the system updater installs the update package of its own folder (Embedded/), and its
+# instrument is the watchdog stand-in on this machine (README).
 
 SETUP_LIST="$list" csharp -e '
 foreach (string line in System.IO.File.ReadAllLines(System.Environment.GetEnvironmentVariable("SETUP_LIST"))) {
