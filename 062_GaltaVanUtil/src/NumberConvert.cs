@@ -86,6 +86,20 @@ namespace GaltaVan.Util
 			return DoubleToStringUI(value, format, unit, prefix);
 		}
 
+		/// <summary>The value in <paramref name="format"/>, first rounded to at most maxPrecision significant digits.</summary>
+		public static string DoubleToString(double value, string format, int maxPrecision)
+		{
+			return DoubleToString(value, format, (Unit)null, Prefix.UNDEFINED, maxPrecision);
+		}
+
+		/// <summary>The value in a .NET number format or the scientific "e" format, in the given culture (the invariant one for text that is stored).</summary>
+		public static string DoubleToString(double value, string format, IFormatProvider provider)
+		{
+			if (format != null && format.EndsWith("e", StringComparison.Ordinal) && OnlyDigits(format.Substring(0, format.Length - 1)))
+				return value.ToString("E" + Math.Max(0, CountDigits(format) - 1), provider);
+			return value.ToString(format, provider);
+		}
+
 		/// <summary>Appends the value in the invariant culture, exactly enough to be read back.</summary>
 		public static void AppendDouble(StringBuilder destination, double value)
 		{

@@ -77,6 +77,12 @@ namespace GaltaVan.UI
 			showValue();
 		}
 
+		/// <summary>The value of an ExtDouble; an undefined one leaves the edit without a number.</summary>
+		public void setValue(GaltaVan.Util.ExtDouble newValue)
+		{
+			setValue(newValue.isUndefined() ? double.NaN : newValue.getDouble());
+		}
+
 		/// <summary>Number format: '#' and '0' digits around an optional '.', an 'e' at the end for
 		/// exponents, or h/m/s parts ("##m ##s") for durations in seconds.</summary>
 		[DefaultValue("#.####")]

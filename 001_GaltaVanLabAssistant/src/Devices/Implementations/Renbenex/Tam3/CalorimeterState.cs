@@ -33,6 +33,15 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3
 		/// <summary>
 		/// Calorimeter is not installed.
 		/// </summary>
-		NotInstalled = 4
+		NotInstalled = 4,
+
+		// The calorimeter selectors' names: usable (or selectable), locked but usable for the
+		// wanted access, locked, not usable
+		Valid = Normal,
+		Selectable = Normal,
+		Connected = InUseAvailable,
+		Locked = InUse,
+		Invalid = NotUsable,
+		NotSelectable = NotUsable
 	}
 }

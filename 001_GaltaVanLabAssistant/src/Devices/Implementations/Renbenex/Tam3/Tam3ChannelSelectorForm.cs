@@ -101,7 +101,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3
                 selectorList.Items.Clear();
                 // Index 0 of the combo box is always the "none" entry, which is why other code
                 // offsets selected indexes by one.
-                selectorList.Items.Add(new ListEntry(-1, null));
+                selectorList.Items.Add(new ListEntry(-1, (Device)null));
             }
 
             SlotType[] slotTypes = new SlotType[containedDevices.Length];

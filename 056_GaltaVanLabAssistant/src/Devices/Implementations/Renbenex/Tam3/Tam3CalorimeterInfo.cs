@@ -12,7 +12,9 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3
             MacroCalorimeter = _Macrocalorimeter, Macro = _Macrocalorimeter, TypeMacroCal = _Macrocalorimeter,
             TYPE_MACROCALORIMETER = _Macrocalorimeter, CALORIMETER_8C_MACROCALORIMETER = _Macrocalorimeter,
             CALORIMETER_LAB = _Macrocalorimeter,
-            CalMicroReactor = 3, VP = 4 }
+            CalMicroReactor = 3, VP = 4,
+            // The client's names; no calorimeter reports the flow calorimeter type
+            Cal4ml = _3201_Nano, Cal20ml = _3220_20ml, CalMacro = _Macrocalorimeter, FlowCalorimeter = 5 }
 
         public enum PeltierMethod { Modeled=0, PID = 1, ModelBased = Modeled }
 
@@ -26,7 +28,11 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3
             FORCED_ON = On, Active = On, Heatsink = On,
             AUTOMATIC_SLOW = Automatic, Standard = Automatic,
             AUTOMATIC_FAST = ActivateOnCoax, SecondSensor = ActivateOnCoax, ActualTemperatureRegulation = ActivateOnCoax,
-            ON = OffButDoCoax }
+            ON = OffButDoCoax,
+            // The client's names: the heatsink modes of the Peltier page, and the two modes in which
+            // the heatsink control can be switched
+            Off = OffOrMissing, ActivatedByThermostat = ActivateOnCoax, AllowCoax = OffButDoCoax,
+            Three_A_B = On, Three_B_A = Automatic }
 
         public enum TAM3CalorimeterMeasurementType { Raw, Corrected, Feedback, SlowFeedback, ControlledFeedback, PlainFeedback,
             // The TAM4 server's names
@@ -35,7 +41,12 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3
             FIXDA = Feedback, DirectDifferentialMeasurement = Feedback,
             REGULATED = SlowFeedback, TPMeasurement = SlowFeedback,
             CONTROLLED = ControlledFeedback, QuantumMagnetizationMeasurement = ControlledFeedback,
-            PLAIN = PlainFeedback, MR_MPRound2Measurement = PlainFeedback }
+            PLAIN = PlainFeedback, MR_MPRound2Measurement = PlainFeedback,
+            // The client's names: the heat flow (unregulated), dynamically corrected and feedback
+            // measurements, feedback amplified or not
+            HeatFlow = Raw, Unregulated = Raw, Direct_Differ = Raw, Direct_Sum = Raw,
+            DynamicCorrection = Corrected, DynamicallyCorrectedFeedback = Corrected, Amb_compensated = Corrected,
+            AmplifiedFeedback = Feedback, PreAmplifiedFeedback = PlainFeedback }
 
         /// <summary>
         /// X follows the four A/B heaters as index 4; the A/B ids run 0 to 3.
@@ -52,18 +63,19 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3
             EXTERNAL = X, HeaterX = X, Ch4InternalR = X,
             BRIDGE = 5, Bridge = BRIDGE, NONE = -1, None = NONE }; 
 
-        public enum HeaterGainMode { Automatic, Fix, Auto = Automatic, AutoHighGain = Automatic }
+        public enum HeaterGainMode { Automatic, Fix, Auto = Automatic, AutoHighGain = Automatic, Fixed = Fix }
 
-        public enum PressureCalibrationType { Other = 0x00, ManuallyEntered = 0x01, SheetEntry = 0x02, MeasuredVoltages = 0x03, UserCalibrated = ManuallyEntered }
+        public enum PressureCalibrationType { Other = 0x00, ManuallyEntered = 0x01, SheetEntry = 0x02, MeasuredVoltages = 0x03, UserCalibrated = ManuallyEntered,
+            TwoPoints = ManuallyEntered, UserDefined = SheetEntry, TwoPoint = MeasuredVoltages }
 		
         public enum CalorimeterGainCalibrationMethod { SteadyState, Pulse, Manual, Dynamic,
             None = -1, SimpleGain = Manual, intercept = Pulse, CalibEqsRaw = SteadyState }
 
         public enum FeedbackBaselineFitMethod { HeaterSlope=0, RawOffset=1 }
 
-        public enum SteadyStateConstant { uHeatsinkOffset, adOffset, UOffset = uHeatsinkOffset, ADOffset = adOffset };
+        public enum SteadyStateConstant { uHeatsinkOffset, adOffset, UOffset = uHeatsinkOffset, ADOffset = adOffset, UHeatsinkOffset = uHeatsinkOffset };
 
-        public enum PeltierTemperatureDependency { UIConstants, CalibratedTemperatureFunction }
+        public enum PeltierTemperatureDependency { UIConstants, CalibratedTemperatureFunction, Constant = UIConstants, Calibrated = CalibratedTemperatureFunction }
 
         public enum PeltierElementType { Unknown=0, Other=1, Standard=2, Russian128=3, Russian127=4,
             // The TAM4 server's names, and its third rod type
@@ -79,7 +91,8 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3
         //e.g. 3211
         public enum MultiCalCalorimeterType {_3206_Ampoule, _3210_FlowThrough, _3211_FlowMix, _3226_20ml,
             // The TAM4 server's names, and the mini calorimeters of the AC and ABC groupings
-            MCC_24 = _3206_Ampoule, Ampoule20 = _3226_20ml, CalType20ml = _3226_20ml, MCC_2_20 = _3226_20ml, MiniCalAC = 4}
+            MCC_24 = _3206_Ampoule, Ampoule20 = _3226_20ml, CalType20ml = _3226_20ml, MCC_2_20 = _3226_20ml, MiniCalAC = 4,
+            Ampoule20ml = _3226_20ml}
 
         public enum MultiCalConfigType {_48Channel, _24Channel, SixPack, ThreePack}
 
@@ -123,7 +136,8 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3
         /// <summary>
         /// Same numbering as the Calorimeter PressureCalibrationType, but a separate type.
         /// </summary>
-        public enum PressureCalibrationType {Other=0, ManuallyEntered=1, SheetEntry=2, MeasuredVoltages=3, UserCalibrated = ManuallyEntered}
+        public enum PressureCalibrationType {Other=0, ManuallyEntered=1, SheetEntry=2, MeasuredVoltages=3, UserCalibrated = ManuallyEntered,
+            TwoPoint = ManuallyEntered, LinearlyExtrapolate10Bar = MeasuredVoltages}
 
         /// <summary>
         /// Same members and values as the Calorimeter namespace enum of this name, yet a separate
@@ -146,7 +160,8 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3
         /// <summary>
         /// Values are explicit and out of declaration order: Feedback is 1 and Corrected is 2.
         /// </summary>
-        public enum MultiMeasurementType { Raw = 0x00, Corrected = 0x02, Feedback = 0x01, None = Raw, STANDARD = Raw, DYNAMIC = Feedback }
+        public enum MultiMeasurementType { Raw = 0x00, Corrected = 0x02, Feedback = 0x01, None = Raw, STANDARD = Raw, DYNAMIC = Feedback,
+            HEAT_FLOW = Raw, FEEDBACK = Feedback, DYN_CORR = Corrected }
     }
 }
 
@@ -158,9 +173,14 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3
     public enum FlashState { Match, FlashDeprecatedFormat, FlashCorrupt, DeviceFileNewer, DeviceFileNotCalibrated, DifferentGuids, Conflict, Ignore,
         // The TAM4 server's names
         UpToDate = Match, NA = FlashDeprecatedFormat, Invalid = FlashCorrupt, UpdateAvailable = DeviceFileNewer, Equal = DeviceFileNewer,
-        NoDeviceData = DeviceFileNotCalibrated, LocalData = DifferentGuids, FlashReplaced = Conflict }
+        NoDeviceData = DeviceFileNotCalibrated, LocalData = DifferentGuids, FlashReplaced = Conflict,
+        // The client's names
+        Ok = Match, IncompatibleFormat = FlashDeprecatedFormat, DeviceFileAltered = DeviceFileNewer,
+        DeviceFileEmpty = DeviceFileNotCalibrated, DeviceFilePreferred = DifferentGuids,
+        ConflictUndetermined = Conflict, FlashEmpty = Ignore }
 
-    public enum FlashTransferRecommendation { None, ToFlash, FromFlash, Send = ToFlash, TransferNeeded = ToFlash, EditAndSend = ToFlash }
+    public enum FlashTransferRecommendation { None, ToFlash, FromFlash, Send = ToFlash, TransferNeeded = ToFlash, EditAndSend = ToFlash,
+        PreferDeviceFile = ToFlash, PreferFlash = FromFlash, Ambiguous = None }
 
     [Serializable]
     public enum LogLevel { Debug, Info, Warning, Error, Fatal,

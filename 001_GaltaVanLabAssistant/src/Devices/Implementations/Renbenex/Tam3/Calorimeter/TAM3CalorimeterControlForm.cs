@@ -7,6 +7,7 @@ using GaltaVan.UI;
 using System;
 using System.Collections;
 using System.Reflection;
+using CalorimeterMeasurementType = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimeter.TAM3CalorimeterMeasurementType;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimeter {
 
@@ -378,7 +379,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimete
               addDataForm.Visible = true;
               advancedPages.Add(tabPage);
 
-              GaltaVan.LabAssistant.Devices.AdvancedAccessSelectorPage accessSelectorPage =
+              AdvancedAccessSelectorPage accessSelectorPage =
                 new AdvancedAccessSelectorPage(device);
               System.Windows.Forms.TabPage accessTabPage = new System.Windows.Forms.TabPage("Advanced settings");
               accessTabPage.Controls.Add(accessSelectorPage);
@@ -609,10 +610,10 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimete
             string buttonDesc = heatsinkToggleMeansActivate ? "Activate Heatsink Control" : "Deactivate Heatsink Control";
 
             buttonToggleActiveHeatsinkControl.Text = buttonDesc;
-            GaltaVan.LabAssistant.Devices.DeviceTypes.Calorimeters.PeltierMode mode = deviceCache.PeltierMode;
+            PeltierMode mode = deviceCache.PeltierMode;
             // The toggle is only enabled in the two three-Peltier modes.
-            bool atLeastThreeActive = mode == GaltaVan.LabAssistant.Devices.DeviceTypes.Calorimeters.PeltierMode.Three_A_B ||
-                           mode == GaltaVan.LabAssistant.Devices.DeviceTypes.Calorimeters.PeltierMode.Three_B_A;
+            bool atLeastThreeActive = mode == PeltierMode.Three_A_B ||
+                           mode == PeltierMode.Three_B_A;
             buttonToggleActiveHeatsinkControl.Enabled = atLeastThreeActive;
         }
         private void DeviceCache_PeltierRegulatorEnabledChanged(object source, EventArgs e) {
@@ -676,14 +677,14 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimete
                 // Both amplified and pre-amplified feedback sources show the same feedback panel;
                 // the three panels share one location, so only one should be visible at a time.
                 this.panelFeedback.Visible =
-                    (measType == (int)GaltaVan.LabAssistant.UI.Plots.HeatflowSource.AmplifiedFeedback) ||
-                    (measType == (int)GaltaVan.LabAssistant.UI.Plots.HeatflowSource.PreAmplifiedFeedback);
+                    (measType == (int)TAM3CalorimeterMeasurementType.AmplifiedFeedback) ||
+                    (measType == (int)TAM3CalorimeterMeasurementType.PreAmplifiedFeedback);
 
                 this.panelDynamicCorrection.Visible =
-                    measType == (int)GaltaVan.LabAssistant.UI.Plots.HeatflowSource.DynamicallyCorrectedFeedback;
+                    measType == (int)TAM3CalorimeterMeasurementType.DynamicallyCorrectedFeedback;
 
                 this.panelHeatflow.Visible =
-                    measType == (int)GaltaVan.LabAssistant.UI.Plots.HeatflowSource.Unregulated;
+                    measType == (int)TAM3CalorimeterMeasurementType.Unregulated;
             } catch (System.Exception ex) {
                 DeviceExceptionManager.UpdateFailed(ex);
             }

@@ -125,7 +125,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal
 			// 
 			// calorimeterADSelector
 			// 
-			this.calorimeterADSelector.SelectabilityCriterion = GaltaVan.LabAssistant.Devices.DeviceTypes.Multical.SelectabilityCriterion.Always;
+			this.calorimeterADSelector.SelectabilityCriterion = SelectabilityCriterion.Always;
 			this.calorimeterADSelector.BackColor = System.Drawing.SystemColors.Window;
 			this.calorimeterADSelector.BorderStyle = GaltaVan.UI.ControlBorderStyle.FixedSingle;
 			this.calorimeterADSelector.DisableDisabledChannels = true;

@@ -46,7 +46,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal {
 		/// Adapts one position of the calorimeter selector to ISelectableObject so each plot entry
 		/// can ask whether its channel is currently selected.
 		/// </summary>
-		private class SelectableCalorimeter : GaltaVan.LabAssistant.UI.ISelectableObject {
+		private class SelectableCalorimeter : GaltaVan.UI.Plots.ISelectableObject {
 			private MultiCalControl calSelector;
 			private int index;
 			internal SelectableCalorimeter(MultiCalControl calSelector, int index) {

@@ -539,7 +539,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal
             this.groupHeaterPulse.TabStop = false;
             this.groupHeaterPulse.Text = "Heater pulse";
             this.groupHeaterPulse.Undefined = false;
-            this.groupHeaterPulse.Value = ((object)(0));
+            this.groupHeaterPulse.Value = 0;
             // 
             // taggedRadioButton2
             // 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.ComponentModel;
-using System.Data;
 using System.Drawing;
 using System.Windows.Forms;
 
@@ -26,7 +25,6 @@ using GaltaVan.LabAssistant.Devices.DeviceTypes.Calorimeters;
 using GaltaVan.LabAssistant.Devices.DeviceTypes.Common;
 using GaltaVan.LabAssistant.Devices.DeviceTypes.Generic;
 using GaltaVan.LabAssistant.Devices.Com.Conditions;
-using GaltaVan.LabAssistant.Devices.Com.DeviceCache;
 using GaltaVan.LabAssistant.Devices.Com.Rpc;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal.Configurator;
@@ -151,7 +149,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal {
     ArrayList advancedPages = new ArrayList();
     ArrayList commandInterfacePages;
     bool m_isShowingAdvancedPages;
-    Util.ITimer updateTimer;
+    GaltaVan.Util.ITimer updateTimer;
 
     // Cannot use the same GUI components directly from different threads.
     // mainThreadMarshaller is used to update GUI components that is visible even if form is not shown.
@@ -1448,7 +1446,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal {
       this.plotCalorimeterSelector.DisableDisabledChannels = true;
       this.plotCalorimeterSelector.Location = new System.Drawing.Point(158, 4);
       this.plotCalorimeterSelector.Name = "plotCalorimeterSelector";
-      this.plotCalorimeterSelector.SelectabilityCriterion = GaltaVan.LabAssistant.Devices.Com.DeviceCache.SelectabilityCriterion.Always;
+      this.plotCalorimeterSelector.SelectabilityCriterion = SelectabilityCriterion.Always;
       this.plotCalorimeterSelector.SelectedIndex = -1;
       this.plotCalorimeterSelector.SelectionMode = GaltaVan.UI.ElementSelectionMode.MultipleMutable;
       this.plotCalorimeterSelector.Size = new System.Drawing.Size(226, 21);
@@ -1527,7 +1525,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal {
       this.calorimeterSelector.DisableDisabledChannels = true;
       this.calorimeterSelector.Location = new System.Drawing.Point(166, 10);
       this.calorimeterSelector.Name = "calorimeterSelector";
-      this.calorimeterSelector.SelectabilityCriterion = GaltaVan.LabAssistant.Devices.Com.DeviceCache.SelectabilityCriterion.Always;
+      this.calorimeterSelector.SelectabilityCriterion = SelectabilityCriterion.Always;
       this.calorimeterSelector.SelectedIndex = -1;
       this.calorimeterSelector.SelectionMode = GaltaVan.UI.ElementSelectionMode.MultipleMutable;
       this.calorimeterSelector.Size = new System.Drawing.Size(184, 21);

@@ -82,7 +82,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 			this.subscriberGroup2.TabStop = false;
 			this.subscriberGroup2.Text = "Current pump speed";
 			this.subscriberGroup2.Undefined = false;
-			this.subscriberGroup2.Value = ((object)(0));
+			this.subscriberGroup2.Value = 0;
 			// 
 			// taggedRadioButton2
 			// 
@@ -132,7 +132,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 			this.groupPumpMode.TabStop = false;
 			this.groupPumpMode.Text = "Set pump speed";
 			this.groupPumpMode.Undefined = false;
-			this.groupPumpMode.Value = ((object)(0));
+			this.groupPumpMode.Value = 0;
 			// 
 			// taggedRadioButton1
 			// 

@@ -25,19 +25,10 @@ using GaltaVan.Plots.Axes;
 using GaltaVan.UI;
 using GaltaVan.Util;
 
-using DeviceParametersEditor = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat.DeviceParametersEditor;
-using ExpansionTestForm = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat.ExpansionTestForm;
-using GainLossCalibrationPageHook = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal.GainLossCalibrationPageHook;
 using MultiCalControl = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal.MultiCalControl;
 using TemperatureRangeCalibrationForm = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat.TemperatureRangeCalibrationForm;
 using TemperatureRangeCalibrationPage2 = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat.TemperatureRangeCalibrationPage2;
-using TemperatureRangeCalibrationPageLimitTest = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat.TemperatureRangeCalibrationPageLimitTest;
-using TemperatureRangeCalibrationEndPage = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat.TemperatureRangeCalibrationEndPage;
-using TemperatureRangeCalibrationPageGlobalCalFactor = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat.TemperatureRangeCalibrationPageGlobalCalFactor;
 using TemperatureRangeCalibrationPage3 = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat.TemperatureRangeCalibrationPage3;
-using TemperatureRangeCalibrationPageDataSheet = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat.TemperatureRangeCalibrationPageDataSheet;
-using TemperatureRangeCalibrationPageSummary = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat.TemperatureRangeCalibrationPageSummary;
-using UserVerificationWizard = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat.UserVerificationWizard;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 {

@@ -78,5 +78,13 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal.C
 
     public enum MiniCalGrouping { Unknown, _3, _6, _24, _48,
         // The TAM4 server's names, and its groupings of three-channel units
-        LEGACY = Unknown, SixChannel = _6, CompactFourUnits = _48, Quad3_Config1 = 5, Quad3_Config2 = 6, AC = 7, ABC = 8 }
+        LEGACY = Unknown, SixChannel = _6, CompactFourUnits = _48, Quad3_Config1 = 5, Quad3_Config2 = 6, AC = 7, ABC = 8,
+        // The client's names, by the number of channels of a device (the configurator's group
+        // sizes, the signal layouts, the six-channel palettes)
+        None = Unknown,
+        One = _3, Unit = _3, Group3 = _3, PolarMini = _3, Minical3x20 = _3,
+        UnitHalf = _6, Group6 = _6, Polar6 = _6, Minical6x4 = _6, MiniCal_IN59_32 = _6, SIX = _6, SIX_PLUS_TWO = _6,
+        SixChAB = _6, SixChASingle = _6, SixChBSingle = _6, Ch3a3b = _6, ThreeXTc6 = _6,
+        TwoUnits = _24, MC24 = _24, MiniCal_GR28_10_A = _24,
+        FourUnits = _48, MC48 = _48, MiniCal_GR50_10_A = _48 }
 }
