@@ -8,7 +8,6 @@ using GaltaVan.UI.Plots;
 
 using Ctr = GaltaVan.LabAssistant.Calorimetry;
 using Dev = GaltaVan.LabAssistant.Devices;
-using Dsd = Tam3Common.DataServer.DataServer;
 using Io = System.IO;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimeter

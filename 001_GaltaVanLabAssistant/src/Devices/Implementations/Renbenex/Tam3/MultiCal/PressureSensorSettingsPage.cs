@@ -18,6 +18,7 @@ using GaltaVan.LabAssistant.Devices.Calorimetry;
 using GaltaVan.LabAssistant.Devices.Implementations.Common.Base;
 using GaltaVan.UI;
 using GaltaVan.LabAssistant.UI;
+using PressureCalibrationWizard2 = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal.PressureCalibrationWizard;
 
 #endregion
 
