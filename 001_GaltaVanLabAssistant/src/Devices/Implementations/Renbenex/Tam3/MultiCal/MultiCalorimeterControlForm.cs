@@ -29,6 +29,7 @@ using GaltaVan.LabAssistant.Devices.Com.Rpc;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal.Configurator;
 using GaltaVan.LabAssistant.UI.Controls;
+using MethodInvoker = System.Windows.Forms.MethodInvoker;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal {
   public class MultiCalorimeterControlForm: Form, IValueProvider, IDisplayStateListener {
@@ -980,8 +981,8 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal {
 
           // Side value 0 is heater A. Any other value is heater B.
           CalibrationHeater heater = (groupHeaterPulse.Value == 0 ? 
-            CalibrationHeater.HEATER_A
-            : CalibrationHeater.HEATER_B);
+            CalibrationHeater.A
+            : CalibrationHeater.B);
 
           double power = this.pulsePower.Value;
           double wouldbe = this.device.PredictHeaterPulseOutput(channel, heater, power);
@@ -1158,8 +1159,8 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal {
       // An undefined duration is passed as NaN.
       double calDuration = (pulseDuration.Undefined ? Double.NaN : pulseDuration.Value);
       CalibrationHeater heaterIndex = (groupHeaterPulse.Value == 0 ? 
-        CalibrationHeater.HEATER_A
-        : CalibrationHeater.HEATER_B);
+        CalibrationHeater.A
+        : CalibrationHeater.B);
       // The flag is read once so every channel gets the same action, even if a state change
       // updates the flag during the loop.
       bool abortStaticCalibration = this.isStaticCalibrateAbort;
