@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.ComponentModel;
-using System.Data;
 using System.Drawing;
 using System.Windows.Forms;
 
@@ -26,11 +25,11 @@ using GaltaVan.LabAssistant.Devices.DeviceTypes.Calorimeters;
 using GaltaVan.LabAssistant.Devices.DeviceTypes.Common;
 using GaltaVan.LabAssistant.Devices.DeviceTypes.Generic;
 using GaltaVan.LabAssistant.Devices.Com.Conditions;
-using GaltaVan.LabAssistant.Devices.Com.DeviceCache;
 using GaltaVan.LabAssistant.Devices.Com.Rpc;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal.Configurator;
 using GaltaVan.LabAssistant.UI.Controls;
+using MethodInvoker = System.Windows.Forms.MethodInvoker;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal {
   public class MultiCalorimeterControlForm: Form, IValueProvider, IDisplayStateListener {
@@ -151,7 +150,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal {
     ArrayList advancedPages = new ArrayList();
     ArrayList commandInterfacePages;
     bool m_isShowingAdvancedPages;
-    Util.ITimer updateTimer;
+    GaltaVan.Util.ITimer updateTimer;
 
     // Cannot use the same GUI components directly from different threads.
     // mainThreadMarshaller is used to update GUI components that is visible even if form is not shown.
@@ -982,8 +981,8 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal {
 
           // Side value 0 is heater A. Any other value is heater B.
           CalibrationHeater heater = (groupHeaterPulse.Value == 0 ? 
-            CalibrationHeater.HEATER_A
-            : CalibrationHeater.HEATER_B);
+            CalibrationHeater.A
+            : CalibrationHeater.B);
 
           double power = this.pulsePower.Value;
           double wouldbe = this.device.PredictHeaterPulseOutput(channel, heater, power);
@@ -1160,8 +1159,8 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal {
       // An undefined duration is passed as NaN.
       double calDuration = (pulseDuration.Undefined ? Double.NaN : pulseDuration.Value);
       CalibrationHeater heaterIndex = (groupHeaterPulse.Value == 0 ? 
-        CalibrationHeater.HEATER_A
-        : CalibrationHeater.HEATER_B);
+        CalibrationHeater.A
+        : CalibrationHeater.B);
       // The flag is read once so every channel gets the same action, even if a state change
       // updates the flag during the loop.
       bool abortStaticCalibration = this.isStaticCalibrateAbort;
@@ -1448,7 +1447,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal {
       this.plotCalorimeterSelector.DisableDisabledChannels = true;
       this.plotCalorimeterSelector.Location = new System.Drawing.Point(158, 4);
       this.plotCalorimeterSelector.Name = "plotCalorimeterSelector";
-      this.plotCalorimeterSelector.SelectabilityCriterion = GaltaVan.LabAssistant.Devices.Com.DeviceCache.SelectabilityCriterion.Always;
+      this.plotCalorimeterSelector.SelectabilityCriterion = SelectabilityCriterion.Always;
       this.plotCalorimeterSelector.SelectedIndex = -1;
       this.plotCalorimeterSelector.SelectionMode = GaltaVan.UI.ElementSelectionMode.MultipleMutable;
       this.plotCalorimeterSelector.Size = new System.Drawing.Size(226, 21);
@@ -1527,7 +1526,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal {
       this.calorimeterSelector.DisableDisabledChannels = true;
       this.calorimeterSelector.Location = new System.Drawing.Point(166, 10);
       this.calorimeterSelector.Name = "calorimeterSelector";
-      this.calorimeterSelector.SelectabilityCriterion = GaltaVan.LabAssistant.Devices.Com.DeviceCache.SelectabilityCriterion.Always;
+      this.calorimeterSelector.SelectabilityCriterion = SelectabilityCriterion.Always;
       this.calorimeterSelector.SelectedIndex = -1;
       this.calorimeterSelector.SelectionMode = GaltaVan.UI.ElementSelectionMode.MultipleMutable;
       this.calorimeterSelector.Size = new System.Drawing.Size(184, 21);
