@@ -1,3 +1,5 @@
+extern alias tam3server;
+
 using System;
 using System.Threading;
 using NUnit.Framework;
@@ -14,10 +16,11 @@ using GaltaVan.Util;
 namespace GaltaVan.Tests.Tam3
 {
 	/// <summary>
-	/// The TAM3 thermostat as the server runs it on the emulated bus: the emulated thermostat
-	/// (MockThermostat, at the address the server's emulation gives it) announces itself, the
-	/// TAM3 thermostat product makes its server device, and the device's bath supervisor regulates
-	/// the emulated bath to the target temperature it is given.
+	/// The TAM3 thermostat as the server runs it on the emulated bus: the TAM3 server add-on
+	/// registers its products, the emulated thermostat (MockThermostat, at the address the
+	/// server's emulation gives it) announces itself, the thermostat product makes its server
+	/// device, and the device's bath supervisor regulates the emulated bath to the target
+	/// temperature it is given.
 	/// </summary>
 	public class ThermostatTests
 	{
@@ -30,7 +33,7 @@ namespace GaltaVan.Tests.Tam3
 		{
 			PrimitiveTypes.registerTypes();
 			UserManagerProxy.InitCurrent(null);
-			RemoteDeviceManager.addSubscriber(new ThermostatServerProduct());
+			tam3server::LabAssistantServerAddOn.Initialize();
 
 			BusEmulator emulator = new BusEmulator();
 			MockThermostat bath = new MockThermostat(emulator.createClient(ThermostatAddress), ThermostatAddress, TemperatureSourceId);
