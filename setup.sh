@@ -63,6 +63,10 @@ reg HKCU "$lab\\Client\\UserManagerConnection" Protocol TcpIp
 reg HKCU "$lab\\Client\\UserManagerConnection" HostName 127.0.0.1
 reg HKCU "$lab\\Client\\UserManagerConnection" RemotingPort 4712 dword
 reg HKLM "$lab" ManageServices 0 dword
+# The calorimetry client add-on (part 044): the device types' windows, the experiment wizards
+# (ampoule, titration, flow, non-isothermal, performance, validation, STANAG), the results viewers and
+# the analysers.
+addon Calorimetry Client 044_GaltaVanLabAssistant/bin/Debug/net48/CalorimetryClientAddOn.dll
 
 # --- results ---
 # The results database server: its SQL Server at 127.0.0.1 (the stand-in of stubs/SqlServer) with a
