@@ -67,6 +67,8 @@ reg HKLM "$lab" ManageServices 0 dword
 # (ampoule, titration, flow, non-isothermal, performance, validation, STANAG), the results viewers and
 # the analysers.
 addon Calorimetry Client 044_GaltaVanLabAssistant/bin/Debug/net48/CalorimetryClientAddOn.dll
+# Its full menus: every experiment kind and analyser, not only the ampoule and performance ones.
+reg HKLM "$lab" IncludeFullMenus 1 dword
 
 # --- results ---
 # The results database server: its SQL Server at 127.0.0.1 (the stand-in of stubs/SqlServer) with a

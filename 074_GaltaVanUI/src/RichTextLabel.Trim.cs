@@ -93,8 +93,8 @@ namespace GaltaVan.UI
 
 		private void UpdateScrolling()
 		{
-			bool horizontal = horizontalVisible != ScrollBarVisible.Never;
-			bool vertical = verticalVisible != ScrollBarVisible.Never;
+			bool horizontal = horizontalVisible == ScrollBarVisible.Automatic || horizontalVisible == ScrollBarVisible.Always;
+			bool vertical = verticalVisible == ScrollBarVisible.Automatic || verticalVisible == ScrollBarVisible.Always;
 			AutoScroll = horizontal || vertical;
 			if (!AutoScroll)
 				return;

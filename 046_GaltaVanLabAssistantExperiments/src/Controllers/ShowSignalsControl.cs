@@ -32,7 +32,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers
 		/// </summary>
 		private System.ComponentModel.Container components = null;
 
-		private RichTextString messageText;
+		private RichTextString messageText = RichTextString.FromRtf("");
 
 		private PlotControl plotControl;
 		private ScalarAxis currTimeAxis;
