@@ -214,10 +214,8 @@ namespace SqlServer
 
 		void OpenDatabase()
 		{
-			db = new SqliteConnection("Data Source=" + databaseFile + ";Version=3;BinaryGUID=False");
+			db = new SqliteConnection("Data Source=" + databaseFile + ";Version=3;BinaryGUID=False;Default Timeout=30");
 			db.Open();
-			Execute("PRAGMA busy_timeout=30000");
-			Execute("PRAGMA journal_mode=WAL");
 		}
 
 		/// <summary>A pooled connection taken again: its temporary tables and open transaction go.</summary>
