@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Globalization;
 using System.IO;
 using System.Reflection;
 using System.Security.Principal;
@@ -138,6 +139,16 @@ namespace GaltaVan.Tests.SqlServer
 				Assert.AreEqual("Glycine run.rslt", found.Entries[0].FileName);
 				Assert.AreEqual(fileId, found.Entries[0].FileId);
 
+				// A search by a value of the file, asking for that value back.
+				int operatorId = FindField(database.GetSearchableCollection(CultureInfo.InvariantCulture), "experimentInfo.operator");
+				SearchCriterionCollection criteria = new SearchCriterionCollection();
+				criteria.Add(new SearchStringFieldCriterion(operatorId, "ann", StringMatch.Equals));
+				search = new SearchDefinition(criteria, new int[] { operatorId });
+				search.AddProject(database.GetProjectRoot(), true);
+				found = database.DoSearch(search, 100);
+				Assert.AreEqual(1, found.Entries.Length);
+				Assert.AreEqual("Ann", found.Entries[0].RequestedFields[0]);
+
 				search = new SearchDefinition();
 				search.AddFileFilter("sucrose*");
 				Assert.AreEqual(0, database.DoSearch(search, 100).Entries.Length);
@@ -146,6 +157,22 @@ namespace GaltaVan.Tests.SqlServer
 				using(Stream input = database.OpenRead(fileId, revision, "Glycine run.rslt"))
 					Assert.AreEqual(File.ReadAllBytes(results), new BinaryReader(input).ReadBytes(1 << 20));
 			}
+		}
+
+		static int FindField(SearchableCollection collection, string path)
+		{
+			foreach(SearchableItem item in collection)
+			{
+				if(item is SearchableField && item.Path == path)
+					return ((SearchableField)item).FieldId;
+				if(item is SearchableCollection)
+				{
+					int id = FindField((SearchableCollection)item, path);
+					if(id >= 0)
+						return id;
+				}
+			}
+			return -1;
 		}
 	}
 }
