@@ -281,7 +281,7 @@ namespace SqlServer
 			byte[] descriptor = BitConverter.GetBytes(transaction);
 			try {
 				if(request == 5) {	// begin
-					Execute("BEGIN");
+					Execute("BEGIN IMMEDIATE");
 					transaction = DateTime.UtcNow.Ticks;
 					WriteEnvChange(8, BitConverter.GetBytes(transaction), new byte[0]);
 				} else if(request == 7 || request == 8) {	// commit, rollback
