@@ -343,7 +343,8 @@ namespace SqlServer
 						command.Parameters.Add(new SqliteParameter(p.Value, ToSqlite(value)));
 				}
 				if(s.Kind == TSqlRewriter.Kind.Backup) {
-					string file = (string)command.Parameters[0].Value;
+					// WITH INIT: the file is written anew.
+					string file = command.Parameters.Count > 0 ? (string)command.Parameters[0].Value : s.Sql.Substring(12).Trim('\'', ' ');
 					if(File.Exists(file))
 						File.Delete(file);
 					command.ExecuteNonQuery();
