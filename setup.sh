@@ -25,11 +25,19 @@ folder() { mkdir -p "$1"; }
 
 # --- core: folders, the server's settings, this machine's network settings ---
 folder "$data/Router/Devices"
+# The emulated multi-calorimeters' configuration, as the EmulatorLauncher installs it (a
+# configuration that is there already is kept).
+cp -n "$root/Application data/Emulation/MiniCalConfig.dat" "$data/Router/"
 reg HKLM "$lab\\Folders" CommonApplicationData "$data"
 # The program's own data that ships with it (the emulation's configuration, templates, ...).
 reg HKLM "$lab\\Folders" InternalApplicationData "$root/Application data"
 # The server's RS485 bus is the emulated one (the mock bus with emulated instruments).
 reg HKLM "$lab\\Router" RpcPorts e
+# The server's security server (users, rights, audit trail) is the one on this machine.
+reg HKLM "$lab\\UserManagerConnection" DisplayName "Security server"
+reg HKLM "$lab\\UserManagerConnection" Protocol TcpIp
+reg HKLM "$lab\\UserManagerConnection" HostName 127.0.0.1
+reg HKLM "$lab\\UserManagerConnection" RemotingPort 4712 dword
 # Windows keeps the host's name here; the server reads it for its network settings.
 reg HKLM 'SYSTEM\CurrentControlSet\Services\TcpIp\Parameters' Hostname "$(hostname)"
 reg HKLM 'SYSTEM\CurrentControlSet\Services\TcpIp\Parameters' Domain ""

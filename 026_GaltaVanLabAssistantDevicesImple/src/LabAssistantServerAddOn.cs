@@ -33,7 +33,9 @@ public class LabAssistantServerAddOn
     LabAssistantCore.StandardLogger.Info("Starting TAM3");
 
     // The router role must be set before Current is used by the power calls below.
-    SystemControl.Init(ClientType.Router);
+    // The TAM4 add-on, in the same server, may have registered it already.
+    if (SystemControl.Current == null)
+      SystemControl.Init(ClientType.Router);
     SystemControl.Current.setWarningLed(false);
     SystemControl.Current.stopBeep();
 

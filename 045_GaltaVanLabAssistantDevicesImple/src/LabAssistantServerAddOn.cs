@@ -26,6 +26,9 @@ public class LabAssistantServerAddOn
 		USBBusManager.RegisterComponent( "90426148-5B58-4a3d-8111-2A0FF5B37724");
 		USBBusManager.Start();
 
+		// The multi-calorimeters on the RS485 bus (the emulation's too) are TAM4 products.
+		RemoteDeviceManager.addSubscriber(new GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal.MultiCalorimeterServerProduct());
+
 		// Assigned after the USB bus has been started.
 		PortHandlerManager.UsbPortHandler = new USBPortHandler();
 	}
@@ -35,7 +38,9 @@ public class LabAssistantServerAddOn
 		LabAssistantCore.StandardLogger.Info("Starting TAM4");
 
 		// Start registers this process with the supervision system as a worker client.
-		GaltaVan.LabAssistant.WatchDog.SystemControl.Init(GaltaVan.LabAssistant.WatchDog.ClientType.Worker);
+		// The TAM3 add-on, in the same server, may have registered it already.
+		if (GaltaVan.LabAssistant.WatchDog.SystemControl.Current == null)
+			GaltaVan.LabAssistant.WatchDog.SystemControl.Init(GaltaVan.LabAssistant.WatchDog.ClientType.Worker);
 	}
 
 	public static void ShutDown()
