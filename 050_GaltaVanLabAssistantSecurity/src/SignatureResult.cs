@@ -6,6 +6,15 @@ namespace GaltaVan.LabAssistant.Security {
 		Sign,
 		DontSign,
 		ShowResults,
-		Cancelled
+		Cancelled,
+		// The client's names for a signature given (added, or changed in place of one)
+		Added = Sign,
+		Updated = Sign,
+		// The results tracker's names: signed, downloaded without a signature, the results shown
+		// to be signed there, nothing chosen
+		UnSigned = Sign,
+		UnSignedHideOption = DontSign,
+		Signature = ShowResults,
+		Suppress = Cancelled
 	}
 }
