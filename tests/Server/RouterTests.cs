@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using Microsoft.Win32;
@@ -27,6 +29,9 @@ namespace GaltaVan.Tests.Server
 		[Test]
 		public void ServerLoadsItsRegisteredAddOnServesTheEmulatedThermostatAndStops()
 		{
+			// A server started on this machine meanwhile holds the fixed port.
+			if (!PortIsFree(RemotingPort) || !PortIsFree(27200))
+				Assert.Ignore("a server runs on this machine (ports 8085, 27200)");
 			string folder = Path.Combine(Path.GetTempPath(), "router-" + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(folder);
 			using (RegistryKey key = Registry.LocalMachine.CreateSubKey(AddOnKey))
@@ -53,6 +58,15 @@ namespace GaltaVan.Tests.Server
 				Registry.LocalMachine.DeleteSubKeyTree(AddOnKey, false);
 				Directory.Delete(folder, true);
 			}
+		}
+
+		private static bool PortIsFree(int port)
+		{
+			TcpListener listener = new TcpListener(IPAddress.Any, port);
+			try { listener.Start(); }
+			catch (SocketException) { return false; }
+			listener.Stop();
+			return true;
 		}
 
 		private static AppDomain CreateDomain(string name)
