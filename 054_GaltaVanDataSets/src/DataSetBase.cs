@@ -261,10 +261,12 @@ namespace GaltaVan.DataSets {
 		}
 
 		/// <summary>
-		/// Adds an untyped data set at the path, making the data sets that the path implies.
+		/// Adds an untyped data set at the path, making the data sets that the path implies; the
+		/// data set already there (as read from a device file) where there is one.
 		/// </summary>
 		public DataSet addDataSet(String path) {
-			return addDataSet(null, path, null);
+			DataSet existing = getValueWeak(path) as DataSet;
+			return existing ?? addDataSet(null, path, null);
 		}
 
 		public DataSet getDataSet(String path) {

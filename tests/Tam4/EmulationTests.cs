@@ -1,0 +1,139 @@
+using System;
+using System.Threading;
+using NUnit.Framework;
+using GaltaVan.Com.Socket;
+using GaltaVan.DataSets;
+using GaltaVan.LabAssistant.Devices;
+using GaltaVan.LabAssistant.Devices.Implementations;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimeter;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal;
+using GaltaVan.LabAssistant.Security;
+using GaltaVan.LabAssistant.Server.Device;
+using GaltaVan.LabAssistant.Server.MockBus;
+using GaltaVan.LabAssistant.Server.Server;
+using GaltaVan.Util;
+
+namespace GaltaVan.Tests.Tam4
+{
+	/// <summary>
+	/// The TAM4 calorimeters as the server runs them on the emulated bus (the router's nano set):
+	/// the emulated calorimeter announces itself beside the emulated thermostat, the calorimeter
+	/// product makes its server device, and its heat flow follows what the mock vessel gives off;
+	/// an emulated multi-calorimeter unit (the router's 48-channel set) gets its device, whose
+	/// channels report their heat flow.
+	/// </summary>
+	public class EmulationTests
+	{
+		private const int ServerAddress = 1;
+
+		[Test]
+		public void TheEmulatedCalorimeterIsServedAndItsHeatFlowFollowsAHeatPulseOfItsVessel()
+		{
+			PrimitiveTypes.registerTypes();
+			UserManagerProxy.InitCurrent(null);
+			RemoteDeviceManager.addSubscriber(new CalorimeterServerProduct());
+
+			BusEmulator emulator = new BusEmulator();
+			MockThermostat bath = new MockThermostat(emulator.createClient(601), 601, 120);
+			emulator.AddRemoteDevice(bath);
+			bath.start();
+			MockCalorimeter mock = MockCalorimeter.createCalorimeter(emulator, 250, 250, bath);
+			MockFullReactionVessel vessel = new MockFullReactionVessel(10.0);
+			mock.SimulatedHeatProducer = vessel;
+			RS485Server rs485Server = new RS485Server(emulator.createServer(ServerAddress), true);
+			RPCConnector connector = RPCConnector.create(rs485Server);
+			emulator.start();
+			rs485Server.start();
+			((SenderSocket)connector).senderOpen(true);
+			try
+			{
+				CalorimeterServerDevice calorimeter = null;
+				for (int i = 0; i < 60 && calorimeter == null; i++)
+				{
+					Thread.Sleep(500);
+					foreach (IServerDevice device in ServerDeviceManager.getDevices())
+						if (device is CalorimeterServerDevice)
+							calorimeter = (CalorimeterServerDevice)device;
+				}
+				Assert.IsNotNull(calorimeter, "the calorimeter product made no device for the emulated calorimeter");
+				Assert.AreEqual("250", calorimeter.IdDevice);
+
+				TableValue signal = (TableValue)calorimeter.getPublicDataSet().getValue("signal");
+				for (int i = 0; i < 120 && signal.getHeight() < 10; i++)
+					Thread.Sleep(500);
+				Assert.Greater(signal.getHeight(), 0, "no heat flow from the emulated calorimeter");
+				double baseline = LastHeatFlow(signal);
+
+				// 0.1 J given off by the vessel over some ten seconds: the measured heat flow rises
+				// by a tenth of a milliwatt and more.
+				vessel.Inject(0.01);
+				double heatFlow = baseline;
+				for (int i = 0; i < 120 && heatFlow - baseline < 1e-4; i++)
+				{
+					Thread.Sleep(500);
+					heatFlow = LastHeatFlow(signal);
+				}
+				Assert.Greater(heatFlow - baseline, 1e-4, "the heat pulse did not show in the heat flow");
+			}
+			finally
+			{
+				((SenderSocket)connector).senderOpen(false);
+				rs485Server.stop();
+				emulator.stop();
+			}
+		}
+
+		[Test]
+		public void TheEmulatedMultiCalorimeterIsServedAndItsChannelsReportTheirHeatFlow()
+		{
+			PrimitiveTypes.registerTypes();
+			UserManagerProxy.InitCurrent(null);
+			RemoteDeviceManager.addSubscriber(new MultiCalorimeterServerProduct());
+
+			BusEmulator emulator = new BusEmulator();
+			MockThermostat bath = new MockThermostat(emulator.createClient(601), 601, 121);
+			emulator.AddRemoteDevice(bath);
+			bath.start();
+			SimulatedTemperatureSource temperatureSource = new NoisedTemperatureSource(bath, 0.001, 12 * 60 * 60);
+			for (int i = 0; i < 4; i++)
+				MockMultiCalorimeter.createCalorimeter(emulator, 610 + i, 6010, i, 12, temperatureSource);
+			RS485Server rs485Server = new RS485Server(emulator.createServer(ServerAddress), true);
+			RPCConnector connector = RPCConnector.create(rs485Server);
+			emulator.start();
+			rs485Server.start();
+			((SenderSocket)connector).senderOpen(true);
+			try
+			{
+				MultiCalorimeterServerDevice multiCalorimeter = null;
+				for (int i = 0; i < 60 && multiCalorimeter == null; i++)
+				{
+					Thread.Sleep(500);
+					foreach (IServerDevice device in ServerDeviceManager.getDevices())
+						if (device is MultiCalorimeterServerDevice)
+							multiCalorimeter = (MultiCalorimeterServerDevice)device;
+				}
+				Assert.IsNotNull(multiCalorimeter, "the configurator made no device for the emulated multi-calorimeter");
+
+				VectorValue channels = (VectorValue)multiCalorimeter.getPublicDataSet().getValue("channels");
+				TableValue signal = (TableValue)((DataSet)channels[channels.Count - 1]).getValue("signal");
+				for (int i = 0; i < 120 && signal.getHeight() < 2; i++)
+					Thread.Sleep(500);
+				Assert.Greater(signal.getHeight(), 1, "no heat flow from the last channel");
+				Assert.IsFalse(double.IsNaN(LastHeatFlow(signal)));
+			}
+			finally
+			{
+				((SenderSocket)connector).senderOpen(false);
+				rs485Server.stop();
+				emulator.stop();
+			}
+		}
+
+		private static double LastHeatFlow(TableValue signal)
+		{
+			lock (signal)
+				return signal.getDoubleColumn("heatFlow").lastElement();
+		}
+	}
+}
