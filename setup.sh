@@ -35,6 +35,9 @@ reg HKLM 'SYSTEM\CurrentControlSet\Services\TcpIp\Parameters' Hostname "$(hostna
 reg HKLM 'SYSTEM\CurrentControlSet\Services\TcpIp\Parameters' Domain ""
 
 # --- devices ---
+# The calorimetry server add-on (part 036): the calorimetry data set functions, run sequence actions
+# and device capabilities that the server's experiments use.
+addon Calorimetry Server 036_GaltaVanLabAssistantDevicesImple/bin/Debug/net48/CalorimetryServerAddOn.dll
 
 # --- security ---
 # The security server (LabAssistantSecurityService): its users, permissions and audit files, and its
@@ -90,13 +93,18 @@ addon Tam4 Server 045_GaltaVanLabAssistantDevicesImple/bin/Debug/net48/Tam4Serve
 addon Tam3 Server 026_GaltaVanLabAssistantDevicesImple/bin/Debug/net48/Tam3ServerAddOn.dll
 
 # --- accessories ---
-# The HP multimeters' server add-on. The serial instruments' stand-ins (stubs/SerialInstruments)
+# The HP multimeters' server add-on. The serial instruments' stand-ins (stubs/Instruments/SerialInstruments)
 # answer on the ports COM4 to COM7 of the server's working folder, which the server probes for SCPI
 # instruments.
 addon HPMultimeters Server 011_GaltaVanLabAssistantDevices/bin/Debug/net48/HPMultimetersServerAddOn.dll
 reg HKLM "$lab\\Router" ScpiPorts "4,5,6,7"
+# The accessory box's stand-in (stubs/Instruments/AccessoryBox, with the mass flow controller)
+# answers on COM8.
+reg HKLM "$lab\\Router" AccBoxPorts 8
 
 # --- updater ---
+# None: the system updater installs the update package of its own folder (Embedded/), and its
+# instrument is the watchdog stand-in on this machine (README).
 
 SETUP_LIST="$list" csharp -e '
 foreach (string line in System.IO.File.ReadAllLines(System.Environment.GetEnvironmentVariable("SETUP_LIST"))) {
