@@ -63,6 +63,11 @@ reg HKCU "$lab\\Client\\UserManagerConnection" Protocol TcpIp
 reg HKCU "$lab\\Client\\UserManagerConnection" HostName 127.0.0.1
 reg HKCU "$lab\\Client\\UserManagerConnection" RemotingPort 4712 dword
 reg HKLM "$lab" ManageServices 0 dword
+# The embedded panel (LabAssistantEmbedded) reads its security server machine-wide.
+reg HKLM "$lab\\UserManagerConnection" DisplayName "Security server"
+reg HKLM "$lab\\UserManagerConnection" Protocol TcpIp
+reg HKLM "$lab\\UserManagerConnection" HostName 127.0.0.1
+reg HKLM "$lab\\UserManagerConnection" RemotingPort 4712 dword
 
 # --- results ---
 # The results database server: its SQL Server at 127.0.0.1 (the stand-in of stubs/SqlServer) with a

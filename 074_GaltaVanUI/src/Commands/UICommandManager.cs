@@ -78,16 +78,17 @@ namespace GaltaVan.UI
             return data;
         }
 
-        /// <summary>A copy of the command's default data, free to change.</summary>
+        /// <summary>
+        /// A copy of the command's default data, free to change. An id that no command has (the
+        /// menus list some that only another program, or nothing, declares) gets a command of its
+        /// own, which nothing handles, so it shows disabled.
+        /// </summary>
         public static CommandData getCommandData(string id)
         {
             CommandData data = getDefaultCommandData(id);
             if (data != null)
                 return data.Clone();
-            UICommand command = getCommand(id);
-            if (command == null)
-                throw new ArgumentException("No command of id " + id, "id");
-            return new CommandData(command);
+            return new CommandData(getCommand(id) ?? new UICommand(id));
         }
 
         public static CommandData getCommandData(UICommand command)
