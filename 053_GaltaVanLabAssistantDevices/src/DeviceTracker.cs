@@ -16,17 +16,8 @@ namespace GaltaVan.LabAssistant.Devices
 	/// on the <see cref="DeviceTracker.Current" /> instance but, also indirectly, through the 
 	/// <see cref="DeviceRootValue.DeviceIndex" /> on instances that refer to the device by IdDevice.
 	/// </remarks>
-	public sealed class DeviceTracker : MarshalByRefObject
+	public sealed class DeviceTracker
 	{
-		/// <summary>
-		/// The servers' device managers call the tracker's handlers back through a reference to
-		/// it, for as long as the client runs.
-		/// </summary>
-		public override object InitializeLifetimeService()
-		{
-			return null;
-		}
-
 		/// <summary>
 		/// There is one of these per connected server. SetDeviceConnections always ends with
 		/// UpdateDeviceSet, which fills devices for every connection, empty when the query fails.
@@ -523,18 +514,14 @@ namespace GaltaVan.LabAssistant.Devices
 			current.ServerTracker = null;
 		}
 
-		/// <summary>
-		/// A server calls these back on a thread of its channel: the device set is updated on the
-		/// main thread, as the handlers were added for.
-		/// </summary>
 		private void DeviceManager_DeviceAdded(object source, DeviceEventArgs e)
 		{
-			DelegateDispatcher.MainThreadInvoker.BeginInvoke(new MethodInvoker(UpdateDeviceSet), null);
+			UpdateDeviceSet();
 		}
 
 		private void DeviceManager_DeviceRemoved(object source, DeviceEventArgs e)
 		{
-			DelegateDispatcher.MainThreadInvoker.BeginInvoke(new MethodInvoker(UpdateDeviceSet), null);
+			UpdateDeviceSet();
 		}
 
 		private void PreCacher_CacheChanged(object source, DeviceEventArgs e)
