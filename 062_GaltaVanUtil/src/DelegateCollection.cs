@@ -1,26 +1,28 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Runtime.Remoting;
 
 namespace GaltaVan.Util
 {
 	/// <summary>
 	/// The handler list of a <see cref="DelegateDispatcher"/>, handed out to those who subscribe.
-	/// It is a MarshalByRefObject, so a remote client that subscribes adds its handler here on the
-	/// server. A handler whose target is a remote object is called asynchronously by the
-	/// dispatcher; one whose target is a control (ISynchronizeInvoke), or that is added with
-	/// AddMainThread, is wrapped by the subclass's <see cref="Wrapper"/> so that it runs on that
-	/// control's (or the main) thread; any other handler is called directly.
+	/// It travels by value and refers to its dispatcher, so a remote client that subscribes adds
+	/// its handler through its own copy: there each handler is wrapped by the subclass's
+	/// <see cref="Wrapper"/>, an object of the client's that the server calls back. A handler whose
+	/// target is a remote object is called asynchronously by the dispatcher; one whose target is a
+	/// control (ISynchronizeInvoke), or that is added with AddMainThread, is wrapped so that it runs
+	/// on that control's (or the main) thread; any other handler is called directly.
 	/// </summary>
 	[Serializable]
-	public abstract class DelegateCollection : MarshalByRefObject
+	public abstract class DelegateCollection
 	{
 		/// <summary>
 		/// Stands between the dispatcher and one handler: the dispatcher calls InternalHandler,
 		/// which the subclass points at a method that calls DestHandler on SyncInvoke's thread
 		/// (BeginInvoke when Asynchronous, else Invoke).
 		/// </summary>
-		protected abstract class Wrapper
+		protected abstract class Wrapper : MarshalByRefObject
 		{
 			private Delegate internalHandler;
 			private Delegate destHandler;
@@ -58,8 +60,22 @@ namespace GaltaVan.Util
 				get { return destHandler; }
 			}
 
-			internal void Init(Delegate destHandler, ISynchronizeInvoke syncInvoke, bool asynchronous)
+			internal DelegateDispatcher Dispatcher
 			{
+				get { return dispatcher; }
+			}
+
+			private DelegateDispatcher dispatcher;
+
+			/// <summary>A wrapper lives as long as its handler is added.</summary>
+			public override object InitializeLifetimeService()
+			{
+				return null;
+			}
+
+			internal void Init(Delegate destHandler, ISynchronizeInvoke syncInvoke, bool asynchronous, DelegateDispatcher dispatcher)
+			{
+				this.dispatcher = dispatcher;
 				this.destHandler = destHandler;
 				this.syncInvoke = syncInvoke;
 				this.asynchronous = asynchronous;
@@ -67,17 +83,27 @@ namespace GaltaVan.Util
 		}
 
 		private readonly DelegateDispatcher dispatcher;
+		[NonSerialized]
 		private readonly List<Wrapper> wrappers = new List<Wrapper>();
+		/// <summary>
+		/// The wrappers added through copies of remote collections: each read of a remote
+		/// collection is a new copy, so they are kept here, for this application domain.
+		/// </summary>
+		private static readonly List<Wrapper> remoteWrappers = new List<Wrapper>();
 
 		protected DelegateCollection(DelegateDispatcher dispatcher)
 		{
 			this.dispatcher = dispatcher;
 		}
 
-		/// <summary>The collection lives as long as its dispatcher, also for remote subscribers.</summary>
-		public override object InitializeLifetimeService()
+		private bool IsRemoteDispatcher
 		{
-			return null;
+			get { return RemotingServices.IsTransparentProxy(dispatcher); }
+		}
+
+		private List<Wrapper> Wrappers
+		{
+			get { return IsRemoteDispatcher ? remoteWrappers : wrappers; }
 		}
 
 		protected abstract Wrapper CreateWrapper();
@@ -117,36 +143,44 @@ namespace GaltaVan.Util
 
 		private void AddLocal(Delegate eventHandler, ISynchronizeInvoke syncInvoke, bool asynchronous)
 		{
-			if (syncInvoke == null)
+			if (syncInvoke == null && !IsRemoteDispatcher)
 			{
 				dispatcher.AddLocal(eventHandler);
 				return;
 			}
 			Wrapper wrapper = CreateWrapper();
-			wrapper.Init(eventHandler, syncInvoke, asynchronous || !dispatcher.AllowSynchronous);
-			lock (wrappers)
-				wrappers.Add(wrapper);
-			dispatcher.AddLocal(wrapper.Internal);
+			wrapper.Init(eventHandler, syncInvoke, asynchronous || !dispatcher.AllowSynchronous, dispatcher);
+			lock (Wrappers)
+				Wrappers.Add(wrapper);
+			if (IsRemoteDispatcher)
+				dispatcher.AddRemote(wrapper.Internal);
+			else
+				dispatcher.AddLocal(wrapper.Internal);
 		}
 
 		/// <summary>Removes a handler added before, whichever way it was added.</summary>
 		protected void Remove(Delegate eventHandler)
 		{
-			if (eventHandler == null || dispatcher.RemoveRemote(eventHandler))
+			if (eventHandler == null || (DelegateDispatcher.IsRemote(eventHandler) && dispatcher.RemoveRemote(eventHandler)))
 				return;
 			Wrapper wrapper;
-			lock (wrappers)
+			List<Wrapper> list = Wrappers;
+			lock (list)
 			{
-				int i = wrappers.FindIndex(delegate(Wrapper w) { return w.Dest.Equals(eventHandler); });
+				int i = list.FindIndex(delegate(Wrapper w) { return w.Dest.Equals(eventHandler) && w.Dispatcher == dispatcher; });
 				if (i < 0)
 				{
-					dispatcher.RemoveLocal(eventHandler);
+					if (!IsRemoteDispatcher)
+						dispatcher.RemoveLocal(eventHandler);
 					return;
 				}
-				wrapper = wrappers[i];
-				wrappers.RemoveAt(i);
+				wrapper = list[i];
+				list.RemoveAt(i);
 			}
-			dispatcher.RemoveLocal(wrapper.Internal);
+			if (IsRemoteDispatcher)
+				dispatcher.RemoveRemote(wrapper.Internal);
+			else
+				dispatcher.RemoveLocal(wrapper.Internal);
 		}
 	}
 }

@@ -15,7 +15,7 @@ namespace GaltaVan.Util
 	/// When the dispatcher gains its first handler or loses its last, HandlersChangedSynchronized
 	/// is raised under a lock that orders these notifications with the changes, then HandlersChanged.
 	/// </summary>
-	public abstract class DelegateDispatcher
+	public abstract class DelegateDispatcher : MarshalByRefObject
 	{
 		private static readonly IDetailedLogger dbgLogger = LoggerManager.GetLogger(typeof(DelegateDispatcher));
 
@@ -37,6 +37,12 @@ namespace GaltaVan.Util
 		protected DelegateDispatcher(bool allowSynchronous)
 		{
 			this.allowSynchronous = allowSynchronous;
+		}
+
+		/// <summary>The dispatcher lives as long as its raiser, also for remote subscribers.</summary>
+		public override object InitializeLifetimeService()
+		{
+			return null;
 		}
 
 		/// <summary>The main (GUI) thread's invoker, that AddMainThread handlers are called through.</summary>
