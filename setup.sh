@@ -97,6 +97,16 @@ addon Tam3 Server 026_GaltaVanLabAssistantDevicesImple/bin/Debug/net48/Tam3Serve
 # answer on the ports COM4 to COM7 of the server's working folder, which the server probes for SCPI
 # instruments.
 addon HPMultimeters Server 011_GaltaVanLabAssistantDevices/bin/Debug/net48/HPMultimetersServerAddOn.dll
+# The accessory box and its units (Lund pump, mass flow, peristaltic pump), the TAM Air calorimeter
+# and thermostat, and the Hart and Fluke thermometers (SCPI, on the same ports as the multimeters).
+addon Accessories Server 019_GaltaVanLabAssistantDevicesImple/bin/Debug/net48/AccessoriesServerAddOn.dll
+addon TAMAir Server 020_GaltaVanLabAssistantDevices/bin/Debug/net48/TAMAirServerAddOn.dll
+addon Thermometers Server 017_Thermometers/bin/Debug/net48/ThermometersServerAddOn.dll
+# Their client add-ons: the multimeters', TAM calorimeter's, accessories' and thermometers' forms.
+addon Multimeters Client 030_Multimeters/bin/Debug/net48/MultimetersClientAddOn.dll
+addon Tam Client 037_Tam/bin/Debug/net48/TamClientAddOn.dll
+addon Accessories Client 041_Accessories/bin/Debug/net48/AccessoriesClientAddOn.dll
+addon Thermometers Client 059_Thermometers/bin/Debug/net48/ThermometersClientAddOn.dll
 reg HKLM "$lab\\Router" ScpiPorts "4,5,6,7"
 # The accessory box's stand-in (stubs/Instruments/AccessoryBox, with the mass flow controller)
 # answers on COM8.

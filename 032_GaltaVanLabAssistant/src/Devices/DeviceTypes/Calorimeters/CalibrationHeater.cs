@@ -7,6 +7,8 @@ namespace GaltaVan.LabAssistant.Devices.DeviceTypes.Calorimeters
   {
     A = 0,
     B = 1, 
-    External = 2
+    External = 2,
+    // The heater in the ampoule, as the TAM Air server device names the external one.
+    Ampoule = External
   }
 }

@@ -1,0 +1,3 @@
+// The accessories' server add-on builds as an assembly of its own (all add-ons share one class
+// name); it registers the library's internal unit openers of this part.
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("AccessoriesServerAddOn")]
