@@ -33,11 +33,22 @@ namespace GaltaVan.Util
 			return Directory.Exists(path);
 		}
 
-		/// <summary>Creates the folder and the folders above it that are missing.</summary>
-		public static void DirCreate(string path)
+		/// <summary>Creates the folder and the folders above it that are missing; whether the folder
+		/// is there now.</summary>
+		public static bool DirCreate(string path)
 		{
-			if (path.Length > 0)
-				Directory.CreateDirectory(path);
+			try
+			{
+				if (path.Length > 0)
+					Directory.CreateDirectory(path);
+			}
+			catch (IOException)
+			{
+			}
+			catch (UnauthorizedAccessException)
+			{
+			}
+			return Directory.Exists(path);
 		}
 
 		/// <summary>The name after the last separator.</summary>

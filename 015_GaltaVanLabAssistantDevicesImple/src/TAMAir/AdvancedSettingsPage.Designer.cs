@@ -1,5 +1,6 @@
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.TAMAir
 {
+	using UI = GaltaVan.LabAssistant.UI;
 	partial class AdvancedSettingsPage
 	{
 		/// <summary>

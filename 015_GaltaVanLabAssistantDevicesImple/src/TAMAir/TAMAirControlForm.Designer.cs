@@ -166,7 +166,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.TAMAir
             this.measurementType.TabStop = false;
             this.measurementType.Text = "Set measurement principle";
             this.measurementType.Undefined = false;
-            this.measurementType.Value = ((long)1);
+            this.measurementType.Value = 1;
             // 
             // radioSetDynCorr
             // 
@@ -205,7 +205,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.TAMAir
             this.currentMeasurementType.TabStop = false;
             this.currentMeasurementType.Text = "Current measurement principle";
             this.currentMeasurementType.Undefined = false;
-            this.currentMeasurementType.Value = ((long)1);
+            this.currentMeasurementType.Value = 1;
             this.currentMeasurementType.CheckedChanged += new System.EventHandler(this.currentMeasurementType_CheckedChanged);
             // 
             // radioCurrDynCorr
