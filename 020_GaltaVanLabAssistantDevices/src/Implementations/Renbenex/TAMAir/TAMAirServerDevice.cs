@@ -1018,6 +1018,8 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.TAMAir
                     break;
             }
             calHist.signalHistory.Append(time, signal);
+            // Clients read the channel's current signal (GetCurrentSignal) as its latest sample.
+            currentSignals[indexChannel].Set(signal, time);
 
             // The active calibrator, if any, sees the raw differential voltage on every sample,
             // before gain and offset are applied.
