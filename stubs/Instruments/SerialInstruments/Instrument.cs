@@ -39,7 +39,7 @@ namespace SerialInstruments
 		}
 
 		/// <summary>Answers the lines read from the port until the port ends.</summary>
-		public void Serve(Stream port)
+		public virtual void Serve(Stream port)
 		{
 			StringBuilder line = new StringBuilder();
 			byte[] buffer = new byte[256];

@@ -12,7 +12,7 @@ namespace SerialInstruments
 			Instrument instrument = args.Length == 2 ? Create(args[0]) : null;
 			if (instrument == null)
 			{
-				Console.Error.WriteLine("usage: SerialInstruments 34401A|34970A|1522|1523 <port link, e.g. COM4>");
+				Console.Error.WriteLine("usage: SerialInstruments 34401A|34970A|1522|1523|E5GN <port link, e.g. COM4>");
 				return 2;
 			}
 			Terminal terminal = Terminal.Open(args[1]);
@@ -31,6 +31,7 @@ namespace SerialInstruments
 				case "34970A": return new Multimeter34970A();
 				case "1522": return new Thermometer1522();
 				case "1523": return new Thermometer1523();
+				case "E5GN": return new CompoWayThermostat();
 			}
 			return null;
 		}
