@@ -104,6 +104,7 @@ namespace DevExpress.XtraGrid.Views.Grid
         public int ColumnPanelRowHeight { get; set; } = -1;
 
         private DataGridView Grid { get { return GridControl; } }
+        private bool refreshing, inCellValueChanged;
 
         // ---- layout ----
 
@@ -125,8 +126,26 @@ namespace DevExpress.XtraGrid.Views.Grid
                 foreach (GridColumn column in VisibleColumns) gridColumns[column].DisplayIndex = displayIndex++;
                 ApplyOptions(grid);
                 // A plain list tells no one of its changes: its rows are read again, as a layout change does.
+                // A layout change selects nothing: the selection is kept and no selection event is raised.
                 if (grid.DataSource is IList && !(grid.DataSource is IBindingList) && grid.BindingContext != null)
-                    ((CurrencyManager)grid.BindingContext[grid.DataSource]).Refresh();
+                {
+                    List<int> selected = new List<int>();
+                    foreach (DataGridViewRow row in grid.SelectedRows) selected.Add(row.Index);
+                    Point current = grid.CurrentCellAddress;
+                    refreshing = true;
+                    try
+                    {
+                        ((CurrencyManager)grid.BindingContext[grid.DataSource]).Refresh();
+                        if (current.Y >= 0 && current.Y < grid.Rows.Count && current.X >= 0 && grid.Columns[current.X].Visible)
+                            grid.CurrentCell = grid.Rows[current.Y].Cells[current.X];
+                        grid.ClearSelection();
+                        foreach (int index in selected) if (index < grid.Rows.Count) grid.Rows[index].Selected = true;
+                    }
+                    finally
+                    {
+                        refreshing = false;
+                    }
+                }
             }
             finally
             {
@@ -410,6 +429,7 @@ namespace DevExpress.XtraGrid.Views.Grid
 
         internal void OnCurrentCellChanged()
         {
+            if (refreshing) return;
             int row = FocusedRowHandle;
             if (row == lastFocusedRow) return;
             int prev = lastFocusedRow;
@@ -419,14 +439,24 @@ namespace DevExpress.XtraGrid.Views.Grid
 
         internal void OnSelectionChanged()
         {
+            if (refreshing) return;
             if (SelectionChanged != null) SelectionChanged(this, new SelectionChangedEventArgs());
         }
 
         internal void OnCellValueChanged(int row, int gridColumn)
         {
             GridColumn column = ColumnOf(gridColumn);
-            if (column != null && CellValueChanged != null && row >= 0)
+            // A handler that posts the row (UpdateCurrentRow) changes no value: no second event.
+            if (column == null || CellValueChanged == null || row < 0 || inCellValueChanged) return;
+            inCellValueChanged = true;
+            try
+            {
                 CellValueChanged(this, new CellValueChangedEventArgs(row, column, Grid.Rows[row].Cells[gridColumn].Value));
+            }
+            finally
+            {
+                inCellValueChanged = false;
+            }
         }
 
         internal bool OnShowingEditor()
