@@ -67,7 +67,7 @@ reg HKLM "$lab" ManageServices 0 dword
 # --- results ---
 # The results database server: its SQL Server at 127.0.0.1 (the stand-in of stubs/SqlServer) with a
 # SQL Server login, the folder of its files, and the security server on this machine. Its temporary
-# files go to the fixed folder its code names (c:\LabAssistant data, without the drive under Mono).
+# files go to the fixed folder its code names (c:\LabAssistant data, here /LabAssistant data).
 folder "$data/ResultsDb"
 reg HKLM "$lab\\ResultsDb" DbHost 127.0.0.1
 reg HKLM "$lab\\ResultsDb" DbDatabaseName LabAssistantResults
@@ -79,6 +79,15 @@ reg HKLM "$lab\\ResultsDb\\UserManagerConnection" DisplayName "Security server"
 reg HKLM "$lab\\ResultsDb\\UserManagerConnection" Protocol TcpIp
 reg HKLM "$lab\\ResultsDb\\UserManagerConnection" HostName 127.0.0.1
 reg HKLM "$lab\\ResultsDb\\UserManagerConnection" RemotingPort 4712 dword
+# The security server names the results database that the clients and the server use (EnterpriseManager's
+# results database settings on Windows): the service at 127.0.0.1:4711, known by its id (the database's
+# DbAcoId), which the service checks before it registers its permissions with the security server.
+reg HKLM "$lab\\ResultsDb" DbAcoId fd671810-a891-43de-ba1d-390410a7df42
+reg HKLM "$lab\\SecurityServer\\ResultsDbConnection" DisplayName "Results database"
+reg HKLM "$lab\\SecurityServer\\ResultsDbConnection" ServerId fd671810-a891-43de-ba1d-390410a7df42
+reg HKLM "$lab\\SecurityServer\\ResultsDbConnection" Protocol TcpIp
+reg HKLM "$lab\\SecurityServer\\ResultsDbConnection" HostName 127.0.0.1
+reg HKLM "$lab\\SecurityServer\\ResultsDbConnection" RemotingPort 4711 dword
 folder "/LabAssistant data/Database/Temporary files"
 chmod 1777 "/LabAssistant data/Database/Temporary files" "$data/ResultsDb"
 

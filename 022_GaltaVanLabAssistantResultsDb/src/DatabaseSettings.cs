@@ -209,6 +209,9 @@ namespace GaltaVan.LabAssistant.ResultsDb {
 						// The folder is fixed and does not depend on DbFilesRoot.
 						string rootDir = @"c:\LabAssistant data";
 						string dir = rootDir + @"\" + RelativePathTemporaryFiles;
+						// Where paths use '/', the same folder without the drive: /LabAssistant data/...
+						if(System.IO.Path.DirectorySeparatorChar == '/')
+							dir = dir.Substring(2).Replace('\\', '/');
 						temporaryFileNameManager = new TemporaryFileNameManager(dir, ExtensionTemporaryFiles, ExtensionTemporaryFiles);
 					}
 					return temporaryFileNameManager;
