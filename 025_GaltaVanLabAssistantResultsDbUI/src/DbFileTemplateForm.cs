@@ -22,6 +22,12 @@ namespace GaltaVan.LabAssistant.ResultsDb.UI
 		public DbFileTemplateForm()
 		{
 			InitializeComponent();
+			// As the embedded file dialog does: the database page searches the results database,
+			// and without one it is removed, so that only files on disk are offered.
+			if (ResultsDbProvider.HasResultsDb)
+				searchControl.Initialize();
+			else
+				tabControl.TabPages.Remove(dbFilesPage);
 		}
 
 		public bool IsDbFilesActive
