@@ -91,6 +91,8 @@ addon Tam4 Server 045_GaltaVanLabAssistantDevicesImple/bin/Debug/net48/Tam4Serve
 # The TAM3 server add-on: the TAM3 thermostat (the emulated one on the mock bus), calorimeter and
 # multi-calorimeter products.
 addon Tam3 Server 026_GaltaVanLabAssistantDevicesImple/bin/Debug/net48/Tam3ServerAddOn.dll
+# The TAM3 client add-on: the TAM3 thermostat, calorimeter and multi-calorimeter windows in the client.
+addon Tam3 Client 001_GaltaVanLabAssistant/bin/Debug/net48/Tam3ClientAddOn.dll
 
 # --- accessories ---
 # The HP multimeters' server add-on. The serial instruments' stand-ins (stubs/Instruments/SerialInstruments)
