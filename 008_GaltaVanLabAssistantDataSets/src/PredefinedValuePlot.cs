@@ -277,8 +277,9 @@ namespace GaltaVan.LabAssistant.DataSets
                         // We don't have a multiInt column, use the first column
                         string column0 = columnList[0];
                         // With no multiInt X and several columns, the first column is X only if it
-                        // is float; otherwise no plots are made.
-                        if (table.getColumnType(column0).Type == DataType.FLOAT)
+                        // is float (a time column counts, as in every history); otherwise no plots
+                        // are made.
+                        if (table.getColumnType(column0).Type == DataType.FLOAT || table.getColumnType(column0).Type == DataType.TIME)
                         { // if it is a float
                             xColumn = column0;
                             xColumnFound = true;

@@ -20,6 +20,14 @@ namespace GaltaVan.LabAssistant.Devices
 			this.device = device;
 			this.deviceCache = DeviceCacheManager.GetDeviceCache(device);
 
+			// The device types' control forms are forms: each is shown inside this one, frameless.
+			Form controlForm = deviceControl as Form;
+			if (controlForm != null)
+			{
+				controlForm.TopLevel = false;
+				controlForm.FormBorderStyle = FormBorderStyle.None;
+				controlForm.Visible = true;
+			}
 			deviceControl.Dock = DockStyle.Fill;
 			this.Controls.Add(deviceControl);
 

@@ -27,7 +27,6 @@ namespace GaltaVan.Tests.Tam3
 
 		internal readonly BusEmulator Emulator = new BusEmulator();
 		internal readonly MockThermostat Thermostat;
-		private static bool addOnInitialized;
 		private RS485Server rs485Server;
 		private RPCConnector connector;
 
@@ -35,10 +34,7 @@ namespace GaltaVan.Tests.Tam3
 		{
 			PrimitiveTypes.registerTypes();
 			UserManagerProxy.InitCurrent(null);
-			// The server initialises its add-ons once a process.
-			if (!addOnInitialized)
-				tam3server::LabAssistantServerAddOn.Initialize();
-			addOnInitialized = true;
+			tam3server::LabAssistantServerAddOn.Initialize();
 			Thermostat = new MockThermostat(Emulator.createClient(ThermostatAddress), ThermostatAddress, TemperatureSourceId);
 			Emulator.AddRemoteDevice(Thermostat);
 			Thermostat.start();

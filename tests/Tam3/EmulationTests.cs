@@ -1,0 +1,74 @@
+extern alias tam3client;
+
+using System;
+using System.Linq;
+using NUnit.Framework;
+using GaltaVan.LabAssistant.Devices;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimeter;
+
+namespace GaltaVan.Tests.Tam3
+{
+	/// <summary>
+	/// The TAM3 instruments as the server's emulation sets them up, on one emulated bus as the
+	/// server runs them: the emulated thermostat, and the emulated calorimeter at address 600
+	/// (device 6000) in its bath. The TAM3 add-on's products make their server devices; the
+	/// thermostat's bath supervisor regulates the bath to the target temperature it is given, and
+	/// the calorimeter's supervisor follows the channel's heat flow signal. The client side runs
+	/// in the same process: the TAM3 client add-on registers the thermostat's window, and the
+	/// client's thermostat device sets the temperature.
+	/// </summary>
+	public class EmulationTests
+	{
+		private Tam3Emulation emulation;
+
+		[OneTimeSetUp]
+		public void StartEmulation()
+		{
+			emulation = new Tam3Emulation();
+			MockCalorimeter.createCalorimeter(emulation.Emulator, 600, 6000, emulation.Thermostat);
+			emulation.Start();
+		}
+
+		[OneTimeTearDown]
+		public void StopEmulation()
+		{
+			emulation.Dispose();
+		}
+
+		[Test]
+		public void TheClientShowsTheThermostatAndSetsATemperatureThatTheBathReaches()
+		{
+			ThermostatServerDevice server = Tam3Emulation.WaitForDevice<ThermostatServerDevice>(d => true);
+			Assert.IsNotNull(server, "the thermostat product made no device for the emulated thermostat");
+			Assert.AreEqual(Tam3Emulation.TemperatureSourceId.ToString(), server.IdDevice);
+			TAM3ThermostatDevice thermostat = DeviceManager.Local.GetDevices().OfType<TAM3ThermostatDevice>().FirstOrDefault();
+			Assert.IsNotNull(thermostat, "the client sees no TAM3 thermostat");
+
+			// The client makes its plot commands at start, before it loads its add-ons.
+			GaltaVan.LabAssistant.UI.Plots.PlotCalculationsManager.InitCommands();
+			tam3client::LabAssistantClientAddOn.Initialize();
+			using (DeviceForm form = DeviceUIManager.CreateDeviceControlForm(DeviceCacheManager.GetDeviceCache(thermostat)))
+				Assert.IsInstanceOf<TAM3ThermostatControlForm>(form.Controls.Cast<object>().Single(), "the thermostat's tab holds no TAM3 thermostat window");
+
+			Func<double> bath = () => thermostat.GetCurrentTemperatureValue().Get().ToNullable() ?? double.NaN;
+			double temperature = Tam3Emulation.WaitFor(bath, t => !double.IsNaN(t), 30);
+			double target = Math.Round(temperature, 2) + 0.03;
+			thermostat.SetTemperature(target, false, null);
+
+			temperature = Tam3Emulation.WaitFor(bath, t => Math.Abs(t - target) < 0.005, 180);
+			Assert.AreEqual(target, temperature, 0.005, "the bath did not reach its new target");
+		}
+
+		[Test]
+		public void TheEmulatedCalorimeterChannelsSignalIsRead()
+		{
+			CalorimeterServerDevice calorimeter = Tam3Emulation.WaitForDevice<CalorimeterServerDevice>(d => d.IdDevice == "6000");
+			Assert.IsNotNull(calorimeter, "the calorimeter product made no device for the emulated calorimeter");
+
+			double signal = Tam3Emulation.WaitFor(() => calorimeter.currentSignalValue.Get().ToNullable() ?? double.NaN, s => !double.IsNaN(s), 120);
+			Assert.IsFalse(double.IsNaN(signal), "no heat flow signal was read from the channel");
+			Assert.Less(Math.Abs(signal), 1e-3, "an empty channel's heat flow is near zero");
+		}
+	}
+}
