@@ -4,6 +4,7 @@ using System;
 using System.Linq;
 using NUnit.Framework;
 using GaltaVan.LabAssistant.Devices;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimeter;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimeter;
 
@@ -15,8 +16,9 @@ namespace GaltaVan.Tests.Tam3
 	/// (device 6000) in its bath. The TAM3 add-on's products make their server devices; the
 	/// thermostat's bath supervisor regulates the bath to the target temperature it is given, and
 	/// the calorimeter's supervisor follows the channel's heat flow signal. The client side runs
-	/// in the same process: the TAM3 client add-on registers the thermostat's window, and the
-	/// client's thermostat device sets the temperature.
+	/// in the same process: the TAM3 client add-on registers the instruments' windows (their
+	/// tabs), the client's thermostat device sets the temperature, and the calorimeter's pressure
+	/// calibration wizard sets the server's pressure sensor calibration.
 	/// </summary>
 	public class EmulationTests
 	{
@@ -28,6 +30,9 @@ namespace GaltaVan.Tests.Tam3
 			emulation = new Tam3Emulation();
 			MockCalorimeter.createCalorimeter(emulation.Emulator, 600, 6000, emulation.Thermostat);
 			emulation.Start();
+			// The client makes its plot commands at start, then loads its add-ons.
+			GaltaVan.LabAssistant.UI.Plots.PlotCalculationsManager.InitCommands();
+			tam3client::LabAssistantClientAddOn.Initialize();
 		}
 
 		[OneTimeTearDown]
@@ -45,9 +50,6 @@ namespace GaltaVan.Tests.Tam3
 			TAM3ThermostatDevice thermostat = DeviceManager.Local.GetDevices().OfType<TAM3ThermostatDevice>().FirstOrDefault();
 			Assert.IsNotNull(thermostat, "the client sees no TAM3 thermostat");
 
-			// The client makes its plot commands at start, before it loads its add-ons.
-			GaltaVan.LabAssistant.UI.Plots.PlotCalculationsManager.InitCommands();
-			tam3client::LabAssistantClientAddOn.Initialize();
 			using (DeviceForm form = DeviceUIManager.CreateDeviceControlForm(DeviceCacheManager.GetDeviceCache(thermostat)))
 				Assert.IsInstanceOf<TAM3ThermostatControlForm>(form.Controls.Cast<object>().Single(), "the thermostat's tab holds no TAM3 thermostat window");
 
@@ -69,6 +71,39 @@ namespace GaltaVan.Tests.Tam3
 			double signal = Tam3Emulation.WaitFor(() => calorimeter.currentSignalValue.Get().ToNullable() ?? double.NaN, s => !double.IsNaN(s), 120);
 			Assert.IsFalse(double.IsNaN(signal), "no heat flow signal was read from the channel");
 			Assert.Less(Math.Abs(signal), 1e-3, "an empty channel's heat flow is near zero");
+
+			TAM3CalorimeterDevice client = DeviceManager.Local.GetDevices().OfType<TAM3CalorimeterDevice>().FirstOrDefault();
+			Assert.IsNotNull(client, "the client sees no calorimeter");
+			using (DeviceForm form = DeviceUIManager.CreateDeviceControlForm(DeviceCacheManager.GetDeviceCache(client)))
+				Assert.IsInstanceOf<TAM3CalorimeterControlForm>(form.Controls.Cast<object>().Single(), "the calorimeter's tab holds no TAM3 calorimeter window");
+		}
+
+		[Test]
+		public void ThePressureCalibrationWizardRefusesAPressureThatIsNoNumberAndCalibratesFromTheSheet()
+		{
+			CalorimeterServerDevice server = Tam3Emulation.WaitForDevice<CalorimeterServerDevice>(d => d.IdDevice == "6000");
+			Assert.IsNotNull(server, "no calorimeter device");
+			TAM3CalorimeterDevice calorimeter = DeviceManager.Local.GetDevices().OfType<TAM3CalorimeterDevice>().First();
+			using (PressureCalibrationWizard wizard = new PressureCalibrationWizard(calorimeter, PressureCalibrationWizard.PressureSensor.Calorimeter))
+			{
+				((System.Windows.Forms.RadioButton)wizard.Controls.Find("radioSpecifyVoltages", true).Single()).Checked = true;
+				wizard.Next();
+				wizard.editSheetPA.Text = "0";
+				wizard.editSheetUA.Text = "1";
+				wizard.editSheetPB.Text = "one bar";
+				wizard.editSheetUB.Text = "3";
+				Assert.IsFalse(wizard.FinishEnabled, "the sheet page took a pressure that is no number");
+
+				wizard.editSheetPB.Text = "1";
+				Assert.IsTrue(wizard.FinishEnabled);
+				wizard.Finish();
+			}
+			// The server's calorimeter takes the line through the sheet's points, its voltages halved
+			// (0.5 V at 0 bar, 1.5 V at 1 bar).
+			Assert.IsTrue(calorimeter.HasPressureSensor);
+			Func<double> uOneBar = () => server.CalData.getRawFloat("persistentData.publicData.pressureSensor.uOneBar");
+			Assert.AreEqual(1.5, Tam3Emulation.WaitFor(uOneBar, u => Math.Abs(u - 1.5) < 1e-9, 10), 1e-9);
+			Assert.AreEqual(0.5, server.CalData.getRawFloat("persistentData.publicData.pressureSensor.uZeroBar"), 1e-9);
 		}
 	}
 }
