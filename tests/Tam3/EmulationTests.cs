@@ -5,6 +5,8 @@ using System.Linq;
 using NUnit.Framework;
 using GaltaVan.LabAssistant.Devices;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimeter;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal.Configurator;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal.Configurator;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimeter;
 
@@ -104,6 +106,23 @@ namespace GaltaVan.Tests.Tam3
 			Func<double> uOneBar = () => server.CalData.getRawFloat("persistentData.publicData.pressureSensor.uOneBar");
 			Assert.AreEqual(1.5, Tam3Emulation.WaitFor(uOneBar, u => Math.Abs(u - 1.5) < 1e-9, 10), 1e-9);
 			Assert.AreEqual(0.5, server.CalData.getRawFloat("persistentData.publicData.pressureSensor.uZeroBar"), 1e-9);
+		}
+
+		[Test]
+		public void TheConfiguratorConfiguresAMultiCalorimeterWithAChannelAdded()
+		{
+			// The server's configurator; the configuration that the test makes stays in memory.
+			MultiCalConfiguratorImpl configurator = MultiCalConfiguratorImpl.Instance;
+			configurator.InhibitSave();
+			MiniCalHardwareId channel = new MiniCalHardwareId(6010, 3);
+			using (MultiCalConfigurationForm form = new MultiCalConfigurationForm(configurator))
+			{
+				form.AddDevicePage(new MiniCalDeviceConfig("7001", MiniCalGrouping.Unit, new MiniCalHardwareIdList(new[] { channel })));
+				form.Commit();
+			}
+			MiniCalDeviceConfig config = configurator.DeviceConfigs.Single(c => c.DeviceId == "7001");
+			Assert.AreEqual(MiniCalGrouping.Unit, config.Grouping);
+			Assert.AreEqual(new[] { channel }, config.IdList.ToArray());
 		}
 	}
 }
