@@ -25,11 +25,19 @@ folder() { mkdir -p "$1"; }
 
 # --- core: folders, the server's settings, this machine's network settings ---
 folder "$data/Router/Devices"
+# The emulated multi-calorimeters' configuration, as the EmulatorLauncher installs it (a
+# configuration that is there already is kept).
+cp -n "$root/Application data/Emulation/MiniCalConfig.dat" "$data/Router/"
 reg HKLM "$lab\\Folders" CommonApplicationData "$data"
 # The program's own data that ships with it (the emulation's configuration, templates, ...).
 reg HKLM "$lab\\Folders" InternalApplicationData "$root/Application data"
 # The server's RS485 bus is the emulated one (the mock bus with emulated instruments).
 reg HKLM "$lab\\Router" RpcPorts e
+# The server's security server (users, rights, audit trail) is the one on this machine.
+reg HKLM "$lab\\UserManagerConnection" DisplayName "Security server"
+reg HKLM "$lab\\UserManagerConnection" Protocol TcpIp
+reg HKLM "$lab\\UserManagerConnection" HostName 127.0.0.1
+reg HKLM "$lab\\UserManagerConnection" RemotingPort 4712 dword
 # Windows keeps the host's name here; the server reads it for its network settings.
 reg HKLM 'SYSTEM\CurrentControlSet\Services\TcpIp\Parameters' Hostname "$(hostname)"
 reg HKLM 'SYSTEM\CurrentControlSet\Services\TcpIp\Parameters' Domain ""
@@ -63,6 +71,17 @@ reg HKCU "$lab\\Client\\UserManagerConnection" Protocol TcpIp
 reg HKCU "$lab\\Client\\UserManagerConnection" HostName 127.0.0.1
 reg HKCU "$lab\\Client\\UserManagerConnection" RemotingPort 4712 dword
 reg HKLM "$lab" ManageServices 0 dword
+# The embedded panel (LabAssistantEmbedded) reads its security server machine-wide.
+reg HKLM "$lab\\UserManagerConnection" DisplayName "Security server"
+reg HKLM "$lab\\UserManagerConnection" Protocol TcpIp
+reg HKLM "$lab\\UserManagerConnection" HostName 127.0.0.1
+reg HKLM "$lab\\UserManagerConnection" RemotingPort 4712 dword
+# The calorimetry client add-on (part 044): the device types' windows, the experiment wizards
+# (ampoule, titration, flow, non-isothermal, performance, validation, STANAG), the results viewers and
+# the analysers.
+addon Calorimetry Client 044_GaltaVanLabAssistant/bin/Debug/net48/CalorimetryClientAddOn.dll
+# Its full menus: every experiment kind and analyser, not only the ampoule and performance ones.
+reg HKLM "$lab" IncludeFullMenus 1 dword
 
 # --- results ---
 # The results database server: its SQL Server at 127.0.0.1 (the stand-in of stubs/SqlServer) with a
@@ -99,6 +118,16 @@ addon Tam3 Client 001_GaltaVanLabAssistant/bin/Debug/net48/Tam3ClientAddOn.dll
 # answer on the ports COM4 to COM7 of the server's working folder, which the server probes for SCPI
 # instruments.
 addon HPMultimeters Server 011_GaltaVanLabAssistantDevices/bin/Debug/net48/HPMultimetersServerAddOn.dll
+# The accessory box and its units (Lund pump, mass flow, peristaltic pump), the TAM Air calorimeter
+# and thermostat, and the Hart and Fluke thermometers (SCPI, on the same ports as the multimeters).
+addon Accessories Server 019_GaltaVanLabAssistantDevicesImple/bin/Debug/net48/AccessoriesServerAddOn.dll
+addon TAMAir Server 020_GaltaVanLabAssistantDevices/bin/Debug/net48/TAMAirServerAddOn.dll
+addon Thermometers Server 017_Thermometers/bin/Debug/net48/ThermometersServerAddOn.dll
+# Their client add-ons: the multimeters', TAM calorimeter's, accessories' and thermometers' forms.
+addon Multimeters Client 030_Multimeters/bin/Debug/net48/MultimetersClientAddOn.dll
+addon Tam Client 037_Tam/bin/Debug/net48/TamClientAddOn.dll
+addon Accessories Client 041_Accessories/bin/Debug/net48/AccessoriesClientAddOn.dll
+addon Thermometers Client 059_Thermometers/bin/Debug/net48/ThermometersClientAddOn.dll
 reg HKLM "$lab\\Router" ScpiPorts "4,5,6,7"
 # The accessory box's stand-in (stubs/Instruments/AccessoryBox, with the mass flow controller)
 # answers on COM8.
