@@ -293,10 +293,10 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
 		/// </summary>
 		/// <param name="calorimeterData"></param>
 		static internal void InitDataSet(DataSet calorimeterData) {
-			DataSet confParams = DataSetUtil.addDataSet(calorimeterData,
-				"persistentData.publicData.peltierRegulationData");
-			DataSet stateParams = DataSetUtil.addDataSet(calorimeterData,
-				"volatileData.publicData.peltierRegulationState");
+			DataSet confParams = calorimeterData
+				.addDataSet("persistentData.publicData.peltierRegulationData");
+			DataSet stateParams = calorimeterData
+				.addDataSet("volatileData.publicData.peltierRegulationState");
 			PeltierRegulator.initializeParameterData(confParams, stateParams);
 		}
 
