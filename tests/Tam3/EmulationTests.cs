@@ -24,10 +24,26 @@ namespace GaltaVan.Tests.Tam3
 	/// </summary>
 	public class EmulationTests
 	{
-		private Tam3Emulation emulation;
+		// The emulation, the server and the client run in an application domain of their own, as
+		// they would in their processes: no other test's devices or registrations meet them.
+		private AppDomain domain;
+		private static Tam3Emulation emulation;
 
 		[OneTimeSetUp]
 		public void StartEmulation()
+		{
+			domain = AppDomain.CreateDomain("Tam3", null, AppDomain.CurrentDomain.SetupInformation);
+			domain.DoCallBack(Start);
+		}
+
+		[OneTimeTearDown]
+		public void StopEmulation()
+		{
+			domain.DoCallBack(Stop);
+			AppDomain.Unload(domain);
+		}
+
+		private static void Start()
 		{
 			emulation = new Tam3Emulation();
 			MockCalorimeter.createCalorimeter(emulation.Emulator, 600, 6000, emulation.Thermostat);
@@ -37,14 +53,18 @@ namespace GaltaVan.Tests.Tam3
 			tam3client::LabAssistantClientAddOn.Initialize();
 		}
 
-		[OneTimeTearDown]
-		public void StopEmulation()
+		private static void Stop()
 		{
 			emulation.Dispose();
 		}
 
 		[Test]
 		public void TheClientShowsTheThermostatAndSetsATemperatureThatTheBathReaches()
+		{
+			domain.DoCallBack(TheClientShowsTheThermostatAndSetsATemperatureThatTheBathReachesRun);
+		}
+
+		private static void TheClientShowsTheThermostatAndSetsATemperatureThatTheBathReachesRun()
 		{
 			ThermostatServerDevice server = Tam3Emulation.WaitForDevice<ThermostatServerDevice>(d => true);
 			Assert.IsNotNull(server, "the thermostat product made no device for the emulated thermostat");
@@ -67,6 +87,11 @@ namespace GaltaVan.Tests.Tam3
 		[Test]
 		public void TheEmulatedCalorimeterChannelsSignalIsRead()
 		{
+			domain.DoCallBack(TheEmulatedCalorimeterChannelsSignalIsReadRun);
+		}
+
+		private static void TheEmulatedCalorimeterChannelsSignalIsReadRun()
+		{
 			CalorimeterServerDevice calorimeter = Tam3Emulation.WaitForDevice<CalorimeterServerDevice>(d => d.IdDevice == "6000");
 			Assert.IsNotNull(calorimeter, "the calorimeter product made no device for the emulated calorimeter");
 
@@ -82,6 +107,11 @@ namespace GaltaVan.Tests.Tam3
 
 		[Test]
 		public void ThePressureCalibrationWizardRefusesAPressureThatIsNoNumberAndCalibratesFromTheSheet()
+		{
+			domain.DoCallBack(ThePressureCalibrationWizardRefusesAPressureThatIsNoNumberAndCalibratesFromTheSheetRun);
+		}
+
+		private static void ThePressureCalibrationWizardRefusesAPressureThatIsNoNumberAndCalibratesFromTheSheetRun()
 		{
 			CalorimeterServerDevice server = Tam3Emulation.WaitForDevice<CalorimeterServerDevice>(d => d.IdDevice == "6000");
 			Assert.IsNotNull(server, "no calorimeter device");
@@ -110,6 +140,11 @@ namespace GaltaVan.Tests.Tam3
 
 		[Test]
 		public void TheConfiguratorConfiguresAMultiCalorimeterWithAChannelAdded()
+		{
+			domain.DoCallBack(TheConfiguratorConfiguresAMultiCalorimeterWithAChannelAddedRun);
+		}
+
+		private static void TheConfiguratorConfiguresAMultiCalorimeterWithAChannelAddedRun()
 		{
 			// The server's configurator; the configuration that the test makes stays in memory.
 			MultiCalConfiguratorImpl configurator = MultiCalConfiguratorImpl.Instance;
