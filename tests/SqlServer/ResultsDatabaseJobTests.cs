@@ -156,6 +156,18 @@ namespace GaltaVan.Tests.SqlServer
 				Assert.AreEqual(revision, database.GetRevisionInfo(fileId, revision).RevisionId);
 				using(Stream input = database.OpenRead(fileId, revision, "Glycine run.rslt"))
 					Assert.AreEqual(File.ReadAllBytes(results), new BinaryReader(input).ReadBytes(1 << 20));
+
+				// Moved to another project, the file's project value follows it.
+				DbProjectId sucrose = database.CreateProject("/Sucrose");
+				database.MoveFile(fileId, sucrose);
+				criteria = new SearchCriterionCollection();
+				criteria.Add(new SearchStringFieldCriterion(FindField(database.GetSearchableCollection(CultureInfo.InvariantCulture), "_project"),
+					database.GetProjectPath(sucrose), StringMatch.Equals));
+				search = new SearchDefinition(criteria, new int[0]);
+				search.AddProject(database.GetProjectRoot(), true);
+				found = database.DoSearch(search, 100);
+				Assert.AreEqual(1, found.Entries.Length);
+				Assert.AreEqual(sucrose, found.Entries[0].Project);
 			}
 		}
 
