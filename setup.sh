@@ -71,6 +71,17 @@ reg HKCU "$lab\\Client\\UserManagerConnection" Protocol TcpIp
 reg HKCU "$lab\\Client\\UserManagerConnection" HostName 127.0.0.1
 reg HKCU "$lab\\Client\\UserManagerConnection" RemotingPort 4712 dword
 reg HKLM "$lab" ManageServices 0 dword
+# The embedded panel (LabAssistantEmbedded) reads its security server machine-wide.
+reg HKLM "$lab\\UserManagerConnection" DisplayName "Security server"
+reg HKLM "$lab\\UserManagerConnection" Protocol TcpIp
+reg HKLM "$lab\\UserManagerConnection" HostName 127.0.0.1
+reg HKLM "$lab\\UserManagerConnection" RemotingPort 4712 dword
+# The calorimetry client add-on (part 044): the device types' windows, the experiment wizards
+# (ampoule, titration, flow, non-isothermal, performance, validation, STANAG), the results viewers and
+# the analysers.
+addon Calorimetry Client 044_GaltaVanLabAssistant/bin/Debug/net48/CalorimetryClientAddOn.dll
+# Its full menus: every experiment kind and analyser, not only the ampoule and performance ones.
+reg HKLM "$lab" IncludeFullMenus 1 dword
 
 # --- results ---
 # The results database server: its SQL Server at 127.0.0.1 (the stand-in of stubs/SqlServer) with a
@@ -105,6 +116,16 @@ addon Tam3 Server 026_GaltaVanLabAssistantDevicesImple/bin/Debug/net48/Tam3Serve
 # answer on the ports COM4 to COM7 of the server's working folder, which the server probes for SCPI
 # instruments.
 addon HPMultimeters Server 011_GaltaVanLabAssistantDevices/bin/Debug/net48/HPMultimetersServerAddOn.dll
+# The accessory box and its units (Lund pump, mass flow, peristaltic pump), the TAM Air calorimeter
+# and thermostat, and the Hart and Fluke thermometers (SCPI, on the same ports as the multimeters).
+addon Accessories Server 019_GaltaVanLabAssistantDevicesImple/bin/Debug/net48/AccessoriesServerAddOn.dll
+addon TAMAir Server 020_GaltaVanLabAssistantDevices/bin/Debug/net48/TAMAirServerAddOn.dll
+addon Thermometers Server 017_Thermometers/bin/Debug/net48/ThermometersServerAddOn.dll
+# Their client add-ons: the multimeters', TAM calorimeter's, accessories' and thermometers' forms.
+addon Multimeters Client 030_Multimeters/bin/Debug/net48/MultimetersClientAddOn.dll
+addon Tam Client 037_Tam/bin/Debug/net48/TamClientAddOn.dll
+addon Accessories Client 041_Accessories/bin/Debug/net48/AccessoriesClientAddOn.dll
+addon Thermometers Client 059_Thermometers/bin/Debug/net48/ThermometersClientAddOn.dll
 reg HKLM "$lab\\Router" ScpiPorts "4,5,6,7"
 # The accessory box's stand-in (stubs/Instruments/AccessoryBox, with the mass flow controller)
 # answers on COM8.
