@@ -32,7 +32,8 @@ namespace GaltaVan.Tests.Tam4
 		{
 			PrimitiveTypes.registerTypes();
 			UserManagerProxy.InitCurrent(null);
-			RemoteDeviceManager.addSubscriber(new CalorimeterServerProduct());
+			CalorimeterServerProduct product = new CalorimeterServerProduct();
+			RemoteDeviceManager.addSubscriber(product);
 
 			BusEmulator emulator = new BusEmulator();
 			MockThermostat bath = new MockThermostat(emulator.createClient(601), 601, 120);
@@ -81,6 +82,7 @@ namespace GaltaVan.Tests.Tam4
 				((SenderSocket)connector).senderOpen(false);
 				rs485Server.stop();
 				emulator.stop();
+				RemoteDeviceManager.removeSubscriber(product);
 			}
 		}
 
@@ -89,7 +91,8 @@ namespace GaltaVan.Tests.Tam4
 		{
 			PrimitiveTypes.registerTypes();
 			UserManagerProxy.InitCurrent(null);
-			RemoteDeviceManager.addSubscriber(new MultiCalorimeterServerProduct());
+			MultiCalorimeterServerProduct product = new MultiCalorimeterServerProduct();
+			RemoteDeviceManager.addSubscriber(product);
 
 			BusEmulator emulator = new BusEmulator();
 			MockThermostat bath = new MockThermostat(emulator.createClient(601), 601, 121);
@@ -127,6 +130,7 @@ namespace GaltaVan.Tests.Tam4
 				((SenderSocket)connector).senderOpen(false);
 				rs485Server.stop();
 				emulator.stop();
+				RemoteDeviceManager.removeSubscriber(product);
 			}
 		}
 
