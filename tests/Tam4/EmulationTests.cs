@@ -54,11 +54,10 @@ namespace GaltaVan.Tests.Tam4
 				{
 					Thread.Sleep(500);
 					foreach (IServerDevice device in ServerDeviceManager.getDevices())
-						if (device is CalorimeterServerDevice)
+						if (device is CalorimeterServerDevice && device.IdDevice == "250")
 							calorimeter = (CalorimeterServerDevice)device;
 				}
 				Assert.IsNotNull(calorimeter, "the calorimeter product made no device for the emulated calorimeter");
-				Assert.AreEqual("250", calorimeter.IdDevice);
 
 				TableValue signal = (TableValue)calorimeter.getPublicDataSet().getValue("signal");
 				for (int i = 0; i < 120 && signal.getHeight() < 10; i++)
