@@ -71,11 +71,22 @@ reg HKCU "$lab\\Client\\UserManagerConnection" Protocol TcpIp
 reg HKCU "$lab\\Client\\UserManagerConnection" HostName 127.0.0.1
 reg HKCU "$lab\\Client\\UserManagerConnection" RemotingPort 4712 dword
 reg HKLM "$lab" ManageServices 0 dword
+# The embedded panel (LabAssistantEmbedded) reads its security server machine-wide.
+reg HKLM "$lab\\UserManagerConnection" DisplayName "Security server"
+reg HKLM "$lab\\UserManagerConnection" Protocol TcpIp
+reg HKLM "$lab\\UserManagerConnection" HostName 127.0.0.1
+reg HKLM "$lab\\UserManagerConnection" RemotingPort 4712 dword
+# The calorimetry client add-on (part 044): the device types' windows, the experiment wizards
+# (ampoule, titration, flow, non-isothermal, performance, validation, STANAG), the results viewers and
+# the analysers.
+addon Calorimetry Client 044_GaltaVanLabAssistant/bin/Debug/net48/CalorimetryClientAddOn.dll
+# Its full menus: every experiment kind and analyser, not only the ampoule and performance ones.
+reg HKLM "$lab" IncludeFullMenus 1 dword
 
 # --- results ---
 # The results database server: its SQL Server at 127.0.0.1 (the stand-in of stubs/SqlServer) with a
 # SQL Server login, the folder of its files, and the security server on this machine. Its temporary
-# files go to the fixed folder its code names (c:\LabAssistant data, without the drive under Mono).
+# files go to the fixed folder its code names (c:\LabAssistant data, here /LabAssistant data).
 folder "$data/ResultsDb"
 reg HKLM "$lab\\ResultsDb" DbHost 127.0.0.1
 reg HKLM "$lab\\ResultsDb" DbDatabaseName LabAssistantResults
@@ -87,6 +98,15 @@ reg HKLM "$lab\\ResultsDb\\UserManagerConnection" DisplayName "Security server"
 reg HKLM "$lab\\ResultsDb\\UserManagerConnection" Protocol TcpIp
 reg HKLM "$lab\\ResultsDb\\UserManagerConnection" HostName 127.0.0.1
 reg HKLM "$lab\\ResultsDb\\UserManagerConnection" RemotingPort 4712 dword
+# The security server names the results database that the clients and the server use (EnterpriseManager's
+# results database settings on Windows): the service at 127.0.0.1:4711, known by its id (the database's
+# DbAcoId), which the service checks before it registers its permissions with the security server.
+reg HKLM "$lab\\ResultsDb" DbAcoId fd671810-a891-43de-ba1d-390410a7df42
+reg HKLM "$lab\\SecurityServer\\ResultsDbConnection" DisplayName "Results database"
+reg HKLM "$lab\\SecurityServer\\ResultsDbConnection" ServerId fd671810-a891-43de-ba1d-390410a7df42
+reg HKLM "$lab\\SecurityServer\\ResultsDbConnection" Protocol TcpIp
+reg HKLM "$lab\\SecurityServer\\ResultsDbConnection" HostName 127.0.0.1
+reg HKLM "$lab\\SecurityServer\\ResultsDbConnection" RemotingPort 4711 dword
 folder "/LabAssistant data/Database/Temporary files"
 chmod 1777 "/LabAssistant data/Database/Temporary files" "$data/ResultsDb"
 
@@ -99,12 +119,24 @@ addon Tam4 Server 045_GaltaVanLabAssistantDevicesImple/bin/Debug/net48/Tam4Serve
 # The TAM3 server add-on: the TAM3 thermostat (the emulated one on the mock bus), calorimeter and
 # multi-calorimeter products.
 addon Tam3 Server 026_GaltaVanLabAssistantDevicesImple/bin/Debug/net48/Tam3ServerAddOn.dll
+# The TAM3 client add-on: the TAM3 thermostat, calorimeter and multi-calorimeter windows in the client.
+addon Tam3 Client 001_GaltaVanLabAssistant/bin/Debug/net48/Tam3ClientAddOn.dll
 
 # --- accessories ---
 # The HP multimeters' server add-on. The serial instruments' stand-ins (stubs/Instruments/SerialInstruments)
 # answer on the ports COM4 to COM7 of the server's working folder, which the server probes for SCPI
 # instruments.
 addon HPMultimeters Server 011_GaltaVanLabAssistantDevices/bin/Debug/net48/HPMultimetersServerAddOn.dll
+# The accessory box and its units (Lund pump, mass flow, peristaltic pump), the TAM Air calorimeter
+# and thermostat, and the Hart and Fluke thermometers (SCPI, on the same ports as the multimeters).
+addon Accessories Server 019_GaltaVanLabAssistantDevicesImple/bin/Debug/net48/AccessoriesServerAddOn.dll
+addon TAMAir Server 020_GaltaVanLabAssistantDevices/bin/Debug/net48/TAMAirServerAddOn.dll
+addon Thermometers Server 017_Thermometers/bin/Debug/net48/ThermometersServerAddOn.dll
+# Their client add-ons: the multimeters', TAM calorimeter's, accessories' and thermometers' forms.
+addon Multimeters Client 030_Multimeters/bin/Debug/net48/MultimetersClientAddOn.dll
+addon Tam Client 037_Tam/bin/Debug/net48/TamClientAddOn.dll
+addon Accessories Client 041_Accessories/bin/Debug/net48/AccessoriesClientAddOn.dll
+addon Thermometers Client 059_Thermometers/bin/Debug/net48/ThermometersClientAddOn.dll
 reg HKLM "$lab\\Router" ScpiPorts "4,5,6,7"
 # The accessory box's stand-in (stubs/Instruments/AccessoryBox, with the mass flow controller)
 # answers on COM8.
