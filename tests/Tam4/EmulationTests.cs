@@ -21,7 +21,8 @@ namespace GaltaVan.Tests.Tam4
 	/// the emulated calorimeter announces itself beside the emulated thermostat, the calorimeter
 	/// product makes its server device, and its heat flow follows what the mock vessel gives off;
 	/// an emulated multi-calorimeter unit (the router's 48-channel set) gets its device, whose
-	/// channels report their heat flow.
+	/// channels report their heat flow; the emulated thermostat refuses a set temperature outside
+	/// the range that its regulator allows.
 	/// </summary>
 	public class EmulationTests
 	{
@@ -123,6 +124,54 @@ namespace GaltaVan.Tests.Tam4
 					Thread.Sleep(500);
 				Assert.Greater(signal.getHeight(), 1, "no heat flow from the last channel");
 				Assert.IsFalse(double.IsNaN(LastHeatFlow(signal)));
+			}
+			finally
+			{
+				((SenderSocket)connector).senderOpen(false);
+				rs485Server.stop();
+				emulator.stop();
+				RemoteDeviceManager.removeSubscriber(product);
+			}
+		}
+
+		[Test]
+		public void TheThermostatRefusesASetTemperatureOutsideItsRangeAndTakesOneInside()
+		{
+			PrimitiveTypes.registerTypes();
+			UserManagerProxy.InitCurrent(null);
+			ThermostatServerProduct product = new ThermostatServerProduct();
+			RemoteDeviceManager.addSubscriber(product);
+
+			BusEmulator emulator = new BusEmulator();
+			MockThermostat bath = new MockThermostat(emulator.createClient(601), 601, 118);
+			emulator.AddRemoteDevice(bath);
+			bath.start();
+			RS485Server rs485Server = new RS485Server(emulator.createServer(ServerAddress), true);
+			RPCConnector connector = RPCConnector.create(rs485Server);
+			emulator.start();
+			rs485Server.start();
+			((SenderSocket)connector).senderOpen(true);
+			try
+			{
+				ThermostatServerDevice thermostat = null;
+				for (int i = 0; i < 60 && thermostat == null; i++)
+				{
+					Thread.Sleep(500);
+					foreach (IServerDevice device in ServerDeviceManager.getDevices())
+						if (device is ThermostatServerDevice && device.IdDevice == "118")
+							thermostat = (ThermostatServerDevice)device;
+				}
+				Assert.IsNotNull(thermostat, "the thermostat product made no device for the emulated thermostat");
+
+				BathSupervisorServer supervisor = thermostat.SupervisorServer;
+				DoubleRange range = supervisor.ValidTemperatureRange;
+				double target = supervisor.AbsoluteBathRegulator.getFinalTemperature();
+				supervisor.SetTargetTemperature(range.High.Value + 1.0, false, null);
+				Assert.AreEqual(target, supervisor.AbsoluteBathRegulator.getFinalTemperature(), "a target above the range was taken");
+				supervisor.SetTargetTemperature(range.Low.Value - 1.0, false, null);
+				Assert.AreEqual(target, supervisor.AbsoluteBathRegulator.getFinalTemperature(), "a target below the range was taken");
+				supervisor.SetTargetTemperature(range.Low.Value, false, null);
+				Assert.AreEqual(range.Low.Value, supervisor.AbsoluteBathRegulator.getFinalTemperature(), "the lowest target was refused");
 			}
 			finally
 			{
