@@ -121,11 +121,13 @@ addon HPMultimeters Server 011_GaltaVanLabAssistantDevices/bin/Debug/net48/HPMul
 addon Accessories Server 019_GaltaVanLabAssistantDevicesImple/bin/Debug/net48/AccessoriesServerAddOn.dll
 addon TAMAir Server 020_GaltaVanLabAssistantDevices/bin/Debug/net48/TAMAirServerAddOn.dll
 addon Thermometers Server 017_Thermometers/bin/Debug/net48/ThermometersServerAddOn.dll
-# Their client add-ons: the multimeters', TAM calorimeter's, accessories' and thermometers' forms.
+# Their client add-ons: the multimeters', TAM calorimeter's, accessories', thermometers' and TAM Air's
+# forms.
 addon Multimeters Client 030_Multimeters/bin/Debug/net48/MultimetersClientAddOn.dll
 addon Tam Client 037_Tam/bin/Debug/net48/TamClientAddOn.dll
 addon Accessories Client 041_Accessories/bin/Debug/net48/AccessoriesClientAddOn.dll
 addon Thermometers Client 059_Thermometers/bin/Debug/net48/ThermometersClientAddOn.dll
+addon TAMAir Client 015_GaltaVanLabAssistantDevicesImple/bin/Debug/net48/TAMAirClientAddOn.dll
 reg HKLM "$lab\\Router" ScpiPorts "4,5,6,7"
 # The accessory box's stand-in (stubs/Instruments/AccessoryBox, with the mass flow controller)
 # answers on COM8.
