@@ -1,0 +1,163 @@
+extern alias tam3client;
+
+using System;
+using System.Linq;
+using NUnit.Framework;
+using GaltaVan.LabAssistant.Devices;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimeter;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal.Configurator;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal.Configurator;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimeter;
+
+namespace GaltaVan.Tests.Tam3
+{
+	/// <summary>
+	/// The TAM3 instruments as the server's emulation sets them up, on one emulated bus as the
+	/// server runs them: the emulated thermostat, and the emulated calorimeter at address 600
+	/// (device 6000) in its bath. The TAM3 add-on's products make their server devices; the
+	/// thermostat's bath supervisor regulates the bath to the target temperature it is given, and
+	/// the calorimeter's supervisor follows the channel's heat flow signal. The client side runs
+	/// in the same process: the TAM3 client add-on registers the instruments' windows (their
+	/// tabs), the client's thermostat device sets the temperature, and the calorimeter's pressure
+	/// calibration wizard sets the server's pressure sensor calibration.
+	/// </summary>
+	public class EmulationTests
+	{
+		// The emulation, the server and the client run in an application domain of their own, as
+		// they would in their processes: no other test's devices or registrations meet them.
+		private AppDomain domain;
+		private static Tam3Emulation emulation;
+
+		[OneTimeSetUp]
+		public void StartEmulation()
+		{
+			domain = AppDomain.CreateDomain("Tam3", null, AppDomain.CurrentDomain.SetupInformation);
+			domain.DoCallBack(Start);
+		}
+
+		[OneTimeTearDown]
+		public void StopEmulation()
+		{
+			domain.DoCallBack(Stop);
+			AppDomain.Unload(domain);
+		}
+
+		private static void Start()
+		{
+			emulation = new Tam3Emulation();
+			MockCalorimeter.createCalorimeter(emulation.Emulator, 600, 6000, emulation.Thermostat);
+			emulation.Start();
+			// The client makes its plot commands at start, then loads its add-ons.
+			GaltaVan.LabAssistant.UI.Plots.PlotCalculationsManager.InitCommands();
+			tam3client::LabAssistantClientAddOn.Initialize();
+		}
+
+		private static void Stop()
+		{
+			emulation.Dispose();
+		}
+
+		[Test]
+		public void TheClientShowsTheThermostatAndSetsATemperatureThatTheBathReaches()
+		{
+			domain.DoCallBack(TheClientShowsTheThermostatAndSetsATemperatureThatTheBathReachesRun);
+		}
+
+		private static void TheClientShowsTheThermostatAndSetsATemperatureThatTheBathReachesRun()
+		{
+			ThermostatServerDevice server = Tam3Emulation.WaitForDevice<ThermostatServerDevice>(d => true);
+			Assert.IsNotNull(server, "the thermostat product made no device for the emulated thermostat");
+			Assert.AreEqual(Tam3Emulation.TemperatureSourceId.ToString(), server.IdDevice);
+			TAM3ThermostatDevice thermostat = DeviceManager.Local.GetDevices().OfType<TAM3ThermostatDevice>().FirstOrDefault();
+			Assert.IsNotNull(thermostat, "the client sees no TAM3 thermostat");
+
+			using (DeviceForm form = DeviceUIManager.CreateDeviceControlForm(DeviceCacheManager.GetDeviceCache(thermostat)))
+				Assert.IsInstanceOf<TAM3ThermostatControlForm>(form.Controls.Cast<object>().Single(), "the thermostat's tab holds no TAM3 thermostat window");
+
+			Func<double> bath = () => thermostat.GetCurrentTemperatureValue().Get().ToNullable() ?? double.NaN;
+			double temperature = Tam3Emulation.WaitFor(bath, t => !double.IsNaN(t), 30);
+			double target = Math.Round(temperature, 2) + 0.03;
+			thermostat.SetTemperature(target, false, null);
+
+			temperature = Tam3Emulation.WaitFor(bath, t => Math.Abs(t - target) < 0.005, 180);
+			Assert.AreEqual(target, temperature, 0.005, "the bath did not reach its new target");
+		}
+
+		[Test]
+		public void TheEmulatedCalorimeterChannelsSignalIsRead()
+		{
+			domain.DoCallBack(TheEmulatedCalorimeterChannelsSignalIsReadRun);
+		}
+
+		private static void TheEmulatedCalorimeterChannelsSignalIsReadRun()
+		{
+			CalorimeterServerDevice calorimeter = Tam3Emulation.WaitForDevice<CalorimeterServerDevice>(d => d.IdDevice == "6000");
+			Assert.IsNotNull(calorimeter, "the calorimeter product made no device for the emulated calorimeter");
+
+			double signal = Tam3Emulation.WaitFor(() => calorimeter.currentSignalValue.Get().ToNullable() ?? double.NaN, s => !double.IsNaN(s), 120);
+			Assert.IsFalse(double.IsNaN(signal), "no heat flow signal was read from the channel");
+			Assert.Less(Math.Abs(signal), 1e-3, "an empty channel's heat flow is near zero");
+
+			TAM3CalorimeterDevice client = DeviceManager.Local.GetDevices().OfType<TAM3CalorimeterDevice>().FirstOrDefault();
+			Assert.IsNotNull(client, "the client sees no calorimeter");
+			using (DeviceForm form = DeviceUIManager.CreateDeviceControlForm(DeviceCacheManager.GetDeviceCache(client)))
+				Assert.IsInstanceOf<TAM3CalorimeterControlForm>(form.Controls.Cast<object>().Single(), "the calorimeter's tab holds no TAM3 calorimeter window");
+		}
+
+		[Test]
+		public void ThePressureCalibrationWizardRefusesAPressureThatIsNoNumberAndCalibratesFromTheSheet()
+		{
+			domain.DoCallBack(ThePressureCalibrationWizardRefusesAPressureThatIsNoNumberAndCalibratesFromTheSheetRun);
+		}
+
+		private static void ThePressureCalibrationWizardRefusesAPressureThatIsNoNumberAndCalibratesFromTheSheetRun()
+		{
+			CalorimeterServerDevice server = Tam3Emulation.WaitForDevice<CalorimeterServerDevice>(d => d.IdDevice == "6000");
+			Assert.IsNotNull(server, "no calorimeter device");
+			TAM3CalorimeterDevice calorimeter = DeviceManager.Local.GetDevices().OfType<TAM3CalorimeterDevice>().First();
+			using (PressureCalibrationWizard wizard = new PressureCalibrationWizard(calorimeter, PressureCalibrationWizard.PressureSensor.Calorimeter))
+			{
+				((System.Windows.Forms.RadioButton)wizard.Controls.Find("radioSpecifyVoltages", true).Single()).Checked = true;
+				wizard.Next();
+				wizard.editSheetPA.Text = "0";
+				wizard.editSheetUA.Text = "1";
+				wizard.editSheetPB.Text = "one bar";
+				wizard.editSheetUB.Text = "3";
+				Assert.IsFalse(wizard.FinishEnabled, "the sheet page took a pressure that is no number");
+
+				wizard.editSheetPB.Text = "1";
+				Assert.IsTrue(wizard.FinishEnabled);
+				wizard.Finish();
+			}
+			// The server's calorimeter takes the line through the sheet's points, its voltages halved
+			// (0.5 V at 0 bar, 1.5 V at 1 bar).
+			Assert.IsTrue(calorimeter.HasPressureSensor);
+			Func<double> uOneBar = () => server.CalData.getRawFloat("persistentData.publicData.pressureSensor.uOneBar");
+			Assert.AreEqual(1.5, Tam3Emulation.WaitFor(uOneBar, u => Math.Abs(u - 1.5) < 1e-9, 10), 1e-9);
+			Assert.AreEqual(0.5, server.CalData.getRawFloat("persistentData.publicData.pressureSensor.uZeroBar"), 1e-9);
+		}
+
+		[Test]
+		public void TheConfiguratorConfiguresAMultiCalorimeterWithAChannelAdded()
+		{
+			domain.DoCallBack(TheConfiguratorConfiguresAMultiCalorimeterWithAChannelAddedRun);
+		}
+
+		private static void TheConfiguratorConfiguresAMultiCalorimeterWithAChannelAddedRun()
+		{
+			// The server's configurator; the configuration that the test makes stays in memory.
+			MultiCalConfiguratorImpl configurator = MultiCalConfiguratorImpl.Instance;
+			configurator.InhibitSave();
+			MiniCalHardwareId channel = new MiniCalHardwareId(6010, 3);
+			using (MultiCalConfigurationForm form = new MultiCalConfigurationForm(configurator))
+			{
+				form.AddDevicePage(new MiniCalDeviceConfig("7001", MiniCalGrouping.Unit, new MiniCalHardwareIdList(new[] { channel })));
+				form.Commit();
+			}
+			MiniCalDeviceConfig config = configurator.DeviceConfigs.Single(c => c.DeviceId == "7001");
+			Assert.AreEqual(MiniCalGrouping.Unit, config.Grouping);
+			Assert.AreEqual(new[] { channel }, config.IdList.ToArray());
+		}
+	}
+}
