@@ -86,7 +86,7 @@ namespace GaltaVan.UI
 				g.PageUnit = GraphicsUnit.Pixel;
 				g.PageScale = 1;
 				int pointWidth = width > 0 ? (int) (width / (g.DpiX / 72f) * UnitsPerPoint(g)) : 0;
-				Area(g, pointWidth).Draw(new HybridGraphics(g, GraphicsType.Any), new RectangleF(x, y, width, height));
+				Area(g, pointWidth).DrawAt(new HybridGraphics(g, GraphicsType.Any), new PointF(x, y));
 			}
 			finally
 			{

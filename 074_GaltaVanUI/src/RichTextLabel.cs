@@ -126,7 +126,7 @@ namespace GaltaVan.UI
 			int border = BorderWidth;
 			Rectangle rect = new Rectangle(border + Padding.Left + AutoScrollPosition.X, border + Padding.Top + AutoScrollPosition.Y,
 				ClientSize.Width - 2 * border - Padding.Horizontal, ClientSize.Height - 2 * border - Padding.Vertical);
-			CreateArea(g, rect.Width, wordWrap).Draw(new HybridGraphics(g, GraphicsType.Screen), rect);
+			CreateArea(g, rect.Width, wordWrap).DrawAt(new HybridGraphics(g, GraphicsType.Screen), rect.Location);
 			PaintBorder(g);
 		}
 	}

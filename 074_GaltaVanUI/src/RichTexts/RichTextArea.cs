@@ -83,15 +83,22 @@ namespace GaltaVan.UI.RichTexts
 			return new SizeF(width, height);
 		}
 
-		/// <summary>Draws the text with its top left at the top left of <paramref name="rect"/> (page units of g).</summary>
-		public void Draw(HybridGraphics g, RectangleF rect)
+		/// <summary>Draws the text with its top left at the top left of the LayoutRectangle (page units
+		/// of g), as the report's boxes place it; <paramref name="paintRect"/> is the area being painted.</summary>
+		public void Draw(HybridGraphics g, RectangleF paintRect)
+		{
+			DrawAt(g, layoutRectangle.Location);
+		}
+
+		/// <summary>Draws the text with its top left at <paramref name="topLeft"/> (page units of g).</summary>
+		internal void DrawAt(HybridGraphics g, PointF topLeft)
 		{
 			Graphics graphics = g.Graphics;
 			List<Line> lines = Layout(graphics);
 			GraphicsState state = graphics.Save();
 			try
 			{
-				graphics.TranslateTransform(rect.X, rect.Y);
+				graphics.TranslateTransform(topLeft.X, topLeft.Y);
 				float k = PageUnitsPerPoint(graphics);
 				graphics.ScaleTransform(k, k);
 				foreach (Line line in lines)

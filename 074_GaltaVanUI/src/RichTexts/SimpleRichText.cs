@@ -65,7 +65,7 @@ namespace GaltaVan.UI.RichTexts
 
 		public void Draw(HybridGraphics g, RectangleF rect)
 		{
-			Area(g).Draw(g, rect);
+			Area(g).DrawAt(g, rect.Location);
 		}
 	}
 }
