@@ -17,8 +17,11 @@ namespace GaltaVan.Util
 			Set(src, 0, src.Length);
 		}
 
+		// Copies into the storage directly, as ArrayDoubleVector does: a subclass's Set override
+		// would run before the subclass's constructor has set its own fields.
 		public ArrayBoolVector(IBoolVector src) : this(src.Count) {
-			Set(src);
+			src.CopyTo(elements, 0);
+			nElements = src.Count;
 		}
 
 		public virtual void Set(IBoolVector source) {
