@@ -32,7 +32,8 @@ namespace GaltaVan.Tests.Tam4
 		{
 			PrimitiveTypes.registerTypes();
 			UserManagerProxy.InitCurrent(null);
-			RemoteDeviceManager.addSubscriber(new CalorimeterServerProduct());
+			CalorimeterServerProduct product = new CalorimeterServerProduct();
+			RemoteDeviceManager.addSubscriber(product);
 
 			BusEmulator emulator = new BusEmulator();
 			MockThermostat bath = new MockThermostat(emulator.createClient(601), 601, 120);
@@ -53,11 +54,10 @@ namespace GaltaVan.Tests.Tam4
 				{
 					Thread.Sleep(500);
 					foreach (IServerDevice device in ServerDeviceManager.getDevices())
-						if (device is CalorimeterServerDevice)
+						if (device is CalorimeterServerDevice && device.IdDevice == "250")
 							calorimeter = (CalorimeterServerDevice)device;
 				}
 				Assert.IsNotNull(calorimeter, "the calorimeter product made no device for the emulated calorimeter");
-				Assert.AreEqual("250", calorimeter.IdDevice);
 
 				TableValue signal = (TableValue)calorimeter.getPublicDataSet().getValue("signal");
 				for (int i = 0; i < 120 && signal.getHeight() < 10; i++)
@@ -81,6 +81,7 @@ namespace GaltaVan.Tests.Tam4
 				((SenderSocket)connector).senderOpen(false);
 				rs485Server.stop();
 				emulator.stop();
+				RemoteDeviceManager.removeSubscriber(product);
 			}
 		}
 
@@ -89,7 +90,8 @@ namespace GaltaVan.Tests.Tam4
 		{
 			PrimitiveTypes.registerTypes();
 			UserManagerProxy.InitCurrent(null);
-			RemoteDeviceManager.addSubscriber(new MultiCalorimeterServerProduct());
+			MultiCalorimeterServerProduct product = new MultiCalorimeterServerProduct();
+			RemoteDeviceManager.addSubscriber(product);
 
 			BusEmulator emulator = new BusEmulator();
 			MockThermostat bath = new MockThermostat(emulator.createClient(601), 601, 121);
@@ -127,6 +129,7 @@ namespace GaltaVan.Tests.Tam4
 				((SenderSocket)connector).senderOpen(false);
 				rs485Server.stop();
 				emulator.stop();
+				RemoteDeviceManager.removeSubscriber(product);
 			}
 		}
 
