@@ -71,11 +71,6 @@ reg HKCU "$lab\\Client\\UserManagerConnection" Protocol TcpIp
 reg HKCU "$lab\\Client\\UserManagerConnection" HostName 127.0.0.1
 reg HKCU "$lab\\Client\\UserManagerConnection" RemotingPort 4712 dword
 reg HKLM "$lab" ManageServices 0 dword
-# The embedded panel (LabAssistantEmbedded) reads its security server machine-wide.
-reg HKLM "$lab\\UserManagerConnection" DisplayName "Security server"
-reg HKLM "$lab\\UserManagerConnection" Protocol TcpIp
-reg HKLM "$lab\\UserManagerConnection" HostName 127.0.0.1
-reg HKLM "$lab\\UserManagerConnection" RemotingPort 4712 dword
 # The calorimetry client add-on (part 044): the device types' windows, the experiment wizards
 # (ampoule, titration, flow, non-isothermal, performance, validation, STANAG), the results viewers and
 # the analysers.
