@@ -104,8 +104,16 @@ namespace GaltaVan.LabAssistant.AppBase
             toolBar.ButtonContentsSize = new Size(LabAssistantBase.ListButtonWidth, LabAssistantBase.ListButtonDevicesHeight);
             devicePage.page.Controls.Add(toolBar);
             devicePage.explorer = new DeviceExplorer(toolBar, BaseUIProvider.DocumentFormShower, server);
-            outlookBar.TabPages.Insert(pages.Count, devicePage.page);
+            int index = pages.Count;
+            outlookBar.TabPages.Insert(index, devicePage.page);
             pages.Add(devicePage);
+            // A page inserted at the selected index takes the selection without being shown (Mono's
+            // tab control): the selection is made again, which shows it.
+            if (outlookBar.SelectedIndex == index && outlookBar.TabCount > 1)
+            {
+                outlookBar.SelectedIndex = index + 1 < outlookBar.TabCount ? index + 1 : index - 1;
+                outlookBar.SelectedIndex = index;
+            }
         }
 
         public void Dispose()

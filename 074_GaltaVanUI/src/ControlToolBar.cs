@@ -89,6 +89,17 @@ namespace GaltaVan.UI
 				ButtonClick(this, e);
 		}
 
+		/// <summary>
+		/// While the bar is hidden its buttons count as hidden and are not placed: they are placed
+		/// when it shows.
+		/// </summary>
+		protected override void OnVisibleChanged(EventArgs e)
+		{
+			base.OnVisibleChanged(e);
+			if (Visible)
+				PerformLayout();
+		}
+
 		protected override void OnLayout(LayoutEventArgs levent)
 		{
 			base.OnLayout(levent);
