@@ -3190,7 +3190,7 @@ namespace GaltaVan.LabAssistant.ResultsDb
                 throw new InvalidOperationException("Unknown field criterion.");
 
 
-            if ( projectIds != null ) {
+            if ( projectIds != null && projectIds.Length > 0 ) {
                 searchString += " AND ProjectId ";
 
                 // A single project uses '=' and several use IN. The ids are ints formatted into

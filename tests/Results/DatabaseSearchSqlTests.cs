@@ -53,6 +53,9 @@ namespace GaltaVan.Tests.Results
 			Assert.AreEqual("SELECT ValuePath AS MatchedValuePath FROM StringValues WHERE (ValueIdentification = 4 AND "
 				+ "(StringValue LIKE '%O''Brien%' OR StringValue LIKE '%glycine%') AND ProjectId IN (1, 2))",
 				FieldSql(criterion, new int[] { 1, 2 }));
+			// No project asked (a search of the whole database): no project condition, not "IN ()".
+			Assert.AreEqual("SELECT ValuePath AS MatchedValuePath FROM StringValues WHERE (ValueIdentification = 4 AND "
+				+ "(StringValue LIKE '%O''Brien%' OR StringValue LIKE '%glycine%'))", FieldSql(criterion, new int[0]));
 
 			criterion.Match = StringMatch.Equals;
 			Assert.AreEqual("SELECT ValuePath AS MatchedValuePath FROM StringValues WHERE (ValueIdentification = 4 AND "
