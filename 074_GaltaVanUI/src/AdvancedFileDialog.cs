@@ -103,6 +103,8 @@ namespace GaltaVan.UI
 			form.Controls.Add(templatePanel);
 			form.Controls.Add(bottom);
 			form.Controls.Add(top);
+			// Mono's ShowDialog disables every other open form, the template form inside this one too.
+			form.Shown += delegate { foreach (Control template in templatePanel.Controls) template.Enabled = true; };
 		}
 
 		public string Title { get { return form.Text; } set { form.Text = value; } }
@@ -213,6 +215,8 @@ namespace GaltaVan.UI
 			if (fileName.Length > 0 && Path.IsPathRooted(fileName))
 				start = Path.GetDirectoryName(fileName);
 			setFolder(Directory.Exists(start) ? Path.GetFullPath(start) : Directory.GetCurrentDirectory());
+			// The template goes under the file list: the dialog keeps room for both.
+			form.MinimumSize = new Size(0, templatePanel.Height + 250);
 			return owner == null ? form.ShowDialog() : form.ShowDialog(owner);
 		}
 
@@ -339,6 +343,12 @@ namespace GaltaVan.UI
 
 		private void okButton_Click(object sender, EventArgs e)
 		{
+			// Return in the folder edit reaches the accept button: it opens a folder typed there.
+			if (folderEdit.Text != folder && Directory.Exists(folderEdit.Text))
+			{
+				setFolder(Path.GetFullPath(folderEdit.Text));
+				return;
+			}
 			List<string> paths = new List<string>();
 			string typed = fileEdit.Text.Trim();
 			if (typed.StartsWith("\""))
