@@ -59,8 +59,16 @@ namespace DevComponents.DotNetBar
         internal void ShowPopup(Control control, System.Drawing.Point location)
         {
             ToolStripMenuItem item = (ToolStripMenuItem)Item;
-            if (item.HasDropDownItems)
-                item.DropDown.Show(control, location);
+            if (!item.HasDropDownItems)
+                return;
+            // Mono's drop-down, shown for an item that stands on no bar, fails to paint through
+            // its owner item: the menu is shown on its own, then given back to its item.
+            ToolStripDropDown dropDown = item.DropDown;
+            dropDown.OwnerItem = null;
+            ToolStripDropDownClosedEventHandler closed = null;
+            closed = delegate { dropDown.Closed -= closed; dropDown.OwnerItem = item; };
+            dropDown.Closed += closed;
+            dropDown.Show(control, location);
         }
     }
 

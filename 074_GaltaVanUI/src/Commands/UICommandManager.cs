@@ -175,6 +175,11 @@ namespace GaltaVan.UI
             else
             {
                 ContainerControl form = activeForm;
+                // Else a modal dialog that is shown: its context menus' commands are its own.
+                if (form == null)
+                    foreach (Form open in Application.OpenForms)
+                        if (open.Modal && open.Visible)
+                            form = open;
                 if (form != null && !form.IsDisposed)
                     AddChain(result, FocusedControl(form));
                 Form document = documentFormTracker != null ? documentFormTracker.ActiveDocumentForm
