@@ -664,6 +664,8 @@ namespace GaltaVan.LabAssistant.ResultsDb.UI
                 templateForm.searchControl.File = (DbFile)initialFile;
             }
 
+            if (templateForm.IsDbFilesActive)
+                baseDialog.FileName = "";
             baseDialog.SetTemplateForm(templateForm);
 
             lastDlgResult = baseDialog.ShowDialog(owner);
@@ -962,6 +964,8 @@ namespace GaltaVan.LabAssistant.ResultsDb.UI
             {
                 // Only a real switch resumes the search and refreshes the list, so reselecting the
                 // db tab does not reload it.
+                // The disk file name of the base dialog is not the one saved to or opened here.
+                baseDialog.FileName = "";
                 if (!dbFilesActive)
                 {
                     dbFilesActive = true;
@@ -1134,6 +1138,10 @@ namespace GaltaVan.LabAssistant.ResultsDb.UI
 
         private void baseDialog_FileOk( object sender, CancelEventArgs e )
         {
+            // A name typed into the file name box is taken here too: the box may not have lost the
+            // focus (Mono without a window manager gives no focus events).
+            if (fileNameEdited)
+                UpdateFilesText();
             if (templateForm.IsDbFilesActive)
             {
                 if (selectedDbFiles.Length == 0)
