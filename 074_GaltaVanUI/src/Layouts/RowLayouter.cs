@@ -55,6 +55,11 @@ namespace GaltaVan.UI.Layouts
 		{
 			AddTarget(target);
 			targets[target].Add(row);
+			// The row's controls are the target's children (the rows' owners make them and give
+			// them no parent).
+			foreach (LayoutCell cell in row.GetCells())
+				if (cell.Control != null && cell.Control.Parent == null)
+					target.Controls.Add(cell.Control);
 			target.PerformLayout();
 		}
 
