@@ -47,8 +47,16 @@ namespace GaltaVan.UI.Layouts
 		/// <summary>Forgets the target and its rows.</summary>
 		public void RemoveTarget(Control target)
 		{
-			if (targets.Remove(target))
-				target.Layout -= new LayoutEventHandler(target_Layout);
+			List<LayoutRow> rows;
+			if (!targets.TryGetValue(target, out rows))
+				return;
+			// Its rows' controls leave it too; the rows added again bring theirs back.
+			foreach (LayoutRow row in rows)
+				foreach (LayoutCell cell in row.GetCells())
+					if (cell.Control != null && cell.Control.Parent == target)
+						target.Controls.Remove(cell.Control);
+			targets.Remove(target);
+			target.Layout -= new LayoutEventHandler(target_Layout);
 		}
 
 		public void AddRow(Control target, LayoutRow row)
@@ -56,7 +64,7 @@ namespace GaltaVan.UI.Layouts
 			AddTarget(target);
 			targets[target].Add(row);
 			// The row's controls are the target's children (the rows' owners make them and give
-			// them no parent).
+			// them no parent) while the row is one of the target's.
 			foreach (LayoutCell cell in row.GetCells())
 				if (cell.Control != null && cell.Control.Parent == null)
 					target.Controls.Add(cell.Control);
