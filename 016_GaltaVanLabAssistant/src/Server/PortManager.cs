@@ -94,6 +94,10 @@ namespace GaltaVan.LabAssistant.Server
 			try
 			{
 				string[] ports = SerialPort.GetPortNames();
+				// Off Windows the framework lists /dev/tty* devices, while a port opens by its name
+				// COM<n>, which there is the file (a device's link) of that name in the working folder.
+				if (System.IO.Path.DirectorySeparatorChar == '/')
+					ports = Array.ConvertAll(System.IO.Directory.GetFiles(".", "COM*"), System.IO.Path.GetFileName);
 				for (int i = 0; i < ports.Length; i++)
 				{
 					string portName = ports[i].ToUpper();
