@@ -119,14 +119,19 @@ namespace GaltaVan.LabAssistant.Server
 					// them detached.
 					RegisteredPortHandler portHandler =
 						GetPortHandler( info.ProductDescription );
+
+					// Reselecting a handler closes the port's session, so an adapter is
+					// reselected only when its handler has changed.
+					if( regdDevices.ContainsKey( serialNo ) && regdDevices[serialNo] == portHandler )
+						continue;
+					regdDevices[serialNo] = portHandler;
 					
 					// First, we remove the handler in case it has changed,
 					// then we select the current one.
 					portManager.SelectHandler(
 						new FTDIPortHandle( serialNo ), null );
 
-					// The handler is reattached on every tick, even when it is unchanged. Devices
-					// that are unplugged are not detached by this loop.
+					// Devices that are unplugged are not detached by this loop.
 					portManager.SelectHandler(
 						new FTDIPortHandle( serialNo ), portHandler );
 				}
