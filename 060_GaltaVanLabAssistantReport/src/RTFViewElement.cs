@@ -349,7 +349,9 @@ namespace GaltaVan.LabAssistant.Report {
 			double width = Master.layoutInfo.xTrim ? Double.PositiveInfinity : currentWidth;
 			float layoutWidth = (float) (width - margins);
 			rtfArea.LayoutRectangle=new RectangleF(0, 0, layoutWidth, Single.PositiveInfinity);
+			// CalculateSize returns points, as in getBoundingRectangle.
 			SizeF textSize = rtfArea.CalculateSize(g, active);
+			textSize = new SizeF((float) (textSize.Width * UnitUtil.fromPoint(1)), (float) (textSize.Height * UnitUtil.fromPoint(1)));
 			bool trimHeight=true;
 			if (!IsLastInChain) {
 				trimHeight=false;

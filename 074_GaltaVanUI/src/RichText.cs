@@ -60,7 +60,7 @@ namespace GaltaVan.UI
 			if (core == null)
 				core = new RichTextCore(Parse(rtf, defaultFont));
 			RichTextArea area = new RichTextArea(core);
-			area.LayoutRectangle = new RectangleF(0, 0, width > 0 ? width / UnitsPerPoint(g) : float.PositiveInfinity, float.PositiveInfinity);
+			area.LayoutRectangle = new RectangleF(0, 0, width > 0 ? width / UnitsPerPoint(g) * RichTextArea.PageUnitsPerPoint(g) : float.PositiveInfinity, float.PositiveInfinity);
 			return area;
 		}
 

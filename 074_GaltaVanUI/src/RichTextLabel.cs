@@ -79,8 +79,7 @@ namespace GaltaVan.UI
 			if (core == null)
 				core = new RichTextCore(RichText.Parse(rtf, Font));
 			RichTextArea area = new RichTextArea(core);
-			float pointsPerPixel = 72f / g.DpiX;
-			area.LayoutRectangle = new RectangleF(0, 0, wrap ? widthInPixels * pointsPerPixel : float.PositiveInfinity, float.PositiveInfinity);
+			area.LayoutRectangle = new RectangleF(0, 0, wrap ? widthInPixels : float.PositiveInfinity, float.PositiveInfinity);
 			area.DefaultTextColor = ForeColor;
 			return area;
 		}

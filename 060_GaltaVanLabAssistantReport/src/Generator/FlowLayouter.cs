@@ -453,7 +453,7 @@ namespace GaltaVan.LabAssistant.Report.Generator {
                 area2.LayoutRectangle = new RectangleF(0, 0, (float)useWidth, float.PositiveInfinity);
                 using (HybridGraphics hybridGraphics = graphicsCreator.CreateMetricsGraphics()) {
                     SizeF size = area2.CalculateSize(hybridGraphics, true);
-                    double remainingHeight = size.Height + totalMargin;
+                    double remainingHeight = size.Height * UnitUtil.fromPoint(1) + totalMargin;
                     return remainingHeight;
                 }
             } else {

@@ -7,9 +7,10 @@ using GaltaVan.Drawing;
 namespace GaltaVan.UI.RichTexts
 {
 	/// <summary>
-	/// Lays out the text of a RichTextCore in a LayoutRectangle (in points; an infinite or zero
-	/// width does not wrap) and measures or draws it through a HybridGraphics in whatever page
-	/// unit that one has. Lines wrap at spaces; tabs go to the paragraph's tab stops.
+	/// Lays out the text of a RichTextCore in a LayoutRectangle (in the page units of the graphics
+	/// that measures or draws it, as the report gives its boxes in millimetres; an infinite or zero
+	/// width does not wrap) and measures (in points) or draws it through a HybridGraphics. Lines
+	/// wrap at spaces; tabs go to the paragraph's tab stops.
 	/// </summary>
 	public class RichTextArea
 	{
@@ -98,9 +99,18 @@ namespace GaltaVan.UI.RichTexts
 			GraphicsState state = graphics.Save();
 			try
 			{
-				graphics.TranslateTransform(topLeft.X, topLeft.Y);
+				// World units become points, drawn in device pixels: a World-unit font is then the
+				// same size on every platform (Mono takes its size as pixels and leaves the page unit
+				// out of a string's position, whatever the page unit is).
 				float k = PageUnitsPerPoint(graphics);
-				graphics.ScaleTransform(k, k);
+				Matrix transform = graphics.Transform;
+				transform.Translate(topLeft.X, topLeft.Y);
+				transform.Scale(k, k);
+				float pixelsPerUnit = graphics.DpiX / 72f / k;
+				transform.Scale(pixelsPerUnit, pixelsPerUnit, MatrixOrder.Append);
+				graphics.PageUnit = GraphicsUnit.Pixel;
+				graphics.PageScale = 1;
+				graphics.Transform = transform;
 				foreach (Line line in lines)
 					foreach (Piece piece in line.Pieces)
 					{
@@ -134,7 +144,7 @@ namespace GaltaVan.UI.RichTexts
 			List<Line> lines = new List<Line>();
 			RichTextData data = core.RichTextData;
 			string text = data.Text;
-			float maxWidth = layoutRectangle.Width;
+			float maxWidth = layoutRectangle.Width / PageUnitsPerPoint(graphics);
 			bool wrap = !float.IsInfinity(maxWidth) && maxWidth > 0;
 			float y = 0;
 			GraphicsState state = graphics.Save();

@@ -49,8 +49,7 @@ namespace GaltaVan.UI.RichTexts
 				core = new RichTextCore(parser.GetDocumentText());
 			}
 			RichTextArea area = new RichTextArea(core);
-			float pointsPerUnit = 1 / RichTextArea.PageUnitsPerPoint(g.Graphics);
-			area.LayoutRectangle = new RectangleF(0, 0, layoutRectangle.Width * pointsPerUnit, layoutRectangle.Height * pointsPerUnit);
+			area.LayoutRectangle = new RectangleF(0, 0, layoutRectangle.Width, layoutRectangle.Height);
 			area.DefaultTextColor = defaultTextColor;
 			return area;
 		}
