@@ -65,6 +65,8 @@ namespace GaltaVan.LabAssistant.ResultsDb.UI
 			// diskFilesPage
 			//
 			this.diskFilesPage.Name = "diskFilesPage";
+			// The file dialog puts its folder bar and file list here.
+			this.diskFilesPage.Controls.Add(new Panel { Name = GaltaVan.UI.AdvancedFileDialog.StandardControlsName, Dock = DockStyle.Fill });
 			this.diskFilesPage.Text = "Files on disk";
 			//
 			// dbFilesPage

@@ -16,7 +16,13 @@ namespace GaltaVan.UI
 	/// </summary>
 	public abstract class AdvancedFileDialog : Component
 	{
+		/// <summary>The name of a template control that takes the dialog's folder bar and file list,
+		/// as a Windows file dialog template's control stc32 places the standard controls.</summary>
+		public const string StandardControlsName = "stc32";
+
 		private readonly Form form = new Form();
+		private readonly Panel filesPanel = new Panel();
+		private readonly Label fileLabel = new Label { Text = "File name:", AutoSize = true };
 		private readonly TextBox folderEdit = new TextBox();
 		private readonly ListView list = new ListView();
 		private readonly TextBox fileEdit = new TextBox();
@@ -46,6 +52,9 @@ namespace GaltaVan.UI
 			form.ShowInTaskbar = false;
 			form.MinimizeBox = false;
 			form.Size = new Size(560, 420);
+			// Mono disables every other open form while a dialog is shown, the template form inside
+			// this one too.
+			form.Shown += delegate { foreach (Control template in templatePanel.Controls) template.Enabled = true; };
 
 			Panel top = new Panel();
 			top.Dock = DockStyle.Top;
@@ -87,7 +96,7 @@ namespace GaltaVan.UI
 			Button cancel = new Button();
 			cancel.Text = "Cancel";
 			cancel.DialogResult = System.Windows.Forms.DialogResult.Cancel;
-			bottom.Controls.Add(new Label { Text = "File name:", AutoSize = true }, 0, 0);
+			bottom.Controls.Add(fileLabel, 0, 0);
 			bottom.Controls.Add(fileEdit, 1, 0);
 			bottom.Controls.Add(okButton, 2, 0);
 			bottom.Controls.Add(new Label { Text = "Files of type:", AutoSize = true }, 0, 1);
@@ -99,10 +108,12 @@ namespace GaltaVan.UI
 			templatePanel.Dock = DockStyle.Bottom;
 			templatePanel.Height = 0;
 
-			form.Controls.Add(list);
+			filesPanel.Dock = DockStyle.Fill;
+			filesPanel.Controls.Add(list);
+			filesPanel.Controls.Add(top);
+			form.Controls.Add(filesPanel);
 			form.Controls.Add(templatePanel);
 			form.Controls.Add(bottom);
-			form.Controls.Add(top);
 		}
 
 		public string Title { get { return form.Text; } set { form.Text = value; } }
@@ -118,7 +129,7 @@ namespace GaltaVan.UI
 		public bool ShowFileEdit
 		{
 			get { return showFileEdit; }
-			set { showFileEdit = value; fileEdit.Visible = value; }
+			set { showFileEdit = value; fileEdit.Visible = value; fileLabel.Visible = value; }
 		}
 
 		/// <summary>"Description|*.a;*.b|..." pairs.</summary>
@@ -193,6 +204,12 @@ namespace GaltaVan.UI
 		public void SetTemplateForm(Form template)
 		{
 			templatePanel.Controls.Clear();
+			if (filesPanel.Parent != form)
+			{
+				form.Controls.Add(filesPanel);
+				form.Controls.SetChildIndex(filesPanel, 0);
+				templatePanel.Dock = DockStyle.Bottom;
+			}
 			if (template == null)
 			{
 				templatePanel.Height = 0;
@@ -201,6 +218,13 @@ namespace GaltaVan.UI
 			template.TopLevel = false;
 			template.FormBorderStyle = FormBorderStyle.None;
 			template.Dock = DockStyle.Fill;
+			Control[] standard = template.Controls.Find(StandardControlsName, true);
+			if (standard.Length > 0)
+			{
+				// The template takes the dialog's room and holds the folder bar and file list itself.
+				standard[0].Controls.Add(filesPanel);
+				templatePanel.Dock = DockStyle.Fill;
+			}
 			templatePanel.Height = template.ClientSize.Height;
 			templatePanel.Controls.Add(template);
 			template.Visible = true;
@@ -339,6 +363,12 @@ namespace GaltaVan.UI
 
 		private void okButton_Click(object sender, EventArgs e)
 		{
+			// Return in the folder bar comes here as the accept button: it opens the typed folder.
+			if (folderEdit.Text != folder && Directory.Exists(folderEdit.Text))
+			{
+				setFolder(Path.GetFullPath(folderEdit.Text));
+				return;
+			}
 			List<string> paths = new List<string>();
 			string typed = fileEdit.Text.Trim();
 			if (typed.StartsWith("\""))
