@@ -151,5 +151,115 @@ namespace GaltaVan.Tests.Reports
 				Assert.AreEqual(tab, ((PaperSpaceLayoutBox) editor.ReportManager.getLayoutObject(0)).topLeft.X, 1e-9);
 			}
 		}
+
+		/// <summary>The rows and right edge of the dark pixels of a bitmap.</summary>
+		static int[] Ink(Bitmap bitmap)
+		{
+			int top = -1, bottom = -1, right = -1;
+			for (int y = 0; y < bitmap.Height; y++)
+				for (int x = 0; x < bitmap.Width; x++)
+					if (bitmap.GetPixel(x, y).R < 128)
+					{
+						if (top < 0) top = y;
+						bottom = y;
+						right = System.Math.Max(right, x);
+					}
+			return new int[] { top, bottom, right };
+		}
+
+		[Test]
+		public void ATextBoxIsDrawnAtItsFontSizeAndWrapsAtTheBoxWidth()
+		{
+			// As the editor draws a text box: the box in millimetres, the page unit millimetres.
+			GaltaVan.UI.RichTexts.RtfParser parser = new GaltaVan.UI.RichTexts.RtfParser(@"{\rtf1 HH HH HH HH}");
+			parser.DefaultFont = new Font("Times New Roman", 36);
+			GaltaVan.UI.RichTexts.RichTextArea area = new GaltaVan.UI.RichTexts.RichTextArea(new GaltaVan.UI.RichTexts.RichTextCore(parser.GetDocumentText()));
+			using (Bitmap line = new Bitmap(600, 300))
+			using (Bitmap wrapped = new Bitmap(600, 300))
+			{
+				float dpi = 0;
+				foreach (Bitmap bitmap in new Bitmap[] { line, wrapped })
+					using (Graphics g = Graphics.FromImage(bitmap))
+					{
+						g.Clear(Color.White);
+						dpi = g.DpiY;
+						g.PageUnit = GraphicsUnit.Millimeter;
+						area.LayoutRectangle = new RectangleF(10, 10, bitmap == line ? 150 : 45, float.PositiveInfinity);
+						area.Draw(new GaltaVan.Drawing.HybridGraphics(g, GaltaVan.Drawing.GraphicsType.Any), new RectangleF(0, 0, 150, 80));
+					}
+				int[] ink = Ink(line);
+				float capHeight = 36 / 72f * dpi * 0.66f, mm = dpi / 25.4f;
+				Assert.AreEqual(capHeight, ink[1] - ink[0] + 1, capHeight / 5, "a 36 pt capital is about 0.66 of 36 pt high");
+				Assert.AreEqual(10 * mm, ink[0] - capHeight * 0.5f, capHeight, "its top stands 10 mm down");
+				int[] wrappedInk = Ink(wrapped);
+				Assert.LessOrEqual(wrappedInk[2], 55 * mm, "the text stays in the 45 mm box");
+				Assert.Greater(wrappedInk[2], 40 * mm, "two 18 mm words fit on a line");
+				Assert.Greater(wrappedInk[1] - wrappedInk[0], 2.5f * capHeight, "and the rest goes on the next");
+			}
+		}
+
+		[Test]
+		public void TheSaveDialogListsTheFolderOnItsDiskPageAndSavesTheTypedName()
+		{
+			string folder = Path.Combine(Path.GetTempPath(), "reports-" + System.Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(folder);
+			File.WriteAllText(Path.Combine(folder, "old.larpt"), "");
+			bool listed = false;
+			System.EventHandler idle = null;
+			idle = delegate
+			{
+				System.Windows.Forms.Form form = null;
+				foreach (System.Windows.Forms.Form open in System.Windows.Forms.Application.OpenForms)
+					if (open.Visible && open.Modal)
+						form = open;
+				if (form == null)
+					return;
+				System.Windows.Forms.Application.Idle -= idle;
+				System.Windows.Forms.TextBox folderEdit = Find<System.Windows.Forms.TextBox>(form, "stc32");
+				folderEdit.Text = folder;
+				((System.Windows.Forms.Button) form.AcceptButton).PerformClick();
+				System.Windows.Forms.ListView list = Find<System.Windows.Forms.ListView>(form, "stc32");
+				listed = list.Enabled && list.Items.Count == 1 && list.Items[0].Text == "old.larpt";
+				DevExpress.XtraEditors.ComboBoxEdit name = Find<DevExpress.XtraEditors.ComboBoxEdit>(form, null);
+				name.Text = "first";
+				Assert.IsTrue(name.Enabled, "the file name can be typed");
+				((System.Windows.Forms.Button) form.AcceptButton).PerformClick();
+				if (form.DialogResult == System.Windows.Forms.DialogResult.None)
+					form.DialogResult = System.Windows.Forms.DialogResult.Cancel;
+			};
+			System.Windows.Forms.Application.Idle += idle;
+			try
+			{
+				using (GaltaVan.LabAssistant.ResultsDb.UI.SaveDbFileDialog dialog = new GaltaVan.LabAssistant.ResultsDb.UI.SaveDbFileDialog())
+				{
+					dialog.Filter = "Lab Assistant Report Files|*.larpt";
+					dialog.FilterIndex = 1;
+					dialog.AlwaysAddExtension = true;
+					Assert.AreEqual(System.Windows.Forms.DialogResult.OK, dialog.ShowDialog(null));
+					Assert.IsTrue(listed, "the disk page lists the typed folder's report");
+					Assert.AreEqual(Path.Combine(folder, "first.larpt"), ((DiskFile) dialog.File).FullName);
+				}
+			}
+			finally
+			{
+				System.Windows.Forms.Application.Idle -= idle;
+				Directory.Delete(folder, true);
+			}
+		}
+
+		/// <summary>The first control of type T in <paramref name="parent"/>, inside a control named
+		/// <paramref name="within"/> where one is given.</summary>
+		static T Find<T>(System.Windows.Forms.Control parent, string within) where T : System.Windows.Forms.Control
+		{
+			foreach (System.Windows.Forms.Control c in parent.Controls)
+			{
+				if (c is T && within == null)
+					return (T) c;
+				T found = Find<T>(c, within == c.Name ? null : within);
+				if (found != null)
+					return found;
+			}
+			return null;
+		}
 	}
 }
