@@ -1,0 +1,114 @@
+using System;
+using System.IO;
+using System.Windows.Forms;
+using NUnit.Framework;
+using Assert = NUnit.Framework.Assert;
+using GaltaVan.DataSets;
+using GaltaVan.Documents;
+using GaltaVan.LabAssistant;
+using GaltaVan.LabAssistant.Analysis;
+using GaltaVan.LabAssistant.Analysis.Validation;
+using GaltaVan.LabAssistant.DataSets;
+using GaltaVan.LabAssistant.Report;
+using GaltaVan.LabAssistant.Results;
+using GaltaVan.LabAssistant.Security;
+using GaltaVan.LabAssistant.UI;
+using GaltaVan.Util;
+
+namespace GaltaVan.Tests.Analysis
+{
+	/// <summary>
+	/// The analyses as the client runs them: a results file opened through the document manager,
+	/// the analyser that the add-on registers run on it, and the report it shows.
+	/// </summary>
+	[TestFixture]
+	public class ClientAnalysisTests
+	{
+		class Shower : IDocumentFormShower
+		{
+			internal Form Shown;
+			public event DocumentFormShownEventHandler DocumentFormShown { add { } remove { } }
+			public void ShowDocumentForm(Form documentForm) { Shown = documentForm; }
+			public Form[] GetShownDocumentForms() { return Shown == null ? new Form[0] : new Form[] { Shown }; }
+		}
+
+		Form mainForm;
+		Shower shower;
+		string path;
+
+		[SetUp]
+		public void OpenClient() {
+			PrimitiveTypes.registerTypes();
+			UserManagerProxy.InitCurrent(null);
+			DocumentManager.RegisterReader(typeof(LabAssistantResultsFileReader));
+			mainForm = new Form();
+			shower = new Shower();
+			BaseUIProvider.Init(mainForm, shower, null, false);
+			path = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".rslt");
+		}
+
+		[TearDown]
+		public void CloseClient() {
+			if (shower.Shown != null)
+				shower.Shown.Dispose();
+			mainForm.Dispose();
+			File.Delete(path);
+		}
+
+		// Saves the results as the experiment does and opens the file as the client's Open does.
+		ResultsDocument SaveAndOpen(DataSet results) {
+			new ResultsDocument(results).SaveAs(new DiskFile(path), new LabAssistantResultsFileWriter());
+			return (ResultsDocument)DocumentManager.ReadDocument(new DiskFile(path));
+		}
+
+		static IResultsAnalyser Registered(Type type) {
+			foreach (IResultsAnalyser analyser in AnalysisManager.getResultsAnalyser())
+				if (analyser.GetType() == type)
+					return analyser;
+			AnalysisManager.addAnalyser(type);
+			return Registered(type);
+		}
+
+		static string ReportText(Form shown) {
+			Assert.IsInstanceOf<ReportForm>(shown, "the analysis showed no report");
+			return ((ReportDocument)((ReportForm)shown).Document).getCommitData().Value.ToString();
+		}
+
+		[Test]
+		public void ValidationReportComparesHeatFlowStepWithHeaterPower() {
+			DataSet results = new DataSet();
+			results.addDataSet(null, "controllerData", "Controller").setString("controllerName", "Controller", "CalorimeterValidationWizard");
+			DataSet info = results.addDataSet(null, "experimentInfo", "Experiment info");
+			info.addDataSet(null, "administrative", "Administrative").setString("operator", "Operator", "lab");
+			DataSet general = info.addDataSet(null, "general", "General");
+			// Heater power 5 V x 0.01 A, then 10 V x 0.02 A: a step of 0.15 W.
+			general.setFloat("rRef", "R ref", 10, "ohm");
+			general.setFloat("u0Ref", "U0 ref", 0.1, "V");
+			general.setFloat("u0Heater", "U0 heater", 5, "V");
+			general.setFloat("u1Ref", "U1 ref", 0.2, "V");
+			general.setFloat("u1Heater", "U1 heater", 10, "V");
+			TableValue signal = new TableValue();
+			IDoubleVector time = signal.addTimeColumn("time", "Time");
+			IDoubleVector heatFlow = signal.addDoubleColumn("heatFlow", "Heat flow", "Heat flow", "W");
+			for (int i = 0; i <= 30; i++) {
+				time.Add(10.0 * i);
+				heatFlow.Add(i < 15 ? 0.001 : 0.148);
+			}
+			TableSectionsValue sections = TableSectionsValue.getSectionsFromTable(signal, true);
+			sections.add(new TableSection(SectionType.BASELINE, "Baseline", 0, 100));
+			sections.add(new TableSection(SectionType.MAIN, "Equilibration", 200, 300));
+			results.addDataSet(null, "dataSeries", "Data series").addValue(signal, "signalA", "Signal A");
+
+			ResultsDocument doc = SaveAndOpen(results);
+			IResultsAnalyser analyser = Registered(typeof(ValidationAnalyser));
+			Assert.IsTrue(analyser.CanUseInput(doc, null));
+			analyser.RunAnalyser(doc, null);
+
+			string text = ReportText(shower.Shown);
+			// 0.147 W measured against 0.15 W put in: a gain error of -2 %.
+			StringAssert.Contains(@"dP, input:\\tab 0.15W", text);
+			StringAssert.Contains(@"dP, measured:\\tab 0.147W", text);
+			StringAssert.Contains(@"Gain error:\\tab -2%", text);
+		}
+	}
+}
