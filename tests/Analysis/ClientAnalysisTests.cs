@@ -7,6 +7,7 @@ using GaltaVan.DataSets;
 using GaltaVan.Documents;
 using GaltaVan.LabAssistant;
 using GaltaVan.LabAssistant.Analysis;
+using GaltaVan.LabAssistant.Analysis.HeatCapacity;
 using GaltaVan.LabAssistant.Analysis.Validation;
 using GaltaVan.LabAssistant.DataSets;
 using GaltaVan.LabAssistant.Report;
@@ -72,6 +73,56 @@ namespace GaltaVan.Tests.Analysis
 		static string ReportText(Form shown) {
 			Assert.IsInstanceOf<ReportForm>(shown, "the analysis showed no report");
 			return ((ReportDocument)((ReportForm)shown).Document).getCommitData().Value.ToString();
+		}
+
+		// Presses a button of an analysis form as its user does.
+		static void Press(Form form, string button) {
+			((Button)form.GetType().GetField(button, System.Reflection.BindingFlags.NonPublic
+				| System.Reflection.BindingFlags.Instance).GetValue(form)).PerformClick();
+		}
+
+		static TableValue Series(DataSet results, string key, params string[] columns) {
+			DataSet dataSeries = results.exists("dataSeries") ? results.getDataSet("dataSeries")
+				: results.addDataSet(null, "dataSeries", "Data series");
+			TableValue table = new TableValue();
+			table.addTimeColumn("time", "Time");
+			for (int i = 0; i < columns.Length; i += 2)
+				table.addDoubleColumn(columns[i], columns[i], columns[i], columns[i + 1]);
+			dataSeries.addValue(table, key, key);
+			return table;
+		}
+
+		[Test]
+		public void HeatCapacityOfATemperatureScan() {
+			DataSet results = new DataSet();
+			// A scan from 25 to 35 C at 0.01 K/s taking in 10 mW: 1 J/K.
+			TableValue signal = Series(results, "heatFlowA", "heatFlow", "W", "temperature", "\u00b0C");
+			TableValue bath = Series(results, "currentTemperature", "temperature", "\u00b0C");
+			for (int i = 0; i <= 130; i++) {
+				double temperature = i < 20 ? 25 : Math.Min(35, 25 + 0.1 * (i - 20));
+				signal.getTimeColumn("time").Add(10.0 * i);
+				signal.getDoubleColumn("heatFlow").Add(i < 20 || temperature >= 35 ? 0 : -0.01);
+				signal.getDoubleColumn("temperature").Add(temperature);
+				bath.getTimeColumn("time").Add(10.0 * i);
+				bath.getDoubleColumn("temperature").Add(temperature);
+			}
+			TableSectionsValue.getSectionsFromTable(signal, true).add(new TableSection(SectionType.MAIN, "Scan", 200));
+
+			ResultsDocument doc = SaveAndOpen(results);
+			IResultsAnalyser analyser = Registered(typeof(HeatCapacityResultsAnalyser));
+			Assert.IsTrue(analyser.CanUseInput(doc, null));
+			analyser.RunAnalyser(doc, null);
+			Form form = mainForm.OwnedForms[0];
+			Press(form, "doneButton");
+
+			// The report's plot holds the heat capacity of each 0.1 K of the scan.
+			string text = ReportText(shower.Shown);
+			StringAssert.Contains("Apparent heat capacity, 25.1->35", text);
+			System.Text.RegularExpressions.MatchCollection rows = System.Text.RegularExpressions.Regex.Matches(
+				text, @"\n\t+(2[6-9]|3[0-3])\.\d+\t(\S+)");
+			Assert.AreEqual(80, rows.Count);
+			foreach (System.Text.RegularExpressions.Match row in rows)
+				Assert.AreEqual(1, double.Parse(row.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture), 1e-9);
 		}
 
 		[Test]
