@@ -7,6 +7,7 @@ using GaltaVan.DataSets;
 using GaltaVan.Documents;
 using GaltaVan.LabAssistant;
 using GaltaVan.LabAssistant.Analysis;
+using GaltaVan.LabAssistant.Analysis.Arrhenius;
 using GaltaVan.LabAssistant.Analysis.HeatCapacity;
 using GaltaVan.LabAssistant.Analysis.Validation;
 using GaltaVan.LabAssistant.DataSets;
@@ -81,6 +82,35 @@ namespace GaltaVan.Tests.Analysis
 				| System.Reflection.BindingFlags.Instance).GetValue(form)).PerformClick();
 		}
 
+		static object Field(Form form, string name) {
+			return form.GetType().GetField(name, System.Reflection.BindingFlags.NonPublic
+				| System.Reflection.BindingFlags.Instance).GetValue(form);
+		}
+
+		// Runs a dialog analysis: its user's steps are taken once the dialog is open; a dialog
+		// still open after them is closed, so the test ends.
+		static void RunDialog(IResultsAnalyser analyser, ResultsDocument doc, Type formType, Action<Form> user) {
+			using (Timer timer = new Timer()) {
+				timer.Interval = 100;
+				timer.Tick += delegate {
+					foreach (Form open in Application.OpenForms) {
+						if (open.GetType() == formType && open.Visible) {
+							timer.Stop();
+							try {
+								user(open);
+							} finally {
+								if (open.Visible)
+									open.Close();
+							}
+							return;
+						}
+					}
+				};
+				timer.Start();
+				analyser.RunAnalyser(doc, null);
+			}
+		}
+
 		static TableValue Series(DataSet results, string key, params string[] columns) {
 			DataSet dataSeries = results.exists("dataSeries") ? results.getDataSet("dataSeries")
 				: results.addDataSet(null, "dataSeries", "Data series");
@@ -123,6 +153,30 @@ namespace GaltaVan.Tests.Analysis
 			Assert.AreEqual(80, rows.Count);
 			foreach (System.Text.RegularExpressions.Match row in rows)
 				Assert.AreEqual(1, double.Parse(row.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture), 1e-9);
+		}
+
+		[Test]
+		public void ArrheniusAnalysisOfHeatFlowsAtThreeTemperatures() {
+			IResultsAnalyser analyser = Registered(typeof(ArrheniusAnalyser));
+			DialogResult outcome = DialogResult.None;
+			RunDialog(analyser, null, typeof(ArrheniusAnalysisForm), delegate(Form form) {
+				// Heat flows of a reaction with Ea 80 kJ/mol that gives 2 mW at 50 C.
+				TableValue heatFlows = (TableValue)Field(form, "heatFlowTable");
+				using (heatFlows.Lock(LockType.WRITE)) {
+					foreach (double celsius in new double[] { 40, 50, 60 }) {
+						heatFlows.getDoubleColumn("temperature").Add(celsius);
+						heatFlows.getDoubleColumn("p0").Add(2e-3 * Math.Exp(-80000 / 8.3145 * (1 / (celsius + 273.15) - 1 / 323.15)));
+					}
+				}
+				Press(form, "calculateButton");
+				outcome = form.DialogResult;
+			});
+			Assert.AreEqual(DialogResult.OK, outcome);
+			// The report gives the activation energy of the fit (its input in µW and mW).
+			string text = ReportText(shower.Shown);
+			StringAssert.Contains(@"40\\u176?C\\tab 772.85\\u181?W", text);
+			StringAssert.Contains(@"Ea:\\tab 80", text);
+			StringAssert.Contains(@"NDF:\\tab 1}", text);
 		}
 
 		[Test]
