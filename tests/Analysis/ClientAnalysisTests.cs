@@ -9,6 +9,7 @@ using GaltaVan.LabAssistant;
 using GaltaVan.LabAssistant.Analysis;
 using GaltaVan.LabAssistant.Analysis.Arrhenius;
 using GaltaVan.LabAssistant.Analysis.HeatCapacity;
+using GaltaVan.LabAssistant.Analysis.HeatCapacityValidation;
 using GaltaVan.LabAssistant.Analysis.Validation;
 using GaltaVan.LabAssistant.DataSets;
 using GaltaVan.LabAssistant.Report;
@@ -37,6 +38,7 @@ namespace GaltaVan.Tests.Analysis
 		Form mainForm;
 		Shower shower;
 		string path;
+		IDocument[] openBefore;
 
 		[SetUp]
 		public void OpenClient() {
@@ -47,6 +49,7 @@ namespace GaltaVan.Tests.Analysis
 			shower = new Shower();
 			BaseUIProvider.Init(mainForm, shower, null, false);
 			path = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".rslt");
+			openBefore = DocumentManager.Documents;
 		}
 
 		[TearDown]
@@ -54,6 +57,9 @@ namespace GaltaVan.Tests.Analysis
 			if (shower.Shown != null)
 				shower.Shown.Dispose();
 			mainForm.Dispose();
+			foreach (IDocument document in DocumentManager.Documents)
+				if (Array.IndexOf(openBefore, document) < 0)
+					DocumentManager.RemoveDocument(document);
 			File.Delete(path);
 		}
 
@@ -122,10 +128,9 @@ namespace GaltaVan.Tests.Analysis
 			return table;
 		}
 
-		[Test]
-		public void HeatCapacityOfATemperatureScan() {
+		// A scan from 25 to 35 C at 0.01 K/s taking in 10 mW: 1 J/K.
+		static DataSet TemperatureScan() {
 			DataSet results = new DataSet();
-			// A scan from 25 to 35 C at 0.01 K/s taking in 10 mW: 1 J/K.
 			TableValue signal = Series(results, "heatFlowA", "heatFlow", "W", "temperature", "\u00b0C");
 			TableValue bath = Series(results, "currentTemperature", "temperature", "\u00b0C");
 			for (int i = 0; i <= 130; i++) {
@@ -137,7 +142,12 @@ namespace GaltaVan.Tests.Analysis
 				bath.getDoubleColumn("temperature").Add(temperature);
 			}
 			TableSectionsValue.getSectionsFromTable(signal, true).add(new TableSection(SectionType.MAIN, "Scan", 200));
+			return results;
+		}
 
+		[Test]
+		public void HeatCapacityOfATemperatureScan() {
+			DataSet results = TemperatureScan();
 			ResultsDocument doc = SaveAndOpen(results);
 			IResultsAnalyser analyser = Registered(typeof(HeatCapacityResultsAnalyser));
 			Assert.IsTrue(analyser.CanUseInput(doc, null));
@@ -177,6 +187,28 @@ namespace GaltaVan.Tests.Analysis
 			StringAssert.Contains(@"40\\u176?C\\tab 772.85\\u181?W", text);
 			StringAssert.Contains(@"Ea:\\tab 80", text);
 			StringAssert.Contains(@"NDF:\\tab 1}", text);
+		}
+
+		[Test]
+		public void HeatCapacityValidationOfATemperatureScan() {
+			ResultsDocument doc = SaveAndOpen(TemperatureScan());
+			IResultsAnalyser analyser = Registered(typeof(HeatCapacityValidationAnalyser));
+			string[] outcome = null;
+			RunDialog(analyser, doc, typeof(HeatCapacityValidationForm), delegate(Form form) {
+				ComboBox files = (ComboBox)Field(form, "resultsCombo");
+				files.SelectedIndex = files.Items.IndexOf(doc.Name);
+				// The heat flow and temperature of the file's data series are picked for the user.
+				Assert.AreEqual("heatFlowA [heatFlow]", ((ComboBox)Field(form, "heatflowCombo")).Text);
+				((TextBox)Field(form, "expectedEdit")).Text = "1.01";
+				((TextBox)Field(form, "toleranceEdit")).Text = "3";
+				Press(form, "calculateButton");
+				ListViewItem step = ((ListView)Field(form, "resultList")).Items[0];
+				outcome = new string[] { step.SubItems[0].Text, step.SubItems[2].Text, step.SubItems[3].Text,
+					((Label)Field(form, "verdictLabel")).Text };
+			});
+			// 1 J/K over the scan, less at its ends (half a slot at 25.1 C): 2.46 % below the
+			// reference's 1.01 J/K, within the tolerance of 3 %.
+			Assert.AreEqual(new string[] { "25.1 - 35.1", "-2.46", "Passed", "The calorimeter passed the validation." }, outcome);
 		}
 
 		[Test]
