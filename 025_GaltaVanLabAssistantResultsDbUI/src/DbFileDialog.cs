@@ -664,7 +664,9 @@ namespace GaltaVan.LabAssistant.ResultsDb.UI
                 templateForm.searchControl.File = (DbFile)initialFile;
             }
 
-            if (templateForm.IsDbFilesActive)
+            // The page shown first (from the settings) is the active one, as a switch to it makes it.
+            dbFilesActive = templateForm.IsDbFilesActive;
+            if (dbFilesActive)
                 baseDialog.FileName = "";
             baseDialog.SetTemplateForm(templateForm);
 
