@@ -64,9 +64,15 @@ namespace GaltaVan.Serialization
 			return type;
 		}
 
-		/// <summary>A new instance of the type, made by its constructor without arguments (public or not).</summary>
+		/// <summary>
+		/// A new instance of the type, made by its constructor without arguments (public or not);
+		/// a type without one (a run sequence set, made with its experiment) is made without a
+		/// constructor, its fields left for its InitFromDataSet to set.
+		/// </summary>
 		public static object CreateInstance(Type type)
 		{
+			if (type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) == null)
+				return FormatterServices.GetUninitializedObject(type);
 			return Activator.CreateInstance(type, true);
 		}
 	}
