@@ -284,7 +284,10 @@ namespace GaltaVan.LabAssistant.Report
 		protected override void OnResize(EventArgs e)
 		{
 			base.OnResize (e);
-			updateControlExtent();
+			// Mono resizes a control as its handle is made, which measuring a report's text in the
+			// constructor does before the scroll bars and page selector are placed.
+			if (pageSelector != null)
+				updateControlExtent();
 		}
 
 		protected void OnParentHierarchyMove(object source, System.EventArgs e)
