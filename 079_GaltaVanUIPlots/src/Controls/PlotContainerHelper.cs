@@ -26,6 +26,8 @@ namespace GaltaVan.UI.Plots
 		private VScrollBar verticalScroller;
 		private bool capture;
 		private bool active;
+		/// <summary>Where updatePlot placed the plot; empty until it has.</summary>
+		private Rectangle plotBounds;
 
 		/// <summary>Raised when the plot changed (parts, axes, ranges).</summary>
 		public event EventHandler PlotChanged;
@@ -70,10 +72,11 @@ namespace GaltaVan.UI.Plots
 				screen.Invalidate(area.Left, area.Top, area.Width, area.Height);
 		}
 
-		/// <summary>Draws the plot into bounds, then the interactors over it.</summary>
+		/// <summary>Draws the plot where updatePlot placed it (else into bounds), then the interactors
+		/// over it; bounds is the area being repainted.</summary>
 		public void draw(HybridGraphics g, RectangleF bounds)
 		{
-			plot.draw(g, Rectangle.Round(bounds));
+			plot.draw(g, plotBounds.IsEmpty ? Rectangle.Round(bounds) : plotBounds);
 			foreach (IPlotInteractor interactor in interactors.ToArray())
 				interactor.Paint(g, bounds);
 		}
@@ -81,6 +84,7 @@ namespace GaltaVan.UI.Plots
 		/// <summary>Draws the plot when invalidateAll, else only the interactors' marks.</summary>
 		public void updatePlot(HybridGraphics g, bool invalidateAll, RectangleF bounds)
 		{
+			plotBounds = Rectangle.Round(bounds);
 			if (invalidateAll)
 			{
 				draw(g, bounds);
