@@ -152,6 +152,56 @@ namespace GaltaVan.Tests.Reports
 			}
 		}
 
+		[Test]
+		public void AResultsReportIsGeneratedFromAResultsFilesDataSet()
+		{
+			// A results file as an experiment leaves it: experiment info, a sample and a data series.
+			PrimitiveTypes.registerTypes();
+			GaltaVan.LabAssistant.Security.UserManagerProxy.InitCurrent(null);
+			DataSet results = new DataSet();
+			DataSet experiment = results.addDataSet(null, "experimentInfo", "Experiment info");
+			experiment.setTime("startTime", "Start time", 1.7e9);
+			experiment.setTime("endTime", "End time", 1.7e9 + 40);
+			DataSet administrative = experiment.addDataSet(null, "administrative", "Administrative");
+			foreach (string field in new string[] { "operator", "project", "subProject" })
+				administrative.setString(field, field, "Amino acids");
+			experiment.addDataSet(null, "samples", "Samples").addDataSet(null, "A", "Sample A").setString("name", "Name", "Glycine");
+			results.addDataSet(null, "dataSeries", "Data series").addValue(HeatFlow(), "heatflowA", "Heat flow A");
+			string path = Path.Combine(Path.GetTempPath(), "results-" + System.Guid.NewGuid() + ".rslt");
+			// The results report's layout ships in the program's data folder, where the program finds it.
+			string layoutFolder = Path.Combine(GaltaVan.LabAssistant.Core.LabAssistantSettings.InternalApplicationDataFolder, "Results");
+			string shipped = Path.Combine(Path.GetDirectoryName(typeof(ReportTests).Assembly.Location), "../../../../Application data/Results/Results.lot");
+			Directory.CreateDirectory(layoutFolder);
+			File.Copy(shipped, Path.Combine(layoutFolder, "Results.lot"), true);
+			try
+			{
+				new GaltaVan.LabAssistant.Results.ResultsDocument(results).SaveAs(new DiskFile(path), new GaltaVan.LabAssistant.Results.LabAssistantResultsFileWriter());
+				GaltaVan.LabAssistant.Results.ResultsDocument read = (GaltaVan.LabAssistant.Results.ResultsDocument)
+					new GaltaVan.LabAssistant.Results.LabAssistantResultsFileReader().ReadDocument(new DiskFile(path));
+				GaltaVan.LabAssistant.Results.ResultsReportBuilder builder = new GaltaVan.LabAssistant.Results.ResultsReportBuilder(read);
+				// The client's "resultsReport" command: the wizard's choices, as it opens.
+				using (GaltaVan.LabAssistant.Results.ResultsReportWizardForm wizard = new GaltaVan.LabAssistant.Results.ResultsReportWizardForm(builder.Options))
+				{
+					ReportDocument report = builder.generateReport(wizard.getSettings(), wizard.getSampleAndGraphSettings());
+					string text = "";
+					int plots = 0;
+					foreach (LayoutObject box in report.getReportLayout().layoutObjects)
+					{
+						if (box.Info is RTFLabelLayoutObjectInfo)
+							text += ((RTFLabelLayoutObjectInfo) box.Info).rtfLabel;
+						else if (box.Info is GraphLayoutObjectInfo)
+							plots += ((GraphLayoutObjectInfo) box.Info).getGraphData().getDataSet("data.plots").size();
+					}
+					StringAssert.Contains("Glycine", text, "the sample's name is in the report's text");
+					Assert.AreEqual(1, plots, "the data series is plotted in the report's graph");
+				}
+			}
+			finally
+			{
+				File.Delete(path);
+			}
+		}
+
 		/// <summary>The rows and right edge of the dark pixels of a bitmap.</summary>
 		static int[] Ink(Bitmap bitmap)
 		{
