@@ -46,6 +46,14 @@ namespace GaltaVan.UI
 				contents.Controls.Clear();
 				if (value != null)
 				{
+					// A miniature view may be a form: it is shown inside the button, without its frame.
+					Form form = value as Form;
+					if (form != null)
+					{
+						form.TopLevel = false;
+						form.FormBorderStyle = FormBorderStyle.None;
+						form.Visible = true;
+					}
 					value.Dock = DockStyle.Fill;
 					contents.Controls.Add(value);
 				}
