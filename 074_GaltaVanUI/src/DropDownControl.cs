@@ -94,7 +94,9 @@ namespace GaltaVan.UI
 		protected override void OnLayout(LayoutEventArgs e)
 		{
 			base.OnLayout(e);
-			if (!hasEditControl())
+			// The edit control is placed once the control's window is made: a subclass makes its
+			// edit control in its own constructor, after this one lays the control out.
+			if (!hasEditControl() || !IsHandleCreated)
 				return;
 			Control edit = getEditControl(TextRectangle);
 			if (edit != editControl)
@@ -105,6 +107,12 @@ namespace GaltaVan.UI
 				if (edit != null)
 					Controls.Add(edit);
 			}
+		}
+
+		protected override void OnHandleCreated(EventArgs e)
+		{
+			base.OnHandleCreated(e);
+			PerformLayout();
 		}
 
 		public bool DroppedDown

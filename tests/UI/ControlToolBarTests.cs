@@ -20,7 +20,10 @@ namespace GaltaVan.Tests.UI
                 ControlToolBarButton first = new ControlToolBarButton();
                 ControlToolBarButton second = new ControlToolBarButton();
                 first.Minimized = true;
-                second.ContentsControl = new Panel();
+                // A miniature view may be a form, as the device explorer's are: it sits inside the button.
+                Form miniViewer = new Form();
+                second.ContentsControl = miniViewer;
+                Assert.AreSame(second.contents, miniViewer.Parent);
                 bar.Controls.Add(first);
                 bar.Controls.Add(second);
                 bar.ButtonContentsSize = new Size(64, 48);
