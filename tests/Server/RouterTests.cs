@@ -34,10 +34,8 @@ namespace GaltaVan.Tests.Server
 				Assert.Ignore("a server runs on this machine (ports 8085, 27200)");
 			string folder = Path.Combine(Path.GetTempPath(), "router-" + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(folder);
-			using (RegistryKey key = Registry.LocalMachine.CreateSubKey(AddOnKey))
-				key.SetValue("Server", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Tam3ServerAddOn.dll"));
-			AppDomain server = CreateDomain("Server");
-			AppDomain client = CreateDomain("Client");
+			AppDomain server = PrivateRegistry.CreateDomain("Server", folder);
+			AppDomain client = PrivateRegistry.CreateDomain("Client", folder);
 			try
 			{
 				server.SetData("folder", folder);
@@ -55,7 +53,6 @@ namespace GaltaVan.Tests.Server
 			{
 				AppDomain.Unload(client);
 				AppDomain.Unload(server);
-				Registry.LocalMachine.DeleteSubKeyTree(AddOnKey, false);
 				Directory.Delete(folder, true);
 			}
 		}
@@ -69,11 +66,6 @@ namespace GaltaVan.Tests.Server
 			return true;
 		}
 
-		private static AppDomain CreateDomain(string name)
-		{
-			return AppDomain.CreateDomain(name, null, AppDomain.CurrentDomain.SetupInformation);
-		}
-
 		/// <summary>
 		/// As RouterMain does, on the emulated bus with the lone thermostat; the server's data folder
 		/// (its device files) is the test's own.
@@ -81,6 +73,11 @@ namespace GaltaVan.Tests.Server
 		private static void StartServer()
 		{
 			string folder = (string)AppDomain.CurrentDomain.GetData("folder");
+			using (RegistryKey key = Registry.LocalMachine.CreateSubKey(AddOnKey))
+				key.SetValue("Server", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Tam3ServerAddOn.dll"));
+			// The host's name, where Windows keeps it (setup.sh writes it there).
+			using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\Services\TcpIp\Parameters"))
+				key.SetValue("Hostname", Dns.GetHostName());
 			foreach (string field in new[] { "commonApplicationDataFolder", "internalApplicationDataFolder" })
 				typeof(RouterSettings).GetField(field, BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, folder);
 

@@ -1,7 +1,9 @@
 extern alias tam3client;
 
 using System;
+using System.IO;
 using System.Linq;
+using Microsoft.Win32;
 using NUnit.Framework;
 using GaltaVan.LabAssistant.Devices;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimeter;
@@ -25,14 +27,19 @@ namespace GaltaVan.Tests.Tam3
 	public class EmulationTests
 	{
 		// The emulation, the server and the client run in an application domain of their own, as
-		// they would in their processes: no other test's devices or registrations meet them.
+		// they would in their processes, with a registry and a data folder of their own: no other
+		// test's devices, registrations, settings or device files meet them. The domain stays
+		// loaded: Mono's unload aborts its timers' thread and can take the test host down with it.
 		private AppDomain domain;
+		private string folder;
 		private static Tam3Emulation emulation;
 
 		[OneTimeSetUp]
 		public void StartEmulation()
 		{
-			domain = AppDomain.CreateDomain("Tam3", null, AppDomain.CurrentDomain.SetupInformation);
+			folder = Path.Combine(Path.GetTempPath(), "tam3-" + Guid.NewGuid().ToString("N"));
+			domain = GaltaVan.Tests.Server.PrivateRegistry.CreateDomain("Tam3", folder);
+			domain.SetData("folder", folder);
 			domain.DoCallBack(Start);
 		}
 
@@ -40,11 +47,14 @@ namespace GaltaVan.Tests.Tam3
 		public void StopEmulation()
 		{
 			domain.DoCallBack(Stop);
-			AppDomain.Unload(domain);
+			Directory.Delete(folder, true);
 		}
 
 		private static void Start()
 		{
+			using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\GaltaVan\LabAssistant\Folders"))
+				foreach (string name in new[] { "CommonApplicationData", "InternalApplicationData" })
+					key.SetValue(name, AppDomain.CurrentDomain.GetData("folder"));
 			emulation = new Tam3Emulation();
 			MockCalorimeter.createCalorimeter(emulation.Emulator, 600, 6000, emulation.Thermostat);
 			emulation.Start();

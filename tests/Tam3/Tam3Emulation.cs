@@ -77,8 +77,10 @@ namespace GaltaVan.Tests.Tam3
 			return value;
 		}
 
+		/// <summary>Ends the devices that the products made, then the bus and the server's side of it.</summary>
 		public void Dispose()
 		{
+			ServerDeviceManager.ShutDownDevices();
 			if (connector != null)
 			{
 				((SenderSocket)connector).senderOpen(false);
