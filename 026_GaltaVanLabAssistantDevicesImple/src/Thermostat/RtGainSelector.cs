@@ -57,6 +57,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 		private ArrayList hiGainOverrides = new ArrayList();
 		private ArrayList loGainOverrides = new ArrayList();
 
+		private double loGain;
 		private bool isPerformingShort;
 		private bool wasPerformingShort;
 		private DoubleEx timeFirstZeroReadout = DoubleEx.Undefined;
@@ -75,10 +76,13 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 		}
 
 		/// <summary>
-		/// Always starts in lo gain.
+		/// Always starts in lo gain. The lo gain is read here, before the listener is added: its
+		/// first read asks the regulator for its boards' revisions, a call that cannot be answered
+		/// from inside the regulator's own report that the listener handles.
 		/// </summary>
 		internal void start()
 		{
+			loGain = server.device.ApproxPostDetectorLowGain;
 			lock (this)
 			{
 				isCurrentGainHi = false;
@@ -169,7 +173,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 					return;
 				timeLastSwitch = hasTimeLastReadout ? (DoubleEx)timeLastReadout : DoubleEx.Undefined;
 			}
-			double gain = hi ? BathDefs.postDetectorRtData_hiGain : server.device.ApproxPostDetectorLowGain;
+			double gain = hi ? BathDefs.postDetectorRtData_hiGain : loGain;
 			try
 			{
 				server.bathRegulator.setPostDetectorRtGain(hi, gain, 0.5);
@@ -276,7 +280,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 		/// </summary>
 		private bool isStable(double ad)
 		{
-			double hiOverLo = BathDefs.postDetectorRtData_hiGain / server.device.ApproxPostDetectorLowGain;
+			double hiOverLo = BathDefs.postDetectorRtData_hiGain / loGain;
 			double adHiGain = (ad - 0.5) * hiOverLo + 0.5;
 			return adHiGain > StabilityMargin && adHiGain < 1 - StabilityMargin;
 		}
