@@ -11,6 +11,10 @@ using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal.Confi
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal.Configurator;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimeter;
+using MultiCalorimeterDevice = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal.MultiCalorimeterDevice;
+using MultiCalorimeterControlForm = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal.MultiCalorimeterControlForm;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal;
+using GaltaVan.LabAssistant.Server.Device;
 
 namespace GaltaVan.Tests.Tam3
 {
@@ -55,8 +59,16 @@ namespace GaltaVan.Tests.Tam3
 			using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\GaltaVan\LabAssistant\Folders"))
 				foreach (string name in new[] { "CommonApplicationData", "InternalApplicationData" })
 					key.SetValue(name, AppDomain.CurrentDomain.GetData("folder"));
+			// The emulation's multi-calorimeter configuration: the 48-channel unit 6010 is one device.
+			string router = Path.Combine((string)AppDomain.CurrentDomain.GetData("folder"), "Router");
+			Directory.CreateDirectory(router);
+			File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../Application data/Emulation/MiniCalConfig.dat"), Path.Combine(router, "MiniCalConfig.dat"));
 			emulation = new Tam3Emulation();
 			MockCalorimeter.createCalorimeter(emulation.Emulator, 600, 6000, emulation.Thermostat);
+			// The emulated multi-calorimeters are served by the TAM4 add-on's product.
+			RemoteDeviceManager.addSubscriber(new GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal.MultiCalorimeterServerProduct());
+			for (int i = 0; i < 4; i++)
+				MockMultiCalorimeter.createCalorimeter(emulation.Emulator, 610 + i, 6010, i, 12, emulation.Thermostat);
 			emulation.Start();
 			// The client makes its plot commands at start, then loads its add-ons.
 			GaltaVan.LabAssistant.UI.Plots.PlotCalculationsManager.InitCommands();
@@ -146,6 +158,20 @@ namespace GaltaVan.Tests.Tam3
 			Func<double> uOneBar = () => server.CalData.getRawFloat("persistentData.publicData.pressureSensor.uOneBar");
 			Assert.AreEqual(1.5, Tam3Emulation.WaitFor(uOneBar, u => Math.Abs(u - 1.5) < 1e-9, 10), 1e-9);
 			Assert.AreEqual(0.5, server.CalData.getRawFloat("persistentData.publicData.pressureSensor.uZeroBar"), 1e-9);
+		}
+
+		[Test]
+		public void TheClientShowsTheMultiCalorimetersWindow()
+		{
+			domain.DoCallBack(TheClientShowsTheMultiCalorimetersWindowRun);
+		}
+
+		private static void TheClientShowsTheMultiCalorimetersWindowRun()
+		{
+			Assert.IsNotNull(Tam3Emulation.WaitForDevice<MultiCalorimeterServerDevice>(d => d.IdDevice == "6010"), "no device for the emulated multi-calorimeter");
+			MultiCalorimeterDevice multiCalorimeter = DeviceManager.Local.GetDevices().OfType<MultiCalorimeterDevice>().First();
+			using (DeviceForm form = DeviceUIManager.CreateDeviceControlForm(DeviceCacheManager.GetDeviceCache(multiCalorimeter)))
+				Assert.IsInstanceOf<MultiCalorimeterControlForm>(form.Controls.Cast<object>().Single(), "the multi-calorimeter's tab holds no multi-calorimeter window");
 		}
 
 		[Test]

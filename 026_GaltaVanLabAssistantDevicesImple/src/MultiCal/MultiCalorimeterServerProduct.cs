@@ -28,8 +28,10 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal
 			try
 			{
 				// Only multicalorimeter clients are handed on; supervisor clients, though
-				// registered, return here without further handling.
-				if (!(rpcClient is TAM3MultiCalorimeterRPC))
+				// registered, return here without further handling. The TAM3 client class is the
+				// TAM4 one here, so a TAM3 unit is told by its product id: the TAM4 product hands on
+				// the others, and a unit handed on twice would stand twice in the configurator.
+				if (!(rpcClient is TAM3MultiCalorimeterRPC) || rpcClient.getExtensiveRPCInfo().idProduct != 5184)
 					return;
 
 				TAM3MultiCalorimeterRPC MultiCalRpcClient = (TAM3MultiCalorimeterRPC) rpcClient ;
