@@ -169,7 +169,10 @@ namespace GaltaVan.Tests.Tam3
 		private static void TheClientShowsTheMultiCalorimetersWindowRun()
 		{
 			Assert.IsNotNull(Tam3Emulation.WaitForDevice<MultiCalorimeterServerDevice>(d => d.IdDevice == "6010"), "no device for the emulated multi-calorimeter");
-			MultiCalorimeterDevice multiCalorimeter = DeviceManager.Local.GetDevices().OfType<MultiCalorimeterDevice>().First();
+			MultiCalorimeterDevice multiCalorimeter = null;
+			for (int i = 0; i < 60 && multiCalorimeter == null; i++, System.Threading.Thread.Sleep(500))
+				multiCalorimeter = DeviceManager.Local.GetDevices().OfType<MultiCalorimeterDevice>().FirstOrDefault();
+			Assert.IsNotNull(multiCalorimeter, "the client sees no multi-calorimeter");
 			using (DeviceForm form = DeviceUIManager.CreateDeviceControlForm(DeviceCacheManager.GetDeviceCache(multiCalorimeter)))
 				Assert.IsInstanceOf<MultiCalorimeterControlForm>(form.Controls.Cast<object>().Single(), "the multi-calorimeter's tab holds no multi-calorimeter window");
 		}
