@@ -1,7 +1,9 @@
 extern alias tam3client;
 
 using System;
+using System.IO;
 using System.Linq;
+using Microsoft.Win32;
 using NUnit.Framework;
 using GaltaVan.LabAssistant.Devices;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimeter;
@@ -9,6 +11,10 @@ using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal.Confi
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal.Configurator;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimeter;
+using MultiCalorimeterDevice = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal.MultiCalorimeterDevice;
+using MultiCalorimeterControlForm = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal.MultiCalorimeterControlForm;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal;
+using GaltaVan.LabAssistant.Server.Device;
 
 namespace GaltaVan.Tests.Tam3
 {
@@ -25,14 +31,19 @@ namespace GaltaVan.Tests.Tam3
 	public class EmulationTests
 	{
 		// The emulation, the server and the client run in an application domain of their own, as
-		// they would in their processes: no other test's devices or registrations meet them.
+		// they would in their processes, with a registry and a data folder of their own: no other
+		// test's devices, registrations, settings or device files meet them. The domain stays
+		// loaded: Mono's unload aborts its timers' thread and can take the test host down with it.
 		private AppDomain domain;
+		private string folder;
 		private static Tam3Emulation emulation;
 
 		[OneTimeSetUp]
 		public void StartEmulation()
 		{
-			domain = AppDomain.CreateDomain("Tam3", null, AppDomain.CurrentDomain.SetupInformation);
+			folder = Path.Combine(Path.GetTempPath(), "tam3-" + Guid.NewGuid().ToString("N"));
+			domain = GaltaVan.Tests.Server.PrivateRegistry.CreateDomain("Tam3", folder);
+			domain.SetData("folder", folder);
 			domain.DoCallBack(Start);
 		}
 
@@ -40,13 +51,24 @@ namespace GaltaVan.Tests.Tam3
 		public void StopEmulation()
 		{
 			domain.DoCallBack(Stop);
-			AppDomain.Unload(domain);
+			Directory.Delete(folder, true);
 		}
 
 		private static void Start()
 		{
+			using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\GaltaVan\LabAssistant\Folders"))
+				foreach (string name in new[] { "CommonApplicationData", "InternalApplicationData" })
+					key.SetValue(name, AppDomain.CurrentDomain.GetData("folder"));
+			// The emulation's multi-calorimeter configuration: the 48-channel unit 6010 is one device.
+			string router = Path.Combine((string)AppDomain.CurrentDomain.GetData("folder"), "Router");
+			Directory.CreateDirectory(router);
+			File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../Application data/Emulation/MiniCalConfig.dat"), Path.Combine(router, "MiniCalConfig.dat"));
 			emulation = new Tam3Emulation();
 			MockCalorimeter.createCalorimeter(emulation.Emulator, 600, 6000, emulation.Thermostat);
+			// The emulated multi-calorimeters are served by the TAM4 add-on's product.
+			RemoteDeviceManager.addSubscriber(new GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal.MultiCalorimeterServerProduct());
+			for (int i = 0; i < 4; i++)
+				MockMultiCalorimeter.createCalorimeter(emulation.Emulator, 610 + i, 6010, i, 12, emulation.Thermostat);
 			emulation.Start();
 			// The client makes its plot commands at start, then loads its add-ons.
 			GaltaVan.LabAssistant.UI.Plots.PlotCalculationsManager.InitCommands();
@@ -136,6 +158,23 @@ namespace GaltaVan.Tests.Tam3
 			Func<double> uOneBar = () => server.CalData.getRawFloat("persistentData.publicData.pressureSensor.uOneBar");
 			Assert.AreEqual(1.5, Tam3Emulation.WaitFor(uOneBar, u => Math.Abs(u - 1.5) < 1e-9, 10), 1e-9);
 			Assert.AreEqual(0.5, server.CalData.getRawFloat("persistentData.publicData.pressureSensor.uZeroBar"), 1e-9);
+		}
+
+		[Test]
+		public void TheClientShowsTheMultiCalorimetersWindow()
+		{
+			domain.DoCallBack(TheClientShowsTheMultiCalorimetersWindowRun);
+		}
+
+		private static void TheClientShowsTheMultiCalorimetersWindowRun()
+		{
+			Assert.IsNotNull(Tam3Emulation.WaitForDevice<MultiCalorimeterServerDevice>(d => d.IdDevice == "6010"), "no device for the emulated multi-calorimeter");
+			MultiCalorimeterDevice multiCalorimeter = null;
+			for (int i = 0; i < 60 && multiCalorimeter == null; i++, System.Threading.Thread.Sleep(500))
+				multiCalorimeter = DeviceManager.Local.GetDevices().OfType<MultiCalorimeterDevice>().FirstOrDefault();
+			Assert.IsNotNull(multiCalorimeter, "the client sees no multi-calorimeter");
+			using (DeviceForm form = DeviceUIManager.CreateDeviceControlForm(DeviceCacheManager.GetDeviceCache(multiCalorimeter)))
+				Assert.IsInstanceOf<MultiCalorimeterControlForm>(form.Controls.Cast<object>().Single(), "the multi-calorimeter's tab holds no multi-calorimeter window");
 		}
 
 		[Test]
