@@ -46,6 +46,17 @@ namespace GaltaVan.UI
 				contents.Controls.Clear();
 				if (value != null)
 				{
+					// A form (a device's mini viewer) is nested as a view list's button nests one:
+					// no longer top level, without its border, shown.
+					Form form = value as Form;
+					if (form != null)
+					{
+						form.TopLevel = false;
+						Size clientSize = form.ClientSize;
+						form.FormBorderStyle = FormBorderStyle.None;
+						form.ClientSize = clientSize;
+						form.Visible = true;
+					}
 					value.Dock = DockStyle.Fill;
 					contents.Controls.Add(value);
 				}
