@@ -6,6 +6,8 @@ using GaltaVan.Diagnostics;
 using GaltaVan.Util;
 
 using GaltaVan.LabAssistant.AppBase;
+using GaltaVan.LabAssistant.Core;
+using GaltaVan.LabAssistant.Security;
 
 namespace GaltaVan.LabAssistant.Embedded
 {
@@ -50,6 +52,11 @@ namespace GaltaVan.LabAssistant.Embedded
 
       string[] args = e.Arguments.ToArray();
       LabAssistantBase.GetApplicationArguments(args);
+      // The panel's own domain connects to the server on this machine, in the session that the
+      // server keeps for its embedded panel: its status shows the instruments and experiments
+      // before anyone logs in.
+      LabAssistantBase.InitEmbeddedShell(args);
+      SessionTracker.GlobalSessionId = LabAssistantSettings.EmbeddedSessionId;
 
       LabAssistantDomainSharedResources sharedResources =
         LabAssistantBase.CreateDomainSharedResources("AdapRedCln");
