@@ -61,7 +61,6 @@ namespace GaltaVan.LabAssistant.Server.Device
 		private DataSet persistentData;
 		private DataSet volatileData;
 		private DataSet historiesData;
-		private DataSet publicData;
 		private DeviceFileReadError deviceFileReadError = DeviceFileReadError.None;
 		private bool fileCreationPermitted;
 		private string savedContents;
@@ -219,12 +218,11 @@ namespace GaltaVan.LabAssistant.Server.Device
 		}
 
 		/// <summary>
-		/// The data shared with the clients through the value server: the persistent and volatile
-		/// data and the histories, under the names by which the devices' data sets hold them.
+		/// The data shared with the clients through the value server: the histories.
 		/// </summary>
 		public DataSet getPublicDataSet()
 		{
-			return publicData;
+			return historiesData;
 		}
 
 		/// <summary>
@@ -259,10 +257,6 @@ namespace GaltaVan.LabAssistant.Server.Device
 			persistentData = data ?? new DataSet();
 			volatileData = new DataSet();
 			historiesData = new DataSet();
-			publicData = new DataSet();
-			publicData.addValue(persistentData, "persistentData");
-			publicData.addValue(volatileData, "volatileData");
-			publicData.addValue(historiesData, "histories");
 
 			persistentData.setString("publicData.idDevice", idDevice);
 			if (serialNumber.Length > 0 || !persistentData.HasString("publicData.serialNumber"))

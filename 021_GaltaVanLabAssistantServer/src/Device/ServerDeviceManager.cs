@@ -116,6 +116,13 @@ namespace GaltaVan.LabAssistant.Server.Device
                 DataSet publicDataSet = ((ServerDevice)device).getPublicDataSet();
                 if (publicDataSet != null)
                     valueServer.infectTree(publicDataSet);
+                // The clients' device caches ask for values of the persistent and volatile data
+                // too (their publicData): those are served as well.
+                if (((ServerDevice)device).PersistentData != null)
+                {
+                    valueServer.infectTree(((ServerDevice)device).PersistentData);
+                    valueServer.infectTree(((ServerDevice)device).VolatileData);
+                }
             }
 
             NewDeviceEvent newDeviceEvent = new NewDeviceEvent();
