@@ -44,8 +44,10 @@ namespace GaltaVan.Util
 			else
 				Console.Error.WriteLine("Unexpected exception: " + e);
 
+			// A thread being aborted (its domain unloaded as the program ends) is logged, not put to
+			// the user.
 			ThreadExceptionEventHandler handler = UnhandledException;
-			if (notify && handler != null)
+			if (notify && handler != null && !(e is ThreadAbortException))
 				handler(null, new ThreadExceptionEventArgs(e));
 		}
 
