@@ -96,6 +96,7 @@ namespace GaltaVan.Tests.Analysis
 		// Runs a dialog analysis: its user's steps are taken once the dialog is open; a dialog
 		// still open after them is closed, so the test ends.
 		static void RunDialog(IResultsAnalyser analyser, ResultsDocument doc, Type formType, Action<Form> user) {
+			Exception failed = null;
 			using (Timer timer = new Timer()) {
 				timer.Interval = 100;
 				timer.Tick += delegate {
@@ -104,6 +105,8 @@ namespace GaltaVan.Tests.Analysis
 							timer.Stop();
 							try {
 								user(open);
+							} catch (Exception ex) {
+								failed = ex;
 							} finally {
 								if (open.Visible)
 									open.Close();
@@ -115,6 +118,8 @@ namespace GaltaVan.Tests.Analysis
 				timer.Start();
 				analyser.RunAnalyser(doc, null);
 			}
+			if (failed != null)
+				throw failed;
 		}
 
 		static TableValue Series(DataSet results, string key, params string[] columns) {
