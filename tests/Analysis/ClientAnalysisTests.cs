@@ -9,6 +9,7 @@ using GaltaVan.LabAssistant;
 using GaltaVan.LabAssistant.Analysis;
 using GaltaVan.LabAssistant.Analysis.Arrhenius;
 using GaltaVan.LabAssistant.Analysis.HeatCapacity;
+using GaltaVan.LabAssistant.Analysis.HeatCapacityValidation;
 using GaltaVan.LabAssistant.Analysis.Validation;
 using GaltaVan.LabAssistant.DataSets;
 using GaltaVan.LabAssistant.Report;
@@ -115,6 +116,9 @@ namespace GaltaVan.Tests.Analysis
 					}
 				};
 				timer.Start();
+				// Messages left in this thread's queue by earlier tests' windows would end the
+				// dialog's loop before it shows.
+				Application.DoEvents();
 				analyser.RunAnalyser(doc, null);
 			}
 			if (failed != null)
@@ -191,6 +195,28 @@ namespace GaltaVan.Tests.Analysis
 			StringAssert.Contains(@"40\\u176?C\\tab 772.85\\u181?W", text);
 			StringAssert.Contains(@"Ea:\\tab 80", text);
 			StringAssert.Contains(@"NDF:\\tab 1}", text);
+		}
+
+		[Test]
+		public void HeatCapacityValidationOfATemperatureScan() {
+			ResultsDocument doc = SaveAndOpen(TemperatureScan());
+			IResultsAnalyser analyser = Registered(typeof(HeatCapacityValidationAnalyser));
+			string[] outcome = null;
+			RunDialog(analyser, doc, typeof(HeatCapacityValidationForm), delegate(Form form) {
+				ComboBox files = (ComboBox)Field(form, "resultsCombo");
+				files.SelectedIndex = files.Items.IndexOf(doc.Name);
+				// The heat flow and temperature of the file's data series are picked for the user.
+				Assert.AreEqual("heatFlowA [heatFlow]", ((ComboBox)Field(form, "heatflowCombo")).Text);
+				((TextBox)Field(form, "expectedEdit")).Text = "1.01";
+				((TextBox)Field(form, "toleranceEdit")).Text = "3";
+				Press(form, "calculateButton");
+				ListViewItem step = ((ListView)Field(form, "resultList")).Items[0];
+				outcome = new string[] { step.SubItems[0].Text, step.SubItems[2].Text, step.SubItems[3].Text,
+					((Label)Field(form, "verdictLabel")).Text };
+			});
+			// 1 J/K over the scan, less at its ends (half a slot at 25.1 C): 2.46 % below the
+			// reference's 1.01 J/K, within the tolerance of 3 %.
+			Assert.AreEqual(new string[] { "25.1 - 35.1", "-2.46", "Passed", "The calorimeter passed the validation." }, outcome);
 		}
 
 		[Test]
