@@ -427,8 +427,18 @@ namespace GaltaVan.UI.Plots
 
 			internal Screen(PlotControl owner) { this.owner = owner; }
 
-			public void Invalidate() { owner.Invalidate(); }
-			public void Invalidate(float left, float top, float width, float height) { owner.Invalidate(new Rectangle((int)left, (int)top, (int)Math.Ceiling(width), (int)Math.Ceiling(height))); }
+			// A plot's data changes on the thread that delivers it; the control is invalidated on
+			// its own thread (Mono's invalid region is not safe across threads).
+			public void Invalidate() { Invalidate(owner.ClientRectangle); }
+			public void Invalidate(float left, float top, float width, float height) { Invalidate(new Rectangle((int)left, (int)top, (int)Math.Ceiling(width), (int)Math.Ceiling(height))); }
+
+			private void Invalidate(Rectangle area)
+			{
+				if (!owner.InvokeRequired)
+					owner.Invalidate(area);
+				else if (owner.IsHandleCreated && !owner.IsDisposed)
+					owner.BeginInvoke(new Action<Rectangle>(Invalidate), area);
+			}
 			public void Update() { owner.Update(); }
 			public HybridGraphics CreateGraphics() { return owner.CreateGraphics(); }
 			public HybridGraphics CreateMetricsGraphics() { return owner.CreateGraphics(); }
