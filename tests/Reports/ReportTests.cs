@@ -249,6 +249,45 @@ namespace GaltaVan.Tests.Reports
 		}
 
 		[Test]
+		public void AtTheToPageZoomTheBoxesDrawTheirTextAndGraph()
+		{
+			DataSet results = new DataSet();
+			results.addValue(HeatFlow(), "heatflow");
+			ReportGenerator generator = new ReportGenerator(ResultsLayout());
+			generator.begin();
+			generator.getRTF("text").print(@"{\rtf1 Sample A}");
+			generator.getGraph("commonGraph").print("Graph 1").AddTable(new ExternalValue(results.getValue("heatflow")), "time", "heatflow", "Sample A");
+			using (ReportForm form = new ReportForm(generator.end()))
+			{
+				form.Size = new Size(1000, 740);
+				form.Show();
+				System.Windows.Forms.Application.DoEvents();
+				ReportEditor editor = form.getEditor();
+				// As the zoom box of the tool bar hands on its "toPage" item.
+				object toPage = typeof(ReportCommand).GetField("zoomSetToPage", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+				editor.CommandListener.processCommand(ReportCommand.ZOOM_SET, new ComboBoxCommandState(ReportCommand.ZOOM_SET, toPage));
+				System.Windows.Forms.Application.DoEvents();
+				TransformXY transform = editor.getTransformXY();
+				using (Bitmap bitmap = new Bitmap(editor.Width, editor.Height))
+				{
+					editor.DrawToBitmap(bitmap, new Rectangle(0, 0, bitmap.Width, bitmap.Height));
+					for (int i = 0; i < 2; i++)
+					{
+						PaperSpaceLayoutBox box = (PaperSpaceLayoutBox) editor.ReportManager.getLayoutObject(i);
+						int left = (int) transform.TransformX(box.topLeft.X) + 2, top = (int) transform.TransformY(box.topLeft.Y) + 2;
+						int right = (int) transform.TransformX(box.topLeft.X + box.currentExtent.X) - 2, bottom = (int) transform.TransformY(box.topLeft.Y + box.currentExtent.Y) - 2;
+						int ink = 0;
+						for (int y = top; y < bottom; y++)
+							for (int x = left; x < right; x++)
+								if (bitmap.GetPixel(x, y).R < 128)
+									ink++;
+						Assert.Greater(ink, 20, (i == 0 ? "the text" : "the graph") + " is drawn inside its box, not only the box's outline");
+					}
+				}
+			}
+		}
+
+		[Test]
 		public void TheSaveDialogListsTheFolderOnItsDiskPageAndSavesTheTypedName()
 		{
 			string folder = Path.Combine(Path.GetTempPath(), "reports-" + System.Guid.NewGuid().ToString("N"));
