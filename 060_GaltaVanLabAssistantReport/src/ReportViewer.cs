@@ -594,11 +594,11 @@ namespace GaltaVan.LabAssistant.Report
 						-(float)transform.denominatorOffsetY/dpiY, 
 						gdi.Drawing2D.MatrixOrder.Append);
 			
-			g.Transform = m;
-			
-			// The transform above assumes millimetre page units, so they are set again here.
+			// The transform above assumes millimetre page units, so they are set again here, first:
+			// Mono moves the world transform's offset when the page unit changes after it is set.
 			g.PageUnit = System.Drawing.GraphicsUnit.Millimeter;
 			g.PageScale = 1.0f;
+			g.Transform = m;
 		}
 		
 		/// <summary> 

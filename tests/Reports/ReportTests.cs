@@ -282,6 +282,11 @@ namespace GaltaVan.Tests.Reports
 								if (bitmap.GetPixel(x, y).R < 128)
 									ink++;
 						Assert.Greater(ink, 20, (i == 0 ? "the text" : "the graph") + " is drawn inside its box, not only the box's outline");
+						int edge = 0;
+						for (int y = top; y < bottom; y++)
+							if (bitmap.GetPixel(left - 3, y).R < 128 || bitmap.GetPixel(left - 2, y).R < 128 || bitmap.GetPixel(left - 1, y).R < 128)
+								edge++;
+						Assert.Greater(edge, (bottom - top) / 2, "the box's edge stands at its left side, after its graph too");
 					}
 				}
 			}
