@@ -86,12 +86,10 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Lun
         {
             InitializeComponent();
 
-            // The starting volume is set before the device field is assigned, so the TextChanged
-            // it raises reaches setExactValues while device is still null; that failure goes to
-            // DeviceExceptionManager.UpdateFailed, and the explicit setExactValues call below
-            // fills the labels once the device is known.
-            this.dispenseVolume.Value = 0.00001;
+            // The device is known before the starting volume is set, as the TextChanged that the
+            // volume raises reaches setExactValues; the explicit call below fills the labels too.
             this.device = (LundPumpDevice)device;
+            this.dispenseVolume.Value = 0.00001;
             setExactValues();
 
             // Lund Pump version 1.5.34 has a new property "upperLimit" which indicates the maximum steps the device can travel. This
