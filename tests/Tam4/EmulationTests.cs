@@ -1,10 +1,12 @@
 using System;
+using System.Reflection;
 using System.Threading;
 using NUnit.Framework;
 using GaltaVan.Com.Socket;
 using GaltaVan.DataSets;
 using GaltaVan.LabAssistant.Devices;
 using GaltaVan.LabAssistant.Devices.Implementations;
+using PeltierMode = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimeter.PeltierMode;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimeter;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal;
@@ -22,7 +24,8 @@ namespace GaltaVan.Tests.Tam4
 	/// product makes its server device, and its heat flow follows what the mock vessel gives off;
 	/// an emulated multi-calorimeter unit (the router's 48-channel set) gets its device, whose
 	/// channels report their heat flow; the emulated thermostat refuses a set temperature outside
-	/// the range that its regulator allows.
+	/// the range that its regulator allows; the calorimeter's Peltier regulation, forced on, sends the
+	/// heatsink's DA no more than full scale.
 	/// </summary>
 	public class EmulationTests
 	{
@@ -172,6 +175,62 @@ namespace GaltaVan.Tests.Tam4
 				Assert.AreEqual(target, supervisor.AbsoluteBathRegulator.getFinalTemperature(), "a target below the range was taken");
 				supervisor.SetTargetTemperature(range.Low.Value, false, null);
 				Assert.AreEqual(range.Low.Value, supervisor.AbsoluteBathRegulator.getFinalTemperature(), "the lowest target was refused");
+			}
+			finally
+			{
+				((SenderSocket)connector).senderOpen(false);
+				rs485Server.stop();
+				emulator.stop();
+				RemoteDeviceManager.removeSubscriber(product);
+			}
+		}
+
+		[Test]
+		public void ThePeltierRegulationKeepsItsOutputWithinTheDARange()
+		{
+			PrimitiveTypes.registerTypes();
+			UserManagerProxy.InitCurrent(null);
+			CalorimeterServerProduct product = new CalorimeterServerProduct();
+			RemoteDeviceManager.addSubscriber(product);
+
+			BusEmulator emulator = new BusEmulator();
+			MockThermostat bath = new MockThermostat(emulator.createClient(601), 601, 122);
+			emulator.AddRemoteDevice(bath);
+			bath.start();
+			MockCalorimeter mock = MockCalorimeter.createCalorimeter(emulator, 251, 251, bath);
+			RS485Server rs485Server = new RS485Server(emulator.createServer(ServerAddress), true);
+			RPCConnector connector = RPCConnector.create(rs485Server);
+			emulator.start();
+			rs485Server.start();
+			((SenderSocket)connector).senderOpen(true);
+			try
+			{
+				CalorimeterServerDevice calorimeter = null;
+				for (int i = 0; i < 60 && calorimeter == null; i++)
+				{
+					Thread.Sleep(500);
+					foreach (IServerDevice device in ServerDeviceManager.getDevices())
+						if (device is CalorimeterServerDevice && device.IdDevice == "251")
+							calorimeter = (CalorimeterServerDevice)device;
+				}
+				Assert.IsNotNull(calorimeter, "the calorimeter product made no device for the emulated calorimeter");
+				DataSet calData = (DataSet)typeof(CalorimeterServerDevice).GetProperty("CalData", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(calorimeter, null);
+				DataSet regulation = calData.getDataSet("persistentData.publicData.peltierRegulationData");
+
+				// An output offset far beyond the DA span asks for a current the DA cannot give:
+				// the regulator, forced on, sends no more than full scale.
+				((FloatValue)regulation.getValue("iPeltierOutputOffset")).Set(new DoubleEx(100.0));
+				((IntegerValue)regulation.getValue("mode")).Set((int)PeltierMode.FORCED_ON);
+				FieldInfo output = typeof(MockCalorimeter).GetField("peltierDAOutput", BindingFlags.NonPublic | BindingFlags.Instance);
+				double sent = 0;
+				for (int i = 0; i < 120 && sent == 0; i++)
+				{
+					Thread.Sleep(500);
+					sent = Convert.ToDouble(output.GetValue(mock));
+				}
+				Assert.AreNotEqual(0.0, sent, "the forced-on regulator sent no output");
+				Assert.LessOrEqual(sent, 1.0, "the regulator sent more than the DA's full scale");
+				Assert.Greater(sent, 0.99, "the regulator did not drive the DA to full scale");
 			}
 			finally
 			{
