@@ -1,8 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using GaltaVan.LabAssistant.Core;
@@ -98,10 +96,7 @@ namespace GaltaVan.Tests.Client
 		{
 			string folder = Path.Combine(Path.GetTempPath(), "login-" + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(folder);
-			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-			listener.Start();
-			int port = ((IPEndPoint) listener.LocalEndpoint).Port;
-			listener.Stop();
+			int port = Stubs.GenuineChannelsTests.FreePort();
 
 			GaltaVan.DataSets.PrimitiveTypes.registerTypes();
 			UserManagerImpl.Init(folder, folder, false);

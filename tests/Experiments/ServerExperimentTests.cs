@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using NUnit.Framework;
@@ -49,8 +47,8 @@ namespace GaltaVan.Tests.Experiments
 			server = CreateDomain("ExperimentServer");
 			try
 			{
-				server.SetData("port", FreePort());
-				server.SetData("socketsPort", FreePort());
+				server.SetData("port", Stubs.GenuineChannelsTests.FreePort());
+				server.SetData("socketsPort", Stubs.GenuineChannelsTests.FreePort());
 				server.SetData("folder", folder);
 				server.SetData("serverId", Guid.NewGuid().ToString());
 				server.DoCallBack(StartServer);
@@ -76,15 +74,6 @@ namespace GaltaVan.Tests.Experiments
 		private static AppDomain CreateDomain(string name)
 		{
 			return AppDomain.CreateDomain(name, null, AppDomain.CurrentDomain.SetupInformation);
-		}
-
-		private static int FreePort()
-		{
-			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-			listener.Start();
-			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-			listener.Stop();
-			return port;
 		}
 
 		private static object Data(string name)

@@ -46,7 +46,8 @@ namespace GaltaVan.Tests.Stubs
 			}
 		}
 
-		private static int FreePort()
+		/// <summary>A TCP port of 127.0.0.1 that nothing listens on now.</summary>
+		internal static int FreePort()
 		{
 			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
 			listener.Start();
