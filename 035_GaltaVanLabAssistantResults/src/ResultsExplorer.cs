@@ -172,12 +172,13 @@ namespace GaltaVan.LabAssistant.Results
 
         private void resultsForm_Disposed(object source, EventArgs e)
 		{
-			// A disposed form is dropped from the entries and the toolbar, and its handlers are
-			// removed so a later event cannot reach this explorer.
-			currentEntries = (ResultsForm[])(object[])ArrayUtilities.Remove(currentEntries,source);
-			base.UpdateToolBar(currentEntries);
+			// A disposed form is dropped from the entries and the toolbar. Its handlers are
+			// removed first: the toolbar update disposes the form's window again, and Mono raises
+			// Disposed again for it.
 			((Form)source).Disposed -= new EventHandler(resultsForm_Disposed);
 			((Form)source).TextChanged -= new EventHandler(resultsForm_TextChanged);
+			currentEntries = (ResultsForm[])(object[])ArrayUtilities.Remove(currentEntries,source);
+			base.UpdateToolBar(currentEntries);
 		}
 
 		private void resultsForm_TextChanged(object source, EventArgs e)

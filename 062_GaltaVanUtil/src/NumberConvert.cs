@@ -8,6 +8,7 @@ namespace GaltaVan.Util
 	/// Number formatting and parsing. Besides the .NET custom formats, DoubleToString reads:
 	/// a duration ("##h ##m ##s", "#d #h #m #s": days, hours, minutes and seconds, leading zero parts left out);
 	/// a trailing "p" (or " p"): the value shown with the SI prefix that suits it ("1.5 m");
+	/// a "p", a prefix character and "_" at the end ("0.000pm_"): the value in that prefix, without its symbol;
 	/// a trailing "e": scientific notation with as many significant digits as the format has 0 and #;
 	/// a trailing "." after 0 and # only ("000###."): that many significant digits, of which the 0s are kept
 	/// as trailing zeros; a "*" is dropped.
@@ -55,7 +56,9 @@ namespace GaltaVan.Util
 				string number = DoubleToString(value * prefix.Multiplier, numberFormat.TrimEnd(' '), (Unit)null);
 				return number + (space ? " " : "") + Prefix.GetStr(prefix);
 			}
-			if (format.EndsWith("e", StringComparison.Ordinal) && OnlyDigits(format.Substring(0, format.Length - 1)))
+			if (format.Length > 2 && format.EndsWith("_", StringComparison.Ordinal) && format[format.Length - 3] == 'p')
+				return DoubleToString(value * Prefix.FromChar(format[format.Length - 2]).Multiplier, format.Substring(0, format.Length - 3), (Unit)null);
+			if (IsScientific(format))
 				return value.ToString("E" + Math.Max(0, CountDigits(format) - 1), CultureInfo.CurrentCulture);
 			if (format.EndsWith(".", StringComparison.Ordinal) && OnlyDigits(format.Substring(0, format.Length - 1)))
 				return FormatSignificant(value, format);
@@ -95,7 +98,7 @@ namespace GaltaVan.Util
 		/// <summary>The value in a .NET number format or the scientific "e" format, in the given culture (the invariant one for text that is stored).</summary>
 		public static string DoubleToString(double value, string format, IFormatProvider provider)
 		{
-			if (format != null && format.EndsWith("e", StringComparison.Ordinal) && OnlyDigits(format.Substring(0, format.Length - 1)))
+			if (format != null && IsScientific(format))
 				return value.ToString("E" + Math.Max(0, CountDigits(format) - 1), provider);
 			return value.ToString(format, provider);
 		}
@@ -120,6 +123,12 @@ namespace GaltaVan.Util
 				if (c != '0' && c != '#')
 					return false;
 			return true;
+		}
+
+		/// <summary>0s and #s, with or without a decimal point ("00000e", "0.000e"), then "e".</summary>
+		private static bool IsScientific(string format)
+		{
+			return format.EndsWith("e", StringComparison.Ordinal) && OnlyDigits(format.Substring(0, format.Length - 1).Replace(".", ""));
 		}
 
 		private static int CountDigits(string s)

@@ -62,6 +62,8 @@ namespace GaltaVan.Tests.Util
 			Assert.AreEqual("1.5 m", NumberConvert.DoubleToString(0.0015, "#.### p"));
 			Assert.AreEqual("250k", NumberConvert.DoubleToString(250000, "###.#p"));
 			Assert.AreEqual("21.5", NumberConvert.DoubleToString(21.5, "#.###p", Unit.CELCIUS));
+			// A table's column in a fixed prefix, which its header names.
+			Assert.AreEqual("4.500", NumberConvert.DoubleToString(0.0045, "0.000pm_"));
 		}
 
 		[Test]
@@ -79,6 +81,7 @@ namespace GaltaVan.Tests.Util
 			Assert.AreEqual("123.5", NumberConvert.DoubleToString(123.456, "0000."));
 			Assert.AreEqual("1.20", NumberConvert.DoubleToString(1.2, "000###."));
 			Assert.AreEqual("1.2346E+004", NumberConvert.DoubleToString(12345.6, "00000e"));
+			Assert.AreEqual("1.500E-006", NumberConvert.DoubleToString(1.5e-6, "0.000e"));
 		}
 
 		[Test]

@@ -1,0 +1,62 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Windows.Forms;
+using GaltaVan.DataSets;
+using GaltaVan.Documents;
+using GaltaVan.LabAssistant;
+using GaltaVan.LabAssistant.Results;
+using GaltaVan.LabAssistant.Security;
+using GaltaVan.LabAssistant.UI;
+using GaltaVan.UI;
+using NUnit.Framework;
+
+namespace GaltaVan.Tests.Results
+{
+	public class ResultsExplorerTests
+	{
+		class Shower : IDocumentFormShower
+		{
+			readonly List<Form> shown = new List<Form>();
+			public event DocumentFormShownEventHandler DocumentFormShown;
+			public void ShowDocumentForm(Form documentForm)
+			{
+				shown.Add(documentForm);
+				DocumentFormShown(this, new DocumentFormShownEventArgs(documentForm));
+			}
+			public Form[] GetShownDocumentForms() { return shown.ToArray(); }
+		}
+
+		// Two results windows open, as the client's side bar lists them, then closed one by one
+		// (as the client does on exit).
+		[Test]
+		public void ClosedResultsFormsLeaveTheSideBar()
+		{
+			PrimitiveTypes.registerTypes();
+			UserManagerProxy.InitCurrent(null);
+			string path = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".rslt");
+			new ResultsDocument(new DataSet()).SaveAs(new DiskFile(path), new LabAssistantResultsFileWriter());
+			Shower shower = new Shower();
+			ControlToolBar toolBar = new ControlToolBar();
+			ResultsExplorer explorer = new ResultsExplorer(toolBar, shower);
+			try
+			{
+				ResultsForm first = new ResultsForm((ResultsDocument)new LabAssistantResultsFileReader().ReadDocument(new DiskFile(path)));
+				ResultsForm second = new ResultsForm((ResultsDocument)new LabAssistantResultsFileReader().ReadDocument(new DiskFile(path)));
+				shower.ShowDocumentForm(first);
+				shower.ShowDocumentForm(second);
+				Assert.AreEqual(2, toolBar.Buttons.Length);
+
+				second.Dispose();
+				Assert.AreEqual(1, toolBar.Buttons.Length);
+				first.Dispose();
+				Assert.AreEqual(0, toolBar.Buttons.Length);
+			}
+			finally
+			{
+				explorer.Dispose();
+				toolBar.Dispose();
+				File.Delete(path);
+			}
+		}
+	}
+}
