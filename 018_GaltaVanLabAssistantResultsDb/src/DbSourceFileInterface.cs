@@ -18,7 +18,8 @@ namespace GaltaVan.LabAssistant.ResultsDb
 				DbFile dbFile = (DbFile)destFile;
 				DbFile sourceFile = (DbFile)this.SourceFile;
 				Guid fileId = dbFile.FileId;
-				string idIndexer = "LabAssistantResultsIndexer";
+				// The indexer of results files, by the id that the server's DbIndexerManager knows.
+				string idIndexer = "LabAssistantResultsFile";
 				// No additional indexer data, signature or log details are passed.
 				return dbFile.CreateOutputStream(streamName, fileId, sourceFile.RevisionId, idIndexer, null, null, null);
 			} else {
