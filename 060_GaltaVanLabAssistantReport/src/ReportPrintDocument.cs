@@ -36,8 +36,14 @@ namespace GaltaVan.LabAssistant.Report
 		{
 			base.OnPrintPage (e);
 
-            using (HybridGraphics g = new HybridGraphics(e.Graphics, GraphicsType.Print, false))
+            // Mono prints on a PostScript surface in points, where text is placed without the page
+            // unit and the resolution that shapes are drawn with: the page is drawn into a bitmap at
+            // the printer's resolution, as the editor draws the screen, and the bitmap is printed.
+            using (Bitmap page = PageBitmap(e))
+            using (Graphics pageGraphics = Graphics.FromImage(page))
+            using (HybridGraphics g = new HybridGraphics(pageGraphics, GraphicsType.Print, false))
             {
+                pageGraphics.Clear(Color.White);
                 // Pages are printed in order from a counter. pageCounter is never reset here, so
                 // reusing this document for a second print continues from where the last run
                 // stopped.
@@ -93,7 +99,16 @@ namespace GaltaVan.LabAssistant.Report
                 int pageCount = reportDocument.getReportLayout().nPages;
                 // Printing stops once the counter reaches the layout's page count.
                 e.HasMorePages = (pageCounter < pageCount);
+                pageGraphics.Flush();
+                e.Graphics.DrawImage(page, e.PageBounds);
             }
+		}
+
+		private static Bitmap PageBitmap(PrintPageEventArgs e)
+		{
+			Bitmap page = new Bitmap((int)(e.PageBounds.Width * e.Graphics.DpiX / 100), (int)(e.PageBounds.Height * e.Graphics.DpiY / 100));
+			page.SetResolution(e.Graphics.DpiX, e.Graphics.DpiY);
+			return page;
 		}
 
 		private class MetricsGraphicsCreator : IMetricsGraphicsProvider
@@ -109,7 +124,12 @@ namespace GaltaVan.LabAssistant.Report
 			{
                 // Measurement uses the printer's own graphics in millimetres, matching the
                 // millimetre-based layout units.
-                HybridGraphics g = new HybridGraphics(owner.PrinterSettings.CreateMeasurementGraphics(), GraphicsType.Print, true);
+                // Mono's printer settings make no measurement graphics (NotImplementedException):
+                // the screen's then measure, as the editor's do without a printer.
+                Graphics measurement;
+                try { measurement = owner.PrinterSettings.CreateMeasurementGraphics(); }
+                catch (System.NotImplementedException) { measurement = Graphics.FromHwnd(System.IntPtr.Zero); }
+                HybridGraphics g = new HybridGraphics(measurement, GraphicsType.Print, true);
 				g.PageScale = 1;
 				g.PageUnit = GraphicsUnit.Millimeter;
 				return g;
