@@ -125,10 +125,16 @@ namespace GaltaVan.LabAssistant.Report
                 // Measurement uses the printer's own graphics in millimetres, matching the
                 // millimetre-based layout units.
                 // Mono's printer settings make no measurement graphics (NotImplementedException):
-                // the screen's then measure, as the editor's do without a printer.
+                // a bitmap's at the printer's resolution, where the pages are drawn, measure then.
                 Graphics measurement;
                 try { measurement = owner.PrinterSettings.CreateMeasurementGraphics(); }
-                catch (System.NotImplementedException) { measurement = Graphics.FromHwnd(System.IntPtr.Zero); }
+                catch (System.NotImplementedException)
+                {
+                    PrinterResolution resolution = owner.DefaultPageSettings.PrinterResolution;
+                    Bitmap bitmap = new Bitmap(1, 1);
+                    bitmap.SetResolution(resolution.X, resolution.Y);
+                    measurement = Graphics.FromImage(bitmap);
+                }
                 HybridGraphics g = new HybridGraphics(measurement, GraphicsType.Print, true);
 				g.PageScale = 1;
 				g.PageUnit = GraphicsUnit.Millimeter;
