@@ -53,7 +53,7 @@ namespace GaltaVan.Drawing
 
 		/// <summary>Points of the graphics' own coordinates (its transform and page unit) in device
 		/// pixels, where a figure is drawn.</summary>
-		private PointF[] ToDevice(params PointF[] points)
+		internal PointF[] ToDevice(params PointF[] points)
 		{
 			using (Matrix world = graphics.Transform)
 				world.TransformPoints(points);

@@ -293,6 +293,30 @@ namespace GaltaVan.Tests.Reports
 		}
 
 		[Test]
+		public void AGraphDrawnInAPageUnitOtherThanPixelsHasItsTickTextsAtItsAxis()
+		{
+			// As a report's graph is printed: in the page's unit (millimetres there, points here,
+			// two pixels each), not in pixels as on screen.
+			using (GaltaVan.UI.Plots.PlotControl plot = GaltaVan.Tests.UI.PlotCommandTests.MakePlot())
+			using (Bitmap bitmap = new Bitmap(400, 300))
+			{
+				bitmap.SetResolution(144, 144);
+				using (Graphics g = Graphics.FromImage(bitmap))
+				{
+					g.Clear(Color.White);
+					g.PageUnit = GraphicsUnit.Point;
+					plot.getPlot().draw(new GaltaVan.Drawing.HybridGraphics(g, GaltaVan.Drawing.GraphicsType.Print), new Rectangle(0, 0, 200, 150));
+				}
+				int below = 2 * plot.getPlot().PlotPartArea.Bottom + 12, ink = 0;
+				for (int y = below; y < bitmap.Height; y++)
+					for (int x = 0; x < bitmap.Width; x++)
+						if (bitmap.GetPixel(x, y).R < 128)
+							ink++;
+				Assert.Greater(ink, 20, "the x axis' tick texts stand below its ticks, in the page's unit");
+			}
+		}
+
+		[Test]
 		public void TheSaveDialogListsTheFolderOnItsDiskPageAndSavesTheTypedName()
 		{
 			string folder = Path.Combine(Path.GetTempPath(), "reports-" + System.Guid.NewGuid().ToString("N"));

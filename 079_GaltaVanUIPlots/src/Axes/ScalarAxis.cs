@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Drawing.Drawing2D;
 using System.Globalization;
 
 using GaltaVan.Util;
@@ -387,7 +388,7 @@ namespace GaltaVan.UI.Plots
 						int p = AxisToScreen(v);
 						PointF at = x ? new PointF(p - size.Width / 2, basePos + majorLen + 1)
 							: new PointF(basePos - majorLen - 1 - size.Width, p - size.Height / 2);
-						g.DrawString(text, tickFont, tickBrush, at);
+						DrawText(g, text, tickFont, tickBrush, at, 0);
 						textExtent = Math.Max(textExtent, x ? size.Height : size.Width);
 						if (plot != null)
 							plot.addDrawnText(new DrawnPlotText(new TickTextObjectId(this), text, new RectangleF(at, size)));
@@ -401,17 +402,13 @@ namespace GaltaVan.UI.Plots
 					if (x)
 					{
 						drawn = new RectangleF((area.Left + area.Right - size.Width) / 2, basePos + majorLen + 2 + textExtent, size.Width, size.Height);
-						g.DrawString(axisText, textFont, textBrush, drawn.Location);
+						DrawText(g, axisText, textFont, textBrush, drawn.Location, 0);
 					}
 					else
 					{
 						float left = basePos - majorLen - 3 - textExtent - size.Height, bottom = (area.Top + area.Bottom + size.Width) / 2;
 						drawn = new RectangleF(left, bottom - size.Width, size.Height, size.Width);
-						var state = g.Save();
-						g.TranslateTransform(left, bottom);
-						g.RotateTransform(-90);
-						g.DrawString(axisText, textFont, textBrush, 0, 0);
-						g.Restore(state);
+						DrawText(g, axisText, textFont, textBrush, new PointF(left, bottom), -90);
 					}
 					if (plot != null)
 						plot.addDrawnText(new DrawnPlotText(new AxisTextObjectId(this), axisText, drawn));
@@ -434,6 +431,22 @@ namespace GaltaVan.UI.Plots
 		{
 			if (x) g.DrawLine(pen, p, basePos, p, basePos + sign * length);
 			else g.DrawLine(pen, basePos, p, basePos + sign * length, p);
+		}
+
+		/// <summary>Draws the text from a point of the graphics' own coordinates, turned by the angle.
+		/// Mono places a string without the page unit (a report's graph is drawn in millimetres when
+		/// printed): the point is taken to device pixels, and the text drawn there.</summary>
+		private static void DrawText(Graphics g, string text, Font font, Brush brush, PointF at, float angle)
+		{
+			PointF[] device = new GaltaVan.Drawing.GdiGraphics(g).ToDevice(at);
+			GraphicsState state = g.Save();
+			g.ResetTransform();
+			g.PageUnit = GraphicsUnit.Pixel;
+			g.PageScale = 1;
+			g.TranslateTransform(device[0].X, device[0].Y);
+			g.RotateTransform(angle);
+			g.DrawString(text, font, brush, 0, 0);
+			g.Restore(state);
 		}
 
 		private static Font MakeFont(FontDescr descr, Font fallback)
