@@ -544,7 +544,9 @@ namespace GaltaVan.LabAssistant.Report
                 memGraphics.PageUnit = GraphicsUnit.Millimeter;
                 memGraphics.PageScale = 1.0f;
                 memGraphics.ResolutionIndependentText = true;
-                drawAll(memGraphics, clipRect);
+                // The whole window is drawn, as the whole bitmap is copied: the window's DC here
+                // has no clip to the repainted area (Windows clips the copy to it).
+                drawAll(memGraphics, ClientRectangle);
                 
                 IntPtr hdcMem = memGraphics.GetHdc();
                 hdc = hybridGraphics.GetHdc();
