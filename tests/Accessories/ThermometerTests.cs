@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using System.Runtime.Remoting;
+using System.Runtime.Remoting.Lifetime;
 using System.Threading;
 using NUnit.Framework;
 using GaltaVan.DataSets;
@@ -85,6 +87,35 @@ namespace GaltaVan.Tests.Accessories
 				Thread.Sleep(100);
 			}
 			Assert.AreEqual(25, client.ReadCurrentTemperature(), 0.5);
+		}
+
+		/// <summary>
+		/// Clients get the device from the server's device manager long after it was made, and may
+		/// leave it unused for longer than a lease: it stays theirs while the manager holds it.
+		/// </summary>
+		[Test]
+		public void TheDeviceOutlivesItsLeaseUntilTheServerRemovesIt()
+		{
+			RunAlone(DeviceOutlivesLease);
+		}
+
+		private static void DeviceOutlivesLease()
+		{
+			LifetimeServices.LeaseTime = LifetimeServices.RenewOnCallTime = LifetimeServices.SponsorshipTimeout = TimeSpan.FromSeconds(1);
+			LifetimeServices.LeaseManagerPollTime = TimeSpan.FromMilliseconds(100);
+			Hart1522Device client;
+			Readings(new Thermometer1522(), 1, out client);
+			RemotingServices.Marshal(client);
+			ILease lease = (ILease)RemotingServices.GetLifetimeService(client);
+			Thread.Sleep(3000);
+			Assert.AreEqual(LeaseState.Active, lease.CurrentState);
+			DeviceManager.Local.RemoveDevice(client);
+			DateTime end = DateTime.Now.AddSeconds(10);
+			while (lease.CurrentState != LeaseState.Expired)
+			{
+				Assert.Less(DateTime.Now, end, "the removed device's lease did not end");
+				Thread.Sleep(100);
+			}
 		}
 
 		[Test]
