@@ -551,7 +551,8 @@ namespace GaltaVan.LabAssistant.UI {
 
 			// A Form can only be hosted inside another control if it is a non-top-level child with
 			// no border.
-			if (page is Form) {
+			// Mono hides a form whose TopLevel is set to false again (a page shown a second time).
+			if (page is Form && ((Form) page).TopLevel) {
 				((Form) page).FormBorderStyle = FormBorderStyle.None;
 				((Form) page).TopLevel = false;
 			}

@@ -66,7 +66,8 @@ namespace GaltaVan.Tests.Experiments
 			}
 			finally
 			{
-				AppDomain.Unload(server);
+				// The domain stays loaded, as the TAM3 tests' does: Mono's unload aborts its timers'
+				// thread and can take the test host down with it.
 				Directory.Delete(folder, true);
 			}
 		}
