@@ -197,7 +197,10 @@ namespace GaltaVan.LabAssistant.Devices
 		ReadLock = Read, ReadOnly = Read, SharedReadLock = Read, AllowWriteLocked = Read,
 		Write = ReadWrite, write = ReadWrite, WRITE_LOCK = ReadWrite, Exclusive = ReadWrite, exclusive = ReadWrite,
 		ExclusiveLock = ReadWrite, Locked = ReadWrite, LOCKED = ReadWrite, LockToDevice = ReadWrite, LockForDevice = ReadWrite,
-		RequireLock = ReadWrite, Total = ReadWrite, DenyLocked = ReadWrite, WhileExperimentRuns = ReadWrite
+		RequireLock = ReadWrite, DenyLocked = ReadWrite, WhileExperimentRuns = ReadWrite,
+		// A lock of the whole device, which the TAM3 thermostat refuses on a device that is locked
+		// already, where it allows the other locks.
+		Total = 3
 	}
 
 	/// <summary>
