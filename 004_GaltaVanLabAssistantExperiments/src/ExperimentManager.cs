@@ -100,11 +100,13 @@ namespace GaltaVan.LabAssistant.Experiments {
         internal const int TransferBufferSize = 1024 * 64;
 
         /// <summary>
-        /// Private so the only instance is the static one; publishing it under ServiceName lets
-        /// remote clients obtain this object.
+        /// Private so the only instance is the static one; publishing it lets remote clients
+        /// obtain this object (through their server's service provider). Each process publishes
+        /// its own under a name of its own: Mono takes another process's manager, published under
+        /// the same name, for the local one (a client's transfer to its server stayed in the client).
         /// </summary>
         private ExperimentManager() {
-            RemotingServices.Marshal(this, ServiceName);
+            RemotingServices.Marshal(this, ServiceName + "/" + Guid.NewGuid().ToString("N"));
         }
 
         /// <summary>
