@@ -47,13 +47,16 @@ namespace GaltaVan.Util
 			format = format.Replace("*", "");
 			if (IsDuration(format))
 				return FormatDuration(value, format);
+			// A space or a hard space (\u001D) before the prefix or unit is kept between them and the number.
+			if (format.EndsWith("\u001D", StringComparison.Ordinal))
+				return DoubleToString(value, format.TrimEnd('\u001D'), unit) + "\u001D";
 			if (format.EndsWith("p", StringComparison.Ordinal))
 			{
 				string numberFormat = format.Substring(0, format.Length - 1);
-				bool space = numberFormat.EndsWith(" ", StringComparison.Ordinal);
+				string space = numberFormat.Substring(numberFormat.TrimEnd(' ', '\u001D').Length);
 				Prefix prefix = Prefix.CalcPrefix(value, unit);
-				string number = DoubleToString(value * prefix.Multiplier, numberFormat.TrimEnd(' '), (Unit)null);
-				return number + (space ? " " : "") + Prefix.GetStr(prefix);
+				string number = DoubleToString(value * prefix.Multiplier, numberFormat.TrimEnd(' ', '\u001D'), (Unit)null);
+				return number + space + Prefix.GetStr(prefix);
 			}
 			if (format.EndsWith("e", StringComparison.Ordinal) && OnlyDigits(format.Substring(0, format.Length - 1)))
 				return value.ToString("E" + Math.Max(0, CountDigits(format) - 1), CultureInfo.CurrentCulture);

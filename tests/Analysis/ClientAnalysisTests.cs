@@ -8,6 +8,8 @@ using GaltaVan.Documents;
 using GaltaVan.LabAssistant;
 using GaltaVan.LabAssistant.Analysis;
 using GaltaVan.LabAssistant.Analysis.Arrhenius;
+using GaltaVan.LabAssistant.Analysis.Compatibility;
+using GaltaVan.LabAssistant.Analysis.StandardCompliance.STANAG4582;
 using GaltaVan.LabAssistant.Analysis.HeatCapacity;
 using GaltaVan.LabAssistant.Analysis.HeatCapacityValidation;
 using GaltaVan.LabAssistant.Analysis.Validation;
@@ -30,8 +32,9 @@ namespace GaltaVan.Tests.Analysis
 		class Shower : IDocumentFormShower
 		{
 			internal Form Shown;
+			internal System.Collections.Generic.List<Form> All = new System.Collections.Generic.List<Form>();
 			public event DocumentFormShownEventHandler DocumentFormShown { add { } remove { } }
-			public void ShowDocumentForm(Form documentForm) { Shown = documentForm; }
+			public void ShowDocumentForm(Form documentForm) { Shown = documentForm; All.Add(documentForm); }
 			public Form[] GetShownDocumentForms() { return Shown == null ? new Form[0] : new Form[] { Shown }; }
 		}
 
@@ -54,8 +57,8 @@ namespace GaltaVan.Tests.Analysis
 
 		[TearDown]
 		public void CloseClient() {
-			if (shower.Shown != null)
-				shower.Shown.Dispose();
+			foreach (Form shown in shower.All)
+				shown.Dispose();
 			mainForm.Dispose();
 			foreach (IDocument document in DocumentManager.Documents)
 				if (Array.IndexOf(openBefore, document) < 0)
@@ -254,6 +257,76 @@ namespace GaltaVan.Tests.Analysis
 			StringAssert.Contains(@"dP, input:\\tab 0.15W", text);
 			StringAssert.Contains(@"dP, measured:\\tab 0.147W", text);
 			StringAssert.Contains(@"Gain error:\\tab -2%", text);
+		}
+			// Ampoule runs of one file, each a heat flow from the reaction start (the first time
+		// marker) at 1000 s for 20000 s.
+		AmpouleAnalysisSignal[] AmpouleRuns(ResultsDocument[] doc, params double[] heatFlows) {
+			DataSet results = new DataSet();
+			for (int run = 0; run < heatFlows.Length; run++) {
+				TableValue table = Series(results, "heatFlow" + run, "heatFlow", "W");
+				for (int i = 0; i <= 200; i++) {
+					table.getTimeColumn("time").Add(1000 + 100.0 * i);
+					table.getDoubleColumn("heatFlow").Add(heatFlows[run]);
+				}
+				TableSectionsValue.getSectionsFromTable(table, true).add(new TableSection(SectionType.MAIN, "Main", 1000));
+			}
+			VectorValue markers = (VectorValue)results.getDataSet("dataSeries").addValue(new VectorValue("EventVector"), "timeMarkers", "Time markers");
+			DataSet start = new DataSet();
+			start.setInteger("markerId", 0);
+			start.setTime("time", "Time", 1000);
+			markers.Add(start);
+			doc[0] = SaveAndOpen(results);
+			return CalorimetricAnalyser.ExtractSignals(doc[0]);
+		}
+
+		[Test]
+		public void CompatibilityOfAMixtureWithItsComponents() {
+			ResultsDocument[] doc = new ResultsDocument[1];
+			// 1 g of A alone gives 1 mW, 1 g of B 2 mW, their mixture of 1 g each 4 mW: 1 mW of interaction.
+			AmpouleAnalysisSignal[] signals = AmpouleRuns(doc, 1e-3, 2e-3, 4e-3);
+			CompatibilityComponent a = new CompatibilityComponent("A"), b = new CompatibilityComponent("B");
+			a.Signal = signals[0];
+			b.Signal = signals[1];
+			foreach (CompatibilityComponent component in new CompatibilityComponent[] { a, b }) {
+				component.Amount = 1.0;
+				component.AmountUnit = CompatibilityAnalyser.DefaultAmountUnits[0];
+			}
+			CompatibilityMixture mixture = new CompatibilityMixture("A+B", signals[2]);
+			mixture.Components = new CompatibilityComponent[] { a, b };
+			mixture.ComponentAmounts = new DoubleEx[] { 1.0, 1.0 };
+
+			RunDialog(Registered(typeof(CompatibilityAnalyser)), doc[0], typeof(CompatibilityAnalysisForm), delegate(Form form) {
+				// What the add mixture dialog hands the form.
+				System.Reflection.BindingFlags flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+				form.GetType().GetMethod("AddSingleComponents", flags).Invoke(form, new object[] { new CompatibilityComponent[] { a, b } });
+				form.GetType().GetMethod("AddSignals", flags).Invoke(form, new object[] { signals });
+				form.GetType().GetMethod("AddMixtures", flags).Invoke(form, new object[] { new CompatibilityMixture[] { mixture } });
+				foreach (string normalize in new string[] { "cbNormalizeMixtureSignals", "cbNormalizeInteractionSignals", "cbNormalizeComponentSignals" })
+					((CheckBox)Field(form, normalize)).Checked = false;
+				Press(form, "calculateButton");
+			});
+			string text = ReportText(shower.Shown);
+			// The interaction over the 19900 s that all three runs cover.
+			StringAssert.Contains(@"ca_Integral:\\tab 19.9\\~W\\u183?s", text);
+			StringAssert.Contains(@"ca_AverageHeatflow:\\tab 1\\~mW", text);
+		}
+
+		[Test]
+		public void StanagDataSheetOfAPropellant() {
+			ResultsDocument[] doc = new ResultsDocument[1];
+			// 2 g giving 2 mW: 1 mW/g, the 5 J/g of pre-heat after 5000 s.
+			AmpouleAnalysisSignal[] signals = AmpouleRuns(doc, 2e-3);
+			RunDialog(Registered(typeof(StanagAnalyser)), doc[0], typeof(StanagForm), delegate(Form form) {
+				((System.Collections.Generic.List<AmpouleAnalysisSignal>)Field(form, "m_signals")).Add(signals[0]);
+				DataGridView grid = (DataGridView)Field(form, "measurementGrid");
+				grid.Rows.Add(signals[0].ToString(), "80", "2", "5", "glass", "1000");
+				Press(form, "reportButton");
+			});
+			Assert.AreEqual(2, shower.All.Count, "a data sheet and the plot at 80 C");
+			string sheet = ((ReportDocument)((ReportForm)shower.All[0]).Document).getCommitData().Value.ToString();
+			StringAssert.Contains(@"Sample weight (g):\\tab 2", sheet);
+			StringAssert.Contains(@"Pre-heat (J/g):\\tab 5", sheet);
+			StringAssert.Contains(@"Max. heat flow (\\u181?W):\\tab 1000", sheet);
 		}
 	}
 }

@@ -15,6 +15,8 @@ namespace GaltaVan.UI.RichTexts
 	public class RichTextBuilder
 	{
 		private const string SymbolFont = "Symbol";
+		/// <summary>The hard space that the report builders put between a number and its unit.</summary>
+		internal const char HardSpace = '\u001D';
 
 		private class State
 		{
@@ -87,7 +89,7 @@ namespace GaltaVan.UI.RichTexts
 				else
 				{
 					if (c != '\r' && c != '\n')
-						Text(state, c.ToString());
+						Text(state, c == HardSpace ? "\u00A0" : c.ToString());
 					i++;
 				}
 			}

@@ -110,6 +110,7 @@ namespace GaltaVan.UI.RichTexts
 				case '\\': case '{': case '}': sb.Append('\\').Append(ch); break;
 				case '\t': sb.Append("\\tab "); break;
 				case RichTextData.LineBreak: sb.Append("\\line "); break;
+				case RichTextBuilder.HardSpace: sb.Append("\\~"); break;
 				default:
 					if (ch < 128)
 						sb.Append(ch);
