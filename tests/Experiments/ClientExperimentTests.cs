@@ -13,6 +13,7 @@ using GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Stanag;
 using GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration;
 using GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Validation;
 using GaltaVan.LabAssistant.Security;
+using GaltaVan.LabAssistant.UI;
 using GaltaVan.LabAssistant.UI.Plots;
 
 namespace GaltaVan.Tests.Experiments
@@ -38,6 +39,21 @@ namespace GaltaVan.Tests.Experiments
 			finally
 			{
 				AppDomain.Unload(client);
+			}
+		}
+
+		[Test]
+		public void AWizardPageFormShownAgainStaysVisible()
+		{
+			// The device selector of the calorimetric wizards is a form page that the wizard shows
+			// each time the selector rebuilds its list.
+			using (WizardForm wizard = new WizardForm())
+			using (Form page = new Form())
+			{
+				wizard.Show();
+				wizard.ShowPage(page, false);
+				wizard.ShowPage(page, false);
+				Assert.IsTrue(page.Visible);
 			}
 		}
 

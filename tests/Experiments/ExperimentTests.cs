@@ -80,6 +80,23 @@ namespace GaltaVan.Tests.Experiments
 		}
 
 		[Test]
+		public void AStepThatFailsItsCheckStopsTheSequenceBeforeAnyStepRuns()
+		{
+			// The sequences are checked as a whole when the experiment starts: a comment with no
+			// text fails, and no step runs, not even the valid one before it.
+			ExperimentController controller = NewExperiment();
+			Experiment experiment = controller.Experiment;
+			RunSequence sequence = experiment.RunSequenceSet.GetSequence("experiment");
+			sequence.Entries.Add(new ActionsEntry(Comment(experiment, "before the failure")));
+			sequence.Entries.Add(new ActionsEntry(Comment(experiment, null)));
+
+			Assert.Throws<RunSequenceException>(() => experiment.StartExperiment());
+
+			CollectionAssert.IsEmpty(Comments(experiment));
+			experiment.EndExperiment(true);
+		}
+
+		[Test]
 		public void AStepLeftIncompleteKeepsTheExperimentFromBeingTransferred()
 		{
 			ExperimentController controller = NewExperiment();

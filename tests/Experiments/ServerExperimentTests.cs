@@ -26,9 +26,7 @@ namespace GaltaVan.Tests.Experiments
 	/// An experiment on the server's instruments: the server (an application domain of its own,
 	/// started as the router starts it, on ports of the test's own at 127.0.0.1) serves the emulated
 	/// TAM3 calorimeter 6000; a generic experiment made there with the calorimeter runs, collects the
-	/// calorimeter's heat flow, ends, and the server writes its results file. (A client domain in the
-	/// same process cannot take the experiment over from the server: Mono resolves the server's
-	/// published "ExperimentManager" to the client domain's own.)
+	/// calorimeter's heat flow, ends, and the server writes its results file.
 	/// </summary>
 	public class ServerExperimentTests
 	{
