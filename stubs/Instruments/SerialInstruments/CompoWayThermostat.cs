@@ -18,7 +18,8 @@ namespace SerialInstruments
 		private const int Node = 1;
 		private const double TimeConstant = 60;
 
-		private readonly Dictionary<int, int> variables = new Dictionary<int, int>();
+		// Its set point (area 0, address 3) starts at the temperature it holds, 25.0 °C.
+		private readonly Dictionary<int, int> variables = new Dictionary<int, int> { { (0xC1 << 16) | 3, 250 } };
 		private double temperature = 25, lastSeconds;
 
 		public override string Answer(string command)
