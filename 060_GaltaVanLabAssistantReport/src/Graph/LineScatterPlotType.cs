@@ -51,6 +51,8 @@ namespace GaltaVan.LabAssistant.Report.Graph
 			GraphDataSetUtil.extractColor(plotData, templatePlotData, "appearance.ignoredMainColor", Color.Pink);
 			GraphDataSetUtil.extractColor(plotData, templatePlotData, "appearance.baselineColor", Color.Green);
 			GraphDataSetUtil.extractColor(plotData, templatePlotData, "appearance.ignoredBaselineColor", Color.LightGreen);
+			// How ignored points are drawn, as the line page shows it.
+			DataSetUtil.addIntegerValue(plotData, "appearance.ignoredData", templatePlotData, (int)IgnoredData.SKIP_AND_DISCONNECT);
 
 			// Symbol: shape, size and border width in twentieths of a point, colours.
 			DataSetUtil.addBooleanValue(plotData, "symbol.show", templatePlotData, false);
