@@ -50,10 +50,10 @@ addon Calorimetry Server 036_GaltaVanLabAssistantDevicesImple/bin/Debug/net48/Ca
 # --- security ---
 # The security server (LabAssistantSecurityService): its users, permissions and audit files, and its
 # port; EnterpriseManager connects to it on this machine.
+# The audit files stay beside them, where EnterpriseManager's initialization puts them too.
 folder "$data/Security"
-folder "$data/Security/Audit"
 reg HKLM "$lab\\SecurityServer" SecurityFilesRoot "$data/Security"
-reg HKLM "$lab\\SecurityServer" AuditFilesFolder "$data/Security/Audit"
+reg HKLM "$lab\\SecurityServer" AuditFilesFolder "$data/Security"
 reg HKLM "$lab\\SecurityServer" SecurityRemotingPort 4712 dword
 reg HKCU "$lab\\EnterpriseManager\\SecurityServer" DisplayName "Security server"
 reg HKCU "$lab\\EnterpriseManager\\SecurityServer" Protocol TcpIp

@@ -120,6 +120,13 @@ namespace DevExpress.XtraGrid
             if (mainView != null) mainView.OnCurrentCellChanged();
         }
 
+        /// <summary>A check box cell is a check editor: its value reaches the row with the click.</summary>
+        protected override void OnCellContentClick(DataGridViewCellEventArgs e)
+        {
+            base.OnCellContentClick(e);
+            if (CurrentCell is DataGridViewCheckBoxCell && IsCurrentCellInEditMode) EndEdit();
+        }
+
         protected override void OnSelectionChanged(EventArgs e)
         {
             base.OnSelectionChanged(e);

@@ -491,10 +491,13 @@ namespace DevExpress.XtraGrid.Views.Grid
             if (EndSorting != null) EndSorting(this, EventArgs.Empty);
         }
 
-        /// <summary>The cell text under the column's DisplayFormat, or null to leave the DataGridView's own.</summary>
+        /// <summary>The cell text under the column's editor or DisplayFormat, or null to leave the DataGridView's own.</summary>
         internal string FormatCell(int gridColumn, object value)
         {
             GridColumn column = ColumnOf(gridColumn);
+            RepositoryItemImageComboBox imageCombo = column == null ? null : column.ColumnEdit as RepositoryItemImageComboBox;
+            DevExpress.XtraEditors.Controls.ImageComboBoxItem item = imageCombo == null ? null : imageCombo.Items.GetItem(value);
+            if (item != null) return item.Description;
             if (column == null || column.DisplayFormat.FormatType == FormatType.None) return null;
             return column.DisplayFormat.GetDisplayText(value);
         }
