@@ -405,9 +405,11 @@ namespace GaltaVan.LabAssistant.Security
 		{
 			if ( running )
 			{
-				// Later AddEntry calls return without queuing; entries already queued may still be
-				// handed to disposed streams.
+				// Later AddEntry calls return without queuing; entries already queued are handed to
+				// the streams before these close.
 				running	= false;
+				for ( int i = 0; i < 500 && addingEntries; i++ )
+					Thread.Sleep( 10 );
 				
 				standardGlobalAuditStream.Dispose();
 				lowLevelGlobalAuditStream.Dispose();
