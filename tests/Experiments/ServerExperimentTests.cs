@@ -26,9 +26,7 @@ namespace GaltaVan.Tests.Experiments
 	/// An experiment on the server's instruments: the server (an application domain of its own,
 	/// started as the router starts it, on ports of the test's own at 127.0.0.1) serves the emulated
 	/// TAM3 calorimeter 6000; a generic experiment made there with the calorimeter runs, collects the
-	/// calorimeter's heat flow, ends, and the server writes its results file. (A client domain in the
-	/// same process cannot take the experiment over from the server: Mono resolves the server's
-	/// published "ExperimentManager" to the client domain's own.)
+	/// calorimeter's heat flow, ends, and the server writes its results file.
 	/// </summary>
 	public class ServerExperimentTests
 	{
@@ -66,7 +64,8 @@ namespace GaltaVan.Tests.Experiments
 			}
 			finally
 			{
-				AppDomain.Unload(server);
+				// The domain stays loaded, as the TAM3 tests' does: Mono's unload aborts its timers'
+				// thread and can take the test host down with it.
 				Directory.Delete(folder, true);
 			}
 		}
