@@ -242,7 +242,9 @@ namespace GaltaVan.UI
 			if (isTimeFormat(format))
 				return formatDuration(v);
 			string prefix = "";
-			if (usePrefix && v != 0 && !double.IsInfinity(v))
+			// A trailing "p" ("0.000##p") shows the value with the prefix that suits it, as UsePrefix does.
+			string f = format.EndsWith("p") ? format.Substring(0, format.Length - 1).TrimEnd(' ') : format;
+			if ((usePrefix || f != format) && v != 0 && !double.IsInfinity(v))
 			{
 				int exp = (int)Math.Floor(Math.Log10(Math.Abs(v)) / 3) * 3;
 				exp = Math.Max(-24, Math.Min(18, exp));
@@ -258,7 +260,7 @@ namespace GaltaVan.UI
 				prefix = defaultPrefix;
 				v /= prefixFactor(defaultPrefix[0]);
 			}
-			string text = v.ToString(netFormat(format), CultureInfo.InvariantCulture);
+			string text = v.ToString(netFormat(f), CultureInfo.InvariantCulture);
 			string unit = wantedUnit.Length > 0 ? wantedUnit : valueUnit;
 			if (unitViewer != null)
 			{

@@ -772,7 +772,7 @@ namespace GaltaVan.UI
 					result = customEditor.CellData;
 			}
 			else if (save)
-				result = parseCell(editCell.getType(), textEditor.Text);
+				result = parseCell(editCell.getType(), textEditor.Text, cellFormat(editPos.X, editPos.Y, true));
 			finishEdit(result);
 		}
 
@@ -797,13 +797,25 @@ namespace GaltaVan.UI
 		/// <summary>A cell of the type from typed text; an empty or unreadable text gives an empty cell.</summary>
 		public IGridCell parseCell(CellType type, string text)
 		{
+			return parseCell(type, text, null);
+		}
+
+		/// <summary>As parseCell; a number is taken in the prefix letter typed after it, else in the edit format's default prefix.</summary>
+		public IGridCell parseCell(CellType type, string text, ICellFormat format)
+		{
 			text = (text ?? "").Trim();
+			Prefix prefix = format != null && type == CellType.DOUBLE ? format.getDefaultPrefix() : Prefix.NONE;
+			if (type == CellType.DOUBLE && text.Length > 1 && !char.IsDigit(text[text.Length - 1]) && Prefix.FromChar(text[text.Length - 1]).Valid)
+			{
+				prefix = Prefix.FromChar(text[text.Length - 1]);
+				text = text.Substring(0, text.Length - 1).TrimEnd();
+			}
 			switch (type)
 			{
 				case CellType.DOUBLE:
 				case CellType.TIME:
 					{
-						double value = parseDouble(text);
+						double value = parseDouble(text) / prefix.Multiplier;
 						if (type == CellType.TIME && UsingRelativeTime && !double.IsNaN(value))
 							value += relativeTimeOrigin.Value;
 						return new SimpleGridCell(type, double.IsNaN(value) ? null : new CDouble(value));
