@@ -98,6 +98,7 @@ namespace GaltaVan.UI
 			hScroll.ValueChanged += delegate { setTopLeft(topRow, hScroll.Value); };
 			textEditor.BorderStyle = System.Windows.Forms.BorderStyle.None;
 			textEditor.Visible = false;
+			textEditor.Enabled = false;
 			textEditor.KeyDown += textEditor_KeyDown;
 			textEditor.LostFocus += delegate { if (editPos.Valid && customEditor == null) endEditing(true); };
 			Controls.Add(textEditor);
@@ -725,6 +726,7 @@ namespace GaltaVan.UI
 			textEditor.Font = format != null && format.getFont() != null ? format.getFont() : Font;
 			textEditor.Bounds = new Rectangle(bounds.X + 1, bounds.Y + 1, Math.Max(1, bounds.Width - 2), Math.Max(1, bounds.Height - 2));
 			textEditor.Text = text ?? cellText(editPos.X, editPos.Y, cell);
+			textEditor.Enabled = true;
 			textEditor.Visible = true;
 			textEditor.Focus();
 			textEditor.SelectionStart = textEditor.Text.Length;
@@ -789,6 +791,9 @@ namespace GaltaVan.UI
 				editor.Visible = false;
 				editor.Dispose();
 			}
+			// Disabled while hidden: else Mono hands the grid's focus on to the hidden editor, which
+			// took the keys typed into the grid (a cell clicked after an edit took none).
+			textEditor.Enabled = false;
 			textEditor.Visible = false;
 			matrix.endEdit(result);
 			matrixSizeChanged();
