@@ -108,6 +108,25 @@ namespace GaltaVan.Tests.UI
         }
 
         [Test]
+        public void TypedNumberIsTakenInTheEditFormatsPrefixOrInThePrefixTypedAfterIt()
+        {
+            Matrix matrix = new Matrix(CellType.DOUBLE);
+            matrix.Format.defaultPrefix = Prefix.MICRO;
+            using (Form form = new Form())
+            {
+                GridControl grid = ShowGrid(form, matrix);
+                grid.setSelectedCellPosition(0, 0);
+                grid.beginEdit("10");
+                grid.endEditing(true);
+                Assert.AreEqual(1e-5, ((CDouble)matrix.Columns[0][0]).doubleValue(), 1e-12);
+
+                grid.beginEdit("-2 m");
+                grid.endEditing(true);
+                Assert.AreEqual(-2e-3, ((CDouble)matrix.Columns[0][0]).doubleValue(), 1e-12);
+            }
+        }
+
+        [Test]
         public void CancelledEditHandsTheMatrixItsCellUnchanged()
         {
             Matrix matrix = new Matrix(CellType.STRING);
