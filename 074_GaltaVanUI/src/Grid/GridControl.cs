@@ -749,6 +749,18 @@ namespace GaltaVan.UI
 			}
 		}
 
+		/// <summary>Escape cancels an edit under way before the form's cancel button sees it (it closed the form, the edit still open).</summary>
+		protected override bool ProcessDialogKey(Keys keyData)
+		{
+			if (editPos.Valid && customEditor == null && keyData == Keys.Escape)
+			{
+				endEditing(false);
+				Focus();
+				return true;
+			}
+			return base.ProcessDialogKey(keyData);
+		}
+
 		private void customEditor_LostFocus(object sender, EventArgs e)
 		{
 			endEditing(true);
