@@ -98,6 +98,7 @@ namespace GaltaVan.UI
 			hScroll.ValueChanged += delegate { setTopLeft(topRow, hScroll.Value); };
 			textEditor.BorderStyle = System.Windows.Forms.BorderStyle.None;
 			textEditor.Visible = false;
+			textEditor.Enabled = false;
 			textEditor.KeyDown += textEditor_KeyDown;
 			textEditor.LostFocus += delegate { if (editPos.Valid && customEditor == null) endEditing(true); };
 			Controls.Add(textEditor);
@@ -725,6 +726,7 @@ namespace GaltaVan.UI
 			textEditor.Font = format != null && format.getFont() != null ? format.getFont() : Font;
 			textEditor.Bounds = new Rectangle(bounds.X + 1, bounds.Y + 1, Math.Max(1, bounds.Width - 2), Math.Max(1, bounds.Height - 2));
 			textEditor.Text = text ?? cellText(editPos.X, editPos.Y, cell);
+			textEditor.Enabled = true;
 			textEditor.Visible = true;
 			textEditor.Focus();
 			textEditor.SelectionStart = textEditor.Text.Length;
@@ -745,6 +747,18 @@ namespace GaltaVan.UI
 				e.Handled = e.SuppressKeyPress = true;
 				Focus();
 			}
+		}
+
+		/// <summary>Escape cancels an edit under way before the form's cancel button sees it (it closed the form, the edit still open).</summary>
+		protected override bool ProcessDialogKey(Keys keyData)
+		{
+			if (editPos.Valid && customEditor == null && keyData == Keys.Escape)
+			{
+				endEditing(false);
+				Focus();
+				return true;
+			}
+			return base.ProcessDialogKey(keyData);
 		}
 
 		private void customEditor_LostFocus(object sender, EventArgs e)
@@ -772,7 +786,7 @@ namespace GaltaVan.UI
 					result = customEditor.CellData;
 			}
 			else if (save)
-				result = parseCell(editCell.getType(), textEditor.Text);
+				result = parseCell(editCell.getType(), textEditor.Text, cellFormat(editPos.X, editPos.Y, true));
 			finishEdit(result);
 		}
 
@@ -789,6 +803,9 @@ namespace GaltaVan.UI
 				editor.Visible = false;
 				editor.Dispose();
 			}
+			// Disabled while hidden: else Mono hands the grid's focus on to the hidden editor, which
+			// took the keys typed into the grid (a cell clicked after an edit took none).
+			textEditor.Enabled = false;
 			textEditor.Visible = false;
 			matrix.endEdit(result);
 			matrixSizeChanged();
@@ -797,13 +814,25 @@ namespace GaltaVan.UI
 		/// <summary>A cell of the type from typed text; an empty or unreadable text gives an empty cell.</summary>
 		public IGridCell parseCell(CellType type, string text)
 		{
+			return parseCell(type, text, null);
+		}
+
+		/// <summary>As parseCell; a number is taken in the prefix letter typed after it, else in the edit format's default prefix.</summary>
+		public IGridCell parseCell(CellType type, string text, ICellFormat format)
+		{
 			text = (text ?? "").Trim();
+			Prefix prefix = format != null && type == CellType.DOUBLE ? format.getDefaultPrefix() : Prefix.NONE;
+			if (type == CellType.DOUBLE && text.Length > 1 && !char.IsDigit(text[text.Length - 1]) && Prefix.FromChar(text[text.Length - 1]).Valid)
+			{
+				prefix = Prefix.FromChar(text[text.Length - 1]);
+				text = text.Substring(0, text.Length - 1).TrimEnd();
+			}
 			switch (type)
 			{
 				case CellType.DOUBLE:
 				case CellType.TIME:
 					{
-						double value = parseDouble(text);
+						double value = parseDouble(text) / prefix.Multiplier;
 						if (type == CellType.TIME && UsingRelativeTime && !double.IsNaN(value))
 							value += relativeTimeOrigin.Value;
 						return new SimpleGridCell(type, double.IsNaN(value) ? null : new CDouble(value));
