@@ -83,19 +83,24 @@ namespace GaltaVan.LabAssistant.Results {
 				DataSet segmentVal = new DataSet();
 				segmentVal.BeginBuild();
 
-				segmentVal.setInteger("polyDegree", segments[i].polyDegree);
+				// The serialised form is constant throughout, as the table sections' is: a client
+				// that uploads it has no ids for these temporary values, so they go inline.
+				DataSetUtil.SetIntegerConstant(segmentVal, "polyDegree", segments[i].polyDegree);
 				
 				IntegerVectorValue intVector = new IntegerVectorValue(segments[i].fitSections);
 				intVector.BeginBuild();
 				segmentVal.addValue(intVector, "fitSections");
 				intVector.EndBuild();
+				intVector.IsConstant = true;
 
 				IntegerVectorValue intVector2 = new IntegerVectorValue(segments[i].useInSections);
 				intVector2.BeginBuild();
 				segmentVal.addValue(intVector2, "useInSections");
 				intVector2.EndBuild();
+				intVector2.IsConstant = true;
 
 				segmentVal.EndBuild();
+				segmentVal.IsConstant = true;
 				vector.Add(segmentVal);
 			}
 			vector.EndBuild();
