@@ -2,6 +2,7 @@ using System;
 using System.Reflection;
 using GaltaVan.Com.Socket;
 using GaltaVan.DataSets;
+using GaltaVan.LabAssistant.Experiments.Controllers;
 using GaltaVan.LabAssistant.Results;
 using NUnit.Framework;
 
@@ -50,6 +51,17 @@ namespace GaltaVan.Tests.Experiments
 				client.stop();
 				server.close();
 			}
+		}
+
+		[Test]
+		public void BaselineFitOnASignalHistoryWithoutSectionsStartsAndStops()
+		{
+			// As a titration's initial baseline starts it: on the calorimeter's live history,
+			// which carries no table sections.
+			PrimitiveTypes.registerTypes();
+			BaselineFitHelper fit = new BaselineFitHelper(new TableValue[] { new TableValue() });
+			fit.Start();
+			fit.Stop();
 		}
 	}
 }

@@ -43,9 +43,12 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers
             // section change slips in between.
             using (LockTableSections())
             {
-                UpdateWindowStart();
+                // A table without sections (a device's live history) leaves the windows as they are.
                 if (tableSectionsValue != null)
+                {
+                    UpdateWindowStart();
                     tableSectionsValue.ValueChanged.Add(tableSectionsValue_ValueChanged);
+                }
             }
         }
 
