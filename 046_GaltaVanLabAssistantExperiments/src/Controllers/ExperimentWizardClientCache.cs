@@ -95,6 +95,10 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers
         /// <param name="e">Standard arguments for set/reset</param>
         private void experimentWizard_CurrentPageChanged(Object sender, WizardPageChangeEventArgs e)
         {
+            // A page change of the controller that the experiment was transferred from (held
+            // during the transfer and replayed after it) is not the experiment's page any more.
+            if (sender != experimentWizard)
+                return;
             // The page is cached before the event is raised, so subscribers reading CurrentPage
             // see the new value.
             this.currentPage = e.NewPage;
