@@ -1081,13 +1081,13 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry
       FloatValue[] devSignalValuesemp = new FloatValue[calEntries.Count];
       string[] calorimeterNamesemp = new string[calEntries.Count];
       for (int i = 0; i < calEntries.Count; i++) {
-        if (ExperimentState != ExperimentState.Ended) {
+        if (ExperimentState != ExperimentState.Running) {
           heatFlowHistoryTablesemp[i] = (TableValue)calEntries[i].DeviceInterface.getHistory("signal");
         } else {
           heatFlowHistoryTablesemp[i] = getCalorimeterSignalTable(i);
         }
-        // A completed experiment reads the stored signal table; otherwise the live device history
-        // is used.
+        // A running experiment reads its own signal table, which holds the baseline sections;
+        // before it runs the device's history is used (as the performance wizard does).
         devSignalValuesemp[i] = (FloatValue)calEntries[i].DeviceInterface.getValue("currentSignal");
         calorimeterNamesemp[i] = calEntries[i].Name;
         // An entry without a name falls back to the device name.
