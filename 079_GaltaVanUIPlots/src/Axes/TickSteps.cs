@@ -43,9 +43,11 @@ namespace GaltaVan.UI.Plots
 			double last = Math.Floor((max + slack) / step);
 			if (last - first > 10000)
 				return ticks.ToArray();
-			for (double i = first; i <= last; i++)
+			// Counted, as i++ does not move a multiple index beyond 2^53 (a time axis of a narrow
+			// range: the loop never ended).
+			for (int k = 0; k <= (int)(last - first); k++)
 			{
-				double v = i * step;
+				double v = (first + k) * step;
 				ticks.Add(Math.Abs(v) < slack ? 0.0 : v);
 			}
 			return ticks.ToArray();
