@@ -20,6 +20,16 @@ namespace GaltaVan.Tests.UI
 			Assert.That(axis.getMajorTickValues(), Is.EqualTo(new double[] { -0.01, 0, 0.01, 0.02, 0.03 }).Within(1e-12));
 		}
 
+		[Test, Timeout(20000)]
+		public void TicksOfARangeOfOneUlpFarFromZeroAreFound()
+		{
+			// A flat signal of large values: the tick index lies beyond 2^53.
+			LinearAxis axis = new LinearAxis(AxisType.Y);
+			double min = -1.797e9;
+			axis.setRange(new Range(min, BitConverter.Int64BitsToDouble(BitConverter.DoubleToInt64Bits(min) - 1)));
+			Assert.IsNotEmpty(axis.getMajorTickValues());
+		}
+
 		[Test]
 		public void MinorTicksSubdivideTheMajorStepWithoutRepeatingIt()
 		{
