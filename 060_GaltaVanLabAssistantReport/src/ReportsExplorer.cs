@@ -100,15 +100,15 @@ namespace GaltaVan.LabAssistant.Report
         }
 
         /// <summary>
-        /// Drops the closed form from the list and toolbar, then detaches so the form keeps no
-        /// handler into this explorer.
+        /// Detaches first (the base class disposes the closed form again, which raises Disposed
+        /// again on Mono), then drops the form from the list and toolbar.
         /// </summary>
         private void reportForm_Disposed(object source, EventArgs e)
         {
-            this.currentEntries = (Form[])ArrayUtilities.Remove(this.currentEntries, source);
-            base.UpdateToolBar(this.currentEntries);
             ((Form)source).Disposed -= reportForm_Disposed;
             ((Form)source).TextChanged -= reportForm_TextChanged;
+            this.currentEntries = (Form[])ArrayUtilities.Remove(this.currentEntries, source);
+            base.UpdateToolBar(this.currentEntries);
         }
 
         private void reportForm_TextChanged(object source, EventArgs e)
