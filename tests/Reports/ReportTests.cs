@@ -317,6 +317,30 @@ namespace GaltaVan.Tests.Reports
 		}
 
 		[Test]
+		public void AReportGraphsXAxisDrawsItsTickTexts()
+		{
+			// The x axis as a report's graph data builds it: the data's bottom line, texts shown.
+			GraphManipulator graph = new GraphManipulator();
+			ReportAxisData axisData = graph.getAxisData(graph.getAxis(GaltaVan.UI.Plots.AxisType.X, "Heat flow", "W", null, false));
+			GaltaVan.UI.Plots.ScalarAxis x = (GaltaVan.UI.Plots.ScalarAxis) new ScalarAxisType(0).createAxis(axisData);
+			using (GaltaVan.UI.Plots.PlotControl plot = new GaltaVan.UI.Plots.PlotControl())
+			{
+				plot.Size = new Size(400, 300);
+				plot.getPlot().addAxis(x);
+				plot.addPlotPart(new GaltaVan.Tests.UI.PlotCommandTests.RangePart(x, plot.getDefaultYAxis()));
+				GaltaVan.Tests.UI.PlotCommandTests.Draw(plot);
+				int found = 0;
+				foreach (GaltaVan.UI.Plots.DrawnPlotText text in plot.getPlot().getDrawnPlotTexts())
+				{
+					GaltaVan.UI.Plots.TickTextObjectId id = text.getPlotTextObjectId() as GaltaVan.UI.Plots.TickTextObjectId;
+					if (id != null && id.getAxis() == x)
+						found++;
+				}
+				Assert.Greater(found, 1, "the x axis draws its tick texts");
+			}
+		}
+
+		[Test]
 		public void TheSaveDialogListsTheFolderOnItsDiskPageAndSavesTheTypedName()
 		{
 			string folder = Path.Combine(Path.GetTempPath(), "reports-" + System.Guid.NewGuid().ToString("N"));

@@ -76,8 +76,18 @@ namespace GaltaVan.UI.Plots
 			this.typeStr = typeStr ?? "";
 			this.unitStr = unitStr ?? "";
 			this.flags = flags;
-			AxisLine line = axisLines[AxisLine.BOTTOM_LEFT_INDEX];
+			AxisLine line = DrawnLine;
 			line.wantAxisLine = line.wantTicksOut = line.wantTickTexts = line.wantTypeNUnitText = true;
+		}
+
+		/// <summary>
+		/// The line drawn at the bottom (x) or left (y) of the plot part area. Its slot is the one
+		/// on the side of the lower screen coordinate for a y axis and of the higher for an x axis,
+		/// where the reports' axes (060's ScalarAxisType) keep an x axis' bottom line.
+		/// </summary>
+		internal AxisLine DrawnLine
+		{
+			get { return axisLines[AxisType == AxisType.X ? AxisLine.TOP_RIGHT_INDEX : AxisLine.BOTTOM_LEFT_INDEX]; }
 		}
 
 		/// <summary>The value on the linear drawing scale (identity, log, reciprocal).</summary>
@@ -313,7 +323,7 @@ namespace GaltaVan.UI.Plots
 			using (Font tickFont = MakeFont(this.tickFont, style.TickFont))
 			using (Font textFont = MakeFont(this.axisTextFont, style.AxisTextFont))
 			{
-				if (style.DrawTickTexts && axisLines[AxisLine.BOTTOM_LEFT_INDEX].wantTickTexts)
+				if (style.DrawTickTexts && DrawnLine.wantTickTexts)
 				{
 					float extent = 0;
 					foreach (double v in getMajorTickValues())
@@ -364,7 +374,7 @@ namespace GaltaVan.UI.Plots
 			using (Brush tickBrush = new SolidBrush(style.TickTextColor))
 			using (Brush textBrush = new SolidBrush(AxisTextColor))
 			{
-				if (axisLines[AxisLine.BOTTOM_LEFT_INDEX].wantAxisLine)
+				if (DrawnLine.wantAxisLine)
 				{
 					if (x) g.DrawLine(axisPen, area.Left, basePos, area.Right, basePos);
 					else g.DrawLine(axisPen, basePos, area.Top, basePos, area.Bottom);
@@ -379,7 +389,7 @@ namespace GaltaVan.UI.Plots
 						DrawTick(g, majorPen, x, basePos, sign, AxisToScreen(v), majorLen);
 				}
 				float textExtent = 0;
-				if (style.DrawTickTexts && axisLines[AxisLine.BOTTOM_LEFT_INDEX].wantTickTexts)
+				if (style.DrawTickTexts && DrawnLine.wantTickTexts)
 				{
 					foreach (double v in major)
 					{

@@ -79,7 +79,7 @@ namespace GaltaVan.UI.Plots
 
 		public void setDrawTicks(bool draw, ScalarAxis axis)
 		{
-			AxisLine line = axis.axisLines[AxisLine.BOTTOM_LEFT_INDEX];
+			AxisLine line = axis.DrawnLine;
 			line.wantTicksOut = draw;
 			if (!draw)
 				axis.majorTicks.SizeOut = axis.minorTicks.SizeOut = 0;
@@ -88,7 +88,7 @@ namespace GaltaVan.UI.Plots
 
 		public void setDrawTickTexts(bool draw, ScalarAxis axis)
 		{
-			axis.axisLines[AxisLine.BOTTOM_LEFT_INDEX].wantTickTexts = draw;
+			axis.DrawnLine.wantTickTexts = draw;
 			Invalidate();
 		}
 
