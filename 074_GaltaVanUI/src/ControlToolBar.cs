@@ -102,7 +102,6 @@ namespace GaltaVan.UI
 
 		protected override void OnLayout(LayoutEventArgs levent)
 		{
-			base.OnLayout(levent);
 			int y = verticalGap + AutoScrollPosition.Y;
 			int width = Math.Max(buttonContentsSize.Width + 6, ClientSize.Width - 2 * horizontalMargin);
 			foreach (Control c in Controls)
@@ -114,6 +113,8 @@ namespace GaltaVan.UI
 			}
 			if ((autoResize & AutoResize.Height) != 0 && Dock == DockStyle.None)
 				Height = y - AutoScrollPosition.Y;
+			// The scroll range follows the buttons' places, so they are placed first.
+			base.OnLayout(levent);
 		}
 	}
 }
