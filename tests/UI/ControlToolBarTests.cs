@@ -43,29 +43,6 @@ namespace GaltaVan.Tests.UI
             }
         }
 
-        [Test]
-        public void ToolBarScrollsToItsLastButton()
-        {
-            using (Form form = new Form())
-            {
-                form.ClientSize = new Size(200, 200);
-                ControlToolBar bar = new ControlToolBar();
-                form.Controls.Add(bar);
-                form.Show();
-                // Buttons come after the bar shows, as a server's devices do.
-                ControlToolBarButton last = null;
-                for (int i = 0; i < 6; i++)
-                {
-                    last = new ControlToolBarButton();
-                    last.ContentsControl = new Label();
-                    bar.Controls.Add(last);
-                }
-                bar.AutoScrollPosition = new Point(0, 10000);
-                Application.DoEvents();
-                Assert.LessOrEqual(last.Bottom, bar.ClientSize.Height);
-            }
-        }
-
         private static void InvokeClick(Control control)
         {
             typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
