@@ -240,16 +240,16 @@ namespace GaltaVan.Util
 		/// <summary>Reads the number that starts at <paramref name="start"/> (invariant form: digits, sign, '.', exponent).</summary>
 		public static double FastStringToDouble(string text, int start)
 		{
-			return FastStringToDouble(text, ref start);
+			int end = NumberEnd(i => i < text.Length ? text[i] : '\0', start);
+			return double.Parse(text.Substring(start, end - start), NumberStyles.Float, CultureInfo.InvariantCulture);
 		}
 
-		/// <summary>As <see cref="FastStringToDouble(string, int)"/>; <paramref name="position"/> is moved past the number.</summary>
-		public static double FastStringToDouble(string text, ref int position)
+		/// <summary>Reads the number at the start of the first <paramref name="end"/> characters of the text ("150%" gives 150); <paramref name="end"/> is moved to the number's end.</summary>
+		public static double FastStringToDouble(string text, ref int end)
 		{
-			int end = NumberEnd(i => i < text.Length ? text[i] : '\0', position);
-			double value = double.Parse(text.Substring(position, end - position), NumberStyles.Float, CultureInfo.InvariantCulture);
-			position = end;
-			return value;
+			int limit = end;
+			end = NumberEnd(i => i < limit && i < text.Length ? text[i] : '\0', 0);
+			return double.Parse(text.Substring(0, end), NumberStyles.Float, CultureInfo.InvariantCulture);
 		}
 
 		/// <summary>As <see cref="FastStringToDouble(string, ref int)"/>, on ASCII bytes.</summary>

@@ -87,9 +87,10 @@ namespace GaltaVan.Tests.Util
 		[Test]
 		public void ReadsNumberAndMovesPast()
 		{
-			int position = 5;
-			Assert.AreEqual(-1.5e3, NumberConvert.FastStringToDouble("zoom=-1.5e3x", ref position));
-			Assert.AreEqual(11, position);
+			int end = 4;
+			Assert.AreEqual(150.0, NumberConvert.FastStringToDouble("150%", ref end));
+			Assert.AreEqual(3, end);
+			Assert.AreEqual(-1.5e3, NumberConvert.FastStringToDouble("zoom=-1.5e3x", 5));
 			Assert.AreEqual(2.0, NumberConvert.FastStringToDouble("2e", 0));
 		}
 	}
