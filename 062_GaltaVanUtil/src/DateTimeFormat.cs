@@ -4,8 +4,8 @@ namespace GaltaVan.Util
 {
 	/// <summary>
 	/// How <see cref="TimeConvert"/> writes a time: the parts (Date, Time), their order or style
-	/// (YearMonthDay, DayMonthYear, LongDate, ISO 8601), or a relative display (RELATIVE_DATE: the
-	/// value is a duration; NonZero: leading zero units left out). Names of one style share its value.
+	/// (YearMonthDay, DayMonthYear, LongDate, ISO 8601), or a relative date (RELATIVE_DATE, NonZero: the
+	/// date is told beside the time, relative to today). Names of one style share its value.
 	/// </summary>
 	[Flags]
 	public enum DateTimeFormat

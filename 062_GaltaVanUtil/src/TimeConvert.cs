@@ -5,7 +5,7 @@ using System.Text;
 namespace GaltaVan.Util
 {
 	/// <summary>
-	/// Writes absolute times (seconds since 1970 UTC, as <see cref="AbsTime"/> holds them) and durations as text.
+	/// Writes absolute times (seconds since 1970 UTC, as <see cref="AbsTime"/> holds them) as text.
 	/// Of the two <see cref="TimeBase"/> arguments the finer unit is the precision and the coarser one the
 	/// largest unit; UTC or ZuluTime among them shows the time in UTC (with a 'Z'), else it is local;
 	/// without a unit the precision is the second.
@@ -56,8 +56,10 @@ namespace GaltaVan.Util
 				return "";
 			TimeBase precision, largest;
 			Units(a, b, out precision, out largest);
+			// A relative date is still an absolute time: its date is told beside it (a table's
+			// header, relative to today), so below a largest unit of a day only the time of day shows.
 			if ((format & DateTimeFormat.RELATIVE_DATE) != 0)
-				return DurationToString(time, largest, precision, (format & DateTimeFormat.NonZero) == DateTimeFormat.NonZero);
+				format = largest != TimeBase.UNDEFINED && largest < TimeBase.Day ? DateTimeFormat.Time : DateTimeFormat.DateAndTime;
 			bool utc = IsUtc(a) || IsUtc(b);
 			DateTime dateTime = Epoch.AddTicks((long)Math.Round(time * 1e7));
 			if (!utc)
@@ -170,34 +172,6 @@ namespace GaltaVan.Util
 			if (utc)
 				result.Append("'Z'");
 			return result.ToString();
-		}
-
-		/// <summary>A duration as "[-][Nd ]hh:mm:ss[.fff]", days only when the largest unit allows; with
-		/// <paramref name="skipZero"/> leading zero units are left out.</summary>
-		private static string DurationToString(double seconds, TimeBase largest, TimeBase precision, bool skipZero)
-		{
-			StringBuilder sb = new StringBuilder();
-			if (seconds < 0)
-			{
-				sb.Append('-');
-				seconds = -seconds;
-			}
-			TimeSpan span = TimeSpan.FromTicks((long)Math.Round(seconds * 1e7));
-			bool days = largest == TimeBase.UNDEFINED || largest >= TimeBase.Day;
-			long hours = days ? span.Hours : (long)span.TotalHours;
-			if (days && (span.Days > 0 || !skipZero))
-				sb.Append(span.Days).Append("d ");
-			if (!skipZero || hours > 0 || sb.Length > 1)
-				sb.Append(hours.ToString("00", CultureInfo.InvariantCulture)).Append(':');
-			sb.Append(span.Minutes.ToString("00", CultureInfo.InvariantCulture));
-			if (precision < TimeBase.Minute)
-			{
-				sb.Append(':').Append(span.Seconds.ToString("00", CultureInfo.InvariantCulture));
-				string fraction = FractionFormat(precision);
-				if (fraction.Length > 0)
-					sb.Append(new DateTime(span.Ticks % TimeSpan.TicksPerSecond).ToString(fraction, CultureInfo.InvariantCulture));
-			}
-			return sb.ToString();
 		}
 	}
 }

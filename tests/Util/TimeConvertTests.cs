@@ -45,11 +45,12 @@ namespace GaltaVan.Tests.Util
 		}
 
 		[Test]
-		public void RelativeTimeIsADuration()
+		public void RelativeDateIsAnAbsoluteTimeFromItsLargestUnit()
 		{
-			Assert.AreEqual("26:03:04", TimeConvert.DoubleAbsTimeToString(93784, new TimeFormat(DateTimeFormat.RELATIVE_DATE, TimeBase.HOUR, TimeBase.SECOND)));
-			Assert.AreEqual("1d 02:03:04", TimeConvert.DoubleAbsTimeToString(93784, DateTimeFormat.RELATIVE_DATE, TimeBase.Days, TimeBase.Seconds));
-			Assert.AreEqual("03:04.500", TimeConvert.DoubleAbsTimeToString(184.5, DateTimeFormat.NonZero, TimeBase.Hours, TimeBase.Millisecond));
+			// A table's time column (RELATIVE_DATE from the hour): the time of day, not hours since 1970.
+			DateTime local = TimeConvert.DoubleToLocalDateTime(Time);
+			Assert.AreEqual(local.ToString("HH:mm:ss", CultureInfo.InvariantCulture), TimeConvert.DoubleAbsTimeToString(Time, new TimeFormat(DateTimeFormat.RELATIVE_DATE, TimeBase.HOUR, TimeBase.SECOND)));
+			Assert.AreEqual(local.ToString("MM/dd/yyyy HH:mm:ss", CultureInfo.InvariantCulture), TimeConvert.DoubleAbsTimeToString(Time, new TimeFormat(DateTimeFormat.RELATIVE_DATE, TimeBase.YEAR, TimeBase.SECOND)));
 		}
 
 		[Test]
