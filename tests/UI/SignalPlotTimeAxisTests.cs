@@ -21,6 +21,8 @@ namespace GaltaVan.Tests.UI
 				time.Add(end - 40 + 10.0 * i);
 				signal.Add(1e-6 * i);
 			}
+			// As an experiment's signal table: its times count from the reaction start.
+			table.createInfo().setTime("timeOrigin", end - 100);
 			return table;
 		}
 
@@ -30,7 +32,7 @@ namespace GaltaVan.Tests.UI
 		}
 
 		[Test]
-		public void TheMainSectionPlotStartsAtItsDefaultStartAndTheDeviceViewShowsItsLastMinutes()
+		public void TheMainSectionPlotStartsAtItsDefaultStartWithItsSignalAndTheDeviceViewShowsItsLastMinutes()
 		{
 			double now = AbsTime.GetDoubleAbsoluteTime();
 			using (PlotControl plotControl = new PlotControl())
@@ -43,6 +45,10 @@ namespace GaltaVan.Tests.UI
 				plotter.AddEntry(new TablePlotter.TablePlotEntry(Signal(now), "time", "signal"));
 				Assert.AreEqual(now - 300, TimeAxisRange(plotControl).From);
 				Assert.AreEqual(now, TimeAxisRange(plotControl).To, 1e-6);
+				// The signal keeps its values: the time origin shifts times alone (it showed -1.797E+9 W).
+				Range signalRange = plotControl.getAxes().OfType<ScalarAxis>().Single(a => a.AxisType == AxisType.Vertical).AxisRange;
+				Assert.That(signalRange.Min, Is.InRange(-1e-5, 0.0));
+				Assert.That(signalRange.Max, Is.InRange(4e-6, 1e-5));
 			}
 			using (PlotControl plotControl = new PlotControl())
 			{

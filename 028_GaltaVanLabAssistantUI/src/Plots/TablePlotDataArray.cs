@@ -53,6 +53,10 @@ namespace GaltaVan.LabAssistant.UI.Plots {
 			if (table == null) {
 				throw new ArgumentException("table must not be null");
 			}
+			// The time origin shifts time columns alone: a signal plotted against time keeps its values.
+			Func<string, bool> isTime = name => name != null && table.getColumnType(name) != null && table.getColumnType(name).Type == DataType.TIME;
+			if (!isTime(xColumnName)) m_timeOriginX = 0;
+			if (!isTime(yColumnName)) m_timeOriginY = 0;
 			this.table = table;
 			this.xColumnName = xColumnName;
 			this.yColumnName = yColumnName;
