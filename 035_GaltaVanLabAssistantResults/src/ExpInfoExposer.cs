@@ -355,7 +355,10 @@ namespace GaltaVan.LabAssistant.Results
 					foreach (PredefinedValuePlot.PlotInfo plotInfo in PredefinedValuePlot.getPlotInfos(table, true))
 					{
 						PredefinedValuePlot.XYPlotInfo xyInfo = plotInfo as PredefinedValuePlot.XYPlotInfo;
-						if (xyInfo == null)
+						// The report wizard finds a curve's chosen plots by name: a plot named as one
+						// before it is left out (the plots derived from a table are all named by one
+						// resource key here, and the wizard added the first of them once for each).
+						if (xyInfo == null || plots.Exists(p => p.LocalizedName == xyInfo.localizedPlotName))
 							continue;
 						Plot plot = new Plot(xyInfo.localizedPlotName, xyInfo.xColumn, xyInfo.yColumn);
 						plots.Add(plot);
