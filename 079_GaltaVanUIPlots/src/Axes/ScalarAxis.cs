@@ -320,21 +320,21 @@ namespace GaltaVan.UI.Plots
 		internal override int measureDepth(Graphics g, PlotDrawStyle style)
 		{
 			int d = (int)Math.Max(1, majorTicks.SizeOut) + 2;
-			using (Font tickFont = MakeFont(this.tickFont, style.TickFont))
-			using (Font textFont = MakeFont(this.axisTextFont, style.AxisTextFont))
+			using (Font tickFont = MakeFont(g, this.tickFont, style.TickFont))
+			using (Font textFont = MakeFont(g, this.axisTextFont, style.AxisTextFont))
 			{
 				if (style.DrawTickTexts && DrawnLine.wantTickTexts)
 				{
 					float extent = 0;
 					foreach (double v in getMajorTickValues())
 					{
-						SizeF size = g.MeasureString(FormatTick(v), tickFont);
+						SizeF size = MeasureText(g, FormatTick(v), tickFont);
 						extent = Math.Max(extent, AxisType == AxisType.X ? size.Height : size.Width);
 					}
 					d += (int)Math.Ceiling(extent);
 				}
 				if (style.DrawAxisTexts && getAxisText().Length > 0)
-					d += (int)Math.Ceiling(g.MeasureString("Ag", textFont).Height) + 2;
+					d += (int)Math.Ceiling(MeasureText(g, "Ag", textFont).Height) + 2;
 			}
 			depth = d;
 			return d;
@@ -369,8 +369,8 @@ namespace GaltaVan.UI.Plots
 			using (Pen axisPen = new Pen(AxisLineColor, axisLinePenDescr != null && axisLinePenDescr.Width > 0 ? (float)axisLinePenDescr.GetWidth(plot == null ? null : plot.GraphicsScale) : style.AxisLineWidth))
 			using (Pen majorPen = new Pen(majorTicks.TickOutPen != null ? majorTicks.TickOutPen.Color : style.MajorTickColor))
 			using (Pen minorPen = new Pen(minorTicks.TickOutPen != null ? minorTicks.TickOutPen.Color : style.MinorTickColor))
-			using (Font tickFont = MakeFont(this.tickFont, style.TickFont))
-			using (Font textFont = MakeFont(this.axisTextFont, style.AxisTextFont))
+			using (Font tickFont = MakeFont(g, this.tickFont, style.TickFont))
+			using (Font textFont = MakeFont(g, this.axisTextFont, style.AxisTextFont))
 			using (Brush tickBrush = new SolidBrush(style.TickTextColor))
 			using (Brush textBrush = new SolidBrush(AxisTextColor))
 			{
@@ -394,7 +394,7 @@ namespace GaltaVan.UI.Plots
 					foreach (double v in major)
 					{
 						string text = FormatTick(v);
-						SizeF size = g.MeasureString(text, tickFont);
+						SizeF size = MeasureText(g, text, tickFont);
 						int p = AxisToScreen(v);
 						PointF at = x ? new PointF(p - size.Width / 2, basePos + majorLen + 1)
 							: new PointF(basePos - majorLen - 1 - size.Width, p - size.Height / 2);
@@ -407,7 +407,7 @@ namespace GaltaVan.UI.Plots
 				string axisText = getAxisText();
 				if (style.DrawAxisTexts && axisText.Length > 0)
 				{
-					SizeF size = g.MeasureString(axisText, textFont);
+					SizeF size = MeasureText(g, axisText, textFont);
 					RectangleF drawn;
 					if (x)
 					{
@@ -459,11 +459,36 @@ namespace GaltaVan.UI.Plots
 			g.Restore(state);
 		}
 
-		private static Font MakeFont(FontDescr descr, Font fallback)
+		/// <summary>The size of a text in the graphics' own units, measured in device pixels as
+		/// DrawText draws it (Mono measures a string in pixels whatever the page unit).</summary>
+		private static SizeF MeasureText(Graphics g, string text, Font font)
+		{
+			float unit = DevicePerUnit(g);
+			GraphicsState state = g.Save();
+			g.ResetTransform();
+			g.PageUnit = GraphicsUnit.Pixel;
+			g.PageScale = 1;
+			SizeF size = g.MeasureString(text, font);
+			g.Restore(state);
+			return new SizeF(size.Width / unit, size.Height / unit);
+		}
+
+		/// <summary>Device pixels of one unit of the graphics' own coordinates.</summary>
+		private static float DevicePerUnit(Graphics g)
+		{
+			PointF[] p = new GaltaVan.Drawing.GdiGraphics(g).ToDevice(new PointF(0, 0), new PointF(1, 0));
+			return (float)Math.Sqrt((p[1].X - p[0].X) * (p[1].X - p[0].X) + (p[1].Y - p[0].Y) * (p[1].Y - p[0].Y));
+		}
+
+		/// <summary>The font of a text in device pixels, as DrawText draws it: where the plot has a
+		/// graphics scale (a report's graph at its zoom, or printed) its size follows that scale.</summary>
+		private Font MakeFont(Graphics g, FontDescr descr, Font fallback)
 		{
 			if (descr == null)
 				return (Font)fallback.Clone();
-			return new Font(descr.Name, descr.Size, descr.Style, descr.Unit);
+			if (plot == null || plot.GraphicsScale == null)
+				return new Font(descr.Name, descr.Size, descr.Style, descr.Unit);
+			return new Font(descr.Name, descr.GetSize(plot.GraphicsScale) * DevicePerUnit(g), descr.Style, GraphicsUnit.Pixel);
 		}
 	}
 }
