@@ -58,6 +58,14 @@ namespace GaltaVan.LabAssistant.UI.Plots {
 			this.yColumnName = yColumnName;
 			DataType yType = table.getColumnType(yColumnName);
 			yIsString = yType != null && yType.Type == DataType.STRING;
+			// Without a "timeOrigin" in the table's info its times count from its first row, as its
+			// baseline functions take them (BaselineFunctionBase.AcquireTimeOrigin).
+			DataSet info = table.getInfo();
+			DataType xType = xColumnName == null ? null : table.getColumnType(xColumnName);
+			if ((info == null || !info.exists("timeOrigin")) && xType != null && xType.Type == DataType.TIME)
+				using (table.lockNonRecursive(LockType.READ))
+					if (table.getDoubleColumn(xColumnName).Count > 0)
+						m_timeOriginX = table.getDoubleColumn(xColumnName)[0];
 			dataTypes = new PlotDataType[] { PlotDataType.X, yIsString ? PlotDataType.Xlabel : PlotDataType.Y };
 		}
 
