@@ -166,7 +166,12 @@ namespace GaltaVan.Tests.Reports
 			foreach (string field in new string[] { "operator", "project", "subProject" })
 				administrative.setString(field, field, "Amino acids");
 			experiment.addDataSet(null, "samples", "Samples").addDataSet(null, "A", "Sample A").setString("name", "Name", "Glycine");
-			results.addDataSet(null, "dataSeries", "Data series").addValue(HeatFlow(), "heatflowA", "Heat flow A");
+			// Two value columns: the plots derived from the table share one name here.
+			TableValue series = HeatFlow();
+			IDoubleVector temperature = series.addDoubleColumn("temperature", "Temperature", "Temperature", "C");
+			for (int i = 0; i < 5; i++)
+				temperature.Add(25);
+			results.addDataSet(null, "dataSeries", "Data series").addValue(series, "heatflowA", "Heat flow A");
 			string path = Path.Combine(Path.GetTempPath(), "results-" + System.Guid.NewGuid() + ".rslt");
 			// The results report's layout ships in the program's data folder, where the program finds it.
 			string layoutFolder = Path.Combine(GaltaVan.LabAssistant.Core.LabAssistantSettings.InternalApplicationDataFolder, "Results");
@@ -193,7 +198,7 @@ namespace GaltaVan.Tests.Reports
 							plots += ((GraphLayoutObjectInfo) box.Info).getGraphData().getDataSet("data.plots").size();
 					}
 					StringAssert.Contains("Glycine", text, "the sample's name is in the report's text");
-					Assert.AreEqual(1, plots, "the data series is plotted in the report's graph");
+					Assert.AreEqual(1, plots, "the data series is plotted in the report's graph, once");
 				}
 			}
 			finally
@@ -317,6 +322,41 @@ namespace GaltaVan.Tests.Reports
 		}
 
 		[Test]
+		public void AReportGraphCountsItsTimesFromTheirOrigin()
+		{
+			// An experiment's table names its time origin in its info; a table without one counts
+			// from its first row.
+			foreach (bool withOrigin in new bool[] { true, false })
+			{
+				DataSet results = new DataSet();
+				TableValue table = new TableValue();
+				IDoubleVector time = table.addTimeColumn("time", "Time");
+				IDoubleVector heatflow = table.addDoubleColumn("heatflow", "Heat flow", "Heat flow", "W");
+				for (int i = 0; i < 5; i++)
+				{
+					time.Add(1.7e9 + 10 * i);
+					heatflow.Add(0.001 * i);
+				}
+				if (withOrigin)
+					table.createInfo().setTime("timeOrigin", "Time origin", 1.7e9 - 100);
+				results.addValue(table, "heatflow");
+				ReportGenerator generator = new ReportGenerator(ResultsLayout());
+				generator.begin();
+				generator.getGraph("commonGraph").print("Graph 1").AddTable(new ExternalValue(results.getValue("heatflow")), "time", "heatflow", "Sample A");
+				GraphViewElement view = new GraphViewElement((LayoutBox) generator.end().getReportLayout().layoutObjects[1]);
+				view.Plot.updateAutoscale();
+				GaltaVan.UI.Plots.ScalarAxis x = null;
+				foreach (GaltaVan.UI.Plots.Axis axis in view.Plot.getAxes())
+					if (axis.AxisType == GaltaVan.UI.Plots.AxisType.X)
+						x = (GaltaVan.UI.Plots.ScalarAxis) axis;
+				Assert.AreEqual(GaltaVan.UI.Plots.AxisUnitType.RELATIVE_TIME, x.UnitType);
+				double first = withOrigin ? 100 : 0;
+				Assert.That(x.AxisRange.From, Is.InRange(first - 20, first), "the time axis shows the data's times from their origin");
+				Assert.That(x.AxisRange.To, Is.InRange(first + 40, first + 60));
+			}
+		}
+
+		[Test]
 		public void AReportGraphsXAxisDrawsItsTickTexts()
 		{
 			// The x axis as a report's graph data builds it: the data's bottom line, texts shown.
@@ -337,6 +377,18 @@ namespace GaltaVan.Tests.Reports
 						found++;
 				}
 				Assert.Greater(found, 1, "the x axis draws its tick texts");
+				// At the report's zoom (the graph's pixels an inch), half as many pixels draw half
+				// as large texts.
+				float[] heights = new float[2];
+				for (int i = 0; i < 2; i++)
+				{
+					plot.getPlot().GraphicsScale = GaltaVan.Drawing.GraphicsScale.FromPixel(96 / (i + 1));
+					GaltaVan.Tests.UI.PlotCommandTests.Draw(plot);
+					foreach (GaltaVan.UI.Plots.DrawnPlotText text in plot.getPlot().getDrawnPlotTexts())
+						if (text.getPlotTextObjectId() is GaltaVan.UI.Plots.TickTextObjectId)
+							heights[i] = text.Rectangle.Height;
+				}
+				Assert.AreEqual(heights[0] / 2, heights[1], heights[0] / 8, "the tick texts follow the zoom");
 			}
 		}
 
