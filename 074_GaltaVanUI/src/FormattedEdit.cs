@@ -38,6 +38,7 @@ namespace GaltaVan.UI
 			edit.TextChanged += new EventHandler(edit_TextChanged);
 			edit.KeyPress += delegate(object sender, KeyPressEventArgs e) { OnKeyPress(e); };
 			edit.Leave += delegate(object sender, EventArgs e) { showValue(); };
+			edit.LostFocus += delegate(object sender, EventArgs e) { base.OnLostFocus(e); };
 			Controls.Add(edit);
 			Size = new Size(100, edit.PreferredHeight);
 		}
@@ -193,6 +194,17 @@ namespace GaltaVan.UI
 			set { edit.AcceptsReturn = value; }
 		}
 
+		/// <summary>With WantReturn, Return is the edit's own key press, not the form's accept button.</summary>
+		protected override bool ProcessDialogKey(Keys keyData)
+		{
+			if (keyData == Keys.Return && WantReturn)
+			{
+				OnKeyPress(new KeyPressEventArgs('\r'));
+				return true;
+			}
+			return base.ProcessDialogKey(keyData);
+		}
+
 		[Browsable(true), DesignerSerializationVisibility(DesignerSerializationVisibility.Visible)]
 		public override string Text
 		{
@@ -212,6 +224,11 @@ namespace GaltaVan.UI
 			base.OnGotFocus(e);
 			if (allowFocus)
 				edit.Focus();
+		}
+
+		/// <summary>Focus handed on to the inner edit does not leave the control: its lost focus is the edit's (as ReactionEdit's).</summary>
+		protected override void OnLostFocus(EventArgs e)
+		{
 		}
 
 		private void edit_TextChanged(object sender, EventArgs e)

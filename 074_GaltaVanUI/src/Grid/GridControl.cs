@@ -450,7 +450,7 @@ namespace GaltaVan.UI
 				case CellType.BOOLEAN:
 					return "";
 				default:
-					return Convert.ToString(data, CultureInfo.CurrentCulture);
+					return data is CDouble ? NumberConvert.DoubleToString(toDouble(data), formatStr) : Convert.ToString(data, CultureInfo.CurrentCulture);
 			}
 		}
 
@@ -532,7 +532,7 @@ namespace GaltaVan.UI
 			}
 			else
 			{
-				Color color = format != null ? format.getTextColor() : ForeColor;
+				Color color = format != null && format.getTextColor() != Color.Transparent ? format.getTextColor() : ForeColor;
 				using (Brush brush = new SolidBrush(color))
 				using (StringFormat sf = format != null && format.StringDrawFormat != null
 					? (StringFormat)format.StringDrawFormat.Clone() : new StringFormat())
@@ -719,6 +719,19 @@ namespace GaltaVan.UI
 					customEditor.LostFocus += customEditor_LostFocus;
 					customEditor.KeyPress += customEditor_KeyPress;
 					customEditor.Focus();
+					// The key that began the edit goes to the editor's text, as it does to the text box.
+					Control typedInto = text != null ? focusedIn(this) : null;
+					if (typedInto is TextBox)
+					{
+						typedInto.Text = text;
+						((TextBox)typedInto).SelectionStart = text.Length;
+					}
+					else if (typedInto is ComboBox)
+					{
+						((ComboBox)typedInto).SelectedIndex = -1;
+						typedInto.Text = text;
+						((ComboBox)typedInto).SelectionStart = text.Length;
+					}
 					return true;
 				}
 			}
@@ -731,6 +744,17 @@ namespace GaltaVan.UI
 			textEditor.Focus();
 			textEditor.SelectionStart = textEditor.Text.Length;
 			return true;
+		}
+
+		private static Control focusedIn(Control parent)
+		{
+			foreach (Control child in parent.Controls)
+			{
+				Control focused = child.Focused ? child : focusedIn(child);
+				if (focused != null)
+					return focused;
+			}
+			return null;
 		}
 
 		private void textEditor_KeyDown(object sender, KeyEventArgs e)
@@ -801,6 +825,8 @@ namespace GaltaVan.UI
 				editor.LostFocus -= customEditor_LostFocus;
 				editor.KeyPress -= customEditor_KeyPress;
 				editor.Visible = false;
+				// Taken out of the grid, as the text box is disabled: else Mono hands the grid's focus on to it.
+				editor.Parent = null;
 				editor.Dispose();
 			}
 			// Disabled while hidden: else Mono hands the grid's focus on to the hidden editor, which

@@ -39,7 +39,10 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.FlowControl.
 		{
 			this.wizard = wizard;
 			if (wizard != null)
+			{
 				clientCache = (FlowAmpouleWizardClientCache)ExperimentControllerClientManager.GetClientCache(wizard);
+				clientCache.ProfileChanged += clientCache_ProfileChanged;
+			}
 
 			SuspendLayout();
 			AddPage(FlowAmpouleWizard.PAGE_WELCOME, "Welcome to the flow control calorimeter experiment wizard",
@@ -304,6 +307,13 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.FlowControl.
 			UpdateReference();
 		}
 
+		/// <summary>A profile edit can change whether the profile page may be left.</summary>
+		private void clientCache_ProfileChanged(object sender, EventArgs e)
+		{
+			if (CurrentPage == FlowAmpouleWizard.PAGE_DEFINE_TEMP_PROFILE)
+				UpdateWizardButtons();
+		}
+
 		/// <summary>Shows the time left of the humidity hold while the profile runs.</summary>
 		private void timer_Tick(object sender, EventArgs e)
 		{
@@ -323,6 +333,8 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.FlowControl.
 			if (disposing)
 			{
 				timer.Dispose();
+				if (clientCache != null)
+					clientCache.ProfileChanged -= clientCache_ProfileChanged;
 				if (profileMatrix != null)
 					profileMatrix.Dispose();
 				if (runningProfileMatrix != null)
