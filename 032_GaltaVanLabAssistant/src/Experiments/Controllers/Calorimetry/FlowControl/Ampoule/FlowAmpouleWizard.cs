@@ -987,12 +987,12 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.FlowControl.
                             {
                                 this.profileIterator.Start();
                                 // The first entry may take its starting RH from the current target
-                                // of the thermostat interface instead of the profile. The change
+                                // of the flow controller instead of the profile. The change
                                 // is announced so that views show the resolved value.
                                 if (this.profile.Entries.Count > 0 &&
                                     this.profile.Entries[0].UseInitialRH)
                                 {
-                                    this.profile.Entries[0].SetInitialRH(((IReadTargetRHInterface)this.ThermostatInterface).GetTargetRH());
+                                    this.profile.Entries[0].SetInitialRH(((IReadTargetRHInterface)this.FlowControlInterface).GetTargetRH());
                                     FlowProfileEventArgs pce = new FlowProfileEventArgs(profile);
                                     OnProfileChanged(pce);
                                 }

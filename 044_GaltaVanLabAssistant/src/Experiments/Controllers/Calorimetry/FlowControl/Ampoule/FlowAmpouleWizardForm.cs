@@ -101,6 +101,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.FlowControl.
 				"Press \"Finish\" to create the results file for this experiment.");
 			SubscriberCheckbox doNotOpen = new SubscriberCheckbox();
 			doNotOpen.DataSetKey = "wizSettings.doNotOpenResults";
+			doNotOpen.ValueTransfer = ValueTransfer.OnStateChange;
 			doNotOpen.Text = "Do not open created results files";
 			doNotOpen.Location = new Point(10, 100);
 			doNotOpen.Size = new Size(300, 20);
@@ -176,6 +177,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.FlowControl.
 		{
 			SubscriberCheckbox want = new SubscriberCheckbox();
 			want.DataSetKey = wantKey;
+			want.ValueTransfer = ValueTransfer.OnStateChange;
 			want.Text = "Wait for signal stability";
 			want.Location = new Point(10, top);
 			want.Size = new Size(300, 20);
