@@ -39,7 +39,10 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.FlowControl.
 		{
 			this.wizard = wizard;
 			if (wizard != null)
+			{
 				clientCache = (FlowAmpouleWizardClientCache)ExperimentControllerClientManager.GetClientCache(wizard);
+				clientCache.ProfileChanged += clientCache_ProfileChanged;
+			}
 
 			SuspendLayout();
 			AddPage(FlowAmpouleWizard.PAGE_WELCOME, "Welcome to the flow control calorimeter experiment wizard",
@@ -98,6 +101,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.FlowControl.
 				"Press \"Finish\" to create the results file for this experiment.");
 			SubscriberCheckbox doNotOpen = new SubscriberCheckbox();
 			doNotOpen.DataSetKey = "wizSettings.doNotOpenResults";
+			doNotOpen.ValueTransfer = ValueTransfer.OnStateChange;
 			doNotOpen.Text = "Do not open created results files";
 			doNotOpen.Location = new Point(10, 100);
 			doNotOpen.Size = new Size(300, 20);
@@ -173,6 +177,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.FlowControl.
 		{
 			SubscriberCheckbox want = new SubscriberCheckbox();
 			want.DataSetKey = wantKey;
+			want.ValueTransfer = ValueTransfer.OnStateChange;
 			want.Text = "Wait for signal stability";
 			want.Location = new Point(10, top);
 			want.Size = new Size(300, 20);
@@ -304,6 +309,13 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.FlowControl.
 			UpdateReference();
 		}
 
+		/// <summary>A profile edit can change whether the profile page may be left.</summary>
+		private void clientCache_ProfileChanged(object sender, EventArgs e)
+		{
+			if (CurrentPage == FlowAmpouleWizard.PAGE_DEFINE_TEMP_PROFILE)
+				UpdateWizardButtons();
+		}
+
 		/// <summary>Shows the time left of the humidity hold while the profile runs.</summary>
 		private void timer_Tick(object sender, EventArgs e)
 		{
@@ -323,6 +335,8 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.FlowControl.
 			if (disposing)
 			{
 				timer.Dispose();
+				if (clientCache != null)
+					clientCache.ProfileChanged -= clientCache_ProfileChanged;
 				if (profileMatrix != null)
 					profileMatrix.Dispose();
 				if (runningProfileMatrix != null)
