@@ -56,10 +56,11 @@ namespace GaltaVan.Util
 			m_factors = factors;
 		}
 
-		/// <summary>Reads a unit from its text; null for null. A null unit counts as dimensionless in products and quotients.</summary>
+		/// <summary>Reads a unit from its text; null for null or an empty text (no unit: a wanted unit of "" converts
+		/// nothing). A null unit counts as dimensionless in products and quotients.</summary>
 		public static Unit Create(string text)
 		{
-			if (text == null)
+			if (text == null || text.Trim().Length == 0)
 				return null;
 			List<KeyValuePair<string, int>> factors = new List<KeyValuePair<string, int>>();
 			int sign = 1;

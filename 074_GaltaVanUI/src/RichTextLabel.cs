@@ -37,6 +37,17 @@ namespace GaltaVan.UI
 			}
 		}
 
+		/// <summary>Plain text: setting it shows that text (its RTF is made from it), as forms set titles that change.</summary>
+		public override string Text
+		{
+			get { return base.Text; }
+			set
+			{
+				base.Text = value;
+				RTF = RichText.convertPlainTextToRTF(value ?? "");
+			}
+		}
+
 		[DefaultValue(true)]
 		public bool WordWrap
 		{

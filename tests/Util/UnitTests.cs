@@ -33,6 +33,8 @@ namespace GaltaVan.Tests.Util
 			Assert.AreEqual(3.6e6, conversion.multiplier, 1e-3);
 			Assert.AreEqual(Unit.Create("mJ/h"), conversion.unit);
 			Assert.IsNull(Unit.WATT.WantUnit("J"));
+			// A wanted unit of "" (the signal conditions' standard deviation) is no unit: nothing to convert to.
+			Assert.IsNull(Unit.Create(""));
 		}
 	}
 }
