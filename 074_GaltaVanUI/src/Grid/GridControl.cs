@@ -533,6 +533,9 @@ namespace GaltaVan.UI
 			else
 			{
 				Color color = format != null ? format.getTextColor() : ForeColor;
+				// A transparent text colour is the grid's own, as the profile matrices' editors take it.
+				if (color == Color.Transparent)
+					color = ForeColor;
 				using (Brush brush = new SolidBrush(color))
 				using (StringFormat sf = format != null && format.StringDrawFormat != null
 					? (StringFormat)format.StringDrawFormat.Clone() : new StringFormat())
