@@ -196,6 +196,9 @@ namespace GaltaVan.Util
 		{
 			if (want == null)
 				return null;
+			// No wanted symbols ("" as the forms' designers give it): the value keeps its own unit.
+			if (want.m_factors.Count == 0)
+				return new Conversion(this, 1);
 			Dictionary<string, int> mine, theirs;
 			double scaleMine = Reduce(this, out mine), scaleTheirs = Reduce(want, out theirs);
 			if (mine.Count != theirs.Count)
