@@ -452,6 +452,12 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Validation
                     base.OnPageReached( forward, firstTime );
                     break;
                 case PAGE_MEASURE_BASELINE:
+                    // The measurement runs on the server: the experiment is handed on here and
+                    // resumes there on this page (DoResume), where it is reached again.
+                    if( !IsResuming && TransferExperiment() )
+                    {
+                        break;
+                    }
                     DataSet wizardSettings = WizardSettings;
                     DataSet myInitBaselineSettings = wizardSettings.getDataSet( "initialBaseline" );
                     // Baseline runs for 300 s. AbortPulse is called first so the baseline is
