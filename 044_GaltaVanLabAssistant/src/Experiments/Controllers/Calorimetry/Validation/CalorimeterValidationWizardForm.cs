@@ -99,11 +99,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Validation {
 			// With a null wizard (the parameterless constructor) the form keeps only its designer
 			// state: page ids, client cache, dataset and edit bindings all stay unset.
 			if ( validationWizard != null ) {
-				wizard = validationWizard;
-
-				timeMarkers = wizard.getTimeMarkers();
-				timeMarkersEntry = TablePlotter.CreateEventVectorPlotEntry( timeMarkers, null, Color.Cyan );
-				timeMarkersEntry.IsSelectable = false;
+				FollowWizard( validationWizard );
 
 				// Page ids must match the constants that NextText, ShowPage,
 				// OnSelectedPageChanging and the timer switch on; a page left unassigned falls
@@ -122,19 +118,42 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Validation {
 				// select control and the results checkbox use in their DataSetKey values.
 				formDataset = new DataSet();
 				formDataset.addValue( WizardSettings, "wizSettings" );
-
-				ExperimentInfo expInfo = wizard.ExperimentInfo;
-				DataSet localExperimentInfo = expInfo.ExperimentInfoDataSet;
-				// The six edits are bound to values of the "general" sub-dataset of the experiment
-				// info, so the entered voltages and resistance go straight into that dataset.
-				DataSet mainDataset = localExperimentInfo.getDataSet( "general" );
-				editRRef.SetDataSetValue( mainDataset.getValue( "rRef" ) );
-				editPDesired.SetDataSetValue( mainDataset.getValue( "pDesired" ) );
-				editU0.SetDataSetValue( mainDataset.getValue( "u0Heater" ) );
-				editURef0.SetDataSetValue( mainDataset.getValue( "u0Ref" ) );
-				editU1.SetDataSetValue( mainDataset.getValue( "u1Heater" ) );
-				editURef1.SetDataSetValue( mainDataset.getValue( "u1Ref" ) );
 			}
+		}
+
+		/// <summary>
+		/// Takes the wizard's time markers and binds the edits to its experiment information: the
+		/// client's wizard first, the server's once the experiment has been handed on to it.
+		/// </summary>
+		private void FollowWizard( CalorimeterValidationWizard validationWizard ) {
+			wizard = validationWizard;
+
+			timeMarkers = wizard.getTimeMarkers();
+			timeMarkersEntry = TablePlotter.CreateEventVectorPlotEntry( timeMarkers, null, Color.Cyan );
+			timeMarkersEntry.IsSelectable = false;
+
+			ExperimentInfo expInfo = wizard.ExperimentInfo;
+			DataSet localExperimentInfo = expInfo.ExperimentInfoDataSet;
+			// The six edits are bound to values of the "general" sub-dataset of the experiment
+			// info, so the entered voltages and resistance go straight into that dataset.
+			DataSet mainDataset = localExperimentInfo.getDataSet( "general" );
+			editRRef.SetDataSetValue( mainDataset.getValue( "rRef" ) );
+			editPDesired.SetDataSetValue( mainDataset.getValue( "pDesired" ) );
+			editU0.SetDataSetValue( mainDataset.getValue( "u0Heater" ) );
+			editURef0.SetDataSetValue( mainDataset.getValue( "u0Ref" ) );
+			editU1.SetDataSetValue( mainDataset.getValue( "u1Heater" ) );
+			editURef1.SetDataSetValue( mainDataset.getValue( "u1Ref" ) );
+		}
+
+		/// <summary>
+		/// The experiment now runs on the server (from its baseline on): the form follows the
+		/// server's wizard (its times left, results and the voltages typed later), as the base form
+		/// follows its settings.
+		/// </summary>
+		protected override void OnExperimentTransferred() {
+			formDataset.replaceValue( WizardSettings, "wizSettings" );
+			FollowWizard( (CalorimeterValidationWizard)clientCache.Wizard );
+			base.OnExperimentTransferred();
 		}
 
 		public CalorimeterValidationWizardForm() : this( null ) {
