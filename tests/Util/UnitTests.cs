@@ -33,6 +33,8 @@ namespace GaltaVan.Tests.Util
 			Assert.AreEqual(3.6e6, conversion.multiplier, 1e-3);
 			Assert.AreEqual(Unit.Create("mJ/h"), conversion.unit);
 			Assert.IsNull(Unit.WATT.WantUnit("J"));
+			// No wanted unit (the empty text that the forms' designers give): the value keeps its own.
+			Assert.AreEqual(Unit.WATT, Unit.WATT.WantUnit("").unit);
 		}
 	}
 }
