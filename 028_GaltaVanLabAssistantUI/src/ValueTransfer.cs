@@ -16,7 +16,6 @@ namespace GaltaVan.LabAssistant.UI {
 		Read = None,
 		ReadOnce = None,
 		GetFromDataSet = None,
-		DataSetToControl = None,
 		TransferToControls = None,
 		ConvertToCtrlAlways = None,
 		ToGui = None,
@@ -70,6 +69,7 @@ namespace GaltaVan.LabAssistant.UI {
 		RetrieveAndTransfer = OnLeaveOrReturn,
 		WeakToStrong = OnLeaveOrReturn,
 		WhenVisible = OnLeaveOrReturn,
-		CommitPublish = OnLeaveOrReturn
+		CommitPublish = OnLeaveOrReturn,
+		DataSetToControl = OnLeaveOrReturn
 	}
 }
