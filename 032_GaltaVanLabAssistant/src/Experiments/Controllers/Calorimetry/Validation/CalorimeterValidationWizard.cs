@@ -453,8 +453,9 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Validation
                     break;
                 case PAGE_MEASURE_BASELINE:
                     // The measurement runs on the server: the experiment is handed on here and
-                    // resumes there on this page (DoResume), where it is reached again.
-                    if( !IsResuming && TransferExperiment() )
+                    // resumes there on this page (DoResume), where it is reached again; a controller
+                    // being customized stays.
+                    if( !IsCustomizing && !IsResuming && TransferExperiment() )
                     {
                         break;
                     }
