@@ -59,6 +59,12 @@ namespace GaltaVan.LabAssistant.UI.Plots {
 			DataType yType = table.getColumnType(yColumnName);
 			yIsString = yType != null && yType.Type == DataType.STRING;
 			dataTypes = new PlotDataType[] { PlotDataType.X, yIsString ? PlotDataType.Xlabel : PlotDataType.Y };
+			// The value's time origin counts for its time columns only: a signal shown with its
+			// origin subtracted stays the signal.
+			if (!IsAxisTimeAxis(AxisType.X))
+				m_timeOriginX = 0;
+			if (!IsAxisTimeAxis(AxisType.Y))
+				m_timeOriginY = 0;
 		}
 
 		#region Accessors
