@@ -457,7 +457,7 @@ protected override void Dispose(bool disposing)
 
 /// <summary>
 /// A single plotter is reused across pages. After the first call, it is only moved to the new plot
-/// control. The signal and injection entries are added again on every call.
+/// control, and its entries are replaced by the signal and injection entries of this call.
 /// </summary>
 private void updatePlotter(PlotControl plotControl, bool includeExperimentStart)
 {
@@ -469,6 +469,7 @@ private void updatePlotter(PlotControl plotControl, bool includeExperimentStart)
 	else
 	{
 		plotter.setPlotControl(plotControl);
+		plotter.removeAllEntries();
 	}
 
 	TablePlotter.PlotEntry entry = TablePlotter.ExtractSectionizedDefaultTablePlot(clientCache.GetCalorimeterSignalTable(0), LabAssistantResources.GetDefaultString("calorimeterSignal"));
