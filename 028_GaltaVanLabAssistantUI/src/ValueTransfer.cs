@@ -5,12 +5,13 @@ namespace GaltaVan.LabAssistant.UI {
 	/// When a subscriber control writes its value back to its data set value: never by itself
 	/// (the owner calls TransferToDataSet), on each change, or when the control is left or Return
 	/// is pressed. The designer files spell these several ways; each spelling is an alias of one of
-	/// the three. Bit flags: a label's designer code stores all flags (-1), which labels ignore.
+	/// the three (the report graph dialog's axis page, NONE, and line width picker, SUBSCRIBE, have
+	/// no other way to write their values, and the axis page reads its choices back at once). Bit
+	/// flags: a label's designer code stores all flags (-1), which labels ignore.
 	/// </summary>
 	[Flags]
 	public enum ValueTransfer {
 		None = 0,
-		NONE = None,
 		Undefined = None,
 		TransferToNone = None,
 		Read = None,
@@ -21,7 +22,6 @@ namespace GaltaVan.LabAssistant.UI {
 		ConvertToCtrlAlways = None,
 		ToGui = None,
 		Subscribe = None,
-		SUBSCRIBE = None,
 		NotifySubscribe = None,
 		NotifyPublish = None,
 		Publish = None,
@@ -39,6 +39,8 @@ namespace GaltaVan.LabAssistant.UI {
 
 		OnChange = 1,
 		Immediate = OnChange,
+		NONE = OnChange,
+		SUBSCRIBE = OnChange,
 		OnStateChange = OnChange,
 		OnValueChange = OnChange,
 		DIRECT = OnChange,

@@ -393,6 +393,24 @@ namespace GaltaVan.Tests.Reports
 		}
 
 		[Test]
+		public void TheGraphDialogsAxisPageEditsTheRangeOfAManuallyScaledAxis()
+		{
+			// An axis that the graph keeps at a manual range, as its axes store the rescale mode.
+			GraphManipulator graph = new GraphManipulator();
+			string id = graph.getAxis(GaltaVan.UI.Plots.AxisType.X, "Heat flow", "W", null, false);
+			DataSet axisData = graph.getAxisData(id).AxisData;
+			new ScalarAxisType(0).setRescale(axisData, GaltaVan.UI.Plots.StandardAutoscale.NONE);
+			using (ScalarAxisPropertiesForm page = new ScalarAxisPropertiesForm())
+			{
+				page.setGraphManipulator(graph);
+				page.setDataSet(new DataSet[] { axisData }, new string[] { id });
+				GaltaVan.LabAssistant.UI.SubscriberEdit to = (GaltaVan.LabAssistant.UI.SubscriberEdit) page.Controls.Find("range2Edit", true)[0];
+				Assert.AreEqual("scaling.rangeTo", to.DataSetKey, "the page reads the axis as manually scaled and edits its range");
+				Assert.AreNotEqual(GaltaVan.LabAssistant.UI.ValueTransfer.None, to.ValueTransfer, "an edit writes itself: the dialog has no other way to take it");
+			}
+		}
+
+		[Test]
 		public void TheSaveDialogListsTheFolderOnItsDiskPageAndSavesTheTypedName()
 		{
 			string folder = Path.Combine(Path.GetTempPath(), "reports-" + System.Guid.NewGuid().ToString("N"));

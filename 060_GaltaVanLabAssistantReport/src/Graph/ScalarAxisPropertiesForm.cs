@@ -50,12 +50,12 @@ namespace GaltaVan.LabAssistant.Report.Graph {
             AUT_STANDARD_NO_PREFIX
         };
 
-        // Rescale constants
-        static readonly EnumConstant RC_MIN_MAX_SCREEN  = new EnumConstant((int)StandardAutoscale.MIN_MAX_SCREEN    , LabAssistantResources.GetDefaultString("auto"));
-        static readonly EnumConstant RC_MIN_MAX_ALL     = new EnumConstant((int)StandardAutoscale.MIN_MAX_ALL       , LabAssistantResources.GetDefaultString("auto"));
-        static readonly EnumConstant RC_LOCKED_X        = new EnumConstant((int)StandardAutoscale.LOCKED_X          , LabAssistantResources.GetDefaultString("autoscaleXLocked"));
-        static readonly EnumConstant RC_MAX_X           = new EnumConstant((int)StandardAutoscale.MAX_X             , LabAssistantResources.GetDefaultString("autoscaleXMax"));
-        static readonly EnumConstant RC_NONE            = new EnumConstant((int)StandardAutoscale.NONE              , LabAssistantResources.GetDefaultString("manual"));
+        // Rescale constants: stored as the auto scale mode less one, as the graph's axes keep it
+        static readonly EnumConstant RC_MIN_MAX_SCREEN  = new EnumConstant((int)StandardAutoscale.MIN_MAX_SCREEN - 1, LabAssistantResources.GetDefaultString("auto"));
+        static readonly EnumConstant RC_MIN_MAX_ALL     = new EnumConstant((int)StandardAutoscale.MIN_MAX_ALL - 1, LabAssistantResources.GetDefaultString("auto"));
+        static readonly EnumConstant RC_LOCKED_X        = new EnumConstant((int)StandardAutoscale.LOCKED_X - 1, LabAssistantResources.GetDefaultString("autoscaleXLocked"));
+        static readonly EnumConstant RC_MAX_X           = new EnumConstant((int)StandardAutoscale.MAX_X - 1, LabAssistantResources.GetDefaultString("autoscaleXMax"));
+        static readonly EnumConstant RC_NONE            = new EnumConstant((int)StandardAutoscale.NONE - 1, LabAssistantResources.GetDefaultString("manual"));
 
         /// <summary>
         /// The order here is the order shown in the rescale drop-down for X axes.
@@ -410,7 +410,7 @@ namespace GaltaVan.LabAssistant.Report.Graph {
                 bool rescaleNone = false;
                 IntEx rescaleType = DataSetUtil.GetCommonInt( axisDatas, "scaling.rescale" );
                 if( rescaleType.Valid ) {
-                    switch((StandardAutoscale)rescaleType.Value){
+                    switch((StandardAutoscale)(rescaleType.Value + 1)){
                         case StandardAutoscale.MIN_MAX_SCREEN:
                         // Automatic rescale from the data has no fixed range, so both range rows
                         // are hidden.
