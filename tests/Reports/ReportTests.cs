@@ -188,17 +188,23 @@ namespace GaltaVan.Tests.Reports
 				using (GaltaVan.LabAssistant.Results.ResultsReportWizardForm wizard = new GaltaVan.LabAssistant.Results.ResultsReportWizardForm(builder.Options))
 				{
 					ReportDocument report = builder.generateReport(wizard.getSettings(), wizard.getSampleAndGraphSettings());
-					string text = "";
+					string text = "", names = "";
 					int plots = 0;
 					foreach (LayoutObject box in report.getReportLayout().layoutObjects)
 					{
 						if (box.Info is RTFLabelLayoutObjectInfo)
 							text += ((RTFLabelLayoutObjectInfo) box.Info).rtfLabel;
 						else if (box.Info is GraphLayoutObjectInfo)
-							plots += ((GraphLayoutObjectInfo) box.Info).getGraphData().getDataSet("data.plots").size();
+						{
+							DataSet plotsData = ((GraphLayoutObjectInfo) box.Info).getGraphData().getDataSet("data.plots");
+							plots += plotsData.size();
+							foreach (string key in plotsData.getKeys())
+								names += plotsData.getDataSet(key).getString("name") + ";";
+						}
 					}
 					StringAssert.Contains("Glycine", text, "the sample's name is in the report's text");
 					Assert.AreEqual(1, plots, "the data series is plotted in the report's graph, once");
+					Assert.AreEqual("Heat flow A;", names, "the plot is named by its data series, as the report builds its name");
 				}
 			}
 			finally
