@@ -188,17 +188,23 @@ namespace GaltaVan.Tests.Reports
 				using (GaltaVan.LabAssistant.Results.ResultsReportWizardForm wizard = new GaltaVan.LabAssistant.Results.ResultsReportWizardForm(builder.Options))
 				{
 					ReportDocument report = builder.generateReport(wizard.getSettings(), wizard.getSampleAndGraphSettings());
-					string text = "";
+					string text = "", names = "";
 					int plots = 0;
 					foreach (LayoutObject box in report.getReportLayout().layoutObjects)
 					{
 						if (box.Info is RTFLabelLayoutObjectInfo)
 							text += ((RTFLabelLayoutObjectInfo) box.Info).rtfLabel;
 						else if (box.Info is GraphLayoutObjectInfo)
-							plots += ((GraphLayoutObjectInfo) box.Info).getGraphData().getDataSet("data.plots").size();
+						{
+							DataSet plotsData = ((GraphLayoutObjectInfo) box.Info).getGraphData().getDataSet("data.plots");
+							plots += plotsData.size();
+							foreach (string key in plotsData.getKeys())
+								names += plotsData.getDataSet(key).getString("name") + ";";
+						}
 					}
 					StringAssert.Contains("Glycine", text, "the sample's name is in the report's text");
 					Assert.AreEqual(1, plots, "the data series is plotted in the report's graph, once");
+					Assert.AreEqual("Heat flow A;", names, "the plot is named by its data series, as the report builds its name");
 				}
 			}
 			finally
@@ -389,6 +395,24 @@ namespace GaltaVan.Tests.Reports
 							heights[i] = text.Rectangle.Height;
 				}
 				Assert.AreEqual(heights[0] / 2, heights[1], heights[0] / 8, "the tick texts follow the zoom");
+			}
+		}
+
+		[Test]
+		public void TheGraphDialogsAxisPageEditsTheRangeOfAManuallyScaledAxis()
+		{
+			// An axis that the graph keeps at a manual range, as its axes store the rescale mode.
+			GraphManipulator graph = new GraphManipulator();
+			string id = graph.getAxis(GaltaVan.UI.Plots.AxisType.X, "Heat flow", "W", null, false);
+			DataSet axisData = graph.getAxisData(id).AxisData;
+			new ScalarAxisType(0).setRescale(axisData, GaltaVan.UI.Plots.StandardAutoscale.NONE);
+			using (ScalarAxisPropertiesForm page = new ScalarAxisPropertiesForm())
+			{
+				page.setGraphManipulator(graph);
+				page.setDataSet(new DataSet[] { axisData }, new string[] { id });
+				GaltaVan.LabAssistant.UI.SubscriberEdit to = (GaltaVan.LabAssistant.UI.SubscriberEdit) page.Controls.Find("range2Edit", true)[0];
+				Assert.AreEqual("scaling.rangeTo", to.DataSetKey, "the page reads the axis as manually scaled and edits its range");
+				Assert.AreNotEqual(GaltaVan.LabAssistant.UI.ValueTransfer.None, to.ValueTransfer, "an edit writes itself: the dialog has no other way to take it");
 			}
 		}
 
