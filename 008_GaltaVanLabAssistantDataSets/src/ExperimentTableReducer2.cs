@@ -788,8 +788,8 @@ namespace GaltaVan.LabAssistant.DataSets {
           if (p >= penaltyPivot) {
             int indexAfter;
             if (p >= maxX) {
-              // Place after first.
-              indexAfter = indexHighest;
+              // Place last, before the plug after the range.
+              indexAfter = lastPlug;
               maxX = p;
             } else {
               indexAfter = indexLastLow;
@@ -824,13 +824,7 @@ namespace GaltaVan.LabAssistant.DataSets {
         var firstLowS = activeCollapseSet[preFirst].indexHigherPenalty;             // First in first section
         var lastLowS = activeCollapseSet[indexLastLow].indexLowerPenalty;       // Last in first section
         var firstHighS = indexLastLow;                                                       // First in second section
-        var prevL = activeCollapseSet[indexHighest].indexLowerPenalty;              // The last
-        int lastHighS;
-        if (prevL != firstHighS) {
-          lastHighS = activeCollapseSet[prevL].indexLowerPenalty;                      // last in second section before plug          
-        } else {
-          lastHighS = firstHighS;
-        }
+        var lastHighS = activeCollapseSet[lastPlug].indexLowerPenalty;              // The last
 
         if (firstLowS != lastLowS) {
           QuickSortPenalties(firstLowS, lastLowS);
