@@ -24,6 +24,8 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Performance
 		private readonly Timer timer = new Timer();
 		private FormattedEdit pauseTimeLeft;
 		private Label indicateBalancedLabel;
+		private readonly System.Collections.Generic.Dictionary<int, ShowSignalsControl> signalsOfPages =
+			new System.Collections.Generic.Dictionary<int, ShowSignalsControl>();
 
 		public PerformanceWizardForm(PerformanceWizard wizard) : base(wizard)
 		{
@@ -123,12 +125,19 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Performance
 			signals.Location = new Point(10, 70);
 			signals.Size = new Size(page.Width - 20, page.Height - 80);
 			signals.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
+			signals.Tag = stability;
+			signalsOfPages[page.Id] = signals;
 			page.Controls.Add(signals);
 		}
 
 		public override void ShowPage(int pageId, WizardDirection direction)
 		{
 			timer.Stop();
+			// The signals are taken when the page is shown, as the other wizards' forms do: the
+			// experiment's signal tables are those of the server once it has been transferred.
+			ShowSignalsControl signals;
+			if (signalsOfPages.TryGetValue(pageId, out signals))
+				signals.Init(clientCache, (bool)signals.Tag ? clientCache.StabilityShowSignalsState : clientCache.MainShowSignalsState);
 			if (pageId == PerformanceWizard.PAGE_INDICATE_BALANCED)
 			{
 				string text = "Balance the calorimeters that are marked as unbalanced before the test starts:";
