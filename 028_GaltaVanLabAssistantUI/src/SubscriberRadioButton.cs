@@ -17,7 +17,7 @@ namespace GaltaVan.LabAssistant.UI
 		IFloatValueSettable, IPrimitiveValueSettable, IReadonlySettable
 	{
 		private ControlSubscriber subscriber;
-		private ValueTransfer valueTransfer;
+		private ValueTransfer valueTransfer = ValueTransfer.None;
 		private bool modified;
 		private bool settingValue;
 		private AcceptEventHandler checkoutHandler;

@@ -6,10 +6,13 @@ namespace GaltaVan.LabAssistant.UI {
 	/// (the owner calls TransferToDataSet), on each change, or when the control is left or Return
 	/// is pressed. The designer files spell these several ways; each spelling is an alias of one of
 	/// the three. Bit flags: a label's designer code stores all flags (-1), which labels ignore.
+	/// The numbers are the designer code's: the non-isothermal wizard stores 0 for its check boxes,
+	/// whose settings it reads right after they change, and 1 for its edits that want Return. So
+	/// None is not 0: a control that starts at None says so.
 	/// </summary>
 	[Flags]
 	public enum ValueTransfer {
-		None = 0,
+		None = 2,
 		NONE = None,
 		Undefined = None,
 		TransferToNone = None,
@@ -36,7 +39,7 @@ namespace GaltaVan.LabAssistant.UI {
 		PasteValue = None,
 		Drop = None,
 
-		OnChange = 1,
+		OnChange = 0,
 		Immediate = OnChange,
 		OnStateChange = OnChange,
 		OnValueChange = OnChange,
@@ -56,7 +59,7 @@ namespace GaltaVan.LabAssistant.UI {
 		Inverse = OnChange,
 		Up = OnChange,
 
-		OnLeaveOrReturn = 2,
+		OnLeaveOrReturn = 1,
 		OnValidate = OnLeaveOrReturn,
 		Both = OnLeaveOrReturn,
 		All = OnLeaveOrReturn,

@@ -40,7 +40,7 @@ namespace GaltaVan.LabAssistant.UI {
 		public bool Subscribe { get; set; }
 
 		[Category("Behavior"), DefaultValue(ValueTransfer.None)]
-		public ValueTransfer ValueTransfer { get; set; }
+		public ValueTransfer ValueTransfer { get; set; } = ValueTransfer.None;
 
 		[Category("Behavior"), DefaultValue(false)]
 		public bool ReadOnlyDefault { get; set; }
