@@ -8,10 +8,13 @@ namespace GaltaVan.LabAssistant.UI {
 	/// the three (the report graph dialog's axis page, NONE, and line width picker, SUBSCRIBE, have
 	/// no other way to write their values, and the axis page reads its choices back at once). Bit
 	/// flags: a label's designer code stores all flags (-1), which labels ignore.
+	/// The numbers are the designer code's: the non-isothermal wizard stores 0 for its check boxes,
+	/// whose settings it reads right after they change, and 1 for its edits that want Return. So
+	/// None is not 0: a control that starts at None says so.
 	/// </summary>
 	[Flags]
 	public enum ValueTransfer {
-		None = 0,
+		None = 2,
 		Undefined = None,
 		TransferToNone = None,
 		Read = None,
@@ -36,7 +39,7 @@ namespace GaltaVan.LabAssistant.UI {
 		PasteValue = None,
 		Drop = None,
 
-		OnChange = 1,
+		OnChange = 0,
 		Immediate = OnChange,
 		NONE = OnChange,
 		SUBSCRIBE = OnChange,
@@ -58,7 +61,7 @@ namespace GaltaVan.LabAssistant.UI {
 		Inverse = OnChange,
 		Up = OnChange,
 
-		OnLeaveOrReturn = 2,
+		OnLeaveOrReturn = 1,
 		OnValidate = OnLeaveOrReturn,
 		Both = OnLeaveOrReturn,
 		All = OnLeaveOrReturn,
