@@ -6,6 +6,8 @@ using GaltaVan.Com.Socket;
 using GaltaVan.DataSets;
 using GaltaVan.LabAssistant.Devices;
 using GaltaVan.LabAssistant.Devices.Implementations;
+using GaltaVan.LabAssistant.Devices.DeviceTypes.Calorimeters;
+using TAM3CalorimeterInterface = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimeter.TAM3CalorimeterInterface;
 using PeltierMode = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimeter.PeltierMode;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimeter;
@@ -79,6 +81,63 @@ namespace GaltaVan.Tests.Tam4
 					heatFlow = LastHeatFlow(signal);
 				}
 				Assert.Greater(heatFlow - baseline, 1e-4, "the heat pulse did not show in the heat flow");
+			}
+			finally
+			{
+				((SenderSocket)connector).senderOpen(false);
+				rs485Server.stop();
+				emulator.stop();
+				RemoteDeviceManager.removeSubscriber(product);
+			}
+		}
+
+		[Test]
+		public void AHeaterPulseOfTheCalorimetersInterfaceOnItsExternalHeaterRaisesTheHeatFlowByItsPower()
+		{
+			PrimitiveTypes.registerTypes();
+			UserManagerProxy.InitCurrent(null);
+			CalorimeterServerProduct product = new CalorimeterServerProduct();
+			RemoteDeviceManager.addSubscriber(product);
+
+			BusEmulator emulator = new BusEmulator();
+			MockThermostat bath = new MockThermostat(emulator.createClient(601), 601, 123);
+			emulator.AddRemoteDevice(bath);
+			bath.start();
+			MockCalorimeter.createCalorimeter(emulator, 252, 252, bath);
+			RS485Server rs485Server = new RS485Server(emulator.createServer(ServerAddress), true);
+			RPCConnector connector = RPCConnector.create(rs485Server);
+			emulator.start();
+			rs485Server.start();
+			((SenderSocket)connector).senderOpen(true);
+			try
+			{
+				CalorimeterServerDevice calorimeter = null;
+				for (int i = 0; i < 60 && calorimeter == null; i++)
+				{
+					Thread.Sleep(500);
+					foreach (IServerDevice device in ServerDeviceManager.getDevices())
+						if (device is CalorimeterServerDevice && device.IdDevice == "252")
+							calorimeter = (CalorimeterServerDevice)device;
+				}
+				Assert.IsNotNull(calorimeter, "the calorimeter product made no device for the emulated calorimeter");
+				TableValue signal = (TableValue)calorimeter.getPublicDataSet().getValue("signal");
+				for (int i = 0; i < 120 && signal.getHeight() < 10; i++)
+					Thread.Sleep(500);
+				double baseline = LastHeatFlow(signal);
+
+				// The gain validation's pulse: 1 mW on the external heater, in the sample's side. The
+				// heat flow rises towards it (the ampoule's time constant is about two minutes).
+				IHeaterPulseInterface heater = new TAM3CalorimeterInterface(null, calorimeter.DeviceImpl);
+				heater.StartHeaterPulse(1e-3, 1e9, CalibrationHeater.External, null);
+				double heatFlow = baseline;
+				for (int i = 0; i < 240 && heatFlow - baseline < 2e-4; i++)
+				{
+					Thread.Sleep(500);
+					heatFlow = LastHeatFlow(signal);
+				}
+				heater.AbortHeaterPulse();
+				Assert.Greater(heatFlow - baseline, 2e-4, "the heat flow did not rise with the heater's power");
+				Assert.Less(heatFlow - baseline, 1e-3);
 			}
 			finally
 			{

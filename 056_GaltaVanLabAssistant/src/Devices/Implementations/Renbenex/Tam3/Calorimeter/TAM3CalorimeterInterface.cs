@@ -534,8 +534,9 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimete
 		// -----------------------------------------------------------------------
 
 		public bool HasHeater(CalibrationHeater heater) {
-			// Only these two heaters are supported. StartHeaterPulse maps the first to heater A
-			// and any other value to heater B.
+			// Only these two heaters are supported. StartHeaterPulse maps the second to heater B
+			// and any other value to heater A (the external heater is in the sample's side, as the
+			// multi-calorimeter takes it).
 			return heater == CalibrationHeater.A 
 				|| heater == CalibrationHeater.B;
 		}
@@ -543,7 +544,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimete
 		// Asynch call, return duration of power pulse
 		public double StartHeaterPulse(double power, double duration, CalibrationHeater heater, HeaterPulseCompletedListener completionListener) {
 			try {
-				HeaterId heaterId = heater == CalibrationHeater.A ? HeaterId.A_INTERNAL : HeaterId.B_INTERNAL;
+				HeaterId heaterId = heater == CalibrationHeater.B ? HeaterId.B_INTERNAL : HeaterId.A_INTERNAL;
 				// The pulse runs asynchronously, and completionListener is passed to the device,
 				// which reports when the pulse is done.
 				device.StartHeaterPulse(heaterId, power, duration, true, completionListener);
