@@ -92,7 +92,7 @@ namespace GaltaVan.Tests.Tam4
 		}
 
 		[Test]
-		public void AHeaterPulseOfTheCalorimetersInterfaceOnItsExternalHeaterRaisesTheHeatFlowByItsPower()
+		public void AHeaterPulseOfTheCalorimetersInterfaceOnItsExternalHeaterRaisesTheHeatFlowTowardsItsPower()
 		{
 			PrimitiveTypes.registerTypes();
 			UserManagerProxy.InitCurrent(null);
