@@ -3,6 +3,7 @@ using System;
 namespace GaltaVan.Util
 {
 	/// <summary>A text with character formats, kept as an RTF fragment; a grid cell's or column's text.</summary>
+	[Serializable]
 	public class RichString
 	{
 		public static readonly RichString Empty = new RichString("");

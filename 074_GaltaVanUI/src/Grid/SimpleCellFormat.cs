@@ -16,7 +16,7 @@ namespace GaltaVan.UI
 		public String formatStr = "";
 		public Prefix defaultPrefix = Prefix.NONE;
 		public TimeFormat timeFormat;
-		public StringFormat stringDrawFormat = new StringFormat();
+		public StringFormat stringDrawFormat;
 
 		public SimpleCellFormat()
 		{
