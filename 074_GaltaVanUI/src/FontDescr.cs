@@ -8,6 +8,7 @@ namespace GaltaVan.UI
 	/// Describes a font by name, size, unit and style, without holding one; ToPhysicalFont makes
 	/// the font.
 	/// </summary>
+	[Serializable]
 	public class FontDescr
 	{
 		private string name;

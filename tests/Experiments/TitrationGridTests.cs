@@ -72,7 +72,7 @@ namespace GaltaVan.Tests.Experiments
 				SizeI size = grid.getSize();
 				AppDomain.CurrentDomain.SetData("read", size.Width + "x" + size.Height + " " +
 					((CDouble)grid.elementAt(0, 1).getData()).doubleValue() + " " + grid.RowHeaderAt(0).PlainText + " " +
-					(grid.cellFormatAt(0, 1).getFont() != null ? "font" : "no font"));
+					(RemotingServices.IsTransparentProxy(grid.cellFormatAt(0, 1).getFont()) ? "remote font" : "font"));
 			}
 		}
 	}

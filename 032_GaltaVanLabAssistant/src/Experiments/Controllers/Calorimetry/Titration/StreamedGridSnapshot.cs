@@ -143,7 +143,9 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration
 				}
 				patternStreamer.Add( SerializableBrush.FromBrush( serializableFormat.getPattern() ) );
 				textColorStreamer.Add( serializableFormat.getTextColor() );
-				fontStreamer.Add( serializableFormat.getFont() );
+				// A font is marshalled by reference, and a client cannot draw with the server's font:
+				// it is streamed as its description and made again on the client.
+				fontStreamer.Add( serializableFormat.getFont() == null ? null : new FontDescr( serializableFormat.getFont() ) );
 				formatStrStreamer.Add( serializableFormat.getFormatStr() );
 				// The prefix is stored as its integer bit code and rebuilt with
 				// Prefix.FromBitCode.
@@ -192,7 +194,9 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration
 			object[] textColors = (object[])formatTextColorStream.Uncompress( typeof( object ) );
 			data.textColors = new Color[textColors.Length];
 			for( int j = 0; j < data.textColors.Length; j++ ) data.textColors[j] = (Color)textColors[j];
-			data.fonts = (Font[])formatFontStream.Uncompress( typeof( Font ) );
+			FontDescr[] fonts = (FontDescr[])formatFontStream.Uncompress( typeof( FontDescr ) );
+			data.fonts = new Font[fonts.Length];
+			for( int j = 0; j < fonts.Length; j++ ) data.fonts[j] = fonts[j] == null ? null : new Font( fonts[j].Name, fonts[j].Size, fonts[j].Style, fonts[j].Unit, fonts[j].getCharSet() );
 			data.formatStrs = (string[])formatFormatStrStream.Uncompress( typeof( string ) );
 			data.defaultPrefixArray = new Prefix[formatDefaultPrefixArray.Length];
 			for( int j = 0; j < data.defaultPrefixArray.Length; j++ )
