@@ -53,20 +53,18 @@ namespace GaltaVan.LabAssistant.UI.Plots {
 			if (table == null) {
 				throw new ArgumentException("table must not be null");
 			}
-			// The time origin shifts time columns alone: a signal plotted against time keeps its values.
-			Func<string, bool> isTime = name => name != null && table.getColumnType(name) != null && table.getColumnType(name).Type == DataType.TIME;
-			if (!isTime(xColumnName)) m_timeOriginX = 0;
-			if (!isTime(yColumnName)) m_timeOriginY = 0;
 			this.table = table;
 			this.xColumnName = xColumnName;
 			this.yColumnName = yColumnName;
 			DataType yType = table.getColumnType(yColumnName);
 			yIsString = yType != null && yType.Type == DataType.STRING;
+			// The time origin shifts time columns alone: a signal plotted against time keeps its values.
+			if (!IsAxisTimeAxis(AxisType.X)) m_timeOriginX = 0;
+			if (!IsAxisTimeAxis(AxisType.Y)) m_timeOriginY = 0;
 			// Without a "timeOrigin" in the table's info its times count from its first row, as its
 			// baseline functions take them (BaselineFunctionBase.AcquireTimeOrigin).
 			DataSet info = table.getInfo();
-			DataType xType = xColumnName == null ? null : table.getColumnType(xColumnName);
-			if ((info == null || !info.exists("timeOrigin")) && xType != null && xType.Type == DataType.TIME)
+			if ((info == null || !info.exists("timeOrigin")) && IsAxisTimeAxis(AxisType.X))
 				using (table.lockNonRecursive(LockType.READ))
 					if (table.getDoubleColumn(xColumnName).Count > 0)
 						m_timeOriginX = table.getDoubleColumn(xColumnName)[0];
