@@ -139,10 +139,19 @@ namespace GaltaVan.Tests.Experiments
 		/// </summary>
 		private static void RunExperiment()
 		{
-			Device calorimeter = DeviceManager.Local.GetDeviceWithId(CalorimeterId);
 			ServerConnection connection = ServerConnector.Connect(ServerConnectionInfo.Local, ExperimentManager.WantedServices);
-			DeviceInterface calorimeterInterface = DeviceInterfaceManager.CreateDeviceInterface(connection, calorimeter,
-				IdPrimaryDeviceInterface.Id, "calorimeter", new DeviceCapabilityId[0], DeviceInterfaceLockType.Read);
+			// The device manager's entry is first a placeholder, as the client lists a device that
+			// still connects; the interface is made once the calorimeter's device stands in it.
+			DeviceInterface calorimeterInterface = null;
+			for (int i = 0; i < 60 && calorimeterInterface == null; i++)
+			{
+				if (i > 0)
+					Thread.Sleep(500);
+				Device calorimeter = DeviceManager.Local.GetDeviceWithId(CalorimeterId);
+				if (calorimeter != null)
+					calorimeterInterface = DeviceInterfaceManager.CreateDeviceInterface(connection, calorimeter,
+						IdPrimaryDeviceInterface.Id, "calorimeter", new DeviceCapabilityId[0], DeviceInterfaceLockType.Read);
+			}
 			Assert.IsNotNull(calorimeterInterface, "no calorimeter interface");
 
 			ExperimentController controller = ExperimentControllerFactory.CreateController(typeof(SingleResultsGenericExperimentController), null, null, false, false);
