@@ -79,6 +79,26 @@ namespace GaltaVan.Tests.UI
 		}
 
 		[Test]
+		public void TimeAxesStepInTheUnitOfTheirTickTexts()
+		{
+			// a relative time of 200 s is shown in minutes: its ticks fall on half minutes
+			LinearAxis axis = new LinearAxis(AxisType.X);
+			axis.UnitType = AxisUnitType.RELATIVE_TIME;
+			axis.setRange(new Range(0, 200));
+			Assert.AreEqual(new double[] { 0, 30, 60, 90, 120, 150, 180 }, axis.getMajorTickValues());
+			Assert.AreEqual("0.5m", axis.FormatTick(30));
+			axis.setStandardAutoscale(StandardAutoscale.MIN_MAX_ALL);
+			axis.Autoscale(new Range(0, 200));
+			Assert.AreEqual(new Range(0, 210), axis.AxisRange);
+
+			// an absolute time of ten minutes is shown as hours and minutes: its ticks on whole minutes
+			axis.UnitType = AxisUnitType.ABSOLUTE_TIME;
+			axis.setRange(new Range(36000, 36600));
+			foreach (double v in axis.getMajorTickValues())
+				Assert.AreEqual(0, v % 60, "tick " + axis.FormatTick(v));
+		}
+
+		[Test]
 		public void ValuesMapToPixelsAndBack()
 		{
 			LinearAxis x = new LinearAxis(AxisType.X);

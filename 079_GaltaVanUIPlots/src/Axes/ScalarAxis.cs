@@ -239,9 +239,9 @@ namespace GaltaVan.UI.Plots
 		/// <summary>Data range widened to whole tick steps on the axis's scale.</summary>
 		protected virtual Range NiceRange(double min, double max)
 		{
-			double from, to;
-			TickSteps.NiceRange(min, max, WantedTicks, out from, out to);
-			return new Range(from, to);
+			double from, to, unit = TickUnit(max - min);
+			TickSteps.NiceRange(min / unit, max / unit, WantedTicks, out from, out to);
+			return new Range(from * unit, to * unit);
 		}
 
 		protected int WantedTicks
@@ -249,17 +249,34 @@ namespace GaltaVan.UI.Plots
 			get { return majorTicks.NumWanted > 0 ? majorTicks.NumWanted : 6; }
 		}
 
+		/// <summary>Seconds of the unit that a time axis' tick texts show (FormatTick): its steps are
+		/// nice steps of that unit. 1 on other axes.</summary>
+		private double TickUnit(double length)
+		{
+			length = Math.Abs(length);
+			if (unitType == AxisUnitType.RELATIVE_TIMEPOINT)
+				return length >= 3 * 3600 ? 3600 : length >= 3 * 60 ? 60 : 1;
+			if (unitType == AxisUnitType.ACTUAL_TIMEPOINT)
+				return length >= 86400 * 2 ? 86400 : TickSteps.NiceStep(length, WantedTicks) >= 60 ? 60 : 1;
+			return 1;
+		}
+
+		private double MajorStep
+		{
+			get { double unit = TickUnit(range.Length); return TickSteps.NiceStep(range.Length / unit, WantedTicks) * unit; }
+		}
+
 		/// <summary>The values of the major ticks within the range.</summary>
 		public virtual double[] getMajorTickValues()
 		{
-			return TickSteps.Multiples(range.Min, range.Max, TickSteps.NiceStep(range.Length, WantedTicks));
+			return TickSteps.Multiples(range.Min, range.Max, MajorStep);
 		}
 
 		/// <summary>The values of the minor ticks within the range (major ticks excluded).</summary>
 		public virtual double[] getMinorTickValues()
 		{
-			double step = TickSteps.NiceStep(range.Length, WantedTicks);
-			double minor = step / TickSteps.MinorDivisions(step);
+			double step = MajorStep;
+			double minor = step / TickSteps.MinorDivisions(step / TickUnit(range.Length));
 			double[] all = TickSteps.Multiples(range.Min, range.Max, minor);
 			System.Collections.Generic.List<double> result = new System.Collections.Generic.List<double>();
 			foreach (double v in all)
@@ -274,7 +291,7 @@ namespace GaltaVan.UI.Plots
 		/// <summary>The text of a tick at value, as the unit type reads.</summary>
 		public virtual string FormatTick(double value)
 		{
-			double step = TickSteps.NiceStep(range.Length, WantedTicks);
+			double step = MajorStep;
 			switch (unitType)
 			{
 				case AxisUnitType.ACTUAL_TIMEPOINT:
