@@ -253,10 +253,11 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry
 
 		TableValue[] IShowSignalsProvider.GetSignalTables()
 		{
-			// If we are in the acquiring or stopping state, then we need to get the signal table(s) through
-			// the device interface engine, rather than e.g. the experiment controller.
-			if (ExperimentState == ExperimentState.Running ||
-				ExperimentState == ExperimentState.Reducing)
+			// While the experiment waits for its start (the baseline and equilibration waits) or runs,
+			// the signal tables are the device interface engine's: the experiment's own collect from
+			// its start on.
+			if (ExperimentState == ExperimentState.Initialised ||
+				ExperimentState == ExperimentState.Running)
 			{
 				TableValue[] dataTables = new TableValue[calEntries.Length];
 				for (int i = 0; i < calEntries.Length; i++)
