@@ -224,15 +224,15 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers {
 			}
 
 			if(yAxis!=null && xAxis!=null) {
-				XYCurve curv = new XYCurve(yAxis,xAxis,baselineDataArray);
+				XYCurve curv = new XYCurve(xAxis,yAxis,baselineDataArray);
 				curv.setCurveLinePenColor(Color.Green);
 				plotControl.addPlotPart(curv);
 
-				curv = new XYCurve(yAxis,xAxis,highStdDevDataArray);
+				curv = new XYCurve(xAxis,yAxis,highStdDevDataArray);
 				curv.setCurveLinePenColor(Color.FromArgb(0,96,0));
 				plotControl.addPlotPart(curv);
 
-				curv = new XYCurve(yAxis,xAxis,lowStdDevDataArray);
+				curv = new XYCurve(xAxis,yAxis,lowStdDevDataArray);
 				curv.setCurveLinePenColor(Color.FromArgb(0,96,0));
 				plotControl.addPlotPart(curv);
 
