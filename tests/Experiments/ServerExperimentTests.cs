@@ -13,6 +13,7 @@ using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimeter;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimeter;
 using GaltaVan.LabAssistant.Experiments;
 using GaltaVan.LabAssistant.Experiments.Controllers;
+using GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Ampoule;
 using GaltaVan.LabAssistant.Results;
 using GaltaVan.LabAssistant.Security;
 using GaltaVan.LabAssistant.Server;
@@ -67,6 +68,25 @@ namespace GaltaVan.Tests.Experiments
 				// The domain stays loaded, as the TAM3 tests' does: Mono's unload aborts its timers'
 				// thread and can take the test host down with it.
 				Directory.Delete(folder, true);
+			}
+		}
+
+		[Test]
+		public void AWizardWaitingForItsStartPlotsItsCalorimetersHistory()
+		{
+			server = CreateDomain("WaitingWizardServer");
+			server.SetData("port", Stubs.GenuineChannelsTests.FreePort());
+			server.SetData("socketsPort", Stubs.GenuineChannelsTests.FreePort());
+			server.SetData("folder", Path.GetTempPath());
+			server.SetData("serverId", Guid.NewGuid().ToString());
+			server.DoCallBack(StartServer);
+			try
+			{
+				server.DoCallBack(WaitForStart);
+			}
+			finally
+			{
+				server.DoCallBack(StopServer);
 			}
 		}
 
@@ -131,13 +151,8 @@ namespace GaltaVan.Tests.Experiments
 			LabAssistantCore.CleanupRemotingClient();
 		}
 
-		/// <summary>
-		/// The experiment as the server runs it: made by its controller, the calorimeter added
-		/// through the controller's device adder (as the client's experiment window adds devices),
-		/// its results file chosen, started; the calorimeter's histories are collected into its
-		/// results until it is ended, and its results document is written.
-		/// </summary>
-		private static void RunExperiment()
+		/// <summary>The calorimeter's interface, as the client's device list makes it.</summary>
+		private static DeviceInterface CalorimeterInterface()
 		{
 			ServerConnection connection = ServerConnector.Connect(ServerConnectionInfo.Local, ExperimentManager.WantedServices);
 			// The device manager's entry is first a placeholder, as the client lists a device that
@@ -153,6 +168,42 @@ namespace GaltaVan.Tests.Experiments
 						IdPrimaryDeviceInterface.Id, "calorimeter", new DeviceCapabilityId[0], DeviceInterfaceLockType.Read);
 			}
 			Assert.IsNotNull(calorimeterInterface, "no calorimeter interface");
+			return calorimeterInterface;
+		}
+
+		/// <summary>
+		/// A calorimetric wizard with the calorimeter, initialised and not yet started (its initial
+		/// baseline wait): its client cache hands the wait page's plot the calorimeter's history,
+		/// as the experiment's own signal table collects from the start on.
+		/// </summary>
+		private static void WaitForStart()
+		{
+			DeviceInterface calorimeterInterface = CalorimeterInterface();
+			AmpouleWizard wizard = (AmpouleWizard)ExperimentControllerFactory.CreateController(typeof(AmpouleWizard), null, null, false, false);
+			Experiment experiment = wizard.Experiment;
+			// As the calorimeter page adds the chosen calorimeter, in the experiment's context.
+			using (SessionTracker.BeginSession(experiment.SessionId, SecurityContextIds.Experiment))
+				experiment.AddDeviceInterface(calorimeterInterface, false, false, DeviceInterfaceLockType.Read, "calorimeter");
+			experiment.GoStateInitialised();
+			TableValue history = (TableValue)calorimeterInterface.getHistory("signal");
+			for (int i = 0; i < 60 && history.getHeight() < 3; i++)
+				Thread.Sleep(500);
+
+			ExperimentControllerClientManager.RegisterController(typeof(AmpouleWizardInfo));
+			IShowSignalsProvider cache = (IShowSignalsProvider)ExperimentControllerClientManager.GetClientCache(wizard);
+			Assert.AreEqual(ExperimentState.Initialised, ((ExperimentControllerClientCache)cache).ExperimentState);
+			Assert.GreaterOrEqual(cache.GetSignalTables()[0].getHeight(), 3, "the wait page's plot has no rows");
+		}
+
+		/// <summary>
+		/// The experiment as the server runs it: made by its controller, the calorimeter added
+		/// through the controller's device adder (as the client's experiment window adds devices),
+		/// its results file chosen, started; the calorimeter's histories are collected into its
+		/// results until it is ended, and its results document is written.
+		/// </summary>
+		private static void RunExperiment()
+		{
+			DeviceInterface calorimeterInterface = CalorimeterInterface();
 
 			ExperimentController controller = ExperimentControllerFactory.CreateController(typeof(SingleResultsGenericExperimentController), null, null, false, false);
 			Experiment experiment = controller.Experiment;
