@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Reflection;
 using System.Threading;
 using NUnit.Framework;
@@ -141,6 +142,70 @@ namespace GaltaVan.Tests.Tam4
 			}
 			finally
 			{
+				((SenderSocket)connector).senderOpen(false);
+				rs485Server.stop();
+				emulator.stop();
+				RemoteDeviceManager.removeSubscriber(product);
+			}
+		}
+
+		[Test]
+		public void TheGainCalibrationOfTheCalorimetersInterfacePulsesTheSampleSideSoTheHeatFlowRises()
+		{
+			PrimitiveTypes.registerTypes();
+			UserManagerProxy.InitCurrent(null);
+			CalorimeterServerProduct product = new CalorimeterServerProduct();
+			RemoteDeviceManager.addSubscriber(product);
+
+			BusEmulator emulator = new BusEmulator();
+			MockThermostat bath = new MockThermostat(emulator.createClient(601), 601, 124);
+			emulator.AddRemoteDevice(bath);
+			bath.start();
+			MockCalorimeter.createCalorimeter(emulator, 253, 253, bath);
+			RS485Server rs485Server = new RS485Server(emulator.createServer(ServerAddress), true);
+			RPCConnector connector = RPCConnector.create(rs485Server);
+			emulator.start();
+			rs485Server.start();
+			((SenderSocket)connector).senderOpen(true);
+			// The calibration's baseline before its pulse shortened from two minutes, as the
+			// calibration file beside the program may set it
+			string ini = FF.GetCalibrationIniPath();
+			File.WriteAllText(ini, "[tam4_calorimeter_integral_utop]\ninitial_baseline_duration=5\ngain_change_wait_duration=5\n");
+			IHeatFlowGainCalibrationInterface gain = null;
+			try
+			{
+				CalorimeterServerDevice calorimeter = null;
+				for (int i = 0; i < 60 && calorimeter == null; i++)
+				{
+					Thread.Sleep(500);
+					foreach (IServerDevice device in ServerDeviceManager.getDevices())
+						if (device is CalorimeterServerDevice && device.IdDevice == "253")
+							calorimeter = (CalorimeterServerDevice)device;
+				}
+				Assert.IsNotNull(calorimeter, "the calorimeter product made no device for the emulated calorimeter");
+				TableValue signal = (TableValue)calorimeter.getPublicDataSet().getValue("signal");
+				for (int i = 0; i < 120 && signal.getHeight() < 10; i++)
+					Thread.Sleep(500);
+				double baseline = LastHeatFlow(signal);
+
+				// The performance experiment's gain calibration: its pulse (0.2 mW for 30 s) integrated
+				// gives the gain, which came out negative when the pulse heated the reference side B
+				// (the heat flow fell by some 40 uW; a switch to the low gain and back moves it by 6).
+				gain = new TAM3CalorimeterInterface(null, calorimeter.DeviceImpl);
+				gain.StartHeatFlowGainCalibration();
+				double heatFlow = baseline;
+				for (int i = 0; i < 240 && Math.Abs(heatFlow - baseline) < 1.5e-5; i++)
+				{
+					Thread.Sleep(500);
+					heatFlow = LastHeatFlow(signal);
+				}
+				Assert.Greater(heatFlow - baseline, 1.5e-5, "the heat flow did not rise with the calibration's pulse");
+			}
+			finally
+			{
+				File.Delete(ini);
+				if (gain != null)
+					gain.AbortHeatFlowGainCalibration();
 				((SenderSocket)connector).senderOpen(false);
 				rs485Server.stop();
 				emulator.stop();

@@ -53,11 +53,13 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3
         /// </summary>
         public enum HeaterId { A_INTERNAL=0, A_EXTERNAL=1, B_INTERNAL=2, B_EXTERNAL=3, X=4,
             // The TAM4 server's names; its heater readouts come in the order A, B, X (Joule,
-            // HeaterA, HeaterX), and BRIDGE and NONE drive no heater
-            INTERNAL_A = A_INTERNAL, AInternal = A_INTERNAL, ampouleA = A_INTERNAL, A = A_INTERNAL, Heat1 = A_INTERNAL,
+            // HeaterA, HeaterX), and BRIDGE and NONE drive no heater. The gain calibration pulses
+            // Heat2 and regulates with Heat1: the pulse heats the sample's side A (its gain came out
+            // negative on side B)
+            INTERNAL_A = A_INTERNAL, AInternal = A_INTERNAL, ampouleA = A_INTERNAL, A = A_INTERNAL, Heat2 = A_INTERNAL,
             Joule = A_INTERNAL, Ch4ExternalR = A_INTERNAL,
             EXTERNAL_A = A_EXTERNAL, AExternal = A_EXTERNAL,
-            INTERNAL_B = B_INTERNAL, BInternal = B_INTERNAL, ampouleB = B_INTERNAL, B = B_INTERNAL, Heat2 = B_INTERNAL,
+            INTERNAL_B = B_INTERNAL, BInternal = B_INTERNAL, ampouleB = B_INTERNAL, B = B_INTERNAL, Heat1 = B_INTERNAL,
             HeaterA = B_INTERNAL, Ch3InternalR = B_INTERNAL,
             EXTERNAL_B = B_EXTERNAL, BExternal = B_EXTERNAL,
             EXTERNAL = X, HeaterX = X, Ch4InternalR = X,
