@@ -106,7 +106,7 @@ namespace GaltaVan.UI
 			set { numberType = value; showValue(); }
 		}
 
-		/// <summary>Unit shown after the number.</summary>
+		/// <summary>Unit the number is shown and typed in; converted from ValueUnit where the two convert.</summary>
 		[DefaultValue("")]
 		public string WantedUnit
 		{
@@ -114,7 +114,7 @@ namespace GaltaVan.UI
 			set { wantedUnit = value ?? ""; showValue(); }
 		}
 
-		/// <summary>Unit of the value, shown where no wanted unit is set.</summary>
+		/// <summary>Unit the value is held in, shown where no wanted unit is set.</summary>
 		[DefaultValue("")]
 		public string ValueUnit
 		{
@@ -258,6 +258,7 @@ namespace GaltaVan.UI
 				return "";
 			if (isTimeFormat(format))
 				return formatDuration(v);
+			v *= wantedFactor();
 			string prefix = "";
 			// A trailing "p" ("0.000##p") shows the value with the prefix that suits it, as UsePrefix does.
 			string f = format.EndsWith("p") ? format.Substring(0, format.Length - 1).TrimEnd(' ') : format;
@@ -318,7 +319,15 @@ namespace GaltaVan.UI
 			double d;
 			if (!double.TryParse(s.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out d))
 				return double.NaN;
-			return d * factor;
+			return d * factor / wantedFactor();
+		}
+
+		// A value in ValueUnit times this is the number in WantedUnit; 1 where either is unset or they do not convert.
+		private double wantedFactor()
+		{
+			Unit held = Unit.Create(valueUnit);
+			Unit.Conversion conversion = held == null ? null : held.WantUnit(wantedUnit);
+			return conversion == null ? 1 : conversion.multiplier;
 		}
 
 		private static double prefixFactor(char letter)

@@ -49,6 +49,26 @@ namespace GaltaVan.Tests.UI
         }
 
         [Test]
+        public void FormattedEditShowsValueInWantedUnitAndReadsTypedNumberBackIntoValueUnit()
+        {
+            using (FormattedEdit edit = new FormattedEdit())
+            {
+                edit.Format = "#.###";
+                edit.UsePrefix = true;
+                edit.ValueUnit = "W/s";
+                edit.WantedUnit = "W/h";
+                edit.Value = -6.4e-8;
+                Assert.AreEqual("-230.4 uW/h", edit.Text);
+
+                edit.Text = "7.2 mW/h";
+                Assert.AreEqual(2e-6, edit.Value, 1e-15);
+
+                edit.WantedUnit = "V";
+                Assert.AreEqual("2 uV", edit.Text);
+            }
+        }
+
+        [Test]
         public void FormattedEditTakesDefaultPrefixForBareNumbers()
         {
             using (FormattedEdit edit = new FormattedEdit())
