@@ -5,8 +5,9 @@ namespace GaltaVan.LabAssistant.UI {
 	/// When a subscriber control writes its value back to its data set value: never by itself
 	/// (the owner calls TransferToDataSet), on each change, or when the control is left or Return
 	/// is pressed. The designer files spell these several ways; each spelling is an alias of one of
-	/// the three (the report graph dialog's axis page, NONE, and line width picker, SUBSCRIBE, have
-	/// no other way to write their values, and the axis page reads its choices back at once). Bit
+	/// the three (the report graph dialog's axis page, NONE, line width picker, SUBSCRIBE, and
+	/// function page, Subscribe and Copy, have no other way to write their values, and the axis
+	/// page reads its choices back at once). Bit
 	/// flags: a label's designer code stores all flags (-1), which labels ignore.
 	/// The numbers are the designer code's: the non-isothermal wizard stores 0 for its check boxes,
 	/// whose settings it reads right after they change, and 1 for its edits that want Return. So
@@ -23,7 +24,6 @@ namespace GaltaVan.LabAssistant.UI {
 		TransferToControls = None,
 		ConvertToCtrlAlways = None,
 		ToGui = None,
-		Subscribe = None,
 		NotifySubscribe = None,
 		NotifyPublish = None,
 		Publish = None,
@@ -32,7 +32,6 @@ namespace GaltaVan.LabAssistant.UI {
 		DisplayName = None,
 		Value = None,
 		Indefinite = None,
-		Copy = None,
 		CopyText = None,
 		CopyValue = None,
 		PasteText = None,
@@ -43,6 +42,8 @@ namespace GaltaVan.LabAssistant.UI {
 		Immediate = OnChange,
 		NONE = OnChange,
 		SUBSCRIBE = OnChange,
+		Subscribe = OnChange,
+		Copy = OnChange,
 		OnStateChange = OnChange,
 		OnValueChange = OnChange,
 		DIRECT = OnChange,

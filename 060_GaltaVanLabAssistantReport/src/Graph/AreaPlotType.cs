@@ -90,7 +90,7 @@ namespace GaltaVan.LabAssistant.Report.Graph
 			GraphDataSetUtil.extractColor(plotData, templatePlotData, "appearance.color", Color.Red);
 			GraphDataSetUtil.extractColor(plotData, templatePlotData, "appearance.negativeColor", Color.Black);
 			// Transparency defaults to 128 when the template gives no value.
-			DataSetUtil.addIntegerValue(plotData, "alpha", templatePlotData, 128);
+			DataSetUtil.addIntegerValue(plotData, "appearance.alpha", templatePlotData, 128);
 
 			DataSetUtil.addFloatValue(plotData, "rangeStart", templatePlotData, null, null);
 			DataSetUtil.addFloatValue(plotData, "rangeEnd", templatePlotData, null, null);

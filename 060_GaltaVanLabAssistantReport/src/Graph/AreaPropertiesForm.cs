@@ -171,7 +171,7 @@ namespace GaltaVan.LabAssistant.Report.Graph
 			this.subscriberColorPicker1.TabIndex = 5;
 			this.subscriberColorPicker1.Text = "subscriberColorPicker1";
 			this.subscriberColorPicker1.Undefined = false;
-			this.subscriberColorPicker1.ValueTransfer = GaltaVan.LabAssistant.UI.ValueTransfer.None;
+			this.subscriberColorPicker1.ValueTransfer = GaltaVan.LabAssistant.UI.ValueTransfer.OnChange;
 			// 
 			// label1
 			// 
@@ -193,7 +193,7 @@ namespace GaltaVan.LabAssistant.Report.Graph
 			this.subscriberColorPicker5.TabIndex = 3;
 			this.subscriberColorPicker5.Text = "subscriberColorPicker1";
 			this.subscriberColorPicker5.Undefined = false;
-			this.subscriberColorPicker5.ValueTransfer = GaltaVan.LabAssistant.UI.ValueTransfer.None;
+			this.subscriberColorPicker5.ValueTransfer = GaltaVan.LabAssistant.UI.ValueTransfer.OnChange;
 			// 
 			// label10
 			// 

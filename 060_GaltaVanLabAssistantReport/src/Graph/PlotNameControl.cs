@@ -256,7 +256,7 @@ namespace GaltaVan.LabAssistant.Report.Graph {
 			this.groupAssembly.TabStop = false;
 			this.groupAssembly.Undefined = false;
 			this.groupAssembly.Value = 0;
-			this.groupAssembly.ValueTransfer = GaltaVan.LabAssistant.UI.ValueTransfer.None;
+			this.groupAssembly.ValueTransfer = GaltaVan.LabAssistant.UI.ValueTransfer.OnChange;
 			// 
 			// previewEdit
 			// 
@@ -286,7 +286,7 @@ namespace GaltaVan.LabAssistant.Report.Graph {
 			this.checkboxCurvename.TabIndex = 23;
 			this.checkboxCurvename.Text = "Include name of curve/column";
 			this.checkboxCurvename.ThreeState = true;
-			this.checkboxCurvename.ValueTransfer = GaltaVan.LabAssistant.UI.ValueTransfer.None;
+			this.checkboxCurvename.ValueTransfer = GaltaVan.LabAssistant.UI.ValueTransfer.OnChange;
 			// 
 			// checkboxSamplename
 			// 
@@ -297,7 +297,7 @@ namespace GaltaVan.LabAssistant.Report.Graph {
 			this.checkboxSamplename.TabIndex = 22;
 			this.checkboxSamplename.Text = "Include name of sample";
 			this.checkboxSamplename.ThreeState = true;
-			this.checkboxSamplename.ValueTransfer = GaltaVan.LabAssistant.UI.ValueTransfer.None;
+			this.checkboxSamplename.ValueTransfer = GaltaVan.LabAssistant.UI.ValueTransfer.OnChange;
 			// 
 			// checkboxTablename
 			// 
@@ -308,7 +308,7 @@ namespace GaltaVan.LabAssistant.Report.Graph {
 			this.checkboxTablename.TabIndex = 21;
 			this.checkboxTablename.Text = "Include name of table";
 			this.checkboxTablename.ThreeState = true;
-			this.checkboxTablename.ValueTransfer = GaltaVan.LabAssistant.UI.ValueTransfer.None;
+			this.checkboxTablename.ValueTransfer = GaltaVan.LabAssistant.UI.ValueTransfer.OnChange;
 			// 
 			// radioOnlyFilename
 			// 
@@ -341,7 +341,7 @@ namespace GaltaVan.LabAssistant.Report.Graph {
 			this.checkboxFilename.TabIndex = 18;
 			this.checkboxFilename.Text = "Include name of file";
 			this.checkboxFilename.ThreeState = true;
-			this.checkboxFilename.ValueTransfer = GaltaVan.LabAssistant.UI.ValueTransfer.None;
+			this.checkboxFilename.ValueTransfer = GaltaVan.LabAssistant.UI.ValueTransfer.OnChange;
 			this.checkboxFilename.CheckedChanged += new System.EventHandler(this.checkboxFilename_CheckStateChanged);
 			// 
 			// editSpecifiedName
@@ -361,7 +361,7 @@ namespace GaltaVan.LabAssistant.Report.Graph {
 			this.checkBoxShowInLegend.TabIndex = 20;
 			this.checkBoxShowInLegend.Text = "Show in legend";
 			this.checkBoxShowInLegend.ThreeState = true;
-			this.checkBoxShowInLegend.ValueTransfer = GaltaVan.LabAssistant.UI.ValueTransfer.None;
+			this.checkBoxShowInLegend.ValueTransfer = GaltaVan.LabAssistant.UI.ValueTransfer.OnChange;
 			// 
 			// PlotNameControl
 			// 
