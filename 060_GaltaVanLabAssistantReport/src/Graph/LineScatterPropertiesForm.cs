@@ -70,8 +70,6 @@ namespace GaltaVan.LabAssistant.Report.Graph
 				if (dataSets.Length == 1 && dataSets[0].exists("source")) {
 					sourceValue = (GaltaVan.DataSets.ExternalValue) (((GaltaVan.DataSets.ValueParentValue) dataSets[0]).getValue("source"));
 				}
-				dataPropertiesControl.setSourceValue(sourceValue);
-
 				linePropertiesControl.setDataSet(dataSets);
 				// The symbol control receives the graph manipulator here, so setGraphManipulator
 				// must be called before setDataSet or it gets null.
@@ -83,6 +81,9 @@ namespace GaltaVan.LabAssistant.Report.Graph
 					referedValue = sourceValue.GetReferencedValue(false);
 				}
 				columnAxesProperties.SetDataSetAndSource(dataSets, ids, referedValue);
+				// After the column page holds these plots: the data page's source change hands its
+				// table to the column page, which sets the columns of the plots that it holds.
+				dataPropertiesControl.setSourceValue(sourceValue);
 			} catch (DataSetException e) {
 				Unexpected.exception(e);
 			}
