@@ -465,6 +465,98 @@ namespace GaltaVan.Tests.Reports
 			}
 		}
 
+		[Test]
+		public void TheGraphDialogsPlotPagesWriteTheirEditsToThePlot()
+		{
+			PrimitiveTypes.registerTypes();
+			// A new area plot: the name page's and the area page's values, as its plot type makes them.
+			DataSet area = new DataSet();
+			ReportPlotType.Area.initializeDataSet(area, null);
+			DataSet function = new DataSet();
+			ReportPlotType.Function.initializeDataSet(function, null);
+			using (NamePropertiesForm names = new NamePropertiesForm())
+			using (AreaPropertiesForm colours = new AreaPropertiesForm())
+			using (FunctionPropertiesForm line = new FunctionPropertiesForm())
+			{
+				names.setDataSet(new DataSet[] { area }, new string[] { "plot1" });
+				colours.setDataSet(new DataSet[] { area }, new string[] { "plot1" });
+				line.setDataSet(new DataSet[] { function }, new string[] { "plot2" });
+				GaltaVan.LabAssistant.UI.SubscriberCheckbox file = (GaltaVan.LabAssistant.UI.SubscriberCheckbox) Shown(names, "checkboxFilename");
+				file.CheckState = System.Windows.Forms.CheckState.Checked;
+				Assert.IsTrue(area.getRawBoolean("nameAssembly.includeFileName"), "the name page's box writes itself: the dialog has no other way to take it");
+				((GaltaVan.LabAssistant.UI.SubscriberColorPicker) Shown(colours, "subscriberColorPicker5")).Color = Color.Green;
+				Assert.AreEqual(Color.Green.ToArgb(), area.getRawInteger("appearance.color"), "the area page's colour writes itself");
+				Assert.AreEqual(127, Find<FormattedEdit>(Shown(colours, "colorComponentPicker1"), null).Value, "the area page shows a new area's transparency (alpha 128)");
+				Assert.AreEqual(1, Find<FormattedEdit>(Shown(line, "lineWidthPicker"), null).Value, "a function's line of 20 twentieths of a point shows as 1 pt");
+			}
+		}
+
+		[Test]
+		public void TheGraphDialogsColumnPageKeepsAPlotsColumnsWhenAnotherPlotOfAnotherTableIsChosen()
+		{
+			PrimitiveTypes.registerTypes();
+			GaltaVan.LabAssistant.Security.UserManagerProxy.InitCurrent(null);
+			DataSet results = new DataSet();
+			results.addDataSet(null, "dataSeries", "Data series").addValue(HeatFlow(), "heatflowA", "Heat flow A");
+			TableValue temperatures = new TableValue();
+			temperatures.addTimeColumn("time", "Time").Add(0);
+			temperatures.addDoubleColumn("temperature", "Temperature", "Temperature", "C").Add(25);
+			results.getDataSet("dataSeries").addValue(temperatures, "temperatureA", "Temperature A");
+			string path = Path.Combine(Path.GetTempPath(), "results-" + System.Guid.NewGuid() + ".rslt");
+			try
+			{
+				new GaltaVan.LabAssistant.Results.ResultsDocument(results).SaveAs(new DiskFile(path), new GaltaVan.LabAssistant.Results.LabAssistantResultsFileWriter());
+				DataSetDocument read = (DataSetDocument) new GaltaVan.LabAssistant.Results.LabAssistantResultsFileReader().ReadDocument(new DiskFile(path));
+				RootReference root = DocumentRootReference.GetRootReference(read, false);
+				if (Documents.root == null)
+					GaltaVan.LabAssistant.UI.RootReferencesRetriever.Init(Documents);
+				Documents.root = root;
+				DataSet heatFlowPlot = Plot(root, "dataSeries.heatflowA", "heatflow");
+				DataSet temperaturePlot = Plot(root, "dataSeries.temperatureA", "temperature");
+				using (LineScatterPropertiesForm pages = new LineScatterPropertiesForm())
+				{
+					pages.setGraphManipulator(new GraphManipulator());
+					pages.setDataSet(new DataSet[] { heatFlowPlot }, new string[] { "plot1" });
+					pages.setDataSet(new DataSet[] { temperaturePlot }, new string[] { "plot2" });
+				}
+				Assert.AreEqual("heatflow", heatFlowPlot.getString("yColumn"), "the first plot keeps its column");
+				Assert.AreEqual("temperature", temperaturePlot.getString("yColumn"));
+			}
+			finally
+			{
+				File.Delete(path);
+			}
+		}
+
+		/// <summary>A line/scatter plot of a column of a data series of the document.</summary>
+		static DataSet Plot(RootReference root, string series, string column)
+		{
+			DataSet plot = new DataSet();
+			ReportPlotType.LINE_SCATTER.initializeDataSet(plot, null);
+			plot.replaceValue(new ExternalValue(root, series, false, false), "source");
+			plot.setString("xColumn", "time");
+			plot.setString("yColumn", column);
+			return plot;
+		}
+
+		/// <summary>The open documents, as the client lists them to a plot's data page.</summary>
+		class OpenDocuments : GaltaVan.LabAssistant.UI.RootReferencesRetriever
+		{
+			internal RootReference root;
+			public override RootReference[] GetDocumentRootReferences() { return new RootReference[] { root }; }
+			public override RootReference[] GetExperimentRootReferences() { return new RootReference[0]; }
+			public override RootReference[] GetDeviceRootReferences() { return new RootReference[0]; }
+		}
+		static readonly OpenDocuments Documents = new OpenDocuments();
+
+		/// <summary>The subscriber control named so in the page, shown: bound to the page's plots.</summary>
+		static System.Windows.Forms.Control Shown(System.Windows.Forms.Control page, string name)
+		{
+			System.Windows.Forms.Control control = page.Controls.Find(name, true)[0];
+			((IDisplayStateListener) control).OnShow();
+			return control;
+		}
+
 		/// <summary>The first control of type T in <paramref name="parent"/>, inside a control named
 		/// <paramref name="within"/> where one is given.</summary>
 		static T Find<T>(System.Windows.Forms.Control parent, string within) where T : System.Windows.Forms.Control
