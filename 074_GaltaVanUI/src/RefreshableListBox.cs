@@ -12,6 +12,8 @@ namespace GaltaVan.UI
 		{
 			for (int i = 0; i < Items.Count; i++)
 				RefreshItem(i);
+			// Mono's RefreshItem repaints nothing: the list is drawn anew with the texts.
+			Invalidate();
 		}
 
 		protected override void OnDrawItem(DrawItemEventArgs e)
