@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Windows.Forms;
 using GaltaVan.Drawing;
 using GaltaVan.UI.RichTexts;
+using GaltaVan.UI.Layouts;
 
 namespace GaltaVan.UI
 {
@@ -12,7 +13,7 @@ namespace GaltaVan.UI
 	/// "A{\sub 1}"), in its Font and ForeColor where the RTF sets none; it wraps the text to its
 	/// width when WordWrap is set, and with AutoTrim it sizes itself to the text.
 	/// </summary>
-	public partial class RichTextLabel : ScrollableControl
+	public partial class RichTextLabel : ScrollableControl, ITrimmableControl
 	{
 		private string rtf = "";
 		private bool wordWrap = true;
@@ -77,6 +78,9 @@ namespace GaltaVan.UI
 				trim();
 			UpdateScrolling();
 			Invalidate();
+			// A new text changes the size the label trims to, so its container lays it out again.
+			if (Parent != null)
+				Parent.PerformLayout(this, "RTF");
 		}
 
 		protected override void OnFontChanged(EventArgs e)
@@ -114,6 +118,12 @@ namespace GaltaVan.UI
 		public void trim()
 		{
 			Trim(autoTrimDirection);
+		}
+
+		/// <summary>A layout that trims its children sizes the label to its text, as ControlTrimmer does.</summary>
+		void ITrimmableControl.trim()
+		{
+			Trim(TrimDirection.Both);
 		}
 
 		protected override void OnResize(EventArgs e)
