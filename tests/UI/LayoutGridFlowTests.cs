@@ -1,5 +1,6 @@
 using System.Drawing;
 using System.Windows.Forms;
+using GaltaVan.UI;
 using GaltaVan.UI.Layouts;
 using NUnit.Framework;
 using VerticalAlignment = GaltaVan.UI.VerticalAlignment;
@@ -116,6 +117,25 @@ namespace GaltaVan.Tests.UI
                 added.Size = new Size(30, 30);
                 target.Controls.Add(added);
                 Assert.AreEqual(new Point(5 + 40 + 4, 3), added.Location);
+            }
+        }
+
+        [Test]
+        public void TrimmingGridSizesRichTextLabelsToTheirTextAgainWhenItChanges()
+        {
+            using (Panel target = Target())
+            using (GridFlowLayout layout = Layout(target))
+            {
+                layout.MaxColumns = 1;
+                layout.TrimChildren = true;
+                RichTextLabel label = new RichTextLabel();
+                label.RTF = "C:";
+                target.Controls.Add(label);
+                int nameWidth = label.Width;
+                Assert.Greater(nameWidth, 0);
+                Assert.Greater(label.Height, 0);
+                label.RTF = @"\tqr\tx1250\tx1270 C:\tab 25.0006\tab \u177?0.000017 K";
+                Assert.Greater(label.Width, nameWidth * 3);
             }
         }
     }
