@@ -239,5 +239,27 @@ namespace GaltaVan.Tests.UI
 				Assert.AreEqual(40, label.Height);
 			}
 		}
+
+		[Test]
+		public void LabelTrimmedToItsTextShowsAllOfIt()
+		{
+			using (Form form = new Form())
+			using (RichTextLabel label = new RichTextLabel())
+			{
+				form.Controls.Add(label);
+				label.WordWrap = false;
+				label.RTF = "bathTemperature";
+				label.Trim(TrimDirection.Both);
+				int trimmed = label.Width;
+				label.Width = trimmed + 50;
+				using (Bitmap bitmap = new Bitmap(label.Width, label.Height))
+				{
+					label.DrawToBitmap(bitmap, new Rectangle(Point.Empty, bitmap.Size));
+					for (int x = trimmed; x < bitmap.Width; x++)
+						for (int y = 0; y < bitmap.Height; y++)
+							Assert.AreEqual(bitmap.GetPixel(bitmap.Width - 1, y), bitmap.GetPixel(x, y), "text drawn past the trimmed width at " + x);
+				}
+			}
+		}
 	}
 }

@@ -150,9 +150,12 @@ namespace GaltaVan.UI.RichTexts
 			GraphicsState state = graphics.Save();
 			try
 			{
+				// Measured in points drawn in device pixels, as DrawAt draws (Mono hints a font in Point
+				// page units at its size in pixels, narrower than the drawn text).
 				graphics.ResetTransform();
-				graphics.PageUnit = GraphicsUnit.Point;
+				graphics.PageUnit = GraphicsUnit.Pixel;
 				graphics.PageScale = 1;
+				graphics.ScaleTransform(graphics.DpiX / 72f, graphics.DpiX / 72f);
 				int index = 0;
 				for (int p = 0; p < data.ParagraphCount; p++)
 				{
