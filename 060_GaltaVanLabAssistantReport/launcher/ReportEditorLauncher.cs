@@ -24,6 +24,9 @@ static class ReportEditorLauncher
         mainForm.Text = "Report Editor";
         mainForm.Size = new System.Drawing.Size(1000, 750);
         LabAssistantBase.SetMainForm(mainForm, true);
+        // As the client's main window: its controls bound to data sets fill when they come in view.
+        DisplayStateTracker.UsingFilledMdiChildren = true;
+        DisplayStateTracker.TrackForm(mainForm);
         UICommandManager.AddDocCommandListener(mainForm, new MainWindowCommands());
         mainForm.Load += delegate { LabAssistantBase.newReport(); };
         Application.Run(mainForm);
