@@ -466,10 +466,7 @@ namespace GaltaVan.UI.Plots
 		private static void DrawText(Graphics g, string text, Font font, Brush brush, PointF at, float angle)
 		{
 			PointF[] device = new GaltaVan.Drawing.GdiGraphics(g).ToDevice(at);
-			GraphicsState state = g.Save();
-			g.ResetTransform();
-			g.PageUnit = GraphicsUnit.Pixel;
-			g.PageScale = 1;
+			GraphicsState state = InDevicePixels(g);
 			g.TranslateTransform(device[0].X, device[0].Y);
 			g.RotateTransform(angle);
 			g.DrawString(text, font, brush, 0, 0);
@@ -481,13 +478,20 @@ namespace GaltaVan.UI.Plots
 		private static SizeF MeasureText(Graphics g, string text, Font font)
 		{
 			float unit = DevicePerUnit(g);
+			GraphicsState state = InDevicePixels(g);
+			SizeF size = g.MeasureString(text, font);
+			g.Restore(state);
+			return new SizeF(size.Width / unit, size.Height / unit);
+		}
+
+		/// <summary>Sets the graphics to draw in device pixels; the state to restore it with.</summary>
+		private static GraphicsState InDevicePixels(Graphics g)
+		{
 			GraphicsState state = g.Save();
 			g.ResetTransform();
 			g.PageUnit = GraphicsUnit.Pixel;
 			g.PageScale = 1;
-			SizeF size = g.MeasureString(text, font);
-			g.Restore(state);
-			return new SizeF(size.Width / unit, size.Height / unit);
+			return state;
 		}
 
 		/// <summary>Device pixels of one unit of the graphics' own coordinates.</summary>
