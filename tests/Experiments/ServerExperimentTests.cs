@@ -43,22 +43,9 @@ namespace GaltaVan.Tests.Experiments
 		{
 			string folder = Path.Combine(Path.GetTempPath(), "experiment-" + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(folder);
-			server = CreateDomain("ExperimentServer");
 			try
 			{
-				server.SetData("port", Stubs.GenuineChannelsTests.FreePort());
-				server.SetData("socketsPort", Stubs.GenuineChannelsTests.FreePort());
-				server.SetData("folder", folder);
-				server.SetData("serverId", Guid.NewGuid().ToString());
-				server.DoCallBack(StartServer);
-				try
-				{
-					server.DoCallBack(RunExperiment);
-				}
-				finally
-				{
-					server.DoCallBack(StopServer);
-				}
+				RunOnServer("ExperimentServer", folder, RunExperiment);
 				string[] results = Directory.GetFiles(folder);
 				Assert.AreEqual(1, results.Length, "the server wrote no results file");
 				Assert.Greater(new FileInfo(results[0]).Length, 0);
@@ -74,15 +61,22 @@ namespace GaltaVan.Tests.Experiments
 		[Test]
 		public void AWizardWaitingForItsStartPlotsItsCalorimetersHistory()
 		{
-			server = CreateDomain("WaitingWizardServer");
+			RunOnServer("WaitingWizardServer", Path.GetTempPath(), WaitForStart);
+		}
+
+		/// <summary>The job in a server started in a domain of its own, on free ports, its pending
+		/// results in the folder; the server is stopped after it.</summary>
+		private void RunOnServer(string name, string folder, CrossAppDomainDelegate job)
+		{
+			server = CreateDomain(name);
 			server.SetData("port", Stubs.GenuineChannelsTests.FreePort());
 			server.SetData("socketsPort", Stubs.GenuineChannelsTests.FreePort());
-			server.SetData("folder", Path.GetTempPath());
+			server.SetData("folder", folder);
 			server.SetData("serverId", Guid.NewGuid().ToString());
 			server.DoCallBack(StartServer);
 			try
 			{
-				server.DoCallBack(WaitForStart);
+				server.DoCallBack(job);
 			}
 			finally
 			{

@@ -112,14 +112,7 @@ namespace GaltaVan.Tests.Tam4
 			((SenderSocket)connector).senderOpen(true);
 			try
 			{
-				CalorimeterServerDevice calorimeter = null;
-				for (int i = 0; i < 60 && calorimeter == null; i++)
-				{
-					Thread.Sleep(500);
-					foreach (IServerDevice device in ServerDeviceManager.getDevices())
-						if (device is CalorimeterServerDevice && device.IdDevice == "252")
-							calorimeter = (CalorimeterServerDevice)device;
-				}
+				CalorimeterServerDevice calorimeter = Tam3.Tam3Emulation.WaitForDevice<CalorimeterServerDevice>(d => d.IdDevice == "252");
 				Assert.IsNotNull(calorimeter, "the calorimeter product made no device for the emulated calorimeter");
 				TableValue signal = (TableValue)calorimeter.getPublicDataSet().getValue("signal");
 				for (int i = 0; i < 120 && signal.getHeight() < 10; i++)
@@ -174,14 +167,7 @@ namespace GaltaVan.Tests.Tam4
 			IHeatFlowGainCalibrationInterface gain = null;
 			try
 			{
-				CalorimeterServerDevice calorimeter = null;
-				for (int i = 0; i < 60 && calorimeter == null; i++)
-				{
-					Thread.Sleep(500);
-					foreach (IServerDevice device in ServerDeviceManager.getDevices())
-						if (device is CalorimeterServerDevice && device.IdDevice == "253")
-							calorimeter = (CalorimeterServerDevice)device;
-				}
+				CalorimeterServerDevice calorimeter = Tam3.Tam3Emulation.WaitForDevice<CalorimeterServerDevice>(d => d.IdDevice == "253");
 				Assert.IsNotNull(calorimeter, "the calorimeter product made no device for the emulated calorimeter");
 				TableValue signal = (TableValue)calorimeter.getPublicDataSet().getValue("signal");
 				for (int i = 0; i < 120 && signal.getHeight() < 10; i++)
