@@ -98,7 +98,10 @@ namespace GaltaVan.Tests.Reports
 			DataSet generationData = new DataSet();
 			generationData.newVector("flowDependencies").Add(
 				new FlowDependency(layout.layoutObjects[0].HandledKey, (int) UnitUtil.fromMM(5), false).toDataSet());
+			// The dependency's name is looked up in the naming context of the thread, as when a layout is read.
+			NamingThreadContext.getThreadContext().beginContext(layout.getNamingContext());
 			graphBox.generationData = new InitialBoxGenerationData(generationData);
+			NamingThreadContext.getThreadContext().endContext();
 
 			ReportGenerator generator = new ReportGenerator(layout);
 			generator.begin();
