@@ -181,5 +181,35 @@ namespace GaltaVan.Tests.UI
                 Assert.AreEqual(new object[] { null, null, null }, matrix.Columns[0].ToArray());
             }
         }
+
+        [Test]
+        public void TabAndReturnTypedInACellEndTheEditAndMoveOnBeforeTheFormsAcceptButton()
+        {
+            // As the Arrhenius form's heat flow grid: its Generate report button is the form's accept button.
+            Matrix matrix = new Matrix(CellType.DOUBLE, CellType.DOUBLE);
+            using (Form form = new Form())
+            {
+                Button accept = new Button();
+                int accepted = 0;
+                accept.Click += delegate { accepted++; };
+                form.Controls.Add(accept);
+                form.AcceptButton = accept;
+                GridControl grid = ShowGrid(form, matrix);
+                Control editor = grid.Controls[0];
+                grid.setSelectedCellPosition(0, 0);
+
+                grid.beginEdit("60");
+                Message tab = Message.Create(editor.Handle, 0x100, (IntPtr)Keys.Tab, IntPtr.Zero);
+                Assert.IsTrue(editor.PreProcessMessage(ref tab));
+                grid.beginEdit("100");
+                Message enter = Message.Create(editor.Handle, 0x100, (IntPtr)Keys.Enter, IntPtr.Zero);
+                Assert.IsTrue(editor.PreProcessMessage(ref enter));
+
+                Assert.AreEqual(60.0, ((CDouble)matrix.Columns[0][0]).doubleValue());
+                Assert.AreEqual(100.0, ((CDouble)matrix.Columns[1][0]).doubleValue());
+                Assert.AreEqual(new Point(1, 1), new Point(grid.getSelectedCellPosition().X, grid.getSelectedCellPosition().Y));
+                Assert.AreEqual(0, accepted);
+            }
+        }
     }
 }

@@ -11,8 +11,8 @@ namespace GaltaVan.UI
 	/// A grid of cells over an <see cref="IGridMatrix"/>: draws the matrix's headers and cells in
 	/// the formats that its <see cref="IGridFormatProvider"/> gives (the matrix itself where it is
 	/// one), follows the matrix's changes, and hands the user's edits back to it. A click selects a
-	/// cell; a double click (a click with OneClickEdit), F2, Enter or typing edits it, and Enter or
-	/// leaving the cell ends the edit. A check cell toggles when clicked. The grid is the default
+	/// cell; a double click (a click with OneClickEdit), F2, Enter or typing edits it, and Enter (moving
+	/// down), Tab (moving on) or leaving the cell ends the edit. A check cell toggles when clicked. The grid is the default
 	/// properties provider of its formats.
 	/// </summary>
 	public class GridControl : BorderedControl, IDefaultGridPropertiesProvider
@@ -657,6 +657,12 @@ namespace GaltaVan.UI
 					return;
 			}
 			e.Handled = true;
+			moveTo(x, y);
+		}
+
+		/// <summary>Selects the cell nearest to x, y and scrolls it into view.</summary>
+		private void moveTo(int x, int y)
+		{
 			x = Math.Max(0, Math.Min(x, columnCount - 1));
 			y = Math.Max(0, Math.Min(y, rowCount - 1));
 			setSelectedCellPosition(x, y);
@@ -773,13 +779,40 @@ namespace GaltaVan.UI
 			}
 		}
 
-		/// <summary>Escape cancels an edit under way before the form's cancel button sees it (it closed the form, the edit still open).</summary>
+		/// <summary>Escape cancels an edit under way before the form's cancel button sees it (it closed the form, the edit still open).
+		/// Tab and Return are the grid's editing keys, before the form's focus order and accept button: Tab (Shift+Tab) ends the
+		/// edit and moves to the next (previous) cell, on along the rows; Return ends it and moves down, or begins one.</summary>
 		protected override bool ProcessDialogKey(Keys keyData)
 		{
 			if (editPos.Valid && customEditor == null && keyData == Keys.Escape)
 			{
 				endEditing(false);
 				Focus();
+				return true;
+			}
+			bool tab = (keyData & ~Keys.Shift) == Keys.Tab;
+			if (selected.Valid && customEditor == null && (tab || keyData == Keys.Enter))
+			{
+				bool editing = editPos.Valid;
+				endEditing(true);
+				Focus();
+				int step = keyData == Keys.Tab ? 1 : -1, x = selected.X + step, y = selected.Y;
+				if (!tab)
+				{
+					if (editing)
+						moveTo(selected.X, y + 1);
+					else
+						beginEdit(null);
+					return true;
+				}
+				if (x < 0 || x >= columnCount)
+				{
+					x = x < 0 ? columnCount - 1 : 0;
+					y += step;
+				}
+				if (y < 0 || y >= rowCount)
+					return base.ProcessDialogKey(keyData);
+				moveTo(x, y);
 				return true;
 			}
 			return base.ProcessDialogKey(keyData);
