@@ -244,12 +244,17 @@ namespace GaltaVan.Util
 			return double.Parse(text.Substring(start, end - start), NumberStyles.Float, CultureInfo.InvariantCulture);
 		}
 
-		/// <summary>Reads the number at the start of the first <paramref name="end"/> characters of the text ("150%" gives 150); <paramref name="end"/> is moved to the number's end.</summary>
+		/// <summary>Reads the number at the start of the first <paramref name="end"/> characters of the text ("150%" gives 150); <paramref name="end"/> is moved to the number's end.
+		/// Where no number starts the text (an empty text), NaN, and <paramref name="end"/> is 0.</summary>
 		public static double FastStringToDouble(string text, ref int end)
 		{
 			int limit = end;
 			end = NumberEnd(i => i < limit && i < text.Length ? text[i] : '\0', 0);
-			return double.Parse(text.Substring(0, end), NumberStyles.Float, CultureInfo.InvariantCulture);
+			double value;
+			if (double.TryParse(text.Substring(0, end), NumberStyles.Float, CultureInfo.InvariantCulture, out value))
+				return value;
+			end = 0;
+			return double.NaN;
 		}
 
 		/// <summary>As <see cref="FastStringToDouble(string, ref int)"/>, on ASCII bytes.</summary>
