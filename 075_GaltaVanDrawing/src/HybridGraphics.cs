@@ -18,6 +18,7 @@ namespace GaltaVan.Drawing
 		private readonly bool ownsGraphics;
 		private bool resolutionIndependentText;
 		private GdiGraphics gdiGraphics;
+		private Bitmap bitmap;
 
 		public HybridGraphics(Graphics graphics, GraphicsType graphicsType) : this(graphics, graphicsType, false)
 		{
@@ -29,6 +30,15 @@ namespace GaltaVan.Drawing
 			this.graphics = graphics;
 			this.graphicsType = graphicsType;
 			this.ownsGraphics = ownsGraphics;
+			if (graphics.DpiX == 0)
+			{
+				// libgdiplus records nothing into a metafile and gives the graphics of one being
+				// recorded no resolution, which no transform or font size survives (a report graph's
+				// copy failed): its drawing goes to a bitmap at the screen's resolution instead.
+				bitmap = new Bitmap(1, 1);
+				this.graphics = Graphics.FromImage(bitmap);
+				this.ownsGraphics = true;
+			}
 		}
 
 		public Graphics Graphics
@@ -211,6 +221,8 @@ namespace GaltaVan.Drawing
 			if (ownsGraphics && graphics != null)
 				graphics.Dispose();
 			graphics = null;
+			if (bitmap != null)
+				bitmap.Dispose();
 		}
 	}
 }

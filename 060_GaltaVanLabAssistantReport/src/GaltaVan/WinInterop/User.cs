@@ -220,14 +220,11 @@ namespace GaltaVan.WinInterop {
 			return true;
 		}
 
-		/// <summary>Puts the data on the clipboard; an enhanced metafile handle becomes a
-		/// Metafile that owns it.</summary>
+		/// <summary>Puts the data on the clipboard in its format. An enhanced metafile's handle stays a
+		/// handle: under libgdiplus it is the Metafile it came from, which its maker has disposed by
+		/// then (a Metafile made from it failed), and which holds no drawing.</summary>
 		public static IntPtr SetClipboardData(int format, IntPtr data) {
-			string name = DataFormats.GetFormat(format).Name;
-			if (name == DataFormats.EnhancedMetafile)
-				Clipboard.SetData(name, new Metafile(data, true));
-			else
-				Clipboard.SetData(name, data);
+			Clipboard.SetData(DataFormats.GetFormat(format).Name, data);
 			return data;
 		}
 
