@@ -47,5 +47,41 @@ namespace GaltaVan.Tests.Results
 				Assert.That(timeAxis.AxisRange.To, Is.InRange(start + 600, start + 720));
 			}
 		}
+
+		[Test]
+		public void AnExcelExportOfTheExperimentInformationAndTheRawDataWritesASheetForEach()
+		{
+			DataSet results = new DataSet();
+			DataSet experimentInfo = results.addDataSet(null, "experimentInfo", "Experiment info");
+			experimentInfo.setTime("startTime", "Start time", 1.5e9);
+			experimentInfo.setTime("endTime", "End time", 1.5e9 + 600);
+			experimentInfo.addDataSet(null, "general", "General").setString("method", "Method", "Ampoule");
+			experimentInfo.addDataSet(null, "samples", "Samples").addDataSet(null, "A", "Sample A").setString("name", "Name", "Glycine");
+			experimentInfo.addDataSet(null, "administrative", "Administrative").setString("operator", "Operator", "Anna");
+			results.addDataSet(null, "dataSeries", "Data series").addValue(Signal(1.5e9), "signal", "Signal");
+			string path = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".xls");
+			// The exporters measure their texts on the main window.
+			UICommandManager.MainForm = new System.Windows.Forms.Form();
+			try
+			{
+				ResultsExporter.RawDataSettings raw = new ResultsExporter.RawDataSettings();
+				raw.IncludeHeader = raw.IncludeTimeColumn = true;
+				// As the export wizard hands on "Experiment information" and "Raw data" ticked.
+				new ResultsExporter(path, results, null, DataSeriesExportTypeIndex.XLS).Export(new ResultsExporter.ResultsExportSettings(
+					true, ExpInfoExporter.DefaultExportSettings, true, raw, false, new StatisticsExporter.Settings(),
+					new string[] { "signal" }, new ResultsExporter.ColumnSpecifier[] { new ResultsExporter.ColumnSpecifier("signal", "signal", new string[] { "Signal", "Signal" }) }));
+
+				GemBox.ExcelLite.ExcelFile written = new GemBox.ExcelLite.ExcelFile();
+				written.LoadXls(path);
+				Assert.AreEqual("Experiment info", written.Worksheets[0].Name);
+				Assert.AreEqual("Raw data", written.Worksheets[1].Name);
+			}
+			finally
+			{
+				UICommandManager.MainForm.Dispose();
+				UICommandManager.MainForm = null;
+				File.Delete(path);
+			}
+		}
 	}
 }
