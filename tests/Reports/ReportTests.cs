@@ -180,7 +180,9 @@ namespace GaltaVan.Tests.Reports
 			string layoutFolder = Path.Combine(GaltaVan.LabAssistant.Core.LabAssistantSettings.InternalApplicationDataFolder, "Results");
 			string shipped = Path.Combine(Path.GetDirectoryName(typeof(ReportTests).Assembly.Location), "../../../../Application data/Results/Results.lot");
 			Directory.CreateDirectory(layoutFolder);
-			File.Copy(shipped, Path.Combine(layoutFolder, "Results.lot"), true);
+			// Where setup.sh made the project's own data folder the program's, the layout is there already (copied onto itself, Mono empties it).
+			if (Path.GetFullPath(shipped) != Path.GetFullPath(Path.Combine(layoutFolder, "Results.lot")))
+				File.Copy(shipped, Path.Combine(layoutFolder, "Results.lot"), true);
 			try
 			{
 				new GaltaVan.LabAssistant.Results.ResultsDocument(results).SaveAs(new DiskFile(path), new GaltaVan.LabAssistant.Results.LabAssistantResultsFileWriter());
