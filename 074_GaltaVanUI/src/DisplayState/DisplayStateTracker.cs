@@ -100,6 +100,8 @@ namespace GaltaVan.UI
             TabControl tabs = control as TabControl;
             if (tabs != null)
                 tabs.SelectedIndexChanged += Changed;
+            if (control is MdiClient)
+                control.Layout += MdiClientLayout;
             foreach (Control child in control.Controls)
                 Hook(child);
         }
@@ -131,6 +133,17 @@ namespace GaltaVan.UI
                 Hook(child);
                 Refresh(child);
             }
+        }
+
+        /// <summary>
+        /// Mono brings an MDI child to the front (BringToFront, as a device window is shown again)
+        /// without MdiChildActivate, yet makes it the active child: the client's layout follows.
+        /// </summary>
+        private static void MdiClientLayout(object sender, LayoutEventArgs e)
+        {
+            Form form = ((Control)sender).Parent as Form;
+            if (form != null)
+                MdiChildActivate(form, e);
         }
 
         private static void Changed(object sender, EventArgs e)
