@@ -11,7 +11,8 @@ namespace GaltaVan.UI
 	/// drawn over it in the image of its state (normal, hover, selected, pushed, disabled ...).
 	/// In single selection a click selects the element under the mouse; in multiple selection a
 	/// click toggles it and a dragged rectangle selects the elements in it. SelectionChanging
-	/// follows the pending selection while the mouse is down, SelectionChanged the selection made.
+	/// follows the pending selection while the mouse is down, SelectionChanged the selection made
+	/// (by the mouse or setSelectedIndices).
 	/// Elements are found by the hit tester, or, by default, by the bounds of their state images.
 	/// </summary>
 	public class ImageElementSelector : Control
@@ -181,7 +182,7 @@ namespace GaltaVan.UI
 			return selected.ToArray();
 		}
 
-		/// <summary>Selects exactly these elements (indices out of range are left out).</summary>
+		/// <summary>Selects exactly these elements (indices out of range are left out); SelectionChanged follows a change.</summary>
 		public void setSelectedIndices(int[] indices)
 		{
 			bool[] selected = new bool[elements.Length];
@@ -189,8 +190,14 @@ namespace GaltaVan.UI
 				foreach (int i in indices)
 					if (i >= 0 && i < selected.Length)
 						selected[i] = true;
+			bool changed = false;
 			for (int i = 0; i < elements.Length; i++)
+			{
+				changed |= elements[i].Selected != selected[i];
 				elements[i].Selected = selected[i];
+			}
+			if (changed)
+				OnSelectionChanged(EventArgs.Empty);
 		}
 
 		/// <summary>Selects only this element; -1 selects none.</summary>

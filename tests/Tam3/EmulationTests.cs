@@ -13,6 +13,8 @@ using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimeter;
 using MultiCalorimeterDevice = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal.MultiCalorimeterDevice;
 using MultiCalorimeterControlForm = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal.MultiCalorimeterControlForm;
+using MultiCalControl = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal.MultiCalControl;
+using MultiCalorimeterPlotSettings = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal.MultiCalorimeterPlotSettings;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal;
 using GaltaVan.LabAssistant.Server.Device;
 
@@ -174,7 +176,13 @@ namespace GaltaVan.Tests.Tam3
 				multiCalorimeter = DeviceManager.Local.GetDevices().OfType<MultiCalorimeterDevice>().FirstOrDefault();
 			Assert.IsNotNull(multiCalorimeter, "the client sees no multi-calorimeter");
 			using (DeviceForm form = DeviceUIManager.CreateDeviceControlForm(DeviceCacheManager.GetDeviceCache(multiCalorimeter)))
+			{
 				Assert.IsInstanceOf<MultiCalorimeterControlForm>(form.Controls.Cast<object>().Single(), "the multi-calorimeter's tab holds no multi-calorimeter window");
+				// The overview's channel box holds the channels its picture shows selected (the plotted ones).
+				MultiCalControl channels = (MultiCalControl)form.Controls[0].Controls.Find("plotCalorimeterSelector", true).Single(c => c.Parent.Parent.Name == "infoPage");
+				CollectionAssert.AreEqual(MultiCalorimeterPlotSettings.GetPlotSettings(multiCalorimeter).getShowPlots(), channels.getSelectedIndices());
+				CollectionAssert.IsNotEmpty(channels.getSelectedIndices());
+			}
 		}
 
 		[Test]

@@ -57,10 +57,11 @@ namespace GaltaVan.Tests.UI
                 int changes = 0;
                 selector.SelectionChanged += delegate { changes++; };
                 selector.setSelectedIndices(new[] { 0, 2 });
+                Assert.AreEqual(1, changes, "a selection set is told as a click's is (the multi-calorimeter's channel box follows it)");
 
                 selector.Press(25, 5, 25, 5);
                 CollectionAssert.AreEqual(new[] { 1 }, selector.getSelectedElements());
-                Assert.AreEqual(1, changes);
+                Assert.AreEqual(2, changes);
 
                 selector.getImageElement(2).Enabled = false;
                 selector.Press(45, 5, 45, 5);
