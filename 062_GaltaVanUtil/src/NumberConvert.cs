@@ -7,7 +7,8 @@ namespace GaltaVan.Util
 	/// <summary>
 	/// Number formatting and parsing. Besides the .NET custom formats, DoubleToString reads:
 	/// a duration ("##h ##m ##s", "#d #h #m #s": days, hours, minutes and seconds, leading zero parts left out);
-	/// a trailing "p" (or " p"): the value shown with the SI prefix that suits it ("1.5 m");
+	/// a trailing "p" (or " p"): the value shown with the SI prefix that suits it ("1.5 m"), or "p" and a unit
+	/// symbol ("00000. pW": "123.57 µW");
 	/// a "p", a prefix character and "_" at the end ("0.000pm_"): the value in that prefix, without its symbol;
 	/// a trailing "e": scientific notation with as many significant digits as the format has 0 and #;
 	/// a trailing "." after 0 and # only ("000###."): that many significant digits, of which the 0s are kept
@@ -59,6 +60,9 @@ namespace GaltaVan.Util
 				string number = DoubleToString(value * prefix.Multiplier, numberFormat.TrimEnd(' ', '\u001D'), (Unit)null);
 				return number + space + Prefix.GetStr(prefix);
 			}
+			int p = format.LastIndexOf('p');
+			if (p > 0 && p < format.Length - 1 && Prefix.FromChar(format[p + 1]) == Prefix.ERROR && OnlyDigits(format.Substring(0, p).Replace(".", "").TrimEnd(' ')))
+				return DoubleToString(value, format.Substring(0, p + 1), unit) + format.Substring(p + 1);
 			if (format.Length > 2 && format.EndsWith("_", StringComparison.Ordinal) && format[format.Length - 3] == 'p')
 				return DoubleToString(value * Prefix.FromChar(format[format.Length - 2]).Multiplier, format.Substring(0, format.Length - 3), (Unit)null);
 			if (IsScientific(format))

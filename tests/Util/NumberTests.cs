@@ -64,6 +64,8 @@ namespace GaltaVan.Tests.Util
 			Assert.AreEqual("21.5", NumberConvert.DoubleToString(21.5, "#.###p", Unit.CELCIUS));
 			// A table's column in a fixed prefix, which its header names.
 			Assert.AreEqual("4.500", NumberConvert.DoubleToString(0.0045, "0.000pm_"));
+			// A multi-calorimeter channel's signal: its prefix, then its unit.
+			Assert.AreEqual("123.57 \u00b5W", NumberConvert.DoubleToString(0.000123567, "00000. pW", 8));
 		}
 
 		[Test]
