@@ -38,6 +38,18 @@ namespace GaltaVan.Util
 			return m_unit == null ? "" : m_unit.GetSymbolString(showOne);
 		}
 
+		/// <summary>The same quantity in the same unit (a plot's curves share an axis between equal units).</summary>
+		public override bool Equals(object obj)
+		{
+			QuantifiedUnit other = obj as QuantifiedUnit;
+			return other != null && m_quantity == other.m_quantity && Equals(m_unit, other.m_unit);
+		}
+
+		public override int GetHashCode()
+		{
+			return (m_quantity ?? "").GetHashCode() ^ (m_unit == null ? 0 : m_unit.GetHashCode());
+		}
+
 		public override string ToString()
 		{
 			return m_quantity + (m_unit == null ? "" : " [" + m_unit.GetSymbolString(true) + "]");

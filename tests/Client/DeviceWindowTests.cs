@@ -1,8 +1,12 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows.Forms;
 
+using GaltaVan.DataSets;
 using GaltaVan.LabAssistant.UI;
+using GaltaVan.LabAssistant.UI.Plots;
 using GaltaVan.UI;
+using GaltaVan.UI.Plots;
 using NUnit.Framework;
 
 namespace GaltaVan.Tests.Client
@@ -48,6 +52,28 @@ namespace GaltaVan.Tests.Client
 			finally
 			{
 				DisplayStateTracker.UsingFilledMdiChildren = filled;
+			}
+		}
+
+		/// <summary>
+		/// A multi-calorimeter's overview plots its channels' heat flows on one axis (each channel
+		/// had an axis of its own: 48 of them left no room for the plot).
+		/// </summary>
+		[Test]
+		public void ChannelsOfOneUnitShareTheirAxis()
+		{
+			PrimitiveTypes.registerTypes();
+			using (PlotControl plotControl = new PlotControl())
+			{
+				TablePlotter plotter = new TablePlotter(plotControl, PlotterOptions.None, TablePlotter.DeviceViewerState);
+				for (int channel = 0; channel < 2; channel++)
+				{
+					TableValue table = new TableValue();
+					table.addTimeColumn("time", "Time").Add(1e9);
+					table.addDoubleColumn("signal", "Signal", "Heat flow", "W").Add(1e-6 * channel);
+					plotter.AddEntry(new TablePlotter.TablePlotEntry(table, "time", "signal"));
+				}
+				Assert.AreEqual(1, plotControl.getAxes().OfType<ScalarAxis>().Count(a => a.AxisType == AxisType.Vertical));
 			}
 		}
 	}
