@@ -129,9 +129,14 @@ namespace GaltaVan.LabAssistant.UI
 			{
 				for (int i = 0;i < mainForm.Controls.Count;i++)
 				{
-					// Only the last MdiClient found is kept. A form normally has at most one.
+					// Only the last MdiClient found is kept. A form normally has at most one; Mono's form
+					// adds its own behind a designer's, which stays empty over the documents: it is hidden.
 					if (mainForm.Controls[i] is MdiClient)
+					{
+						if (mdiClient != null)
+							mdiClient.Visible = false;
 						mdiClient = (MdiClient)mainForm.Controls[i];
+					}
 				}
 			}
 			if (mdiClient != null) 

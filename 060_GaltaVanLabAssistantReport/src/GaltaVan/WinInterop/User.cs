@@ -102,6 +102,14 @@ namespace GaltaVan.WinInterop {
 				control.Location = new Point(x, y);
 			if ((flags & SWP_NOSIZE) == 0)
 				control.Size = new Size(cx, cy);
+			// The window keeps its place among its siblings' windows: Mono's need not stack as the
+			// controls' order says (the MDI client moved under the whole form covered its side bar).
+			if ((flags & SWP_NOZORDER) != 0 && control.Parent != null) {
+				Control[] siblings = new Control[control.Parent.Controls.Count];
+				control.Parent.Controls.CopyTo(siblings, 0);
+				for (int i = siblings.Length - 1; i >= 0; i--)
+					siblings[i].BringToFront();
+			}
 			return true;
 		}
 
