@@ -679,12 +679,11 @@ namespace GaltaVan.LabAssistant.Security
 			{
 				lock(entriesToAdd.SyncRoot)
 				{
-					// Waits for the pending queue to drain before reading the entry number, so the
-					// number includes entries added locally. The wait is TimeSpan(10), which is 10
-					// ticks (one microsecond), so with a non-empty queue this nearly always throws
-					// RemotingTimeoutException.
+					// Waits up to 10 s for the pending queue to drain before reading the entry
+					// number, so the number includes entries added locally; a queue that does not
+					// drain (no connection) throws RemotingTimeoutException.
 					if (entriesToAdd.Count > 0 &&
-						!Monitor.Wait(entriesToAdd.SyncRoot, new TimeSpan(10)))
+						!Monitor.Wait(entriesToAdd.SyncRoot, TimeSpan.FromSeconds(10)))
 					{
 						throw new System.Runtime.Remoting.RemotingTimeoutException();
 					}
