@@ -279,9 +279,9 @@ namespace GaltaVan.LabAssistant.Experiments
 					components.Dispose();
 				}
 
-                // Discards only when the experiment is still in Standby and the user chose Yes in
+                // Discards only when the experiment is still unstarted and the user chose Yes in
                 // CanClose.
-                if (controllerCache.ExperimentState == ExperimentState.Initialised && discardOnClose)
+                if (IsUnstarted && discardOnClose)
 				{
 					controllerCache.Experiment.DiscardExperiment();
 				}
@@ -376,12 +376,21 @@ namespace GaltaVan.LabAssistant.Experiments
         }
 
 		/// <summary>
-		/// Returns false only when the experiment is in Standby and the user cancels. Yes marks the
+		/// Unstarted: Initialising while its wizard sets it up, Initialised while it waits for its
+		/// start.
+		/// </summary>
+		private bool IsUnstarted
+		{
+			get { return controllerCache.ExperimentState == ExperimentState.Initialising || controllerCache.ExperimentState == ExperimentState.Initialised; }
+		}
+
+		/// <summary>
+		/// Returns false only when the experiment is unstarted and the user cancels. Yes marks the
 		/// experiment to be discarded when the form is disposed; No and Cancel clear that mark.
 		/// </summary>
 		public bool CanClose()
 		{
-            if (controllerCache.ExperimentState == ExperimentState.Initialised)
+            if (IsUnstarted)
 			{
 				DialogResult r = LabAssistantMessage.Show(
 					BaseUIProvider.MainForm,
