@@ -135,8 +135,8 @@ addon Accessories Client 041_Accessories/bin/Debug/net48/AccessoriesClientAddOn.
 addon Thermometers Client 059_Thermometers/bin/Debug/net48/ThermometersClientAddOn.dll
 addon TAMAir Client 015_GaltaVanLabAssistantDevicesImple/bin/Debug/net48/TAMAirClientAddOn.dll
 reg HKLM "$lab\\Router" ScpiPorts "4,5,6,7"
-# The accessory box's stand-in (stubs/Instruments/AccessoryBox, with the mass flow controller)
-# answers on COM8.
+# The accessory box's stand-in (stubs/Instruments/AccessoryBox, with the mass flow controller and
+# the peristaltic pump) answers on COM8.
 reg HKLM "$lab\\Router" AccBoxPorts 8
 
 # --- updater ---

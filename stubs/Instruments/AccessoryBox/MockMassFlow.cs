@@ -97,11 +97,11 @@ namespace AccessoryBox
 		}
 
 		/// <summary>The controller's RPC server: the calls its driver makes and the reports it sends.</summary>
-		private sealed class MassFlowServer : RPCServer
+		private sealed class MassFlowServer : StandInServer
 		{
 			private readonly MockMassFlow owner;
 
-			public MassFlowServer(MockRemoteDevice owner, ReceiverSocket receiver) : base(receiver)
+			public MassFlowServer(MockRemoteDevice owner, ReceiverSocket receiver) : base(receiver, ((MockMassFlow)owner).syncRoot)
 			{
 				this.owner = (MockMassFlow)owner;
 				Synchron("readInfo", "TStr", new[] { "int16", "board" }, a => this.owner.info);
@@ -132,81 +132,6 @@ namespace AccessoryBox
 				Report("onRampData", "timeLeft");
 				Report("onRampEnded", "finalRH");
 				this.owner.rpc = this;
-			}
-
-			private readonly System.Collections.Generic.Dictionary<string, int> reports = new System.Collections.Generic.Dictionary<string, int>();
-
-			private void Report(string name, params string[] values)
-			{
-				string[] parameters = new string[2 + 2 * values.Length];
-				parameters[0] = "double";
-				parameters[1] = "time";
-				for (int i = 0; i < values.Length; i++)
-				{
-					parameters[2 + 2 * i] = "float";
-					parameters[3 + 2 * i] = values[i];
-				}
-				reports[name] = addFunction(new AsynchronRemoteFunction(name, parameters, null));
-			}
-
-			internal void Send(string name, double time, params double[] values)
-			{
-				BuildBuffer args = new BuildBuffer();
-				args.appendDouble(time);
-				foreach (double value in values)
-					args.appendFloat((float)value);
-				sendAsynchronCall(reports[name], args);
-			}
-
-			private void Synchron(string name, string result, string[] parameters, Func<ExtractBuffer, string> call)
-			{
-				addFunction(new SynchronLocalFunction(name, result, parameters, new SynchronCall(this, call, result), false));
-			}
-
-			private void Asynchron(string name, string[] parameters, Action<ExtractBuffer> call)
-			{
-				addFunction(new AsynchronLocalFunction(name, parameters, new AsynchronCall(this, call), false));
-			}
-
-			private class SynchronCall : SynchronCallInvoker, Invoker
-			{
-				private readonly MassFlowServer server;
-				private readonly Func<ExtractBuffer, string> call;
-				private readonly string result;
-
-				internal SynchronCall(MassFlowServer server, Func<ExtractBuffer, string> call, string result)
-				{
-					this.server = server;
-					this.call = call;
-					this.result = result;
-				}
-
-				public void invoke(ExtractBuffer input, BuildBuffer output)
-				{
-					string value;
-					lock (server.owner.syncRoot)
-						value = call(input);
-					if (result == "TStr")
-						output.appendString(value);
-				}
-			}
-
-			private class AsynchronCall : AsynchronCallInvoker, Invoker
-			{
-				private readonly MassFlowServer server;
-				private readonly Action<ExtractBuffer> call;
-
-				internal AsynchronCall(MassFlowServer server, Action<ExtractBuffer> call)
-				{
-					this.server = server;
-					this.call = call;
-				}
-
-				public void invoke(ExtractBuffer input)
-				{
-					lock (server.owner.syncRoot)
-						call(input);
-				}
 			}
 		}
 	}

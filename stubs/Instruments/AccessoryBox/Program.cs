@@ -1,5 +1,6 @@
 // Stand-in for an accessory box with the instruments that these machines lack, started on its own:
-// the suite's accessory box emulation with a mass flow controller on its stream bus, its serial side
+// the suite's accessory box emulation with a mass flow controller and a peristaltic pump (the 3814
+// flow mix, in slot 2) on its stream bus, its serial side
 // answering on a pseudo-terminal that the given port name (as the server opens it, "COM8" in the
 // server's working folder) links to.
 using System;
@@ -24,6 +25,7 @@ namespace AccessoryBox
 				return 1;
 			AccBoxEmulator accBox = new AccBoxEmulator();
 			MockMassFlow.Create(accBox, 206, 6);
+			MockPeristaltic.Create(accBox, 207, 7, 2);
 			accBox.Open();
 			Bridge bridge = new Bridge(accBox.EmulatedSerialPortSocket, terminal);
 			bridge.senderOpen(true);
