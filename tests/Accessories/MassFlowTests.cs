@@ -1,6 +1,8 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
 using NUnit.Framework;
 using AccessoryBox;
 using GaltaVan.Com.Socket;
@@ -11,6 +13,7 @@ using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Flow;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Flow.MassFlow3811;
 using GaltaVan.LabAssistant.Security;
 using GaltaVan.LabAssistant.Server.Device;
+using GaltaVan.LabAssistant.UI;
 
 namespace GaltaVan.Tests.Accessories
 {
@@ -18,7 +21,7 @@ namespace GaltaVan.Tests.Accessories
 	/// The mass flow controller on the emulated accessory box, as the server opens the box: its
 	/// product makes the flow device when the controller's RPC client is announced; a client sets
 	/// the humidity, which the controller moves to and the device reports; a humidity above 100 %
-	/// is refused. It runs in an application domain of its own, as the box's devices run until the
+	/// is refused; a total flow set in the flow window reaches the controller. It runs in an application domain of its own, as the box's devices run until the
 	/// domain ends.
 	/// </summary>
 	public class MassFlowTests
@@ -34,13 +37,12 @@ namespace GaltaVan.Tests.Accessories
 			}
 		}
 
-		[Test]
-		public void HumiditySetPointIsFollowedAndOneAbove100PercentIsRefused()
+		private static void RunAlone(CrossAppDomainDelegate test)
 		{
 			AppDomain domain = AppDomain.CreateDomain("MassFlow", null, AppDomain.CurrentDomain.SetupInformation);
 			try
 			{
-				domain.DoCallBack(SetPoint);
+				domain.DoCallBack(test);
 			}
 			finally
 			{
@@ -48,13 +50,13 @@ namespace GaltaVan.Tests.Accessories
 			}
 		}
 
-		private static void SetPoint()
+		private static FlowDevice Open(out MockMassFlow controller)
 		{
 			PrimitiveTypes.registerTypes();
 			UserManagerProxy.InitCurrent(null);
 			RemoteDeviceManager.addSubscriber(new MassFlowServerProduct());
 			EmulatedPort port = new EmulatedPort();
-			MockMassFlow controller = MockMassFlow.Create(port.emulator, 206, 6);
+			controller = MockMassFlow.Create(port.emulator, 206, 6);
 			new AccBoxPortHandler().OpenPort(port, 57600).Open();
 
 			FlowDevice flow;
@@ -64,11 +66,23 @@ namespace GaltaVan.Tests.Accessories
 				Assert.Less(DateTime.Now, end, "the mass flow controller was not found on the accessory box");
 				Thread.Sleep(100);
 			}
+			return flow;
+		}
 
+		[Test]
+		public void HumiditySetPointIsFollowedAndOneAbove100PercentIsRefused()
+		{
+			RunAlone(SetPoint);
+		}
+
+		private static void SetPoint()
+		{
+			MockMassFlow controller;
+			FlowDevice flow = Open(out controller);
 			flow.SetRH(40);
 			Assert.AreEqual(40, flow.TargetRH, 1e-9);
 			FloatValue measured = (FloatValue)flow.GetValue("volatileData.publicData.measuredRH");
-			end = DateTime.Now.AddSeconds(20);
+			DateTime end = DateTime.Now.AddSeconds(20);
 			while (measured.GetRaw() < 5)
 			{
 				Assert.Less(DateTime.Now, end, "the measured humidity did not follow the set point");
@@ -80,6 +94,34 @@ namespace GaltaVan.Tests.Accessories
 			Assert.AreEqual(40, flow.TargetRH, 1e-9);
 			Thread.Sleep(1500);
 			Assert.Less(controller.RH, 0.4);
+		}
+
+		[Test]
+		public void ATotalFlowSetInTheFlowWindowReachesTheController()
+		{
+			RunAlone(TotalFlow);
+		}
+
+		private static void TotalFlow()
+		{
+			MockMassFlow controller;
+			FlowDevice flow = Open(out controller);
+			const double threeMlPerMinute = 3e-3 / 60;
+			using (MassFlowControlForm form = new MassFlowControlForm(flow))
+			{
+				Control page = ((TabControl)form.Controls[0]).TabPages[0];
+				SubscriberEdit edit = page.Controls.OfType<SubscriberEdit>().Single(e => e.DataSetKey == "persistentData.publicData.totalMassFlow");
+				Button set = page.Controls.OfType<Button>().Single(b => Math.Abs(b.Top - edit.Top) < 5);
+				edit.Value = threeMlPerMinute;
+				typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(set, new object[] { EventArgs.Empty });
+			}
+			Assert.AreEqual(threeMlPerMinute, flow.TotalMassflow, 1e-12);
+			DateTime end = DateTime.Now.AddSeconds(10);
+			while (Math.Abs(controller.TotalFlow - threeMlPerMinute / flow.MaxTotalFlow) > 1e-3)
+			{
+				Assert.Less(DateTime.Now, end, "the controller did not take the total flow");
+				Thread.Sleep(100);
+			}
 		}
 	}
 }

@@ -1,7 +1,8 @@
 // Stand-in for the 3811 mass flow controller that these machines lack: it mixes a dry and a
 // saturated gas flow to the relative humidity set, which it reaches with a time constant of 20 s
 // (or follows a linear ramp), keeps its temperature at the target with a time constant of 60 s, and
-// reports humidity, temperature and the two flows every second, on the accessory box's stream bus.
+// reports humidity, temperature and the two flows (fractions of its norm flow, their sum following
+// the driver's control voltage, which it prints) every second, on the accessory box's stream bus.
 using System;
 using GaltaVan.Com;
 using GaltaVan.Com.Socket;
@@ -17,6 +18,7 @@ namespace AccessoryBox
 	{
 		private const double HumidityTimeConstant = 20;
 		private const double TemperatureTimeConstant = 60;
+		private const double NormVoltage = 5;
 
 		private readonly object syncRoot = new object();
 		private MassFlowServer rpc;
@@ -24,7 +26,7 @@ namespace AccessoryBox
 		private string type = "";
 		private double setRH;
 		private double rh;
-		private double totalFlow = 2.777777777777778e-05;
+		private double totalFlow = 0.5;
 		private double targetTemperature = 25;
 		private double temperature = 25;
 		private double rampStart, rampEnd, rampDuration, rampTime = -1;
@@ -60,6 +62,12 @@ namespace AccessoryBox
 		public double RH
 		{
 			get { lock (syncRoot) return rh; }
+		}
+
+		/// <summary>The total flow, as a fraction of the norm flow (the driver's control voltage over its norm voltage).</summary>
+		public double TotalFlow
+		{
+			get { lock (syncRoot) return totalFlow; }
 		}
 
 		private double lastStep = double.NaN;
@@ -121,7 +129,11 @@ namespace AccessoryBox
 				});
 				Asynchron("stopRHRamp", new string[0], a => this.owner.rampTime = -1);
 				Asynchron("setVaporPressure", new[] { "float", "vaporPressureOverP0" }, a => { });
-				Asynchron("setTotalMassflow", new[] { "float", "totalMassflow" }, a => this.owner.totalFlow = a.readFloat());
+				Asynchron("setTotalMassflow", new[] { "float", "totalMassflow" }, a =>
+				{
+					this.owner.totalFlow = a.readFloat() / NormVoltage;
+					Console.WriteLine("mass flow: total flow {0:0.000} of the norm flow", this.owner.totalFlow);
+				});
 				Asynchron("setFlowswitchInterval", new[] { "float", "interval" }, a => { });
 				Asynchron("setTargetTemperature", new[] { "float", "temperature" }, a => this.owner.targetTemperature = a.readFloat());
 				Asynchron("setTemperaturePID", new[] { "float", "p", "float", "i", "float", "d" }, a => { });

@@ -19,6 +19,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Flo
         private TabControl tabControl;
         private TabPage generalPage;
         private FormattedEdit editSetRH;
+        private FormattedEdit editTotalFlow;
         private FormattedEdit editRampStart;
         private FormattedEdit editRampEnd;
         private FormattedEdit editRampDuration;
@@ -36,7 +37,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Flo
             this.editSetRH = AddRow("Set RH", "persistentData.publicData.setRH", "%", ref top, SetRH);
             AddRow("Current RH", "volatileData.publicData.currentRH", "%", ref top, null);
             AddRow("Measured RH", "volatileData.publicData.measuredRH", "%", ref top, null);
-            AddRow("Total flow", "persistentData.publicData.totalMassFlow", "ml/min", ref top, null);
+            this.editTotalFlow = AddRow("Total flow", "persistentData.publicData.totalMassFlow", "ml/min", ref top, SetTotalFlow);
             top += 10;
             this.editRampStart = AddRow("Ramp from", "persistentData.publicData.ramp.start", "%", ref top, null);
             this.editRampEnd = AddRow("Ramp to", "persistentData.publicData.ramp.end", "%", ref top, null);
@@ -123,11 +124,40 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Flo
             try
             {
                 this.device.SetRH(this.editSetRH.Value);
+                CheckTaken(this.editSetRH, "RH", this.device.TargetRH);
             }
             catch (Exception ex)
             {
                 DeviceExceptionManager.ActionFailed(ex);
             }
+        }
+
+        private void SetTotalFlow(object sender, EventArgs e)
+        {
+            if (this.editTotalFlow.Undefined)
+                return;
+            try
+            {
+                this.device.TotalMassflow = this.editTotalFlow.Value;
+                CheckTaken(this.editTotalFlow, "total flow", this.device.TotalMassflow);
+            }
+            catch (Exception ex)
+            {
+                DeviceExceptionManager.ActionFailed(ex);
+            }
+        }
+
+        /// <summary>
+        /// The server logs a value that it refuses and keeps the one in force: the edit shows that
+        /// one again and the refusal is shown as a failed device action.
+        /// </summary>
+        private static void CheckTaken(FormattedEdit edit, string what, double inForce)
+        {
+            if (Math.Abs(inForce - edit.Value) <= 1e-6 * Math.Abs(edit.Value))
+                return;
+            string refused = edit.Text;
+            edit.Value = inForce;
+            throw new DeviceActionException(String.Format("Failed to set {0} to {1}", what, refused));
         }
 
         private void startRamp_Click(object sender, EventArgs e)
