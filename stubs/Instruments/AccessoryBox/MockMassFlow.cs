@@ -1,7 +1,8 @@
 // Stand-in for the 3811 mass flow controller that these machines lack: it mixes a dry and a
 // saturated gas flow to the relative humidity set, which it reaches with a time constant of 20 s
 // (or follows a linear ramp), keeps its temperature at the target with a time constant of 60 s, and
-// reports humidity, temperature and the two flows every second, on the accessory box's stream bus.
+// reports humidity, temperature and the two flows (fractions of its norm flow, their sum following
+// the driver's control voltage, which it prints) every second, on the accessory box's stream bus.
 using System;
 using GaltaVan.Com;
 using GaltaVan.Com.Socket;
@@ -17,6 +18,7 @@ namespace AccessoryBox
 	{
 		private const double HumidityTimeConstant = 20;
 		private const double TemperatureTimeConstant = 60;
+		private const double NormVoltage = 5;
 
 		private readonly object syncRoot = new object();
 		private MassFlowServer rpc;
@@ -24,7 +26,7 @@ namespace AccessoryBox
 		private string type = "";
 		private double setRH;
 		private double rh;
-		private double totalFlow = 2.777777777777778e-05;
+		private double totalFlow = 0.5;
 		private double targetTemperature = 25;
 		private double temperature = 25;
 		private double rampStart, rampEnd, rampDuration, rampTime = -1;
@@ -62,6 +64,12 @@ namespace AccessoryBox
 			get { lock (syncRoot) return rh; }
 		}
 
+		/// <summary>The total flow, as a fraction of the norm flow (the driver's control voltage over its norm voltage).</summary>
+		public double TotalFlow
+		{
+			get { lock (syncRoot) return totalFlow; }
+		}
+
 		private double lastStep = double.NaN;
 
 		protected override void idle()
@@ -97,11 +105,11 @@ namespace AccessoryBox
 		}
 
 		/// <summary>The controller's RPC server: the calls its driver makes and the reports it sends.</summary>
-		private sealed class MassFlowServer : RPCServer
+		private sealed class MassFlowServer : StandInServer
 		{
 			private readonly MockMassFlow owner;
 
-			public MassFlowServer(MockRemoteDevice owner, ReceiverSocket receiver) : base(receiver)
+			public MassFlowServer(MockRemoteDevice owner, ReceiverSocket receiver) : base(receiver, ((MockMassFlow)owner).syncRoot)
 			{
 				this.owner = (MockMassFlow)owner;
 				Synchron("readInfo", "TStr", new[] { "int16", "board" }, a => this.owner.info);
@@ -121,7 +129,11 @@ namespace AccessoryBox
 				});
 				Asynchron("stopRHRamp", new string[0], a => this.owner.rampTime = -1);
 				Asynchron("setVaporPressure", new[] { "float", "vaporPressureOverP0" }, a => { });
-				Asynchron("setTotalMassflow", new[] { "float", "totalMassflow" }, a => this.owner.totalFlow = a.readFloat());
+				Asynchron("setTotalMassflow", new[] { "float", "totalMassflow" }, a =>
+				{
+					this.owner.totalFlow = a.readFloat() / NormVoltage;
+					Console.WriteLine("mass flow: total flow {0:0.000} of the norm flow", this.owner.totalFlow);
+				});
 				Asynchron("setFlowswitchInterval", new[] { "float", "interval" }, a => { });
 				Asynchron("setTargetTemperature", new[] { "float", "temperature" }, a => this.owner.targetTemperature = a.readFloat());
 				Asynchron("setTemperaturePID", new[] { "float", "p", "float", "i", "float", "d" }, a => { });
@@ -132,81 +144,6 @@ namespace AccessoryBox
 				Report("onRampData", "timeLeft");
 				Report("onRampEnded", "finalRH");
 				this.owner.rpc = this;
-			}
-
-			private readonly System.Collections.Generic.Dictionary<string, int> reports = new System.Collections.Generic.Dictionary<string, int>();
-
-			private void Report(string name, params string[] values)
-			{
-				string[] parameters = new string[2 + 2 * values.Length];
-				parameters[0] = "double";
-				parameters[1] = "time";
-				for (int i = 0; i < values.Length; i++)
-				{
-					parameters[2 + 2 * i] = "float";
-					parameters[3 + 2 * i] = values[i];
-				}
-				reports[name] = addFunction(new AsynchronRemoteFunction(name, parameters, null));
-			}
-
-			internal void Send(string name, double time, params double[] values)
-			{
-				BuildBuffer args = new BuildBuffer();
-				args.appendDouble(time);
-				foreach (double value in values)
-					args.appendFloat((float)value);
-				sendAsynchronCall(reports[name], args);
-			}
-
-			private void Synchron(string name, string result, string[] parameters, Func<ExtractBuffer, string> call)
-			{
-				addFunction(new SynchronLocalFunction(name, result, parameters, new SynchronCall(this, call, result), false));
-			}
-
-			private void Asynchron(string name, string[] parameters, Action<ExtractBuffer> call)
-			{
-				addFunction(new AsynchronLocalFunction(name, parameters, new AsynchronCall(this, call), false));
-			}
-
-			private class SynchronCall : SynchronCallInvoker, Invoker
-			{
-				private readonly MassFlowServer server;
-				private readonly Func<ExtractBuffer, string> call;
-				private readonly string result;
-
-				internal SynchronCall(MassFlowServer server, Func<ExtractBuffer, string> call, string result)
-				{
-					this.server = server;
-					this.call = call;
-					this.result = result;
-				}
-
-				public void invoke(ExtractBuffer input, BuildBuffer output)
-				{
-					string value;
-					lock (server.owner.syncRoot)
-						value = call(input);
-					if (result == "TStr")
-						output.appendString(value);
-				}
-			}
-
-			private class AsynchronCall : AsynchronCallInvoker, Invoker
-			{
-				private readonly MassFlowServer server;
-				private readonly Action<ExtractBuffer> call;
-
-				internal AsynchronCall(MassFlowServer server, Action<ExtractBuffer> call)
-				{
-					this.server = server;
-					this.call = call;
-				}
-
-				public void invoke(ExtractBuffer input)
-				{
-					lock (server.owner.syncRoot)
-						call(input);
-				}
 			}
 		}
 	}
