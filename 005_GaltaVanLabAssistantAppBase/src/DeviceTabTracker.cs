@@ -59,37 +59,31 @@ namespace GaltaVan.LabAssistant.AppBase
                 UpdatePages();
         }
 
-        /// <summary>Adds a tab for each new server and removes the tabs of servers that are gone.</summary>
+        /// <summary>
+        /// Adds a tab for each new server and removes the tabs of servers that are gone. Each tab
+        /// takes one server, the first that it matches: one server that the set knew under two
+        /// names (an id-less 127.0.0.1 matches the server's entry once connected) keeps one tab.
+        /// </summary>
         private void UpdatePages()
         {
             if (disposed)
                 return;
-            ServerConnectionInfo[] servers = ServerConnectionTracker.Current.GetAllServers();
-            for (int i = pages.Count - 1; i >= 0; i--)
+            ArrayList servers = new ArrayList(ServerConnectionTracker.Current.GetAllServers());
+            for (int i = 0; i < pages.Count; i++)
             {
                 DevicePage devicePage = (DevicePage)pages[i];
-                if (Array.IndexOf(servers, devicePage.connectionInfo) < 0)
+                int index = servers.IndexOf(devicePage.connectionInfo);
+                if (index >= 0)
                 {
-                    pages.RemoveAt(i);
-                    outlookBar.TabPages.Remove(devicePage.page);
-                    devicePage.page.Dispose();
+                    servers.RemoveAt(index);
+                    continue;
                 }
+                pages.RemoveAt(i--);
+                outlookBar.TabPages.Remove(devicePage.page);
+                devicePage.page.Dispose();
             }
             foreach (ServerConnectionInfo server in servers)
-            {
-                if (Find(server) == null)
-                    AddPage(server);
-            }
-        }
-
-        private DevicePage Find(ServerConnectionInfo server)
-        {
-            foreach (DevicePage devicePage in pages)
-            {
-                if (devicePage.connectionInfo.Equals(server))
-                    return devicePage;
-            }
-            return null;
+                AddPage(server);
         }
 
         private void AddPage(ServerConnectionInfo server)

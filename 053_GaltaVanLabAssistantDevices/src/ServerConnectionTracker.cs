@@ -250,7 +250,7 @@ namespace GaltaVan.LabAssistant.Devices
 			{
 				oldActiveConnections = this.activeConnections;
 				// The published array is never modified, only replaced.
-				this.activeConnections = newActiveConnections;
+				this.activeConnections = WithoutDuplicates(newActiveConnections);
 			}
 			// Raised on the calling thread, outside the lock, before the old entries are disposed.
 			this.OnServerConnectionSetChanged(EventArgs.Empty);
@@ -470,9 +470,35 @@ namespace GaltaVan.LabAssistant.Devices
 					ac.connectedEvent.Set();
 
 					if (notify)
+					{
+						this.activeConnections = WithoutDuplicates(this.activeConnections);
 						this.NotifyServerConnectionStateChanged(this, new ServerConnectionStateEventArgs(ac.connectionInfo, ac.connectionState));
+					}
 				}
 			}
+		}
+
+		/// <summary>
+		/// A server reached under two names (a registry server and the additional 127.0.0.1) is one
+		/// server once connected, its connection's info naming it by its id: the set keeps the
+		/// first entry of each server.
+		/// </summary>
+		private static ActiveConnection[] WithoutDuplicates(ActiveConnection[] activeConnections)
+		{
+			ArrayList kept = new ArrayList();
+			ArrayList keptServers = new ArrayList();
+			foreach (ActiveConnection ac in activeConnections)
+			{
+				if (ac.connection != null && keptServers.Contains(ac.connection.ConnectionInfo))
+				{
+					ac.Dispose();
+					continue;
+				}
+				kept.Add(ac);
+				if (ac.connection != null)
+					keptServers.Add(ac.connection.ConnectionInfo);
+			}
+			return (ActiveConnection[])kept.ToArray(typeof(ActiveConnection));
 		}
 
 		/// <summary>
