@@ -70,8 +70,8 @@ namespace Belikov.GenuineChannels.TransportContext
 		public string Uri { get { return this.uri; } }
 
 		/// <summary>
-		/// Each call made inside a SecurityContextKeeper carries its own proof of the key, so no
-		/// session stays open with the host and there is nothing to tear down.
+		/// A security session lasts as long as its SecurityContextKeeper, so no session stays open
+		/// with the host and there is nothing to tear down.
 		/// </summary>
 		public void DestroySecuritySession(string name)
 		{

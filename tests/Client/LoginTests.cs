@@ -45,14 +45,18 @@ namespace GaltaVan.Tests.Client
 			}
 
 			/// <summary>"logged in" with a session; the refusal's message otherwise.</summary>
-			public string Login(string name, string password)
+			public string Login(string name, string password, string newPassword)
 			{
 				try
 				{
-					LoginSession session = UserManagerProxy.LoginUser(UserManagerProxy.Current, name, password, null);
+					LoginSession session = UserManagerProxy.LoginUser(UserManagerProxy.Current, name, password, newPassword);
 					return session != null && session.SessionId != SessionId.Empty ? "logged in" : "no session";
 				}
 				catch (UnauthorizedAccessException e)
+				{
+					return e.Message;
+				}
+				catch (PasswordExpiredException e)
 				{
 					return e.Message;
 				}
@@ -94,6 +98,36 @@ namespace GaltaVan.Tests.Client
 		[Test, Timeout(90000)]
 		public void KnownUserIsLoggedInAndWrongPasswordRefused()
 		{
+			WithService(client =>
+			{
+				Assert.AreEqual("Failed to login user 'Administrator', please check that name and password are correct.",
+					OutsideTestContext(() => client.Login("Administrator", "wrong", null)));
+				Assert.AreEqual("logged in", OutsideTestContext(() => client.Login("Administrator", "secret", null)));
+			});
+		}
+
+		/// <summary>
+		/// As the login dialog does for a user made with "must change password": refused at first,
+		/// then logged in with the new password given, which is the password from then on.
+		/// </summary>
+		[Test, Timeout(90000)]
+		public void PasswordThatMustBeChangedIsChangedAtLogin()
+		{
+			WithService(client =>
+			{
+				Assert.AreEqual("The password of 'jdoe' has expired and must be changed.",
+					OutsideTestContext(() => client.Login("jdoe", "password", null)));
+				Assert.AreEqual("logged in", OutsideTestContext(() => client.Login("jdoe", "password", "new password")));
+				Assert.AreEqual("logged in", OutsideTestContext(() => client.Login("jdoe", "new password", null)));
+			});
+		}
+
+		/// <summary>
+		/// Runs the test's client against the service, whose users are the Administrator
+		/// (password "secret") and jdoe ("password", which must be changed).
+		/// </summary>
+		private static void WithService(Action<ClientSide> test)
+		{
 			string folder = Path.Combine(Path.GetTempPath(), "login-" + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(folder);
 			int port = Stubs.GenuineChannelsTests.FreePort();
@@ -103,7 +137,12 @@ namespace GaltaVan.Tests.Client
 			SecurityServerBase.RegisterStandardPermissions();
 			SecurityServerBase.RegisterStandardRoles();
 			using (SessionTracker.BeginInternalSession())
+			{
 				UserManagerImpl.Local.InitDefaultUsers("secret");
+				UserManagerImpl.Local.AddUser(new UserInfo(UserId.NewId(), "jdoe", "jdoe", true, false, null, null, null, null,
+					null, null, null, null, null, null, null, null, null, ActiveDirectoryStatus.NonAdUser),
+					"password", new PasswordOptions(true, false));
+			}
 			UserManagerImpl.ShutDown();
 			WriteSettings(Path.Combine(folder, "registry"), folder, port);
 
@@ -120,10 +159,7 @@ namespace GaltaVan.Tests.Client
 				ClientSide client = (ClientSide) clientDomain.CreateInstanceAndUnwrap(
 					typeof(ClientSide).Assembly.FullName, typeof(ClientSide).FullName);
 				OutsideTestContext(() => { client.Connect(port); return null; });
-
-				Assert.AreEqual("Failed to login user 'Administrator', please check that name and password are correct.",
-					OutsideTestContext(() => client.Login("Administrator", "wrong")));
-				Assert.AreEqual("logged in", OutsideTestContext(() => client.Login("Administrator", "secret")));
+				test(client);
 			}
 			finally
 			{

@@ -1,6 +1,7 @@
 // Stand-in for Belikov.GenuineChannels (the remoting library): security sessions. Remoting calls made
 // inside a SecurityContextKeeper carry a proof made by the key that the session names; the server's
-// channel checks it with its own key of that name before the call runs.
+// channel checks it with its own key of that name before the call runs, until a proof of the session
+// has been accepted.
 using System;
 using Belikov.GenuineChannels.Connection;
 
@@ -44,23 +45,31 @@ namespace Belikov.GenuineChannels.Security
 
 	/// <summary>
 	/// Makes its parameters the current security session of this thread until it is disposed,
-	/// when the session that was current before comes back.
+	/// when the session that was current before comes back. The session is established by its
+	/// first call that the server accepts: later calls in it run as the user proved then, as they
+	/// do over an established session (a password changed meanwhile does not end it).
 	/// </summary>
 	public class SecurityContextKeeper : IDisposable
 	{
 		[ThreadStatic]
-		private static SecuritySessionParameters current;
+		private static SecurityContextKeeper current;
 
-		private readonly SecuritySessionParameters previous;
+		private readonly SecuritySessionParameters parameters;
+		private readonly SecurityContextKeeper previous;
+		private readonly string token = Guid.NewGuid().ToString("N");
 		private bool disposed;
 
 		public SecurityContextKeeper(SecuritySessionParameters parameters)
 		{
+			this.parameters = parameters;
 			this.previous = current;
-			current = parameters;
+			current = this;
 		}
 
-		internal static SecuritySessionParameters Current { get { return current; } }
+		internal static SecurityContextKeeper Current { get { return current; } }
+		internal SecuritySessionParameters Parameters { get { return this.parameters; } }
+		/// <summary>Names the session to the server, which keeps the user it proved by it.</summary>
+		internal string Token { get { return this.token; } }
 
 		public void Dispose()
 		{

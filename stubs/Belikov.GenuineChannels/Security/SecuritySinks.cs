@@ -1,8 +1,9 @@
 // Stand-in for Belikov.GenuineChannels (the remoting library): the channel sinks that carry a
-// security session's proof. The client sink, after the formatter, adds the proof of the current
-// session's key to the call's transport headers; the server sink, after the formatter, checks it
-// with the server's key of the same name and runs the call as the proven user, or answers the
-// caller with the error.
+// security session's proof. The client sink, after the formatter, adds the session's token and the
+// proof of its key to the call's transport headers; the server sink, after the formatter, checks the
+// proof with the server's key of the same name (once a session's proof is accepted, its later calls
+// run as the user it proved) and runs the call as the proven user, or answers the caller with the
+// error.
 using System;
 using System.Collections;
 using System.IO;
@@ -34,6 +35,7 @@ namespace Belikov.GenuineChannels.Security
 		internal const string Login = "__GenuineLogin";
 		internal const string Nonce = "__GenuineNonce";
 		internal const string Proof = "__GenuineProof";
+		internal const string Token = "__GenuineSessionToken";
 	}
 
 	internal sealed class SecurityClientSinkProvider : IClientChannelSinkProvider
@@ -71,14 +73,16 @@ namespace Belikov.GenuineChannels.Security
 
 		private void AddProof(ITransportHeaders headers)
 		{
-			SecuritySessionParameters session = SecurityContextKeeper.Current;
-			if (session == null)
+			SecurityContextKeeper keeper = SecurityContextKeeper.Current;
+			if (keeper == null)
 				return;
+			SecuritySessionParameters session = keeper.Parameters;
 			IClientKey key = this.channel.ITransportContext.IKeyStore.GetKey(session.Name) as IClientKey;
 			if (key == null)
 				throw new OperationException("GenuineChannels.Exception.Security.ContextNotFound",
 					"The channel has no client key named '" + session.Name + "'.");
 			headers[SecurityHeaders.Session] = session.Name;
+			headers[SecurityHeaders.Token] = keeper.Token;
 			key.WriteProof(headers);
 		}
 
@@ -138,6 +142,9 @@ namespace Belikov.GenuineChannels.Security
 
 	internal sealed class SecurityServerSink : IServerChannelSink
 	{
+		/// <summary>The established sessions: each session's token and the user that it proved.</summary>
+		private static readonly Hashtable sessions = Hashtable.Synchronized(new Hashtable());
+
 		private readonly BasicChannelWithSecurity channel;
 		private readonly IServerChannelSink next;
 
@@ -159,14 +166,18 @@ namespace Belikov.GenuineChannels.Security
 				return this.next.ProcessMessage(sinkStack, requestMsg, requestHeaders, requestStream,
 					out responseMsg, out responseHeaders, out responseStream);
 
-			IPrincipal principal;
+			string token = requestHeaders[SecurityHeaders.Token] as string;
+			IPrincipal principal = token == null ? null : (IPrincipal) sessions[token];
 			try
 			{
 				IServerKey key = this.channel.ITransportContext.IKeyStore.GetKey(name) as IServerKey;
 				if (key == null)
 					throw new OperationException("GenuineChannels.Exception.Security.ContextNotFound",
 						"The server has no key named '" + name + "'.");
-				principal = key.Check(requestHeaders);
+				if (principal == null)
+					principal = key.Check(requestHeaders);
+				if (token != null)
+					sessions[token] = principal;
 			}
 			catch (Exception e)
 			{
