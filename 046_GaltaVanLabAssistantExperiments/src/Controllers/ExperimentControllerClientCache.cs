@@ -269,7 +269,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers {
                 this.m_updateThread != Thread.CurrentThread &&
                 waitTime.TotalSeconds < seconds)
             {
-                Monitor.Wait(this.m_syncRoot);
+                Monitor.Wait(this.m_syncRoot, TimeSpan.FromSeconds(seconds) - waitTime);
 
                 now = DateTime.Now;
                 waitTime = now - updatingSince;
@@ -1254,7 +1254,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers {
             // Opens an update window. It first waits for any running update to finish. It then
             // holds experiment events and marks the cache invalid. From then on readers on other
             // threads wait up to five seconds and then throw. The window is closed by
-            // UpdateTransferred or TransferUpdateFinished.
+            // UpdateTransferred.
             lock (this.m_syncRoot) {
                 this.WaitForValid();
 
@@ -1293,8 +1293,8 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers {
             // Shows who must make the cache valid and resume the invoker. It stays true when there
             // is no remote controller or when InitAll throws, so the finally block does it here
             // and readers are not left blocked. It is set to false only once
-            // TransferUpdateFinished has been queued on the main thread, which then takes over
-            // that duty.
+            // TransferUpdateFinished has been queued on the main thread, which then resumes the
+            // invoker.
             bool schedulerResumed = true;
             try {
                 try {
@@ -1313,6 +1313,8 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers {
                         // method. We must complete the update in the main thread for the remaining updates,
                         // which include setting the run sequence set.
                         DelegateDispatcher.MainThreadInvoker.BeginInvoke(new MethodInvoker(TransferUpdateFinished), null);
+                        // Valid here, not in TransferUpdateFinished: the main thread may be waiting in EnterCache.
+                        this.MakeValid();
                     }
                 } catch (Exception exp) {
                     if(ExceptionManager.IsFatalException(exp))
@@ -1330,13 +1332,11 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers {
         }
 
         /// <summary>
-        /// Pending run-sequence updates are applied before MakeValid, so a reader released by the
-        /// pulse never sees the old sequence sets. The invoker is resumed before the transferred
-        /// event is raised, so queued experiment notifications are delivered first.
+        /// The invoker is resumed before the transferred event is raised, so queued experiment
+        /// notifications are delivered first.
         /// </summary>
         void TransferUpdateFinished() {
             PerformPendingUpdates();
-            this.MakeValid();
             this.eventInvoker.Resume();
             OnExperimentTransferred(EventArgs.Empty);
         }
