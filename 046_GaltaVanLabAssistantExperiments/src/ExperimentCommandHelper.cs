@@ -16,7 +16,8 @@ namespace GaltaVan.LabAssistant.Experiments {
         internal static void AddDevice(Form owner, ExperimentControllerClientCache controllerCache) {
             using (AddDeviceWizard aw = new AddDeviceWizard(controllerCache)) {
                 DisplayStateTracker.TrackForm(aw);
-                aw.Start();
+                // Started once loaded: Mono's ShowDialog disables each form already shown, the form pages in the wizard too.
+                aw.Load += delegate { aw.Start(); };
                 if (aw.ShowDialog(owner) == DialogResult.OK) {
                     GaltaVan.LabAssistant.Devices.DeviceInterface[] selectedDeviceInterfaces = aw.GetSelectedInterfaces();
                     if (selectedDeviceInterfaces != null && selectedDeviceInterfaces.Length > 0) {

@@ -123,7 +123,8 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers
 			{
 				wizard.SelectedExperimentInfo =
 					InfoCollectionManager.GetInfoCollection("simpleGeneral");
-				wizard.Start();
+				// Started once loaded: Mono's ShowDialog disables each form already shown, the form pages in the wizard too.
+				wizard.Load += delegate { wizard.Start(); };
 
 				// Only a non-empty selection leads to adding devices; an empty OK still starts the
 				// experiment.
