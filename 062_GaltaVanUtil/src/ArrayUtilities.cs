@@ -126,10 +126,10 @@ namespace GaltaVan.Util
 			return new ArrayList(collection);
 		}
 
-		/// <summary>A read-only copy of <paramref name="items"/>: later changes to them do not show in it.</summary>
+		/// <summary>A read-only copy of <paramref name="items"/>: later changes to them do not show in it; none for null.</summary>
 		public static ReadOnlyCollection<T> AsReadOnly<T>(IEnumerable<T> items)
 		{
-			return new ReadOnlyCollection<T>(ToArray(items));
+			return new ReadOnlyCollection<T>(items == null ? new T[0] : ToArray(items));
 		}
 	}
 }
