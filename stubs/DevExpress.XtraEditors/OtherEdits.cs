@@ -300,6 +300,8 @@ namespace DevExpress.XtraEditors
             ClosePopup();
             popup.OwnerEdit = this;
             if (popup.Width < Width) popup.Width = Width;
+            // The host keeps the container's own location (its place in the designer) on Mono.
+            popup.Location = Point.Empty;
             ToolStripControlHost host = new ToolStripControlHost(popup) { AutoSize = false, Size = popup.Size, Margin = Padding.Empty, Padding = Padding.Empty };
             dropDown = new ToolStripDropDown { Padding = Padding.Empty };
             dropDown.Items.Add(host);
