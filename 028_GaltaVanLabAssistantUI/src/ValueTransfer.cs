@@ -7,7 +7,8 @@ namespace GaltaVan.LabAssistant.UI {
 	/// is pressed. The designer files spell these several ways; each spelling is an alias of one of
 	/// the three (the report graph dialog's axis page, NONE, line width picker, SUBSCRIBE, and
 	/// function page, Subscribe and Copy, have no other way to write their values, and the axis
-	/// page reads its choices back at once). Bit
+	/// page reads its choices back at once; a run sequence step's settings, TransferToNone, have
+	/// none either and are written on leaving or Return, so that a typed duration is parsed whole). Bit
 	/// flags: a label's designer code stores all flags (-1), which labels ignore.
 	/// The numbers are the designer code's: the non-isothermal wizard stores 0 for its check boxes,
 	/// whose settings it reads right after they change, and 1 for its edits that want Return. So
@@ -17,7 +18,6 @@ namespace GaltaVan.LabAssistant.UI {
 	public enum ValueTransfer {
 		None = 2,
 		Undefined = None,
-		TransferToNone = None,
 		Read = None,
 		ReadOnce = None,
 		GetFromDataSet = None,
@@ -76,6 +76,7 @@ namespace GaltaVan.LabAssistant.UI {
 		WeakToStrong = OnLeaveOrReturn,
 		WhenVisible = OnLeaveOrReturn,
 		CommitPublish = OnLeaveOrReturn,
-		DataSetToControl = OnLeaveOrReturn
+		DataSetToControl = OnLeaveOrReturn,
+		TransferToNone = OnLeaveOrReturn
 	}
 }
