@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
 using GaltaVan.DataSets;
+using GaltaVan.Util;
 
 namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 {
@@ -111,11 +112,21 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 			public void Check()
 			{
 				List<string> alarms = new List<string>();
-				for (int i = 0; i < AlarmKeys.Length; i++)
+				try
 				{
-					BooleanValue alarm = device.GetValue(StateKey + AlarmKeys[i]) as BooleanValue;
-					if (alarm != null && alarm.Get() != null && alarm.GetRaw())
-						alarms.Add(AlarmTexts[i]);
+					for (int i = 0; i < AlarmKeys.Length; i++)
+					{
+						BooleanValue alarm = device.GetValue(StateKey + AlarmKeys[i]) as BooleanValue;
+						if (alarm != null && alarm.Get() != null && alarm.GetRaw())
+							alarms.Add(AlarmTexts[i]);
+					}
+				}
+				catch (Exception e)
+				{
+					// A lost server leaves the window as it is; the next check reads again.
+					if (!ExceptionManager.IsCommunicationException(e))
+						throw;
+					return;
 				}
 				string current = string.Join(", ", alarms.ToArray());
 				if (current == shownAlarms)
