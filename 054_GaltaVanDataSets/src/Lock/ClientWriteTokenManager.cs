@@ -202,9 +202,11 @@ namespace GaltaVan.DataSets.Lock
     {
       // Holding StaticSyncRoot while waiting lets the grant handler wake this thread with
       // PulseAll. A 10 s timeout only logs a message; the loop then re-asks, and requestPermission
-      // resends after REQUEST_TIMEOUT.
+      // resends after REQUEST_TIMEOUT. A closed manager grants no token: its data set is gone.
       while (!requestPermission ())
       {
+        if (isClosed)
+          throw new DataSetDisconnectedException ();
         if (!GroupLock.StaticSyncRoot.Wait (10000))
         {
           Console.WriteLine ("Wait timeout'd");
