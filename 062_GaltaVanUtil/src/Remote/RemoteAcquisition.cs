@@ -7,8 +7,9 @@ namespace GaltaVan.Util
 	/// Something acquired on behalf of a client, possibly in another process: the client takes
 	/// ownership of it once it has it, and releases it when done. An acquisition whose ownership
 	/// nobody takes within the grace period (the client never got it, or died first) is released.
+	/// Its lease is sponsored until it is released, however long its holder leaves it unused.
 	/// </summary>
-	public abstract class RemoteAcquisition : MarshalByRefObject
+	public abstract class RemoteAcquisition : ServerSponsoredMbrObject
 	{
 		internal static TimeSpan GracePeriod = TimeSpan.FromSeconds(60);
 
@@ -19,6 +20,7 @@ namespace GaltaVan.Util
 
 		protected RemoteAcquisition()
 		{
+			AddSponsorTo(this);
 			graceTimer = new Timer(delegate { ReleaseUnowned(); }, null, GracePeriod, TimeSpan.FromMilliseconds(-1));
 		}
 
@@ -45,6 +47,7 @@ namespace GaltaVan.Util
 				isReleased = true;
 				StopGraceTimer();
 			}
+			RemoveSponsorFrom(this);
 			OnReleased();
 		}
 
