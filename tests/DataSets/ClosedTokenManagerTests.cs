@@ -1,3 +1,4 @@
+using System;
 using System.Threading;
 using NUnit.Framework;
 using GaltaVan.Com;
@@ -22,31 +23,51 @@ namespace GaltaVan.Tests.DataSets
 			}
 		}
 
+		/// <summary>A remote object whose answer reads from a data set client that is closed.</summary>
+		public class ClosedReader : MarshalByRefObject
+		{
+			public void Read()
+			{
+				ClientWriteTokenManager tokens = new ClientWriteTokenManager(new SilentServer());
+				tokens.open();
+				tokens.close();
+				tokens.AddMajorBlock(this);
+			}
+		}
+
 		/// <summary>
 		/// A client's data set is closed when its server's device goes (the server stopped); a value
-		/// read from it after that (a remoting answer that holds one) says so instead of waiting on.
+		/// read from it after that (a remoting answer that holds one) says so instead of waiting on,
+		/// and the caller of the remote call gets it as a lost connection.
 		/// </summary>
 		[Test]
 		public void AReadFromAClosedDataSetClientIsRefusedAsDisconnected()
 		{
-			ClientWriteTokenManager tokens = new ClientWriteTokenManager(new SilentServer());
-			tokens.open();
-			tokens.close();
-			bool refused = false;
-			Thread reader = new Thread(delegate() {
-				try
-				{
-					tokens.AddMajorBlock(this);
-				}
-				catch (DataSetDisconnectedException)
-				{
-					refused = true;
-				}
-			});
-			reader.IsBackground = true;
-			reader.Start();
-			Assert.IsTrue(reader.Join(5000), "the read waits on for a token");
-			Assert.IsTrue(refused);
+			AppDomain domain = AppDomain.CreateDomain("Closed", null, AppDomain.CurrentDomain.SetupInformation);
+			try
+			{
+				ClosedReader reader = (ClosedReader)domain.CreateInstanceAndUnwrap(
+					typeof(ClosedReader).Assembly.FullName, typeof(ClosedReader).FullName);
+				Exception refusal = null;
+				Thread caller = new Thread(delegate() {
+					try
+					{
+						reader.Read();
+					}
+					catch (Exception e)
+					{
+						refusal = e;
+					}
+				});
+				caller.IsBackground = true;
+				caller.Start();
+				Assert.IsTrue(caller.Join(5000), "the read waits on for a token");
+				Assert.IsInstanceOf<DataSetDisconnectedException>(refusal);
+			}
+			finally
+			{
+				AppDomain.Unload(domain);
+			}
 		}
 	}
 }
