@@ -796,15 +796,15 @@ namespace GaltaVan.UI
 				bool editing = editPos.Valid;
 				endEditing(true);
 				Focus();
-				int step = keyData == Keys.Tab ? 1 : -1, x = selected.X + step, y = selected.Y;
 				if (!tab)
 				{
 					if (editing)
-						moveTo(selected.X, y + 1);
+						moveTo(selected.X, selected.Y + 1);
 					else
 						beginEdit(null);
 					return true;
 				}
+				int step = keyData == Keys.Tab ? 1 : -1, x = selected.X + step, y = selected.Y;
 				if (x < 0 || x >= columnCount)
 				{
 					x = x < 0 ? columnCount - 1 : 0;
