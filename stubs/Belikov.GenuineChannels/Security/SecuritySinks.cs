@@ -175,9 +175,11 @@ namespace Belikov.GenuineChannels.Security
 					throw new OperationException("GenuineChannels.Exception.Security.ContextNotFound",
 						"The server has no key named '" + name + "'.");
 				if (principal == null)
+				{
 					principal = key.Check(requestHeaders);
-				if (token != null)
-					sessions[token] = principal;
+					if (token != null)
+						sessions[token] = principal;
+				}
 			}
 			catch (Exception e)
 			{
