@@ -14,30 +14,21 @@ using GaltaVan.LabAssistant.Server.Server;
 
 namespace AccessoryBox
 {
-	public class MockMassFlow : MockRemoteDevice
+	public class MockMassFlow : StandInDevice
 	{
 		private const double HumidityTimeConstant = 20;
 		private const double TemperatureTimeConstant = 60;
 		private const double NormVoltage = 5;
 
-		private readonly object syncRoot = new object();
-		private MassFlowServer rpc;
-		private string info;
-		private string type = "";
-		private double setRH;
 		private double rh;
 		private double totalFlow = 0.5;
 		private double targetTemperature = 25;
 		private double temperature = 25;
-		private double rampStart, rampEnd, rampDuration, rampTime = -1;
-		private bool reporting;
 		private double timeLastReport;
 
 		public MockMassFlow(TokenBus bus, int address, int idDevice)
-			: base(bus, address, typeof(MassFlowServer), CreateRPCInfo())
+			: base(bus, address, idDevice, typeof(MassFlowServer), CreateRPCInfo())
 		{
-			info = "adr:" + address + ",devId:" + idDevice + ",sn:" + idDevice;
-			IdleInterval = TimeSpan.FromMilliseconds(250);
 		}
 
 		public static MockMassFlow Create(AccBoxEmulator accBox, int address, int idDevice)
@@ -70,29 +61,12 @@ namespace AccessoryBox
 			get { lock (syncRoot) return totalFlow; }
 		}
 
-		private double lastStep = double.NaN;
-
 		protected override void idle()
 		{
 			double now = GaltaVan.Util.AbsTime.GetDoubleAbsoluteTime();
 			lock (syncRoot)
 			{
-				double dt = double.IsNaN(lastStep) ? 0 : Math.Min(now - lastStep, 10);
-				lastStep = now;
-				if (rampTime >= 0)
-				{
-					rampTime += dt;
-					double f = Math.Min(1, rampTime / rampDuration);
-					setRH = rampStart + f * (rampEnd - rampStart);
-					if (f >= 1)
-					{
-						rampTime = -1;
-						if (rpc != null)
-							rpc.Send("onRampEnded", now, setRH);
-					}
-					else if (rpc != null)
-						rpc.Send("onRampData", now, rampDuration - rampTime);
-				}
+				double dt = Step(now);
 				rh += (setRH - rh) * (1 - Math.Exp(-dt / HumidityTimeConstant));
 				temperature += (targetTemperature - temperature) * (1 - Math.Exp(-dt / TemperatureTimeConstant));
 				if (rpc == null || !reporting || now - timeLastReport < 1)
@@ -112,22 +86,10 @@ namespace AccessoryBox
 			public MassFlowServer(MockRemoteDevice owner, ReceiverSocket receiver) : base(receiver, ((MockMassFlow)owner).syncRoot)
 			{
 				this.owner = (MockMassFlow)owner;
-				Synchron("readInfo", "TStr", new[] { "int16", "board" }, a => this.owner.info);
-				Synchron("writeInfo", "void", new[] { "int16", "board", "TStr", "info" }, a => { a.readInt16(); this.owner.info = a.readString(); return null; });
-				Synchron("readType", "TStr", new[] { "int16", "board" }, a => this.owner.type);
-				Synchron("writeType", "void", new[] { "int16", "board", "TStr", "info" }, a => { a.readInt16(); this.owner.type = a.readString(); return null; });
-				Asynchron("setReportEnable", new[] { "TStr", "name", "bool", "enable" }, a => { a.readString(); this.owner.reporting = a.readBoolean(); });
+				this.owner.AddIdentityCalls(this);
 				Asynchron("setModeFlowswitch", new[] { "int16", "indexMassflow" }, a => { });
 				Asynchron("setModeMassflow", new[] { "int16", "indexDryMassflow", "int16", "indexSaturatedMassflow" }, a => { });
-				Asynchron("setRH", new[] { "float", "rh" }, a => { this.owner.setRH = a.readFloat(); this.owner.rampTime = -1; });
-				Asynchron("startRHRamp", new[] { "float", "start", "float", "end", "float", "duration" }, a =>
-				{
-					this.owner.rampStart = a.readFloat();
-					this.owner.rampEnd = a.readFloat();
-					this.owner.rampDuration = Math.Max(1, a.readFloat());
-					this.owner.rampTime = 0;
-				});
-				Asynchron("stopRHRamp", new string[0], a => this.owner.rampTime = -1);
+				this.owner.AddRHCalls(this);
 				Asynchron("setVaporPressure", new[] { "float", "vaporPressureOverP0" }, a => { });
 				Asynchron("setTotalMassflow", new[] { "float", "totalMassflow" }, a =>
 				{

@@ -18,33 +18,24 @@ using GaltaVan.LabAssistant.Server.Server;
 
 namespace AccessoryBox
 {
-	public class MockPeristaltic : MockRemoteDevice
+	public class MockPeristaltic : StandInDevice
 	{
 		private const double NormVoltage = 10;
 		private const double NormFlow = 200;
 
-		private readonly object syncRoot = new object();
-		private PeristalticServer rpc;
-		private string info;
-		private string type = "";
 		private int dry = 0, saturated = 1, reference = -1;
 		private int mixDry = 0, mixSaturated = 1;
 		private double ratio = 1;
 		private double totalVoltage;
-		private double setRH;
 		private readonly double[] outputs = new double[3];
 		private readonly bool[] inhibited = new bool[3];
 		private readonly double[] volumes = new double[3];
-		private double rampStart, rampEnd, rampDuration, rampTime = -1;
-		private bool reporting;
-		private double timeLastReport, timeLastPrint, lastStep = double.NaN;
+		private double timeLastReport, timeLastPrint;
 		private string lastState;
 
 		public MockPeristaltic(TokenBus bus, int address, int idDevice, int slot)
-			: base(bus, address, typeof(PeristalticServer), CreateRPCInfo(slot))
+			: base(bus, address, idDevice, typeof(PeristalticServer), CreateRPCInfo(slot))
 		{
-			info = "adr:" + address + ",devId:" + idDevice + ",sn:" + idDevice;
-			IdleInterval = TimeSpan.FromMilliseconds(250);
 		}
 
 		public static MockPeristaltic Create(AccBoxEmulator accBox, int address, int idDevice, int slot)
@@ -103,18 +94,7 @@ namespace AccessoryBox
 			double now = GaltaVan.Util.AbsTime.GetDoubleAbsoluteTime();
 			lock (syncRoot)
 			{
-				double dt = double.IsNaN(lastStep) ? 0 : Math.Min(now - lastStep, 10);
-				lastStep = now;
-				if (rampTime >= 0)
-				{
-					rampTime += dt;
-					double f = Math.Min(1, rampTime / rampDuration);
-					setRH = rampStart + f * (rampEnd - rampStart);
-					if (f >= 1)
-						rampTime = -1;
-					if (rpc != null)
-						rpc.Send(f >= 1 ? "onRampEnded" : "onRampData", now, f >= 1 ? setRH : rampDuration - rampTime);
-				}
+				double dt = Step(now);
 				for (int i = 0; i < 3; i++)
 					volumes[i] += Voltage(i) * NormFlow / NormVoltage * dt / 3600;
 				string speeds = string.Join(",", Enumerable.Range(0, 3).Select(i => Voltage(i) + (inhibited[i] ? "i" : "")));
@@ -140,23 +120,11 @@ namespace AccessoryBox
 			public PeristalticServer(MockRemoteDevice owner, ReceiverSocket receiver) : base(receiver, ((MockPeristaltic)owner).syncRoot)
 			{
 				this.owner = (MockPeristaltic)owner;
-				Synchron("readInfo", "TStr", new[] { "int16", "board" }, a => this.owner.info);
-				Synchron("writeInfo", "void", new[] { "int16", "board", "TStr", "info" }, a => { a.readInt16(); this.owner.info = a.readString(); return null; });
-				Synchron("readType", "TStr", new[] { "int16", "board" }, a => this.owner.type);
-				Synchron("writeType", "void", new[] { "int16", "board", "TStr", "info" }, a => { a.readInt16(); this.owner.type = a.readString(); return null; });
-				Asynchron("setReportEnable", new[] { "TStr", "name", "bool", "enable" }, a => { a.readString(); this.owner.reporting = a.readBoolean(); });
+				this.owner.AddIdentityCalls(this);
 				Asynchron("setReferencedAliteaConfig", new[] { "int16", "indexDry", "int16", "indexSaturated", "int16", "indexReference" }, a => Configure(a.readInt16(), a.readInt16(), a.readInt16()));
 				Asynchron("setAliteaConfig", new[] { "int16", "indexDry", "int16", "indexSaturated" }, a => Configure(a.readInt16(), a.readInt16(), -1));
 				Asynchron("setAliteaReferenceRatio", new[] { "float", "ratio" }, a => this.owner.ratio = a.readFloat());
-				Asynchron("setRH", new[] { "float", "rh" }, a => { this.owner.setRH = a.readFloat(); this.owner.rampTime = -1; });
-				Asynchron("startRHRamp", new[] { "float", "start", "float", "end", "float", "duration" }, a =>
-				{
-					this.owner.rampStart = a.readFloat();
-					this.owner.rampEnd = a.readFloat();
-					this.owner.rampDuration = Math.Max(1, a.readFloat());
-					this.owner.rampTime = 0;
-				});
-				Asynchron("stopRHRamp", new string[0], a => this.owner.rampTime = -1);
+				this.owner.AddRHCalls(this);
 				Asynchron("setTotalFlow", new[] { "float", "totalFlow" }, a => this.owner.totalVoltage = Math.Max(0, Math.Min(NormVoltage, a.readFloat())));
 				Asynchron("setAliteaOutput", new[] { "int16", "ch", "float", "voltageOutput" }, a =>
 				{

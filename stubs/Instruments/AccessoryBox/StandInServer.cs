@@ -41,12 +41,12 @@ namespace AccessoryBox
 			sendAsynchronCall(reports[name], args);
 		}
 
-		protected void Synchron(string name, string result, string[] parameters, Func<ExtractBuffer, string> call)
+		internal void Synchron(string name, string result, string[] parameters, Func<ExtractBuffer, string> call)
 		{
 			addFunction(new SynchronLocalFunction(name, result, parameters, new SynchronCall(this, call, result), false));
 		}
 
-		protected void Asynchron(string name, string[] parameters, Action<ExtractBuffer> call)
+		internal void Asynchron(string name, string[] parameters, Action<ExtractBuffer> call)
 		{
 			addFunction(new AsynchronLocalFunction(name, parameters, new AsynchronCall(this, call), false));
 		}
