@@ -1815,7 +1815,10 @@ namespace GaltaVan.LabAssistant.Security
         private void tbUsers_Validating(object sender, System.ComponentModel.CancelEventArgs e)
         {
             this.ParseSelectedUsers();
-            this.BeginNewSearch();
+            // On Mono a closing form validates all its children, this control's too before it was
+            // ever shown; the search begins when the handle is created.
+            if (this.IsHandleCreated)
+                this.BeginNewSearch();
         }
 
         /// <summary>
