@@ -160,12 +160,14 @@ namespace GaltaVan.LabAssistant.App
         }
         protected override void WndProc(ref Message m)
         {
-            // A close from the system menu or title bar is handed to RequestExit and then still
-            // passed on to the base handler, so the form closes by the normal path as well.
+            // A close from the system menu or title bar is handed to RequestExit once the message
+            // is handled (Mono hands the close box on from inside its message fetch, where a main
+            // form closed leaves the message loop running); the base handler's close that comes
+            // first is refused by the main form until RequestExit sets the exit action.
             if (m.Msg == WM_SYSCOMMAND && m.WParam == (IntPtr)SC_CLOSE)
             {
                 // Close
-                LabAssistantBase.RequestExit(DomainExitAction.CloseForms);
+                BeginInvoke(new System.Windows.Forms.MethodInvoker(delegate { LabAssistantBase.RequestExit(DomainExitAction.CloseForms); }));
             }
             else if (m.Msg == WM_QUERYENDSESSION)
             {
