@@ -214,6 +214,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimete
 			this.editHeaterFixGain.Size = new System.Drawing.Size(70, 20);
 			this.editHeaterFixGain.TabIndex = 6;
 			this.editHeaterFixGain.TabStop = false;
+			this.editHeaterFixGain.TextChanged += new System.EventHandler(this.updateHeaterSettings);
 			// 
 			// label22
 			// 
