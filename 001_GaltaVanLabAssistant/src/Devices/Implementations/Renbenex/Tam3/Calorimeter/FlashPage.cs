@@ -382,7 +382,16 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimete
 
 		private void buttonWriteFlash_Click( object sender, EventArgs e )
 		{
-			string str = GetInfoStr();
+			string str;
+			try
+			{
+				str = device.ReadInfo( 0 );
+			}
+			catch ( Exception ex )
+			{
+				DeviceExceptionManager.ActionFailed( ex );
+				return;
+			}
 			if ( str == null ) 
 			{
 				str = "";
