@@ -258,6 +258,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimete
             this.subscriberEdit43.ParsePrefix = false;
             this.subscriberEdit43.ReadOnlyDefault = true;
             this.subscriberEdit43.Size = new System.Drawing.Size(70, 20);
+            this.subscriberEdit43.Subscribe = true;
             this.subscriberEdit43.TabIndex = 19;
             this.subscriberEdit43.TabStop = false;
             this.subscriberEdit43.WantedUnit = "s";
