@@ -268,7 +268,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimete
                 // floatDA1. The span computed below then equals the stored span, and only the
                 // offset changes.
                 double deducedShuntResistance = (peltierRegulationData.getRawFloat( "iPeltierDASpan"))*floatDA1;
-                // A U1 of zero gives a division by zero here.
+                // U1 is not zero here: IsPhaseComplete refuses a zero U1.
                 outputCheckValue0 = (input0)*deducedShuntResistance / input1;
                 outputCheckValue1 = deducedShuntResistance;
             }
@@ -348,7 +348,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimete
                         }
                         else
                         {
-                            return !this.editU1.Undefined;
+                            return !this.editU1.Undefined && this.editU1.Value != 0;
                         }
                 }
                 // Unreachable for the defined phases, and it keeps Next and Finish disabled.
