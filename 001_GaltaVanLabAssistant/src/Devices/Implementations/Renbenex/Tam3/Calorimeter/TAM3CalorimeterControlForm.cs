@@ -818,11 +818,11 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimete
                     this.device.AbortHeaterPulse();
                 }
                 else {
-                    if (this.power.Undefined) {
+                    if (this.power.Undefined || this.comboCalibrationHeater.IntValue < 0) {
                         return;
                     }
-                    // The combo value is cast straight to HeaterId; the enable logic does not
-                    // check for the unselected value -1.
+                    // The enable logic does not check for the unselected value -1, so it is
+                    // rejected above before the combo value is cast to HeaterId.
                     HeaterId heater = (HeaterId)
                             this.comboCalibrationHeater.IntValue;
                     double targetPower = this.power.Value;
