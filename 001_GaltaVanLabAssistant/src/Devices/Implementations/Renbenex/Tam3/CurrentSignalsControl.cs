@@ -341,6 +341,11 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3
 		protected override void Dispose( bool disposing )
 		{
 			if( disposing )	{
+				if (conditionsChecker != null) {
+					stabilityTimer.Enabled = false;
+					conditionsChecker.Stop();
+					conditionsChecker = null;
+				}
 				if (components != null)	{
 					components.Dispose();
 				}
