@@ -399,6 +399,8 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal
         //----------------------------------------
         public void Dispose()
         {
+            Enabled = false;
+            calorimeterSelector.SelectionChanged -= calorimeterSelector_SelectionChanged;
             deviceCache.PermissionsChanged -= deviceCache_PermissionsChanged;
         }
     }
