@@ -46,6 +46,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal
 
 			defineSignalPlotSelector.MulticalorimeterDevice = device;
 			calorimeterSelectorDefineSignal.MulticalorimeterDevice = device;
+			calorimeterSelectorSwapWith.MulticalorimeterDevice = device;
 			// The designer sets this to true; it is turned off here so a disabled channel can
 			// still be selected and enabled again with the check box.
 			calorimeterSelectorDefineSignal.DisableDisabledChannels = false;
@@ -323,6 +324,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal
             this.calorimeterSelectorSwapWith.Size = new System.Drawing.Size(74, 21);
             this.calorimeterSelectorSwapWith.TabIndex = 0;
             this.calorimeterSelectorSwapWith.Text = "multiCalControl1";
+            this.calorimeterSelectorSwapWith.SelectionChanged += new System.EventHandler(this.calorimeterSelectorDefineSignal_SelectionChanged);
             // 
             // checkBoxEnabledDefineSignal
             // 
