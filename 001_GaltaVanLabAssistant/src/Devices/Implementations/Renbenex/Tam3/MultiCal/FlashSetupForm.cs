@@ -112,7 +112,8 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal
 
 			// Setting the selection raises SelectedIndexChanged, which already runs the update
 			// methods once before the explicit calls below.
-			comboIndexRPC.SelectedIndex = 0;
+			if (comboIndexRPC.Items.Count > 0)
+				comboIndexRPC.SelectedIndex = 0;
 			comboIndexAD.SelectedIndex = 0;
 
             // The non-main handler releases m_eventUploaded on the thread that raises the event.
@@ -836,9 +837,9 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal
 				return;
 
 			string infoStr = getADInfoStr(currentIndexRPC, currentIndexAD);
-			if (infoStr == null) infoStr = "";
 			string typeStr = getADTypeStr(currentIndexRPC, currentIndexAD);
-			if (typeStr == null) typeStr = "";
+			if (infoStr == null || typeStr == null)
+				return;
 			try
 			{
 				// Each field is read-modify-written into the current flash string, so unrelated
@@ -908,7 +909,8 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal
 				return;
 
 			string infoStr = getInfoStr(currentIndexRPC);
-			if (infoStr == null) infoStr = "";
+			if (infoStr == null)
+				return;
 
 			try
 			{
