@@ -78,6 +78,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal {
 				if (edit != null)
 					edit.TextChanged += new EventHandler(editTextChanged);
 			}
+			executeCurrentPage();
 			showCurrentPage();
 		}
 
