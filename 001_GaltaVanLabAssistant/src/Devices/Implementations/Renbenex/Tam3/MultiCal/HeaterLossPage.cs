@@ -94,9 +94,8 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal
             stateTracker.StateChanged += new EventHandler(stateTracker_StateChanged);
             stateTracker.Enabled = true;
 
-            // UpdateButtons enables the balance button for any selection, and
-            // UpdateCalibrationInProgress then narrows that using the tracked state, so this order
-            // matters.
+            // UpdateButtons and UpdateCalibrationInProgress both set the balance button from the
+            // tracked state.
             UpdateSourceValues();
             UpdateButtons();
             UpdateCalibrationInProgress();
@@ -353,9 +352,12 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal
         private void UpdateButtons() {
             int[] indices = calorimeterHeaterSelector.SelectedIndices;
 
-            // This ignores calibration state and can be overridden by UpdateCalibrationInProgress
-            // when the tracker next reports a change.
-            buttonStartHeaterBalanceCalibration.Enabled = (indices.Length > 0);
+            // Once the tracker exists, the balance button follows the tracked calibration state.
+            if (stateTracker != null) {
+                UpdateCalibrationInProgress();
+            } else {
+                buttonStartHeaterBalanceCalibration.Enabled = (indices.Length > 0);
+            }
             
             buttonSetHeaterAGain.Enabled = (indices.Length > 0) && (!editSetHeaterAGain.Undefined);
         }
