@@ -141,14 +141,18 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal
 			set 
 			{ 
 				m_selectionMode = value;
+				if(selector != null)
+					selector.SelectionMode = value;
 				// Switching to single mode keeps only the first selected channel.
 				if(m_selectionMode == ElementSelectionMode.Single && selectedIndices.Count > 1)
 				{
-					// Only the stored list is trimmed; an already built selector is not told here.
+					// The stored list is trimmed and an already built selector is given the same selection.
 					int index = selectedIndices[0];
 					selectedIndices.Clear();
 					selectedIndices.Add(index);
-					buildString();
+					setSelectedIndices(new int[]{index});
+					if(isSelectedArray != null)
+						buildString();
 				}
 				Invalidate();
 			}
