@@ -339,7 +339,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal
 
                 if (prevWidth > currentSignalsControl.Width)
                 {
-                    loosedWidth -= prevWidth - currentSignalsControl.Width;
+                    loosedWidth += prevWidth - currentSignalsControl.Width;
 
                     nSignalColumns--;
                 }
