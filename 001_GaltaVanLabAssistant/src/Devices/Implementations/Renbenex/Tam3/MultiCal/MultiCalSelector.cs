@@ -462,6 +462,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal
                   -1,
                   stateOffset + STATE_IN_USE_HOVER_SELECTED,
                   stateOffset + STATE_DISABLED);
+               imgElement.Enabled = true;
                break;
             case CalorimeterState.InUse:
                // This starts from the current table and replaces only the disabled image. Since
