@@ -229,8 +229,17 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal
 				signalTables[ch] =
 				   deviceCache.GetHistory("channels[" + ch + "].signal");
 			}
-			// The updater array keeps its first length; if numCalorimeters changes later,
-			// currentSignals and this array no longer have to match in length.
+			// The updater array is rebuilt whenever numCalorimeters changes, so it always
+			// matches currentSignals in length.
+			if (signalUpdaters != null && signalUpdaters.Length != currentSignals.Length)
+			{
+				for (int ch = 0; ch < signalUpdaters.Length; ch++)
+				{
+					if (signalUpdaters[ch] != null)
+						signalUpdaters[ch].Dispose();
+				}
+				signalUpdaters = null;
+			}
 			if (signalUpdaters == null) // first time
 				signalUpdaters = new SignalUpdater[currentSignals.Length];
 			for (int ch = 0; ch < signalUpdaters.Length; ch++)
@@ -315,6 +324,8 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal
 				this.numDeviceCalorimeters = deviceCache.GetNumCalorimeters();
 				UpdateNumCalorimeters();
 				UpdateSignals();
+				UpdateChannelBounds();
+				Invalidate();
 			} // set
 		}
 
