@@ -272,7 +272,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal
 				else
 					sel = selectorCheckList.GetItemChecked(c);
 				if(sel)
-					selEl.Add(c);
+					selEl.Add(((ListEntry)selectorCheckList.Items[c]).chIndex);
 			}
 			calorimeterSelector.setSelectedIndices(selEl.ToArray());
 		}
