@@ -400,9 +400,10 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal
 			get
 			{
 				PageId currentPage = m_idCurrentPage;
-				// Finish is offered only on EnterP1 once a second pressure has been entered; on
-				// MeasureP1 the wizard completes itself.
-				return currentPage == PageId.EnterP1 && !editP1.Undefined;
+				// Finish is offered only on EnterP1 once a second pressure, different from the
+				// first, has been entered; on MeasureP1 the wizard completes itself.
+				return currentPage == PageId.EnterP1 && !editP1.Undefined
+					&& editP1.Value != editP0.Value;
 			}
 		}
 
