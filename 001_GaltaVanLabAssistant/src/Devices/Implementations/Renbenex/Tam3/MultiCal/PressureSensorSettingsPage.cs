@@ -67,6 +67,8 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal {
 
     private bool m_isValidSet = false;
 
+    private volatile bool m_flashBusy = false;
+
     MainThreadMarshaller m_mainThreadMarshaller = new MainThreadMarshaller();
 
     protected override void Dispose(bool disposing) {
@@ -591,6 +593,11 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal {
       // The whole pressure panel follows the has-sensor checkbox, including the flash and
       // calibrate buttons.
       UIUtil.setEnabledRecursive(panelPressureData, enabled);
+      if (enabled) {
+        UpdateButtonEnable();
+        buttonUpload.Enabled = !m_flashBusy;
+        buttonDownload.Enabled = !m_flashBusy;
+      }
     }
 
     /// <summary>
@@ -867,6 +874,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal {
             m_owner.buttonUpload, "Enabled");
         }
         set {
+          m_owner.m_flashBusy = !value;
           m_owner.m_mainThreadMarshaller.SetProperty(
             m_owner.buttonUpload, "Enabled", value);
           m_owner.m_mainThreadMarshaller.SetProperty(
