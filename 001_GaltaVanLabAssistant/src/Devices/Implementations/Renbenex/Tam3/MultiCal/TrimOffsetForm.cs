@@ -983,9 +983,10 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal
 				return;
 			// Only the i0 and u0 entries are replaced. Other entries of the existing info string
 			// are kept.
+			indexCachedCalInfo = -1;
 			string calInfo = getCalInfo(indexCal);
 			if (calInfo == null)
-				calInfo = "";
+				return;
 			string iOffString = BiasToFlashString(offsets[indexCal].iOffset);
 			calInfo = DeviceUtil.setData(calInfo, "i0", iOffString );
 			string uOffString = BiasToFlashString(offsets[indexCal].uOffset);
