@@ -163,13 +163,15 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
             {
                 ListView.SelectedListViewItemCollection selItems = listViewHeatflowPoints.SelectedItems;
                 // Removal may raise the change event and rebuild the list; the selection
-                // collection is read live, so it can change while this loop runs.
+                // collection is read live, so the selected points are copied before removing.
+                HeatflowCalibrationPoint[] points = new HeatflowCalibrationPoint[selItems.Count];
                 for (int index = 0; index < selItems.Count; ++index)
                 {
-                    HeatflowCalibrationPoint c =
+                    points[index] =
                         (HeatflowCalibrationPoint)selItems[index].Tag;
-                    device.RemoveHeatflowCalibrationPoint(c);
                 }
+                foreach (HeatflowCalibrationPoint c in points)
+                    device.RemoveHeatflowCalibrationPoint(c);
             }
             catch (Exception exc)
             {
