@@ -570,15 +570,19 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
     {
       try
       {
-        // Unlike the other handlers there is no NaN check here, and only
-        // UnauthorizedAccessException is caught, which goes to the security message; any other
-        // device error leaves this handler.
+        // Unlike the other handlers there is no NaN check here, and
+        // UnauthorizedAccessException goes to the security message; any other
+        // device error is reported through DeviceExceptionManager.
         double tau = editDiffCouplerTau.Value;
         m_device.SetDriftModeCouplerTau(tau);
       }
       catch (System.UnauthorizedAccessException ex)
       {
         SecurityMessage.UnauthorizedAccess(ex);
+      }
+      catch (System.Exception ex)
+      {
+        DeviceExceptionManager.ActionFailed(ex);
       }
     }
   }
