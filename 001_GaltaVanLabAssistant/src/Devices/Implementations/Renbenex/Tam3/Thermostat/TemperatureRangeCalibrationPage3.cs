@@ -25,8 +25,8 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 
             this.device = device;
 
-            // Can be null if the device has no such value. UpdateCalibrating allows for that, but
-            // UpdateLayout reads it without a check.
+            // Can be null if the device has no such value. UpdateCalibrating and UpdateLayout
+            // allow for that.
             calibratingBoolValue = (BooleanValue)device.GetValue("volatileData.publicData.stateData.isCalibratingTemperatureRange");
 
             labelHowToAdd.Text = "Press \"Add...\" to add tasks to the range calibration schedule";
@@ -356,7 +356,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 
             // While calibrating, row 0 is the point in progress and is read-only. When not
             // calibrating, -1 leaves every row editable.
-            int thisLineIdx = calibratingBoolValue.GetRaw() ? 0 : -1;
+            int thisLineIdx = (calibratingBoolValue != null && calibratingBoolValue.GetRaw()) ? 0 : -1;
 
             // Fill up lines.
             while (lines.Count < schedule.Length)
