@@ -166,11 +166,15 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
         /// The plotter only runs while the form is shown, and is stopped when it is hidden.
         /// </summary>
         void IDisplayStateListener.OnShow() {
-            plotter.Start();
+            if (plotter != null) {
+                plotter.Start();
+            }
         }
 
         void IDisplayStateListener.OnHide() {
-            plotter.Stop();
+            if (plotter != null) {
+                plotter.Stop();
+            }
         }
 
         private void Value_ValueChanged(object source, ValueChangedEventArgs e) {
