@@ -172,10 +172,9 @@ namespace GaltaVan.LabAssistant.WatchDog.Updater
                         actionText = action.Text;
                     }
 
-                    // Clearing the stack here leaves actionsThread set, because only EndAction
-                    // resets it. The next StartAction from a different thread will therefore throw
-                    // InvalidOperationException.
+                    // Clearing the stack ends the sequence, so the owning thread is released too.
                     actions.Clear();
+                    actionsThread = null;
 
                     _log.LogError("SystemUpdater.cs", "RaiseError", 
 
@@ -342,7 +341,7 @@ namespace GaltaVan.LabAssistant.WatchDog.Updater
 
         /// <summary>
         /// Opens TCP port 25000 and wraps the stream in Unicode (UTF-16) readers and writers. With
-        /// raiseError false, a failure is only logged: the action stays open, and client keeps
+        /// raiseError false, a failure is only logged: the action is ended, and client keeps
         /// whatever value it had before.
         /// </summary>
         public void Connect(bool raiseError)
@@ -373,6 +372,8 @@ namespace GaltaVan.LabAssistant.WatchDog.Updater
                 // false, or when raiseError is false.
                 if (raiseError)
                     RaiseError(e, action);
+                else
+                    action.End(String.Format("Could not connect to {0}.", hostName));
 
                 _log.LogInfo("SystemUpdater.cs", "Connect",
                                 String.Format("Exception caught: {0}.", e.Message));
@@ -890,8 +891,10 @@ namespace GaltaVan.LabAssistant.WatchDog.Updater
                     while (cbRemaining > 0)
                     {
                         // BinaryReader.Read can return fewer bytes than asked, so the loop counts
-                        // down actual bytes. A read of 0 at end of stream would loop forever.
+                        // down actual bytes. A read of 0 means the stream has ended.
                         int cbRead = clientReader.Read(buf, 0, Math.Min(buf.Length, cbRemaining));
+                        if (cbRead == 0)
+                            throw new EndOfStreamException();
                         destStream.Write(buf, 0, cbRead);
                         cbRemaining -= cbRead;
                     }
@@ -1622,6 +1625,7 @@ namespace GaltaVan.LabAssistant.WatchDog.Updater
                 _log.LogInfo("SystemUpdater.cs", "ExecuteCommandWithRetries",
                                  String.Format("Returned false")
                              );
+                action.End(String.Format("Command {0} failed.", cmd));
                 return false;
             }
             try
@@ -1662,7 +1666,7 @@ namespace GaltaVan.LabAssistant.WatchDog.Updater
                                     e.GetType().ToString(), e.Message)
                              );
             }
-            catch (ActionException e)
+            catch (Exception e)
             {
                 _log.LogInfo("SystemUpdater.cs", "ExecuteCommandWithRetries",
                                 String.Format("Caught exception: Type={0} Msg={1}",
@@ -1670,6 +1674,7 @@ namespace GaltaVan.LabAssistant.WatchDog.Updater
                              );
             }
 
+            action.End(String.Format("Command {0} attempt failed.", cmd));
             return ExecuteCommandWithRetries(cmd, retries - 1, sleepInterval + 1000);
         }
 
@@ -1838,7 +1843,7 @@ namespace GaltaVan.LabAssistant.WatchDog.Updater
             InstallService(@"""C:\Program files\GaltaVan\LabAssistant\LabAssistantSecurityService.exe""", StdExecuteTimeout);
 
             // The return value is ignored, so a failed registration does not stop the update.
-            ExecuteCommandWithRetries("regsvr32 -s C:\\Program files\\GaltaVan\\LabAssistant\\BathControl.ocx", 3, 1000);
+            ExecuteCommandWithRetries("regsvr32 -s \"C:\\Program files\\GaltaVan\\LabAssistant\\BathControl.ocx\"", 3, 1000);
 
 
             _log.LogInfo("SystemUpdater.cs", "UpdateLabAssistant",
