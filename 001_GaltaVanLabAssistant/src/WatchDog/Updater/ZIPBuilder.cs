@@ -126,7 +126,7 @@ namespace GaltaVan.LabAssistant.WatchDog.Updater
             n++;
             foreach (var log in logs)
             {
-                if (string.Compare(FF.GetFileName(log.ToLower()), FF.GetFileName(fullFilePath)) != 0)
+                if (string.Compare(FF.GetFileName(log.ToLower()), FF.GetFileName(fullFilePath).ToLower()) != 0)
                 {
                     var date = ParseDate(log);
                     if (!map.ContainsKey(date))
