@@ -203,7 +203,8 @@ namespace GaltaVan.Viewers
 				getViewerForElement(element), getCommandsForElement(element));
 
 			itemToElement[item] = element;
-			elementToItem[element] = item;
+			if (element != null)
+				elementToItem[element] = item;
 		}
 
 		public void elementRemoved(object element, int index)
@@ -214,7 +215,8 @@ namespace GaltaVan.Viewers
 			object item = uiList.getItem(index);
 
 			itemToElement.Remove(item);
-			elementToItem.Remove(element);
+			if (element != null)
+				elementToItem.Remove(element);
 
 			uiList.removeItem(index);
 		}
@@ -236,10 +238,9 @@ namespace GaltaVan.Viewers
 				// was queued.
 				int index = multicastingVector.IndexOf(element);
 
-				// Stops the whole pass and returns before Clear, so later queued elements stay
-				// pending.
+				// Skips only this element; the rest of the pass continues and the queue is cleared.
 				if (item == null || index < 0)
-					return;	// Not a valid element... Very strange but may happen.
+					continue;	// Not a valid element... Very strange but may happen.
 
 				// Can't just use setText() because f.ex. the images may also have changed.
 				elementToItem.Remove(element);
@@ -295,7 +296,8 @@ namespace GaltaVan.Viewers
 					getSmallOverlayImageForElement(elements[i]), getLargeOverlayImageForElement(elements[i]),
 					getViewerForElement(elements[i]), getCommandsForElement(elements[i]));
 				itemToElement[treeItem] = elements[i];
-				elementToItem[elements[i]] = treeItem;
+				if (elements[i] != null)
+					elementToItem[elements[i]] = treeItem;
 			}
 		}
 
