@@ -19,8 +19,8 @@ namespace GaltaVan.Viewers.Wfc
 				return null;
 		}
 
-		[System.Runtime.InteropServices.DllImport("Gdi32")]
-		private static extern bool DeleteObject(System.IntPtr hObject);
+		[System.Runtime.InteropServices.DllImport("User32")]
+		private static extern bool DestroyIcon(System.IntPtr hIcon);
 
 		/// <summary>Gets an icon for an image.</summary>
 		/// <remarks>This is a very simple implementation, which simply casts the image to a Bitmap,
@@ -44,7 +44,7 @@ namespace GaltaVan.Viewers.Wfc
 				icon.Dispose();
 
 				// -- It is still necessary to destroy the icon handle.
-				DeleteObject(iconHandle);
+				DestroyIcon(iconHandle);
 				return clone;
 			}
 			else
