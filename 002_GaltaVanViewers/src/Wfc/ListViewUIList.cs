@@ -25,7 +25,7 @@ namespace GaltaVan.Viewers.Wfc
         		listView_clickHandler = new System.EventHandler(this.listView_click);
 			listView_keyDownHandler = new System.Windows.Forms.KeyEventHandler(this.listView_keyDown);
 			listView.Click += listView_clickHandler;
-			listView.KeyDown += listView_keyDownHandler;
+			listView.KeyUp += listView_keyDownHandler;
 		}
 
 		/// <summary>
