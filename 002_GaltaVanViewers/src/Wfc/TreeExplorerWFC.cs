@@ -124,7 +124,7 @@ namespace GaltaVan.Viewers.Wfc
                 panel2.Dock = DockStyle.Fill;
                 // Docking follows the order of the controls collection, so changing this array
                 // order changes the layout.
-                panel.Controls.AddRange(new Control[] { view, panel2, new Splitter() });
+                panel.Controls.AddRange(new Control[] { panel2, new Splitter(), view });
                 context1.showChild( this, panel );
                 nodeViewContext = new PanelViewContext(panel2);
                 treeViewContext = new AttachedViewContextWFC(view);
