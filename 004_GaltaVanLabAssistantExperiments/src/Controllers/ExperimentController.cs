@@ -701,10 +701,13 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers
                     groupKeyData = dig.ToDataSet();
                     devGroupsDataSet.addValue(groupKeyData, dig.GroupKey);
                 }
-                // This replaces the data entry of every group, not only new ones. Pending
-                // interfaces, selection data, expected counts and selected accessors held in
-                // memory are reset for all groups whenever the group list changes.
-                devInterfaceGroupsData[dig.GroupKey] = new DevInterfaceGroupData(groupKeyData);
+                // A new data entry is created only for groups without one bound to the stored
+                // data. Existing groups keep their in-memory state when the group list changes.
+                DevInterfaceGroupData existingData;
+                if (!devInterfaceGroupsData.TryGetValue(dig.GroupKey, out existingData) || existingData.GroupData != groupKeyData)
+                {
+                    devInterfaceGroupsData[dig.GroupKey] = new DevInterfaceGroupData(groupKeyData);
+                }
             }
         }
 
