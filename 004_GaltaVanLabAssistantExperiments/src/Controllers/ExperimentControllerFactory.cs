@@ -141,9 +141,14 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers {
                         latestVersions[fileid] = ef;
 
                         if (removeThisFile != null) {
-                            // Deletion happens after the map is updated; if it throws, the catch
-                            // below moves the same file to the failed folder.
-                            File.Delete(removeThisFile);
+                            // Deletion happens after the map is updated; if it throws, the older
+                            // file is moved to the failed folder instead.
+                            try {
+                                File.Delete(removeThisFile);
+                            } catch (Exception delEx) {
+                                LabAssistantCore.StandardLogger.Error(String.Format("Failed to delete older autosave. Filename: {0} ", removeThisFile), delEx);
+                                MoveToFailedFolder(removeThisFile);
+                            }
                         }
                     } catch (Exception ex) {
                         LabAssistantCore.StandardLogger.Error(String.Format("Failed to read file when resuming experiment. Filename: {0} ", filename), ex);
