@@ -468,7 +468,7 @@ public class SignalConditionsHelper : ISignalConditionsDataProvider, ISignalFitD
                             return cd.doubleValue();
                         }
                     }
-                    return deviceConditionsSettings[index].InitialMaxSlope;
+                    return GetAdvancedSignalConditions().InitialMaxSlope;
                 }
             }
         }
