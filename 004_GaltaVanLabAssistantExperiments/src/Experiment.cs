@@ -1062,7 +1062,17 @@ namespace GaltaVan.LabAssistant.Experiments
 			// The recreation call runs outside SyncRoot, so it can take up to timeOut without
 			// blocking other callers, and StopDeviceInterfaceRecreation can take the lock to abort
 			// it.
-			DeviceInterface[] deviceInterfaces = DeviceInterfaceManager.RecreateDeviceInterfaces(recreationDatas, timeOut, stopRecreationEvent);
+			DeviceInterface[] deviceInterfaces;
+			try {
+				deviceInterfaces = DeviceInterfaceManager.RecreateDeviceInterfaces(recreationDatas, timeOut, stopRecreationEvent);
+			} catch {
+				lock(this.SyncRoot) {
+					if(stopRecreationEvent != null)
+						stopRecreationEvent.Dispose();
+					stopRecreationEvent = null;
+				}
+				throw;
+			}
 			int numDeviceInterfaces = deviceInterfaces != null ? deviceInterfaces.Length : 0;
 			dbgLogger.Info(String.Format("{0} device interfaces recreated", numDeviceInterfaces));
 			lock(this.SyncRoot) {
@@ -2925,6 +2935,8 @@ namespace GaltaVan.LabAssistant.Experiments
 									dataValue = prevValue;
 								} else if (prevValue.getType().Type == 4) {
 									dataValue = prevValue;
+								} else {
+									sameValue = false;
 								}
 							} else if (dataValue != prevValue) {
 								sameValue = false;
@@ -3627,8 +3639,7 @@ namespace GaltaVan.LabAssistant.Experiments
 
 			for (int i = 0; i < devInterfaceEntries.Count; i++) {
 				DeviceInterfaceEntry deviceInterfaceEntry = (DeviceInterfaceEntry) devInterfaceEntries[i];
-				DIDataAccessor accessor = (DIDataAccessor) deviceInterfaceEntry.Accessor;
-				DeviceInterface deviceInterface = accessor.getInterface();
+				DeviceInterface deviceInterface = deviceInterfaceEntry.DeviceInterface;
 				string shortName = deviceInterface.ShortName;
 				if (shortName != null) {
 					if (shortNames.Contains(shortName)) {
@@ -3643,8 +3654,7 @@ namespace GaltaVan.LabAssistant.Experiments
 
 			for (int i = 0; i < devInterfaceEntries.Count; i++) {
 				DeviceInterfaceEntry deviceInterfaceEntry = (DeviceInterfaceEntry) devInterfaceEntries[i];
-				DIDataAccessor accessor = (DIDataAccessor) deviceInterfaceEntry.Accessor;
-				DeviceInterface deviceInterface = accessor.getInterface();
+				DeviceInterface deviceInterface = deviceInterfaceEntry.DeviceInterface;
 				string typeName = Experiment.getBaseInterfaceType(deviceInterface);
 				string shortName = deviceInterface.ShortName;
 				bool allowShort = false;
@@ -3674,7 +3684,6 @@ namespace GaltaVan.LabAssistant.Experiments
 
 				for (int i = 0; i < devInterfaceEntries.Count; i++) {
 					DeviceInterfaceEntry deviceInterfaceEntry = (DeviceInterfaceEntry) devInterfaceEntries[i];
-					DIDataAccessor accessor = (DIDataAccessor) deviceInterfaceEntry.Accessor;
 					DeviceInterface deviceInterface = deviceInterfaceEntry.DeviceInterface;
 					string typeName = Experiment.getBaseInterfaceType(deviceInterface);
 					if (containedTypeNames.Contains(typeName)) {
@@ -3725,7 +3734,9 @@ namespace GaltaVan.LabAssistant.Experiments
 
 				for(int i=0; i < devInterfaceEntries.Count; i++) {
 					DeviceInterfaceEntry diEntry = (DeviceInterfaceEntry) devInterfaceEntries[i];
-					DIDataAccessor accessor = (DIDataAccessor) diEntry.Accessor;
+					DIDataAccessor accessor = diEntry.Accessor as DIDataAccessor;
+					if (accessor == null)
+						continue;
 					DeviceInterface deviceInterface = diEntry.DeviceInterface;
 					string diType = Experiment.getBaseInterfaceType(deviceInterface);
 					string diName = diEntry.Name;
