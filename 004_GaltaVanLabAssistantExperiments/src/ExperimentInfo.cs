@@ -36,8 +36,8 @@ namespace GaltaVan.LabAssistant.Experiments {
         }
 
 		/// <summary>
-		/// experiment may be null through the public constructor, but AddSample and RemoveSample
-		/// then fail when they reach the experiment.
+		/// experiment may be null through the public constructor; AddSample and RemoveSample then
+		/// skip the calls that reach the experiment.
 		/// </summary>
 		internal ExperimentInfo(Experiment experiment, DataSet expInfo) {
 			if (expInfo == null) {
@@ -91,7 +91,7 @@ namespace GaltaVan.LabAssistant.Experiments {
 				if (!samples.exists(dataKey)) {
 					// A new sample is seeded from the experiment's default sample when one is
 					// available; otherwise an empty data set is made.
-					DataSet defaultSample = this.experiment.getDefaultSample(key, id, matchSingleSample);
+					DataSet defaultSample = this.experiment != null ? this.experiment.getDefaultSample(key, id, matchSingleSample) : null;
 					if (defaultSample != null) {
                         ds = defaultSample;
 						samples.addValue(ds, dataKey, namePattern);
@@ -130,7 +130,7 @@ namespace GaltaVan.LabAssistant.Experiments {
                     }
                     sampleAssociations[associationKey] = new SampleAssociation(devInterface, key, namePattern);
                 }
-				this.experiment.OnSamplesChanged();
+				if (this.experiment != null) this.experiment.OnSamplesChanged();
                 return ds;
 			} catch (DataSetException) {
 				// Any data set error turns into a null result instead of propagating to the
@@ -335,7 +335,7 @@ namespace GaltaVan.LabAssistant.Experiments {
 				if (samples.exists(dataKey)) 
 				{
                     DataSet removedDs = samples.getDataSet(dataKey);
-                    experiment.storeRemovedSample(key, id, removedDs);
+                    if (experiment != null) experiment.storeRemovedSample(key, id, removedDs);
 					samples.removeValue(dataKey);
 					sampleAssociations.Remove(dataKey);
 
@@ -348,16 +348,16 @@ namespace GaltaVan.LabAssistant.Experiments {
 							// dataKey equals key plus id here, matching the association key
 							// written by AddSample.
 							sampleAssociations.Remove(dataKey);
-							this.experiment.storeRemovedSample(key, id, removedDs);
+							if (this.experiment != null) this.experiment.storeRemovedSample(key, id, removedDs);
 						}
 					} else if (id == null) {
 						samples.removeValue(key);
 						sampleAssociations.Remove(dataKey);
-						this.experiment.storeRemovedSample(key, id, removedDs);
+						if (this.experiment != null) this.experiment.storeRemovedSample(key, id, removedDs);
 					}
 				}
-				// The experiment is notified even when nothing was removed.
-				this.experiment.OnSamplesChanged();
+				// The experiment, if any, is notified even when nothing was removed.
+				if (this.experiment != null) this.experiment.OnSamplesChanged();
 			} catch (DataSetException ex) {
 				Unexpected.exception(ex);
 			}
