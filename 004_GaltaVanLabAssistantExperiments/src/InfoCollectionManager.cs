@@ -539,7 +539,9 @@ namespace GaltaVan.LabAssistant.Experiments {
 			for (int i = 0; i < dest.Count; i++) {
 				DataSet dbDataSet = (DataSet)dest[i];
 
-				mergeDataSets(dbDataSet, template, hideUnmatched);
+				if ( template != null ) {
+					mergeDataSets(dbDataSet, template, hideUnmatched);
+				}
 			}
 
 			for (int i = dest.Count; i < minEntries; i++) {
