@@ -113,7 +113,8 @@ namespace GaltaVan.LabAssistant.Experiments.RunSequences
 
         protected override ISequenceOperandsProvider CreateOperandsProvider()
         {
-            return new ExperimentOperandsResolver(this);
+            m_operandsResolverProvider = new ExperimentOperandsResolver(this);
+            return m_operandsResolverProvider;
         }
 
         /// <summary>
