@@ -370,15 +370,15 @@ namespace GaltaVan.LabAssistant.Experiments.RunSequences
 									hitCount--;
 								}
 
-								// Only the last page id with page info decides inPage, since each
-								// one overwrites it.
-								inPage = pageInfo.LastLeft != null && pageInfo.LastLeft.Value > m_startTime;
+								// Any page id with page info may set inPage; a later id does not
+								// clear it.
+								inPage |= pageInfo.LastLeft != null && pageInfo.LastLeft.Value > m_startTime;
 							}
 							else
 							{
 								// Only events after the condition started count for Next, so
 								// earlier visits do not satisfy it.
-								inPage = pageInfo.LastReached > m_startTime;
+								inPage |= pageInfo.LastReached > m_startTime;
 							}
 						}
 
