@@ -107,6 +107,16 @@ namespace GaltaVan.LabAssistant.Experiments.RunSequences
 			return expOperands;
 		}
 
+		private static bool AllControllersAre(Type type, ExperimentSequenceOperand[] operands)
+		{
+			foreach (ExperimentSequenceOperand operand in operands)
+			{
+				if (!type.IsInstanceOfType(operand.Experiment.getController()))
+					return false;
+			}
+			return true;
+		}
+
 		private PageConditionInfo[] GetPageConditions(IRunSequenceOperand[] sequenceOperands)
 		{
 			ExperimentSequenceOperand[] expSeqOperands = GetExperimentOperands(sequenceOperands);
@@ -165,10 +175,11 @@ namespace GaltaVan.LabAssistant.Experiments.RunSequences
 				foreach (PageIdOverride mapping in m_overriddenPageIds)
 				{
 					// Overrides apply only when the override type is strictly derived from the
-					// matched entry's type; several matching overrides apply in order, the last
-					// one winning.
+					// matched entry's type and every operand's controller is of the override type;
+					// several matching overrides apply in order, the last one winning.
 					if (mapping.m_itemId == info.Description.Id
-						&& mapping.m_type.IsSubclassOf(info.WizardType))
+						&& mapping.m_type.IsSubclassOf(info.WizardType)
+						&& AllControllersAre(mapping.m_type, expSeqOperands))
 					{
 						info = new PageConditionInfo(mapping.m_type, info.Description,
 							info.Kind, mapping.m_pageIds,
@@ -179,14 +190,16 @@ namespace GaltaVan.LabAssistant.Experiments.RunSequences
 			}
 
 			// Removal applies only to entries whose wizard type is a strict base of the
-			// unregistered type; the exact type itself is never removed.
+			// unregistered type, when every operand's controller is of that type; the exact
+			// type itself is never removed.
 			foreach (UnregisteredPageCondition unregistered in m_unregisteredPageConditions)
 			{
 				for (int i = list.Count; --i >= 0; )
 				{
 					PageConditionInfo info = list[i];
 					if (info.Description.Id == unregistered.m_itemId
-						&& unregistered.m_type.IsSubclassOf(info.WizardType))
+						&& unregistered.m_type.IsSubclassOf(info.WizardType)
+						&& AllControllersAre(unregistered.m_type, expSeqOperands))
 					{
 						list.RemoveAt(i);
 					}
