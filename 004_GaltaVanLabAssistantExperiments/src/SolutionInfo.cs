@@ -46,6 +46,7 @@ namespace GaltaVan.LabAssistant.Experiments
 
 
 	/// <summary>Contains information about a solution.</summary>
+	[System.Serializable]
 	public class SyringeSolutionInfoCollection : SolutionInfoCollection
 	{
 		/// <summary>Creates a new SyringeSolutionInfoCollection.</summary>
@@ -58,5 +59,12 @@ namespace GaltaVan.LabAssistant.Experiments
 			remove( "mass" );
 			remove( "amount" );
 		}
+
+		/// <summary>Creates an SyringeSolutionInfoCollection from the given serialization info.</summary>
+		/// <param name="info">Info.</param>
+		/// <param name="context">Serialization context.</param>
+		protected SyringeSolutionInfoCollection( System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context )
+			: base( info, context )
+		{ }
 	}
 }
