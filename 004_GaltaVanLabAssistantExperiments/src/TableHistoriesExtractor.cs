@@ -106,6 +106,12 @@ namespace GaltaVan.LabAssistant.Experiments {
 					s.sourceTable = srcHistory;
 					s.sourceTimeKey = timeKey;
 					if( dstColumnKey != null ) s.key = dstColumnKey;
+					switch( srcHistory.getColumnTypeId( srcColumnKey ) ) {
+						case TableValue.TYPE_DOUBLE	:
+						case TableValue.TYPE_TIME	: s.dataVector = new ArrayDoubleVector(); break;
+						case TableValue.TYPE_STRING	: s.dataVector = new StringVector(); break;
+						case TableValue.TYPE_BOOLEAN	: s.dataVector = new ArrayBoolVector(); break;
+					}
 					columnCollector.Add( s );
 				} else {
 					KeyEnumerator enmr		= srcHistory.enumerateKeys();
@@ -492,13 +498,14 @@ namespace GaltaVan.LabAssistant.Experiments {
 						if( c.hasPurgedDisconnect ) {
 							c.hasPurgedDisconnect = false;
 							lock( pendingShifts ) {
-								while( pendingShifts.Count > 0 ) {
-									PendingShift s	= (PendingShift) pendingShifts[ 0 ];
-									pendingShifts.RemoveAt( 0 );
+								int idxShift = 0;
+								while( idxShift < pendingShifts.Count ) {
+									PendingShift s	= (PendingShift) pendingShifts[ idxShift ];
 									if( s.indexColumn == idxCurves+1 ) {
+										pendingShifts.RemoveAt( idxShift );
 										Shift( s.indexColumn, s.shift );
 										notifyTable = true;
-									}
+									} else idxShift++;
 								}
 							}
 						}
