@@ -65,12 +65,11 @@ namespace GaltaVan.LabAssistant.Experiments
                         // so appended rows go through in a single notification.
                         for (int rowIndex = tableChange.getIndexFirstChangedValue(); rowIndex < n; rowIndex++)
                         {
-                            // Columns are read by destination key, so this assumes source and
-                            // destination keys are the same.
+                            // Columns are read by the source key that maps to each destination key.
                             object[] line = new object[owner.NumDstColumns];
                             for (int j = 0; j < line.Length; j++)
                             {
-                                string key = owner.getDstColumnKey(j);
+                                string key = owner.GetSourceColumnKey(owner.getDstColumnKey(j));
                                 switch (owner.getDstColumnTypeId(j))
                                 {
                                     case DataTypeConstants.ALG_DOUBLE:
@@ -243,6 +242,7 @@ namespace GaltaVan.LabAssistant.Experiments
                 for (int i = 0; i < sourceColumns.Length; i++)
                 {
                     String srcKey = sourceColumns[i].sourceKey;
+                    String dstKey = sourceColumns[i].key;
                     int srcColumnType = srcTable.getColumnTypeId(srcKey);
                     if (fromSourceTimeIndex >= 0)
                         switch (srcColumnType)
@@ -250,28 +250,28 @@ namespace GaltaVan.LabAssistant.Experiments
                             case DataTypeConstants.ALG_TIME:
                                 {
                                     IDoubleVector srcTimeCol1 = srcTable.getTimeColumn(srcKey);
-                                    IDoubleVector dstTimeCol1 = DstTable.getTimeColumn(srcKey);
+                                    IDoubleVector dstTimeCol1 = DstTable.getTimeColumn(dstKey);
                                     copyColumn(srcTimeCol1, dstTimeCol1, fromSourceTimeIndex);
                                     break;
                                 }
                             case DataTypeConstants.ALG_DOUBLE:
                                 {
                                     IDoubleVector srcDblCol = srcTable.getDoubleColumn(srcKey);
-                                    IDoubleVector dstDblCol = DstTable.getDoubleColumn(srcKey);
+                                    IDoubleVector dstDblCol = DstTable.getDoubleColumn(dstKey);
                                     copyColumn(srcDblCol, dstDblCol, fromSourceTimeIndex);
                                     break;
                                 }
                             case DataTypeConstants.ALG_STRING:
                                 {
                                     StringVector srcStrCol = srcTable.getStringColumn(srcKey);
-                                    StringVector dstStrCol = DstTable.getStringColumn(srcKey);
+                                    StringVector dstStrCol = DstTable.getStringColumn(dstKey);
                                     copyColumn(srcStrCol, dstStrCol, fromSourceTimeIndex);
                                     break;
                                 }
                             case DataTypeConstants.ALG_BOOL:
                                 {
                                     IBoolVector srcBoolCol = srcTable.getBooleanColumn(srcKey);
-                                    IBoolVector dstBoolCol = DstTable.getBooleanColumn(srcKey);
+                                    IBoolVector dstBoolCol = DstTable.getBooleanColumn(dstKey);
                                     copyColumn(srcBoolCol, dstBoolCol, fromSourceTimeIndex);
                                     break;
                                 }
@@ -320,11 +320,14 @@ namespace GaltaVan.LabAssistant.Experiments
 
         public string GetSourceColumnKey(string dstColumnKey) 
         {
-            // With a renamed destination, every non-time key maps back to destColumnKey itself.
+            // With a renamed destination, a non-time key maps back to the source key of its column.
             if (destColumnKey != null)
             {
                 if (dstColumnKey == "time")
                     return "time";
+                foreach (ColumnState column in sourceColumns)
+                    if (column.key == dstColumnKey)
+                        return column.sourceKey;
                 return destColumnKey;
             }
             return dstColumnKey;
