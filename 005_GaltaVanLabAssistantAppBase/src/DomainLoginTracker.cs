@@ -593,7 +593,10 @@ namespace GaltaVan.LabAssistant.AppBase
 							( domains[i].loggedInUser.LoginName == userContext.LoginName ) )
 						{
 							if( domains[i].suspended )
+							{
+								domains[i].suspended = false;
 								domains[i].domainRunner.Resume();
+							}
                             else
 								domains[i].domainRunner.Activate();
 
