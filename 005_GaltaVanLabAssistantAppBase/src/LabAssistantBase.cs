@@ -1570,11 +1570,10 @@ namespace GaltaVan.LabAssistant.AppBase
 
         public static bool SaveDocument(IDocument doc)
         {
-            // An unqualified file has no location yet, so the save goes through Save As for the
-            // active form, not necessarily for doc.
+            // An unqualified file has no location yet, so the save goes through Save As for doc.
             if (doc.File is UnqualifiedFile)
             {
-                return saveDocumentAs();
+                return saveDocumentAs(doc);
             }
             else
             {
@@ -1582,7 +1581,7 @@ namespace GaltaVan.LabAssistant.AppBase
                 {
                     ISignedDocument signedDocument = doc as ISignedDocument;
                     // A document that asks for a signature is committed only when the signature
-                    // dialog returns one. Cancelling still returns true without saving.
+                    // dialog returns one. Cancelling returns false without saving.
                     if (signedDocument != null && signedDocument.RequestedSignature != RequestedSignature.NoSignature)
                     {
                         SigningInfo signature;
@@ -1590,6 +1589,10 @@ namespace GaltaVan.LabAssistant.AppBase
                             doc.IsCommitted, doc.NameWithoutExtension, out signature))
                         {
                             signedDocument.Commit(signature);
+                        }
+                        else
+                        {
+                            return false;
                         }
                     }
                     else
@@ -2570,9 +2573,9 @@ namespace GaltaVan.LabAssistant.AppBase
                     }
                     else if (dialogResult == DialogResult.Yes)
                     {
-                        // Saving acts on the active MDI child, so the form being closed is
-                        // expected to be the active one. A failed or cancelled save keeps it open.
-                        if (!SaveDocument())
+                        // Saving acts on the document of the form being closed. A failed or
+                        // cancelled save keeps it open.
+                        if (!SaveDocument(document))
                         {
                             e.Cancel = true;
                             return;
@@ -3520,8 +3523,8 @@ namespace GaltaVan.LabAssistant.AppBase
                         MessageBoxEx.MB_ICONS.MB_ICONWARNING,
                         MessageBoxEx.MB_BTNS.MB_YESNO);
 
-                    // A "Yes" answer sets Cancel to true, which keeps the form open.
-                    cancelCloseEvent = result == MessageBoxEx.DlgResult.IDYES;
+                    // Any answer other than "Yes" sets Cancel to true, which keeps the form open.
+                    cancelCloseEvent = result != MessageBoxEx.DlgResult.IDYES;
                 }
                 countCloseEvent++;
                 ce.Cancel = cancelCloseEvent;
