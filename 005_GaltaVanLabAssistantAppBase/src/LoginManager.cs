@@ -290,8 +290,13 @@ namespace GaltaVan.LabAssistant.AppBase
                         {
                             user = userManager.GetUserInfo(accessToken.UserId);
                         }
-                        // This assumes an access token and user info exist for a session the
-                        // dialog returned.
+                        // When no access token or user info exists for the session the dialog
+                        // returned, the session is released and no user is logged in.
+                        if (user == null)
+                        {
+                            session.Release();
+                            return null;
+                        }
                         currentUser = new UserContext(user.LoginName, user.FullName, session);
                         SessionTracker.SetGlobalSessionId(session.SessionId, user);
                         if (loginInterface != null)
