@@ -308,9 +308,19 @@ namespace GaltaVan.LabAssistant.AppBase
             if (connection == null) return;
 
             // Duplicates are detected by Contains, so a server reported again is not listed twice.
+            bool added = false;
             if (!m_availableServers.Contains(connection))
             {
                 m_availableServers.Add(connection);
+                added = true;
+            }
+
+            // While the user has typed a server name, only the new entry is appended so the
+            // typed text is kept.
+            if (m_currentConnection == null && m_serverCombo.SelectedIndex < 0 && m_serverCombo.Text.Length > 0)
+            {
+                if (added) m_serverCombo.Items.Add(connection);
+                return;
             }
 
             this.UpdateUserManagerCombo();
