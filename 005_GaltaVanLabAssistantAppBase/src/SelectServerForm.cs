@@ -139,6 +139,10 @@ namespace GaltaVan.LabAssistant.AppBase
 		{
 			try
 			{
+				IPAddress literal;
+				if( IPAddress.TryParse( ip, out literal ) )
+					return literal;
+
 				IPHostEntry iphostEntry=Dns.GetHostEntry( ip );
 				if( iphostEntry==null || iphostEntry.AddressList.Length==0 )
 					return null;
@@ -269,7 +273,7 @@ namespace GaltaVan.LabAssistant.AppBase
 				if( ip.Length==0 )
 					return false;
 
-				if( ip.IndexOf(".")>=0 )
+				if( ip.IndexOf(".")>=0 && ip.Trim( "0123456789.".ToCharArray() ).Length==0 )
 				{
 					int index=0;
 					for( int i=0; i<4; i++ )
