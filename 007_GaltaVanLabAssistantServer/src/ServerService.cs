@@ -83,9 +83,9 @@ namespace GaltaVan.LabAssistant.Server
             } 
             catch( Exception exp )
             {
-                // The error is logged and not rethrown, so OnStart returns and the service is
-                // still reported as running.
+                // The error is logged and rethrown, so the service is reported as failed to start.
                 Unexpected.exception( exp );
+                throw;
             }
         }
 
