@@ -62,8 +62,7 @@ namespace GaltaVan.LabAssistant.DataSets {
 
 		
 		/// <summary>
-		/// The length is counted as requested, not as actually read, so a short read still writes a
-		/// full chunk.
+		/// The length is counted as actually read, so a short read writes only the bytes it got.
 		/// </summary>
 		protected static void BinCopy(Stream sourceStream, Stream destStream, long length) {
 			// Chunked copy from source stream to destination stream, specified length.  
@@ -74,9 +73,10 @@ namespace GaltaVan.LabAssistant.DataSets {
 				long thisLength = length;
 				if (thisLength > MaxCopyChunkSize) { thisLength = MaxCopyChunkSize; }
 				if (workBuf == null || workBuf.Length < thisLength) { workBuf = new byte[thisLength]; }
-				sourceStream.Read(workBuf, 0, (int)thisLength);
-				destStream.Write(workBuf, 0, (int)thisLength);
-				length -= thisLength;
+				int bytesRead = sourceStream.Read(workBuf, 0, (int)thisLength);
+				if (bytesRead <= 0) { break; }
+				destStream.Write(workBuf, 0, bytesRead);
+				length -= bytesRead;
 			}
 		}
 
