@@ -712,14 +712,12 @@ namespace GaltaVan.LabAssistant.DataSets
 				try
 				{
 					double time = point.time.ToDouble();
-					if (!DoOrder(time, point.silentAutoOrder))
+					if (DoOrder(time, point.silentAutoOrder))
 					{
-						return;
+						timeColumn.Add(time);
+						connectionColumn.Add(true);
+						((IDoubleVector) destVectors[0]).Add(point.singleDouble);
 					}
-				
-					timeColumn.Add(time);
-					connectionColumn.Add(true);
-					((IDoubleVector) destVectors[0]).Add(point.singleDouble);
 				}		
 				finally
 				{
