@@ -704,12 +704,18 @@ namespace GaltaVan.LabAssistant.DataSets
           activeCollapseSet[indexRightCollapse].indexPointLeft = indexNewPoint;
         }
 
-        // Only the two neighbouring collapses change, because their penalties depend on the merged
-        // point. All other penalties stay valid.
+        // The two neighbouring collapses and the collapses beyond them change, because their
+        // penalties depend on the merged point. All other penalties stay valid.
+        int indexLeftLeftCollapse = (indexLeftCollapse >= 0 ? activePoints[activeCollapseSet[indexLeftCollapse].indexPointLeft].indexCollapseLeft : -1);
+        int indexRightRightCollapse = (indexRightCollapse >= 0 ? activePoints[activeCollapseSet[indexRightCollapse].indexPointRight].indexCollapseRight : -1);
+        if (indexLeftLeftCollapse >= 0)
+          CalculateAndSetPenalty(indexLeftLeftCollapse);
         if (indexLeftCollapse >= 0)
           CalculateAndSetPenalty(indexLeftCollapse);
         if (indexRightCollapse >= 0)
           CalculateAndSetPenalty(indexRightCollapse);
+        if (indexRightRightCollapse >= 0)
+          CalculateAndSetPenalty(indexRightRightCollapse);
 
 
         // Unlinks the consumed collapse from the doubly linked penalty list, updating the lowest
@@ -742,14 +748,24 @@ namespace GaltaVan.LabAssistant.DataSets
         activeCollapseSet[indexCollapse].indexPointLeft = 10002;
         activeCollapseSet[indexCollapse].indexPointRight = 10003;
 
+        if (indexLeftLeftCollapse >= 0)
+          ReSortCollapse(indexLeftLeftCollapse);
         if (indexLeftCollapse >= 0)
           ReSortCollapse(indexLeftCollapse);
         if (indexRightCollapse >= 0)
           ReSortCollapse(indexRightCollapse);
-        // The left neighbour is re-sorted a second time because re-sorting the right neighbour can
-        // swap past it and leave it out of order.
+        if (indexRightRightCollapse >= 0)
+          ReSortCollapse(indexRightRightCollapse);
+        // The changed collapses are re-sorted a second time because re-sorting one of them can
+        // swap past another and leave it out of order.
+        if (indexLeftLeftCollapse >= 0)
+          ReSortCollapse(indexLeftLeftCollapse);
         if (indexLeftCollapse >= 0)
           ReSortCollapse(indexLeftCollapse);
+        if (indexRightCollapse >= 0)
+          ReSortCollapse(indexRightCollapse);
+        if (indexRightRightCollapse >= 0)
+          ReSortCollapse(indexRightRightCollapse);
       }
 
       #endregion
