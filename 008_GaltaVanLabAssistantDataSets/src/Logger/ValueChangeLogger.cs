@@ -41,7 +41,7 @@ namespace GaltaVan.LabAssistant.DataSets.Logger {
 		}
 
 		/// <summary>
-		/// EradicateId and LogDelta always use the literal "changeHistory", not this property.
+		/// EradicateId and LogDelta use the path held by this property.
 		/// </summary>
 		string changeHistoryPath = "changeHistory";
 		/**
@@ -218,8 +218,8 @@ namespace GaltaVan.LabAssistant.DataSets.Logger {
 		/// </summary>
 		void EradicateId(int id, DataSetState modifiedState) {
 			lock(this) {
-				if(this.rootValue.exists("changeHistory")) {
-					VectorValue changeHistory = this.rootValue.getVector("changeHistory");
+				if(this.rootValue.exists(this.changeHistoryPath)) {
+					VectorValue changeHistory = this.rootValue.getVector(this.changeHistoryPath);
 					for(int i = 0; i < changeHistory.Count; i++) {
 						DataSet historyEntry = (DataSet)changeHistory[i];
 						VectorValue changes = historyEntry.getVector("changes");
@@ -604,11 +604,11 @@ namespace GaltaVan.LabAssistant.DataSets.Logger {
 				historyEntry.setString("revisionId", revisionId.ToString());
 				historyEntry.addValue(changes, "changes");
 
-				if(!this.rootValue.exists("changeHistory")) {
-					this.rootValue.addValue(new VectorValue(), "changeHistory");
+				if(!this.rootValue.exists(this.changeHistoryPath)) {
+					this.rootValue.addValue(new VectorValue(), this.changeHistoryPath);
 				}
 
-				VectorValue changeHistory = this.rootValue.getVector("changeHistory");
+				VectorValue changeHistory = this.rootValue.getVector(this.changeHistoryPath);
 				changeHistory.Add(historyEntry);
 
 				// Restore 'listening'
