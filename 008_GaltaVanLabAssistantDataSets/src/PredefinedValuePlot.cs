@@ -360,6 +360,8 @@ namespace GaltaVan.LabAssistant.DataSets
                                             string plotName = plotNames.nextKey();
                                             DataSet plotData = plotInfos.getDataSet(plotName);
                                             PlotInfo plotInfo = extractPlotInfo(plotName, plotInfos.getLocalizedName(plotName), plotData);
+                                            if (plotInfo == null)
+                                                continue;
                                             plotInfoList.Add(plotInfo);
                                             if (plotInfo.isDefault)
                                             {
