@@ -85,9 +85,10 @@ namespace GaltaVan.LabAssistant.DataSets
                 int nUnusedAtEnd = Math.Min(len, this.nUnreducedAtEnd);
                 // Only points added since the last cleanup are used to estimate the spacing, when
                 // that number is known.
+                int nForEstimate = nUnusedAtEnd;
                 if(state.nAddedSinceLastCleanup > 0)
-                    nUnusedAtEnd = Math.Min(nUnusedAtEnd, state.nAddedSinceLastCleanup);
-                double? optDelta = EstimateTypicalXDelta(xCol, nUnusedAtEnd);
+                    nForEstimate = Math.Min(nUnusedAtEnd, state.nAddedSinceLastCleanup);
+                double? optDelta = EstimateTypicalXDelta(xCol, nForEstimate);
                 if(optDelta == null)
                     return; // It must be a weird table that is empty
                 // or has lots of missing points...
