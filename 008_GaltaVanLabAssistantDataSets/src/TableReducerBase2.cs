@@ -273,7 +273,10 @@ namespace GaltaVan.LabAssistant.DataSets
             int indexPrevPoint = -1;
             for (int i = 0; i < numPoints; i++)
             {
+                // The next line is set to -1 here and patched when the following point is linked,
+                // so the last point, and a single point, keeps -1.
                 m_pointData[i].m_indexPrevLine = -1;
+                m_pointData[i].m_indexNextLine = -1;
                 if (indexPrevPoint >= 0)
                 {
                     int iLine1 = iLine++;
@@ -284,9 +287,6 @@ namespace GaltaVan.LabAssistant.DataSets
                     m_lineData[iLine1].m_indexNextPoint = i;
 
                     m_pointData[i].m_indexPrevLine = iLine1;
-                    // The next line is set to -1 here and patched when the following point is
-                    // linked, so the last point keeps -1.
-                    m_pointData[i].m_indexNextLine = -1;
                     m_pointData[indexPrevPoint].m_indexNextLine = iLine1;
                 }
 
