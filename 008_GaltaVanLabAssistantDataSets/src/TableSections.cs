@@ -277,12 +277,9 @@ namespace GaltaVan.LabAssistant.DataSets
 						return false;
 				}
 				TableSection lastSection = tableSections[n - 1];
-				// The replacement section is not given an owner or subscriber, so later edits to
-				// it do not flag this value modified.
-				tableSections[n - 1] = new TableSection(
-					new CInteger((int)lastSection.getType()),
-					lastSection.getName(), new CDouble(startTime),
-					lastSection.getHasEnd() ? new CDouble(lastSection.getEnd()) : null);
+				// The section is edited in place, so it keeps its owner, subscriber and baseline
+				// functions.
+				lastSection.setStart(startTime);
 				flagModified();
 			}
 			finally
@@ -304,8 +301,7 @@ namespace GaltaVan.LabAssistant.DataSets
 				// The end must be strictly after the start.
 				if (lastSection.getStart() >= endTime)
 					return false;
-				tableSections[n - 1] = new TableSection(lastSection.getType(), lastSection.getName(),
-				                       lastSection.getStart(), endTime);
+				lastSection.setEnd(endTime);
 				flagModified();
 			}
 			finally
@@ -327,10 +323,10 @@ namespace GaltaVan.LabAssistant.DataSets
 				// A null endTime makes the last section open-ended and skips the order check.
 				if (endTime != null && lastSection.getStart() >= endTime.doubleValue())
 					return false;
-				tableSections[n - 1] = new TableSection(new CInteger((int)lastSection.getType()),
-				                       lastSection.getName(),
-				                       new CDouble(lastSection.getStart()),
-				                       endTime);
+				if (endTime != null)
+					lastSection.setEnd(endTime.doubleValue());
+				else
+					lastSection.setHasEnd(false);
 				flagModified();
 			}
 			finally
