@@ -261,6 +261,8 @@ namespace GaltaVan.LabAssistant.Analysis.ChemModel
 				VectorValue trimmedReactionsData = new VectorValue ();
 				for (int i = 0; i < reactions.Length; ++ i) {
 					MolecularReaction r = reactions [i];
+					if (r == null)
+						continue;
 					DataSet rd = (DataSet) reactionsData [i];
 					DataSet newRd = new DataSet ();
 					trimmedReactionsData.Add (newRd);
@@ -1513,9 +1515,9 @@ namespace GaltaVan.LabAssistant.Analysis.ChemModel
 								molecules.addValue ((Value) mergeMolecules.getValue (tag2).Clone (), tag2);
 							}
 						} else
-							merged.addValue (mergeMolecules, path);
+							merged.addValue ((DataSet) ((Value) mergeMolecules).Clone (), path);
 					} else 
-						merged.addValue (mergeMols, tag);
+						merged.addValue ((DataSet) ((Value) mergeMols).Clone (), tag);
 				}
 			}
 
@@ -1616,6 +1618,7 @@ namespace GaltaVan.LabAssistant.Analysis.ChemModel
 							ni [j ++] = reactionIds [i];
 						}
 					}
+					ni [j] = reactionIds [reactions.Length];
 					reactions = nr;
 					reactionIds = ni;
 				}
