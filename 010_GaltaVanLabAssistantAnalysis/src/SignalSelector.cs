@@ -178,6 +178,7 @@ namespace GaltaVan.LabAssistant.Analysis
 						}
 						else
 						{
+							signalsList.Items.Clear ();
 							filterCheckbox.Checked = false;
 							break;
 						}
