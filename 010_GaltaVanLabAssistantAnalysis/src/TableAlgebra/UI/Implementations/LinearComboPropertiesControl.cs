@@ -460,6 +460,7 @@ namespace GaltaVan.LabAssistant.Analysis.TableAlgebra.UI.Implementations {
                     return ColumnInfoEditFlags.DataInfo | ColumnInfoEditFlags.CoordInfo;
                 case CombinationType.ByOrdinal:
                     return ColumnInfoEditFlags.DataInfo;
+                case CombinationType.SubBaseline:
                 case CombinationType.ByCoord:
                     return ColumnInfoEditFlags.DataInfo | ColumnInfoEditFlags.CoordInfo;
                 default:
@@ -599,6 +600,9 @@ namespace GaltaVan.LabAssistant.Analysis.TableAlgebra.UI.Implementations {
                 // A new record replaces the old one and keeps its weight.
                 m_terms[iRowHandle] = new TermRecord(this, cellSource, record.WeightValue);
                 this.UpdateTable();
+                UpdateSuggestedQuantityAndUnit();
+
+                SomethingWasModified();
             }
         }
 
