@@ -140,6 +140,7 @@ public override void setChannelName(int channel, string name) {
 	    } else if (fn.Equals("CONT") || fn.Equals("DIOD")) {
 		cmd.Append(function);
 		hasRange = false;
+		hasNplc = false;
 	    } else {
 		Console.WriteLine("Unknown \"fn\" at");
 		return;
