@@ -143,9 +143,11 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.HP.Multimeters.HP34970a 
 					buff.Append(function);
 				}else if(fn.Equals("FREQ")) {
 					needsResolution=false;
+					needsNPLC = false;
 					buff.Append(function);
 				}else if(fn.Equals("PER")) {
 					needsResolution=false;
+					needsNPLC = false;
 					buff.Append(function);
 				}else if(fn.Equals("TEMP")) {
 					needsRange = false;
@@ -252,10 +254,10 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.HP.Multimeters.HP34970a 
 				data.setString("unit",unit);
 
 				SCPIServerDevice.SCPIServerDeviceSocket socket = device.DeviceSocket;
-				// gain and offset use default double-to-string formatting, which follows the
-				// current culture, unlike the NumberConvert formatting used for CONF.
-				socket.sendCommand("CALC:SCALE:GAIN "+gain+",(@"+channel+")");
-				socket.sendCommand("CALC:SCALE:OFFSET "+offset+",(@"+channel+")");
+				// gain and offset use invariant-culture double-to-string formatting, so the
+				// decimal separator is always a point.
+				socket.sendCommand("CALC:SCALE:GAIN "+gain.ToString(System.Globalization.CultureInfo.InvariantCulture)+",(@"+channel+")");
+				socket.sendCommand("CALC:SCALE:OFFSET "+offset.ToString(System.Globalization.CultureInfo.InvariantCulture)+",(@"+channel+")");
 				if(unit!=null) {
 					string fixedUnit = fixUnit(unit);
 					socket.sendCommand("CALC:SCALE:UNIT '"+fixedUnit+"',(@"+channel+")");
