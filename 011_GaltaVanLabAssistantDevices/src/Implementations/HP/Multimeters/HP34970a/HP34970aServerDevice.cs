@@ -1113,6 +1113,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.HP.Multimeters.HP34970a
 		  
 			this.isScanning = true;
 			this.scanInhibitCounter = 0;
+			this.isScanPaused = false;
 
 			// Short settle time after pausing the poller, before commands are sent.
 			Thread.Sleep(TimeSpan.FromMilliseconds(200));
@@ -1484,6 +1485,9 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.HP.Multimeters.HP34970a
 				}
 				catch (IOException)
 				{
+					this.shouldTerminate = true;
+					this.ackEvent.SetLasting();
+					this.owner.Disconnect();
 				}
 				catch (ThreadAbortException)
 				{
