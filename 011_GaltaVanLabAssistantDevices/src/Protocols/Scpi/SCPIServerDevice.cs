@@ -67,6 +67,13 @@ namespace GaltaVan.LabAssistant.Devices.Protocols.Scpi
 					// a lost connection.
 					throw new IOException("Command was interrupted");
 				}
+				finally
+				{
+					lock(this)
+					{
+						isWaitingForResponse = false;
+					}
+				}
 			}
 
             /// <summary>
