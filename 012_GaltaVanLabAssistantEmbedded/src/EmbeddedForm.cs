@@ -286,8 +286,11 @@ namespace GaltaVan.LabAssistant.Embedded
 			}
 			else if (m.Msg == 0x0016)
 			{
-				dbgLogger.Warn( "WM_ENDSESSION received, forcing shutdown" );
-				LabAssistantBase.ForceExit( DomainExitAction.ShutDown );
+				if (m.WParam != IntPtr.Zero)
+				{
+					dbgLogger.Warn( "WM_ENDSESSION received, forcing shutdown" );
+					LabAssistantBase.ForceExit( DomainExitAction.ShutDown );
+				}
 
 				m.Result = IntPtr.Zero;
 				return;
