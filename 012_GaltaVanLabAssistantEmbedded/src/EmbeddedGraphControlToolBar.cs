@@ -70,6 +70,14 @@ namespace GaltaVan.LabAssistant.Embedded {
 
 	    }
 	    
+	    protected override void Dispose(bool disposing) {
+		    if(disposing) {
+			    EmbeddedGraphManager.GraphAdded   -= new EmbeddedGraphInfoEventHandler(GraphManager_GraphAdded);
+			    EmbeddedGraphManager.GraphRemoved -= new EmbeddedGraphInfoEventHandler(GraphManager_GraphRemoved);
+		    }
+		    base.Dispose(disposing);
+	    }
+
 	    private void GraphManager_GraphAdded(object source, EmbeddedGraphInfoEventArgs e) {
 		    this.UpdateGraphs();
 		}
