@@ -95,6 +95,10 @@ namespace GaltaVan.LabAssistant.Embedded {
         /// </summary>
         protected override void Dispose( bool disposing ) {
             if( disposing ) {
+                if (graphInfo != null) {
+                    graphInfo.EntryAdded -= new PlotEntryEventHandler(GraphInfo_EntryAdded);
+                    graphInfo.EntryRemoved -= new PlotEntryEventHandler(GraphInfo_EntryRemoved);
+                }
                 if (components != null) {
                     components.Dispose();
                   } 
