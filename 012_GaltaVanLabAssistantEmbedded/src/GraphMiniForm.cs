@@ -86,6 +86,8 @@ namespace GaltaVan.LabAssistant.Embedded {
         /// </summary>
         protected override void Dispose( bool disposing ) {
             if( disposing ) {
+                graphInfo.EntryAdded -= new PlotEntryEventHandler(GraphInfo_EntryAdded);
+                graphInfo.EntryRemoved -= new PlotEntryEventHandler(GraphInfo_EntryRemoved);
                 if (components != null) {
                     components.Dispose();
                   } 
