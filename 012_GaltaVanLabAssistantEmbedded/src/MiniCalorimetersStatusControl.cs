@@ -29,10 +29,11 @@ namespace GaltaVan.LabAssistant.Embedded
 
         private void EnforceSize ()
         {
-            Size fullSize = this.signalsPanel.Size;
+            Size fullSize = this.signalsPanel.ClientSize;
             
+            this.multiCalSignalsControl.Location = Point.Empty;
             this.multiCalSignalsControl.Size = fullSize;
-            // FixSize is kept equal to Size; both take the full panel size.
+            // FixSize is kept equal to Size; both take the panel's client size.
             this.multiCalSignalsControl.FixSize = fullSize;
         }
         
