@@ -171,9 +171,8 @@ namespace GaltaVan.LabAssistant.Embedded {
                     MessageBox.Show(this, string.Format("Failed to login since the security server cannot be reached. Make sure that security is correctly configured and that the security server is running."),
                         LabAssistantCore.ApplicationName, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 } catch (PasswordExpiredException) {
-                    // If the new-password dialog is cancelled, newPassword keeps its previous
-                    // value and the login is retried with it, so cancelling does not leave the
-                    // loop by itself.
+                    // If the new-password dialog is cancelled, the loop ends and the login
+                    // fails.
                     passwordExpired = true;
                 } catch (UnauthorizedAccessException accessEx) {
                     MessageBox.Show(this, string.Format(accessEx.Message), LabAssistantCore.ApplicationName, MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -191,6 +190,8 @@ namespace GaltaVan.LabAssistant.Embedded {
                     using (NewPasswordForm frm = new NewPasswordForm()) {
                         if (frm.ShowDialog(this) == DialogResult.OK) {
                             newPassword = frm.Password;
+                        } else {
+                            passwordExpired = false;
                         }
                     }
                 }
