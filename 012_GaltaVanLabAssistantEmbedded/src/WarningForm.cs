@@ -35,6 +35,7 @@ namespace GaltaVan.LabAssistant.Embedded {
 			// Required for Windows Form Designer support
 			//
 			InitializeComponent();
+			infoLabel.RTF = "";
 			this.onlyInform = onlyInform ;
 			if (onlyInform) {
 				warningLabel.Text = "INFO";
@@ -45,7 +46,7 @@ namespace GaltaVan.LabAssistant.Embedded {
 		private void UpdateShutDownText() {
 			ShutDownType sdt = SystemControl.Current.GetLastShutDownType();
 			// The text is rewritten only when the cause changes, which avoids resetting the label
-			// on every tick. NotDefined leaves the designer's initial text in place.
+			// on every tick. NotDefined leaves the label empty.
 			if (sdt!=ShutDownType.NotDefined && this.lastSdt!=sdt) {
 				string[] texts = onlyInform ? ShutDownInfoTexts : ShutDownTexts;
 				// The enum value is used directly as the array index, so both arrays must follow
