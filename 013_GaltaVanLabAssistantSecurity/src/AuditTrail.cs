@@ -70,11 +70,12 @@ namespace GaltaVan.LabAssistant.Security {
 
 		/// <summary>
 		/// Entries go to every listener whose filter is null or accepts the entry. The lock is held
-		/// during dispatch, so handlers run while no listener can be added or removed.
+		/// during dispatch, so other threads cannot add or remove listeners meanwhile; a copy of the
+		/// list is walked, so a handler on this thread may.
 		/// </summary>
 		protected virtual void OnAuditEntryAdded(AuditEntryEventArgs auditEntryEventArgs) {
 			lock(auditEntryListeners.SyncRoot) {
-				foreach(AuditEntryListener listener in auditEntryListeners) {
+				foreach(AuditEntryListener listener in auditEntryListeners.ToArray()) {
 					if(listener.Filter == null || listener.Filter.Filter(auditEntryEventArgs.Entry)) {
 
 						listener.Dispatcher.Invoke(this, auditEntryEventArgs);
