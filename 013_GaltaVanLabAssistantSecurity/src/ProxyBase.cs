@@ -500,9 +500,16 @@ namespace GaltaVan.LabAssistant.Security
 
 		protected virtual object RetrieveProperty(MarshalByRefObject realObject, string propertyName)
 		{
-			System.Reflection.PropertyInfo propInfo = this.RealObjectType.GetProperty(propertyName);
-			System.Reflection.MethodInfo getMethod = propInfo.GetGetMethod(false);
-			return getMethod.Invoke(realObject, null);
+			try
+			{
+				System.Reflection.PropertyInfo propInfo = this.RealObjectType.GetProperty(propertyName);
+				System.Reflection.MethodInfo getMethod = propInfo.GetGetMethod(false);
+				return getMethod.Invoke(realObject, null);
+			}
+			catch (System.Reflection.TargetInvocationException tie)
+			{
+				throw tie.InnerException;
+			}
 		}
 
 		protected virtual void AssignProperty(MarshalByRefObject realObject, string propertyName, object value)
@@ -642,6 +649,7 @@ namespace GaltaVan.LabAssistant.Security
 				started = false;
 				pendingConnect = false;
 				connecting = false;
+				connected = false;
 
 				connection = null;
 				realObject = null;
