@@ -782,6 +782,7 @@ namespace GaltaVan.LabAssistant.Security
                                 "<unknown>", permissions, System.Guid.Empty, 0, true, registered);
 
                             this.unknownParents[parentId] = parent;
+                            root.AddChild(parent);
                         }
                     }
                 }
@@ -1128,6 +1129,7 @@ namespace GaltaVan.LabAssistant.Security
                 AccessControlledObject child = children[i];
 
                 if (child.AccessControlList.InternalGetEntries().Length>0 
+                    || child.AccessControlList.InternalGetRoleEntries().Length>0
                     || !child.AccessControlList.InheritFromParent)
                 {
                     children[i].SetAccessControlList(AccessControlList.Empty);
