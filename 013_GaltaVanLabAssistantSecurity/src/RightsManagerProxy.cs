@@ -158,17 +158,17 @@ namespace GaltaVan.LabAssistant.Security {
 
 		public bool HasPermission(UserId entityId, AcoId acoId, PermissionId permissionId) {
 			if(NoSecurity) return true;
-			else return _cache.HasPermission(entityId, acoId, permissionId);
+			else return Cache.HasPermission(entityId, acoId, permissionId);
 		}
 
 		public bool HasPermission(SessionId sessionId, AcoId objId, PermissionId permission) {
 			if(NoSecurity) return true;
-			else return _cache.HasPermission(sessionId, objId, permission);
+			else return Cache.HasPermission(sessionId, objId, permission);
 		}
 
 		public bool HasPermission(AcoId objId, PermissionId permissionId) {
 			if(NoSecurity) return true;
-			else return _cache.HasPermission(objId, permissionId);
+			else return Cache.HasPermission(objId, permissionId);
 		}
 
 		public PermissionId[] GetPermissionsRecursive(AcoId acoId) {
@@ -195,12 +195,12 @@ namespace GaltaVan.LabAssistant.Security {
 
 		public void DemandPermission(SessionId sessionId, AcoId objId, PermissionId permissionId) {
 			if(NoSecurity) return;
-			_cache.DemandPermission(sessionId, objId, permissionId);
+			Cache.DemandPermission(sessionId, objId, permissionId);
 		}
 
 		public void DemandPermission(AcoId objId, PermissionId permissionId) {
 			if(NoSecurity) return;
-			_cache.DemandPermission(objId, permissionId);
+			Cache.DemandPermission(objId, permissionId);
 		}
 		
 		/// <summary>
