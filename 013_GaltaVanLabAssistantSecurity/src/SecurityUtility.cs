@@ -193,8 +193,8 @@ namespace GaltaVan.LabAssistant.Security
                         byte[][] sids=new byte[groupCount][];
                         // The token buffer starts with a 4-byte group count followed by the
                         // SID_AND_ATTRIBUTES array; on 64-bit processes the array is
-                        // pointer-aligned, so a fixed offset of 4 only matches the 32-bit layout.
-                        IntPtr nextEntry=(IntPtr)((long)groupInfo + 4);
+                        // pointer-aligned, so the array starts at an offset of the pointer size.
+                        IntPtr nextEntry=(IntPtr)((long)groupInfo + IntPtr.Size);
                         for (int i=0; i<groupCount; i++)
                         {
                             SID_AND_ATTRIBUTES group=(SID_AND_ATTRIBUTES)Marshal.PtrToStructure(nextEntry, typeof(SID_AND_ATTRIBUTES));
