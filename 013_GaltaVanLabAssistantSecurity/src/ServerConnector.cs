@@ -406,8 +406,9 @@ namespace GaltaVan.LabAssistant.Security {
 			ServerConnectionInfo connectionInfo,
 			SessionId sessionId,
 			string[] wantedServices) {
-			// Not locked here; Connect calls it only while holding the pending-connect slot for
-			// this info.
+			// Locked against the timer and Disconnect; Connect calls it only while holding the
+			// pending-connect slot for this info.
+			lock (SyncRoot)
 			foreach (ActiveConnection ac in activeConnections) {
 				ServerConnection connection = ac.Connection;
 
@@ -570,7 +571,8 @@ namespace GaltaVan.LabAssistant.Security {
 
 						// Registered only after every extender succeeded; the timer is started on
 						// the first active connection.
-						activeConnections.Add(ac);
+						lock (SyncRoot)
+							activeConnections.Add(ac);
 						UpdateTimer();
 						return connection;
 					}
