@@ -137,7 +137,8 @@ namespace GaltaVan.LabAssistant.Security
 
 		public override int GetHashCode()
 		{
-			return base.GetHashCode ();
+			// Equality may match on server id or on host and port, so only the type is hashed.
+			return GetType().GetHashCode();
 		}
 
 		public override string GetRemotingUrl()
