@@ -53,8 +53,13 @@ namespace GaltaVan.LabAssistant.Security {
         private Hashtable activeSessions = new Hashtable();
 
         /// <summary>
+        /// Keeps this proxy's cache entry alive for as long as the proxy itself.
+        /// </summary>
+        private CachedUserManager cacheEntry;
+
+        /// <summary>
         /// Holds WeakReferences so cached proxies can be garbage-collected; dead entries are
-        /// skipped, not removed.
+        /// removed during lookup.
         /// </summary>
         private static ArrayList cachedUserManagers = new ArrayList();
         private static object StaticSyncRoot = new object();
@@ -125,8 +130,12 @@ namespace GaltaVan.LabAssistant.Security {
             lock ( StaticSyncRoot ) {
                 for ( i = 0; i < cachedUserManagers.Count; i++ ) {
                     // Target becomes null once the entry has been collected, so that entry is
-                    // ignored.
+                    // removed.
                     userManager = ( ( WeakReference )cachedUserManagers[i] ).Target as CachedUserManager;
+                    if ( userManager == null ) {
+                        cachedUserManagers.RemoveAt( i-- );
+                        continue;
+                    }
                     // object.Equals handles null on either side, so a null connection info matches
                     // the cached no-security proxy.
                     if ( userManager != null &&
@@ -143,7 +152,8 @@ namespace GaltaVan.LabAssistant.Security {
                 }
                 // Only a weak reference is kept, so a proxy disposed by InitCurrent can still be
                 // returned by a later lookup if it is still alive.
-                cachedUserManagers.Add( new WeakReference( new CachedUserManager( newUserManager.Id, connectionInfo, newUserManager ) ) );
+                newUserManager.cacheEntry = new CachedUserManager( newUserManager.Id, connectionInfo, newUserManager );
+                cachedUserManagers.Add( new WeakReference( newUserManager.cacheEntry ) );
                 return newUserManager;
             }
         }
@@ -161,13 +171,13 @@ namespace GaltaVan.LabAssistant.Security {
                     dbgLogger.Info( "Initializing current UserManagerProxy at " + connectionInfo.ToString() );
                 }
 
-                if ( current != null ) {
-                    // Disposing first may dispose the very proxy GetUserManager returns next, if
-                    // it is still in the weak cache for the same connection.
-                    current.Dispose();
-                }
-
+                UserManagerProxy previous = current;
                 current = GetUserManager( connectionInfo );
+
+                if ( previous != null && !object.ReferenceEquals( previous, current ) ) {
+                    // The previous proxy is disposed only when a different one replaces it.
+                    previous.Dispose();
+                }
 
                 dbgLogger.Info( "current UserManager retrieved, initalizing AuditManager" );
 
@@ -346,6 +356,7 @@ namespace GaltaVan.LabAssistant.Security {
         private void UserLoggedOut( LoginSession session ) {
             lock ( this.SyncRoot ) {
                 this.activeSessions.Remove( session.SessionId );
+                this.cachedAccessTokens.Remove( session.SessionId );
             }
         }
 
@@ -1506,8 +1517,8 @@ namespace GaltaVan.LabAssistant.Security {
                     try {
                         token = this.RealUserManager.GetAccessToken( sessionId );
                         if ( token != null ) {
-                            // Tokens are cached until the proxy is discarded; a token that later
-                            // times out on the server is still returned from here.
+                            // Tokens are cached until their session is released through this proxy;
+                            // a token that later times out on the server is still returned from here.
                             this.cachedAccessTokens[sessionId] = token;
                         }
                     } catch ( Exception e ) {
