@@ -56,8 +56,8 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.TAMAir
             ReaderWriterLockState[] states = deviceCache.GetChannelLockStates();
             bool[] available = (wantedLock == DeviceInterfaceLockType.write) ? deviceCache.GetCanChangeChannelSettings() : deviceCache.GetCanViewChannels();
         
-            SelectableTAMAirCalInterfaceInfo[] infoSet = new SelectableTAMAirCalInterfaceInfo[6];
-            for (int i = 0; i < 6; i++)
+            SelectableTAMAirCalInterfaceInfo[] infoSet = new SelectableTAMAirCalInterfaceInfo[states.Length];
+            for (int i = 0; i < states.Length; i++)
             {
                 SelectableTAMAirCalInterfaceInfo info = new SelectableTAMAirCalInterfaceInfo();
                 info.Disabled = !available[i];
@@ -288,8 +288,8 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.TAMAir
                 return false;
 
             // Arrays of equal length are compared element by element, and any mismatch returns
-            // false. The final check then uses reference equality, so two separate arrays with the
-            // same contents still compare unequal; only both null or the same array returns true.
+            // false; matching contents return true. Otherwise the final check uses reference
+            // equality, so only both null or the same array returns true.
             if (excludeChannels != null &&
                 tamAirCalorimeterDeviceSelector.excludeChannels != null &&
                 excludeChannels.Length == tamAirCalorimeterDeviceSelector.excludeChannels.Length )
@@ -300,6 +300,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.TAMAir
                         tamAirCalorimeterDeviceSelector.excludeChannels[i] )
                         return false; 
                 }
+                return true;
             }
             return excludeChannels == tamAirCalorimeterDeviceSelector.excludeChannels;
         }
