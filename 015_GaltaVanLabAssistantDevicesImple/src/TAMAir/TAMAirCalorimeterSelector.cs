@@ -469,8 +469,8 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.TAMAir
                 }
                 case CalorimeterState.InUseAvailable:
                 {
-                    // The element keeps its Enabled flag, so this only changes images; coming from
-                    // a disabled state it stays disabled.
+                    // Sets the in-use images and enables the element again, undoing any earlier
+                    // disabled state.
                     StateImageIndices siis = new StateImageIndices(indx + STATE_IN_USE_AVAILABLE, 
                         indx + STATE_IN_USE_SELECTED, 
                         indx + STATE_IN_USE_HOVER, 
@@ -480,6 +480,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.TAMAir
                         indx + STATE_IN_USE_HOVER_SELECTED, 
                         indx + STATE_DISABLED);
                     el.ImageIndices = siis;
+                    el.Enabled = true;
                     break;
                 }
                 case CalorimeterState.InUse:
