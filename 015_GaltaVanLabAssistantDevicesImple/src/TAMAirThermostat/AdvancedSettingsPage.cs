@@ -314,10 +314,10 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.TAMAirThermosta
                 for (int j = 0; j < newDeviceSet.Count; j++)
                 {
                     ListEntry le = newDeviceSet[j];
-                    if (le != null && le.device!=null)
+                    if (le != null)
                     {
-                        // Only TAMAirDevice instances are put into the combo box.
-                        if( le.device is TAMAir.TAMAirDevice )
+                        // Only the "no device" entry and TAMAirDevice instances are put into the combo box.
+                        if( le.device == null || le.device is TAMAir.TAMAirDevice )
                         {
                             this.comboBoxContainedDevice.Items.Add(newDeviceSet[j]);
                         }
