@@ -291,6 +291,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.TAMAirThermosta
                         ContainedDeviceForm containedDeviceForm =
                             new ContainedDeviceForm(this, _device);
                         System.Windows.Forms.DialogResult dlg = containedDeviceForm.ShowDialog();
+                        containedDeviceForm.Dispose();
                         if (dlg == System.Windows.Forms.DialogResult.Cancel)
                         {
                             // Cancel leaves the combo box and the original id and serial

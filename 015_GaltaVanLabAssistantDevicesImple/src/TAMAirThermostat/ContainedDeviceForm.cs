@@ -37,6 +37,10 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.TAMAirThermosta
             {
                 components.Dispose();
             }
+            if (disposing)
+            {
+                MonitorDevices(new Device[0]);
+            }
             base.Dispose(disposing);
         }
 
