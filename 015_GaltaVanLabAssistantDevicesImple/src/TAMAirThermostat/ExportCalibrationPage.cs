@@ -44,9 +44,9 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.TAMAirThermosta
 
         protected override void Dispose(bool disposing)
         {
-            if (disposing && (this.components != null))
+            if (disposing)
             {
-                this.components.Dispose();
+                if (this.components != null) this.components.Dispose();
                 // Removes the static UserLevelChanged handler added in the constructor.
                 DisposeUserLevelEvent();
             }
