@@ -308,12 +308,31 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.TAMAirThermosta
             {
             }
 
-            // These reads have no local catch; a throw here escapes MergeData after the voltage
-            // and resistance are already set.
-            string name = headedValue.getString("privateData.assignedName");
-            string shortname = headedValue.getString("privateData.assignedShortName");
+            // A missing value leaves the current name or short name in place.
+            string name = null;
+            try
+            {
+                name = headedValue.getString("privateData.assignedName");
+            }
+            catch (GaltaVan.DataSets.DataSetException)
+            {
+            }
+            string shortname = null;
+            try
+            {
+                shortname = headedValue.getString("privateData.assignedShortName");
+            }
+            catch (GaltaVan.DataSets.DataSetException)
+            {
+            }
             // The value read here is discarded.
-            headedValue.getString("privateData.deviceAcoId");
+            try
+            {
+                headedValue.getString("privateData.deviceAcoId");
+            }
+            catch (GaltaVan.DataSets.DataSetException)
+            {
+            }
 
 
 
