@@ -194,7 +194,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.TAMAirThermosta
 			ScheduledSystemCalibrationPoint[] points = m_device.GetTemperatureRangeCalibrationSchedule();
 			// While a range calibration is running, the first schedule entry (index 0) is the one
 			// in progress and is locked. When idle, -1 leaves every line editable.
-			int indexOfTemp = m_calibratingBoolValue.GetRaw() ? 0 : -1;
+			int indexOfTemp = (m_calibratingBoolValue != null && m_calibratingBoolValue.GetRaw()) ? 0 : -1;
 			// add lines if necessary.
 			while (lines.Count < points.Length) {
 				Line line = new Line(this, points[lines.Count]);
