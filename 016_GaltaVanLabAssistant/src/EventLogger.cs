@@ -57,18 +57,14 @@ namespace GaltaVan.LabAssistant
             try
             {
                 _regLogNameKey = Registry.LocalMachine.OpenSubKey(_regLogSourcePath, true);
-                // If the source key is missing, it is created and then an exception is thrown in
-                // both cases, so the values below are only written for a key that already existed.
+                // If the source key is missing, it is created; an exception is thrown only if it
+                // cannot be created, so the values below are written for a new or existing key.
                 if (_regLogNameKey == null)
                 {
                     _regLogNameKey = Registry.LocalMachine.CreateSubKey(_regLogSourcePath);
                     if (_regLogNameKey == null)
                     {
                         throw (new UnauthorizedAccessException("Unable to set up the registry key for the event log source " + _logSourceName, (Exception)null));
-                    }
-                    else
-                    {
-                        throw (new Exception("Unable to create the registry key \"" + _regLogSourcePath + "\". Mayor problem!"));
                     }
                 }
             }
@@ -79,9 +75,9 @@ namespace GaltaVan.LabAssistant
 
             try
             {
-                // The unboxing cast to uint fails if "modified" is stored with a different type;
+                // "modified" is converted to a number whatever type it is stored with;
                 // the finally block still closes the key.
-                if ((1 == (uint)_regLogNameKey.GetValue("modified", 0))  // 'modified' is created by Enterprise Library Event Log listener
+                if ((1 == Convert.ToInt64(_regLogNameKey.GetValue("modified", 0)))  // 'modified' is created by Enterprise Library Event Log listener
                     || (false == _regLogNameKey.GetValue("EventMessageFile", string.Empty).ToString().Contains("LabAssistant.exe")))
                 {
                     // The message file is taken from the first assembly loaded into the AppDomain.
