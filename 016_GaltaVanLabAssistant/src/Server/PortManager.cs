@@ -269,10 +269,10 @@ namespace GaltaVan.LabAssistant.Server
 					{
 						for (int i = 0; i < handlers.Count; i++)
 						{
-							RegisteredHandler h = (RegisteredHandler) handlers[i];
+							RegisteredHandler h = handlers[i] as RegisteredHandler;
 							// Handlers added with a null key are never matched, so they can only
 							// be selected by reference.
-							if (h.Key.Equals(key))
+							if (h != null && h.Key != null && h.Key.Equals(key))
 								return h;
 						}
 					}
