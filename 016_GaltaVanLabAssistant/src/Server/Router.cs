@@ -355,12 +355,12 @@ namespace GaltaVan.LabAssistant.Server
 
             try
             {
-                // A failure to set up security is ignored on purpose, so that startup still
-                // continues without it.
+                // A failure to set up security is logged, and startup still continues without it.
                 DeviceAndExperimentServerConfigurator.Local.InitSecurity(RouterSettings.ServerAcoId);
             }
-            catch (System.Exception)
+            catch (System.Exception ex)
             {
+                dbgLogger.Error("Failed to initialize security: " + ex.ToString());
             }
 
 
