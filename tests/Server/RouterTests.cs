@@ -23,7 +23,7 @@ namespace GaltaVan.Tests.Server
 		private const string AddOnKey = @"Software\GaltaVan\LabAssistant\AddOns\CoreTestTam3";
 		/// <summary>The lone thermostat set's thermostat (temperature source 118 + 3).</summary>
 		private const string ThermostatId = "121";
-		/// <summary>The port that the server's start opens, whatever the settings say.</summary>
+		/// <summary>The port that the server's start opens when the settings name none.</summary>
 		private const int RemotingPort = 8085;
 
 		[Test]

@@ -794,9 +794,9 @@ namespace GaltaVan.LabAssistant.Server
 					new AuditLogger("$Standard.Program.DeviceServer", RouterSettings.ServerAcoId.ToGuid(), ObjectIdType.Unknown, StandardAuditCategoryIds.Program),
 					new AuditLogger("$Security.Program.DeviceServer", RouterSettings.ServerAcoId.ToGuid(), ObjectIdType.Unknown, StandardAuditCategoryIds.Security));
 
-				// This uses a fixed 8085 rather than the RemotingPort property, so a configured
-				// RemotingPort is not applied here.
-				LabAssistantCore.InitRemotingServer(8085);
+				// This uses the RemotingPort property, which falls back to 8085 when no
+				// RemotingPort is configured.
+				LabAssistantCore.InitRemotingServer(RemotingPort);
 				LabAssistantCore.InitRemotingClient();
 
 				LabAssistantCore.StandardLogger.Info("Lab Assistant Device and Experiment server started.");
@@ -855,7 +855,7 @@ namespace GaltaVan.LabAssistant.Server
 					new TcpServerConnectionInfo(
 						address,
 						new ServerId(RouterSettings.getSystemGuid().ToString()),
-            NetworkSettings.GetLocalIpAddress()));
+            NetworkSettings.GetLocalIpAddress(), RemotingPort));
                 
 				ExperimentManager localExperimentServer = ExperimentManager.Local;
 
