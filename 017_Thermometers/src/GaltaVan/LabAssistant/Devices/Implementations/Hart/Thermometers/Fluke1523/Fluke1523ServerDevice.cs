@@ -378,6 +378,9 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Hart.Thermometers.Fluke1
 				}
 				catch (System.IO.IOException)
 				{
+					this.shouldTerminate = true;
+					this.ackEvent.SetLasting();
+					this.owner.Disconnect();
 				}
 			}
 		}
