@@ -418,6 +418,9 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Hart.Thermometers.Hart15
 				}
 				catch (System.IO.IOException)
 				{
+					this.shouldTerminate = true;
+					this.ackEvent.SetLasting();
+					this.owner.Disconnect();
 				}
 			}
 		}
