@@ -77,10 +77,13 @@ namespace GaltaVan.LabAssistant.ResultsDb {
 			// Connections reported lost while the connect was running are discarded here, so a
 			// connection that dropped during the attempt is never kept.
 			lock (connectMonitor) {
-				// A connector disposed during the attempt only returns. Its waiters are not pulsed
-				// and connecting stays true.
-				if (this.disposed)
+				// A connector disposed during the attempt clears connecting, wakes its waiters and
+				// returns.
+				if (this.disposed) {
+					this.connecting = false;
+					Monitor.PulseAll(this.connectMonitor);
 					return;
+				}
 
 				this.connecting = false;
 
