@@ -46,8 +46,8 @@ namespace GaltaVan.LabAssistant.ResultsDb {
 			// The +2 skips both "]" and the "." that follows it. For "[a].x" this leaves "x".
 			int end = path.LastIndexOf(']');
 			if (end >= 0) {
-				// This assigns the constructor parameter, which hides the field, so the field
-				// keeps the full bracketed path.
+				// No parameter hides the field, so the item keeps only its last name, the one that
+				// Matches compares with the database's items; the collections are its parents.
 				path = path.Substring(end + 2);
 			}
 
