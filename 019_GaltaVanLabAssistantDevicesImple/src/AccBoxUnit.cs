@@ -136,6 +136,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories
 			// The tickle time is reset before the timer starts, so a unit that was closed earlier
 			// is not timed out at once.
 			tickLastWatchdogTickle = TickCount.Now;
+			nPingRequestsSinceTickle = 0;
 			watchdogTimer.Enabled = true;
 		}
 
@@ -169,18 +170,17 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories
 			while (true) 
 			{
 				string cmd;
-				// The queue lock is held only to dequeue, so other threads can keep queueing while
-				// a command is being sent.
-				lock (queuedCommands) 
-				{
-					if (queuedCommands.Count == 0) break;
-
-					cmd = (string)queuedCommands.Dequeue(); 
-				}
-
 				BuildBuffer bb;
+				// SyncRoot is held from dequeue through send, so commands reach the unit in the
+				// order they were queued. The queue lock is held only to dequeue.
 				using (TrackedMonitorLock monitorLock = this.SyncRoot.Lock())
 				{
+					lock (queuedCommands) 
+					{
+						if (queuedCommands.Count == 0) break;
+
+						cmd = (string)queuedCommands.Dequeue(); 
+					}
 
 					int len = cmd.Length;
 
@@ -198,11 +198,12 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories
 
 					bb = buildBufferPool.getBuildBufferSynchronized();
 					bb.add(tmpByteArray, 0, len);
+
+					// The packet is relayed inside SyncRoot to keep the send order. The build
+					// buffer is returned to the pool only after the send.
+					sender.relayForwardPacket(bb.toPacket(), 0);
 				}
 
-				// The packet is relayed outside SyncRoot so a slow socket does not block threads
-				// building commands. The build buffer is returned to the pool only after the send.
-				sender.relayForwardPacket(bb.toPacket(), 0);
 				buildBufferPool.returnObjectSynchronized(bb);
 			}
 		}
