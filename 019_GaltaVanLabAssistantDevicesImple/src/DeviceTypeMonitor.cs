@@ -96,7 +96,11 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories {
 				// Listeners are detached first, so a repeated failure event from the same unit
 				// cannot clear the slot again later.
 				RemoveListeners();
-				owner.DisconnectDevice( index );
+				lock( owner ) {
+					if( owner.connectedDevices[index] == this ) {
+						owner.DisconnectDevice( index );
+					}
+				}
 			}
 
 			/// <summary>
@@ -244,6 +248,9 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories {
 			ReceiverSocket socket = accBoxSocket.CreateConnection( tag, index );
 			AccBoxUnitInfo accBoxUnitInfo = new AccBoxUnitInfo ( index, tag, accBoxSocket.AccBoxInfo );
             AccBoxUnit unit = construct( socket, accBoxUnitInfo );
+            if( unit == null ) {
+                return;
+            }
             ConnectedDevice device;
 			lock( this ) {
 				device = new ConnectedDevice( this, index, unit );
@@ -291,7 +298,10 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories {
 		}
 
 		private void resetTimeout( int index ) {
-			connectedDevices[index].timeOfLastPacket = AbsTime.GetDoubleAbsoluteTime();
+			ConnectedDevice device = connectedDevices[index];
+			if( device != null ) {
+				device.timeOfLastPacket = AbsTime.GetDoubleAbsoluteTime();
+			}
 		}
 
 		/// <summary>
