@@ -68,9 +68,9 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Flo
 			get
 			{
 				DemandViewDevice();
-				// The getter reads only the modeMassflow flag; indexes set by SetModeFlowswitch or
+				// The getter reads only the useMassflow flag; indexes set by SetModeFlowswitch or
 				// SetModeMassflow play no part in the value returned.
-				bool useMassflow = FlowData.getRawBoolean("persistentData.publicData.mode.modeMassflow");
+				bool useMassflow = FlowData.getRawBoolean("persistentData.publicData.mode.useMassflow");
 				return useMassflow ? MassFlowMode.ModeMassflow : MassFlowMode.ModeFlowswitch;
 			}
 			set
@@ -79,7 +79,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Flo
 				try
 				{
 					bool b = (value == MassFlowMode.ModeMassflow);
-					FlowData.setBoolean("persistentData.publicData.mode.modeMassflow", b);
+					FlowData.setBoolean("persistentData.publicData.mode.useMassflow", b);
 					// The stored flag is written before transmitting, so if the transmit throws,
 					// the data set keeps the new mode while the failure is logged.
 					serverDevice.InternalTransmitMode();
