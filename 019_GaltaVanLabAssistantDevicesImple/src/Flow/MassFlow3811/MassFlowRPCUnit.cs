@@ -71,10 +71,13 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Flo
 			/// </summary>
 			protected override System.Object callListener(IEventListener listener, System.Object e)
 			{
-				// Every registered listener is cast to IFlowUnitListener, so one registered
-				// through the ImmediateListener overload has to implement it as well, or this cast
-				// throws.
-				IFlowUnitListener iListener = (IFlowUnitListener)listener;
+				// Only listeners implementing IFlowUnitListener are dispatched to; one registered
+				// through the ImmediateListener overload without it receives nothing here.
+				IFlowUnitListener iListener = listener as IFlowUnitListener;
+				if (iListener == null)
+				{
+					return null;
+				}
 
 				if (e is MassFlowRPCUnit.TemperatureEvent && iListener is IHeatedFlowUnitListener)
 				{
