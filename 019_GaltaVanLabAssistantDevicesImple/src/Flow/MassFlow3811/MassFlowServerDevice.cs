@@ -70,7 +70,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Flo
 				int indexSaturatedMassFlow = mode.getRawInteger("indexSaturatedMassflow");
 				MassFlowUnit.SetModeMassflow(indexDryMassFlow, indexSaturatedMassFlow);
 			} else {
-				int indexFlowSwitch = mode.getRawInteger("indexFlowswitchMassflow");
+				int indexFlowSwitch = mode.getRawInteger("indexFlowSwitchMassflow");
 				MassFlowUnit.SetModeFlowswitch(indexFlowSwitch);
 			}
 		}
