@@ -25,15 +25,12 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Flo
     #region IPeristalticUnit Members
 
     public void Open() {
-      // An RPCException from either call is swallowed, so Open returns normally even when the
-      // listener or report enabling did not take effect.
-      try {
-        peristalticRPC.addListener(listener);
-        // Reports are switched on only after the listener is attached, so no report can arrive
-        // with nobody to receive it.
-        peristalticRPC.setReportEnable("all", true);
-      } catch (RPCException) {
-      }
+      // An RPCException from either call reaches the caller, so no device is started for a unit
+      // whose listener or reports could not be set up.
+      peristalticRPC.addListener(listener);
+      // Reports are switched on only after the listener is attached, so no report can arrive
+      // with nobody to receive it.
+      peristalticRPC.setReportEnable("all", true);
     }
 
     public event EventHandler CommunicationFailed;
