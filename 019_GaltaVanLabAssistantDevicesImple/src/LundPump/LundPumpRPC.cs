@@ -78,14 +78,15 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Lun
 				// Every entry equal to the given listener is dropped, so duplicates all go in one
 				// call. Removing an unregistered listener leaves the count unchanged.
 				int count = 0;
+				LundPumpListener[] kept = new LundPumpListener[listeners.Length];
 				for (int i = 0; i < listeners.Length; i++)
 					if (listeners[i] != listener)
-						listeners[count++] = listeners[i];
+						kept[count++] = listeners[i];
 				// The result is trimmed to exactly count entries so the foreach in the invokers
 				// sees no trailing slots.
 				LundPumpListener[] newList = new LundPumpListener[count];
 				for (int i = 0; i < count; i++)
-					newList[i] = listeners[i];
+					newList[i] = kept[i];
 				listeners = newList;
 			}
 		}
