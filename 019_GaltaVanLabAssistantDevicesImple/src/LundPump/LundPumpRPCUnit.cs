@@ -342,7 +342,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Lun
             if (thrDur < this.MinTimePerMM) {
                 thrDur = MinTimePerMM;
             }
-            double exactDuration = thrLen * thrDur;
+            double exactDuration = System.Math.Abs(thrLen) * thrDur;
             return exactDuration;
         }
 
@@ -373,7 +373,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Lun
 
             // Convert back from thread ticks to injected volume
             double exactVolume = this.StepsToVolume(steps);
-            double exactDuration = thrLen * thrDur;
+            double exactDuration = System.Math.Abs(thrLen) * thrDur;
 
             // The order inside this block matters. SetCurrentAction still sees isDispensing from
             // any earlier dispense, so that one is reported as failed. Only then is the new
