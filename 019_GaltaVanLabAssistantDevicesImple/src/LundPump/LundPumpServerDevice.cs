@@ -485,7 +485,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Lun
 			}
 			
 			public void positionReport(int position, AbsTime time) {
-				owner.PumpData.setInteger("volatileData.currentPosition", position);
+				owner.PumpData.setInteger("volatileData.publicData.currentPosition", position);
 				owner.DeviceImpl.ReportPosition(position, time);
 			}
 
