@@ -69,6 +69,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.TAMAir
 
 				timer.Enabled = false;
 				serverDevice.CalibrationPowerEnabled = false;
+				isActive = false;
 			}
 		}
 
