@@ -377,7 +377,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.TAMAir {
 			// The sequencer is copied to a local before the null check, so a concurrent
 			// reassignment of the field cannot change it between the check and the poll.
 			Sequencer s=m_sequencer;
-			if (s!=null) {
+			if (s!=null && m_isCalibrating) {
 				// The sequence is driven by sample timestamps, so it stalls if no raw data
 				// arrives.
 				s.poll(time);
