@@ -1225,13 +1225,18 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.TAMAir
                     oldVoltage = globalTamAirData.getRawFloat("persistentData.publicData.hwCalibrationData.uHeaters");
                     oldResistance = globalTamAirData.getRawFloat("persistentData.publicData.hwCalibrationData.rRef");
 
-                    if (currentVoltage != oldVoltage)
+                    // The server's own transfer runs in the internal session, so the thermostat's
+                    // rights check on these setters does not refuse it at startup.
+                    using (SessionTracker.BeginInternalSession())
                     {
-                        thermostat.SetCalibratedVoltage(oldVoltage);   // Transfer to connected thermostat
-                    }
-                    if (currentResistance != oldResistance)
-                    {
-                        thermostat.SetCalibratedResistance(oldResistance);  // Transfer to connected thermostat
+                        if (currentVoltage != oldVoltage)
+                        {
+                            thermostat.SetCalibratedVoltage(oldVoltage);   // Transfer to connected thermostat
+                        }
+                        if (currentResistance != oldResistance)
+                        {
+                            thermostat.SetCalibratedResistance(oldResistance);  // Transfer to connected thermostat
+                        }
                     }
 
                     // Ensure saving of new settings to prevent accidental reversion back

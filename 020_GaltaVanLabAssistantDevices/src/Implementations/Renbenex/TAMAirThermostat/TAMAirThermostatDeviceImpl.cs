@@ -61,10 +61,12 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.TAMAirThermosta
 		}
 
 		public override void SetCalibratedVoltage(double uHeaters) {
+			DemandChangeAdvancedSettings();
 			ServerDevice.SetCalibratedVoltage(uHeaters);
 		}
 
 		public override void SetCalibratedResistance(double rRef) {
+			DemandChangeAdvancedSettings();
 			ServerDevice.SetCalibratedResistance(rRef);
 		}        
 
