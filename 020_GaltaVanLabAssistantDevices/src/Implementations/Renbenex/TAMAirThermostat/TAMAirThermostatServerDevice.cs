@@ -741,7 +741,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.TAMAirThermosta
             private TAMAirThermostatServerDevice m_owner;
             private bool m_isRunning = false;
             private bool shouldTerminate;
-            private bool m_shouldUpdateTransform = false;
+            private bool m_shouldUpdateTransform = true;
             private double? m_criticalTemperature;
             private TemperatureCalculator m_temperatureCalculator;
             private LinearTempTransform m_currentTransform;
@@ -871,13 +871,13 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.TAMAirThermosta
                             }
 						}
 
-                        if (shouldUpdateTransform)
-                        {
-                            UpdateTransform();
-                        }
-
                         try
                         {
+                            if (shouldUpdateTransform)
+                            {
+                                UpdateTransform();
+                            }
+
                             int rawTemperature = ReadStatusInt(0);
                             AbsTime timeNow = AbsTime.Now;
 
@@ -903,6 +903,8 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.TAMAirThermosta
                             // takes the whole device down.
                             if(!(e is IOTimeoutException))
                                 m_owner.Disconnect();
+                            else if (shouldUpdateTransform)
+                                TrigTransformUpdate();
                         }
                     }
                 } 
