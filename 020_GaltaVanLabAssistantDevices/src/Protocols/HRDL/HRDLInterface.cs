@@ -467,6 +467,7 @@ namespace GaltaVan.LabAssistant.Devices.Protocols.HRDL
         public void WaitTillReady()
 		{
 			int waitTime = 1;
+			lock(this.syncRoot)
 			lock(s_syncRoot)
 			{
 				while(!this.Ready)
@@ -488,6 +489,7 @@ namespace GaltaVan.LabAssistant.Devices.Protocols.HRDL
 		{
 			int waitTime = 1;
 			int timeLeft = (int)timeout.TotalMilliseconds;
+			lock(this.syncRoot)
 			lock(s_syncRoot)
 			{
 				while(!this.Ready)
@@ -535,7 +537,7 @@ namespace GaltaVan.LabAssistant.Devices.Protocols.HRDL
 					times,
 				    values,
 					out overflow,
-					Math.Min(times.Length, values.Length));
+					noOfValues);
 			}
 			return ret;
 		}
@@ -585,6 +587,7 @@ namespace GaltaVan.LabAssistant.Devices.Protocols.HRDL
             // Starts an asynchronous conversion and waits up to 5 seconds; on timeout it returns
             // null with overflow set to 0.
             this.CollectSingleValueAsync(channel, range, conversionTime, singleEnded);
+            lock(this.syncRoot)
             lock(s_syncRoot)
             {
             if (!this.WaitTillReady(TimeSpan.FromSeconds(5)))
