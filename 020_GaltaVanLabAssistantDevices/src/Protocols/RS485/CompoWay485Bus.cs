@@ -547,6 +547,8 @@ namespace GaltaVan.LabAssistant.Devices.Protocols.RS485 {
 			// A duplicate entry in addresses makes the second TransmitQuery throw, because a Dest
 			// can only have one pending receiver.
 			ResponseReceiver[] rrs = new ResponseReceiver[addresses.Length];
+            try
+            {
             for (int n = 0; n < rrs.Length; n++) 
             {
                 rrs[n] = sender.TransmitQuery(addresses[n], SID, cmd);
@@ -554,6 +556,18 @@ namespace GaltaVan.LabAssistant.Devices.Protocols.RS485 {
                 // The combined pauses are the only time allowed for responses.
                 Thread.Sleep(TimeSpan.FromMilliseconds(100));
 			}
+            }
+            catch
+            {
+                for (int n = 0; n < rrs.Length; n++)
+                {
+                    if (rrs[n] != null)
+                    {
+                        rrs[n].Dispose();
+                    }
+                }
+                throw;
+            }
 			List<Dest> results = new List<Dest>();
 			for (int n = 0; n < rrs.Length; n++) 
             {
@@ -566,7 +580,7 @@ namespace GaltaVan.LabAssistant.Devices.Protocols.RS485 {
                     results.Add(addresses[n]);
 				}
 				// Each receiver is disposed so that later queries to the same Dest can register
-				// again. An exception earlier in the method would leave receivers registered.
+				// again. An exception while transmitting disposes the receivers already allocated.
 				rr.Dispose();
 			}
             return results.ToArray();
@@ -1270,14 +1284,18 @@ namespace GaltaVan.LabAssistant.Devices.Protocols.RS485 {
 				Dest address = new Dest(sourceNodeNumber, sourceSubAddress);
                 // Replies are matched to requests only by node number and sub-address, so a frame
                 // from a destination with no pending query is dropped without notice.
-                if (receivers.ContainsKey(address)) 
+                ResponseReceiver pending;
+                lock (receivers)
                 {
-                    // Any failure while delivering a reply, such as the receiver being removed
-                    // between the key check and the lookup, is swallowed so that the receive path
+                    receivers.TryGetValue(address, out pending);
+                }
+                if (pending != null) 
+                {
+                    // Any failure while delivering a reply is swallowed so that the receive path
                     // keeps running.
                     try 
                     {
-                        ResponseReceiver responseReceiver = receivers[address];
+                        ResponseReceiver responseReceiver = pending;
                         // On a half-duplex RS-485 line the controller can receive its own
                         // transmission back. A frame identical to the last one sent to this
                         // destination is therefore dropped and not treated as the reply.
