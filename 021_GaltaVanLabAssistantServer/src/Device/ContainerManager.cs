@@ -86,20 +86,22 @@ namespace GaltaVan.LabAssistant.Server.Device
 					ContainerManager.deviceById.Remove(idDevice);
 					
 					ArrayList removeContainers = null;
+					ArrayList notifyContainers = null;
 					
 					foreach (ServerDevice container in ContainerManager.containers.Keys)
 					{
 						ArrayList connectedDevices = (ArrayList) ContainerManager.containers[container];
 						
-						// The search runs backwards and stops at the first match, so at most one
-						// entry per container is removed.
+						bool removed = false;
+						// The search runs backwards so that every entry bound to the device is
+						// removed.
 						for (int i = connectedDevices.Count; (--i) >= 0; )
 						{
 							InfoContainedDevice deviceInfo = (InfoContainedDevice) connectedDevices[i];
 							if (deviceInfo.device == device)
 							{
 								connectedDevices.RemoveAt(i);
-								break;
+								removed = true;
 							}
                         }
                         // Any container whose list ends up empty is removed, even if no entry was
@@ -109,7 +111,22 @@ namespace GaltaVan.LabAssistant.Server.Device
                             if (removeContainers == null) removeContainers = new ArrayList();
                             removeContainers.Add(container);
                         }
+                        else if (removed)
+                        {
+                            if (notifyContainers == null) notifyContainers = new ArrayList();
+                            notifyContainers.Add(container);
+                        }
 					}
+
+                    if (notifyContainers != null)
+                    {
+                        for (int j = 0; j < notifyContainers.Count; j++)
+                        {
+                                IContainerServerDevice containerDevice = notifyContainers[j] as IContainerServerDevice;
+                                if (containerDevice != null)
+                                    containerDevice.ContainedDeviceLost(device);
+                        }
+                    }
 
                     if (removeContainers != null)
                     {
