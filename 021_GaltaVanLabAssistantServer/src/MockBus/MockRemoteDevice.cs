@@ -18,6 +18,7 @@ namespace GaltaVan.LabAssistant.Server.MockBus
 		#region Fields
 		protected bool _shouldTerminate = false;
 		protected EventSemaphore _eventInitialized = new EventSemaphore();
+		private volatile bool _started = false;
 
 		/// <summary>
 		/// The simulated clock is shared by every mock device and guarded by s_staticSyncRoot. A
@@ -130,13 +131,18 @@ namespace GaltaVan.LabAssistant.Server.MockBus
 		/// </summary>
 		void RunStart(Object state)
 		{
-			initialize();
+			try
+			{
+				initialize();
 
-			_idleTimer = new ScheduledTimer(_scheduler,
-				new EventHandler( this.idleTimer_Work), (int) _idleInterval.TotalMilliseconds);
-			_idleTimer.Enabled = true;
-
-			_eventInitialized.SetLasting();
+				_idleTimer = new ScheduledTimer(_scheduler,
+					new EventHandler( this.idleTimer_Work), (int) _idleInterval.TotalMilliseconds);
+				_idleTimer.Enabled = true;
+			}
+			finally
+			{
+				_eventInitialized.SetLasting();
+			}
 		}
 
 		public virtual void start()
@@ -144,6 +150,7 @@ namespace GaltaVan.LabAssistant.Server.MockBus
 			_rs485Client.start();
 			_routerConnector.start();
 
+			_started = true;
 			ThreadPoolEx.QueueUserWorkItem( new WaitCallback(  RunStart ) );
 
 			lock (s_mockDevices)
@@ -153,15 +160,17 @@ namespace GaltaVan.LabAssistant.Server.MockBus
 		}
 
 		/// <summary>
-		/// Blocks until RunStart has completed, so the idle timer exists before it is disabled.
+		/// Blocks until RunStart has completed, if started, so the idle timer, when created, is disabled.
 		/// Devices are never removed from s_mockDevices.
 		/// </summary>
 		public virtual void stop()
 		{
 			_shouldTerminate = true;
-			_eventInitialized.await();
+			if (_started)
+				_eventInitialized.await();
 
-			_idleTimer.Enabled = false;
+			if (_idleTimer != null)
+				_idleTimer.Enabled = false;
 
 			_routerConnector.stop();
 			_rs485Client.stop();
