@@ -82,7 +82,7 @@ namespace GaltaVan.LabAssistant.Server.MockBus
 				{
 					byte packetType = eb.readByte();
 					DateTime now = DateTime.Now;
-					if (packetType == 0)
+					if (packetType != 0)
 					{
 						_timeLastExclusive = now;
 						_hasTimeLastExclusive = true;
