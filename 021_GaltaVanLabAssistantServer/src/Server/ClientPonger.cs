@@ -117,7 +117,17 @@ namespace GaltaVan.LabAssistant.Server.Server
 					// sender's address.
 					IPEndPoint ep = new IPEndPoint( IPAddress.Any, port );
 					EndPoint ep2 = ep;
-					int received = s.ReceiveFrom( buffer, ref ep2 );
+					int received;
+					try
+					{
+						received = s.ReceiveFrom( buffer, ref ep2 );
+					}
+					catch (SocketException)
+					{
+						if (shouldTerminate)
+							break;
+						continue;  // Ignore transmission errors and keep answering
+					}
 
 					// This is a cheap first filter by length only. The full signature check comes
 					// after parsing.
