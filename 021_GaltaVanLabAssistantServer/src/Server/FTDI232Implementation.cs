@@ -609,8 +609,6 @@ namespace GaltaVan.LabAssistant.Server.Server
                   }
                }
 
-               // Reached only by a normal exit; on an exception the event stays unset.
-               eventExited.SetLasting ();
             }
             catch (ThreadAbortException)
             {
@@ -618,6 +616,11 @@ namespace GaltaVan.LabAssistant.Server.Server
             catch (Exception e)
             {
                Unexpected.exception (e);
+            }
+            finally
+            {
+               // Signalled in finally so Terminate returns on a normal exit or an exception.
+               eventExited.SetLasting ();
             }
          }
       }
