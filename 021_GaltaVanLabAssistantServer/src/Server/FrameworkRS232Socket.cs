@@ -183,6 +183,7 @@ public class FrameworkRS232Socket : ReceiverSocket, IMonitoredPort
 			// Both flags are set before the reader starts, so Body never sees a half-opened
 			// socket. hasBeenStarted stays true after close, so a later close still waits on
 			// eventExited.
+			this.shouldExit = false;
 			this.isStarted = true;
 			this.hasBeenStarted = true;
 
@@ -490,6 +491,7 @@ public class FrameworkRS232Socket : ReceiverSocket, IMonitoredPort
 				catch (Exception ex)
 				{
 					dbgLogger.Warn("Caught exception when reading from COM" + (this.comPort + 1), ex);
+					throw;
 				}
 			}
 		}
