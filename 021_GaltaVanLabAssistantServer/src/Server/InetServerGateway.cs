@@ -141,44 +141,10 @@ namespace GaltaVan.LabAssistant.Server.Server
 					for (;;)
 					{
 						TcpClient tcpClient = owner.tcpListener.AcceptTcpClient();
-						DuplexStream clientStream = new TcpClientDuplexStream(tcpClient);
-						
-						Stream clientRawStream = clientStream.getStream();
-						DataReader reader = new DataReader(clientRawStream);
-						// First get the id of the client
-						string idString = reader.readString();
-
-						// Check to see if there's a GatewayStreamServer with that id
-						GatewayStreamServer gatewayStreamServer = null;
-						lock (owner.streamServers)
-						{
-							for (int i = 0; i < owner.streamServers.Count; i++)
-							{
-								GatewayStreamServer s = (GatewayStreamServer)owner.streamServers[i];
-								if (s.Id.Equals(idString))
-								{
-									// With duplicate ids the last registered server wins, since
-									// the loop does not break.
-									gatewayStreamServer = s;
-								}
-							}
-						}
-
-						DataWriter writer = new DataWriter(clientRawStream);
-						if (gatewayStreamServer != null)
-						{
-							// Replies 1 when the id is known and 0 otherwise, before handing over
-							// or closing the stream.
-							writer.writeInt32(1);
-							Console.WriteLine("Stream connected: " + idString);
-							gatewayStreamServer.addPendingStream(clientStream);
-						}
-						else
-						{
-							writer.writeInt32(0);
-							Console.WriteLine("Unknown stream id: " + idString);
-							clientStream.close();
-						}
+						ThreadEx handshakeThread = new ThreadEx(new System.Threading.ThreadStart(new Handshake(owner, tcpClient).run));
+						handshakeThread.IsBackground = true;
+						handshakeThread.Name = "InetServerGateway Handshake";
+						handshakeThread.Start();
 					}
 				}
 				catch (Exception)
@@ -191,6 +157,81 @@ namespace GaltaVan.LabAssistant.Server.Server
 					{
 						GatewayStreamServer s = (GatewayStreamServer)owner.streamServers[i];
 						s.close();
+					}
+				}
+			}
+		}
+
+		private class Handshake
+		{
+			InetServerGateway owner;
+			TcpClient tcpClient;
+
+			internal Handshake(InetServerGateway owner, TcpClient tcpClient)
+			{
+				this.owner = owner;
+				this.tcpClient = tcpClient;
+			}
+
+			public void run()
+			{
+				DuplexStream clientStream = null;
+				try
+				{
+					clientStream = new TcpClientDuplexStream(tcpClient);
+
+					Stream clientRawStream = clientStream.getStream();
+					DataReader reader = new DataReader(clientRawStream);
+					// First get the id of the client
+					string idString = reader.readString();
+
+					// Check to see if there's a GatewayStreamServer with that id
+					GatewayStreamServer gatewayStreamServer = null;
+					lock (owner.streamServers)
+					{
+						for (int i = 0; i < owner.streamServers.Count; i++)
+						{
+							GatewayStreamServer s = (GatewayStreamServer)owner.streamServers[i];
+							if (s.Id.Equals(idString))
+							{
+								// With duplicate ids the last registered server wins, since
+								// the loop does not break.
+								gatewayStreamServer = s;
+							}
+						}
+					}
+
+					DataWriter writer = new DataWriter(clientRawStream);
+					if (gatewayStreamServer != null)
+					{
+						// Replies 1 when the id is known and 0 otherwise, before handing over
+						// or closing the stream.
+						writer.writeInt32(1);
+						Console.WriteLine("Stream connected: " + idString);
+						gatewayStreamServer.addPendingStream(clientStream);
+					}
+					else
+					{
+						writer.writeInt32(0);
+						Console.WriteLine("Unknown stream id: " + idString);
+						clientStream.close();
+					}
+				}
+				catch (Exception)
+				{
+					try
+					{
+						if (clientStream != null)
+						{
+							clientStream.close();
+						}
+						else
+						{
+							tcpClient.Close();
+						}
+					}
+					catch (Exception)
+					{
 					}
 				}
 			}
