@@ -471,9 +471,9 @@ namespace GaltaVan.LabAssistant.Server.Server
 			}
 			bb.appendByte( 0 ) ;
 			bb.appendInt32( connectorInstanceId ) ;
-			// Built without flushing; the next append into tmpResetBuildBuffer continues from this
-			// content.
-			relayForwardPacket( bb.toPacket(), address ) ;
+			// Flushed so that the next append into tmpResetBuildBuffer starts from an empty
+			// buffer.
+			relayForwardPacket( bb.toPacketAndFlush(), address ) ;
 		}
 		
 		private void Idle()
