@@ -57,6 +57,7 @@ namespace GaltaVan.LabAssistant.Server.Server
 					// The sender is attached before Open so that no received data is missed.
 					rs232Implementation.AddSnooper( sender ) ;
 					rs232Implementation.Open( ) ;
+					isConnected = true ;
 				}
 				catch ( IOException )
 				{
@@ -72,6 +73,7 @@ namespace GaltaVan.LabAssistant.Server.Server
 					// Cleared before Close so concurrent sends see null and fail the socket
 					// instead of writing to a port that is closing.
 					rs232Implementation = null ;
+					isConnected = false ;
 					impl.Close( ) ;
 				}
 			}
