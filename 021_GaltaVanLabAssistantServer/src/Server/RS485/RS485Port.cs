@@ -284,6 +284,11 @@ namespace GaltaVan.LabAssistant.Server.Server.RS485
 
         void ReceivedByte(byte inByte)			// Receive with 1b packet Dle handling
         {
+            lock (m_syncRoot)
+            {
+                m_timeOfLastInput = TickCount.Now;
+                m_validSendTime = false;
+            }
             // Any non-start byte outside a packet is a sync loss, logged once until the next start
             // byte.
             if (m_buildPos < 0 && inByte != 255 && !m_hasLoggedOutOfSync)
