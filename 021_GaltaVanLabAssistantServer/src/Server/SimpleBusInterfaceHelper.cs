@@ -82,9 +82,10 @@ namespace GaltaVan.LabAssistant.Server.Server
             // another thread waits until the whole loop ends.
             lock(snooperMutex)
             {
-                for(int i=0;i<snoopers.Length;i++)
+                SenderSocket[] current = snoopers;
+                for(int i=0;i<current.Length;i++)
                 {
-                    snoopers[i].receiveBackwardPacket(packet, port);
+                    current[i].receiveBackwardPacket(packet, port);
                 }
             }
         }
@@ -103,9 +104,10 @@ namespace GaltaVan.LabAssistant.Server.Server
 			// exception from one stops the rest from hearing it.
 			lock(snooperMutex)
 			{
-                for(int i=0;i<snoopers.Length;i++)
+                SenderSocket[] current = snoopers;
+                for(int i=0;i<current.Length;i++)
 			    {
-				    snoopers[i].senderFailed();
+				    current[i].senderFailed();
 			    }
 			}
 		}
