@@ -287,7 +287,7 @@ namespace GaltaVan.LabAssistant.ResultsDb
       // already has must match the header.
       if (newFileSet.EntryId == DbFileId.Empty || newFileSet.RevisionId == Guid.Empty) {
         newFileSet.EntryId = new DbFileId(currentFileId);
-        newFileSet.RevisionId = currentFileId;
+        newFileSet.RevisionId = currentRevisionId;
       } else if (newFileSet.EntryId.ToGuid() != currentFileId || newFileSet.RevisionId != currentRevisionId) 
         throw new ArgumentException("The supplied ids does not match the ids in the dataset file.");
 
