@@ -124,6 +124,9 @@ namespace GaltaVan.LabAssistant.WatchDog.Updater {
                     ReturnSystemUpdater();
                 }
             } catch (Exception) {
+                if (!IsHandleCreated) {
+                    throw;
+                }
                 Close();
             }
         }
