@@ -993,19 +993,25 @@ namespace GaltaVan.LabAssistant.WatchDog.Updater
 
     private void Execute()
     {
-      SystemUpdater systemUpdater = new SystemUpdater(addressEdit.Text);
-      Cursor.Current = Cursors.WaitCursor;
-      systemUpdater.Connect();
       try
       {
-        // Unlike the other actions, no try/catch here, so a connect or command failure propagates
-        // out of the Go click handler.
-        systemUpdater.ExecuteCommand(remoteTextBox.Text, 0);
+        SystemUpdater systemUpdater = new SystemUpdater(addressEdit.Text);
+        Cursor.Current = Cursors.WaitCursor;
+        systemUpdater.Connect();
+        try
+        {
+          // As in the other actions, a connect or command failure is reported through ShowError.
+          systemUpdater.ExecuteCommand(remoteTextBox.Text, 0);
+        }
+        finally
+        {
+          systemUpdater.Disconnect();
+          Cursor.Current = _normalCursor;
+        }
       }
-      finally
+      catch(Exception ex)
       {
-        systemUpdater.Disconnect();
-        Cursor.Current = _normalCursor;
+        ShowError(ex);
       }
     }
 
