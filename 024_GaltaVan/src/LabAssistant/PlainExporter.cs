@@ -406,7 +406,7 @@ namespace Results
 					// In gap mode an empty line is written before each row that is not connected
 					// to the previous one; row 0 never gets a gap.
 					if(connectExport == ConnectExport.AS_GAP && l > 0) {
-						if(!connectColumn[l])
+						if(!connectColumn[l-1])
 							dest.WriteLine(textWriter);
 					}
 					
