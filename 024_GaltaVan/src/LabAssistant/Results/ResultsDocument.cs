@@ -42,6 +42,7 @@ namespace GaltaVan.LabAssistant.Results
             : base(file, headedData, srcFileInterface, defaultWriter, isDirty)
         {
             Init();
+            SetIsDirty(isDirty);
         }
 
 		private void Init()
@@ -68,7 +69,7 @@ namespace GaltaVan.LabAssistant.Results
 				changeLogger = new ValueChangeLogger( RootData );
 			}
 
-			// Reset after setup so that loading or creating a document never leaves it dirty.
+			// Reset after setup; a constructor given an explicit dirty state restores it afterwards.
 			SetIsDirty( false );
 
 			// Registered last, so the manager only ever sees a fully initialised document.
