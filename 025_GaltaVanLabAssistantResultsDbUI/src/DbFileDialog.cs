@@ -893,9 +893,9 @@ namespace GaltaVan.LabAssistant.ResultsDb.UI
 
         private void UpdateFilters()
         {
-            string[] filters = filter.Split('|');
-            // An odd count means a description without a pattern. An empty filter also throws,
-            // since "".Split gives one element.
+            string[] filters = filter.Length == 0 ? new string[0] : filter.Split('|');
+            // An odd count means a description without a pattern. An empty filter gives no
+            // filters.
             if ((filters.Length & 1) != 0)
             {
                 throw new ArgumentException("Illegal filter format");
@@ -998,9 +998,9 @@ namespace GaltaVan.LabAssistant.ResultsDb.UI
         {
             for (int i = 0; i < availableDbFiles.Length; i++)
             {
-                // Compares the full name case-sensitively; typed names that differ only in case
-                // are not found.
-                if( availableDbFiles[i].Name == fileName)
+                // Compares the name, with or without extension, case-sensitively; typed names
+                // that differ only in case are not found.
+                if( availableDbFiles[i].Name == fileName || availableDbFiles[i].NameWithoutExtension == fileName)
                 {
                     return availableDbFiles[i];
                 }
@@ -1190,8 +1190,8 @@ namespace GaltaVan.LabAssistant.ResultsDb.UI
 
             string dir = baseDialog.SelectedFolderPath;
 
-            // Cleared before BeginUpdate, and EndUpdate always runs because both exceptions are
-            // caught.
+            // Cleared before BeginUpdate, and EndUpdate always runs because the expected
+            // exceptions are caught.
             templateForm.cbFileName.Properties.Items.Clear();
 
             templateForm.cbFileName.Properties.BeginUpdate();
@@ -1234,6 +1234,10 @@ namespace GaltaVan.LabAssistant.ResultsDb.UI
             {
                 // Illegal path characters
             }
+            catch (UnauthorizedAccessException)
+            {
+                // Access denied
+            }
             templateForm.cbFileName.Properties.EndUpdate();
         }
 
@@ -1260,9 +1264,8 @@ namespace GaltaVan.LabAssistant.ResultsDb.UI
 
                 if (IsDbFilesActive)
                 {
-                    // LastIndexOf searches for the two-character string "\/", not for either
-                    // character alone.
-                    int slashPos = file.LastIndexOf(@"\/");
+                    // Finds the last backslash or forward slash.
+                    int slashPos = file.LastIndexOfAny(new char[] { '\\', '/' });
                     if (slashPos >= 0)
                     {
                         if (filePath == null)
