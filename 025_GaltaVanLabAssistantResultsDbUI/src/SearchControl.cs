@@ -388,7 +388,9 @@ namespace GaltaVan.LabAssistant.ResultsDb.UI
           appDataName = value;
           // A new name means a different set of saved filter files, so the file set is rebuilt and
           // the combo box refilled.
+          filterFileset.FileSetChanged -= new EventHandler(filterFileset_FileSetChanged);
           filterFileset = new DataSetAppDataFileSet(this.appDataName, FilterExtension, FilterHeader);
+          filterFileset.FileSetChanged += new EventHandler(filterFileset_FileSetChanged);
           UpdateFilterList();
         }
       }
@@ -1774,6 +1776,9 @@ namespace GaltaVan.LabAssistant.ResultsDb.UI
     /// </summary>
     private GridColumn AddRequestedField(SearchableField field, int columnIndex)
     {
+      GridColumn existingColumn = gridView.Columns[field.FieldId.ToString()];
+      if (existingColumn != null)
+        return existingColumn;
       this.updateBestFit = true;
       this.gridControl.BeginUpdate();
 
@@ -1829,7 +1834,7 @@ namespace GaltaVan.LabAssistant.ResultsDb.UI
       
       gridView.Columns.Remove(gc);
 
-      resultsTable.Columns.RemoveAt(gc.AbsoluteIndex + 1);
+      resultsTable.Columns.Remove(gc.FieldName);
 
       searchDefinition.RemoveRequestedField(fieldId);
       this.DoAutoSave();
@@ -2217,7 +2222,7 @@ namespace GaltaVan.LabAssistant.ResultsDb.UI
       {
         DbFile selectedFile = selectedFiles[i];
 
-        if (!ArrayUtilities.Contains(availableFiles, selectedFile))
+        if (this.SelectedProject != null && !ArrayUtilities.Contains(availableFiles, selectedFile))
         {
           if (selectedFile.FileId != Guid.Empty || this.SelectedProject.Path != selectedFile.Project)
           {
@@ -3217,8 +3222,8 @@ namespace GaltaVan.LabAssistant.ResultsDb.UI
           {
             this.updatingFilters = true;
             AppDataFile file = this.filterFileset.SaveData(selectedFile, data);
-            // The saved filter replaces "(custom)". If the save throws IOException,
-            // updatingFilters stays true.
+            // The saved filter replaces "(custom)". If the save fails, a message is shown and
+            // updatingFilters is reset.
             this.filterComboBox.Items.Remove(this.customFilter);
             this.filterComboBox.SelectedItem = file;
             this.DoAutoSave();
@@ -3226,7 +3231,16 @@ namespace GaltaVan.LabAssistant.ResultsDb.UI
           }
           catch (IOException)
           {
+            this.updatingFilters = false;
+            MessageBox.Show(this, "Failed to save filter.",
+              LabAssistantCore.ApplicationName, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
             return;
+          }
+          catch (UnauthorizedAccessException)
+          {
+            this.updatingFilters = false;
+            MessageBox.Show(this, "Failed to save filter.",
+              LabAssistantCore.ApplicationName, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
           }
         }
       }
