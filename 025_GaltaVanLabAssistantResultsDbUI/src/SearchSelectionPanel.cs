@@ -673,9 +673,12 @@ namespace GaltaVan.LabAssistant.ResultsDb.UI
 						break;
 				}
 
-				// Update rebuilds the row when the interval changes, but the panel is not laid out
-				// again here.
-				Update();
+				// A changed interval needs a new row, so the panel is laid out again; otherwise
+				// Update refreshes the editors in place.
+				if( this.criterion.Interval != this.currInterval)
+					Owner.LayoutSearch();
+				else
+					Update();
 				Owner.OnCriterionChanged( EventArgs.Empty);
 			}
 		}
