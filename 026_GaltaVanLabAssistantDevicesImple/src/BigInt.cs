@@ -135,7 +135,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3
       {
         // The digit array is shared, not copied, with the negated value; digit arrays must never
         // be modified after construction.
-        return new BigInt(!negative, digits);
+        return new BigInt(!negative, Digits);
       }
     }
 
@@ -147,7 +147,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3
     {
       get 
       {
-        return new BigInt(false, digits);
+        return new BigInt(false, Digits);
       }
     }
 
@@ -161,7 +161,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3
       int tmpVal = 0;
       
       // create the int without allowing overflow
-      for (int i = digits.Length;--i >= 0;)
+      for (int i = Digits.Length;--i >= 0;)
       {
         // The running value is built in a long so that a step past int range can be detected by
         // the narrowing check below.
@@ -468,7 +468,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3
     public static BigInt operator *(BigInt op1, BigInt op2)
     {
 	  //perform quadratic multiplication
-      if (op2.digits.Length > op1.digits.Length)
+      if (op2.Digits.Length > op1.Digits.Length)
       {
         BigInt tmp = op1;
         op1 = op2;
