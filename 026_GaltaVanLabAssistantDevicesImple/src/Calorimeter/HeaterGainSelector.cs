@@ -420,7 +420,10 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimete
         private void UpdateAutoGain(int indexHeater) {
             GainSel gainSelMode = InternalMode;
             if (gainSelMode.mode == GainSelMode.Auto) {
-                int indexGain = PickSmallestAcceptableGain(indexHeater, outputHints[indexHeater]);
+                int indexGain = gainStates[indexHeater].indexRecommendedGain;
+                if (indexGain == IndexNotExists) {
+                    indexGain = PickSmallestAcceptableGain(indexHeater, outputHints[indexHeater]);
+                }
                 SetGainIndex(indexHeater, indexGain);
             }
         }
@@ -489,22 +492,22 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimete
         private bool IncreaseRange(HeaterId idHeater) {
             int indexHeater = IdToIndex(idHeater);
             double currentGain = currentSetGains[indexHeater];
-            double bestGainBelowOrEqualToCurrent = 0;
+            double bestGainAboveCurrent = double.PositiveInfinity;
             int indexBestGain = -1;
 
             for (int indexGain = 0; indexGain < gains.Length; indexGain++) {
                 double gain = gains[indexGain].gain;
-                // Despite the name, only strictly smaller gains qualify; a smaller gain means a
-                // larger range in this module.
-                if (gain < currentGain) {
-                    if (gain > bestGainBelowOrEqualToCurrent) {
+                // Only strictly greater gains qualify; a greater gain means a larger range in
+                // this module.
+                if (gain > currentGain) {
+                    if (gain < bestGainAboveCurrent) {
                         indexBestGain = indexGain;
-                        bestGainBelowOrEqualToCurrent = gain;
+                        bestGainAboveCurrent = gain;
                     }
                 }
             }
 
-            // A false result means the heater is already at the smallest gain and cannot widen its
+            // A false result means the heater is already at the greatest gain and cannot widen its
             // range.
             if (indexBestGain < 0) {
                 return false;
