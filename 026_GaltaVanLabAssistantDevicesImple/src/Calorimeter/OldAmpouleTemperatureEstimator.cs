@@ -209,7 +209,7 @@ public class OldAmpouleTemperatureEstimator {
 			if (guessedTimeConstant < 0 || guessedTimeConstant >= DTBathToDTDt) { 
 				return false; 
 			}
-			double ampouleDT = (uAmpouleA*uAToDTDt + uAmpouleB*uBToDTDt)/(guessedTimeConstant-DTBathToDTDt);
+			double ampouleDT = (uAmpouleA*uAToDTDt + uAmpouleB*uBToDTDt)/(DTBathToDTDt-guessedTimeConstant);
 			// Rejects guesses more than 20 degrees from the bath.
 			if (Double.IsNaN(ampouleDT) || Math.Abs(ampouleDT) > MAX_HEATSINK_DIFF_GUESS) {
 				return false;
