@@ -225,15 +225,17 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimete
 		{
 			DataSet calorimeterData = server.device.CalData;
 
-			// The trainer is rebuilt on every call, before the isCalibrating check, so a call made
-			// during a run replaces the trainer that is collecting data.
-			double tau = calorimeterData.getRawFloat("persistentData.publicData.filterData.rawCorrDiffTimeconstant");
-			trainer = new RawDynamicsTrainer(tau);
-
 			lock (server.SyncRoot)
 			{
 				if (isCalibrating)
 					return;
+
+				// The trainer is rebuilt for each new run, after the isCalibrating check, so a call
+				// made during a run leaves the collecting trainer in place.
+				double tau = calorimeterData.getRawFloat("persistentData.publicData.filterData.rawCorrDiffTimeconstant");
+				trainer = new RawDynamicsTrainer(tau);
+				doTrain = false;
+				solveEnabled = false;
 
 				this.timeConstantsOnly = timeConstantsOnly;
 				this.calibrateGainSwitchOffset = calibrateGainSwitchOffset;
@@ -352,6 +354,21 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimete
 				}
 				catch (RPCException)
 				{
+					server.removeCalibrationLumpListener(listener);
+					server.calorimeterRPC.removeListener(rpcListener);
+					isCalibrating = false;
+					try
+					{
+						RestoreState();
+					}
+					catch (RPCException)
+					{
+						server.removeGainOverride(this);
+						server.RemoveHeaterGainOverride(this);
+						server.RemoveADResendInhibit(this);
+						server.RemoveRegulationResendInhibit(this);
+					}
+					throw;
 				}
 			}
 		}
@@ -407,6 +424,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimete
 				if (calibrateGainSwitchOffset)
 					gainSwitchOffsetCalculator.SolveAndSetLoGainADAdditionalOffset();
 
+				bool restored = false;
 				try
 				{
 					TimeConstantTrainer.CalibrationResults res = trainer.GetTimeConstants();
@@ -442,6 +460,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimete
 					}
 
 					RestoreState();
+					restored = true;
 
 					calorimeterData.setBoolean("volatileData.publicData.stateData.isCalibratingRawDyn", false);
 
@@ -454,6 +473,16 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimete
 					server.device.ActionFailure("Failed to calculate dynamic correction " +
 						"time constants.", ex);
 					Unexpected.exception(ex);
+					if (!restored)
+					{
+						try
+						{
+							RestoreState();
+						}
+						catch (Exception)
+						{
+						}
+					}
 				}
 
 				// Cleared even after an exception, so a failed run never stays marked as active.
