@@ -122,6 +122,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal
 			}
 			catch(RPCException)
 			{
+				this.mode = -1;
 			}
 		}
 
