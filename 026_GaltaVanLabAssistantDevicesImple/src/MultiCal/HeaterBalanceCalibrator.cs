@@ -140,6 +140,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal
 
 				isCalibrating = true;
 				timeCalibrationStarted = AbsTime.Now;
+				singleResultsVec.Clear();
 				sequencer = new Sequencer();
 				sequencer.addWait(start_wait);
 				sequencer.addAction(new ExecutorStarter(this,false));
