@@ -142,11 +142,12 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal
 
                 void RestoreState()
                 {
-                        // Sets both sample and reference heater outputs back to zero and clears
-                        // the published calibrating flag. Runs on both the abort path and the
-                        // completion path.
+                        // Sets both sample and reference heater outputs back to zero, restores the
+                        // saved measurement selection and clears the published calibrating flag.
+                        // Runs on both the abort path and the completion path.
                         server.setOutputPower(indexCalorimeter, false, 0, false);
                         server.setOutputPower(indexCalorimeter, true, 0, false);
+                        server.setMeasurementSelection(indexCalorimeter, oldMeasurementSelection);
 
                         DataSet vanillaCalData = server.device.MultiCalData;
                         vanillaCalData.setBoolean(String.Concat("volatileData.publicData.stateData.calorimeters[", indexCalorimeter, "].isCalibratingRawDyn"), false);
@@ -175,6 +176,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal
 				double timeConstant = vcPublicHardwareData.getRawFloat("dynamicCorrection.diffTimeConstant");
 
                                 trainer = new RawDynamicsTrainer(timeConstant);
+                                solveEnabled = false;
 				// Settling time after each power step, for example 3 * 20 s = 60 s for a 20 s time
 				// constant. Samples in this window are flagged reject and are not fitted as
 				// settled response.
@@ -373,8 +375,10 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal
                                         owner.currentOutput = owner.server.setOutputPower(owner.indexCalorimeter, false, power, false);
                                         owner.currentReferenceOutput = owner.server.setOutputPower(owner.indexCalorimeter, true, 0, false);
                                 }
-                                catch (RPCException)
+                                catch (RPCException e)
                                 {
+                                        owner.server.device.ActionFailure("Failed to set heater power for calibration of dynamic correction time constants.", e);
+                                        owner.Stop();
                                 }
                         }
                 }
