@@ -221,34 +221,37 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
             }
 
             /// <summary>
-            /// This callback does not take the lock, unlike the other listener methods.
+            /// This callback takes the lock, like the other listener methods.
             /// </summary>
             public override void setPostDetectorRtGainCallback(double _time, bool hi, double gain, double adOffset)
             {
-                _owner._postDetectorAdToU = 5.0/gain;
-                _owner._postDetectorAdOffset = adOffset;
-                _owner._isHiGain = hi;
-                _owner._hasGain = true;
-                // A new gain invalidates the last measured output and folds the integral into the
-                // error filter, because output values in the old gain no longer apply.
-                _owner._hasCurrentRtU = false;
-                _owner.clearITerm();
+                using (TrackedMonitorLock l = _owner.SyncRoot.Lock())
+                {
+                    _owner._postDetectorAdToU = 5.0/gain;
+                    _owner._postDetectorAdOffset = adOffset;
+                    _owner._isHiGain = hi;
+                    _owner._hasGain = true;
+                    // A new gain invalidates the last measured output and folds the integral into the
+                    // error filter, because output values in the old gain no longer apply.
+                    _owner._hasCurrentRtU = false;
+                    _owner.clearITerm();
 
-                // High gain disables coupler speedup until a new target re-allows it.
-                if (hi)
-                {
-                    _owner._allowCouplerSpeedup = false;
-                    _owner._server.BathMeasurer.SpeedupEnable = false;
-                }
-                else
-                {
-                    if (_owner._hasLastRtT)
+                    // High gain disables coupler speedup until a new target re-allows it.
+                    if (hi)
                     {
-                        // Leaving high gain regulates once with the last temperature before
-                        // falling back to nurse mode.
-                        _owner.regulate(_owner._timeLastRtT, _owner._lastRtT);
+                        _owner._allowCouplerSpeedup = false;
+                        _owner._server.BathMeasurer.SpeedupEnable = false;
                     }
-                    _owner.goModeNurse();
+                    else
+                    {
+                        if (_owner._hasLastRtT)
+                        {
+                            // Leaving high gain regulates once with the last temperature before
+                            // falling back to nurse mode.
+                            _owner.regulate(_owner._timeLastRtT, _owner._lastRtT);
+                        }
+                        _owner.goModeNurse();
+                    }
                 }
             }
         }
@@ -1481,8 +1484,8 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
             }
             else
             {
-                // The one-off descent check after a new target keeps the pump fast while the bath
-                // is more than the decrease margin above the final temperature.
+                // The one-off descent check after a new target sets the pump slow while the bath
+                // is more than the decrease margin above the final temperature, and fast otherwise.
                 if (_considerPumpSpeedDescent)
                 {
                     _considerPumpSpeedDescent = false;
