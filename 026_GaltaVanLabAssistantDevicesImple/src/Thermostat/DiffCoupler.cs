@@ -128,6 +128,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 
         internal void inputPtT(double time, double ptT) {
             ptTExpansion = ptTDifferentiator.expandAbsolute(ptT, time);
+            hasNewPt = false;
             // Each Pt readout moves confidence toward 1, and setTimeConstant rescales it when the
             // time constant changes.
             diffConfidence.filterAbsolute(1.0, time);
