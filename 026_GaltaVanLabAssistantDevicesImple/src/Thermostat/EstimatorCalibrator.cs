@@ -183,8 +183,20 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 		void restoreState() {
 			try {
 				server.CoolerRegulator.start();
+			} catch (RPCException) {
+				// ignore, I know what I'm doing
+			}
+			try {
 				server.AbsoluteBathRegulator.start();
+			} catch (RPCException) {
+				// ignore, I know what I'm doing
+			}
+			try {
 				server.GainSelector.removeOverride(this);
+			} catch (RPCException) {
+				// ignore, I know what I'm doing
+			}
+			try {
 				bathRegulator.disableRegulationOverride();
 			} catch (RPCException) {
 				// ignore, I know what I'm doing
@@ -199,6 +211,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 
 			fitter.beginFit();
 			nValidDatasInHistory = 0;
+			nAddedDatas = 0;
 			int matrixSize = tmpArray.Length;
 			// The first solve waits for well over one row per unknown so the normal equations are
 			// well conditioned.
