@@ -103,7 +103,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 			{
 				// Resends the stored target, e.g. after a reset; nothing is sent if no target was
 				// ever set or read.
-				DoubleEx val = this.targetTemperature.ValueEx;
+				DoubleEx val = this.targetTemperature.HasValue ? this.targetTemperature.ValueEx : DoubleEx.Undefined;
 				if (val.Valid)
 				{
 					// The target is sent with two decimals.
@@ -391,14 +391,14 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 						if (eol == ValueRetrievalTimeout)
 						{
 							char subtype = response[1];
-							if (subtype >= '0' && subtype <= '3')
+							if (subtype == 'W')
 							{
 								string strValue = response.Substring(2,8);
 								try
 								{
-									// The parsed target is discarded here; targetTemperature is
-									// not updated from this reply.
+									// The parsed target is stored in targetTemperature.
 									double val = ParseDouble(strValue);
+									this.owner.targetTemperature.SetValue(val);
 									parsed = true;
 								}
 								catch (Exception)
@@ -618,8 +618,14 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 						// commands from other callers.
 						using (TrackedMonitorLock myLock = this.owner.syncRoot.Lock())
 						{
-							this.owner.sender.SendCommand("R T1");
-                            this.owner.sender.SendCommand("R BS");
+							try
+							{
+								this.owner.sender.SendCommand("R T1");
+								this.owner.sender.SendCommand("R BS");
+							}
+							catch (IOException)
+							{
+							}
 						}
 						this.UpdateIsConnected();
 					}
