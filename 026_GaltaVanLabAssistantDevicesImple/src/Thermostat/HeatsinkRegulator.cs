@@ -1181,10 +1181,10 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 			internal double Eval(AbsTime time) {
 				// Time runs backwards here: relativeTimeDone is 1 at TimeDone - span and 0 at
 				// TimeDone, so polynom[0] is the value at the end of the curve. Past TimeDone this
-				// returns 0, not the destination.
+				// returns that end value, the destination.
 				double relativeTimeDone = (timeDone.ToDouble() - time.ToDouble()) / span;
 				if (relativeTimeDone < 0) {
-					return 0;
+					return polynom[0];
 				}
 				double rVal = HeatsinkRegulator.EvalPolynom(polynom, relativeTimeDone);
 				return rVal;
