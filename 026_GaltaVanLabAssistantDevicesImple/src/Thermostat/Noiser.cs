@@ -130,7 +130,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 
 		internal void iterateState(double time) {
 			double dt = lastTime.delta(time);
-			if(heaterWiggler != null) {
+			if(heaterWiggler != null && isCalibrating) {
 				heaterWiggler.stepHeater(dt);
 			}
 		}
