@@ -347,9 +347,17 @@ namespace GaltaVan.LabAssistant.Devices.Com{
                 try{
                     while (!shouldTerminate){
                         EndPoint remoteEP = localEndPoint;
-                        // Datagrams longer than the 1024-byte buffer make ReceiveFrom throw, which
-                        // falls to the outer catch and ends the listener.
-                        int len = s.ReceiveFrom(buffer, ref remoteEP);
+                        // Datagrams longer than the 1024-byte buffer make ReceiveFrom throw; such a
+                        // receive error is skipped unless the pinger is being stopped.
+                        int len;
+                        try{
+                            len = s.ReceiveFrom(buffer, ref remoteEP);
+                        }
+                        catch (SocketException){
+                            if (shouldTerminate)
+                                break;
+                            continue;
+                        }
                         // The length check is only a cheap pre-filter; a too-short payload still
                         // fails later in readString and is skipped by the inner catch.
                         if (len >= PROTOCOL_STRING.Length && remoteEP is IPEndPoint){
