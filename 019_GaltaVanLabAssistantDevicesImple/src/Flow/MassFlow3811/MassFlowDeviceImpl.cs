@@ -105,7 +105,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Flo
 				using (d.Lock(LockType.WRITE))
 				{
 					d.setBoolean("useMassflow", false);
-					d.setInteger("indexFlowswitchMassflow", indexMassflow);
+					d.setInteger("indexFlowSwitchMassflow", indexMassflow);
 				}
 				// Transmission happens after the lock is released, so the unit is sent the mode
 				// only once the whole group of values is stored.
