@@ -134,9 +134,11 @@ public override void setChannelName(int channel, string name) {
 		    // AC voltage and current do not take an NPLC setting.
 		    hasNplc = false;
 		}
-	    } else if (fn.Equals("RES") || fn.Equals("FRES")
-		|| fn.Equals("FREQ") || fn.Equals("PER")) {
+	    } else if (fn.Equals("RES") || fn.Equals("FRES")) {
 		cmd.Append(function);
+	    } else if (fn.Equals("FREQ") || fn.Equals("PER")) {
+		cmd.Append(function);
+		hasNplc = false;
 	    } else if (fn.Equals("CONT") || fn.Equals("DIOD")) {
 		cmd.Append(function);
 		hasRange = false;
