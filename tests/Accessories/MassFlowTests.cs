@@ -123,5 +123,20 @@ namespace GaltaVan.Tests.Accessories
 				Thread.Sleep(100);
 			}
 		}
+
+		[Test]
+		public void TheFlowSwitchModeAClientSetsIsReportedWithItsIndex()
+		{
+			RunAlone(FlowSwitchMode);
+		}
+
+		private static void FlowSwitchMode()
+		{
+			MockMassFlow controller;
+			FlowDevice flow = Open(out controller);
+			((IMassFlowDevice)flow).SetModeFlowswitch(2);
+			Assert.AreEqual(MassFlowMode.ModeFlowswitch, ((IMassFlowDevice)flow).MassFlowMode);
+			Assert.AreEqual(2, ((IntegerValue)flow.GetValue("persistentData.publicData.mode.indexFlowSwitchMassflow")).GetRaw());
+		}
 	}
 }
