@@ -69,6 +69,24 @@ namespace GaltaVan.Tests.Accessories
 			}
 		}
 
+		/// <summary>A meter that keeps every command it is sent.</summary>
+		private class RecordingMeter : Multimeter34401A
+		{
+			private readonly List<string> commands = new List<string>();
+
+			internal string[] Commands
+			{
+				get { lock (commands) return commands.ToArray(); }
+			}
+
+			public override string Answer(string command)
+			{
+				lock (commands)
+					commands.Add(command);
+				return base.Answer(command);
+			}
+		}
+
 		private static void RunAlone(CrossAppDomainDelegate test)
 		{
 			AppDomain domain = AppDomain.CreateDomain("Multimeter", null, AppDomain.CurrentDomain.SetupInformation);
@@ -131,6 +149,29 @@ namespace GaltaVan.Tests.Accessories
 			samples.WaitFor(v => true, 3);
 			foreach (double value in samples.All)
 				Assert.AreEqual(2.5, value, 0.1);
+		}
+
+		[Test]
+		public void NoIntegrationTimeIsSentForFunctionsThatHaveNone()
+		{
+			RunAlone(NoNplcWithoutIntegration);
+		}
+
+		private static void NoNplcWithoutIntegration()
+		{
+			HP34401Device client;
+			RecordingMeter meter = new RecordingMeter();
+			Connect(meter, out client);
+			client.SetChannelFunction(0, "FREQ", double.NaN, 10);
+			client.SetChannelFunction(0, "CONT", double.NaN, 10);
+			client.SetChannelFunction(0, "VOLT:DC", 1.0, 10);
+			DateTime end = DateTime.Now.AddSeconds(20);
+			while (!meter.Commands.Contains("SENSE:VOLT:NPLC 10"))
+			{
+				Assert.Less(DateTime.Now, end, "the meter did not get the last function");
+				Thread.Sleep(100);
+			}
+			CollectionAssert.AreEqual(new[] { "SENSE:VOLT:NPLC 10" }, meter.Commands.Where(c => c.Contains("NPLC")));
 		}
 	}
 }
