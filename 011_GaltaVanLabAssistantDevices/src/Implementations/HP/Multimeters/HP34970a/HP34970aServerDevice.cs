@@ -661,8 +661,8 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.HP.Multimeters.HP34970a
 				}
 
 				SCPIServerDevice.SCPIServerDeviceSocket deviceSocket = this.DeviceSocket;
-				deviceSocket.sendCommand("CALC:SCALE:GAIN " + NumberConvert.DoubleToString(gain) + ",(@" + GetIdChannel(channel) + ")");
-				deviceSocket.sendCommand("CALC:SCALE:OFFSET " + NumberConvert.DoubleToString(offset) + ",(@" + GetIdChannel(channel) + ")");
+				deviceSocket.sendCommand("CALC:SCALE:GAIN " + gain.ToString(CultureInfo.InvariantCulture) + ",(@" + GetIdChannel(channel) + ")");
+				deviceSocket.sendCommand("CALC:SCALE:OFFSET " + offset.ToString(CultureInfo.InvariantCulture) + ",(@" + GetIdChannel(channel) + ")");
 				if (unit != null)
 				{
 					String unit2 = this.FixUnit(unit);
