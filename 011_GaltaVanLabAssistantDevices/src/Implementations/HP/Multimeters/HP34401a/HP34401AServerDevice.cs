@@ -387,7 +387,9 @@ void onServerOpened(RPCServer server, RPCClient rpcClient) {
 		} catch (ThreadInterruptedException e) {
 			// just let it die
 		} catch (System.IO.IOException e) {
-			// And let it die...
+			this.shouldTerminate = true;
+			this.ackEvent.SetLasting();
+			owner.Disconnect();
 		}
 	}
     }
