@@ -75,14 +75,14 @@ public sealed class TAM4MultiCalorimeterRPC : RPCClient
 			// entirely by one call; removing one that was never added leaves the array contents
 			// unchanged but still replaces it.
 			int count = 0;
+			TAM4MultiCalorimeterListener[] kept = new TAM4MultiCalorimeterListener[listeners.Length];
 			for (int i = 0; i < listeners.Length; i++)
 			{
 				if (listeners[i] != listener)
 				{
-					// Compacts the kept listeners into the front of the current array. This writes
-					// into the array that invokers may be iterating, so a concurrent callback can
-					// see a listener twice or miss one for that single pass.
-					listeners[count++] = listeners[i];
+					// Compacts the kept listeners into a scratch array, so the array that invokers
+					// may be iterating is left as it is.
+					kept[count++] = listeners[i];
 				}
 			}
 			// Copies the compacted prefix into a fresh array of exactly count entries, so the
@@ -90,7 +90,7 @@ public sealed class TAM4MultiCalorimeterRPC : RPCClient
 			TAM4MultiCalorimeterListener[] newListeners = new TAM4MultiCalorimeterListener[count];
 			for (int i = 0; i < count; i++)
 			{
-				newListeners[i] = listeners[i];
+				newListeners[i] = kept[i];
 			}
 			listeners = newListeners;
 		}
