@@ -573,11 +573,12 @@ namespace GaltaVan.LabAssistant.Results {
         }
 
         /// <summary>
-        /// Exact, case-sensitive name match against the last search results.
+        /// Exact, case-sensitive match of the name, with or without extension, against the last
+        /// search results.
         /// </summary>
         private ResultsDb.DbFile FindDbFile(string fileName) {
             for (int i = 0; i < availableDbFiles.Length; i++) {
-                if (availableDbFiles[i].Name == fileName) {
+                if (availableDbFiles[i].Name == fileName || availableDbFiles[i].NameWithoutExtension == fileName) {
                     return availableDbFiles[i];
                 }
             }
@@ -709,7 +710,7 @@ namespace GaltaVan.LabAssistant.Results {
                     // On the database tab a path prefix is split off. The first prefix found
                     // becomes the search control's project path, and only the last segment stays
                     // in the box.
-                    int pos = fileName.LastIndexOf("\\/");
+                    int pos = fileName.LastIndexOfAny(new char[] { '\\', '/' });
                     if (pos >= 0) {
                         if (projPath == null) projPath = fileName.Substring(0, pos);
                         fileName = fileName.Substring(pos + 1);
