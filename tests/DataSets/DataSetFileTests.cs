@@ -1,5 +1,6 @@
 using System.IO;
 using GaltaVan.DataSets;
+using GaltaVan.LabAssistant.DataSets;
 using GaltaVan.Util;
 using NUnit.Framework;
 
@@ -45,6 +46,33 @@ namespace GaltaVan.Tests.DataSets
 			finally
 			{
 				File.Delete(path);
+			}
+		}
+
+		// A revision kept in the results database as a full copy (its format changed from binary to
+		// text) is rebuilt from a stream that hands out its bytes in pieces, as a zip entry does.
+		[Test]
+		public void RevisionKeptAsFullCopyIsRebuiltFromAStreamThatReadsInPieces()
+		{
+			byte[] older = { 0, 1, 2, 3, 7, 7, 7, 7 };
+			byte[] newer = System.Text.Encoding.ASCII.GetBytes(new string('x', 3000) + "end");
+			MemoryStream delta = new MemoryStream();
+			DataSetStreamPacker.Pack(new MemoryStream(older), new MemoryStream(newer), delta);
+
+			MemoryStream rebuilt = new MemoryStream();
+			DataSetStreamPacker.Unpack(new MemoryStream(older), new PieceStream(delta.ToArray()), rebuilt);
+
+			Assert.AreEqual(newer, rebuilt.ToArray());
+		}
+
+		/// <summary>Gives at most 1000 bytes a read.</summary>
+		class PieceStream : MemoryStream
+		{
+			public PieceStream(byte[] bytes) : base(bytes) { }
+
+			public override int Read(byte[] buffer, int offset, int count)
+			{
+				return base.Read(buffer, offset, System.Math.Min(count, 1000));
 			}
 		}
 	}
