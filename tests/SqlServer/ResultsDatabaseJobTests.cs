@@ -168,6 +168,23 @@ namespace GaltaVan.Tests.SqlServer
 				found = database.DoSearch(search, 100);
 				Assert.AreEqual(1, found.Entries.Length);
 				Assert.AreEqual(sucrose, found.Entries[0].Project);
+
+				// An edited file stored without ids takes them from its header, its new revision too.
+				ResultsDocument other = new ResultsDocument(new DataSet());
+				other.SaveAs(new DiskFile(Path.Combine(folder, "other.rslt")), new LabAssistantResultsFileWriter());
+				other.RootData.addDataSet(null, "experimentInfo", "Experiment info").setString("operator", "Operator", "Bo");
+				string otherPath = Path.Combine(folder, "edited.rslt");
+				other.SaveAs(new DiskFile(otherPath), new LabAssistantResultsFileWriter());
+				Assert.AreNotEqual(other.FileId, other.RevisionId);
+				transfer = database.GetFileTransferInterface("Water run.rslt", "/Glycine", DbFileId.Empty, Guid.Empty,
+					false, true, "LabAssistantResultsFile", null, null);
+				using(Stream output = transfer.CreateFileOutputStream("Water run.rslt"))
+				{
+					byte[] bytes = File.ReadAllBytes(otherPath);
+					output.Write(bytes, 0, bytes.Length);
+				}
+				transfer.EndTransfer();
+				Assert.AreEqual(other.RevisionId, database.GetRevisionInfo(new DbFileId(other.FileId), other.RevisionId).RevisionId);
 			}
 		}
 
