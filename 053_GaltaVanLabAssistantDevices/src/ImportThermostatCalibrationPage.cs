@@ -275,9 +275,14 @@ namespace GaltaVan.LabAssistant.Devices
             try { calibratedRRef = dataSet.getRawFloat("persistentData.publicData.hwCalibrationData.rRef"); device.SetCalibratedResistance((double)calibratedRRef); }
             catch (DataSetException) { }
 
-            string assignedName = dataSet.getString("privateData.assignedName");
-            string assignedShortName = dataSet.getString("privateData.assignedShortName");
-            string deviceAcoId = dataSet.getString("privateData.deviceAcoId");
+            // A missing name or short name keeps the device's current one.
+            string assignedName = null, assignedShortName = null, deviceAcoId = null;
+            try { assignedName = dataSet.getString("privateData.assignedName"); }
+            catch (DataSetException) { }
+            try { assignedShortName = dataSet.getString("privateData.assignedShortName"); }
+            catch (DataSetException) { }
+            try { deviceAcoId = dataSet.getString("privateData.deviceAcoId"); }
+            catch (DataSetException) { }
 
             // Existing points are cleared first, so the file's points replace the set instead of
             // being appended to it.
