@@ -73,14 +73,14 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4 {
 		}}
 		public bool IsNegative { get{ return negative; }}
 		public bool IsPositive { get{ return !negative; }}
-		public BigInt Negated { get{ return new BigInt(!negative, digits); }}
-		public BigInt Absolute { get{ return new BigInt(false, digits); }}
+		public BigInt Negated { get{ return new BigInt(!negative, Digits); }}
+		public BigInt Absolute { get{ return new BigInt(false, Digits); }}
 		#endregion
 
 		#region Conversion methods
 		public int ToInteger() {
 			int integer=0;
-			int digit=digits.Length;
+			int digit=Digits.Length;
 			while (--digit>=0) {
 				// Digits are read from the most significant end; the long intermediate detects
 				// when the value no longer fits in an int. Example: digits {3,2,1} give 1, 12,
@@ -232,9 +232,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4 {
 		#region Multiplecation operator
 
 		public static BigInt operator *(BigInt op1, BigInt op2) {
-			// Reads digits directly, so a default-constructed operand with null digits throws here
-			// instead of acting as zero.
-			if (op2.digits.Length>op1.digits.Length) {
+			if (op2.Digits.Length>op1.Digits.Length) {
 				BigInt tmp=op1;
 				op1=op2;
 				op2=tmp;
