@@ -460,7 +460,9 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
 		{
 			if (InternalMode.mode == GainSelMode.Auto)
 			{
-				int selectedGainIndex = PickSmallestAcceptableGain(indexHeater, outputHints[indexHeater]);
+				int selectedGainIndex = gainStates[indexHeater].indexRecommendedGain;
+				if (selectedGainIndex == IndexNotExists)
+					selectedGainIndex = PickSmallestAcceptableGain(indexHeater, outputHints[indexHeater]);
 				SetGainIndex(indexHeater, selectedGainIndex);
 			}
 		}
@@ -537,15 +539,15 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
 		{
 			int indexHeater = IdToIndex(idHeater);
 			double currentSetGain = currentSetGains[indexHeater];
-			double maxGain = 0.0;
+			double minGain = Double.PositiveInfinity;
 			int indexGain = -1;
 			for (int i = 0; i < gains.Length; i++)
 			{
 				double gain = gains[i].gain;
-				if (gain < currentSetGain && gain > maxGain)
+				if (gain > currentSetGain && gain < minGain)
 				{
 					indexGain = i;
-					maxGain = gain;
+					minGain = gain;
 				}
 			}
 			if (indexGain < 0)
@@ -589,7 +591,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
 			// Only alter the range for enormous overloads
 			if (currentOutput > OutputRangeIncreaseThreshold*lastMaxOutput)
 			{
-				// This takes the largest gain strictly below the current one as the
+				// This takes the smallest gain strictly above the current one as the
 				// recommendation. The result returned by the call is not used here.
 				IncreaseRange(idHeater);
 				return;
