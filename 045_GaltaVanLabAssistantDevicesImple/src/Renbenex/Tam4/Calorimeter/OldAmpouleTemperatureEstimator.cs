@@ -303,7 +303,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
 				// or is infinite.
 				if (estimatedDiffTemperature < 0 || estimatedDiffTemperature >= denominator)
 					return false;
-				double tempDiff = ((uAmpouleA * T_Ai) + uAmpouleB * T_Bi) / (estimatedDiffTemperature - denominator);
+				double tempDiff = ((uAmpouleA * T_Ai) + uAmpouleB * T_Bi) / (denominator - estimatedDiffTemperature);
 
 				// test below looked for more that 0.1 degree difference (10)
 				// that was too little, this below was the TAM4 4.5 code, but
