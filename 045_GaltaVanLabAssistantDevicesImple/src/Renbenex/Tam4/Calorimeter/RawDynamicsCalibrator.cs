@@ -322,18 +322,20 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
 			// 3 * tau settling wait after each power step.
 			DataSet calData = server.device.CalData;
 
-			double tau = calData.getRawFloat("persistentData.publicData.filterData.rawCorrDiffTimeconstant");
-			trainer = new RawDynamicsTrainer(tau);
-
 			TrackedMonitorLock sync = server.SyncRoot.Lock();
 			try 
 			{
 				// A second Start while a run is active returns here and leaves the running
-				// sequence unchanged.
+				// sequence and its trainer unchanged.
 				if (isCalibrating) 
 				{
 					return;
 				}
+
+				double tau = calData.getRawFloat("persistentData.publicData.filterData.rawCorrDiffTimeconstant");
+				trainer = new RawDynamicsTrainer(tau);
+				doTrain = false;
+				solveEnabled = false;
 
 				this.timeConstantsOnly = timeConstantsOnly;
 				this.calibrateGainSwitchOffset = calibrateGainSwitchOffset;
@@ -447,6 +449,21 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
 				}
 				catch (RPCException) 
 				{
+					server.removeCalibrationLumpListener(listener);
+					server.calorimeterRPC.removeListener(rpcListener);
+					isCalibrating = false;
+					try
+					{
+						RestoreState();
+					}
+					catch (RPCException)
+					{
+						server.removeGainOverride(this);
+						server.RemoveHeaterGainOverride(this);
+						server.RemoveADResendInhibit(this);
+						server.RemoveRegulationResendInhibit(this);
+					}
+					throw;
 				}
 			}
 			finally 
@@ -525,6 +542,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
 					this.gainSwitchOffsetCalculator.SolveAndSetLoGainADAdditionalOffset();
 				}
 
+				bool restored = false;
 				try 
 				{
 					TimeConstantTrainer.CalibrationResults results = trainer.GetTimeConstants();
@@ -585,6 +603,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
 					}
 
 					RestoreState();
+					restored = true;
 					deviceData.setBoolean("volatileData.publicData.stateData.isCalibratingRawDyn", false);
 					double now = server.getCurrentRelativeTime();
 					server.onRawDynamicCalibrationDone(now);
@@ -594,6 +613,16 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
 				{
 					server.device.ActionFailure("Failed to calculate dynamic correction time constants.", e);
 					Unexpected.exception(e);
+					if (!restored)
+					{
+						try
+						{
+							RestoreState();
+						}
+						catch (Exception)
+						{
+						}
+					}
 				}
 
 				// This is cleared even when solving throws, so a new Start is accepted afterwards.
