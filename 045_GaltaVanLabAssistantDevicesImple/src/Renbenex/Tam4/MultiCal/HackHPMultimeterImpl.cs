@@ -105,7 +105,8 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal
                 // Restarting the scan makes later samples use the new function.
                 crpc.restartScan();
             } catch (GaltaVan.LabAssistant.Devices.Com.Rpc.RPCException) {
-                // Just move on
+                // Just move on, but let the next call with this mode configure the channel again
+                this.mode = -1;
             }
         }
 
