@@ -121,6 +121,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal
                 }
                 isCalibrating = true;
                 timeCalibrationStarted = GaltaVan.Util.AbsTime.Now;
+                singleResultsVec.Clear();
 
                 //build sequencer
                 this.sequencer = new Sequencer();
