@@ -100,6 +100,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal {
             // shows idle while power is still applied.
             server.setOutputPower(indexCalorimeter, false, 0, false);
             server.setOutputPower(indexCalorimeter, true, 0, false);
+            server.setMeasurementSelection(indexCalorimeter, oldMeasurementSelection);
 
             DataSet multiCalData = server.device.MultiCalData;
             multiCalData.setBoolean("volatileData.publicData.stateData.calorimeters[" + indexCalorimeter + "].isCalibratingRawDyn", false);
@@ -131,6 +132,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal {
 
             double diffTimeConst = data.getRawFloat("dynamicCorrection.diffTimeConstant");
             trainer = new RawDynamicsTrainer(diffTimeConst);
+            solveEnabled = false;
 
             // Three time constants are allowed for the signal to settle after each power step,
             // e.g. a 40 s constant gives 120 s of rejected samples.
@@ -308,7 +310,9 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal {
                     owner.currentOutput = owner.server.setOutputPower(owner.indexCalorimeter, false, power, false);
                     owner.currentReferenceOutput = owner.server.setOutputPower(owner.indexCalorimeter, true, 0, false);
                 }
-                catch ( RPCException ) {
+                catch ( RPCException e ) {
+                    owner.server.device.ActionFailure("Failed to set heater power for calibration of dynamic correction time constants.", e);
+                    owner.Stop();
                 }
             }
         }
