@@ -49,5 +49,26 @@ namespace GaltaVan.Tests.Results
 				Directory.Delete(folder, true);
 			}
 		}
+
+		/// <summary>A table exported with gaps: the blank line comes after the row that is not
+		/// connected to the next one.</summary>
+		[Test]
+		public void GapIsWrittenAfterTheRowNotConnectedToTheNext()
+		{
+			PrimitiveTypes.registerTypes();
+			TableValue table = new TableValue();
+			using (table.Lock(LockType.WRITE))
+			{
+				IDoubleVector time = table.addTimeColumn("time");
+				for (int i = 0; i < 4; i++)
+				{
+					time.Add(i);
+					table.getConnectionColumn().Add(i != 1);
+				}
+			}
+			StringWriter text = new StringWriter();
+			new PlainExporter(0).exportTableRaw(table, text, false, PlainExporter.ConnectExport.AS_GAP, false, null, ",", false);
+			Assert.AreEqual(new string[] { "0", "1", "", "2", "3", "" }, text.ToString().Split(new string[] { text.NewLine }, System.StringSplitOptions.None));
+		}
 	}
 }
