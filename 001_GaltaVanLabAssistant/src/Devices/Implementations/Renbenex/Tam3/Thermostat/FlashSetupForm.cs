@@ -227,7 +227,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
     private void buttonWriteFlash_Click(object sender, EventArgs e) {
       String infoStr = getInfoStr();
       if (infoStr == null)
-        infoStr = "";
+        return;
       try {
         if (editDeviceId.Text.Length > 0) {
           // Non-numeric text throws and is caught by the outer catch, so nothing is written.
