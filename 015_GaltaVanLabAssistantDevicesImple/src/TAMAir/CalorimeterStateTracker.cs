@@ -263,10 +263,12 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.TAMAir {
 		#region IDisposable Members
 
 		/// <summary>
-		/// Only the permissions handler is detached here. The selector and value handlers are
-		/// removed elsewhere, or through Enabled = false.
+		/// Detaches the value handlers (through Enabled = false), the selector and the permissions
+		/// handler.
 		/// </summary>
 		public void Dispose() {
+			Enabled = false;
+			m_calorimeterSelector.SelectionChanged -= new EventHandler(calorimeterSelector_SelectionChanged);
 			m_deviceCache.PermissionsChanged -= new EventHandler(deviceCache_PermissionsChanged);
 		}
 		#endregion
