@@ -1022,12 +1022,13 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimete
 				switch(m_idCurrentPage)
 				{
 					case PageId.EnterP1:
-						return !editP1.Undefined;
+						return !editP1.Undefined && editP1.Value != editP0.Value;
 
 					case PageId.EnterSheetData:
 						// All four sheet values are needed, since each point needs both a pressure
-						// and a voltage.
-						return !editSheetPA.Undefined && !editSheetUA.Undefined && !editSheetPB.Undefined && !editSheetUB.Undefined;
+						// and a voltage; the two pressures must differ.
+						return !editSheetPA.Undefined && !editSheetUA.Undefined && !editSheetPB.Undefined && !editSheetUB.Undefined
+							&& editSheetPB.Value != editSheetPA.Value;
 
 					default:
 						return false;
