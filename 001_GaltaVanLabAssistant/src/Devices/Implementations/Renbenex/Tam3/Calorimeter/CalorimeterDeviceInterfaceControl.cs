@@ -308,7 +308,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimete
                     // Stops if the control refused to shrink, for example because of a minimum
                     // size; otherwise the loop would never end.
                     if (oldWidth > currentSignalsControl.Width) {
-                        availableWidth -=
+                        availableWidth +=
                             oldWidth - currentSignalsControl.Width;
                         nSignalColumns--;
                     } else
