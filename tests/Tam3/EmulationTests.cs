@@ -163,6 +163,29 @@ namespace GaltaVan.Tests.Tam3
 		}
 
 		[Test]
+		public void ThePressureCalibrationWizardRefusesTwoEqualPressures()
+		{
+			domain.DoCallBack(ThePressureCalibrationWizardRefusesTwoEqualPressuresRun);
+		}
+
+		private static void ThePressureCalibrationWizardRefusesTwoEqualPressuresRun()
+		{
+			Assert.IsNotNull(Tam3Emulation.WaitForDevice<CalorimeterServerDevice>(d => d.IdDevice == "6000"), "no calorimeter device");
+			TAM3CalorimeterDevice calorimeter = DeviceManager.Local.GetDevices().OfType<TAM3CalorimeterDevice>().First();
+			using (PressureCalibrationWizard wizard = new PressureCalibrationWizard(calorimeter, PressureCalibrationWizard.PressureSensor.Calorimeter))
+			{
+				((System.Windows.Forms.RadioButton)wizard.Controls.Find("radioSpecifyVoltages", true).Single()).Checked = true;
+				wizard.Next();
+				wizard.editSheetPA.Text = "1";
+				wizard.editSheetUA.Text = "1";
+				wizard.editSheetPB.Text = "1";
+				wizard.editSheetUB.Text = "3";
+				// The line through two points at one pressure has no finite slope.
+				Assert.IsFalse(wizard.FinishEnabled, "the sheet page took two equal pressures");
+			}
+		}
+
+		[Test]
 		public void TheClientShowsTheMultiCalorimetersWindow()
 		{
 			domain.DoCallBack(TheClientShowsTheMultiCalorimetersWindowRun);
