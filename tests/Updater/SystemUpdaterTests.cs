@@ -3,6 +3,8 @@ using System.Collections;
 using System.ComponentModel;
 using System.IO;
 using System.IO.Compression;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Forms;
 using DevExpress.XtraGrid;
@@ -182,6 +184,76 @@ namespace GaltaVan.Tests.Updater
 			finally
 			{
 				File.WriteAllText(list, saved);
+			}
+		}
+
+		[Test]
+		public void AfterAFailedUpdateAnotherThreadCanUseTheUpdater()
+		{
+			string list = Path.Combine(Package, "EmbeddedFiles.txt");
+			string saved = File.ReadAllText(list);
+			File.AppendAllText(list, "Missing.dll\r\n");
+			try
+			{
+				SystemUpdater updater = new SystemUpdater("127.0.0.1");
+				updater.ThrowActionException = false;
+				ManualResetEvent failed = new ManualResetEvent(false);
+				updater.ErrorOccured += (source, e) => failed.Set();
+				updater.BeginUpdate(false);
+				Assert.IsTrue(failed.WaitOne(60000), "the update did not fail");
+
+				updater.Connect();
+				Assert.IsTrue(updater.Connected);
+				updater.Disconnect();
+			}
+			finally
+			{
+				File.WriteAllText(list, saved);
+			}
+		}
+
+		[Test]
+		public void DownloadCutShortByTheInstrumentFailsInsteadOfHanging()
+		{
+			// An instrument that sends 10 of the 100 bytes it announced and then closes.
+			watchDog.Stop();
+			TcpListener instrumentPort = new TcpListener(IPAddress.Loopback, WatchDogServer.Port);
+			instrumentPort.Start();
+			try
+			{
+				new Thread(() =>
+				{
+					using (TcpClient client = instrumentPort.AcceptTcpClient())
+					{
+						NetworkStream stream = client.GetStream();
+						// The request, command 4 and the 10-character path, is read whole before
+						// closing, so that the close does not reset the connection.
+						byte[] request = new byte[24];
+						for (int got = 0; got < request.Length; )
+							got += stream.Read(request, got, request.Length - got);
+						BinaryWriter writer = new BinaryWriter(stream);
+						writer.Write((byte)1);
+						writer.Write(100);
+						writer.Write(new byte[10]);
+						writer.Flush();
+					}
+				}) { IsBackground = true }.Start();
+				SystemUpdater updater = new SystemUpdater("127.0.0.1");
+				updater.Connect();
+				Exception error = null;
+				Thread download = new Thread(() =>
+				{
+					try { updater.DownloadFile(Path.Combine(instrument, "local.txt"), @"C:\big.bin"); }
+					catch (Exception e) { error = e; }
+				}) { IsBackground = true };
+				download.Start();
+
+				Assert.IsTrue(download.Join(10000), "the download hangs");
+				Assert.IsInstanceOf<EndOfStreamException>(error.InnerException);
+			}
+			finally
+			{
+				instrumentPort.Stop();
 			}
 		}
 
