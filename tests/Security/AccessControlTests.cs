@@ -72,6 +72,38 @@ namespace GaltaVan.Tests.Security
 		}
 
 		[Test]
+		public void ResetClearsRoleEntriesOfChildren()
+		{
+			SetAcl(device, new AccessControlList(null, new RoleEntry[] { new RoleEntry(groupId, StandardRoles.User) }, true));
+			using(SessionTracker.BeginInternalSession())
+			{
+				rightsManager.ResetChildPermissions(rightsManager.DeviceCategoryId);
+			}
+
+			Assert.IsFalse(rightsManager.HasPermission(session.SessionId, device, DeviceRights.ChangeSettings));
+		}
+
+		[Test]
+		public void ResetReachesObjectsRegisteredBeforeTheirParent()
+		{
+			AcoId parent = AcoId.NewId();
+			AcoId child = AcoId.NewId();
+			using(SessionTracker.BeginInternalSession())
+			{
+				rightsManager.RegisterObject(new AcoInfo(child, parent, "Pump", StandardRights.Device, StandardAcoTypeIds.Device, 0, true));
+				rightsManager.RegisterObject(new AcoInfo(parent, AcoId.Empty, "Lab", StandardRights.Device, StandardAcoTypeIds.Device, 0, true));
+			}
+			SetAcl(child, new AccessControlList(new ACE[] {
+				new ACE(EntryType.Grant, userId, new PermissionId[] { DeviceRights.View }) }, null, true));
+			using(SessionTracker.BeginInternalSession())
+			{
+				rightsManager.ResetChildPermissions(rightsManager.RootObjectInfo.Id);
+			}
+
+			Assert.IsFalse(rightsManager.HasPermission(session.SessionId, child, DeviceRights.View));
+		}
+
+		[Test]
 		public void ChangedListIsKeptAndAudited()
 		{
 			SetAcl(device, new AccessControlList(new ACE[] {
