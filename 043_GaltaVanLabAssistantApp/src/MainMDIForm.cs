@@ -174,7 +174,7 @@ namespace GaltaVan.LabAssistant.App
                 // User logging off
                 LabAssistantBase.RequestExit(DomainExitAction.CloseForms);
             }
-            else if (m.Msg == WM_ENDSESSION)
+            else if (m.Msg == WM_ENDSESSION && m.WParam != IntPtr.Zero)
             {
                 // The session is ending
                 LabAssistantBase.ForceExit(DomainExitAction.CloseForms);                
