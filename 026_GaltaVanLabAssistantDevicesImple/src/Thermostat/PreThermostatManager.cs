@@ -174,6 +174,8 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 				// more pass and is not lost.
 				isUpdatePending = false;
 			}
+			try
+			{
 			
 			DataSet prethermostatState = server.device.ThermostatData.getDataSet("volatileData.publicData.prethermostatState");
 			PreThermostatAlarm alarm = PreThermostatAlarm.None;
@@ -217,9 +219,13 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 					(alarm & PreThermostatAlarm.Missing)!=PreThermostatAlarm.None );
 			}
 			
-			lock(this)
+			}
+			finally
 			{
-				isUpdateInProgress = false;
+				lock(this)
+				{
+					isUpdateInProgress = false;
+				}
 			}
 		}
 		
