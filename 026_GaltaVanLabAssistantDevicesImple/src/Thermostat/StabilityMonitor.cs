@@ -333,6 +333,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 			}
 		
 			isFilteredStabilityUpToDate = true;
+			updateStable();
 			checkPendingNotification(time);
 						
 		}
