@@ -334,9 +334,9 @@ namespace GaltaVan.LabAssistant.UI
 		// Enforces the size and placement of borderless MDI children
 		internal static bool MdiChildWndProc(Form form,ref Message m) 
 		{
-			// WM_MOVING is handled even without an MDI client, but mdiClient is dereferenced
-			// below, so this path needs mdiClient to be set.
-			if (m.Msg == User.WM_MOVING || (m.Msg == User.WM_SIZING && mdiClient!=null)) 
+			// Both messages are handled only when an MDI client is set, since mdiClient is
+			// dereferenced below.
+			if ((m.Msg == User.WM_MOVING || m.Msg == User.WM_SIZING) && mdiClient!=null) 
 			{
 				RECT r = (RECT)Marshal.PtrToStructure(m.LParam,typeof(RECT));
 				Size borderSize = SystemInformation.Border3DSize;
