@@ -126,6 +126,7 @@ namespace GaltaVan.LabAssistant.UI {
 			int componentValue = (int)Math.Round(componentEdit.Value);
 			// Inverse scale: 255 gives round(255*8/256)=round(7.97)=8.
 			int triValue = (int)Math.Round(componentValue*(double)trackBar.Maximum/256.0);
+			triValue = IntUtilities.clamp(triValue, 0, trackBar.Maximum);
 			trackBar.Value = triValue;
 			settingValue = false;
 		}
