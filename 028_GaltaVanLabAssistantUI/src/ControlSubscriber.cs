@@ -299,7 +299,7 @@ namespace GaltaVan.LabAssistant.UI {
                 String sVal = (String)val;
                 if(sVal.Length > 0){
                     // double.Parse uses the current culture and throws FormatException on bad
-                    // text. That exception is not caught by transferToDataSet. An empty string
+                    // text. That exception is reported by transferToDataSet. An empty string
                     // means undefined instead.
                     return new DoubleEx(double.Parse(sVal));    
                 }
@@ -569,6 +569,9 @@ namespace GaltaVan.LabAssistant.UI {
              	Unexpected.exception(ex);
             }
             catch (InvalidCastException ex) {
+            	Unexpected.exception(ex);
+            }
+            catch (FormatException ex) {
             	Unexpected.exception(ex);
             }
         }
