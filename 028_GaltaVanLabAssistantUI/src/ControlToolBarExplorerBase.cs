@@ -176,7 +176,7 @@ namespace GaltaVan.LabAssistant.UI {
 				}
 			}
 
-			currentEntries = entries;
+			currentEntries = (T[])entries.Clone();
 
 			toolBar.ResumeLayout();
 
@@ -292,7 +292,7 @@ namespace GaltaVan.LabAssistant.UI {
 					// their own menu keep it.
 					foreach (ControlToolBarButton button in toolBar.Controls) {
 						CommandSet assignedContextMenu = UICommandManager.GetAssignedContextMenu(button);
-						if (assignedContextMenu != null && assignedContextMenu == commonButtonContextMenu) {
+						if (assignedContextMenu == commonButtonContextMenu) {
 							// This button's context menu is determined by the CommonButtonContextMenu, so update it
 							UICommandManager.AssignContextMenu(button, value);
 						}
