@@ -67,9 +67,9 @@ public class ColumnInfoTracker
 		{
 			ICellFormat baseFormat = baseProvider.cellFormatAt(x, y);
 			int sectionIndex = y;
-			// Rows with neither a base format nor a tracked section yield null; tracked rows still
-			// get the shared format even with no base format.
-			if (baseFormat == null && !owner.IsValidSection(sectionIndex)) return null;
+			// Rows with no base format yield null, since the shared format relies on the base
+			// format for text colour, font and format string.
+			if (baseFormat == null) return null;
 			owner.cellFormat.baseFormat = baseFormat;
 			owner.cellFormat.sectionIndex = sectionIndex;
 			return owner.cellFormat;
