@@ -104,8 +104,15 @@ namespace GaltaVan.LabAssistant.UI.DataSets
             set {
 			  	// Unlike the other settings, this rebuilds even when the value is unchanged.
 			  	isReadonly = value;
-                if (started)
+                if (started) {
+                    // Cached viewers were made with the previous flag, so they are replaced.
+                    Control[] viewers = new Control[valueViewers.Count];
+                    valueViewers.Values.CopyTo (viewers, 0);
+                    foreach (Control viewer in viewers) {
+                        viewer.Dispose ();
+                    }
                     BuildTree ();
+                }
             }
         }
         
@@ -167,7 +174,9 @@ namespace GaltaVan.LabAssistant.UI.DataSets
         public void Stop()
         {
             if (started) {
-                rootValue.unSubscribe(rootListener);
+                if (rootValue != null) {
+                    rootValue.unSubscribe(rootListener);
+                }
                 root.RootReference.ValuesChanged.Remove(new EventHandler(root_ValuesChanged));
 
                 treeView.Disposed -= new EventHandler(this.treeView_Disposed);
