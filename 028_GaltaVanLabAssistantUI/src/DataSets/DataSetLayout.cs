@@ -1403,6 +1403,12 @@ namespace GaltaVan.LabAssistant.UI.DataSets
                 this.setControlSize(combo, layout, DEFAULT_STRING_WIDTH, 1);
 
                 ((Layout)layout).Target.Controls.Add(combo);
+
+                if (groupComboBox != null)
+                {
+                    groupComboBox.editCtrl = combo;
+                    groupComboBox.indexRow = layout.getRowCount() - 1;
+                }
                 return combo;
             }
             else
@@ -1437,8 +1443,7 @@ namespace GaltaVan.LabAssistant.UI.DataSets
                 GaltaVan.UI.RichTextLabel label = groupComboBox.label;
                 label.RTF = name;
             }
-            // With a history entry a new combo is added to the layout without replacing the old
-            // edit, and this path returns before the matching ResumeLayout call.
+            // With a history entry a new combo takes the place of the old edit in its row.
             string valHistory = GetCommonInfoString(vals, "history");
             if (valHistory != null && valHistory.Length > 0)
             {
@@ -1449,9 +1454,11 @@ namespace GaltaVan.LabAssistant.UI.DataSets
                 combo.ReadOnlyDefault = isReadonly;
                 combo.SetCheckout(checkoutHandler);
 
-                this.setControlSize(combo, layout, DEFAULT_STRING_WIDTH, 1);
+                this.setControlSize(combo, layout, DEFAULT_STRING_WIDTH, 1,
+                                        groupComboBox.indexRow);
 
-                ((Layout)layout).Target.Controls.Add(combo);
+                replaceControl(groupComboBox, combo);
+                owner.ResumeLayout();
                 return combo;
             }
             else
@@ -1880,7 +1887,7 @@ namespace GaltaVan.LabAssistant.UI.DataSets
             // integer and boolean are left unchanged.
             for (int i = 0; i < oldValues.Length; i++)
             {
-                if (oldValues[i] != newValues[i])
+                if (oldValues[i] != null && oldValues[i] != newValues[i])
                 {
                     if (oldValues[i] is TimeValue)
                     {
@@ -2843,7 +2850,7 @@ namespace GaltaVan.LabAssistant.UI.DataSets
         /// <summary>
         /// Builds the ordered key list. stdValues come first, then moreValues that are not already
         /// present. All keys of the first dataset are used only when neither list applies and
-        /// includeStdValues is set; in every other case the list can end up null.
+        /// includeStdValues is set; in every other case the list can end up empty.
         /// </summary>
         ArrayList GetIncludeValues()
         {
@@ -2894,6 +2901,10 @@ namespace GaltaVan.LabAssistant.UI.DataSets
                 {
                          includeValues.Add(allKeys[i]);
                 }
+            }
+            if (includeValues == null)
+            {
+                includeValues = new ArrayList();
             }
 
             // Remove any values that does not exist in the other datasets or has
@@ -2978,7 +2989,7 @@ namespace GaltaVan.LabAssistant.UI.DataSets
                 StringVectorValue nextGroup = groups[i];
                 bool equals = false;
 
-                if (nextGroup.Count == group.Count)
+                if (nextGroup != null && nextGroup.Count == group.Count)
                 {
                     equals = true;
                     for (int j = 0; j < nextGroup.Count
