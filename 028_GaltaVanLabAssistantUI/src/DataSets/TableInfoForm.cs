@@ -69,10 +69,11 @@ namespace GaltaVan.LabAssistant.UI.DataSets
 						}
 					}
 
-					// Throws if every column was skipped, since index 0 then does not exist.
+					// Not set if every column was skipped, since index 0 then does not exist.
 					// Setting it raises SelectedIndexChanged before colTracker exists, so that
 					// first update does nothing.
-					columnList.SelectedIndex = 0;
+					if (columnList.Items.Count>0)
+						columnList.SelectedIndex = 0;
 
 					colTracker = new ColumnInfoTracker(table);
 
