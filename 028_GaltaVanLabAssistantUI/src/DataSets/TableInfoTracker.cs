@@ -206,6 +206,7 @@ namespace GaltaVan.LabAssistant.UI.DataSets
 			    			returnValue.integral = peak;
 			    		}
 			  	}
+			  	return returnValue;
 			}
 			catch (GaltaVan.DataSets.DataSetException e) 
 			{
@@ -239,7 +240,7 @@ namespace GaltaVan.LabAssistant.UI.DataSets
 				IncrementalVectorScanner scanner = new IncrementalVectorScanner (xValuesColumn);
             
 				const int dim = 2;
-                // One fitter serves all sections; beginFit is never called between them.
+                // One fitter serves all sections; beginFit restarts it for each section.
                 LeastSquareFitter lsf = new LeastSquareFitter(dim);
                 double[] lsfParameter = new double[dim];
 
@@ -257,6 +258,7 @@ namespace GaltaVan.LabAssistant.UI.DataSets
 				{
 					TableSection section = sectionsValue.Get (iSection);
 					ColumnStatistics columnStatistics = new ColumnStatistics();
+					lsf.beginFit ();
 
 					returnValue[iSection] = columnStatistics;
 					
@@ -274,8 +276,8 @@ namespace GaltaVan.LabAssistant.UI.DataSets
 					// sample.
 					double xMinimal = sectionStart;
 					
-					// The first pass uses the section start and the table's first y, not the first
-					// interior sample.
+					// The first pass uses the first interior sample, taken once its index is
+					// known.
 					double prevX = xMinimal;
 					
 					double prevY = yValuesColumn.firstElement();
@@ -288,6 +290,8 @@ namespace GaltaVan.LabAssistant.UI.DataSets
 					if (firstInteriorPoint >= 0 && lastInteriorPoint >= 0 &&
 							firstInteriorPoint != lastInteriorPoint)
 					{
+						prevX = xValuesColumn [firstInteriorPoint];
+						prevY = yValuesColumn [firstInteriorPoint];
 						BaselineFunction baselineFunction = null;
 						if (useBaselineCorrection)
 						{
