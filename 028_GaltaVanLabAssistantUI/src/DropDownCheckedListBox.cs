@@ -139,6 +139,9 @@ namespace GaltaVan.LabAssistant.UI
 
 			base.drawBackground(g, rect);
 
+			// Items may have been removed or cleared through Items since the last rebuild.
+			BuildSelectionString(null);
+
 			System.Drawing.StringFormat format = System.Drawing.StringFormat.GenericDefault;
 			format.LineAlignment = System.Drawing.StringAlignment.Center;
 
