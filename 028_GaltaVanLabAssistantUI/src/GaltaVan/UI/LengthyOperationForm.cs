@@ -20,6 +20,7 @@ namespace GaltaVan.UI
         // Was form opened/closed?
         private bool isOpened = false;
         private bool isClosed = false;
+        private readonly object closeLock = new object();
 
 		public LengthyOperationForm()
 		{
@@ -73,8 +74,15 @@ namespace GaltaVan.UI
         /// </summary>
         public void ShowIfNotClosed(IWin32Window owner)
         {
-            isOpened = true;
-            if( !isClosed )
+            bool closed;
+            lock( closeLock )
+            {
+                // The handle must exist before isOpened is set so that other threads marshal.
+                IntPtr handle = Handle;
+                isOpened = true;
+                closed = isClosed;
+            }
+            if( !closed )
                 ShowDialog(owner);
         }
 
@@ -90,10 +98,15 @@ namespace GaltaVan.UI
         /// </summary>
         public void InvokeClose()
         {
-            if(InvokeRequired)
-                Invoke( new ThreadStart( DoClose ));
-            else
-                DoClose();
+            lock( closeLock )
+            {
+                if(!InvokeRequired)
+                {
+                    DoClose();
+                    return;
+                }
+            }
+            Invoke( new ThreadStart( DoClose ));
         }
 
         private void InitializeComponent()
