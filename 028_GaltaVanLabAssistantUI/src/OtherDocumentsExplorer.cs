@@ -99,7 +99,9 @@ namespace GaltaVan.LabAssistant.UI {
 
 		private static void form_Closed(object source, EventArgs e) {
 			openForms.Remove(source);
-			UpdatePage();
+			if (tabControl!=null) {
+				UpdatePage();
+			}
 		}
 
 		private static void form_TextChanged(object source, EventArgs e) {
