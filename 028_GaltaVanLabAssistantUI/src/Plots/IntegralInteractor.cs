@@ -118,12 +118,12 @@ public class IntegralInteractor : GaltaVan.UI.Plots.PlotInteractorAdapter {
     /// </summary>
     public void setPositiveCurve(PlotDataArray positiveCurve) {
         this.positiveArray = positiveCurve;
-        negativeFunction = null;
+        positiveFunction = null;
     }
 
     public void setPositiveCurve(SimpleFunction positiveCurve) {
         this.positiveFunction = positiveCurve;
-        negativeArray = null;
+        positiveArray = null;
     }
 
     public void setNegativeCurve(PlotDataArray negativeCurve) {
