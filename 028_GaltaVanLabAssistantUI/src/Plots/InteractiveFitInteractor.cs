@@ -160,7 +160,7 @@ namespace GaltaVan.LabAssistant.UI.Plots {
                 InteractiveFitResults resultsWithErrors = PerformFitWithErrors(start, end);
 
                 lock (owner) {
-                  if (!interrupted && (results != null)) {
+                  if (!interrupted && (resultsWithErrors != null)) {
                     e = new InteractiveFitEventArgs(start, end, resultsWithErrors,
                                                     startEndData.Start, startEndData.End,
                                                     true);
@@ -387,6 +387,7 @@ namespace GaltaVan.LabAssistant.UI.Plots {
         if (m_pendingPosterity != null) {
           plotContainer.PlotInteractorManager.SaveCurveForPosterity(
                                                 new XYCurveProducer(m_pendingPosterity.CreateCurve));
+          m_pendingPosterity = null;
         }
         ClearFit();
 
