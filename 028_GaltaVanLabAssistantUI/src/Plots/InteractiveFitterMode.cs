@@ -236,11 +236,11 @@ namespace GaltaVan.LabAssistant.UI.Plots
         }
 
         /// <summary>
-        /// Guarded by CanExtrapolate rather than CanSubtract.
+        /// Guarded by CanSubtract.
         /// </summary>
         internal override void ExecuteSubtraction()
         {
-            if (!CanExtrapolate)
+            if (!CanSubtract)
                 return;
 
             // Keeps focus while the subtraction runs with the info form as owner, so focus is not
