@@ -154,11 +154,12 @@ namespace GaltaVan.LabAssistant.UI.Plots {
 				{
 					owner.m_infoForm.msgLabel.Text = "Integration done, mark range of new integral";
 
-					// The return value is ignored here. The integral is computed and forced onto
-					// the display even when the range is invalid.
-					UpdateRange(start, end);
+					// An invalid range gives NaN, which is still forced onto the display.
+					bool validRange = UpdateRange(start, end);
 
-					double integral = owner.calculateIntegral(start, end);
+					double integral = double.NaN;
+					if (validRange)
+						integral = owner.calculateIntegral(start, end);
 
 					owner.SetIntegral(new IntegralData(integral, start, end), true);
 				}
@@ -547,6 +548,7 @@ namespace GaltaVan.LabAssistant.UI.Plots {
 							return false;
 
 						PlotDataArray arr = xyCurve.getPlotDataArray();
+						baselineFunction = new NullFunction();
 						if (arr is TablePlotDataArray)
 						{
 							TablePlotDataArray tableArray = (TablePlotDataArray)arr;
