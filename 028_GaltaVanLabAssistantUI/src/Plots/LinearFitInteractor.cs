@@ -194,7 +194,7 @@ namespace GaltaVan.LabAssistant.UI.Plots
                 TableValue residualTable = LineOffsetFactory.CreateLineOffset(source);
 
                 LineOffsetFactory.SetOffset(residualTable, offset.Value);
-                LineOffsetFactory.SetSlope(residualTable, slope.Value / 3600.0);
+                LineOffsetFactory.SetSlope(residualTable, slope.Value / yDivXMultiplier);
                 LineOffsetFactory.SetCoordOrigin(residualTable, xCoordinateOrigin.Value);
 
                 return new ResidualTable(residualTable);
