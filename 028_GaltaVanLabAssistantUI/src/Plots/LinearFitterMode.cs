@@ -143,7 +143,7 @@ namespace GaltaVan.LabAssistant.UI.Plots
 
         protected override Unit GetFunctionUnit()
         {
-            return Unit.WATT;
+            return FitXyCurve != null ? Unit.Create(FitXyCurve.getYAxis().getUnitStr()) : null;
         }
 
         protected override string Category
