@@ -479,7 +479,7 @@ namespace GaltaVan.LabAssistant.UI.Plots
 
                 plotContainer.setCapture(false);
 
-                if (plotPartArea.Contains(ex, e.Y))
+                if (e.Y >= plotPartArea.Top && e.Y < plotPartArea.Bottom)
                 {
                     double xPos = xAxisScaler.ScreenToPlot(ex);
 
@@ -543,7 +543,7 @@ namespace GaltaVan.LabAssistant.UI.Plots
 
                 vLinePainter.SetLineScreen(ex);
 
-                if (plotPartArea.Contains(ex, ey))
+                if (ey >= plotPartArea.Top && ey < plotPartArea.Bottom)
                 {
                     double xPos = xAxisScaler.ScreenToPlot(ex);
 
