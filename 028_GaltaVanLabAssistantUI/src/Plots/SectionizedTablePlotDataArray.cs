@@ -197,8 +197,6 @@ namespace GaltaVan.LabAssistant.UI.Plots {
         protected override void doLock() {
             base.doLock();
 
-            updateColorsAndIndices();
-
             if(hasIgnored) {
                 try {
                     // A failure reading the column leaves ignoreColumn null, and points then take
@@ -208,6 +206,8 @@ namespace GaltaVan.LabAssistant.UI.Plots {
                 catch(DataSetException) {
                 }
             }
+
+            updateColorsAndIndices();
         }
 
         protected override void doUnlock() {
@@ -244,7 +244,7 @@ namespace GaltaVan.LabAssistant.UI.Plots {
         /// <param name="pos">the position of the point that should be returned.</param>
         /// <param name="plotData">This should be a PlotDataPoint initialized 
         /// by a call to initPlotData.</param>
-        /// <returns>true if the line to the next data entry (i.e. to pos + 1) should
+        /// <returns>true if the line from the previous data entry (i.e. from pos - 1) should
         /// be connected, false otherwise.</returns>
         public override bool getDataAt(int pos, PlotData plotData) {
             // A negative index is an extra point; -1 refers to extraXData[0].
@@ -339,6 +339,7 @@ namespace GaltaVan.LabAssistant.UI.Plots {
                 int nData = xColumn.Count;
             
                 if(nData == 0) {
+                    nIndices = 0;
                     return;
                 }
             
