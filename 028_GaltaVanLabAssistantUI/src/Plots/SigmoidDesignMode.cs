@@ -35,6 +35,7 @@ namespace GaltaVan.LabAssistant.UI.Plots {
 			m_resultsRTF.Text = "";
 			m_resultsRTF.Font = new System.Drawing.Font("Arial", 12, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
 			infoForm.Height = 90;
+			infoForm.AddToTableButton.Click += new EventHandler(AddToTableButton_Click);
 			IncludeControlFocus(infoForm.AddToTableButton);
 
 			return infoForm;
