@@ -155,6 +155,8 @@ namespace GaltaVan.LabAssistant.UI.Plots
 
 		protected override GaltaVan.Util.Unit GetFunctionUnit()
 		{
+			if (this.FitXyCurve != null)
+				return GaltaVan.Util.Unit.Create(this.FitXyCurve.getYAxis().getUnitStr());
 			return GaltaVan.Util.Unit.WATT;
 		}
 
