@@ -1850,7 +1850,7 @@ namespace GaltaVan.LabAssistant.UI.Plots {
 				if (!hasXUnitType) {
 					if (xUnit != null) {
 						Unit unit = xUnit.Unit;
-						if (unit.Equals(Unit.SECOND)) {
+						if (unit != null && unit.Equals(Unit.SECOND)) {
 							xUnitType = AxisUnitType.AbsoluteTime;
 						} else {
 							xUnitType = AxisUnitType.PhysicalInLinear;
@@ -2184,7 +2184,7 @@ namespace GaltaVan.LabAssistant.UI.Plots {
 			}
 
 			public override bool Matches(PlotEntry other) {
-				if (base.Equals(other)) {
+				if (!base.Matches(other)) {
 					return false;
 				}
 				return true;
@@ -4759,12 +4759,13 @@ namespace GaltaVan.LabAssistant.UI.Plots {
 			Size retVal = new Size();
 			int columnWidth = 0;
 			int height = 0;
+			int column = firstGroup.column;
 			for (; index < layout.Length; index++) {
 				LayedOutGroup group = layout[index];
 				if (group.row != firstGroup.row) {
 					break;
 				}
-				if (group.column == firstGroup.column) {
+				if (group.column == column) {
 					height += group.size.Height;
 					columnWidth = Math.Max(columnWidth, group.size.Width);
 				} else {
@@ -4772,6 +4773,7 @@ namespace GaltaVan.LabAssistant.UI.Plots {
 					retVal.Width += columnWidth;
 					height = group.size.Height;
 					columnWidth = group.size.Width;
+					column = group.column;
 				}
 			}
 			retVal.Height = Math.Max(retVal.Height, height);
