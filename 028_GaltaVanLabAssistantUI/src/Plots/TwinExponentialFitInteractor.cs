@@ -301,8 +301,8 @@ namespace GaltaVan.LabAssistant.UI.Plots
 
         public override bool mouseLeave(bool handled)
         {
-            // Forwards to the base mouseEnter, not mouseLeave.
-            bool result = base.mouseEnter(handled);
+            // Forwards to the base mouseLeave.
+            bool result = base.mouseLeave(handled);
             return result;
         }
 
