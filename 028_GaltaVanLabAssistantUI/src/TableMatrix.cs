@@ -722,7 +722,7 @@ namespace GaltaVan.LabAssistant.UI
                             // In relative-time mode, the header shows the origin followed by " +".
                             // The cached top-row date is cleared so that the absolute header is
                             // rebuilt when the mode switches back.
-                            if (grid.UsingRelativeTime)
+                            if (grid != null && grid.UsingRelativeTime)
                             {
                                 StringBuilder h = new StringBuilder();
                                 h.Append("\\qc ");
@@ -1229,19 +1229,19 @@ namespace GaltaVan.LabAssistant.UI
                     {
                         case CellType.DOUBLE:
                         case CellType.TIME:
-                            col.extraCells.Insert(cellIndex, new SimpleGridCell(col.type,
-                                                                                new CDouble(doubleData [ index ])));
+                            col.extraCells [ cellIndex ] = new SimpleGridCell(col.type,
+                                                                                new CDouble(doubleData [ index ]));
                             break;
                         case CellType.STRING:
-                            col.extraCells.Insert(cellIndex, new SimpleGridCell(col.type, stringData [ index ]));
+                            col.extraCells [ cellIndex ] = new SimpleGridCell(col.type, stringData [ index ]);
                             break;
                         case CellType.BOOLEAN:
-                            col.extraCells.Insert(cellIndex, new SimpleGridCell(col.type,
-                                                                                (boolData [ index ] ? CBoolean.TRUE : CBoolean.FALSE)));
+                            col.extraCells [ cellIndex ] = new SimpleGridCell(col.type,
+                                                                                (boolData [ index ] ? CBoolean.TRUE : CBoolean.FALSE));
                             break;
                     }
 
-                    col.dataIndices [ index ] = cellIndex;
+                    col.dataIndices [ i ] = - cellIndex - 1;
                 }
             }
 
@@ -1997,7 +1997,7 @@ namespace GaltaVan.LabAssistant.UI
                     Column col = null;
                     for (int i = 0; i < columns.Length; i++)
                     {
-                        if (columns [ i ].name.Equals(key))
+                        if (columns [ i ].tableIndex == tableIndex && columns [ i ].name.Equals(key))
                         {
                             col = columns [ i ];
                             break;
@@ -2337,7 +2337,7 @@ namespace GaltaVan.LabAssistant.UI
                         }
                     }
                 }
-                catch (ExclusivityDeniedException)
+                catch (TableMatrixException)
                 {
                     return false;
                 }
@@ -2646,7 +2646,7 @@ namespace GaltaVan.LabAssistant.UI
                                 AcquiredLock l = table.Lock(LockType.WRITE);
                                 try
                                 {
-                                    // STRING cells are not written back in place by this switch.
+                                    // Writes the new value back in place in the table column.
                                     switch (col.type)
                                     {
                                         case CellType.DOUBLE:
@@ -2684,6 +2684,24 @@ namespace GaltaVan.LabAssistant.UI
                                                         v [ modelIndex ] = d.booleanValue();
                                                     else if (modelIndex == v.Count)
                                                         v.Add(d.booleanValue());
+                                                }
+                                            }
+                                            catch (DataSetException e)
+                                            {
+                                                Unexpected.exception(e);
+                                            }
+                                            break;
+                                        case CellType.STRING:
+                                            try
+                                            {
+                                                StringVector v = table.getStringColumn(col.name);
+                                                string d = (string)cell.getData();
+                                                if (d != null)
+                                                {
+                                                    if (modelIndex < v.Count)
+                                                        v [ modelIndex ] = d;
+                                                    else if (modelIndex == v.Count)
+                                                        v.Add(d);
                                                 }
                                             }
                                             catch (DataSetException e)
