@@ -721,6 +721,8 @@ namespace GaltaVan.LabAssistant.UI {
 					AddSubWizard(null, subWizard, disposeWhenLeaving);
 				}
 
+				activeSubWizards.Add(subWizard);
+
 				if (direction == WizardDirection.Forward) {
 					subWizard.Start();
 				} else {
