@@ -123,8 +123,8 @@ namespace GaltaVan.LabAssistant.Analysis
             double yMin = 0;
             double yMax = 0;
 
-            // Reads m_xArray[indexEnd - 1], so with indexEnd equal to 0 this reads index −1.
-            double xMaxSpan = xEnd - m_xArray[indexEnd - 1];
+            // The gap from the last sample to xEnd is the first candidate for the widest span.
+            double xMaxSpan = xEnd - m_xArray[indexEnd];
             double lastX = 0;
             for (int idx = indexStart; idx <= indexEnd; idx++) {
                 double xRaw = m_xArray[idx];
