@@ -228,9 +228,12 @@ namespace GaltaVan.LabAssistant.Analysis {
                     }
 
                     double deltaX = thisX - similarX;
-                    prevYInt += (similarY + thisY) / (2.0 * deltaX);
+                    prevYInt += (similarY + thisY) * 0.5 * deltaX;
                     outPair.x.Add(thisX);
                     outPair.y.Add(prevYInt);
+                    prevX = thisX;
+                    prevXOther = thisXOther;
+                    prevYOther = thisYOther;
                     if (thisX >= to) {
                         break;
                     }
@@ -263,7 +266,7 @@ namespace GaltaVan.LabAssistant.Analysis {
                         double thisX = rawIntegralVector.x[index];
                         double thisY = rawIntegralVector.y[index]  - sum * fac;
                         double deltaX = thisX - prevX;
-                        sum += (thisY + prevY) / (2.0 * deltaX);
+                        sum += (thisY + prevY) * 0.5 * deltaX;
                         prevY = thisY;
                         prevX = thisX;
                     }
