@@ -382,7 +382,7 @@ namespace GaltaVan.LabAssistant.Analysis
                 // The order C, A, xMid, tau, k must match how MultiVariableFunction.evaluate reads
                 // parameters and how errors are unpacked below.
                 double[] workSolution = { solution.C.Value, solution.A.Value, solution.XMid.Value, solution.Tau.Value, solution.k.Value };
-                double[] step = { kAbs, CAbs, AAbs, tauAbs, xMidAbs };
+                double[] step = { CAbs, AAbs, xMidAbs, tauAbs, kAbs };
 
 
                 MultiVariableFunction func = new MultiVariableFunction(this, true, solution.Input.StockFunction);
@@ -402,7 +402,7 @@ namespace GaltaVan.LabAssistant.Analysis
                 NDF = m_nData - 4;
 
                 double[] workSolution = { solution.C.Value, solution.A.Value, solution.XMid.Value, solution.Tau.Value };
-                double[] step = { kAbs, CAbs, AAbs, tauAbs };
+                double[] step = { CAbs, AAbs, xMidAbs, tauAbs };
 
 
                 MultiVariableFunction func = new MultiVariableFunction(this, false, solution.Input.StockFunction);
