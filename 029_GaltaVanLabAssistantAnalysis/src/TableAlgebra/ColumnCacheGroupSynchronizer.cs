@@ -83,7 +83,9 @@ namespace GaltaVan.LabAssistant.Analysis.TableAlgebra {
 				}
 			}
 
-			internal void MemberDisposed(GroupedColumn groupedColumn) {}
+			internal void MemberDisposed(GroupedColumn groupedColumn) {
+				m_groupedCols.Remove(groupedColumn);
+			}
 
 			internal void Update() {
 				// All tables of one context are read-locked together, once, and each column is
