@@ -74,13 +74,15 @@ namespace GaltaVan.LabAssistant.Analysis.TableAlgebra
 			}
 
 			/// <summary>
-			/// Each key may be monitored only once; the owner's occupancy count guards against
-			/// repeats.
+			/// Each key is monitored only once; a repeated request for a monitored key is ignored.
 			/// </summary>
 			internal void MonitorColumn(string keyColumn, SourceColumnOptions options)
 			{
 				PartialColumnKey key = new PartialColumnKey(keyColumn, options);
-				Assert.IsTrue(!m_keyColumns.ContainsKey(key));
+				if (m_keyColumns.ContainsKey(key))
+				{
+					return;
+				}
 				m_keyColumns[key] = true;
 				m_monitoredColumns.Add(key);
 			}
@@ -333,8 +335,8 @@ namespace GaltaVan.LabAssistant.Analysis.TableAlgebra
 		internal object SyncRoot { get { return m_syncRoot; } }
 
 		/// <summary>
-		/// Caller must hold the lock. The first user of a key starts monitoring; later users only
-		/// raise the count.
+		/// Caller must hold the lock. The first user of a key starts monitoring; later users raise
+		/// the count and restore monitoring if the table's monitor has dropped the key.
 		/// </summary>
 		internal void ColumnWasOccupied(ColumnData colData, HandleFreeEntry handleFreeEntry,
 			FullColumnKey colKey)
@@ -346,6 +348,7 @@ namespace GaltaVan.LabAssistant.Analysis.TableAlgebra
 			{
 				//count of existing
 				m_columnOccupancyCount[colKey] = m_columnOccupancyCount[colKey] + 1;
+				monitor.MonitorColumn(colKey.KeyColumn, colKey.Options);
 			}
 			else
 			{
