@@ -35,7 +35,8 @@ namespace GaltaVan.LabAssistant.Analysis.TableAlgebra {
             if (doneValues.ContainsKey(value)) {
                 return false;
             }
-            doneValues.Add(value, true);
+            if (!(value is TableValue))
+                doneValues.Add(value, true);
 
             if (value is DataSet) {
                 return RecurseDataSet(root, (DataSet)value, doneValues);
