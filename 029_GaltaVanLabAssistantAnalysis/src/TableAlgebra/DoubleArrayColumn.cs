@@ -35,12 +35,12 @@ namespace GaltaVan.LabAssistant.Analysis.TableAlgebra
 		}
 
 		/// <summary>
-		/// Throws if the column was built without connection flags, since that array then stays
-		/// null.
+		/// Reports every row as connected if the column was built without connection flags, as
+		/// CachedColumn does with no connection array.
 		/// </summary>
 		public R1Eval this[int index]
 		{
-			get { return new R1Eval(m_valueArray[index], m_connectWithNextArray[index]); }
+			get { return new R1Eval(m_valueArray[index], m_connectWithNextArray == null || m_connectWithNextArray[index]); }
 		}
 		#endregion
 	}
