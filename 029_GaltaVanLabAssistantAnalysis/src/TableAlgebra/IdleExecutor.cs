@@ -105,7 +105,7 @@ namespace GaltaVan.LabAssistant.Analysis.TableAlgebra {
 					if (!m_isEnabled) {
 						// Don't continue execution
 						m_jobQueued = false;
-						Monitor.Pulse(m_syncRoot);
+						Monitor.PulseAll(m_syncRoot);
 						break;
 					}
 
@@ -125,7 +125,7 @@ namespace GaltaVan.LabAssistant.Analysis.TableAlgebra {
 						m_isExecutingDestination = false;
 						m_pendingExecution = false;
 						m_hasFailed = true;
-						Monitor.Pulse(m_syncRoot);
+						Monitor.PulseAll(m_syncRoot);
 					}
 					throw;
 				}
@@ -135,7 +135,7 @@ namespace GaltaVan.LabAssistant.Analysis.TableAlgebra {
 					// Test wether another execution will be needed
 					if (!m_pendingExecution) {
 						m_jobQueued = false;
-						Monitor.Pulse(m_syncRoot);
+						Monitor.PulseAll(m_syncRoot);
 						break;
 					}
 				}
