@@ -75,9 +75,8 @@ namespace GaltaVan.LabAssistant.Analysis.TableAlgebra.Implementations {
 		}
 
 		public static void SetType(DataSet evaluatorData, DifferentiationType type) {
-			// Stores the type with setFloat, while CreateEvaluator and InitializeDifferentiator
-			// use the integer accessors for the same key.
-			evaluatorData.setFloat("type", (int)type);
+			// Stores the type with setInteger, matching CreateEvaluator and InitializeDifferentiator.
+			evaluatorData.setInteger("type", (int)type);
 		}
 
 		public static void SetType(TableValue table, DifferentiationType type) {
