@@ -260,13 +260,17 @@ namespace GaltaVan.LabAssistant.Analysis.TableAlgebra.Implementations
             {
                 get
                 {
-                    // With no sources the table is empty. Otherwise its length comes from the
-                    // first source only, so every other source must have at least that many rows.
+                    // With no sources the table is empty. Otherwise its length is that of the
+                    // shortest source, so every row index is valid in every source.
                     if (m_sourceEvaluators.Length == 0)
                     {
                         return 0;
                     }
                     Int32 retv = m_sourceEvaluators[0].Count;
+                    for (Int32 i = 1; i < m_sourceEvaluators.Length; i++)
+                    {
+                        retv = Math.Min(retv, m_sourceEvaluators[i].Count);
+                    }
 
                     return retv;
                 }
