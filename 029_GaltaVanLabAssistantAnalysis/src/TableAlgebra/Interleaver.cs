@@ -410,9 +410,8 @@ namespace GaltaVan.LabAssistant.Analysis.TableAlgebra
                 lock (m_sourceIndices)
                 {
                     Int32 blockNumber = index / SourceIndexEmitSpacing;
-                    // Skips replay when the current position is in the same block and not past the
-                    // requested index.
-                    if (index >= m_reIterIndex && blockNumber <= m_reIterIndex / SourceIndexEmitSpacing)
+                    // Skips replay when the current position is already the requested index.
+                    if (index == m_reIterIndex)
                     {
                         // The requested index has already been indexed previously=>Nothing to do.
                         return;
