@@ -248,8 +248,8 @@ namespace GaltaVan.LabAssistant.Analysis.Tablemath
             {
                 min2 = Math.Round(min2 / round) * round;
             }
-            // For example, max=10 with min2=4 and slotSize=1 gives 6 slots, centered at 4..9.
-            int nSlots = (int)Math.Ceiling((max - min2) / slotSize);
+            // For example, max=10 with min2=4 and slotSize=1 gives 7 slots, centered at 4..10.
+            int nSlots = (int)Math.Floor((max - min2) / slotSize + 0.5) + 1;
             return slotIntegrate(tableValue, slotColumnName, min2, slotSize, nSlots);
         }
     }
