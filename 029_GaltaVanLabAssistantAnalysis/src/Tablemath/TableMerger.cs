@@ -98,8 +98,8 @@ namespace GaltaVan.LabAssistant.Analysis.Tablemath
 						double diff = (xVector[xIndex + 1] - xVector[xIndex]);
 
 						// Example: prevX 10 and source spacing 2 give idealX 11. It is used only
-						// if it does not pass the restriction and is not beyond the point after
-						// next.
+						// if the restriction comes no later, so a point within half a spacing of
+						// prevX is dropped, and if it is not beyond the point after next.
 						double idealX = (prevX + diff / 2);
 						if (restrictX > idealX)
 						{
@@ -270,6 +270,8 @@ namespace GaltaVan.LabAssistant.Analysis.Tablemath
 			// Snapshots x and connection now; later changes to the source table do not move the
 			// grid. yVec holds the column object itself and is read when the table is built.
 			addedColumn.xVec = table.getDoubleColumn(xColumnName).ToArray();
+			for (int i = 0; i < addedColumn.xVec.Length; i++)
+				addedColumn.xVec[i] -= xOffset;
 			addedColumn.connectVec = table.getConnectionColumn().ToArray();
 			addedColumn.yVec = table.GetColumn(yColumnName);
 
