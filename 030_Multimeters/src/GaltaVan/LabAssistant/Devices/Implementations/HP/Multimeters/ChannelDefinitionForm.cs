@@ -274,10 +274,13 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.HP.Multimeters
 			device.SetChannelName(chIndex,nameEdit.Text);
 			ChannelFunction func= (ChannelFunction) functionList.SelectedItem;
 
-			device.SetChannelFunction(chIndex,
+			if (func != null && rangeList.SelectedItem != null && resolutionList.SelectedItem != null)
+			{
+				device.SetChannelFunction(chIndex,
 									((ChannelFunction)functionList.SelectedItem).getIDStr(),
 									((ChannelRange)rangeList.SelectedItem).getRange(),
 									((ChannelResolution)resolutionList.SelectedItem).getResolution());
+			}
 			string unit = scaleUnit.Text;
 			// A unit equal to the function's default is stored as an empty string, matching the
 			// fallback used when the dialog loads.
