@@ -103,7 +103,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.HP.Multimeters.HP34970a
 				if(res == null)
 				{
 					res = device.GetValue(path);
-					cachedValues.Add(path, res);
+					if(res != null) cachedValues.Add(path, res);
 				}
 				return res;
 			}
@@ -128,7 +128,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.HP.Multimeters.HP34970a
 				if (tbl == null)
 				{
 					tbl = device.GetHistory(historyName);
-					cachedHistories.Add(historyName, tbl);
+					if (tbl != null) cachedHistories.Add(historyName, tbl);
 				}
 				return tbl;
 			}
