@@ -64,11 +64,12 @@ namespace GaltaVan.LabAssistant.Devices.DeviceTypes.FlowControllers.RunSequence
 
                     // Calculate (potentially clamped) target RH
                     double currTargetRH = currScanInterface.GetTargetRH();
-                    // A device with no valid target is skipped but stays subscribed and counted,
-                    // so IsCompleted stays false until it raises TargetRHReached anyway.
+                    // A device with no valid target is skipped, unsubscribed and no longer counted.
                     if (!DoubleUtilities.IsValid(currTargetRH))
                     {
                         dbgLogger.Warn("No valid current target RH. Failed to start scan");
+                        currScanInterface.TargetRHReached -= new RHSetEventHandler(sti_TargetRHReached);
+                        m_numPendingTargetRHReached--;
                     }
                     else
                     {
