@@ -689,18 +689,7 @@ Experiment.RestorePendingResumeExperimentState();
                 case PAGE_INITIAL_BASELINE_SELECT_MULTI:
                     try
                     {
-                        if (this.CanApplyCriticalTemperatureRange && this.WantCriticalTemperatureRange)
-                        {
-                            return PAGE_CRITICAL_TEMPERATURE_RANGE_SELECT;
-                        }
-                        else if (this.IsCustomizing)
-                        {
-                            return PAGE_FINAL_BASELINE_SELECT;
-                        }
-                        else
-                        {
-                            return PAGE_CHESSBOARD_SUMMARY;
-                        }
+                        return PAGE_MAIN_DURATION_SELECT;
                     }
                     catch (DataSetException ex)
                     {
@@ -1045,8 +1034,8 @@ Experiment.RestorePendingResumeExperimentState();
 
                 // On a resume the markers found in the vector decide what is recorded again. The
                 // reaction start is added first, so when the sample was already lowered the inner
-                // branch finds that marker and adds nothing, and startOfMeasuring keeps its
-                // earlier value.
+                // branch finds that marker and adds nothing, and startOfMeasuring is taken from
+                // the reaction start time.
                 case PAGE_WAIT_FOR_SIGNAL_CORRECT:
                     AddReactionStartIfMissing();
                     if ((this.ExperimentState != ExperimentState.Running))
@@ -1057,6 +1046,7 @@ Experiment.RestorePendingResumeExperimentState();
                     // is written and the wait is timed from startOfMeasuring.
                     if (this.WizardSettings.getRawBoolean("sampleLowered"))
                     {
+                        startOfMeasuring = startOfEquilibration;
                         if (!hasTimeMarker(MARKER_REACTION_START))
                         {
                             startOfMeasuring = GaltaVan.Util.AbsTime.GetDoubleAbsoluteTime();
