@@ -56,9 +56,9 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Ampoule.Sign
 				return null;
 			double srcZero = srcLine[0];
 			double dstZero = dstLine[0];
-			// The offset is the intercept of yDst against ySrc at ySrc = 0, not at SrcZero.
-			double srcOffset = scaleLine[0];
+			// The offset is the value of the fitted line at ySrc = SrcZero.
 			double srcScale = scaleLine[1];
+			double srcOffset = scaleLine[0] + srcScale*srcZero;
 			return new Fit(srcZero,dstZero,srcOffset,srcScale);
 		}
 
