@@ -356,7 +356,10 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Ampoule.Sign
                 {
                     Section section = m_owner.m_sections[indexSection];
                     CurveSubtraction subtraction = diffFromRefSubtractions[indexSection];
-                    Subtract(subtraction, section, smearedDiff, result);
+                    if (subtraction != null)
+                    {
+                        Subtract(subtraction, section, smearedDiff, result);
+                    }
                 }
                 TableRawData sourceTable = new TableRawData(smearedRef.TimeData, new double[][] { result }, smearedRef.ConnectData);
                 return sourceTable;
@@ -402,6 +405,10 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Ampoule.Sign
             /// </summary>
             private ReferenceCorrection CalculateNoiseCancellation(Section section, CurveSubtraction diffFromRefSubtraction, TableRawData flattenedRef, bool clamp)
             {
+                if (diffFromRefSubtraction == null)
+                {
+                    return ReferenceCorrection.NoCorrection;
+                }
                 double? maxOffset = CalculateNoiseCancellation(section, flattenedRef);
                 if (!maxOffset.HasValue)
                 {
