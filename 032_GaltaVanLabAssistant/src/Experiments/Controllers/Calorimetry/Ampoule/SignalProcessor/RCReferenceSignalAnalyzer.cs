@@ -100,7 +100,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Ampoule.Sign
 				double adjustedUnbalance = DoubleUtilities.clamp( unbalance.Value, -m_owner.m_maxUnbalance, m_owner.m_maxUnbalance );
 
 				return new ReferenceCorrection(
-					refOffset, 0.0, diffUnbalance, adjustedUnbalance );
+					refOffset, diffZero[0], diffUnbalance, adjustedUnbalance );
 			}
 		}
 		#region fields
