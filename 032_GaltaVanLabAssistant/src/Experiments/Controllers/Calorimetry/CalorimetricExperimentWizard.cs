@@ -1202,6 +1202,9 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry
       switch (currentPage) {
         case PAGE_INITIAL_BASELINE_WAIT:
         case PAGE_FINAL_BASELINE_WAIT:
+          if (baselineHelper == null) {
+            break;
+          }
           // Continuing manually before the signal conditions are met is only logged; the wait
           // still ends.
           if ((forward && !initiatedByController && baselineHelper.HasSignalConditions && !baselineHelper.SignalConditionsMet())) {
