@@ -36,6 +36,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.FlowControl 
 
         internal FlowProfileIterator( FlowProfile profile, Value iteratorData ) {
             this.profile = profile;
+            Init( iteratorData );
         }
 
         /// <summary>
