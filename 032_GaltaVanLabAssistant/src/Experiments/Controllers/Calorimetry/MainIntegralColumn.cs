@@ -326,7 +326,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry
 									= heatPower0+(heatPower1-heatPower0)*(requestedTime-time0)
 									/(time1-time0);
 
-								add = (heatPower0+intersectHeatPower)*(time1-requestedTime)/2;
+								add = (intersectHeatPower+heatPower1)*(time1-requestedTime)/2;
 							}
 							else
 							{
