@@ -204,7 +204,6 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.NonIsotherma
 						return double.NaN;
 
 					double heatflow = heatflowVector[index];
-					heatflow = 0.001;
 					double res = heatflow * dt / dT;
 					return res;
 				}
