@@ -145,12 +145,12 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.NonIsotherma
         }
 
         /// <summary>
-        /// iteratorData is not read by this constructor; Init must be called to restore a saved
-        /// state.
+        /// iteratorData is restored through Init, so the iterator resumes the saved state.
         /// </summary>
         internal TemperatureProfileIterator(TemperatureProfile profile, Value iteratorData)
         {
             this.profile = profile;
+            Init(iteratorData);
         }
 
         internal void Init(Value iteratorData)
