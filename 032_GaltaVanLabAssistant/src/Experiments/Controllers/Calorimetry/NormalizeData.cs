@@ -39,8 +39,8 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry
 		private NormalizeData( DataSet sampleInfo, string normValuePath, FloatValue customDivideValue )
 		{
 			DataSet normalizeData = new DataSet();
-			// The sample dataset is added under "sampleInfo" as given by the caller.
-			normalizeData.addValue( sampleInfo, "sampleInfo" );
+			// A copy of the sample dataset is added under "sampleInfo".
+			normalizeData.addValue( (DataSet)sampleInfo.Clone(), "sampleInfo" );
 			normalizeData.setString( "normValuePath", normValuePath );
 			if( customDivideValue != null )
 			{
@@ -81,7 +81,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry
 				string normValuePath = normalizeData.getString( "normValuePath" );
 				// Only the fallback value is cloned here; the sample dataset and path are passed
 				// on to the new instance.
-				FloatValue customDivideValue = (FloatValue)this.customDivideValue.Clone();
+				FloatValue customDivideValue = this.customDivideValue != null ? (FloatValue)this.customDivideValue.Clone() : null;
 				return new NormalizeData( sampleInfo, normValuePath, customDivideValue );
 			}
 		}
