@@ -20,6 +20,8 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.SignalProces
 			int count = sourceVector.Count;
 			if (m_filtMeasured.Length != capacity)
 				m_filtMeasured = MemUtilities.realloc(m_filtMeasured, capacity);
+			if (m_numValidFiltMeasured == 0 && count == 0)
+				return m_filtMeasured;
 
 			// repeat the previous value
 			double cur, halfCur;
