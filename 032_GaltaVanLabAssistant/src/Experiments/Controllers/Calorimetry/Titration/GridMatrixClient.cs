@@ -98,6 +98,9 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration {
 
 		private void ThreadedUpdateSnapshot(object state) {
 			lock(SyncRoot) {
+				if(server==null)
+					return;
+
 				// The flag is cleared before fetching, so a change that arrives during the fetch
 				// queues another refresh instead of being lost.
 				isUpdatePending=false;
@@ -455,7 +458,9 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration {
 				clientSponsor.Unregister(server);
 			}
 			// Clearing the reference makes a second Dispose call do nothing.
-			server=null;
+			lock(SyncRoot) {
+				server=null;
+			}
 		}
 
 		private class DataChangedEvent {
