@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Runtime.Serialization;
 using GaltaVan.UI;
 using GaltaVan.Util;
 
@@ -128,7 +129,18 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration {
 		protected string formatStr;
 		protected Prefix defaultPrefix;
 		protected TimeFormat timeFormat;
+		[NonSerialized]
 		protected StringFormat stringDrawFormat;
+		[OptionalField]
+		private bool hasStringDrawFormat;
+		[OptionalField]
+		private StringAlignment drawAlignment;
+		[OptionalField]
+		private StringAlignment drawLineAlignment;
+		[OptionalField]
+		private StringFormatFlags drawFormatFlags;
+		[OptionalField]
+		private StringTrimming drawTrimming;
 
 		public SerializableCellFormat(ICellFormat cellFormat) {
 			borders = new SerializablePen[4];
@@ -143,6 +155,13 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration {
 			defaultPrefix = cellFormat.getDefaultPrefix();
 			timeFormat = cellFormat.getTimeFormat();
 			stringDrawFormat = cellFormat.StringDrawFormat;
+			if(stringDrawFormat != null) {
+				hasStringDrawFormat = true;
+				drawAlignment = stringDrawFormat.Alignment;
+				drawLineAlignment = stringDrawFormat.LineAlignment;
+				drawFormatFlags = stringDrawFormat.FormatFlags;
+				drawTrimming = stringDrawFormat.Trimming;
+			}
 		}
 
 		protected SerializableCellFormat() {}
@@ -179,6 +198,12 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration {
 		
 		public StringFormat StringDrawFormat {
 			get {
+				if(stringDrawFormat == null && hasStringDrawFormat) {
+					stringDrawFormat = new StringFormat(drawFormatFlags);
+					stringDrawFormat.Alignment = drawAlignment;
+					stringDrawFormat.LineAlignment = drawLineAlignment;
+					stringDrawFormat.Trimming = drawTrimming;
+				}
 				return stringDrawFormat;
 			}
 		}
