@@ -390,9 +390,9 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration.Si
 			double[] baselineSubbed = new double[sourceVector.Count];
 
 			{
-				double origTime = baseline.TimeOrigin;
-				double dPdt = baseline.DPDt;
-				double p0 = baseline.P0;
+				double origTime = baseline != null ? baseline.TimeOrigin : 0.0;
+				double dPdt = baseline != null ? baseline.DPDt : 0.0;
+				double p0 = baseline != null ? baseline.P0 : 0.0;
 				for(int indexEntry = 0; indexEntry < baselineSubbed.Length; indexEntry++) {
 					double entry = sourceVector[indexEntry];
 					double entryTime = timeArray[indexEntry];
@@ -522,9 +522,10 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration.Si
 				FetchHeaterVec(timeVector);
 			}
 			if(m_activePars.m_useBumpFilter) {
-				if(!isBumpFilteredP_simValid) {
+				if(!isBumpFilteredP_simValid || m_bumpFilteredP_sim.Length != timeVector.Count) {
 					// The filtered simulation is computed for the whole time vector at once and
-					// then read by index. It is reset only when parameters are committed.
+					// then read by index. It is reset when parameters are committed or the time
+					// vector length changes.
 					UpdateBumpFilteredP_sim(timeVector);
 				}
 				return m_bumpFilteredP_sim[indexEntry];
