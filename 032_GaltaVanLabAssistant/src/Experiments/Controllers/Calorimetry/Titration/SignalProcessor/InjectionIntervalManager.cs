@@ -56,8 +56,8 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration.Si
 		internal InjectionInterval[] InjectionIntervals { get { return injections.ToArray(); } }
 
 		/// <summary>
-		/// Recomputes the active flags and narrows the window to the latest start at or before the
-		/// time and the earliest start or end after it.
+		/// Recomputes the active flags and narrows the window to the latest start or end at or before
+		/// the time and the earliest start or end after it.
 		/// </summary>
 		private void UpdateState(double time)
 		{
@@ -97,6 +97,10 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration.Si
 							if (timeEnd < timeNextChange)
 								timeNextChange = timeEnd;
 						}
+						else if (timeEnd > timeLastChange)
+						{
+							timeLastChange = timeEnd;
+						}
 					}
 				}
 				else
@@ -110,14 +114,14 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration.Si
 		}
 
 		/// <summary>
-		/// Both bounds are inclusive, so a time exactly on a change point still counts as the same
-		/// state.
+		/// The lower bound is inclusive and the upper bound exclusive, so a time exactly on the next
+		/// change point belongs to the state that begins there.
 		/// </summary>
 		internal bool IsSameState(double time)
 		{
 			if (isStateValid == false)
 				return false;
-			return time >= timeLastChange && time <= timeNextChange;
+			return time >= timeLastChange && time < timeNextChange;
 		}
 
 		/// <summary>
