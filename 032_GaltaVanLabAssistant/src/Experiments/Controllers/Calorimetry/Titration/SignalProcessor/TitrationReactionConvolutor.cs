@@ -176,6 +176,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration.Si
 			m_heaterHistory = heaterHistory;
 			m_timeVec = heaterHistory.TimeVec;
 			m_timeScanner = new IncrementalVectorScanner( m_timeVec );
+			arePreCalcsValid = false;
 		}
 
 		double[] streamedInput;
