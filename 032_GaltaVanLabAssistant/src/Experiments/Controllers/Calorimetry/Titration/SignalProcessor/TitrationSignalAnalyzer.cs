@@ -816,10 +816,10 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration.Si
                     else
                     {
                         // The fraction of the raw interval that the shortened step covers,
-                        // measured from tLast. For example, with prevData at 10 s, mData at 12 s,
+                        // measured from prevData. For example, with prevData at 10 s, mData at 12 s,
                         // tLast at 10 s and time cut to 10.5 s, scale is 0.25, so the value is
                         // three quarters of the previous reading.
-                        double scale = (time - tLast) / (mData.Time - prevData.Time);
+                        double scale = (time - prevData.Time) / (mData.Time - prevData.Time);
                         double oneMinusScale = 1 - scale;
                         measure = prevData.Measured * oneMinusScale + mData.Measured * scale;
                         heater = prevData.Heater * oneMinusScale + mData.Heater * scale;
