@@ -201,7 +201,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration.Si
 			}
 
 			// -forward state
-			if (fromTime < timeState) {
+			if (timeState < fromTime) {
 				IterateTill(fromTime);
 			}
 			// -find target state
@@ -254,7 +254,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration.Si
 			//		we need some number of interpoints because of the internal dynamics of the
 			//		output signal
 			double cumProd = 0;
-			// cumDt is never increased, so the instant-power branch below is always taken.
+			// cumDt accumulates the sampled time; it stays zero only for an empty interval.
 			double cumDt = 0;
 
 			double tPrev, tThis, dt, P;
@@ -271,6 +271,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration.Si
 				// ok, now sample integrated output power
 				P = EvaluateP(tPrev, tThis);
 				cumProd += dt * P;
+				cumDt += dt;
 
 				if (P > Pmax)
 					Pmax = P;
