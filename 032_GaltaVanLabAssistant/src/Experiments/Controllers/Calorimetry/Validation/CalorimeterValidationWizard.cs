@@ -529,7 +529,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Validation
                     using( AcquiredLock myAcquiredLock = sections.Lock( LockType.WRITE ) )
                     {
                         int count = sections.getNumSections();
-                        if( count > 0 || sections.Get( count - 1 ).getType() == SectionType.MAIN )
+                        if( count > 0 && sections.Get( count - 1 ).getType() == SectionType.MAIN )
                         {
                             TableSection section = sections.Get( count - 1 );
                             double timeEnd = AbsTime.GetDoubleAbsoluteTime();
