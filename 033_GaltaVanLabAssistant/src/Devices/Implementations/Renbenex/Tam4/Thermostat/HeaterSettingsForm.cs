@@ -114,14 +114,15 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat
                     }
                     // The values are parsed from the edit text with the current culture. A
                     // FormatException is raised after the dataset has already been updated, and it
-                    // ends in the empty catch.
+                    // is reported to the user by the catch.
                     this.device.SetPIDLowHeater(double.Parse(editSetpointCold.Text),
                                 double.Parse(editPCold.Text), double.Parse(editICold.Text),
                                 double.Parse(editDCold.Text), double.Parse(editLowThreshold.Text));
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                MessageBox.Show(ex.Message);
             }
             finally
             {
@@ -163,8 +164,9 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat
                     this.device.SetUsePIDHighHeater(checkBoxHighTemperatureEnable.Checked);
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                MessageBox.Show(ex.Message);
             }
             finally
             {
@@ -367,8 +369,9 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat
                     this.device.SetFilterTherm1Shift(double.Parse(subscriberEditTherm1Shift.Text));
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                MessageBox.Show(ex.Message);
             }
             finally
             {
@@ -399,8 +402,9 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat
                     this.device.SetFilterTherm2Shift(double.Parse(subscriberEditTherm2Shift.Text));
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                MessageBox.Show(ex.Message);
             }
             finally
             {
