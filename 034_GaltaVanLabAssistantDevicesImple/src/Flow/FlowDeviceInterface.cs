@@ -338,9 +338,9 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Flo
         {
             if (status == null)
                 return null;
-            // Subtracts the remaining time from now to get the end time, then the whole duration
+            // Adds the remaining time to now to get the end time, then subtracts the whole duration
             // to get the start.
-            AbsTime timeEnd = AbsTime.Now - TimeSpan.FromSeconds(status.RemainingDuration);
+            AbsTime timeEnd = AbsTime.Now + TimeSpan.FromSeconds(status.RemainingDuration);
             AbsTime timeStart = timeEnd - TimeSpan.FromSeconds(status.Duration);
             ScanData scanData = new ScanData(status.Start, status.End, timeStart, timeEnd);
             return scanData;
