@@ -149,8 +149,7 @@ namespace GaltaVan.LabAssistant.Results
             }
             public void Cancel()
             {
-                // Only raises the owner's abort flag. The write stops only where a derived
-                // exporter checks that flag.
+                // Only raises the owner's abort flag. The write stops before the next section.
                 owner.Abort();
             }
             public string Filename
@@ -792,11 +791,11 @@ namespace GaltaVan.LabAssistant.Results
             try
             {
                 OutputHeader();
-                if (settings.includeSummary) OutputSummary();
+                if (settings.includeSummary && !shouldAbort) OutputSummary();
 
-                if (settings.includeGeneralExperimentInfo) OutputGeneralInfo();
+                if (settings.includeGeneralExperimentInfo && !shouldAbort) OutputGeneralInfo();
 
-                if (settings.includeSampleInfo)
+                if (settings.includeSampleInfo && !shouldAbort)
                 {
                     // With no sample keys, the sample section, including its header, is omitted.
                     if (sampleKeys.Length != 0)
@@ -804,11 +803,11 @@ namespace GaltaVan.LabAssistant.Results
                         OutputSampleInfos(sampleKeys, settings.useTables);
                     }
                 }
-                if (settings.includeAdministrative) OutputAdministrative();
+                if (settings.includeAdministrative && !shouldAbort) OutputAdministrative();
 
-                if (settings.includeWizardSettings) OutputWizardSettings();
+                if (settings.includeWizardSettings && !shouldAbort) OutputWizardSettings();
 
-                if (settings.includeDevices) OutputDevices();
+                if (settings.includeDevices && !shouldAbort) OutputDevices();
             }
             finally
             {
@@ -847,7 +846,7 @@ namespace GaltaVan.LabAssistant.Results
         private AbstractFile resultsFile;
         private ExpInfoExposer expInfoExposer;
         private bool isOutputting;
-        private bool shouldAbort;
+        private volatile bool shouldAbort;
 
 
         private class Exposer : ExpInfoExposer
