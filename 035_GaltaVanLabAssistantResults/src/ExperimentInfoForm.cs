@@ -207,6 +207,7 @@ namespace GaltaVan.LabAssistant.Results
 
 			try
 			{
+				int oldSampleCount = samplePages.Count;
 				ListDictionary newSamplePages = new ListDictionary();
 				
 				// Reads the sample keys, ids, names and data sets under one read lock, so the set
@@ -267,11 +268,13 @@ namespace GaltaVan.LabAssistant.Results
 				int index = infoPages.SelectedIndex;
 				
 				// Keeps the user on the same tab across a rebuild. Take samplePageIndex = 1 with
-				// the selection on tab 2 and three sample tabs to insert. The selection then
-				// becomes tab 5, the same page shifted right by the new tabs. Tabs before the
-				// sample slot keep their index.
-				if (index >= samplePageIndex)
-					index += newSamplePages.Count;
+				// the selection on tab 2, one old sample tab and three sample tabs to insert. The
+				// selection then becomes tab 4, the same page shifted by the new tabs less the old
+				// ones. Tabs before the sample slot keep their index.
+				if (index >= samplePageIndex + oldSampleCount)
+					index += newSamplePages.Count - oldSampleCount;
+				else if (index >= samplePageIndex + newSamplePages.Count)
+					index = samplePageIndex + newSamplePages.Count - 1;
 
 				// Remove the old tabpages.
 				foreach (TabPage tp in samplePages.Values)
@@ -283,6 +286,9 @@ namespace GaltaVan.LabAssistant.Results
 					
 				ArrayList newTabPages = new ArrayList();
 				newTabPages.AddRange(infoPages.TabPages);
+
+				foreach (SamplePage reused in samplePages.Values)
+					newTabPages.Remove(reused);
 						
 				int newIndex = samplePageIndex;
 						
