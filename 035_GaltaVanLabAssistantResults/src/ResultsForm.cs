@@ -122,8 +122,8 @@ namespace GaltaVan.LabAssistant.Results {
                 explorer.Dispose();
 
                 // Must mirror the condition used when subscribing in the constructor.
-                // ResultsTracker_ResultsDownloaded sets requestedSignature to NONE, after which
-                // these handlers are not removed here.
+                // ResultsTracker_ResultsDownloaded sets requestedSignature to NONE and removes
+                // these handlers itself.
                 if( requestedSignature != RequestedSignature.NONE ) {
                     ResultsTracker.ResultsDownloaded -= new ResultsEventHandler( ResultsTracker_ResultsDownloaded );
                     ResultsTracker.FileSigned -= new ResultsEventHandler( ResultsTracker_FileSigned );
@@ -290,7 +290,7 @@ namespace GaltaVan.LabAssistant.Results {
             DbFile dbFile = resultsDocument.File as DbFile;
 
             signatures = null;
-            if( dbFile != null ) {
+            if( dbFile != null && ResultsDbProvider.ResultsDb != null ) {
                 // Uses the provider's database directly rather than resultsDb.
                 signatures = ResultsDbProvider.ResultsDb.GetSignatures( new DbFileId( dbFile.FileId ) );
             }
@@ -407,11 +407,10 @@ namespace GaltaVan.LabAssistant.Results {
 				form.ObjectId = resultsDocument.FileId;
                 ResultsRelatedObjects related = resultsDocument.GetRelatedObjects();
                 if( related != null ) {
-				    // The dialog is only shown when related objects exist; otherwise the command
-				    // does nothing visible.
+				    // Related audit objects are added only when they exist.
 				    form.SetRelatedAuditObjects( related.RelatedObjectIds, related.StartEntryNo, related.EndEntryNo );
-                    form.ShowDialog( BaseUIProvider.MainForm );
                 }
+                form.ShowDialog( BaseUIProvider.MainForm );
 			}
 		}
 
@@ -787,6 +786,8 @@ namespace GaltaVan.LabAssistant.Results {
             // stored file.
             if( e.FileId == resultsDocument.FileId ) {
                 requestedSignature = RequestedSignature.NONE;
+                ResultsTracker.ResultsDownloaded -= new ResultsEventHandler( ResultsTracker_ResultsDownloaded );
+                ResultsTracker.FileSigned -= new ResultsEventHandler( ResultsTracker_FileSigned );
                 signingPanel.Visible = false;
                 SetResultsDocument( (ResultsDocument) DocumentManager.ReadDocument( e.File, typeof( ResultsDocument ) ) );
             }
