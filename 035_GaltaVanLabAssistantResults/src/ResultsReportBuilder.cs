@@ -958,8 +958,7 @@ namespace GaltaVan.LabAssistant.Results
 			ArrayList tableFieldList = new ArrayList();
 			ArrayList leftoverFieldList = new ArrayList();
 			
-			// haveData[j] is indexed by the row's position j, not by key index. It lines up with
-			// keys only while every sample contributes each label in the same order.
+			// haveData is indexed by key index, found from each field's sample context.
 			bool[] haveData = new bool[keys.Length];
 			for(int i = 0; i < inverted.Length; i++)
 			{
@@ -990,7 +989,8 @@ namespace GaltaVan.LabAssistant.Results
 						string field = rowFields[j].labeledStr.String;
 						if(field != null && field.Length > 0)
 						{
-							haveData[j] = true;
+							int keyIndex = Array.IndexOf(keys, ((SampleInfoContext)rowFields[j].contexts[0]).Key);
+							if(keyIndex >= 0) haveData[keyIndex] = true;
 						}
 					}
 				}
