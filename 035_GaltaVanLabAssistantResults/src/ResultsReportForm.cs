@@ -74,6 +74,7 @@ namespace GaltaVan.LabAssistant.Results
 			setEnabled(checkBoxAdministrative, exposeOptions.Administrative);
 			setEnabled(checkBoxWizardSettings, exposeOptions.WizardSettings);
 			setEnabled(checkBoxDevices, exposeOptions.Devices);
+			setEnabled(checkBoxGraphs, exposeOptions.Graphs);
 		}
 
 		/// <summary>
