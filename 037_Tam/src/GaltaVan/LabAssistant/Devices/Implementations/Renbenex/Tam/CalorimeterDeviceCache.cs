@@ -74,7 +74,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam
             lock(this)
 	        {
                 val = (Value) cachedValues[path];
-                if (val == null) return true;
+                if (val != null) return true;
                 cVal = (CBoolean) cachedHasValues[path];
                 if (cVal != null) return cVal.booleanValue();
                 returnVal = device.HasValue(path);
