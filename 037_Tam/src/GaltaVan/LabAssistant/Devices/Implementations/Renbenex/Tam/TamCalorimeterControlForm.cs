@@ -364,10 +364,13 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam {
 		/// keeps in step with isCalibratingGain.
 		/// </summary>
 		private void calibrateGainClick(object source, EventArgs e) {
-			if (this.calibrateGainButtonMeansAbort) {
-				device.AbortGainCalibration();
-			} else {
-				device.StartGainCalibration();
+			try {
+				if (this.calibrateGainButtonMeansAbort) {
+					device.AbortGainCalibration();
+				} else {
+					device.StartGainCalibration();
+				}
+			} catch (RPCException) {
 			}
 		}
 
