@@ -255,7 +255,7 @@ namespace GaltaVan.LabAssistant.Util {
 		}
 
 		/// <summary>
-		/// The parse with fewer text columns wins, then the one with fewer columns, then the one
+		/// The parse with fewer text columns wins, then the one with more columns, then the one
 		/// with more parsed numbers; on a full tie op2 is returned.
 		/// </summary>
 		private static Array[] PickBestParse(Array[] op1, Array[] op2) {
@@ -265,7 +265,7 @@ namespace GaltaVan.LabAssistant.Util {
 				return strings1 < strings2 ? op1 : op2;
 			}
 			if (op1.Length != op2.Length) {
-				return op1.Length < op2.Length ? op1 : op2;
+				return op1.Length > op2.Length ? op1 : op2;
 			}
 			int rating1 = RateParse(op1);
 			int rating2 = RateParse(op2);
@@ -406,7 +406,7 @@ namespace GaltaVan.LabAssistant.Util {
 
 		public static double[,] GetDoubleColumns(Array[] parsedCSV, int? numColumns, bool flushEmptyRows) {
 			double[,] result = GetDoubleColumns(parsedCSV, numColumns);
-			if (flushEmptyRows) {
+			if (flushEmptyRows && result != null) {
 				// Passing a null result here would fail in FlushEmptyRows.
 				result = FlushEmptyRows(result);
 			}
