@@ -451,8 +451,8 @@ namespace GaltaVan.LabAssistant.Util {
 			/// <summary>
 			/// Greedy from left to right: at each packee position take MatchAny's run. Copy it only
 			/// if copyPasteOverhead is strictly below the cost of inlining it. That cost is the
-			/// summed line sizes, plus inlineOverhead when pending inline lines would otherwise be
-			/// flushed.
+			/// summed line sizes, plus inlineOverhead when no inline lines are pending, since
+			/// inlining would then start a new inline run.
 			/// </summary>
 			public PackedLineSet[] Pack(ILineSizeEstimator sizeEstimator, int copyPasteOverhead, int inlineOverhead) {
 				int indexCurrentLine =0;
@@ -468,7 +468,7 @@ namespace GaltaVan.LabAssistant.Util {
 						int inlineSize =0;
 
 						bool hasCachedInline =newLines.Count>0;
-						if (hasCachedInline)
+						if (!hasCachedInline)
 							inlineSize +=inlineOverhead;						
 
 						for (int i=0;i<match.NumLines;i++) {
