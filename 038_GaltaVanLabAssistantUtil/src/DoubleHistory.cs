@@ -142,12 +142,12 @@ namespace GaltaVan.LabAssistant.Util
                 time2 = time1 + t;
                 if (time2 > time)
                 {
-                    return values[index] + (values[index + 1] - values[index]) *
+                    return values[index] + (values[(index + windowSize - 1) % windowSize] - values[index]) *
                       (time - time1) / (time2 - time1); ;
                 }
                 time1 = time2;
                 if (time1 == time)
-                    return values[index];
+                    return values[(index + windowSize - 1) % windowSize];
 
                 index--;
             };
@@ -480,9 +480,9 @@ namespace GaltaVan.LabAssistant.Util
             double[] newDeltas = new double[newWindowSize];
             double[] newValues = new double[newWindowSize];
             int i, j;
-            if (windowSize < nDatas)
+            if (newWindowSize < nDatas)
             {
-                nDatas = windowSize;
+                nDatas = newWindowSize;
             }
             int index = addIndex - 1;
 
