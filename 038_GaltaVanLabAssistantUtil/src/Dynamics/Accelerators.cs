@@ -260,7 +260,7 @@ namespace GaltaVan.LabAssistant.Util.Dynamics
 			else
 			{
 				killedRemainderNorm = 1 / (ooTau1 + ooTau2) * 
-					(Math.Exp(-(ooTau1 + ooTau2) * sumDeltaTime) - 1);
+					(1 - Math.Exp(-(ooTau1 + ooTau2) * sumDeltaTime));
 			}
 
 			double killedRemainderAverage = 
