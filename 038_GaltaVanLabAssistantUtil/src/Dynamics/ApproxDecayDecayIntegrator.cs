@@ -28,6 +28,7 @@ namespace GaltaVan.LabAssistant.Util.Dynamics
 			base.Clear();
 			isFirstAdd = true;
 			sumDeltaTime = 0;
+			deltaTimer = new DoubleDelta();
 		}
 
 		/// <summary>
