@@ -42,7 +42,9 @@ namespace GaltaVan.LabAssistant.Util.Dynamics
                 throw new ArgumentException("Minimum time scale must be positive", "minTimeScale");
 
             double maxTC = Math.Max(Math.Abs(maxTimeConstant), Math.Abs(minTimeConstant));
-            double minTC = Math.Min(Math.Abs(maxTimeConstant), Math.Abs(minTimeConstant));
+            double minTC = (maxTimeConstant > 0 && minTimeConstant < 0)
+                ? 0
+                : Math.Min(Math.Abs(maxTimeConstant), Math.Abs(minTimeConstant));
 
             // A range of all zeros gives no time constants, and the scale is set to 1 so it is
             // never zero.
