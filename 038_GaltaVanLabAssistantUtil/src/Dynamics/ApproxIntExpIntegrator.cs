@@ -142,7 +142,7 @@ namespace GaltaVan.LabAssistant.Util.Dynamics {
 				throw new ArgumentException("Time constant must be greater than or equal to zero");
 			double dIndex = CalculateIndex(timeConstant);
 			int max = integrals.Length;
-			int index = (int)Math.Floor(dIndex);
+			int index = Math.Min((int)Math.Floor(dIndex), max - 1);
 			double x2 = dIndex - index;
 			int index2 = Math.Min(index + 1, max - 1);
 			double x1 = 1.0 - x2;
