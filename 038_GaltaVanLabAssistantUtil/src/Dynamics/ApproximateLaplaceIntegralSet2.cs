@@ -158,13 +158,13 @@ namespace GaltaVan.LabAssistant.Util.Dynamics {
 
             /// <summary>
             /// Evaluates the twin integrator with the first tau infinite, which is a reciprocal
-            /// time constant of +infinity, together with ooTau for the second.
+            /// time constant of zero, together with ooTau for the second.
             /// </summary>
             public ExponentialValue Evaluate(double ooTau) {
 				ITwinTauEvaluator2 integrator =
 					m_owner.GetExpSqIntegrator(m_indexSource1,m_indexSource2);
 				return integrator.Evaluate(
-					double.PositiveInfinity,ooTau);
+					0.0,ooTau);
 			}
         }
 
