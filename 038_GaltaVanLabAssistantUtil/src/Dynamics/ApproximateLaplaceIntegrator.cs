@@ -180,6 +180,7 @@ namespace GaltaVan.LabAssistant.Util.Dynamics {
          // deltaTime.
          double deltaTime = deltaTimer.delta(time.ToDouble());
          fullIntegral += deltaTime*signal;
+         sumDeltaTimes += deltaTime;
    
          // Starts at the longest constant. Each pass multiplies by Interval, so pass i uses
          // 1/GetTimeConstant(i).
@@ -527,7 +528,7 @@ namespace GaltaVan.LabAssistant.Util.Dynamics {
                   previousResultTime        = convPoint.Time;
                }
             } else {
-               for (int i=previousResultPointIndex+1; i<=previousResultPointIndex; i++) {
+               for (int i=previousResultPointIndex+1; i<=wantedPointIndex; i++) {
                   DataPoint convPoint       = SourceHistory.GetPoint(
                      sourceCount - 1 - i);
                   double sourceTimeElapsed  = convPoint.Time - previousResultTime;
