@@ -140,6 +140,8 @@ namespace GaltaVan.LabAssistant.Util.Dynamics
                         }
                     }
                 }
+                for (int i = 0; i < N; i++)
+                    G[rowIndex, i] = false;
             }
             return indexUnConstrainedStates.ToArray();
         }
@@ -197,9 +199,9 @@ namespace GaltaVan.LabAssistant.Util.Dynamics
                 }
 
                 double[] line_add_E = new double[stateDim];
-                // The unit entry is written at column rr (0 or 1), not at column varNo; every
-                // added row therefore has the same E pattern.
-                line_add_E[rr] = 1;
+                // The unit entry is written at column varNo, so each added row constrains its
+                // own state.
+                line_add_E[varNo] = 1;
 
                 double[] line_add_F = new double[numSources];
 
@@ -458,7 +460,10 @@ namespace GaltaVan.LabAssistant.Util.Dynamics
 
                 }
 
-                // If every constraint parameter is zero, no rows are appended, so the equation set
+                if (totalLagrangian == null && m_dLdPar.Length > 0)
+                    totalLagrangian = 0 * m_dLdPar[0];
+
+                // If there are no constraint parameters, no rows are appended, so the equation set
                 // keeps its source height instead of getting zero rows.
                 if (totalLagrangian != null)
                 {
