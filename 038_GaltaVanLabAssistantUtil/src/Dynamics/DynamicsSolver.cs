@@ -124,6 +124,9 @@ namespace GaltaVan.LabAssistant.Util.Dynamics {
 		/// </summary>
 		private LinearEquation[] EvalParameterSet(double[] parameters) {
 			LinearEquation[] result = equationProvider(parameters);
+			if(result == null) {
+				return null;
+			}
 			LinearEquation[] resultClone = (LinearEquation[])result.Clone();
 			return resultClone;
 		}
