@@ -435,7 +435,7 @@ namespace GaltaVan.LabAssistant.Util.Dynamics {
 					m_timeCurrentInput = time;
 					// The identity source is always preset to 1, so callers must not supply it,
 					// and Input rejects it.
-					m_inputs[m_owner.m_owner.Identity.Index] = 1.0;
+					m_inputs[((IdentityTerm)m_owner.m_owner.GetTerm(m_owner.m_owner.Identity.Index)).IndexSource] = 1.0;
 				}
 
 				public void Input(HandleLinearTerm hTerm, double value) {
