@@ -1958,11 +1958,13 @@ namespace GaltaVan.LabAssistant.Util.Dynamics
             }
 
             /// <summary>
-            /// GetLagrangian returns null on invalid input, and this dereference then throws.
+            /// GetLagrangian returns null on invalid input, and null is then returned here.
             /// </summary>
             public LinDiffEquationSet GetEquationSet(double[] parameters)
             {
                 LinDiffLagrangian lagrangian = GetLagrangian(parameters);
+                if (lagrangian == null)
+                    return null;
                 return lagrangian.LinDiffEquationSet;
             }
 
@@ -2146,11 +2148,13 @@ namespace GaltaVan.LabAssistant.Util.Dynamics
 
             /// <summary>
             /// Projects a linear term onto the final states and inputs. Missing coefficients are
-            /// read through GetCoeff. This calls GetStateDefinition without a null check.
+            /// read through GetCoeff. It returns null when GetStateDefinition returns null.
             /// </summary>
             public LinDiffProjection GetProjection(LinearSystem term, double[] parameters)
             {
                 StateDefinition stateDefinition = GetStateDefinition(parameters);
+                if (stateDefinition == null)
+                    return null;
                 SimpleSparseMatrix statesProj = stateDefinition.dSdY * stateDefinition.Y.dYdy;
                 SimpleSparseMatrix inputProj = stateDefinition.dSdY * stateDefinition.Y.dYdi;
                 double[] coeffs = term.Coeffs;
