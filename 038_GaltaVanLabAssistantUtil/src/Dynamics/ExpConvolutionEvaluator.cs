@@ -41,12 +41,14 @@ namespace GaltaVan.LabAssistant.Util.Dynamics
 		{
 			m_timeVec = timeVec;
 			m_yVec = yVec;
+			m_timeScanner = new IncrementalVectorScanner(m_timeVec);
 		}
 
 		public ExpConvolutionEvaluator(IDoubleArray timeVec, IDoubleArray yVec, double timeConstant)
 		{
 			m_timeVec = timeVec;
 			m_yVec = yVec;
+			m_timeScanner = new IncrementalVectorScanner(m_timeVec);
 			TimeConstant = timeConstant;
 		}
 
@@ -75,9 +77,9 @@ namespace GaltaVan.LabAssistant.Util.Dynamics
 					return;
 				}
 				m_sourceHistory = value;
-				m_timeVec = m_sourceHistory.TimeVec;
-				m_yVec = m_sourceHistory.YVec;
-				m_timeScanner = new IncrementalVectorScanner(m_timeVec);
+				m_timeVec = (m_sourceHistory != null) ? m_sourceHistory.TimeVec : null;
+				m_yVec = (m_sourceHistory != null) ? m_sourceHistory.YVec : null;
+				m_timeScanner = (m_sourceHistory != null) ? new IncrementalVectorScanner(m_timeVec) : null;
 				InvalidateCache();
 			}
 		}
@@ -168,7 +170,7 @@ namespace GaltaVan.LabAssistant.Util.Dynamics
 					double k = Math.Exp(deltaTime*invTimeConstant);
 					// Note k = expFactor^(deltaTime*invTimeConstant)
 					cacheVal = cacheVal*k + curVal*(1 - k);
-					diffCacheVal = diffCacheVal*k + curVal - cacheVal;
+					diffCacheVal = diffCacheVal*k + (curTime - prevTime)*(curVal - cacheVal);
 
 					m_cacheEntries[i] = cacheVal;
 					m_cacheDiffEntries[i] = diffCacheVal;
@@ -177,9 +179,9 @@ namespace GaltaVan.LabAssistant.Util.Dynamics
 			}
 			m_numCacheEntries = nNumDataPoints;
 
-			// Both flags are set even when the time constant has changed since the rebuild, which
-			// turns off the perturbation correction until the next setter call.
-			m_isCacheValid = true;
+			// The plain cache is valid only if the time constant has not changed since the
+			// rebuild; otherwise the perturbation correction stays in use.
+			m_isCacheValid = (m_cacheTimeConstant == m_timeConstant);
 			m_isPerturbedCacheValid = true;
 		}
 
