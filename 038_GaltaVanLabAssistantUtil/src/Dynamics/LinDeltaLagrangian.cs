@@ -141,10 +141,10 @@ namespace GaltaVan.LabAssistant.Util.Dynamics {
 			}
 
 			SimpleSparseMatrix diffB = diffSet1.B - diffSet2.B;
-			// C and D are subtracted in the reverse order to B, E and F (op2 minus op1), so AddTo
+			// C and D are subtracted in the same order as B, E and F (op1 minus op2), so AddTo
 			// must add them with the matching sign convention.
-			SimpleSparseMatrix diffC = op2.C - op1.C;
-			SimpleSparseMatrix diffD = op2.D - op1.D;
+			SimpleSparseMatrix diffC = op1.C - op2.C;
+			SimpleSparseMatrix diffD = op1.D - op2.D;
 
 			SimpleSparseMatrix[] diffE = new SimpleSparseMatrix[2];
 			SimpleSparseMatrix[] diffF = new SimpleSparseMatrix[2];
@@ -229,7 +229,8 @@ namespace GaltaVan.LabAssistant.Util.Dynamics {
 		internal static bool IsAbsSmaller(
             LinDeltaLagrangian op1, LinDeltaLagrangian op2
         ) {
-            if(op1.NumErrorEquations != op2.NumErrorEquations) {
+            if(op1.dC != null && op2.dC != null &&
+                    op1.NumErrorEquations != op2.NumErrorEquations) {
                 throw new ArgumentException("Length mismatch");
             }
             if(op1.NumStates != op2.NumStates) {
