@@ -474,6 +474,7 @@ namespace GaltaVan.LabAssistant.Util.Dynamics
 							// Coefficient arrays built earlier in this method can therefore be
 							// shorter than terms, which is why the reads are length-checked.
 							integralSourceTerm = AddIntegral(sourceTerm);
+							Array.Resize(ref tmpIntSolutionCoeffs, terms.Count);
 						}
 						tmpIntSolutionCoeffs[integralSourceTerm.Handle.Index] = factor;
 					}
