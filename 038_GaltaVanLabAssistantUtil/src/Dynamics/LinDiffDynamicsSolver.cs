@@ -1865,19 +1865,19 @@ namespace GaltaVan.LabAssistant.Util.Dynamics {
             return result;
         }
 
-        private int? GetMappedIndexSource(int indexOur, InputMap map) {
+        private int? GetMappedIndexSource(LinDiffDynamicsSolver otherSolver, int indexOur, InputMap map) {
             SourceTerm source = sourceTerms[indexOur];
             HandleLinearTerm theirTerm = map.GetOld(source.Handle);
             if (theirTerm == null)
                 return null;
-            SourceTerm theirSource = (SourceTerm)terms[theirTerm.Index];
+            SourceTerm theirSource = (SourceTerm)otherSolver.terms[theirTerm.Index];
             return theirSource.IndexSource;
         }
 
-        private int?[] GetSourceIndexMap(InputMap map) {
+        private int?[] GetSourceIndexMap(LinDiffDynamicsSolver otherSolver, InputMap map) {
             int?[] result = new int?[sourceTerms.Count];
             for (int indexSource = 0; indexSource < sourceTerms.Count; indexSource++) {
-                result[indexSource] = GetMappedIndexSource(indexSource, map);
+                result[indexSource] = GetMappedIndexSource(otherSolver, indexSource, map);
             }
             return result;
         }
@@ -1887,7 +1887,7 @@ namespace GaltaVan.LabAssistant.Util.Dynamics {
         /// on the first row and keep that value afterwards.
         /// </summary>
         private void PilferHistory(LinDiffDynamicsSolver otherSolver, InputMap map) {
-            int?[] sourceIndexMap = GetSourceIndexMap(map);
+            int?[] sourceIndexMap = GetSourceIndexMap(otherSolver, map);
             List<int> otherIndices = new List<int>();
             List<int> ourIndices = new List<int>();
             for (int i = 0; i < sourceIndexMap.Length; i++) {
@@ -1916,7 +1916,7 @@ namespace GaltaVan.LabAssistant.Util.Dynamics {
 		/// Unmapped sources start from zero sums. nAddedLines and sumWeight are copied as they are.
 		/// </summary>
 		private void PilferExpIntegrators(LinDiffDynamicsSolver otherSolver, InputMap map) {
-			int?[] sourceIndexMap = GetSourceIndexMap(map);
+			int?[] sourceIndexMap = GetSourceIndexMap(otherSolver, map);
 
 			this.nAddedLines = otherSolver.nAddedLines;
 			this.sumWeight = otherSolver.sumWeight;
@@ -1964,7 +1964,7 @@ namespace GaltaVan.LabAssistant.Util.Dynamics {
 
         private void PilferState(LinDiffDynamicsSolver otherSolver, InputMap map) {
 			deltaTimer.Set(otherSolver.deltaTimer);
-            if(otherSolver.fullSourceHistory != null)
+            if(otherSolver.fullSourceHistory != null && this.fullSourceHistory != null)
                 PilferHistory(otherSolver, map);
 			PilferExpIntegrators(otherSolver, map);
 
