@@ -1091,6 +1091,10 @@ namespace GaltaVan.LabAssistant.Util.Dynamics
                 return null;
             }
             SolvedConstraints solvedConstraints = SolveConstraints( lagrangian.LinDiffEquationSet, expIntegralSet );
+            if ( solvedConstraints == null )
+            {
+                return null;
+            }
             return new SolvedConstraintsLagrangian( solvedConstraints, lagrangian );
         }
 
@@ -1795,7 +1799,7 @@ namespace GaltaVan.LabAssistant.Util.Dynamics
                         - EvalDot(positiveSolutions[iKnown], vInv, negativeSolutions[jKnown], expIntegralSet)
                         + EvalDot(positiveSolutions[iKnown], vInv, positiveSolutions[jKnown], expIntegralSet)
                         ) / (4 * m_stepVec[ipar1] * m_stepVec[ipar2])
-                        + m_tmpdETdvE[iKnown, jKnown] + m_tmpdETdvE[iKnown, jKnown];
+                        + m_tmpdETdvE[iKnown, jKnown] + m_tmpdETdvE[jKnown, iKnown];
                     if (double.IsNaN(fitMatrix[iKnown, jKnown]))
                     {
                         return null;
@@ -2077,7 +2081,7 @@ namespace GaltaVan.LabAssistant.Util.Dynamics
 
             // With approximation off, the guess is scored on the brute-force integrals so that its
             // error compares with the others.
-            ILaplaceIntegralSet2 guessLaplaceIntegralSet = allowApproximation ? (ILaplaceIntegralSet2)providedGuessLaplaceIntegralSet : bruteNumericLaplaceIntegralSet;
+            ILaplaceIntegralSet2 guessLaplaceIntegralSet = UseApproximation ? (ILaplaceIntegralSet2)providedGuessLaplaceIntegralSet : bruteNumericLaplaceIntegralSet;
             SolvedConstraintsLagrangian guessSolution = GetLinOptimisedSolvedLagrangian(m_providedGuess, guessLaplaceIntegralSet);
 
             if (guessSolution != null)
