@@ -99,8 +99,8 @@ namespace GaltaVan.LabAssistant.Util.Dynamics
 
 	/// <summary>
 	/// Represents Mantissa * e^Exponent, so values far outside the double range can be multiplied
-	/// and divided without overflow. Note that 1 is stored as (1, 0), while the implicit conversion
-	/// from double uses exponent 1.
+	/// and divided without overflow. Note that 1 is stored as (1, 0), and the implicit conversion
+	/// from double also uses exponent 0.
 	/// </summary>
 	public struct ExponentialValue
 	{
@@ -119,7 +119,7 @@ namespace GaltaVan.LabAssistant.Util.Dynamics
 		public ExponentialValue(double mantissa) 
 		{
 			Mantissa = mantissa; 
-			Exponent = 1;        
+			Exponent = 0;        
 		}                       
 
 		public ExponentialValue Normalized
@@ -164,7 +164,7 @@ namespace GaltaVan.LabAssistant.Util.Dynamics
 
 		public static implicit operator ExponentialValue(double val)
 		{
-			return new ExponentialValue(val, 1);
+			return new ExponentialValue(val, 0);
 		}
 
 		public static explicit operator double(ExponentialValue val)
