@@ -37,7 +37,7 @@ namespace GaltaVan.LabAssistant.Util.Dynamics
 
 		public override bool Equals(object obj)
 		{
-			if (obj == null || obj.GetType() != typeof(ParameterSetKey)) 
+			if (!(obj is ParameterSetKey)) 
 			{
 				return false;
 			}
