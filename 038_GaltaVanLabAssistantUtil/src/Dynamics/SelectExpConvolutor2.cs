@@ -87,6 +87,7 @@ namespace GaltaVan.LabAssistant.Util.Dynamics {
 					lastTime = p.Time;
 				}
 				deltaTimer.delta(lastTime);
+				m_sumDeltaTime = sumDeltaT;
 				timeLastInput = lastTime;
 				lastInput = history.GetPoint(0).Y;
 			} else {
