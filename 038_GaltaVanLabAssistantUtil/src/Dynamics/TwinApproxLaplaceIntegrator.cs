@@ -179,7 +179,7 @@ namespace GaltaVan.LabAssistant.Util.Dynamics {
 				double diff = maxTimeConst / tau;
 				// 'diff' is between 0 (when tau == inf) and 1 (when tau == maxTimeConstant)
 				// We want something that ranges between 1 and 0 (exclusive), so:
-				return 1.0 - diff;
+				return diff;
 			}
 
 			if (index > integrator.NumTimeConstants) {
@@ -351,8 +351,8 @@ namespace GaltaVan.LabAssistant.Util.Dynamics {
 
 			// Index values are non-negative by construction, so Floor and a cast truncate the same
 			// way here; i and j are the lower interpolation bins.
-			int i = (int)Math.Floor(index1);
-			int j = (int)Math.Floor(index2);
+			int i = Math.Min((int)Math.Floor(index1), lenI - 1);
+			int j = Math.Min((int)Math.Floor(index2), lenJ - 1);
 
 			// the constants mainly involved in the linear interpolation.
 			double fraci = index1 - i;
@@ -426,13 +426,14 @@ namespace GaltaVan.LabAssistant.Util.Dynamics {
 			int lenJ = integrals.GetLength(1);
 			// After a wipe all progress points at the newest existing sample, so only samples
 			// arriving later are integrated.
-			int timeIndexLastNow = integHandler1.SourceHistory.Count;
+			int timeIndexLastNow = hasFullHistory ? integHandler1.SourceHistory.Count : 0;
 			int timeIndexLast = timeIndexLastNow - 1;
 
 			for (int i = 0; i < lenI; i++) {
 				for (int j = 0; j < lenJ; j++) {
 					integrals[i, j] = 0.0;
-					integralProgress[i, j] = timeIndexLast;
+					if (hasFullHistory)
+						integralProgress[i, j] = timeIndexLast;
 				}
 			}
 
@@ -457,7 +458,8 @@ namespace GaltaVan.LabAssistant.Util.Dynamics {
 			for (int i = 0; i < lenI; i++) {
 				for (int j = 0; j < lenJ; j++) {
 					dstIntegrals[i, j] = srcIntegrals[i, j];
-					dstProgress[i, j] = srcProgress[i, j];
+					if (srcProgress != null && dstProgress != null)
+						dstProgress[i, j] = srcProgress[i, j];
 				}
 			}
 
@@ -575,7 +577,8 @@ namespace GaltaVan.LabAssistant.Util.Dynamics {
 				Array.Copy(src.prevExpAvgs, dst.prevExpAvgs, src.prevExpAvgs.Length);
 				Array.Copy(src.tmpExpAvgs, dst.tmpExpAvgs, src.tmpExpAvgs.Length);
 				Array.Copy(src.tmpAvgExpAvgs, dst.tmpAvgExpAvgs, src.tmpAvgExpAvgs.Length);
-				ExpAvgRecaller.CopyState(src.tmpRecaller, dst.tmpRecaller);
+				if (src.tmpRecaller != null && dst.tmpRecaller != null)
+					ExpAvgRecaller.CopyState(src.tmpRecaller, dst.tmpRecaller);
 			}
 
 
@@ -590,7 +593,8 @@ namespace GaltaVan.LabAssistant.Util.Dynamics {
 					tmpAvgExpAvgs[i] = 0.0;
 				}
 
-				tmpRecaller.Wipe(time, sumDeltaTime);
+				if (tmpRecaller != null)
+					tmpRecaller.Wipe(time, sumDeltaTime);
 			}
 		}
 
