@@ -233,16 +233,17 @@ namespace GaltaVan.LabAssistant.Util.Dynamics {
 			m_deltaTimer.delta(time);
 			int imax = m_integrals.GetLength(0);
 			int jmax = m_integrals.GetLength(1);
-			int numDataPoints_1 = m_integHandler1.SourceHistory.Count;
+			int numDataPoints_1 = hasFullHistory ? m_integHandler1.SourceHistory.Count : 0;
 			// After a wipe every cell is marked as already up to date with the newest history
 			// point. Earlier history is therefore never folded back in.
 			int progress = numDataPoints_1 - 1;
 			for (int i = 0; i < imax; i++) {
 				for (int j = 0; j < jmax; j++) {
 					m_integrals[i, j] = 0.0;
-					// m_integralProgress is only allocated when both handlers have full history,
-					// so calling Wipe otherwise dereferences null.
-					m_integralProgress[i, j] = progress;
+					// m_integralProgress is only allocated when both handlers have full history.
+					if (m_integralProgress != null) {
+						m_integralProgress[i, j] = progress;
+					}
 				}
 			}
 			m_sumDeltaTimes = 0.0;
@@ -255,6 +256,7 @@ namespace GaltaVan.LabAssistant.Util.Dynamics {
 			// index dst's arrays.
 			dst.m_deltaTimer.Set(src.m_deltaTimer);
 			dst.m_timeLastAdd = src.m_timeLastAdd;
+			dst.m_sumDeltaTimes = src.m_sumDeltaTimes;
 			int imax = src.m_integrals.GetLength(0);
 			int jmax = src.m_integrals.GetLength(1);
 			double[,] oldIntegrals = src.m_integrals;
@@ -264,7 +266,9 @@ namespace GaltaVan.LabAssistant.Util.Dynamics {
 			for (int i = 0; i < imax; i++) {
 				for (int j = 0; j < jmax; j++) {
 					newIntegrals[i, j] = oldIntegrals[i, j];
-					newIntegralProgress[i, j] = oldIntegralProgress[i, j];
+					if (oldIntegralProgress != null && newIntegralProgress != null) {
+						newIntegralProgress[i, j] = oldIntegralProgress[i, j];
+					}
 				}
 			}
 			IntegratorHandler.CopyState(src.m_integHandler1, dst.m_integHandler1);
@@ -372,7 +376,9 @@ namespace GaltaVan.LabAssistant.Util.Dynamics {
 				Array.Copy(src.prevExpAvgs, dst.prevExpAvgs, src.prevExpAvgs.Length);
 				Array.Copy(src.tmpExpAvgs, dst.tmpExpAvgs, src.tmpExpAvgs.Length);
 				Array.Copy(src.tmpAvgExpAvgs, dst.tmpAvgExpAvgs, src.tmpAvgExpAvgs.Length);
-				ExpAvgRecaller.CopyState(src.tmpRecaller, dst.tmpRecaller);
+				if (src.tmpRecaller != null && dst.tmpRecaller != null) {
+					ExpAvgRecaller.CopyState(src.tmpRecaller, dst.tmpRecaller);
+				}
 			}
 
 			internal void Wipe(double time, double sumDeltaTime) {
@@ -385,7 +391,9 @@ namespace GaltaVan.LabAssistant.Util.Dynamics {
 				for (int i = 0; i < tmpAvgExpAvgs.Length; i++) {
 					tmpAvgExpAvgs[i] = 0.0;
 				}
-				tmpRecaller.Wipe(time, sumDeltaTime);
+				if (tmpRecaller != null) {
+					tmpRecaller.Wipe(time, sumDeltaTime);
+				}
 			}
 		}
 
