@@ -28,6 +28,7 @@ namespace GaltaVan.LabAssistant.Util.Filter
 
 		protected ConvolutionFilter()
 		{
+			m_negativeCoordWeight = 0.5;
 		}
 
 		protected ConvolutionIndexFunction Function
@@ -78,7 +79,8 @@ namespace GaltaVan.LabAssistant.Util.Filter
 
         /// <summary>
         /// Direct convolution, O(n squared). Weights falling outside the data are folded onto the
-        /// first and last samples, assuming each side of the kernel sums to (1 - k(0))/2, so a
+        /// first and last samples, assuming the negative side of the kernel sums to (1 - k(0)) times
+        /// negativeCoordWeight and the positive side to the remainder, so a
         /// constant input stays constant.
         /// </summary>
         private static double[] Filter(double[] sourceData, ConvolutionIndexFunction convolutionFn, double negativeCoordWeight)
@@ -107,11 +109,11 @@ namespace GaltaVan.LabAssistant.Util.Filter
                     val += sourceData[j]*weight;
                 }
                 // Compensate for ends
-                double leftOverFlow = (1 - kSelf)*0.5;
+                double leftOverFlow = (1 - kSelf)*negativeCoordWeight;
                 double startOverContribution = leftOverFlow - lSum;
                 val += startOverContribution*sourceData[0];
 
-                double rightOverFlow = (1 - kSelf)*0.5;
+                double rightOverFlow = (1 - kSelf)*(1 - negativeCoordWeight);
                 double endOverContribution = rightOverFlow - rSum;
                 val += endOverContribution*sourceData[sourceData.Length - 1];
                 destData[i] = val;
