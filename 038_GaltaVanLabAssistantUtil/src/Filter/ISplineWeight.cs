@@ -24,7 +24,7 @@ namespace GaltaVan.LabAssistant.Util.Filter
 			double aone=x*x;
 			double athree=aone*x;
 
-			switch(index)
+			switch(index-1)
 			{
 				case -1:
 					return -0.5*x + aone - 0.5*athree;
