@@ -16,7 +16,7 @@ namespace GaltaVan.LabAssistant.Util.Filter
 		private DoubleDelta deltaTimer = new DoubleDelta();
 		/// <summary>
 		/// Kept only for Clone and the compensation helpers; setTimeConstant and the TimeConstant
-		/// setter do not update it.
+		/// setter update it too.
 		/// </summary>
 		private double timeConstant;
 		private double lastValue;
@@ -43,6 +43,7 @@ namespace GaltaVan.LabAssistant.Util.Filter
 		/// <param name="timeConstant">Time constant, in seconds.</param>
 		public void setTimeConstant(double timeConstant)
 		{
+			this.timeConstant = timeConstant;
 			diffFilter.setTimeConstant(timeConstant);
 			diffDiffFilter.setTimeConstant(timeConstant);
 		}
@@ -55,6 +56,7 @@ namespace GaltaVan.LabAssistant.Util.Filter
 			}
 			set
 			{
+				timeConstant = value;
 				diffFilter.TimeConstant = value;
 				diffDiffFilter.TimeConstant = value;
 			}
