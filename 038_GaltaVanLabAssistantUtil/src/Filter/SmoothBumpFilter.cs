@@ -40,7 +40,7 @@ namespace GaltaVan.LabAssistant.Util.Filter
 
 			// The half sum over n points is multiplied by m, so wide bumps are approximated rather
 			// than summed in full.
-			int m = (int) Math.Ceiling(bumpWidth / 10000);
+			int m = (int) Math.Ceiling(bumpWidth / 20000);
 			int n = 10000;
 
 			if(n > bumpWidth / 2)
@@ -58,7 +58,7 @@ namespace GaltaVan.LabAssistant.Util.Filter
 			// eval half of the bump, makes it periodical!
 			for(int j = 1; j <= n; j++)
 			{
-				sum += EvalConvolution(j);
+				sum += EvalConvolution(m_shift == SmoothBumpShift.Negative ? -j : j);
 			}
 
 			dataSum += (sum * 2 * m);
