@@ -99,6 +99,17 @@ namespace GaltaVan.LabAssistant.Util.Filter {
             /// </summary>
             TaylorExpansion tmpExpansion = new TaylorExpansion();
 
+            internal double TimeConstant {
+                get {
+                    return rcDifferentiator.TimeConstant;
+                }
+                set {
+                    rcFilter.TimeConstant = value;
+                    timeFilter.TimeConstant = value;
+                    rcDifferentiator.TimeConstant = value;
+                }
+            }
+
             internal DelayedRCDifferentiator(double timeConstant) {
                 rcFilter = new RCFilter(timeConstant);
                 timeFilter = new RCFilter(timeConstant);
@@ -144,9 +155,9 @@ namespace GaltaVan.LabAssistant.Util.Filter {
         public ZeroDelayRCFilter(double timeConstant) : base(new DelayedRCDifferentiator(timeConstant)) {
         }
 
-        RCDifferentiator RCDifferentiator {
+        DelayedRCDifferentiator RCDifferentiator {
             get {
-                return (RCDifferentiator)Differentiator;
+                return (DelayedRCDifferentiator)Differentiator;
             }
         }
 
