@@ -290,6 +290,8 @@ namespace GaltaVan.LabAssistant.Util.HugeHistory
                     preserveIntegrals,
                     abortQuerier,
                     weightingProgressListener);
+                if (columnWeights == null)
+                    return null;
                 subListener = ProgressListener.CreateSubJob(progressListener, 0.5, 1.0);
             }
             else
@@ -399,7 +401,7 @@ namespace GaltaVan.LabAssistant.Util.HugeHistory
                 for (int i = 0; i < numData; i++)
                 {
                     ValueSlot slot = historyReader.ReadValueSlot(i);
-                    double srcY = slot.val;
+                    double srcY = slot.val + shift;
                     if (Double.IsNaN(srcY))
                         continue;
                     double srcX = origo + i*step;
@@ -507,9 +509,9 @@ namespace GaltaVan.LabAssistant.Util.HugeHistory
                     throw new ArgumentException("Stepping must equal for all columns");
 
                 double origoDiff = steppings[i].TimeOrigin - commonOrigo;
-                // Offsets are rounded differences in time units, not divided by the slot width, so
-                // they give correct slot offsets only when the width is 1.
-                origoIndexDifficulties[i] = -(int) Math.Round(origoDiff);
+                // Offsets are time differences divided by the slot width and rounded to whole
+                // slots.
+                origoIndexDifficulties[i] = -(int) Math.Round(origoDiff/step);
             }
 
             // Find index upper limit
@@ -548,9 +550,8 @@ namespace GaltaVan.LabAssistant.Util.HugeHistory
                     int chunkDatas = 0;
                     for (int j = 0; j < stepping; j++)
                     {
-                        // Time increases by whole units per slot and likewise assumes a slot width
-                        // of 1.
-                        timing[chunkDatas] = curr+commonOrigo; // Its the same for all columns, so OK
+                        // Time increases by one slot width per slot.
+                        timing[chunkDatas] = curr*step+commonOrigo; // Its the same for all columns, so OK
                         bool connectValue = !hasNaN;
                         bool containsNaN = false;
                         for (int i = 0; i < nCols; i++)
@@ -693,8 +694,11 @@ namespace GaltaVan.LabAssistant.Util.HugeHistory
                         }
 
                         bool[] connectData = chunk.connectData;
-                        Array.Copy(connectData, 1, connectData, 0, nDatas-1);
-                        connectData[connectData.Length-1] = true;
+                        if (nDatas > 0)
+                        {
+                            Array.Copy(connectData, 1, connectData, 0, nDatas-1);
+                            connectData[connectData.Length-1] = true;
+                        }
                         connectVector.Set(connectData, 0, nDatas);
 
                         return table;
@@ -1253,7 +1257,8 @@ namespace GaltaVan.LabAssistant.Util.HugeHistory
 					TimedYPoint left = leftPoint.GetTimedYPoint(i);
 					TimedYPoint right = rightPoint.GetTimedYPoint(i);
 					double area = CalculateAreaError(i, left, right, leftPoint.approxIndexSourceData);
-					areaSum += weight * area;
+					if (area != 0)
+						areaSum += weight * area;
 				}
 				return areaSum;
 			}
