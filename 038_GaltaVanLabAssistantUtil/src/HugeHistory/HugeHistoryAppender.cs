@@ -251,11 +251,12 @@ public class HugeHistoryAppender : IDisposable
             if (hasBeenClosed) return;
             hasBeenClosed = true;
 
+            Flush();
+
             if (infoFileWriter != null)
                 infoFileWriter.Dispose();
 
             writer.Dispose();
-            Flush();
         }
     }
 
