@@ -558,7 +558,7 @@ namespace GaltaVan.LabAssistant.Util.HugeHistory
 			/// index-coordinate of an interpolated point,
 			/// previously calculated in <CODE>getMinMaxOver()</CODE> and cached
 			/// </summary>
-			private double coordCachedValInterpol;
+			private double coordCachedValInterpol = double.NaN;
 			/// <summary>
 			/// value of an interpolated point, previously calculated
 			/// in <CODE>getMinMaxOver()</CODE> and cached
@@ -692,7 +692,7 @@ namespace GaltaVan.LabAssistant.Util.HugeHistory
 						double botVal = botSlot.val;
 						// At an exact sample index no interpolation is done, which also avoids
 						// reading slot endIndex + 1 at the right edge.
-						if (index == topIndex)
+						if (index == topIndex || !owner.interpolate)
 						{
 							// we do not have to interpolate
 							return botVal + owner.shift;
