@@ -302,8 +302,9 @@ namespace GaltaVan.LabAssistant.Util.HugeHistory
 				// yet.
 				connectWithPrevious = numUnreducedData > 0;
 				
-				// Positions the reader after the last complete slot, in 17-byte records.
+				// Positions the reader and the writer after the last complete slot, in 17-byte records.
 				minMaxInput.Seek(numUnreducedData * 17);
+				minMaxOutput.Seek(numUnreducedData * 17L);
 			}
 
 			internal void ConcludeAppendIntro()
