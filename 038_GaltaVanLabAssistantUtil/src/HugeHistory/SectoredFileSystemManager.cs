@@ -55,7 +55,7 @@ namespace GaltaVan.LabAssistant.Util.HugeHistory
 			/// they keep.
 			/// </summary>
 			[ThreadStatic]
-			private byte[] tmpRetByteArray = null;
+			private static byte[] tmpRetByteArray = null;
 
 			private static readonly IDetailedLogger dbgLogger = LoggerManager.GetLogger(typeof(RawSectorInterface));
 
