@@ -60,10 +60,9 @@ namespace GaltaVan.LabAssistant.Util.HugeHistory
 		{
 			lock(this)
 			{
-				stream.Seek((long) indexSector * (long) sectorSize, SeekOrigin.Begin);
-				// sectorSize bytes are written from data starting at offset, so data must hold
-				// offset plus sectorSize bytes.
-				stream.Write(data, offset, sectorSize);
+				stream.Seek((long) indexSector * (long) sectorSize + (long) offset, SeekOrigin.Begin);
+				// All of data is written starting at offset within the sector.
+				stream.Write(data, 0, data.Length);
 			}
 		}
 
