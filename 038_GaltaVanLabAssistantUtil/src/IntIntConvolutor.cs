@@ -50,6 +50,7 @@ public class IntIntConvolutor {
         for (int i = 0; i < theConvolution.Length; i++) {
             convolution[i] = theConvolution[i];
         }
+        Array.Clear(convolution, theConvolution.Length, convolution.Length - theConvolution.Length);
         shift = intConvolution.shift;
         hiWordMul = (float)Math.Pow(2.0, shift+16);
         loWordMul = (float)Math.Pow(2.0, shift);
