@@ -70,7 +70,17 @@ namespace GaltaVan.LabAssistant.Util
         public double SampleInterval
         {
             get { return sampleInterval; }
-            set { sampleInterval = value; }
+            set
+            {
+                lock (this)
+                {
+                    sampleInterval = value;
+                    // An interval of exactly zero switches to sampling on new input, as in the
+                    // constructor.
+                    if (value == 0.0)
+                        sampleOnInput = true;
+                }
+            }
         }
         public bool RejectInvalids
         {
