@@ -138,6 +138,11 @@ namespace GaltaVan.LabAssistant.Util
 
 			if (iStart >= 0 && iEnd >= 0)
 			{
+				if (iStart > iEnd)
+				{
+					addSquirt(iEnd,start,end);
+					return;
+				}
 				addIndexRange(iStart,iEnd - iStart + 1);
 				// Covers the stretch from start up to the first sample inside it, then the tail
 				// from the last sample to end.
@@ -187,6 +192,11 @@ namespace GaltaVan.LabAssistant.Util
 			}
 			catch (DataSetException ex)
 			{
+				if (acquiredLock != null)
+				{
+					acquiredLock.Unlock();
+					acquiredLock = null;
+				}
 				throw new CalculationFailedException("Caught DataSetException: " + ex.ToString());
 			}
 		}
