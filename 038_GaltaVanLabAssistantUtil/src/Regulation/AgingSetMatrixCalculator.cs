@@ -17,9 +17,9 @@ namespace GaltaVan.LabAssistant.Util.Regulation {
 			int nRepEntries = m_historySetRepSpecs.NumRepEntriesTotal;
 
 			SimpleSparseMatrix[] subMats = new SimpleSparseMatrix[nh];
-			// Each history's D must have at least NumRepEntriesTotal entries, or the copy loop
-			// throws.
+			// Each history's D entries are placed at that history's block offset.
 			double[,] D = new double[nRepEntries, nh];
+			int offset = 0;
 
 			for(int i = 0; i < nh; i++) {
 				AgingMatrixCalculator calculator = new AgingMatrixCalculator(
@@ -28,9 +28,10 @@ namespace GaltaVan.LabAssistant.Util.Regulation {
 				HistoryRepMatrixRep histRep = calculator.Calculate();
 				subMats[i] = new SimpleSparseMatrix(histRep.A);
 
-				for(int j = 0; j < nRepEntries; j++) {
-					D[j, i] = histRep.D[j];
+				for(int j = 0; j < histRep.D.Length; j++) {
+					D[offset + j, i] = histRep.D[j];
 				}
+				offset += histRep.D.Length;
 			}
 
 			SimpleSparseMatrix bigMat = SimpleSparseMatrix.CreateDiagonal(subMats);
