@@ -63,9 +63,8 @@ namespace GaltaVan.LabAssistant.Util.Regulation {
 			m_sourceHistoryRepresenter = new MultiHistoryRepresenter(m_historySetRepSpecs.IdHistories, m_historySetRepSpecs.HistoryRepFactory);
 			m_numRepEntriesTotal = m_historySetRepSpecs.NumRepEntriesTotal;
 
-			// The parameter matrix must hold exactly one entry per representation entry in total,
-			// across both of its dimensions.
-			Assert.IsTrue(m_numRepEntriesTotal == m_regulationParameters.Length);
+			// The parameter matrix must hold exactly one column per representation entry in total.
+			Assert.IsTrue(m_numRepEntriesTotal == m_regulationParameters.GetLength(1));
 
 			HistorySetRepMatrixRep repMatrixRep = GetRepMatrixRep();
 
@@ -89,7 +88,7 @@ namespace GaltaVan.LabAssistant.Util.Regulation {
 
 			GenericMatrix<SimpleSparseMatrix> repD = MultiplyDirect(repMatrixRep.D, m_algebraIdentity);
 			m_C = repD * (GenericMatrix<SimpleSparseMatrix>)m_matrixContext.CreateDiagonal(cDiags);
-			m_P = m_matrixContext.CreateZero(1, m_numRepEntriesTotal);
+			m_P = m_matrixContext.CreateZero(m_numRepEntriesTotal, 1);
 		}
 
 		private HistorySetRepMatrixRep GetRepMatrixRep() {
@@ -139,6 +138,15 @@ namespace GaltaVan.LabAssistant.Util.Regulation {
 			return matrix;
 		}
 
+		private static double[,] CreateColumnMatrix(double[] column) {
+			int height = column.Length;
+			double[,] matrix = new double[height, 1];
+			for (int i = 0; i < height; i++) {
+				matrix[i, 0] = column[i];
+			}
+			return matrix;
+		}
+
 		internal ScalarPrediction[] Input(double[] sources) {
 			if (sources.Length != m_numSources) {
 				throw new ArgumentException("The number of sources did not match the number of histories", "sources");
@@ -148,7 +156,7 @@ namespace GaltaVan.LabAssistant.Util.Regulation {
 
 			// This is an explicit Euler-like step, P += (A + C*R)*P + C*R*s, where s is the lifted
 			// source representation. The order of the terms follows the block dimensions.
-			GenericMatrix<SimpleSparseMatrix> deltaP = (m_A + m_C * m_R) * m_P + m_C * m_R * MultiplyDirect(CreateRowMatrix(sourceRepresentation), m_algebraIdentity);
+			GenericMatrix<SimpleSparseMatrix> deltaP = (m_A + m_C * m_R) * m_P + m_C * m_R * MultiplyDirect(CreateColumnMatrix(sourceRepresentation), m_algebraIdentity);
 			m_P = m_P + deltaP;
 
 			return null;
