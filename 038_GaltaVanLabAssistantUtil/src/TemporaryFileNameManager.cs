@@ -99,9 +99,13 @@ namespace GaltaVan.LabAssistant.Util {
 		/// A name that was never disposed is still returned to the owner when collected.
 		/// </summary>
 		~TemporaryFileName() {
-			if(clientSponsor != null)
-				clientSponsor.Unregister(owner);
-			owner.ReturnFilename(filename);
+			try {
+				if(clientSponsor != null)
+					clientSponsor.Unregister(owner);
+				owner.ReturnFilename(filename);
+			} catch(Exception) {
+				// Exceptions must not escape the finalizer thread.
+			}
 		}
 
 		public void GetObjectData(SerializationInfo info,StreamingContext context) {
