@@ -233,7 +233,6 @@ namespace GaltaVan.LabAssistant.Util {
 		
 		private void clear( LeastSquareFitter dst ) {
 			dst.scale( 0 );
-			hasPurged = false;
 		}
 		
 		private void Set( LeastSquareFitter dst, LeastSquareFitter op1 ) {
