@@ -77,9 +77,10 @@ namespace GaltaVan.LabAssistant.Security
 			}
 			catch(Exception ex)
 			{
-				// The exception is only logged, so the service still reports a successful start to
-				// the service control manager even if the security server failed to initialize.
+				// The exception is logged and rethrown, so the service control manager sees the
+				// start fail if the security server failed to initialize.
 				logger.Error("Failed to start service. An exception was thrown.", ex);
+				throw;
 			}
 		}
 
