@@ -88,7 +88,7 @@ namespace GaltaVan.LabAssistant.PingServer
             {
                 pongWorkers[i].Stop();
             }
-            RemotingServices.Unmarshal(objRefReg);
+            RemotingServices.Disconnect(this);
 
             timer.Stop();
         }
@@ -773,9 +773,25 @@ namespace GaltaVan.LabAssistant.PingServer
 
                 isStarted = true;
             }
-            // Binding happens after isStarted is set. If Bind throws, the worker stays marked as
-            // started even though no listener thread is running.
-            CreateSocket();
+            // Binding happens after isStarted is set. If Bind throws, the socket is closed and the
+            // worker is marked as stopped again.
+            try
+            {
+                CreateSocket();
+            }
+            catch (Exception)
+            {
+                if (s != null)
+                {
+                    s.Close();
+                    s = null;
+                }
+                lock (this)
+                {
+                    isStarted = false;
+                }
+                throw;
+            }
 
             // Start a new packet listener thread.
             GaltaVan.Util.ThreadEx thread = new GaltaVan.Util.ThreadEx(new ThreadStart(ListenerRun));
