@@ -63,6 +63,11 @@ namespace GaltaVan.LabAssistant.App
         /// </summary>
         private MainMenu orgMenu;
 
+        /// <summary>
+        /// Whether the original main menu has been captured
+        /// </summary>
+        private bool orgMenuCaptured;
+
         #endregion
 
         #region Controls
@@ -194,8 +199,11 @@ namespace GaltaVan.LabAssistant.App
         {
             // The form's own menu is captured once, on the first merge, and every later merge
             // starts from it, so merged items never pile up on top of an earlier merged menu.
-            if(orgMenu == null)
+            if(!orgMenuCaptured)
+            {
                 orgMenu = this.Menu;
+                orgMenuCaptured = true;
+            }
             // With no extra menus and no child menu the original menu is put back unchanged
             // instead of building an empty merge.
             if(menus.Count > 0 || activeMDIChildMenu != null)
@@ -204,7 +212,8 @@ namespace GaltaVan.LabAssistant.App
                 MainMenu newMenu = new MainMenu();
                 // Merge order is original menu, then the active child's menu, then added menus in
                 // the order they were added.
-                newMenu.MergeMenu(orgMenu);
+                if(orgMenu != null)
+                    newMenu.MergeMenu(orgMenu);
                 if(activeMDIChildMenu != null)
                      newMenu.MergeMenu(activeMDIChildMenu);
                 for(int i = 0; i < menus.Count; i++)
