@@ -275,7 +275,7 @@ namespace GaltaVan.LabAssistant.Analysis
 				{
 					unit = inputTable.getColumnUnit(this.TimeColumn);
 					quantity = inputTable.getColumnQuantity(this.TimeColumn);
-					timeValues = newTable.addDoubleColumn(this.TimeColumn, lname, unit, quantity);
+					timeValues = newTable.addDoubleColumn(this.TimeColumn, lname, quantity, unit);
 				}
 				IBoolVector connection = newTable.getConnectionColumn();
 
