@@ -1118,6 +1118,11 @@ namespace GaltaVan.LabAssistant.Analysis.Arrhenius
 			}
 			// The ΔH entry unit follows the normalization, for example J/mol when mol is selected.
 			this.enthalpyEdit.WantedUnit = "J/"+this.comboNormalization.SelectedItem.ToString();
+			// The heat flow axes carry the normalization unit, so they are rebuilt here.
+			InitResultsPlotAxes();
+			if(this.heatFlowTable != null) {
+				ValidateUIParameters();
+			}
 		}
 
 		private void showFitLinearRadio_CheckedChanged(object sender, System.EventArgs e) {
