@@ -288,10 +288,14 @@ namespace GaltaVan.LabAssistant.Analysis.Balance {
                 EvaluateForFit(m_owner.m_sourceMatrix2, weight2, 1, m_fitter);
 
                 double[] solution=m_fitter.solve();
-                WriteFit(m_owner.m_sourceMatrix1, weight1, 0, solution,
-                    @"C:\Documents and Settings\User\My Documents\Results\Balance\fit1.rslt");
-                WriteFit(m_owner.m_sourceMatrix2, weight2, 1, solution,
-                    @"C:\Documents and Settings\User\My Documents\Results\Balance\fit2.rslt");
+                try {
+                    WriteFit(m_owner.m_sourceMatrix1, weight1, 0, solution,
+                        @"C:\Documents and Settings\User\My Documents\Results\Balance\fit1.rslt");
+                    WriteFit(m_owner.m_sourceMatrix2, weight2, 1, solution,
+                        @"C:\Documents and Settings\User\My Documents\Results\Balance\fit2.rslt");
+                } catch (System.IO.IOException) {
+                    // The debug export is optional; the balance result does not depend on it.
+                }
             }
 
             /// <summary>
