@@ -85,7 +85,7 @@ namespace GaltaVan.LabAssistant.Analysis.Balance.History {
 			for( int x = 1; x < m_numEntries; x++ ) {
 				double mid = m_outWeightMid[ x ] / ( 1.0 - m_fadeArray[ x ] );
 				double prev = m_outWeightPrev[ x ] / ( 1.0 - m_fadeArray[ x - 1 ] );
-				resp[ x ] = mid - prev;
+				resp[ x ] = mid + prev;
 			}
 			if( m_includeIntegral ) {
 				resp[ m_numEntries - 1 ] = double.PositiveInfinity;
