@@ -16,6 +16,17 @@ namespace GaltaVan.LabAssistant.Analysis.Balance.History
         {
             Name = name;
         }
+
+        public override bool Equals(object obj)
+        {
+            NamedHistory other = obj as NamedHistory;
+            return other != null && Name == other.Name;
+        }
+
+        public override int GetHashCode()
+        {
+            return Name == null ? 0 : Name.GetHashCode();
+        }
     }
     public class IndexedHistory : IHistoryId
     {
@@ -24,6 +35,17 @@ namespace GaltaVan.LabAssistant.Analysis.Balance.History
         public IndexedHistory(int index)
         {
             Index = index;
+        }
+
+        public override bool Equals(object obj)
+        {
+            IndexedHistory other = obj as IndexedHistory;
+            return other != null && Index == other.Index;
+        }
+
+        public override int GetHashCode()
+        {
+            return Index.GetHashCode();
         }
     }
 }
