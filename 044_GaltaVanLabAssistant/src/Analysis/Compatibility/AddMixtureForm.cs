@@ -55,7 +55,7 @@ namespace GaltaVan.LabAssistant.Analysis.Compatibility
 
 				// A match needs a non-empty name equal to the sample's and the same unit symbol;
 				// the first such entry in array order wins.
-				if ((component.Name != null) && (component.Name.Length > 0) && (component.Name == cmpComponent.Name) && (component.AmountUnit.Unit.GetSymbolString(true) == cmpComponent.AmountUnit.Unit.GetSymbolString(true)))
+				if ((component.Name != null) && (component.Name.Length > 0) && (component.Name == cmpComponent.Name) && (component.AmountUnit != null) && (cmpComponent.AmountUnit != null) && (component.AmountUnit.Unit.GetSymbolString(true) == cmpComponent.AmountUnit.Unit.GetSymbolString(true)))
 					return component;
 			}
 			return null;
