@@ -392,6 +392,10 @@ namespace GaltaVan.LabAssistant.Analysis.Compatibility
                 tabControl.SuspendLayout();
                 tabControl.TabPages.RemoveAt(tabControl.TabPages.Count - 1);
                 tabControl.ResumeLayout(true);
+                for (int i = 0; i < mixtures.Length; i++)
+                {
+                    tabControl.TabPages[i].Text = mixtures[i].Name;
+                }
 
                 // Clamps the index after removing the last entry. For example, with 3 mixtures,
                 // removing index 2 leaves 2, so index 1 is shown.
@@ -566,6 +570,12 @@ namespace GaltaVan.LabAssistant.Analysis.Compatibility
                                 if (signalRow < 0)
                                 {
                                     signalsCombo.SelectedIndex = i;
+                                    if (currentMixture != null)
+                                    {
+                                        currentMixture.Signal = signalValue.Signal;
+                                        PadNormalizeData(currentMixture);
+                                        UpdateMixturePanel(currentMixture);
+                                    }
                                     break;
                                 }
                                 else
