@@ -631,7 +631,9 @@ namespace GaltaVan.LabAssistant.Analysis.HeatCapacity
             // range, xx is 0 and the result is not finite.
             double newY = yy / xx;
 
-            DataPointData retVal = new DataPointData(collapsedLineTime, new double[] { newY }, true, leftData.ApproxIndexSourceData);
+            double[] newYData = (double[])leftData.YData.Clone();
+            newYData[indexYColumn] = newY;
+            DataPointData retVal = new DataPointData(collapsedLineTime, newYData, true, leftData.ApproxIndexSourceData);
             return retVal;
         }
 
