@@ -112,7 +112,7 @@ namespace GaltaVan.LabAssistant.Analysis.HeatCapacity
 					return;
 
 				// The whole line segment is within one slot: No splitting required.
-				double dTemperature = temperature2 - temperature1;
+				double dTemperature = Math.Abs( temperature2 - temperature1 );
 
 				capacitySums[slotIndex1] += value * dTemperature;
 				dTSums[slotIndex1] += dTemperature;
@@ -1420,7 +1420,7 @@ namespace GaltaVan.LabAssistant.Analysis.HeatCapacity
 
 		/// <summary>
 		/// Temperature range and mean rate of one scan. Leading and trailing NaN slots are skipped.
-		/// The rate is signed by direction only through the slot order, and all slots being NaN
+		/// The rate is signed by the scan direction, and all slots being NaN
 		/// runs out of bounds.
 		/// </summary>
 		private SpanInfo GetSpanInfo( HeatCapacityData data )
@@ -1439,7 +1439,7 @@ namespace GaltaVan.LabAssistant.Analysis.HeatCapacity
 			}
 			double max = data.temperatures[endIndex];
 
-			double approxRate = ( max - min ) / data.timeRange.Length;
+			double approxRate = ( data.endTemperature < data.startTemperature ? min - max : max - min ) / data.timeRange.Length;
 
 			return new SpanInfo { range = new Range( min, max ), approxRate = approxRate };
 		}
