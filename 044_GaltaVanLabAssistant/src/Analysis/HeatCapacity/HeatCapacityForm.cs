@@ -968,6 +968,7 @@ namespace GaltaVan.LabAssistant.Analysis.HeatCapacity
 			// fails, while the lists keep their old contents.
 			sourceDocument = null;
 			currentDataSet = null;
+			updateDoneEnable();
 			return false;
 		}
 
@@ -1008,6 +1009,7 @@ namespace GaltaVan.LabAssistant.Analysis.HeatCapacity
 			// Clearing the data set blocks the report while the reference box is checked.
 			referenceDocument = null;
 			referenceCurrentDataSet = null;
+			updateDoneEnable();
 			return false;
 		}
 		
