@@ -1009,6 +1009,10 @@ namespace GaltaVan.LabAssistant.Analysis.Kinetics {
 							editor.Label.RTF=parameterName.Rtf;
 						}
 					}
+					// The handlers read the parameter key from Tag, so it must be set before any
+					// edit event fires.
+					editor.ValueEdit.Tag=parameterKey;
+					editor.VaryCheckBox.Tag=parameterKey;
 					KineticsParameter parameter=parameters[parameterKey];
 					if(parameter!=null) {
 						if(!onlyVaries) {
@@ -1021,10 +1025,6 @@ namespace GaltaVan.LabAssistant.Analysis.Kinetics {
 						}
 						editor.VaryCheckBox.Checked=false;
 					}
-					// The handlers read the parameter key from Tag, so it must be set before any
-					// edit event fires.
-					editor.ValueEdit.Tag=parameterKey;
-					editor.VaryCheckBox.Tag=parameterKey;
 				}
 				editor.Label.Visible=visible;
 				editor.ValueEdit.Visible=visible;
@@ -1337,7 +1337,8 @@ namespace GaltaVan.LabAssistant.Analysis.Kinetics {
 			if(measurements.Length>0) {
 				for(int i=0;i<measurements.Length;i++) {
 					KineticsMeasurement measurement=measurements[i];
-					string measStr=ValidateParameters(null,measurement,ref variedParameter);
+					KineticsParameter measVariedParameter=variedParameter;
+					string measStr=ValidateParameters(null,measurement,ref measVariedParameter);
 					if(measStr.Length>0) {
 						allResult.Append("\\li200\\fi-200 {\\b ");
 						allResult.Append(String.Format(LabAssistantResources.GetDefaultString("ka_measurementName"),i+1));
