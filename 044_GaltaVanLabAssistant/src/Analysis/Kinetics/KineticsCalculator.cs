@@ -1044,6 +1044,7 @@ namespace GaltaVan.LabAssistant.Analysis.Kinetics
             private double t;
             private bool hasCachedDxDt;
             private double tOfCachedDxDt;
+            private double xOfCachedDxDt;
             private double cachedDxDt;
 
             internal System(KineticsCalculator.SimulationContext context, double k, double xInitial, double amountOverX)
@@ -1083,15 +1084,16 @@ namespace GaltaVan.LabAssistant.Analysis.Kinetics
             internal abstract double CalcDxDt(double x);
 
             /// <summary>
-            /// The cache is keyed only by t.
+            /// The cache is keyed by t and x.
             /// </summary>
             private double CalculateAndCacheDxDt(double x)
             {
-                if (hasCachedDxDt && t == tOfCachedDxDt)
+                if (hasCachedDxDt && t == tOfCachedDxDt && x == xOfCachedDxDt)
                     return cachedDxDt;
                 double dxDt = CalcDxDt(x);
                 hasCachedDxDt = true;
                 tOfCachedDxDt = t;
+                xOfCachedDxDt = x;
                 cachedDxDt = dxDt;
                 return dxDt;
             }
