@@ -561,7 +561,7 @@ namespace GaltaVan.LabAssistant.Analysis.Lab {
 			double tau1 = 412.616;
 			double tau2 = 7056.276;
 
-			AmpouleSimulator ampouleSimulator = new AmpouleSimulator(tau1, tau2);
+			AmpouleSimulator ampouleSimulator = new AmpouleSimulator(tau1 + tau2, tau1*tau2);
 			Evaluator evaluator = new Evaluator(simulator, ampouleSimulator, times, concentrations, readouts);
 
 			MultiNewtonRaphsonSolver solver =
