@@ -2509,6 +2509,7 @@ namespace GaltaVan.LabAssistant.Analysis.Ligand
 			catch( Exception ex )
 			{
 				Unexpected.exception(ex);
+				Invoke(new EventHandler(optimizer_cancelled));
 			}
 		}
 		
@@ -3113,12 +3114,17 @@ namespace GaltaVan.LabAssistant.Analysis.Ligand
 			if (sourceTabs.TabPages.Count > 2)
 			{
 				int indexRemoved = indexSelected - 1;
-				if (indexSelected < 0)
+				if (indexRemoved < 0)
 				{
-					++indexSelected;
+					indexRemoved = indexSelected + 1;
 				}
 				sourceTabs.SelectedIndex = indexRemoved;
 				sourceVector.RemoveAt(indexSelected);
+				// The source now shown moves down one place when the first one is removed.
+				if (indexRemoved > indexSelected)
+				{
+					--selectedSourceIndex;
+				}
 				sourceTabs.TabPages.RemoveAt(indexSelected);
 			}
 		}
