@@ -1287,9 +1287,9 @@ namespace GaltaVan.LabAssistant.Analysis.Ligand
 					throw new CalculationFailedException("Missing dH");
 				for (int i = 0; i < heatArray.Length; i++)
 				{
-					// Each reaction overwrites heatArray rather than adding to it, so with several
-					// reactions only the last one's heat remains.
-					heatArray[i] = -deltaHValue * concArray[i][r] / injectionArray[i];
+					// Each reaction adds its heat to heatArray, so with several reactions the
+					// total heat is kept.
+					heatArray[i] += -deltaHValue * concArray[i][r] / injectionArray[i];
 				}
 			}
 			XYSamples samples = new XYSamples(numberArray, heatArray);
@@ -2036,6 +2036,8 @@ namespace GaltaVan.LabAssistant.Analysis.Ligand
 		private void saveButton_click(object source, EventArgs e)
 		{
 			string theName = (string) modelList.SelectedItem;
+			if (theName == null)
+				return;
 			ModelFile model = models[theName];
 			string currentTitle = null;
 			string currentLanguage = null;
@@ -2101,6 +2103,8 @@ namespace GaltaVan.LabAssistant.Analysis.Ligand
 		private void deleteButton_click(object source, EventArgs e)
 		{
 			int index = modelList.SelectedIndex;
+			if (modelList.SelectedItem == null)
+				return;
 			ModelFile theModel = models[(string) modelList.SelectedItem];
 			FileUtilities.recycledFileDelete(theModel.Filename);
 			buildModelList();
