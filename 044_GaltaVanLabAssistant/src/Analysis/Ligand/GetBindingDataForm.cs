@@ -594,7 +594,7 @@ namespace GaltaVan.LabAssistant.Analysis.Ligand {
                 TableColumn column = (TableColumn) data;
 				TableValue table = dataSet.getTable(column.Path);
 				String valueKey = column.ColumnName;
-				TableInfoDistiller.ColumnInfo timeColumn = null;
+				TableInfoDistiller.ColumnInfo timeColumn = TableInfoDistiller.findTimeColumn(table);
 				String timeKey = null;
 				if(timeColumn != null)
 					timeKey = timeColumn.name;
