@@ -979,7 +979,7 @@ namespace GaltaVan.LabAssistant.Analysis.Ligand
             
             ArrayList otherPars = GetOtherOptimizedPars(analysisData, resultsData);
             // With no other parameters, no group is opened. When groups are opened, each
-            // beginGroup here is matched by an endGroup, except the outer one.
+            // beginGroup here is matched by an endGroup, including the outer one.
             if (otherPars.Count == 0)
                 return;
             
@@ -1029,6 +1029,7 @@ namespace GaltaVan.LabAssistant.Analysis.Ligand
                 System.Console.WriteLine("Path: " + path);
             }
 
+            generator.endGroup();
         }
 
         private Molecule[] GetMolecules(DataSet analysisData)
