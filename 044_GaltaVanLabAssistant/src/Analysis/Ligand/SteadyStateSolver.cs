@@ -22,6 +22,8 @@ namespace GaltaVan.LabAssistant.Analysis.Ligand
         private double[] newtonRightside;
         private double[][] newtonMatrix;
         private double[] stepVec;
+        // Factor applied to the side product in the current residual; read by addDerivatives.
+        private double derivativeScale;
 
         /// <summary>
         /// Records that a substance takes part in reaction indexReaction; negative marks a
@@ -393,11 +395,16 @@ namespace GaltaVan.LabAssistant.Analysis.Ligand
 
                 // first we calculate the differentiated polynomial
                 double coeff;
-                // At u = 0 the quotient is undefined, so the bare count is used instead.
+                // At u = 0 the quotient is undefined, so the product rule is applied directly instead.
                 if(u != 0)
                     coeff = fullProduct * component.numericCount / u;
                 else
-                    coeff = component.numericCount;
+                {
+                    coeff = derivativeScale * component.numericCount * Math.Pow(u, component.numericCount - 1);
+                    for(int m = 0;m < components.Length;m++)
+                        if(m != i)
+                            coeff *= Math.Pow(substances[components[m].indexSubstance].lastFreeConcentration, components[m].numericCount);
+                }
 
                 for(int j = 0;j < substance.usages.Length;j++)
                 {
@@ -451,7 +458,9 @@ namespace GaltaVan.LabAssistant.Analysis.Ligand
                 newtonRightside[i] = concentrationsOnLeft * eq.bindingConstant - concentrationsOnRight;
 
                 clearDerivatives(newtonMatrix[i]);
+                derivativeScale = eq.bindingConstant;
                 addDerivatives(eq.left, concentrationsOnLeft * eq.bindingConstant, newtonMatrix[i]);
+                derivativeScale = -1;
                 addDerivatives(eq.right, -concentrationsOnRight, newtonMatrix[i]);
             }
         }
