@@ -168,13 +168,13 @@ namespace GaltaVan.LabAssistant.Analysis.Ligand
 			double titrationDuration = titrationData.Signal.TitrationDuration;
 			ArrayDoubleVector timeVector = new ArrayDoubleVector(signal.TimeData);
 			ArrayDoubleVector signalVector = new ArrayDoubleVector(signal.YData);
-			// Each interval between consecutive grid times is one step. Index 0 is never filled by
-			// the loop, so it stays 0, and the last interval is left out.
+			// Each interval between consecutive grid times is one step. The loop fills every
+			// interval, starting at index 0.
 			double [] overallInjHeats = new double[signal.TimeData.Length-1];
 			double [] actualInjVols  = new double [signal.TimeData.Length-1];
 			double [] measuredInjDelays  = new double [signal.TimeData.Length-1];
 
-			for (int i = 1; i < signal.TimeData.Length-1; i++)
+			for (int i = 0; i < signal.TimeData.Length-1; i++)
 			{
 				double timeStart  = signal.TimeData[i];
 				double timeEnd = signal.TimeData[i+1];
