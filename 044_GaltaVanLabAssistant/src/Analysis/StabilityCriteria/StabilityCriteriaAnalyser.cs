@@ -28,13 +28,20 @@ namespace GaltaVan.LabAssistant.Analysis.StabilityCriteria
             // chosen.
             if (chosenValue == null)
             {
-                StabilityCriteriaReportGenerator generator = new StabilityCriteriaReportGenerator();
-                generator.GenerateMegaDebugFile(results, previous, @"c:\megacrit.rslt");
+                try
+                {
+                    StabilityCriteriaReportGenerator generator = new StabilityCriteriaReportGenerator();
+                    generator.GenerateMegaDebugFile(results, previous, @"c:\megacrit.rslt");
+                }
+                catch (Exception e)
+                {
+                    Console.WriteLine(e.ToString());
+                }
             }
 
             // Falls back to the first data series table that has a "heatFlow" column; dictionary
             // key order decides which table wins if there are several.
-            if (chosenValue == null)
+            if (chosenValue == null && results != null)
             {
                 DataSet rootData = results.RootData;
                 DataSet dataSeries = rootData.getDataSet("dataSeries");
@@ -53,8 +60,7 @@ namespace GaltaVan.LabAssistant.Analysis.StabilityCriteria
                 }
             }
 
-            // Also rejects a selected value that is not a table; results is dereferenced above
-            // before this check when chosenValue was null.
+            // Also rejects a selected value that is not a table.
             if (results == null || chosenValue is TableValue == false)
             {
                 MessageBox.Show("The Stability Criteria Analysis currently requires a selected results file and a selected table", "Stability Criteria Analysis Failed", MessageBoxButtons.OK);
