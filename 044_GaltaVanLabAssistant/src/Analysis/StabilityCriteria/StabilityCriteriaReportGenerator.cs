@@ -364,7 +364,18 @@ namespace GaltaVan.LabAssistant.Analysis.StabilityCriteria
                 GenerateGraph(table, windowsWidths, graphInterface);
                 rg.endGroup();
 
-                GenerateDebugFile(table, windowsWidths, @"c:\crit.rslt");
+                try
+                {
+                    GenerateDebugFile(table, windowsWidths, @"c:\crit.rslt");
+                }
+                catch (UnauthorizedAccessException)
+                {
+                    // The debug file is optional; the report is still produced without it.
+                }
+                catch (IOException)
+                {
+                    // The debug file is optional; the report is still produced without it.
+                }
 
                 ReportDocument doc = rg.end();
                 return doc;
