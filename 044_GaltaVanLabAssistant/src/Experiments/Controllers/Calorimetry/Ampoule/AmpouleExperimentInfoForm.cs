@@ -213,7 +213,8 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Ampoule
 						int numComponents =  components.Count;
 						// Setting this fires numComponentsUpDown_upDownChanged when the value
 						// differs.
-						numComponentsUpDown.Value = numComponents;
+						if (numComponents >= numComponentsUpDown.Minimum)
+							numComponentsUpDown.Value = numComponents;
 						noComponentEditPanel.Visible = (numComponents > 2);
 						if (numComponents == 1 || numComponents == 2) {
 							firstComponentGroup.Visible = true;
