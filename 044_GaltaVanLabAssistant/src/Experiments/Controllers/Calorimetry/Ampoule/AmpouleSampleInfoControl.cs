@@ -24,6 +24,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Ampoule
 		private System.Windows.Forms.GroupBox secondComponentGroup;
 		private SubscriberTextEdit subscriberTextEdit6;
 		private SubscriberTextEdit subscriberTextEdit5;
+		private SubscriberTextEdit subscriberTextEdit7;
 		private SubscriberEdit subscriberEdit2;
 		private System.Windows.Forms.Label label13;
 		private System.Windows.Forms.Label label11;
@@ -91,6 +92,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Ampoule
 			this.secondComponentGroup = new System.Windows.Forms.GroupBox();
 			this.subscriberTextEdit6 = new SubscriberTextEdit();
 			this.subscriberTextEdit5 = new SubscriberTextEdit();
+			this.subscriberTextEdit7 = new SubscriberTextEdit();
 			this.subscriberEdit2 = new SubscriberEdit();
 			this.label13 = new System.Windows.Forms.Label();
 			this.label11 = new System.Windows.Forms.Label();
@@ -140,6 +142,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Ampoule
 			this.secondComponentGroup.Controls.AddRange(new System.Windows.Forms.Control[] {
 																								this.subscriberTextEdit6,
 																								this.subscriberTextEdit5,
+																								this.subscriberTextEdit7,
 																								this.subscriberEdit2,
 																								this.label13,
 																								this.label11,
@@ -175,6 +178,17 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Ampoule
 			this.subscriberTextEdit5.TabIndex = 7;
 			this.subscriberTextEdit5.Text = "";
 			this.subscriberTextEdit5.ValueTransfer = GaltaVan.LabAssistant.UI.ValueTransfer.GetFromDataSet;
+			// 
+			// subscriberTextEdit7
+			// 
+			this.subscriberTextEdit7.DataSetKey = "samples.sample.components[1].preparation";
+			this.subscriberTextEdit7.Location = new System.Drawing.Point(108, 70);
+			this.subscriberTextEdit7.Name = "subscriberTextEdit7";
+			this.subscriberTextEdit7.Size = new System.Drawing.Size(170, 20);
+			this.subscriberTextEdit7.Subscribe = true;
+			this.subscriberTextEdit7.TabIndex = 5;
+			this.subscriberTextEdit7.Text = "";
+			this.subscriberTextEdit7.ValueTransfer = GaltaVan.LabAssistant.UI.ValueTransfer.GetFromDataSet;
 			// 
 			// subscriberEdit2
 			// 
