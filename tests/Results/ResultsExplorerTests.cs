@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
 using System.Windows.Forms;
 using GaltaVan.DataSets;
@@ -24,6 +25,37 @@ namespace GaltaVan.Tests.Results
 				DocumentFormShown(this, new DocumentFormShownEventArgs(documentForm));
 			}
 			public Form[] GetShownDocumentForms() { return shown.ToArray(); }
+		}
+
+		class FormsExplorer : ControlToolBarExplorerBase<Form>
+		{
+			public FormsExplorer(ControlToolBar toolBar, IDocumentFormShower shower) : base(toolBar, shower) {}
+			protected override bool HasMiniViewer(Form entry) { return false; }
+			protected override Control CreateMiniViewer(Form entry) { return null; }
+			protected override Form CreateDocumentForm(Form entry) { return entry; }
+			protected override string GetEntryText(Form entry) { return entry.Text; }
+			protected override Image GetSmallImage(Form entry) { return null; }
+			public void Update(Form[] entries) { UpdateToolBar(entries); }
+		}
+
+		// The side bar given the same list again, as the results side bar does when a closed window
+		// is no longer in its list.
+		[Test]
+		public void TheSameListGivenAgainIsKept()
+		{
+			ControlToolBar toolBar = new ControlToolBar();
+			FormsExplorer explorer = new FormsExplorer(toolBar, new Shower());
+			using (Form first = new Form())
+			using (Form second = new Form())
+			{
+				Form[] entries = { first, second };
+				explorer.Update(entries);
+				explorer.Update(entries);
+				CollectionAssert.AreEqual(new[] { first, second }, entries);
+				Assert.AreEqual(2, toolBar.Buttons.Length);
+			}
+			explorer.Dispose();
+			toolBar.Dispose();
 		}
 
 		// Two results windows open, as the client's side bar lists them, then closed one by one
