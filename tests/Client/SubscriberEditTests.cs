@@ -60,6 +60,24 @@ namespace GaltaVan.Tests.Client
 		}
 
 		[Test]
+		public void TextThatIsNoNumberLeavesTheNumberAsItWas()
+		{
+			DataSet data = new DataSet();
+			data.setFloat("power", new CDouble(1), "W");
+			using (Form form = new Form())
+			{
+				SubscriberTextEdit edit = new SubscriberTextEdit();
+				edit.MultiValueProvider = new DataSetValueProvider(data);
+				edit.DataSetKey = "power";
+				form.Controls.Add(edit);
+				form.Show();
+				edit.Value = "1 W";
+				edit.TransferToDataSet();
+				Assert.That(data.getFloat("power").doubleValue(), Is.EqualTo(1));
+			}
+		}
+
+		[Test]
 		public void WritesOnlyWhenAskedUnlessItsTransferSaysOtherwise()
 		{
 			DataSet data = new DataSet();
