@@ -4,6 +4,7 @@ using GaltaVan.DataSets;
 using GaltaVan.LabAssistant.Devices.RunSequences;
 using GaltaVan.LabAssistant.Experiments;
 using GaltaVan.LabAssistant.Experiments.Controllers;
+using GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Ampoule;
 using GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration;
 using GaltaVan.LabAssistant.Experiments.RunSequences;
 using GaltaVan.LabAssistant.Security;
@@ -125,6 +126,18 @@ namespace GaltaVan.Tests.Experiments
 
 			wizard.Next();
 			Assert.AreEqual(TitrationWizard.PAGE_CHOOSE_CALORIMETER, wizard.CurrentPage);
+		}
+
+		[Test]
+		public void TheAmpouleWizardAsksForTheMainDurationAfterTheInitialBaseline()
+		{
+			AmpouleWizard wizard = (AmpouleWizard)ExperimentControllerFactory.CreateController(
+				typeof(AmpouleWizard), null, null, false, true);
+			for (int i = 0; i < 10 && wizard.CurrentPage != AmpouleWizard.PAGE_INITIAL_BASELINE_SELECT_MULTI; i++)
+				wizard.Next();
+
+			wizard.Next();
+			Assert.AreEqual(AmpouleWizard.PAGE_MAIN_DURATION_SELECT, wizard.CurrentPage);
 		}
 	}
 }
