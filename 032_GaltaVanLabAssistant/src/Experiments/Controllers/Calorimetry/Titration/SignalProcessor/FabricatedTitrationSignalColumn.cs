@@ -337,6 +337,8 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration.Si
 				halfFiltMeasured = MemUtilities.realloc(halfFiltMeasured, capacity);
 				filtMeasured = MemUtilities.realloc(filtMeasured, capacity);
 			}
+			if(numValidFiltMeasured == 0 && count == 0)
+				return;
 
 			double half_old, full_old;
 			// On a fresh start both stages are seeded with the first sample so the filter begins
