@@ -503,6 +503,8 @@ namespace GaltaVan.LabAssistant.Util.Dynamics
             {
                 double[] sourceParams = UnWrap_tmp(parameters);
                 LinDiffEquationSet sourceEquationSet = m_sourceProvider.GetEquationSet(sourceParams);
+                if (sourceEquationSet == null)
+                    return null;
                 LinDiffEquationSet equationSet = ApplyConstraints(sourceEquationSet, parameters);
                 return equationSet;
             }
