@@ -20,5 +20,13 @@ namespace GaltaVan.Tests.Numerics
 			Assert.AreEqual(new string[] { "a", "b\"c" }, mixed.getStringColumn("column0").ToArray());
 			Assert.AreEqual(new double[] { 1, 2 }, mixed.getDoubleColumn("column1").ToArray());
 		}
+
+		[Test]
+		public void OneColumnAskedForTwoGivesNullWhenEmptyRowsAreFlushed() {
+			// The binding analyser asks for two columns first and falls back to one on null.
+			System.Array[] columns = CSVParser.ParseCSVToArrays("1.5\r\n2.5\r\n", null, CultureInfo.InvariantCulture);
+			Assert.IsNull(CSVParser.GetDoubleColumns(columns, 2, true));
+			Assert.AreEqual(2, CSVParser.GetDoubleColumns(columns, 1, true).GetLength(0));
+		}
 	}
 }
