@@ -73,5 +73,16 @@ namespace GaltaVan.Tests.Numerics
 				for (int l = 0; l < n; l++)
 					Assert.AreEqual(q[k, l], twin.CalculateApproxConvolution(ooTaus[k], ooTaus[l]), 1e-9 * Math.Abs(q[k, l]));
 		}
+
+		[Test]
+		public void ExpConvolutionFollowsASmallTimeConstantChangeOnTwoSecondSamples() {
+			double[] t = new double[50], y = new double[50];
+			for (int i = 0; i < t.Length; i++) { t[i] = 2 * i; y[i] = Source1(i); }
+			ExpConvolutionEvaluator shifted = new ExpConvolutionEvaluator(new GaltaVan.Util.ArrayDoubleVector(t), new GaltaVan.Util.ArrayDoubleVector(y), 10);
+			shifted.EvaluateIndex(49);
+			shifted.TimeConstant = 10.005;
+			ExpConvolutionEvaluator exact = new ExpConvolutionEvaluator(new GaltaVan.Util.ArrayDoubleVector(t), new GaltaVan.Util.ArrayDoubleVector(y), 10.005);
+			Assert.AreEqual(exact.EvaluateIndex(49), shifted.EvaluateIndex(49), 1e-6);
+		}
 	}
 }
