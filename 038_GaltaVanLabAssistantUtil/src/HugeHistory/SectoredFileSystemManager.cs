@@ -227,8 +227,8 @@ namespace GaltaVan.LabAssistant.Util.HugeHistory
 			{
 				lock (this)
 				{
-					stream.Seek(((long)indexSector) * ((long)sectorSize), SeekOrigin.Begin);
-					stream.Write(data, offset, sectorSize);
+					stream.Seek(((long)indexSector) * ((long)sectorSize) + offset, SeekOrigin.Begin);
+					stream.Write(data, 0, data.Length);
 				}
 			}
 
