@@ -84,5 +84,21 @@ namespace GaltaVan.Tests.Numerics
 			ExpConvolutionEvaluator exact = new ExpConvolutionEvaluator(new GaltaVan.Util.ArrayDoubleVector(t), new GaltaVan.Util.ArrayDoubleVector(y), 10.005);
 			Assert.AreEqual(exact.EvaluateIndex(49), shifted.EvaluateIndex(49), 1e-6);
 		}
+
+		[Test]
+		public void CopiedTwinOfPlainIntegratorsGivesTheSameConvolution() {
+			ApproxExpData2 data = new ApproxExpData2(100, 2, 4, 0);
+			ApproximateLaplaceIntegrator2 integrator1 = new ApproximateLaplaceIntegrator2(data);
+			ApproximateLaplaceIntegrator2 integrator2 = new ApproximateLaplaceIntegrator2(data);
+			TwinApproxLaplaceIntegrator2 twin = new TwinApproxLaplaceIntegrator2(integrator1, integrator2);
+			for (int t = 0; t <= 200; t++) {
+				integrator1.Input(t, Source1(t));
+				integrator2.Input(t, Source2(t));
+			}
+			TwinApproxLaplaceIntegrator2 copy = new TwinApproxLaplaceIntegrator2(new ApproximateLaplaceIntegrator2(data), new ApproximateLaplaceIntegrator2(data));
+			TwinApproxLaplaceIntegrator2.CopyState(twin, copy);
+			double expected = twin.CalculateApproxConvolution(0.02, 0.04);
+			Assert.AreEqual(expected, copy.CalculateApproxConvolution(0.02, 0.04), 1e-12 * Math.Abs(expected));
+		}
 	}
 }
