@@ -99,5 +99,19 @@ namespace GaltaVan.Tests.Numerics
 			Assert.AreEqual(50, scanner.interpolate(y, 99));
 			Assert.AreEqual(0, scanner.interpolate(y, -99));
 		}
+
+		[Test]
+		public void WindowStaysFullWhenItsRingGrowsAfterPurging() {
+			// One sample a second fills the 10 s window and purges; ten a second then outgrow the
+			// 16-slot ring.
+			WindowFitter fitter = new WindowFitter(10, 2, (object context, double t, double y, double[] line, out double rgt) => { line[0] = 1; line[1] = t; rgt = y; }, null);
+			for (int t = 0; t <= 20; t++)
+				fitter.addAbsolute(t, t);
+			for (int k = 1; k <= 9; k++)
+				fitter.addAbsolute(20 + k / 10.0, 20 + k / 10.0);
+			WindowFitter.Fit fit = fitter.solveAndRate();
+			Assert.IsTrue(fit.isWindowFull);
+			Assert.AreEqual(10.9, fit.startTime, 1e-9);
+		}
 	}
 }
