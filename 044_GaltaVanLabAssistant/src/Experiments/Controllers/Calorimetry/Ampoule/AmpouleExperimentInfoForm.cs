@@ -307,7 +307,8 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Ampoule
 					// Reset value since this is read-only
 					if (components != null) {
 						int numComponents =  components.Count;
-						numComponentsUpDown.Value = numComponents;
+						if (numComponents >= numComponentsUpDown.Minimum)
+							numComponentsUpDown.Value = numComponents;
 					}
 				} else {
 					// Checkout is asked for only once. A successful checkout clears the handler,
