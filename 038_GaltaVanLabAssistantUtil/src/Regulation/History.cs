@@ -17,6 +17,17 @@ namespace GaltaVan.LabAssistant.Util.Regulation
          Name = name;
       }
       #endregion
+
+		public override bool Equals(object obj)
+		{
+			NamedHistory other = obj as NamedHistory;
+			return other != null && Name == other.Name;
+		}
+
+		public override int GetHashCode()
+		{
+			return Name == null ? 0 : Name.GetHashCode();
+		}
 	}
 
 	/// <summary>
@@ -34,5 +45,16 @@ namespace GaltaVan.LabAssistant.Util.Regulation
          Index = index;
       }
       #endregion
+
+		public override bool Equals(object obj)
+		{
+			IndexedHistory other = obj as IndexedHistory;
+			return other != null && Index == other.Index;
+		}
+
+		public override int GetHashCode()
+		{
+			return Index;
+		}
 	}
 }
