@@ -36,6 +36,17 @@ namespace GaltaVan.Tests.Analysis
 		}
 
 		[Test]
+		public void SimulatedCurveFollowsTheDecayWithLongSteps() {
+			KineticsCalculator.Result result = new KineticsCalculator.Result();
+			result.output.modelParameters = Model((DoubleEx)(1.0 / 3600));
+			result.output.dH = 2.0;
+			// Steps of 600 s, a sixth of the time constant: fourth order keeps to a few ppm.
+			IDoubleVector curve = KineticsCalculator.CalculateCurve(result, 0, 600, 13);
+			for (int i = 0; i < 13; i++)
+				Assert.AreEqual(2.0 / 3600 * Math.Exp(-i / 6.0), curve[i], 1e-4 * 2.0 / 3600);
+		}
+
+		[Test]
 		public void RisingHeatFlowGivesNoGuessForADecayModel() {
 			double[] times = { 0, 10, 20, 30, 40 };
 			double[] powers = { 1, 2, 3, 4, 5 };
