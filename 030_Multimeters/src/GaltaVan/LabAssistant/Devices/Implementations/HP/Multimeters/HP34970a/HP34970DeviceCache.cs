@@ -71,14 +71,14 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.HP.Multimeters.HP34970a
 		}
 
 		/// <summary>
-		/// Caches the device's answer per path. A path with no cached value reports true without
+		/// Caches the device's answer per path. A path with a cached value reports true without
 		/// asking the device.
 		/// </summary>
 		public bool HasValue(string path)
 		{
 			lock (this)
 			{
-				if (cachedValues[path] == null)  return true;
+				if (cachedValues[path] != null)  return true;
 				CBoolean res = (CBoolean) cachedHasValues[path];
 				if(res != null) return res.booleanValue();
 
