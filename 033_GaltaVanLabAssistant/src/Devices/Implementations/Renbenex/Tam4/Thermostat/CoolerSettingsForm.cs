@@ -255,8 +255,8 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat
                         device.SetPIDCooler(Double.Parse(editSetpoint.Text),
                             double.Parse(editP.Text), double.Parse(editI.Text), double.Parse(editD.Text));
                     }
-                } catch (Exception) {
-
+                } catch (Exception ex) {
+                    MessageBox.Show(ex.Message);
                     
                 }
             } finally {
