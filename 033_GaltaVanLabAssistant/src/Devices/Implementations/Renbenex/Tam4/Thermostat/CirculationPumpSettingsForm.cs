@@ -47,14 +47,14 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat
                     using (pumpData.Lock(GaltaVan.DataSets.LockType.WRITE)) {
                         this.subscriberEditPumpOutput.TransferToDataSet();
                     }
-                    // If the text is not a number, the exception is swallowed by the catch below
+                    // If the text is not a number, the exception is reported by the catch below
                     // and no value reaches the device.
                     device.SetPumpDAC(double.Parse(this.subscriberEditPumpOutput.Text));
                 }
             }
-            catch (Exception) {
+            catch (Exception ex) {
                 // Invalid number.
-                ;
+                MessageBox.Show(ex.Message);
             }
             finally {
                 Cursor.Current = Cursors.Default;
@@ -87,9 +87,9 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat
                         );
                 }
             }
-            catch (Exception) {
+            catch (Exception ex) {
                 // Invalid number.
-                ;
+                MessageBox.Show(ex.Message);
             }
             finally {
                 Cursor.Current = Cursors.Default;
@@ -160,9 +160,9 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat
                     device.SetValveDAC(double.Parse(this.subscriberEditValveOutput.Text));
                 }
             }
-            catch (Exception) {
+            catch (Exception ex) {
                 // Invalid number.
-                ;
+                MessageBox.Show(ex.Message);
             }
             finally {
                 Cursor.Current = Cursors.Default;
