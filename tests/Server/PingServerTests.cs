@@ -64,6 +64,22 @@ namespace GaltaVan.Tests.Server
 			}
 		}
 
+		[Test]
+		public void ALocalServerStartedAgainReplacesTheRunningOne()
+		{
+			AppDomain pingServerDomain = CreateDomain("PingServer");
+			try
+			{
+				pingServerDomain.DoCallBack(PingServer.StartLocalServer);
+				pingServerDomain.DoCallBack(PingServer.StartLocalServer);
+				pingServerDomain.DoCallBack(PingServer.StopLocalServer);
+			}
+			finally
+			{
+				AppDomain.Unload(pingServerDomain);
+			}
+		}
+
 		/// <summary>
 		/// The ping server and a server are two programs: here two application domains, each
 		/// with its own remoting channels.
