@@ -7,6 +7,7 @@ using NUnit.Framework;
 using AccessoryBox;
 using GaltaVan.Com.Socket;
 using GaltaVan.DataSets;
+using GaltaVan.LabAssistant.Devices.DeviceTypes.FlowControllers;
 using GaltaVan.LabAssistant.Devices;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Flow;
@@ -14,6 +15,7 @@ using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Flow.Ma
 using GaltaVan.LabAssistant.Security;
 using GaltaVan.LabAssistant.Server.Device;
 using GaltaVan.LabAssistant.UI;
+using GaltaVan.Util;
 
 namespace GaltaVan.Tests.Accessories
 {
@@ -122,6 +124,28 @@ namespace GaltaVan.Tests.Accessories
 				Assert.Less(DateTime.Now, end, "the controller did not take the total flow");
 				Thread.Sleep(100);
 			}
+		}
+
+		[Test]
+		public void ARunningHumidityRampEndsInTheFuture()
+		{
+			RunAlone(RampEnd);
+		}
+
+		private static void RampEnd()
+		{
+			MockMassFlow controller;
+			FlowDevice flow = Open(out controller);
+			flow.StartRHRamp(0, 40, 600);
+			MassFlowInterface rh = new MassFlowInterface(null, flow);
+			ScanData scan;
+			DateTime end = DateTime.Now.AddSeconds(10);
+			while ((scan = rh.CurrentScan) == null)
+			{
+				Assert.Less(DateTime.Now, end, "the ramp did not start");
+				Thread.Sleep(100);
+			}
+			Assert.Greater((scan.EndTime - AbsTime.Now).TotalSeconds, 500);
 		}
 
 		[Test]
