@@ -1809,7 +1809,7 @@ namespace GaltaVan.LabAssistant.UI
 
                 updateEditState(tableIndex);
             }
-            catch (ExclusivityDeniedException)
+            catch (TableMatrixException)
             {
                 return false;
             }
