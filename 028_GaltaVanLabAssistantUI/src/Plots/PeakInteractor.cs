@@ -581,7 +581,7 @@ namespace GaltaVan.LabAssistant.UI.Plots
 
         public override bool mouseLeave(bool handled)
         {
-            bool result = base.mouseEnter(handled);
+            bool result = base.mouseLeave(handled);
 
             HideInteractives();
             return result;
