@@ -616,7 +616,7 @@ namespace GaltaVan.LabAssistant.UI.Plots {
         	return result;
         }
         public override bool mouseLeave (bool handled) {
-        	bool result = base.mouseEnter (handled);
+        	bool result = base.mouseLeave (handled);
         	return result;
         }
 		
