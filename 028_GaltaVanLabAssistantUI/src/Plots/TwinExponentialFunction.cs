@@ -102,8 +102,10 @@ namespace GaltaVan.LabAssistant.UI.Plots
 			double linearPart = m_C * (to - from) + m_k * 0.5 * (to_rel * to_rel - from_rel * from_rel);
 
 			// "Clamp" the border values to 0 for the exponential that are not affected by the trigger value(pulse)
-			double relNoTriggerFrom = Math.Max(from - m_x0, 0);
-			double relNoTriggerTo = Math.Max(to - m_x0, 0);
+			// The eternal (HasTrigger) form has no trigger and is not clamped, as in evaluate.
+			double clamp = m_type != TwinExponentialType.HasTrigger ? 0 : double.NegativeInfinity;
+			double relNoTriggerFrom = Math.Max(from - m_x0, clamp);
+			double relNoTriggerTo = Math.Max(to - m_x0, clamp);
 			// The antiderivative of A·e^(kx) is (A/k)·e^(kx). A rate of zero gives an infinite
 			// coefficient.
 			double scA = m_A1 / m_k1;
