@@ -183,6 +183,24 @@ namespace GaltaVan.Tests.UI
         }
 
         [Test]
+        public void TextTypedOverATableRowsTextIsWrittenToTheTable()
+        {
+            // As a results table window's grid over a table with a text column.
+            GaltaVan.DataSets.TableValue table = new GaltaVan.DataSets.TableValue();
+            table.addStringColumn("name").Add("old");
+            GaltaVan.LabAssistant.UI.TableMatrix matrix = new GaltaVan.LabAssistant.UI.TableMatrix();
+            matrix.addColumn(table, "name", false);
+            // A lock reads the columns in and finds the table editable.
+            matrix.Lock();
+            matrix.Unlock();
+
+            Assert.IsNotNull(matrix.startEdit(0, 0));
+            matrix.endEdit(new SimpleGridCell(CellType.STRING, "new"));
+
+            Assert.AreEqual("new", table.getStringColumn("name")[0]);
+        }
+
+        [Test]
         public void TabAndReturnTypedInACellEndTheEditAndMoveOnBeforeTheFormsAcceptButton()
         {
             // As the Arrhenius form's heat flow grid: its Generate report button is the form's accept button.
