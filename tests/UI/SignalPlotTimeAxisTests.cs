@@ -62,6 +62,28 @@ namespace GaltaVan.Tests.UI
 		}
 
 		[Test]
+		public void ASectionedSignalPlotHasNoPointsLeftOnceItsTableIsCleared()
+		{
+			TableValue table = Signal(1000);
+			// As the plotter makes it for a table that has sections.
+			SectionizedTablePlotDataArray array = new SectionizedTablePlotDataArray(table, "time", "signal",
+				GaltaVan.LabAssistant.DataSets.TableSectionsValue.getSectionsFromTable(table, true));
+			array.AddReference();
+			array.Lock();
+			Assert.AreEqual(5, array.getNumData());
+			array.Unlock();
+			using (table.Lock(LockType.WRITE))
+			{
+				table.getTimeColumn("time").Clear();
+				table.getDoubleColumn("signal").Clear();
+				table.getConnectionColumn().Clear();
+			}
+			array.Lock();
+			Assert.AreEqual(0, array.getNumData());
+			array.Unlock();
+		}
+
+		[Test]
 		public void ARangeMadeWithoutBoundsHasNone()
 		{
 			// As the plotter's entries and the open baseline section of an integral hold it.
