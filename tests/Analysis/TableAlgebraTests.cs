@@ -74,5 +74,20 @@ namespace GaltaVan.Tests.Analysis
 			Assert.AreEqual(new double[] { 0, 10, 20, 30 }, rows[0]);
 			Assert.AreEqual(new double[] { 1, 2, 3, 4 }, rows[1]);
 		}
+
+		[Test]
+		public void ShiftedTableFollowsEachChangeOfASourceValue() {
+			TableValue source = Source(new double[] { 100, 110, 120 }, new double[] { 1, 2, 3 });
+			TableValue shifted = CoordShiftFactory.CreateShift(new ExternalValue(source), "value", "time", false);
+			CoordShiftFactory.SetShift(shifted, 100);
+			Calculated(shifted);
+			// A corrected value, twice: the second correction must not meet the first one's cache.
+			for (int k = 1; k <= 2; k++) {
+				using (source.Lock(LockType.WRITE)) {
+					source.getDoubleColumn("value")[1] = 10 * k;
+				}
+				Assert.AreEqual(new double[] { 1, 10 * k, 3 }, Calculated(shifted)[1]);
+			}
+		}
 	}
 }
