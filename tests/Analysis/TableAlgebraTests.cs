@@ -89,5 +89,17 @@ namespace GaltaVan.Tests.Analysis
 				Assert.AreEqual(new double[] { 1, 10 * k, 3 }, Calculated(shifted)[1]);
 			}
 		}
+
+		[Test]
+		public void IndexCombinationEndsWithItsShortestSource() {
+			TableValue a = Source(new double[] { 0, 10, 20 }, new double[] { 1, 2, 3 });
+			TableValue b = Source(new double[] { 0, 10 }, new double[] { 10, 20 });
+			TableValue sum = LinearComboFactory.CreateLinearCombination(TableCalculator.DefaultColumnInfoData,
+				new ExternalValue(a), 1, "value", new ExternalValue(b), 1, "value", false);
+			TableCalculator.GetTableCalculator(sum).WaitForIdleUpdateDone();
+			using (sum.Lock(LockType.READ)) {
+				Assert.AreEqual(new double[] { 11, 22 }, sum.getDoubleColumn(TableCalculator.GetKeyDataColumn(sum)).ToArray());
+			}
+		}
 	}
 }
