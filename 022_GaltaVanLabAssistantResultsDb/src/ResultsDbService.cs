@@ -31,7 +31,7 @@ namespace GaltaVan.LabAssistant.ResultsDb
 
 		/// <summary>
 		/// Arguments ("/U&lt;connection&gt;": the security server) are handed to the server before
-		/// Init starts it. A failed start is logged; the service still runs.
+		/// Init starts it. A failed start is logged and rethrown, so the service reports no start.
 		/// </summary>
 		protected override void OnStart(string[] args)
 		{
@@ -45,6 +45,7 @@ namespace GaltaVan.LabAssistant.ResultsDb
 			catch (Exception ex)
 			{
 				logger.Error("Failed to start service. An exception was thrown.", ex);
+				throw;
 			}
 		}
 
