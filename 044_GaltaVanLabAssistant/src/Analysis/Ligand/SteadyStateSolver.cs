@@ -22,8 +22,6 @@ namespace GaltaVan.LabAssistant.Analysis.Ligand
         private double[] newtonRightside;
         private double[][] newtonMatrix;
         private double[] stepVec;
-        // Factor applied to the side product in the current residual; read by addDerivatives.
-        private double derivativeScale;
 
         /// <summary>
         /// Records that a substance takes part in reaction indexReaction; negative marks a
@@ -383,9 +381,10 @@ namespace GaltaVan.LabAssistant.Analysis.Ligand
 
         /// <summary>
         /// Adds the derivative of one side's product with respect to every extent, using d(prod)/du
-        /// = prod*n/u and du/dx = stoichiometric coefficient.
+        /// = prod*n/u and du/dx = stoichiometric coefficient. scale is the factor applied to the
+        /// side's product in the residual, so fullProduct is that product times scale.
         /// </summary>
-        private void addDerivatives(AnalysedComponent[] components, double fullProduct, double[] derivativesOut)
+        private void addDerivatives(AnalysedComponent[] components, double scale, double fullProduct, double[] derivativesOut)
         {
             for(int i = 0;i < components.Length;i++)
             {
@@ -400,7 +399,7 @@ namespace GaltaVan.LabAssistant.Analysis.Ligand
                     coeff = fullProduct * component.numericCount / u;
                 else
                 {
-                    coeff = derivativeScale * component.numericCount * Math.Pow(u, component.numericCount - 1);
+                    coeff = scale * component.numericCount * Math.Pow(u, component.numericCount - 1);
                     for(int m = 0;m < components.Length;m++)
                         if(m != i)
                             coeff *= Math.Pow(substances[components[m].indexSubstance].lastFreeConcentration, components[m].numericCount);
@@ -458,10 +457,8 @@ namespace GaltaVan.LabAssistant.Analysis.Ligand
                 newtonRightside[i] = concentrationsOnLeft * eq.bindingConstant - concentrationsOnRight;
 
                 clearDerivatives(newtonMatrix[i]);
-                derivativeScale = eq.bindingConstant;
-                addDerivatives(eq.left, concentrationsOnLeft * eq.bindingConstant, newtonMatrix[i]);
-                derivativeScale = -1;
-                addDerivatives(eq.right, -concentrationsOnRight, newtonMatrix[i]);
+                addDerivatives(eq.left, eq.bindingConstant, concentrationsOnLeft * eq.bindingConstant, newtonMatrix[i]);
+                addDerivatives(eq.right, -1, -concentrationsOnRight, newtonMatrix[i]);
             }
         }
 
