@@ -129,15 +129,6 @@ namespace GaltaVan.LabAssistant.Util.Regulation {
 			return m_matrixContext.Create(products);
 		}
 
-		static double[,] CreateRowMatrix(double[] row) {
-			int width = row.Length;
-			double[,] matrix = new double[1, width];
-			for (int i = 0; i < width; i++) {
-				matrix[0, i] = row[i];
-			}
-			return matrix;
-		}
-
 		private static double[,] CreateColumnMatrix(double[] column) {
 			int height = column.Length;
 			double[,] matrix = new double[height, 1];
