@@ -101,7 +101,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry {
 					EnableTimer = (baselineData != null);
 					break;
 				case 8:
-					UpdateMiniPlotter( false, ClientCache.StabilityShowSignalsState );
+					UpdateMiniPlotter( true, ClientCache.StabilityShowSignalsState );
 					ShowPlotter = true;
 					baselineData = ClientCache.Wizard.BaselineDataProvider;
 					EnableTimer = (baselineData != null);
