@@ -453,7 +453,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.FlowControl.
 
 					// The first scalar axis with these types is used for x. Any later match is
 					// ignored.
-					if( xAxis == null && scalarAxis.AxisType == AxisType.ELAPSED && scalarAxis.UnitType == AxisUnitType.WATTS) {
+					if( xAxis == null && scalarAxis.AxisType == AxisType.ELAPSED) {
 						xAxis = scalarAxis;
 					}
 
