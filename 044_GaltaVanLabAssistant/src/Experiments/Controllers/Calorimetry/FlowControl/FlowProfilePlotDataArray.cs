@@ -22,13 +22,14 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.FlowControl
 		public FlowProfilePlotDataArray(FlowProfile profile)
 		{
 			this.profile = profile;
+			listener = new Listener(this);
 		}
 
 		public FlowProfilePlotDataArray(FlowProfileMatrix matrix)
 		{
 			this.matrix = matrix;
-			// Only the matrix constructor creates the listener. With the profile constructor, any
-			// use of RHTable or a temperature table while active would pass a null listener.
+			// Both constructors create the listener, so any use of RHTable or a temperature table
+			// while active passes a valid listener.
 			listener = new Listener(this);
 		}
 
