@@ -136,7 +136,7 @@ namespace GaltaVan
 			{
 				TableRawData resampledData = Resample(sourceData, numRequestedDatas);
 
-				AdaptiveSplineReducer splineReducer = new AdaptiveSplineReducer(abortQueries, splineWeight, 0);
+				AdaptiveSplineReducer splineReducer = new AdaptiveSplineReducer(abortQueries, splineWeight, indexYColumn);
 				TableRawData splinePoints = splineReducer.ReduceAndOptimize(resampledData, nSplinePoints, progressListener);
 
 				SplineFunction spline = new SplineFunction(splinePoints, splineWeight);
