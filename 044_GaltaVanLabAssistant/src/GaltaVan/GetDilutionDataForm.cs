@@ -331,6 +331,7 @@ public class GetDilutionDataForm : System.Windows.Forms.Form
 					// selection.
 					currentDataSet = null;
 					m_chosenResultsDoc = null;
+					integralsList.Items.Clear();
 				}
 	
 				UpdateResultsSources();
