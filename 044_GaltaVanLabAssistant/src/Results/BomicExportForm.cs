@@ -105,7 +105,9 @@ namespace GaltaVan.LabAssistant.Results
 			// Read after the rebuild, because the positions of the checked items shift when
 			// signals are filtered out.
 			this.selectedSignals = new int[ signalsList.CheckedIndices.Count ];
-			signalsList.CheckedIndices.CopyTo(this.selectedSignals, 0);
+			for (int i = 0; i < this.selectedSignals.Length; i++) {
+				this.selectedSignals[i] = Array.IndexOf(signalInfos, signalsList.CheckedItems[i]);
+			}
 			
 			signalsList.EndUpdate();
 
@@ -586,12 +588,12 @@ namespace GaltaVan.LabAssistant.Results
 					count++;
 				}
 			}
-			// The stored values are positions in the visible list, not indices into signalInfos.
+			// The stored values are indices into signalInfos, not positions in the visible list.
 			selectedSignals = new Int32[count];
 			int index = 0;
 			for (int i = 0; i < selGarr.Length; i++) {
 				if (selGarr[i]) {
-					selectedSignals[index++] = i;
+					selectedSignals[index++] = Array.IndexOf(signalInfos, signalsList.Items[i]);
 				}
 			}
 
