@@ -746,7 +746,7 @@ namespace GaltaVan.LabAssistant.Results
 					currTime = endTime;
 					currValue = scanner.interpolate(yColumn, currTime);
 				}
-				if (!double.IsNaN(currValue)) {
+				if (!double.IsNaN(currValue) && !double.IsNaN(prevValue)) {
 					// Energy is the trapezoid-rule integral of heat flow over time, so watts times
 					// seconds give joules; NaN samples add nothing but still become the previous
 					// point.
