@@ -7,6 +7,7 @@ using GaltaVan.Util;
 using System.IO;
 using System.IO.Compression;
 using System.Data;
+using System.Globalization;
 
 namespace GaltaVan.LabAssistant.Devices.Protocols.RS485
 {
@@ -286,6 +287,7 @@ namespace GaltaVan.LabAssistant.Devices.Protocols.RS485
                 return;
 
             isRunning = true;
+            shouldTerminate = false;
             ThreadEx test = new ThreadEx(new System.Threading.ThreadStart(Poll));
             test.Start();
             System.Console.WriteLine("USBBus.Start returned");
@@ -829,8 +831,8 @@ namespace GaltaVan.LabAssistant.Devices.Protocols.RS485
         }
 
         /// <summary>
-        /// Every value is stored as its ToString text. For a double this follows the current
-        /// culture, while LoadValue parses doubles with en-US rules.
+        /// Every value is stored as its invariant-culture text, so a double uses a dot as the
+        /// decimal separator, matching the en-US rules LoadValue parses doubles with.
         /// </summary>
         internal void SaveValue(ref DataSet settingsDataSet, string Section, string Name, object Value)
         {
@@ -844,7 +846,7 @@ namespace GaltaVan.LabAssistant.Devices.Protocols.RS485
 
                     if (settingsRow != null)
                     {
-                        settingsRow["Value"] = Value.ToString();
+                        settingsRow["Value"] = Convert.ToString(Value, CultureInfo.InvariantCulture);
                     }
                     else
                     {
@@ -852,7 +854,7 @@ namespace GaltaVan.LabAssistant.Devices.Protocols.RS485
 
                         newRow["Section"] = Section;
                         newRow["Name"] = Name;
-                        newRow["Value"] = Value.ToString();
+                        newRow["Value"] = Convert.ToString(Value, CultureInfo.InvariantCulture);
                         settingsTable.Rows.Add(newRow);
                     }
                 }
@@ -1003,9 +1005,9 @@ namespace GaltaVan.LabAssistant.Devices.Protocols.RS485
             UInt32 driverError = 1;
             UInt32[] tempBuff = null;
 
-            try
+            lock ( this )
             {
-                lock ( this )
+                try
                 {
                     System.Console.WriteLine("ReadCurrentData: EnterLock");
                     bPipeOpen = device.OpenPipe( this.deviceName ) == 0;
@@ -1139,12 +1141,12 @@ namespace GaltaVan.LabAssistant.Devices.Protocols.RS485
                         }
                     }
                 }
-            }
-            finally 
-            {
-                if ( bPipeOpen ) 
+                finally 
                 {
-                    device.ClosePipe();
+                    if ( bPipeOpen ) 
+                    {
+                        device.ClosePipe();
+                    }
                 }
             }
             
@@ -1162,9 +1164,9 @@ namespace GaltaVan.LabAssistant.Devices.Protocols.RS485
             UInt32 driverError = 1;
             UInt32[] tempBuff = null;
 
-            try 
+            lock ( this ) 
             {
-                lock ( this ) 
+                try 
                 {
                     System.Console.WriteLine("WriteControlSettings: EnterLock");
                     bPipeOpen = device.OpenPipe( this.deviceName ) == 0;
@@ -1297,14 +1299,14 @@ namespace GaltaVan.LabAssistant.Devices.Protocols.RS485
                         }
                     }
                 }
-            }
-            finally 
-            {
-                if ( bPipeOpen ) 
+                finally 
                 {
-                    device.ClosePipe();
+                    if ( bPipeOpen ) 
+                    {
+                        device.ClosePipe();
+                    }
                 }
-            }           
+            }
             System.Console.WriteLine("WriteControlSettings: LeaveLock");
 
             return driverError == 0;
