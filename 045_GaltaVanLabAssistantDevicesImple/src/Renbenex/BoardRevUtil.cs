@@ -54,13 +54,13 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex
 		{
 			if (strRev == null)
 				return IntEx.Undefined;
-			// Everything after the first "rev" is parsed, so "320102_91_rev_1" gives "_1".
-			// int.Parse rejects that, and the result is Undefined.
+			// Everything after the first "rev" is parsed, with a leading underscore skipped,
+			// so "320102_91_rev_1" gives "1".
 			int i = strRev.IndexOf("rev");
 			if (i < 0)
 				// Old nano boards has no rev, default 0.
         return (IntEx)0;
-			string s = strRev.Substring(i + 3);
+			string s = strRev.Substring(i + 3).TrimStart('_');
 			try
 			{
 				int ii = int.Parse(s);
