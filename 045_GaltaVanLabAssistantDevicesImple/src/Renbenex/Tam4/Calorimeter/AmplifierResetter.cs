@@ -72,7 +72,11 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
 			
 			try {
 				this.state = STATE_NONE;
-				server.calorimeterRPC.SetBitMux(BITMUX_LOW_GAIN);
+				try {
+					server.calorimeterRPC.SetBitMux(BITMUX_LOW_GAIN);
+				}
+				catch (RPCException) {
+				}
 				server.removeGainOverride(this);
 				server.calorimeterRPC.removeListener(listener);
 				this.isResetting = false;
