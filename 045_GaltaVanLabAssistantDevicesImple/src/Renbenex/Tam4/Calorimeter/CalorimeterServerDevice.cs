@@ -1085,12 +1085,24 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
 					}
 					
 					// startup runs outside the lock on owner, so the long RPC sequence does not
-					// block other connection callbacks. The snooper unsubscribes first so no later
-					// connection reaches it.
+					// block other connection callbacks. The snooper unsubscribes once startup has
+					// succeeded; after a failure it stays subscribed, so the next connection retries.
 					if ( startItUp )
 					{
-						RemoteDeviceManager.removeSubscriber( this );
-						owner.startup();
+						try
+						{
+							owner.startup();
+							RemoteDeviceManager.removeSubscriber( this );
+						}
+						catch ( RPCException e )
+						{
+							Unexpected.exception( e );
+							
+							lock( owner )
+							{
+								owner.isStarted = false;
+							}
+						}
 					}
 					
 				}
