@@ -927,6 +927,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
 					calorimeterRPC.SetHeatflowCorrection(gain, -offset);
 				} else {
 					this.localHeatflowOffset = this.pendingLocalHeatflowOffset;
+					this.isHeatflowCorrectionCallbackPending = false;
 				}
 				if (calorimeterRPC.implements("EnableVeryLowGainAB")) {
 					bool hasVeryLowGainAB = this.device.HasVeryLowGain;
