@@ -664,7 +664,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
 				}
 			}
 			TransmitControlledRegulation(agitation, pureBaseline, 
-				m_outputBaseline, time);
+				m_hasTimeLastParameterSet ? m_outputBaseline : null, time);
 		}
 
 		private void CalculateAndSetRegulation(double time) {
