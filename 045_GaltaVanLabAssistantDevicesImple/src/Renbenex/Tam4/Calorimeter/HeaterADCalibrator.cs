@@ -236,6 +236,18 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
 				catch( Exception e )
 				{
 					Unexpected.exception( e );
+					this.isCalibrating = false;
+					this.state = STATE_NONE;
+					this.indexCurrentHeater = -1;
+					try
+					{
+						this.restoreState();
+						this.server.device.calorimeterData.setBoolean( "volatileData.publicData.stateData.isCalibratingHeaterAD", false );
+					}
+					catch( Exception e2 )
+					{
+						Unexpected.exception( e2 );
+					}
 				}
 			}
 		}
