@@ -156,10 +156,16 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
 					// back.
 					for (int index = 0; index < averagers.Length; index++)
 						averagers[index] = null;
+					for (int heater = 0; heater < gainCalculators.Length; heater++)
+					{
+						if (gainCalculators[heater] != null)
+							gainCalculators[heater] = new GainCalculator();
+					}
 					state = STATE_STARTING;
 				}
 				catch (RPCException)
 				{
+					RestoreState();
 				}
 			}
 		}
@@ -476,15 +482,21 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
 								DataSet data = getHeaterData(heater);
 								double temperature = server.getTemperature(AbsTime.Undefined);
 								AcquiredLock dataLock = data.Lock(3);
-								data.setFloat("resistance", (DoubleEx)constants.resistance);
-								data.setFloat("currentReference", (DoubleEx)constants.currentReference);
-								data.setTime("timeLastCalibration", timeStartCalibration.ToDouble());
-								// A NaN temperature is stored as null rather than as NaN.
-								if (!double.IsNaN(temperature))
-									data.setFloat("temperatureLastCalibration", (DoubleEx)temperature);
-								else
-									data.setFloat("temperatureLastCalibration", (CDouble)null);
-								dataLock.Unlock();
+								try
+								{
+									data.setFloat("resistance", (DoubleEx)constants.resistance);
+									data.setFloat("currentReference", (DoubleEx)constants.currentReference);
+									data.setTime("timeLastCalibration", timeStartCalibration.ToDouble());
+									// A NaN temperature is stored as null rather than as NaN.
+									if (!double.IsNaN(temperature))
+										data.setFloat("temperatureLastCalibration", (DoubleEx)temperature);
+									else
+										data.setFloat("temperatureLastCalibration", (CDouble)null);
+								}
+								finally
+								{
+									dataLock.Unlock();
+								}
 								if (calibrationLog != null)
 								{
 									CalibrationLogEntry entry = calibrationLog.beginComment();
