@@ -148,7 +148,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
 					case CalorimeterType.TypeMacroCal:
 						calibrationPower = extended ? DefaultCalibrationPowerExtendedMacroCal : DefaultCalibrationPowerMacroCal;
 						expectedUtoP = 2.5;
-						calculator.IntegralDuration = IntegralDurationMacroCal;
+						calculator.IntegralDuration = extended ? IntegralDurationExtendedMacroCal : IntegralDurationMacroCal;
 						pulseDuration = extended ? PulseDurationExtendedMacroCal : PulseDurationMacroCal;
 						integralDuration = extended ? IntegralDurationExtendedMacroCal : IntegralDurationMacroCal;
 						break;
