@@ -63,6 +63,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
 				// empty result is returned.
 				int actualLength = Math.Min(length, owner.additionalData.Length-offset);
 				if ( actualLength < 0 ) actualLength = 0;
+				if ( actualLength == 0 ) return "";
 				string ret = owner.additionalData.Substring(offset, actualLength);
 				return ret;
 			}
