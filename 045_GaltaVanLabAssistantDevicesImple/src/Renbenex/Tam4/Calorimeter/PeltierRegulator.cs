@@ -796,6 +796,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
 					// A failing regulated-mode call turns continuous heating off for good, so
 					// later iterations fall back to direct DA output.
 					this.canHeatCycle = false;
+					this.shouldHeatCycle = false;
 				}
 			} else {
 				if (canHeatCycle && isHeatCycleEnabled) {
