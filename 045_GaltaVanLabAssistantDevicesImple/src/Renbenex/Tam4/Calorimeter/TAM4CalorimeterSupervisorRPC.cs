@@ -56,22 +56,23 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
 		{
 			lock(this)
 			{
-				// Compacts the kept entries to the front of the existing array. It then copies the
+				// Compacts the kept entries to the front of a scratch array. It then copies the
 				// first newCount entries into an array of exactly that length. Example: with [A,
 				// B, A] and A removed, newCount is 1 and the result is [B].
 				int newCount = 0;
+				TAM4CalorimeterSupervisorListener[] kept = new TAM4CalorimeterSupervisorListener[listeners.Length];
 
 				for(int i = 0; i < listeners.Length; i++)
 				{
 					// Uses reference equality, so only the same instance is removed, not an
 					// equal-looking one.
 					if(listeners[i] != listener)
-						listeners[newCount++] = listeners[i];
+						kept[newCount++] = listeners[i];
 				}
 
 				TAM4CalorimeterSupervisorListener[] newListeners = new TAM4CalorimeterSupervisorListener[newCount];
 				for(int i = 0; i < newCount; i++)
-					newListeners[i] = listeners[i];
+					newListeners[i] = kept[i];
 
 				listeners = newListeners;					
 			}
