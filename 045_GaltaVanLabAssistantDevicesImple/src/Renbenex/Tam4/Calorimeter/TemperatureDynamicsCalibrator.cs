@@ -263,6 +263,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
 					}
 
 					sequencer=new Sequencer();
+					isNudgeSequenceStarted=false;
 					pendingShouldStartNextAction=false;
 					// -1 means no nudge phase is active yet; actionStarted sets the real index.
 					indexCurrentAction=-1;
@@ -355,10 +356,12 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
 				catch( GaltaVan.LabAssistant.Devices.Com.Rpc.RPCException e )
 				{
 					logException( e );
+					restoreState();
 				}
 				catch( DataSetException c )
 				{
 					logException( c );
+					restoreState();
 				}
 			}
 		}
