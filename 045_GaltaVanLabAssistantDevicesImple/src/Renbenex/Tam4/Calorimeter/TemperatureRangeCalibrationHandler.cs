@@ -123,6 +123,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
                 owner.server.AddPeltierModeOverride(owner.peltierModeContext, PeltierMode.Heatsink);
                 owner.server.PeltierRegulator.AddUseUIConstantsOverride(owner);
                 owner.server.ActivateHeatsinkRegulator(); //will be deactivated by PeltierDoneCondition
+                owner.isHeatsinkActivated = true;
                 owner.server.PeltierRegulator.ForceUseUOffset(0.0);  // constant power
 
             }
@@ -152,6 +153,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
                 owner.server.RemovePeltierModeOverride(owner.peltierModeContext);
                 owner.server.PeltierRegulator.RemoveUseUIConstantsOverride(owner);
                 owner.server.DeactivateHeatsinkRegulator();
+                owner.isHeatsinkActivated = false;
             }
 
             public bool isSatisfied() {
@@ -521,6 +523,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
         private Sequencer sequencer;
         private bool isDone = false;
         private bool isAborted = false;
+        private bool isHeatsinkActivated = false;
         private TemperatureNudgeSequence pendingNudgeSequence;
 
         private PollWatchdog stabilityWatchdog; // stability timeout
@@ -578,6 +581,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
                     calibrationLog.addComment(e.Message);
                 }
             }
+            stabilityCondition = new StabilityCondition(STABILITY_WINDOW_WIDTH, STABILITY_HEATFLOW_STDDEV_THRESHOLD);
 
             listener = new TemperatureRangeCalibrationHandler.Listener(this);
             nudger = new TemperatureRangeCalibrationHandler.Nudger(this);
@@ -802,6 +806,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
             server.RemovePeltierModeOverride(this);
             server.RemovePeltierModeOverride(peltierModeContext);
             server.PeltierRegulator.RemoveUseUIConstantsOverride(this);
+            if (isHeatsinkActivated) server.DeactivateHeatsinkRegulator();
             isAborted = true;
         }
 
