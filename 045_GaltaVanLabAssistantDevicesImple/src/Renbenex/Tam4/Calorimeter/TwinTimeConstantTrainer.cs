@@ -36,9 +36,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
 		protected
 		override CalibrationResults solve()
 		{
-			nAddedData ++;
-
-			if (nAddedData<6)
+			if (nAddedData<5)
 				return null;
 
 			double[] solution = fitter.solve();
