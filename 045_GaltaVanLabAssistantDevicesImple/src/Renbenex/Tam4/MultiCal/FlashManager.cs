@@ -275,7 +275,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal
 						return;
 					}
 
-					MultiCalorimeterServerDevice.ADReference adReference1_1 = new MultiCalorimeterServerDevice.ADReference (adReference1.IndexRPC, adReference1.IndexAD);
+					MultiCalorimeterServerDevice.ADReference adReference1_1 = new MultiCalorimeterServerDevice.ADReference (adReference1.IndexRPC, adReference1.IndexAD + 6);
 
 					DataSet multicalorimeterData = m_owner.m_server.device.multicalorimeterData;
 					DataSet privateADHardwareData = m_owner.m_server.device.GetPrivateADHardwareData (m_indexCalorimeter);
@@ -639,7 +639,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal
 						return;
 					}
 
-					MultiCalorimeterServerDevice.ADReference adReference1 = new MultiCalorimeterServerDevice.ADReference (adReference.IndexRPC, adReference.IndexAD);
+					MultiCalorimeterServerDevice.ADReference adReference1 = new MultiCalorimeterServerDevice.ADReference (adReference.IndexRPC, adReference.IndexAD + 6);
 
 					DataSet multicalorimeterData = m_owner.m_server.device.multicalorimeterData;
 
