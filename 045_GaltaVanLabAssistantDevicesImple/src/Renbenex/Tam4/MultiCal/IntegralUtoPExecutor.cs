@@ -270,6 +270,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal
 				{
 					server.device.SupervisorRPC.removeListener(listener);
 					server.OnRawRemove(indexCalorimeter, new RawSignalHandler(OnRaw));
+					server.setOutputPower(indexCalorimeter, referenceSide, 0, false);
 					
 					this.isCalibrating = false;
 					RestoreState();
