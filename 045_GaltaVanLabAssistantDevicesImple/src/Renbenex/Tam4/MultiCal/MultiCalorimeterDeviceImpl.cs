@@ -244,7 +244,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal {
 
 			for ( int i = 0; i < GetNumCalorimeters(); i++ ) {
 				SerializableValue deviceInfo = GetDeviceInformation ( i );
-				summaries.Add( new SubDeviceInfoSummary("Ch " + (i + 1), aids[i], deviceInfo ) );
+				summaries.Add( new SubDeviceInfoSummary("Ch " + (i + 1), GetDeviceAcoId( i.ToString( CultureInfo.InvariantCulture ) ), deviceInfo ) );
 			}
 			
 			return summaries.ToArray();
