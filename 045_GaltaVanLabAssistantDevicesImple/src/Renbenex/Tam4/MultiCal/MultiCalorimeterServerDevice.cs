@@ -371,7 +371,19 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal
 
 						// Startup runs outside the lock because it calls into managers that may
 						// call back into this device.
-						owner.Startup();
+						try
+						{
+							owner.Startup();
+						}
+						catch (RPCException e)
+						{
+							// Lets a later connection event try the startup again.
+							lock (owner)
+							{
+								owner.isStarted = false;
+							}
+							Unexpected.exception(e);
+						}
 					}
 				}
 				catch (RPCException)
@@ -2115,7 +2127,9 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal
 				ADReference referenceElement = m_adReferences[i];
 				if (referenceElement != null
 					&&
-					referenceElement.IndexRPC == indexRPC)
+					referenceElement.IndexRPC == indexRPC
+					&&
+					!indices.Contains(referenceElement.IndexAD))
 				{
 					indices.Add(referenceElement.IndexAD);
 				}
