@@ -128,6 +128,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal
 		private int indexExternallyMeasuredCalorimeter = -1;
 		private Intervaller bathTempCollectIntervaller = new Intervaller( BathCollectInterval );
 		private int indexRPCExternalHeater = -1;
+		private int indexADExternalHeater = -1;
 
 		private readonly object eventSyncRoot = new object();
 		private readonly TrackedMonitor linTransformSyncRoot = new TrackedMonitor();
@@ -2167,18 +2168,20 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal
 		{
 			ICalibrator cur = currentExternalCalibrator;
 			int indexRPC = indexRPCExternalHeater;
-			// The external input is released only once its calibrator has finished. It resets AD
-			// input 1 of the unit rather than the calorimeter's own input.
+			int indexAD = indexADExternalHeater;
+			// The external input is released only once its calibrator has finished. It resets the
+			// AD input that was routed to the external source.
 			if( cur != null && !cur.IsActive && indexRPC >= 0 )
 			{
 				var rpcConnection = device.GetMultiCalorimeterRPC( indexRPC );
 				if( rpcConnection != null )
 				{
-					rpcConnection.selectMeasurementInput( 1, false, EXTERNAL_INPUT_NORMAL );
+					rpcConnection.selectMeasurementInput( 1 + indexAD, false, EXTERNAL_INPUT_NORMAL );
 				}
 
 				currentExternalCalibrator = null;
 				indexRPCExternalHeater = -1;
+				indexADExternalHeater = -1;
 			}
 		}
 
@@ -2202,6 +2205,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal
 				{
 					bool isReference;
 					int indexExternalRPC = -1;
+					int indexExternalAD = -1;
 
 					switch( side )
 					{
@@ -2224,6 +2228,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal
 							if( adRef != null )
 							{
 								indexExternalRPC = adRef.IndexRPC;
+								indexExternalAD = adRef.IndexAD;
 								var rpcConnection = device.GetMultiCalorimeterRPC( indexExternalRPC );
 								// Routes this calorimeter's input to the external heater source
 								// (operation 10) for the duration of the pulse.
@@ -2244,6 +2249,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal
 					{
 						currentExternalCalibrator = calibrator;
 						indexRPCExternalHeater = indexExternalRPC;
+						indexADExternalHeater = indexExternalAD;
 					}
 				}
 
