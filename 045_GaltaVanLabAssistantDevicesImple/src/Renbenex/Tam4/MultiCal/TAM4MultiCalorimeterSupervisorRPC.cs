@@ -74,16 +74,17 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal {
             TAM4MultiCalorimeterSupervisorListener[] tmp;
             lock(this) {
                 pos = 0;
+                TAM4MultiCalorimeterSupervisorListener[] kept = new TAM4MultiCalorimeterSupervisorListener[listeners.Length];
                 for(i = 0; i < listeners.Length; i++) {
-                    // Compacts the kept entries to the front of the current array. pos ends up as
+                    // Compacts the kept entries to the front of a new array. pos ends up as
                     // the count of entries that remain.
-                    if(listeners[i] != (listener)) listeners[pos++] = listeners[i];
+                    if(listeners[i] != (listener)) kept[pos++] = listeners[i];
                 }
                 // The compacted prefix is copied into an array of exactly pos entries, so
                 // listeners.Length always equals the number of registered listeners.
                 tmp = new TAM4MultiCalorimeterSupervisorListener[pos];
                 for(i = 0; i < pos; i++) {
-                    tmp[i] = listeners[i];
+                    tmp[i] = kept[i];
                 }
                 listeners = tmp;
             }
