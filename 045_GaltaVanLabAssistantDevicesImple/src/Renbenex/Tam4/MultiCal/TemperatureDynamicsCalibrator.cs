@@ -267,6 +267,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal {
                     }
 
                     sequencer = new Sequencer();
+                    isNudgeSequenceStarted = false;
                     pendingShouldStartNextAction = false;
                     indexCurrentAction = -1;
                     int numCalibrationLoops = NUM_CALIBRATIONLOOPS;
