@@ -711,7 +711,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal
 						VectorValue source = temperatureDataVectors[i];
 
 						DataSet cal = server.device.GetPrivateADHardwareData(indexCalorimeter);
-						VectorValue dest = cal.getVector("temperatureCalibrationVector");
+						VectorValue dest = (cal != null) ? cal.getVector("temperatureCalibrationVector") : null;
 
 						if(dest != null) {
 							for(int li = 0; li < source.Count; li++) {
