@@ -145,7 +145,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat
             get
             {
                 bool haveCalData = false;
-                bool mustCalibrate = true;
+                bool mustCalibrate = false;
 
                 // The calibration vector is read from the private persistent data, and its element
                 // count decides the reported state.
