@@ -696,8 +696,9 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat
                 thermostatData.setFloat("persistentData.publicData.finalTemperature", targetTemperature);
                 usbBus.SetTargetTemperature(targetTemperature);
             }
-            catch (Exception) {
-
+            catch (Exception e) {
+                Unexpected.exception(e);
+                throw;
             }
         }
 
