@@ -288,7 +288,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4
             {
                 TwinUtoPTrainer.CalibrationResults results = new TwinUtoPTrainer.CalibrationResults();
                 results.uToPMeasurement = solution[2];
-                results.uToPReference = solution[3];
+                results.uToPReference = -solution[3];
                 // The offset is evaluated at the last accepted time, with its linear drift
                 // included. Then it is converted from power to voltage units. For example, with
                 // c0=0.2, c1=0.001, t=100 and gain 2, uOffset = -(0.2+0.1)/2 = -0.15.
