@@ -471,6 +471,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers {
 		protected override void OnHandleCreated(EventArgs e) {
 			// The first layout happens once the handle exists, applying the Show* and AutoResize
 			// values set before then.
+			base.OnHandleCreated(e);
 			UpdateControls();
 		}
 		
