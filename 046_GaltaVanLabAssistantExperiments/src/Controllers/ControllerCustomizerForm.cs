@@ -225,8 +225,11 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers {
 					LabAssistantCore.ApplicationName, MessageBoxButtons.YesNoCancel, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1);
 				if(r == DialogResult.Cancel)
 					e.Cancel = true;
-				else if(r == DialogResult.Yes)
+				else if(r == DialogResult.Yes) {
 					SaveController(false);
+					if(modified)
+						e.Cancel = true;
+				}
 			}
 		}
 			
