@@ -170,8 +170,8 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers
 	}
 
 	/// <summary>
-	/// Reuses the generic wizard initializer and category, and changes only the name, description
-	/// and controller class.
+	/// Reuses the generic wizard initializer and category, and changes only the name, description,
+	/// controller class and multiple-results flag.
 	/// </summary>
 	public class SingleResultsGenericExperimentControllerInfo : GenericExperimentControllerInfo
 	{
@@ -179,6 +179,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers
 		{
 			name = LabAssistantResources.GetDefaultString("ew_GenericSingle");
 			description = LabAssistantResources.GetDefaultString("ew_GenericSingleDescr");
+			generatesMultipleResults = false;
 			controllerClass = typeof(SingleResultsGenericExperimentController);
 		}
 	}
