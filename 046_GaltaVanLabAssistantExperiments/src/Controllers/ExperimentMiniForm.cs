@@ -143,7 +143,8 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers
             {
                 // Both handlers are removed on the cache object fetched in the constructor, so it
                 // does not keep calling a disposed form.
-                clientCache.ExperimentTransferred -= new EventHandler(clientCache_ExperimentTransferred);
+                if (clientCache != null)
+                    clientCache.ExperimentTransferred -= new EventHandler(clientCache_ExperimentTransferred);
 
                 if (clientCache is ExperimentWizardClientCache)
                     (clientCache as ExperimentWizardClientCache).WizardStateChanged -= new EventHandler(clientCache_WizardStateChanged);
@@ -339,9 +340,9 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers
 					if (showSignalsState != null)
 						showSignalsState.StateChanged += new EventHandler(showSignalsState_StateChanged);
 
-					// This dereferences the new value, so assigning null here throws after the
-					// handler is detached.
-					tablePlotter.InitialState = showSignalsState.State;
+					// The initial state is taken from the new value only when there is one.
+					if (showSignalsState != null)
+						tablePlotter.InitialState = showSignalsState.State;
 
 					UpdateTimeAxis();
 				}
@@ -397,8 +398,8 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers
 		private void UpdateTimeAxis()
 		{
 			// Nothing is done until a plot update has found a time axis; tablePlotter_PlotUpdated
-			// calls this again once one exists.
-			if (currTimeAxis != null)
+			// calls this again once one exists. Without a signals state there is nothing to apply.
+			if (currTimeAxis != null && showSignalsState != null)
 			{
 				AbsTime startTime = showSignalsState.StartTime;
 				// A valid start time pins the left edge of the axis. Otherwise a valid range
