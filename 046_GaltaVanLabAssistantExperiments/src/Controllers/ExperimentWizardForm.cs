@@ -330,7 +330,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers {
 		}
 
 		public override bool IsLastPage {
-			get { return Wizard.IsFirstPage; }
+			get { return Wizard.IsLastPage; }
 		}
 
 		public override bool NextEnabled {
