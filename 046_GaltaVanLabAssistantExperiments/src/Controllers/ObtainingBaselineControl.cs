@@ -516,12 +516,20 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers {
 			UpdateFit();
 			if (baselineDataProvider != null) {
 				GaltaVan.Util.DoubleEx dur = baselineDataProvider.GetTimeLeft();
-				if (dur.Valid)
+				if (dur.Valid) {
 					timeLeftEdit.Value = dur.Value;
-				else
+					if (externalTimeLeftEdit != null)
+						externalTimeLeftEdit.Value = dur.Value;
+				} else {
 					timeLeftEdit.Undefined = true;
-			} else
+					if (externalTimeLeftEdit != null)
+						externalTimeLeftEdit.Undefined = true;
+				}
+			} else {
 				timeLeftEdit.Undefined = true;
+				if (externalTimeLeftEdit != null)
+					externalTimeLeftEdit.Undefined = true;
+			}
 		}
 
 
