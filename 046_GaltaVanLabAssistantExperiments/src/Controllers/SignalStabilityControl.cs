@@ -530,11 +530,11 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers
         }
 
         /// <summary>
-        /// The base handler is not called here, so any handle-created event subscribers are not
-        /// raised.
+        /// The base handler is called first, so handle-created event subscribers are raised.
         /// </summary>
         protected override void OnHandleCreated(EventArgs e)
         {
+            base.OnHandleCreated(e);
             // Layout runs first so the boxes are placed before values are bound.
             this.UpdateControlBounds();
             this.AssignChildValues();
