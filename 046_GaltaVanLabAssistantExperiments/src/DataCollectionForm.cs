@@ -204,6 +204,7 @@ namespace GaltaVan.LabAssistant.Experiments {
 			}
 			if (! asSelected) {
 				System.Windows.Forms.MessageBox.Show("You must select at least 1 item.", "Error", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Hand);
+				this.DialogResult = System.Windows.Forms.DialogResult.None;
 				return;
 			}
 
