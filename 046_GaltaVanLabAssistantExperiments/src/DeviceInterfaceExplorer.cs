@@ -257,7 +257,9 @@ namespace GaltaVan.LabAssistant.Experiments {
 						this.m_deviceGroupsControl.BringToFront();
 					}
 
-					m_groupSelector.HideSelection = m_devicesPanelActive;
+					if (m_groupSelector != null) {
+						m_groupSelector.HideSelection = m_devicesPanelActive;
+					}
 					listView.HideSelection = !m_devicesPanelActive;
 				}
 			}
