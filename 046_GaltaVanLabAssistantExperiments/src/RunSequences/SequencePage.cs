@@ -420,9 +420,10 @@ namespace GaltaVan.LabAssistant.Experiments.RunSequences
 
         public bool IsReadOnly
         {
-            get { return runSequenceControl.IsReadOnly; }
+            get { return m_isReadOnly; }
             set
             {
+                m_isReadOnly = value;
                 runSequenceControl.IsReadOnly = value;
                 sequenceSettingsControl.IsReadOnly = value;
             }
@@ -529,5 +530,6 @@ namespace GaltaVan.LabAssistant.Experiments.RunSequences
 
         private SettingsUpdateMode m_updateMode;
         private int m_maxWaitingHeight;
+        private bool m_isReadOnly;
     }
 }
