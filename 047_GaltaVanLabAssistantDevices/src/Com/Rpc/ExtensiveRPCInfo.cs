@@ -34,8 +34,8 @@ namespace GaltaVan.LabAssistant.Devices.Com.Rpc {
             idRPCServer = src.idRPCServer;
             location = src.location;
             slot = src.slot;
-            // The function id database is not copied, so a copy streamed at version 65538 or later
-            // writes false for it.
+            // The function id database is shared with the source, not cloned.
+            functionIdDatabase = src.functionIdDatabase;
             timeStart = new AbsTime(src.timeStart);
         }
 
