@@ -122,7 +122,10 @@ namespace GaltaVan.LabAssistant.Devices.Com.Rpc
 					// update counter for further positional args
 					positionalArgCounter++;
 				} else // assume explicit argument name and check '='
+				{
+					input.expect(argumentNames[argumentIndex]);
 					input.expect("=");
+				}
 
 				// Also catches positional overflow, for example a fourth positional value with
 				// three types.
