@@ -887,7 +887,7 @@ namespace GaltaVan.LabAssistant.Devices.Com.Rpc
                                     if (owner.isServer && aFunc.isCallbacked) {
                                         BuildBuffer callbackBuffer = owner.buildBufferPool.getBuildBufferSynchronized();
                                         callbackBuffer.appendPackedInt(idFunction);
-                                        callbackBuffer.appendDouble(AbsTime.GetDoubleAbsoluteTime());
+                                        callbackBuffer.appendDouble(AbsTime.GetDoubleAbsoluteTime() - owner.timeStart.ToDouble());
                                         using(Packet p = previousBuf.toPacket())
                                             callbackBuffer.appendPacket(p);
                                         using( Packet p = callbackBuffer.toPacket() )
@@ -939,9 +939,11 @@ namespace GaltaVan.LabAssistant.Devices.Com.Rpc
                     // The slots are copied out before they are signalled, so the pending table is
                     // not walked while woken callers may be removing entries.
                     List<WaitSlot> waitSlots = new List<WaitSlot>();
-                    foreach( WaitSlot waitSlot in owner.pendingWaitSlots.Values )
-                    {
-                        waitSlots.Add( waitSlot );
+                    lock( owner ) {
+                        foreach( WaitSlot waitSlot in owner.pendingWaitSlots.Values )
+                        {
+                            waitSlots.Add( waitSlot );
+                        }
                     }
                     for( int i = 0; i < waitSlots.Count; ++i ) {
                         waitSlots[ i ].waitEvent.Set(  );
