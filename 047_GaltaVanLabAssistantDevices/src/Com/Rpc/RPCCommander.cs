@@ -117,7 +117,7 @@ namespace GaltaVan.LabAssistant.Devices.Com.Rpc
 					string[] argumentTypes = function.argumentTypes;
 					string[] argumentNames = function.argumentNames;
 					bool isFirst = true;
-					for ( int i = 0; i < argumentTypes.Length; i++ )
+					for ( int i = 0; argumentTypes != null && i < argumentTypes.Length; i++ )
 					{
 						if ( !isFirst ) b.Append( "," );
 						b.Append( " " + argumentTypes[ i ] + " " + argumentNames[ i ] );
