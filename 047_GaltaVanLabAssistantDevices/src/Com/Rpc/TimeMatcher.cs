@@ -38,6 +38,8 @@ namespace GaltaVan.LabAssistant.Devices.Com.Rpc{
 			this.nStoredTimes = nStoredTimes;
 			memorizedTimes = new MemorizedTime[nStoredTimes];
 			hashIndices = new int[nStoredTimes];
+			for (int k=0; k<nStoredTimes; k++)
+				memorizedTimes[k].remoteTime = Double.NaN;
 		}
 		private int getHashIndex(double val)
 		{
