@@ -443,6 +443,9 @@ namespace GaltaVan.LabAssistant.Devices.Com{
                     ping();
                 }
             }
+            catch (System.Exception){
+                // Sending failed or the socket was closed; the pinger ends.
+            }
             finally{
                 eventPingerExited.SetLasting();
             }
