@@ -342,7 +342,13 @@ namespace GaltaVan.LabAssistant.Devices
                         if (deviceServerInfo.Failed)
                         {
                             recreatedInterfaces = null; // To indicate something is wrong
-                            creationFinishedEvent.Set();
+                            lock (this)
+                            {
+                                if (stopped == false)
+                                {
+                                    creationFinishedEvent.Set();
+                                }
+                            }
                             return;
                         }
                         else
@@ -371,7 +377,13 @@ namespace GaltaVan.LabAssistant.Devices
                     }
                     if (creationFinished)
                     {
-                        creationFinishedEvent.Set();
+                        lock (this)
+                        {
+                            if (stopped == false)
+                            {
+                                creationFinishedEvent.Set();
+                            }
+                        }
                     }
                 }
             }
@@ -597,12 +609,12 @@ namespace GaltaVan.LabAssistant.Devices
                     {
                         ExceptionManager.UnexpectedException(exc);
                     }
-                    // On failure no callback is raised. The failure only shows when some later
-                    // Recreate run checks Failed.
+                    // On failure the server is marked as failed and the recreator is notified.
                     lock (this)
                     {
                         failed = true;
                     }
+                    recreator.ServerConnectionFailed();
                 }
             }
 
