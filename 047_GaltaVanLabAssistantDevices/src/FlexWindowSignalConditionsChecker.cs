@@ -658,10 +658,10 @@ namespace GaltaVan.LabAssistant.Devices
 									double qb = wantedSlope * 2.0 * n * lineT0 - wantedSlope * 2.0 * st - n * lineY0 - n * lineSlope * lineT0 + st * lineSlope + sy;
 									double qc = wantedSlope * n * lineT0 * lineT0 + wantedSlope * stt - 2.0 * wantedSlope * st * lineT0 - n * lineY0 * lineT0 - syt + st * lineY0 + sy * lineT0;
 
-									double dtStart = timeStart - lineT0;
+									double dtStart = timeStart - timeOrigin - lineT0;
 									double nExtraStart = numerator / (dtStart * dtStart * qa + dtStart * qb + qc);
 
-									double dtEnd = timeEnd - lineT0;
+									double dtEnd = timeEnd - timeOrigin - lineT0;
 									double nExtraEnd = numerator / (dtEnd * dtEnd * qa + dtEnd * qb + qc);
 
 									double nExtra;
