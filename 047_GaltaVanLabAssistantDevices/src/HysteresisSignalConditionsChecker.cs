@@ -287,6 +287,11 @@ namespace GaltaVan.LabAssistant.Devices
             }
 
             Quality quality = CalculateQuality(conditionState);
+            if (quality.ndf <= 0)
+            {
+                conditionState.areConditionsSatisfied = false;
+                return;
+            }
 
             double reducedChi2 = quality.squareErrSum / quality.ndf;
             double slope = Math.Abs(quality.slope);
