@@ -159,9 +159,9 @@ namespace GaltaVan.LabAssistant.Devices
 				{
 					LoiteringObject lo = (LoiteringObject)loiteringObjects[i];
 					if(lo.type != type) continue;
-					// Ids are compared by reference, not by Equals; two equal but distinct id
-					// objects get separate cached instances.
-					if(lo.id != id) continue;
+					// Ids are compared by Equals, so two equal but distinct id objects share
+					// one cached instance.
+					if(!object.Equals(lo.id, id)) continue;
 					if(lo.pendingObject != null)
 					{
 						existingPendingObject = lo.pendingObject;
@@ -204,6 +204,7 @@ namespace GaltaVan.LabAssistant.Devices
 			try
 			{
 				// New construction from scratch
+				if(!typeof(LoiteringSerializable).IsAssignableFrom(type)) throw new Exception("Type is not LoiteringSerializable");
 				ConstructorInfo ci = GetConstructor(type, id);
 				object[] args = {id};
 				LoiteringSerializable result = (LoiteringSerializable)ci.Invoke(args);
