@@ -483,23 +483,27 @@ namespace GaltaVan.LabAssistant.Devices.RunSequences {
                 return;
 
             if(delta > 0) {
-                // Forward moves swap from the last entry of the block first so a displaced entry
-                // is not overwritten before it is moved; backward moves go from the first.
-                for(int i = nEntries; --i >= 0; ) {
-                    SequenceEntry entry = this[newIndex + i];
+                for(int step = 0; step < delta; step++) {
+                    // Forward moves swap from the last entry of the block first so a displaced entry
+                    // is not overwritten before it is moved; backward moves go from the first.
+                    for(int i = nEntries; --i >= 0; ) {
+                        SequenceEntry entry = this[orgIndex + step + 1 + i];
 
-                    // InnerList is written directly so the insert and remove hooks do not run;
-                    // parents stay as they are because every entry remains in this list.
-                    InnerList[newIndex + i] = InnerList[orgIndex + i];
-                    InnerList[orgIndex + i] = entry;
+                        // InnerList is written directly so the insert and remove hooks do not run;
+                        // parents stay as they are because every entry remains in this list.
+                        InnerList[orgIndex + step + 1 + i] = InnerList[orgIndex + step + i];
+                        InnerList[orgIndex + step + i] = entry;
+                    }
                 }
             }
             else {
-                for(int i = 0; i < nEntries; i++ ) {
-                    SequenceEntry entry = this[newIndex + i];
+                for(int step = 0; step < -delta; step++) {
+                    for(int i = 0; i < nEntries; i++ ) {
+                        SequenceEntry entry = this[orgIndex - step - 1 + i];
 
-                    InnerList[newIndex + i] = InnerList[orgIndex + i];
-                    InnerList[orgIndex + i] = entry;
+                        InnerList[orgIndex - step - 1 + i] = InnerList[orgIndex - step + i];
+                        InnerList[orgIndex - step + i] = entry;
+                    }
                 }
             }
 
