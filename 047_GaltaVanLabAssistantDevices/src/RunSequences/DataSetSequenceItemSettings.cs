@@ -157,9 +157,10 @@ namespace GaltaVan.LabAssistant.Devices.RunSequences {
         /// Initialize the this settings instance from the specified dataset.
         /// </summary>
         protected virtual void InitFromDataSet( DataSetDeserializer deserializer, Value data, SerializableVersion version ) {
-            // Unlike Init, this does not attach settingsData_ValueChanged, so edits to the
-            // restored data raise no SettingsChanged.
+            // Like Init, this attaches settingsData_ValueChanged, so edits to the
+            // restored data raise SettingsChanged.
             m_settingsData = new SerializableValue( (Value)data.Clone(), false );
+            m_settingsData.Value.ValueChanged.Add( new ValueChangedEventHandler( settingsData_ValueChanged ) );
         }
 
         #endregion
