@@ -17,9 +17,9 @@ namespace GaltaVan.LabAssistant.Devices.RunSequences
 		/// <param name="sequence">The RunSequence whose changes should be marshalled.</param>
 		public RunSequenceChangeMarshaller( RunSequence sequence )
 		{
-			// Throws whenever a non-null sequence is passed, so this constructor only returns when
-			// sequence is null.
-			if( sequence != null )
+			// Throws whenever a null sequence is passed, so this constructor only returns when
+			// sequence is non-null.
+			if( sequence == null )
 				throw new ArgumentNullException( "sequence" );
 
 			this.m_sequence = sequence;
