@@ -363,12 +363,15 @@ namespace GaltaVan.LabAssistant.Devices.RunSequences
 		/// <returns>The dataset that should be serialized.</returns>
 		protected virtual Value ToDataSet(DataSetSerializer serializer)
 		{
-			// Enumerates without taking SyncRoot.
+			// Enumerates while holding SyncRoot.
 			DataSet ds = new DataSet();
 			VectorValue swv = new VectorValue();
-			foreach (RunSequence sw in m_sequences.Values)
+			lock (SyncRoot)
 			{
-				swv.Add(serializer.SerializeObject(sw));
+				foreach (RunSequence sw in m_sequences.Values)
+				{
+					swv.Add(serializer.SerializeObject(sw));
+				}
 			}
 			ds.addValue(swv, "sequences");
 
@@ -477,10 +480,13 @@ namespace GaltaVan.LabAssistant.Devices.RunSequences
 		{
 			ValidationErrors validationErrors = new ValidationErrors();
 
-			// Iterates the dictionary without taking SyncRoot.
-			foreach (RunSequence sequence in m_sequences.Values)
+			// Iterates the dictionary while holding SyncRoot.
+			lock (SyncRoot)
 			{
-				validationErrors.AddSubErrors(sequence, sequence.Validate(OperandsProvider));
+				foreach (RunSequence sequence in m_sequences.Values)
+				{
+					validationErrors.AddSubErrors(sequence, sequence.Validate(OperandsProvider));
+				}
 			}
 
 			return new SerializedValidationErrors(validationErrors);
