@@ -98,7 +98,8 @@ namespace GaltaVan.LabAssistant.Devices.RunSequences
 							// This can create and cache an evaluator as a side effect, so reading
 							// the state may allocate evaluators for the current entry.
 							ISequenceConditionEvaluator evaluator = this.GetEvaluator(condition, m_entryStartTime);
-							itemExecutionState.Add( new ItemExecutionState( (string)condition.RtfDescription, evaluator.EstimatedTimeUntilConditionMet, evaluator.Status ) );
+							if( evaluator != null )
+								itemExecutionState.Add( new ItemExecutionState( (string)condition.RtfDescription, evaluator.EstimatedTimeUntilConditionMet, evaluator.Status ) );
 						}
 
 						entryType = conditionsEntry.WaitType == EventMonitorWaitType.WaitForAny ? SequenceEntryType.EventMonitorWaitAny : SequenceEntryType.EventMonitorWaitAll;
@@ -144,6 +145,7 @@ namespace GaltaVan.LabAssistant.Devices.RunSequences
 
 				// Passing the live start-time list lets containers record and evaluate their
 				// conditions while advancing.
+				SequenceCursor orgCursor = m_cursor;
 				SequenceCursor newCursor = this.AdvanceCursor( m_cursor, m_repeatStartTimes, true );
 				if( newCursor != null )
 				{
@@ -151,7 +153,7 @@ namespace GaltaVan.LabAssistant.Devices.RunSequences
 					this.ExecuteEntry();
 					// Polling right away lets entries that are already satisfied fall through in
 					// the same call.
-					this.Poll( newCursor );
+					this.Poll( orgCursor );
 					return true;
 				}
 
@@ -360,7 +362,7 @@ namespace GaltaVan.LabAssistant.Devices.RunSequences
 						AbsTime? entryStartTime = null;
 						if( containerStartTimes != null )
 							entryStartTime = AbsTime.Now;
-						bool repeatContainer = EvaluateContainerConditions( nextContainer, entryStartTime, repeatCounts[currRepeatIndex] );
+						bool repeatContainer = EvaluateContainerConditions( nextContainer, entryStartTime, 0 );
 
 						if( repeatContainer )
 						{
