@@ -125,9 +125,9 @@ namespace GaltaVan.LabAssistant.Devices.RunSequences {
         /// Returns a clone of this item.
         /// </summary>
         public override IRunSequenceItem Clone( bool createNewInstanceId ) {
-            // The clone passes Identifier, not WantedIdentifier, and createNewInstanceId is not
+            // The clone passes WantedIdentifier and WantedSettings, and createNewInstanceId is not
             // used.
-            return new UndefinedActionItem( this.Identifier, this.Operands, Settings != null ? Settings.Clone() : null );
+            return new UndefinedActionItem( this.WantedIdentifier, this.Operands, WantedSettings != null ? WantedSettings.Clone() : null );
         }
 
         /// <summary>
@@ -183,9 +183,9 @@ namespace GaltaVan.LabAssistant.Devices.RunSequences {
         /// Returns a clone of this item.
         /// </summary>
         public override IRunSequenceItem Clone( bool createNewInstanceId ) {
-            // As with the action placeholder, the clone is built from Identifier and ignores
+            // As with the action placeholder, the clone is built from WantedIdentifier and ignores
             // createNewInstanceId.
-            return new UndefinedConditonItem( this.Identifier, this.Operands, Settings != null ? Settings.Clone() : null );
+            return new UndefinedConditonItem( this.WantedIdentifier, this.Operands, WantedSettings != null ? WantedSettings.Clone() : null );
         }
 
         /// <summary>
