@@ -437,13 +437,15 @@ namespace GaltaVan.LabAssistant.Security
             set
             {
                 // Both related-entry checkboxes are hidden unless this is enabled. The object
-                // filter is then rebuilt, which starts a new search once the handle exists.
+                // and related-entry filters are then rebuilt, which starts a new search once the
+                // handle exists.
                 if (allowRelatedEntries != value)
                 {
                     allowRelatedEntries = value;
                     this.cbShowRelatedEntries.Visible = this.allowRelatedEntries;
                     this.cbHideEntries.Visible = this.allowRelatedEntries;
                     this.UpdateFilterObjects();
+                    this.UpdateFilterRelatedEntries();
                 }
             }
         }
@@ -804,6 +806,13 @@ namespace GaltaVan.LabAssistant.Security
                 }
             }
 
+            // Without a trail there is nothing to search or listen to.
+            if (this.auditTrail == null)
+            {
+                this.HideProgress();
+                return;
+            }
+
             // The live subscription is created with the current filter, so added entries are
             // delivered only if they match the new criteria.
             this.entryListener = new AuditEntryListener(this, this.currFilter);
@@ -1061,6 +1070,9 @@ namespace GaltaVan.LabAssistant.Security
                     this.backgroundSearcher.Stop();
                     this.backgroundSearcher = null;
                 }
+
+                if (this.auditTrail != null)
+                    this.auditTrail.AuditCategoriesChanged.Remove(new EventHandler(auditTrail_AuditCategoriesChanged));
 
                 if (components != null)
                 {
