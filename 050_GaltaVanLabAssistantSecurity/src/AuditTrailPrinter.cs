@@ -429,6 +429,9 @@ namespace GaltaVan.LabAssistant.Security
 			// step that gets null from GetDestinationGraphics returns without drawing.
 			Graphics dstGraphics = GetDestinationGraphics();
 
+			if( dstGraphics == null )
+				return;
+
 			Font font = new Font( "Arial", 14, FontStyle.Bold, GraphicsUnit.Point );
 
 			string theString = "Audit Trail Report";
@@ -929,8 +932,17 @@ namespace GaltaVan.LabAssistant.Security
 		void RunOutput()
 		{
 			currentPageNumber = 0;
+			currentDestinationGraphics = null;
 
-			this.OutputAll();
+			try
+			{
+				this.OutputAll();
+			}
+			catch
+			{
+				FlushPage( false );
+				throw;
+			}
 		}
 
 		/// <summary>
