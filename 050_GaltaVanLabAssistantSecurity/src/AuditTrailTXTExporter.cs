@@ -319,7 +319,7 @@ namespace GaltaVan.LabAssistant.Security {
 				}
 				
 				internal void Paste(string str, int strStartIndex, int strLength, int destPosition) {
-					int newLength = destPosition + strLength;
+					int newLength = Math.Max(length, destPosition) + strLength;
 					// The buffer grows to roughly double the needed length, so repeated pastes on
 					// one line seldom reallocate.
 					if (newLength > chars.Length) {
