@@ -833,8 +833,9 @@ namespace GaltaVan.LabAssistant.Security
 						LabAssistantCore.ApplicationName,
 						MessageBoxButtons.OK, MessageBoxIcon.Exclamation );
 				}
-				catch( InvalidOperationException )
+				catch( InvalidOperationException exc )
 				{
+					ShowError( "Failed to update security settings.", exc );
 				}
 			}
 
@@ -1168,6 +1169,12 @@ namespace GaltaVan.LabAssistant.Security
 						for( int i = 0; i < adminIds.Length; i++ )
 							adminIds[i] = adAdmins[i].EntityId;
 						userManager.ConvertToActiveDirectory( adminIds, adForm.DefaultDomain );
+
+						updatingUI = true;
+						tbDefaultDomain.Text = userManager.DefaultDomain;
+						rbAllowAllUsers.Checked = userManager.AllowAllActiveDirectoryUsers;
+						rbOnlyRegisteredUsers.Checked = !rbAllowAllUsers.Checked;
+						updatingUI = false;
 					}
 					else
 					{
