@@ -994,6 +994,7 @@ namespace GaltaVan.LabAssistant.Security
 			this.cancelButton.Size = new System.Drawing.Size(64, 23);
 			this.cancelButton.TabIndex = 21;
 			this.cancelButton.Text = "Cancel";
+			this.cancelButton.Click += new System.EventHandler(this.cancelButton_Click);
 			// 
 			// applyButton
 			// 
@@ -1481,6 +1482,12 @@ namespace GaltaVan.LabAssistant.Security
 			ApplyChanges();
 		}
 
+		private void cancelButton_Click(object sender, System.EventArgs e)
+		{
+			CancelChanges();
+			UpdateObjectEntities();
+		}
+
 		private void permissionsView_CellValueChanged(object sender, DevExpress.XtraGrid.Views.Base.CellValueChangedEventArgs e)
 		{
 			permissionsView.UpdateCurrentRow();
@@ -1548,6 +1555,7 @@ namespace GaltaVan.LabAssistant.Security
 								newPd[i].permissionSetting = PermissionSetting.Undefined;
 							}
 						}
+						p.SetRole( CustomRole );
 					}
 					else
 					{
@@ -1966,7 +1974,8 @@ namespace GaltaVan.LabAssistant.Security
 								flags.permissionSetting = PermissionSetting.Undefined;
 							}
 
-							owner.UpdateEntityRole( entity );
+							if( entity != null )
+								owner.UpdateEntityRole( entity );
 							owner.NotifyPermissionsChanged();
 						}
 						else
@@ -1999,7 +2008,8 @@ namespace GaltaVan.LabAssistant.Security
 								flags.permissionSetting = PermissionSetting.Undefined;
 							}
 
-							owner.UpdateEntityRole( entity );
+							if( entity != null )
+								owner.UpdateEntityRole( entity );
 							owner.NotifyPermissionsChanged();
 						}
 						else
