@@ -728,7 +728,7 @@ namespace GaltaVan.LabAssistant.Security {
         }
 
 		/// <summary>
-		/// Runs before the selection moves. Yes applies and still moves even if applying failed; No
+		/// Runs before the selection moves. Yes applies and moves only if applying succeeded; No
 		/// discards; Cancel keeps the current node.
 		/// </summary>
 		private void acoTreeView_BeforeSelect(object sender, TreeViewCancelEventArgs e) {
@@ -741,7 +741,8 @@ namespace GaltaVan.LabAssistant.Security {
                     MessageBoxIcon.Warning );
                 switch ( result ) {
                     case DialogResult.Yes:
-                        this.ApplyChanges();
+                        if ( !this.ApplyChanges() )
+                            e.Cancel = true;
                         break;
                     case DialogResult.No:
                         this.CancelChanges();
