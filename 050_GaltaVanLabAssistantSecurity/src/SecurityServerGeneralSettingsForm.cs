@@ -886,6 +886,7 @@ namespace GaltaVan.LabAssistant.Security
 			if (newResultsDbConnection != currResultsDbConnection)
 			{
 				userManager.ResultsDbConnectionInfo = newResultsDbConnection;
+				currResultsDbConnection = newResultsDbConnection;
 				if (!SetResultsDbUserManagerConnection(newResultsDbConnection, ((UserManagerProxy)userManager).ConnectionInfo))
 				{
 					MessageBox.Show(this, "Failed to assign the Security Server to the new Results Database. You need to run the Enterprise Manager at the computer on which the Results Database is running.",
@@ -895,9 +896,9 @@ namespace GaltaVan.LabAssistant.Security
 		}
 
 		/// <summary>
-		/// Writes the controls back to the user manager. int.Parse throws a FormatException on an
-		/// empty or non-numeric box. The key filter only blocks non-digit keys in the suspend time,
-		/// lockout count and password age boxes.
+		/// Writes the controls back to the user manager. An empty or non-numeric number box is
+		/// skipped, so its stored value stays. The key filter only blocks non-digit keys in the
+		/// suspend time, lockout count and password age boxes.
 		/// </summary>
 		private void UpdateSecuritySettings()
 		{
@@ -909,17 +910,27 @@ namespace GaltaVan.LabAssistant.Security
 				userManager.AllowEmptySignatureComments = cbAllowEmptyComments.Checked;
 				userManager.EnableAuditTrails = cbEnableAuditTrails.Checked;
 				userManager.LockoutAccounts = cbLockOutAccount.Checked;
-				userManager.MaxFailedLogins = int.Parse(tbLockOutCount.Text);
+				int maxFailedLogins;
+				if (int.TryParse(tbLockOutCount.Text, out maxFailedLogins))
+					userManager.MaxFailedLogins = maxFailedLogins;
 				userManager.AutoSuspendLogin = cbSuspendLogin.Checked;
-				userManager.SuspendTimeout = int.Parse(tbSuspendTime.Text);
+				int suspendTimeout;
+				if (int.TryParse(tbSuspendTime.Text, out suspendTimeout))
+					userManager.SuspendTimeout = suspendTimeout;
 				
 				userManager.EnablePasswordAging = cbPasswordAging.Checked;
-				userManager.MaxPasswordAge = int.Parse(tbMaxPasswordAge.Text);
+				int maxPasswordAge;
+				if (int.TryParse(tbMaxPasswordAge.Text, out maxPasswordAge))
+					userManager.MaxPasswordAge = maxPasswordAge;
 
 				userManager.EnableMinPasswordLength = cbMinPasswordLength.Checked;
-				userManager.MinPasswordLength = int.Parse(tbPasswordLength.Text);
+				int minPasswordLength;
+				if (int.TryParse(tbPasswordLength.Text, out minPasswordLength))
+					userManager.MinPasswordLength = minPasswordLength;
 				userManager.EnablePasswordHistory = cbPasswordHistory.Checked;
-				userManager.RememberedPasswordCount = int.Parse(tbRememberedPasswords.Text);
+				int rememberedPasswordCount;
+				if (int.TryParse(tbRememberedPasswords.Text, out rememberedPasswordCount))
+					userManager.RememberedPasswordCount = rememberedPasswordCount;
 
 				if (rbSignAll.Checked)
 					userManager.ExperimentSigning = ExperimentSigning.AllSigned;
