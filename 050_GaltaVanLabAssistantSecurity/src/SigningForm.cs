@@ -52,7 +52,9 @@ namespace GaltaVan.LabAssistant.Security
 			// Called after InitializeComponent so the designer's sample message and meaning list
 			// are replaced before the form is shown.
 			UpdateMessage();
+			cbMeaning.Text = "";
 			UpdateMeaning();
+			UpdateChangeUsers();
 		}
 
 		/// <summary>
