@@ -50,6 +50,7 @@ namespace GaltaVan.Com {
 		---------------------------------------------------------------------------------*/
 		public void returnObject(BuildBuffer obj) {
 			AutoReturnedBuildBuffer buildBuffer = (AutoReturnedBuildBuffer)obj;
+			if (buildBuffer.isInPool) return;
 			// Flushed on return, so the next user always gets an empty buffer.
 			buildBuffer.flush();
 			buildBuffer.isInPool = true;
