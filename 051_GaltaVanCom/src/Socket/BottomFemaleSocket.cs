@@ -108,6 +108,7 @@ namespace GaltaVan.Com.Socket {
 			// Actively being processed    
 			private bool isDequeuePending;
             private bool shouldTerminate;
+            private bool relayerStarted;
 
 			// Objects
 			private Queue<TargetedPacket> backwardQueue = new Queue<TargetedPacket>();
@@ -163,7 +164,7 @@ namespace GaltaVan.Com.Socket {
                     // relaying loop exits.
                     shouldTerminate = true;
 
-					if(UseSingleThread) {
+					if(relayerStarted) {
 						lock (this) {
 							Monitor.PulseAll(this); // If Backwarder was waiting for packets
 						}
@@ -185,6 +186,12 @@ namespace GaltaVan.Com.Socket {
 
 				// Closing drains the relayer first, and opening starts the thread only after the
 				// base is open, so no relaying happens while the receiver is closed.
+				if(open) {
+					shouldTerminate = false;
+					eventExited = new EventSemaphore(false);
+					relayerStarted = UseSingleThread;
+				}
+
 				base.ReceiverOpen(open);
 
 				if(open && UseSingleThread) {
@@ -227,8 +234,8 @@ namespace GaltaVan.Com.Socket {
                 lock(this) // all other threads must wait till this call
                 {
 					if (backwardQueue.Count == 0) return null;
-					// Once terminating, queued packets are left in the queue and never relayed or
-					// returned to the pool.
+					// Once terminating, queued packets are left in the queue; they are relayed only
+					// after the socket is opened again.
 					if (shouldTerminate) return null;
 				    return backwardQueue.Dequeue();
                 }
@@ -244,10 +251,13 @@ namespace GaltaVan.Com.Socket {
 			/// </summary>
 			private void RelayAndDispose(TargetedPacket targetedPacket)
 			{
-				relayBackwardPacket(targetedPacket.packet, targetedPacket.hTarget);
-				targetedPacket.packet.Dispose();
-				targetedPacket.packet = null;
-				targetedPacketPool.returnObjectSynchronized(targetedPacket);
+				try {
+					relayBackwardPacket(targetedPacket.packet, targetedPacket.hTarget);
+				} finally {
+					targetedPacket.packet.Dispose();
+					targetedPacket.packet = null;
+					targetedPacketPool.returnObjectSynchronized(targetedPacket);
+				}
 			}
 
 			//*******************************************************************
@@ -309,7 +319,15 @@ namespace GaltaVan.Com.Socket {
 							break;
 						}
 					}
-					RelayAndDispose(targetedPacket);
+					try {
+						RelayAndDispose(targetedPacket);
+					} catch {
+						lock (this) {
+							isDequeuePending = false;
+							Monitor.PulseAll(this);
+						}
+						throw;
+					}
 				}
 			}
 		}
