@@ -25,8 +25,15 @@ namespace GaltaVan.Com.Socket
 		}
 		
 		public InetClientSocket( IPEndPoint ipEndPoint )
-		    : this( new TcpClient( ipEndPoint ) )
+		    : this( ConnectTo( ipEndPoint ) )
 		{
+		}
+		
+		private static TcpClient ConnectTo( IPEndPoint ipEndPoint )
+		{
+		    TcpClient client = new TcpClient( ipEndPoint.AddressFamily );
+		    client.Connect( ipEndPoint );
+		    return client;
 		}
 		
 		public InetClientSocket( string host, int port )
@@ -115,7 +122,7 @@ namespace GaltaVan.Com.Socket
     		    int remaining = roomInBuffer < available ? roomInBuffer : available;
     		    int actualRead = stream.Read( buffer, bufferPosition, remaining );
     		    if ( actualRead <= 0 )
-    		        return false;
+    		        throw new IOException( "Connection closed by remote host." );
     		    bufferPosition += actualRead;    		    
     		    
     		    if ( shouldTerminate() )
