@@ -33,6 +33,8 @@ namespace GaltaVan.Com.Socket {
 				return clientSocket;
 			} catch (InvalidOperationException) {
 				throw new ThreadInterruptedException();
+			} catch (SocketException) {
+				throw new ThreadInterruptedException();
 			}
 		}
 
