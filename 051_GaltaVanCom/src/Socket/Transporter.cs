@@ -569,7 +569,7 @@ namespace GaltaVan.Com.Socket
 					// deliver packet (unwrapping header) to receiver
 					tmpPacket.Data = packet.Data;
 					tmpPacket.start = packet.start + 4;	// remove header
-					tmpPacket.end = packet.end - 4;		// remove footer
+					tmpPacket.end = tmpPacket.start + dataLen;		// remove padding and footer
 
 					if (deliverToReceiver)
 					{
