@@ -154,9 +154,7 @@ namespace GaltaVan.Com
                       }
                       else {
                           System.Console.WriteLine("Huh? Data to unknown stream:" + channelId);
-                          byte[] bytes = new byte[size];    // read and discard...
-                          // A single Read may return fewer bytes than asked.
-                          actualStream.Read(bytes, 0, size);
+                          this.PurgeMessage(size);    // read and discard...
                       }
                    }
                 }
@@ -190,8 +188,10 @@ namespace GaltaVan.Com
                 // Loops because one Read may return fewer bytes than requested.
                 while( length > 0 )
                 {
-                       // A Read of zero at end of stream would leave this loop spinning.
                        int bytesRead = actualStream.Read( bytes, 0, length );
+                       // A Read of zero means the peer closed the stream mid-chunk.
+                       if( bytesRead <= 0 )
+                           throw new System.IO.IOException("Stream closed");
                        length -= bytesRead;
                 }
           }
@@ -203,10 +203,15 @@ namespace GaltaVan.Com
                   if (count == 0)
                       Console.WriteLine("0 length packet");
 
-                  writer.writeInt32(idChannel);
-                  // count must fit in 16 bits; the receiver masks the length to 0..65535.
-                  writer.writeInt16(count);
-                  actualStream.Write(buffer, offset, count);
+                  do {
+                      // Each chunk must fit in 16 bits; the receiver masks the length to 0..65535.
+                      int chunk = Math.Min(count, 0xFFFF);
+                      writer.writeInt32(idChannel);
+                      writer.writeInt16(chunk);
+                      actualStream.Write(buffer, offset, chunk);
+                      offset += chunk;
+                      count -= chunk;
+                  } while (count > 0);
               }
           }
           
@@ -247,6 +252,7 @@ namespace GaltaVan.Com
                           if (n == 0)
                           {
                               System.Console.WriteLine("read 0 length packet?");
+                              throw new System.IO.IOException("Stream closed");
                           }
                           else
                           {
