@@ -817,7 +817,7 @@ namespace GaltaVan.LabAssistant.Core
 				{
 					using(Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(BaseKeyName))
 					{
-						string str = key.GetValue("EmbeddedSessionId", null) as string;
+						string str = (key != null) ? key.GetValue("EmbeddedSessionId", null) as string : null;
 						if(str != null)
 							embeddedSessionId = new Security.SessionId(str);
 					}
