@@ -64,6 +64,7 @@ namespace GaltaVan.LabAssistant.Devices {
 		/// </summary>
 		public void Dispose()
 		{
+			stop();
 			StaticClientSponsor.Unregister(rpcCommander);
 		}
 		// Execute an entered command and log the result.
