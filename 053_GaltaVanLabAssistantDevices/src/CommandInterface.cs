@@ -16,6 +16,7 @@ namespace GaltaVan.LabAssistant.Devices {
 	public class CommandInterface {
 		protected TextOutControl commandLog, snoopLog;
 		protected RPCCommander rpcCommander;
+		private CommandEdit commandEdit;
 
 		// RPC (or other event) handling ...
 		private bool isStarted = false;
@@ -26,6 +27,7 @@ namespace GaltaVan.LabAssistant.Devices {
         {
 			this.commandLog = commandLog;
             this.snoopLog = snoopLog;
+            this.commandEdit = commandEdit;
 			
 			// With a null client no commander exists and the edit box is left unwired, so commands
 			// typed into it have no handler here.
@@ -45,6 +47,7 @@ namespace GaltaVan.LabAssistant.Devices {
         {
             this.commandLog = commandLog;
             this.snoopLog = snoopLog;
+            this.commandEdit = commandEdit;
 
             if (rpcCommander != null)
             {
@@ -65,6 +68,7 @@ namespace GaltaVan.LabAssistant.Devices {
 		public void Dispose()
 		{
 			stop();
+			commandEdit.ProcessCommand -= new ProcessCommandEventHandler(processCommand);
 			StaticClientSponsor.Unregister(rpcCommander);
 		}
 		// Execute an entered command and log the result.

@@ -57,8 +57,12 @@ namespace GaltaVan.LabAssistant.Devices
 				commandInterface.stop();
 			}
 
-			// The previous interface is replaced without being disposed, so only the last one is
-			// disposed in Dispose.
+			// The previous interface is disposed before it is replaced, so only the last one is
+			// left to be disposed in Dispose.
+			if(commandInterface != null)
+			{
+				commandInterface.Dispose();
+			}
 			commandInterface = new CommandInterface(rpcClient, commandLog, snoopLog, commandEdit);
 
 			if(isStarted)
@@ -73,6 +77,8 @@ namespace GaltaVan.LabAssistant.Devices
 			{
 				commandInterface.stop();
 			}
+			if (commandInterface != null)
+				commandInterface.Dispose();
 			commandInterface = new CommandInterface(rpcCommander, commandLog, snoopLog, commandEdit);
 			if (isStarted)
 				commandInterface.start();
