@@ -59,7 +59,7 @@ namespace GaltaVan.LabAssistant.Devices
 				}
 			}
 
-			if (parent2.Length >= 1) // d2 is contained in a container
+			else if (parent2.Length >= 1) // d2 is contained in a container
 			{
 				if (ContainerContains(parent2, d1))
 					return -1;
