@@ -134,8 +134,11 @@ namespace GaltaVan.LabAssistant.Devices
 					DeviceInterfaceFactoryData deviceDataSelected = (DeviceInterfaceFactoryData) usd;
 
 					this.setSelector(null);
-					this.interfacesSelected(new DeviceInterface[] 
-						{deviceDataSelected.Factory.GetInterface(usd.Connection, usd.Device, deviceDataSelected.SubIdDeviceInterface, this.interfaceTypeId)}, null);
+					DeviceInterface deviceInterface = deviceDataSelected.Factory.GetInterface(usd.Connection, usd.Device, deviceDataSelected.SubIdDeviceInterface, this.interfaceTypeId);
+					if(deviceInterface != null)
+						this.interfacesSelected(new DeviceInterface[] {deviceInterface}, null);
+					else
+						this.interfacesSelected(null, null);
 				}
 			}
 			else
@@ -444,6 +447,7 @@ namespace GaltaVan.LabAssistant.Devices
 					if(usd is DeviceInterfaceFactoryData)
 					{
 						DeviceInterfaceFactoryData deviceDataSelected = (DeviceInterfaceFactoryData)usd;
+						this.setSelector(null);
 						
 						DeviceInterface deviceInterface = deviceDataSelected.Factory.GetInterface(usd.Connection, usd.Device,
 							deviceDataSelected.SubIdDeviceInterface, this.interfaceTypeId);
