@@ -196,6 +196,8 @@ namespace GaltaVan.LabAssistant.Devices {
 
 
             if (supportedTypeParent == null) {
+                if (previousControl != null)
+                    previousControl.Dispose();
                 return null;
             } else {
                 // No factory beat the previous control, so it is updated and reused instead of
@@ -213,6 +215,8 @@ namespace GaltaVan.LabAssistant.Devices {
                         Unexpected.exception(ex);
                         result = null;
                     }
+                    if (previousControl != null)
+                        previousControl.Dispose();
                     return result;
                 }
             }
