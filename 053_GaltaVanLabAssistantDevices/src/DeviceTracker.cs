@@ -227,6 +227,7 @@ namespace GaltaVan.LabAssistant.Devices
                 }
 				deviceConnections[i].devices = (Device[]) connectionDeviceList.ToArray(typeof(Device));
 			}
+			devices = (Device[]) list.ToArray(typeof(Device));
 
 			{
 				// Caches still in use are moved from the old dictionary into this one. Whatever is
@@ -550,7 +551,10 @@ namespace GaltaVan.LabAssistant.Devices
 		{
             // Dropping the entry makes UpdateDeviceSet treat the device as new. It fetches its
             // cache from DeviceCacheManager again, subscribes and starts another pre-cache.
-            deviceCaches.Remove(((DeviceCache)sender).Device);
+            DeviceCache invalidatedCache = (DeviceCache)sender;
+            invalidatedCache.PreCacheFinished -= deviceCache_PreCacheFinished;
+            invalidatedCache.CacheInvalidated -= deviceCache_CacheInvalidated;
+            deviceCaches.Remove(invalidatedCache.Device);
 			UpdateDeviceSet();	
 		}
 
