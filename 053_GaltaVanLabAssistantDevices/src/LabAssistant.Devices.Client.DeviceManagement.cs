@@ -469,7 +469,7 @@ namespace GaltaVan.LabAssistant.Devices
                 if( value == null ) 
                 {
                     value = device.GetPublicValue(path);
-                    cachedPublicValues.Add(path, value);
+                    cachedPublicValues[path] = value;
                 }
             }
 
@@ -680,13 +680,19 @@ namespace GaltaVan.LabAssistant.Devices
 
             internal void Work(object state)
             {
-                // If the job throws, the count is never decremented and AwaitJobsInProgress will
-                // wait forever.
-                job.Work();
-                lock(owner)
+                // The count is decremented even if the job throws, so AwaitJobsInProgress does
+                // not wait forever.
+                try
                 {
-                    owner.numJobsInProgress--;
-                    Monitor.Pulse(owner);
+                    job.Work();
+                }
+                finally
+                {
+                    lock(owner)
+                    {
+                        owner.numJobsInProgress--;
+                        Monitor.Pulse(owner);
+                    }
                 }
             }
         }
