@@ -921,7 +921,7 @@ namespace GaltaVan.LabAssistant.Devices.RunSequences
             while(--index >= 0)
             {
                 SequenceEntry selectedEntry = m_selectedEntries[index];
-                SequenceEntry foundEntry = m_runSequence.Entries.FindEntryById(selectedEntry.EntryId, true);
+                SequenceEntry foundEntry = m_runSequence?.Entries.FindEntryById(selectedEntry.EntryId, true);
                 if(foundEntry == null)
                 {
                     // The entry could not be found. Remove it.
@@ -1870,7 +1870,10 @@ namespace GaltaVan.LabAssistant.Devices.RunSequences
                     // back in place of it instead of being marked. Writing into entries changes
                     // the run sequence, and that raises SequenceChanged again. The
                     // m_updatingModifiedEntries guard keeps that from starting a second pass.
-                    if(IsEntryReadOnly(entry) && baseEntry != null)
+                    SequenceEntryExecuteState execState = this.GetEntryExecuteState(entry);
+                    if((execState == SequenceEntryExecuteState.Executed ||
+                        (execState == SequenceEntryExecuteState.Execute && !entry.AllowEditWhileActive)) &&
+                        baseEntry != null)
                     {
                         // Entry is in edit-while mode, restore old entry instead of showing it as modified.
                         entries[i] = baseEntry.Clone(false);
@@ -1991,6 +1994,9 @@ namespace GaltaVan.LabAssistant.Devices.RunSequences
                     right = pos.m_container.contentsRect.Right;
                 }
 
+                y -= imageOrigin.Y;
+                left -= imageOrigin.X;
+                right -= imageOrigin.X;
                 g.DrawLine(SystemPens.WindowText, left, y, right, y);
             }
         }
