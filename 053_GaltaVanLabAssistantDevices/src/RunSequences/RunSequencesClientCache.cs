@@ -472,13 +472,21 @@ namespace GaltaVan.LabAssistant.Devices.RunSequences {
 		#region IDisposable Members
 
 		/// <summary>
-		/// Only detaches from the sequence set; executor-set and cursor listeners are left as they
-		/// are.
+		/// Detaches from the sequence set, the executor set and each cached executor's cursor
+		/// events.
 		/// </summary>
 		public void Dispose() {
 			if (m_runSequenceSet != null) {
 				m_runSequenceSet.SequenceSetChanged.Remove(new EventHandler(runSequenceSet_SequenceSetChanged));
 				m_runSequenceSet.SequenceChanged.Remove(new EventHandler<SequenceEventArgs>(runSequenceSet_SequenceChanged));
+			}
+			if (m_sequenceExecutorSet != null) {
+				m_sequenceExecutorSet.ExecutorSetChanged.Remove(new EventHandler(sequenceExecutorSet_ExecutorSetChanged));
+			}
+			foreach (var executorEntry in m_executors) {
+				executorEntry.m_executor.CursorChanged.Remove(
+					new EventHandler<SequenceCursorEventArgs>(this.executor_CursorChanged)
+				);
 			}
 		}
 
