@@ -213,6 +213,7 @@ namespace GaltaVan.LabAssistant.Devices
 				this.reconnectorRunning = false;
 				if (this.reconnectorTimer != null)
 					this.reconnectorTimer.Dispose();
+				ServerConnector.ServerDisconnected -= new ServerConnectionEventHandler(this.ServerConnector_ServerDisconnected);
 			}
 		}
 
