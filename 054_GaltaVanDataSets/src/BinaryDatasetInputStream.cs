@@ -125,12 +125,20 @@ namespace GaltaVan.DataSets
 
          // Fills the rest of the buffer, clipped so no read goes past streamLength.
          int len = byteArray.Length - usedIndex;
-         if (currentPos + len > streamLength)
-            len = streamLength - currentPos;
+         int bufferedEnd = lowestTopPosition + usedIndex;
+         if (bufferedEnd + len > streamLength)
+            len = streamLength - bufferedEnd;
 
-         inputStream.Read(byteArray, usedIndex, len);
+         int read = 0;
+         while (read < len)
+         {
+            int n = inputStream.Read(byteArray, usedIndex + read, len - read);
+            if (n <= 0)
+               break;
+            read += n;
+         }
 
-         int inputEnd = usedIndex + len;
+         int inputEnd = usedIndex + read;
          source.setInput(byteArray, inputEnd, 0);
 
          // From here on buffer index 0 is absolute position lowestTopPosition, so the index is
