@@ -120,7 +120,7 @@ namespace GaltaVan.DataSets
 									// Each block mirrors a server lock as a placeholder pushed on
 									// m_lockStack; command 15 pops one, so pushes and pops must
 									// pair up.
-									Value value = owner.OurValue;
+									Value value = owner.HasDownloadedValue ? owner.OurValue : null;
 									if (value != null)
 									{
 										LockMarshaller lm = owner.valueClient.LockMarshaller;
@@ -239,6 +239,10 @@ namespace GaltaVan.DataSets
 								int idPage = extractBuffer.readInt32();
 
 								Value value = owner.OurValue;
+								if (value == null)
+								{
+									break;
+								}
 
 								BinaryDatasetOutputStream bdos = new BinaryDatasetOutputStream(owner.valueClient.ValueServer);
 								value.InternalInitializedAndWrite(bdos, PlainWriteContext.WriteContext, "value", null);
