@@ -367,6 +367,9 @@ namespace GaltaVan.DataSets {
 					}
 					NamedValue namedValue = (NamedValue)localValues[oldIndex];
 					if(oldIndex != newIndex) {
+						if(newIndex < 0 || newIndex >= localValues.Count) {
+							throw new ArgumentException("index out of bounds");
+						}
 						flagModified();
 						localValues.RemoveAt(oldIndex);
 						localValues.Insert(newIndex, namedValue);
@@ -434,9 +437,8 @@ namespace GaltaVan.DataSets {
 			try {
 				for(int i = 0; i < localValues.Count; i++) {
 					NamedValue namedValue = (NamedValue)localValues[i];
-					// A value without a localized name throws here because Equals is called on
-					// null.
-					if(namedValue.localizedName.Equals(localizedName)) {
+					// A value without a localized name never matches.
+					if(namedValue.localizedName != null && namedValue.localizedName.Equals(localizedName)) {
 						return namedValue.key;
 					}
 				}
