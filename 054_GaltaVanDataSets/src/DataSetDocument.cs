@@ -45,7 +45,7 @@ namespace GaltaVan.DataSets
 			rootData = headedRoot.Value;
 			// Ties the file to the root's file id; throws if the file already carries a different
 			// id.
-			file = ValidateFile(file, false);
+			this.file = ValidateFile(file, false);
 
 			if(rootData != null)
 				rootData.ValueChanged.Add(new ValueChangedEventHandler(rootData_ValueChanged));
@@ -69,7 +69,7 @@ namespace GaltaVan.DataSets
 			this.headedRoot = headedRoot;
 			this.rootData = headedRoot.Value;
 
-			file = ValidateFile(file, false);
+			this.file = ValidateFile(file, false);
 
 			if(rootData != null)
 				rootData.ValueChanged.Add(new ValueChangedEventHandler(rootData_ValueChanged));
@@ -101,7 +101,7 @@ namespace GaltaVan.DataSets
 			}
 			else
 				// Set fileId to fileWithId
-				file = fileWithId.SetFileId(headedRoot.FileId);
+				this.file = fileWithId.SetFileId(headedRoot.FileId);
 			
 			rootData.ValueChanged.Add(new ValueChangedEventHandler(rootData_ValueChanged));
 
