@@ -397,10 +397,14 @@ namespace GaltaVan.DataSets
 		public override RootReference StartTracking()
 		{
 			// Switching mode returns the shared reference for the other mode; this instance itself
-			// never changes mode. If the document was dropped, the lookup is done with a null
-			// document.
-			if( !trackDocument )
-				return GetRootReference( document, true );
+			// never changes mode. If the document was dropped, the lookup is done by file and
+			// document type.
+			if( !trackDocument ) {
+				DataSetDocument doc = document;
+				if (doc == null)
+					return GetRootReference( file, documentType, true );
+				return GetRootReference( doc, true );
+			}
 			return this;
 		}
 
