@@ -413,6 +413,8 @@ namespace GaltaVan.DataSets
                 this.updateAutomatically = other.updateAutomatically;
                 if (other.root != null)
                     this.root = (RootValue)other.root.Clone();
+                else
+                    this.root = null;
                 this.path = other.path;
                 this.autoUpdated = other.autoUpdated;
                 this.shouldUpdate = other.shouldUpdate;
@@ -481,6 +483,7 @@ namespace GaltaVan.DataSets
 
                 if (vals.exists("internalValue"))
                     this.referencedValue = vals.getValue("internalValue");
+                this.shouldUpdate = this.root != null && this.referencedValue == null;
             }
             catch (System.InvalidCastException)
             {
