@@ -189,8 +189,8 @@ namespace GaltaVan.DataSets
 			  {
 				  unit = tundra;
 			  }
-		    // Only "unit" is removed from info. "quantity" stays, so the info is cleared only if
-		    // nothing else, including quantity, remains.
+		    // "unit" and "quantity" are removed from info, so the info is cleared only if nothing
+		    // else remains.
 		    info.removeValue ("unit");
 			  hasRemovedValues = true;
 		  }
@@ -202,6 +202,7 @@ namespace GaltaVan.DataSets
 			  {
 				  quantity = tundra;
 			  }
+			  info.removeValue ("quantity");
 			  hasRemovedValues = true;
 		  }
 
@@ -284,8 +285,8 @@ namespace GaltaVan.DataSets
         {
           output.writeToken(",");
           output.beginBlock(8);
-          // Written as a token but read back with readQuote, so the two are not symmetric.
-          output.writeToken(quantity);
+          // Written as a quote and read back with readQuote.
+          output.writeQuote(quantity);
           output.endBlock(8);
         }
       }
