@@ -145,7 +145,10 @@ public class ValueClientManager {
 			HostInfo hostInfo = new HostInfo( idHost, streamClient );
 			ValueClientManager.hosts.Add( idHost, hostInfo );
 
-			((BinarySocketFactory)ValueClientManager.socketFactory).addHost( idHost, streamClient );
+			BinarySocketFactory factory = ValueClientManager.socketFactory as BinarySocketFactory;
+			if( factory != null ) {
+				factory.addHost( idHost, streamClient );
+			}
 		}
 	}
 
@@ -160,7 +163,10 @@ public class ValueClientManager {
 			if( shouldTerminate ) return;
 
 			if( ValueClientManager.socketFactory != null ) {
-				((BinarySocketFactory)ValueClientManager.socketFactory).removeHost( idHost );
+				BinarySocketFactory binarySocketFactory = ValueClientManager.socketFactory as BinarySocketFactory;
+				if( binarySocketFactory != null ) {
+					binarySocketFactory.removeHost( idHost );
+				}
 				ValueClientManager.hosts.Remove( idHost );
 
 				int size = valueClientHashtable.Count;
@@ -358,7 +364,18 @@ public class ValueClientManager {
 			ValueClientInfo valueClientInfo = new ValueClientInfo( hostInfo, idServer.Id );
 
 			Console.WriteLine( "ValueClientManager: opening socket" );
-			ReceiverSocket receiverSocket = ValueClientManager.openConnection( idServer );
+			ReceiverSocket receiverSocket;
+			try {
+				receiverSocket = ValueClientManager.openConnection( idServer );
+			} catch( Exception ) {
+				lock( syncRoot ) {
+					if( valueClientHashtable[ idServer ] == pending ) {
+						valueClientHashtable.Remove( idServer );
+					}
+				}
+				pending.isLive.SetLasting();
+				throw;
+			}
 			Console.WriteLine( "ValueClientManager: newing ValueClient" );
 			pending.valueClient = new ValueClient( valueClientInfo, receiverSocket );
 			Console.WriteLine( "ValueClientManager: Starting ValueClient" );
@@ -371,11 +388,13 @@ public class ValueClientManager {
 			Boolean shouldStop;
 			lock( syncRoot ) {
 				// If removeHost ran while the socket was opening, it already dropped the pending
-				// entry and set shouldStop; re-adding the client here keeps it in the table, and
-				// it is stopped below.
-				valueClientHashtable.Remove( idServer );
-				valueClientHashtable.Add( idServer, pending.valueClient );
+				// entry and set shouldStop; the client is then not re-added, and it is stopped
+				// below.
 				shouldStop = pending.shouldStop;
+				if( !shouldStop ) {
+					valueClientHashtable.Remove( idServer );
+					valueClientHashtable.Add( idServer, pending.valueClient );
+				}
 			}
 
 			// Stopping happens outside the lock, like in removeHost, so client shutdown never runs
@@ -385,8 +404,12 @@ public class ValueClientManager {
 			}
 		} else {
 			// Blocks until the creating thread calls SetLasting; if opening the socket throws
-			// there, this wait has no release path in the shown code.
+			// there, no client is set and this caller throws as well.
 			pending.isLive.@await();
+
+			if( pending.valueClient == null ) {
+				throw new DataSetDisconnectedException( "Connection failed" );
+			}
 		}
 
 		return pending.valueClient;
