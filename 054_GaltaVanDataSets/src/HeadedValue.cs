@@ -808,7 +808,8 @@ namespace GaltaVan.DataSets
 			string tempFilename = GetTemporaryFilename(filename);
 			int tryCount = 0;
 			// Up to three attempts. An empty temporary file is deleted and written again. A "~$"
-			// file that already exists is not rewritten and is moved into place as it is.
+			// file that already exists is removed first, so only new data is moved into place.
+			File.Delete(tempFilename);
 			while (!FF.FileExists(tempFilename) && tryCount++ < 3) {
 				WriteHeadedValueUnreliable(tempFilename, headedValue, fileHeader, isExternallyModified, binary);
 				Thread.Sleep(10); // Workaround against lazy filesystems
@@ -821,6 +822,8 @@ namespace GaltaVan.DataSets
 					File.Delete(tempFilename);
 				}
 			}
+			if (!FF.FileExists(tempFilename))
+				throw new IOException("Could not write file: " + filename);
 			// Delete and then Move are two separate steps. Between them only the temporary file
 			// holds the data.
 			File.Delete(filename);
