@@ -218,10 +218,11 @@ namespace GaltaVan.DataSets
                             int j = str.IndexOf(',');
                             if (j < 0)
                                 j = str.Length;
-                            // A non-numeric number throws FormatException, which the catch below
-                            // does not handle, so the flag set in finally still marks the enums as
-                            // read.
-                            int number = Int32.Parse(str.Substring(0, j - 0));
+                            // A non-numeric number is rejected as malformed and reported below, and
+                            // the flag set in finally still marks the enums as read.
+                            int number;
+                            if (!Int32.TryParse(str.Substring(0, j - 0), out number))
+                                throw new DataSetException("Malformed enums");
                             EnumConstant ec = new EnumConstant(number, s);
                             sList.Add(ec);
                             if (j >= str.Length)
