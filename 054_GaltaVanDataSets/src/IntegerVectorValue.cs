@@ -286,9 +286,11 @@ namespace GaltaVan.DataSets
 		/// </summary>
 		public void Remove(int value)
 		{
-			// Unlike the other mutators, this does not flag the value modified.
+			// Like the other mutators, this flags the value modified.
 			using (OptLockWriteNonRecursive(true))
 			{
+				flagModified();
+
 				intVector.Remove(value);
 			}
 		}
