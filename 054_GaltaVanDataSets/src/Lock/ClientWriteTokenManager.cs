@@ -419,10 +419,10 @@ namespace GaltaVan.DataSets.Lock
           if (parent.hasToken)
           {
             TickCount t = TickCount.Now;
-            // If no use has happened since the grant, the token goes back at the next tick whether
-            // or not anyone asked.
-            if (   (   !parent.hasTickLastGranted 
-					        || (t - parent.tickLastGranted) > timeout
+            // If no use has happened since the grant, idle time is measured from the grant itself,
+            // and the token goes back whether or not anyone asked.
+            if (   (   (!parent.hasTickLastGranted && (t - parent.tickGotToken) > timeout)
+					        || (parent.hasTickLastGranted && (t - parent.tickLastGranted) > timeout)
 					        || ((parent.isPleading || enableHardLazyReturn) && (t - parent.tickPleaStarted) > hardTimeout))
 		          && parent.MayReturnToken
 			       )
