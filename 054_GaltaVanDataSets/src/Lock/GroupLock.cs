@@ -201,6 +201,7 @@ namespace GaltaVan.DataSets.Lock
             } // try
             catch (System.Threading.ThreadInterruptedException)
             {
+                throw;
             } // catch
         }
 
