@@ -170,6 +170,8 @@ namespace GaltaVan.DataSets.Lock {
           System.Console.WriteLine("writeLockReleased when lockType == READ");
           return;
         }
+        if (isWriteReleased)
+          return;
         isWriteReleased = true;
         parent.nReadWriteLocks--;
         bool writeEnd = parent.nReadWriteLocks == 0;
