@@ -292,15 +292,18 @@ namespace GaltaVan.DataSets
 				// Destroy the data structure in LockContext
 				LockInitedValue lockItem = (LockInitedValue) hashtable.get(value);
 				
-				addedValues.removeObject(lockItem.hAddedValue);
-				hashtable.remove(value);
-				
-				// Clear the object for safety
-				lockItem.value = null;
-				lockItem.lockInit = null;
-				lockItem.hAddedValue = null;
-				
-				lockInitedValuePool.returnObjectSynchronized(lockItem);
+				addedValues.removeObject(hHandle);
+				if (lockItem != null)
+				{
+					hashtable.remove(value);
+					
+					// Clear the object for safety
+					lockItem.value = null;
+					lockItem.lockInit = null;
+					lockItem.hAddedValue = null;
+					
+					lockInitedValuePool.returnObjectSynchronized(lockItem);
+				}
 				
 				
 				hHandle = hNextHandle;
