@@ -222,7 +222,14 @@ namespace GaltaVan.DataSets
                     pendingJob = m_pendingJobs.Dequeue();
                 }
 
-                ExecutePendingJob(pendingJob);
+                try
+                {
+                    ExecutePendingJob(pendingJob);
+                }
+                catch (Exception)
+                {
+                    // The job failed; mark it done and keep serving the remaining jobs.
+                }
 
                 lock (m_syncRoot)
                 {
