@@ -144,18 +144,18 @@ namespace GaltaVan.DataSets
       ValueServer server = output.getValueServer ();
       if (server != null)
       {
-        return(server.getValueID (referencedValue));
+        return(server.getValueID (ReferencedValue));
       }
       else
       {
         ValueClient client = output.getValueClient ();
         if (client != null)
         {
-          ValueID id = client.getUploadedValueID (referencedValue);
+          ValueID id = client.getUploadedValueID (ReferencedValue);
           if (id != null)
             return id;
         }
-        ClientChannel channel = referencedValue.getClientChannel ();
+        ClientChannel channel = ReferencedValue.getClientChannel ();
         if (channel != null)
           return new ValueID(channel.Id);
       }
