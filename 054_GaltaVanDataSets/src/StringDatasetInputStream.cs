@@ -70,7 +70,17 @@ public class StringDatasetInputStream : DatasetInputStream {
             bufferSize = strLength;
         }
         byteArray = new byte[bufferSize];
-        inputStream.Read(byteArray, 0, byteArray.Length);
+        int filled = 0;
+        while (filled < byteArray.Length)
+        {
+            int bytesRead = inputStream.Read(byteArray, filled, byteArray.Length - filled);
+            if (bytesRead == 0)
+            {
+                break;
+            }
+
+            filled += bytesRead;
+        }
     }
 
     /// <summary>
@@ -984,8 +994,8 @@ public class StringDatasetInputStream : DatasetInputStream {
     }
 
     /// <summary>
-    /// Replaces the input with in-memory text; a null string counts as empty. Stream, offset and
-    /// checksum state are not reset here.
+    /// Replaces the input with in-memory text; a null string counts as empty. Any previous stream
+    /// is closed, and offset and checksum position restart at 0.
     /// </summary>
     public void setInputString(string str) {
         if (str == null)
@@ -993,10 +1003,18 @@ public class StringDatasetInputStream : DatasetInputStream {
             str = "";
         }
 
+        if (inputStream != null)
+        {
+            inputStream.Close();
+            inputStream = null;
+        }
+
         strLength = str.Length;
         byteArray = StringUtilities.toBytes(str);
 
         currentPosition = 0;
+        currentOffset = 0;
+        checksumPosition = 0;
         insideQuote = false;
         lineCount = 0;
     }
