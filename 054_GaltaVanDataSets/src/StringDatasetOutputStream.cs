@@ -528,7 +528,8 @@ namespace GaltaVan.DataSets
 
 		public override int getChecksum()
 		{
-			addToChecksum();
+			if(isChecksummingEnabled == true)
+				addToChecksum();
 
 			return checksummer.getChecksum();
 		}
