@@ -21,6 +21,7 @@ namespace GaltaVan.DataSets
             private AcquiredLock acquiredLock;
             private string current;
             private int index = -1;
+            private bool hasCurrent;
 
             internal Enumerator(StringVectorValue owner)
             {
@@ -35,7 +36,8 @@ namespace GaltaVan.DataSets
                 }
 
                 ++index;
-                if (index < owner.stringVector.Count)
+                hasCurrent = index < owner.stringVector.Count;
+                if (hasCurrent)
                 {
                     current = owner.stringVector[index];
                 }
@@ -44,8 +46,8 @@ namespace GaltaVan.DataSets
                     current = null;
                 }
 
-                // A null element ends enumeration early, since null also means past the end.
-                return (current != null);
+                // Null elements are enumerated; only the end of the vector stops enumeration.
+                return hasCurrent;
             }
 
             public void Reset()
@@ -55,13 +57,14 @@ namespace GaltaVan.DataSets
                     acquiredLock.Unlock();
                 }
                 index = -1;
+                hasCurrent = false;
             }
 
             object IEnumerator.Current
             {
                 get
                 {
-                    if (current == null)
+                    if (!hasCurrent)
                     {
                         throw new InvalidOperationException("Tried to get value outside of enumerator");
                     }
@@ -74,7 +77,7 @@ namespace GaltaVan.DataSets
             {
                 get
                 {
-                    if (current == null)
+                    if (!hasCurrent)
                     {
                         throw new InvalidOperationException("Tried to get value outside of enumerator");
                     }
@@ -335,12 +338,15 @@ namespace GaltaVan.DataSets
         }
 
         /// <summary>
-        /// Unlike the other mutators, Clear takes no write lock and does not flag the value
-        /// modified.
+        /// Like the other mutators, Clear takes the write lock and flags the value modified.
         /// </summary>
         public void Clear()
         {
-            stringVector.Clear();
+            using (OptLockWriteNonRecursive(true))
+            {
+                flagModified();
+                stringVector.Clear();
+            }
         }
         #endregion
 
@@ -532,13 +538,13 @@ namespace GaltaVan.DataSets
         }
 
         /// <summary>
-        /// The copy always starts at destination index 0; the index argument is ignored.
+        /// The copy starts at the given destination index.
         /// </summary>
         void ICollection.CopyTo(Array dest, int index)
         {
             using (OptLockReadNonRecursive(true))
             {
-                ((ICollection)stringVector).CopyTo(dest, 0);
+                ((ICollection)stringVector).CopyTo(dest, index);
             }
         }
 
@@ -550,13 +556,13 @@ namespace GaltaVan.DataSets
         #region ICollection<string> Members
 
         /// <summary>
-        /// As above, arrayIndex is ignored and copying starts at index 0.
+        /// As above, copying starts at arrayIndex.
         /// </summary>
         public void CopyTo(string[] array, int arrayIndex)
         {
             using (OptLockReadNonRecursive(true))
             {
-                ((ICollection)stringVector).CopyTo(array, 0);
+                ((ICollection)stringVector).CopyTo(array, arrayIndex);
             }
         }
 
