@@ -1141,7 +1141,8 @@ namespace GaltaVan.DataSets {
               f.precision = temp.getRawInteger("precision");
               if (temp.exists("fixedDecimals"))
                 f.fixedDecimals = temp.getRawBoolean("fixedDecimals");
-              formats[iFormat] = f;
+              if (iFormat < streamColumns.Length && ReferenceEquals(entry.columnData, streamColumns[iFormat]))
+                formats[iFormat] = f;
             } catch (DataSetException dse) {
               GaltaVan.Util.Unexpected.exception(dse);
             }
@@ -1596,8 +1597,11 @@ namespace GaltaVan.DataSets {
             int nDoubles = 0;
             for (int i = 0; i < columnEntries.Length; ++i) {
               // Reading column entries one by one.
-              if (input.matchAndEat(strOutOfBounds))
+              if (input.matchAndEat(strOutOfBounds)) {
+                if (columnEntries[i].type == TYPE_DOUBLE || columnEntries[i].type == TYPE_TIME)
+                  ++nDoubles;
                 continue;
+              }
 
               ColumnData entry = columnEntries[i];
 
