@@ -132,9 +132,20 @@ namespace GaltaVan.DataSets {
 						// matches or 0 if none does.
 						TcpClient tcpClient = owner.tcpListener.AcceptTcpClient();
 						DuplexStream duplexStream = new TcpClientDuplexStream(tcpClient);
-						Stream inputStream = duplexStream.getStream();
-						DataReader reader = new DataReader(inputStream);
-						string idStream = reader.readString();
+						Stream inputStream;
+						string idStream;
+						try {
+							inputStream = duplexStream.getStream();
+							DataReader reader = new DataReader(inputStream);
+							idStream = reader.readString();
+						} catch (Exception) {
+							// A bad client is dropped; the gateway keeps accepting others.
+							try {
+								duplexStream.close();
+							} catch (Exception) {
+							}
+							continue;
+						}
 						
 						GatewayStreamServer foundStreamServer = null;
 						lock(owner.streamServers) {
