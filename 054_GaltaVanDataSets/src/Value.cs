@@ -868,16 +868,16 @@ namespace GaltaVan.DataSets{
     }
     
     protected void preAddChild(Value child){
+      bool acquireExclusive = false;
+      bool writeLock = false;
       using(GroupLock.StaticSyncRoot.Lock()){
         if(!ShouldAutoWriteLock)
           return;
 
         // An open recursive write context means the new child must take an exclusive write before
         // joining. Open read contexts need only a read lock.
-        bool acquireExclusive = false;
         if (recursiveWriteLockContexts != null && !recursiveWriteLockContexts.isEmpty())
           acquireExclusive = true;
-        bool writeLock = false;
         if (recursiveReadLockContexts != null && !recursiveReadLockContexts.isEmpty())
           writeLock = true;
 
@@ -888,19 +888,19 @@ namespace GaltaVan.DataSets{
            clientChannel == null){
           return;
         }
+      }
 
-        // The child is locked for the whole time it is being joined into this value's open
-        // contexts. Another thread cannot then change it halfway through.
-        using(AcquiredLock acquiredLock=child.Lock(
-              acquireExclusive ? LockType.EXCLUSIVE_WRITE : LockType.READ)){
-          // StaticSyncRoot is taken again inside the child lock. Child.Lock acquires and releases
-          // it on its own, so it cannot be held across that call.
-          using(GroupLock.StaticSyncRoot.Lock()){
-            initiateLockChildValue(child, LockType.EXCLUSIVE_WRITE,
-                recursiveWriteLockContexts);
-            initiateLockChildValue(child, LockType.READ,
-                recursiveReadLockContexts);
-          }
+      // The child is locked for the whole time it is being joined into this value's open
+      // contexts. Another thread cannot then change it halfway through.
+      using(AcquiredLock acquiredLock=child.Lock(
+            acquireExclusive ? LockType.EXCLUSIVE_WRITE : LockType.READ)){
+        // StaticSyncRoot is taken again inside the child lock. Child.Lock acquires and releases
+        // it on its own, so it cannot be held across that call.
+        using(GroupLock.StaticSyncRoot.Lock()){
+          initiateLockChildValue(child, LockType.EXCLUSIVE_WRITE,
+              recursiveWriteLockContexts);
+          initiateLockChildValue(child, LockType.READ,
+              recursiveReadLockContexts);
         }
       }
     }
@@ -2041,7 +2041,8 @@ namespace GaltaVan.DataSets{
 
       // The attribute list is written only when there is something in it. Entries are separated by
       // commas, in the order localized name, tag, id, aid, caid.
-      if (tag != 0 || localizedName != null || refId != -1 || assignedId != 0) {
+      if (tag != 0 || localizedName != null || refId != -1 || assignedId != 0 ||
+          (info != null && info.AssignedId.Valid)) {
         output.beginBlock(BlockType.VALUE_LIST);
         bool first = true;
         
