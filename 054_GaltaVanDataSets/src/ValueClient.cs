@@ -429,11 +429,11 @@ namespace GaltaVan.DataSets
 					ClientChannel clientChannel = new ClientChannel(multiplexer, id, value, this, ClientWriteTokenManager);
 					pendingValue.value = value;
 					pendingValue.eventCreated.SetLasting();
-					clientChannelList = new ChannelLink(clientChannel, clientChannelList);
+					lock(this){ clientChannelList = new ChannelLink(clientChannel, clientChannelList); }
 					openClientChannel(id, clientChannel, false);
 				} else {
 					ClientChannel clientChannel = new ClientChannel(multiplexer, id, this, ClientWriteTokenManager);
-					clientChannelList = new ChannelLink(clientChannel, clientChannelList);
+					lock(this){ clientChannelList = new ChannelLink(clientChannel, clientChannelList); }
 					openClientChannel(id, clientChannel, false);
 				}
 				pendingValue.eventLive.SetLasting();
@@ -615,7 +615,7 @@ namespace GaltaVan.DataSets
 			}
 			for( int i = 0; i < pendingIdAssigns.Length; i ++ ){
 				PendingIdAssign pAssign = pendingIdAssigns[i];
-				pendingAssignsByValue.Remove(pAssign.value);
+				lock(this){ pendingAssignsByValue.Remove(pAssign.value); }
 			}
 			for( int i = 0; i < pendingIdAssigns.Length; i ++ ){
 				PendingIdAssign pAssign = pendingIdAssigns[i];
@@ -715,7 +715,11 @@ namespace GaltaVan.DataSets
 						{
 							int tmpId = eBuffer.readInt32();
 							int realId = eBuffer.readInt32();
-							PendingIdAssign pAssign = (PendingIdAssign) owner.pendingAssignsByTmpId[tmpId];
+							PendingIdAssign pAssign;
+							lock(owner){
+								pAssign = (PendingIdAssign) owner.pendingAssignsByTmpId[tmpId];
+								owner.pendingAssignsByTmpId.Remove(tmpId);
+							}
 							pAssign.id = new ValueID(realId);
 							pAssign.eventAssigned.SetLasting();
 							break;
