@@ -60,7 +60,7 @@ namespace GaltaVan.DataSets
 			while (firstQuoteIndex >= 0 && firstQuoteIndex < seperatorIndex)
 			{
 				// Ignore the separators between here and the quotes
-				++fromIndex;
+				fromIndex = firstQuoteIndex + 1;
 				int endQuoteIndex = path.IndexOf((Char) '\"', fromIndex);
 				if (endQuoteIndex < 0)
 					throw new System.ArgumentException("Quote not ended");
@@ -97,8 +97,8 @@ namespace GaltaVan.DataSets
 		}
 		
         /// <summary>
-        /// Walks keys from start and returns the length of the last one. Each step skips exactly
-        /// one separator character, so it assumes keys are joined by '.'.
+        /// Walks keys from start and returns the length of the last one. Each step skips a '.'
+        /// separator; a '[' stays and starts the next key.
         /// </summary>
         internal static int ExtractLastKey(string path, int start)
         {
@@ -115,7 +115,9 @@ namespace GaltaVan.DataSets
                 else
                 {
                     // Advance by lastkeylen and remove trailing '.'
-                    lastKeyIndex += lastKeyLen + 1;
+                    lastKeyIndex += lastKeyLen;
+                    if (path[lastKeyIndex] == '.')
+                        ++lastKeyIndex;
                 }
             }
         }
@@ -142,7 +144,10 @@ namespace GaltaVan.DataSets
             if (lastKeyLength >= pathLen - start)
                 return null;
 
-            return path.Substring(0, pathLen - lastKeyLength - 1);
+            int prefixEnd = pathLen - lastKeyLength;
+            if (path[prefixEnd - 1] == '.')
+                --prefixEnd;
+            return path.Substring(0, prefixEnd);
         }
 
         private static Value GetLocalValue(Value parent, string path, int keyStart, int keyLength, bool autolock)
