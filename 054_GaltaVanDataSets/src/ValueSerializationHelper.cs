@@ -15,12 +15,16 @@ namespace GaltaVan.DataSets{
 			throw new Exception("Borde inte komma hit");
 		}
 		public Object GetRealObject(StreamingContext context){
-			// The cleanup mutex is held while the client and value are looked up. An exception
-			// from the lookup leaves it held, since there is no finally.
+			// The cleanup mutex is held while the client and value are looked up. It is
+			// released in the finally, even when the lookup throws.
 			ValueClientManager.enterCleanupMutex();
-			ValueClient valueClient = ValueClientManager.getValueClient(idServer);
-			Value value = valueClient.getValue(idValue);
-			ValueClientManager.leaveCleanupMutex();
+			Value value;
+			try{
+				ValueClient valueClient = ValueClientManager.getValueClient(idServer);
+				value = valueClient.getValue(idValue);
+			}finally{
+				ValueClientManager.leaveCleanupMutex();
+			}
 			return value;
 		}
 	}
