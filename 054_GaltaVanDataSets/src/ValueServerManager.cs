@@ -100,15 +100,33 @@ namespace GaltaVan.DataSets
 			public bool ShouldFlush { set { shouldFlush = value; } }
 
 			/// <summary>
-			/// Handshake: reads the target server id, a nonzero flag if a session id follows, then
-			/// the string. Replies 1 to accept or 0 to reject, and returns null on rejection or
-			/// when the underlying accept yields no stream.
+			/// Returns null when the underlying accept yields no stream. A client that fails its
+			/// handshake with an IOException is skipped, so only the server's own accept failing
+			/// ends the caller's loop.
 			/// </summary>
 			public GaltaVan.DataSets.ValueServerManager.TaggedSocket accept()
 			{
-				DuplexStream ds = streamServer.accept();
-				if (ds == null)
-					return null;
+				while (true)
+				{
+					DuplexStream ds = streamServer.accept();
+					if (ds == null)
+						return null;
+					try
+					{
+						return Handshake(ds);
+					}
+					catch (IOException)
+					{
+					}
+				}
+			}
+
+			/// <summary>
+			/// Handshake: reads the target server id, a nonzero flag if a session id follows, then
+			/// the string. Replies 1 to accept or 0 to reject, and returns null on rejection.
+			/// </summary>
+			private GaltaVan.DataSets.ValueServerManager.TaggedSocket Handshake(DuplexStream ds)
+			{
 				Console.WriteLine("ValueServerManager.BinaryServerSocket: Accepted new client stream");
 
 				Stream stream = ds.getStream();
