@@ -46,6 +46,14 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.TAMAirThermosta
 									}
 								}
 							}
+							else
+							{
+								return SubIdDeviceInterfaceCollection.Empty;
+							}
+						}
+						else
+						{
+							return SubIdDeviceInterfaceCollection.Empty;
 						}
 
 						if (wantedLock != DeviceInterfaceLockType.None)
