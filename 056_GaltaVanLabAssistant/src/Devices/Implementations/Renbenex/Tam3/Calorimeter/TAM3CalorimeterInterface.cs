@@ -187,7 +187,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimete
 		// IDeviceReading
 		// -----------------------------------------------------------------------
 		public HeatsinkId IdHeatsink {
-			get {return new HeatsinkId(idDevice);}
+			get {return new HeatsinkId(getIdentifier());}
 		}
 		public SignalConditionsSettings GetSignalConditionsSettings(SignalConditionsLevel level)
 		{
