@@ -41,8 +41,14 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3
             {
                 // Pass 1: find end of current key ending with ':'
                 int i = 0;
-                while ((p + i < pEnd) && (info[p + i] != ':'))
+                while ((p + i < pEnd) && (info[p + i] != ':') && (info[p + i] != ','))
                     i++;
+
+                if ((p + i < pEnd) && (info[p + i] == ','))
+                {
+                    p = p + i + 1; // piece without a key, go on with the next one
+                    continue;
+                }
 
                 if ((p + i + 1 >= pEnd) || (info[p + i] != ':'))
                     break; // wrongly formed key, abort
