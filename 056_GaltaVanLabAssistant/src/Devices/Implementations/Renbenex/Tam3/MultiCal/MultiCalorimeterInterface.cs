@@ -331,9 +331,8 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal {
 		public HeatsinkId IdHeatsink {
 			get {
 				if (cachedHeatsinkId == null) {
-					// Built from the idDevice field, which getIdentifier fills on first call; if
-					// that has not run yet, the id is built with a null device id and kept.
-					cachedHeatsinkId = new MultiCalHeatsinkId (idDevice, index);
+					// Built from the same device id that getIdentifier uses, read from the cache.
+					cachedHeatsinkId = new MultiCalHeatsinkId (CommonDeviceCache.IdDevice, index);
 				}
 				return cachedHeatsinkId;
 			}
