@@ -104,8 +104,8 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
         //-------------------------------------------------------------------------
         public override bool Equals(Object obj)
         {
-            // A null obj throws here instead of returning false.
-            if (obj.GetType() != this.GetType())
+            // A null obj returns false.
+            if (obj == null || obj.GetType() != this.GetType())
                 return false;
 
             ParameterSet other = (ParameterSet)obj;
