@@ -37,6 +37,14 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
                                 }
                             }
                         }
+                        else
+                        {
+                            return SubIdDeviceInterfaceCollection.Empty;
+                        }
+                    }
+                    else
+                    {
+                        return SubIdDeviceInterfaceCollection.Empty;
                     }
 
                     // When a lock is wanted and the device is already locked, a total lock is
@@ -68,11 +76,10 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
           GaltaVan.LabAssistant.Devices.Device device,
           GaltaVan.LabAssistant.Devices.ISubIdDeviceInterface subId,
           string interfaceTypeId) {
-            // "thermostat" skips the device type check, so a device that is not a TAM3 thermostat
-            // makes the cast throw.
-            if (interfaceTypeId.Equals("thermostat")
-                || (interfaceTypeId.Equals("thermostat.tam3")
-                    && (device is TAM3ThermostatDevice))) {
+            // Both ids require a TAM3 thermostat device before the cast.
+            if ((interfaceTypeId.Equals("thermostat")
+                || interfaceTypeId.Equals("thermostat.tam3"))
+                    && (device is TAM3ThermostatDevice)) {
                     return new TAM3ThermostatInterface(connection, (TAM3ThermostatDevice)device);
             }
 
