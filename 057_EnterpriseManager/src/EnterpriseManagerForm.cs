@@ -751,6 +751,7 @@ namespace EnterpriseManager
         /// </summary>
         private void menuItemConfigureSecurityServer_Click(object sender, System.EventArgs e)
         {
+            bool serverStoppedByTool = securityServerStopped;
             StopSecurityServer();
 
             bool usingLocaleServer = m_useLocalServer;
@@ -768,7 +769,11 @@ namespace EnterpriseManager
             if( usingLocaleServer )
                 UpdateUserManager(null, true);
                     
+            if (!m_useLocalServer)
+                securityServerStopped |= serverStoppedByTool;
             RestartSecurityServer();
+            if (m_useLocalServer)
+                securityServerStopped |= serverStoppedByTool;
         }
 
         public static void OnThreadException(object sender, ThreadExceptionEventArgs t)
