@@ -22,7 +22,7 @@ namespace EnterpriseManager
 		/// <summary>
 		/// Only ever passed zeroed; LsaOpenPolicy takes no values from it.
 		/// </summary>
-		[StructLayout(LayoutKind.Sequential, Pack = 1)]
+		[StructLayout(LayoutKind.Sequential)]
 		private struct LSA_OBJECT_ATTRIBUTES
 		{
 			internal int Length;
@@ -36,7 +36,7 @@ namespace EnterpriseManager
 		/// <summary>
 		/// Length and MaximumLength count bytes, not characters; InitLsaString fills them.
 		/// </summary>
-		[StructLayout(LayoutKind.Sequential, Pack = 1)] 
+		[StructLayout(LayoutKind.Sequential)] 
 		private struct LSA_UNICODE_STRING
 		{
 			internal UInt16 Length;
