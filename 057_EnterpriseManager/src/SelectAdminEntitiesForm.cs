@@ -83,7 +83,7 @@ namespace EnterpriseManager
             // 
             // tbAdministratorEntity
             // 
-            this.tbAdministratorEntity.Enabled = false;
+            this.tbAdministratorEntity.Enabled = true;
             this.tbAdministratorEntity.Location = new System.Drawing.Point(16, 112);
             this.tbAdministratorEntity.Name = "tbAdministratorEntity";
             this.tbAdministratorEntity.Size = new System.Drawing.Size(272, 20);
@@ -92,7 +92,7 @@ namespace EnterpriseManager
             // 
             // browseEntityButton
             // 
-            this.browseEntityButton.Enabled = false;
+            this.browseEntityButton.Enabled = true;
             this.browseEntityButton.Location = new System.Drawing.Point(296, 112);
             this.browseEntityButton.Name = "browseEntityButton";
             this.browseEntityButton.TabIndex = 36;
@@ -142,6 +142,7 @@ namespace EnterpriseManager
             this.button2.Name = "button2";
             this.button2.TabIndex = 41;
             this.button2.Text = "Cancel";
+            this.button2.DialogResult = System.Windows.Forms.DialogResult.Cancel;
             // 
             // SelectAdminEntitiesForm
             // 
