@@ -29,7 +29,15 @@ namespace EnterpriseManager {
 			UpdateUserManagerCombo();
 
 			this.pinger = new GaltaVan.LabAssistant.Security.ServiceProviderFinder(new GaltaVan.LabAssistant.Security.ServerConnectionInfoEventHandler(this.pinger_FoundServiceProvider), new string[]{"UserManager"});
-			pinger.Start();
+		}
+
+		protected override void OnLoad(System.EventArgs e)
+		{
+			base.OnLoad(e);
+			// Discovery starts once the window handle exists, so answers can be marshalled to the UI thread.
+			if (this.pinger != null) {
+				this.pinger.Start();
+			}
 		}
 
 		private void UpdateUserManagerCombo()
@@ -233,6 +241,14 @@ namespace EnterpriseManager {
 				MessageBox.Show(this, "You have not selected a security server.", LabAssistantCore.ApplicationName, 
 					MessageBoxButtons.OK, MessageBoxIcon.Warning);
 				e.Cancel = true;
+			}
+		}
+
+		protected override void OnClosing (System.ComponentModel.CancelEventArgs e)
+		{
+			base.OnClosing(e);
+			if (!e.Cancel && DialogResult == DialogResult.OK) {
+				OnValidating(e);
 			}
 		}
 		
