@@ -37,6 +37,8 @@ namespace GaltaVan.LabAssistant.Security
 		GlobalAuditStream							lowLevelGlobalAuditStream;
 		GlobalAuditTrail							globalAuditTrail;
 
+		string										auditFilesFolder;
+
 		long										lastEntryNo;
 
 		volatile bool								running;
@@ -64,6 +66,7 @@ namespace GaltaVan.LabAssistant.Security
 			
 			auditFilesFolder = FileUtilities.ValidateFolderPath( auditFilesFolder, true );
 			if ( auditFilesFolder == null ) throw new ArgumentException( "The supplied auditFilesFolder is not valid.", "auditFilesFolder" );
+			this.auditFilesFolder = auditFilesFolder;
 
 			// Saves are batched: each trigger schedules SaveAuditData to run after a ten-second
 			// delay.
@@ -190,9 +193,8 @@ namespace GaltaVan.LabAssistant.Security
 				}
 
 				
-				// Saved to the security settings folder, while ReadAuditData reads from the audit
-				// files folder.
-				string auditDataFilePath = Path.Combine( SecurityServerSettings.SecuritySettingsFolder, "AuditData.lads" );
+				// Saved to the audit files folder, where ReadAuditData reads from.
+				string auditDataFilePath = Path.Combine( auditFilesFolder, "AuditData.lads" );
 				
 				try
 				{
@@ -236,11 +238,10 @@ namespace GaltaVan.LabAssistant.Security
 				}
 			}
 			
-			// Both streams draw numbers from the same counter; the counter ends with the low-level
-			// stream's last number, so the standard stream's result is overwritten.
-			entryCounter.LastEntryNo = standardGlobalAuditStream.EndInit();
-			entryCounter.LastEntryNo =
-			lowLevelGlobalAuditStream.EndInit();
+			// Both streams draw numbers from the same counter; the counter ends with the higher of
+			// the two streams' last numbers.
+			entryCounter.LastEntryNo = Math.Max( standardGlobalAuditStream.EndInit(),
+			lowLevelGlobalAuditStream.EndInit() );
 			
 			lastEntryNo = entryCounter.LastEntryNo;
 		}
@@ -305,8 +306,8 @@ namespace GaltaVan.LabAssistant.Security
 					lowLevelGlobalAuditStream.AddEntry( fullEntry );
 					break;
 				default:
-					// An entry of another type throws here on the worker thread; addingEntries
-					// then stays true and later entries are only queued, never written.
+					// An entry of another type throws here on the worker thread; the worker logs
+					// it and goes on with the queue.
 					throw new ArgumentException( "Unknown AuditEntryType." );
 			}
 			// Set only after the stream has accepted the entry, so LastEntryNo never names an
@@ -340,7 +341,14 @@ namespace GaltaVan.LabAssistant.Security
 						dbgLogger.Info( "FullAuditEntry retrieved in AddPendingEntries" );
 					}
 					
-					AddFullEntry( fEntry );
+					try
+					{
+						AddFullEntry( fEntry );
+					}
+					catch ( Exception e )
+					{
+						LabAssistantCore.StandardLogger.Warn( "Failed to add audit entry", e );
+					}
 					
 					// The empty check and the reset of addingEntries happen under the same queue
 					// lock as AddEntry, so an entry enqueued just before the reset is still
