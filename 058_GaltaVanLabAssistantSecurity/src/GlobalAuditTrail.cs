@@ -208,10 +208,10 @@ namespace GaltaVan.LabAssistant.Security
                 }
 
                 dbgLogger.Info("Entries merged");
-                // This adds the standard entries to the merged result, not the low-level entries.
-                // For example, count 10 with 6 standard and 4 low-level entries gives 6 + 10 >=
+                // This adds the standard entries to the low-level entries.
+                // For example, count 10 with 6 standard and 4 low-level entries gives 6 + 4 >=
                 // 10, which is true.
-                hasMoreEntries = ( standardEntries.Length + entries.Length ) >= count;
+                hasMoreEntries = ( standardEntries.Length + lowLevelEntries.Length ) >= count;
                 lastEntryNo = owner.LastEntryNo;
 
                 // The merge for Latest runs newest first, and this reversal returns the entries
