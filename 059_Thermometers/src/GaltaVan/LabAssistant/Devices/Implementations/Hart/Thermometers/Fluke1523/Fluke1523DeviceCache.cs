@@ -75,9 +75,9 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Hart.Thermometers.Fluke1
 			{
 				Value value = (Value)this.cachedValues[path];
 
-				// A null result from the device is stored, but the next call sees null as a miss
-				// and Add then throws on the existing key.
-				if (value == null)
+				// A null result from the device is stored, and the key check keeps it counted as
+				// cached rather than a miss.
+				if (value == null && !this.cachedValues.ContainsKey(path))
 				{
 					value = device.GetValue(path);
 					this.cachedValues.Add(path, value);
