@@ -75,9 +75,9 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Hart.Thermometers.Hart15
 			{
 				Value value = (Value)this.cachedValues[path];
 
-				// A null result from the device is stored, but the next call sees null as a miss
-				// and Add then throws on the existing key.
-				if (value == null)
+				// A null result from the device is stored too; ContainsKey tells it apart from a
+				// miss, so Add is never called twice for the same key.
+				if (value == null && !this.cachedValues.ContainsKey(path))
 				{
 					value = device.GetValue(path);
 					this.cachedValues.Add(path, value);
