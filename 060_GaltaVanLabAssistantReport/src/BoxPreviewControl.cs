@@ -351,7 +351,7 @@ namespace GaltaVan.LabAssistant.Report
 
 						// A pure white fill does not count as visible, since it blends with a
 						// white background.
-						if (appearance.fillColor != Color.FromArgb(255, Color.White))
+						if (appearance.fillColor.ToArgb() != Color.FromArgb(255, Color.White).ToArgb())
 						{
 							highlight = true;
 						}
