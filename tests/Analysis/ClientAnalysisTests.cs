@@ -196,8 +196,9 @@ namespace GaltaVan.Tests.Analysis
 			// The report gives the activation energy of the fit (its input in µW and mW).
 			string text = ReportText(shower.Shown);
 			StringAssert.Contains(@"40\\u176?C\\tab 772.85\\u181?W", text);
-			// The fit is exact: its error is 0, the unit kept after a hard space (RTF's \~).
-			StringAssert.Contains(@"Ea:\\tab 80\\~kJ/mol \\u177? 0.0\\~J/mol", text);
+			// The fit is exact: its error is 0, so the value gets all its digits, the unit kept after a
+			// hard space (RTF's \~).
+			StringAssert.Contains(@"Ea:\\tab 80.0000\\~kJ/mol \\u177? 0.0\\~J/mol", text);
 			StringAssert.Contains(@"NDF:\\tab 1}", text);
 		}
 

@@ -471,6 +471,8 @@ public class ReportBuilder {
 			return 1;
 		
 		double absVal = Math.Abs(val / error);
+		if (Double.IsInfinity(absVal) || Double.IsNaN(absVal))
+			return MAX_NUM_COLUMNS;
 		int expVal = (int)Math.Ceiling(Math.Log10(absVal));
 		int pow = expVal + 1;
 		if (pow < 1) pow = 1;
