@@ -261,7 +261,7 @@ namespace GaltaVan.LabAssistant.Report.Generator
 			{
 				LayoutObject object1 = sourceLayout.layoutObjects[ i ];
 				tempObjectVector.Clear();
-				getAllSourceReferences( object1.Key, tempObjectVector );
+				getAllSourceReferences( object1, tempObjectVector );
 				dependencies[ i ] =
 					(LayoutObject[]) ArrayUtilities.toArray( tempObjectVector, typeof(LayoutObject) );
 			}
