@@ -24,6 +24,7 @@ namespace GaltaVan.LabAssistant.Report.Graph
 		/// RTF formula text. The tau forms use a font-1 "t" as the symbol for tau.
 		/// </summary>
 		private const string FunctionDecayTau = @"y = A\bullet e{\super -(x-x{\sub 0})/{\f1 t}} + C";
+		private const string FunctionDecayK = @"y = A\bullet e{\super -k\bullet (x-x{\sub 0})} + C";
 		private const string FunctionGrowthTau= @"y = A\bullet e{\super (x-x{\sub 0})/{\f1 t}} + C";
 		private const string FunctionGrowthK = @"y = A\bullet e{\super k\bullet (x-x{\sub 0})} + C";
 
@@ -50,11 +51,11 @@ namespace GaltaVan.LabAssistant.Report.Graph
 		protected override RichTextString GetFunctionString()
 		{
 			String functionRtf = null;
-			// Decay without tau has no formula string, so null is passed to FromRtf.
+			// Each fit type has a formula string for both the tau and the k form.
 			if(exponentialFitType == ExponentialFitType.Decay && useTau)
 				functionRtf = FunctionDecayTau;
 			else if(exponentialFitType == ExponentialFitType.Decay && ! useTau)
-				functionRtf = null;
+				functionRtf = FunctionDecayK;
 			else if(exponentialFitType == ExponentialFitType.Growth && useTau)
 				functionRtf = FunctionGrowthTau;
 			else if(exponentialFitType == ExponentialFitType.Growth && ! useTau)
@@ -207,7 +208,7 @@ namespace GaltaVan.LabAssistant.Report.Graph
 
 		protected override Unit GetFunctionUnit()
 		{
-			return Unit.WATT;
+			return FitCurveYUnit;
 		}
 
 		protected override UserSettings GetUserSettings()
