@@ -762,8 +762,9 @@ namespace GaltaVan.LabAssistant.Report.Graph {
 						AxesData axesData;
 						if (refersToGraph) {
 							// For a whole graph, the summary covers all axes, so both X and Y
-							// rescale states are shown. Any cached summary is reused as it stands.
-							if (cachedAxesData != null) {
+							// rescale states are shown. A cached summary is reused only when it was
+							// built from all axes.
+							if (cachedAxesData != null && AreStringArraysEqual(cachedAxesDataIds, graphManipulator.getAxesData().getKeys())) {
 								axesData = cachedAxesData;
 							} else {
 								axesData = getAxesData(graphManipulator, graphManipulator.getAxesData().getKeys());
