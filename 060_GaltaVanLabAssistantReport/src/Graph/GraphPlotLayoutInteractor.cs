@@ -100,6 +100,8 @@ namespace GaltaVan.LabAssistant.Report.Graph {
 			untransformedPos.X -= offset.X;
 			untransformedPos.Y -= offset.Y;
 
+            if (plotPart == null)
+                return false;
             float dist = plotPart.distanceFromPoint(untransformedPos);
             // A hit within 3 pixels of the curve counts, e.g. a distance of 2.5 hits and 3.5
             // misses.
