@@ -167,6 +167,17 @@ namespace GaltaVan.LabAssistant.Report.Graph
             if (disposing)
             {
                 UICommandManager.ActiveForm = oldActiveForm;
+                for (int i = 0; i < selectedPlotDatas.Length; i++)
+                {
+                    selectedPlotDatas[i].getValue("name").ValueChanged.Remove(this.NameChanged);
+                }
+                for (int i = 0; i < selectedAxisDatas.Length; i++)
+                {
+                    selectedAxisDatas[i].getValue("scaling").ValueChanged
+                        .Remove(this.AxisNameDataChanged);
+                    selectedAxisDatas[i].getValue("quantityAndUnit").ValueChanged
+                        .Remove(this.AxisNameDataChanged);
+                }
                 if (components != null)
                 {
                     components.Dispose();
@@ -361,13 +372,16 @@ namespace GaltaVan.LabAssistant.Report.Graph
 				Unexpected.exception(e);
 			}
 			
-			// Plot types are appended on every call, so repeated calls add duplicate combo
-			// entries.
+			// Plot types are added only on the first call, so repeated calls do not duplicate
+			// combo entries.
 			ReportPlotType[] plotTypes = ReportPlotType.getPlotTypes();
 
-			for(int n = 0; n < plotTypes.Length; n++)
+			if(plotTypeComboBox.Items.Count == 0)
 			{
-				plotTypeComboBox.Items.Add(new PlotTypeEntry(plotTypes[n]));
+				for(int n = 0; n < plotTypes.Length; n++)
+				{
+					plotTypeComboBox.Items.Add(new PlotTypeEntry(plotTypes[n]));
+				}
 			}
 			
 			updatingSelectedPlots = false;
@@ -1722,7 +1736,7 @@ namespace GaltaVan.LabAssistant.Report.Graph
                         DataSet template = null;
                         PlotTemplateMatcher templateMatcher;
 
-                        PlotType newPlotTypeId = col2D.getId();
+                        PlotType newPlotTypeId = newPlotType.getId();
 
                         if (newPlotTypeId == PlotType.LineScatter)
                         {
