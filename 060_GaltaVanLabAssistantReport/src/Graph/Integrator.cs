@@ -759,7 +759,9 @@ namespace GaltaVan.LabAssistant.Report.Graph {
 		private void performMultiple_changed(object source, EventArgs e) {
 			if (!form.performMultiple.Checked) {
 				if (!canChangeMode()) {
+					form.performMultiple.CheckedChanged -= new EventHandler(performMultiple_changed);
 					form.performMultiple.Checked = true;
+					form.performMultiple.CheckedChanged += new EventHandler(performMultiple_changed);
 				} else {
 					removeIntegrals(true);
 				}
@@ -810,7 +812,7 @@ namespace GaltaVan.LabAssistant.Report.Graph {
 			if (integrationType == IntegrationType.BaselinedSingle) {
 				integralInteractor.setNegativeCurve(baselineFunction);
 			} else if (integrationType == IntegrationType.Double) {
-				integralInteractor.setNegativeCurve(negativeXYCurve.getPlotDataArray());
+				integralInteractor.setNegativeCurve(negativeXYCurve != null ? negativeXYCurve.getPlotDataArray() : null);
 			}
 		}
 
