@@ -342,7 +342,7 @@ namespace GaltaVan.LabAssistant.Report.Graph
 			}
 
 			m_checkBox.Dispose();
-			m_showValue.ValueChanged.AddMainThread(new GaltaVan.DataSets.ValueChangedEventHandler(showValue_ValueChanged));
+			m_showValue.ValueChanged.Remove(new GaltaVan.DataSets.ValueChangedEventHandler(showValue_ValueChanged));
 			legendViewElement.InteractorViewStateChanged -= new EventHandler(legendViewElement_InteractorViewStateChanged);
 			if (m_hGraphViewElement_InteractorViewStateChanged != null)
 				m_hGraphViewElement_InteractorViewStateChanged.InteractorViewStateChanged -= new EventHandler(graphViewElement_InteractorViewStateChanged);
