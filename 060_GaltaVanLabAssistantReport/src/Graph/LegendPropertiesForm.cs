@@ -110,6 +110,12 @@ namespace GaltaVan.LabAssistant.Report.Graph
             if (disposing)
             {
                 UICommandManager.ActiveForm = oldActiveForm;
+                for (int i = 0; i < selectedPlotDatas.Length; i++)
+                {
+                    selectedPlotDatas[i]
+                        .getValue("name")
+                        .ValueChanged.Remove(new ValueChangedEventHandler(NameChanged));
+                }
                 if (components != null)
                 {
                     components.Dispose();
