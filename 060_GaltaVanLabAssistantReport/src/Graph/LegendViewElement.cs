@@ -331,7 +331,7 @@ namespace GaltaVan.LabAssistant.Report.Graph
 							           (float) (x0+SYMBOL_HORIZONTAL_SPACE * 3/4), (float) y);
 						if (appearance.symbol != null)
 						{
-							appearance.symbol.draw(g, (float) (x0 + maxExtent.X/2), (float) y);
+							appearance.symbol.draw(g, (float) (x0 + SYMBOL_HORIZONTAL_SPACE/2), (float) y);
 						}
 					}
 					// ReSharper disable once UseMethodIsInstanceOfType
@@ -636,7 +636,7 @@ namespace GaltaVan.LabAssistant.Report.Graph
 						h = maxExtent.Y;
 						break;
 					case LegendLayoutObjectInfo.LayoutType.vertical:
-						w = maxExtent.X + SYMBOL_HORIZONTAL_SPACE / 4; ;
+						w = itemWidth + SYMBOL_HORIZONTAL_SPACE / 4; ;
 						h = maxExtent.Y * n;
 						break;
 					case LegendLayoutObjectInfo.LayoutType.horizontalThenVertical:
@@ -857,7 +857,8 @@ namespace GaltaVan.LabAssistant.Report.Graph
 			var oldInteractors = subElementInteractors;
 			// The container is cleared before the interactors are disposed, so it holds no
 			// disposed objects.
-			elementContainer.setSubInteractors(new LayoutObjectInteractor[0]);
+			if (elementContainer != null)
+				elementContainer.setSubInteractors(new LayoutObjectInteractor[0]);
 			for (var i = 0; i < oldInteractors.Length; ++i)
 				oldInteractors[i].Dispose();
 		}
