@@ -40,9 +40,8 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.NonIsotherma
 		/// Temporary, as the TemperatureProfileMatrix lacks some support.
 		/// </remarks>
 		public TemperatureProfilePlotDataArray(TemperatureProfile profile) {
-			// This constructor creates no listener, so the subscribe calls and unsubscribe in
-			// OnActiveChanged and TemperatureTable receive null for this path.
 			this.profile = profile;
+			this.listener = new Listener(this);
 		}
 
 		public TemperatureProfilePlotDataArray(TemperatureProfileMatrix matrix) {
