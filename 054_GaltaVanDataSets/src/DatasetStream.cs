@@ -432,7 +432,9 @@ namespace GaltaVan.DataSets {
 		public override int getChecksum() {
 			// Folds any pending bytes in first; calling it repeatedly does not add the same bytes
 			// twice.
-			addToChecksum();
+			if (isChecksummingEnabled) {
+				addToChecksum();
+			}
 			return checksummer.getChecksum();
 		}
 
