@@ -49,6 +49,34 @@ namespace GaltaVan.Tests.DataSets
 			}
 		}
 
+		// A double column shorter than a later one: the later column's last value stays its own.
+		[Test]
+		public void LaterDoubleColumnKeepsItsValuesPastAShorterEarlierOne()
+		{
+			PrimitiveTypes.registerTypes();
+			DataSet written = new DataSet();
+			TableValue table = new TableValue();
+			IDoubleVector shorter = table.addDoubleColumn("a");
+			IDoubleVector longer = table.addDoubleColumn("b");
+			shorter.Add(1.0);
+			longer.Add(10.0);
+			longer.Add(20.0);
+			written.addValue(table, "signal");
+
+			string path = Path.GetTempFileName();
+			try
+			{
+				DataSetFile.writeDataSetFile(path, written);
+				TableValue readTable = (TableValue)DataSetFile.readDataSetFile(path).getValue("signal");
+				Assert.AreEqual(1.0, readTable.getDoubleColumn("a")[0]);
+				Assert.AreEqual(20.0, readTable.getDoubleColumn("b")[1]);
+			}
+			finally
+			{
+				File.Delete(path);
+			}
+		}
+
 		// A revision kept in the results database as a full copy (its format changed from binary to
 		// text) is rebuilt from a stream that hands out its bytes in pieces, as a zip entry does.
 		[Test]
