@@ -37,16 +37,17 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.HP.Multimeters
 		public void removeListener (ChannelControllerListener listener) {
 			lock (this) {
 				int tempListenerCount = 0;
+				ChannelControllerListener[] kept = new ChannelControllerListener[listeners.Length];
 				for (int i = 0; i < listeners.Length ; i++) {
 					if (listeners[i] != listener) {
-						// This writes into the array that an invoker may be iterating right now,
-						// so a sample in flight can reach a listener twice or skip one.
-						listeners[tempListenerCount++] = listeners[i];
+						// This writes into a scratch array, not the one an invoker may be
+						// iterating right now.
+						kept[tempListenerCount++] = listeners[i];
 					}
 				}
 				ChannelControllerListener[] newListeners = new ChannelControllerListener[tempListenerCount];
 				for (int i = 0; i < tempListenerCount ; i++) {
-					newListeners[i] = listeners[i];
+					newListeners[i] = kept[i];
 				}
 				listeners = newListeners;
 			}
