@@ -60,16 +60,17 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Flo
 		/// </summary>
 		public void removeListener(MassFlowListener listener) {lock(this){
 			int newSize = 0;
+			MassFlowListener[] kept = new MassFlowListener[listeners.Length];
 			for (int i=0;i<listeners.Length;i++) {
 				if (listeners[i] != listener) {
-					// This compacts the live array in place before it is replaced. An invoker
-					// iterating it at the same moment may see shifted entries.
-					listeners[newSize++] = listeners[i];
+					// This compacts into a scratch array, so an invoker iterating the live
+					// array at the same moment sees no shifted entries.
+					kept[newSize++] = listeners[i];
 				}
 			}
 			MassFlowListener[] temp = new MassFlowListener[newSize];
 			for (int i=0;i<newSize;i++) {
-				temp[i] = listeners[i];
+				temp[i] = kept[i];
 			}
 			listeners = temp;
 		}}
