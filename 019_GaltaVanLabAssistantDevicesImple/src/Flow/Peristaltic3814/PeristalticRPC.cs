@@ -57,17 +57,18 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Flo
 		public void removeListener( PeristalticListener listener ) {
 			lock ( this ) {
 				int no_elements = 0;
+				PeristalticListener[] kept = new PeristalticListener[listeners.Length];
 				for ( int i = 0; i < listeners.Length; ++i ) {
 					if ( listeners[i] != listener ) {
-						// Compacting in place writes into the array that invokers may be iterating
-						// right now, so they can briefly see a shifted or repeated entry.
-						listeners[no_elements++] = listeners[i];
+						// Compacts into a scratch array, so invokers iterating the live one see
+						// no shifted or repeated entry.
+						kept[no_elements++] = listeners[i];
 					}
 				}
 				// A fresh array is always published, even when nothing was removed.
 				PeristalticListener[] new_listeners = new PeristalticListener[no_elements];
 				for ( int i = 0; i < no_elements; ++i ) {
-					new_listeners[i] = listeners[i];
+					new_listeners[i] = kept[i];
 				}
 				listeners = new_listeners;
 			}
