@@ -73,16 +73,17 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Sol
 			lock (this)
 			{
 				lastgoodidx = 0;
+				SolCalListener[] kept = new SolCalListener[listeners.Length];
 
 				for (int i = 0; i < listeners.Length; i++)
 				{
 					if (listeners[i] != listener)
 					{
-						// Compacts the kept entries to the front of the current array in place,
-						// before the replacement is built. Every entry equal to the listener is
+						// Compacts the kept entries to the front of a scratch array, before the
+						// replacement is built. Every entry equal to the listener is
 						// dropped, so a listener added twice is removed completely; removing an
 						// unknown listener leaves the count unchanged.
-						listeners[lastgoodidx++] = listeners[i];
+						kept[lastgoodidx++] = listeners[i];
 					}
 				}
 
@@ -90,7 +91,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Sol
 
 				for (int i=0; i< lastgoodidx; i++)
 				{
-					list[i] = listeners[i];
+					list[i] = kept[i];
 				}
 
 				// Swaps in a right-sized copy, so the compacted prefix is all listeners ever see.
