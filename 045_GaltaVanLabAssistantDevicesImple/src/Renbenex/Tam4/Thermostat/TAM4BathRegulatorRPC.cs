@@ -243,12 +243,13 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat
 		public void removeListener(TAM4BathRegulatorListener listener) {
 			lock (this) {
 				int j = 0;
+				TAM4BathRegulatorListener[] kept = new TAM4BathRegulatorListener[listeners.Length];
 				for (int i = 0; i < listeners.Length; i++) {
 					if (listeners[i] != listener) {
-						// Compacts the remaining listeners toward the front of the current array,
+						// Compacts the remaining listeners toward the front of a scratch array,
 						// keeping their order. j counts the survivors, for example 3 entries with
 						// one match gives j = 2.
-						listeners[j++] = listeners[i];
+						kept[j++] = listeners[i];
 					}
 				}
 				// The final array is sized to exactly j. Nothing has to skip trailing empty slots,
@@ -256,7 +257,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat
 				TAM4BathRegulatorListener[] listenersCopy = 
 					new TAM4BathRegulatorListener[j];
 				for (int i = 0; i < j; i++) {
-					listenersCopy[i] = listeners[i];
+					listenersCopy[i] = kept[i];
 				}
 				listeners = listenersCopy;
 			}
