@@ -109,17 +109,18 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat
 			{
 				int tempPos = 0, i;
 				TAM4BathSupervisorListener[] temp;
-				// Compacts the kept entries to the front of the current array in place. tempPos
+				TAM4BathSupervisorListener[] kept = new TAM4BathSupervisorListener[listeners.Length];
+				// Compacts the kept entries to the front of a scratch array. tempPos
 				// ends as the number of entries kept, for example 3 entries with one match leaves
 				// tempPos at 2.
 				for(i=0;i<listeners.Length;i++)
 					if(listeners[i]!=listener)
-						listeners[tempPos++]=listeners[i];
+						kept[tempPos++]=listeners[i];
 				// Copies only the kept prefix into an array of exact length, so no stale trailing
 				// slots stay visible to the invokers.
 				temp = new TAM4BathSupervisorListener[tempPos];
 				for(i=0;i<tempPos;i++)
-					temp[i]=listeners[i];
+					temp[i]=kept[i];
 				listeners=temp;
 			}
 		}
