@@ -73,16 +73,17 @@ namespace GaltaVan.LabAssistant.Devices.Com.Client {
         public void removeListener(DeviceSupervisorListener listener) {
             lock (this) {
                 int removeCount = 0;
-                // Removes every occurrence by compacting in place. This edits the array that
-                // callbacks may be reading before it is swapped out.
+                DeviceSupervisorListener[] kept = new DeviceSupervisorListener[listeners.Length];
+                // Removes every occurrence by compacting into a scratch array, so the array
+                // that callbacks may be reading is not edited before it is swapped out.
                 for (int i = 0; i < listeners.Length; i++) {
                     if (listeners[i] != listener) {
-                        listeners[removeCount++] = listeners[i];
+                        kept[removeCount++] = listeners[i];
                     }
                 }
                 DeviceSupervisorListener[] newListeners = new DeviceSupervisorListener[removeCount];
                 for (int i = 0;i < removeCount;i++) {
-                    newListeners[i] = listeners[i];
+                    newListeners[i] = kept[i];
                 }
                 listeners = newListeners;
             }
