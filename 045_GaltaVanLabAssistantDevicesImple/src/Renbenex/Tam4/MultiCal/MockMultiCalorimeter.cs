@@ -810,6 +810,8 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal {
                 
                 if (actLen < 0)
                     actLen = 0;
+                if (actLen == 0)
+                    return "";
                 String s = cal.additionalData.Substring(offset, actLen);
                 return s;
             }
