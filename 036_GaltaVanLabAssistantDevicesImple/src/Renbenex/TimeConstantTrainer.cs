@@ -99,10 +99,8 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex
 
         protected override CalibrationResults solve()
         {
-            // This counts the solve call itself, so solving needs at least five added rows for
-            // five unknowns.
-            ++nAddedData;
-            if (nAddedData < 6)
+            // Solving needs at least five added rows for five unknowns.
+            if (nAddedData < 5)
                 return null;
 
             double[] res = fitter.solve();
