@@ -77,5 +77,11 @@ namespace GaltaVan.Tests.Tam4
 				adData, "uToP", thermometer);
 			Assert.AreEqual(1.0, uncalibrated.getCorrectedConstant(AbsTime.Now), 1e-9);
 		}
+
+		[Test]
+		public void ANanoRevisionWithAnUnderscoreAfterRevGivesItsLowGain()
+		{
+			Assert.AreEqual(120.0, GaltaVan.LabAssistant.Devices.Implementations.Renbenex.BoardRevUtil.GetNanoApproxLowGain("320102_9101_rev_3"));
+		}
 	}
 }
