@@ -356,5 +356,26 @@ namespace GaltaVan.Tests.Tam4
 			lock (signal)
 				return signal.getDoubleColumn("heatFlow").lastElement();
 		}
+
+		[Test]
+		public void ThermostatSettingsSavedUnderACommaCultureLoadBack()
+		{
+			System.Data.DataSet settings = new System.Data.DataSet();
+			System.Data.DataTable table = settings.Tables.Add("tamThermSettingsTable");
+			table.PrimaryKey = new[] { table.Columns.Add("Section"), table.Columns.Add("Name") };
+			table.Columns.Add("Value");
+			var bus = new GaltaVan.LabAssistant.Devices.Protocols.RS485.USBBusThermostat(null, null);
+			System.Globalization.CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+			Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+			try
+			{
+				bus.SaveValue(ref settings, "HtrPID", "P", 1.5);
+				Assert.AreEqual(1.5, (double)bus.LoadValue(ref settings, "HtrPID", "P", 1.0));
+			}
+			finally
+			{
+				Thread.CurrentThread.CurrentCulture = culture;
+			}
+		}
 	}
 }
