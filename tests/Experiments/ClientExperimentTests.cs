@@ -57,6 +57,12 @@ namespace GaltaVan.Tests.Experiments
 			}
 		}
 
+		[Test]
+		public void TheSingleResultsGenericExperimentIsNotOfferedAsMakingSeveralResults()
+		{
+			Assert.IsFalse(new SingleResultsGenericExperimentControllerInfo().GeneratesMultipleResults);
+		}
+
 		/// <summary>As the client does after login, then its new-experiment dialog for each kind.</summary>
 		private static void CreateEachKind()
 		{
