@@ -81,6 +81,20 @@ namespace GaltaVan.Tests.Experiments
 		}
 
 		[Test]
+		public void AStepMovedSeveralPlacesLaterLeavesTheOthersInOrder()
+		{
+			Experiment experiment = NewExperiment().Experiment;
+			SequenceEntryCollection entries = experiment.RunSequenceSet.GetSequence("experiment").Entries;
+			SequenceEntry[] steps = new SequenceEntry[4];
+			for (int i = 0; i < steps.Length; i++)
+				entries.Add(steps[i] = new ActionsEntry(Comment(experiment, "step " + i)));
+
+			entries.Move(0, 1, 3);
+
+			CollectionAssert.AreEqual(new[] { steps[1], steps[2], steps[3], steps[0] }, entries);
+		}
+
+		[Test]
 		public void AStepThatFailsItsCheckStopsTheSequenceBeforeAnyStepRuns()
 		{
 			// The sequences are checked as a whole when the experiment starts: a comment with no
