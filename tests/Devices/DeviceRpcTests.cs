@@ -47,6 +47,22 @@ namespace GaltaVan.Tests.Devices
 		private static RPCConnector connector;
 
 		[Test]
+		public void ACopiedServerHeaderStreamsItsFunctionIdTable()
+		{
+			ExtensiveRPCInfo info = new ExtensiveRPCInfo();
+			FunctionIdDatabase database = new FunctionIdDatabase();
+			database.addFunction("dispense", 7);
+			info.setFunctionIdDatabase(database);
+			BuildBuffer buffer = new BuildBuffer();
+			new ExtensiveRPCInfo(info).streamTo(buffer);
+
+			ExtensiveRPCInfo received = new ExtensiveRPCInfo(new ExtractBuffer(buffer.toPacketAndFlush()));
+
+			Assert.IsNotNull(received.functionIdDatabase);
+			Assert.AreEqual(7, received.functionIdDatabase.getIdFunction("dispense"));
+		}
+
+		[Test]
 		public void CallFromTheClientReachesTheInstrumentOnTheMockBusAndItsAnswerComesBack()
 		{
 			AppDomain server = CreateDomain("Server");
