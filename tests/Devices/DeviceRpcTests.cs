@@ -63,6 +63,16 @@ namespace GaltaVan.Tests.Devices
 		}
 
 		[Test]
+		public void NamedArgumentsAreParsed()
+		{
+			ParameterParser parser = ParserDatabase.getParser(new[] { "int32", "int32" }, new[] { "slot", "rate" });
+
+			object[] values = (object[])parser.parse(new GaltaVan.Util.Parser.StringSourceInput("(rate=7,slot=2)"));
+
+			CollectionAssert.AreEqual(new[] { new GaltaVan.Util.CInteger(2), new GaltaVan.Util.CInteger(7) }, values);
+		}
+
+		[Test]
 		public void CallFromTheClientReachesTheInstrumentOnTheMockBusAndItsAnswerComesBack()
 		{
 			AppDomain server = CreateDomain("Server");
