@@ -103,5 +103,12 @@ namespace GaltaVan.Tests.DataSets
 				return base.Read(buffer, offset, System.Math.Min(count, 1000));
 			}
 		}
+
+		[Test]
+		public void PathKeysSplitAtDotsAndBracketsButNotInsideQuotes()
+		{
+			Assert.AreEqual(9, ValuePathDiver.ExtractFirstKey("\"p\"x\"q.r\".s", 0));
+			Assert.AreEqual("[x]", ValuePathDiver.GetLastKey("a.b[x]"));
+		}
 	}
 }
