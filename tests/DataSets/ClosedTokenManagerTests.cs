@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Threading;
 using NUnit.Framework;
 using GaltaVan.Com;
@@ -68,6 +70,38 @@ namespace GaltaVan.Tests.DataSets
 			{
 				AppDomain.Unload(domain);
 			}
+		}
+
+		private class Client : DuplexStream
+		{
+			private readonly Stream stream;
+			public Client(Stream stream) { this.stream = stream; }
+			public Stream getStream() { return stream; }
+			public void open() { }
+			public void close() { }
+		}
+
+		private class Clients : StreamServer
+		{
+			private readonly Queue<DuplexStream> clients;
+			public Clients(params DuplexStream[] clients) { this.clients = new Queue<DuplexStream>(clients); }
+			public void open() { }
+			public void close() { }
+			public DuplexStream accept() { return clients.Dequeue(); }
+		}
+
+		/// <summary>A client that drops during its handshake is skipped; the next one is served.</summary>
+		[Test]
+		public void AClientThatDropsInItsHandshakeDoesNotStopTheAccepter()
+		{
+			MemoryStream handshake = new MemoryStream();
+			DataWriter writer = new DataWriter(handshake);
+			writer.writeInt32(7);
+			writer.writeInt32(0);
+			handshake.Position = 0;
+			ValueServerManager.BinaryServerSocket socket = new ValueServerManager.BinaryServerSocket(
+				new Clients(new Client(new MemoryStream()), new Client(handshake)));
+			Assert.AreEqual(7, socket.accept().Id);
 		}
 	}
 }
