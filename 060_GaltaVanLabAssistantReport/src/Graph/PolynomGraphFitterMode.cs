@@ -222,7 +222,7 @@ namespace GaltaVan.LabAssistant.Report.Graph {
 		}
 
 		protected override Unit GetFunctionUnit() {
-            return Unit.WATT;
+            return FitCurveYUnit;
 		}
 
 		protected override UserSettings GetUserSettings() {
