@@ -544,6 +544,19 @@ namespace GaltaVan.Tests.Reports
 			return plot;
 		}
 
+		/// <summary>The number of digits that a report prints of a value with its error.</summary>
+		class Digits : ReportBuilder
+		{
+			internal static int Of(double val, double error) { return GetNumInterestingDigits(val, error); }
+		}
+
+		[Test]
+		public void AValueWithAnErrorOfZeroIsPrintedWithAllItsDigits()
+		{
+			Assert.AreEqual(4, Digits.Of(1234, 2));
+			Assert.AreEqual(6, Digits.Of(1234, 0));
+		}
+
 		/// <summary>The open documents, as the client lists them to a plot's data page.</summary>
 		class OpenDocuments : GaltaVan.LabAssistant.UI.RootReferencesRetriever
 		{
