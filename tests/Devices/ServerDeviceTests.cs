@@ -75,5 +75,20 @@ namespace GaltaVan.Tests.Devices
 
 			Assert.Throws<ArgumentException>(() => device.Lock("7", "experiment", DeviceInterfaceLockType.Read));
 		}
+
+		/// <summary>A client's device that answers no public value, seen by a user who may view it.</summary>
+		private class ViewedDevice : PendingDevice
+		{
+			internal ViewedDevice() : base("pending", "1") { }
+			public override bool CanViewDevice() { return true; }
+		}
+
+		[Test]
+		public void APublicValueThatTheDeviceLacksIsAskedForAgainWithoutAnError()
+		{
+			DeviceCache cache = new DeviceCache(new ViewedDevice());
+			Assert.IsNull(cache.GetPublicValue("publicData.name"));
+			Assert.IsNull(cache.GetPublicValue("publicData.name"));
+		}
 	}
 }
