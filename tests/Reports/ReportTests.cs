@@ -544,6 +544,13 @@ namespace GaltaVan.Tests.Reports
 			return plot;
 		}
 
+		[Test]
+		public void ALegendThatWasNeverEditedIsDisposed()
+		{
+			ReportLayout layout = new ReportLayout();
+			new LegendViewElement(AddBox(layout, "legend", new LegendLayoutObjectInfo(), 25)).Dispose();
+		}
+
 		/// <summary>The number of digits that a report prints of a value with its error.</summary>
 		class Digits : ReportBuilder
 		{
