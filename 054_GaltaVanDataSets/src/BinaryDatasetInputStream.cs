@@ -63,7 +63,14 @@ namespace GaltaVan.DataSets
             bufferSize = streamLength;
 
          byteArray = new byte[bufferSize];
-         inputStream.Read(byteArray, 0, byteArray.Length);
+         int filled = 0;
+         while (filled < byteArray.Length)
+         {
+            int n = inputStream.Read(byteArray, filled, byteArray.Length - filled);
+            if (n <= 0)
+               break;
+            filled += n;
+         }
 
          source = new ExtractBuffer();
          source.setInput(byteArray, byteArray.Length, 0);
