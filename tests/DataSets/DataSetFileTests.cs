@@ -93,6 +93,51 @@ namespace GaltaVan.Tests.DataSets
 			Assert.AreEqual(newer, rebuilt.ToArray());
 		}
 
+		[Test]
+		public void FloatQuantitySurvivesABinaryFile()
+		{
+			PrimitiveTypes.registerTypes();
+			DataSet written = new DataSet();
+			written.setFloat("temperature", 25.125);
+			((FloatValue)written.getValue("temperature")).setQuantity("Temperature");
+			string path = Path.GetTempFileName();
+			try
+			{
+				HeadedValue.WriteBinaryHeadedValue(path, new HeadedValue(written), "Test", false);
+				DataSet read = HeadedValue.readHeadedValue(path, "Test").HeadedValue.Value;
+				Assert.AreEqual("Temperature", ((FloatValue)read.getValue("temperature")).Quantity);
+			}
+			finally
+			{
+				File.Delete(path);
+			}
+		}
+
+		// A "~$" file left by an earlier save that was cut short must not replace the new data.
+		[Test]
+		public void SaveWritesNewDataOverAStaleTemporaryFile()
+		{
+			PrimitiveTypes.registerTypes();
+			string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+			Directory.CreateDirectory(dir);
+			try
+			{
+				string path = Path.Combine(dir, "run.dat");
+				DataSet old = new DataSet();
+				old.setInteger("channel", 1);
+				HeadedValue.WriteHeadedValue(path, new HeadedValue(old), "Test", false, false);
+				File.Copy(path, Path.Combine(dir, "~$run.dat"));
+				DataSet written = new DataSet();
+				written.setInteger("channel", 2);
+				HeadedValue.WriteHeadedValue(path, new HeadedValue(written), "Test", false, false);
+				Assert.AreEqual(2, HeadedValue.readHeadedValue(path, "Test").HeadedValue.Value.getRawInteger("channel"));
+			}
+			finally
+			{
+				Directory.Delete(dir, true);
+			}
+		}
+
 		/// <summary>Gives at most 1000 bytes a read.</summary>
 		class PieceStream : MemoryStream
 		{
