@@ -2,6 +2,7 @@ using NUnit.Framework;
 using GaltaVan.DataSets;
 using GaltaVan.LabAssistant.Devices.Implementations;
 using GaltaVan.Util;
+using TwinUtoPTrainer = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.TwinUtoPTrainer;
 
 namespace GaltaVan.Tests.Tam4
 {
@@ -82,6 +83,22 @@ namespace GaltaVan.Tests.Tam4
 		public void ANanoRevisionWithAnUnderscoreAfterRevGivesItsLowGain()
 		{
 			Assert.AreEqual(120.0, GaltaVan.LabAssistant.Devices.Implementations.Renbenex.BoardRevUtil.GetNanoApproxLowGain("320102_9101_rev_3"));
+		}
+
+		[Test]
+		public void TheTwinGainFitGivesBothSidesTheGainOfTheirOwnHeater()
+		{
+			TwinUtoPTrainer trainer = new TwinUtoPTrainer(false, null);
+			trainer.OutputChangeDuration = 0;
+			for (int t = 0; t < 40; t++)
+			{
+				double measurement = t / 10 == 1 ? 0.003 : 0.0, reference = t / 10 == 2 ? 0.003 : 0.0;
+				trainer.input(t, measurement, reference, measurement / -1.7 + 1e-4, reference / -1.7 - 2e-4);
+			}
+			TwinUtoPTrainer.CalibrationResults results = trainer.solve();
+			Assert.AreEqual(-1.7, results.uToPMeasurement, 1e-6);
+			Assert.AreEqual(-1.7, results.uToPReference, 1e-6);
+			Assert.AreEqual(-2e-4, results.uOffsetReference, 1e-9);
 		}
 	}
 }
