@@ -63,14 +63,7 @@ namespace GaltaVan.DataSets
             bufferSize = streamLength;
 
          byteArray = new byte[bufferSize];
-         int filled = 0;
-         while (filled < byteArray.Length)
-         {
-            int n = inputStream.Read(byteArray, filled, byteArray.Length - filled);
-            if (n <= 0)
-               break;
-            filled += n;
-         }
+         ReadFully(inputStream, byteArray, 0, byteArray.Length);
 
          source = new ExtractBuffer();
          source.setInput(byteArray, byteArray.Length, 0);
@@ -136,14 +129,7 @@ namespace GaltaVan.DataSets
          if (bufferedEnd + len > streamLength)
             len = streamLength - bufferedEnd;
 
-         int read = 0;
-         while (read < len)
-         {
-            int n = inputStream.Read(byteArray, usedIndex + read, len - read);
-            if (n <= 0)
-               break;
-            read += n;
-         }
+         int read = ReadFully(inputStream, byteArray, usedIndex, len);
 
          int inputEnd = usedIndex + read;
          source.setInput(byteArray, inputEnd, 0);

@@ -50,6 +50,22 @@ public abstract class DatasetInputStream : DatasetStream, System.IDisposable {
 	public abstract int getChecksum( );
 
 	/// <summary>
+	/// Reads until count bytes are in the buffer or the stream ends, since one Read may return
+	/// fewer bytes than asked. Returns the number of bytes read.
+	/// </summary>
+	protected static int ReadFully( Stream stream, byte[] buffer, int offset, int count ) {
+		int read = 0;
+		while( read < count ) {
+			int n = stream.Read( buffer, offset + read, count - read );
+			if( n <= 0 ) {
+				break;
+			}
+			read += n;
+		}
+		return read;
+	}
+
+	/// <summary>
 	/// Does nothing when notification is off. Every value gets the full set of values read, so
 	/// cross-references can be resolved; a value listed twice makes Hashtable.Add throw. The list
 	/// is cleared afterwards so a second call notifies nobody.

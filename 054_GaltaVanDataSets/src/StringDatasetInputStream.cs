@@ -70,17 +70,7 @@ public class StringDatasetInputStream : DatasetInputStream {
             bufferSize = strLength;
         }
         byteArray = new byte[bufferSize];
-        int filled = 0;
-        while (filled < byteArray.Length)
-        {
-            int bytesRead = inputStream.Read(byteArray, filled, byteArray.Length - filled);
-            if (bytesRead == 0)
-            {
-                break;
-            }
-
-            filled += bytesRead;
-        }
+        ReadFully(inputStream, byteArray, 0, byteArray.Length);
     }
 
     /// <summary>
