@@ -341,14 +341,7 @@ namespace GaltaVan.LabAssistant.Devices
                         DeviceServerInfo deviceServerInfo = devices[i];
                         if (deviceServerInfo.Failed)
                         {
-                            recreatedInterfaces = null; // To indicate something is wrong
-                            lock (this)
-                            {
-                                if (stopped == false)
-                                {
-                                    creationFinishedEvent.Set();
-                                }
-                            }
+                            ServerConnectionFailed();
                             return;
                         }
                         else
