@@ -147,7 +147,7 @@ namespace GaltaVan.LabAssistant.Report.Graph
 			this.plotControl1.DrawTicks = true;
 			this.plotControl1.DrawTickTexts = true;
 			this.plotControl1.DrawAxisTexts = true;
-			this.plotControl1.AxisLineWidth = 45;
+			this.plotControl1.AxisLineWidth = 1;
 			this.plotControl1.BoundingRectColor = Color.Black;
 			this.plotControl1.DrawBoundingRect = true;
 			this.plotControl1.EnableManualZoom = true;
