@@ -499,6 +499,8 @@ namespace GaltaVan.LabAssistant.Report.Graph {
 			} else {
 				form.actualUnit.RTF = "";
 			}
+			if (rtfBuilder != null)
+				rtfBuilder.IntegralUnit = wantedUnit;
 		}
 
 		private string createIntegralText (PeakData data) {
@@ -676,9 +678,12 @@ namespace GaltaVan.LabAssistant.Report.Graph {
 			public void Picked (LayoutObjectInteractor layoutObjectInteractor) {
 				PlotPart plotPart = GetPlotPart (layoutObjectInteractor);
 				if (plotPart != null) {
+					GraphViewElement previousElement = owner.graphViewElement;
 					owner.graphViewElement = GetGraphViewElement (layoutObjectInteractor);
 					owner.plotContainer = owner.graphViewElement.PlotContainer;
 					owner.elementContainer = owner.graphViewElement.getElementContainer ();
+					if (previousElement == null)
+						owner.graphViewElement.GraphRebuilt += new EventHandler (owner.graphViewElement_GraphRebuilt);
 
 					if (owner.extractCurves (new PlotPart[] {plotPart})) {
 						owner.StartInteracting ();
