@@ -177,8 +177,10 @@ namespace GaltaVan.LabAssistant.Report.Graph {
             }
 
             private void UpdatePlotName() {
-                owner.UpdatePlotNameComponents(plotId);
-                owner.UpdatePlotName(plotId);
+                // Re-resolving re-subscribes to the newly resolved component values.
+                if(owner.componentSubscribers[plotId] == this) {
+                    owner.UpdateAndTrackPlotName(plotId);
+                }
             }
 
 			#region Event handlers
