@@ -68,9 +68,9 @@ namespace GaltaVan.LabAssistant.Report.Graph
 		{
 			InitializeComponent();
 
-			upDownSize.Items.Add( ItemDown );
-			upDownSize.Items.Add( ItemMid );
 			upDownSize.Items.Add( ItemUp );
+			upDownSize.Items.Add( ItemMid );
+			upDownSize.Items.Add( ItemDown );
 			
 			// The box starts at Mid, so the first Up or Down click raises SelectedItemChanged.
 			upDownSize.SelectedItem = ItemMid;
@@ -118,8 +118,12 @@ namespace GaltaVan.LabAssistant.Report.Graph
 			this.graphManipulator = graphManipulator;
 			this.dataSets = dataSets;
 			
-			if(wasSubscribing)
+			if(wasSubscribing) {
+				TransferToSymbolCombo();
+				UpdateSymbolEnable();
+				UpdatePreview();
 				StartSubscription();
+			}
 
 			// Manually fixup SymbolSize, because width and height always come together
 			Value[] widthValues = GaltaVan.LabAssistant.DataSets.DataSetUtil.GetValues( dataSets, "symbol.width" );
@@ -137,8 +141,8 @@ namespace GaltaVan.LabAssistant.Report.Graph
 		#endregion
 		
 		/// <summary>
-		/// The controls and preview are refreshed from the data sets before subscribing. After
-		/// that, only value changes redraw the preview.
+		/// The controls and preview are refreshed from the data sets before subscribing, and again
+		/// when SetDataSet gives new ones while shown; otherwise only value changes redraw it.
 		/// </summary>
 		void IDisplayStateListener.OnShow()
 		{
