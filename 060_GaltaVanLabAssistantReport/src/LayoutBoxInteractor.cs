@@ -72,6 +72,10 @@ namespace GaltaVan.LabAssistant.Report
 					// Records the box's current rectangle before overwriting it. This keeps the
 					// undo history holding the state being replaced.
 					interactor.pushUndoRectangle();
+					// The record just made is a step of its own, so a later drag is not merged into it.
+					UndoableAction recorded = interactor.elementContainer.getUndoRedoManager().peekLastDeed();
+					if (recorded != null)
+						((UndoPosition) recorded.data).isFinal = true;
 					UndoPaperPosition cast2 = (UndoPaperPosition) data;
 					PaperSpaceLayoutBox realLayoutBox = (PaperSpaceLayoutBox) interactor.layoutBox;
 					realLayoutBox.topLeft = cast2.topLeft;
@@ -1777,6 +1781,11 @@ namespace GaltaVan.LabAssistant.Report
 			hasDraggedRectangle = false;
 			setDisplayedSnappable(null, false);
 			setDisplayedSnappable(null, true);
+
+			UndoRedoManager undoManager = elementContainer.getUndoRedoManager();
+			UndoableAction lastDeed = undoManager != null ? undoManager.peekLastDeed() : null;
+			if (lastDeed != null && lastDeed.undoer == myUndoer && lastDeed.data is UndoPosition)
+				((UndoPosition) lastDeed.data).isFinal = true;
 
 			updateAnchor();
 			if (elementContainer.shouldDragBordersOnly())
