@@ -142,7 +142,15 @@ namespace GaltaVan.LabAssistant.Report
 		internal int NumPages
 		{
 			get { return numPages; }
-			set { numPages = value; update(); }
+			set {
+				numPages = value;
+				bool clamped = currentPage >= numPages;
+				if(clamped)
+					currentPage = numPages - 1;
+				update();
+				if(clamped)
+					OnCurrentPageChanged();
+			}
 		}
 
 		internal int CurrentPage
