@@ -71,10 +71,15 @@ namespace GaltaVan.LabAssistant.Report
         }
         internal void SetAnchorData( AnchorData anchorData )
         {
+            bool hadAnchor = this.anchorData != null;
             this.anchorData = anchorData;
             if( anchorData != null )
             {
                 this.indexPage = IntEx.Undefined;
+            }
+            else if( hadAnchor )
+            {
+                this.indexPage = 0;
             }
         }
         
