@@ -174,9 +174,11 @@ namespace GaltaVan.LabAssistant.Report {
 					// context
 					RTFViewElement nextRTF = getNextRTFInList(); // Efterföljande objekt
 					nextRTF.AddSlave(slave);
+					return;
 				} else {
 					// gui
 					slaveList.Add(slave); // Enda objektet fungerar som masterobjekt (och deltar med sig själv i slavelistan)
+					return;
 				}
 			} else { // Detta objekts element blir master
 				slaveList.Add(slave);
@@ -203,6 +205,8 @@ namespace GaltaVan.LabAssistant.Report {
 					slaveList.Remove(slave);
 					nextRTF.SetMasterName(prevRTF.layoutBox.HandledKey);
 				}
+			} else {
+				slaveList.Remove(slave);
 			}
 			MasterData.isSetupUpToDate=false;
 		}
@@ -216,6 +220,7 @@ namespace GaltaVan.LabAssistant.Report {
 				master = this;
 				slaveList = newMaster.slaveList;
 				layoutInfo = newMaster.layoutInfo;
+				masterData = newMaster.masterData;
 				slaveInfo = null;
 				for (int i = 0; i < slaveList.Count; i++) {
 					((RTFViewElement) slaveList[i]).Master = this;
@@ -352,7 +357,7 @@ namespace GaltaVan.LabAssistant.Report {
 			// CalculateSize returns points, as in getBoundingRectangle.
 			SizeF textSize = rtfArea.CalculateSize(g, active);
 			textSize = new SizeF((float) (textSize.Width * UnitUtil.fromPoint(1)), (float) (textSize.Height * UnitUtil.fromPoint(1)));
-			bool trimHeight=true;
+			bool trimHeight=Master.layoutInfo.yTrim;
 			if (!IsLastInChain) {
 				trimHeight=false;
 			}
@@ -391,7 +396,7 @@ namespace GaltaVan.LabAssistant.Report {
 		/// </summary>
 		public PointDEx getTrimmedExtent(HybridGraphics g) {
 			updateLayout(layoutBox);
-			if (layoutInfo!=null && !layoutInfo.xTrim && !layoutInfo.yTrim)	{
+			if (LayoutInfo!=null && !LayoutInfo.xTrim && !LayoutInfo.yTrim)	{
 				return PointDEx.Undefined;
 			}
 			
@@ -404,7 +409,7 @@ namespace GaltaVan.LabAssistant.Report {
 			}
 			DoubleEx effW = EffectiveWidth;
 			double effWidth = effW.Valid ? effW.Value : double.PositiveInfinity;
-			if (!effW.Valid && !layoutInfo.xTrim) {
+			if (!effW.Valid && !Master.layoutInfo.xTrim) {
 				return PointDEx.Undefined;
 			}
 			DoubleEx effH = EffectiveHeight;
