@@ -122,8 +122,8 @@ public static Value createColorData(Color color) {
 
 	public static GaltaVan.UI.PenInfo parsePen(DataSet penInfoData){
         float width = (float) parseWidth(penInfoData, "width");
-        // parsePen passes false, so a stored 0 comes back as opaque black rather than transparent.
-        Color color = parseColor(penInfoData.getValue("color"), false);
+        // parsePen passes true, so a stored 0 comes back as transparent.
+        Color color = parseColor(penInfoData.getValue("color"), true);
         return new GaltaVan.UI.PenInfo(color, width);
 	}
 	
