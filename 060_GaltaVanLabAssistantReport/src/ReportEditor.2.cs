@@ -71,7 +71,7 @@ namespace GaltaVan.LabAssistant.Report
       public double snapToGrid(double coord, bool isHorizontal)
       {
           PaperInfo paperInfo = reportManager.PaperInfo;
-          double originCoord =  isHorizontal ? paperInfo.bottomRightMargin.X : paperInfo.topLeftMargin.Y;
+          double originCoord =  isHorizontal ? paperInfo.topLeftMargin.X : paperInfo.topLeftMargin.Y;
           double spacing = UnitUtil.fromInch(0.0625);
           // Rounds to the nearest multiple of the spacing, measured from the margin origin rather
           // than from 0. For example, with origin 1, spacing 2 and coord 4.2: (4.2-1)/2 = 1.6,
@@ -1230,11 +1230,11 @@ namespace GaltaVan.LabAssistant.Report
     ///<returns><c>true</c> if the vertical scrollbar should be visible, <c>false</c> otherwise.</returns>
     private bool IsVertScrollbarVisible()
     {
-      // Hidden in the fit modes that fit width or the whole window, because those views need no
+      // Hidden in the fit modes that fit height or the whole window, because those views need no
       // vertical scrolling.
       switch (zoomMode)
       {
-        case ReportEditor.ZoomModes.FitWidth:
+        case ReportEditor.ZoomModes.FitHeight:
         case ReportEditor.ZoomModes.FitWindow:
           return false;
         default:
