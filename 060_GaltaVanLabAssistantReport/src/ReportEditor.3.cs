@@ -363,8 +363,8 @@ namespace GaltaVan.LabAssistant.Report
 			// is centered in the box that was actually dragged.
 			if (doCenterZoomRectangles)
 			{
-				X += (nominalUnsignedWidth - unsignedWidth) / 2;
-				Y += (nominalUnsignedHeight - unsignedHeight) / 2;
+				X += (current.X < origin.X) ? -(nominalUnsignedWidth - unsignedWidth) / 2 : (nominalUnsignedWidth - unsignedWidth) / 2;
+				Y += (current.Y < origin.Y) ? -(nominalUnsignedHeight - unsignedHeight) / 2 : (nominalUnsignedHeight - unsignedHeight) / 2;
 			}
 
 			Rectangle rectangle = new Rectangle(X, Y, unsignedWidth, unsignedHeight);
