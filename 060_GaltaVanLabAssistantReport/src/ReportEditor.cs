@@ -600,7 +600,7 @@ namespace GaltaVan.LabAssistant.Report
 			if(index>=0) {
 				string sub = pathInteractor.Substring(index+1);
 				ReportEditElement editElement = getEditElement(viewIndex);
-				LayoutObjectInteractor subInteractor = editElement.GetSubInteractor(sub);
+				LayoutObjectInteractor subInteractor = editElement!=null ? editElement.GetSubInteractor(sub) : null;
 				return new SubLayoutInteractorReference(this,viewIndex,subInteractor);
 			} else {
 				return new LayoutInteractorIndexReference(this,viewIndex);
@@ -628,9 +628,9 @@ namespace GaltaVan.LabAssistant.Report
 
 		/// <summary>
 		/// Returns false as soon as a top-level element name in a dependency path is not found. For
-		/// a dotted path such as "chart.axis", the result of checking the first dotted entry is
-		/// returned at once, and later entries are not examined. Returns true when the list is
-		/// empty.
+		/// a dotted path such as "chart.axis", the sub-path is verified as well, and false is
+		/// returned at once if that check fails; otherwise later entries are examined. Returns
+		/// true when the list is empty.
 		/// </summary>
 		private bool FindAllDependencies(LayoutObjectInteractor interactor) {
 			String[] dependencies = interactor.getDependencies();
@@ -642,7 +642,7 @@ namespace GaltaVan.LabAssistant.Report
 				if(index>=0) {
 					String sub = pathInteractor.Substring(index+1);
 					ReportEditElement editElement = getEditElement(viewIndex);
-					return editElement.VerifyDependency(sub);
+					if(editElement==null || !editElement.VerifyDependency(sub)) return false;
 				} 
 			}
 			return true;
@@ -675,7 +675,7 @@ namespace GaltaVan.LabAssistant.Report
 					bool isSubInteractorRemoved = false;
 					// Only sub-interactors that implement IRemovableInteractor are checked here;
 					// others are left to the element's own verifyDependencies call.
-					for(int j = 0; j<subInteractors.Length; j++) {
+					for(int j = 0; subInteractors!=null && j<subInteractors.Length; j++) {
 						LayoutObjectInteractor subInteractor = subInteractors[j];
 						if(subInteractor is IRemovableInteractor) {
 							if(!FindAllDependencies(subInteractor)) {
