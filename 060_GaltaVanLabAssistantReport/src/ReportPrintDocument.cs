@@ -27,6 +27,7 @@ namespace GaltaVan.LabAssistant.Report
 		protected override void OnBeginPrint(PrintEventArgs e)
 		{
 			base.OnBeginPrint (e);
+			pageCounter = 0;
 			LowLevelReportManager manager = new LowLevelReportManager(reportDocument.getReportLayout(), 
 				reportDocument.getReportData());
 			reportViewer = new ReportViewer(manager, new MetricsGraphicsCreator(this));
@@ -44,9 +45,8 @@ namespace GaltaVan.LabAssistant.Report
             using (HybridGraphics g = new HybridGraphics(pageGraphics, GraphicsType.Print, false))
             {
                 pageGraphics.Clear(Color.White);
-                // Pages are printed in order from a counter. pageCounter is never reset here, so
-                // reusing this document for a second print continues from where the last run
-                // stopped.
+                // Pages are printed in order from a counter. pageCounter is reset in OnBeginPrint,
+                // so each print job starts from the first page.
                 int pageIndex = pageCounter++;
                 PrinterResolution resolution = e.PageSettings.PrinterResolution;
                 GraphicsUnit oldPageUnit = g.PageUnit;
