@@ -357,6 +357,9 @@ namespace GaltaVan.LabAssistant.Report
 		private void SetProperty( UICommand cmd, object property )
 		{
 			CharFormat charFormat = GetActiveCharFormat();
+			if (charFormat == null){
+				return;
+			}
 			// The clone lets the method skip the regenerate-and-reload step when the value is
 			// unchanged.
 			CharFormat oldFormat = (CharFormat) charFormat.Clone();
