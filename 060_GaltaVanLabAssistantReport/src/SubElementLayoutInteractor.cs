@@ -46,10 +46,9 @@ namespace GaltaVan.LabAssistant.Report
             {
                 // The border is drawn with XOR, so it must be erased through the handler that drew
                 // it, before the swap, or a stale outline stays on screen.
-                m_viewStateHandler.SetBorderVisible(false); // Erases the border from the view.
-                // Hides the border on the new handler while reading back the bool that is then
-                // passed to the redraw below, so the border is drawn once, after the swap.
-                bool borderVisible = viewStateHandler.SetBorderVisible(false);
+                // Reads back the old handler's visibility, which is then passed to the redraw
+                // below, so the border is drawn once, after the swap.
+                bool borderVisible = m_viewStateHandler.SetBorderVisible(false); // Erases the border from the view.
                 m_viewStateHandler = viewStateHandler;
                 m_viewStateHandler.SetBorderVisible(borderVisible); // Draws the border in the view.
             }
