@@ -32,7 +32,8 @@ namespace GaltaVan.LabAssistant.Report
 			if (cs == null)
 			{
 				cs = new ContextStack();
-				contextHashtable[System.Threading.Thread.CurrentThread] = cs;
+				lock (contextHashtable.SyncRoot)
+					contextHashtable[System.Threading.Thread.CurrentThread] = cs;
 			}
 
 			// The current context is pushed only when it is not null. Beginning a context with
@@ -70,7 +71,8 @@ namespace GaltaVan.LabAssistant.Report
 
 		public void removeThread(System.Threading.Thread thread)
 		{
-			contextHashtable.Remove(thread);
+			lock (contextHashtable.SyncRoot)
+				contextHashtable.Remove(thread);
 		}
 
 		public void clearContext()
