@@ -32,7 +32,7 @@ namespace GaltaVan.LabAssistant.Report
         }
 
         /// <summary>
-        /// Actions recorded while a redo runs are dropped, and while an undo runs they go to the
+        /// Actions recorded while a redo runs go to the undo buffer, and while an undo runs they go to the
         /// redo buffer, so reversing an action records its opposite. Any new user action clears the
         /// redo history.
         /// </summary>
@@ -40,6 +40,7 @@ namespace GaltaVan.LabAssistant.Report
         {
             if( isRedoing )
             {
+                undoBuffer.addDeed( action );
                 return;
             }
             if( isUndoing ){
@@ -141,7 +142,7 @@ namespace GaltaVan.LabAssistant.Report
         {
             if( isRedoing )
             {
-                return null;
+                return (UndoableAction)undoBuffer.peekLastDeed();
             }
             if( isUndoing )
             {
