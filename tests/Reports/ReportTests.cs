@@ -533,6 +533,70 @@ namespace GaltaVan.Tests.Reports
 			}
 		}
 
+		[Test]
+		public void TheGraphDialogsSymbolPageStepsTheSizeTheWayOfItsArrowAndShowsAnotherPlotChosen()
+		{
+			PrimitiveTypes.registerTypes();
+			DataSet first = new DataSet();
+			ReportPlotType.LINE_SCATTER.initializeDataSet(first, null);
+			first.setInteger("symbol.width", 80);
+			first.setInteger("symbol.height", 80);
+			DataSet second = new DataSet();
+			ReportPlotType.LINE_SCATTER.initializeDataSet(second, null);
+			second.setInteger("symbol.type", 3);
+			using (SymbolPropertiesControl page = new SymbolPropertiesControl())
+			{
+				page.SetDataSet(null, new DataSet[] { first });
+				((IDisplayStateListener) page).OnShow();
+				GaltaVan.LabAssistant.UI.SubscriberEdit size = (GaltaVan.LabAssistant.UI.SubscriberEdit) Shown(page, "sizeEdit");
+				((System.Windows.Forms.DomainUpDown) page.Controls.Find("upDownSize", true)[0]).UpButton();
+				Assert.AreEqual(100, size.Value, "the up arrow makes the symbol larger");
+				page.SetDataSet(null, new DataSet[] { second });
+				Assert.AreEqual(3, ((SymbolComboBox) page.Controls.Find("symbolComboBox", true)[0]).SelectedSymbolType, "the page shows the symbol of the plot now chosen");
+			}
+		}
+
+		[Test]
+		public void APlotsAssembledNameFollowsItsColumnOnceItsTableWasChosen()
+		{
+			PrimitiveTypes.registerTypes();
+			GaltaVan.LabAssistant.Security.UserManagerProxy.InitCurrent(null);
+			DataSet results = new DataSet();
+			results.addDataSet(null, "dataSeries", "Data series").addValue(HeatFlow(), "heatflowA", "Heat flow A");
+			RootReference root = DocumentRootReference.GetRootReference(new GaltaVan.LabAssistant.Results.ResultsDocument(results), false);
+			System.ComponentModel.ISynchronizeInvoke saved = DelegateDispatcher.MainThreadInvoker;
+			using (System.Windows.Forms.Control mainThread = new System.Windows.Forms.Control())
+			{
+				mainThread.CreateControl();
+				DelegateDispatcher.MainThreadInvoker = mainThread;
+				try
+				{
+					GraphManipulator graph = new GraphManipulator();
+					using (new PlotNameUpdater(graph))
+					{
+						// A new plot as the graph dialog adds it: its table is chosen afterwards.
+						DataSet plot = new DataSet();
+						ReportPlotType.LINE_SCATTER.initializeDataSet(plot, null);
+						plot.setBoolean("nameAssembly.useAssembledName", true);
+						plot.setBoolean("nameAssembly.includeCurveName", true);
+						plot.setString("xColumn", "time");
+						plot.setString("yColumn", "heatflow");
+						string id = graph.addPlotData(plot);
+						((ExternalValue) plot.getValue("source")).Set(new ExternalValue(root, "dataSeries.heatflowA", false, false));
+						System.Windows.Forms.Application.DoEvents();
+						StringAssert.Contains("Heat flow", plot.getString("name"));
+						plot.setString("yColumn", "time");
+						System.Windows.Forms.Application.DoEvents();
+						StringAssert.Contains("Time", plot.getString("name"), "the name follows the plot's column");
+					}
+				}
+				finally
+				{
+					DelegateDispatcher.MainThreadInvoker = saved;
+				}
+			}
+		}
+
 		/// <summary>A line/scatter plot of a column of a data series of the document.</summary>
 		static DataSet Plot(RootReference root, string series, string column)
 		{
