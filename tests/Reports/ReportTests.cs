@@ -155,6 +155,77 @@ namespace GaltaVan.Tests.Reports
 			}
 		}
 
+		/// <summary>Drags the first box by the given millimetres to the right, from its middle, and lets go;
+		/// returns where its left edge lands.</summary>
+		static double DragFirstBox(ReportEditor editor, double mm)
+		{
+			PaperSpaceLayoutBox box = (PaperSpaceLayoutBox) editor.ReportManager.getLayoutObject(0);
+			TransformXY transform = editor.getTransformXY();
+			int x = (int) transform.TransformX(box.topLeft.X + box.currentExtent.X / 2), y = (int) transform.TransformY(box.topLeft.Y + box.currentExtent.Y / 2);
+			int dx = (int) System.Math.Round(transform.ScaleX(UnitUtil.fromMM(mm)));
+			Mouse(editor, "OnMouseDown", x, y);
+			Mouse(editor, "OnMouseMove", x + dx / 2, y);
+			Mouse(editor, "OnMouseMove", x + dx, y);
+			Mouse(editor, "OnMouseUp", x + dx, y);
+			return box.topLeft.X;
+		}
+
+		static double FirstBoxLeft(ReportEditor editor)
+		{
+			return ((PaperSpaceLayoutBox) editor.ReportManager.getLayoutObject(0)).topLeft.X;
+		}
+
+		[Test]
+		public void EachDragOfABoxIsUndoneAndRedoneOnItsOwnAndARedoneDragIsUndoneAgain()
+		{
+			using (ReportForm form = new ReportForm(new ReportDocument(new ReportLayout(), new ReportData())))
+			{
+				form.Show();
+				System.Windows.Forms.Application.DoEvents();
+				ReportEditor editor = form.getEditor();
+				editor.CommandListener.processCommand(ReportCommand.SELECT_MODE, null);
+				editor.addRTFElement(@"{\rtf1 Sample A}");
+				double start = FirstBoxLeft(editor);
+				double first = DragFirstBox(editor, 20);
+				double second = DragFirstBox(editor, 20);
+				Assert.Greater(first, start);
+				Assert.Greater(second, first);
+
+				editor.undo();
+				Assert.AreEqual(first, FirstBoxLeft(editor), 1e-9, "the second drag alone is undone");
+				editor.undo();
+				Assert.AreEqual(start, FirstBoxLeft(editor), 1e-9);
+				editor.redo();
+				Assert.AreEqual(first, FirstBoxLeft(editor), 1e-9, "the first drag alone is redone");
+				editor.redo();
+				Assert.AreEqual(second, FirstBoxLeft(editor), 1e-9);
+				editor.undo();
+				Assert.AreEqual(first, FirstBoxLeft(editor), 1e-9, "a redone drag is undone again");
+			}
+		}
+
+		[Test]
+		public void ADragAfterARedoIsUndoneOnItsOwn()
+		{
+			using (ReportForm form = new ReportForm(new ReportDocument(new ReportLayout(), new ReportData())))
+			{
+				form.Show();
+				System.Windows.Forms.Application.DoEvents();
+				ReportEditor editor = form.getEditor();
+				editor.CommandListener.processCommand(ReportCommand.SELECT_MODE, null);
+				editor.addRTFElement(@"{\rtf1 Sample A}");
+				double first = DragFirstBox(editor, 20);
+				editor.undo();
+				editor.redo();
+				Assert.AreEqual(first, FirstBoxLeft(editor), 1e-9);
+				double second = DragFirstBox(editor, 20);
+				Assert.Greater(second, first);
+
+				editor.undo();
+				Assert.AreEqual(first, FirstBoxLeft(editor), 1e-9, "undo goes back to the redone place, not past it");
+			}
+		}
+
 		[Test]
 		public void AResultsReportIsGeneratedFromAResultsFilesDataSet()
 		{
