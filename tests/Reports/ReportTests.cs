@@ -335,6 +335,62 @@ namespace GaltaVan.Tests.Reports
 			}
 		}
 
+		/// <summary>A layout of a text box "text" that flows on into the boxes named after it, each
+		/// box with the name of the box before it; the boxes stand in the layout in the order given.</summary>
+		static ReportLayout TextChain(params string[] namesAndBoxesBefore)
+		{
+			ReportLayout layout = ResultsLayout();
+			layout.layoutObjects = new LayoutObject[] { layout.layoutObjects[0] };
+			for (int i = 0; i < namesAndBoxesBefore.Length; i += 2)
+				AddBox(layout, namesAndBoxesBefore[i], new RTFSlaveInfo(layout.getNamingContext().getHandledName(namesAndBoxesBefore[i + 1])), 70 + 25 * i);
+			return layout;
+		}
+
+		[Test]
+		public void AReportOpensWhateverOrderTheBoxesOfAFlowingTextStandIn()
+		{
+			foreach (ReportLayout layout in new ReportLayout[] {
+				TextChain("second", "first", "first", "text"),
+				TextChain("second", "first", "third", "second", "first", "text") })
+				using (ReportForm form = new ReportForm(new ReportDocument(layout, new ReportData())))
+				{
+					form.Show();
+					System.Windows.Forms.Application.DoEvents();
+					Assert.AreEqual(layout.layoutObjects.Length, form.getEditor().ReportManager.getNumLayoutObjects());
+				}
+		}
+
+		[Test]
+		public void WhenTheLastBoxOfAFlowingTextIsDeletedTheBoxBeforeItTrimsToTheText()
+		{
+			using (ReportForm form = new ReportForm(new ReportDocument(TextChain("next", "text"), new ReportData())))
+			{
+				form.Show();
+				System.Windows.Forms.Application.DoEvents();
+				ReportEditor editor = form.getEditor();
+				PaperSpaceLayoutBox text = (PaperSpaceLayoutBox) editor.ReportManager.getLayoutObject(0);
+				Assert.AreEqual(UnitUtil.fromMM(40), text.currentExtent.Y, 1e-9, "the text goes on in the next box, so this one keeps its height");
+				editor.SetSelectedObject("next");
+				editor.deleteObject();
+				editor.TrimElement(0);
+				Assert.Less(text.currentExtent.Y, UnitUtil.fromMM(10), "now the last box, it takes the height of its one line");
+			}
+		}
+
+		[Test]
+		public void ATextBoxWithItsHeightTrimOffKeepsItsHeight()
+		{
+			ReportLayout layout = ResultsLayout();
+			((RTFLabelLayoutObjectInfo) layout.layoutObjects[0].Info).yTrim = false;
+			ReportGenerator generator = new ReportGenerator(layout);
+			generator.begin();
+			generator.getRTF("text").print(@"{\rtf1 Sample A}");
+			generator.getGraph("commonGraph").print("Graph 1");
+			PaperSpaceLayoutBox text = (PaperSpaceLayoutBox) generator.end().getReportLayout().layoutObjects[0];
+			Assert.Less(text.currentExtent.X, UnitUtil.fromMM(40), "its width is trimmed to the text");
+			Assert.AreEqual(UnitUtil.fromMM(40), text.currentExtent.Y, 1e-9);
+		}
+
 		[Test]
 		public void AtTheToPageZoomTheBoxesDrawTheirTextAndGraph()
 		{
