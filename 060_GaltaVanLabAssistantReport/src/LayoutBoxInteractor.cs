@@ -73,9 +73,7 @@ namespace GaltaVan.LabAssistant.Report
 					// undo history holding the state being replaced.
 					interactor.pushUndoRectangle();
 					// The record just made is a step of its own, so a later drag is not merged into it.
-					UndoableAction recorded = interactor.elementContainer.getUndoRedoManager().peekLastDeed();
-					if (recorded != null)
-						((UndoPosition) recorded.data).isFinal = true;
+					interactor.finishUndoRectangle();
 					UndoPaperPosition cast2 = (UndoPaperPosition) data;
 					PaperSpaceLayoutBox realLayoutBox = (PaperSpaceLayoutBox) interactor.layoutBox;
 					realLayoutBox.topLeft = cast2.topLeft;
@@ -724,6 +722,17 @@ namespace GaltaVan.LabAssistant.Report
 				                                                   new PointD(realLayoutBox.currentExtent));
 				undoManager.addDeed(new UndoableAction(myUndoer, undoData));
 			}
+		}
+
+		/// <summary>
+		/// Closes this box's last undo rectangle, so the next reshape pushes one of its own.
+		/// </summary>
+		private void finishUndoRectangle()
+		{
+			UndoRedoManager undoManager = elementContainer.getUndoRedoManager();
+			UndoableAction lastDeed = undoManager != null ? undoManager.peekLastDeed() : null;
+			if (lastDeed != null && lastDeed.undoer == myUndoer && lastDeed.data is UndoPosition)
+				((UndoPosition) lastDeed.data).isFinal = true;
 		}
 
 		private void setRectangle(double xLeft, double yTop, double width, double height)
@@ -1782,10 +1791,7 @@ namespace GaltaVan.LabAssistant.Report
 			setDisplayedSnappable(null, false);
 			setDisplayedSnappable(null, true);
 
-			UndoRedoManager undoManager = elementContainer.getUndoRedoManager();
-			UndoableAction lastDeed = undoManager != null ? undoManager.peekLastDeed() : null;
-			if (lastDeed != null && lastDeed.undoer == myUndoer && lastDeed.data is UndoPosition)
-				((UndoPosition) lastDeed.data).isFinal = true;
+			finishUndoRectangle();
 
 			updateAnchor();
 			if (elementContainer.shouldDragBordersOnly())
