@@ -896,11 +896,11 @@ namespace GaltaVan.LabAssistant.Report
                     }
 
                     // Once no zoomed object is left, the zoom is dropped and zoomMode goes back to
-                    // 0.
+                    // ZOOMMODE_NONE.
                     if (owner.refZoomedObjects.Length == 0)
                     {
                         owner.refZoomedObjects = null;
-                        owner.zoomMode = 0;
+                        owner.zoomMode = ZOOMMODE_NONE;
                     }
                 }
 

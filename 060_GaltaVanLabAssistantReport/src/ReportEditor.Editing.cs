@@ -142,7 +142,7 @@ namespace GaltaVan.LabAssistant.Report
 		private void zoomWidthToWindow()
 		{
 			clearZoomToWindowMode();
-			zoomMode = 2;
+			zoomMode = ZOOMMODE_WIDTH;
 			currentZoomState = ReportCommand.zoomSetToWidth;
 			updateZoom();
 		}
@@ -333,7 +333,7 @@ namespace GaltaVan.LabAssistant.Report
 			if (printDocument != null)
 				g =           printDocument.PrinterSettings.CreateMeasurementGraphics();
 			else
-				g =g = CreateGraphics();
+				g = CreateGraphics();
 
 			// Metafile geometry is expressed in millimetres at scale 1, matching the page unit
 			// used when drawing the copy.

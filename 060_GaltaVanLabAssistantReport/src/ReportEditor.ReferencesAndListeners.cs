@@ -691,12 +691,12 @@ namespace GaltaVan.LabAssistant.Report
 						}
 					}
 
-					// An empty zoom set ends zoom mode; zoomMode 0 goes together with a null
+					// An empty zoom set ends zoom mode; ZOOMMODE_NONE goes together with a null
 					// refZoomedObjects.
 					if (owner.refZoomedObjects.Length == 0)
 					{
 						owner.refZoomedObjects = null;
-						owner.zoomMode = 0;
+						owner.zoomMode = ZOOMMODE_NONE;
 					}
 				}
 

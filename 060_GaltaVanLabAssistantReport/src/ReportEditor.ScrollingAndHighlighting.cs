@@ -204,10 +204,10 @@ namespace GaltaVan.LabAssistant.Report
 			// A horizontal scroll, or any scroll in other zoom modes, ends the automatic zoom
 			// mode. A purely vertical scroll in zoom-to-window mode (2) keeps it, because the
 			// width still fits the window.
-			if (zoomMode != 0)
+			if (zoomMode != ZOOMMODE_NONE)
 			{
 				bool scrolledVertically = false;
-				if (zoomMode == 2 /* zoom to window */ && dx == 0)
+				if (zoomMode == ZOOMMODE_WIDTH /* zoom to window */ && dx == 0)
 					scrolledVertically = true;
 
 				if (!scrolledVertically)
@@ -274,7 +274,7 @@ namespace GaltaVan.LabAssistant.Report
 
 		private void updateControlExtent()
 		{
-			if (zoomMode != 0)
+			if (zoomMode != ZOOMMODE_NONE)
 				updateZoom();
 
 			positionScrollbars();
@@ -1180,9 +1180,9 @@ namespace GaltaVan.LabAssistant.Report
 					int xDelta = e.X - lastMousePosition.X;
 					int yDelta = e.Y - lastMousePosition.Y;
 
-					// In zoom-to-window mode (zoomMode 2) panning is vertical only. Because dx is
+					// In zoom-to-window mode (ZOOMMODE_WIDTH) panning is vertical only. Because dx is
 					// then 0, scrollView keeps that zoom mode instead of clearing it.
-					if (zoomMode == 2)
+					if (zoomMode == ZOOMMODE_WIDTH)
 						xDelta = 0;
 
 					scrollView(xDelta, yDelta, false);
