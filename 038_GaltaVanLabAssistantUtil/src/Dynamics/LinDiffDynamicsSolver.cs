@@ -1175,8 +1175,8 @@ namespace GaltaVan.LabAssistant.Util.Dynamics {
 				for(int indexParameter2 = 0; indexParameter2 < nGood; indexParameter2++) {
 					ExpSolvedEquationSet expSol2 = expSols[indexParameter2];
 					double dot = EvalDot(expSol1, expSol2, expIntegralSet);
-					double umsjek = dot - parDots[indexVariable] - parDots[indexParameter2] + decSqDot;
-					fitMatrix[indexVariable, indexParameter2] = umsjek;
+					double fitMatrixEntry = dot - parDots[indexVariable] - parDots[indexParameter2] + decSqDot;
+					fitMatrix[indexVariable, indexParameter2] = fitMatrixEntry;
 				}
 				fitRgtVec[indexVariable] = decSqDot - parDots[indexVariable];
 			}
@@ -1637,15 +1637,15 @@ namespace GaltaVan.LabAssistant.Util.Dynamics {
                 double[] testPars = PerturbNonLinearParameters(currentGuess, 2 * lengthLastGoodPerturbation, stdRnd);
                 bool testIsReasonable = IsParameterSetReasonable(testPars);
                 if (testIsReasonable) {
-                    ILaplaceIntegralSet toesLaplaceIntSet = Step(this.sampleLaplaceIntegralSet, testPars);
-                    if (toesLaplaceIntSet != null) {
-                        ExpSolvedEquationSet testSolution = ExpOptiSolveFromParameters(testPars, toesLaplaceIntSet);
+                    ILaplaceIntegralSet testLaplaceIntSet = Step(this.sampleLaplaceIntegralSet, testPars);
+                    if (testLaplaceIntSet != null) {
+                        ExpSolvedEquationSet testSolution = ExpOptiSolveFromParameters(testPars, testLaplaceIntSet);
                         if (testSolution != null) {
-                            double testSqErr = EvalDot(testSolution, testSolution, toesLaplaceIntSet);
+                            double testSqErr = EvalDot(testSolution, testSolution, testLaplaceIntSet);
                             if (IsSqErrBetter(testSqErr, sqErr)) {
                                 if (testIsReasonable) {
                                     double delta = CalculateNonLinAbsDelta(currentGuess, testPars);
-                                    double[] newParams3 = OptimiseLinearParameters(testPars, toesLaplaceIntSet);
+                                    double[] newParams3 = OptimiseLinearParameters(testPars, testLaplaceIntSet);
                                     CommitSolution(newParams3, testSolution);
                                     sqErr = testSqErr;
                                     lengthLastGoodPerturbation = Math.Max(delta, 1);
@@ -2001,8 +2001,8 @@ namespace GaltaVan.LabAssistant.Util.Dynamics {
                 for (int indexSource = 0; indexSource < nSources; indexSource++) {
                     double factor = PInvB[indexState, indexSource];
                     if (factor != 0) {
-                        ITauEvaluator terpur = expIntegralSet.GetExpSum(indexState, indexSource);
-                        double itca = terpur.Evaluate(diag);
+                        ITauEvaluator expSum = expIntegralSet.GetExpSum(indexState, indexSource);
+                        double itca = expSum.Evaluate(diag);
                         sum2 += factor * itca;
                     }
 

@@ -506,7 +506,7 @@ namespace GaltaVan.LabAssistant.Util.Dynamics
             int numParameters = m_providedGuess.Length;
             List<LinearVariableInfo> linearVariables = new List<LinearVariableInfo>();
             List<LinearVariableInfo> statemodifierVariables = new List<LinearVariableInfo>();
-            List<LinearVariableInfo> crappuporrVariables = new List<LinearVariableInfo>();
+            List<LinearVariableInfo> projectingVariables = new List<LinearVariableInfo>();
             for ( int iPar = 0; iPar < numParameters; iPar++ )
             {
                 try
@@ -607,7 +607,7 @@ namespace GaltaVan.LabAssistant.Util.Dynamics
                         }
                         else if ( isProjecting )
                         {
-                            crappuporrVariables.Add( linVarInfo );
+                            projectingVariables.Add( linVarInfo );
                         }
                         else
                         {
@@ -622,14 +622,14 @@ namespace GaltaVan.LabAssistant.Util.Dynamics
             List<LinearVariableInfo> majorityList;
             // Only the larger of the state-affecting and projecting groups is kept, together with
             // the purely linear ones. On a tie, the projecting group wins.
-            if ( statemodifierVariables.Count > crappuporrVariables.Count )
+            if ( statemodifierVariables.Count > projectingVariables.Count )
             {
                 majorityList = statemodifierVariables;
                 areLinParametersStateAffecting = true;
             }
             else
             {
-                majorityList = crappuporrVariables;
+                majorityList = projectingVariables;
                 areLinParametersStateAffecting = false;
             }
             List<LinearVariableInfo> allLinears = new List<LinearVariableInfo>();

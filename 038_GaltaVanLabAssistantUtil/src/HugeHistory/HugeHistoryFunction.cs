@@ -1376,11 +1376,11 @@ namespace GaltaVan.LabAssistant.Util.HugeHistory
 							}
 							else
 							{
-								RangeAndAverage bill = SlowGetRange(reductionLevel, index);
+								RangeAndAverage rangeAndAverage = SlowGetRange(reductionLevel, index);
 								// The range average times the number of samples it covers gives
 								// that unit's area; e.g. an average of 2.5 over 16 samples adds
 								// 40.
-								intResult += bill.average * subIndex;
+								intResult += rangeAndAverage.average * subIndex;
 							}
 							++index;
 						} // for
