@@ -29,7 +29,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal.C
             this.buttonOK = new System.Windows.Forms.Button();
             this.listAvailableADs = new System.Windows.Forms.ListView();
             this.columnHeader1 = new System.Windows.Forms.ColumnHeader();
-            this.tabJalraTiaices = new System.Windows.Forms.TabControl();
+            this.tabDevices = new System.Windows.Forms.TabControl();
             this.tabPage1 = new System.Windows.Forms.TabPage();
             this.listViewTest = new System.Windows.Forms.ListView();
             this.columnCalorimeter = new System.Windows.Forms.ColumnHeader();
@@ -40,7 +40,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal.C
             this.buttonAddDevice = new System.Windows.Forms.Button();
             this.label1 = new System.Windows.Forms.Label();
             this.buttonAutoconfigure = new System.Windows.Forms.Button();
-            this.tabJalraTiaices.SuspendLayout();
+            this.tabDevices.SuspendLayout();
             this.tabPage1.SuspendLayout();
             this.SuspendLayout();
             // 
@@ -132,15 +132,15 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal.C
             this.columnHeader1.Text = "AD";
             this.columnHeader1.Width = 150;
             // 
-            // tabJalraTiaices
+            // tabDevices
             // 
-            this.tabJalraTiaices.Controls.Add(this.tabPage1);
-            this.tabJalraTiaices.Controls.Add(this.tabPage2);
-            this.tabJalraTiaices.Location = new System.Drawing.Point(314, 12);
-            this.tabJalraTiaices.Name = "tabJalraTiaices";
-            this.tabJalraTiaices.SelectedIndex = 0;
-            this.tabJalraTiaices.Size = new System.Drawing.Size(310, 349);
-            this.tabJalraTiaices.TabIndex = 3;
+            this.tabDevices.Controls.Add(this.tabPage1);
+            this.tabDevices.Controls.Add(this.tabPage2);
+            this.tabDevices.Location = new System.Drawing.Point(314, 12);
+            this.tabDevices.Name = "tabDevices";
+            this.tabDevices.SelectedIndex = 0;
+            this.tabDevices.Size = new System.Drawing.Size(310, 349);
+            this.tabDevices.TabIndex = 3;
             // 
             // tabPage1
             // 
@@ -248,7 +248,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal.C
             this.Controls.Add(this.buttonAutoconfigure);
             this.Controls.Add(this.label1);
             this.Controls.Add(this.buttonAddDevice);
-            this.Controls.Add(this.tabJalraTiaices);
+            this.Controls.Add(this.tabDevices);
             this.Controls.Add(this.listAvailableADs);
             this.Controls.Add(this.buttonOK);
             this.Controls.Add(this.buttonCancel);
@@ -260,7 +260,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal.C
             this.ShowInTaskbar = false;
             this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
             this.Text = "Minicalorimeter Configuration";
-            this.tabJalraTiaices.ResumeLayout(false);
+            this.tabDevices.ResumeLayout(false);
             this.tabPage1.ResumeLayout(false);
             this.ResumeLayout(false);
 
@@ -269,7 +269,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal.C
         private System.Windows.Forms.Button buttonCancel;
         private System.Windows.Forms.Button buttonOK;
         private System.Windows.Forms.ListView listAvailableADs;
-        private System.Windows.Forms.TabControl tabJalraTiaices;
+        private System.Windows.Forms.TabControl tabDevices;
         private System.Windows.Forms.TabPage tabPage1;
         private System.Windows.Forms.TabPage tabPage2;
         private System.Windows.Forms.Button buttonAddDevice;

@@ -21,12 +21,12 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal.C
         {
             InitializeComponent();
 
-            tabJalraTiaices.TabPages.Clear();
+            tabDevices.TabPages.Clear();
             for (int devIx = 0; devIx < devConfigs.Length; devIx++)
                 AddDevicePage(devConfigs[devIx]);
 
             if (devConfigs.Length > 0)
-                tabJalraTiaices.SelectedIndex = 0;
+                tabDevices.SelectedIndex = 0;
 
             // Set after the device pages exist, because UpdateAvailability inside SetUnitSet reads
             // the panes' id lists.
@@ -306,7 +306,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal.C
             if (page == null)
                 return false;
 
-            tabJalraTiaices.Controls.Remove(page);
+            tabDevices.Controls.Remove(page);
             // Removing a device frees its ADs, so the greying is refreshed.
             UpdateAvailability();
             return true;
@@ -325,13 +325,13 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal.C
             {
                 // Counts the tab control's child controls. This is taken to equal the number of
                 // TabPages, which GetDevicePaneByIndex indexes into.
-                return tabJalraTiaices.Controls.Count;
+                return tabDevices.Controls.Count;
             }
         }
 
         DevicePane GetDevicePaneByIndex(int index)
         {
-            TabPage page = tabJalraTiaices.TabPages[index];
+            TabPage page = tabDevices.TabPages[index];
             // Each device page holds its DevicePane as its first control, as BuildDevicePage sets
             // it up.
             DevicePane pane = (DevicePane)page.Controls[0];
@@ -345,7 +345,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal.C
             {
                 DevicePane pane = GetDevicePaneByIndex(devIx);
                 if (pane.DeviceId == deviceId)
-                    return tabJalraTiaices.TabPages[devIx];
+                    return tabDevices.TabPages[devIx];
             }
             return null;
         }
@@ -423,13 +423,13 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal.C
                 newIndex++;
             }
 
-            tabJalraTiaices.TabPages.Insert(newIndex, page);
+            tabDevices.TabPages.Insert(newIndex, page);
         }
 
         internal void SelectDeviceById(string idDevice)
         {
             TabPage tabPage = GetDevicePageById(idDevice);
-            tabJalraTiaices.SelectedTab = tabPage;
+            tabDevices.SelectedTab = tabPage;
         }
 
         MiniCalHardwareIdList GetMiniCalHardwareIdSelection()
