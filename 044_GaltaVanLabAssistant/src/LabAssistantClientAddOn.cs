@@ -48,7 +48,7 @@ public class LabAssistantClientAddOn
         DeviceInterfaceUIManager.addBaseInterface(typeof(AccessoryDeviceInterfaceType));
         DeviceInterfaceUIManager.addBaseInterface(typeof(PumpDeviceInterfaceType));
         DeviceInterfaceUIManager.addBaseInterface(typeof(StirrerDeviceInterfaceType));
-        DeviceInterfaceUIManager.addBaseInterface(typeof(FlowJalraTiaiceInterfaceType));
+        DeviceInterfaceUIManager.addBaseInterface(typeof(FlowDeviceInterfaceType));
         DeviceInterfaceUIManager.addBaseInterface(typeof(ThermometerDeviceInterfaceType));
 
         // Ampoule and performance wizards are always registered; the others only when full menus

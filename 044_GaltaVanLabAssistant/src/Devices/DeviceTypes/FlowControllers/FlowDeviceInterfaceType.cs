@@ -11,10 +11,10 @@ namespace GaltaVan.LabAssistant.Devices.DeviceTypes.FlowControllers
 	/// Describes the flow-control device kind; its identifier nests under "accessory", the
 	/// accessory type's identifier.
 	/// </summary>
-	public class FlowJalraTiaiceInterfaceType : IBaseDeviceInterfaceType
+	public class FlowDeviceInterfaceType : IBaseDeviceInterfaceType
 	{	
 		
-		public FlowJalraTiaiceInterfaceType()
+		public FlowDeviceInterfaceType()
 		{	
 
 		}
@@ -44,7 +44,7 @@ namespace GaltaVan.LabAssistant.Devices.DeviceTypes.FlowControllers
 		{
 			get
 			{
-				return ImageLoader.loadBitmapFromResource(typeof(FlowJalraTiaiceInterfaceType), "syringe_sm.bmp", true);
+				return ImageLoader.loadBitmapFromResource(typeof(FlowDeviceInterfaceType), "syringe_sm.bmp", true);
 			}
 		}
 
@@ -52,7 +52,7 @@ namespace GaltaVan.LabAssistant.Devices.DeviceTypes.FlowControllers
 		{
 			get
 			{
-				return ImageLoader.loadBitmapFromResource(typeof(FlowJalraTiaiceInterfaceType), "syringe_lg.bmp", true);
+				return ImageLoader.loadBitmapFromResource(typeof(FlowDeviceInterfaceType), "syringe_lg.bmp", true);
 			}
 		}
 
