@@ -1076,27 +1076,27 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry
       if (baselineHelper != null) {
         return;
       }
-      DeviceInterface[] devIntfemp = new DeviceInterface[calEntries.Count];
-      TableValue[] heatFlowHistoryTablesemp = new TableValue[calEntries.Count];
-      FloatValue[] devSignalValuesemp = new FloatValue[calEntries.Count];
-      string[] calorimeterNamesemp = new string[calEntries.Count];
+      DeviceInterface[] devInterfaces = new DeviceInterface[calEntries.Count];
+      TableValue[] heatFlowHistoryTables = new TableValue[calEntries.Count];
+      FloatValue[] devSignalValues = new FloatValue[calEntries.Count];
+      string[] calorimeterNames = new string[calEntries.Count];
       for (int i = 0; i < calEntries.Count; i++) {
         if (ExperimentState != ExperimentState.Running) {
-          heatFlowHistoryTablesemp[i] = (TableValue)calEntries[i].DeviceInterface.getHistory("signal");
+          heatFlowHistoryTables[i] = (TableValue)calEntries[i].DeviceInterface.getHistory("signal");
         } else {
-          heatFlowHistoryTablesemp[i] = getCalorimeterSignalTable(i);
+          heatFlowHistoryTables[i] = getCalorimeterSignalTable(i);
         }
         // A running experiment reads its own signal table, which holds the baseline sections;
         // before it runs the device's history is used (as the performance wizard does).
-        devSignalValuesemp[i] = (FloatValue)calEntries[i].DeviceInterface.getValue("currentSignal");
-        calorimeterNamesemp[i] = calEntries[i].Name;
+        devSignalValues[i] = (FloatValue)calEntries[i].DeviceInterface.getValue("currentSignal");
+        calorimeterNames[i] = calEntries[i].Name;
         // An entry without a name falls back to the device name.
-        if (calorimeterNamesemp[i] == null) {
-          calorimeterNamesemp[i] = calEntries[i].DeviceInterface.Name;
+        if (calorimeterNames[i] == null) {
+          calorimeterNames[i] = calEntries[i].DeviceInterface.Name;
         }
-        devIntfemp[i] = calEntries[i].DeviceInterface;
+        devInterfaces[i] = calEntries[i].DeviceInterface;
       }
-      baselineHelper = new BaselineHelper(ViewContextSwitcher, devIntfemp, heatFlowHistoryTablesemp, devSignalValuesemp, baselineSettings);
+      baselineHelper = new BaselineHelper(ViewContextSwitcher, devInterfaces, heatFlowHistoryTables, devSignalValues, baselineSettings);
     }
 
     protected void ClearBaselineHelper() {

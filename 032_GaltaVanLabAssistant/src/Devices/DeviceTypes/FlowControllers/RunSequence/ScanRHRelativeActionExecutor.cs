@@ -107,8 +107,8 @@ namespace GaltaVan.LabAssistant.Devices.DeviceTypes.FlowControllers.RunSequence
             /// </summary>
             private void sti_TargetRHReached(object sender, RHSetEventArgs e)
             {
-                IScanRHInterface dookInterface = (IScanRHInterface)sender;
-                dookInterface.TargetRHReached -= new RHSetEventHandler(sti_TargetRHReached);
+                IScanRHInterface sti = (IScanRHInterface)sender;
+                sti.TargetRHReached -= new RHSetEventHandler(sti_TargetRHReached);
 
                 m_numPendingTargetRHReached--;
             }

@@ -376,16 +376,16 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration
 
 			while(true)
 			{
-				TimedData tead;
+				TimedData pendingPoint;
 				lock( SyncRoot )
 				{
 					if( m_pendingPoints.Count == 0 )
 						break;
-					tead = m_pendingPoints.Dequeue();
+					pendingPoint = m_pendingPoints.Dequeue();
 				}
 
-				AbsTime timeValue = AbsTime.FromDouble( tead.Time );
-				m_analyzer.Input( timeValue, tead.Measured, tead.Heater );
+				AbsTime timeValue = AbsTime.FromDouble( pendingPoint.Time );
+				m_analyzer.Input( timeValue, pendingPoint.Measured, pendingPoint.Heater );
 				anythingChanged = true;
 			}
 			m_analyzer.EndSet();
