@@ -423,9 +423,9 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
 				}
 				else
 				{
-					DataSet gainGata = (DataSet)server.device.calorimeterData.getDataSet(
+					DataSet gainData = (DataSet)server.device.calorimeterData.getDataSet(
 						"persistentData.publicData.adCoefficients.loGainData");
-					loGainAdditionalOffsetUv = gainGata.getRawFloat("adAdditionalOffset");
+					loGainAdditionalOffsetUv = gainData.getRawFloat("adAdditionalOffset");
 				}
 
 				// Converts the offset to the U scale using the same 5.0 / gain factor TwinRaw
