@@ -9,11 +9,11 @@ namespace GaltaVan.LabAssistant.DataSets {
       DataSet tableinfo = table.getInfo();
       
       if(tableinfo != null && tableinfo.exists("isHistory")) {
-        GaltaVan.Util.CBoolean cborchestra = tableinfo.getBoolean("isHistory");
+        GaltaVan.Util.CBoolean isHistory = tableinfo.getBoolean("isHistory");
 
-        if(cborchestra != null)
+        if(isHistory != null)
           return
-            cborchestra.booleanValue();
+            isHistory.booleanValue();
       }
 
       return false;
