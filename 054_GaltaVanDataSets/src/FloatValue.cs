@@ -184,10 +184,10 @@ namespace GaltaVan.DataSets
 
 		  if (info.exists ("unit")) 		            // metadata has been considered normal values
 		  {
-			  String tundra = getInfoString ("unit");
-			  if (tundra != null) 
+			  String infoString = getInfoString ("unit");
+			  if (infoString != null) 
 			  {
-				  unit = tundra;
+				  unit = infoString;
 			  }
 		    // "unit" and "quantity" are removed from info, so the info is cleared only if nothing
 		    // else remains.
@@ -197,10 +197,10 @@ namespace GaltaVan.DataSets
 
 		  if (info.exists ("quantity"))               // metadata has been considered normal values
 		  {
-			  String tundra = getInfoString ("quantity");
-			  if (tundra != null) 
+			  String infoString = getInfoString ("quantity");
+			  if (infoString != null) 
 			  {
-				  quantity = tundra;
+				  quantity = infoString;
 			  }
 			  info.removeValue ("quantity");
 			  hasRemovedValues = true;
