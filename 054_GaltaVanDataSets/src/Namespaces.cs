@@ -1,4 +1,5 @@
-// Sub-namespaces of GaltaVan.DataSets that files import; the classes that they miss come with the parts that use them.
+// Sub-namespaces of GaltaVan.DataSets that files import without taking a class from them; the declarations let those
+// using directives compile.
 namespace GaltaVan.DataSets.Schema { }
 namespace GaltaVan.DataSets.Xml { }
 namespace GaltaVan.DataSets.XmlIO { }

@@ -1,5 +1,5 @@
-// The parts import these namespaces (using directives) but take none of their classes from them
-// yet; the declarations let those using directives compile.
+// The parts import these namespaces (using directives); the declarations let those using directives
+// compile where a namespace holds no class.
 namespace GaltaVan.Mathematics
 {
 }

@@ -1,3 +1,3 @@
-// GaltaVan.Remoting: imported by files that take no class from it yet.
+// GaltaVan.Remoting: imported by files that take no class from it.
 namespace GaltaVan.Remoting { }
 namespace GaltaVan.Remoting.Channels { }
