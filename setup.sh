@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Setup: writes the registry settings and the data folders that the suite's programs read, after the
-# build (README, "Starting the programs"). Mono keeps the registry in files: HKEY_LOCAL_MACHINE under
+# build (README, "Starting the suite"). Mono keeps the registry in files: HKEY_LOCAL_MACHINE under
 # /etc/mono/registry (so run this as root), HKEY_CURRENT_USER under ~/.mono/registry. Running it
 # again writes the same values again.
 #
