@@ -42,7 +42,7 @@ namespace GaltaVan.LabAssistant.AppBase
                 {
                     if (key == null)
                         return null;
-                    return ServerConnectionRegistryUtil.ParseServerConnectionInfoEx(key, ServerConnectionRegistryUtil.CreateDefaultTcpIpProperties(4711));
+                    return ServerConnectionRegistryUtil.ParseServerConnectionInfoEx(key, ServerConnectionRegistryUtil.CreateDefaultTcpIpProperties(ResultsDb.DatabaseDefaultSettings.DefaultRemotingPort));
                 }
             }
         }

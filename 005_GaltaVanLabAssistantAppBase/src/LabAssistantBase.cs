@@ -403,7 +403,7 @@ namespace GaltaVan.LabAssistant.AppBase
                                 // /U<connection> overrides the user manager connection; 4712 is
                                 // passed as the default port. A parse error is only written to the
                                 // console, and the configured connection is kept.
-                                overriddenUserManagerConnection = ServerConnectionRegistryUtil.ParseServerConnectionInfoExArg(s.Substring(2), 4712);
+                                overriddenUserManagerConnection = ServerConnectionRegistryUtil.ParseServerConnectionInfoExArg(s.Substring(2), SecurityServerDefaultSettings.DefaultRemotingPort);
                                 hasOverriddenUserManagerConnection = true;
                             }
                             catch (Exception ex)
@@ -471,7 +471,7 @@ namespace GaltaVan.LabAssistant.AppBase
                         case 'U':
                             try
                             {
-                                overriddenUserManagerConnection = ServerConnectionRegistryUtil.ParseServerConnectionInfoExArg(s.Substring(2), 4712);
+                                overriddenUserManagerConnection = ServerConnectionRegistryUtil.ParseServerConnectionInfoExArg(s.Substring(2), SecurityServerDefaultSettings.DefaultRemotingPort);
                                 hasOverriddenUserManagerConnection = true;
                             }
                             catch (Exception ex)

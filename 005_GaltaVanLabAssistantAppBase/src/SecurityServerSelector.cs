@@ -124,7 +124,7 @@ namespace GaltaVan.LabAssistant.AppBase
 
             // The local entry always points at localhost port 4712 with "(local)" as its display
             // text.
-            return new TcpServerConnectionInfo("(local)", serverId, "localhost", 4712);
+            return new TcpServerConnectionInfo("(local)", serverId, "localhost", SecurityServerDefaultSettings.DefaultRemotingPort);
         }
 
         private ServerConnectionInfo m_currentConnection;

@@ -38,7 +38,7 @@ namespace GaltaVan.LabAssistant.AppBase
 
 			// This must come after InitializeComponent, because the setter writes into
 			// textBoxPort.
-			DefaultPort=8085;
+			DefaultPort=TcpServerConnectionInfo.DefaultRemotingPort;
 			GaltaVan.UI.DisplayStateTracker.TrackForm( this );
 			updateEnable();
 
