@@ -581,7 +581,7 @@ namespace GaltaVan.LabAssistant.Server
 									// 4712 and 4711 are used when the argument does not carry its
 									// own port; a parse error is printed and the override stays
 									// off.
-									overriddenUserManagerConnection = ServerConnectionRegistryUtil.ParseServerConnectionInfoExArg(s.Substring("/U".Length), 4712);
+									overriddenUserManagerConnection = ServerConnectionRegistryUtil.ParseServerConnectionInfoExArg(s.Substring("/U".Length), SecurityServerDefaultSettings.DefaultRemotingPort);
 									hasOverriddenUserManagerConnection = true;
 								} catch (Exception e) {
 									Console.WriteLine(e.Message);
@@ -591,7 +591,7 @@ namespace GaltaVan.LabAssistant.Server
 							case 'D': {
 								// Overridden ResultsDb address
 								try {
-									overriddenResultsDbConnection = ServerConnectionRegistryUtil.ParseServerConnectionInfoExArg(s.Substring("/D".Length), 4711);
+									overriddenResultsDbConnection = ServerConnectionRegistryUtil.ParseServerConnectionInfoExArg(s.Substring("/D".Length), DatabaseDefaultSettings.DefaultRemotingPort);
 									hasOverriddenResultsDbConnection = true;
 								} catch (Exception e) {
 									Console.WriteLine(e.Message);
