@@ -115,7 +115,7 @@ namespace GaltaVan.LabAssistant.Security
                             try  
                             {
                                 overriddenResultsDbConnection = 
-                                    ServerConnectionRegistryUtil.ParseServerConnectionInfoExArg(s.Substring(2), 4711);
+                                    ServerConnectionRegistryUtil.ParseServerConnectionInfoExArg(s.Substring(2), DatabaseDefaultSettings.DefaultRemotingPort);
                                 hasOverriddenResultsDbConnection = true;
                             }
                             catch ( Exception ex )  

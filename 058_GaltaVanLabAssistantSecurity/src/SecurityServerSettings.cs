@@ -257,7 +257,7 @@ namespace GaltaVan.LabAssistant.Security
 							{
 								resultsDbConnectionInfo = ServerConnectionRegistryUtil.ParseServerConnectionInfoEx(
 									settingsKey,
-									ServerConnectionRegistryUtil.CreateDefaultTcpIpProperties(4711));
+									ServerConnectionRegistryUtil.CreateDefaultTcpIpProperties(ResultsDb.DatabaseDefaultSettings.DefaultRemotingPort));
 							}
 						}
 
