@@ -218,7 +218,7 @@ namespace GaltaVan.LabAssistant.Embedded
                 serverId = new ServerId(persistentToken);
             }
 
-            return new TcpServerConnectionInfo("(local)", serverId, "localhost", 4712);
+            return new TcpServerConnectionInfo("(local)", serverId, "localhost", SecurityServerDefaultSettings.DefaultRemotingPort);
         }
 
 		private void ctrl_settingsChanged(object source, EventArgs e)
