@@ -172,7 +172,7 @@ namespace GaltaVan.LabAssistant.Server
 							RouterSettings.BASE_KEY_NAME_LABASSISTANT+@"\UserManagerConnection")) {
 							if (managerKey != null){
 								userManagerConnectionInfo = ServerConnectionRegistryUtil.ParseServerConnectionInfoEx(
-									managerKey, ServerConnectionRegistryUtil.CreateDefaultTcpIpProperties(4712));
+									managerKey, ServerConnectionRegistryUtil.CreateDefaultTcpIpProperties(SecurityServerDefaultSettings.DefaultRemotingPort));
 							}
 						}
 						knowUserManagerConnectionInfo = true;
