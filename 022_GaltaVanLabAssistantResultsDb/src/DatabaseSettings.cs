@@ -180,7 +180,7 @@ namespace GaltaVan.LabAssistant.ResultsDb {
 							// the registry is not read again.
 							if(rk != null) {
 								userManagerConnectionInfo = ServerConnectionRegistryUtil.ParseServerConnectionInfoEx(
-									rk, ServerConnectionRegistryUtil.CreateDefaultTcpIpProperties(4712));
+									rk, ServerConnectionRegistryUtil.CreateDefaultTcpIpProperties(SecurityServerDefaultSettings.DefaultRemotingPort));
 							}
 						}
 						knowUserManagerConnectionInfo = true;

@@ -105,7 +105,7 @@ namespace GaltaVan.LabAssistant.ResultsDb
 							{
 								// 4712 is passed as the port used when the argument does not give
 								// one.
-								overriddenUserManagerConnection=ServerConnectionRegistryUtil.ParseServerConnectionInfoExArg(argument.Substring(2),4712);
+								overriddenUserManagerConnection=ServerConnectionRegistryUtil.ParseServerConnectionInfoExArg(argument.Substring(2),SecurityServerDefaultSettings.DefaultRemotingPort);
 								hasOverriddenUserManagerConnection=true;
 							}
 							catch (Exception ex)
