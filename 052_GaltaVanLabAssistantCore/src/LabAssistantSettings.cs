@@ -771,7 +771,7 @@ namespace GaltaVan.LabAssistant.Core
 					using(Microsoft.Win32.RegistryKey key = GetUserManagerConnectionInfoKey(false))
 					{
 						if(key != null)
-							userManagerConnectionInfo = Security.ServerConnectionRegistryUtil.ParseServerConnectionInfoEx(key, Security.ServerConnectionRegistryUtil.CreateDefaultTcpIpProperties(4712));
+							userManagerConnectionInfo = Security.ServerConnectionRegistryUtil.ParseServerConnectionInfoEx(key, Security.ServerConnectionRegistryUtil.CreateDefaultTcpIpProperties(Security.SecurityServerDefaultSettings.DefaultRemotingPort));
 					}
 
 					// Marked as known even when the key is absent, so a missing key is not re-read
