@@ -714,7 +714,7 @@ namespace GaltaVan.LabAssistant.Devices
 							ServerConnectionInfo serverInfo = ParseServerConnectionInfo(
 								subKey,
 								ServerConnectionRegistryUtil.CreateDefaultTcpIpProperties(
-								8085));
+								TcpServerConnectionInfo.DefaultRemotingPort));
 							if (serverInfo != null)
 								servers.Add(serverInfo);
 						}
