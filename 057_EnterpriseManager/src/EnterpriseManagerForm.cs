@@ -377,7 +377,7 @@ namespace EnterpriseManager
                 {
                     m_currentConnection =
                         ServerConnectionRegistryUtil.ParseServerConnectionInfoEx(rk,
-                        ServerConnectionRegistryUtil.CreateDefaultTcpIpProperties(4712));
+                        ServerConnectionRegistryUtil.CreateDefaultTcpIpProperties(SecurityServerDefaultSettings.DefaultRemotingPort));
                 }
             }
         }
@@ -689,7 +689,7 @@ namespace EnterpriseManager
                     // Any first argument other than /init is parsed as the server to connect to.
                     string serverInfo = args[0];
                     specifiedConnection = ServerConnectionRegistryUtil.ParseServerConnectionInfoArg(serverInfo,
-                        4712 );
+                        SecurityServerDefaultSettings.DefaultRemotingPort );
                 }
             }
 
