@@ -43,7 +43,7 @@ namespace GaltaVan.LabAssistant.Security
 			ServiceProviderFound += serviceProviderListener;
 
 			// One ping worker is created per entry, all wired to the same handler.
-			int[] ports = new int[] { 27400	};
+			int[] ports = new int[] { PingPongProtocol.DefaultPort1	};
 
 			pingWorkers = new PingWorker[ports.Length];
 			for (int i = 0; i < pingWorkers.Length; i++)
