@@ -62,7 +62,7 @@ namespace GaltaVan.LabAssistant.PingServer
 
             // One PongWorker is created per entry, each answering discovery pings on its own UDP
             // port.
-            int[] remotingPorts = new int[] { 27400 };
+            int[] remotingPorts = new int[] { PingPongProtocol.DefaultPort1 };
 
             pongWorkers = new PongWorker[remotingPorts.Length];
             for (int i = 0; i < pongWorkers.Length; i++)
