@@ -17,8 +17,8 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal
         {
 		    // The static constructor registers both client types with their numeric identifiers
 		    // before any instance exists, so connecting clients can be matched to these classes.
-		    RPCDatabase.registerRPCClientClass(typeof(TAM3MultiCalorimeterRPC), 5184);
-            RPCDatabase.registerRPCClientClass(typeof(TAM3MultiCalorimeterSupervisorRPC), 5185);
+		    RPCDatabase.registerRPCClientClass(typeof(TAM3MultiCalorimeterRPC), RPCIds.PID_TAM2_MULTICALORIMETER);
+            RPCDatabase.registerRPCClientClass(typeof(TAM3MultiCalorimeterSupervisorRPC), RPCIds.PID_TAM2_MULTICALORIMETER_SUPERVISOR);
         }
 
         private ArrayList pendingDevices = new ArrayList();
@@ -31,7 +31,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal
 				// registered, return here without further handling. The TAM3 client class is the
 				// TAM4 one here, so a TAM3 unit is told by its product id: the TAM4 product hands on
 				// the others, and a unit handed on twice would stand twice in the configurator.
-				if (!(rpcClient is TAM3MultiCalorimeterRPC) || rpcClient.getExtensiveRPCInfo().idProduct != 5184)
+				if (!(rpcClient is TAM3MultiCalorimeterRPC) || rpcClient.getExtensiveRPCInfo().idProduct != RPCIds.PID_TAM2_MULTICALORIMETER)
 					return;
 
 				TAM3MultiCalorimeterRPC MultiCalRpcClient = (TAM3MultiCalorimeterRPC) rpcClient ;

@@ -1611,7 +1611,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 		private static ExtensiveRPCInfo createExtensiveRPCInfo(TAM3BathRegulatorRPC bathRegulator, string idDevice)
 		{
 			ExtensiveRPCInfo info = new ExtensiveRPCInfo();
-			info.idProduct = 5142;
+			info.idProduct = RPCIds.PID_TAM2_THERMOSTAT_SUPERVISOR;
 			info.version = 0x00010000;
 			info.rpcProtocolVersion = 0x00010001;
 			info.location = 2;

@@ -364,7 +364,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 
 	    private static ExtensiveRPCInfo createRPCInfo() {
             ExtensiveRPCInfo info = new ExtensiveRPCInfo();
-			info.idProduct = 5140;
+			info.idProduct = RPCIds.PID_TAM2_THERMOSTAT;
 			info.idRPCServer = 0;
 			info.version = 0x10035;
 			info.location = 1; // May be anything 

@@ -14,8 +14,8 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 		{
 			// Ties each client class to a numeric identifier; the supervisor is registered here
 			// but only regulator connections get a server-side device.
-			RPCDatabase.registerRPCClientClass(typeof(TAM3BathRegulatorRPC), 5140);
-			RPCDatabase.registerRPCClientClass(typeof(TAM3BathSupervisorRPC), 5142);
+			RPCDatabase.registerRPCClientClass(typeof(TAM3BathRegulatorRPC), RPCIds.PID_TAM2_THERMOSTAT);
+			RPCDatabase.registerRPCClientClass(typeof(TAM3BathSupervisorRPC), RPCIds.PID_TAM2_THERMOSTAT_SUPERVISOR);
 		}
 
 		public override void rpcClientConnected(RPCClient rpcClient)
