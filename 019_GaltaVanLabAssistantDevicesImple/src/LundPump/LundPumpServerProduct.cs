@@ -17,7 +17,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Lun
         static LundPumpServerProduct()
         {
             // Id 5201 ties incoming RPC clients to LundPumpRPC.
-            RPCDatabase.registerRPCClientClass(typeof(LundPumpRPC), 5201);
+            RPCDatabase.registerRPCClientClass(typeof(LundPumpRPC), RPCIds.PID_TAM2_LUNDPUMP);
         }
         /* For getting the newly connected RPCClient and connecting it to an instance
          * of LundPumpUnit.*/

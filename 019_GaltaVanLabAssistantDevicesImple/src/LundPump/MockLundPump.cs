@@ -134,7 +134,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Lun
         {
             // Please note that the access box is fairly sensitive to this being exactly what it expects.
             ExtensiveRPCInfo server = new ExtensiveRPCInfo();
-			server.idProduct = 5201; 
+			server.idProduct = RPCIds.PID_TAM2_LUNDPUMP; 
 			server.idRPCServer = 0;
 			server.version = 0x10008;
 			server.location = 1; // RPCServerLocation.SerialPort

@@ -9,7 +9,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Flo
 	public class MassFlowServerProduct : ServerRPCProduct {
 		static MassFlowServerProduct() {
 			// The static constructor maps MassFlowRPC to id 5200 before any instance is used.
-			RPCDatabase.registerRPCClientClass(typeof(MassFlowRPC), 5200);
+			RPCDatabase.registerRPCClientClass(typeof(MassFlowRPC), RPCIds.PID_TAM2_FLOWCONTROLLER);
 		}
 
 		/// <summary>

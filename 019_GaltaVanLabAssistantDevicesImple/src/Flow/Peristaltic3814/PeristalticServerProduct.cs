@@ -15,7 +15,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Flo
 		static PeristalticServerProduct() {
 			// Runs once per type before first use, so the client class is registered under 5202
 			// before any connection is handled.
-			RPCDatabase.registerRPCClientClass(typeof(PeristalticRPC), 5202);
+			RPCDatabase.registerRPCClientClass(typeof(PeristalticRPC), RPCIds.PID_TAM2_TRIPLE_PERISTALTIC);
 		}
 		
 		public override void rpcClientConnected(RPCClient rpcClient) {
