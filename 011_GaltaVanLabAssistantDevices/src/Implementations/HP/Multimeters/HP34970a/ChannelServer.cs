@@ -41,7 +41,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.HP.Multimeters.HP34970a 
 
 		public ExtensiveRPCInfo getRPCInfo() {
 			ExtensiveRPCInfo info = new ExtensiveRPCInfo();
-			info.idProduct = 12289;
+			info.idProduct = HP34970AServerProduct.PID_SCPI_CHANNEL_CONTROLLER;
 			info.version = 65536;
 			info.rpcProtocolVersion = 65537;
 			info.timeStart = device.getStartTime();
