@@ -24,7 +24,7 @@ public class LabAssistantClientAddOn {
 			DeviceUIManager.RegisterDeviceInfo(typeof(TAM3ThermostatDevice).ToString(),
         new DeviceUIInfo(typeof(TAM3ThermostatControlForm),
                                      typeof(ThermostatMiniForm),
-                                     (System.Drawing.Image)ImageLoader.loadBitmapFromResource(typeof(TAM3ThermostatControlForm), "tam3_sm.bmp", true)));
+                                     ImageLoader.loadBitmapFromResource(typeof(TAM3ThermostatControlForm), "tam3_sm.bmp", true)));
       // UI info and cache for a device are both keyed by the device type's full name, so each
       // registration pair must use the same type.
       DeviceCacheManager.RegisterDeviceCache(typeof(TAM3ThermostatDevice).ToString(), typeof(ThermostatDeviceCache));
@@ -33,7 +33,7 @@ public class LabAssistantClientAddOn {
       DeviceUIManager.RegisterDeviceInfo(typeof(TAM3CalorimeterDevice).ToString(),
         new DeviceUIInfo(typeof(TAM3CalorimeterControlForm),
                                      typeof(TAM3CalorimeterMiniForm),
-                                     (System.Drawing.Image)ImageLoader.loadBitmapFromResource(typeof(TAM3CalorimeterControlForm), "calorimeter_sm.bmp", true)));
+                                     ImageLoader.loadBitmapFromResource(typeof(TAM3CalorimeterControlForm), "calorimeter_sm.bmp", true)));
       DeviceCacheManager.RegisterDeviceCache(typeof(TAM3CalorimeterDevice).ToString(), typeof(CalorimeterDeviceCache));
       // The calorimeter interface control factory is registered right after its device, while the
       // multi-calorimeter one follows the selector factories.
@@ -44,7 +44,7 @@ public class LabAssistantClientAddOn {
       DeviceUIManager.RegisterDeviceInfo(typeof(MultiCalorimeterDevice).ToString(),
         new DeviceUIInfo(typeof(MultiCalorimeterControlForm),
                                      typeof(TAM3MultiCalorimeterMiniForm),
-                                     (System.Drawing.Image)ImageLoader.loadBitmapFromResource(typeof(MultiCalorimeterControlForm), "multical_sm.bmp", true)));
+                                     ImageLoader.loadBitmapFromResource(typeof(MultiCalorimeterControlForm), "multical_sm.bmp", true)));
       DeviceCacheManager.RegisterDeviceCache(typeof(MultiCalorimeterDevice).ToString(), typeof(MultiCalorimeterDeviceCache));
 
 

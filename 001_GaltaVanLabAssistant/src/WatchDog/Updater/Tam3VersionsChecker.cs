@@ -282,7 +282,7 @@ namespace GaltaVan.LabAssistant.WatchDog.Updater
 					// An earlier decision for this server is replayed without asking again.
 					if( s_responseHash.ContainsKey( tcpServerInfo ) )
 					{
-						bool cancel = (bool) s_responseHash[tcpServerInfo];
+						bool cancel = s_responseHash[tcpServerInfo];
 						e.Cancel = cancel;
 					}
 					else

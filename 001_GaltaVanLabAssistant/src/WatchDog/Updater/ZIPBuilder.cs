@@ -62,7 +62,7 @@ namespace GaltaVan.LabAssistant.WatchDog.Updater
                         long maxSize = (inFile.Length - inFile.Position);
                         if (maxSize <= 0)
                             break;
-                        int size = (int)Math.Min(maxSize, (long)buffer.Length);
+                        int size = (int)Math.Min(maxSize, buffer.Length);
                         int n = inFile.Read(buffer, 0, size);
                         // A zero-byte read before reaching Length means the file got shorter while
                         // copying. Throwing here stops the loop from spinning forever.
@@ -95,7 +95,7 @@ namespace GaltaVan.LabAssistant.WatchDog.Updater
                             long maxSize = (inFile.Length - inFile.Position);
                             if (maxSize <= 0)
                                 break;
-                            int size = (int)Math.Min(maxSize, (long)buffer.Length);
+                            int size = (int)Math.Min(maxSize, buffer.Length);
                             int n = inFile.Read(buffer, 0, size);
                             if(n == 0)
                                 throw new IOException("Failed to read from source");

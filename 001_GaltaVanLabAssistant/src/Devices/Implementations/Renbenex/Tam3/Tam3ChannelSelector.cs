@@ -343,12 +343,12 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3
 					DeviceInterface deviceInterface = null;
 					if ( factories[ index.Channel ] != null )
 					{
-						Device containedDevice = this.containedDevices[(int)index.Channel];
+						Device containedDevice = this.containedDevices[index.Channel];
 						ServerConnection deviceConnection = DeviceTracker.Current.GetConnection( containedDevice );
 						if ( containedDevice != null && deviceConnection != null )
 						{
 							ISubIdDeviceInterface idInterface = IdPrimaryDeviceInterface.Id;
-							deviceInterface = factories[ index.Channel ].GetInterface( deviceConnection, this.containedDevices[ (int)index.Channel ], idInterface, this.interfaceTypeId );
+							deviceInterface = factories[ index.Channel ].GetInterface( deviceConnection, this.containedDevices[ index.Channel ], idInterface, this.interfaceTypeId );
 						}
 					}
 					else if ( selectors[ index.Channel ] != null )

@@ -146,9 +146,9 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimete
 
                 DataSet heaterPulseDataSet = (DataSet) deviceInterfaces[i].getValue("heaterPulseData");
                 allowHeaterPulseValues[i] = (GaltaVan.DataSets.BooleanValue)(
-                    ((GaltaVan.DataSets.ValueParentValue)heaterPulseDataSet).getValue("allowStart"));
+                    heaterPulseDataSet.getValue("allowStart"));
                 heaterRunningValues[i] = (GaltaVan.DataSets.BooleanValue) (
-                    ((GaltaVan.DataSets.ValueParentValue) heaterPulseDataSet).getValue("running"));
+                    heaterPulseDataSet.getValue("running"));
 
                 // Every subscription made here must be undone in Dispose, which walks the same
                 // four arrays.
@@ -157,9 +157,9 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimete
 
                 DataSet heatFlowCalibDataSet = (DataSet) deviceInterfaces[i].getValue("heatFlowGainCalibrationData");
                 allowHeatFlowCalibValues[i] = (GaltaVan.DataSets.BooleanValue)(
-                    ((GaltaVan.DataSets.ValueParentValue)heatFlowCalibDataSet).getValue("allowStart"));
+                    heatFlowCalibDataSet.getValue("allowStart"));
                 calibRunningValues[i] = (GaltaVan.DataSets.BooleanValue)(
-                    ((GaltaVan.DataSets.ValueParentValue) heatFlowCalibDataSet).getValue("running"));
+                    heatFlowCalibDataSet.getValue("running"));
 
                 allowHeatFlowCalibValues[i].subscribe(subscriber);
                 calibRunningValues[i].subscribe(subscriber);

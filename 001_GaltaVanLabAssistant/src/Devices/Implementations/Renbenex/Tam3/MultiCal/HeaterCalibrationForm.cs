@@ -206,8 +206,8 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal {
 		/// </summary>
 		private void calculateAndSetSide(bool bSide, double i0, double u0, double i1, double u1) {
 			try {
-				double uDiff = (u1 - u0) / (double)outputScale; // voltage diff, uV/uA
-				double iDiff = (i1 - i0) / (double)outputScale; // current diff, uA/uA
+				double uDiff = (u1 - u0) / outputScale; // voltage diff, uV/uA
+				double iDiff = (i1 - i0) / outputScale; // current diff, uA/uA
 				double resistance = uDiff / iDiff;
 				double maxVoltage = uDiff * 4095.0;
 				maxVoltage = Math.Abs(maxVoltage);

@@ -53,7 +53,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal
         /// cache.
         /// </summary>
         public HeaterLossPage(MultiCalorimeterDevice device) {
-            this.device = (MultiCalorimeterDevice)device;
+            this.device = device;
             deviceCache = (MultiCalorimeterDeviceCache)DeviceCacheManager.GetDeviceCache(device);
 
             InitializeComponent();

@@ -210,7 +210,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal
 				if(selectedIndices.Count != 1)
 					return -1;
 				else
-					return (int) selectedIndices[0];
+					return selectedIndices[0];
 			}
 		}
 
@@ -551,17 +551,17 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal
 
 				selector.SelectionChanged += new EventHandler(selectionChanged);
 
-				Panel panel = new SingleControlDropDownMenu((Control) selector);
-				((Control) selector).Location = new Point(margin, margin);
-				int newWidth = ((Control) selector).Width + margin * 2;
+				Panel panel = new SingleControlDropDownMenu(selector);
+				selector.Location = new Point(margin, margin);
+				int newWidth = selector.Width + margin * 2;
 				panel.Width = newWidth;
 				if (m_selectionMode == ElementSelectionMode.Multiple)
 				{
-					panel.Height = ((Control) selector).Bottom + margin;
+					panel.Height = selector.Bottom + margin;
 				}
 				else
 				{
-					panel.Height = ((Control) selector).Bottom + margin;
+					panel.Height = selector.Bottom + margin;
 				}
 
 				selectorPanel = panel;

@@ -249,8 +249,8 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal
             // Converts a source centre into control pixels by subtracting the offset and then
             // scaling. For channel 0: (521 - 0) * 0.09017 = 46 and (1861 - 542) * 0.09017 = 118
             // after truncation.
-            int middleX = (int)(((double)orgChMiddles[channel].X - (double)chImageOffset.X) * chImgScale);
-            int middleY = (int)(((double)orgChMiddles[channel].Y - (double)chImageOffset.Y) * chImgScale);
+            int middleX = (int)((orgChMiddles[channel].X - (double)chImageOffset.X) * chImgScale);
+            int middleY = (int)((orgChMiddles[channel].Y - (double)chImageOffset.Y) * chImgScale);
 
             // Shifts from the centre to the top-left corner. For channel 0 with a 25-pixel mask: x
             // = 46 - 12 = 34, y = 118 - 12 = 106.
@@ -369,13 +369,13 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal
          public int elementAt(int x, int y)
          {
             // Need to get the radius of the calorimeter
-            int radius = (int)(((double)chImageSize.X * chImgScale) / 2.0d + 0.5);
+            int radius = (int)((chImageSize.X * chImgScale) / 2.0d + 0.5);
             int radiusSqr = radius * radius;
 
             for (int channel = 0; channel < NUM_CALORIMETERS; channel++)
             {
-               int middleX = (int)(((double)orgChMiddles[channel].X - (double)chImageOffset.X) * chImgScale);
-               int middleY = (int)(((double)orgChMiddles[channel].Y - (double)chImageOffset.Y) * chImgScale);
+               int middleX = (int)((orgChMiddles[channel].X - (double)chImageOffset.X) * chImgScale);
+               int middleY = (int)((orgChMiddles[channel].Y - (double)chImageOffset.Y) * chImgScale);
                int xx = x - middleX;
                int yy = y - middleY;
                int fromPtRadiusSqr = xx * xx + yy * yy;
@@ -397,8 +397,8 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal
 
             for (int channel = 0; channel < NUM_CALORIMETERS; channel++)
             {
-               int middleX = (int)(((double)orgChMiddles[channel].X - (double)chImageOffset.X) * chImgScale);
-               int middleY = (int)(((double)orgChMiddles[channel].Y - (double)chImageOffset.Y) * chImgScale);
+               int middleX = (int)((orgChMiddles[channel].X - (double)chImageOffset.X) * chImgScale);
+               int middleY = (int)((orgChMiddles[channel].Y - (double)chImageOffset.Y) * chImgScale);
 
                if (rect.Contains(middleX, middleY))
                {

@@ -716,7 +716,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal
 				 (currentSignals[ch] != null);
 				if (canView)
 				{
-					DoubleEx d = ((ReadOnlyFloatValue)currentSignals[ch]).Get();
+					DoubleEx d = currentSignals[ch].Get();
 					if (d.Valid)
 						signal = d.Value;
 					// Stability is read for every viewable channel, so signalStabilities must be

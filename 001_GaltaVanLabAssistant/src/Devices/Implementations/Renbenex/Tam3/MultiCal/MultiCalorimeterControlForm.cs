@@ -785,9 +785,9 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal {
             // (200*0.5 + 127.5).
             const float A = 0.5f; // Alpha 50 % blend when generating the ampoule pressure color
             Color ampouleColor = Color.FromArgb(
-              (int)((float)signalColor.R*A + 255f* (1-A)),
-              (int)((float)signalColor.G*A + 255f* (1-A)),
-              (int)((float)signalColor.B*A));
+              (int)(signalColor.R*A + 255f* (1-A)),
+              (int)(signalColor.G*A + 255f* (1-A)),
+              (int)(signalColor.B*A));
             ampouleEntry.Color = ampouleColor;
             infoPlotter.AddEntry(ampouleEntry);
           }
@@ -824,7 +824,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal {
       try {
         MultiMeasurementType measurementType = (MultiMeasurementType)(-1);
         if (!currentMeasurementType.Undefined)
-          measurementType = (MultiMeasurementType) (int) currentMeasurementType.Value;
+          measurementType = (MultiMeasurementType) currentMeasurementType.Value;
 
         panelHeatflow.Visible = (measurementType == MultiMeasurementType.HEAT_FLOW);
         panelFeedback.Visible = (measurementType == MultiMeasurementType.FEEDBACK);
@@ -882,12 +882,12 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal {
         if (count != valid) {
           // Trims the arrays to the valid entries. For example, 4 selected with 3 valid leaves
           // length 3 and no trailing nulls.
-          gains = (FloatValue[])MemUtilities.realloc(gains, valid);
-          unregulatedOffsets = (FloatValue[])MemUtilities.realloc(unregulatedOffsets, valid);
-          feedbackOffsets = (FloatValue[])MemUtilities.realloc(feedbackOffsets, valid);
-          timeCalibs = (TimeValue[])MemUtilities.realloc(timeCalibs, valid);
-          tau1PluTau2 = (FloatValue[])MemUtilities.realloc(tau1PluTau2, valid);
-          tau1MulTau2 = (FloatValue[])MemUtilities.realloc(tau1MulTau2, valid);
+          gains = MemUtilities.realloc(gains, valid);
+          unregulatedOffsets = MemUtilities.realloc(unregulatedOffsets, valid);
+          feedbackOffsets = MemUtilities.realloc(feedbackOffsets, valid);
+          timeCalibs = MemUtilities.realloc(timeCalibs, valid);
+          tau1PluTau2 = MemUtilities.realloc(tau1PluTau2, valid);
+          tau1MulTau2 = MemUtilities.realloc(tau1MulTau2, valid);
         }
 
         editGain.SetDataSetValues(gains);
@@ -946,8 +946,8 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal {
         }
 
         if (count != valid) {
-          measurementTypes = (IntegerValue[])MemUtilities.realloc(measurementTypes, valid);
-          counterPowers = (FloatValue[])MemUtilities.realloc(counterPowers, valid);
+          measurementTypes = MemUtilities.realloc(measurementTypes, valid);
+          counterPowers = MemUtilities.realloc(counterPowers, valid);
         }
 
         measurementType.SetDataSetValues(measurementTypes);

@@ -132,7 +132,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal
 			{
 				// Returns the stored array itself, so later changes to the selection are not
 				// isolated from the returned value.
-				return new IntegerVectorValue((int[])selectedIndices);
+				return new IntegerVectorValue(selectedIndices);
 			}
 			else
 				return null;
@@ -150,7 +150,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal
 				IntegerVectorValue values = (IntegerVectorValue)selectionData;
 				for (int i = 0; i < values.Count; i++)
 				{
-					int index = (int)values[i];
+					int index = values[i];
 
 					// With an allow-list, an index is kept only if the identifier of an interface
 					// built for it matches an entry exactly. A null list keeps every index,
@@ -731,7 +731,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal
 			ValueCacheEntry entry = cachedValues[path];
 			if (entry.ShouldDownload)
 			{
-				entry.Value = (Value)device.GetValue(path);
+				entry.Value = device.GetValue(path);
 			}
 			return entry.Value;
 		}
@@ -743,7 +743,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal
 			ValueCacheEntry entry = cachedHistories[historyName];
 			if (entry.ShouldDownload)
 			{
-				entry.Value = (Value)device.GetHistory(historyName);
+				entry.Value = device.GetHistory(historyName);
 			}
 			return (TableValue)entry.Value;
 		}

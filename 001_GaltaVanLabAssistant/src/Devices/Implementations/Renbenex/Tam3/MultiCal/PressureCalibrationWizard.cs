@@ -107,7 +107,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal
                          // over 10 readouts gives 1.25. With no readouts the count is zero and the
                          // result is NaN, so callers only reach here once every channel has at
                          // least NumRequiredReadouts.
-                         return m_sumUPressureReadount / (double) m_countUPressureReadouts;
+                         return m_sumUPressureReadount / m_countUPressureReadouts;
                     }
                }
 
