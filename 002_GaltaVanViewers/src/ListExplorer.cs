@@ -191,7 +191,7 @@ namespace GaltaVan.Viewers
                     Viewer viewer = (element != null) ? (Viewer)owner.viewers[element] : null;
                     if (viewer == null)
                     {
-                        viewer = (Viewer)owner.elementViewDatabase.getObjectViewer(element);
+                        viewer = owner.elementViewDatabase.getObjectViewer(element);
                         if (element != null)
                         {
                             owner.viewers[element] = viewer;

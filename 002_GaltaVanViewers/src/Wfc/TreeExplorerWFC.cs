@@ -33,7 +33,7 @@ namespace GaltaVan.Viewers.Wfc
             {
                 // A null result is cached as well, so the database is asked again only after
                 // nodeChanged clears the entry.
-                viewer = (Viewer)nodeViewDatabase.getObjectViewer(node.getObject());
+                viewer = nodeViewDatabase.getObjectViewer(node.getObject());
                 viewers[node.getObject()] = viewer;
             }
             try

@@ -288,7 +288,7 @@ namespace GaltaVan.Viewers.Wfc
 		}
 		private void treeView_keyPress(object sender, KeyPressEventArgs e)
 		{
-			multicaster.callListeners(new TreeViewEvent(2, selectedNode, (int)e.KeyChar));
+			multicaster.callListeners(new TreeViewEvent(2, selectedNode, e.KeyChar));
 		}
 
 		/// <summary>
@@ -325,7 +325,7 @@ namespace GaltaVan.Viewers.Wfc
 				viewContextWfc.showChild(this, wfcTreeView);
 				buildEntireTree();
 				if (tree is MulticastingTree) 
-					((MulticastingTree)tree).addListener((IEventListener)new MainThreadListener((IEventListener)this));
+					((MulticastingTree)tree).addListener(new MainThreadListener(this));
 
 				wfcTreeView.AfterSelect += new System.Windows.Forms.TreeViewEventHandler(this.treeView_selected);
 				wfcTreeView.HandleCreated += new EventHandler(this.treeView_createHandle);
@@ -344,7 +344,7 @@ namespace GaltaVan.Viewers.Wfc
 				this.wfcTreeView = (TreeView)viewContextWfc.getControl();
 				buildEntireTree();
 				if (tree is MulticastingTree) 
-					((MulticastingTree)tree).addListener((IEventListener)new MainThreadListener((IEventListener)this));
+					((MulticastingTree)tree).addListener(new MainThreadListener(this));
 
 				wfcTreeView.AfterSelect += new System.Windows.Forms.TreeViewEventHandler(this.treeView_selected);
 				wfcTreeView.HandleCreated += new EventHandler(this.treeView_createHandle);
