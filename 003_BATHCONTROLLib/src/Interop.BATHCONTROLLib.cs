@@ -8,7 +8,7 @@ namespace BATHCONTROLLib {
     [global::System.Runtime.InteropServices.ComSourceInterfacesAttribute("BATHCONTROLLib._DBathControlEvents")]
     [global::System.Runtime.InteropServices.GuidAttribute("0B0AB3E5-2A87-11D5-8D14-5254ABDD2299")]
     [global::System.Runtime.InteropServices.ComImportAttribute()]
-    [global::System.Runtime.InteropServices.TypeLibTypeAttribute(((short)(34)))]
+    [global::System.Runtime.InteropServices.TypeLibTypeAttribute(34)]
     public partial class BathControlClass : _DBathControl, BathControl, _DBathControlEvents_Event {
         /// <summary>
         /// PreserveSig with InternalCall makes the runtime dispatch through COM, and the bool comes
@@ -72,7 +72,7 @@ namespace BATHCONTROLLib {
             // Asks the COM object for the connection point of that events interface; sinks are
             // attached through it.
             this.m_ConnectionPointContainer.FindConnectionPoint(ref tmpIID, out tmpConnectionPoint);
-            this.m_ConnectionPoint = ((global::System.Runtime.InteropServices.UCOMIConnectionPoint)(tmpConnectionPoint));
+            this.m_ConnectionPoint = tmpConnectionPoint;
             // Registered sink helpers are kept here so each can later be detached with its own
             // cookie.
             this.m_aEventSinkHelpers = new global::System.Collections.ArrayList();
@@ -99,7 +99,7 @@ namespace BATHCONTROLLib {
 
     [global::System.Runtime.InteropServices.GuidAttribute("0B0AB3E3-2A87-11D5-8D14-5254ABDD2299")]
     [global::System.Runtime.InteropServices.ComImportAttribute()]
-    [global::System.Runtime.InteropServices.TypeLibTypeAttribute(((short)(4112)))]
+    [global::System.Runtime.InteropServices.TypeLibTypeAttribute(4112)]
     [global::System.Runtime.InteropServices.InterfaceTypeAttribute(global::System.Runtime.InteropServices.ComInterfaceType.InterfaceIsIDispatch)]
     public partial interface _DBathControl {
         
