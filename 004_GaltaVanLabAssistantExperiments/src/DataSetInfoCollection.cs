@@ -17,7 +17,7 @@ namespace GaltaVan.LabAssistant.Experiments
         /// name is read from the source's info, which must hold a "collectionName" string.
         /// </summary>
         internal DataSetInfoCollection(DataSet data)
-            : base((DataSet) ((GaltaVan.DataSets.Value)data).Clone(), ((DataSetBase) data.getInfo()).getString("collectionName"))
+            : base((DataSet) data.Clone(), data.getInfo().getString("collectionName"))
         {
         }
 

@@ -1571,7 +1571,7 @@ namespace GaltaVan.LabAssistant.Experiments
 		}
 
 		internal DeviceInterfaceEntry DevInterfaceEntryAt(int index) {
-			return (DeviceInterfaceEntry) devInterfaceEntries[index];
+			return devInterfaceEntries[index];
 		}
 
 		private DIDataAccessor AccessorAt(int index) {
@@ -1867,7 +1867,7 @@ namespace GaltaVan.LabAssistant.Experiments
 		internal void TrigInitAllDeviceInterfaces()
 		{
 			for (int i = 0; i < devInterfaceEntries.Count; i++) {
-				TrigInitDeviceInterface((DeviceInterfaceEntry) devInterfaceEntries[i]);
+				TrigInitDeviceInterface(devInterfaceEntries[i]);
 			}
 		}
 		internal void TrigDeInitDeviceInterface(DeviceInterfaceEntry entry)
@@ -1892,7 +1892,7 @@ namespace GaltaVan.LabAssistant.Experiments
 
 		public void GoStateInitialised() {
 			for(int i=0; i < devInterfaceEntries.Count; i++) {
-				TrigInitDeviceInterface(((DeviceInterfaceEntry) devInterfaceEntries[i]));
+				TrigInitDeviceInterface(devInterfaceEntries[i]);
 			}
 			NotifyExperimentInitialised();
 		}
@@ -1993,7 +1993,7 @@ namespace GaltaVan.LabAssistant.Experiments
 					newAbsoluteStartTime = AbsTime.FromDouble(this.experimentStartTime);
 				SetTimeOrigin(headedResults);
 					for(int i=0;  i < devInterfaceEntries.Count; i++)  {
-						DIDataAccessor accessor = (DIDataAccessor) AccessorAt(i);
+						DIDataAccessor accessor = AccessorAt(i);
 						foreach (AddedValue av in accessor.addedValues.Values) {
 							av.Restart(AbsTime.FromDouble(startTime));
 						}
@@ -2070,7 +2070,7 @@ namespace GaltaVan.LabAssistant.Experiments
 				{		
 					stopWatch.Reset();
 					stopWatch.Start();
-					DeviceInterfaceEntry entry = (DeviceInterfaceEntry) devInterfaceEntries[i];
+					DeviceInterfaceEntry entry = devInterfaceEntries[i];
 					DIDataAccessor accessor = (DIDataAccessor) entry.Accessor;
 					foreach (AddedValue av in accessor.addedValues.Values) {
 						av.Stop();
@@ -2457,7 +2457,7 @@ namespace GaltaVan.LabAssistant.Experiments
 
 		private void ReleaseDeviceInterfaceEntries() {
 			for (int i = 0; i < devInterfaceEntries.Count; i++) {
-				DeviceInterfaceEntry diEntry = (DeviceInterfaceEntry) devInterfaceEntries[i];
+				DeviceInterfaceEntry diEntry = devInterfaceEntries[i];
 				ServerSponsoredMbrObject.RemoveSponsorFrom(diEntry.DeviceInterface);
 				DIDataAccessor accessor = diEntry.Accessor as DIDataAccessor;
 				if (accessor != null) {
@@ -3026,7 +3026,7 @@ namespace GaltaVan.LabAssistant.Experiments
 								string filename = owner.GetOrCreateSectoredFilename();
 								string key = av.UniqueKey + "." + col;
 								HugeHistoryLocation loc = new HugeHistoryLocation(filename, key);
-								HugeHistoryBuilder builder = new HugeHistoryBuilder(sourceTable, sourceCol, loc, (SequentialWorker) null);
+								HugeHistoryBuilder builder = new HugeHistoryBuilder(sourceTable, sourceCol, loc, null);
 								av.AddHugeHistory(col, builder);
 							} catch(IOException ioe) {
 								// A failure while resuming marks huge histories as broken for the
@@ -3402,8 +3402,8 @@ namespace GaltaVan.LabAssistant.Experiments
 			/// after single ones. Ties are broken by device, then by name.
 			/// </summary>
 			public int Compare(DeviceInterfaceEntry x, DeviceInterfaceEntry y) {
-				DeviceInterfaceEntry entryX = (DeviceInterfaceEntry) x;
-				DeviceInterfaceEntry entryY = (DeviceInterfaceEntry) y;
+				DeviceInterfaceEntry entryX = x;
+				DeviceInterfaceEntry entryY = y;
 				if (entryX.DeviceInterface.GetType() == entryY.DeviceInterface.GetType()) {
 					int cmp = entryX.DeviceInterface.CompareTo(entryY.DeviceInterface);
 					if (cmp != 0)
@@ -3602,7 +3602,7 @@ namespace GaltaVan.LabAssistant.Experiments
 
 		private int IndexOf(DeviceInterface devInterface) {
 			for(int i = 0; i < devInterfaceEntries.Count; i++) {
-				DeviceInterfaceEntry diEntry = (DeviceInterfaceEntry) DevInterfaceEntryAt(i);
+				DeviceInterfaceEntry diEntry = DevInterfaceEntryAt(i);
 				if (diEntry.DeviceInterface == devInterface)
 					return i;
 			}
@@ -3611,7 +3611,7 @@ namespace GaltaVan.LabAssistant.Experiments
 
 		private DeviceInterfaceEntry GetDevInterfaceEntryFor(DeviceInterface devInterface) {
 			for(int i = 0; i < devInterfaceEntries.Count; i++) {
-				DeviceInterfaceEntry diEntry = (DeviceInterfaceEntry) DevInterfaceEntryAt(i);
+				DeviceInterfaceEntry diEntry = DevInterfaceEntryAt(i);
 				if (diEntry.DeviceInterface == devInterface)
 					return diEntry;
 			}
@@ -3638,7 +3638,7 @@ namespace GaltaVan.LabAssistant.Experiments
 			Hashtable fullNames = new Hashtable();
 
 			for (int i = 0; i < devInterfaceEntries.Count; i++) {
-				DeviceInterfaceEntry deviceInterfaceEntry = (DeviceInterfaceEntry) devInterfaceEntries[i];
+				DeviceInterfaceEntry deviceInterfaceEntry = devInterfaceEntries[i];
 				DeviceInterface deviceInterface = deviceInterfaceEntry.DeviceInterface;
 				string shortName = deviceInterface.ShortName;
 				if (shortName != null) {
@@ -3653,7 +3653,7 @@ namespace GaltaVan.LabAssistant.Experiments
 			}
 
 			for (int i = 0; i < devInterfaceEntries.Count; i++) {
-				DeviceInterfaceEntry deviceInterfaceEntry = (DeviceInterfaceEntry) devInterfaceEntries[i];
+				DeviceInterfaceEntry deviceInterfaceEntry = devInterfaceEntries[i];
 				DeviceInterface deviceInterface = deviceInterfaceEntry.DeviceInterface;
 				string typeName = Experiment.getBaseInterfaceType(deviceInterface);
 				string shortName = deviceInterface.ShortName;
@@ -3683,7 +3683,7 @@ namespace GaltaVan.LabAssistant.Experiments
 				ArrayList mixedDeviceInterfaceNames = new ArrayList();
 
 				for (int i = 0; i < devInterfaceEntries.Count; i++) {
-					DeviceInterfaceEntry deviceInterfaceEntry = (DeviceInterfaceEntry) devInterfaceEntries[i];
+					DeviceInterfaceEntry deviceInterfaceEntry = devInterfaceEntries[i];
 					DeviceInterface deviceInterface = deviceInterfaceEntry.DeviceInterface;
 					string typeName = Experiment.getBaseInterfaceType(deviceInterface);
 					if (containedTypeNames.Contains(typeName)) {
@@ -3733,7 +3733,7 @@ namespace GaltaVan.LabAssistant.Experiments
 				}
 
 				for(int i=0; i < devInterfaceEntries.Count; i++) {
-					DeviceInterfaceEntry diEntry = (DeviceInterfaceEntry) devInterfaceEntries[i];
+					DeviceInterfaceEntry diEntry = devInterfaceEntries[i];
 					DIDataAccessor accessor = diEntry.Accessor as DIDataAccessor;
 					if (accessor == null)
 						continue;
@@ -3819,7 +3819,7 @@ namespace GaltaVan.LabAssistant.Experiments
 		private DeviceInterfaceEntry GetDeviceInterfaceEntry(string idDeviceInterface) {
 			lock (this.SyncRoot) {
 				for(int i=0; i < this.devInterfaceEntries.Count; i++) {
-					DeviceInterfaceEntry info = (DeviceInterfaceEntry) this.devInterfaceEntries[i];
+					DeviceInterfaceEntry info = this.devInterfaceEntries[i];
 					if (info.DeviceInterface.getIdentifier() == idDeviceInterface)
 						return info;
 				}
@@ -4075,7 +4075,7 @@ namespace GaltaVan.LabAssistant.Experiments
 			// The loop runs backwards so that RemoveAt does not shift entries still to be visited.
 			// It stops after the first match.
 			for (int i = devInterfaceEntries.Count; --i >= 0; ) {
-				DeviceInterfaceEntry deviceInterfaceEntry = (DeviceInterfaceEntry) DevInterfaceEntryAt(i);
+				DeviceInterfaceEntry deviceInterfaceEntry = DevInterfaceEntryAt(i);
 				if (deviceInterfaceEntry.Accessor == accessor) {
 					changedHistoriesAccessors.Remove(accessor);
 					devInterfaceEntries.RemoveAt(i);

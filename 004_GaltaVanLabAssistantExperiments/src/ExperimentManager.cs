@@ -230,7 +230,7 @@ namespace GaltaVan.LabAssistant.Experiments {
                 // nothing and raises no event.
                 notify = !ArrayUtilities.Contains(experiments, experiment, true);
                 if (notify) {
-                    this.experiments = (Experiment[])ArrayUtilities.Add(experiments, experiment);
+                    this.experiments = ArrayUtilities.Add(experiments, experiment);
                     // Listeners run inside the lock, while the controller callback below runs
                     // after it is released.
                     this.experimentAdded.Invoke (this, new ExperimentEventArgs(experiment, experiment.ExperimentId));
@@ -251,7 +251,7 @@ namespace GaltaVan.LabAssistant.Experiments {
                 // Removing an experiment that is not in the list is a no-op with no event.
                 notify = ArrayUtilities.Contains(experiments, experiment, true);
                 if (notify) {
-                    this.experiments = (Experiment[])ArrayUtilities.Remove(experiments, experiment);
+                    this.experiments = ArrayUtilities.Remove(experiments, experiment);
                     this.experimentRemoved.Invoke (this, new ExperimentEventArgs(experiment, experiment.ExperimentId));
 
                     // This experiment does not need to be sponsored anymore.
@@ -281,7 +281,7 @@ namespace GaltaVan.LabAssistant.Experiments {
             lock (this) {
                 int index = ArrayUtilities.IndexOf(pendingResumeExperiments, prExperiment, true);
                 if (index >= 0) {
-                    this.pendingResumeExperiments = (PendingResumeExperiment[])ArrayUtilities.RemoveAt(this.pendingResumeExperiments, index);
+                    this.pendingResumeExperiments = ArrayUtilities.RemoveAt(this.pendingResumeExperiments, index);
                     ServerSponsoredMbrObject.RemoveSponsorFrom(prExperiment);
                     resumeExperimentsChanged.Invoke (this, new PendingResumeExperimentsEventArgs(id, pendingResumeExperiments));
                 }
@@ -393,7 +393,7 @@ namespace GaltaVan.LabAssistant.Experiments {
                         // Disposing the buffered stream flushes the remaining bytes before
                         // EndTransfer closes the receiving stream.
                         using (Stream s = new BufferedStream(transferInterface.ExperimentStateStream, TransferBufferSize)) {
-                            HeadedValue.WriteHeadedValue(s, new HeadedValue(expStateData), (IValueWrittenListener)null, ExperimentStateHeader, false, (string)null, true);
+                            HeadedValue.WriteHeadedValue(s, new HeadedValue(expStateData), null, ExperimentStateHeader, false, null, true);
                         }
 
                         dbgLogger.Info("Calling EndTransfer");

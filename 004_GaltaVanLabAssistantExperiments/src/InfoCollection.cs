@@ -216,7 +216,7 @@ namespace GaltaVan.LabAssistant.Experiments
 
 				// Each template is a clone of the registered collection's data, so edits to the
 				// vector never change what InfoCollectionManager hands out.
-				DataSet cl = (DataSet) ((DataSet)infoCollection.getDataSet()).Clone();
+				DataSet cl = (DataSet)infoCollection.getDataSet().Clone();
 				
 				newInfoCollection.Add(cl);
 			}
@@ -240,7 +240,7 @@ namespace GaltaVan.LabAssistant.Experiments
 					InfoCollection infoCollection;
                     infoCollection = InfoCollectionManager.GetInfoCollection( initialEntriesClasses[i] );
 
-					DataSet cl = (DataSet) ((DataSet)infoCollection.getDataSet()).Clone();
+					DataSet cl = (DataSet)infoCollection.getDataSet().Clone();
 					InfoCollectionManager.addInfo( newTemplates, cl );
 				}
 			}
@@ -263,7 +263,7 @@ namespace GaltaVan.LabAssistant.Experiments
 
 			// This single-type form stores one template under "template" (singular), not a
 			// "templates" vector.
-			DataSet newTemplates = (DataSet) ( (DataSet)infoCollection.getDataSet()).Clone();
+			DataSet newTemplates =  (DataSet)infoCollection.getDataSet().Clone();
 
 
 			VectorValue newInfoCollection = new VectorValue();
@@ -318,7 +318,7 @@ namespace GaltaVan.LabAssistant.Experiments
 			InfoCollection infoCollection;
 			infoCollection = InfoCollectionManager.GetInfoCollection( infoCollectionClass );
 
-			DataSet newInfoCollection = (DataSet) ( (DataSet)infoCollection.getDataSet()).Clone();
+			DataSet newInfoCollection =  (DataSet)infoCollection.getDataSet().Clone();
 
 			data.addValue( newInfoCollection, key, infoCollection.CollectionName );
 		}
@@ -473,7 +473,7 @@ namespace GaltaVan.LabAssistant.Experiments
 		protected void addBoolean( string key )
 		{
 			// The null value means the item starts with no default.
-			data.setBoolean( key, (CBoolean) null );
+			data.setBoolean( key, null );
 			fixLocalizedName( key );
 		}
 
@@ -491,7 +491,7 @@ namespace GaltaVan.LabAssistant.Experiments
 		/// <param name="key">Value key.</param>
 		protected void addInteger( string key )
 		{
-			data.setInteger( key, (CInteger) null );
+			data.setInteger( key, null );
 			fixLocalizedName( key );
 		}
 
@@ -512,7 +512,7 @@ namespace GaltaVan.LabAssistant.Experiments
 		{
 			// The item is created before the enum labels are attached, and it starts without a
 			// default.
-			IntegerValue intVal = data.setInteger( key, (CInteger) null );
+			IntegerValue intVal = data.setInteger( key, null );
 			fixLocalizedName( key );
 			
 			// Each label's number is its position in enums. If a resource is missing, that number
@@ -672,7 +672,7 @@ namespace GaltaVan.LabAssistant.Experiments
 		{
 			// Everything but the key is null or UNDEFINED, so the item has no unit, format, prefix
 			// or default.
-			addFloat( key, (string) null, Prefix.UNDEFINED, (string) null, (CDouble) null );
+			addFloat( key, null, Prefix.UNDEFINED, null, null );
 		}
 
 		/// <summary>Adds an <code>FloatValue</code> representing a <code>CDouble</code> to this <code>InfoCollection</code>.</summary>
@@ -680,7 +680,7 @@ namespace GaltaVan.LabAssistant.Experiments
 		/// <param name="unit">The unit of measurement.</param>
 		protected void addFloat( string key, string unit )
 		{
-			addFloat( key, unit, Prefix.UNDEFINED, (string) null, (CDouble) null );
+			addFloat( key, unit, Prefix.UNDEFINED, null, null );
 		}
 
 		/// <summary>Adds an <code>FloatValue</code> representing a <code>CDouble</code> to this <code>InfoCollection</code>.</summary>
@@ -690,7 +690,7 @@ namespace GaltaVan.LabAssistant.Experiments
 		/// <param name="format">The format of the human representation.</param>
 		protected void addFloat( string key, string unit, string format )
 		{
-			addFloat( key, unit, Prefix.UNDEFINED, format, (CDouble) null );
+			addFloat( key, unit, Prefix.UNDEFINED, format, null );
 		}
 
 		/// <summary>Adds an <code>FloatValue</code> representing a <code>CDouble</code> to this <code>InfoCollection</code>.</summary>
@@ -700,7 +700,7 @@ namespace GaltaVan.LabAssistant.Experiments
 		/// <param name="defaultPrefix">The initial prefix in human representation.</param>
 		protected void addFloat( string key, string unit, Prefix defaultPrefix )
 		{
-			addFloat( key, unit, defaultPrefix, (string) null, (CDouble) null );
+			addFloat( key, unit, defaultPrefix, null, null );
 		}
 
 		/// <summary>Adds an <code>FloatValue</code> representing a <code>CDouble</code> to this <code>InfoCollection</code>.</summary>
@@ -711,7 +711,7 @@ namespace GaltaVan.LabAssistant.Experiments
 		/// <param name="format">The format of the human representation.</param>
 		protected void addFloat( string key, string unit, Prefix defaultPrefix, string format )
 		{
-			addFloat( key, unit, defaultPrefix, format, (CDouble) null );
+			addFloat( key, unit, defaultPrefix, format, null );
 		}
 
 		/// <summary>Adds an <code>FloatValue</code> representing a <code>CDouble</code> to this <code>InfoCollection</code>.</summary>
@@ -719,7 +719,7 @@ namespace GaltaVan.LabAssistant.Experiments
 		/// <param name="defaultValue">The default value.</param>
 		protected void addFloat( string key, double defaultValue )
 		{
-			addFloat( key, (string) null, Prefix.UNDEFINED, (string) null, new CDouble( defaultValue ) );
+			addFloat( key, null, Prefix.UNDEFINED, null, new CDouble( defaultValue ) );
 		}
 
 		/// <summary>Adds an <code>FloatValue</code> representing a <code>CDouble</code> to this <code>InfoCollection</code>.</summary>
@@ -728,7 +728,7 @@ namespace GaltaVan.LabAssistant.Experiments
 		/// <param name="defaultValue">The default value.</param>
 		protected void addFloat( string key, string unit, double defaultValue )
 		{
-			addFloat( key, unit, Prefix.UNDEFINED, (string) null, new CDouble( defaultValue ) );
+			addFloat( key, unit, Prefix.UNDEFINED, null, new CDouble( defaultValue ) );
 		}
 
 		/// <summary>Adds an <code>FloatValue</code> representing a <code>CDouble</code> to this <code>InfoCollection</code>.</summary>
@@ -748,7 +748,7 @@ namespace GaltaVan.LabAssistant.Experiments
 		/// <param name="defaultValue">The default value.</param>
 		protected void addFloat( string key, string unit, Prefix defaultPrefix, double defaultValue )
 		{
-			addFloat( key, unit, defaultPrefix, (string) null, new CDouble( defaultValue ) );
+			addFloat( key, unit, defaultPrefix, null, new CDouble( defaultValue ) );
 		}
 
 		/// <summary>Adds an <code>FloatValue</code> representing a <code>CDouble</code> to this <code>InfoCollection</code>.</summary>
@@ -803,7 +803,7 @@ namespace GaltaVan.LabAssistant.Experiments
 		/// <param name="localizedName">Localized name of this FloatValue.</param>
 		protected void addLocalFloat( string key, string localizedName )
 		{
-			addLocalFloat( key, localizedName, (string) null, Prefix.UNDEFINED, (string) null, (CDouble) null );
+			addLocalFloat( key, localizedName, null, Prefix.UNDEFINED, null, null );
 		}
 
 		/// <summary>Adds an <code>FloatValue</code> representing a <code>CDouble</code> to this <code>InfoCollection</code>.</summary>
@@ -812,7 +812,7 @@ namespace GaltaVan.LabAssistant.Experiments
 		/// <param name="unit">The unit of measurement.</param>
 		protected void addLocalFloat( string key, string localizedName, string unit )
 		{
-			addLocalFloat( key, localizedName, unit, Prefix.UNDEFINED, (string) null, (CDouble) null );
+			addLocalFloat( key, localizedName, unit, Prefix.UNDEFINED, null, null );
 		}
 
 		/// <summary>Adds an <code>FloatValue</code> representing a <code>CDouble</code> to this <code>InfoCollection</code>.</summary>
@@ -823,7 +823,7 @@ namespace GaltaVan.LabAssistant.Experiments
 		/// <param name="format">The format of the human representation.</param>
 		protected void addLocalFloat( string key, string localizedName, string unit, string format )
 		{
-			addLocalFloat( key, localizedName, unit, Prefix.UNDEFINED, format, (CDouble) null );
+			addLocalFloat( key, localizedName, unit, Prefix.UNDEFINED, format, null );
 		}
 
 		/// <summary>Adds an <code>FloatValue</code> representing a <code>CDouble</code> to this <code>InfoCollection</code>.</summary>
@@ -833,7 +833,7 @@ namespace GaltaVan.LabAssistant.Experiments
 		/// <param name="defaultPrefix">The initial prefix in human representation.</param>
 		protected void addLocalFloat( string key, string localizedName, string unit, Prefix defaultPrefix )
 		{
-			addLocalFloat( key, localizedName, unit, defaultPrefix, (string) null, (CDouble) null );
+			addLocalFloat( key, localizedName, unit, defaultPrefix, null, null );
 		}
 
 		/// <summary>Adds an <code>FloatValue</code> representing a <code>CDouble</code> to this <code>InfoCollection</code>.</summary>
@@ -844,7 +844,7 @@ namespace GaltaVan.LabAssistant.Experiments
 		/// <param name="format">The format of the human representation.</param>
 		protected void addLocalFloat( string key, string localizedName, string unit, Prefix defaultPrefix, string format )
 		{
-			addLocalFloat( key, localizedName, unit, defaultPrefix, format, (CDouble) null );
+			addLocalFloat( key, localizedName, unit, defaultPrefix, format, null );
 		}
 
 		/// <summary>Adds an <code>FloatValue</code> representing a <code>CDouble</code> to this <code>InfoCollection</code>.</summary>
@@ -853,7 +853,7 @@ namespace GaltaVan.LabAssistant.Experiments
 		/// <param name="defaultValue">The default value.</param>
 		protected void addLocalFloat( string key, string localizedName, double defaultValue )
 		{
-			addLocalFloat( key, localizedName, (string) null, Prefix.UNDEFINED, (string) null, new CDouble( defaultValue ) );
+			addLocalFloat( key, localizedName, null, Prefix.UNDEFINED, null, new CDouble( defaultValue ) );
 		}
 
 		/// <summary>Adds an <code>FloatValue</code> representing a <code>CDouble</code> to this <code>InfoCollection</code>.</summary>
@@ -863,7 +863,7 @@ namespace GaltaVan.LabAssistant.Experiments
 		/// <param name="defaultValue">The default value.</param>
 		protected void addLocalFloat( string key, string localizedName, string unit, double defaultValue )
 		{
-			addLocalFloat( key, localizedName, unit, Prefix.UNDEFINED, (string) null, new CDouble( defaultValue ) );
+			addLocalFloat( key, localizedName, unit, Prefix.UNDEFINED, null, new CDouble( defaultValue ) );
 		}
 
 		/// <summary>Adds an <code>FloatValue</code> representing a <code>CDouble</code> to this <code>InfoCollection</code>.</summary>
@@ -885,7 +885,7 @@ namespace GaltaVan.LabAssistant.Experiments
 		/// <param name="defaultValue">The default value.</param>
 		protected void addLocalFloat( string key, string localizedName, string unit, Prefix defaultPrefix, double defaultValue )
 		{
-			addLocalFloat( key, localizedName, unit, defaultPrefix, (string) null, new CDouble( defaultValue ) );
+			addLocalFloat( key, localizedName, unit, defaultPrefix, null, new CDouble( defaultValue ) );
 		}
 
 		/// <summary>Adds an <code>FloatValue</code> representing a <code>CDouble</code> to this <code>InfoCollection</code>.</summary>
@@ -906,7 +906,7 @@ namespace GaltaVan.LabAssistant.Experiments
 		protected void addString( string key )
 		{
 			// A null default means the string item starts empty.
-			data.setString( key, (string) null );
+			data.setString( key, null );
 			fixLocalizedName( key );
 		}
 
@@ -917,7 +917,7 @@ namespace GaltaVan.LabAssistant.Experiments
 		protected void addString( string key, int nColumns, int nRows )
 		{
 			StringValue val;
-			val = data.setString( key, (string) null );
+			val = data.setString( key, null );
 
 			// "width" and "height" are stored as given, with no range check.
 			// SolutionInfoCollection passes -1 columns.
@@ -1039,7 +1039,7 @@ namespace GaltaVan.LabAssistant.Experiments
 		protected void addDataSet( string key )
 		{
 			// A null first and third argument adds an empty nested data set with no extra details.
-			data.addDataSet( (string) null, key, (string) null );
+			data.addDataSet( null, key, null );
 			fixLocalizedName( key );
 		}
 

@@ -276,7 +276,7 @@ namespace GaltaVan.LabAssistant.Experiments {
 					return;
 				}
 				// Notifications for any other value are ignored.
-				if( value != (Value)srcTable ) return;
+				if( value != srcTable ) return;
 				TableValue.TableValueChange c = (TableValue.TableValueChange) change;
 				if( c.getModificationType() == TableValue.MODIFICATION_APPEND ) {
 					// Same lock object as transferToDestination, so appending and emitting do not

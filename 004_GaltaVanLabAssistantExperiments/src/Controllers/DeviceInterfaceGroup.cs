@@ -183,7 +183,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers {
 			StringVectorValue capabilities = (StringVectorValue)ds.getValue("capabilities");
 			m_wantedCapabilities = new DeviceCapabilityId[capabilities.Count];
 			for (int i = 0; i < m_wantedCapabilities.Length; ++i)
-				m_wantedCapabilities[i] = new DeviceCapabilityId((string)capabilities[i]);
+				m_wantedCapabilities[i] = new DeviceCapabilityId(capabilities[i]);
 
 			StringVectorValue histories = (StringVectorValue)ds.getValue("histories");
 			m_histories = new String[histories.Count];

@@ -820,7 +820,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers
                     throw new InvalidOperationException("Cannot add a device group after the experiment has beeen initialized.");
                 }
                 InternalAddDeviceInterfaceGroup(item);
-                StandardLogger.Info(string.Format("Device group '{0}' added.", (object)item.Description));
+                StandardLogger.Info(string.Format("Device group '{0}' added.", item.Description));
             }
 		}
 
@@ -855,7 +855,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers
                 if (dig != null)
                 {
                     InternalRemoveDeviceInterfaceGroup(groupKey);
-                    StandardLogger.Info(string.Format("Device group '{0}' removed.", (object)dig.Description));
+                    StandardLogger.Info(string.Format("Device group '{0}' removed.", dig.Description));
                 }
             }
         }
@@ -1643,7 +1643,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers
 					DevInterfaceGroupData deg = GetDevInterfaceGroupData(gr);
                     // Each added interface is appended to its group's selection. Entries without a
                     // group key, or whose group is unknown, are not tracked.
-                    deg.selectedAccessors = (IDeviceInterfaceDataAccessor[])ArrayUtilities.Add(deg.selectedAccessors, devIntf);
+                    deg.selectedAccessors = ArrayUtilities.Add(deg.selectedAccessors, devIntf);
 				}
 			}
 		}
@@ -1666,7 +1666,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers
                 {
                     DevInterfaceGroupData deg = GetDevInterfaceGroupData(gr);
                     // The accessor is removed from the group's selection array.
-                    deg.selectedAccessors = (IDeviceInterfaceDataAccessor[])ArrayUtilities.Remove(deg.selectedAccessors, devIntf, true);
+                    deg.selectedAccessors = ArrayUtilities.Remove(deg.selectedAccessors, devIntf, true);
                 }
 			}
 		}
@@ -1682,7 +1682,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers
 						GetDevInterfaceGroup(gr);
 					if(groupInfo != null) {
                         DevInterfaceGroupData deg = GetDevInterfaceGroupData(gr);
-						deg.selectedAccessors = (IDeviceInterfaceDataAccessor[])ArrayUtilities.Add(deg.selectedAccessors, entry.Accessor);
+						deg.selectedAccessors = ArrayUtilities.Add(deg.selectedAccessors, entry.Accessor);
 						// After recreation the expected count equals the number of interfaces
 						// actually found, so the group reads as complete.
 						deg.nExpectedInterfaces = deg.selectedAccessors.Length;

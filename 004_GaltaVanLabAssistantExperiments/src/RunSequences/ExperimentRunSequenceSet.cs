@@ -217,7 +217,7 @@ namespace GaltaVan.LabAssistant.Experiments.RunSequences
                                 if (!allowEmptyOperands)
                                 {
                                     errors.AddError(adevOperand.IdDevInterfacesSelector, string.Format(CultureInfo.CurrentCulture,
-                                        "Failed to resolve '{0}'.", ((DeviceInterfaceOperand) adevOperand).FullName));
+                                        "Failed to resolve '{0}'.", adevOperand.FullName));
                                 }
                             }
                         }
@@ -251,7 +251,7 @@ namespace GaltaVan.LabAssistant.Experiments.RunSequences
                         if (expEntries.Length == 0)
                         {
                             errors.AddError(adevOperand.IdDevInterfacesSelector, string.Format(CultureInfo.CurrentCulture,
-                                         "Failed to resolve '{0}'.", ((DeviceInterfaceOperand) adevOperand).FullName));
+                                         "Failed to resolve '{0}'.", adevOperand.FullName));
                         }
                     }
                 }

@@ -11,8 +11,8 @@ namespace GaltaVan.LabAssistant.Experiments.RunSequences
 		{
 			DataSet data = SettingsData;
 			// Both values start unset so that validation reports them until the user chooses them.
-			data.setInteger("hitCount", (CInteger)null);
-			data.setInteger("pageSelection", (CInteger)null);
+			data.setInteger("hitCount", null);
+			data.setInteger("pageSelection", null);
 		}
 
 		public WizardPageConditionSettings(WizardPageConditionSettings other)
