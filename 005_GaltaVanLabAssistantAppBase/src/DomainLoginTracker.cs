@@ -397,7 +397,7 @@ namespace GaltaVan.LabAssistant.AppBase
 			DomainInfo domainInfo = new DomainInfo( appDomain, domainRunner );
 			// Registered before the thread starts, so the domain's first callbacks already find it
 			// in the list.
-			domains = (DomainInfo[])ArrayUtilities.Add( domains, domainInfo );
+			domains = ArrayUtilities.Add( domains, domainInfo );
 
 			DomainLoginInterface loginInterface = new DomainLoginInterface( this, domainInfo );
 			// RemoveDomain removes this sponsor again.
@@ -479,7 +479,7 @@ namespace GaltaVan.LabAssistant.AppBase
 				// The Contains check keeps removal and sponsor release from happening twice.
 				if( ArrayUtilities.Contains( domains, domainInfo ) )
 				{
-					domains = (DomainInfo[])ArrayUtilities.Remove( domains, domainInfo );
+					domains = ArrayUtilities.Remove( domains, domainInfo );
 					ServerSponsoredMbrObject.RemoveSponsorFrom( domainInfo.loginInterface );
 				}
 			}

@@ -435,7 +435,7 @@ namespace GaltaVan.LabAssistant.AppBase
                     // /speedup:<n> takes an integer only. The ordinal check comes before the
                     // generic "/" switches, so a leading 's' never reaches the switch. A
                     // non-integer value throws a FormatException.
-                    speedUp = (DoubleEx)(double)int.Parse(args[i].Substring("/speedup:".Length));
+                    speedUp = (DoubleEx)int.Parse(args[i].Substring("/speedup:".Length));
                 }
                 else if (s.Length >= 2 && s[0] == '/')
                 {
@@ -2681,7 +2681,7 @@ namespace GaltaVan.LabAssistant.AppBase
                 RequestExit(DomainExitAction.Exit);
                 return true;
             }
-            else if (cmd == UICommand.EXIT || cmd == (object)LabAssistantCommand.SHUT_DOWN)
+            else if (cmd == UICommand.EXIT || cmd == LabAssistantCommand.SHUT_DOWN)
             {
                 dbgLogger.Debug("Exit or shutdown initiated by user");
                 RequestExit(DomainExitAction.Shutdown);

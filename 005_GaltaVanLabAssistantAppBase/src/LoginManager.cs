@@ -387,7 +387,7 @@ namespace GaltaVan.LabAssistant.AppBase
                 currentUser = null;
                 // Local state is cleared before the domain is told, so the user is logged out even
                 // when the callback reports failure.
-                SessionTracker.SetGlobalSessionId(SessionId.Empty, (UserInfo)null);
+                SessionTracker.SetGlobalSessionId(SessionId.Empty, null);
                 
                 if (loginInterface != null)
                 {
