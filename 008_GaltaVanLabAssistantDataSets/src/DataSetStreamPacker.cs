@@ -44,7 +44,7 @@ namespace GaltaVan.LabAssistant.DataSets {
 				case PackCodeSizeByte: dest.Write((byte)val); break;
 				case PackCodeSizeUInt16: dest.Write((ushort)val); break;
 				case PackCodeSizeUInt32: dest.Write((uint)val); break;
-				case PackCodeSizeLong64: dest.Write((long)val); break;
+				case PackCodeSizeLong64: dest.Write(val); break;
 				default: throw new InternalErrorException();
 			}
 		}

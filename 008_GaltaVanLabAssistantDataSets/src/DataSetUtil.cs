@@ -824,7 +824,7 @@ namespace GaltaVan.LabAssistant.DataSets
 			    infos.removeValue(key);
 		    // An info data set left empty is dropped entirely, so values without info carry none.
 		    if(infos.size() == 0)
-			    val.setInfo((Comment)null);
+			    val.setInfo(null);
 	    }
 
 	    private static void setInfoString(Value val, string key, string infoStr)
@@ -947,13 +947,13 @@ namespace GaltaVan.LabAssistant.DataSets
 
 	    public static FloatValue addFloatValue(this DataSet dataSet, string valueName, string unit)
 	    {
-		    return addFloatValue(dataSet, valueName, (CDouble)null, unit, Prefix.NONE);
+		    return addFloatValue(dataSet, valueName, null, unit, Prefix.NONE);
 	    }
 
 	    public static FloatValue addFloatValue(this DataSet dataSet, string valueName, 
 			      string unit, Prefix defaultPrefix)
 	    {
-		    return addFloatValue(dataSet, valueName, (CDouble)null, unit, defaultPrefix);
+		    return addFloatValue(dataSet, valueName, null, unit, defaultPrefix);
 	    }
 
 	    public static FloatValue addFloatValue(this DataSet dataSet, string valueName, Nullable<double> defaultValue)
@@ -968,7 +968,7 @@ namespace GaltaVan.LabAssistant.DataSets
 
 	    public static FloatValue addFloatValue(this DataSet dataSet, string valueName)
 	    {
-		    return addFloatValue(dataSet, valueName, (CDouble)null, null, Prefix.NONE);
+		    return addFloatValue(dataSet, valueName, null, null, Prefix.NONE);
 	    }
 
 	    /**
@@ -1064,7 +1064,7 @@ namespace GaltaVan.LabAssistant.DataSets
 		    FloatValue val = (FloatValue)dataSet.getValueWeak(valueName);
 		    if(val == null)
 		    {
-			    val = dataSet.setFloat(valueName, (CDouble)null);
+			    val = dataSet.setFloat(valueName, null);
 		    }
 		    dataSet.setLocalizedName(valueName, localizedName);
 		    return val;
@@ -1079,7 +1079,7 @@ namespace GaltaVan.LabAssistant.DataSets
 		    FloatValue val = (FloatValue)dataSet.getValueWeak(valueName);
 		    if(val == null)
 		    {
-			    val = dataSet.setFloat(valueName, (CDouble)null, unit);
+			    val = dataSet.setFloat(valueName, null, unit);
 		    }
 		    else
 			    val.Unit = unit;
@@ -1128,7 +1128,7 @@ namespace GaltaVan.LabAssistant.DataSets
 		    TimeValue val = (TimeValue)dataSet.getValueWeak(valueName);
 		    if(val == null)
 		    {
-			    val = dataSet.setTime(valueName, (CDouble)null);
+			    val = dataSet.setTime(valueName, null);
 		    }
 		    return val;
 	    }
@@ -1148,7 +1148,7 @@ namespace GaltaVan.LabAssistant.DataSets
 		    IntegerValue val = (IntegerValue)dataSet.getValueWeak(valueName);
 		    if(val == null)
 		    {
-			    val = dataSet.setInteger(valueName, (CInteger)null);
+			    val = dataSet.setInteger(valueName, null);
 		    }
 		    return val;
 	    }
@@ -1232,7 +1232,7 @@ namespace GaltaVan.LabAssistant.DataSets
 		    IntegerValue val = (IntegerValue)dataSet.getValueWeak(valueName);
 		    if(val == null)
 		    {
-			    val = dataSet.setInteger(valueName, (CInteger)null);
+			    val = dataSet.setInteger(valueName, null);
 		    }
 		    dataSet.setLocalizedName(valueName, localizedName);
 		    return val;
@@ -1345,7 +1345,7 @@ namespace GaltaVan.LabAssistant.DataSets
 		    BooleanValue val = (BooleanValue)dataSet.getValueWeak(valueName);
 		    if(val == null)
 		    {
-			    val = dataSet.setBoolean(valueName, (CBoolean)null);
+			    val = dataSet.setBoolean(valueName, null);
 		    }
 		    return val;
 	    }
@@ -1397,7 +1397,7 @@ namespace GaltaVan.LabAssistant.DataSets
 		    BooleanValue val = (BooleanValue)dataSet.getValueWeak(valueName);
 		    if(val == null)
 		    {
-			    val = dataSet.setBoolean(valueName, (CBoolean)null);
+			    val = dataSet.setBoolean(valueName, null);
 		    }
 		    dataSet.setLocalizedName(valueName, localizedName);
 		    return val;
@@ -1758,9 +1758,9 @@ namespace GaltaVan.LabAssistant.DataSets
 		    if(PID == null)
 		    {
 			    PID = dataSet.addDataSet(null, valueName);
-			    PID.setFloat("p", (CDouble)null);
-			    PID.setFloat("i", (CDouble)null);
-			    PID.setFloat("d", (CDouble)null);
+			    PID.setFloat("p", null);
+			    PID.setFloat("i", null);
+			    PID.setFloat("d", null);
 		    }
 		    return PID;
 	    }

@@ -17,7 +17,7 @@ namespace GaltaVan.LabAssistant.DataSets
         public static void RemovePlot(Value dest, string plotName)
         {
             // This code would be shorter if it used Get, but it would make a copy.
-            DataSet info = (DataSet)dest.getInfo();
+            DataSet info = dest.getInfo();
 
             if (info != null)
             {
@@ -49,7 +49,7 @@ namespace GaltaVan.LabAssistant.DataSets
 
         public static void addLineScatter(Value dest, string plotName, string localizedPlotName, string xColumnName, string yColumnName, bool isDefaultPlot, string group)
         {
-            DataSet info = (DataSet)dest.createInfo();
+            DataSet info = dest.createInfo();
 
             AcquiredLock lck = info.Lock(LockType.WRITE);
             try
@@ -121,7 +121,7 @@ namespace GaltaVan.LabAssistant.DataSets
                 {
                     // Search for a plots DataSet and get it.
                     DataSet plots = null;
-                    DataSet srcInfo = (DataSet)src.getInfo();
+                    DataSet srcInfo = src.getInfo();
                     if (srcInfo != null && srcInfo.exists("plots"))
                     {
                         plots = srcInfo.getDataSet("plots");
@@ -136,7 +136,7 @@ namespace GaltaVan.LabAssistant.DataSets
                     else
                     {
                         // We found no plots DataSet, remove the 'plots' DataSet if present
-                        DataSet info = (DataSet)dest.getInfo();
+                        DataSet info = dest.getInfo();
                         if (info != null && info.exists("plots"))
                         {
                             info.removeValue("plots");
@@ -339,7 +339,7 @@ namespace GaltaVan.LabAssistant.DataSets
 
                 try
                 {
-                    DataSet info = (DataSet)value.getInfo();
+                    DataSet info = value.getInfo();
                     if (info != null)
                     {
                         AcquiredLock iLck = info.lockNonRecursive(LockType.READ);

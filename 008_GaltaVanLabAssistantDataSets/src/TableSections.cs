@@ -126,7 +126,7 @@ namespace GaltaVan.LabAssistant.DataSets
 				TableSection oldSection = tableSections[index];
 				if (oldSection != null)
 				{
-					oldSection.Owner = (TableSectionsValue)null;
+					oldSection.Owner = null;
 					oldSection.removeChangeSubscriber(subscriber);
 				}
 				tableSections[index] = section;
@@ -158,7 +158,7 @@ namespace GaltaVan.LabAssistant.DataSets
 				
 				TableSection tableSection = tableSections[index];
 				tableSection.removeChangeSubscriber(subscriber);
-				tableSection.Owner = (TableSectionsValue)null;
+				tableSection.Owner = null;
 				TableSection[] newSections = new TableSection[n - 1];
 				Array.Copy(tableSections, 0, newSections, 0, index);
 				Array.Copy(tableSections, index + 1, newSections, index, n - index - 1);
@@ -368,7 +368,7 @@ namespace GaltaVan.LabAssistant.DataSets
 			for (int i = 0; i < tableSections.Length; ++i)
 			{
 				TableSection section = tableSections[i];
-				section.Owner = (TableSectionsValue)null;
+				section.Owner = null;
 				section.removeChangeSubscriber(subscriber);
 			}
 		}
@@ -685,7 +685,7 @@ namespace GaltaVan.LabAssistant.DataSets
 							return;
 						}
 					}
-					baselineFunctions = (BaselineFunction[])MemUtilities.realloc(baselineFunctions, baselineFunctions.Length + 1);
+					baselineFunctions = MemUtilities.realloc(baselineFunctions, baselineFunctions.Length + 1);
 					baselineFunctions[baselineFunctions.Length-1] = baselineFunction;
 				}
 				else

@@ -145,8 +145,8 @@ namespace GaltaVan.LabAssistant.DataSets.Logger
 		{
 			// Both reps use the format from newVal, so the two values compare in the same format;
 			// the From/To part appears only when the texts differ.
-			string oldValueString = GenerateShortStringRep ((Value) oldVal, newVal);
-			string newValueString = GenerateShortStringRep ((Value) newVal, newVal);
+			string oldValueString = GenerateShortStringRep (oldVal, newVal);
+			string newValueString = GenerateShortStringRep (newVal, newVal);
 			string line = "Modified: \"" + localizedPath + '"';
 			if (!String.Equals (oldValueString, newValueString))
 				if (oldValueString != null && newValueString != null) {
