@@ -204,7 +204,7 @@ namespace GaltaVan.LabAssistant.Analysis
 
 			for (int i = 0; i < signalCollection.Count; ++i)
 			{
-				AnalysisSignal collectedSignal = (AnalysisSignal) signalCollection[i];
+				AnalysisSignal collectedSignal = signalCollection[i];
 
 				if (filterCheckbox != null &&
 					 filterCheckbox.Checked &&
@@ -334,7 +334,7 @@ namespace GaltaVan.LabAssistant.Analysis
 			{
 				AnalysisSignal[] checkedSignals = new AnalysisSignal[signalsList.CheckedItems.Count];
 				for (int k = 0; k < signalsList.CheckedItems.Count; ++k)
-					checkedSignals[k] = (AnalysisSignal) signalCollection[(int) signalsList.CheckedItems[k].Tag];
+					checkedSignals[k] = signalCollection[(int) signalsList.CheckedItems[k].Tag];
 				return checkedSignals;
 			}
 			else

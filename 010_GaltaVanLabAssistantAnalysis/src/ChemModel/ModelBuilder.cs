@@ -139,7 +139,7 @@ namespace GaltaVan.LabAssistant.Analysis.ChemModel
 			Reaction reaction = convertReaction(molecularReaction, bc);
 			// Grows the array by one per call, so adding n reactions copies O(n²) elements
 			// overall.
-			model.reactions = (Reaction[]) ArrayUtilities.Add(model.reactions, reaction);
+			model.reactions = ArrayUtilities.Add(model.reactions, reaction);
 			return bc;
 			}
 		

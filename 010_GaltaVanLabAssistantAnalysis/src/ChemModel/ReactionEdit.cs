@@ -106,8 +106,8 @@ namespace GaltaVan.LabAssistant.Analysis.ChemModel {
 			// label below matches the edit box.
 			edit.SetBounds(0, 0, this.Width, this.Height);
 
-			Size = new System.Drawing.Size((int) edit.Width,
-				(int) edit.Height);
+			Size = new System.Drawing.Size(edit.Width,
+				edit.Height);
 						
 			this.richTextLabel.SetBounds(0, 0,
 				this.Width, this.Height);

@@ -899,11 +899,11 @@ namespace GaltaVan.LabAssistant.Analysis.ChemModel
 					// yet (because the reactions may have to be removed)
 					for (int d = 0; d < contentsDataSets.Length; ++ d) {
 						addWantedMolecules (r.left,
-								    (DataSet) contentsDataSets [d],
+								    contentsDataSets [d],
 								    wantedValuesArray [d],
 								    addedMoleculesArray [d]);
 						addWantedMolecules (r.right,
-								    (DataSet) contentsDataSets [d],
+								    contentsDataSets [d],
 								    wantedValuesArray [d],
 								    addedMoleculesArray [d]);
 					}
@@ -1429,7 +1429,7 @@ namespace GaltaVan.LabAssistant.Analysis.ChemModel
 		/// </summary>
 		public void addContentsData (DataSet contentsData)
 		{
-			this.contentsDatas = (DataSet[])
+			this.contentsDatas = 
 				MemUtilities.realloc (contentsDatas, contentsDatas.Length + 1);
 			this.contentsDatas [this.contentsDatas.Length - 1] = contentsData;
 		}
@@ -1489,7 +1489,7 @@ namespace GaltaVan.LabAssistant.Analysis.ChemModel
 						merged.addValue ((Value) mergeReactionData.getValue (key).Clone (), key);
 					}
 				} else
-					reactionsData.Add ( (DataSet) ((Value) mergeReactionData).Clone ());
+					reactionsData.Add ( (DataSet) mergeReactionData.Clone ());
 			}
 				
 			for (int index = 0; index < contentsDatas.Length; ++ index) {
@@ -1515,9 +1515,9 @@ namespace GaltaVan.LabAssistant.Analysis.ChemModel
 								molecules.addValue ((Value) mergeMolecules.getValue (tag2).Clone (), tag2);
 							}
 						} else
-							merged.addValue ((DataSet) ((Value) mergeMolecules).Clone (), path);
+							merged.addValue ((DataSet) mergeMolecules.Clone (), path);
 					} else 
-						merged.addValue ((DataSet) ((Value) mergeMols).Clone (), tag);
+						merged.addValue ((DataSet) mergeMols.Clone (), tag);
 				}
 			}
 
@@ -1605,7 +1605,7 @@ namespace GaltaVan.LabAssistant.Analysis.ChemModel
 				// Clearing a reaction's text and leaving the field deletes that reaction and its
 				// id. Its entry in reactionsData is not removed here.
 				if (rs == null || rs.Length == 0) {
-					MolecularReaction[] nr = (MolecularReaction[])
+					MolecularReaction[] nr = 
 						MemUtilities.realloc (reactions, reactions.Length - 1);
 					// The id array shrinks to reactions.Length, which is one less than before,
 					// because it still has to hold the id of the trailing blank edit after the
@@ -1636,7 +1636,7 @@ namespace GaltaVan.LabAssistant.Analysis.ChemModel
 				// grow by one and the new reaction takes a fresh id, so the next updateReactions
 				// finds its edit under a new key and builds a new blank edit below it.
 				if (index >= reactions.Length) {
-					reactions = (MolecularReaction[])
+					reactions = 
 						MemUtilities.realloc (reactions, reactions.Length + 1);
 					reactionIds = MemUtilities.realloc (reactionIds, reactionIds.Length + 1);
 					reactionIds [reactionIds.Length - 1] = ++ lastReactionId;

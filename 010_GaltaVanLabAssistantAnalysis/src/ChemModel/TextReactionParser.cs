@@ -246,7 +246,7 @@ namespace GaltaVan.LabAssistant.Analysis.ChemModel {
 			int atomCount = 0;
 			while(true) {
 				if(atomCount >= tmpCountedAtoms.Length) {
-					tmpCountedAtoms = (CountedAtom[])GaltaVan.Util.MemUtilities.realloc(tmpCountedAtoms);
+					tmpCountedAtoms = GaltaVan.Util.MemUtilities.realloc(tmpCountedAtoms);
 				}
 				tmpCountedAtoms[atomCount++] = parseCountedAtom(input);
 				// A capital starts the next atom; any other character ends the molecule.
@@ -256,7 +256,7 @@ namespace GaltaVan.LabAssistant.Analysis.ChemModel {
 				}
 			}
 			
-			molecule.countedAtoms = (CountedAtom[])GaltaVan.Util.MemUtilities.realloc(tmpCountedAtoms, atomCount);
+			molecule.countedAtoms = GaltaVan.Util.MemUtilities.realloc(tmpCountedAtoms, atomCount);
 			
 			char chr = input.peekChar();
 			if(chr == '^') {
@@ -316,7 +316,7 @@ namespace GaltaVan.LabAssistant.Analysis.ChemModel {
 			int moleculeCount = 0;
 			while(true) {
 				if(moleculeCount >= tmpCountedMolecules.Length) {
-					tmpCountedMolecules = (CountedMolecule[])GaltaVan.Util.MemUtilities.realloc(tmpCountedMolecules);
+					tmpCountedMolecules = GaltaVan.Util.MemUtilities.realloc(tmpCountedMolecules);
 				}
 				skipWhitespace(input);
 				tmpCountedMolecules[moleculeCount++] = parseCountedMolecule(input);
@@ -328,7 +328,7 @@ namespace GaltaVan.LabAssistant.Analysis.ChemModel {
 				input.readChar();
 			}
 			
-			return (CountedMolecule[])GaltaVan.Util.MemUtilities.realloc(tmpCountedMolecules, moleculeCount);
+			return GaltaVan.Util.MemUtilities.realloc(tmpCountedMolecules, moleculeCount);
 		}
 		
 		private void expect(

@@ -200,7 +200,7 @@ namespace GaltaVan.LabAssistant.Analysis.TableAlgebra.UI
         /// </summary>
         public static void Set<T>(this ReadWriteProperty<T> property, T value) where T : class
         {
-            if ((object)value == (object)property.Value) return;
+            if (value == property.Value) return;
             property.Value = value;
         }
     }

@@ -504,7 +504,7 @@ namespace GaltaVan.LabAssistant.Analysis.TableAlgebra.UI.Implementations
         private void UpdateValid()
         {
             ValidationErrors errors = ValidateProperties();
-            PropertySetter.Set((ReadWriteProperty<bool>)m_valid, errors == null);
+            PropertySetter.Set(m_valid, errors == null);
         }
 
         /// <summary>
@@ -520,10 +520,10 @@ namespace GaltaVan.LabAssistant.Analysis.TableAlgebra.UI.Implementations
             if (radioSpecdCoordOrigin.Checked)
                 m_coordEventUtility.CommitToDataSet();
             else
-                m_evaluatorData.setFloat("coordOrigin", (CDouble)null);
+                m_evaluatorData.setFloat("coordOrigin", null);
 
             // Cleared only after every value is written back.
-            PropertySetter.Set((ReadWriteProperty<bool>)m_modified, false);
+            PropertySetter.Set(m_modified, false);
         }
 
         #endregion
@@ -627,7 +627,7 @@ namespace GaltaVan.LabAssistant.Analysis.TableAlgebra.UI.Implementations
         /// </summary>
         private void UISettingWasModified()
         {
-            PropertySetter.Set((ReadWriteProperty<bool>)m_modified, true);
+            PropertySetter.Set(m_modified, true);
             UpdateValid();
 
             UpdatePreview();

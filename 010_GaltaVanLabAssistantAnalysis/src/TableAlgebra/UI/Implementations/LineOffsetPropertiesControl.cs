@@ -327,7 +327,7 @@ namespace GaltaVan.LabAssistant.Analysis.TableAlgebra.UI.Implementations
 			if (radioSpecdCoordOrigin.Checked)
 				m_coordEventUtility.CommitToDataSet();
 			else
-				m_evaluatorData.setFloat("coordOrigin", (CDouble)null);
+				m_evaluatorData.setFloat("coordOrigin", null);
 
 			m_modified.Set(false);
 		}

@@ -631,7 +631,7 @@ namespace GaltaVan.LabAssistant.Analysis.TableAlgebra.UI.Implementations {
                 cellSource = new CellSource(this, source.RefTable, source.KeyDataColumn, source.KeyCoordColumn, source.SubtractBaseline);
             }
 
-            TermRecord term = new TermRecord(this, cellSource, (double?)null);
+            TermRecord term = new TermRecord(this, cellSource, null);
             m_terms.Add(term);
             UpdateTable();
             UpdateSuggestedQuantityAndUnit();
