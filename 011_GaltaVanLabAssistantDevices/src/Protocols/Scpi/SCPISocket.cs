@@ -33,7 +33,7 @@ namespace GaltaVan.LabAssistant.Devices.Protocols.Scpi
             }
             // A non-digit after '#' makes lenInd out of the range 0 to 9, and the result of the
             // later checks depends on that value.
-            int lenInd = (int) (response[1] - '0');
+            int lenInd = response[1] - '0';
             if (responseLen < lenInd + 2)
             {
                 return null;
@@ -42,7 +42,7 @@ namespace GaltaVan.LabAssistant.Devices.Protocols.Scpi
             int i = 2;
             for (int n = 0; n < lenInd; n++)
             {
-                len = 10 * len + ((int) (response[i++] - '0'));
+                len = 10 * len + (response[i++] - '0');
             }
             // The declared length must match the rest exactly; extra or missing characters are
             // rejected.

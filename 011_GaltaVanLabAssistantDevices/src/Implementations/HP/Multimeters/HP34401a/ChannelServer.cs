@@ -187,7 +187,7 @@ private string fixUnit(string unit) {
 		if((c >= 'A' && c <= 'Z') || (c == '_') ||(c >= '0' && c <= '9')) {
 			newUnit.Append(c);
 		} else if(c >= 'a' && c <= 'z') {
-			newUnit.Append((char)( (int)c - (int)'a'+ (int)'A'));
+			newUnit.Append((char)( c - 'a'+ 'A'));
 		} else {
 			if((newUnit.Length == 0) && ((c == 176) || (c == 186))) {
 				newUnit.Append('#');

@@ -194,7 +194,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.HP.Multimeters.HP34970a
 			this.InitDataSet();
 			this.InitLoggers();
 
-			((Value)this.channelsData).ValueChanged +=
+			channelsData.ValueChanged +=
 				new ValueChangedEventHandler(this.ChannelsData_ValueChanged);
 
 			this.deviceImpl = new HP34970ADeviceImpl(this);
