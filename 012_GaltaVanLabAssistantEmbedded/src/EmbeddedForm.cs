@@ -535,7 +535,7 @@ namespace GaltaVan.LabAssistant.Embedded
 			{
 				AddPlotCommand addPlotCommand = (AddPlotCommand)cmd;
 				// Plot commands are updated with no selected plot parts.
-				addPlotCommand.Update( cu, (PlotPart[])null );
+				addPlotCommand.Update( cu, null );
 				return true;
 			}
 		

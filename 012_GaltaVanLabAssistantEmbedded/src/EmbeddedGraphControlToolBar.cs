@@ -34,7 +34,7 @@ namespace GaltaVan.LabAssistant.Embedded {
 				buttons[i] = new ControlToolBarButton();
 				// Each button embeds that graph's mini form as its preview.
 				Form joe = EmbeddedGraphManager.GetGraphMiniForm(egis[i]);
-				buttons[i].ContentsControl = (Control)joe;
+				buttons[i].ContentsControl = joe;
 				buttons[i].Text = egis[i].Name;
 				// The Tag holds the graph info so a click can find the full graph form.
 				buttons[i].Tag = egis[i];

@@ -27,7 +27,7 @@ namespace GaltaVan.LabAssistant.Embedded {
             this.graphInfo = graphInfo;
             // Zero options and the mini plot state give a bare plot; axis texts and ticks are also
             // turned off in the designer settings of plotControl.
-            tablePlotter = new GaltaVan.LabAssistant.UI.Plots.TablePlotter(this.plotControl, (PlotterOptions)0,
+            tablePlotter = new GaltaVan.LabAssistant.UI.Plots.TablePlotter(this.plotControl, 0,
                 GaltaVan.LabAssistant.UI.Plots.TablePlotter.MiniPlotState);
 
             // Initial fill happens before the event subscription, as in GraphForm, so existing

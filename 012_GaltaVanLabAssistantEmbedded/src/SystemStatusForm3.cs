@@ -507,7 +507,7 @@ namespace GaltaVan.LabAssistant.Embedded {
                     singleChannelNameLabel.Text = singleChannelDeviceCache.Name;
                     singleChannelNotFound.Visible = false;
 
-                    singleChannelStatusControl = (Control)CreateSingleChannelStatusControl(multiCalorimeterDevice);
+                    singleChannelStatusControl = CreateSingleChannelStatusControl(multiCalorimeterDevice);
                     singleChannelStatusControl.Bounds = singleChannelBounds;
                     singleChannelPanel.Controls.Add(singleChannelStatusControl);
 
