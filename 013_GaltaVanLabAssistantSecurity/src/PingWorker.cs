@@ -183,7 +183,7 @@ namespace GaltaVan.LabAssistant.Security
                                 Int16 numberOfPorts = (Int16)extractBuffer.readInt16();
                                 for (int n = 0; n < numberOfPorts; n++)
                                 {
-                                    int remotingPort = (int)extractBuffer.readInt32();
+                                    int remotingPort = extractBuffer.readInt32();
                                     string serverIdAsString = extractBuffer.readString();
                                     string serviceUrl = extractBuffer.readString();
 
@@ -218,7 +218,7 @@ namespace GaltaVan.LabAssistant.Security
             {
                 while (isStarted)
                 {
-                    EndPoint destReq = (EndPoint)ipep;
+                    EndPoint destReq = ipep;
                     int receivedBytes = s.ReceiveFrom(storageForRemoteIp, ref destReq);
                     if (receivedBytes >= SIGNATURE.Length)
                     {

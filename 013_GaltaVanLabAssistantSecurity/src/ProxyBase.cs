@@ -226,7 +226,7 @@ namespace GaltaVan.LabAssistant.Security
 			if (connectionInfo != null)
 			{
 				this.connection = ServerConnector.Connect(connectionInfo, new string[] { wantedService });
-				return (MarshalByRefObject) connection.ServiceProvider.GetService(this.wantedService);
+				return connection.ServiceProvider.GetService(this.wantedService);
 			}
 			return null;
 		}

@@ -117,7 +117,7 @@ namespace GaltaVan.LabAssistant.Security
 
             internal void AddChild(AccessControlledObject child) 
             {
-                children = (AccessControlledObject[])ArrayUtilities.Add(children, child);
+                children = ArrayUtilities.Add(children, child);
                 child.parent = this;
             }
 
@@ -128,7 +128,7 @@ namespace GaltaVan.LabAssistant.Security
                     throw new System.InvalidOperationException("The supplied object is not a child of this one.");
                 }
                 
-                children = (AccessControlledObject[])ArrayUtilities.Remove(children, child);
+                children = ArrayUtilities.Remove(children, child);
                 child.parent = null;
             }
             
