@@ -441,7 +441,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.TAMAir
                 // Trims the unused tail so no null entries reach the group controls. Example:
                 // three selected indices with one out of range gives an array of length 2.
                 if ( length != c)
-                    values = (IntegerValue[]) MemUtilities.realloc(values, c);
+                    values = MemUtilities.realloc(values, c);
 
                 measurementType.SetDataSetValues( values);
                 currentMeasurementType.SetDataSetValues( values);

@@ -46,7 +46,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.TAMAir
                 PlotterOptions.None,
                 TablePlotter.MiniPlotState);
             plotter.ListenForCommands = false;
-            plotter.DefaultTimeAxisRangeLength = (double)TimeAxisRange;
+            plotter.DefaultTimeAxisRangeLength = TimeAxisRange;
 
             AddCurves();
             // Applies the stored show/hide choices at once instead of waiting for the first

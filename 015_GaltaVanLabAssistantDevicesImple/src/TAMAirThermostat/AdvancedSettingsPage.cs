@@ -223,7 +223,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.TAMAirThermosta
         {
             // An undefined value disables the button, so no calibration point is sent without a
             // typed temperature.
-            bool setDatabasesDisabled = ((FormattedEdit)editSetTemperature).Undefined;
+            bool setDatabasesDisabled = editSetTemperature.Undefined;
 
             this.buttonSetTemperature.Enabled = ( setDatabasesDisabled == false);
         }

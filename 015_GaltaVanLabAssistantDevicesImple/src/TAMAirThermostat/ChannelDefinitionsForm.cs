@@ -270,14 +270,14 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.TAMAirThermosta
                 // dialog.
                 if (containedDevice == null || containedDevice.IdDevice.Length == 0)
                 {
-                    Device[] friendDevices = DeviceContaineeUtil.GetFriendDevices((Device)_device);
+                    Device[] friendDevices = DeviceContaineeUtil.GetFriendDevices(_device);
                     List<Device> devices = new List<Device>();
 
                     foreach (Device d in friendDevices)
                     {
                         if (d is TAMAirDevice)
                         {
-                            devices.Add((Device)d);
+                            devices.Add(d);
                         }
                     }
 

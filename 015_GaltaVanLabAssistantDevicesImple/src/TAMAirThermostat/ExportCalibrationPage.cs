@@ -371,7 +371,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.TAMAirThermosta
         {
             try
             {
-                TamAirThermostatNode[] nodes = (this._device as Device).GetDeviceMapTAMAirThermostatNodes(idDevice, containedDevice, serialNumber, reload);
+                TamAirThermostatNode[] nodes = _device  .GetDeviceMapTAMAirThermostatNodes(idDevice, containedDevice, serialNumber, reload);
                 return nodes;
             }
             catch (Exception)
@@ -387,7 +387,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.TAMAirThermosta
         {
             try
             {
-                TamAirCalorimeterNode[] nodes = (this._device as Device).GetDeviceMapTAMAirCalorimeterNodes(idDevice, serialNumber, reload);
+                TamAirCalorimeterNode[] nodes = _device  .GetDeviceMapTAMAirCalorimeterNodes(idDevice, serialNumber, reload);
                 return nodes;
             }
             catch (Exception)

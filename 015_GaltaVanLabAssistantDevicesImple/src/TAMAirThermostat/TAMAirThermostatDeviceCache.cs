@@ -78,7 +78,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.TAMAirThermosta
         {
             ValueCacheEntry cEntry = cachedHistories[historyName];
             if (cEntry.ShouldDownload)
-                cEntry.Value = (Value) device.GetHistory(historyName);
+                cEntry.Value = device.GetHistory(historyName);
 
             return (TableValue) cEntry.Value;
         }
