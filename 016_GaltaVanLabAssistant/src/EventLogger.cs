@@ -64,13 +64,13 @@ namespace GaltaVan.LabAssistant
                     _regLogNameKey = Registry.LocalMachine.CreateSubKey(_regLogSourcePath);
                     if (_regLogNameKey == null)
                     {
-                        throw (new UnauthorizedAccessException("Unable to set up the registry key for the event log source " + _logSourceName, (Exception)null));
+                        throw (new UnauthorizedAccessException("Unable to set up the registry key for the event log source " + _logSourceName, null));
                     }
                 }
             }
             catch (System.Security.SecurityException)
             {
-                throw (new UnauthorizedAccessException("Unable to set up the registry key for the event log source " + _logSourceName, (Exception)null));
+                throw (new UnauthorizedAccessException("Unable to set up the registry key for the event log source " + _logSourceName, null));
             }
 
             try

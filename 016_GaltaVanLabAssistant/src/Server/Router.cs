@@ -587,7 +587,7 @@ namespace GaltaVan.LabAssistant.Server
             // thermostat.
             TokenBus clientBus = emulator.createClient(601);
             Devices.Implementations.Renbenex.Tam3.Thermostat.MockThermostat thermostat =
-             new Devices.Implementations.Renbenex.Tam3.Thermostat.MockThermostat( clientBus, 601, (int)temperatureSourceOffset );
+             new Devices.Implementations.Renbenex.Tam3.Thermostat.MockThermostat( clientBus, 601, temperatureSourceOffset );
             emulator.AddRemoteDevice(thermostat);
             thermostat.start();
 

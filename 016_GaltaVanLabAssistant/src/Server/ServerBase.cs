@@ -376,7 +376,7 @@ namespace GaltaVan.LabAssistant.Server
 				} else if(s.ToLower().StartsWith("/speedup:")) {
 					// The factor must be an integer; a fraction or other text makes int.Parse
 					// throw, and this branch has no catch, so the exception leaves getArguments.
-					speedUp = (DoubleEx)(double)int.Parse(args[i].Substring("/speedup:".Length));
+					speedUp = (DoubleEx)int.Parse(args[i].Substring("/speedup:".Length));
 				}
 				else {
 					// Unknown single-letter switches and arguments not starting with '/' are

@@ -26,12 +26,12 @@ namespace GaltaVan.LabAssistant.Experiments.Implementations
 		{
 			emulator.start();
 			rs485Server.start();
-			((SenderSocket)rpcConnector).senderOpen(true);
+			rpcConnector.senderOpen(true);
 		}
 
 		public void Close()
 		{
-			((SenderSocket)rpcConnector).senderOpen(false);
+			rpcConnector.senderOpen(false);
 			rs485Server.stop();
 			emulator.stop();
 		}

@@ -29,12 +29,12 @@ namespace GaltaVan.LabAssistant.Experiments.Implementations
 		{
 			bus.Open();
 			rs485Server.start();
-			((SenderSocket)rpcConnector).senderOpen(true);
+			rpcConnector.senderOpen(true);
 		}
 
 		public void Close()
 		{
-			((SenderSocket)rpcConnector).senderOpen(false);
+			rpcConnector.senderOpen(false);
 			rs485Server.stop();
 			bus.Close();
 		}
