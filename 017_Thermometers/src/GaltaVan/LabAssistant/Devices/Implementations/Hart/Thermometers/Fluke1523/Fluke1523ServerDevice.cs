@@ -186,7 +186,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Hart.Thermometers.Fluke1
 
 		internal double ReadCurrentTemperature()
 		{
-			return ((ReadOnlyFloatValue)this.temperatureSetter.Value).Get().Value;
+			return temperatureSetter.Value.Get().Value;
 		}
 
 		internal DoubleEx GetAverageTemperature(double windowWidth)

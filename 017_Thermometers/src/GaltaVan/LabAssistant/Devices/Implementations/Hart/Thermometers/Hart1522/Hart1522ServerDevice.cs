@@ -193,7 +193,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Hart.Thermometers.Hart15
 
 		internal double ReadCurrentTemperature()
 		{
-			return ((ReadOnlyFloatValue)this.temperatureSetter.Value).Get().Value;
+			return temperatureSetter.Value.Get().Value;
 		}
 
 		internal DoubleEx GetAverageTemperature(double windowWidth)
