@@ -103,7 +103,7 @@ namespace GaltaVan.LabAssistant.ResultsDb
 		/// to this array.
 		/// </summary>
 		internal void AddChild( DbProject child){
-			childProjects = (DbProject[])ArrayUtilities.Add( childProjects, child);
+			childProjects = ArrayUtilities.Add( childProjects, child);
 			child.SetParent( this);
 		}
 		

@@ -192,7 +192,7 @@ namespace GaltaVan.LabAssistant.ResultsDb
 			}
 			// Each add or remove replaces the array with a new one, so an index read before a
 			// change still refers to the old contents.
-			searchItems = (SearchCriterionBase[])ArrayUtilities.Add( searchItems, item);
+			searchItems = ArrayUtilities.Add( searchItems, item);
 		}
 
 		/// <summary>
@@ -203,7 +203,7 @@ namespace GaltaVan.LabAssistant.ResultsDb
 			if(item == null){
 				throw new ArgumentNullException("Cannot remove a null item");
 			}
-			searchItems = (SearchCriterionBase[])ArrayUtilities.Remove( searchItems, item);
+			searchItems = ArrayUtilities.Remove( searchItems, item);
 		}
 
 		/// <summary>

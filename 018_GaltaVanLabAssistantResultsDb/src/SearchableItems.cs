@@ -274,7 +274,7 @@ namespace GaltaVan.LabAssistant.ResultsDb {
 			}
 			// Replaces the array rather than changing it in place, so enumerators already handed
 			// out keep seeing the old children.
-			children = (SearchableItem[])ArrayUtilities.Add(children, item);
+			children = ArrayUtilities.Add(children, item);
 			item.SetParent(this);
 
 			return item;
