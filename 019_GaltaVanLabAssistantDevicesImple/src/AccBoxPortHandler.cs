@@ -33,7 +33,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories {
 				if ( rs485Server != null )
 					rs485Server.start();
 				if ( rpcConnector != null )
-					( (SenderSocket)rpcConnector ).senderOpen( true );
+					 rpcConnector .senderOpen( true );
 			}
 
 			/// <summary>
@@ -52,7 +52,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories {
 
 			private void accBoxMonitor_Closing( object sender, EventArgs e ) {
 				if ( rpcConnector != null )
-					( (SenderSocket)rpcConnector ).senderOpen( false );
+					 rpcConnector .senderOpen( false );
 				if ( rs485Server != null )
 					rs485Server.stop();
 			}

@@ -140,7 +140,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories {
 		public AccBoxSocket(ReceiverSocket receiver, AccBoxInfo accBoxInfo) {
 			this.accBoxInfo = accBoxInfo;
 			// Outgoing traffic passes through an ASCIILineSocket before it reaches the receiver.
-			ReceiverSocket aSocket = (ReceiverSocket)new ASCIILineSocket(receiver);
+			ReceiverSocket aSocket = new ASCIILineSocket(receiver);
 			this.sender = new Sender(this, aSocket);
 		}
 

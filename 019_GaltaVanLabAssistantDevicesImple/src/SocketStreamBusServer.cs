@@ -27,14 +27,14 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories
             SubSocket socket = new SubSocket(this, trgAddress, port);
             // The array is replaced rather than grown in place, so a loop already iterating the
             // old array is unaffected; sockets are never removed here.
-            receiverSockets = (SubSocket[])ArrayUtilities.Add(receiverSockets, socket);
+            receiverSockets = ArrayUtilities.Add(receiverSockets, socket);
             return socket;
         }
 
         public ReceiverSocket createDatagramSocket(int port)
         {
             SubSocket socket = new SubSocket(this, port);
-            receiverSockets = (SubSocket[])ArrayUtilities.Add(receiverSockets, socket);
+            receiverSockets = ArrayUtilities.Add(receiverSockets, socket);
             return socket;
         }
 

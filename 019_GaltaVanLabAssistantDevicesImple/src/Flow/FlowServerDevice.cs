@@ -324,7 +324,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Flo
                     // null result is looked up again on the next access.
                     if( destinationDevice == null )
                     {
-                        string id = (string)FlowData.getString( "persistentData.publicData.idDestinationDevice" );
+                        string id = FlowData.getString( "persistentData.publicData.idDestinationDevice" );
                         destinationDevice = DeviceManager.Local.GetDeviceWithId( id );
                     }
                     return destinationDevice;

@@ -18,7 +18,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Lun
     private readonly LundPumpServerDevice serverDevice;
     private readonly IPumpUnit unit;
 
-    internal LundPumpDeviceImpl(LundPumpServerDevice serverDevice) : base((IServerDeviceBase)serverDevice, serverDevice.PumpData) {
+    internal LundPumpDeviceImpl(LundPumpServerDevice serverDevice) : base(serverDevice, serverDevice.PumpData) {
       this.serverDevice = serverDevice;
       unit = serverDevice.unit;
     }

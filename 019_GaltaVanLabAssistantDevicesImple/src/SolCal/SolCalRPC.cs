@@ -122,7 +122,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Sol
 			{
 				// Any exception while reading the reply is turned into an RPCException. On that
 				// path the extract buffer is not returned to its pool.
-				String ret_val = (System.String)_extractBuffer.readString();
+				String ret_val = _extractBuffer.readString();
 
 				extractBufferPool.returnObjectSynchronized(_extractBuffer);
 
@@ -168,7 +168,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Sol
 
 			try
 			{
-				String ret_val = (System.String)_extractBuffer.readString();
+				String ret_val = _extractBuffer.readString();
 
 				extractBufferPool.returnObjectSynchronized(_extractBuffer);
 
@@ -229,7 +229,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Sol
 			{
 				// The remote function is declared as int16, so the value read fits in 16 bits
 				// before it is widened to int.
-				int ret_val = (Int32)_extractBuffer.readInt16();
+				int ret_val = _extractBuffer.readInt16();
 
 				extractBufferPool.returnObjectSynchronized(_extractBuffer);
 
@@ -318,7 +318,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Sol
 
 			try
 			{
-				int ret_val = (Int32)_extractBuffer.readInt16();
+				int ret_val = _extractBuffer.readInt16();
 
 				extractBufferPool.returnObjectSynchronized(_extractBuffer);
 
@@ -372,7 +372,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Sol
 
 			try
 			{
-				Boolean ret_val = (Boolean)_extractBuffer.readBoolean();
+				Boolean ret_val = _extractBuffer.readBoolean();
 
 				extractBufferPool.returnObjectSynchronized(_extractBuffer);
 
@@ -556,9 +556,9 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Sol
 				System.Double _time = (System.Double)_input.readDouble();
 				// The index is read as int16 and widened to Int32, so listeners always receive
 				// values within the 16-bit range.
-				System.Int32 _indexStirrer = (System.Int32)_input.readInt16();
+				System.Int32 _indexStirrer = _input.readInt16();
 				System.Single _rpsStirrer = (System.Single)_input.readFloat();
-				System.Boolean _inexactRate = (System.Boolean)_input.readBoolean();
+				System.Boolean _inexactRate = _input.readBoolean();
 				foreach(SolCalListener listener in owner.listeners)
 				listener.StirrerRate(_time, _indexStirrer, _rpsStirrer, _inexactRate);
 			}

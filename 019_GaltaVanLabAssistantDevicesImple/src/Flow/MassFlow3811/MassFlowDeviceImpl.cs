@@ -55,8 +55,8 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Flo
 			IFlowUnit u = serverDevice.unit;
 			// The PROM version is written as lowercase hex with no prefix, so a version of 26 is
 			// reported as "1a".
-			info.setString("promVer", "PROM version", ((int)u.Version).ToString("x"));
-			info.setInteger("moduleNumber", "Module number", (int)u.ModuleNumber);
+			info.setString("promVer", "PROM version", u.Version.ToString("x"));
+			info.setInteger("moduleNumber", "Module number", u.ModuleNumber);
 			return new SerializableValue(info, false);
 		}
 	

@@ -89,7 +89,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Flo
 			try {
 				// If reading fails, the input buffer is not returned to its pool and the original
 				// exception is replaced by one without it.
-				string info = (string)_input.readString();
+				string info = _input.readString();
 				extractBufferPool.returnObjectSynchronized(_input);
 				return info;
 			} catch (Exception ex) {
@@ -117,7 +117,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Flo
 			buildBufferPool.returnObjectSynchronized(_output);
 			
 			try {
-				string info = (string)_input.readString();
+				string info = _input.readString();
 				extractBufferPool.returnObjectSynchronized(_input);
 				return info;
 			} catch (Exception ex) {
