@@ -30,7 +30,7 @@ namespace GaltaVan.LabAssistant.Server.Device
 
                 using (TrackedMonitorLock lockObj = SyncRoot.Lock())
 				{
-                    String idDevice = ((IServerDeviceBase)device).IdDevice;
+                    String idDevice = device.IdDevice;
 					
 					// Only the first live device registered under an id is recorded. A later
 					// device with the same id is logged and otherwise ignored.
@@ -64,7 +64,7 @@ namespace GaltaVan.LabAssistant.Server.Device
 							    IDeviceContainee deviceContainee = device as IDeviceContainee;
                                 // The containee is told about the container before the container
                                 // is told about the containee.
-                                if (deviceContainee != null) deviceContainee.AddContainer((IServerDevice)container);
+                                if (deviceContainee != null) deviceContainee.AddContainer(container);
 								
 								IContainerServerDevice containerDevice = container as IContainerServerDevice;
 								if (containerDevice != null)
@@ -79,7 +79,7 @@ namespace GaltaVan.LabAssistant.Server.Device
 			{
                 using (TrackedMonitorLock lockObj = SyncRoot.Lock())
 				{
-                    String idDevice = ((IServerDeviceBase)device).IdDevice;
+                    String idDevice = device.IdDevice;
 					
 					// The id is dropped even when this device is not the one stored under it, for
 					// example the ignored duplicate.

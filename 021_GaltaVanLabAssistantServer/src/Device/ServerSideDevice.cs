@@ -20,7 +20,7 @@ namespace GaltaVan.LabAssistant.Server.Device {
 			}
 
 			if (n < result.Length) {
-				result = (Devices.Device[])MemUtilities.realloc(result, n);
+				result = MemUtilities.realloc(result, n);
 			}
 
 			return result;

@@ -62,7 +62,7 @@ namespace GaltaVan.LabAssistant.Server.MockBus
 			// packet distribution.
 			for (int i = 0; i < clientList.Count; i++)
 			{
-				Client client = (Client)clientList[i];
+				Client client = clientList[i];
 				client.WaitForExit();
 			}
 		}

@@ -52,7 +52,7 @@ namespace GaltaVan.LabAssistant.Server.MockBus
 			// Idle checks run every 20 timer units while started.
 			_idleTimer = new VanillaTimer(new EventHandler(idleTimer_Tick), 20);
 			BuildBuffer bb = new BuildBuffer();
-			bb.appendByte((byte)4);
+			bb.appendByte(4);
 			bb.appendInt16(_ourAddress);
 			// Release packet is byte 4 followed by our address as a 16-bit value.
 			_releaseTokenPacket = bb.toPacketAndFlush();

@@ -278,7 +278,7 @@ namespace GaltaVan.LabAssistant.Server.Server
                if (newCount == count)
                {
                   // If not, then we are done.
-                  devices = (FTDIDeviceInfo [])MemUtilities.realloc (devices, outcount);
+                  devices =  MemUtilities.realloc (devices, outcount);
                   return devices;
                }
             }
@@ -372,7 +372,7 @@ namespace GaltaVan.LabAssistant.Server.Server
          lock (snooperMutex)
          {
             // Add the snooper to the list.
-            snoopers = (SenderSocket [])ArrayUtilities.Add (snoopers, snooper);
+            snoopers =  ArrayUtilities.Add (snoopers, snooper);
          }
 
          // A snooper added after a read failure is told at once, since the failure notice was
@@ -386,7 +386,7 @@ namespace GaltaVan.LabAssistant.Server.Server
          lock (snooperMutex)
          {
             // Remove the snooper from the list.
-            snoopers = (SenderSocket [])ArrayUtilities.Remove (snoopers, snooper);
+            snoopers =  ArrayUtilities.Remove (snoopers, snooper);
          }
       }
 

@@ -192,7 +192,7 @@ namespace GaltaVan.LabAssistant.Server.Server
 			{
 				if ( deviceInfos[ i ].address == address )
 				{
-					deviceInfos = (BusDeviceInfo[])ArrayUtilities.RemoveAt( deviceInfos, i ) ;
+					deviceInfos = ArrayUtilities.RemoveAt( deviceInfos, i ) ;
 				}
 			}
 		}
@@ -443,7 +443,7 @@ namespace GaltaVan.LabAssistant.Server.Server
 			if ( devInfo.connecting )
 			{
 				BuildBuffer bb = tmpIdleBuildBuffer ;
-				bb.appendByte( (byte)2 ) ;
+				bb.appendByte( 2 ) ;
 				bb.appendInt16( devInfo.idSocket ) ;
 				bb.appendInt32( connectorInstanceId ) ;
 				relayForwardPacket( bb.toPacketAndFlush(), devInfo.address ) ;
@@ -553,7 +553,7 @@ namespace GaltaVan.LabAssistant.Server.Server
 				}
 			}
 			
-			deviceInfos = (BusDeviceInfo[])ArrayUtilities.Add( deviceInfos, devInfo ) ;
+			deviceInfos = ArrayUtilities.Add( deviceInfos, devInfo ) ;
 		}
 	
 		private void idleTimer_Tick( Object sender, EventArgs e )

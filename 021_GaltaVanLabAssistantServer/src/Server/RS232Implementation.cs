@@ -54,13 +54,13 @@ namespace GaltaVan.LabAssistant.Server.Server
 		internal void AddSnooper(SenderSocket snooper)
 		{
 			lock (snooperMutex)
-				snoopers = (SenderSocket[])ArrayUtilities.Add(snoopers, snooper);
+				snoopers = ArrayUtilities.Add(snoopers, snooper);
 		}
 
 		internal void RemoveSnooper(SenderSocket snooper)
 		{
 			lock (snooperMutex)
-				snoopers = (SenderSocket[])ArrayUtilities.Remove(snoopers, snooper);
+				snoopers = ArrayUtilities.Remove(snoopers, snooper);
 		}
 
 		private void Read()

@@ -104,7 +104,7 @@ namespace GaltaVan.LabAssistant.Server.Server {
 						return connections[i];
 				}
 				Connection result = new Connection(this, address);
-                connections = (Connection[])ArrayUtilities.Add(connections, result);
+                connections = ArrayUtilities.Add(connections, result);
 				return result;
 			}
 		}
@@ -394,7 +394,7 @@ namespace GaltaVan.LabAssistant.Server.Server {
 		public ReceiverSocket createSocket(int trgAddress, int port) {
 			SubSocket result = new SubSocket(this, trgAddress, port);
 			lock(this) {
-				receiverSockets = (SubSocket[])ArrayUtilities.Add(receiverSockets, result);
+				receiverSockets = ArrayUtilities.Add(receiverSockets, result);
 			}
 			return result;
 		}
@@ -408,7 +408,7 @@ namespace GaltaVan.LabAssistant.Server.Server {
 		public ReceiverSocket createDatagramSocket(int port) {
 			SubSocket result = new SubSocket(this, port);
 			lock(this) {
-				receiverSockets = (SubSocket[])ArrayUtilities.Add(receiverSockets, result);
+				receiverSockets = ArrayUtilities.Add(receiverSockets, result);
 			}
 			return result;
 		}

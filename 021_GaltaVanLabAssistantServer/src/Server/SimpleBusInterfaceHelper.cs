@@ -50,7 +50,7 @@ namespace GaltaVan.LabAssistant.Server.Server
             // holds the previous array keeps iterating a stable copy.
             lock(snooperMutex)
             {
-                snoopers = (SenderSocket[])ArrayUtilities.Add(snoopers, snooper);
+                snoopers = ArrayUtilities.Add(snoopers, snooper);
             }
         }
 
@@ -65,7 +65,7 @@ namespace GaltaVan.LabAssistant.Server.Server
             {
                 // Removing also swaps in a new array; ArrayUtilities.Remove is given the current
                 // array and its result replaces it under the same lock.
-                snoopers = (SenderSocket[])ArrayUtilities.Remove(snoopers, snooper);
+                snoopers = ArrayUtilities.Remove(snoopers, snooper);
             }
         }
 

@@ -200,13 +200,13 @@ namespace GaltaVan.LabAssistant.Server.Server.RS485
         private static int DecodeUInt16(byte[] buffer, int offset)
         {
             // Little-endian: bytes 0x34, 0x12 decode to 0x1234.
-            int i = ((int)buffer[offset] & 0xff) + (((int)buffer[offset + 1] & 0xff) << 8);
+            int i = (buffer[offset] & 0xff) + ((buffer[offset + 1] & 0xff) << 8);
             return i;
         }
 
         private static void EncodeByte(byte[] buffer, ref int offset, byte value)
         {
-            int i = ((int)value) & 0xff;
+            int i = value& 0xff;
 
             // Values 254 and 255 become two bytes, 254 then value-254, so 254 -> 254,0 and 255 ->
             // 254,1; no data byte is ever 0xFF.
@@ -250,7 +250,7 @@ namespace GaltaVan.LabAssistant.Server.Server.RS485
             if((length & 1) != 0) 
             {
                 headerByte = buffer[offset];
-                chkSum = (chkSum + ((int)headerByte & 0xff)) & 0xffff;
+                chkSum = (chkSum + (headerByte & 0xff)) & 0xffff;
             }
             return chkSum;
         }
@@ -337,7 +337,7 @@ namespace GaltaVan.LabAssistant.Server.Server.RS485
 
                 if(m_buildPos == 1) 		// The first byte is the length
                 {
-                    int dataLen = (int)m_buildBuffer[0] & 0xff;
+                    int dataLen = m_buildBuffer[0] & 0xff;
                     // A length above 254 cannot be valid, so the frame is dropped and the input
                     // resynchronises on the next start byte.
                     if(dataLen > MaxPacketDataSize)
@@ -372,7 +372,7 @@ namespace GaltaVan.LabAssistant.Server.Server.RS485
                     {
                         // Buffer is complete
                         int socketId = DecodeUInt16(m_buildBuffer, 3);
-                        int length = ((int)m_buildBuffer[0]) & 0xff;
+                        int length = m_buildBuffer[0]& 0xff;
                         // One packet object is reused for every delivery; receivers must copy data
                         // they keep after returning.
                         m_tmpBackwardPacket.SetData(m_buildBuffer, 5, length);
