@@ -176,21 +176,21 @@ namespace GaltaVan.LabAssistant.ResultsDb
     /// </summary>
     private void WriteDeltaData(Stream dstStream, DeltaData deltaData) {
       using (BinaryWriter writer = new BinaryWriter(dstStream)) {
-        writer.Write((int)DeltaFileFormatVersion);
-        writer.Write((string)deltaData.InternalRevId.ToString());
+        writer.Write(DeltaFileFormatVersion);
+        writer.Write(deltaData.InternalRevId.ToString());
 
         RevisionData[] revisionDatas = deltaData.RevisionDatas;
-        writer.Write((int)revisionDatas.Length);
+        writer.Write(revisionDatas.Length);
         for (int i = 0; i < revisionDatas.Length; ++i) {
           RevisionData revData = revisionDatas[i];
 
-          writer.Write((string)revData.InternalRevisionId.ToString());
-          writer.Write((string)revData.RevisionId.ToString());
-          writer.Write((string)revData.StreamName);
+          writer.Write(revData.InternalRevisionId.ToString());
+          writer.Write(revData.RevisionId.ToString());
+          writer.Write(revData.StreamName);
         }
 
         DeltaInfo[] deltaInfos = deltaData.DeltaInfos;
-        writer.Write((int)deltaInfos.Length);
+        writer.Write(deltaInfos.Length);
         for (int i = 0; i < deltaInfos.Length; ++i) {
           DeltaInfo deltaInfo = deltaInfos[i];
 
@@ -199,9 +199,9 @@ namespace GaltaVan.LabAssistant.ResultsDb
           int newRevData = ArrayUtilities.IndexOf(revisionDatas, deltaInfo.NewRevisionData);
           int prevRevData = ArrayUtilities.IndexOf(revisionDatas, deltaInfo.PrevRevisionData);
 
-          writer.Write((int)newRevData);
-          writer.Write((int)prevRevData);
-          writer.Write((string)deltaInfo.DeltaFilename);
+          writer.Write(newRevData);
+          writer.Write(prevRevData);
+          writer.Write(deltaInfo.DeltaFilename);
         }
       }
     }
@@ -347,11 +347,11 @@ namespace GaltaVan.LabAssistant.ResultsDb
         }
 
         DeltaInfo newDeltaInfo = new DeltaInfo(newRevData, prevRevData, deltaFilename);
-        deltaInfos = (DeltaInfo[])ArrayUtilities.Add(deltaInfos, newDeltaInfo);
+        deltaInfos = ArrayUtilities.Add(deltaInfos, newDeltaInfo);
       }
 
       // Append new revision info
-      revDatas = (RevisionData[])ArrayUtilities.Add(revDatas, newRevData);
+      revDatas = ArrayUtilities.Add(revDatas, newRevData);
 
       // Write _deltaInfo.dat
       using (Stream outStream = newFileSet.CreateOutputStream("_deltaInfo.dat", DbFileSetBuilder.FileType.Additional, false)) {
@@ -576,10 +576,10 @@ namespace GaltaVan.LabAssistant.ResultsDb
       // Invalid doubles are skipped. A missing or unknown defaultPrefix exponent is stored as
       // Prefix.UNDEFINED.
       if (dblEx.Valid) {
-        CInteger prefixInt = (CInteger)floatValue.getInfoInt("defaultPrefix");
+        CInteger prefixInt = floatValue.getInfoInt("defaultPrefix");
         Prefix defaultPrefix = prefixInt == null || !Prefix.IsExponentValidPrefix(prefixInt.intValue()) ?
           Prefix.UNDEFINED : Prefix.FromExponent(prefixInt.intValue());
-        string unit = ((ReadOnlyFloatValue)floatValue).Unit;
+        string unit = floatValue.Unit;
 
         dbUpdater.WriteFloatValue(new DatabaseValueInfo(parentInfo, key, localizedName,
           DbValueType.Float, new FloatValueInfo(unit, defaultPrefix)), dblEx.Value);

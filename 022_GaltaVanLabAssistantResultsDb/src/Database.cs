@@ -2239,7 +2239,7 @@ namespace GaltaVan.LabAssistant.ResultsDb
 
             internal void AddChild(SearchableRecord child)
             {
-                this.children = (SearchableRecord[])ArrayUtilities.Add(children,child);
+                this.children = ArrayUtilities.Add(children,child);
                 child.parentId = id;
                 if(valueType == DbValueType.Collection) {
                     child.parentCollectionId = id;
@@ -2257,7 +2257,7 @@ namespace GaltaVan.LabAssistant.ResultsDb
             lock(this) {
                 // The check compares references. Two equal CultureInfo objects that are different
                 // instances cause a rebuild.
-                if(cachedSearchableCollection != null && (System.Object)cachedCollectionLanguage == (System.Object)language )
+                if(cachedSearchableCollection != null && cachedCollectionLanguage == language )
                     return;
 
                 UpdateCachedLocalizedNames(language);
@@ -3865,7 +3865,7 @@ namespace GaltaVan.LabAssistant.ResultsDb
                                                 if(!hasRequestedCollection || searchDefinition.RequestedCollectionId != parentCollectionId) {
                                                     // The value is part of a collection. We need to concat.
                                                     if(fieldValue[j] is object[]) {
-                                                        fieldValue[j] = (object[])ArrayUtilities.Add((object[])fieldValue[j],addedValue);
+                                                        fieldValue[j] = ArrayUtilities.Add((object[])fieldValue[j],addedValue);
                                                     } else {
                                                         fieldValue[j] = new object[] {fieldValue[j],addedValue};
                                                     }

@@ -340,11 +340,11 @@ namespace GaltaVan.LabAssistant.ResultsDb {
 		}
 
 		private void AddChild(DbProjectInfo child) {
-			childProjects = (DbProjectInfo[])GaltaVan.Util.ArrayUtilities.Add(childProjects, child);
+			childProjects = GaltaVan.Util.ArrayUtilities.Add(childProjects, child);
 		}
 
 		private void RemoveChild(DbProjectInfo child) {
-			childProjects = (DbProjectInfo[])GaltaVan.Util.ArrayUtilities.Remove(childProjects, child);
+			childProjects = GaltaVan.Util.ArrayUtilities.Remove(childProjects, child);
 		}
 		internal string Path {
 			get {

@@ -67,7 +67,7 @@ namespace GaltaVan.LabAssistant.ResultsDb {
 		/// <param name="fileName">The filename.</param>
 		/// <param name="hasCreationSignature">Whether the results have been machine generated.</param>
 		public DbFileSetBuilder(string fileName, bool hasCreationSignature) :
-			this(fileName, (DbFileSet)null) {
+			this(fileName, null) {
 			this.hasCreationSignature = hasCreationSignature;
 		}
 
@@ -274,10 +274,10 @@ namespace GaltaVan.LabAssistant.ResultsDb {
 				else if (fileType == FileType.Additional) {
 					// The name is recorded before the stream is opened, so it stays in the index
 					// even if opening fails.
-					additionalFiles = (string[])ArrayUtilities.Add(additionalFiles, fileName);
+					additionalFiles = ArrayUtilities.Add(additionalFiles, fileName);
 				}
 				else if (fileType == FileType.Uploaded) {
-					uploadedFiles = (string[])ArrayUtilities.Add(uploadedFiles, fileName);
+					uploadedFiles = ArrayUtilities.Add(uploadedFiles, fileName);
 					RevisionInfo revInfo = revisions[revisions.Length - 1];
 					// The last revision always lists the whole current set of uploaded files.
 					revisions[revisions.Length - 1] = new RevisionInfo(revInfo.RevisionId, revInfo.Time, uploadedFiles);
@@ -413,7 +413,7 @@ namespace GaltaVan.LabAssistant.ResultsDb {
 
 				writer.Write(revisions.Length);
 				for (int i = 0; i < revisions.Length; ++i) {
-					RevisionInfo revInfo = (RevisionInfo)revisions[i];
+					RevisionInfo revInfo = revisions[i];
 					writer.Write(revInfo.RevisionId.ToByteArray());
 					writer.Write(revInfo.Time.ToDouble());
 					string[] revisionStreams = revInfo.StreamNames;

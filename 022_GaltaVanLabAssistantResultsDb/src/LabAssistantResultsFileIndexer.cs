@@ -58,11 +58,11 @@ namespace GaltaVan.LabAssistant.ResultsDb
           // A fixed number and a 256 come first, ahead of the entry range, the id count and the
           // raw bytes of each id; readers expect this exact order.
           writer.Write(0x71FB12A);
-          writer.Write((int)256);
+          writer.Write(256);
           writer.Write(results.StartEntryNo);
           writer.Write(results.EndEntryNo);
 
-          writer.Write((int)results.RelatedObjectIds.Length);
+          writer.Write(results.RelatedObjectIds.Length);
           foreach (AcoId aid in results.RelatedObjectIds) {
             writer.Write(aid.ToByteArray());
           }

@@ -27,7 +27,7 @@ namespace GaltaVan.LabAssistant.ResultsDb
 		public ZipInputFileStreamWrapper(ZippedFile zippedFile)
 		{
 			this.zipFile = zippedFile;
-			this.baseStream = ((AbstractFile)zippedFile).OpenRead();
+			this.baseStream = zippedFile.OpenRead();
 		}
 
 		public bool IsClosed {
@@ -79,7 +79,7 @@ namespace GaltaVan.LabAssistant.ResultsDb
 		public override long Length {
 			// Answers from the zip entry's metadata, not from the base stream, so it still works
 			// after Close.
-			get { return ((AbstractFile)this.zipFile).Size; }
+			get { return zipFile.Size; }
 		}
 
 		public override long Position  {
