@@ -163,7 +163,7 @@ namespace Results
 				if(changeUsers != null) {
 					this.changeUsers=new UserId[changeUsers.Count];
 					for(int i=0;i < this.changeUsers.Length;i++)
-						this.changeUsers[i]=new UserId((string)changeUsers[i]);
+						this.changeUsers[i]=new UserId(changeUsers[i]);
 				}
 				if(ds.exists("requestedSignature"))
 					this.requestedSignature=(RequestedSignature)ds.getRawInteger("requestedSignature");

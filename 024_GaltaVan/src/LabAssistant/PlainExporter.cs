@@ -91,7 +91,7 @@ namespace Results
 			}
 
 			internal override void writeEntry(int line, Destination dest) {
-				string s=(string)vector[line];
+				string s=vector[line];
 				string outputBuffer=CSVLineBuilder.EncodeAndSanitizeQuote(s,
 					m_owner.m_spellOutQuotedQuotes,
 					m_owner.m_spellOutQuotedSeparators);
@@ -379,7 +379,7 @@ namespace Results
 						}
 						
 						if(excluded)
-							columns=(Column[])ArrayUtilities.RemoveAt(columns, i);
+							columns=ArrayUtilities.RemoveAt(columns, i);
 					}
 				}
 				

@@ -54,7 +54,7 @@ namespace GaltaVan.LabAssistant.Results {
 	
 		
 		public PolynomialBaselineDefinition(PolynomialBaselineDefinition other) : base(type) {
-			segments = (PolynomSegment[])MemUtilities.realloc(other.segments, other.segments.Length);
+			segments = MemUtilities.realloc(other.segments, other.segments.Length);
 			subscriber = new Subscriber(this);			
 		}
 
@@ -67,7 +67,7 @@ namespace GaltaVan.LabAssistant.Results {
 		}
 		
 		public void addPolynomSegment(int polyDegree, int[] fitSections, int[] useInSections) {
-			segments = (PolynomSegment[])MemUtilities.realloc(segments, segments.Length + 1);
+			segments = MemUtilities.realloc(segments, segments.Length + 1);
 			segments[segments.Length - 1] = new PolynomSegment(polyDegree, fitSections, useInSections);
 		}
 

@@ -374,7 +374,7 @@ namespace GaltaVan.LabAssistant.Results {
 									Path.Combine(Path.GetDirectoryName(ri.FilePath), "Duplicate of "
 									+ Path.GetFileName(other.FilePath));
 								newFilePath = FileUtilities.CreateUniqueFilePath(newFilePath);
-								rhv = HeadedValue.readHeadedValue(fileName, (KeyFilter)null,
+								rhv = HeadedValue.readHeadedValue(fileName, null,
 									ResultsFileHeaderDefinition.ResultsFileHeader);
 								rhv.HeadedValue.FileId = Guid.NewGuid();
 								HeadedValue.writeHeadedValue(newFilePath, 
