@@ -34,7 +34,7 @@ namespace GaltaVan.LabAssistant.ResultsDb.UI
 		}
 
 
-		public OpenDbFileDialog() : this( (System.ComponentModel.IContainer)null )
+		public OpenDbFileDialog() : this( null )
 		{ }
 
 		/// <summary>

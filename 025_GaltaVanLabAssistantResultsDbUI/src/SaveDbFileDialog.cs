@@ -56,7 +56,7 @@ namespace GaltaVan.LabAssistant.ResultsDb.UI
             // Required for Windows.Forms Class Composition Designer support
             //
             if(container != null)
-                ((IContainer)container).Add(this);
+                container.Add(this);
 
             InitializeComponent();
 

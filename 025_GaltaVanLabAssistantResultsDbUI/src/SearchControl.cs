@@ -990,7 +990,7 @@ namespace GaltaVan.LabAssistant.ResultsDb.UI
           // and the sort order falls back to 0.
           int width = fieldData.exists("width") ? fieldData.getRawInteger("width") : -1;
           ColumnSortOrder sortOrder = (ColumnSortOrder)(fieldData.exists("sortOrder") ?
-            fieldData.getRawInteger("sortOrder") : (int)(fieldData.exists("sortOrder") ? fieldData.getRawInteger("sortOrder") : 0));
+            fieldData.getRawInteger("sortOrder") : fieldData.exists("sortOrder") ? fieldData.getRawInteger("sortOrder") : 0);
           fieldLayout[i] = new FieldLayoutEntry(visibleIndex, groupIndex, width, sortOrder);
         }
 
@@ -1756,7 +1756,7 @@ namespace GaltaVan.LabAssistant.ResultsDb.UI
       }
       else if (collection.Parent == null)
       {
-        return (SearchCriterionCollection)searchDefinition.SearchItems;
+        return searchDefinition.SearchItems;
       }
       else
       {
@@ -2169,10 +2169,10 @@ namespace GaltaVan.LabAssistant.ResultsDb.UI
         SearchResult.ResultEntry entry = entries[i];
         rowData[0] = entry;
 
-        for (int j = 0; j < ((Object[])entry.RequestedFields).Length; j++)
+        for (int j = 0; j < entry.RequestedFields.Length; j++)
         {
           int newIndex = j + 1;
-          object requestedField = ((Object[])entry.RequestedFields)[j];
+          object requestedField = entry.RequestedFields[j];
           // DBNull means the field is absent in that file, null means its parent was removed, and
           // an array means several values, which are shown through a combo box editor.
           if (requestedField is DBNull)
