@@ -92,7 +92,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3 {
 					for (int i = 0; i < count; ++i) {
 						DataSet dset = (DataSet)m_warningList[i];
 
-						AbsTime time = (AbsTime)dset.GetTime("time");
+						AbsTime time = dset.GetTime("time");
 						LogLevel logLevel = (LogLevel)dset.getRawInteger("level");
 						string message = dset.getString("message");
 

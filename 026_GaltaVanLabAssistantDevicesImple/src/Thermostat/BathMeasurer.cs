@@ -544,7 +544,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 			}
 
 			// The RPC call is made outside the lock, and only if the regulator implements it.
-			if (hackReset && ((RPC)server.bathRegulator).implements("ResetRTAD")) {
+			if (hackReset && server.bathRegulator.implements("ResetRTAD")) {
 					server.bathRegulator.ResetRTAD(true);
 			}
 		}

@@ -198,7 +198,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 				// Two pulses per revolution. A fan reporting 50 pulses per second is stored as 25
 				// rev/s.
 				int nTeethPerRev = 2;
-				double rps = (double)fanRate / (double)nTeethPerRev;
+				double rps = fanRate / (double)nTeethPerRev;
 				return rps;
 			}
 
@@ -805,7 +805,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 
 			if (value1 is FloatValue)
 			{
-                return ((ReadOnlyFloatValue)((FloatValue)value1)).Get() == ((ReadOnlyFloatValue)((FloatValue)value2)).Get();
+                return ((FloatValue)value1).Get() == ((FloatValue)value2).Get();
 			}
 
 			if (value1 is IntegerValue)
@@ -1007,13 +1007,13 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
                     {
                         string idDevice = containedDevices.getString("idDevice" + (i + 1));
                         string slotName = "slot" + (i + 1);
-                        ContainerManager.setContainedDevice((ServerDevice)device, idDevice, slotName);
+                        ContainerManager.setContainedDevice(device, idDevice, slotName);
                     }
 
                     for (int i = numDevices; i < 4; i++)
                     {
                         string slotName = "slot" + (i + 1);
-                        ContainerManager.setContainedDevice((ServerDevice)device, null, slotName);
+                        ContainerManager.setContainedDevice(device, null, slotName);
                     }
                 }
 			}

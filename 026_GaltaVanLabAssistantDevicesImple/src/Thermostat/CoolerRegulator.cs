@@ -155,7 +155,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 			hasTimeLastTransmit = false;
 
 			// The extra heater is used only if the remote side implements its RPC.
-			canUseAdditionalHeater = ((RPC)server.bathRegulator).implements("setAdditionalHeaterDA");
+			canUseAdditionalHeater = server.bathRegulator.implements("setAdditionalHeaterDA");
 
 			absoluteBathRegulator = server.AbsoluteBathRegulator;
 			prethermostatBathTemperatureRetriever = new FastFloatRetriever(server.device.prethermostatBathTemperatureSetter.Value);
@@ -1269,8 +1269,8 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 				int ad7
 			)
 			{
-				double set = ((double)ad0 + (double)ad1 + (double)ad2 + (double)ad3
-					+ (double)ad4 + (double)ad5 + (double)ad6 + (double)ad7) / 8;
+				double set = (ad0 + (double)ad1 + ad2 + ad3
+					+ ad4 + ad5 + ad6 + ad7) / 8;
 				return set;
 			}
 

@@ -42,7 +42,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 				// next pending request.
 				if(activeSequences != null)
 				{
-					activeSequences = (TemperatureNudgeSequence[])ArrayUtilities.Remove(activeSequences,sequence);
+					activeSequences = ArrayUtilities.Remove(activeSequences,sequence);
 					if(activeSequences.Length == 0)
 					{
 						activeSequences = null;
