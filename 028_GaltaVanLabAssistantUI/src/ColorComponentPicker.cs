@@ -111,7 +111,7 @@ namespace GaltaVan.LabAssistant.UI {
 			// step 8 gives 256, clamped to 255.
 			int componentValue = (int)Math.Round(triValue*256.0/trackBar.Maximum);
 			componentValue = IntUtilities.clamp(componentValue, 0, 255);
-			componentEdit.Value = (double)componentValue;
+			componentEdit.Value = componentValue;
 
 			if (valueTransfer == ValueTransfer.OnChange) {
 				TransferToDataSet();

@@ -57,7 +57,7 @@ namespace GaltaVan.LabAssistant.UI
 			else
 			{
 				ComboBoxHistoryTracker.comboBoxes.Remove(history);
-				comboBoxes = (ComboBox[]) MemUtilities.realloc
+				comboBoxes = MemUtilities.realloc
 					(comboBoxes, comboBoxes.Length + 1);
 				comboBoxes[comboBoxes.Length - 1] = comboBox;
 			}

@@ -13,12 +13,12 @@ namespace GaltaVan.LabAssistant.UI {
         #region Public API
         public static DialogResult Show (IWin32Window owner, string msgKey, MessageBoxButtons buttons, MessageBoxIcon icon,
             MessageBoxDefaultButton defButton) {
-            return Show(owner, msgKey, (string)null, null, buttons, icon, defButton);
+            return Show(owner, msgKey, null, null, buttons, icon, defButton);
         }
 
         public static DialogResult Show(IWin32Window owner, string msgKey, object[] args, MessageBoxButtons buttons, MessageBoxIcon icon,
             MessageBoxDefaultButton defButton) {
-            return Show(owner, msgKey, (string)null, args, buttons, icon, defButton);
+            return Show(owner, msgKey, null, args, buttons, icon, defButton);
         }
 
         public static DialogResult Show(IWin32Window owner, string msgKey, string titleKey, MessageBoxButtons buttons, MessageBoxIcon icon,
@@ -59,14 +59,14 @@ namespace GaltaVan.LabAssistant.UI {
             object[] args,
             MessageBoxButtons buttons, MessageBoxIcon icon,
             MessageBoxDefaultButton defButton) {
-            return Show(owner, msgKey, (string)null, args, buttons, icon, defButton);
+            return Show(owner, msgKey, null, args, buttons, icon, defButton);
         }
 
         public static DialogResult ShowOptional (
             IWin32Window owner, string msgKey,
             MessageBoxButtons buttons, MessageBoxIcon icon,
             MessageBoxDefaultButton defButton) {
-            return Show(owner, msgKey, (string)null, null, buttons, icon, defButton);
+            return Show(owner, msgKey, null, null, buttons, icon, defButton);
         }
         #endregion
     }

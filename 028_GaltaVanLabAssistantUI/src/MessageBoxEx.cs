@@ -224,7 +224,7 @@ namespace GaltaVan.LabAssistant.UI
 			buttonBottom.Visible = false;
 			// The mask is cleared to match the hidden buttons, so layout does not reserve space
 			// for them.
-			buttonMask = (MB_BTNS)0;
+			buttonMask = 0;
 
 			textBoxText.Text = "";
 			textBoxText.Height = textBoxHeight;
@@ -286,7 +286,7 @@ namespace GaltaVan.LabAssistant.UI
 			// The cast to FontFamily picks the fullest overload; empty button texts keep the
 			// custom buttons hidden.
 			return Show(owner, title, text, icon, buttons, null, null, null, null,
-													(FontFamily)null, "", "", "");
+													null, "", "", "");
 		}
 
 		/// <summary>
@@ -312,7 +312,7 @@ namespace GaltaVan.LabAssistant.UI
 																Color? textColor)
 		{
 			return Show(owner, title, text, icon, buttons, textColor, null, null, null,
-													(FontFamily)null, "", "", "");
+													null, "", "", "");
 		}
 
 		/// <summary>
@@ -338,7 +338,7 @@ namespace GaltaVan.LabAssistant.UI
 																Color? textColor, Color? backColor)
 		{
 			return Show(owner, title, text, icon, buttons, textColor, backColor, null, null, 
-													(FontFamily)null, "", "", "");
+													null, "", "", "");
 		}
 
 		/// <summary>
@@ -363,7 +363,7 @@ namespace GaltaVan.LabAssistant.UI
 																Color? textColor, Color? backColor, float? textSize)
 		{
 			return Show(owner, title, text, icon, buttons, textColor, backColor, textSize, null, 
-													(FontFamily)null, "", "", "");
+													null, "", "", "");
 		}
 
 
@@ -391,7 +391,7 @@ namespace GaltaVan.LabAssistant.UI
 																FontStyle? fontStyle)
 		{
 			return Show(owner, title, text, icon, buttons, textColor, backColor, textSize, fontStyle, 
-													(FontFamily)null, "", "", "");
+													null, "", "", "");
 		}
 
 		/// <summary>
@@ -462,7 +462,7 @@ namespace GaltaVan.LabAssistant.UI
 																string buttonTopText, string buttonMiddleText, string buttonBottomText)
 		{
 			return Show(owner, title, text, icon, buttons, null, null, null, null, 
-													(FontFamily)null, buttonTopText, buttonMiddleText, buttonBottomText);
+													null, buttonTopText, buttonMiddleText, buttonBottomText);
 		}
 
 
@@ -496,7 +496,7 @@ namespace GaltaVan.LabAssistant.UI
 																Color? textColor, string buttonTopText, string buttonMiddleText, string buttonBottomText)
 		{
 			return Show(owner, title, text, icon, buttons, textColor, null, null, null, 
-													(FontFamily)null, buttonTopText, buttonMiddleText, buttonBottomText);
+													null, buttonTopText, buttonMiddleText, buttonBottomText);
 		}
 
 		/// <summary>
@@ -531,7 +531,7 @@ namespace GaltaVan.LabAssistant.UI
 																string buttonMiddleText, string buttonBottomText)
 		{
 			return Show(owner, title, text, icon, buttons, textColor, backColor, null, null, 
-													(FontFamily)null, buttonTopText, buttonMiddleText, buttonBottomText);
+													null, buttonTopText, buttonMiddleText, buttonBottomText);
 		}
 
 		/// <summary>
@@ -566,7 +566,7 @@ namespace GaltaVan.LabAssistant.UI
 																string buttonTopText, string buttonMiddleText, string buttonBottomText)
 		{
 			return Show(owner, title, text, icon, buttons, textColor, backColor, textSize, null, 
-													(FontFamily)null, buttonTopText, buttonMiddleText, buttonBottomText);
+													null, buttonTopText, buttonMiddleText, buttonBottomText);
 		}
 
 		/// <summary>
@@ -609,7 +609,7 @@ namespace GaltaVan.LabAssistant.UI
 																FontStyle? fontStyle, string buttonTopText, string buttonMiddleText, string buttonBottomText)
 		{
 			return Show(owner, title, text, icon, buttons, textColor, backColor, textSize, fontStyle, 
-													(FontFamily)null, buttonTopText, buttonMiddleText, buttonBottomText);
+													null, buttonTopText, buttonMiddleText, buttonBottomText);
 		}
 
 		/// <summary>
@@ -681,7 +681,7 @@ namespace GaltaVan.LabAssistant.UI
 		public static DlgResult Show(Form owner, string title, TextParam[] textParams, MB_ICONS icon, 
 																	MB_BTNS cannedButtons)
 		{
-			return Show(owner, title, textParams, icon, cannedButtons, (FontFamily)null, "", "", "");
+			return Show(owner, title, textParams, icon, cannedButtons, null, "", "", "");
 		}
 
 		/// <summary>As the TextParam[] form, with the text's runs given one by one.</summary>
@@ -720,7 +720,7 @@ namespace GaltaVan.LabAssistant.UI
 		public static DlgResult Show(Form owner, string title, TextParam[] textParams, MB_ICONS icon, 
 																MB_BTNS cannedButtons, string buttonTopText, string buttonMiddleText, string buttonBottomText)
 		{
-			return Show(owner, title, textParams, icon, cannedButtons, (FontFamily)null, buttonTopText, buttonMiddleText, buttonBottomText);
+			return Show(owner, title, textParams, icon, cannedButtons, null, buttonTopText, buttonMiddleText, buttonBottomText);
 		}
 
 		/// <summary>

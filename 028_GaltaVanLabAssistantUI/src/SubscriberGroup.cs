@@ -197,7 +197,7 @@ namespace GaltaVan.LabAssistant.UI {
 			set {
 				// Setting a value always makes the group defined, even when no button carries that
 				// Tag; then no button is checked.
-				m_value = (int) value; //should not be necessary, but paranoia is strong today
+				m_value = value; //should not be necessary, but paranoia is strong today
 				m_undefined = false;
 				this.updateValue();
 				modified = true;

@@ -1061,7 +1061,7 @@ namespace GaltaVan.LabAssistant.UI
 
         private void addColumn(Column col)
         {
-            columns = (Column [ ])MemUtilities.realloc(columns, columns.Length + 1);
+            columns =   MemUtilities.realloc(columns, columns.Length + 1);
             columns [ columns.Length - 1 ] = col;
         }
 
@@ -1103,7 +1103,7 @@ namespace GaltaVan.LabAssistant.UI
                         tableIndex++;
                     if (tableIndex >= tables.Length)
                     {
-                        tables = (TableInfo [ ])MemUtilities.realloc(tables, tables.Length + 1);
+                        tables =   MemUtilities.realloc(tables, tables.Length + 1);
                         tableIndex = tables.Length - 1;
                         tables [ tableIndex ] = new TableInfo(table);
 
@@ -1122,7 +1122,7 @@ namespace GaltaVan.LabAssistant.UI
                     col.prefix = defaultPrefix;
 
                     int cIndex = columns.Length;
-                    columns = (Column [ ])MemUtilities.realloc(columns, columns.Length + 1);
+                    columns =   MemUtilities.realloc(columns, columns.Length + 1);
                     columns [ cIndex ] = col;
 
                     if (active)
@@ -1168,12 +1168,12 @@ namespace GaltaVan.LabAssistant.UI
 
         public void addColumn(TableValue table, string columnName, bool readOnly)
         {
-            addColumn(table, columnName, (string)null, readOnly);
+            addColumn(table, columnName, null, readOnly);
         }
 
         public void addColumn(TableValue table, string columnName)
         {
-            addColumn(table, columnName, (string)null, true);
+            addColumn(table, columnName, null, true);
         }
 
         public void SetColumnText(TableValue table, string columnName, RichString text)
@@ -1462,7 +1462,7 @@ namespace GaltaVan.LabAssistant.UI
                 tableIndex++;
             if (tableIndex >= tables.Length)
             {
-                tables = (TableInfo [ ])MemUtilities.realloc(tables, tables.Length + 1);
+                tables =   MemUtilities.realloc(tables, tables.Length + 1);
                 tableIndex = tables.Length - 1;
                 tables [ tableIndex ] = new TableInfo(table);
 
@@ -1473,7 +1473,7 @@ namespace GaltaVan.LabAssistant.UI
             DefaultValueColumn dvCol = new DefaultValueColumn(tableIndex, columnName,
                                                               defaultValue);
 
-            defValColumns = (DefaultValueColumn [ ])MemUtilities.realloc(defValColumns, defValColumns.Length + 1);
+            defValColumns =   MemUtilities.realloc(defValColumns, defValColumns.Length + 1);
             defValColumns [ defValColumns.Length - 1 ] = dvCol;
 
             updateTableReadOnly(tableIndex);
@@ -2080,7 +2080,7 @@ namespace GaltaVan.LabAssistant.UI
                                 else
                                     v = table.getDoubleColumn(key);
 
-                                ((IDoubleVector)v).Insert(rowIndex, ((CDouble)tableData [ k ]).doubleValue());
+                                v.Insert(rowIndex, ((CDouble)tableData [ k ]).doubleValue());
                             }
                             catch (DataSetException e)
                             {
@@ -2092,7 +2092,7 @@ namespace GaltaVan.LabAssistant.UI
                             {
                                 IBoolVector v = table.getBooleanColumn(key);
 
-                                ((IBoolVector)v).Insert(rowIndex, ((CBoolean)tableData [ k ]).booleanValue());
+                                v.Insert(rowIndex, ((CBoolean)tableData [ k ]).booleanValue());
                             }
                             catch (DataSetException e)
                             {
@@ -2104,7 +2104,7 @@ namespace GaltaVan.LabAssistant.UI
                             {
                                 StringVector v = table.getStringColumn(key);
 
-                                ((StringVector)v).Insert(rowIndex, (string)tableData [ k ]);
+                                v.Insert(rowIndex, (string)tableData [ k ]);
                             }
                             catch (DataSetException e)
                             {
@@ -2219,8 +2219,8 @@ namespace GaltaVan.LabAssistant.UI
                                     v = table.getTimeColumn(key);
                                 else
                                     v = table.getDoubleColumn(key);
-                                double d = ((IDoubleVector)v) [ tableRowIndex ];
-                                ((IDoubleVector)v).RemoveAt(tableRowIndex);
+                                double d = v[ tableRowIndex ];
+                                v.RemoveAt(tableRowIndex);
                                 if (col != null)
                                     setExtraCellAt(col, new SimpleGridCell(col.type, new CDouble(d)), row);
                             }
@@ -2233,8 +2233,8 @@ namespace GaltaVan.LabAssistant.UI
                             try
                             {
                                 IBoolVector v = table.getBooleanColumn(key);
-                                bool d = ((IBoolVector)v) [ tableRowIndex ];
-                                ((IBoolVector)v).RemoveAt(tableRowIndex);
+                                bool d = v[ tableRowIndex ];
+                                v.RemoveAt(tableRowIndex);
                                 if (col != null)
                                     setExtraCellAt(col, new SimpleGridCell(col.type, new CBoolean(d)), row);
                             }
@@ -2250,7 +2250,7 @@ namespace GaltaVan.LabAssistant.UI
 
                                 string s = v [ tableRowIndex ];
 
-                                ((StringVector)v).RemoveAt(tableRowIndex);
+                                v.RemoveAt(tableRowIndex);
                                 if (col != null)
                                     setExtraCellAt(col, new SimpleGridCell(col.type, s), row);
                             }
@@ -3339,7 +3339,7 @@ namespace GaltaVan.LabAssistant.UI
                                     }
                                 }
                                 if (colState.sData.Length > stringCount)
-                                    colState.sData = (string [ ])MemUtilities.realloc(colState.sData, stringCount);
+                                    colState.sData =   MemUtilities.realloc(colState.sData, stringCount);
                                 break;
                             case CellType.BOOLEAN:
                                 colState.bData = new bool [ col.extraCells.Count ];
@@ -3456,7 +3456,7 @@ namespace GaltaVan.LabAssistant.UI
                     }
                 }
 
-                columnStates = (ColumnState [ ])MemUtilities.realloc(columnStates, columnStates.Length + 1);
+                columnStates =   MemUtilities.realloc(columnStates, columnStates.Length + 1);
                 ColumnState cState = new ColumnState();
 
                 columnStates [ columnStates.Length - 1 ] = cState;

@@ -213,7 +213,7 @@ namespace GaltaVan.LabAssistant.UI {
 				// The innermost active sub-wizard is the one the user is on; without sub-wizards
 				// it is this wizard itself.
 				if (activeSubWizards.Count > 0) {
-					return (WizardForm)activeSubWizards[activeSubWizards.Count - 1];
+					return activeSubWizards[activeSubWizards.Count - 1];
 				} else {
 					return this;
 				}
@@ -320,8 +320,8 @@ namespace GaltaVan.LabAssistant.UI {
 				// because that is the one Next will move on. If there is none, this wizard's
 				// NextText is used, and an empty text falls back to the default resource string.
 				for(int i = activeSubWizards.Count-1; i >= 0; i--) {
-					if(!((SubWizardForm)activeSubWizards[i]).IsLastPage) {
-						buttonText = ((SubWizardForm)activeSubWizards[i]).NextText;
+					if(!activeSubWizards[i].IsLastPage) {
+						buttonText = activeSubWizards[i].NextText;
 						found = true;
 						break;
 					}
@@ -661,7 +661,7 @@ namespace GaltaVan.LabAssistant.UI {
 			if (activeSubWizards.Count > 0) {
 				// Pops the innermost active sub-wizard, disposing it if it was registered that
 				// way. An empty stack is ignored.
-				SubWizardEntry entry = GetSubWizardEntry((SubWizardForm) activeSubWizards[activeSubWizards.Count-1]);
+				SubWizardEntry entry = GetSubWizardEntry(activeSubWizards[activeSubWizards.Count-1]);
 
 				if (entry.disposeWhenLeaving) {
 					entry.subWizard.Dispose();
@@ -837,7 +837,7 @@ namespace GaltaVan.LabAssistant.UI {
 
 			public void CopyTo(Array dest, int index) {
 				for(int i=0;i<owner.nWizardPages;i++)
-					((Array) dest).SetValue(owner.Controls[i], i);
+					dest.SetValue(owner.Controls[i], i);
 			}
 
 			public WizardPage this[int index] {
@@ -1041,11 +1041,11 @@ namespace GaltaVan.LabAssistant.UI {
 				int i = activeSubWizards.Count;
 
 				while (--i >= 0) {
-					if (!((SubWizardForm) activeSubWizards[i]).IsFirstPage) {
-						((SubWizardForm) activeSubWizards[i]).Previous ();
+					if (!activeSubWizards[i].IsFirstPage) {
+						activeSubWizards[i].Previous ();
 						return;
 					} else {
-						((SubWizardForm) activeSubWizards[i]).UndoStart ();
+						activeSubWizards[i].UndoStart ();
 
 						LeaveSubWizard();
 					}

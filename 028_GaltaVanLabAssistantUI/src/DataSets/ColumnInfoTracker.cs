@@ -327,9 +327,9 @@ public class ColumnInfoTracker
 	private void updateInfoTable() {
 
 		AcquiredLock technicalLock =
-			((Value) trackedTable).Lock(1);
+			trackedTable.Lock(1);
 		AcquiredLock trackedLock =
-			((Value) infoTable).Lock(3);
+			infoTable.Lock(3);
 
 		try {
 			TableSectionsValue sections =

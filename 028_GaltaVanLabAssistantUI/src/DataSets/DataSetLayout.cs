@@ -1156,13 +1156,13 @@ namespace GaltaVan.LabAssistant.UI.DataSets
         {
             if (groupComboBox != null)
             {
-                ((Layout)layout).Target.Controls.Add(groupComboBox);
+                layout.Target.Controls.Add(groupComboBox);
             }
             else
             {
                 Label label = new Label();
                 label.Text = name;
-                ((Layout)layout).Target.Controls.Add(label);
+                layout.Target.Controls.Add(label);
             }
 
             SubscriberDateTimePicker edit = new SubscriberDateTimePicker();
@@ -1182,7 +1182,7 @@ namespace GaltaVan.LabAssistant.UI.DataSets
             edit.ReadOnlyDefault = isReadonly;
             edit.ValueTransfer = m_valueTransfer;
 
-            ((Layout)layout).Target.Controls.Add(edit);
+            layout.Target.Controls.Add(edit);
             this.setControlSize(edit, layout, DEFAULT_TIME_WIDTH, 1);
 
             return edit;
@@ -1193,14 +1193,14 @@ namespace GaltaVan.LabAssistant.UI.DataSets
         {
             if (groupComboBox != null && groupComboBox.getIsLabel())
             {
-                ((Layout)layout).Target.Controls.Add(groupComboBox);
+                layout.Target.Controls.Add(groupComboBox);
             }
             else
             {
                 GaltaVan.UI.RichTextLabel label = new RichTextLabel();
                 label.WordWrap = false;
                 label.RTF = name;
-                ((Layout)layout).Target.Controls.Add(label);
+                layout.Target.Controls.Add(label);
                 if (groupComboBox != null)
                 {
                     groupComboBox.label = label;
@@ -1239,7 +1239,7 @@ namespace GaltaVan.LabAssistant.UI.DataSets
             edit.Format = format;
 
             this.setControlSize(edit, layout, DEFAULT_FLOAT_WIDTH, 1);
-            ((Layout)layout).Target.Controls.Add(edit);
+            layout.Target.Controls.Add(edit);
 
             if (groupComboBox != null)
             {
@@ -1320,13 +1320,13 @@ namespace GaltaVan.LabAssistant.UI.DataSets
         {
             if (groupComboBox != null)
             {
-                ((Layout)layout).Target.Controls.Add(groupComboBox);
+                layout.Target.Controls.Add(groupComboBox);
             }
             else
             {
                 Label label = new Label();
                 label.Text = name;
-                ((Layout)layout).Target.Controls.Add(label);
+                layout.Target.Controls.Add(label);
             }
 
             // A combo box is used only when every integer value has enums; one value without enums
@@ -1351,7 +1351,7 @@ namespace GaltaVan.LabAssistant.UI.DataSets
                 combo.ReadOnlyDefault = isReadonly;
                 combo.SetCheckout(checkoutHandler);
 
-                ((Layout)layout).Target.Controls.Add(combo);
+                layout.Target.Controls.Add(combo);
                 return combo;
             }
             else
@@ -1365,7 +1365,7 @@ namespace GaltaVan.LabAssistant.UI.DataSets
                 edit.SetCheckout(checkoutHandler);
 
                 this.setControlSize(edit, layout, DEFAULT_INTEGER_WIDTH, 1);
-                ((Layout)layout).Target.Controls.Add(edit);
+                layout.Target.Controls.Add(edit);
                 return edit;
             }
         }
@@ -1375,14 +1375,14 @@ namespace GaltaVan.LabAssistant.UI.DataSets
         {
             if (groupComboBox != null)
             {
-                ((Layout)layout).Target.Controls.Add(groupComboBox);
+                layout.Target.Controls.Add(groupComboBox);
             }
             else
             {
                 GaltaVan.UI.RichTextLabel label = new RichTextLabel();
                 label.WordWrap = false;
                 label.RTF = name;
-                ((Layout)layout).Target.Controls.Add(label);
+                layout.Target.Controls.Add(label);
                 if (groupComboBox != null)
                 {
                     groupComboBox.label = label;
@@ -1402,7 +1402,7 @@ namespace GaltaVan.LabAssistant.UI.DataSets
 
                 this.setControlSize(combo, layout, DEFAULT_STRING_WIDTH, 1);
 
-                ((Layout)layout).Target.Controls.Add(combo);
+                layout.Target.Controls.Add(combo);
 
                 if (groupComboBox != null)
                 {
@@ -1421,7 +1421,7 @@ namespace GaltaVan.LabAssistant.UI.DataSets
                 edit.SetCheckout(checkoutHandler);
 
                 this.setControlSize(edit, layout, DEFAULT_STRING_WIDTH, 1);
-                ((Layout)layout).Target.Controls.Add(edit);
+                layout.Target.Controls.Add(edit);
 
                 if (groupComboBox != null)
                 {
@@ -1506,13 +1506,13 @@ namespace GaltaVan.LabAssistant.UI.DataSets
         {
             if (groupComboBox != null)
             {
-                ((Layout)layout).Target.Controls.Add(groupComboBox);
+                layout.Target.Controls.Add(groupComboBox);
             }
             else
             {
                 GaltaVan.UI.CheckboxLabel label = new CheckboxLabel();
                 label.Text = name;
-                ((Layout)layout).Target.Controls.Add(label);
+                layout.Target.Controls.Add(label);
             }
 
             SubscriberCheckbox check = new SubscriberCheckbox();
@@ -1532,7 +1532,7 @@ namespace GaltaVan.LabAssistant.UI.DataSets
 
             this.setControlSize(check, layout, 0, 0);
 
-            ((Layout)layout).Target.Controls.Add(check);
+            layout.Target.Controls.Add(check);
             return check;
         }
 
@@ -1540,14 +1540,14 @@ namespace GaltaVan.LabAssistant.UI.DataSets
         {
             if (groupComboBox.getIsLabel())
             {
-                ((Layout)layout).Target.Controls.Add(groupComboBox);
+                layout.Target.Controls.Add(groupComboBox);
             }
             else
             {
                 GaltaVan.UI.RichTextLabel label = new RichTextLabel();
                 label.WordWrap = false;
                 label.RTF = name;
-                ((Layout)layout).Target.Controls.Add(label);
+                layout.Target.Controls.Add(label);
                 if (groupComboBox != null)
                 {
                     groupComboBox.label = label;
@@ -1564,7 +1564,7 @@ namespace GaltaVan.LabAssistant.UI.DataSets
             edit.EditColor = SystemColors.Control;
 
             this.setControlSize(edit, layout, DEFAULT_FLOAT_WIDTH, 1);
-            ((Layout)layout).Target.Controls.Add(edit);
+            layout.Target.Controls.Add(edit);
 
             groupComboBox.editCtrl = edit;
             groupComboBox.indexRow = layout.getRowCount() - 1;
@@ -1588,11 +1588,11 @@ namespace GaltaVan.LabAssistant.UI.DataSets
             for (int i = 0; i < groupCount; i++)
             {
                 valueKey = group.valueKeyVector[i];
-                names[i] = ((ValueParentValue)datasets[0]).getLocalizedName(valueKey);
+                names[i] = datasets[0].getLocalizedName(valueKey);
 
                 for (int j = 0; j < datasets.Length; j++)
                 {
-                    valuesPerKey[j] = ((ValueParentValue)datasets[j]).getValue(valueKey);
+                    valuesPerKey[j] = datasets[j].getValue(valueKey);
                 }
 
                 // isLabel stays true only while every member is a float. Units are recorded only
@@ -1606,7 +1606,7 @@ namespace GaltaVan.LabAssistant.UI.DataSets
                 }
                 else
                 {
-                    units[i] = ((ReadOnlyFloatValue)(FloatValue)valuesPerKey[0]).Unit;
+                    units[i] = ((FloatValue)valuesPerKey[0]).Unit;
                 }
 
                 bool active = true;
@@ -1700,7 +1700,7 @@ namespace GaltaVan.LabAssistant.UI.DataSets
 
                 for (int i = 0; i < datasets.Length; i++)
                 {
-                    valuesPerKey[i] = ((ValueParentValue)datasets[i]).getValue(valueKey);
+                    valuesPerKey[i] = datasets[i].getValue(valueKey);
                 }
 
                 if (isPrimitive(valuesPerKey[0]))
@@ -1798,7 +1798,7 @@ namespace GaltaVan.LabAssistant.UI.DataSets
             Value[] newValues = new Value[dataSets.Length];
             for (int i = 0; i < dataSets.Length; i++)
             {
-                newValues[i] = ((ValueParentValue)dataSets[i]).getValue(entry.key);
+                newValues[i] = dataSets[i].getValue(entry.key);
             }
 
             for (int i = 0; i < comboBox.groupKeys.Count; i++)
@@ -1807,7 +1807,7 @@ namespace GaltaVan.LabAssistant.UI.DataSets
                 bool active = nextKey.Equals(key);
                 for (int j = 0; j < dataSets.Length; j++)
                 {
-                    Value nextVal = ((ValueParentValue)dataSets[j]).getValue(nextKey);
+                    Value nextVal = dataSets[j].getValue(nextKey);
                     // The newly active member gets its info created if it is missing. Other
                     // members whose info is missing are skipped, since there is no flag to clear.
                     DataSet info = active ? nextVal.createInfo() : nextVal.getInfo();
@@ -1822,7 +1822,7 @@ namespace GaltaVan.LabAssistant.UI.DataSets
                     }
                 }
             }
-            string newName = ((ValueParentValue)dataSets[0]).getLocalizedName(entry.key);
+            string newName = dataSets[0].getLocalizedName(entry.key);
 
             GridFlowLayout layout = comboBox.layout;
 
@@ -1836,12 +1836,12 @@ namespace GaltaVan.LabAssistant.UI.DataSets
                             && newValues[i] is GaltaVan.DataSets.TimeValue)
                     {
                         ((GaltaVan.DataSets.FloatValue)(GaltaVan.DataSets.TimeValue)newValues[i]).Set(
-                            (((GaltaVan.DataSets.ReadOnlyFloatValue)(GaltaVan.DataSets.TimeValue)oldValues[i]).Get()));
+                            (((GaltaVan.DataSets.TimeValue)oldValues[i]).Get()));
                     }
                     else if (oldValues[i] is FloatValue
                             && newValues[i] is FloatValue)
                     {
-                        ((FloatValue)newValues[i]).Set(((ReadOnlyFloatValue)(FloatValue)oldValues[i]).Get());
+                        ((FloatValue)newValues[i]).Set(((FloatValue)oldValues[i]).Get());
                     }
                     else if (oldValues[i] is StringValue
                             && newValues[i] is StringValue)
@@ -1982,11 +1982,11 @@ namespace GaltaVan.LabAssistant.UI.DataSets
                 // pixels spare.
                 outerPanel.Height = box.Height + VECTOR_GROUP_VERTICAL_OFFSET + 2;
                 outerPanel.Controls.Add(box);
-                ((Layout)layout).Target.Controls.Add(outerPanel);
+                layout.Target.Controls.Add(outerPanel);
             }
             else
             {
-                ((Layout)layout).Target.Controls.Add(box);
+                layout.Target.Controls.Add(box);
             }
         }
 
@@ -2262,7 +2262,7 @@ namespace GaltaVan.LabAssistant.UI.DataSets
                 StringValue[] nameValues = new StringValue[datasets.Length];
                 for (int i = 0; i < nameValues.Length; i++)
                 {
-                    Value nameValue = ((ValueParentValue)datasets[i]).getValueWeak(key);
+                    Value nameValue = datasets[i].getValueWeak(key);
                     if (nameValue is StringValue)
                     {
                         nameValues[i] = (StringValue)nameValue;
@@ -2488,7 +2488,7 @@ namespace GaltaVan.LabAssistant.UI.DataSets
 
             string text = LabAssistantResources.GetDefaultString("dsLayout_vectorEntry");
             string sampleText = string.Format(text, name, 88, 88);
-            Font font = ((Layout)layout).Target.Font;
+            Font font = layout.Target.Font;
 
             using (Graphics graphics = Graphics.FromHwnd(IntPtr.Zero))
             {
@@ -2555,7 +2555,7 @@ namespace GaltaVan.LabAssistant.UI.DataSets
                 }
 
                 UpdateVectors(comboBox);
-                ((Layout)layout).Target.Controls.Add(panel);
+                layout.Target.Controls.Add(panel);
             }
         }
 
@@ -2737,9 +2737,9 @@ namespace GaltaVan.LabAssistant.UI.DataSets
 
                     for (int j = 0; j < dataSets.Length; j++)
                     {
-                        valsPerKey[j] = ((ValueParentValue)dataSets[j]).getValue(key);
+                        valsPerKey[j] = dataSets[j].getValue(key);
                     }
-                    string name = ((ValueParentValue)dataSets[0]).getLocalizedName(key);
+                    string name = dataSets[0].getLocalizedName(key);
                     if (name == null)
                     {
                         name = key;
@@ -2916,8 +2916,8 @@ namespace GaltaVan.LabAssistant.UI.DataSets
             while ((--indexOfLastKey) >= 0)
             {
                 string key = (string)includeValues[indexOfLastKey];
-                string name = ((ValueParentValue)dataSets[0]).getLocalizedName(key);
-                Value val = ((ValueParentValue)dataSets[0]).getValue(key);
+                string name = dataSets[0].getLocalizedName(key);
+                Value val = dataSets[0].getValue(key);
                 int type = val.getType().Type;
                 string unit = null;
                 if (type == DataType.FLOAT
@@ -2932,12 +2932,12 @@ namespace GaltaVan.LabAssistant.UI.DataSets
                 for (int i = 1; i < dataSets.Length
                         && !discardVal; i++)
                 {
-                    Value nextVal = ((ValueParentValue)dataSets[i]).
+                    Value nextVal = dataSets[i].
                                                         getValueWeak(key);
                     if (nextVal != null
                             && type == nextVal.getType().Type)
                     {
-                        String subName = ((ValueParentValue)dataSets[i]).
+                        String subName = dataSets[i].
                                                             getLocalizedName(key);
                         if (string.Equals(subName, name))
                         {

@@ -571,7 +571,7 @@ namespace GaltaVan.LabAssistant.UI.Plots {
 			// overshoot in pixels; mouseUp resets this to zero.
 			if (m_rangeStart != null  || m_midGrabOffset != null) {
 				float xVel = 0.0f;
-				float tempX = (float) e.X;
+				float tempX = e.X;
 				if (tempX > plotRect.Right) {
 					xVel = tempX - plotRect.Right;
 					tempX = plotRect.Right;

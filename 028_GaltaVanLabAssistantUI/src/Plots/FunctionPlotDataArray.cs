@@ -57,7 +57,7 @@ namespace GaltaVan.LabAssistant.UI.Plots
 			// at 0, 0.3 and 0.6.
 			intervalData.nData = (int) ((intervalData.xMax - intervalData.xMin)
 					 / xDelta);
-			this.intervals = (FunctionPlotDataArray.IntervalData[]) 
+			this.intervals = 
 						ArrayUtilities.Add (this.intervals,	intervalData);
 			this.nTotalData += intervalData.nData;
 		}

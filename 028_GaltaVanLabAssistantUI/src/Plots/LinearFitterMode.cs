@@ -99,7 +99,7 @@ namespace GaltaVan.LabAssistant.UI.Plots
                         new InteractiveFitParameter(
                             "stdDev", RichTextString.FromPlainText("Std. dev."), yUnit ),
                         new InteractiveFitParameter(
-                            "NDF", RichTextString.FromRtf("NDF"), (Unit)null )
+                            "NDF", RichTextString.FromRtf("NDF"), null )
                     };
                     break;
                 default:
@@ -114,7 +114,7 @@ namespace GaltaVan.LabAssistant.UI.Plots
                         new InteractiveFitParameter(
                             "stdDev", RichTextString.FromPlainText("Std. dev."), yUnit ),
                         new InteractiveFitParameter(
-                            "NDF", RichTextString.FromRtf("NDF"), (Unit)null )
+                            "NDF", RichTextString.FromRtf("NDF"), null )
                     };
                     break;
             }

@@ -33,7 +33,7 @@ namespace GaltaVan.LabAssistant.UI.Plots {
 			InteractionFormBase infoForm = new InteractionFormBase(this);
 			m_resultsRTF = infoForm.FunctionRTFLabel;
 			m_resultsRTF.Text = "";
-			m_resultsRTF.Font = new System.Drawing.Font("Arial", 12, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
+			m_resultsRTF.Font = new System.Drawing.Font("Arial", 12, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, 0);
 			infoForm.Height = 90;
 			infoForm.AddToTableButton.Click += new EventHandler(AddToTableButton_Click);
 			IncludeControlFocus(infoForm.AddToTableButton);

@@ -297,7 +297,7 @@ namespace GaltaVan.LabAssistant.UI.Plots {
                     // Assumes StdDev and NDF are set whenever the estimate succeeds. The casts
                     // throw if they are null.
                     result.Parameters["stdDev"].Value = (GaltaVan.Util.DoubleEx)(double)errors.StdDev;
-                    result.Parameters["NDF"].Value = (GaltaVan.Util.DoubleEx)(double)errors.NDF;
+                    result.Parameters["NDF"].Value = (GaltaVan.Util.DoubleEx)errors.NDF;
                     return result;
                 } catch (global::GaltaVan.Util.StdMath.CalculationFailedException) {
                 } catch (global::GaltaVan.Util.StdMath.CalculationInterruptedException) {

@@ -544,7 +544,7 @@ namespace GaltaVan.LabAssistant.UI.Plots {
 				// The cache array is grown, at least doubling, before storing a row count beyond
 				// its size.
 				if (noScrollLayouts.Length < nRequestRows) {
-					noScrollLayouts = (LayoutData[])MemUtilities.realloc(noScrollLayouts,
+					noScrollLayouts = MemUtilities.realloc(noScrollLayouts,
 						Math.Max(nRequestRows, noScrollLayouts.Length * 2));
 				}
 				noScrollLayouts[nRequestRows - 1] = retVal;
@@ -636,14 +636,14 @@ namespace GaltaVan.LabAssistant.UI.Plots {
 					// exactly the requested column count.
 					scrollLayouts = new LayoutData[Math.Max(8, nRows)][];
 				} else if (scrollLayouts.Length < nRows) {
-					scrollLayouts = (LayoutData[][])MemUtilities.realloc(scrollLayouts, Math.Max(nRows, scrollLayouts.Length * 2));
+					scrollLayouts = MemUtilities.realloc(scrollLayouts, Math.Max(nRows, scrollLayouts.Length * 2));
 				}
 				LayoutData[] inner = scrollLayouts[nRows - 1];
 				if (inner == null || inner.Length < nColumns) {
 					if (inner == null) {
 						inner = new LayoutData[nColumns];
 					} else {
-						inner = (LayoutData[])MemUtilities.realloc(inner, nColumns);
+						inner = MemUtilities.realloc(inner, nColumns);
 					}
 					scrollLayouts[nRows - 1] = inner;
 				}
