@@ -475,7 +475,7 @@ namespace GaltaVan.LabAssistant.Analysis.TableAlgebra
 			{
 				columnArr[i] = sourceVec[i] + offset;
 				int connectIndex = i >> 5;
-				int connectMask = ((int)1) << (i & 31);
+				int connectMask = 1<< (i & 31);
 				// Clears the row's bit, then sets it if the source row connects to the next.
 				connectArr[connectIndex] = (connectArr[connectIndex] & ~connectMask)
 					+ (sourceConnectVec[i] ? connectMask : 0);

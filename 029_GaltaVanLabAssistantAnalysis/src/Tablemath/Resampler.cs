@@ -287,16 +287,16 @@ namespace GaltaVan.LabAssistant.Analysis.Tablemath
 					{
 						// Columns of other types are left untouched and may then differ in length
 						// from the new x-column.
-						case (int)ColumnType.XQ:
+						case ColumnType.XQ:
 							IBoolVector oldBoolean = destinationTable.getBooleanColumn(key);
 							resample(oldBoolean, oldX, destinationTable.getConnectionColumn(), newX);
 							break;
-						case (int)ColumnType.YQ:
-						case (int)ColumnType.X:
+						case ColumnType.YQ:
+						case ColumnType.X:
 							IDoubleVector oldY = destinationTable.getDoubleColumn(key);
 							resample(oldY, oldX, destinationTable.getConnectionColumn(), newX);
 							break;
-						case (int)ColumnType.TEXT:
+						case ColumnType.TEXT:
 							StringVector oldString = destinationTable.getStringColumn(key);
 							resample(oldString, oldX, destinationTable.getConnectionColumn(), newX);
 							break;
@@ -312,7 +312,7 @@ namespace GaltaVan.LabAssistant.Analysis.Tablemath
 		protected bool isXColumn(TableValue table, string key)
 		{
 			int columnType = table.getColumnTypeId(key);
-			return(columnType == (int)ColumnType.X);
+			return(columnType == ColumnType.X);
 		}
 		
 		/**

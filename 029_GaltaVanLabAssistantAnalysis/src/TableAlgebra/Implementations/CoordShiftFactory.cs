@@ -85,7 +85,7 @@ namespace GaltaVan.LabAssistant.Analysis.TableAlgebra.Implementations
             var dataset = new DataSet();
             dataset.setInteger("type", (int)CoordShiftType.Shift);
             dataset.setFloat("coordShift", (DoubleEx)0.0);
-            dataset.setFloat("coordOrigin", (CDouble)null);
+            dataset.setFloat("coordOrigin", null);
 
             TableSourcePair.SetCoordSource(dataset, "source", refSourceTable, keyCoordColumn, keyDataColumn, subtractBaseline);
 

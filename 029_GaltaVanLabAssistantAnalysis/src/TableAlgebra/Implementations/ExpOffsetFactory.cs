@@ -58,7 +58,7 @@ namespace GaltaVan.LabAssistant.Analysis.TableAlgebra.Implementations {
             evaluatorData.setFloat("offset", 0);
             evaluatorData.setFloat("amplitude", 0);
             evaluatorData.setFloat("tau", double.PositiveInfinity);
-            evaluatorData.setFloat("coordOrigin", (CDouble)null);
+            evaluatorData.setFloat("coordOrigin", null);
 
             TableSourcePair.SetCoordSource(evaluatorData, "source", refSourceTable, keyCoordColumn, keyDataColumn, subtractBaseline);
 

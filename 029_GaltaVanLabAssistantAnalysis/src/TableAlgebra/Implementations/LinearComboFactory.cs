@@ -171,7 +171,7 @@ namespace GaltaVan.LabAssistant.Analysis.TableAlgebra.Implementations
                 case CombinationType.Absolute:
                     // Written explicitly as null so that CreateEvaluator can read "minInterval" in
                     // coordinate modes and get no minimum interval.
-                    dataset.setFloat("minInterval", (CDouble) null);
+                    dataset.setFloat("minInterval", null);
                     break;
                 case CombinationType.Index:
                     break;
@@ -206,7 +206,7 @@ namespace GaltaVan.LabAssistant.Analysis.TableAlgebra.Implementations
         {
             LinearTerm term1 = new LinearTerm(refSourceTable1, weight1, keyDataColumn1, subtractBaselines);
             LinearTerm term2 = new LinearTerm(refSourceTable2, weight2, keyDataColumn2, subtractBaselines);
-            InitializeLinearCombination(table, dataColumnInfo, (TableCalculator.ColumnInfo) null, new LinearTerm[] { term1, term2 });
+            InitializeLinearCombination(table, dataColumnInfo, null, new LinearTerm[] { term1, term2 });
         }
 
         public static TableValue CreateLinearCombination(TableCalculator.ColumnInfo dataColumnInfo, TableCalculator.ColumnInfo coordColumnInfo, LinearTerm[] terms)
