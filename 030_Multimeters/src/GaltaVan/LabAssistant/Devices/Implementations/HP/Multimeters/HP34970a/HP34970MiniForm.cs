@@ -26,7 +26,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.HP.Multimeters.HP34970a
 			InitializeComponent();
 			// The bitmap is loaded from resources stored next to this type; the picture box
 			// centres it inside its 32 by 32 area on the 128 by 80 form.
-			pictureBox.Image = (Image) ImageLoader.loadBitmapFromResource
+			pictureBox.Image = ImageLoader.loadBitmapFromResource
 				(typeof (HP34970MiniForm), "hpmm_lg.bmp", true);
 		}
 
