@@ -53,7 +53,7 @@ namespace GaltaVan.LabAssistant.Devices.RunSequence {
 			}
 			
 			DataSet settings=condition.Settings.SettingsData;
-			m_signalConditionHelper=new SignalConditionsHelper((IContextSwitcher)null,m_devInterfaces,signalHistories,dummyPowerValues,settings);
+			m_signalConditionHelper=new SignalConditionsHelper(null,m_devInterfaces,signalHistories,dummyPowerValues,settings);
 			
 			// The elapsed time and the maximum wait are measured from the start time of the
 			// condition, not from when this object was built.

@@ -56,7 +56,7 @@ namespace GaltaVan.LabAssistant.Devices.RunSequence
     /// </summary>
     public ISequenceConditionEvaluator CreateConditionEvaluator(ISequenceCondition conditon, ConditionEvaluatorContext context)
     {
-      var provider = (ISequenceOperandsProvider)context.ResolverProvider;
+      var provider = context.ResolverProvider;
 
       switch (conditon)
       {

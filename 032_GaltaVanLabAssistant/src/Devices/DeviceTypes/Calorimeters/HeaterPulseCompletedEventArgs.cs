@@ -124,7 +124,7 @@ namespace GaltaVan.LabAssistant.Devices.DeviceTypes.Calorimeters {
     [Serializable]
     public sealed class HeaterPulseCompletedEventHandlerCollection : DelegateCollection {
         internal HeaterPulseCompletedEventHandlerCollection(HeaterPulseCompletedEventDispatcher dispatcher)
-            : base((DelegateDispatcher)dispatcher) { }
+            : base(dispatcher) { }
 
         protected override DelegateCollection.Wrapper CreateWrapper() {
             return new Wrapper();

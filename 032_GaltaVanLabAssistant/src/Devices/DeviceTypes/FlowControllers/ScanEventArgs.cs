@@ -65,11 +65,11 @@ namespace GaltaVan.LabAssistant.Devices.DeviceTypes.FlowControllers
         }
         public void Add(ScanEventHandler eventHandler)
         {
-            Add((Delegate)eventHandler, true);
+            Add(eventHandler, true);
         }
         public void AddMainThread(ScanEventHandler eventHandler)
         {
-            AddMainThread((Delegate)eventHandler, true);
+            AddMainThread(eventHandler, true);
         }
         public void Remove(ScanEventHandler eventHandler)
         {

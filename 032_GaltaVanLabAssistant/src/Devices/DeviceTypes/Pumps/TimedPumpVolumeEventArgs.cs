@@ -85,7 +85,7 @@ namespace GaltaVan.LabAssistant.Devices.DeviceTypes.Pumps {
     [Serializable]
     public sealed class TimedPumpVolumeEventHandlerCollection : DelegateCollection {
         internal TimedPumpVolumeEventHandlerCollection(TimedPumpVolumeEventDispatcher dispatcher)
-            : base((DelegateDispatcher)dispatcher) { }
+            : base(dispatcher) { }
 
         protected override DelegateCollection.Wrapper CreateWrapper() {
           return new Wrapper();

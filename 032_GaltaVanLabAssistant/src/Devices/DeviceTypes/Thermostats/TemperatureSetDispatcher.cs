@@ -80,7 +80,7 @@ public sealed class TemperatureSetEventHandlerCollection : DelegateCollection {
     }
     
     public void Remove(TemperatureSetEventHandler eventHandler) {
-        base.Remove((Delegate)eventHandler);
+        base.Remove(eventHandler);
     }
 
     private sealed class Wrapper : DelegateCollection.Wrapper {

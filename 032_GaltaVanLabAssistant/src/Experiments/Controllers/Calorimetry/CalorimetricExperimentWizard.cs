@@ -149,12 +149,12 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry
         exludedCalorimeterHistories = new string[] { "signal" };
       }
       this.InternalAddDeviceInterfaceGroup(new DeviceInterfaceGroup(PAGE_CALORIMETER_DEVICE, CalorimeterGroup,
-        CalorimeterGroup, MultiChannel ? "Calorimeters" : "Calorimeter", (DeviceCapabilityId[])null, calorimeterHistories,
+        CalorimeterGroup, MultiChannel ? "Calorimeters" : "Calorimeter", null, calorimeterHistories,
         exludedCalorimeterHistories,
         MultiChannel, DeviceInterfaceLockType.ReadWrite,
         false, 1));
       this.InternalAddDeviceInterfaceGroup(new DeviceInterfaceGroup(ID_THERMOSTAT_DEVICE, ThermostatGroup,
-        ThermostatGroup, "Thermostat", (DeviceCapabilityId[])null, (string[])null, (string[])null,
+        ThermostatGroup, "Thermostat", null, null, null,
         false,
         DeviceInterfaceLockType.ReadWrite, false, 1));
 

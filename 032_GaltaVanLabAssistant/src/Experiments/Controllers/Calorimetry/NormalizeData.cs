@@ -50,7 +50,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry
 			{
 				// An undefined float is stored so the "customDivideValue" entry always exists and
 				// the cast below always finds a float value.
-				normalizeData.setFloat( "customDivideValue", (CDouble)null );
+				normalizeData.setFloat( "customDivideValue", null );
 			}
 
 			this.normalizeData = normalizeData;
@@ -77,7 +77,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry
 		{
 			using( normalizeData.Lock( LockType.READ ) )
 			{
-				DataSet sampleInfo = (DataSet)normalizeData.getDataSet( "sampleInfo" );
+				DataSet sampleInfo = normalizeData.getDataSet( "sampleInfo" );
 				string normValuePath = normalizeData.getString( "normValuePath" );
 				// Only the fallback value is cloned here; the sample dataset and path are passed
 				// on to the new instance.

@@ -14,7 +14,7 @@ namespace GaltaVan.LabAssistant.Devices.DeviceTypes.FlowControllers.RunSequence
 		public SetRHActionSettings()
 		{
             // Starts empty, so validation reports "RH not entered" until a value is set.
-            SettingsData.setFloat("rh", "RH", (CDouble)null, "%");
+            SettingsData.setFloat("rh", "RH", null, "%");
 		}
 
         private SetRHActionSettings(SetRHActionSettings other)

@@ -14,7 +14,7 @@ namespace GaltaVan.LabAssistant.Devices.DeviceTypes.FlowControllers.RunSequence
 		public StepRHActionSettings()
 		{
             // Starts empty, so validation reports "Delta RH not entered" until a value is set.
-            SettingsData.setFloat("deltaRH", "Delta RH", (CDouble)null, "%");
+            SettingsData.setFloat("deltaRH", "Delta RH", null, "%");
 		}
 
         private StepRHActionSettings(StepRHActionSettings other)

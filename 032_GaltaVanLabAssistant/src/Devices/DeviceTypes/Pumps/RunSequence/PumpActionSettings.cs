@@ -22,10 +22,10 @@ namespace GaltaVan.LabAssistant.Devices.DeviceTypes.Pumps.RunSequence
             SD.DataSet settingsData = this.SettingsData;
             // Volume is stored in litres with no default value; the micro prefix info sets the
             // default display unit.
-            settingsData.setFloat("volume", "Volume", (CDouble)null, "l").setInfoInt("defaultPrefix", new CInteger( Prefix.MICRO.Exponent ));
+            settingsData.setFloat("volume", "Volume", null, "l").setInfoInt("defaultPrefix", new CInteger( Prefix.MICRO.Exponent ));
             // Duration has no unit here; the format info sets how it is shown as minutes and
             // seconds.
-            settingsData.setFloat("duration", "Duration", (CDouble)null ).setInfoString("format", "## m #s");            
+            settingsData.setFloat("duration", "Duration", null ).setInfoString("format", "## m #s");            
         }
 
         #endregion

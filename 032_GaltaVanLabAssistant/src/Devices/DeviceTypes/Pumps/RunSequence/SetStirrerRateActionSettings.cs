@@ -14,7 +14,7 @@ namespace GaltaVan.LabAssistant.Devices.DeviceTypes.Pumps.RunSequence
 		public SetStirrerRateActionSettings()
 		{
             // Starts empty, so validation reports "Rate not entered" until a value is set.
-            SettingsData.setFloat("rate", "Rate", (CDouble)null, "1/min");
+            SettingsData.setFloat("rate", "Rate", null, "1/min");
 		}
 
         private SetStirrerRateActionSettings(SetStirrerRateActionSettings other)

@@ -14,7 +14,7 @@ namespace GaltaVan.LabAssistant.Devices.DeviceTypes.Thermostats.RunSequence
 		public SetTemperatureActionSettings()
 		{
             // Starts empty, so validation reports "Temperature not entered" until a value is set.
-            SettingsData.setFloat("temperature", "Temperature", (CDouble)null, "°C");
+            SettingsData.setFloat("temperature", "Temperature", null, "°C");
 		}
 
         private SetTemperatureActionSettings(SetTemperatureActionSettings other)

@@ -132,7 +132,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Ampoule {
         //The way the normalize value can disappear is if it is removed from the sampleInfo or 
         // if the sample is discarded
         private ReadOnlyFloatValue ValidateDivideValue() {
-            DataSet normalizeData = (DataSet)getSubclassData().getDataSet("normalizeData");
+            DataSet normalizeData = getSubclassData().getDataSet("normalizeData");
 
             string normValuePath = normValuePathVal.Get();
 			

@@ -170,7 +170,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.NonIsotherma
             {
                 // Keys must match those written by ToDataSet; endTime is not among them, so after
                 // a restore EndTime returns zero until End runs again.
-                this.currIndex = (int)set.getRawInteger("index");
+                this.currIndex = set.getRawInteger("index");
                 // The phase is stored as its integer value, so reordering the
                 // TemperatureProfilePhase members would change the meaning of saved data.
                 this.phase = (TemperatureProfilePhase)set.getRawInteger("phase");

@@ -191,7 +191,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration
 			SerializableBrush[] serializableBrushes = (SerializableBrush[])formatPatternStream.Uncompress( typeof( SerializableBrush ) );
 			data.patterns = new Brush[serializableBrushes.Length];
 			for( int j = 0; j < serializableBrushes.Length; j++ ) data.patterns[j] = SerializableBrush.ToBrush( serializableBrushes[j] );
-			object[] textColors = (object[])formatTextColorStream.Uncompress( typeof( object ) );
+			object[] textColors = formatTextColorStream.Uncompress( typeof( object ) );
 			data.textColors = new Color[textColors.Length];
 			for( int j = 0; j < data.textColors.Length; j++ ) data.textColors[j] = (Color)textColors[j];
 			FontDescr[] fonts = (FontDescr[])formatFontStream.Uncompress( typeof( FontDescr ) );

@@ -596,7 +596,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.FlowControl.
                 this.firstPage = resumeData.getRawInteger("currentPage");
                 // The iterator must be restored before the page switch below, which reads its
                 // phase and entry.
-                this.profileIterator.Init(((GaltaVan.DataSets.ValueParentValue)resumeData).getValue("profileIterator"));
+                this.profileIterator.Init(resumeData.getValue("profileIterator"));
 
 
                 this.lastScanStart = resumeData.getRawTime("lastScanStart");

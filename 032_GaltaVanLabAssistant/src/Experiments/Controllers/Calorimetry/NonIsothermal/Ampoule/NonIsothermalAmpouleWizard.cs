@@ -459,7 +459,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.NonIsotherma
 
                 case PAGE_INTERMEDIATETEMP_STABILITY_WAIT:
                     // Unlike the running page, the stored entry itself is used here, not a copy.
-                    executedEntry = (TemperatureProfileEntry)executedProfile.Entries[executedProfile.Entries.Count - 1];
+                    executedEntry = executedProfile.Entries[executedProfile.Entries.Count - 1];
                     break;
                 }
             

@@ -99,7 +99,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration.Si
                 VectorValue injV = (VectorValue)(subData.getValueWeak("injections"));
 			    // Only a different object counts as a change; reassigning the same vector does not
 			    // queue a parameter reload.
-			    if ((object)injV != (object)value) {
+			    if (injV != value) {
 			        if (subData.exists("injections")) {
 				        subData.replaceValue(value,"injections");
 			        } else {
