@@ -214,7 +214,7 @@ namespace GaltaVan.LabAssistant.Results {
         private void LoadDialogSettings(string filePath) {
             HeadedValue headedValue = HeadedValue.readHeadedValue(filePath, null).HeadedValue;
 
-            DataSet dataSet = headedValue.Value as DataSet;
+            DataSet dataSet = headedValue.Value  ;
 
             loadedSearchControlData = dataSet.getValueWeak("searchControlData");
 

@@ -116,7 +116,7 @@ namespace GaltaVan.LabAssistant.Results
         {
             // A single-element array is never treated as a label by OutputColumns, so the header
             // line keeps Normal style.
-            OutputColumns( (object[])new string[] { line }, FieldStyle.Normal, FieldStyle.Normal );
+            OutputColumns( new string[] { line }, FieldStyle.Normal, FieldStyle.Normal );
         }
 
         /// <summary>
@@ -258,12 +258,12 @@ namespace GaltaVan.LabAssistant.Results
 
         protected override void OutputColumns( string[] columnStrings )
         {
-            OutputColumns( (object[])columnStrings );
+            OutputColumns( columnStrings );
         }
 
         protected override void OutputColumns( string[] columnStrings, FieldStyle labelStyle, FieldStyle columnStyle )
         {
-            OutputColumns( (object[])columnStrings, labelStyle, columnStyle );
+            OutputColumns( columnStrings, labelStyle, columnStyle );
         }
 
         #endregion
@@ -354,7 +354,7 @@ namespace GaltaVan.LabAssistant.Results
         {
             get
             {
-                return (long)nAddedCells;
+                return nAddedCells;
             }
         }
 

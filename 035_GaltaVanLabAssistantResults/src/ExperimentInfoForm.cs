@@ -488,7 +488,7 @@ namespace GaltaVan.LabAssistant.Results
                 earform.infoPages.Controls.CopyTo(controlsToAdd, 0);
                 ddtc.Controls.AddRange(controlsToAdd);
                 
-                earform.infoPages = (DropDownTabControl) ddtc;
+                earform.infoPages = ddtc;
             }
             else if (control is Form)
             {

@@ -177,7 +177,7 @@ namespace GaltaVan.LabAssistant.Results
 			// Disposed again for it.
 			((Form)source).Disposed -= new EventHandler(resultsForm_Disposed);
 			((Form)source).TextChanged -= new EventHandler(resultsForm_TextChanged);
-			currentEntries = (ResultsForm[])(object[])ArrayUtilities.Remove(currentEntries,source);
+			currentEntries = (ResultsForm[])ArrayUtilities.Remove(currentEntries,source);
 			base.UpdateToolBar(currentEntries);
 		}
 
@@ -198,7 +198,7 @@ namespace GaltaVan.LabAssistant.Results
 				bool alreadyShown = ArrayUtilities.Contains(currentEntries,resultsForm);
 				if(!alreadyShown)
 				{
-					currentEntries = (ResultsForm[])ArrayUtilities.Add(currentEntries,resultsForm);
+					currentEntries = ArrayUtilities.Add(currentEntries,resultsForm);
 					UpdateToolBar(currentEntries);
 					resultsForm.Disposed +=new EventHandler(resultsForm_Disposed);
 					resultsForm.TextChanged += new EventHandler(resultsForm_TextChanged);

@@ -401,7 +401,7 @@ namespace GaltaVan.LabAssistant.Results
 						table = this.GetTableForLengthyProcessing(column.KeyValue);
 					}
 					
-                    merger.addColumn((GaltaVan.DataSets.TableValue)table,
+                    merger.addColumn(table,
 					                 column.KeyColumn, columnKey);
 					merger.SetLocalizedName(columnKey, fullName);
 

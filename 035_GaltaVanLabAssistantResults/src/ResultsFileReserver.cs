@@ -105,7 +105,7 @@ namespace GaltaVan.LabAssistant.Results
 						ReservedFilesFileHeader);
 
 					HeadedValue v = headedValue.HeadedValue;
-					reservedFilesVec = (((ValueParentValue)v.Value).getValueWeak("reservedFiles") as VectorValue);
+					reservedFilesVec = (v.Value.getValueWeak("reservedFiles") as VectorValue);
 				}
 				catch (Exception)
 				{
@@ -121,7 +121,7 @@ namespace GaltaVan.LabAssistant.Results
 							ReservedFilesFileHeader);
 
 						HeadedValue v = headedValue.HeadedValue;
-						reservedFilesVec = (((ValueParentValue)v.Value).getValueWeak("reservedFiles") as VectorValue);
+						reservedFilesVec = (v.Value.getValueWeak("reservedFiles") as VectorValue);
 					}
 					catch (Exception)
 					{

@@ -361,7 +361,7 @@ namespace GaltaVan.LabAssistant.Results
 			internal ContextdLabeledStr(ContextdLabeledStr src)
 			{
 				this.labeledStr = src.labeledStr;
-				this.contexts = (Context[])MemUtilities.copy(src.contexts);
+				this.contexts = MemUtilities.copy(src.contexts);
 				this.nContexts = src.nContexts;
 			}
 
@@ -381,7 +381,7 @@ namespace GaltaVan.LabAssistant.Results
 			{
 				if(nContexts >= contexts.Length)
 				{
-					contexts = (Context[])MemUtilities.realloc(contexts);
+					contexts = MemUtilities.realloc(contexts);
 				}
 				contexts[nContexts++] = context;
 			}

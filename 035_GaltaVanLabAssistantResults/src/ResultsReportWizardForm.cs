@@ -270,7 +270,7 @@ namespace GaltaVan.LabAssistant.Results
 			PageId	pageId				= PageId.none;
 
 			if (SelectedPage != null)
-				pageId = (PageId)(int)SelectedPage.Id;
+				pageId = (PageId)SelectedPage.Id;
 		}
 
 		#region Graph panel stuff
@@ -1119,7 +1119,7 @@ namespace GaltaVan.LabAssistant.Results
 			int			newGraphIndex	= graphChoices.Length;
 
 			GraphChoice	graphChoice		= new GraphChoice(options);
-			graphChoices				= (GraphChoice[])GaltaVan.Util.ArrayUtilities.Add(graphChoices, graphChoice );
+			graphChoices				= GaltaVan.Util.ArrayUtilities.Add(graphChoices, graphChoice );
 			indexCurrentGraphChoice		= newGraphIndex;
 
 			updateGraphSet();
@@ -1135,7 +1135,7 @@ namespace GaltaVan.LabAssistant.Results
 			// point at the graph being edited.
 			updatePlotSet(CurrentGraphChoice);
 
-			graphChoices				= (GraphChoice[])GaltaVan.Util.ArrayUtilities.RemoveAt(graphChoices, indexCurrentGraphChoice);
+			graphChoices				= GaltaVan.Util.ArrayUtilities.RemoveAt(graphChoices, indexCurrentGraphChoice);
 			// When the last graph is removed, the selection moves to the new last one. Removal is
 			// only reachable while more than one graph exists, since updateEnables disables the
 			// button at one graph, so the index stays at 0 or more.
