@@ -118,7 +118,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations
         {
             // Builds a new array so the parent keeps its own context, as the shown code never
             // changes subContext in place.
-            string[] newSubContext = (string[])ArrayUtilities.Add(subContext, contextDescription);
+            string[] newSubContext = ArrayUtilities.Add(subContext, contextDescription);
             return new CalibrationDiagnosticLog(newSubContext, detailedLogger);
         }
 
