@@ -16,7 +16,7 @@ public class LabAssistantClientAddOn
         DeviceUIManager.RegisterDeviceInfo(typeof(TamCalorimeterDevice).ToString(), 
             new DeviceUIInfo(typeof(TamCalorimeterControlForm), 
             typeof(TamCalorimeterMiniForm), 
-            (Image)ImageLoader.loadBitmapFromResource(typeof (TamCalorimeterControlForm), "calorimeter_sm.bmp", true)));
+            ImageLoader.loadBitmapFromResource(typeof (TamCalorimeterControlForm), "calorimeter_sm.bmp", true)));
 
         DeviceCacheManager.RegisterDeviceCache(typeof(TamCalorimeterDevice).ToString(), typeof(GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam.CalorimeterDeviceCache));
     }
