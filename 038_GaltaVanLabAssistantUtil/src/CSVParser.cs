@@ -317,7 +317,7 @@ namespace GaltaVan.LabAssistant.Util {
 			Array[] parsedCSV = PersistentParseCSV(csvText, separator, cultureInfo);
 			TableValue table = new TableValue();
 			// Columns are added while the table holds its non-recursive lock.
-			using (AcquiredLock tableLock = ((GaltaVan.DataSets.Value)table).lockNonRecursive(3)) {
+			using (AcquiredLock tableLock = table.lockNonRecursive(3)) {
 				for (int i = 0; i < parsedCSV.Length; i++) {
 					Array column = parsedCSV[i];
 					string name = "column" + i;

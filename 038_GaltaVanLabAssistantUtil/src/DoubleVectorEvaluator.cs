@@ -30,7 +30,7 @@ namespace GaltaVan.LabAssistant.Util {
 			// When x lies below the first sample, the result is NaN, or y[0] if extrapolation is
 			// on and data exists.
 			if (iLower < 0) {
-				if(extrapolate && ((IPrimitiveArray)yVec).Count > 0) 
+				if(extrapolate && yVec.Count > 0) 
 					return yVec[0];
 				else
 					return double.NaN;
@@ -46,7 +46,7 @@ namespace GaltaVan.LabAssistant.Util {
 
 			// At or past the last sample without an exact hit, the result is the last y when
 			// extrapolating, otherwise NaN.
-			if (iHigher >= ((IPrimitiveArray)xVec).Count) {
+			if (iHigher >= xVec.Count) {
 				if(extrapolate)
 					return y0;
 				else

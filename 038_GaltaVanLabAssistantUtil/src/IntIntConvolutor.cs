@@ -83,7 +83,7 @@ public class IntIntConvolutor {
         int hi32 = val32 >> 16;
         // The high half is signed by the arithmetic shift, so its partial product carries the sign
         // of val32 and is weighted by 2^16.
-        res += ((long)hi32 * (long)val16) << 16;
+        res += (hi32 * (long)val16) << 16;
         return res;
     }
 
@@ -100,7 +100,7 @@ public class IntIntConvolutor {
         while (--index >= 0) {
             int number = numbers[index];
             int convoluter = convolution[index];
-            longValue += (long)number * (long)convoluter;
+            longValue += number * (long)convoluter;
         }
         double value = longValue*scalePow;
         return (float)value;
@@ -170,7 +170,7 @@ public class IntIntConvolutor {
             int val32 = random.Next();
             int val16 = (random.Next()&0xffff)-32768;
             long i1 = mul3216(val32, val16);
-            long i2 = (long)val32*(long)val16;
+            long i2 = val32*(long)val16;
             if (i2 != i1) {
                 Console.WriteLine("Dang");
             }

@@ -96,7 +96,7 @@ namespace GaltaVan.LabAssistant.Util
                 int newIndex = columns.Length;
                 Column newColumn = new Column(this, name);
                 newColumn.sampleWorthy = sampleWorthy;
-                columns = (Column[])ArrayUtilities.Add(columns, newColumn);
+                columns = ArrayUtilities.Add(columns, newColumn);
                 // The pool is rebuilt because its arrays are sized by the column count. Arrays
                 // from the old pool keep the old length.
                 CreatePool();

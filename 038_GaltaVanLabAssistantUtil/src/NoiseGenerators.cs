@@ -121,7 +121,7 @@ namespace GaltaVan.LabAssistant.Util {
 			double sqSum = 0;
 			int nSamples = 4000;
 			for( int i = 0; i < nSamples; i++ ) {
-				double t = (double)i;
+				double t = i;
 				double mdata = mine.Evaluate( t );
 				mineVM.Input( mdata );
 
@@ -306,7 +306,7 @@ namespace GaltaVan.LabAssistant.Util {
 
 			const int nSamples = 6000;
 			for( int i = 0; i < nSamples; i++ ) {
-				double t = (double)i;
+				double t = i;
 
 				double val = fng.Evaluate( t );
 				if( val < -amplitude ) {

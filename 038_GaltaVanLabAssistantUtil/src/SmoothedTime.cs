@@ -95,7 +95,7 @@ namespace GaltaVan.LabAssistant.Util
 			if (performanceFrequency == 0)
 				return;
 
-			ooPerformanceFrequency = 1.0 / (double)performanceFrequency;
+			ooPerformanceFrequency = 1.0 / performanceFrequency;
 			hasPerformanceCounter = true;
 
 			// Only set when a performance counter exists; without one speed-up has no start anchor

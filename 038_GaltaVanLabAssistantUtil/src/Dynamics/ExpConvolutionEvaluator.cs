@@ -68,7 +68,7 @@ namespace GaltaVan.LabAssistant.Util.Dynamics
 			{
 				// The same history, or one with the same time and y vectors, keeps the cache;
 				// otherwise the scanner is rebuilt and the cache invalidated.
-				if ((object)m_sourceHistory == (object)value)
+				if (m_sourceHistory == value)
 					return;
 				if ((m_sourceHistory != null) && (value != null)
 					&& (m_sourceHistory.TimeVec == value.TimeVec) 

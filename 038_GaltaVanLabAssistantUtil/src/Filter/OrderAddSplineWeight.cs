@@ -8,7 +8,7 @@ namespace GaltaVan.LabAssistant.Util.Filter
 		
 		private const int PreIntegrationLength=8192;
 		private const int SubSteps=8;
-		private const double PreIntegrationStep=(double)1/(double)(PreIntegrationLength);
+		private const double PreIntegrationStep=1/(double)(PreIntegrationLength);
 		
 		private ISplineWeight sourceWeight;
 		

@@ -201,7 +201,7 @@ namespace GaltaVan.LabAssistant.Util.HugeHistory
 					{
 						// Chunks are 10% longer than their spacing so neighbours overlap, giving
 						// MergeChunks shared times to cut at.
-						int chunkLength = (int) (Math.Ceiling((double) nDatas/(double) nChunks)*1.1);
+						int chunkLength = (int) (Math.Ceiling(nDatas/(double) nChunks)*1.1);
 						int nWantedPerChunk = nWantedPoints;
 						Chunk merged = null;
 						IProgressListener chunksListener = ProgressListener.CreateSubJob(progressListener, 0.0, 0.5);
@@ -211,13 +211,13 @@ namespace GaltaVan.LabAssistant.Util.HugeHistory
 							if (ShouldAbort)
 								return null;
 
-							int start = (int) ((double) nDatas*(double) i/nChunks);
+							int start = (int) (nDatas*(double) i/nChunks);
 							int length = chunkLength;
 							if (start + length > nDatas)
 								length = nDatas - start;
 
 							Chunk chunk = reader.ReadChunk(start, length);
-							IProgressListener chunkListener = ProgressListener.CreateSubJob(chunksListener, (double) i/(double) nChunks, (double) (i+1)/(double) nChunks);
+							IProgressListener chunkListener = ProgressListener.CreateSubJob(chunksListener, i/(double) nChunks, (i+1)/(double) nChunks);
 							Chunk reduced = ReduceChunk(chunk, nWantedPerChunk, chunkListener);
 							if (ShouldAbort)
 								return null;
@@ -2536,7 +2536,7 @@ namespace GaltaVan.LabAssistant.Util.HugeHistory
 					{
 						yDatas[j][i] = reader.ReadDouble();
 					}
-					connectData[i] = (bool)reader.ReadBoolean();
+					connectData[i] = reader.ReadBoolean();
 				}
 				return new Chunk(timeData, yDatas, connectData);
 			}
@@ -2565,12 +2565,12 @@ namespace GaltaVan.LabAssistant.Util.HugeHistory
 			{
 				for (int i = 0; i < length; i++)
 				{
-					writer.Write((double)chunk.timeData[start+i]);
+					writer.Write(chunk.timeData[start+i]);
 					for (int j = 0; j < nColumns; j++)
 					{
-						writer.Write((double)chunk.yDatas[j][start+i]);
+						writer.Write(chunk.yDatas[j][start+i]);
 					}
-					writer.Write((bool)chunk.connectData[start+i]);
+					writer.Write(chunk.connectData[start+i]);
 					nData++;
 				}
 			}

@@ -136,7 +136,7 @@ namespace GaltaVan.LabAssistant.Util.HugeHistory
 				// shrink intervalList if happened to be too big
 				if (r != intervalList.Length)
 				{
-					intervalList = (Interval[])MemUtilities.realloc(
+					intervalList = MemUtilities.realloc(
 						intervalList, r);
 				}
 				intervals = intervalList;

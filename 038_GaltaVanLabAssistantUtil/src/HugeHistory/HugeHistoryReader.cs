@@ -134,7 +134,7 @@ public class HugeHistoryReader : IDisposable {
                     // Need new reduction level
                     reducedReader = new ReducedDataReader(this, newReductionLevel);
                     this.reducedReaders
-                        = (ReducedDataReader[])ArrayUtilities.Add(
+                        = ArrayUtilities.Add(
                               this.reducedReaders, reducedReader);
                 }
                 reductionLevel++;

@@ -154,7 +154,7 @@ namespace GaltaVan.LabAssistant.Util.HugeHistory
             {
                 // Flag active sectors
                 for ( int loop = 0 ; loop < owner.indexFreeSectors.Count ; loop++ )
-                    this.FlagSector(((int)(owner.indexFreeSectors[loop])), "Free");
+                    this.FlagSector(owner.indexFreeSectors[loop], "Free");
             }
 
             /// <summary>

@@ -212,7 +212,7 @@ namespace GaltaVan.LabAssistant.Util.HugeHistory
 				{
 					// Cast to long before multiplying so large files do not overflow int, e.g.
 					// sector 600000 of 4096 bytes is offset 2457600000.
-					stream.Seek(((long)indexSector) * ((long)sectorSize), SeekOrigin.Begin);
+					stream.Seek(indexSector* ((long)sectorSize), SeekOrigin.Begin);
 					stream.Read(result, 0, sectorSize);
 				}
 
@@ -227,7 +227,7 @@ namespace GaltaVan.LabAssistant.Util.HugeHistory
 			{
 				lock (this)
 				{
-					stream.Seek(((long)indexSector) * ((long)sectorSize) + offset, SeekOrigin.Begin);
+					stream.Seek(indexSector* ((long)sectorSize) + offset, SeekOrigin.Begin);
 					stream.Write(data, 0, data.Length);
 				}
 			}
@@ -603,7 +603,7 @@ namespace GaltaVan.LabAssistant.Util.HugeHistory
 
 			public void RemoveFolderOperator(SectoredFolderReaderWriter folderOperator)
 			{
-				if ((object)folderOperator == (object)rootFolder)
+				if (folderOperator == rootFolder)
 					return;
 
 				using (TrackedMonitorLock l = fileSystem.SyncRoot.Lock())
@@ -614,7 +614,7 @@ namespace GaltaVan.LabAssistant.Util.HugeHistory
 					{
 						WeakReference weakReference = (WeakReference)(folderOperators[i]);
 						SectoredFolderReaderWriter fsFolderOperator = (SectoredFolderReaderWriter)(weakReference.Target);
-						if ((object)fsFolderOperator == (object)folderOperator)
+						if (fsFolderOperator == folderOperator)
 						{ // Does remove folder operator if it no longer exists
 							folderOperators.RemoveAt(i);
 							break;
@@ -641,7 +641,7 @@ namespace GaltaVan.LabAssistant.Util.HugeHistory
 					{
 						WeakReference weakReference = (WeakReference)(fileOperators[i]);
 						SectoredFileReaderWriter fsFileOperator = (SectoredFileReaderWriter)(weakReference.Target);
-						if ((object)fsFileOperator == (object)fileOperator)
+						if (fsFileOperator == fileOperator)
 						{ // Does remove file operator if it no longer exists
 							fileOperators.RemoveAt(i);
 							break;

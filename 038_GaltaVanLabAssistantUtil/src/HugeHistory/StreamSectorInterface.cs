@@ -36,7 +36,7 @@ namespace GaltaVan.LabAssistant.Util.HugeHistory
 				
 				// The offset is computed in long so that large sector indexes times sizes do not
 				// overflow int.
-				stream.Seek((long) indexSector * (long) sectorSize, SeekOrigin.Begin);
+				stream.Seek(indexSector * (long) sectorSize, SeekOrigin.Begin);
 				// Read may return fewer bytes near the end of the stream; the remaining bytes stay
 				// zero.
 				stream.Read(retVal, 0, sectorSize);
@@ -60,7 +60,7 @@ namespace GaltaVan.LabAssistant.Util.HugeHistory
 		{
 			lock(this)
 			{
-				stream.Seek((long) indexSector * (long) sectorSize + (long) offset, SeekOrigin.Begin);
+				stream.Seek(indexSector * (long) sectorSize + offset, SeekOrigin.Begin);
 				// All of data is written starting at offset within the sector.
 				stream.Write(data, 0, data.Length);
 			}

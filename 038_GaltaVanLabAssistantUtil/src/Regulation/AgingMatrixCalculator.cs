@@ -62,7 +62,7 @@ namespace GaltaVan.LabAssistant.Util.Regulation
 			int            totalSamples           = numVariables * numVariables;
 			// Caps the run at ten estimated time constants: 3 variables at 100 samples each gives
 			// 900, but a time constant of 14 limits it to 140.
-			double         dampList               = Math.Min((double)(totalSamples * numSamplesPerVariable), maxTimeConstant * MaxTimeConstantIterations);
+			double         dampList               = Math.Min(totalSamples * numSamplesPerVariable, maxTimeConstant * MaxTimeConstantIterations);
 			int            totalNumSamples        = (int)Math.Ceiling(dampList);
 			INoiseGenerator noiseGenerator        = CreateNoiseGenerator(seed);
 

@@ -87,7 +87,7 @@ namespace GaltaVan.LabAssistant.Util.Regulation {
 			}
 
 			GenericMatrix<SimpleSparseMatrix> repD = MultiplyDirect(repMatrixRep.D, m_algebraIdentity);
-			m_C = repD * (GenericMatrix<SimpleSparseMatrix>)m_matrixContext.CreateDiagonal(cDiags);
+			m_C = repD * m_matrixContext.CreateDiagonal(cDiags);
 			m_P = m_matrixContext.CreateZero(m_numRepEntriesTotal, 1);
 		}
 

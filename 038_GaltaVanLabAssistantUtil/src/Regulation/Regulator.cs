@@ -386,7 +386,7 @@ namespace GaltaVan.LabAssistant.Util.Regulation
 
 		override protected GenericMatrix<T> DoCreateZero(int height, int width)
 		{
-			return (GenericMatrix<T>)base.DoCreateZero(height, width);
+			return base.DoCreateZero(height, width);
 		}
 		
 		public new GenericSparseMatrix<T> CreateZero(int height, int width)
