@@ -21,14 +21,14 @@ public class LabAssistantClientAddOn
 		// registered.
 		TamAccessoriesCommonAddOn.Initialize();
 	
-		DeviceUIInfo luiInfo = new DeviceUIInfo(typeof( LundPumpControlForm), typeof( LundPumpMiniForm), (Image)ImageLoader.loadBitmapFromResource( typeof( LundPumpControlForm), @"syringe_sm.bmp", true));
+		DeviceUIInfo luiInfo = new DeviceUIInfo(typeof( LundPumpControlForm), typeof( LundPumpMiniForm), ImageLoader.loadBitmapFromResource( typeof( LundPumpControlForm), @"syringe_sm.bmp", true));
 		// The pump is keyed by the full type name of LundPumpDevice, so renaming the class or
 		// moving it to another namespace changes the key.
 		DeviceUIManager.RegisterDeviceInfo(typeof( LundPumpDevice).ToString( ), luiInfo);
-		DeviceUIInfo mfcInfo = new DeviceUIInfo(typeof( MassFlowControlForm), typeof( MassFlowMiniForm), (Image)ImageLoader.loadBitmapFromResource( typeof( MassFlowControlForm), @"massflow_sm.bmp", true));
+		DeviceUIInfo mfcInfo = new DeviceUIInfo(typeof( MassFlowControlForm), typeof( MassFlowMiniForm), ImageLoader.loadBitmapFromResource( typeof( MassFlowControlForm), @"massflow_sm.bmp", true));
 		// The two flow units use literal keys, and both share the same forms and icon.
 		DeviceUIManager.RegisterDeviceInfo("FlowControl3811", mfcInfo);
-		DeviceUIInfo periInfo = new DeviceUIInfo(typeof( MassFlowControlForm), typeof( MassFlowMiniForm), (Image)ImageLoader.loadBitmapFromResource( typeof( MassFlowControlForm), @"massflow_sm.bmp", true));
+		DeviceUIInfo periInfo = new DeviceUIInfo(typeof( MassFlowControlForm), typeof( MassFlowMiniForm), ImageLoader.loadBitmapFromResource( typeof( MassFlowControlForm), @"massflow_sm.bmp", true));
 		DeviceUIManager.RegisterDeviceInfo("Peristaltic3814", periInfo);
 	}
 

@@ -71,7 +71,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Flo
 
 
             // Always update current
-            bool active = (bool)manualOverrideEnabledValue.GetRaw();
+            bool active = manualOverrideEnabledValue.GetRaw();
             UIUtil.setEnabledRecursive(this.groupCurrentManualOverride, active);
         }
 
