@@ -182,11 +182,11 @@ namespace GaltaVan.LabAssistant.Analysis.Arrhenius
 			}
 			resultsPlot.setAxisProperties(this.xAxis);
 			resultsPlot.setAxisProperties(this.yAxis);
-			((GaltaVan.UI.Plots.Axis)this.xAxis).setStandardAutoscale(GaltaVan.UI.Plots.StandardAutoscale.Both);
-			((GaltaVan.UI.Plots.Axis)this.yAxis).setStandardAutoscale(GaltaVan.UI.Plots.StandardAutoscale.Primary);
+			xAxis.setStandardAutoscale(GaltaVan.UI.Plots.StandardAutoscale.Both);
+			yAxis.setStandardAutoscale(GaltaVan.UI.Plots.StandardAutoscale.Primary);
 
-			resultsPlot.addAxis((GaltaVan.UI.Plots.Axis)this.xAxis);
-			resultsPlot.addAxis((GaltaVan.UI.Plots.Axis)this.yAxis);
+			resultsPlot.addAxis(xAxis);
+			resultsPlot.addAxis(yAxis);
 		}
 
 		protected override void OnHandleCreated(EventArgs e) {

@@ -31,8 +31,8 @@ namespace GaltaVan.LabAssistant.Analysis.Arrhenius
             string folder = LabAssistantSettings.InternalApplicationDataFolder;
             HeadedValue hv = HeadedValue.readHeadedValue(folder + "\\Arrhenius\\Arrhenius.lot",
                 "Lab Assistant Report Layout").HeadedValue;
-            DataSet data = (DataSet)hv.Value;
-            DataSet layout = (DataSet)data.getDataSet("layout");
+            DataSet data = hv.Value;
+            DataSet layout = data.getDataSet("layout");
             return layout;
         }
 

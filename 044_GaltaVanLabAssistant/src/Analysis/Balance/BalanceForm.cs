@@ -434,7 +434,7 @@ namespace GaltaVan.LabAssistant.Analysis.Balance
                 KeyEnumerator iter = dataSet.enumerateKeys();
                 while (iter.hasMoreKeys())
                 {
-                    string key = (string)iter.nextKey();
+                    string key = iter.nextKey();
 
                     if (dataSet.getLocalizedName(key) != null)
                     {

@@ -356,7 +356,7 @@ namespace GaltaVan.LabAssistant.Analysis.Compatibility
 
             // The mixtures array must grow before the pages are added, since adding or selecting a
             // page can raise SelectedIndexChanged, which looks up mixtures by tab index.
-            mixtures = (CompatibilityMixture[])ArrayUtilities.AddRange(mixtures, newMixtures);
+            mixtures = ArrayUtilities.AddRange(mixtures, newMixtures);
 
             tabControl.SuspendLayout();
             for (int i = firstNewPage; i < tabPages.Length; i++)
@@ -385,7 +385,7 @@ namespace GaltaVan.LabAssistant.Analysis.Compatibility
         /// </summary>
         private void RemoveMixtureAt(int index)
         {
-            this.mixtures = (CompatibilityMixture[])ArrayUtilities.RemoveAt(this.mixtures, index);
+            this.mixtures = ArrayUtilities.RemoveAt(this.mixtures, index);
 
             if (tabControl.TabPages.Count > 1)
             {
@@ -1642,7 +1642,7 @@ namespace GaltaVan.LabAssistant.Analysis.Compatibility
                 // components 0 to 2 and fills 3 and 4 with new empty components; going from 5 to 3
                 // drops 3 and 4.
                 currentMixture.Components =
-                    (CompatibilityComponent[])MemUtilities.realloc(currentMixture.Components,
+                    MemUtilities.realloc(currentMixture.Components,
                     newComponentCount);
 
                 for (int i = oldComponentCount; i < newComponentCount; i++)

@@ -1120,7 +1120,7 @@ namespace GaltaVan.LabAssistant.Analysis.Kinetics {
 
 		private void removeMeasurementButton_Click(object sender, System.EventArgs e) {
 			if(indexSelectedMeasurement>=0) {
-				this.measurements=(KineticsMeasurement[])GaltaVan.Util.ArrayUtilities.
+				this.measurements=GaltaVan.Util.ArrayUtilities.
 					RemoveAt(measurements,this.indexSelectedMeasurement);
 				// All tabs are interchangeable except by title, so the last tab is removed instead
 				// of the selected one. The titles remain numbered 1..N.
@@ -1558,7 +1558,7 @@ namespace GaltaVan.LabAssistant.Analysis.Kinetics {
 
 		private void AddMeasurements(AmpouleAnalysisSignal[] signals) {
 			int prevLength=this.measurements.Length;
-			this.measurements=(KineticsMeasurement[])GaltaVan.Util.MemUtilities.realloc(this.measurements,prevLength+signals.Length);
+			this.measurements=GaltaVan.Util.MemUtilities.realloc(this.measurements,prevLength+signals.Length);
 			TabPage[] pages=new TabPage[signals.Length];
 			for(int i=0;i<signals.Length;i++) {
 				this.measurements[i+prevLength]=new KineticsMeasurement(signals[i]);

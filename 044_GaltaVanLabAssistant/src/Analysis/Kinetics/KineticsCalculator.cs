@@ -96,7 +96,7 @@ namespace GaltaVan.LabAssistant.Analysis.Kinetics
                 reducedTimeData[reducedIndex] = timeData[index];
                 reducedYData[reducedIndex++] = yData[index];
             }
-            reducedMaxStepTime = maxStepTime * (double)pointSkip;
+            reducedMaxStepTime = maxStepTime * pointSkip;
             // Each reduction gets a fresh context, so systems created afterwards use the step
             // length for the current density.
             currentContext = new KineticsCalculator.SimulationContext(reducedMaxStepTime);
@@ -525,15 +525,15 @@ namespace GaltaVan.LabAssistant.Analysis.Kinetics
         {
             ArrayDoubleVector curve = new ArrayDoubleVector();
             double maxStepTime = deltaTime;
-            if (startTime / maxStepTime > 10.0 * (double)nSamples)
-                maxStepTime = startTime / (10.0 * (double)nSamples);
+            if (startTime / maxStepTime > 10.0 * nSamples)
+                maxStepTime = startTime / (10.0 * nSamples);
             // Passing null as the stream means every parameter in the fitted set must already be
             // valid.
             KineticsCalculator.System sys = KineticsCalculator.CreateSystem(new KineticsCalculator.SimulationContext(maxStepTime), result.output.modelParameters, null, 0);
             double dH = result.output.dH;
             for (int index = 0; index < nSamples; ++index)
             {
-                double power = sys.CalculatePower((double)index * deltaTime + startTime, dH);
+                double power = sys.CalculatePower(index * deltaTime + startTime, dH);
                 curve.Add(power);
             }
             return curve;
@@ -691,7 +691,7 @@ namespace GaltaVan.LabAssistant.Analysis.Kinetics
                     k = ngSlope / ngMeanHeatflow;
                     int numSteps = 1000;
                     double x = xTop;
-                    double dt = topTime / (double)numSteps;
+                    double dt = topTime / numSteps;
                     // Euler integration backwards in time from the peak to t = 0, in 1000 equal
                     // steps, gives an initial conversion. That conversion is scaled to the initial
                     // amount AInitial.
@@ -728,7 +728,7 @@ namespace GaltaVan.LabAssistant.Analysis.Kinetics
             if(timeData.Length > 1000)
             {
                 SetPointSkip(100);
-                pars = minimSolver.solve((StdMath.MultiParameterFunction)minimFn, pars, steps);
+                pars = minimSolver.solve(minimFn, pars, steps);
                 if(pars == null)
                     throw new StdMath.CalculationFailedException("Could not find a fit");
                 minimSolver.NumIterations = NumFinalIterations;
@@ -739,14 +739,14 @@ namespace GaltaVan.LabAssistant.Analysis.Kinetics
             if (timeData.Length > 100)
             {
                 SetPointSkip(10);
-                pars = minimSolver.solve((StdMath.MultiParameterFunction)minimFn, pars, steps);
+                pars = minimSolver.solve(minimFn, pars, steps);
                 if (pars == null)
                     throw new StdMath.CalculationFailedException("Could not find a fit");
                 minimSolver.NumIterations = NumFinalIterations;
                 minimSolver.StepScaler = 1.0;
             }
             SetPointSkip(1);
-            pars = minimSolver.solve((StdMath.MultiParameterFunction)minimFn, pars, steps);
+            pars = minimSolver.solve(minimFn, pars, steps);
             if (pars == null)
                 throw new StdMath.CalculationFailedException("Could not find a fit");
 
@@ -770,12 +770,12 @@ namespace GaltaVan.LabAssistant.Analysis.Kinetics
             // ErrFn reads it back as the last entry.
             double[] allPars = Add(pars, cachedDH);
             double[] allSteps = Add(steps, cachedDH * relativeStep);
-            StdMath.MinimumAnalyser minimumAnalyser = new StdMath.MinimumAnalyser((StdMath.MultiParameterFunction)errFn, allSteps);
+            StdMath.MinimumAnalyser minimumAnalyser = new StdMath.MinimumAnalyser(errFn, allSteps);
             StdMath.MinimumAnalyser.Analysis analysis = minimumAnalyser.AnalyseMinimum(allPars);
             result.NDF = analysis.NDF;
             result.output.sqErrSum = analysis.SquareErrSum;
-            result.output.reducedErrSq = analysis.SquareErrSum / (double)analysis.NDF;
-            result.output.stdDev = Math.Sqrt(analysis.SquareErrSum / (double)analysis.NDF);
+            result.output.reducedErrSq = analysis.SquareErrSum / analysis.NDF;
+            result.output.stdDev = Math.Sqrt(analysis.SquareErrSum / analysis.NDF);
             result.output.k = fitted.k.Value;
             result.output.modelParameters = fitted;
             DoubleEx[] errors = new DoubleEx[allPars.Length];
@@ -821,27 +821,27 @@ namespace GaltaVan.LabAssistant.Analysis.Kinetics
             {
                 case KineticsModelType.AC:
                     KineticsCalculator.ReacTerm guessTerm = new KineticsCalculator.ReacTerm(KineticsCalculator.GetParameter(measurementParameters, "A0", true), KineticsCalculator.GetParameter(modelParameters, "a/c", true), KineticsCalculator.GetParameter(modelParameters, "m", true));
-                    guessInput = new KineticsCalculator.SolutionInputParameters(DoubleEx.Undefined, (DoubleEx)measurement.Amount, new KineticsCalculator.ReacTerm[1]{ guessTerm });
+                    guessInput = new KineticsCalculator.SolutionInputParameters(DoubleEx.Undefined, measurement.Amount, new KineticsCalculator.ReacTerm[1]{ guessTerm });
                     KineticsCalculator.ReacTerm lockedTerm = new KineticsCalculator.ReacTerm(KineticsCalculator.GetParameter(measurementParameters, "A0", false), KineticsCalculator.GetParameter(modelParameters, "a/c", false), KineticsCalculator.GetParameter(modelParameters, "m", false));
-                    lockedInput = new KineticsCalculator.SolutionInputParameters(DoubleEx.Undefined, (DoubleEx)measurement.Amount, new KineticsCalculator.ReacTerm[1]{ lockedTerm });
+                    lockedInput = new KineticsCalculator.SolutionInputParameters(DoubleEx.Undefined, measurement.Amount, new KineticsCalculator.ReacTerm[1]{ lockedTerm });
                     break;
                 case KineticsModelType.ABC:
                     KineticsCalculator.ReacTerm guessTermA = new KineticsCalculator.ReacTerm(KineticsCalculator.GetParameter(measurementParameters, "A0", true), KineticsCalculator.GetParameter(modelParameters, "a/c", true), KineticsCalculator.GetParameter(modelParameters, "m", true));
                     KineticsCalculator.ReacTerm guessTermB = new KineticsCalculator.ReacTerm(KineticsCalculator.GetParameter(measurementParameters, "B0", true), KineticsCalculator.GetParameter(modelParameters, "b/c", true), KineticsCalculator.GetParameter(modelParameters, "n", true));
-                    guessInput = new KineticsCalculator.SolutionInputParameters(DoubleEx.Undefined, (DoubleEx)measurement.Amount, new KineticsCalculator.ReacTerm[2]{ guessTermA, guessTermB });
+                    guessInput = new KineticsCalculator.SolutionInputParameters(DoubleEx.Undefined, measurement.Amount, new KineticsCalculator.ReacTerm[2]{ guessTermA, guessTermB });
                     KineticsCalculator.ReacTerm lockedTermA = new KineticsCalculator.ReacTerm(KineticsCalculator.GetParameter(measurementParameters, "A0", false), KineticsCalculator.GetParameter(modelParameters, "a/c", false), KineticsCalculator.GetParameter(modelParameters, "m", false));
                     KineticsCalculator.ReacTerm lockedTermB = new KineticsCalculator.ReacTerm(KineticsCalculator.GetParameter(measurementParameters, "B0", false), KineticsCalculator.GetParameter(modelParameters, "b/c", false), KineticsCalculator.GetParameter(modelParameters, "n", false));
-                    lockedInput = new KineticsCalculator.SolutionInputParameters(DoubleEx.Undefined, (DoubleEx)measurement.Amount, new KineticsCalculator.ReacTerm[2]{ lockedTermA, lockedTermB });
+                    lockedInput = new KineticsCalculator.SolutionInputParameters(DoubleEx.Undefined, measurement.Amount, new KineticsCalculator.ReacTerm[2]{ lockedTermA, lockedTermB });
                     break;
                 case KineticsModelType.Autocatalytic:
                     KineticsCalculator.ReacTerm guessAutoTerm = new KineticsCalculator.ReacTerm(KineticsCalculator.GetParameter(measurementParameters, "A0", true), KineticsCalculator.GetParameter(modelParameters, "a/c", true), (DoubleEx)1.0);
-                    guessInput = new KineticsCalculator.AutoCatalyticInput(DoubleEx.Undefined, (DoubleEx)measurement.Amount, guessAutoTerm, DoubleEx.Undefined);
+                    guessInput = new KineticsCalculator.AutoCatalyticInput(DoubleEx.Undefined, measurement.Amount, guessAutoTerm, DoubleEx.Undefined);
                     KineticsCalculator.ReacTerm lockedAutoTerm = new KineticsCalculator.ReacTerm(KineticsCalculator.GetParameter(measurementParameters, "A0", false), KineticsCalculator.GetParameter(modelParameters, "a/c", false), (DoubleEx)1.0);
-                    lockedInput = new KineticsCalculator.AutoCatalyticInput(DoubleEx.Undefined, (DoubleEx)measurement.Amount, lockedAutoTerm, DoubleEx.Undefined);
+                    lockedInput = new KineticsCalculator.AutoCatalyticInput(DoubleEx.Undefined, measurement.Amount, lockedAutoTerm, DoubleEx.Undefined);
                     break;
                 case KineticsModelType.Ng:
-                    guessInput = new KineticsCalculator.NgInputParameters(DoubleEx.Undefined, (DoubleEx)measurement.Amount, DoubleEx.Undefined, KineticsCalculator.GetParameter(modelParameters, "n", true), KineticsCalculator.GetParameter(modelParameters, "m", true));
-                    lockedInput = new KineticsCalculator.NgInputParameters(DoubleEx.Undefined, (DoubleEx)measurement.Amount, DoubleEx.Undefined, KineticsCalculator.GetParameter(modelParameters, "n", false), KineticsCalculator.GetParameter(modelParameters, "m", false));
+                    guessInput = new KineticsCalculator.NgInputParameters(DoubleEx.Undefined, measurement.Amount, DoubleEx.Undefined, KineticsCalculator.GetParameter(modelParameters, "n", true), KineticsCalculator.GetParameter(modelParameters, "m", true));
+                    lockedInput = new KineticsCalculator.NgInputParameters(DoubleEx.Undefined, measurement.Amount, DoubleEx.Undefined, KineticsCalculator.GetParameter(modelParameters, "n", false), KineticsCalculator.GetParameter(modelParameters, "m", false));
                     break;
                 default:
                     throw new ArgumentException("Unknown model");
@@ -854,7 +854,7 @@ namespace GaltaVan.LabAssistant.Analysis.Kinetics
         {
             AmpouleAnalysisSignal signal = measurement.Signal;
             CalorimetricRawData signalData = KineticsCalculator.GetSignalData(signal);
-            return new KineticsCalculator(signalData.YData, ((RawHistoryData)signalData).TimeData).ParseInputAndFit(measurement, model);
+            return new KineticsCalculator(signalData.YData, signalData.TimeData).ParseInputAndFit(measurement, model);
         }
 
         /// <summary>
@@ -875,7 +875,7 @@ namespace GaltaVan.LabAssistant.Analysis.Kinetics
             double timeStep = 1.0;
             for (int index = 0; index < 5000; ++index)
             {
-                double time = (double)index * timeStep;
+                double time = index * timeStep;
                 double power = sys.CalculatePower(time, dH);
                 powers.Add(power);
                 times.Add(time);
@@ -1183,7 +1183,7 @@ namespace GaltaVan.LabAssistant.Analysis.Kinetics
             }
 
             public SolutionInputParameters(KineticsCalculator.SolutionInputParameters input)
-              : base((KineticsCalculator.BaseInputParameters)input)
+              : base(input)
             {
                 volume = input.volume;
                 terms = input.terms;
@@ -1204,7 +1204,7 @@ namespace GaltaVan.LabAssistant.Analysis.Kinetics
             }
 
             public AutoCatalyticInput(KineticsCalculator.AutoCatalyticInput input)
-              : base((KineticsCalculator.SolutionInputParameters)input)
+              : base(input)
             {
                 CInitial = input.CInitial;
             }
@@ -1230,7 +1230,7 @@ namespace GaltaVan.LabAssistant.Analysis.Kinetics
             }
 
             public NgInputParameters(KineticsCalculator.NgInputParameters input)
-              : base((KineticsCalculator.BaseInputParameters)input)
+              : base(input)
             {
                 A0 = input.A0;
                 AInitial = input.AInitial;
@@ -1371,7 +1371,7 @@ namespace GaltaVan.LabAssistant.Analysis.Kinetics
             {
                 AmpouleAnalysisSignal signal = measurement.Signal;
                 CalorimetricRawData signalData = KineticsCalculator.GetSignalData(signal);
-                calculator = new KineticsCalculator(signalData.YData, ((RawHistoryData)signalData).TimeData);
+                calculator = new KineticsCalculator(signalData.YData, signalData.TimeData);
                 KineticsCalculator.Result result = calculator.ParseInputAndFit(measurement, model);
                 if (result == null)
                     return null;

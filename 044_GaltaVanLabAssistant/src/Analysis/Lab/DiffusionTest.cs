@@ -150,7 +150,7 @@ namespace GaltaVan.LabAssistant.Analysis.Lab {
 				convolutionDiffConst = width*width/(4*defaultDiffConst);
 				double lastFlow = 0;
 				for (int i=1; i<=maxTime; i++) {
-					double stepFlow = testCalcStepFlow((double) i, 1.0, width, convolutionDiffConst);
+					double stepFlow = testCalcStepFlow(i, 1.0, width, convolutionDiffConst);
 					// Stores the increments of the step response, so a weighted sum over past
 					// inputs gives the response to an arbitrary input.
 					convolution[i - 1] = stepFlow - lastFlow;
@@ -167,9 +167,9 @@ namespace GaltaVan.LabAssistant.Analysis.Lab {
 			public double step(double concOutside, double dt) {
 				if (historyLength >= concentrationHistory.Length) {
 					int newLength = historyLength*2 + 5;
-					concentrationHistory = (double[]) MemUtilities.realloc(concentrationHistory, newLength);
-					dtHistory = (double[]) MemUtilities.realloc(dtHistory, newLength);
-					timeHistory = (double[]) MemUtilities.realloc(timeHistory, newLength);
+					concentrationHistory = MemUtilities.realloc(concentrationHistory, newLength);
+					dtHistory = MemUtilities.realloc(dtHistory, newLength);
+					timeHistory = MemUtilities.realloc(timeHistory, newLength);
 				}
 				concentrationHistory[historyLength] = concOutside;
 				dtHistory[historyLength] = dt;

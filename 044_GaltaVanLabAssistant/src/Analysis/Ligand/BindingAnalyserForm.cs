@@ -238,7 +238,7 @@ namespace GaltaVan.LabAssistant.Analysis.Ligand
 
                     contentsData = analysisDataSet.addDataSet(null, "contents");
                     contentsData.addDataSet(null, "ampoule");
-                    contentsData.setFloat("ampoule.volume", (CDouble)null, "l");
+                    contentsData.setFloat("ampoule.volume", null, "l");
                     contentsData.setInteger("ampoule.fixVolume", 0); // 0 = No
                     contentsData.setBoolean("ampoule.lockedVolume", true);
                     contentsData.addDataSet(null, "syringe");
@@ -2806,7 +2806,7 @@ namespace GaltaVan.LabAssistant.Analysis.Ligand
 		{
 			if (modelList.SelectedItem == null)
 				return;
-			ModelFile model = (ModelFile)models[(string)modelList.SelectedItem];
+			ModelFile model = models[(string)modelList.SelectedItem];
 			string title = null;
 			string language = null; 
 			try
@@ -2869,7 +2869,7 @@ namespace GaltaVan.LabAssistant.Analysis.Ligand
 		{
             if (modelList.SelectedItem == null)
                 return;
-            ModelFile model = (ModelFile)models[(string)modelList.SelectedItem];
+            ModelFile model = models[(string)modelList.SelectedItem];
             DataSet modelAnalysisData = model.headedValue.Value;
 
 			try
@@ -2892,7 +2892,7 @@ namespace GaltaVan.LabAssistant.Analysis.Ligand
 			if (modelList.SelectedItem == null)
 				return;
 			int index = modelList.SelectedIndex;
-            ModelFile model = (ModelFile)models[(string)modelList.SelectedItem];
+            ModelFile model = models[(string)modelList.SelectedItem];
 			try
 			{
 				System.IO.File.Delete(model.fileName);

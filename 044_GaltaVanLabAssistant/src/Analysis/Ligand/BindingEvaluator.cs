@@ -71,7 +71,7 @@ namespace GaltaVan.LabAssistant.Analysis.Ligand
 
 			// Titrations keep the order they were added in, which sets the order of the rows in
 			// the full equation set.
-			resultsEvaluators = (TitrationResultEvaluator[]) ArrayUtilities.Add( resultsEvaluators, trEvaluator );
+			resultsEvaluators = ArrayUtilities.Add( resultsEvaluators, trEvaluator );
         }
 
         public void addTitrationResult(TitrationResult titrationResult,
@@ -114,7 +114,7 @@ namespace GaltaVan.LabAssistant.Analysis.Ligand
                 this.titrationResult = titrationResult;
 
                 // Initialize the titration calculator
-                titrationCalculator = new TitrationCalculator((Titration)titrationResult,
+                titrationCalculator = new TitrationCalculator(titrationResult,
                                                               vesselModel,
                                                               filterTimeConstant,
                                                               initialVesselConcentrations, 

@@ -1065,7 +1065,7 @@ namespace GaltaVan.LabAssistant.Analysis.Ligand
 		private FixVolume GetPreferredFixVolume()
 		{
 			DataSet contentsDataSet = analysisDataSet.getDataSet("contents");
-			CInteger fixVolume = (CInteger) contentsDataSet.getInteger("ampoule.fixVolume");
+			CInteger fixVolume = contentsDataSet.getInteger("ampoule.fixVolume");
 			if (fixVolume != null)
 				return (FixVolume) fixVolume.intValue();
 			return FixVolume.No; 

@@ -777,7 +777,7 @@ namespace GaltaVan.LabAssistant.Analysis.Ligand
             DataSet plotsDataSet = plotDataSet.getDataSet("data.plots");
             DataSet thisplotDataSet = plotsDataSet.getDataSet(plotId);
             DataSet symbolDataSet = thisplotDataSet.getDataSet("symbol");
-            symbolDataSet.setInteger("type", (int)SymbolType.X);
+            symbolDataSet.setInteger("type", SymbolType.X);
             // The symbol style is changed directly in the plot data, giving ignored points a light
             // red X.
             symbolDataSet.setInteger("borderColor", Color.FromArgb(255, 128, 128).ToArgb());

@@ -100,7 +100,7 @@ namespace GaltaVan.LabAssistant.Analysis.Ligand
 
             internal void addUsage(Usage usage)
             {
-                this.usages = (Usage[])ArrayUtilities.Add(usages, usage);
+                this.usages = ArrayUtilities.Add(usages, usage);
             }
         }
 
@@ -133,7 +133,7 @@ namespace GaltaVan.LabAssistant.Analysis.Ligand
 
             analysedSubstance = new AnalysedSubstance(substance);
             analysedSubstance.index = this.substances.Length;
-            this.substances = (AnalysedSubstance[])ArrayUtilities.Add(this.substances, analysedSubstance);
+            this.substances = ArrayUtilities.Add(this.substances, analysedSubstance);
             this.substanceHashtable[substance] = analysedSubstance;
             return analysedSubstance;
         }

@@ -56,7 +56,7 @@ namespace GaltaVan.LabAssistant.Analysis.StabilityCriteria
             HeadedValue headed =
                 HeadedValue.readHeadedValue(stabilityCriteriaLotFile, "Lab Assistant Report Layout").HeadedValue;
             DataSet layoutContainer = headed.Value;
-            DataSet layout = (DataSet)layoutContainer.getDataSet("layout");
+            DataSet layout = layoutContainer.getDataSet("layout");
             return layout;
         }
 

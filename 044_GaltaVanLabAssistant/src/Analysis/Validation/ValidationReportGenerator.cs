@@ -106,7 +106,7 @@ namespace GaltaVan.LabAssistant.Analysis.Validation
 		/// </summary>
 		internal static DataSet GetTimeMarker(int id, VectorValue timeMarkers)
 		{
-			using ( ((Value)timeMarkers).Lock(1))
+			using ( timeMarkers.Lock(1))
 			{
 				for (int i = 0; i < timeMarkers.Count; i++)
 				{
@@ -137,7 +137,7 @@ namespace GaltaVan.LabAssistant.Analysis.Validation
 		/// </summary>
 		internal static TableSection GetSection(SectionType type, int count, TableSectionsValue tsv)
 		{
-			using ( ((Value)tsv).Lock(1))
+			using ( tsv.Lock(1))
 			{
 				int numSections = tsv.getNumSections();
 				for (int i = 0; i < numSections; i++)

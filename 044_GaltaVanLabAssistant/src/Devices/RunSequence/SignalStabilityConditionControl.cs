@@ -25,7 +25,7 @@ namespace GaltaVan.LabAssistant.Devices.RunSequence
 		public SignalStabilityConditionControl(SignalStabilityCondition item, IValidationStateProvider validationStateProvider, ISequenceOperandsProvider operandsProvider, bool readOnly)
 		{
 			// The settings back the bound controls, so they are taken before the controls exist.
-			m_settings = (SignalStabilityConditionSettings)item.Settings;
+			m_settings = item.Settings;
 
 			SuspendLayout();
 			levelRadios = new SubscriberRadioButton[] {

@@ -269,7 +269,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry
         {
             // The cache is viewed through its ExperimentControllerClientCache type to reach the
             // experiment root reference that the info page shows.
-            ExperimentRootReference root = ((ExperimentControllerClientCache)clientCache).ExperimentRootReference;
+            ExperimentRootReference root = clientCache.ExperimentRootReference;
 
             return new ExpInfoPageForm(root);
         }
@@ -439,7 +439,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry
                 if (DesignMode) return "";
                 // The message is chosen by the page that will be shown, not the current one. Going
                 // back onto AddCalorimeters removes the calorimeters that its forward step added.
-                int previousPage = ((ExperimentWizard)Wizard).GetPreviousPage();
+                int previousPage = Wizard.GetPreviousPage();
 
                 if (previousPage == WizardPageConstants.AddCalorimeters)
                 {

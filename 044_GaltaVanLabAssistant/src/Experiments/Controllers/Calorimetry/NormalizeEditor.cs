@@ -334,7 +334,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry {
 
             // Unit does not exist
             if (unit == null) {
-                MessageBox.Show((IWin32Window)unitEdit.TopLevelControl,
+                MessageBox.Show(unitEdit.TopLevelControl,
                     "The unit entered is not valid.",
                     LabAssistantCore.ApplicationName,
                     MessageBoxButtons.OK,
@@ -380,7 +380,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry {
                 unitEdit.Enabled = customValueSelected;
             }
             catch (DataSetException x) {
-                Unexpected.exception((System.Exception)x);
+                Unexpected.exception(x);
             }
             finally {
                 l.Unlock();

@@ -17,7 +17,7 @@ namespace GaltaVan.LabAssistant.Devices.DeviceTypes.FlowControllers.RunSequence
 			if (items.Length != 1)
 				return null;
 
-			IRunSequenceItem item = (IRunSequenceItem) items[0];
+			IRunSequenceItem item = items[0];
 
 			// The cast below assumes an item with these settings is always a ScanRHAction, so the
 			// two must be kept paired.

@@ -79,7 +79,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Ampoule
 
 				// With the sample already lowered there is no lowering marker, so the measuring
 				// field holds the correct-signal time and the duration controls are hidden.
-				if (((GaltaVan.DataSets.DataSetBase)clientCache.WizardSettings).getRawBoolean("sampleLowered")) {
+				if (clientCache.WizardSettings.getRawBoolean("sampleLowered")) {
 					labelAdjustMeasuring.Text = "Time when signal was considered correct:";
 					measuringTimeEdit.AbsTimeValue = GetTimeMarkerTime(SAMPLE_CORRECT_TIME_ID);
 					measuringTimeEdit.Enabled = !measuringTimeEdit.Undefined;
@@ -312,7 +312,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Ampoule
 						// When the sample was already lowered, the measuring field shows the
 						// correct-signal time; otherwise the duration is recomputed against the
 						// lowering time.
-						if (((DataSetBase)clientCache.WizardSettings).getRawBoolean("sampleLowered"))
+						if (clientCache.WizardSettings.getRawBoolean("sampleLowered"))
 							measuringTimeEdit.setDoubleValue(pos);
 						else
 							correctDurationEdit.Value = pos - measuringTimeEdit.getDoubleValue();
@@ -554,7 +554,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Ampoule
 		private void measuringTimeEdit_ValueChanged(object sender, System.EventArgs e)
 		{
 			// Mirrors the constructor: in lowered mode this field edits the correct-signal marker.
-			if (((DataSetBase)clientCache.WizardSettings).getRawBoolean("sampleLowered"))
+			if (clientCache.WizardSettings.getRawBoolean("sampleLowered"))
 				markerChanged(SAMPLE_CORRECT_TIME_ID, measuringTimeEdit.getDoubleValue());
 			else
 				markerChanged(MEASURING_TIME_ID, measuringTimeEdit.getDoubleValue());

@@ -475,7 +475,7 @@ private void updatePlotter(PlotControl plotControl, bool includeExperimentStart)
 	TablePlotter.PlotEntry entry = TablePlotter.ExtractSectionizedDefaultTablePlot(clientCache.GetCalorimeterSignalTable(0), LabAssistantResources.GetDefaultString("calorimeterSignal"));
 	plotter.AddEntry(entry);
 
-	VectorValue injections = (VectorValue)((IExtractedHistoriesProvider)clientCache.GetPumpAccessor()).GetExtractedHistory("injections").HistoryValue;
+	VectorValue injections = (VectorValue)clientCache.GetPumpAccessor().GetExtractedHistory("injections").HistoryValue;
 	entry = new TablePlotter.EventVectorPlotEntry(LabAssistantResources.GetDefaultString("injections"), injections);
 	entry.Color = Color.Cyan;
 	plotter.AddEntry(entry);

@@ -121,7 +121,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration {
 					Title = LabAssistantResources.GetDefaultString( "initialBaselineWait" );
 					UpdateMiniPlotter( true, ClientCache.StabilityShowSignalsState );
 					ShowPlotter = true;
-					baselineData = ( (CalorimetricExperimentWizard) ClientCache.Wizard ).BaselineDataProvider;
+					baselineData =  ClientCache.Wizard .BaselineDataProvider;
 					EnableTimer = ( baselineData != null );
 					break;
 
@@ -130,7 +130,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration {
 					InfoText = LabAssistantResources.GetDefaultString( "timeLeft" );
 					UpdateMiniPlotter( false, ClientCache.BaselineShowSignalsState );
 					ShowPlotter = true;
-					baselineData = ( (CalorimetricExperimentWizard) ClientCache.Wizard ).BaselineDataProvider;
+					baselineData =  ClientCache.Wizard .BaselineDataProvider;
 					EnableTimer = ( baselineData != null );
 					break;
 
@@ -151,7 +151,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration {
 					Title = LabAssistantResources.GetDefaultString( "finalBaselineWait" );
 					UpdateMiniPlotter( false, ClientCache.StabilityShowSignalsState );
 					ShowPlotter = true;
-					baselineData = ( (CalorimetricExperimentWizard) ClientCache.Wizard ).BaselineDataProvider;
+					baselineData =  ClientCache.Wizard .BaselineDataProvider;
 					EnableTimer = ( baselineData != null );
 					break;
 
@@ -160,7 +160,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration {
 					InfoText = LabAssistantResources.GetDefaultString( "timeLeft" );
 					UpdateMiniPlotter( false, ClientCache.BaselineShowSignalsState );
 					ShowPlotter = true;
-					baselineData = ( (CalorimetricExperimentWizard) ClientCache.Wizard ).BaselineDataProvider;
+					baselineData =  ClientCache.Wizard .BaselineDataProvider;
 					EnableTimer = ( baselineData != null );
 					break;
 
