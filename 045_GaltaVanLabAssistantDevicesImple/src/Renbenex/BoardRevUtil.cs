@@ -32,7 +32,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex
 				return IntEx.Undefined;
 			// 320102_91_rev_1
 			// 0123456789_12345
-			if (strRev[6] != (char)'_')
+			if (strRev[6] != '_')
 				return IntEx.Undefined;
 
 			// For "320102_91_rev_1" this reads "_r", which int.Parse rejects, so that form yields

@@ -142,13 +142,13 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex
 					stream.expectBlockBegin(1);
 					while (stream.peekBlockEnd(1) == 0)
 					{
-						int idDevice = (int)stream.readInt();
+						int idDevice = stream.readInt();
 						stream.expectDecoration(":");
 						stream.expectBlockBegin(1);
 
 						do
 						{
-							int sn = (int)stream.readInt();
+							int sn = stream.readInt();
 							Associate(idDevice, sn);
 						} while (stream.matchAndEat(","));
 

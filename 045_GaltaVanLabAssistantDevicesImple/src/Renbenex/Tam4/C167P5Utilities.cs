@@ -15,7 +15,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4
 		/// Keeps the 10 low bits, giving 1023 (0x3FF), so higher bits in the raw word never reach
 		/// the conversion.
 		/// </summary>
-		private const int P5AD_MASK = (int) ( (1 << P5AD_NUM_BITS) -1);
+		private const int P5AD_MASK =  (1 << P5AD_NUM_BITS) -1;
 		/// <summary>
 		/// Dividing by 1023 maps the full 10-bit count to 0.0..1.0, so 1023 gives exactly 1.0.
 		/// </summary>

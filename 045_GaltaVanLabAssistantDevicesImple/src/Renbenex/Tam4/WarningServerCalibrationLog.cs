@@ -185,7 +185,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4
         /// </summary>
         public CalibrationLog createSubLog(string contextDescription)
         {
-            string[] arr = (string[])ArrayUtilities.Add(m_subContext, contextDescription);
+            string[] arr = ArrayUtilities.Add(m_subContext, contextDescription);
             return new WarningServerCalibrationLog(m_warningServer, m_indirectedLog, arr);
         }
 

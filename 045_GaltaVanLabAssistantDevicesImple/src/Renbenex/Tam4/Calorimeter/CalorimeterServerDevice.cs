@@ -206,7 +206,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
 		{
 			// The type is stored as an integer. Values outside the three known types keep the name
 			// "Unknown".
-			CalorimeterType type = ( CalorimeterType )( int )calorimeterData.getRawInteger( "persistentData.publicData.calorimeterType" );
+			CalorimeterType type = ( CalorimeterType   )calorimeterData.getRawInteger( "persistentData.publicData.calorimeterType" );
 			
 			string calTypeName = "Unknown";
 			

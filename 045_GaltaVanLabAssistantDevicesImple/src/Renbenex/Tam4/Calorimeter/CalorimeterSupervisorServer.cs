@@ -187,7 +187,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
 			DataSet calData = this.device.CalData;
 			try {
 				DataSet publicData = calData.getDataSet("persistentData.publicData");
-				VectorValue tempCalVec = (VectorValue)calData
+				VectorValue tempCalVec = calData
 					.getVector("persistentData.privateData.temperatureCalibrationVector");
 				DataSet tempCalSet = calData
 					.getDataSet("persistentData.privateData.temperatureCalibration");
@@ -198,7 +198,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
 					publicData.getDataSet("adCoefficients"), "uToP",
 					this.corrConstantTemperatureSource);
 
-				VectorValue adOffsetVec = (VectorValue)tempCalSet
+				VectorValue adOffsetVec = tempCalSet
 					.getVector("adOffset");
 				TemperatureFunction offsetFun = new TemperaturePolynomialInterpolator(
 					adOffsetVec, "value", TempCorrPolyDegree);
@@ -260,7 +260,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
 					 TempCorrPolyDegree),
 					 publicData.getDataSet("temperatureDynamics"), "uHeatsinkToDT",
 					 this.corrConstantTemperatureSource);
-				VectorValue uHeatsinkOffsetVec = (VectorValue)tempCalSet
+				VectorValue uHeatsinkOffsetVec = tempCalSet
 					.getVector("uHeatsinkOffset");
 				// The heatsink offset has no public data fallback and uses 0.0 in its place.
 				this.temperatureDynamicsParameters.uHeatsinkOffset = new TemperatureConstant(
@@ -425,13 +425,13 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
 		}
 
 		internal void addCalibrationLumpListener(CalibrationLumpListener listener) {
-			calibrationLumpListeners = (CalibrationLumpListener[])ArrayUtilities.Add(
+			calibrationLumpListeners = ArrayUtilities.Add(
 				calibrationLumpListeners, listener);
 			sendReportCalibrationLump();
 		}
 
 		internal void removeCalibrationLumpListener(CalibrationLumpListener listener) {
-			calibrationLumpListeners = (CalibrationLumpListener[])ArrayUtilities.Remove(
+			calibrationLumpListeners = ArrayUtilities.Remove(
 				calibrationLumpListeners, listener);
 			sendReportCalibrationLump();
 		}
@@ -2290,7 +2290,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
 					ConvertGuidToString(guidResults));
 				// Method None is stored as a null integer.
 				if (method == CalorimeterGainCalibrationMethod.None) {
-					_linTransformData.setInteger("methodLastCalibration", (CInteger)null);
+					_linTransformData.setInteger("methodLastCalibration", null);
 				} else {
 					_linTransformData.setInteger("methodLastCalibration", (int)method);
 				}
@@ -3582,7 +3582,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
 				this.heaterId = heaterId;
 				this.power = power;
 				this.listener = listener;
-				owner.clientSponsor.Register((MarshalByRefObject)listener);
+				owner.clientSponsor.Register(listener);
 			}
 
 			/// <summary>
@@ -3620,7 +3620,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
 							this.power, duration, calibrationHeater));
 
 				} finally {
-					owner.clientSponsor.Unregister((MarshalByRefObject)listener);
+					owner.clientSponsor.Unregister(listener);
 				}
 			}
 		}

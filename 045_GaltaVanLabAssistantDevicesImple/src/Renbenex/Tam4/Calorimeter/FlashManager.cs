@@ -265,7 +265,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
 			if(guidSync!=Guid.Empty)
 				flashRoot.setString("flashInfo.guidSync", guidSync.ToString());
 			else
-				flashRoot.setString("flashInfo.guidSync", (string)null);
+				flashRoot.setString("flashInfo.guidSync", null);
 			flashRoot.SetTime("flashInfo.timeSync", timeSync);
 
 			// Entries are clones, so later edits to the device data do not alter this image.
@@ -274,14 +274,14 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
 				flashRoot.addValue((Value)root.getValue("persistentData.publicData."+key).Clone(), key);
 
 			DataSet tempCalData=root.getDataSet("persistentData.privateData.temperatureCalibration");
-			DataSet flashTempCalData=flashRoot.addDataSet((string)null, "tempCalData");
+			DataSet flashTempCalData=flashRoot.addDataSet(null, "tempCalData");
 			// The two temperature vectors are stored as strings; FlashReader.TransferTempCalVec
 			// accepts only this string form back.
 			flashTempCalData.setString("uHeatsinkOffset", TemperatureRangeCalibrationDefs.GetCalibrationVecStringRep(tempCalData.getVector("uHeatsinkOffset")));
 			flashTempCalData.setString("adOffset", TemperatureRangeCalibrationDefs.GetCalibrationVecStringRep(tempCalData.getVector("adOffset")));
 
 			StringDatasetOutputStream stream=new StringDatasetOutputStream();
-			flashRoot.write(stream, PlainWriteContext.WriteContext, "data", (string)null);
+			flashRoot.write(stream, PlainWriteContext.WriteContext, "data", null);
 
 			return new FlashData(stream.ToString(), guidSync, timeSync);
 		}

@@ -226,7 +226,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
 			// Decides once whether controlled mode can drive a regulation target or must fall back
 			// to sending an offset.
 			m_rpcImplementsSetRegulationTarget = 
-			  ((RPC)calorimeterRPC).implements("SetRegulationTarget");
+			  calorimeterRPC.implements("SetRegulationTarget");
 		}
 		#endregion  
 

@@ -56,27 +56,27 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
 
 					nullable = iniFile.ReadDoubleAndConvert("tam4_calorimeter_gain_ratio", "start_wait", IniFile.TimeUnits.Seconds);
 					if (nullable.HasValue){
-						this.start_time = (double)nullable.Value;
+						this.start_time = nullable.Value;
 					}
 
 					nullable = iniFile.ReadDoubleAndConvert("tam4_calorimeter_gain_ratio", "end_wait", IniFile.TimeUnits.Seconds);
 					if (nullable.HasValue){
-						this.end_time = (double)nullable.Value;
+						this.end_time = nullable.Value;
 					}
 					
 					nullable = iniFile.ReadDoubleAndConvert("tam4_calorimeter_gain_ratio", "gain_change_wait_duration", IniFile.TimeUnits.Seconds);
 					if (nullable.HasValue){
-						this.GainChangeWaitDuration = (double)nullable.Value;
+						this.GainChangeWaitDuration = nullable.Value;
 					}
 
 					nullable = iniFile.ReadDoubleAndConvert("tam4_calorimeter_gain_ratio", "output_change_wait_duration", IniFile.TimeUnits.Seconds);
 					if (nullable.HasValue){
-						this.OutputChangeWaitDuration = (double)nullable.Value;
+						this.OutputChangeWaitDuration = nullable.Value;
 					}
 
 					nullable = iniFile.ReadDoubleAndConvert("tam4_calorimeter_gain_ratio", "non_sloped_output_change_wait_duration", IniFile.TimeUnits.Seconds);
 					if (nullable.HasValue){
-						this.NonSlopedOutputChangeWaitDuration = (double)nullable.Value;
+						this.NonSlopedOutputChangeWaitDuration = nullable.Value;
 					}
 				} 
 			}catch (Exception e) {

@@ -276,7 +276,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
 						}
 					}
 					else {
-						timeFirstZeroReadout = (double)time;
+						timeFirstZeroReadout = time;
 						return;
 					}
 				}
@@ -434,7 +434,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
 					if (!hasTimeLastSeparate)
 						return DoubleEx.Undefined;
 
-					return (double)adLastSeparate;
+					return adLastSeparate;
 				}
 			}
 

@@ -303,7 +303,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
 					DataSet heaterAdData = calorimeterData.getDataSet( "persistentData.publicData.heaterAdData" );
 					// Cleared first so a failure partway through leaves no calibration time next
 					// to partly written constants.
-					heaterAdData.setTime( "timeLastCalibration", (CDouble)null );
+					heaterAdData.setTime( "timeLastCalibration", null );
 
 					using(AcquiredLock l = heaterAdData.Lock( LockType.WRITE ))
 					{

@@ -491,7 +491,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
 									if (!double.IsNaN(temperature))
 										data.setFloat("temperatureLastCalibration", (DoubleEx)temperature);
 									else
-										data.setFloat("temperatureLastCalibration", (CDouble)null);
+										data.setFloat("temperatureLastCalibration", null);
 								}
 								finally
 								{

@@ -271,7 +271,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
 					}
 					else
 					{
-						DataSet gainData = (DataSet)server.device.calorimeterData.getDataSet(
+						DataSet gainData = server.device.calorimeterData.getDataSet(
 							"persistentData.publicData.adCoefficients.loGainData");
 						gain = gainData.getRawFloat("gain");
 					}
@@ -423,7 +423,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
 				}
 				else
 				{
-					DataSet gainData = (DataSet)server.device.calorimeterData.getDataSet(
+					DataSet gainData = server.device.calorimeterData.getDataSet(
 						"persistentData.publicData.adCoefficients.loGainData");
 					loGainAdditionalOffsetUv = gainData.getRawFloat("adAdditionalOffset");
 				}
@@ -437,7 +437,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
 				try {
 					if(results != null)
 					{
-						DataSet calData = (DataSet)data.getDataSet("persistentData.publicData.adCoefficients");
+						DataSet calData = data.getDataSet("persistentData.publicData.adCoefficients");
 						DoubleEx temperature = DoubleUtilities.DoubleExFromDouble(server.getTemperature(AbsTime.Undefined));
 						if(temperature.Valid)
 						{

@@ -582,7 +582,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
 		private double CalculateHeaterPower(int indexHeater, double intDa, double heaterResistance, double currentReference) {
 			intDa = DoubleUtilities.clamp(intDa, 0, MockCalorimeter.DA16MaxValue);
 			HeaterSetting setting = heaterSettings[indexHeater];
-			double scaledDA = intDa/(double)MockCalorimeter.DA16MaxValue;
+			double scaledDA = intDa/DA16MaxValue;
 			double gain = setting.m_daGain/(double)(DA12MaxValue);
 			double offset = setting.m_daOffset/(double)(DA12MaxValue);
 			double U_offset = offset*currentReference;

@@ -590,7 +590,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
 				// 2047 + nSteps, then restarts. Each code is checked for a round trip through
 				// float conversion.
 				int daRead = 2047 + currentStep - nSteps;
-				double uDa = (double)daRead / 4095.0;
+				double uDa = daRead / 4095.0;
 				uDa *= 1.000001;
 				float daDouble = (float)(uDa / 0.5 - 1.0);
 				server.calorimeterRPC.setCoolerDA(daDouble);
@@ -1052,7 +1052,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
 			double uOut = (output + 1.0) * 0.5;
 			uOut = DoubleUtilities.clamp(uOut, 0.0, 1.0);
 			int daOut = (int)(uOut * 4095.0);
-			double qu = (double)daOut / 4095.0 * 2.0 - 1.0;
+			double qu = daOut / 4095.0 * 2.0 - 1.0;
 			return qu;
 		}
 
@@ -1284,7 +1284,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
 		}
 
 		private const int ILLEGAL_OUTPUT = -73;
-		const int ILLEGAL_MEASUREMENT_MASK = unchecked((int)0x7FFFFFFF);
+		const int ILLEGAL_MEASUREMENT_MASK = unchecked(0x7FFFFFFF);
 
 		private const double MAX_DT_FORESIGHT = 5.0; // [K]
 

@@ -493,14 +493,14 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
                         if (timeCalibrationStarted.Valid)
                             tdData.setTime("timeLastCalibration", timeCalibrationStarted.ToDouble());
                         else
-                            tdData.setTime("timeLastCalibration", (CDouble)null);
+                            tdData.setTime("timeLastCalibration", null);
 
                         // Read at the end of the run, not at its start; NaN is stored as null.
                         double temperature = server.getTemperature(AbsTime.Undefined);
                         if (!double.IsNaN(temperature))
                             tdData.setFloat("temperatureLastCalibration", temperature);
                         else
-                            tdData.setFloat("temperatureLastCalibration", (CDouble)null);
+                            tdData.setFloat("temperatureLastCalibration", null);
 					}
 				}
 			}
@@ -1139,7 +1139,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
 		/// </summary>
 		private PeltierElementType GetAmpoulePeltierElementType()
 		{
-			IntEx ampoulePeltierTypeEx = (GaltaVan.Util.IntEx) server.device.CalData.GetIntEx("persistentData.publicData.ampoulePeltierType");
+			IntEx ampoulePeltierTypeEx = server.device.CalData.GetIntEx("persistentData.publicData.ampoulePeltierType");
 			// Stored values that are missing or outside the enum map to Unknown rather than being
 			// cast to an undefined enum value.
 			if (ampoulePeltierTypeEx.Valid && System.Enum.IsDefined(typeof(PeltierElementType), ampoulePeltierTypeEx.Value))

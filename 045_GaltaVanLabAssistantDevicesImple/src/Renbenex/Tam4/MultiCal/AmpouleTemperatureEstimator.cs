@@ -152,25 +152,25 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal
 			if (!isCollectingNonDiffSignal)
 				return;
 
-			double tempUA =            (((MultiSample)(e)).GetValueOf(COLUMN_UA));
-			double tempUB =            (((MultiSample)(e)).GetValueOf(COLUMN_UB));
-			double temperatureDiff =   (((MultiSample)(e)).GetValueOf(COLUMN_U_AMPOULE_A_MINUS_B));
-			double temperatureBath =   (((MultiSample)(e)).GetValueOf(COLUMN_TEMPERATURE_BATH));
+			double tempUA =            (e.GetValueOf(COLUMN_UA));
+			double tempUB =            (e.GetValueOf(COLUMN_UB));
+			double temperatureDiff =   (e.GetValueOf(COLUMN_U_AMPOULE_A_MINUS_B));
+			double temperatureBath =   (e.GetValueOf(COLUMN_TEMPERATURE_BATH));
 
-			double temperatureHeatsink = heatsinkEstimator.Iterate(((MultiSample)(e)).Time, temperatureBath, tempUA, tempUB);
+			double temperatureHeatsink = heatsinkEstimator.Iterate(e.Time, temperatureBath, tempUA, tempUB);
 
 			// ampoule B slowly settles to the heatsink temperature if no heat flows
-			double tempAmpouleB = ampouleBEstimator.Iterate(((MultiSample)(e)).Time, tempUB, temperatureHeatsink);
+			double tempAmpouleB = ampouleBEstimator.Iterate(e.Time, tempUB, temperatureHeatsink);
 
 			// fast-changing (direct) estimate of ampoule A temperature
-			double uAToDT = evaluateConstant(uAToDTConstant, 0, (((MultiSample)(e)).Time));
+			double uAToDT = evaluateConstant(uAToDTConstant, 0, (e.Time));
 			// Ampoule A is ampoule B plus the scaled differential signal, e.g. B = 25.000, diff =
 			// 0.002, uAToDT = 0.5 gives A = 25.001.
 			double tempAmpouleA = tempAmpouleB + temperatureDiff * uAToDT;
 
 			AmpouleTemperature estimate = new AmpouleTemperature(tempAmpouleA, tempAmpouleB);
 
-			server.ReportAmpouleTemperature(IndexCalorimeter, (((MultiSample)(e)).Time), temperatureHeatsink, estimate);
+			server.ReportAmpouleTemperature(IndexCalorimeter, (e.Time), temperatureHeatsink, estimate);
 		}
 
 		// Invoked by sampler, actual estimation method.
@@ -178,8 +178,8 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal
 			if (isCollectingNonDiffSignal)
 				return;
 
-			double temperatureDiff = (((MultiSample)(e)).GetValueOf(COLUMN_U_AMPOULE_A_MINUS_B));
-			double temperatureBath = (((MultiSample)(e)).GetValueOf(COLUMN_TEMPERATURE_BATH  ));
+			double temperatureDiff = (e.GetValueOf(COLUMN_U_AMPOULE_A_MINUS_B));
+			double temperatureBath = (e.GetValueOf(COLUMN_TEMPERATURE_BATH  ));
 
 			double tempAmpouleB =   ampouleBEstimator.Value;
 			double temperatureHeatsink = heatsinkEstimator.HeatsinkTemperature;
@@ -191,7 +191,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal
 			// B signal.
 			double diffAB = tempAmpouleB - temperatureHeatsink;
 			if (DoubleUtilities.IsValid(diffAB)) {
-				double uBToDT = evaluateConstant(uBToDTConstant, 0, (((MultiSample)(e)).Time));
+				double uBToDT = evaluateConstant(uBToDTConstant, 0, (e.Time));
 				if (uBToDT > 0)
 					uAB = diffAB / uBToDT;
 			}
@@ -199,16 +199,16 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal
 			// Rebuilds the ampoule A signal as the ampoule B signal plus the measured A-minus-B
 			// difference.
 			double signalUAToUB = uAB + temperatureDiff;
-			double tempEstimatedHeatsink = heatsinkEstimator.Iterate(((MultiSample)(e)).Time, temperatureBath, signalUAToUB, uAB);
+			double tempEstimatedHeatsink = heatsinkEstimator.Iterate(e.Time, temperatureBath, signalUAToUB, uAB);
 			// The overload without uB is used here; ampoule B just relaxes toward the heatsink
 			// estimate.
-			double tempEstimatedAmpouleB = ampouleBEstimator.Iterate(((MultiSample)(e)).Time, tempEstimatedHeatsink);
+			double tempEstimatedAmpouleB = ampouleBEstimator.Iterate(e.Time, tempEstimatedHeatsink);
 
-			double uAToDT = evaluateConstant(uAToDTConstant, 0, (((MultiSample)(e)).Time));
+			double uAToDT = evaluateConstant(uAToDTConstant, 0, (e.Time));
 			double tempEstimatedAmpouleA = tempEstimatedAmpouleB + temperatureDiff * uAToDT;
 			AmpouleTemperature estimate = new AmpouleTemperature(tempEstimatedAmpouleA, tempEstimatedAmpouleB);
 
-			server.ReportAmpouleTemperature(IndexCalorimeter, (((MultiSample)(e)).Time), tempEstimatedHeatsink, estimate);
+			server.ReportAmpouleTemperature(IndexCalorimeter, (e.Time), tempEstimatedHeatsink, estimate);
 		}
 
 

@@ -84,9 +84,9 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal
 			/// </summary>
 			protected void Copy (DataSet src, DataSet dst, string key)
 			{
-				Value value = ((ValueParentValue)src).getValue (key);
+				Value value = src.getValue (key);
 				Value clone = (Value)value.Clone ();
-				((DataSetBase)dst).addValue (clone, key);
+				dst.addValue (clone, key);
 			}
 
 			/// <summary>
@@ -156,8 +156,8 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal
 			protected string WriteFlashData (MultiCalorimeterServerDevice.ADReference adReference, DataSet flashData, string keyRoot)
 			{
 				StringDatasetOutputStream datasetOutputStream = new StringDatasetOutputStream ();
-				((Value)flashData).write ((DatasetOutputStream)datasetOutputStream, (WriteContext)PlainWriteContext.WriteContext,
-					"data", (string)null);
+				flashData.write (datasetOutputStream, PlainWriteContext.WriteContext,
+					"data", null);
 				string strRep = datasetOutputStream.ToString ();
 				return this.WriteFlashString (adReference, strRep);
 			}
@@ -186,7 +186,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal
 					MultiCalorimeterServerDevice.ADReference adReference = m_owner.m_server.device.GetADReference (m_indexCalorimeter);
 					if (!m_owner.m_server.IsChannelSetup(m_indexCalorimeter) || adReference == null)
 					{
-						ReportError ("Unknown calorimeter: " + (object)m_indexCalorimeter);
+						ReportError ("Unknown calorimeter: " + m_indexCalorimeter);
 						return;
 					}
 
@@ -195,9 +195,9 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal
 					DataSet publicADHardwareData = m_owner.m_server.device.GetPublicADHardwareData (m_indexCalorimeter);
 
 					DataSet dataSet = new DataSet();
-					DataSet flashInfoDS = ((DataSetBase)dataSet).addDataSet ((string)null, "flashInfo");
+					DataSet flashInfoDS = dataSet.addDataSet (null, "flashInfo");
 					AbsTime absTime = AbsTime.Undefined;
-					((DataSetBase)flashInfoDS).SetTime ("timeSync", absTime);
+					flashInfoDS.SetTime ("timeSync", absTime);
 
 					this.Copy (privateADHardwareData, dataSet, "temperatureCalibrationVector");
 
@@ -263,7 +263,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal
 					MultiCalorimeterServerDevice.ADReference adReference1 = m_owner.m_server.device.GetADReference (m_indexCalorimeter);
 					if (!this.m_owner.m_server.IsChannelSetup(m_indexCalorimeter) || adReference1 == null)
 					{
-						ReportError ("Unknown calorimeter: " + (object)m_indexCalorimeter);
+						ReportError ("Unknown calorimeter: " + m_indexCalorimeter);
 						return;
 					}
 
@@ -282,10 +282,10 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal
 					DataSet publicADHardwareData = m_owner.m_server.device.GetPublicADHardwareData (m_indexCalorimeter);
 
 					DataSet dataSet = new DataSet ();
-					DataSet flashInfoDS = ((DataSetBase)dataSet).addDataSet ((string)null, "flashInfo");
+					DataSet flashInfoDS = dataSet.addDataSet (null, "flashInfo");
 
 					AbsTime absTime = AbsTime.Undefined;
-					((DataSetBase)flashInfoDS).SetTime ("timeSync", absTime);
+					flashInfoDS.SetTime ("timeSync", absTime);
 					this.Copy (publicADHardwareData, dataSet, "pressureSensor");
 					string strRep = WriteFlashData (adReference1_1, dataSet, KeyCalorimeterRoot);
 					if (strRep == null)
@@ -337,42 +337,42 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal
 			/// </summary>
 			protected void TransferValue (DataSet srcDataset, DataSet dstDataset, string path)
 			{
-				Value valueWeak = ((ValueParentValue)srcDataset).getValueWeak (path);
+				Value valueWeak = srcDataset.getValueWeak (path);
 				if(valueWeak == null)
 					return;
 				if(valueWeak is FloatValue)
 				{
-					((DataSetBase)dstDataset).setFloat (path, ((DataSetBase)srcDataset).getFloat (path));
+					dstDataset.setFloat (path, srcDataset.getFloat (path));
 				}
 				else if(valueWeak is IntegerValue)
 				{
-					((DataSetBase)dstDataset).SetIntEx (path, ((DataSetBase)srcDataset).GetIntEx (path));
+					dstDataset.SetIntEx (path, srcDataset.GetIntEx (path));
 				}
 				else if(valueWeak is BooleanValue)
 				{
-					((DataSetBase)dstDataset).setBoolean (path, ((DataSetBase)srcDataset).getBoolean (path));
+					dstDataset.setBoolean (path, srcDataset.getBoolean (path));
 				}
 				else if(valueWeak is StringValue)
 				{
-					((DataSetBase)dstDataset).setString (path, ((DataSetBase)srcDataset).getString (path));
+					dstDataset.setString (path, srcDataset.getString (path));
 				}
 				else
 				{
 					if(!(valueWeak is DataSet))
 						throw new DataSetException ("Valuetype not handled");
-					DataSet dataSet1 = ((DataSetBase)srcDataset).getDataSet (path);
+					DataSet dataSet1 = srcDataset.getDataSet (path);
 					DataSet dataSet2;
-					if(((DataSetBase)dstDataset).exists (path))
+					if(dstDataset.exists (path))
 					{
-						dataSet2 = ((DataSetBase)dstDataset).getDataSet (path);
+						dataSet2 = dstDataset.getDataSet (path);
 					}
 					else
 					{
-						dataSet2 = ((DataSetBase)dstDataset).addDataSet (path, ((ValueParentValue)srcDataset).getLocalizedName (path));
+						dataSet2 = dstDataset.addDataSet (path, srcDataset.getLocalizedName (path));
 					}
-					foreach (string key in ((DataSetBase)dataSet1).getKeys ())
+					foreach (string key in dataSet1.getKeys ())
 					{
-						this.TransferValue ((DataSet)dataSet1, dataSet2, key);
+						this.TransferValue (dataSet1, dataSet2, key);
 					}
 				}
 			}
@@ -427,7 +427,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal
 				{
 					using (StringDatasetInputStream datasetInputStream = new StringDatasetInputStream (strRep))
 					{
-						NamedValue namedValue = DataTypeManager.readValue ((DatasetInputStream)datasetInputStream);
+						NamedValue namedValue = DataTypeManager.readValue (datasetInputStream);
 
 						if (namedValue == null || !(namedValue.Value is DataSet))
 						{
@@ -441,7 +441,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal
 						if (namedValue.Key != expectedKeyRoot)
 						{
 							ReportError (string.Format ("Data key mismatch. Probably the wrong type of data. Key:\"{0}. ExpectedKey:{1}",
-								(object)namedValue.Key, (object)expectedKeyRoot));
+								namedValue.Key, expectedKeyRoot));
 							return null;
 						}
 
@@ -491,7 +491,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal
 					MultiCalorimeterServerDevice.ADReference adReference = m_owner.m_server.device.GetADReference (m_indexCalorimeter);
 					if (!m_owner.m_server.IsChannelSetup(m_indexCalorimeter) || adReference == null)
 					{
-						ReportError ("Unknown calorimeter: " + (object)m_indexCalorimeter);
+						ReportError ("Unknown calorimeter: " + m_indexCalorimeter);
 						return;
 					}
 
@@ -511,12 +511,12 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal
 						// If the flash holds no timeSync, the calibration times are set to
 						// Undefined.
 						AbsTime one = AbsTime.Undefined;
-						if (((DataSetBase)flashDataset).isDefined ("flashData.timeSync"))
+						if (flashDataset.isDefined ("flashData.timeSync"))
 						{
-							one = ((DataSetBase)flashDataset).GetTime ("flashData.timeSync");
+							one = flashDataset.GetTime ("flashData.timeSync");
 						}
-						VectorValue vector1 = ((DataSetBase)flashDataset).getVector ("temperatureCalibrationVector");
-						VectorValue vector2 = ((DataSetBase)privateADHardwareData).getVector ("temperatureCalibrationVector");
+						VectorValue vector1 = flashDataset.getVector ("temperatureCalibrationVector");
+						VectorValue vector2 = privateADHardwareData.getVector ("temperatureCalibrationVector");
 
 						int index;
 						// The vector is cleared and refilled under one lock, so other users of the
@@ -536,43 +536,43 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal
 							using(AcquiredLock l = vector2.lockNonRecursive(1))
 							{
 								DataSet dataSet1 = (DataSet)vector2[vector2.Count - 1];
-								double rawFloat1 = ((DataSetBase)dataSet1).getRawFloat ("temperature");
+								double rawFloat1 = dataSet1.getRawFloat ("temperature");
 
 								DataSet dataSet3;
-								if(((DataSetBase)dataSet1).exists ("adData"))
+								if(dataSet1.exists ("adData"))
 								{
-									dataSet3 = ((DataSetBase)dataSet1).getDataSet ("adData");
-									double rawFloat2 = ((DataSetBase)dataSet3).getRawFloat ("uToP");
-									double rawFloat3 = ((DataSetBase)dataSet3).getRawFloat ("offset");
+									dataSet3 = dataSet1.getDataSet ("adData");
+									double rawFloat2 = dataSet3.getRawFloat ("uToP");
+									double rawFloat3 = dataSet3.getRawFloat ("offset");
 
 									m_owner.m_server.setAdData (m_indexCalorimeter, rawFloat3, rawFloat2, UserId.Empty, Guid.Empty,
 										MultiCalGainCalibrationMethod.Invalid, one, rawFloat1);
 								}
 
-								if(((DataSetBase)dataSet1).exists ("daData"))
+								if(dataSet1.exists ("daData"))
 								{
-									DataSet dataSet2 = ((DataSetBase)dataSet1).getDataSet ("daData");
-									DataSet dataSet4 = ((DataSetBase)publicADHardwareData).getDataSet ("daData");
+									DataSet dataSet2 = dataSet1.getDataSet ("daData");
+									DataSet dataSet4 = publicADHardwareData.getDataSet ("daData");
 									TransferValue (dataSet2, dataSet4, "A.daSpan");
 									TransferValue (dataSet2, dataSet4, "A.resistance");
 									TransferValue (dataSet2, dataSet4, "B.daSpan");
 									TransferValue (dataSet2, dataSet4, "B.resistance");
-									((DataSetBase)publicADHardwareData).setFloat ("daData.temperatureLastCalibration", (GaltaVan.Util.DoubleEx)(double)rawFloat1);
-									((DataSetBase)publicADHardwareData).SetTime ("daData.timeLastCalibration", one);
+									publicADHardwareData.setFloat ("daData.temperatureLastCalibration", (GaltaVan.Util.DoubleEx)(double)rawFloat1);
+									publicADHardwareData.SetTime ("daData.timeLastCalibration", one);
 								}
 
-								if(((DataSetBase)dataSet1).exists ("temperatureDynamics"))
+								if(dataSet1.exists ("temperatureDynamics"))
 								{
-									DataSet dataSet2 = ((DataSetBase)dataSet1).getDataSet ("temperatureDynamics");
-									DataSet dataSet4 = ((DataSetBase)publicADHardwareData).getDataSet ("temperatureDynamics");
+									DataSet dataSet2 = dataSet1.getDataSet ("temperatureDynamics");
+									DataSet dataSet4 = publicADHardwareData.getDataSet ("temperatureDynamics");
 									TransferValue (dataSet2, dataSet4, "uAToDT");
 									TransferValue (dataSet2, dataSet4, "uBToDT");
 									TransferValue (dataSet2, dataSet4, "uAToDTDt");
 									TransferValue (dataSet2, dataSet4, "uBToDTDt");
 									TransferValue (dataSet2, dataSet4, "DTBathToDTDt");
 									TransferValue (dataSet2, dataSet4, "tauB");
-									((DataSetBase)dataSet4).setFloat ("temperatureLastCalibration", (GaltaVan.Util.DoubleEx)(double)rawFloat1);
-									((DataSetBase)dataSet4).SetTime ("timeLastCalibration", one);
+									dataSet4.setFloat ("temperatureLastCalibration", (GaltaVan.Util.DoubleEx)(double)rawFloat1);
+									dataSet4.SetTime ("timeLastCalibration", one);
 								}
 							}
 						}
@@ -629,7 +629,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal
 					MultiCalorimeterServerDevice.ADReference adReference = m_owner.m_server.device.GetADReference (m_indexCalorimeter);
 					if (!this.m_owner.m_server.IsChannelSetup(this.m_indexCalorimeter) || adReference == null)
 					{
-						ReportError ("Unknown calorimeter: " + (object)m_indexCalorimeter);
+						ReportError ("Unknown calorimeter: " + m_indexCalorimeter);
 						return;
 					}
 
@@ -655,9 +655,9 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal
 						DataSet publicADHardwareData = m_owner.m_server.device.GetPublicADHardwareData (m_indexCalorimeter);
 
 						AbsTime one = AbsTime.Undefined;
-						if (((DataSetBase)flashDataset).isDefined ("flashData.timeSync"))
+						if (flashDataset.isDefined ("flashData.timeSync"))
 						{
-							one = ((DataSetBase)flashDataset).GetTime ("flashData.timeSync");
+							one = flashDataset.GetTime ("flashData.timeSync");
 						}
 
 						TransferValue (flashDataset, publicADHardwareData, "pressureSensor");

@@ -569,7 +569,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal
             // The mean of NUM_REQUIRED_READOUTS values goes into the current cell, and
             // m_sampleDone lets the sequence continue.
             if (nReadouts >= NUM_REQUIRED_READOUTS) {
-                double av = sumReadouts / (double)(nReadouts);
+                double av = sumReadouts / nReadouts;
                 if (intIndexMeasuredCalorimeter >= 0)
                     readouts[intIndexMeasuredCalorimeter][state] = av;
                 m_sampleDone = true;

@@ -283,7 +283,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal {
                 // The DA code (0..4095) becomes a voltage over hwDaSpan, and power is V²/R.
                 // Example: 4095 gives 2.76 V and about 0.0382 W into 199.3 ohm. bHeater true
                 // drives heater B, false drives heater A.
-                double d = (double)value * owner.hwDaSpan / 4095;
+                double d = value * owner.hwDaSpan / 4095;
                 double r = d * d / owner.hwHeaterResistance;
                 if (bHeater) {
                     this.outputHeaterB = r;

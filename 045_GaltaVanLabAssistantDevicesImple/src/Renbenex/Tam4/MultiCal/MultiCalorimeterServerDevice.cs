@@ -1027,7 +1027,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal
 			deviceImpl = new MultiCalorimeterDeviceImpl(this);
 			m_rpcSnooper = new RPCSnooper(this);
 
-			DataSetBase privateDataset = (DataSetBase)(PersistentData);
+			DataSetBase privateDataset = PersistentData;
 			VectorValue warningList = privateDataset.getVector("privateData.warningList");
 			m_warningServer = new WarningServerImpl(warningList, this, deviceImpl);
 
@@ -1197,7 +1197,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal
 						idThermostat = ((ServerDevice)thermostat).IdDevice;
 					}
 
-					((DataSetBase) VolatileData).setString("publicData.idThermostat", idThermostat);
+					VolatileData.setString("publicData.idThermostat", idThermostat);
 				}
 			}
 			catch (Exception e)
@@ -1373,7 +1373,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal
 		internal void UpdateUIAssembly(int indexCalorimeter)
 		{
 			// set Calorimeter parameters only
-			DataSet uiAssembly = ((DataSetBase)VolatileData).getDataSet("publicData.uiAssemblies.calorimeters[" + indexCalorimeter + "]");
+			DataSet uiAssembly = VolatileData.getDataSet("publicData.uiAssemblies.calorimeters[" + indexCalorimeter + "]");
 
 			DataSet publicHardwareData = GetPublicADHardwareData(indexCalorimeter);
 			if (publicHardwareData == null)
@@ -1381,7 +1381,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal
 				return;
 			}
 
-			DataSet linTransformationData = (DataSet)(publicHardwareData.getDataSet("linTransformData"));
+			DataSet linTransformationData = publicHardwareData.getDataSet("linTransformData");
 
 			FloatValue gainToSet = (FloatValue)(linTransformationData.getValue("gain"));
 			FloatValue offsetToSet = (FloatValue)(linTransformationData.getValue("unregulated.offset"));
@@ -1876,7 +1876,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal
 		// Reads serials from RPC and updates datavalues
 		private void ReconstructSerialNos()
 		{
-			VectorValue unitHardwareDataVector = ((DataSetBase)PersistentData).getVector(unitHardwareVectorPath);
+			VectorValue unitHardwareDataVector = PersistentData.getVector(unitHardwareVectorPath);
 
 			bool hasSerials = false;
 			for (int i = 0; i < unitHardwareDataVector.Count; i++)
@@ -2148,9 +2148,9 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal
 		// It may be moved back into the device at any time.
 		private void OrderHardwareVectors()
 		{
-			VectorValue unitHardwareDataVector = ((DataSetBase)PersistentData).getVector(unitHardwareVectorPath);
-			VectorValue publicHardwareDataSubVectors = ((DataSetBase)PersistentData).getVector(publicADHardwareVectorPath);
-			VectorValue privateHardwareDataSubVectors = ((DataSetBase)PersistentData).getVector(privateADHardwareVectorPath);
+			VectorValue unitHardwareDataVector = PersistentData.getVector(unitHardwareVectorPath);
+			VectorValue publicHardwareDataSubVectors = PersistentData.getVector(publicADHardwareVectorPath);
+			VectorValue privateHardwareDataSubVectors = PersistentData.getVector(privateADHardwareVectorPath);
 
 			for (int i = 0; i < m_rpcSNs.Length; i++) 
 			{
@@ -2385,7 +2385,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal
 		internal string GetPathPublicADHardwareData(int indexCalorimeter)
 		{
 			DataSet dataSet = GetPublicADHardwareData(indexCalorimeter);
-			VectorValue vector = ((DataSetBase)PersistentData).getVector(publicADHardwareVectorPath);
+			VectorValue vector = PersistentData.getVector(publicADHardwareVectorPath);
 
 			// Yeah, yeah, O(C^2)...
 			for (int indexRPC = 0; indexRPC < vector.Count; indexRPC++)

@@ -2525,7 +2525,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal
 				if( enabled )
 				{
 					var indices = new IntVector();
-					((List<int>)indices).Add( indexCalorimeter );
+					indices.Add( indexCalorimeter );
 					device.InitInternalIds( indices );
 				}
 

@@ -599,7 +599,7 @@ using System;
         // Indices arrive as int16 and are widened to int, so any int16 value, negative ones
         // included, reaches the implementation unchecked.
         int _indexCalorimeter = _input.readInt16();
-        string response_ = owner.readCalorimeterInfo((int)_indexCalorimeter);
+        string response_ = owner.readCalorimeterInfo(_indexCalorimeter);
         // The string result must be appended here; the declared return type "TStr" demands exactly
         // one string.
         output.appendString(response_);
@@ -615,7 +615,7 @@ using System;
         int _indexCalorimeter = _input.readInt16();
         // The index has to be read before info, matching the order in the registration.
         string _info = _input.readString();
-        owner.writeCalorimeterInfo((int)_indexCalorimeter,_info);
+        owner.writeCalorimeterInfo(_indexCalorimeter,_info);
       }
     }
     
@@ -669,7 +669,7 @@ using System;
         // The two bool reads must keep the order bothSides, then tweak.
         bool _bothSides = _input.readBoolean();
         bool _tweak = _input.readBoolean();
-        owner.startGainCalibration((int)_indexCalorimeter,(bool)_bothSides,(bool)_tweak);
+        owner.startGainCalibration(_indexCalorimeter,_bothSides,_tweak);
       }
     }
     
@@ -680,7 +680,7 @@ using System;
       public void invoke(ExtractBuffer _input)
       {
         int _indexCalorimeter = _input.readInt16();
-        owner.stopGainCalibration((int)_indexCalorimeter);
+        owner.stopGainCalibration(_indexCalorimeter);
       }
     }
     
@@ -695,7 +695,7 @@ using System;
         int _side = _input.readInt16();
         double _power = _input.readDouble();
         double _duration = _input.readDouble();
-        owner.StartStaticCalibration((int)_indexCalorimeter,(int)_side,(double)_power,(double)_duration);
+        owner.StartStaticCalibration(_indexCalorimeter,_side,(double)_power,(double)_duration);
       }
     }
     
@@ -706,7 +706,7 @@ using System;
       public void invoke(ExtractBuffer _input)
       {
         int _indexCalorimeter = _input.readInt16();
-        owner.StopStaticCalibration((int)_indexCalorimeter);
+        owner.StopStaticCalibration(_indexCalorimeter);
       }
     }
     
@@ -728,7 +728,7 @@ using System;
       public void invoke(ExtractBuffer _input, BuildBuffer output)
       {
         int _indexCalorimeter = _input.readInt16();
-        Int32 response_ = owner.ReverseLookupCalorimeter((int)_indexCalorimeter);
+        Int32 response_ = owner.ReverseLookupCalorimeter(_indexCalorimeter);
         // The result is written as int32 to match the "int32" return declared for
         // ReverseLookupCalorimeter. A result of -1 means no lookup was possible.
         output.appendInt32(response_);
@@ -743,7 +743,7 @@ using System;
       {
         int _indexRPC = _input.readInt16();
         int _indexAd = _input.readInt16();
-        int response_ = owner.LookupCalorimeter((int)_indexRPC,(int)_indexAd);
+        int response_ = owner.LookupCalorimeter(_indexRPC,_indexAd);
         // The result is written as int16, so a -1 for "no lookup" fits, and the int16 width is the
         // declared contract.
         output.appendInt16(response_);
@@ -757,7 +757,7 @@ using System;
       public void invoke(ExtractBuffer _input, BuildBuffer output)
       {
         int _indexCalorimeter = _input.readInt16();
-        bool response_ = owner.GetCalorimeterEnabled((int)_indexCalorimeter);
+        bool response_ = owner.GetCalorimeterEnabled(_indexCalorimeter);
         output.appendBoolean(response_);
       }
     }
@@ -770,7 +770,7 @@ using System;
       {
         int _indexRPC = _input.readInt16();
         int _indexAd = _input.readInt16();
-        bool response_ = owner.GetEnabled((int)_indexRPC,(int)_indexAd);
+        bool response_ = owner.GetEnabled(_indexRPC,_indexAd);
         output.appendBoolean(response_);
       }
     }
@@ -787,7 +787,7 @@ using System;
         int _indexBoard = _input.readInt16();
         int _indexAd = _input.readInt16();
         int _indexCalorimeter = _input.readInt16();
-        owner.AssignCalorimeter((int)_indexBoard,(int)_indexAd,(int)_indexCalorimeter);
+        owner.AssignCalorimeter(_indexBoard,_indexAd,_indexCalorimeter);
       }
     }
     
@@ -801,7 +801,7 @@ using System;
         // through as they are.
         int _indexCalorimeter1 = _input.readInt16();
         int _indexCalorimeter2 = _input.readInt16();
-        owner.SwapCalorimeters((int)_indexCalorimeter1,(int)_indexCalorimeter2);
+        owner.SwapCalorimeters(_indexCalorimeter1,_indexCalorimeter2);
       }
     }
     
@@ -813,7 +813,7 @@ using System;
       {
         int _indexCalorimeter = _input.readInt16();
         bool _enabled = _input.readBoolean();
-        owner.SetCalorimeterEnabled((int)_indexCalorimeter,(bool)_enabled);
+        owner.SetCalorimeterEnabled(_indexCalorimeter,_enabled);
       }
     }
     
@@ -825,7 +825,7 @@ using System;
       {
         int _indexCalorimeter = _input.readInt16();
         int _measurementType = _input.readInt16();
-        owner.setMeasurementType((int)_indexCalorimeter,(int)_measurementType);
+        owner.setMeasurementType(_indexCalorimeter,_measurementType);
       }
     }
     
@@ -837,7 +837,7 @@ using System;
       {
         int _indexCalorimeter = _input.readInt16();
         double _power = _input.readDouble();
-        owner.setFeedbackCounterPower((int)_indexCalorimeter,(double)_power);
+        owner.setFeedbackCounterPower(_indexCalorimeter,(double)_power);
       }
     }
     
@@ -854,7 +854,7 @@ using System;
         double _resistance = _input.readDouble();
         double _daSpan = _input.readDouble();
         double _timeCalibration = _input.readDouble();
-        owner.setDAData((int)_indexCalorimeter,(bool)_bSide,(double)_resistance,(double)_daSpan,(double)_timeCalibration);
+        owner.setDAData(_indexCalorimeter,_bSide,(double)_resistance,(double)_daSpan,(double)_timeCalibration);
       }
     }
     
@@ -867,7 +867,7 @@ using System;
         int _indexCalorimeter = _input.readInt16();
         bool _isHeaterABFlipped = _input.readBoolean();
         bool _isDetectorABFlipped = _input.readBoolean();
-        owner.setCalorimeterFlip((int)_indexCalorimeter,(bool)_isHeaterABFlipped,(bool)_isDetectorABFlipped);
+        owner.setCalorimeterFlip(_indexCalorimeter,_isHeaterABFlipped,_isDetectorABFlipped);
       }
     }
     
@@ -883,7 +883,7 @@ using System;
         float _current = _input.readFloat();
         float _voltage = _input.readFloat();
         bool _updateDataset = _input.readBoolean();
-        owner.setupInputAmplifier((int)_indexCalorimeter,(float)_current,(float)_voltage,(bool)_updateDataset);
+        owner.setupInputAmplifier(_indexCalorimeter,(float)_current,(float)_voltage,_updateDataset);
       }
     }
     
@@ -897,7 +897,7 @@ using System;
         // The local variable is named _adInput, but it maps to the registered parameter "input": 0
         // for disconnected, 1 for detector, 2 for heater.
         int _adInput = _input.readInt16();
-        owner.selectAdInput((int)_indexCalorimeter,(int)_adInput);
+        owner.selectAdInput(_indexCalorimeter,_adInput);
       }
     }
     
@@ -911,7 +911,7 @@ using System;
         double _offset = _input.readDouble();
         // relative is the last field on the wire, after the double offset.
         bool _relative = _input.readBoolean();
-        owner.setOffset((int)_indexCalorimeter,(double)_offset,(bool)_relative);
+        owner.setOffset(_indexCalorimeter,(double)_offset,_relative);
       }
     }
     
@@ -926,7 +926,7 @@ using System;
         // The invoker does not check for zero values; the implementation handles zero in
         // measuredSignal or output.
         double _output = _input.readDouble();
-        owner.defineGain((int)_indexCalorimeter,(double)_measuredSignal,(double)_output);
+        owner.defineGain(_indexCalorimeter,(double)_measuredSignal,(double)_output);
       }
     }
     
@@ -951,7 +951,7 @@ using System;
       {
         // The mask is read as a 64-bit value to match the "long" type in the registration.
         long _mask = _input.readLong64();
-        double response_ = owner.getHeaterOutput((long)_mask);
+        double response_ = owner.getHeaterOutput(_mask);
         // The result goes back as a double, the mean power in mW.
         output.appendDouble(response_);
       }
@@ -965,7 +965,7 @@ using System;
       {
         // Only the index is sent. Completion is reported asynchronously through onUploadToFlash.
         int _indexCalorimeter = _input.readInt16();
-        owner.uploadCalibrationDataToFlash((int)_indexCalorimeter);
+        owner.uploadCalibrationDataToFlash(_indexCalorimeter);
       }
     }
     
@@ -978,7 +978,7 @@ using System;
         // Only the index travels with the request. The result arrives later through the
         // onDownloadFromFlash event.
         int _indexCalorimeter = _input.readInt16();
-        owner.downloadCalibrationDataFromFlash((int)_indexCalorimeter);
+        owner.downloadCalibrationDataFromFlash(_indexCalorimeter);
       }
     }
     

@@ -412,14 +412,14 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal {
                             temperatureDynamicsDataset.setTime("timeLastCalibration", timeCalibrationStarted.ToDouble());
                         }
                         else {
-                            temperatureDynamicsDataset.setTime("timeLastCalibration", (CDouble)null);
+                            temperatureDynamicsDataset.setTime("timeLastCalibration", null);
                         }
 
                         double bathTemperature = server.getTemperature(AbsTime.Undefined);
                         if (!Double.IsNaN(bathTemperature)) {
                             temperatureDynamicsDataset.setFloat("temperatureLastCalibration", bathTemperature);
                         } else {
-                            temperatureDynamicsDataset.setFloat("temperatureLastCalibration", (CDouble)null);
+                            temperatureDynamicsDataset.setFloat("temperatureLastCalibration", null);
                         }
                     }
                 }
@@ -700,7 +700,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal {
                     if (heaterData == null) {
                         return;
                     }
-                    double r = (double)value / 4095.0;
+                    double r = value / 4095.0;
                     double voltage = r * heaterData.daSpan;
                     double p = voltage * voltage / heaterData.resistance;
 

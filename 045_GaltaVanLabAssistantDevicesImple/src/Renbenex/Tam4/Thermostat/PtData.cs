@@ -122,7 +122,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat
 
                 evaluator.newtonTarget = target;
 
-                double res = solver.solve((NewtonEvaluator)evaluator, guess);
+                double res = solver.solve(evaluator, guess);
                 return res;
             }
         }

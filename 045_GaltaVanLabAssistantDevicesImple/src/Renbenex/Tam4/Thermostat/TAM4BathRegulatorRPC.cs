@@ -1833,12 +1833,12 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat
 							"int32",
 							"val"}, null));
 			indexGetADFailureState = addFunction(new GaltaVan.LabAssistant.Devices.
-				Com.Rpc.RPC.SynchronRemoteFunction("GetADFailureState", "int32", (string[])
+				Com.Rpc.RPC.SynchronRemoteFunction("GetADFailureState", "int32", 
 				 new string[] {
 							"int16",
 							"idAd"}, null));
 			indexGetDbgRegister = addFunction(new GaltaVan.LabAssistant.Devices.Com.
-				Rpc.RPC.SynchronRemoteFunction("GetDbgRegister", "int32", (string[]) new 
+				Rpc.RPC.SynchronRemoteFunction("GetDbgRegister", "int32", new 
 				string[] {
 							"int16",
 							"idRegister"}, null));

@@ -149,7 +149,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat
 
                 // The calibration vector is read from the private persistent data, and its element
                 // count decides the reported state.
-                VectorValue calVec = (VectorValue)ThermostatData.getVector("persistentData.privateData.temperatureCalibrationVector");
+                VectorValue calVec = ThermostatData.getVector("persistentData.privateData.temperatureCalibrationVector");
                 if (calVec.Count > 0)
                     haveCalData = true;
                 else
@@ -943,7 +943,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Thermostat
         public override string GetTemperatureCalibrationDataString()
         {
             DemandViewAdvancedSettings();
-            VectorValue calVec = (VectorValue)serverDevice.ThermostatData.getVector("persistentData.privateData.temperatureCalibrationVector");
+            VectorValue calVec = serverDevice.ThermostatData.getVector("persistentData.privateData.temperatureCalibrationVector");
             return ValueToString(calVec);
         }
 

@@ -1015,7 +1015,7 @@ namespace GaltaVan.LabAssistant.Devices.Protocols.RS485
                     if ( bPipeOpen )
                     {
                         tempBuff = new UInt32[5];
-                        tempBuff[1] = (UInt32)TAM_THERMISTOR_SIGNATURE; //signature
+                        tempBuff[1] = TAM_THERMISTOR_SIGNATURE; //signature
                         tempBuff[2] = (UInt32)Commands.GET_INPUT_DATA;
                         tempBuff[3] = 0; //size
                         tempBuff[4] = 0; //start addr
@@ -1055,7 +1055,7 @@ namespace GaltaVan.LabAssistant.Devices.Protocols.RS485
                                         byte[] outputBuffer = ( byte[] )receivedOutputBuffer; // PIPE 0: return packet after execution 
                                         int index = 12;
 
-                                        inputData.Time              = ( double )BitConverter.ToDouble( outputBuffer, index );
+                                        inputData.Time              =   BitConverter.ToDouble( outputBuffer, index );
                                         index += 8;
 
                                         // On the first read after a reset, AbsTime.Now minus the
@@ -1067,60 +1067,60 @@ namespace GaltaVan.LabAssistant.Devices.Protocols.RS485
                                             this.absTimeStart = AbsTime.Now - TimeSpan.FromSeconds( inputData.Time );
                                         }
                                         inputData.AbsoluteTime      = absTimeStart.Value.ToDouble() + inputData.Time;
-                                        inputData.BathTop           = ( double )BitConverter.ToDouble( outputBuffer, index );
+                                        inputData.BathTop           =   BitConverter.ToDouble( outputBuffer, index );
                                         index += 8;
-                                        inputData.BathBottom        = ( double )BitConverter.ToDouble( outputBuffer, index );
+                                        inputData.BathBottom        =   BitConverter.ToDouble( outputBuffer, index );
                                         index += 8;
-                                        inputData.RTSensor          = ( double )BitConverter.ToDouble( outputBuffer, index );
+                                        inputData.RTSensor          =   BitConverter.ToDouble( outputBuffer, index );
                                         index += 8;
-                                        inputData.Therm1            = ( double )BitConverter.ToDouble( outputBuffer, index );
+                                        inputData.Therm1            =   BitConverter.ToDouble( outputBuffer, index );
                                         index += 8;
-                                        inputData.Therm2            = ( double )BitConverter.ToDouble( outputBuffer, index );
+                                        inputData.Therm2            =   BitConverter.ToDouble( outputBuffer, index );
                                         index += 8;
-                                        inputData.Therm3            = ( double )BitConverter.ToDouble( outputBuffer, index );
+                                        inputData.Therm3            =   BitConverter.ToDouble( outputBuffer, index );
                                         index += 8;
-                                        inputData.Therm4            = ( double )BitConverter.ToDouble( outputBuffer, index );
+                                        inputData.Therm4            =   BitConverter.ToDouble( outputBuffer, index );
                                         index += 8;
-                                        inputData.Therm5            = ( double )BitConverter.ToDouble( outputBuffer, index );
+                                        inputData.Therm5            =   BitConverter.ToDouble( outputBuffer, index );
                                         index += 8;
-                                        inputData.BathBoxTemp       = ( double )BitConverter.ToDouble( outputBuffer, index );
+                                        inputData.BathBoxTemp       =   BitConverter.ToDouble( outputBuffer, index );
                                         index += 8;
-                                        inputData.CalBoxTemp        = ( double )BitConverter.ToDouble( outputBuffer, index );
+                                        inputData.CalBoxTemp        =   BitConverter.ToDouble( outputBuffer, index );
                                         index += 8;
-                                        inputData.AmbientTemp       = ( double )BitConverter.ToDouble( outputBuffer, index );
+                                        inputData.AmbientTemp       =   BitConverter.ToDouble( outputBuffer, index );
                                         index += 8;
-                                        inputData.ValvePosVoltage   = ( double )BitConverter.ToDouble( outputBuffer, index );
+                                        inputData.ValvePosVoltage   =   BitConverter.ToDouble( outputBuffer, index );
                                         index += 8;
                                         // The device sends output levels as fractions. Multiplying
                                         // by 100 reports them as percentages, so 0.25 becomes 25.
                                         inputData.HeaterOutput      = ( double )BitConverter.ToDouble( outputBuffer, index ) * 100;
                                         index += 8;
-                                        inputData.PumpSpeed         = ( double )BitConverter.ToDouble( outputBuffer, index );
+                                        inputData.PumpSpeed         =   BitConverter.ToDouble( outputBuffer, index );
                                         index += 8;
                                         inputData.PumpDAC           = ( double )BitConverter.ToDouble( outputBuffer, index ) * 100;
                                         index += 8;
                                         inputData.BathBoxHeater     = ( double )BitConverter.ToDouble( outputBuffer, index ) * 100;
                                         index += 8;
-                                        inputData.CoolerFan1Speed   = ( double )BitConverter.ToDouble( outputBuffer, index );
+                                        inputData.CoolerFan1Speed   =   BitConverter.ToDouble( outputBuffer, index );
                                         index += 8;
-                                        inputData.CoolerFan2Speed   = ( double )BitConverter.ToDouble( outputBuffer, index );
+                                        inputData.CoolerFan2Speed   =   BitConverter.ToDouble( outputBuffer, index );
                                         index += 8;
-                                        inputData.ChassisFan1Speed  = ( double )BitConverter.ToDouble( outputBuffer, index );
+                                        inputData.ChassisFan1Speed  =   BitConverter.ToDouble( outputBuffer, index );
                                         index += 8;
-                                        inputData.ChassisFan2Speed  = ( double )BitConverter.ToDouble( outputBuffer, index );
+                                        inputData.ChassisFan2Speed  =   BitConverter.ToDouble( outputBuffer, index );
                                         index += 8;
                                         inputData.InnerCoolerOutput = ( double )BitConverter.ToDouble( outputBuffer, index ) * 100;
                                         index += 8;
                                         inputData.OuterCoolerOutput = ( double )BitConverter.ToDouble( outputBuffer, index ) * 100;
                                         index += 8;
 
-                                        inputData.BathBottomFullRangeTherm  = ( double )BitConverter.ToDouble( outputBuffer, index );
+                                        inputData.BathBottomFullRangeTherm  =   BitConverter.ToDouble( outputBuffer, index );
                                         index += 8;
-                                        inputData.BathBottomAltADCTherm1    = ( double )BitConverter.ToDouble( outputBuffer, index );
+                                        inputData.BathBottomAltADCTherm1    =   BitConverter.ToDouble( outputBuffer, index );
                                         index += 8;
-                                        inputData.BathBottomAltADCTherm2    = ( double )BitConverter.ToDouble( outputBuffer, index );
+                                        inputData.BathBottomAltADCTherm2    =   BitConverter.ToDouble( outputBuffer, index );
                                         index += 8;
-                                        inputData.BathBottomAltRangeTherm   = ( double )BitConverter.ToDouble( outputBuffer, index );
+                                        inputData.BathBottomAltRangeTherm   =   BitConverter.ToDouble( outputBuffer, index );
                                         index += 8;
 
                                         // The error word follows the last double at byte 228,
@@ -1175,7 +1175,7 @@ namespace GaltaVan.LabAssistant.Devices.Protocols.RS485
                     {
                         tempBuff = new UInt32[5];
 
-                        tempBuff[1] = (UInt32)TAM_THERMISTOR_SIGNATURE;
+                        tempBuff[1] = TAM_THERMISTOR_SIGNATURE;
                         tempBuff[2] = (UInt32)Commands.SET_CONTROL_SETTINGS;
                         tempBuff[3] = WriteBufferSize;
                         tempBuff[4] = 0;
@@ -1363,7 +1363,7 @@ namespace GaltaVan.LabAssistant.Devices.Protocols.RS485
                 int currentIndex = arrayIndex * 4;
 
                 returnArray[arrayIndex] =
-                    ( ( UInt32 )tempArray[currentIndex] ) +
+                       tempArray[currentIndex] +
                     ( ( ( UInt32 )tempArray[currentIndex + 1] ) << 8 ) +
                     ( ( ( UInt32 )tempArray[currentIndex + 2] ) << 16 ) +
                     ( ( ( UInt32 )tempArray[currentIndex + 3] ) << 24 );
