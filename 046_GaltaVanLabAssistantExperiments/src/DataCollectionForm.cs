@@ -25,7 +25,7 @@ namespace GaltaVan.LabAssistant.Experiments {
 			internal Executor(DataCollectionForm owner, GaltaVan.LabAssistant.UI.SimpleProgressForm progressForm) {
 				m_owner = owner;
 				m_progressForm = progressForm;
-				m_items = (HistoryItem[]) owner.items.ToArray();
+				m_items = owner.items.ToArray();
 				m_progressForm.Aborted += new System.EventHandler(m_progressForm_Aborted);
 			}
 
@@ -145,7 +145,7 @@ namespace GaltaVan.LabAssistant.Experiments {
 					theList.ItemCheck += itemCheck;
 
 					// loop through the histories; add them to theList; check iff already extracted
-					ExtractedHistory[] alreadyExtractedHistories = ((IExtractedHistoriesProvider) entry.Accessor).GetExtractedHistories();
+					ExtractedHistory[] alreadyExtractedHistories = entry.Accessor.GetExtractedHistories();
 					for(int j = 0; j < histories.Length; j++) {
 						bool alreadyExtracted = false;
 						if (alreadyExtractedHistories != null) {

@@ -402,7 +402,7 @@ namespace GaltaVan.LabAssistant.Experiments
                 {
                     PendingResumeExperimentEntry entry =
                         new PendingResumeExperimentEntry( expManager, expManagerId, resumeExp );
-                    pendingResumeEntries = (PendingResumeExperimentEntry[])ArrayUtilities.Add( pendingResumeEntries, entry );
+                    pendingResumeEntries = ArrayUtilities.Add( pendingResumeEntries, entry );
                     updated = true;
                 }
                 
@@ -417,7 +417,7 @@ namespace GaltaVan.LabAssistant.Experiments
             {
                 if ( pendingResumeEntries[i].expManagerId == expManagerId && !pendingResumeEntries[i].inUse )
                 {
-                    pendingResumeEntries = (PendingResumeExperimentEntry[])ArrayUtilities.RemoveAt( pendingResumeEntries, i );
+                    pendingResumeEntries = ArrayUtilities.RemoveAt( pendingResumeEntries, i );
                     updated = true;
                 }
             }

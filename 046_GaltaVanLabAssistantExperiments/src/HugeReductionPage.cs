@@ -110,8 +110,8 @@ namespace GaltaVan.LabAssistant.Experiments
 			//
 			InitializeComponent();
 
-			((System.Windows.Forms.Control)this.radioAdaptive).Tag = 1;
-			((System.Windows.Forms.Control)this.radioEquidistant).Tag = 0;
+			radioAdaptive.Tag = 1;
+			radioEquidistant.Tag = 0;
 
             this.labelPreviewProgress.Text = "";
 
@@ -229,7 +229,7 @@ namespace GaltaVan.LabAssistant.Experiments
 		/// </summary>
 		double GetDuration(HugeHistoryFunction function)
 		{
-			var intervals = ((SimpleFunction)function).getIntervalsOverSpan(double.NegativeInfinity, double.PositiveInfinity);
+			var intervals = function.getIntervalsOverSpan(double.NegativeInfinity, double.PositiveInfinity);
 			if (intervals.Length == 0)
 			{
 				return 0;
@@ -392,7 +392,7 @@ namespace GaltaVan.LabAssistant.Experiments
 								HugeHistoryFunction cloneFunction = HugeHistoryAppender.ReadFunction(fileSystem, functionPath);
 								string columnName = functionPath.Substring(tablePathPrefix.Length);
 								HugeHistoryData hh = new HugeHistoryData(columnName, function, cloneFunction);
-								histories.hugeHistories = (HugeHistoryData[])ArrayUtilities.Add(histories.hugeHistories, hh);
+								histories.hugeHistories = ArrayUtilities.Add(histories.hugeHistories, hh);
 								bool exportIntegrals = true;
 								histories.preserveIntegrals = Add(histories.preserveIntegrals, exportIntegrals);
 							}
@@ -413,7 +413,7 @@ namespace GaltaVan.LabAssistant.Experiments
 				}
 			}
 
-			((IDisposable)fileSystem).Dispose();
+			fileSystem.Dispose();
 		}
 
 		protected override void Dispose (bool disposing)
@@ -442,7 +442,7 @@ namespace GaltaVan.LabAssistant.Experiments
 						StaticClientSponsor.Unregister((MarshalByRefObject)sectorInterface);
 				}
 				if(sectorInterface != null)
-					((IDisposable)sectorInterface).Dispose();
+					sectorInterface.Dispose();
 
 
 				Experiment e = clientCache.Experiment;
@@ -877,14 +877,14 @@ namespace GaltaVan.LabAssistant.Experiments
 				// bytes, shown as "585Kb". The long arithmetic keeps the product from overflowing
 				// int.
 				int numSecondFragments = Math.Max(realNumDatapoints, numDatapointsPerSection);
-				long numFragmentsTotal = ((long)numSecondFragments) * ((long)numTables);
+				long numFragmentsTotal = numSecondFragments* ((long)numTables);
 				long totalFileSize = numFragmentsTotal * ApproxTableFileLineSize;
 				long kb = totalFileSize/1024;
 				labelFilesize.Text = kb + "Kb";
 
 				// Uses the requested count rather than the capped one. For example, 7200 s over
 				// 3600 points gives 2, formatted as h/m/s.
-				int deltatime = (int)Math.Ceiling ((double)experimentDuration/(double)numDatapoints);
+				int deltatime = (int)Math.Ceiling (experimentDuration/numDatapoints);
 				string deltatimeStr = NumberConvert.DoubleToString (deltatime, "##h ##m ##s");
 				labelDeltatime.Text = deltatimeStr;
 
@@ -1402,7 +1402,7 @@ namespace GaltaVan.LabAssistant.Experiments
 
 					if(HugeReducer.VerifyColumnsIncluded(table, functionColumnNames))
 					{
-						IProgressListener progress = base.CreateSubJob((double)n/(double)count, (double)(n+1)/(double)count);
+						IProgressListener progress = base.CreateSubJob(n/(double)count, (n+1)/(double)count);
 						bool isNotAborted = HugeReducer.PerformAdaptiveReduce(table, functions, functionColumnNames, numDatapoints, numDatapointsPerSection, this.owner.m_timeExperimentStart, hData.PreserveIntegrals, this, progress);
 						// On abort, PreviewCount keeps its old value, so this table stays dimmed
 						// as out of date.
@@ -1449,7 +1449,7 @@ namespace GaltaVan.LabAssistant.Experiments
 
 					if(HugeReducer.VerifyColumnsIncluded(table, functionColumnNames))
 					{
-						IProgressListener progress = base.CreateSubJob((double)n/(double)count, (double)(n+1)/(double)count);
+						IProgressListener progress = base.CreateSubJob(n/(double)count, (n+1)/(double)count);
 						bool isNotAborted = HugeReducer.PerformEquidistantReduce(table, functions, functionColumnNames, numDatapoints, numDatapointsPerSection, owner.m_timeExperimentStart, this, progress);
 						if(!isNotAborted)
 							return;

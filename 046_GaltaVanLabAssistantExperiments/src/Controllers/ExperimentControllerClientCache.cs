@@ -102,9 +102,9 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers {
 			experiment = controller.Experiment;
             experimentId = this.experiment.ExperimentId;
 
-            ((EventHandlerCollection<ExpDeviceInterfacesEventArgs>)experiment.DeviceInterfacesChanged).Add(new EventHandler<ExpDeviceInterfacesEventArgs>(experiment_DeviceInterfacesChanged), EventInvoker);
-			((EventHandlerCollection<ExperimentFileEventArgs>)experiment.FileChanged).Add(new EventHandler<ExperimentFileEventArgs>(experiment_NameChanged), EventInvoker);
-			((EventHandlerCollection<AbsTimeEventArgs>)experiment.ExperimentStartChanged).Add(new EventHandler<AbsTimeEventArgs>(experiment_ExperimentStartChanged), EventInvoker);
+            experiment.DeviceInterfacesChanged.Add(new EventHandler<ExpDeviceInterfacesEventArgs>(experiment_DeviceInterfacesChanged), EventInvoker);
+			experiment.FileChanged.Add(new EventHandler<ExperimentFileEventArgs>(experiment_NameChanged), EventInvoker);
+			experiment.ExperimentStartChanged.Add(new EventHandler<AbsTimeEventArgs>(experiment_ExperimentStartChanged), EventInvoker);
 
 			experiment.ExperimentInitialised.Add(new EventHandler(controller_ExperimentInitialised), EventInvoker);
 			experiment.ExperimentStarted.Add(new EventHandler(controller_ExperimentStarted), EventInvoker);
@@ -115,7 +115,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers {
             } else {
                 Console.WriteLine(DateTime.Now.ToShortTimeString() + ": Adding to local" );
             }
-            ((EventHandlerCollection<ResultsDocumentCreatedEventArgs>)experiment.ResultsDocumentCreated).Add(new EventHandler<ResultsDocumentCreatedEventArgs>(controller_ResultsDocumentCreated), EventInvoker);
+            experiment.ResultsDocumentCreated.Add(new EventHandler<ResultsDocumentCreatedEventArgs>(controller_ResultsDocumentCreated), EventInvoker);
 
             
             // Controller transfer and group events are added without EventInvoker. Otherwise
@@ -370,9 +370,9 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers {
 
         protected virtual void CleanupAll()
         {
-            ((EventHandlerCollection<ExpDeviceInterfacesEventArgs>)experiment.DeviceInterfacesChanged).Remove(new EventHandler<ExpDeviceInterfacesEventArgs>(experiment_DeviceInterfacesChanged));
-            ((EventHandlerCollection<ExperimentFileEventArgs>)experiment.FileChanged).Remove(new EventHandler<ExperimentFileEventArgs>(experiment_NameChanged));
-            ((EventHandlerCollection<AbsTimeEventArgs>)experiment.ExperimentStartChanged).Remove(new EventHandler<AbsTimeEventArgs>(experiment_ExperimentStartChanged));
+            experiment.DeviceInterfacesChanged.Remove(new EventHandler<ExpDeviceInterfacesEventArgs>(experiment_DeviceInterfacesChanged));
+            experiment.FileChanged.Remove(new EventHandler<ExperimentFileEventArgs>(experiment_NameChanged));
+            experiment.ExperimentStartChanged.Remove(new EventHandler<AbsTimeEventArgs>(experiment_ExperimentStartChanged));
 
             experiment.ExperimentInitialised.Remove(new EventHandler(controller_ExperimentInitialised));
             experiment.ExperimentStarted.Remove(new EventHandler(controller_ExperimentStarted));
@@ -383,7 +383,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers {
             } else {
                 Console.WriteLine(DateTime.Now.ToShortTimeString() + ": Removing from local" );
             }
-            ((EventHandlerCollection<ResultsDocumentCreatedEventArgs>)experiment.ResultsDocumentCreated).Remove(new EventHandler<ResultsDocumentCreatedEventArgs>(controller_ResultsDocumentCreated));
+            experiment.ResultsDocumentCreated.Remove(new EventHandler<ResultsDocumentCreatedEventArgs>(controller_ResultsDocumentCreated));
 
             controller.TransferDone.Remove(new EventHandler(controller_ExperimentTransferred));
             controller.TransferStarted.Remove(new EventHandler(controller_TransferStarted));

@@ -647,7 +647,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers
                 }
 
                 // Create a bigger array
-                baseControllerInfos = (ExperimentControllerInfo[])MemUtilities.realloc(baseControllerInfos, baseControllerInfos.Length + 1);
+                baseControllerInfos = MemUtilities.realloc(baseControllerInfos, baseControllerInfos.Length + 1);
                 baseControllerInfos[baseControllerInfos.Length - 1] = controllerInfo;
 
                 baseControllerClasses[controllerInfoClass] = controllerInfo;

@@ -46,7 +46,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers {
 			// auto-select and locking are turned off and empty selections are allowed, so a
 			// controller can be saved without real devices.
 			if (expWizard != null) {
-				this.clientCache = (ExperimentWizardClientCache) ExperimentControllerClientManager.GetClientCache((ExperimentController) expWizard);
+				this.clientCache = (ExperimentWizardClientCache) ExperimentControllerClientManager.GetClientCache(expWizard);
 				clientCache.ExperimentTransferred += new EventHandler(clientCache_ExperimentTransferred);
 				clientCache.ExperimentInitialised += new EventHandler(clientCache_ExperimentInitialised);
 				
@@ -405,7 +405,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers {
 			}
 
 			public void SelectionChanged(DeviceInterfaceSelectorWizard source) {
-				((ExperimentController) owner.Wizard).SetPendingInterfaces(source.GroupKey, source.getSelectedInterfaces(), source.getSelectionData());
+				owner.Wizard.SetPendingInterfaces(source.GroupKey, source.getSelectedInterfaces(), source.getSelectionData());
 			}
 		}
 
