@@ -65,7 +65,7 @@ namespace GaltaVan.LabAssistant.Devices
 		}
 
 		// Average fit evaluations per point after the first half window, where searching starts.
-		Console.WriteLine("numSolves/point: "+((double)cond.NumSolves/(max-(double)wLen/2.0)));
+		Console.WriteLine("numSolves/point: "+(cond.NumSolves/(max-(double)wLen/2.0)));
 		Console.WriteLine("Done");
 		}
 

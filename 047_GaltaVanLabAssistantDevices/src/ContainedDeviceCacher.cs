@@ -117,7 +117,7 @@ namespace GaltaVan.LabAssistant.Devices {
                     deviceData = new DeviceData(device);
                     // The array is replaced rather than changed in place, and entries are never
                     // removed, so each device is registered only once.
-                    deviceDatas = (DeviceData[]) ArrayUtilities.Add(deviceDatas, deviceData);
+                    deviceDatas = ArrayUtilities.Add(deviceDatas, deviceData);
                 }
 
                 dbgLogger.Info("GetContainedDevices( " + device.IdDevice + " ) -> " +
@@ -136,7 +136,7 @@ namespace GaltaVan.LabAssistant.Devices {
                 DeviceData deviceData = FindDeviceData(device);
                 if(deviceData == null) {
                     deviceData = new DeviceData(device);
-                    deviceDatas = (DeviceData[]) ArrayUtilities.Add(deviceDatas, deviceData);
+                    deviceDatas = ArrayUtilities.Add(deviceDatas, deviceData);
                 }
 
                 dbgLogger.Info("GetContainerDevices( " + device.IdDevice + " ) -> " +

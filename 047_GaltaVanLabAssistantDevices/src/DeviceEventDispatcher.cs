@@ -50,7 +50,7 @@ namespace GaltaVan.LabAssistant.Devices
 		/// </summary>
 		protected override IAsyncResult DoBeginInvoke(Delegate d, object[] args, AsyncCallback ac, object state)
 		{
-			return ((DeviceEventHandler)d).BeginInvoke((System.Object) args[0], 
+			return ((DeviceEventHandler)d).BeginInvoke(args[0], 
 				(DeviceEventArgs) args[1], ac, state);
 		}
     

@@ -26,7 +26,7 @@ namespace GaltaVan.LabAssistant.Devices
             IDeviceInterfaceFactory factory = (IDeviceInterfaceFactory)factoryClass.GetConstructor(System.Type.EmptyTypes).Invoke(null);
             // The array grows by exactly one slot per registration, so registering the same class
             // twice yields two separate factory instances that are both consulted.
-            factories = (IDeviceInterfaceFactory[])MemUtilities.realloc(factories, factories.Length + 1);
+            factories = MemUtilities.realloc(factories, factories.Length + 1);
             factories[factories.Length - 1] = factory;
         }
 

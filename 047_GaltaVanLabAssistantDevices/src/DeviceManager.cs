@@ -190,7 +190,7 @@ namespace GaltaVan.LabAssistant.Devices
                 }
 
 				// The cast throws if the device isn't a ServerSponsoredMbrObject.
-				ServerSponsoredMbrObject.AddSponsorTo((ServerSponsoredMbrObject)device);
+				ServerSponsoredMbrObject.AddSponsorTo(device);
 				
                 string idOfDevice = device.IdDevice;
 
@@ -198,7 +198,7 @@ namespace GaltaVan.LabAssistant.Devices
 				{
                     ((PendingDevice) deviceHandle).SetActualDevice(device);
 				}
-                devices = (Device[])ArrayUtilities.Add(devices, device);
+                devices = ArrayUtilities.Add(devices, device);
 				// Adding the Device generates an event.
 				deviceAdded.Invoke(this, new DeviceEventArgs(device));
 
@@ -230,7 +230,7 @@ namespace GaltaVan.LabAssistant.Devices
 			using(TrackedMonitorLock tmLock = SyncRoot.Lock())
 			{			
 				// The sponsor is removed last so the device stays reachable while handlers run.
-				devices = (Device[])ArrayUtilities.Remove(devices, device);
+				devices = ArrayUtilities.Remove(devices, device);
 
 				// Removing the Device generates an event.
 				deviceRemoved.Invoke(this, new DeviceEventArgs(device));
@@ -243,7 +243,7 @@ namespace GaltaVan.LabAssistant.Devices
 				}
 
 				// Unsponsor the device object so that it can be garbage collected.
-				ServerSponsoredMbrObject.RemoveSponsorFrom((ServerSponsoredMbrObject)device);
+				ServerSponsoredMbrObject.RemoveSponsorFrom(device);
 			}
 		}
 

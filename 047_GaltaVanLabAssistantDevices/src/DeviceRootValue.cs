@@ -47,7 +47,7 @@ namespace GaltaVan.LabAssistant.Devices {
         DeviceRootReference rootReference;
         bool rootReferenceResolved;
 
-        HeadedValue header = new HeadedValue((DataSet)null);
+        HeadedValue header = new HeadedValue(null);
 
         /// <summary>
         /// Constructs a DeviceRootValue object with the specified root reference.

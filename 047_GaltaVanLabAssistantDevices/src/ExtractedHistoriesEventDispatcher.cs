@@ -51,7 +51,7 @@ namespace GaltaVan.LabAssistant.Devices
 		/// </summary>
 		protected override IAsyncResult DoBeginInvoke(Delegate d, object[] args, AsyncCallback ac, object state)
 		{
-			return ((ExtractedHistoriesEventHandler)d).BeginInvoke((System.Object) args[0], 
+			return ((ExtractedHistoriesEventHandler)d).BeginInvoke(args[0], 
 				(ExtractedHistoriesEventArgs) args[1], ac, state);
 		}
     

@@ -39,7 +39,7 @@ namespace GaltaVan.LabAssistant.Devices
               condition.CondAccept, condition.CondReject);
             // The condition is added after points may already have been seen, so its sums start
             // empty and fill only from later points.
-            conditions = (ConditionState[])ArrayUtilities.Add(conditions, conState);
+            conditions = ArrayUtilities.Add(conditions, conState);
             UpdateWindowWidth();
             return conState;
         }
@@ -51,7 +51,7 @@ namespace GaltaVan.LabAssistant.Devices
             ConditionState conState = new ConditionState(windowWidth,
               new FlipCondition(maxStdDevAccept * maxStdDevAccept, maxSlopeAccept),
                 new FlipCondition(maxStdDevReject * maxStdDevReject, maxSlopeReject));
-            conditions = (ConditionState[])ArrayUtilities.Add(conditions, conState);
+            conditions = ArrayUtilities.Add(conditions, conState);
             UpdateWindowWidth();
             return conState;
         }

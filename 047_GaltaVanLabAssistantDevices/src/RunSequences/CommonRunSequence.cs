@@ -432,7 +432,7 @@ namespace GaltaVan.LabAssistant.Devices.RunSequences {
         protected override void OnSetComplete(int index, SequenceEntry oldValue, SequenceEntry newValue) {
             // Assigning the same instance again keeps its parent; only a real swap detaches the
             // old entry.
-            if((object) oldValue != (object) newValue) {
+            if(oldValue != newValue) {
                 oldValue.SetParent (null);
                 newValue.SetParent (m_owner);
             }
@@ -449,7 +449,7 @@ namespace GaltaVan.LabAssistant.Devices.RunSequences {
         /// </summary>
         public bool Contains(SequenceEntry entry, bool includeChildren) {
             foreach(SequenceEntry se in InnerList) {
-                if((object)se == (object)entry)
+                if(se == entry)
                     return true;
                 else if(includeChildren) {
                     SequenceConditionalContainerEntry conditionalEntry = se as SequenceConditionalContainerEntry;

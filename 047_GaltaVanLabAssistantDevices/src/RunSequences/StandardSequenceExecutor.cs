@@ -84,7 +84,7 @@ namespace GaltaVan.LabAssistant.Devices.RunSequences
 				if( m_activeActions.Count > 0 )
 				{
 					foreach( ActionEntry activeAction in m_activeActions )
-						itemExecutionState.Add( new ItemExecutionState( (string)activeAction.m_action.RtfDescription, activeAction.m_activeAction.EstimatedTimeLeft, activeAction.m_activeAction.Status ) );
+						itemExecutionState.Add( new ItemExecutionState( activeAction.m_action.RtfDescription, activeAction.m_activeAction.EstimatedTimeLeft, activeAction.m_activeAction.Status ) );
 
 					entryType = SequenceEntryType.Action;						
 				}
@@ -99,7 +99,7 @@ namespace GaltaVan.LabAssistant.Devices.RunSequences
 							// the state may allocate evaluators for the current entry.
 							ISequenceConditionEvaluator evaluator = this.GetEvaluator(condition, m_entryStartTime);
 							if( evaluator != null )
-								itemExecutionState.Add( new ItemExecutionState( (string)condition.RtfDescription, evaluator.EstimatedTimeUntilConditionMet, evaluator.Status ) );
+								itemExecutionState.Add( new ItemExecutionState( condition.RtfDescription, evaluator.EstimatedTimeUntilConditionMet, evaluator.Status ) );
 						}
 
 						entryType = conditionsEntry.WaitType == EventMonitorWaitType.WaitForAny ? SequenceEntryType.EventMonitorWaitAny : SequenceEntryType.EventMonitorWaitAll;

@@ -1041,7 +1041,7 @@ namespace GaltaVan.LabAssistant.Devices.Com.Rpc
                 return;
             }
 
-			( (SenderSocket)sender ).senderOpen( true );
+			 sender .senderOpen( true );
 
 			if( !isServer ) {
 				connectFunctions(  );
@@ -1057,7 +1057,7 @@ namespace GaltaVan.LabAssistant.Devices.Com.Rpc
             }
 
             connected = false;
-            ( (SenderSocket)sender ).senderOpen( false );
+             sender .senderOpen( false );
         }
 
 

@@ -404,7 +404,7 @@ namespace GaltaVan.LabAssistant.Devices.Com.Rpc
 
 		public void Remove( RPCPlainTextCommandEventHandler eventHandler )
 		{
-			base.Remove( (Delegate) eventHandler );
+			base.Remove( eventHandler );
 		}
 
 		private sealed class Wrapper : DelegateCollection.Wrapper
