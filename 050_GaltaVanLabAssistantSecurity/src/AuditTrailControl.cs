@@ -1812,7 +1812,7 @@ namespace GaltaVan.LabAssistant.Security
                 if (textParser.Parse(this, "Enterprise Manager", false))
                 {
                     this.tbUsers.Text = textParser.CheckedEntitiesText;
-                    this.selectedUsers = (DomainEntityInfo[])textParser.GetParsedEntities();
+                    this.selectedUsers = textParser.GetParsedEntities();
                     this.errorProvider.SetError(this.tbUsers, "");
                     this.currFilter.UserIds = GetUserIds(this.selectedUsers);
                 }

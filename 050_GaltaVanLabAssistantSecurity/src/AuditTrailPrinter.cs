@@ -192,7 +192,7 @@ namespace GaltaVan.LabAssistant.Security
 
 				// Calculate the available space.
 				Rectangle marginBounds = e.MarginBounds;
-				float pageWidth = (float)marginBounds.Width;
+				float pageWidth = marginBounds.Width;
 				float totalColumnSpacing = pageWidth * ColumnSpacing;
 				float totalAvailableWidth = pageWidth - (columnLayoutInfos.Count-1)*totalColumnSpacing;
 				// If there are no columns, or every width is zero, this divides by zero.
@@ -559,7 +559,7 @@ namespace GaltaVan.LabAssistant.Security
 
 						string objectSpec;
 
-						if( (int)objectIdType == 0 || objectIdType == ObjectIdType.Session )
+						if( objectIdType == 0 || objectIdType == ObjectIdType.Session )
 						{
 							objectSpec = EncodeQuote( objectNameStr );
 						}

@@ -398,7 +398,7 @@ namespace GaltaVan.LabAssistant.Security {
 			
 			internal void AddColumn(int startIndex) {
 				Column col = new Column(startIndex);
-				columns = (Column[]) GaltaVan.Util.ArrayUtilities.Add(columns, col);
+				columns = GaltaVan.Util.ArrayUtilities.Add(columns, col);
 			}
 			
 			internal void SetColumnWidth(int indexColumn, int width) {

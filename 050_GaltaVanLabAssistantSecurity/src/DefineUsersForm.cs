@@ -50,7 +50,7 @@ namespace GaltaVan.LabAssistant.Security
 						if( ExceptionManager.IsFatalException( e ) )
 							GaltaVan.Util.ExceptionManager.UnexpectedException( e );
 						else
-							((ILogger)LabAssistantCore.StandardLogger).Error( "Exception caught when getting group members", e );
+							LabAssistantCore.StandardLogger.Error( "Exception caught when getting group members", e );
 
 						this.members = new DomainEntityInfo[0];
 					}
