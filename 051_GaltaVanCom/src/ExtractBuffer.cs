@@ -132,7 +132,7 @@ namespace GaltaVan.Com {
 
 		public byte readByte() {
 			ensure(1);
-			return (byte) data[index++];
+			return data[index++];
 		}
 
 		public bool readBoolean() {
@@ -161,10 +161,10 @@ namespace GaltaVan.Com {
 			int temp2;
 			int temp3;
 			int temp4;
-			temp = (int) data[index++];
-			temp2 = (int) data[index++];
-			temp3 = (int) data[index++];
-			temp4 = (int) data[index++];
+			temp = data[index++];
+			temp2 = data[index++];
+			temp3 = data[index++];
+			temp4 = data[index++];
 			return temp4 << 24 | temp3 << 16 | temp2 << 8 | temp;
 		}
 
@@ -182,12 +182,12 @@ namespace GaltaVan.Com {
 			lo4 = data[index++];
 			// The low word is kept as uint so OR-ing it into the long does not sign-extend into
 			// the high 32 bits.
-			lo = (uint)(lo1 | lo2 << 8 | lo3 << 16 | lo4 << 24);
+			lo = lo1 | lo2 << 8 | lo3 << 16 | lo4 << 24;
 
-			hi1 = (int)data[index++];
-			hi2 = (int)data[index++];
-			hi3 = (int)data[index++];
-			hi4 = (int)data[index++];
+			hi1 = data[index++];
+			hi2 = data[index++];
+			hi3 = data[index++];
+			hi4 = data[index++];
 			hi = hi1 | hi2 << 8 | hi3 << 16 | hi4 << 24;
 
 			return (((long)hi) << 32) | lo;

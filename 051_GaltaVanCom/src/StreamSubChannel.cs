@@ -34,8 +34,8 @@ namespace GaltaVan.Com
           private bool shouldTerminate;
           private string name;
           internal object owner;
-          private object syncRootWrite = (object) false;
-          private object syncRootRead = (object) false;
+          private object syncRootWrite = false;
+          private object syncRootRead = false;
           private int channelChunkLength;
           private Exception readerException;
           /// <summary>

@@ -43,9 +43,9 @@ namespace GaltaVan.Com.Socket {
 		protected override void processForwardPacket(Packet packet, int hTarget) {
 			txBuildBuffer.appendPacket(packet);
 			if((lineTerminator & ASCIILineTerminator.CR) != 0)
-				txBuildBuffer.appendByte((byte)13);
+				txBuildBuffer.appendByte(13);
 			if((lineTerminator & ASCIILineTerminator.LF) != 0)
-				txBuildBuffer.appendByte((byte)10);
+				txBuildBuffer.appendByte(10);
 
 			// Each outgoing packet becomes exactly one line, e.g. "AT" with CRLF is sent as the
 			// four bytes 'A','T',13,10.

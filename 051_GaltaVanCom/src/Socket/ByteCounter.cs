@@ -36,7 +36,7 @@ namespace GaltaVan.Com.Socket
                     double timeFactor = Math.Exp(-deltaT / this.timeConstant);
                     int n = this.nBytesSinceIdle;
                     this.nBytesSinceIdle = 0;
-                    double bytesPerSecond = (double) n / deltaT;
+                    double bytesPerSecond = n / deltaT;
                     this.avgBytesPerSecond = this.avgBytesPerSecond * timeFactor + bytesPerSecond * (1.0d - timeFactor);
                 }
             }
