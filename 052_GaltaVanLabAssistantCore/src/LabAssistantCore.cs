@@ -526,7 +526,7 @@ namespace GaltaVan.LabAssistant.Core
                     {
                         initMethod.Invoke(null, null);
 
-                        addOnPackages = (Assembly[]) ArrayUtilities.Add(addOnPackages, addOnAssembly);
+                        addOnPackages = ArrayUtilities.Add(addOnPackages, addOnAssembly);
                     }
                     catch (TargetInvocationException ex)
                     {
