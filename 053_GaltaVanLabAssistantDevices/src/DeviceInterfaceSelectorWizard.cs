@@ -120,7 +120,7 @@ namespace GaltaVan.LabAssistant.Devices
 			this.selectedDeviceIndex = index;
 			if(index >= 0)
 			{
-				UsableSelectorDevice usd = (UsableSelectorDevice)usableSelectorDevices[index];
+				UsableSelectorDevice usd = usableSelectorDevices[index];
 				if(usd is DeviceInterfaceSelectorData)
 				{
 					// Clears first while the selector is detached, so no callback from the old
@@ -251,7 +251,7 @@ namespace GaltaVan.LabAssistant.Devices
 
 			//Go through all devices and find lock usable factories and selectors
 			Device[] devices = DeviceTracker.Current.GetDevices();
-			devices = (Device[]) DeviceSorter.sortDevices(devices);
+			devices = DeviceSorter.sortDevices(devices);
 			this.MonitorDevices(devices);
 
 			IDeviceInterfaceFactory[] interfaceFactories = DeviceInterfaceManager.getInterfaceFactories();
@@ -320,7 +320,7 @@ namespace GaltaVan.LabAssistant.Devices
 								for(int intfIdx = 0 ; intfIdx < interfaces.Count ; intfIdx++)
 								{
 									ISubIdDeviceInterface interfaceType = interfaces[intfIdx];
-									this.usableSelectorDevices.Add((UsableSelectorDevice)new DeviceInterfaceFactoryData (tracker.GetConnection(device), device, interfaceType, interfaceFactory)) ;
+									this.usableSelectorDevices.Add(new DeviceInterfaceFactoryData (tracker.GetConnection(device), device, interfaceType, interfaceFactory)) ;
 								}
 							}
 						}
@@ -336,7 +336,7 @@ namespace GaltaVan.LabAssistant.Devices
 							(tracker.GetConnection(device), device, this.interfaceTypeId, this.wantedCapabilities, excludeInterfaces,
 							wantedLock, multiSelect);
 
-						this.usableSelectorDevices.Add((UsableSelectorDevice)new DeviceInterfaceSelectorData (tracker.GetConnection(device), device, selector)) ;
+						this.usableSelectorDevices.Add(new DeviceInterfaceSelectorData (tracker.GetConnection(device), device, selector)) ;
 					
 						// At most one selector entry is listed per device, taken from the first
 						// factory that accepts it.
@@ -406,7 +406,7 @@ namespace GaltaVan.LabAssistant.Devices
 								if(index >= 0)
 								{
 									selectedDeviceIndex = index;
-									UsableSelectorDevice usd = (UsableSelectorDevice)this.usableSelectorDevices[index];
+									UsableSelectorDevice usd = this.usableSelectorDevices[index];
 									if(usd is DeviceInterfaceSelectorData)
 									{
 										DeviceInterfaceSelectorData sDeviceDataSelected = (DeviceInterfaceSelectorData)usd;
@@ -442,7 +442,7 @@ namespace GaltaVan.LabAssistant.Devices
 				}
 				else if(this.autoSelect && this.usableSelectorDevices.Count > 0)
 				{
-					UsableSelectorDevice usd = (UsableSelectorDevice)this.usableSelectorDevices[0];
+					UsableSelectorDevice usd = this.usableSelectorDevices[0];
 					selectedDeviceIndex = 0;
 					if(usd is DeviceInterfaceFactoryData)
 					{
@@ -475,7 +475,7 @@ namespace GaltaVan.LabAssistant.Devices
 
 				if(this.usableSelectorDevices.Count == 1)
 				{
-					UsableSelectorDevice usd = (UsableSelectorDevice)this.usableSelectorDevices[0];
+					UsableSelectorDevice usd = this.usableSelectorDevices[0];
 				
 					if(usd is DeviceInterfaceSelectorData)
 					{

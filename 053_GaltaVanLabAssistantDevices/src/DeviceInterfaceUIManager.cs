@@ -34,7 +34,7 @@ namespace GaltaVan.LabAssistant.Devices {
                     (IBaseDeviceInterfaceType)baseInterfaceClass.GetConstructor(Type.EmptyTypes).Invoke(null);
 
                 // Grows the array by one on each registration; nothing checks for duplicates.
-                baseInterfaces = (IBaseDeviceInterfaceType[])MemUtilities.realloc(baseInterfaces, baseInterfaces.Length + 1);
+                baseInterfaces = MemUtilities.realloc(baseInterfaces, baseInterfaces.Length + 1);
                 baseInterfaces[baseInterfaces.Length - 1] = newInterface;
             } catch (MemberAccessException) {
             } catch (System.Security.SecurityException) {
@@ -49,7 +49,7 @@ namespace GaltaVan.LabAssistant.Devices {
             IDeviceInterfaceSelectorFactory factory =
                 (IDeviceInterfaceSelectorFactory)factoryClass.GetConstructor(Type.EmptyTypes).Invoke(null);
 
-            selectorFactories = (IDeviceInterfaceSelectorFactory[])MemUtilities.realloc(selectorFactories, selectorFactories.Length + 1);
+            selectorFactories = MemUtilities.realloc(selectorFactories, selectorFactories.Length + 1);
             selectorFactories[selectorFactories.Length - 1] = factory;
         }
 
@@ -154,7 +154,7 @@ namespace GaltaVan.LabAssistant.Devices {
             try {
                 IDeviceInterfaceControlFactory factory =
                     (IDeviceInterfaceControlFactory)controlFactoryClass.GetConstructor(Type.EmptyTypes).Invoke(null);
-                controlFactories = (IDeviceInterfaceControlFactory[])ArrayUtilities.Add(controlFactories, factory);
+                controlFactories = ArrayUtilities.Add(controlFactories, factory);
             } catch (Exception) {
             }
         }

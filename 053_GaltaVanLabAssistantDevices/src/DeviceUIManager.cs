@@ -172,7 +172,7 @@ namespace GaltaVan.LabAssistant.Devices
 			{
 				// The array is replaced, not changed in place, and then saved straight away, so
 				// the stored setting always matches memory.
-				minimizedViewers = (string[]) ArrayUtilities.Add( minimizedViewers, deviceCache.IdDevice );
+				minimizedViewers = ArrayUtilities.Add( minimizedViewers, deviceCache.IdDevice );
 				SaveMinimizedViewers();
 
 				// Raised with a null sender because the event is static.
@@ -187,7 +187,7 @@ namespace GaltaVan.LabAssistant.Devices
 			{
 				// Removing only happens when the id is present, so the event fires only on a real
 				// change.
-				minimizedViewers = (string[]) ArrayUtilities.Remove( minimizedViewers, deviceCache.IdDevice, false );
+				minimizedViewers = ArrayUtilities.Remove( minimizedViewers, deviceCache.IdDevice, false );
 				SaveMinimizedViewers();
 				if( DeviceViewerStateChanged != null )
 					DeviceViewerStateChanged( null, new DeviceEventArgs( deviceCache.Device ) );

@@ -301,7 +301,7 @@ namespace GaltaVan.LabAssistant.Devices
 
             for (int i = 0; i < allDevices.Length; i++)
             {
-                Device device= (Device)allDevices[i];
+                Device device= allDevices[i];
                 // Only thermostats are offered, because the calorimeter is linked into the chosen
                 // thermostat.
                 if (device is TAMAirThermostatDevice)                               
@@ -654,7 +654,7 @@ namespace GaltaVan.LabAssistant.Devices
                             textBoxImportPath.Text, 
                             importIdDevice,
                             textBoxSerialNumber.Text,
-                            (int)calorimeterType);
+                            calorimeterType);
 
             if (bSuccess)
             {

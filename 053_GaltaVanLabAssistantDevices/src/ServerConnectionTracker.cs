@@ -793,7 +793,7 @@ namespace GaltaVan.LabAssistant.Devices
 					return;
 			}
 
-			servers = (ServerConnectionInfo[])ArrayUtilities.Add(servers, serverConnectionInfo);
+			servers = ArrayUtilities.Add(servers, serverConnectionInfo);
 			
 			SetRegistryServerConnectionInfos(servers);
 
@@ -819,7 +819,7 @@ namespace GaltaVan.LabAssistant.Devices
 				// Only the first server with this ServerId is removed.
 				if (serverConnectionInfo.ServerId == servers[i].ServerId)
 				{
-					servers = (ServerConnectionInfo[])ArrayUtilities.RemoveAt(servers, i);
+					servers = ArrayUtilities.RemoveAt(servers, i);
 					found = true;
 					break;
 				}

@@ -250,7 +250,7 @@ namespace GaltaVan.LabAssistant.Devices {
                 );
             } catch (Exception exception) {
                 MessageBox.Show(
-                    (IWin32Window)this.Owner,
+                    Owner,
                     string.Format("Exception occured.\n\nMessage={0}", exception.Message),
                     "Exception",
                     MessageBoxButtons.OK,

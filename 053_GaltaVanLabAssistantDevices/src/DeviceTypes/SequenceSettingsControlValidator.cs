@@ -82,7 +82,7 @@ namespace GaltaVan.LabAssistant.Devices.DeviceTypes
 
                 if (m_validationStateProvider != null)
                     oldErrors = m_validationStateProvider.CurrentErrors.GetValidationErrors(
-                        m_item.Settings.InstanceId) as RunSequences.ValidationErrors;
+                        m_item.Settings.InstanceId)  ;
                 else
                     oldErrors = new RunSequences.ValidationErrors();
 

@@ -1900,7 +1900,7 @@ namespace GaltaVan.LabAssistant.Devices.RunSequences
                 return;
 
             Point displayOrigin = this.DisplayOrigin;
-            PointF imageOrigin = new PointF(displayOrigin.X, (float)this.DisplayOrigin.Y);
+            PointF imageOrigin = new PointF(displayOrigin.X, DisplayOrigin.Y);
 
             foreach(EntryLayout childEntry in rootEntryLayout.childEntries)
             {
@@ -2140,7 +2140,7 @@ namespace GaltaVan.LabAssistant.Devices.RunSequences
         {
             for(int index = 0; index < baseEntryLayout.childEntries.Count; index++)
             {
-                EntryLayout childEntry = (EntryLayout)baseEntryLayout.childEntries[index];
+                EntryLayout childEntry = baseEntryLayout.childEntries[index];
                 if(childEntry.entry is SequenceConditionalContainerEntry)
                 {
                     // A container is split at the middle of its header and the middle of its
