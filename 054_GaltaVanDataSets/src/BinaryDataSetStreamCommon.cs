@@ -63,25 +63,25 @@ namespace GaltaVan.DataSets
 		/// These byte codes are part of the binary stream format; renumbering them makes existing
 		/// streams unreadable.
 		/// </summary>
-		public const byte ByteCodeInvalid = (byte)2;
+		public const byte ByteCodeInvalid = 2;
 
-		public const byte ByteCodeToken = (byte)3;
+		public const byte ByteCodeToken = 3;
 
-		public const byte ByteCodeBlockBegin = (byte)4;
-		public const byte ByteCodeBlockEnd = (byte)5;
+		public const byte ByteCodeBlockBegin = 4;
+		public const byte ByteCodeBlockEnd = 5;
 
-		public const byte ByteCodeDouble = (byte)6;
+		public const byte ByteCodeDouble = 6;
 
-		public const byte ByteCodeInteger = (byte)7;
+		public const byte ByteCodeInteger = 7;
 
-		public const byte ByteCodeBooleanFalse = (byte)8;
-		public const byte ByteCodeBooleanTrue = (byte)9;
-		public const byte ByteCodeQuote = (byte)10;
-		public const byte ByteCodeLong = (byte)11;
+		public const byte ByteCodeBooleanFalse = 8;
+		public const byte ByteCodeBooleanTrue = 9;
+		public const byte ByteCodeQuote = 10;
+		public const byte ByteCodeLong = 11;
 		/// <summary>
 		/// Codes from this value upward are treated as an invalid range.
 		/// </summary>
-		public const byte ByteCodeInvalidRangeStart = (byte)12;
+		public const byte ByteCodeInvalidRangeStart = 12;
 
 		// From class XmlDatasetProcessor
 		internal const byte ChBlockBeginData = (byte) '{';

@@ -85,7 +85,7 @@ namespace GaltaVan.DataSets
          {
             for (int i = 0; i < this.positionStack.Count; i++)
             {
-               int position = (int)this.positionStack[i];
+               int position = this.positionStack[i];
                if (position < lowestTopPosition)
                   lowestTopPosition = position;
             }
@@ -95,7 +95,7 @@ namespace GaltaVan.DataSets
          {
             for (int i = 0; i < this.quoteStartStack.Count; i++)
             {
-               int position = (int)this.quoteStartStack[i];
+               int position = this.quoteStartStack[i];
                if (position < lowestTopPosition)
                   lowestTopPosition = position;
             }
@@ -170,7 +170,7 @@ namespace GaltaVan.DataSets
       /// </summary>
       private void RestorePosition()
       {
-         int pos = (int)positionStack[positionStack.Count - 1];
+         int pos = positionStack[positionStack.Count - 1];
          positionStack.RemoveAt(positionStack.Count - 1);
 
          source.Index = pos - currentOffset;
@@ -633,7 +633,7 @@ namespace GaltaVan.DataSets
          if (stackSize == 0)
             throwException("endQuotation had no matching beginQuotation");
 
-         int start = (int)quoteStartStack[stackSize - 1];
+         int start = quoteStartStack[stackSize - 1];
          quoteStartStack.RemoveAt(stackSize - 1);
 
          int stop = (int)Position;

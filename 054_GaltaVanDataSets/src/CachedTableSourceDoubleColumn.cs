@@ -193,7 +193,7 @@ namespace GaltaVan.DataSets
 			// The cache is sized to the source vector's capacity, not the row asked for.
 			if(index >= cachedValues.Length)
 			{
-				int sourceCapacity = ((IPrimitiveVector) sourceVector).Capacity;
+				int sourceCapacity = sourceVector.Capacity;
 
 				if(cachedValues.Length != sourceCapacity)
 				{
@@ -213,7 +213,7 @@ namespace GaltaVan.DataSets
 		{
 			// Rows beyond the source count are left uncalculated, so their cache entry stays
 			// stale.
-			if(index >= ((IPrimitiveArray) sourceVector).Count)
+			if(index >= sourceVector.Count)
 				return;
 
 			double val = CalculateEntry(index, timeVector, sourceVector);

@@ -809,7 +809,7 @@ namespace GaltaVan.DataSets {
 			int retIndex = ret.Length;
 			// The base children come first and the local values are appended after them; for
 			// example 2 base and 3 local give 5 entries.
-			ret = (NamedValue[])MemUtilities.realloc(ret, retIndex + numLocalValues);
+			ret = MemUtilities.realloc(ret, retIndex + numLocalValues);
 
 			for(int i = 0; i < numLocalValues; i++) {
 				ret[retIndex++] = (NamedValue)localValues[i];
@@ -934,7 +934,7 @@ namespace GaltaVan.DataSets {
 						owner.preChildTransmit(addedValue.Value);
 						output.appendString(addedValue.Key);
 						output.appendString(addedValue.LocalizedName);
-						ClientChannel childChannel = (ClientChannel)addedValue.Value.getClientChannel();
+						ClientChannel childChannel = addedValue.Value.getClientChannel();
 						output.appendInt32(childChannel.Id);
 					}
 					if(change is RemovedValue) {

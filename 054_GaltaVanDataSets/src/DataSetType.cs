@@ -68,7 +68,7 @@ namespace GaltaVan.DataSets
         protected void addImplicitKey(System.String type, System.String name)
         {
             ImplicitKey c = new ImplicitKey(type, name);
-            implicitKeys.Add((System.Object) c);
+            implicitKeys.Add(c);
         }
 
         /// <summary>

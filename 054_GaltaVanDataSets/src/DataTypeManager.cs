@@ -44,7 +44,7 @@ namespace GaltaVan.DataSets
 		/// <summary> Returns true if typeName is a qualfied Java name.</summary>
 		private static bool isQualified(System.String typeName)
 		{
-			if (typeName.IndexOf((System.Char) '.') < 0)
+			if (typeName.IndexOf('.') < 0)
 				return false;
 			return true;
 		}
@@ -165,7 +165,7 @@ namespace GaltaVan.DataSets
             }
             
             // Optimize type string
-            typeName = (String)optimizeString(typeName);
+            typeName = optimizeString(typeName);
 
             return typeName;
         }
@@ -181,7 +181,7 @@ namespace GaltaVan.DataSets
             }
 
             // Optimize
-            heritageString = (String)optimizeString(heritageString);
+            heritageString = optimizeString(heritageString);
             return heritageString;
         }
 

@@ -48,7 +48,7 @@ namespace GaltaVan.DataSets
 		{
 		}
 
-		public DocumentRootValue(DocumentRootReference rootReference) : this((RootReference) rootReference, fileRootType)
+		public DocumentRootValue(DocumentRootReference rootReference) : this(rootReference, fileRootType)
 		{
 		}
 

@@ -138,7 +138,7 @@ public class ValueClientManager {
 		lock( ValueClientManager.syncRoot ) {
 			if( ValueClientManager.socketFactory == null ) {
 				BinarySocketFactory binarySocketFactory = new BinarySocketFactory();
-				ValueClientManager.socketFactory = (ISocketFactory)binarySocketFactory;
+				ValueClientManager.socketFactory = binarySocketFactory;
 				binarySocketFactory.open();
 			}
 

@@ -294,7 +294,7 @@ namespace GaltaVan.DataSets
                 // The first constant is written without a leading comma; later ones are appended
                 // as ",name=number".
                 bool first = enumConstants.Length == 0;
-                enumConstants = (EnumConstant[])ArrayUtilities.Add(
+                enumConstants = ArrayUtilities.Add(
                     enumConstants, enumConstant);
                 info = createInfo();
                 AcquiredLock infoLock = info.Lock(LockType.READ);

@@ -494,7 +494,7 @@ namespace GaltaVan.DataSets
 				// True when the list was empty, so no leading comma is written before the first
 				// entry.
 				bool secondEnum = enumConstants.Length == 0;
-				enumConstants = (EnumConstant[])GaltaVan.Util.ArrayUtilities.Add(enumConstants, enumConstant);
+				enumConstants = GaltaVan.Util.ArrayUtilities.Add(enumConstants, enumConstant);
 				info = createInfo();
 				
 				AcquiredLock readLock = info.Lock(1);

@@ -83,7 +83,7 @@ namespace GaltaVan.DataSets
 		protected override IAsyncResult DoBeginInvoke(System.Delegate d, object[] args, AsyncCallback ac, object state)
 		{
 			// Argument order must match Invoke: sender first, then the event args.
-			return ((RootReferenceChangedEventHandler) d).BeginInvoke((object) args[0], (RootReferenceChangedEventArgs) args[1],	ac, state);
+			return ((RootReferenceChangedEventHandler) d).BeginInvoke(args[0], (RootReferenceChangedEventArgs) args[1],	ac, state);
 		}
 
 		protected override void DoEndInvoke(Delegate d, IAsyncResult ar) 

@@ -146,7 +146,7 @@ namespace GaltaVan.DataSets
 			for(int i=0; i<quoteLength; i++)
 			{
 				char c = quote[i];
-				int ci = (int)c;
+				int ci = c;
 
 				int ci2 = quoteBytes[i];
 
@@ -656,7 +656,7 @@ namespace GaltaVan.DataSets
 						if(contextArray.Length == nContexts)
 						{
 							// Grows to twice the count plus five, e.g. 8 slots become 21.
-							contextArray = (LockContext[]) MemUtilities.realloc(contextArray, nContexts * 2 + 5);
+							contextArray = MemUtilities.realloc(contextArray, nContexts * 2 + 5);
 						}
 
 						contextArray[nContexts] = context;

@@ -190,7 +190,7 @@ namespace GaltaVan.DataSets {
 		}
 
 		protected void initiateOwnerWriteLock(LockContext lockContext) {
-			TableValue owner = (TableValue)Owner;
+			TableValue owner = Owner;
 			if (owner != null) {
 				owner.initiateLock(3, lockContext, false);
 			}
@@ -300,7 +300,7 @@ namespace GaltaVan.DataSets {
 
 		private void DoSetColumnUnit(string unit) {
 			string columnName = this.ColumnName;
-			TableValue owner = (TableValue)Owner;
+			TableValue owner = Owner;
 			// Requires an owner that is a TableValue; callers check HasOwner first.
 			owner.SetColumnUnit(columnName, unit, false);
 
@@ -321,7 +321,7 @@ namespace GaltaVan.DataSets {
 
 		private void DoSetColumnQuantity(string quantity) {
 			string columnName = this.ColumnName;
-			TableValue owner = (TableValue)Owner;
+			TableValue owner = Owner;
 			owner.SetColumnQuantity(columnName, quantity, false);
 
 			this.pendingQuantity = null;
@@ -340,7 +340,7 @@ namespace GaltaVan.DataSets {
 
 		protected void SetColumnExpectedNoise(double? expectedNoise) {
 			// Unlike unit and quantity this is not deferred, so it needs an owner already.
-			TableValue owner = (TableValue)Owner;
+			TableValue owner = Owner;
 			string colName = this.ColumnName;
 
 			DataSet colInfo;

@@ -644,7 +644,7 @@ namespace GaltaVan.DataSets {
 
     #region Helpers
     private ColumnEntry getColumnEntry(int index) {
-      return (ColumnEntry) columns[index];
+      return columns[index];
     }
 
     private IProcessor GetProcessor(RegisteredProcessor regdProcessor) {
@@ -2187,7 +2187,7 @@ namespace GaltaVan.DataSets {
         if (i<0)
           return false;
         cachedStreamedColumnEntries = null;
-        ColumnEntry entry = ((ColumnEntry) columns[i]);
+        ColumnEntry entry = columns[i];
         columns.RemoveAt(i);
         ColumnData columnData = entry.columnData;
         FunctionalColumn function = columnData.function;
@@ -2225,7 +2225,7 @@ namespace GaltaVan.DataSets {
             destIndex += 1;
         }
 
-        ColumnEntry ce = (ColumnEntry) columns[srcIndex];
+        ColumnEntry ce = columns[srcIndex];
         columns.RemoveAt(srcIndex);
         columns.Insert(destIndex, ce);
 
@@ -2522,7 +2522,7 @@ namespace GaltaVan.DataSets {
           }
         }
         if (index < keys.Length) {
-          keys = (string[]) GaltaVan.Util.MemUtilities.realloc(keys, index);
+          keys = GaltaVan.Util.MemUtilities.realloc(keys, index);
         }
         return keys;
       }

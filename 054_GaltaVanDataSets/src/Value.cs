@@ -2261,7 +2261,7 @@ namespace GaltaVan.DataSets{
           }
         }
         if(nParents != result.Length){
-          result = (Value[]) MemUtilities.realloc(result, nParents);
+          result = MemUtilities.realloc(result, nParents);
         }
         return result;
       }

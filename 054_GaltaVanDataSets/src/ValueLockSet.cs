@@ -47,7 +47,7 @@ public class ValueLockSet : ILockRoot
 
 		lock (this)
 		{
-			values = (ValueEntry[])GaltaVan.Util.ArrayUtilities.Add(values,
+			values = GaltaVan.Util.ArrayUtilities.Add(values,
 				new ValueEntry(val, recursive));
 		}
 	}

@@ -19,7 +19,7 @@ namespace GaltaVan.DataSets
 			int index = - 1;
 			for (int i = 0; i < chsLen; i++)
 			{
-				int cIndex = str.IndexOf((System.Char) chs[i], start);
+				int cIndex = str.IndexOf(chs[i], start);
 				if (cIndex >= 0)
 				{
 					if (index < 0 || cIndex < index)
@@ -41,7 +41,7 @@ namespace GaltaVan.DataSets
 			// An instance key is a special case [key]
 			if (start < pathLen && path[start] == '[')
 			{
-				int indexOfBracket = path.IndexOf((System.Char) ']', start);
+				int indexOfBracket = path.IndexOf(']', start);
 				if (indexOfBracket < 0)
 					return pathLen - start;
 				return indexOfBracket + 1 - start;
@@ -52,7 +52,7 @@ namespace GaltaVan.DataSets
 				return (path.Length - start);
 			
 			// Foura qutoed string should be placed between quotes
-			int firstQuoteIndex = path.IndexOf((System.Char) '\"', start);
+			int firstQuoteIndex = path.IndexOf('\"', start);
 			int fromIndex = firstQuoteIndex;
 			
 			// The loop only runs while a quote opens before the current separator. A quote without
@@ -61,7 +61,7 @@ namespace GaltaVan.DataSets
 			{
 				// Ignore the separators between here and the quotes
 				fromIndex = firstQuoteIndex + 1;
-				int endQuoteIndex = path.IndexOf((Char) '\"', fromIndex);
+				int endQuoteIndex = path.IndexOf('\"', fromIndex);
 				if (endQuoteIndex < 0)
 					throw new System.ArgumentException("Quote not ended");
 				
@@ -72,7 +72,7 @@ namespace GaltaVan.DataSets
 				if (seperatorIndex < 0)
 					return (path.Length - start);
 				
-				firstQuoteIndex = path.IndexOf((Char) '\"', fromIndex);
+				firstQuoteIndex = path.IndexOf('\"', fromIndex);
 			}
 			
 			return seperatorIndex - start;

@@ -101,7 +101,7 @@ namespace GaltaVan.DataSets {
 	    throw new DataSetException("Illegal vector index");
 	  string subPath = "[" + index + "]";
 	  CreationContext subContext = readContext.getSubContext(subPath);
-	  ValueClient valueClient = (ValueClient) subContext.valueClient;
+	  ValueClient valueClient = subContext.valueClient;
 	  Value insVal = valueClient.getValue(new ValueID(id));
 	  // Passes uploaded as true so postAddChild knows the child came from the channel.
 	  Insert(index, false, insVal, true);
@@ -125,7 +125,7 @@ namespace GaltaVan.DataSets {
       NamedValue[] childs = base.getChildren();
       int n = values.Count;
       int childlen = childs.Length;
-      childs = (NamedValue[]) MemUtilities.realloc(childs, childlen + n);
+      childs = MemUtilities.realloc(childs, childlen + n);
       for (int i = 0; i < n; i++) {
 	NamedValue namedVal =
 	  new NamedValue("[" + i + "]", null, (Value) values[i]);

@@ -231,7 +231,7 @@ namespace GaltaVan.DataSets.Lock
 
         try
         {
-          int  tag   = (int) extractBuffer.readByte ();
+          int  tag   = extractBuffer.readByte ();
           TickCount t   = TickCount.Now;
           switch (tag)
           {
