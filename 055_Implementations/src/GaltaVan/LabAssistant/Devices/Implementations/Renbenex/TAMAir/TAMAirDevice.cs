@@ -703,7 +703,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.TAMAir
             base.DemandViewDevice();
 
             string path = "histories." + historyName;
-            GaltaVan.DataSets.TableValue res =(GaltaVan.DataSets.TableValue)TAMAirData.getTable(path);
+            GaltaVan.DataSets.TableValue res =TAMAirData.getTable(path);
             return res;
         }
 
