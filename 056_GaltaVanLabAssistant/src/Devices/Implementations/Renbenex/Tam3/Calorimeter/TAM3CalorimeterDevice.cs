@@ -762,7 +762,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimete
       DemandViewDevice ();
       // The cast is needed because getLocalizedName and getValue are members of ValueParentValue,
       // so the data set must be of that type.
-      return ((ValueParentValue) calData).getLocalizedName ("histories." + historyName);
+      return calData.getLocalizedName ("histories." + historyName);
     }
 
     #endregion  // History
@@ -780,7 +780,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimete
 
     public Value GetValue (string path) {
       DemandViewDevice ();
-      return ((ValueParentValue) CalData).getValue (path);
+      return CalData.getValue (path);
     }
 
     #endregion  // Non-localized values

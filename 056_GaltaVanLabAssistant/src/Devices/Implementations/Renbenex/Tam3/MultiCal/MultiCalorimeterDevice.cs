@@ -87,7 +87,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal
 				ArrayList list = GetChannelInterfaceList(index);
 				for (int i = list.Count - 1; i >= 0; i--)
 				{
-					if (list[i] == (object)devInterface)
+					if (list[i] == devInterface)
 						list.RemoveAt(i);
 				}
 			}
@@ -532,7 +532,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal
 					foreach (SessionId idSession in ServerDevice.GetDeviceLockOwners(indexChannel.ToString()))
 					{
 						AccessToken token = UserManagerProxy.Current.GetAccessToken(idSession);
-						if ((object)token != null && !owners.Contains(token.UserId))
+						if (token != null && !owners.Contains(token.UserId))
 							owners.Add(token.UserId);
 					}
 				}
@@ -623,7 +623,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal
 				return;
 
 			RawDataEventDispatcher dispatcher = rawDataReceivedArray[indexCalorimeter];
-			if ((object)dispatcher != null)
+			if (dispatcher != null)
 				dispatcher.Invoke(this, new RawDataEventArgs(indexCalorimeter, time, rawAD, rawHeatflow));
 		}
 

@@ -360,7 +360,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 			{
 				// A missing or unreadable "numDevices" entry falls through to the default of 4
 				// instead of throwing.
-				return (int)ContainedDevicesData.getRawInteger("numDevices");
+				return ContainedDevicesData.getRawInteger("numDevices");
 			}
 			catch(DataSetException)
 			{
