@@ -457,7 +457,7 @@ namespace EnterpriseManager
 						{
 							GaltaVan.LabAssistant.Security.AdEntitySearcher finder = new GaltaVan.LabAssistant.Security.AdEntitySearcher();
 							GaltaVan.LabAssistant.Security.UsersTextParser parser = new GaltaVan.LabAssistant.Security.UsersTextParser(finder,tbAdministratorEntity.Text,
-								(GaltaVan.LabAssistant.Security.SearchEntity)(GaltaVan.LabAssistant.Security.SearchEntity.User|GaltaVan.LabAssistant.Security.SearchEntity.Group));
+								GaltaVan.LabAssistant.Security.SearchEntity.User|GaltaVan.LabAssistant.Security.SearchEntity.Group);
 							adminEntities = parser.GetParsedEntities();
 						}					
 					}
