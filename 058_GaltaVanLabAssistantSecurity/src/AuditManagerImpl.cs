@@ -148,7 +148,7 @@ namespace GaltaVan.LabAssistant.Security
 				// A missing or unreadable data file is an IOException and is ignored, leaving only
 				// the standard categories.
 				headedValue = GaltaVan.DataSets.HeadedValue.readHeadedValue( auditDataFilePath, "AuditData" ).HeadedValue;
-				dataSet = (DataSetBase)headedValue.Value;
+				dataSet = headedValue.Value;
 				
 				categoriesDataSet = dataSet.getDataSet( "auditCategories" );
 				ids = categoriesDataSet.getKeys();

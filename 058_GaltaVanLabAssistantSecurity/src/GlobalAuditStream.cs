@@ -589,7 +589,7 @@ namespace GaltaVan.LabAssistant.Security
                                 {
                                     userIdFilter.Clear();
                                     for( int i = 0; i < filter.UserIds.Length; i++ )
-                                        userIdFilter[(int)file.GetIdFromGuid(
+                                        userIdFilter[file.GetIdFromGuid(
                                             filter.UserIds[i].ToGuid() )] = null;
                                 }
 
@@ -597,7 +597,7 @@ namespace GaltaVan.LabAssistant.Security
                                 {
                                     categoryIdFilter.Clear();
                                     for( int i = 0; i < filter.CategoryIds.Length; i++ )
-                                        categoryIdFilter[(int)file.GetIdFromGuid(
+                                        categoryIdFilter[file.GetIdFromGuid(
                                             filter.CategoryIds[i] )] = null;
                                 }
 
@@ -605,7 +605,7 @@ namespace GaltaVan.LabAssistant.Security
                                 {
                                     objectIdFilter.Clear();
                                     for( int i = 0; i < filter.ObjectIds.Length; i++ )
-                                        objectIdFilter[(int)file.GetIdFromGuid(
+                                        objectIdFilter[file.GetIdFromGuid(
                                             filter.ObjectIds[i] )] = null;
                                 }
 
@@ -613,7 +613,7 @@ namespace GaltaVan.LabAssistant.Security
                                 {
                                     relatedIdFilter.Clear();
                                     for( int i = 0; i < filter.RelatedObjectIds.Length; i++ )
-                                        relatedIdFilter[(int)file.GetIdFromGuid(
+                                        relatedIdFilter[file.GetIdFromGuid(
                                             filter.RelatedObjectIds[i] )] = null;
                                 }
 
@@ -647,11 +647,11 @@ namespace GaltaVan.LabAssistant.Security
                                         continue;
 
                                     if( userIdFilter != null &&
-                                        !userIdFilter.Contains( (int)compactEntry.UserId ) )
+                                        !userIdFilter.Contains( compactEntry.UserId ) )
                                         continue;
 
                                     if( categoryIdFilter != null &&
-                                        !categoryIdFilter.Contains( (int)compactEntry.CategoryId ) )
+                                        !categoryIdFilter.Contains( compactEntry.CategoryId ) )
                                         continue;
 
                                     // When object ids are filtered, an entry passes if its object
@@ -660,12 +660,12 @@ namespace GaltaVan.LabAssistant.Security
                                     // that includes RelatedObjectsStartEntryNo and excludes
                                     // RelatedObjectsEndEntryNo.
                                     if( objectIdFilter != null &&
-                                        !objectIdFilter.Contains( (int)compactEntry.ObjectId) &&
+                                        !objectIdFilter.Contains( compactEntry.ObjectId) &&
                                         !( objectIdTypeFilter != null &&
                                         objectIdTypeFilter.Contains( (int)AuditFile.GetObjectIdType(
                                         compactEntry.ObjectIdTypeAndEntryContext ) ) ) &&
                                         !( relatedIdFilter != null &&
-                                        relatedIdFilter.Contains( (int)compactEntry.ObjectId ) &&
+                                        relatedIdFilter.Contains( compactEntry.ObjectId ) &&
                                         entryNo >= relatedIdStartEntryNo &&
                                         entryNo < relatedIdEndEntryNo ) )
                                         continue;
@@ -838,7 +838,7 @@ namespace GaltaVan.LabAssistant.Security
                                 {
                                     userIdFilter.Clear();
                                     for( int j = 0; j < filter.UserIds.Length; j++ )
-                                        userIdFilter[(int)file.GetIdFromGuid(
+                                        userIdFilter[file.GetIdFromGuid(
                                             filter.UserIds[j].ToGuid() )] = null;
                                 }
 
@@ -846,7 +846,7 @@ namespace GaltaVan.LabAssistant.Security
                                 {
                                     categoryIdFilter.Clear();
                                     for( int j = 0; j < filter.CategoryIds.Length; j++ )
-                                        categoryIdFilter[(int)file.GetIdFromGuid(
+                                        categoryIdFilter[file.GetIdFromGuid(
                                             filter.CategoryIds[j] )] = null;
                                 }
 
@@ -854,7 +854,7 @@ namespace GaltaVan.LabAssistant.Security
                                 {
                                     objectIdFilter.Clear();
                                     for( int j = 0; j < filter.ObjectIds.Length; j++ )
-                                        objectIdFilter[(int)file.GetIdFromGuid(
+                                        objectIdFilter[file.GetIdFromGuid(
                                             filter.ObjectIds[j] )] = null;
                                 }
 
@@ -862,7 +862,7 @@ namespace GaltaVan.LabAssistant.Security
                                 {
                                     relatedIdFilter.Clear();
                                     for( int j = 0; j < filter.RelatedObjectIds.Length; j++ )
-                                        relatedIdFilter[(int)file.GetIdFromGuid(
+                                        relatedIdFilter[file.GetIdFromGuid(
                                             filter.RelatedObjectIds[j] )] = null;
                                 }
 
@@ -895,20 +895,20 @@ namespace GaltaVan.LabAssistant.Security
                                         continue;
 
                                     if( userIdFilter != null &&
-                                        !userIdFilter.Contains( (int)compactEntry.UserId ) )
+                                        !userIdFilter.Contains( compactEntry.UserId ) )
                                         continue;
 
                                     if( categoryIdFilter != null &&
-                                        !categoryIdFilter.Contains( (int)compactEntry.CategoryId ) )
+                                        !categoryIdFilter.Contains( compactEntry.CategoryId ) )
                                         continue;
 
                                     if( objectIdFilter != null &&
-                                        !objectIdFilter.Contains( (int)compactEntry.ObjectId) &&
+                                        !objectIdFilter.Contains( compactEntry.ObjectId) &&
                                         !( objectIdTypeFilter != null &&
                                         objectIdTypeFilter.Contains( (int)AuditFile.GetObjectIdType(
                                         compactEntry.ObjectIdTypeAndEntryContext ) ) ) &&
                                         !( relatedIdFilter != null &&
-                                        relatedIdFilter.Contains( (int)compactEntry.ObjectId ) &&
+                                        relatedIdFilter.Contains( compactEntry.ObjectId ) &&
                                         entryNo >= relatedIdStartEntryNo &&
                                         entryNo < relatedIdEndEntryNo ) )
                                         continue;

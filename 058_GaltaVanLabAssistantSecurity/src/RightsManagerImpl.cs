@@ -350,7 +350,7 @@ namespace GaltaVan.LabAssistant.Security
 			AcoId experimentCategoryId;
 			try
 			{
-				HeadedValue hv = (HeadedValue)HeadedValue.readHeadedValue(path,
+				HeadedValue hv = HeadedValue.readHeadedValue(path,
 					"AcoData").HeadedValue;
 				acoData = hv.Value;
 			}
@@ -516,7 +516,7 @@ namespace GaltaVan.LabAssistant.Security
 			
 			try
 			{
-				HeadedValue hv = (HeadedValue)HeadedValue.readHeadedValue(path, "PermissionData").HeadedValue;
+				HeadedValue hv = HeadedValue.readHeadedValue(path, "PermissionData").HeadedValue;
 				DataSet piList = hv.Value;
 				string[] piIds = piList.getKeys();
 			

@@ -163,11 +163,11 @@ namespace GaltaVan.LabAssistant.Security
                 throw new InvalidOperationException("Channels are not correctly configured for security");
             }
 
-            ITransportContext context = ((BasicChannelWithSecurity) channel).ITransportContext;
+            ITransportContext context = channel.ITransportContext;
             // Keys "SSPI" (Windows login over NTLM, no extra feature flags) and "ZPA" (password
             // login via the user manager's authorization manager, with cipher block chaining) are
             // the names clients select when they connect.
-            context.IKeyStore.SetKey ("SSPI", new KeyProvider_SspiServer ((SspiFeatureFlags) 0, SupportedSspiPackages.NTLM));
+            context.IKeyStore.SetKey ("SSPI", new KeyProvider_SspiServer (0, SupportedSspiPackages.NTLM));
 
             context.IKeyStore.SetKey ("ZPA", 
                 new KeyProvider_ZpaServer (ZpaFeatureFlags.CipherBlockChainingEncryption, UserManagerImpl.CreateAuthorizationManager()));

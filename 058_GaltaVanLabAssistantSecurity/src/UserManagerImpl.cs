@@ -382,7 +382,7 @@ namespace GaltaVan.LabAssistant.Security
 			if(!File.Exists(path))
 				return;
 
-			DataSet data = ((HeadedValue)HeadedValue.readHeadedValue(path, DataFileHeader).HeadedValue).Value;
+			DataSet data = HeadedValue.readHeadedValue(path, DataFileHeader).HeadedValue.Value;
 
 			DataSet settings = data.getDataSet("settings");
 			rootName = settings.getString("rootName");
