@@ -106,7 +106,7 @@ namespace GaltaVan.LabAssistant.Report
 			boxAppearanceOut.isOpaque = boxAppearanceData.getRawBoolean("isOpaque");
 			// parseColor is called with true in both readers; the second argument must stay the
 			// same in both so that they parse colors alike.
-			boxAppearanceOut.fillColor = (Color) ReportDataSetUtil.parseColor(boxAppearanceData.getValue("fillColor"), true);
+			boxAppearanceOut.fillColor = ReportDataSetUtil.parseColor(boxAppearanceData.getValue("fillColor"), true);
 			boxAppearanceOut.hasEdge = boxAppearanceData.getRawBoolean("hasEdge");
 			boxAppearanceOut.edgePen = ReportDataSetUtil.parsePen(boxAppearanceData.getDataSet("edgePen"));
 			boxAppearanceOut.hasRoundedCorners = boxAppearanceData.getRawBoolean("hasRoundedCorners");

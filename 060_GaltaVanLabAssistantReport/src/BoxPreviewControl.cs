@@ -244,7 +244,7 @@ namespace GaltaVan.LabAssistant.Report
 							SizeF sz = hybrid.MeasureString(backgroundStr, backgroundFont);
 							for(int y = 0; y < 4; y++)
 							{
-								float pagePosY = (float)Height * (float)y / 4.0f;
+								float pagePosY = Height * (float)y / 4.0f;
 								// Odd rows start half a word to the left, so the rows are
 								// staggered like brickwork.
 								float xOffset = (((y & 1) != 0) ? (-sz.Width * 0.5f) : 0.0f);

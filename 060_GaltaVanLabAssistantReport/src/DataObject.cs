@@ -38,8 +38,8 @@ namespace GaltaVan.LabAssistant.Report
 		{
 			// The factory picks the concrete type from the data. Data for a non-DataObject type
 			// fails this cast.
-			return (DataObject)((DataSetStreamable)
-				ReportStreamableFactory.create(dataObjectData));
+			return (DataObject)
+				ReportStreamableFactory.create(dataObjectData);
 		}
 	}
 }

@@ -919,8 +919,8 @@ namespace GaltaVan.LabAssistant.Report
 				if (appearance.hasRoundedCorners && appearance.cornerRadius > 0)
 				{
 					HybridBrush brush = createAndCacheBrush(appearance.fillColor);
-					g.FillRoundedRectangle(brush, x, y, width, height, (float) appearance.cornerRadius,
-					                       (float) appearance.cornerRadius);
+					g.FillRoundedRectangle(brush, x, y, width, height, appearance.cornerRadius,
+					                       appearance.cornerRadius);
 				}
 				else
 				{
@@ -973,7 +973,7 @@ namespace GaltaVan.LabAssistant.Report
 				if (appearance.hasRoundedCorners && appearance.cornerRadius > 0)
 				{
 					g.DrawRoundedRectangle(pen, (float) x, (float) y, (float) width, (float) height,
-					                       (float) appearance.cornerRadius, (float) appearance.cornerRadius);
+					                       appearance.cornerRadius, appearance.cornerRadius);
 				}
 				else
 				{
@@ -1220,7 +1220,7 @@ namespace GaltaVan.LabAssistant.Report
 				if (moreDependencies.Length == 0)
 					moreDependencies = layoutBoxDependencies;
 				else
-					moreDependencies = (string[]) ArrayUtilities.AddRange(moreDependencies, layoutBoxDependencies);
+					moreDependencies = ArrayUtilities.AddRange(moreDependencies, layoutBoxDependencies);
 			}
 
 			if (anchorName == null)
@@ -1231,7 +1231,7 @@ namespace GaltaVan.LabAssistant.Report
 				strings[0] = anchorName;
 				return strings;
 			}
-			return (string[]) ArrayUtilities.Add(moreDependencies, anchorName);
+			return ArrayUtilities.Add(moreDependencies, anchorName);
 		}
 
 		public override void dependencyWillChange(System.Object info)

@@ -91,7 +91,7 @@ namespace GaltaVan.LabAssistant.Report {
 
 		internal void AddExplicitDependency(HandledName handledName, string keySubInteractor){
 			// Appends by building a new array, so arrays already handed out are not changed.
-			explicitDependencies = (ExplicitDependency[]) ArrayUtilities.Add(explicitDependencies, new ExplicitDependency(handledName, keySubInteractor));
+			explicitDependencies = ArrayUtilities.Add(explicitDependencies, new ExplicitDependency(handledName, keySubInteractor));
 		}
 
 		/// <summary>

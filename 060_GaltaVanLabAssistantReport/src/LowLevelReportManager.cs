@@ -289,7 +289,7 @@ namespace GaltaVan.LabAssistant.Report
 
 			// Listeners are notified only after the new array is in place, so the index they get
 			// already points at the object.
-			reportLayout.layoutObjects = (LayoutObject[])ArrayUtilities.Insert(layoutObject, index, reportLayout.layoutObjects);
+			reportLayout.layoutObjects = ArrayUtilities.Insert(layoutObject, index, reportLayout.layoutObjects);
 
 			multicaster.callListeners(new ChangeEvent(CHANGETYPE_LAYOUTOBJECT_INSERTED, index, layoutObject));
 			if (LayoutObjectInserted != null)
@@ -322,7 +322,7 @@ namespace GaltaVan.LabAssistant.Report
 
 			// The array is replaced rather than edited in place, so arrays handed out earlier keep
 			// their old contents.
-			reportLayout.layoutObjects = (LayoutObject[])ArrayUtilities.RemoveAt(reportLayout.layoutObjects, index);
+			reportLayout.layoutObjects = ArrayUtilities.RemoveAt(reportLayout.layoutObjects, index);
 
 			multicaster.callListeners(new ChangeEvent(CHANGETYPE_LAYOUTOBJECT_REMOVED, index, layoutObject));
 			if (LayoutObjectRemoved != null)
@@ -350,13 +350,13 @@ namespace GaltaVan.LabAssistant.Report
 				LayoutObjectSoonMoved(this, new LayoutObjectMoveEventArgs(layoutObject, index, indexDest));
 			}
 
-			reportLayout.layoutObjects = (LayoutObject[])ArrayUtilities.RemoveAt(reportLayout.layoutObjects, index);
+			reportLayout.layoutObjects = ArrayUtilities.RemoveAt(reportLayout.layoutObjects, index);
 
 			// The destination index is recomputed after removal because the array is now one
 			// shorter; for "Last" this inserts at the new end, so the object ends up at the old
 			// Length - 1 shown in the events.
 			int indexDest2 = (destPos == DestinationPosition.First) ? 0 : reportLayout.layoutObjects.Length;
-			reportLayout.layoutObjects = (LayoutObject[])ArrayUtilities.Insert(layoutObject, indexDest2, reportLayout.layoutObjects);
+			reportLayout.layoutObjects = ArrayUtilities.Insert(layoutObject, indexDest2, reportLayout.layoutObjects);
 
 			multicaster.callListeners(new ChangeEvent(ChangeType_LayoutObject_Moved, index, indexDest, layoutObject));
 
@@ -391,7 +391,7 @@ namespace GaltaVan.LabAssistant.Report
 			++reportLayout.nPages;
 
 			// Listeners
-			multicaster.callListeners(new ChangeEvent(ChangeType_Page_Added, indexPage, (LayoutObject)null));
+			multicaster.callListeners(new ChangeEvent(ChangeType_Page_Added, indexPage, null));
 
 			return indexPage;
 		}
@@ -454,7 +454,7 @@ namespace GaltaVan.LabAssistant.Report
 
 			// Listeners
 
-			multicaster.callListeners(new ChangeEvent(ChangeType_Page_Deleted, indexPage, (LayoutObject)null));
+			multicaster.callListeners(new ChangeEvent(ChangeType_Page_Deleted, indexPage, null));
 		}
 
 		#endregion Page operations
@@ -478,11 +478,11 @@ namespace GaltaVan.LabAssistant.Report
 			if (isHorizontal)
 			{
 				// Tab changes raise the modification count but notify no listeners.
-				reportLayout.horizontalTabs = (Tab[])ArrayUtilities.Add(reportLayout.horizontalTabs, tab);
+				reportLayout.horizontalTabs = ArrayUtilities.Add(reportLayout.horizontalTabs, tab);
 			}
 			else
 			{
-				reportLayout.verticalTabs = (Tab[])ArrayUtilities.Add(reportLayout.verticalTabs, tab);
+				reportLayout.verticalTabs = ArrayUtilities.Add(reportLayout.verticalTabs, tab);
 			}
 		}
 
@@ -492,11 +492,11 @@ namespace GaltaVan.LabAssistant.Report
 
 			if (isHorizontal)
 			{
-				reportLayout.horizontalTabs = (Tab[])ArrayUtilities.Remove(reportLayout.horizontalTabs, tab);
+				reportLayout.horizontalTabs = ArrayUtilities.Remove(reportLayout.horizontalTabs, tab);
 			}
 			else
 			{
-				reportLayout.verticalTabs = (Tab[])ArrayUtilities.Remove(reportLayout.verticalTabs, tab);
+				reportLayout.verticalTabs = ArrayUtilities.Remove(reportLayout.verticalTabs, tab);
 			}
 		}
 

@@ -35,7 +35,7 @@ namespace GaltaVan.LabAssistant.Report {
 
 		private void    assureCapacity() {
 			if(nRectangles >= rectangles.Length) {
-				rectangles  = (SensorRectangle[])MemUtilities.realloc(rectangles);
+				rectangles  = MemUtilities.realloc(rectangles);
 			}
 		}
 
@@ -92,7 +92,7 @@ namespace GaltaVan.LabAssistant.Report {
 		/// </summary>
 		internal SensorRectangle[]  elements() {
 			if(rectangles.Length > nRectangles) {
-				rectangles  = (SensorRectangle[])MemUtilities.realloc(rectangles, nRectangles);
+				rectangles  = MemUtilities.realloc(rectangles, nRectangles);
 			}
 
 			return rectangles;

@@ -83,7 +83,7 @@ public class ReportDataSetUtil {
 		if (allowTransparent && c == 0){
 		    return Color.Transparent;
 		}
-		c = c | unchecked((int)(int)0xff000000);  // Force alpha to be 1.0
+		c = c | unchecked((int)0xff000000);  // Force alpha to be 1.0
 		return System.Drawing.Color.FromArgb(c);
 	    }
 		}

@@ -57,7 +57,7 @@ namespace GaltaVan.LabAssistant.Report
 		}
 
         private void parseHeadedValue() {
-            DataSet root = (DataSet)RootData;
+            DataSet root = RootData;
 
             // Baselines must be set up before the layout and data wrappers are built over the
             // loaded tables.

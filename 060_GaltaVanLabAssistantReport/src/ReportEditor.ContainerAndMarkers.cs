@@ -814,7 +814,7 @@ namespace GaltaVan.LabAssistant.Report
 
                 if (j < result.Length)
                 {
-                    result = (LayoutObject[])GaltaVan.Util.MemUtilities.realloc(result, j);
+                    result = GaltaVan.Util.MemUtilities.realloc(result, j);
                 }
 
                 return result;
@@ -891,7 +891,7 @@ namespace GaltaVan.LabAssistant.Report
                         }
                         else
                         {
-                            owner.refZoomedObjects = (LayoutInteractorReference[])GaltaVan.Util.ArrayUtilities.RemoveAt(owner.refZoomedObjects, i);
+                            owner.refZoomedObjects = GaltaVan.Util.ArrayUtilities.RemoveAt(owner.refZoomedObjects, i);
                         }
                     }
 

@@ -883,7 +883,7 @@ namespace GaltaVan.LabAssistant.Report
 			LayoutInteractorReference [] references = (LayoutInteractorReference[] ) enhanced.References.Clone();
 			// The selection is cleared before moving because moving shifts indices; it is rebuilt
 			// afterwards from the saved set.
-			this.select( (LayoutInteractorReference) null);
+			this.select( null);
 			int directionAdjust = 0;
 			if (zMove == 0) // downgrade
 				directionAdjust = -1;
@@ -944,7 +944,7 @@ namespace GaltaVan.LabAssistant.Report
 				}
 			}
 			enhanced.Dispose();
-			this.select( (LayoutInteractorReference) null);
+			this.select( null);
 			/// reselect....
 			for (int refNum = 0; refNum < rs.Count; refNum++)
 			{
@@ -1075,7 +1075,7 @@ namespace GaltaVan.LabAssistant.Report
 			}
 
 			if (!keepSelection)
-				select( (LayoutInteractorReference) null, false);
+				select( null, false);
 
 			updateExclusivelySelectedMode();
 			activeInteractorSet.UpdateCurrentMode();

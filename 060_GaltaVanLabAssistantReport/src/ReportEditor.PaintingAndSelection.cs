@@ -110,7 +110,7 @@ namespace GaltaVan.LabAssistant.Report
       }
       // Paper setup positions replace a tab only when they are strictly closer.
       foreach(PaperSetupSnappable paperSetupSnappable in isHorizontal ?
-          (IEnumerable) horizontalPaperSetupSnappables : verticalPaperSetupSnappables)
+          horizontalPaperSetupSnappables : verticalPaperSetupSnappables)
       {
           double cmpCoordinate = toPixel(paperSetupSnappable.getOrigin(), isHorizontal);
           double diff = Math.Abs(cmpCoordinate - pixCoord);
@@ -815,7 +815,7 @@ namespace GaltaVan.LabAssistant.Report
               {
                 if (count >= tmpHitInteractors.Length)
                 {
-                  tmpHitInteractors = (LayoutObjectInteractor[]) MemUtilities.realloc(tmpHitInteractors);
+                  tmpHitInteractors = MemUtilities.realloc(tmpHitInteractors);
                 }
                 tmpHitInteractors[count++] = subInteractor;
               }
@@ -823,7 +823,7 @@ namespace GaltaVan.LabAssistant.Report
           }
           if (count >= tmpHitInteractors.Length)
           {
-            tmpHitInteractors = (LayoutObjectInteractor[]) MemUtilities.realloc(tmpHitInteractors);
+            tmpHitInteractors = MemUtilities.realloc(tmpHitInteractors);
           }
           tmpHitInteractors[count++] = interactor;
         }
@@ -866,13 +866,13 @@ namespace GaltaVan.LabAssistant.Report
               {
                 if (count >= tmpHitInteractorRefs.Length)
                 {
-                  tmpHitInteractorRefs = (LayoutInteractorReference[]) MemUtilities.realloc(tmpHitInteractorRefs);
+                  tmpHitInteractorRefs = MemUtilities.realloc(tmpHitInteractorRefs);
                 }
                 // The pool of reusable sub references grows one entry at a time. Entries are
                 // overwritten with Set on each call instead of being reallocated.
                 if (indexSubRefs >= tmpHitSubRefs.Length)
                 {
-                  tmpHitSubRefs = (SubLayoutInteractorReference[])
+                  tmpHitSubRefs = 
                     ArrayUtilities.Add(tmpHitSubRefs,
                       new SubLayoutInteractorReference(this, -1, null));
                 }
@@ -883,11 +883,11 @@ namespace GaltaVan.LabAssistant.Report
           }
           if (count >= tmpHitInteractorRefs.Length)
           {
-            tmpHitInteractorRefs = (LayoutInteractorReference[]) MemUtilities.realloc(tmpHitInteractorRefs);
+            tmpHitInteractorRefs = MemUtilities.realloc(tmpHitInteractorRefs);
           }
           if (indexRefs >= tmpHitIndexRefs.Length)
           {
-            tmpHitIndexRefs = (LayoutInteractorIndexReference[])
+            tmpHitIndexRefs = 
               ArrayUtilities.Add(tmpHitIndexRefs,
                 new LayoutInteractorIndexReference(this, -1));
           }
@@ -935,11 +935,11 @@ namespace GaltaVan.LabAssistant.Report
               {
                 if (count >= tmpHitInteractorRefs.Length)
                 {
-                  tmpHitInteractorRefs = (LayoutInteractorReference[]) MemUtilities.realloc(tmpHitInteractorRefs);
+                  tmpHitInteractorRefs = MemUtilities.realloc(tmpHitInteractorRefs);
                 }
                 if (indexSubRefs >= tmpHitSubRefs.Length)
                 {
-                  tmpHitSubRefs = (SubLayoutInteractorReference[])
+                  tmpHitSubRefs = 
                     ArrayUtilities.Add(tmpHitSubRefs,
                       new SubLayoutInteractorReference(this, -1, null));
                 }
@@ -950,11 +950,11 @@ namespace GaltaVan.LabAssistant.Report
           }
           if (count >= tmpHitInteractorRefs.Length)
           {
-            tmpHitInteractorRefs = (LayoutInteractorReference[]) MemUtilities.realloc(tmpHitInteractorRefs);
+            tmpHitInteractorRefs = MemUtilities.realloc(tmpHitInteractorRefs);
           }
           if (indexRefs >= tmpHitIndexRefs.Length)
           {
-            tmpHitIndexRefs = (LayoutInteractorIndexReference[])
+            tmpHitIndexRefs = 
               ArrayUtilities.Add(tmpHitIndexRefs,
                 new LayoutInteractorIndexReference(this, -1));
           }
@@ -1188,9 +1188,9 @@ namespace GaltaVan.LabAssistant.Report
     {
       // A negative index means no object. With additional=false this clears the selection.
       if (index < 0)
-        return select((LayoutInteractorReference) null, additional);
+        return select(null, additional);
       else
-        return select((LayoutInteractorReference)
+        return select(
           new LayoutInteractorIndexReference(this, index),
           additional);
     }

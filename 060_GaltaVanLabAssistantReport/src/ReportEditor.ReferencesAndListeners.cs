@@ -95,7 +95,7 @@ namespace GaltaVan.LabAssistant.Report
 					return false;
 
 				SubLayoutInteractorReference _slior = (SubLayoutInteractorReference) _object;
-				return (object) _slior.subInteractor == (object) this.subInteractor;
+				return _slior.subInteractor == subInteractor;
 			}
 
 			/// <summary>
@@ -330,7 +330,7 @@ namespace GaltaVan.LabAssistant.Report
 
 				}
 
-				LayoutInteractorReference[] newRefArray = (LayoutInteractorReference[]) 
+				LayoutInteractorReference[] newRefArray = 
 					ArrayUtilities.AddRange(layoutInteractorRefs, layoutInteractorReferences);
 
 				return new LayoutInteractorRefSet(owner, newRefArray);
@@ -351,7 +351,7 @@ namespace GaltaVan.LabAssistant.Report
 			internal LayoutInteractorRefSet Remove(LayoutInteractorReference 
 				layoutInteractorReference)
 			{
-				LayoutInteractorReference[] newRefArray = (LayoutInteractorReference[]) 
+				LayoutInteractorReference[] newRefArray = 
 					ArrayUtilities.Remove(layoutInteractorRefs, layoutInteractorReference, false);
 
 				return new LayoutInteractorRefSet(owner, newRefArray);
@@ -417,7 +417,7 @@ namespace GaltaVan.LabAssistant.Report
 
 				for (int i = 0; i < allDoomedRefs.Count; i++)
 				{
-					if (allDoomedRefs[i] == (object) reference)
+					if (allDoomedRefs[i] == reference)
 						return true;
 				}
 
@@ -428,7 +428,7 @@ namespace GaltaVan.LabAssistant.Report
 			{
 				for (int i = 0; i < allDoomedRefs.Count; i++)
 				{
-					if (allDoomedRefs[i] == (object) reference)
+					if (allDoomedRefs[i] == reference)
 					{
 						allDoomedRefs.RemoveAt(i);
 						return;
@@ -509,7 +509,7 @@ namespace GaltaVan.LabAssistant.Report
 					int index = ArrayUtilities.IndexOf(layoutInteractorRefs, removedRef);
 
 					layoutInteractorRefs = 
-						(LayoutInteractorReference[]) ArrayUtilities.RemoveAt(layoutInteractorRefs, index);
+						ArrayUtilities.RemoveAt(layoutInteractorRefs, index);
 				}
 
 				// Events fire only after every removed reference is gone from the array, so
@@ -548,7 +548,7 @@ namespace GaltaVan.LabAssistant.Report
 
 					if (fixedRef != null)
 					{// Resolved it successfully
-						if ((object) fixedRef != (object) refInteractor)
+						if (fixedRef != refInteractor)
 							this.layoutInteractorRefs[i] = fixedRef;
 					}
 					else
@@ -559,7 +559,7 @@ namespace GaltaVan.LabAssistant.Report
 						droppedObjects.Add(refInteractor);
 						// RemoveAt returns a new array, so the loop index stays valid for the
 						// lower positions still to be visited.
-						layoutInteractorRefs = (LayoutInteractorReference[])
+						layoutInteractorRefs = 
 							ArrayUtilities.RemoveAt(layoutInteractorRefs, i);
 					}
 				}
@@ -625,7 +625,7 @@ namespace GaltaVan.LabAssistant.Report
 
 				// The new element is inserted at the same index as the layout object, keeping
 				// reportElements parallel to the report manager's list.
-				owner.reportElements = (ReportElement[]) 
+				owner.reportElements = 
 					ArrayUtilities.Insert(reportElement, index, owner.reportElements);
 
 				owner.CreateInteractor(index);
@@ -686,7 +686,7 @@ namespace GaltaVan.LabAssistant.Report
 
 						if (isRelated(index, z))
 						{
-							owner.refZoomedObjects = (LayoutInteractorReference[]) 
+							owner.refZoomedObjects = 
 								ArrayUtilities.RemoveAt(owner.refZoomedObjects, i);
 						}
 					}
@@ -722,7 +722,7 @@ namespace GaltaVan.LabAssistant.Report
 				// The removed element is set to -1 first, so code still holding it can tell it is
 				// no longer in the report.
 				owner.reportElements[index].index = -1;
-				owner.reportElements = (ReportElement[]) 
+				owner.reportElements = 
 					ArrayUtilities.RemoveAt(owner.reportElements, index);
 
 				for (int i = 0; i < owner.reportElements.Length; i++)
@@ -749,11 +749,11 @@ namespace GaltaVan.LabAssistant.Report
 				// layout interactors will be fixed in refSets
 
 				ReportElement reportElement = owner.reportElements[indexFrom];
-				ReportElement[] newRefElements = (ReportElement[]) 
+				ReportElement[] newRefElements = 
 					ArrayUtilities.RemoveAt(owner.reportElements, indexFrom);
 
 				newRefElements = 
-					(ReportElement[]) ArrayUtilities.Insert(reportElement, indexDest, newRefElements);
+					ArrayUtilities.Insert(reportElement, indexDest, newRefElements);
 
 				owner.reportElements = newRefElements;
 

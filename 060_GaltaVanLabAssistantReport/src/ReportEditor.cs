@@ -87,7 +87,7 @@ namespace GaltaVan.LabAssistant.Report
 		/// do not pick it up.
 		/// </summary>
 		public static void registerGroupCommandProcessor(Type processorClass) {
-			groupCommandProcessorClasses = (Type[]) ArrayUtilities.Add(groupCommandProcessorClasses,processorClass);
+			groupCommandProcessorClasses = ArrayUtilities.Add(groupCommandProcessorClasses,processorClass);
 		}
 
 		private GroupCommandProcessor[] groupCommandProcessors = new GroupCommandProcessor[0];
@@ -449,7 +449,7 @@ namespace GaltaVan.LabAssistant.Report
 					ConstructorInfo constructor = classType.GetConstructor(constructorParms);
 					object groupCommandProcessorObject = constructor.Invoke(parms);
 		    GroupCommandProcessor groupCommandProcessor = (GroupCommandProcessor) groupCommandProcessorObject;
-		    groupCommandProcessors = (GroupCommandProcessor[]) ArrayUtilities.Add(groupCommandProcessors,groupCommandProcessor);
+		    groupCommandProcessors = ArrayUtilities.Add(groupCommandProcessors,groupCommandProcessor);
 		    // The graph processor is also kept in a field of its own. If several are registered,
 		    // the last one wins.
 		    if (groupCommandProcessor is GraphCommandProcessor)

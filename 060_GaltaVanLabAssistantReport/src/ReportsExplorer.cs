@@ -123,7 +123,7 @@ namespace GaltaVan.LabAssistant.Report
             // The Contains check keeps a form shown again from being listed or subscribed twice.
             if (reportForm != null && !ArrayUtilities.Contains(this.currentEntries, reportForm))
             {
-                this.currentEntries = (Form[])ArrayUtilities.Add(this.currentEntries, reportForm);
+                this.currentEntries = ArrayUtilities.Add(this.currentEntries, reportForm);
                 base.UpdateToolBar(this.currentEntries);
                 reportForm.Disposed += reportForm_Disposed;
                 reportForm.TextChanged += reportForm_TextChanged;

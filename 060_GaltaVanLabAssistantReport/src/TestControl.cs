@@ -186,9 +186,9 @@ namespace GaltaVan.LabAssistant.Report
 		{
 			TransformXY tr = editor.getTransformXY();
 			if (isHorizontal)
-				return tr.InverseTransformX ((float) (pix + xCoordOriginOffset));
+				return tr.InverseTransformX (pix + xCoordOriginOffset);
 			else
-				return tr.InverseTransformY ((float) (pix + yCoordOriginOffset));
+				return tr.InverseTransformY (pix + yCoordOriginOffset);
 		}
 		protected float transformLog (double logPos)
 		{

@@ -40,7 +40,7 @@ namespace GaltaVan.LabAssistant.Report
         /// </summary>
         public void Set(TransformXY other)
         {
-            base.Set((ScaleXyD)(other));
+            base.Set(other);
             this.offsetX = other.offsetX;
             this.offsetY = other.offsetY;
             this.denominatorOffsetX = other.denominatorOffsetX;

@@ -81,7 +81,7 @@ namespace GaltaVan.LabAssistant.Report.Generator {
                     bottom = new VerticalPosition(range.IndexPage, range.Bottom); ;
                     isInitialized = true;
                 } else {
-                    ranges = (VerticalRange[])ArrayUtilities.Add(ranges, range);
+                    ranges = ArrayUtilities.Add(ranges, range);
                     bottom = new VerticalPosition(range.IndexPage, range.Bottom);
                 }
             }
@@ -442,7 +442,7 @@ namespace GaltaVan.LabAssistant.Report.Generator {
 
                 for (int i = 0; i < laidOutObject.Count; i++) {
                     RichTextArea area = new RichTextArea(richTextCore);
-                    VerticalRange range = (VerticalRange)laidOutObject[i];
+                    VerticalRange range = laidOutObject[i];
                     // The usable height of each range leaves out the edge margins at the top and
                     // bottom.
                     area.LayoutRectangle = new RectangleF(0, 0,
@@ -568,7 +568,7 @@ namespace GaltaVan.LabAssistant.Report.Generator {
                                 SlaveObjectInfo info = new RTFSlaveInfo(masterKey);
                                 slaveBox.SetInfo(info);
 
-                                reportLayout.layoutObjects = (LayoutObject[])ArrayUtilities.Add(
+                                reportLayout.layoutObjects = ArrayUtilities.Add(
                                     reportLayout.layoutObjects, slaveBox);
                                 masterKey = slaveKey;
                             }

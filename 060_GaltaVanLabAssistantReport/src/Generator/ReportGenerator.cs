@@ -131,9 +131,9 @@ namespace GaltaVan.LabAssistant.Report.Generator
 			{
 				if ( rootGroup.sourceObjects[ i ] == layoutObject )
 				{
-					rootGroup.sourceObjects = (LayoutObject[]) ArrayUtilities.RemoveAt( rootGroup.sourceObjects, i );
-					rootGroup.layoutObjects = (LayoutObject[]) ArrayUtilities.RemoveAt( rootGroup.layoutObjects, i );
-					rootGroup.elementInterfaces = (ElementInterface[]) ArrayUtilities.RemoveAt( rootGroup.elementInterfaces, i );
+					rootGroup.sourceObjects = ArrayUtilities.RemoveAt( rootGroup.sourceObjects, i );
+					rootGroup.layoutObjects = ArrayUtilities.RemoveAt( rootGroup.layoutObjects, i );
+					rootGroup.elementInterfaces = ArrayUtilities.RemoveAt( rootGroup.elementInterfaces, i );
 				}
 			}
 		}
@@ -311,7 +311,7 @@ namespace GaltaVan.LabAssistant.Report.Generator
 				DataSet streamedDs = ( (DataSetStreamable) source ).toDataSet();
 				// The streamed data set is cloned before parsing so the copy shares no data with
 				// the source object.
-				DataSet dsCopy = (DataSet) ( (Value) streamedDs ).Clone();
+				DataSet dsCopy = (DataSet)  streamedDs .Clone();
 				LayoutObject copy = LayoutObject.parseLayoutObject( dsCopy );
 
 				// Root-group copies keep their template names; copies made for groups get new
@@ -473,9 +473,9 @@ namespace GaltaVan.LabAssistant.Report.Generator
 				{
 					LayoutObject copy = createCopy( source, true );
 					Push( copy, yPush, pagePush );
-					currentGroup.sourceObjects = (LayoutObject[]) ArrayUtilities.Add( currentGroup.sourceObjects, source );
-					currentGroup.layoutObjects = (LayoutObject[]) ArrayUtilities.Add( currentGroup.layoutObjects, copy );
-					currentGroup.elementInterfaces = (ElementInterface[]) ArrayUtilities.Add( currentGroup.elementInterfaces, null );
+					currentGroup.sourceObjects = ArrayUtilities.Add( currentGroup.sourceObjects, source );
+					currentGroup.layoutObjects = ArrayUtilities.Add( currentGroup.layoutObjects, copy );
+					currentGroup.elementInterfaces = ArrayUtilities.Add( currentGroup.elementInterfaces, null );
 				}
 			}
 		}
@@ -539,9 +539,9 @@ namespace GaltaVan.LabAssistant.Report.Generator
 				if ( !found )
 				{
 					LayoutObject copy = createCopy( current, true );
-					currentGroup.sourceObjects = (LayoutObject[]) ArrayUtilities.Add( currentGroup.sourceObjects, current );
-					currentGroup.layoutObjects = (LayoutObject[]) ArrayUtilities.Add( currentGroup.layoutObjects, copy );
-					currentGroup.elementInterfaces = (ElementInterface[]) ArrayUtilities.Add( currentGroup.elementInterfaces, null );
+					currentGroup.sourceObjects = ArrayUtilities.Add( currentGroup.sourceObjects, current );
+					currentGroup.layoutObjects = ArrayUtilities.Add( currentGroup.layoutObjects, copy );
+					currentGroup.elementInterfaces = ArrayUtilities.Add( currentGroup.elementInterfaces, null );
 				}
 			}
 
@@ -824,9 +824,9 @@ namespace GaltaVan.LabAssistant.Report.Generator
 			// merge:
 			for ( int i = 0; i < endingGroup.layoutObjects.Length; i ++ )
 			{
-				currentGroup.layoutObjects = (LayoutObject[]) ArrayUtilities.Add( currentGroup.layoutObjects, endingGroup.layoutObjects[ i ] );
-				currentGroup.sourceObjects = (LayoutObject[]) ArrayUtilities.Add( currentGroup.sourceObjects, endingGroup.sourceObjects[ i ] );
-				currentGroup.elementInterfaces = (ElementInterface[]) ArrayUtilities.Add( currentGroup.elementInterfaces, endingGroup.elementInterfaces[ i ] );
+				currentGroup.layoutObjects = ArrayUtilities.Add( currentGroup.layoutObjects, endingGroup.layoutObjects[ i ] );
+				currentGroup.sourceObjects = ArrayUtilities.Add( currentGroup.sourceObjects, endingGroup.sourceObjects[ i ] );
+				currentGroup.elementInterfaces = ArrayUtilities.Add( currentGroup.elementInterfaces, endingGroup.elementInterfaces[ i ] );
 			}
 		}
 		#endregion

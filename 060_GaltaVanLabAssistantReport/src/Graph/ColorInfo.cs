@@ -20,7 +20,7 @@ namespace GaltaVan.LabAssistant.Report.Graph {
 		public ColorInfo(Value colorValue) {
 			if (colorValue is IntegerValue) {
 				CInteger colorInt = ((IntegerValue) colorValue).Get();
-				if ((object) colorInt == null) {
+				if (colorInt == null) {
 					transparent = true;
 					return;
 				}
@@ -37,7 +37,7 @@ namespace GaltaVan.LabAssistant.Report.Graph {
 			// exist.
 			if (colorSet.exists("color")) {
 				CInteger colorInt = colorSet.getInteger("color");
-				if ((object) colorInt == null) {
+				if (colorInt == null) {
 					transparent = true;
 				} else {
 					color = Color.FromArgb(colorInt.intValue());

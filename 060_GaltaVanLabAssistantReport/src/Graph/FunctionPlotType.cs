@@ -73,7 +73,7 @@ namespace GaltaVan.LabAssistant.Report.Graph
 
 			// A function the streamer database cannot stream yields null; the "function" value is
 			// then removed so no earlier one remains.
-			GaltaVan.DataSets.Value streamed = ((StreamerDatabase) FunctionStreamerDatabase.Instance).Stream((object) function);
+			GaltaVan.DataSets.Value streamed = FunctionStreamerDatabase.Instance.Stream(function);
 			if (streamed != null) {
 				dataSet.replaceValue(streamed, "function");
 			} else {
@@ -90,8 +90,8 @@ namespace GaltaVan.LabAssistant.Report.Graph
 		{
 			DataSet plotData = reportPlotData.getPlotData();
 
-			string xAxisId = ((GaltaVan.DataSets.DataSetBase) plotData).getString("xAxis");
-			string yAxisId = ((GaltaVan.DataSets.DataSetBase) plotData).getString("yAxis");
+			string xAxisId = plotData.getString("xAxis");
+			string yAxisId = plotData.getString("yAxis");
 
 			// Without both axis ids no curve can be placed, so the plot is skipped and null is
 			// returned.
@@ -121,7 +121,7 @@ namespace GaltaVan.LabAssistant.Report.Graph
 			SimpleFunction function = null;
 			if (functionValue != null) {
 				// With no stored function the curve is built with a null function.
-				function =  (SimpleFunction) FunctionStreamerDatabase.Instance.Instanciate(functionValue);
+				function =  FunctionStreamerDatabase.Instance.Instanciate(functionValue);
 			}
 			XYCurve curve = new XYCurve(xAxis, yAxis, function);
 			curve.setName(plotData.getString("name"));

@@ -68,10 +68,10 @@ namespace GaltaVan.LabAssistant.Report.Graph
 			if(axis is ScalarAxis) {
 				ScalarAxis scalarAxis = (ScalarAxis)axis;
 				if(scalarAxis.GetAxisArea(Axis.Left, false, false).Contains(
-					(int)mx, (int)my))
+					mx, my))
 					return true;
 				if(scalarAxis.GetAxisArea(Axis.Right, false, false).Contains(
-					(int)mx, (int)my))
+					mx, my))
 					return true;
 			}
 			return false;

@@ -268,13 +268,13 @@ namespace GaltaVan.LabAssistant.Report.Graph {
 				clearCachedData();
 
 				if (cachedGraphData != null) {
-					((Value)cachedGraphData).unSubscribe(subscriber);
+					cachedGraphData.unSubscribe(subscriber);
 				}
 
 				cachedGraphData = graphData;
 
 				if (cachedGraphData != null) {
-					((Value)cachedGraphData).subscribe(subscriber);
+					cachedGraphData.subscribe(subscriber);
 				}
 			}
 		}
@@ -680,8 +680,8 @@ namespace GaltaVan.LabAssistant.Report.Graph {
 			if (!hasTimeLastPrint || enter - timeLastPrint > TimeSpan.FromMilliseconds(1000d)) {
 				int curCounter = counter - counterLastPrint;
 				long deltaMilliSec = (long)(enter - timeLastPrint).TotalMilliseconds;
-				double updateCommandsPerSec = ((double)curCounter / (double)deltaMilliSec) * 1000d;
-				double timePerSec = (double)tickSum / (double)deltaMilliSec;
+				double updateCommandsPerSec = (curCounter / (double)deltaMilliSec) * 1000d;
+				double timePerSec = tickSum / (double)deltaMilliSec;
 				Console.WriteLine("updateCommands per second: " + updateCommandsPerSec + ", timePerSec: " + timePerSec);
 				timeLastPrint = enter;
 				hasTimeLastPrint = true;

@@ -374,7 +374,7 @@ namespace GaltaVan.LabAssistant.Report.Graph
 
 					int indexPage = newFlowPos.IndexPage;
 
-					LayoutObject newObject = (LayoutObject)
+					LayoutObject newObject = 
 						MainGraphCreator.createGraphFromPlotParts(null,
 						pplist.ToArray(), graphArea, indexPage);
 

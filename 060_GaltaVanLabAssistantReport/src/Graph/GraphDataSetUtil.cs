@@ -64,7 +64,7 @@ namespace GaltaVan.LabAssistant.Report.Graph
 			if (weight >= fontWeightBold) // More than bold => bold
 				style |= FontStyle.Bold;
 
-			FontDescr fd = new FontDescr(faceName, ((float)height) / 20.0f, style, GraphicsUnit.Point, charSet, pitchAndFamily);
+			FontDescr fd = new FontDescr(faceName, height/ 20.0f, style, GraphicsUnit.Point, charSet, pitchAndFamily);
 			return fd;
 		}
 
@@ -94,7 +94,7 @@ namespace GaltaVan.LabAssistant.Report.Graph
 			fontData.setInteger("style", val);
 
 			fontData.setInteger("pitchAndFamily", fontDescr.getPitchAndFamily());
-			fontData.setInteger("charSet", (int)fontDescr.getCharSet());
+			fontData.setInteger("charSet", fontDescr.getCharSet());
 		}
 
 

@@ -909,7 +909,7 @@ namespace GaltaVan.LabAssistant.Report.Graph
 				return -1;
 
 			bool symbolPresent = info.curveAppearance.symbol != null && info.curveAppearance.symbol.Type != SymbolType.None;
-			bool templateSymbolPresent = templatePlotData.getRawInteger("symbol.type") != (int)SymbolType.None;
+			bool templateSymbolPresent = templatePlotData.getRawInteger("symbol.type") != SymbolType.None;
 			bool linePresent = info.curveAppearance.dataConnect != GaltaVan.UI.Plots.DataConnect.None;
 			bool templateLinePresent = templatePlotData.getRawInteger("appearance.lineType") != GaltaVan.UI.Plots.DataConnect.None;
 
@@ -1464,7 +1464,7 @@ namespace GaltaVan.LabAssistant.Report.Graph
 					if (plotDataArray is TablePlotDataArray)
 					{
 						TablePlotDataArray tablePlotDataArray = (TablePlotDataArray)plotDataArray;
-						RootedValue externalValueBase = ((RelativeCoordPlotDataArray)tablePlotDataArray).ExternalValue;
+						RootedValue externalValueBase = tablePlotDataArray.ExternalValue;
 						ExternalValue externalValue;
 						if (externalValueBase == null)
 						{
@@ -1489,8 +1489,8 @@ namespace GaltaVan.LabAssistant.Report.Graph
 						
 						// The time origins are read while the data array is locked.
 						tablePlotDataArray.Lock();
-						xTimeOrigin = ((RelativeCoordPlotDataArray)tablePlotDataArray).TimeOriginX;
-						yTimeOrigin = ((RelativeCoordPlotDataArray)tablePlotDataArray).TimeOriginY;
+						xTimeOrigin = tablePlotDataArray.TimeOriginX;
+						yTimeOrigin = tablePlotDataArray.TimeOriginY;
 						tablePlotDataArray.Unlock();
 					}
 
@@ -1574,8 +1574,8 @@ namespace GaltaVan.LabAssistant.Report.Graph
 						plotData.setString("y", yColumn);
 
 						eventVectorPlotDataArray.Lock();
-						xTimeOrigin = ((RelativeCoordPlotDataArray)eventVectorPlotDataArray).TimeOriginX;
-						yTimeOrigin = ((RelativeCoordPlotDataArray)eventVectorPlotDataArray).TimeOriginY;
+						xTimeOrigin = eventVectorPlotDataArray.TimeOriginX;
+						yTimeOrigin = eventVectorPlotDataArray.TimeOriginY;
 						eventVectorPlotDataArray.Unlock();
 					}
 
@@ -1817,7 +1817,7 @@ namespace GaltaVan.LabAssistant.Report.Graph
 						// The named plot must be among the predefined value plots of every listed
 						// plot; otherwise getPredefinedValuePlot returns null and this dereference
 						// throws.
-						ReportPlotType newType = ReportPlotType.getPlotTypeWithId((GaltaVan.UI.Plots.PlotType)info.plotType);
+						ReportPlotType newType = ReportPlotType.getPlotTypeWithId(info.plotType);
 						if (newType.initPredefinedValuePlot(this, info, plots[i]))
 						{
 							plotsData.insertValueAt(plots[i], plotIds[i], index);

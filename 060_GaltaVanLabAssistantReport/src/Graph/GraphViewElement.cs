@@ -269,7 +269,7 @@ namespace GaltaVan.LabAssistant.Report.Graph
 
             // The read lock is held for the whole key enumeration and released in the finally
             // block, even when reading an axis throws.
-            AcquiredLock l = (AcquiredLock)axesData.Lock(LockType.READ);
+            AcquiredLock l = axesData.Lock(LockType.READ);
             KeyEnumerator enumerator = axesData.enumerateKeys();
             try
             {
@@ -1768,7 +1768,7 @@ namespace GaltaVan.LabAssistant.Report.Graph
             PlotPart[] plotParts = plot.getPlotParts();
             for (int i = 0; i < plotParts.Length; i++)
             {
-                if (plotParts[i].getCustomData() == (object)data)
+                if (plotParts[i].getCustomData() == data)
                 {
                     return plotParts[i];
                 }

@@ -348,7 +348,7 @@ namespace GaltaVan.LabAssistant.Report.Graph {
 					"plots." + keyAreaPlots[i]);
 			}
 			ReportPlotData integralData = (ReportPlotData)
-				((PlotPart)positiveXYCurve).getCustomData();
+				positiveXYCurve.getCustomData();
 			DataSet plotValues = integralData.getPlotData();
 			string idXAxis = plotValues.getString("xAxis");
 			string idYAxis = plotValues.getString("yAxis");
@@ -426,7 +426,7 @@ namespace GaltaVan.LabAssistant.Report.Graph {
 					break;
 			}
 
-			ReportPlotData integralData = (ReportPlotData)((PlotPart)positiveXYCurve).getCustomData();
+			ReportPlotData integralData = (ReportPlotData)positiveXYCurve.getCustomData();
 			DataSet plotValues = integralData.getPlotData();
 			string idXAxis = plotValues.getString("xAxis");
 			string idYAxis = plotValues.getString("yAxis");
@@ -470,7 +470,7 @@ namespace GaltaVan.LabAssistant.Report.Graph {
 					break;
 				case IntegrationType.Double:
 					// Source curve will be used as negative curve
-					ReportPlotData plotDataRefPlot = (ReportPlotData)((PlotPart)negativeXYCurve).getCustomData();
+					ReportPlotData plotDataRefPlot = (ReportPlotData)negativeXYCurve.getCustomData();
 					DataSet plotDataRef = plotDataRefPlot.getPlotData();
 					integralPlotData.replaceValue(plotDataRef.getValue("source"),
 						"negativeCurve.source");

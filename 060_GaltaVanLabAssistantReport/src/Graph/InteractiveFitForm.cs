@@ -125,7 +125,7 @@ namespace GaltaVan.LabAssistant.Report.Graph {
 																	 
 			object[] includedItems = new object[fitParameters.Length];
 			for(int i = 0; i < fitParameters.Length; i++) {
-				GaltaVan.LabAssistant.UI.Plots.InteractiveFitParameter fitParameter = (GaltaVan.LabAssistant.UI.Plots.InteractiveFitParameter)fitParameters[i];
+				GaltaVan.LabAssistant.UI.Plots.InteractiveFitParameter fitParameter = fitParameters[i];
 
 				IncludeItem item = includeItems[fitParameter.Id] as IncludeItem;
 				if(item == null) {
@@ -281,7 +281,7 @@ namespace GaltaVan.LabAssistant.Report.Graph {
 			System.Text.StringBuilder sb = new System.Text.StringBuilder();
 			for(int i = 0; i < fitParameters.Length;i++) {
 				GaltaVan.LabAssistant.UI.Plots.InteractiveFitParameter fitParameter = 
-					(GaltaVan.LabAssistant.UI.Plots.InteractiveFitParameter)fitParameters[i];
+					fitParameters[i];
 
 				RichTextLabel localLabel = parameterLabels[fitParameter.Id] as RichTextLabel;
 

@@ -68,7 +68,7 @@ namespace GaltaVan.LabAssistant.Report.Graph
 				// A source is only read when exactly one data set is edited; with several, every
 				// control gets a null source.
 				if (dataSets.Length == 1 && dataSets[0].exists("source")) {
-					sourceValue = (GaltaVan.DataSets.ExternalValue) (((GaltaVan.DataSets.ValueParentValue) dataSets[0]).getValue("source"));
+					sourceValue = (GaltaVan.DataSets.ExternalValue) (dataSets[0].getValue("source"));
 				}
 				linePropertiesControl.setDataSet(dataSets);
 				// The symbol control receives the graph manipulator here, so setGraphManipulator

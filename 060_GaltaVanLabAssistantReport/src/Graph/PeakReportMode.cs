@@ -475,7 +475,7 @@ namespace GaltaVan.LabAssistant.Report.Graph {
 		private void RemovePlotParts () {
 			for (int i = 0; i < idAddedIntegralPlots.Count; i++) {
 				string id = (string) idAddedIntegralPlots[i];
-				graphViewElement.RemovePlot ((string) id);
+				graphViewElement.RemovePlot (id);
 			}
 			// It is actually not necessary to clear this list explicitly here,
 			// because it is disposed when the object is.

@@ -440,7 +440,7 @@ namespace GaltaVan.LabAssistant.Report.Graph {
 
 							string curveName = null;
 
-							DataSet valueInfo = (DataSet)source.getInfo();
+							DataSet valueInfo = source.getInfo();
 							if(valueInfo != null && valueInfo.exists("plots")) {
 								DataSet plotInfo = valueInfo.getDataSet("plots");
 								string[] plotInfoKeys = plotInfo.getKeys();

@@ -195,7 +195,7 @@ namespace GaltaVan.LabAssistant.Report.Graph
 					string xColumn = selectedColumns[i];
 					string yColumn = null; 
 					if (i+1 < selectedColumns.Length) { 
-						yColumn = (string)selectedColumns[i+1];
+						yColumn = selectedColumns[i+1];
 					}
 					string plotId = createFromTable(graphManipulator,templatePlotData,tableReference, table, xColumn, yColumn );
 					if (plotId!=null)
@@ -203,13 +203,13 @@ namespace GaltaVan.LabAssistant.Report.Graph
 				} 
 			}
 			else {
-				string xColumn = (string)selectedColumns[0];
+				string xColumn = selectedColumns[0];
 				// The i == 1 condition forces at least one pass when only the x column is
 				// selected.
 				for (int i=1;i < selectedColumns.Length || i == 1; i++) { // the i == 1 just fakes it.
                         		string yColumn = null; 
 					if (i < selectedColumns.Length) {
-						yColumn = (string)selectedColumns[i];
+						yColumn = selectedColumns[i];
 					}
 					string plotId = createFromTable(graphManipulator,templatePlotData, tableReference, table, xColumn, yColumn );
 					if (plotId!=null)

@@ -130,7 +130,7 @@ namespace GaltaVan.LabAssistant.Report.Graph
 			Value[] heightValues = GaltaVan.LabAssistant.DataSets.DataSetUtil.GetValues( dataSets, "symbol.height" );
 			// The width and height values are passed to sizeEdit as one list, so a single edit
 			// writes the same size to both.
-			Value[] valueSet = (Value[])ArrayUtilities.AddRange( widthValues, heightValues );
+			Value[] valueSet = ArrayUtilities.AddRange( widthValues, heightValues );
 			sizeEdit.SetDataSetValues( valueSet );
 				
 		}
@@ -206,7 +206,7 @@ namespace GaltaVan.LabAssistant.Report.Graph
 				DataSet appearance = graphManipulator.getAppearanceData();
 				// When a graph manipulator is set, the plot area fill colour from the appearance
 				// data replaces the grey default.
-				backColor = ReportDataSetUtil.parseColor(((ValueParentValue)appearance).getValue("plotAreaFillColor"), false);
+				backColor = ReportDataSetUtil.parseColor(appearance.getValue("plotAreaFillColor"), false);
 			}
 			symbolPreview.BackgroundColor = backColor;
 			
