@@ -177,7 +177,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Hart.Thermometers.Hart15
         public override string[] getHistories() {
             // Appending an empty array gives the same names, so all histories are also the
             // interesting ones.
-            return (string[])ArrayUtilities.AddRange(getInterestingHistories(), new string[0]);
+            return ArrayUtilities.AddRange(getInterestingHistories(), new string[0]);
         }
     }
 }
