@@ -99,7 +99,7 @@ namespace GaltaVan.Util
 		/// <summary>The value in <paramref name="format"/>, first rounded to at most maxPrecision significant digits.</summary>
 		public static string DoubleToString(double value, string format, int maxPrecision)
 		{
-			return DoubleToString(value, format, (Unit)null, Prefix.UNDEFINED, maxPrecision);
+			return DoubleToString(value, format, null, Prefix.UNDEFINED, maxPrecision);
 		}
 
 		/// <summary>The value in a .NET number format or the scientific "e" format, in the given culture (the invariant one for text that is stored).</summary>
