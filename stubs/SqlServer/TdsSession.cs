@@ -164,7 +164,7 @@ namespace SqlServer
 			byte[][] values = { new byte[] { 15, 0, 0, 0, 0, 0 }, new byte[] { 2 }, new byte[] { 0 }, new byte[0], new byte[] { 0 } };
 			int offset = values.Length * 5 + 1;
 			for(int i = 0; i < values.Length; i++) {
-				W((byte)i); W((byte)(offset >> 8)); W((byte)offset); W((byte)0); W((byte)values[i].Length);
+				W((byte)i); W((byte)(offset >> 8)); W((byte)offset); W(0); W((byte)values[i].Length);
 				offset += values[i].Length;
 			}
 			W(0xFF);
@@ -446,7 +446,7 @@ namespace SqlServer
 					if(isNull) W(0); else { W(8); W(BitConverter.GetBytes(Convert.ToDouble(v, CultureInfo.InvariantCulture))); }
 					break;
 				case ColumnType.Bit:
-					if(isNull) W(0); else { W(1); W((byte)(Convert.ToBoolean(v is string ? (object)long.Parse((string)v) : v) ? 1 : 0)); }
+					if(isNull) W(0); else { W(1); W((byte)(Convert.ToBoolean(v is string ? long.Parse((string)v) : v) ? 1 : 0)); }
 					break;
 				case ColumnType.DateTime:
 					if(isNull) { W(0); break; }
