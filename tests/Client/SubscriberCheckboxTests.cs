@@ -19,7 +19,7 @@ namespace GaltaVan.Tests.Client
 			box.MultiValueProvider = new DataSetValueProvider(settings);
 			box.DataSetKey = "wantInitialStability";
 			// As NonIsothermalAmpouleWizardForm's designer code stores it for its check boxes.
-			box.ValueTransfer = (ValueTransfer)(0);
+			box.ValueTransfer = 0;
 			bool seenByHandler = true;
 			box.CheckStateChanged += delegate { seenByHandler = settings.getBoolean("wantInitialStability").booleanValue(); };
 

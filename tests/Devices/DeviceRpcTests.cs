@@ -122,7 +122,7 @@ namespace GaltaVan.Tests.Devices
 			connector = RPCConnector.create(rs485Server);
 			emulator.start();
 			rs485Server.start();
-			((SenderSocket)connector).senderOpen(true);
+			connector.senderOpen(true);
 
 			Assert.IsTrue(catcher.connected.WaitOne(TimeSpan.FromSeconds(30)), "the instrument was not found on the bus");
 			RemotingServices.Marshal(new RPCCommander(catcher.client), "Pump");
@@ -130,7 +130,7 @@ namespace GaltaVan.Tests.Devices
 
 		private static void StopServer()
 		{
-			((SenderSocket)connector).senderOpen(false);
+			connector.senderOpen(false);
 			rs485Server.stop();
 			emulator.stop();
 		}

@@ -24,7 +24,7 @@ namespace GaltaVan.Tests.Reports
 			box.HandledKey = layout.getNamingContext().getHandledName(name);
 			box.SetInfo(info);
 			box.appearance = new BoxAppearance();
-			layout.layoutObjects = (LayoutObject[]) ArrayUtilities.Add(layout.layoutObjects, box);
+			layout.layoutObjects = ArrayUtilities.Add(layout.layoutObjects, box);
 			return box;
 		}
 

@@ -47,7 +47,7 @@ namespace GaltaVan.Tests.Tam3
 			connector = RPCConnector.create(rs485Server);
 			Emulator.start();
 			rs485Server.start();
-			((SenderSocket)connector).senderOpen(true);
+			connector.senderOpen(true);
 		}
 
 		/// <summary>The server device of type T that the products made, waited for up to 30 s.</summary>
@@ -83,7 +83,7 @@ namespace GaltaVan.Tests.Tam3
 			ServerDeviceManager.ShutDownDevices();
 			if (connector != null)
 			{
-				((SenderSocket)connector).senderOpen(false);
+				connector.senderOpen(false);
 				rs485Server.stop();
 			}
 			Emulator.stop();

@@ -53,7 +53,7 @@ namespace GaltaVan.Tests.Tam4
 			RPCConnector connector = RPCConnector.create(rs485Server);
 			emulator.start();
 			rs485Server.start();
-			((SenderSocket)connector).senderOpen(true);
+			connector.senderOpen(true);
 			try
 			{
 				CalorimeterServerDevice calorimeter = null;
@@ -85,7 +85,7 @@ namespace GaltaVan.Tests.Tam4
 			}
 			finally
 			{
-				((SenderSocket)connector).senderOpen(false);
+				connector.senderOpen(false);
 				rs485Server.stop();
 				emulator.stop();
 				RemoteDeviceManager.removeSubscriber(product);
@@ -109,7 +109,7 @@ namespace GaltaVan.Tests.Tam4
 			RPCConnector connector = RPCConnector.create(rs485Server);
 			emulator.start();
 			rs485Server.start();
-			((SenderSocket)connector).senderOpen(true);
+			connector.senderOpen(true);
 			try
 			{
 				CalorimeterServerDevice calorimeter = Tam3.Tam3Emulation.WaitForDevice<CalorimeterServerDevice>(d => d.IdDevice == "252");
@@ -135,7 +135,7 @@ namespace GaltaVan.Tests.Tam4
 			}
 			finally
 			{
-				((SenderSocket)connector).senderOpen(false);
+				connector.senderOpen(false);
 				rs485Server.stop();
 				emulator.stop();
 				RemoteDeviceManager.removeSubscriber(product);
@@ -159,7 +159,7 @@ namespace GaltaVan.Tests.Tam4
 			RPCConnector connector = RPCConnector.create(rs485Server);
 			emulator.start();
 			rs485Server.start();
-			((SenderSocket)connector).senderOpen(true);
+			connector.senderOpen(true);
 			// The calibration's baseline before its pulse shortened from two minutes, as the
 			// calibration file beside the program may set it
 			string ini = FF.GetCalibrationIniPath();
@@ -192,7 +192,7 @@ namespace GaltaVan.Tests.Tam4
 				File.Delete(ini);
 				if (gain != null)
 					gain.AbortHeatFlowGainCalibration();
-				((SenderSocket)connector).senderOpen(false);
+				connector.senderOpen(false);
 				rs485Server.stop();
 				emulator.stop();
 				RemoteDeviceManager.removeSubscriber(product);
@@ -218,7 +218,7 @@ namespace GaltaVan.Tests.Tam4
 			RPCConnector connector = RPCConnector.create(rs485Server);
 			emulator.start();
 			rs485Server.start();
-			((SenderSocket)connector).senderOpen(true);
+			connector.senderOpen(true);
 			try
 			{
 				MultiCalorimeterServerDevice multiCalorimeter = null;
@@ -240,7 +240,7 @@ namespace GaltaVan.Tests.Tam4
 			}
 			finally
 			{
-				((SenderSocket)connector).senderOpen(false);
+				connector.senderOpen(false);
 				rs485Server.stop();
 				emulator.stop();
 				RemoteDeviceManager.removeSubscriber(product);
@@ -263,7 +263,7 @@ namespace GaltaVan.Tests.Tam4
 			RPCConnector connector = RPCConnector.create(rs485Server);
 			emulator.start();
 			rs485Server.start();
-			((SenderSocket)connector).senderOpen(true);
+			connector.senderOpen(true);
 			try
 			{
 				ThermostatServerDevice thermostat = null;
@@ -288,7 +288,7 @@ namespace GaltaVan.Tests.Tam4
 			}
 			finally
 			{
-				((SenderSocket)connector).senderOpen(false);
+				connector.senderOpen(false);
 				rs485Server.stop();
 				emulator.stop();
 				RemoteDeviceManager.removeSubscriber(product);
@@ -312,7 +312,7 @@ namespace GaltaVan.Tests.Tam4
 			RPCConnector connector = RPCConnector.create(rs485Server);
 			emulator.start();
 			rs485Server.start();
-			((SenderSocket)connector).senderOpen(true);
+			connector.senderOpen(true);
 			try
 			{
 				CalorimeterServerDevice calorimeter = null;
@@ -344,7 +344,7 @@ namespace GaltaVan.Tests.Tam4
 			}
 			finally
 			{
-				((SenderSocket)connector).senderOpen(false);
+				connector.senderOpen(false);
 				rs485Server.stop();
 				emulator.stop();
 				RemoteDeviceManager.removeSubscriber(product);

@@ -34,9 +34,9 @@ namespace GaltaVan.Tests.Util
 		public void NewArrayKeepsTheRuntimeElementType()
 		{
 			object[] strings = new string[] { "a" };
-			object[] grown = ArrayUtilities.Add(strings, (object)"b");
+			object[] grown = ArrayUtilities.Add(strings, "b");
 			Assert.AreEqual(typeof(string[]), grown.GetType());
-			Assert.AreEqual(1, ArrayUtilities.Add((int[])null, 7).Length);
+			Assert.AreEqual(1, ArrayUtilities.Add(null, 7).Length);
 		}
 
 		[Test]
