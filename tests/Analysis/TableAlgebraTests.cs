@@ -91,6 +91,16 @@ namespace GaltaVan.Tests.Analysis
 		}
 
 		[Test]
+		public void DifferentiatedTableGivesTheSlopeOfItsSource() {
+			TableValue source = Source(new double[] { 0, 1, 2, 3, 4 }, new double[] { 1, 3, 5, 7, 9 });
+			TableValue derivative = DifferentiatorFactory.CreateDifferentiator(new ExternalValue(source), "value", "time", false);
+			double[] values = Calculated(derivative)[1];
+			Assert.IsNotEmpty(values);
+			foreach (double value in values)
+				Assert.AreEqual(2, value, 1e-9);
+		}
+
+		[Test]
 		public void IndexCombinationEndsWithItsShortestSource() {
 			TableValue a = Source(new double[] { 0, 10, 20 }, new double[] { 1, 2, 3 });
 			TableValue b = Source(new double[] { 0, 10 }, new double[] { 10, 20 });

@@ -25,11 +25,11 @@ namespace GaltaVan.LabAssistant.Analysis.TableAlgebra {
 			get {
 				R2Cache cache = (R2Cache)m_refCache.Target;
 				if (cache == null) {
-					// Count runs the whole sequence once, so the row count is known before the
-					// new, empty cache is handed out.
-					int dummy = Count; // To make sure that the row count is computed
 					cache = new R2Cache(10);
 					m_refCache.Target = cache;
+					// Count runs the whole sequence once, into the new cache, so the row count is
+					// known before the cache is handed out.
+					int dummy = Count; // To make sure that the row count is computed
 				}
 				return cache;
 			}
