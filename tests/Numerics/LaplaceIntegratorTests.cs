@@ -18,9 +18,9 @@ namespace GaltaVan.Tests.Numerics
 		static double Source2(int t) { return Math.Cos(t / 40.0); }
 
 		// Convolutions of samples held over each step: C' = exp(-a dt) C + x (1 - exp(-a dt)) / a.
-		static void Convolve(double[] c, double x, double dt) {
-			for (int k = 0; k < ooTaus.Length; k++) {
-				double a = ooTaus[k];
+		static void Convolve(double[] c, double x, double dt, double[] taus) {
+			for (int k = 0; k < taus.Length; k++) {
+				double a = taus[k];
 				if (a == 0) {
 					c[k] += x * dt;
 				} else {
@@ -30,16 +30,19 @@ namespace GaltaVan.Tests.Numerics
 			}
 		}
 
-		[Test]
-		public void ConvolutionAtExactSlotsMatchesHeldSamples() {
-			ApproximateLaplaceIntegrator2 integrator = new ApproximateLaplaceIntegrator2(new ApproxExpData2(100, 2, 4, 0));
-			double[] c = new double[ooTaus.Length];
+		[TestCase(0)]
+		[TestCase(4)]
+		public void ConvolutionAtExactSlotsMatchesHeldSamples(int numNegative) {
+			// Negative time constants (growing kernels) have their slots past the integral's.
+			double[] taus = numNegative == 0 ? ooTaus : new double[] { 0, 0.01, 0.02, 0.04, 0.08, -0.01, -0.02, -0.04, -0.08 };
+			ApproximateLaplaceIntegrator2 integrator = new ApproximateLaplaceIntegrator2(new ApproxExpData2(100, 2, 4, numNegative));
+			double[] c = new double[taus.Length];
 			for (int t = 0; t <= 200; t++) {
 				integrator.Input(t, Source1(t));
-				Convolve(c, Source1(t), t == 0 ? 0 : 1);
+				Convolve(c, Source1(t), t == 0 ? 0 : 1, taus);
 			}
-			for (int k = 0; k < ooTaus.Length; k++) {
-				Assert.AreEqual(c[k], integrator.CalculateApproxConvolution(ooTaus[k]), 1e-9 * Math.Abs(c[k]), "1/tau " + ooTaus[k]);
+			for (int k = 0; k < taus.Length; k++) {
+				Assert.AreEqual(c[k], integrator.CalculateApproxConvolution(taus[k]), 1e-9 * Math.Abs(c[k]), "1/tau " + taus[k]);
 			}
 		}
 
@@ -61,8 +64,8 @@ namespace GaltaVan.Tests.Numerics
 				integrator1.Input(t, Source1(t));
 				integrator2.Input(t, Source2(t));
 				double dt = t == 0 ? 0 : 1;
-				Convolve(c1, Source1(t), dt);
-				Convolve(c2, Source2(t), dt);
+				Convolve(c1, Source1(t), dt, ooTaus);
+				Convolve(c2, Source2(t), dt, ooTaus);
 				for (int k = 0; k < n; k++)
 					for (int l = 0; l < n; l++)
 						q[k, l] += dt * c1[k] * c2[l];

@@ -80,7 +80,7 @@ namespace GaltaVan.LabAssistant.Util.Dynamics {
 			int numTausNeg = ApproxExpData.NumNegativeTimeConstants;
 			if (numTausNeg > 0) {
 				numSlots += ApproxExpData.NumNegativeTimeConstants + 1;
-				m_indexNegEpsilon = numSlots - 1;
+				m_indexNegEpsilon = numSlots;
 				numSlotsAll += numTausNeg + 1;
 			}
 			NumSlots = numSlotsAll;
