@@ -122,11 +122,10 @@ namespace GaltaVan.LabAssistant.Util {
         void TrigUpdate(bool full) {
             lock (SyncRoot) {
                 if (!m_enabled) return;
-                // A pending request already covers this one. A full flag set on a pending request
-                // still gets ORed in below only when nothing is pending.
+                // A full flag is ORed into a pending request, which then covers this one.
+                m_isFullUpdatePending |= full;
                 if (m_isUpdatePending) return;
                 m_isUpdatePending = true;
-                m_isFullUpdatePending |= full;
                 // The active loop will see the pending flag after its current pass.
                 if (m_isUpdating) return;
                 if (m_threadPool != null)
