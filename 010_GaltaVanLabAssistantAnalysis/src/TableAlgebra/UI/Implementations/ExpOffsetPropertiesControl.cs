@@ -559,7 +559,7 @@ namespace GaltaVan.LabAssistant.Analysis.TableAlgebra.UI.Implementations
 
             // All preview values change under one lock, so the evaluator never sees a half-updated
             // set.
-            using (m_evaluatorData.Lock(WriteLockMode))
+            using (m_previewEvaluatorData.Lock(WriteLockMode))
             {
 
                 // On invalid input the previous preview values stay, and emptyOverride blanks the

@@ -350,7 +350,7 @@ namespace GaltaVan.LabAssistant.Analysis.TableAlgebra.UI.Implementations
 				valid &= (coordOrigin != null);
 			}
 
-			using (m_evaluatorData.Lock(LockType.WRITE))
+			using (m_previewEvaluatorData.Lock(LockType.WRITE))
 			{
 				if (valid)
 				{
