@@ -81,6 +81,8 @@ namespace GaltaVan.LabAssistant
         {
         }
 
+        internal LabAssistantDataset.ConfigurationDataTable ConfigurationChanges = new LabAssistantDataset.ConfigurationDataTable();
+
         /// <summary>
         /// Add a row with changes to the ConfigurationChanges member,
         /// making the supplied row an added row
@@ -91,15 +93,15 @@ namespace GaltaVan.LabAssistant
             LabAssistantDataset.ConfigurationDataTable outerTable = (LabAssistantDataset.ConfigurationDataTable)(insertedConfigurationRow.Table);
             // CheckChanges receives the table the row belongs to.
             CheckChanges(outerTable);
-            // Rows.Contains looks up the primary key, so a row with the same id is replaced rather
-            // than duplicated.
-            if (outerTable.Rows.Contains(insertedConfigurationRow.ConfigurationId))
+            // A recorded row with the same id is replaced rather than duplicated. Rows.Remove
+            // commits the removal, so it is not kept as a pending delete, and the other recorded
+            // rows keep their states.
+            LabAssistantDataset.ConfigurationRow origRow = ConfigurationChanges.FindByConfigurationId(insertedConfigurationRow.ConfigurationId);
+            if (origRow != null)
             {
-                outerTable.RemoveConfigurationRow(insertedConfigurationRow);
-                // AcceptChanges commits the removal, so it is not kept as a pending delete.
-                outerTable.AcceptChanges();
+                ConfigurationChanges.RemoveConfigurationRow(origRow);
             }
-            outerTable.ImportRow(insertedConfigurationRow);
+            ConfigurationChanges.ImportRow(insertedConfigurationRow);
         }
 
         /// <summary>
@@ -110,16 +112,16 @@ namespace GaltaVan.LabAssistant
         {
             LabAssistantDataset.ConfigurationDataTable outerTable = (LabAssistantDataset.ConfigurationDataTable)changedConfigurationRow.Table;
             CheckChanges(outerTable);
-            LabAssistantDataset.ConfigurationRow origRow = outerTable.FindByConfigurationId(changedConfigurationRow.ConfigurationId);
+            LabAssistantDataset.ConfigurationRow origRow = ConfigurationChanges.FindByConfigurationId(changedConfigurationRow.ConfigurationId);
             if (origRow != null)
             {
-                outerTable.RemoveConfigurationRow(origRow);
-                outerTable.AcceptChanges();
+                ConfigurationChanges.RemoveConfigurationRow(origRow);
             }
-            outerTable.ImportRow(changedConfigurationRow);
-            // Accept and then SetModified, so the row reads as Modified rather than Added.
-            changedConfigurationRow.AcceptChanges();
-            changedConfigurationRow.SetModified();
+            ConfigurationChanges.ImportRow(changedConfigurationRow);
+            // Accept and then SetModified, so the recorded copy reads as Modified rather than Added.
+            LabAssistantDataset.ConfigurationRow changedRow = ConfigurationChanges.FindByConfigurationId(changedConfigurationRow.ConfigurationId);
+            changedRow.AcceptChanges();
+            changedRow.SetModified();
         }
 
         /// <summary>
@@ -130,14 +132,14 @@ namespace GaltaVan.LabAssistant
         {
             LabAssistantDataset.ConfigurationDataTable outerTable = (LabAssistantDataset.ConfigurationDataTable)deletedConfigurationRow.Table;
             CheckChanges(outerTable);
-            if (outerTable.Rows.Contains(deletedConfigurationRow.ConfigurationId))
+            LabAssistantDataset.ConfigurationRow origRow = ConfigurationChanges.FindByConfigurationId(deletedConfigurationRow.ConfigurationId);
+            if (origRow != null)
             {
-                outerTable.RemoveConfigurationRow(deletedConfigurationRow);
-                outerTable.AcceptChanges();
+                ConfigurationChanges.RemoveConfigurationRow(origRow);
             }
-            outerTable.ImportRow(deletedConfigurationRow);
-            // Delete is called on the argument row itself, not on the imported copy.
-            deletedConfigurationRow.Delete();
+            ConfigurationChanges.ImportRow(deletedConfigurationRow);
+            // Delete marks the imported copy; the argument row stays as it is.
+            ConfigurationChanges.FindByConfigurationId(deletedConfigurationRow.ConfigurationId).Delete();
         }
     }
 

@@ -162,9 +162,9 @@ namespace GaltaVan.LabAssistant.DataSets.Logger {
         /// <summary>
         /// Static shortcut for getting a history for a value. Not efficient if more than one value needs to be retrieved!
         /// </summary>
-        public static void GetHistory(DataSet root, Value val) {
+        public static History GetHistory(DataSet root, Value val) {
             LoggedValueHistoryRetriever retriever = new LoggedValueHistoryRetriever(root);
-            retriever.GetHistory(val);
+            return retriever.GetHistory(val);
         }
     }
 }
