@@ -1,11 +1,15 @@
 extern alias tam3client;
 
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
 using Microsoft.Win32;
 using NUnit.Framework;
 using GaltaVan.LabAssistant.Devices;
+using GaltaVan.LabAssistant.Devices.DeviceTypes.Common;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimeter;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal.Configurator;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal.Configurator;
@@ -127,6 +131,16 @@ namespace GaltaVan.Tests.Tam3
 			Assert.IsNotNull(client, "the client sees no calorimeter");
 			using (DeviceForm form = DeviceUIManager.CreateDeviceControlForm(DeviceCacheManager.GetDeviceCache(client)))
 				Assert.IsInstanceOf<TAM3CalorimeterControlForm>(form.Controls.Cast<object>().Single(), "the calorimeter's tab holds no TAM3 calorimeter window");
+
+			// The signal stability box: each entry sets the level that its label names.
+			using (CalorimeterDeviceInterfaceControl control = new CalorimeterDeviceInterfaceControl(new DeviceInterface[] { new TAM3CalorimeterInterface(null, client) }, null))
+			{
+				ComboBox stability = (ComboBox)control.Controls.Find("signalStabilityCombo", true).Single();
+				Dictionary<string, object> levels = stability.Items.Cast<object>().Take(3).ToDictionary(entry => entry.ToString(),
+					entry => entry.GetType().GetProperty("Level", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(entry, null));
+				Assert.AreEqual(SignalConditionsLevel.TightSignalConditions, levels["tight"]);
+				Assert.AreEqual(SignalConditionsLevel.LooseSignalConditions, levels["loose"]);
+			}
 		}
 
 		[Test]

@@ -876,13 +876,13 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimete
             public override string ToString() {
                 switch (level) {
                     case SignalConditionsLevel.TightSignalConditions:
-                        return LabAssistantResources.GetDefaultString("loose");
+                        return LabAssistantResources.GetDefaultString("tight");
 
                     case SignalConditionsLevel.MediumSignalConditions:
                         return LabAssistantResources.GetDefaultString("medium");
 
                     case SignalConditionsLevel.LooseSignalConditions:
-                        return LabAssistantResources.GetDefaultString("tight");
+                        return LabAssistantResources.GetDefaultString("loose");
 
                     default:
                         throw new InvalidOperationException(
