@@ -37,20 +37,19 @@ namespace GaltaVan.LabAssistant.Devices.Protocols.HRDL
 		{
 			HRDLInterface device = HRDLInterface.OpenUnit();
 
-			if(device == null)
-				return;
-
-			TAMAirServerDevice tam = new TAMAirServerDevice(device);
-
-			// This counts only polls that opened a unit. Polls that find nothing never stop the
-			// timer.
+			// Every poll counts, whether it opened a unit or found nothing.
 			numTries++;
 			
-			// Polling stops after the 61st unit is opened.
+			// Polling stops after the 61st poll.
 			if(numTries > MaxTries)
 			{
 				timer.Enabled = false;
 			}
+
+			if(device == null)
+				return;
+
+			TAMAirServerDevice tam = new TAMAirServerDevice(device);
 			
 		}
 
