@@ -168,12 +168,7 @@ namespace GaltaVan.LabAssistant.Devices.DeviceTypes.Thermostats.RunSequence
                 // Execute the action for every device interface
                 foreach(DeviceInterface devIface in m_resolvedInterfaces)
                 {
-                    // Set up the event handler to catch the target temperature reached event
                     IScanTemperatureInterface sti = (IScanTemperatureInterface)devIface;
-                    // The counter rises before the validity check, so an interface skipped by
-                    // `continue` stays pending and IsCompleted cannot become true for it.
-                    sti.TargetTemperatureReached.Add(sti_TargetTemperatureReached);
-                    m_numPendingTargetTemperatureReached++;
 
                     double currentTargettemp = sti.getTargetTemperature();
                     if (!DoubleUtilities.IsValid(currentTargettemp))
@@ -181,6 +176,9 @@ namespace GaltaVan.LabAssistant.Devices.DeviceTypes.Thermostats.RunSequence
                         dbgLogger.Warn("No valid current target temperature. Failed to start scan");
                         continue;
                     }
+                    // Set up the event handler to catch the target temperature reached event
+                    sti.TargetTemperatureReached.Add(sti_TargetTemperatureReached);
+                    m_numPendingTargetTemperatureReached++;
                     double targetTemp = (currentTargettemp + settings.DeltaTemperature.Value);
                     double durationSecs = 0;
 

@@ -146,12 +146,19 @@ namespace GaltaVan.LabAssistant.Devices.DeviceTypes.Thermostats.RunSequence
                 foreach (DeviceInterface di in m_resolvedInterfaces)
                 {
                     ISetTargetTemperatureInterface stti = (ISetTargetTemperatureInterface)di;
+
+                    // A device whose set point is not yet valid has nothing to step from; it is
+                    // skipped, as the relative scan skips it.
+                    double currentTempSetPoint = stti.getTargetTemperature();
+                    if (!DoubleUtilities.IsValid(currentTempSetPoint))
+                    {
+                        continue;
+                    }
                     stti.TargetTemperatureReached.Add(stti_TargetTemperatureReached);
                     // Counts one outstanding event per device; the action completes only after
                     // every device has reported reaching its target.
                     m_numPendingTargetTemperatureReached++;
 
-                    double currentTempSetPoint = stti.getTargetTemperature();
                     // Clamped to the device limits, so a step from near a limit moves less than
                     // the delta: set point 95, delta +10, maximum 100 gives 100. Assumes
                     // validation ran, since a null delta throws here.
