@@ -1076,10 +1076,9 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.Titration
 							m_isFeedbackStable = IsTrueForAllCalorimeters(delegate(DeviceInterface calInterface)
 										                                          {
 										                                          	IFeedbackControlInterface res = GetFeedbackControl(calInterface);
-										                                          	// No null check here, so every calorimeter must
-										                                          	// expose feedback control once a feedback
-										                                          	// measurement type is chosen.
-										                                          	return res.IsStable;
+										                                          	// A calorimeter without feedback control is
+										                                          	// skipped, as the other callers skip it.
+										                                          	return res == null || res.IsStable;
 										                                          });
 							if (m_isFeedbackStable)
 							{
