@@ -1,13 +1,16 @@
 using System;
+using System.Linq;
 using System.Threading;
 using NUnit.Framework;
 using GaltaVan.Com.Socket;
+using GaltaVan.LabAssistant.Devices;
 using GaltaVan.LabAssistant.Devices.Com;
 using GaltaVan.LabAssistant.Devices.Com.Rpc;
 using GaltaVan.LabAssistant.Devices.DeviceTypes.Calorimeters;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.LundPump;
+using GaltaVan.LabAssistant.Security;
 using GaltaVan.LabAssistant.Server.Device;
 using GaltaVan.Util;
 
@@ -17,9 +20,42 @@ namespace GaltaVan.Tests.Accessories
 	/// The emulated Lund pump as the server opens it: the accessory box emulation with the pump on
 	/// its stream bus, opened by the accessory box port handler at 57600 baud; the pump's RPC
 	/// client that the RPC connector announces drives a pump unit, which dispenses into a vessel.
+	/// The pump's window for a unit with an older firmware.
 	/// </summary>
 	public class LundPumpTests
 	{
+		/// <summary>A pump unit with firmware 1.5.33, which runs no slow moves.</summary>
+		private class OldUnit : IPumpUnit
+		{
+			public int Version { get { return 533; } }
+			public int ModuleNumber { get { return 1; } }
+			public int PumpType { get { return 0; } }
+			public double RevolutionsPerMM { get; set; }
+			public bool CanSetRevolutionsPerMM { get { return false; } }
+			public double SyringeVolume { get; set; }
+			public double SyringeLength { get; set; }
+			public double StepsPerMillimeter { get { return 200; } }
+			public LundPumpAction CurrentAction { get { return LundPumpAction.None; } }
+			public int VolumeToSteps(double injVol) { return 0; }
+			public double StepsToVolume(int steps) { return 0; }
+			public double CalculateExactDispenseDuration(double injVol, double duration) { return duration; }
+			public double CalculateExactDispenseVolume(double injVol) { return injVol; }
+			public double Dispense(double volume, double duration) { return volume; }
+			public void Stop() { }
+			public void FastForward() { }
+			public void FastBackward() { }
+			public void ToggleFastForward() { }
+			public void ToggleFastBackward() { }
+			public void SlowForward() { }
+			public void SlowBackward() { }
+			public void ToggleSlowForward() { }
+			public void ToggleSlowBackward() { }
+			public void Open() { }
+			public void AddListener(ILundPumpUnitListener listener) { }
+			public void RemoveListener(ILundPumpUnitListener listener) { }
+			public event EventHandler CommunicationFailed { add { } remove { } }
+		}
+
 		private class Vessel : IMockVessel
 		{
 			internal double injected;
@@ -111,6 +147,30 @@ namespace GaltaVan.Tests.Accessories
 				session.Close();
 				port.emulator.Close();
 			}
+		}
+
+		[Test]
+		public void TheSlowMoveButtonsStayDisabledForAnOlderFirmware()
+		{
+			AppDomain domain = AppDomain.CreateDomain("LundPump", null, AppDomain.CurrentDomain.SetupInformation);
+			try
+			{
+				domain.DoCallBack(SlowMoveButtons);
+			}
+			finally
+			{
+				AppDomain.Unload(domain);
+			}
+		}
+
+		private static void SlowMoveButtons()
+		{
+			UserManagerProxy.InitCurrent(null);
+			new LundPumpServerDevice(new OldUnit());
+			LundPumpDevice pump = DeviceManager.Local.GetDevices().OfType<LundPumpDevice>().Single();
+			using (LundPumpControlForm form = new LundPumpControlForm(pump))
+				foreach (string name in new[] { "userSlowForwardButton", "userSlowBackButton" })
+					Assert.IsFalse(form.Controls.Find(name, true).Single().Enabled, name + " is enabled");
 		}
 	}
 }

@@ -97,8 +97,8 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Lun
             this.upperLimitInt = (GaltaVan.DataSets.IntegerValue)((LundPumpDevice)device).GetValue("persistentData.publicData.upperLimit");
 
             // Firmware older than 534 cannot report the remaining volume or run slow moves, so
-            // those controls are disabled; updateActionButtons keeps this by touching the slow
-            // buttons' Enabled state only when the version is 534 or higher.
+            // those controls are disabled; updateActionButtons, which updateLockState runs after
+            // enabling the manual group, disables the slow buttons again for such versions.
             if (this.device.GetVersion() < 534)
             {
                 this.remainLabel.Enabled = false;
@@ -285,11 +285,9 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Lun
                 this.userFastForwardButton.CheckState = fastForward;
                 this.userFastBackButton.CheckState = fastBack;
 
-                if (this.device.GetVersion() >= 534)
-                {
-                    this.userSlowForwardButton.Enabled = !otherAction;
-                    this.userSlowBackButton.Enabled = !otherAction;
-                }
+                bool canMoveSlowly = this.device.GetVersion() >= 534;
+                this.userSlowForwardButton.Enabled = canMoveSlowly && !otherAction;
+                this.userSlowBackButton.Enabled = canMoveSlowly && !otherAction;
 
                 this.userFastForwardButton.Enabled = !otherAction;
                 this.userFastBackButton.Enabled = !otherAction;
