@@ -73,6 +73,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3 {
 		{
 			get
 			{
+				DemandView();
 				// A clone is returned so that callers cannot change the shared cache.
 				return (WarningEntry[])m_cachedListArray.Clone();
 			}
@@ -189,10 +190,12 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3 {
 		{
 			DemandChangeAdvancedSettings();
 
-			// The cache is not rebuilt here. It is refreshed when the change event triggers
-			// BroadcastUpdate.
+			// The index map is rebuilt while the write lock is still held, so an Add that follows
+			// finds no index into the emptied list. Notices are sent when the change event
+			// triggers BroadcastUpdate.
 			using (m_warningList.lockNonRecursive(LockType.WRITE)) {
 				m_warningList.Clear();
+				UpdateList();
 			}
 			m_serverDevice.ActionSuccess(string.Format("All warnings removed"));
 		}

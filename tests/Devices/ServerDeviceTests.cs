@@ -1,8 +1,12 @@
 using System;
 using System.IO;
+using System.Threading;
 using NUnit.Framework;
 using GaltaVan.DataSets;
 using GaltaVan.LabAssistant.Devices;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3;
+using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4;
+using GaltaVan.LabAssistant.Security;
 using GaltaVan.LabAssistant.Server.Device;
 using GaltaVan.Util;
 
@@ -89,6 +93,71 @@ namespace GaltaVan.Tests.Devices
 			DeviceCache cache = new DeviceCache(new ViewedDevice());
 			Assert.IsNull(cache.GetPublicValue("publicData.name"));
 			Assert.IsNull(cache.GetPublicValue("publicData.name"));
+		}
+
+		/// <summary>A multi-calorimeter's device as its user sees it: viewable or not.</summary>
+		private class WarnedDevice : PendingDevice
+		{
+			internal bool Viewable;
+			internal WarnedDevice() : base("pending", "1") { }
+			public override bool CanViewDevice() { return Viewable; }
+		}
+
+		[Test]
+		public void WarningsAreListedToAViewerAloneAndAWarningComesAgainAfterAllWereRemoved()
+		{
+			PrimitiveTypes.registerTypes();
+			VectorValue list = new VectorValue();
+			WarnedDevice device = new WarnedDevice();
+			WarningServerImpl warnings = new WarningServerImpl(list, new ChannelDevice(Guid.NewGuid().ToString("N"), false), device);
+			WarningServerCalibrationLog log = new WarningServerCalibrationLog(warnings, null);
+
+			Assert.Throws<UnauthorizedAccessException>(delegate { warnings.List.Clone(); });
+			device.Viewable = true;
+			Assert.AreEqual(0, warnings.List.Length);
+
+			log.AddWarningReport("Bad fit ch#1");
+			using (SessionTracker.BeginInternalSession())
+				warnings.RemoveAll();
+			log.AddWarningReport("Bad fit ch#1");
+			Assert.AreEqual(1, list.Count);
+		}
+
+		/// <summary>Counts the times one device is delivered to it.</summary>
+		private class CountingSubscriber : ServerDeviceManager.DeviceSubscriber
+		{
+			private readonly IServerDevice device;
+			internal int Count;
+			internal CountingSubscriber(IServerDevice device) { this.device = device; }
+			public void newDevice(IServerDevice d) { if (d == device) Count++; }
+			public void lostDevice(IServerDevice d) { }
+		}
+
+		[Test]
+		public void ADeviceThatArrivesWhileASubscriberRegistersReachesItOnce()
+		{
+			PrimitiveTypes.registerTypes();
+			ChannelDevice device = new ChannelDevice(Guid.NewGuid().ToString("N"), false);
+			CountingSubscriber subscriber = new CountingSubscriber(device);
+			Thread arriving = new Thread(delegate() { ServerDeviceManager.newDevice(device); });
+			try
+			{
+				// Its public data held, the device waits between joining the list and its event.
+				using (device.getPublicDataSet().Lock(LockType.WRITE))
+				{
+					arriving.Start();
+					while (ServerDeviceManager.getDevice(device.IdDevice) == null)
+						Thread.Sleep(10);
+					ServerDeviceManager.addDeviceSubscriber(subscriber, true);
+				}
+				arriving.Join();
+				Assert.AreEqual(1, subscriber.Count);
+			}
+			finally
+			{
+				ServerDeviceManager.removeDeviceSubscriber(subscriber);
+				ServerDeviceManager.lostDevice(device);
+			}
 		}
 	}
 }

@@ -70,6 +70,12 @@ namespace GaltaVan.LabAssistant.Server.Device
                 base.callListeners(e);
             }
 
+            internal void InternalCallListeners(IEventListener[] listeners, Object e)
+            {
+                foreach (IEventListener listener in listeners)
+                    doCallListener(listener, e);
+            }
+
         } // __deviceMulticaster
 
         private static DeviceMulticaster deviceMulticaster = new DeviceMulticaster();
@@ -102,6 +108,7 @@ namespace GaltaVan.LabAssistant.Server.Device
         public static void newDevice(IServerDevice device)
 		{
             Console.WriteLine("newDevice( " + device.GetType() + " )");
+            IEventListener[] listeners;
             
             // Associate this device with this	manager
             lock (devices)
@@ -109,6 +116,9 @@ namespace GaltaVan.LabAssistant.Server.Device
                 // The device is added before listeners hear about it, so getDevice can already
                 // find it from inside a newDevice callback.
                 devices.Add(device);
+                // The listeners are taken with the add: one that registers later gets the device
+                // by replay alone.
+                listeners = deviceMulticaster.Listeners;
             }
             
             if (device is ServerDevice)
@@ -128,7 +138,7 @@ namespace GaltaVan.LabAssistant.Server.Device
             NewDeviceEvent newDeviceEvent = new NewDeviceEvent();
             newDeviceEvent.serverDevice = device;
             // Listeners are called outside the devices lock.
-            deviceMulticaster.InternalCallListeners(newDeviceEvent);
+            deviceMulticaster.InternalCallListeners(listeners, newDeviceEvent);
 		}
 		
 		
