@@ -10,10 +10,9 @@ namespace GaltaVan.LabAssistant.Server
 		}
 		
 		/// <summary>
-		/// Both categories use the same GUID, so audit entries from these two categories look the
-		/// same.
+		/// Each category has a GUID of its own, so their audit entries can be told apart.
 		/// </summary>
 		public static readonly Guid Communication = new Guid("{6D3F0610-A626-4cdc-BDE9-378C19B68107}");
-		public static readonly Guid Transporter = new Guid("{6D3F0610-A626-4cdc-BDE9-378C19B68107}");
+		public static readonly Guid Transporter = new Guid("{0804544B-81A7-4957-BC7F-CC9BA4FF3E7A}");
 	}
 }

@@ -1,5 +1,7 @@
 using System;
+using System.Reflection;
 using GaltaVan.LabAssistant.Security;
+using GaltaVan.LabAssistant.Server;
 using NUnit.Framework;
 
 namespace GaltaVan.Tests.Security
@@ -120,6 +122,15 @@ namespace GaltaVan.Tests.Security
 				userManager.SetUserActive(user.UserId, false);
 			}
 			Assert.IsFalse(userManager.ValidateSignature(signature));
+		}
+
+		[Test]
+		public void TheServersAuditCategoriesAreKeptApart()
+		{
+			// As the server registers its categories at its start.
+			typeof(ServerBase).GetMethod("RegisterAuditCategories", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
+			Assert.AreEqual("Hardware communication", AuditManager.Local.GetAuditCategory(ServerAuditCategoryIds.Communication).Name);
+			Assert.AreEqual("Transporter", AuditManager.Local.GetAuditCategory(ServerAuditCategoryIds.Transporter).Name);
 		}
 	}
 }
