@@ -51,8 +51,9 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 		bool isLongTermStable = false;
 
 		/// <summary>
-		/// Cleared only when stability is lost, so a run of good readings keeps its original start
-		/// even across up to two isolated bad readings.
+		/// Cleared on the third consecutive out-of-threshold reading, before stability as when it
+		/// is lost, so a run of good readings keeps its original start only across up to two
+		/// isolated bad readings.
 		/// </summary>
 		bool hasTimeStartStable = false;
 
@@ -268,8 +269,6 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 			}
 			else if(isLongTermStable)
 			{
-				// Counts only while stable; before stability a bad reading does not reset
-				// timeStartStable, so the window restarts only after stability is lost.
 				nUnstableReadouts++;
 	
 				if(nUnstableReadouts > nNeededUnstableReadouts)
@@ -280,6 +279,16 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 					updateStable();
 				}
 
+			}
+			else
+			{
+				// Before stability the same count restarts the window.
+				nUnstableReadouts++;
+
+				if(nUnstableReadouts > nNeededUnstableReadouts)
+				{
+					hasTimeStartStable = false;
+				}
 			}
 		
 			isStabilityUpToDate = true;
@@ -330,6 +339,15 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 					updateStable();
 				}
 
+			}
+			else
+			{
+				nUnstableFilteredReadouts++;
+
+				if(nUnstableFilteredReadouts > nNeededUnstableReadouts)
+				{
+					hasTimeStartFilteredStable = false;
+				}
 			}
 		
 			isFilteredStabilityUpToDate = true;
