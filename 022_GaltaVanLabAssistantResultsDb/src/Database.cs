@@ -389,9 +389,8 @@ namespace GaltaVan.LabAssistant.ResultsDb
                 if(prevFileSet != null) {
                     DemandPermission(entryId,ResultsDbRights.Write,"change file");
                     // A rename or a project change needs move rights in addition to write rights.
-                    // Both project arguments here are the target project.
                     if(prevFileSet.EntryName != entryName || prevFileSet.ProjectId != projectId)
-                        DemandMovePermission(entryId,projectId,projectId);
+                        DemandMovePermission(entryId,prevFileSet.ProjectId,projectId);
 
                     if(signatureInfo != null) {
                         // A file that already exists accepts only a change signature. A file that
@@ -3821,6 +3820,9 @@ namespace GaltaVan.LabAssistant.ResultsDb
 
                                     DbFileId fileId = new DbFileId(dataReader.GetGuid(i++));
                                     object acl = dataReader.GetValue(i++);
+                                    // A file the caller may not read is left out of the result.
+                                    if(!HasPermission(fileId,ResultsDbRights.Read))
+                                        continue;
                                     string fileName = dataReader.GetString(i++);
                                     DbProjectId projectId = new DbProjectId(dataReader.GetGuid(i++));
                                     string entryCollectionKey = null;
@@ -3902,7 +3904,8 @@ namespace GaltaVan.LabAssistant.ResultsDb
             AsyncSearchInfo info =(AsyncSearchInfo)state;
 
             try {
-                info.searchResult = DoSearch(info.searchDefinition,info.maxResultEntries,info);
+                using(SessionTracker.BeginSession(info.sessionAndContext))
+                    info.searchResult = DoSearch(info.searchDefinition,info.maxResultEntries,info);
             } catch(Exception e) {
                 // An exception is stored instead of being thrown, so that EndSearch can rethrow it
                 // on the caller's thread.
@@ -4011,6 +4014,8 @@ namespace GaltaVan.LabAssistant.ResultsDb
             internal Exception	exception;
 
             internal ISearchCallback callback;
+            // The caller's session, under which the search runs on the pool thread.
+            internal SessionAndContext sessionAndContext = SessionTracker.CurrentSessionAndContext;
 
             internal System.Threading.AutoResetEvent  waitEvent = new System.Threading.AutoResetEvent(false);
 

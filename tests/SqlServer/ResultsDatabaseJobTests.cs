@@ -185,6 +185,22 @@ namespace GaltaVan.Tests.SqlServer
 				}
 				transfer.EndTransfer();
 				Assert.AreEqual(other.RevisionId, database.GetRevisionInfo(new DbFileId(other.FileId), other.RevisionId).RevisionId);
+
+				// A new revision stored into another project takes the file out of its own: the
+				// administrator denied deleting there is refused.
+				UserId administrator = UserManagerProxy.Current.GetAccessToken(SessionTracker.CurrentSession).UserId;
+				database.SetAccessControlList(sucrose, new AccessControlList(new ACE[] { new ACE(EntryType.Deny, administrator,
+					new PermissionId[] { ResultsDbRights.Delete }) }, new RoleEntry[0], true));
+				Assert.Throws<UnauthorizedAccessException>(() => database.GetFileTransferInterface("Glycine run.rslt", "/Glycine",
+					fileId, Guid.NewGuid(), false, true, "LabAssistantResultsFile", null, null));
+
+				// A search, also one run as the client starts it, lists a file only to who may read it.
+				search = new SearchDefinition();
+				search.AddFileFilter("glycine*");
+				Assert.AreEqual(1, database.EndSearch(database.BeginSearch(search, 100, null)).Entries.Length);
+				database.SetAccessControlList(fileId, new AccessControlList(new ACE[] { new ACE(EntryType.Deny, administrator,
+					new PermissionId[] { ResultsDbRights.Read }) }, new RoleEntry[0], true));
+				Assert.AreEqual(0, database.DoSearch(search, 100).Entries.Length);
 			}
 		}
 
