@@ -774,7 +774,7 @@ namespace GaltaVan.LabAssistant.Results {
         }
 
         private void ResultsTracker_FileSigned( object source, ResultsEventArgs e ) {
-            if( requestedSignature != RequestedSignature.NONE ) {
+            if( requestedSignature != RequestedSignature.NONE && e.FileId == resultsDocument.FileId ) {
                 // Closing after signing is done by disposing rather than Close, which keeps
                 // OnClosing from asking for a signature again.
                 Dispose();

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Reflection;
 using System.Windows.Forms;
 using GaltaVan.DataSets;
 using GaltaVan.Documents;
@@ -88,6 +89,35 @@ namespace GaltaVan.Tests.Results
 				explorer.Dispose();
 				toolBar.Dispose();
 				File.Delete(path);
+			}
+		}
+
+		// Two windows wait for their files' signatures and one of the files is signed: only its
+		// window closes.
+		[Test]
+		public void ASignedFileClosesOnlyItsOwnWaitingWindow()
+		{
+			PrimitiveTypes.registerTypes();
+			UserManagerProxy.InitCurrent(null);
+			string firstPath = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".rslt");
+			string secondPath = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".rslt");
+			new ResultsDocument(new DataSet()).SaveAs(new DiskFile(firstPath), new LabAssistantResultsFileWriter());
+			new ResultsDocument(new DataSet()).SaveAs(new DiskFile(secondPath), new LabAssistantResultsFileWriter());
+			ResultsForm first = new ResultsForm((ResultsDocument)new LabAssistantResultsFileReader().ReadDocument(new DiskFile(firstPath)), RequestedSignature.Mandatory);
+			ResultsForm second = new ResultsForm((ResultsDocument)new LabAssistantResultsFileReader().ReadDocument(new DiskFile(secondPath)), RequestedSignature.Mandatory);
+			try
+			{
+				ResultsEventHandler fileSigned = (ResultsEventHandler)typeof(ResultsTracker).GetField("FileSigned", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+				fileSigned(null, new ResultsEventArgs(null, ((ResultsDocument)first.Document).FileId));
+				Assert.IsTrue(first.IsDisposed);
+				Assert.IsFalse(second.IsDisposed);
+			}
+			finally
+			{
+				first.Dispose();
+				second.Dispose();
+				File.Delete(firstPath);
+				File.Delete(secondPath);
 			}
 		}
 	}
