@@ -35,9 +35,7 @@ namespace GaltaVan.LabAssistant.Devices.Protocols.HRDL
 		/// </summary>
 		private static void PollNewHRDLs()
 		{
-			HRDLInterface device = HRDLInterface.OpenUnit();
-
-			// Every poll counts, whether it opened a unit or found nothing.
+			// Every poll counts, whether it opens a unit, finds nothing or fails.
 			numTries++;
 			
 			// Polling stops after the 61st poll.
@@ -46,6 +44,7 @@ namespace GaltaVan.LabAssistant.Devices.Protocols.HRDL
 				timer.Enabled = false;
 			}
 
+			HRDLInterface device = HRDLInterface.OpenUnit();
 			if(device == null)
 				return;
 
