@@ -267,28 +267,24 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 				nUnstableReadouts = 0;
 				
 			}
-			else if(isLongTermStable)
+			else
 			{
+				// Before stability as after it, the third bad reading in a row restarts the window;
+				// after it, stability is lost too.
 				nUnstableReadouts++;
 	
 				if(nUnstableReadouts > nNeededUnstableReadouts)
 				{
-					isLongTermStable = false;
 					hasTimeStartStable = false;
 
-					updateStable();
+					if(isLongTermStable)
+					{
+						isLongTermStable = false;
+
+						updateStable();
+					}
 				}
 
-			}
-			else
-			{
-				// Before stability the same count restarts the window.
-				nUnstableReadouts++;
-
-				if(nUnstableReadouts > nNeededUnstableReadouts)
-				{
-					hasTimeStartStable = false;
-				}
 			}
 		
 			isStabilityUpToDate = true;
@@ -327,27 +323,24 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat
 
 				nUnstableFilteredReadouts = 0;		
 			}
-			else if(isLongTermFilteredStable)
+			else
 			{
+				// Before stability as after it, the third bad reading in a row restarts the window;
+				// after it, stability is lost too.
 				nUnstableFilteredReadouts++;
 	
 				if(nUnstableFilteredReadouts > nNeededUnstableReadouts)
 				{
-					isLongTermFilteredStable = false;
 					hasTimeStartFilteredStable = false;
 
-					updateStable();
+					if(isLongTermFilteredStable)
+					{
+						isLongTermFilteredStable = false;
+
+						updateStable();
+					}
 				}
 
-			}
-			else
-			{
-				nUnstableFilteredReadouts++;
-
-				if(nUnstableFilteredReadouts > nNeededUnstableReadouts)
-				{
-					hasTimeStartFilteredStable = false;
-				}
 			}
 		
 			isFilteredStabilityUpToDate = true;
