@@ -325,23 +325,26 @@ namespace GaltaVan.DataSets {
       AcquiredLock wLock = null;
       if (autolock && ShouldAutoWriteLock)
 	wLock = lockNonRecursive(LockType.WRITE);
-      flagModified();
+      try {
+	flagModified();
 
-      // Any removal rules out an append delta.
-      thoroughlyModified = true;
+	// Any removal rules out an append delta.
+	thoroughlyModified = true;
 
-      Value child = (Value) values[index];
-      using (GroupLock.StaticSyncRoot.Lock()) {
-	preRemoveChild(child);
-	values.RemoveAt(index);
-	postRemoveChild(child);
-	if (getHasSubscribers())
-	  child.removeParent(getChildSubscriber());
+	Value child = (Value) values[index];
+	using (GroupLock.StaticSyncRoot.Lock()) {
+	  preRemoveChild(child);
+	  values.RemoveAt(index);
+	  postRemoveChild(child);
+	  if (getHasSubscribers())
+	    child.removeParent(getChildSubscriber());
+	}
+	addToChanges(new RemovedValue(index));
       }
-      addToChanges(new RemovedValue(index));
-	
-      if (wLock != null)
-	wLock.Unlock();
+      finally {
+	if (wLock != null)
+	  wLock.Unlock();
+      }
     }
 
     public void RemoveAt(int index) {
@@ -356,14 +359,18 @@ namespace GaltaVan.DataSets {
       AcquiredLock wLock = null;
       if (ShouldAutoWriteLock)
 	wLock = lockNonRecursive(LockType.WRITE);
-      using (GroupLock.StaticSyncRoot.Lock()) {
-	int max = values.Count;
-	int i = max;
-	while (--i >= 0)
-	  RemoveAt(i, false);
+      try {
+	using (GroupLock.StaticSyncRoot.Lock()) {
+	  int max = values.Count;
+	  int i = max;
+	  while (--i >= 0)
+	    RemoveAt(i, false);
+	}
       }
-      if (wLock != null)
-	wLock.Unlock();
+      finally {
+	if (wLock != null)
+	  wLock.Unlock();
+      }
     }
 
     public class VectorValueChange : ValueChange, RecursiveChange {
