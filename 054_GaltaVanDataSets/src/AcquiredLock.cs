@@ -61,21 +61,25 @@ namespace GaltaVan.DataSets {
 		}
 
 		public void Unlock(AbsTime time) {
-			// Clearing root makes a second Unlock or Dispose do nothing, so the lock is returned
-			// to the pool only once.
+			// Clearing root makes a second Unlock or Dispose do nothing.
 			if(this.root != null) {
 				Value.Unlock(root, lockType, lockContext);
 				root = null;
 				lockContext = null;
-				// After this call the instance can be handed out again, so the caller must not use
-				// it any more.
-				AcquiredLockPool.returnAcquiredLock(this);
 			}
 
 		}
 
+		/// <summary>
+		/// Only Dispose, at the end of the holder's using block, returns the instance to the pool, and
+		/// only if it still held its lock; an instance unlocked earlier is not handed out again while
+		/// the block still refers to it.
+		/// </summary>
 		public void Dispose() {
-			Unlock();
+			if(this.root != null) {
+				Unlock();
+				AcquiredLockPool.returnAcquiredLock(this);
+			}
 		}
 
 		protected void finalize() {

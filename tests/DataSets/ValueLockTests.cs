@@ -6,7 +6,7 @@ namespace GaltaVan.Tests.DataSets
 {
 	public class ValueLockTests
 	{
-		private static bool LockedWithin(DataSet value, int lockType, int milliseconds)
+		private static bool LockedWithin(Value value, int lockType, int milliseconds)
 		{
 			ManualResetEvent locked = new ManualResetEvent(false);
 			Thread other = new Thread(delegate() {
@@ -46,6 +46,32 @@ namespace GaltaVan.Tests.DataSets
 					value.setInteger("n", 1);
 			}
 			Assert.AreEqual(1, value.getRawInteger("n"));
+		}
+
+		[Test]
+		public void RemovingPastTheEndOfAVectorLeavesItUnlocked()
+		{
+			VectorValue vector = new VectorValue();
+			vector.Add(new BooleanValue(true));
+			Assert.Throws<System.ArgumentOutOfRangeException>(delegate() { vector.RemoveAt(1); });
+			Assert.IsTrue(LockedWithin(vector, LockType.WRITE, 5000), "the vector stayed write-locked");
+		}
+
+		[Test]
+		public void UnlockInsideUsingLeavesALaterLockHeld()
+		{
+			DataSet first = new DataSet();
+			DataSet second = new DataSet();
+			AcquiredLock held;
+			using (AcquiredLock l = first.Lock(LockType.WRITE))
+			{
+				first.setInteger("n", 1);
+				l.Unlock();
+				held = second.Lock(LockType.WRITE);
+			}
+			Assert.IsFalse(LockedWithin(second, LockType.READ, 300), "a reader got in while the value was write-locked");
+			held.Unlock();
+			Assert.IsTrue(LockedWithin(second, LockType.READ, 5000), "the reader did not get in after the write lock was released");
 		}
 	}
 }
