@@ -20,6 +20,7 @@ namespace GaltaVan.LabAssistant.Experiments
         /// </summary>
         const int DataTypeDouble = 17;
         const int DataTypeTime = 18;
+        const int DataTypeBoolean = 19;
         const int DataTypeString = 20;
 
         TableValue dstTable;
@@ -154,6 +155,9 @@ namespace GaltaVan.LabAssistant.Experiments
                             break;
                         case DataTypeString:
                             dstTable.getStringColumn(key).Clear();
+                            break;
+                        case DataTypeBoolean:
+                            dstTable.getBooleanColumn(key).Clear();
                             break;
                     }                                        
                     // Connection column is cleared once per key; repeating this is harmless but it

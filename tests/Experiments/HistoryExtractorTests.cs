@@ -74,5 +74,38 @@ namespace GaltaVan.Tests.Experiments
 				Assert.AreEqual(new double[] { 0, 1, 2, 3 }, dest.getDoubleColumn("b").ToArray());
 			}
 		}
+
+		/// <summary>A history with a boolean signal extracted a second time into the same table,
+		/// flushing it first: every column then holds the new rows alone.</summary>
+		[Test]
+		public void FlushedDestinationKeepsBooleanColumnsInLine()
+		{
+			PrimitiveTypes.registerTypes();
+			TableValue source = new TableValue();
+			using (source.Lock(LockType.WRITE))
+			{
+				source.addTimeColumn("time", "Time");
+				source.addBooleanColumn("valve", "Valve");
+				for (int i = 0; i < 3; i++)
+				{
+					source.getTimeColumn("time").Add(10 * i);
+					source.getBooleanColumn("valve").Add(i != 1);
+					source.getConnectionColumn().Add(true);
+				}
+			}
+			TableValue dest = new TableValue();
+			TableHistoryExtractor first = new TableHistoryExtractor(new SourceHistory(source, null), dest, null, false, null);
+			first.Start(AbsTime.FromDouble(0));
+			first.Stop();
+			TableHistoryExtractor again = new TableHistoryExtractor(new SourceHistory(source, null), dest, null, true, null);
+			again.Start(AbsTime.FromDouble(0));
+			again.Stop();
+
+			using (dest.Lock(LockType.READ))
+			{
+				Assert.AreEqual(new double[] { 0, 10, 20 }, dest.getTimeColumn("time").ToArray());
+				Assert.AreEqual(new bool[] { true, false, true }, dest.getBooleanColumn("valve").ToArray());
+			}
+		}
 	}
 }
