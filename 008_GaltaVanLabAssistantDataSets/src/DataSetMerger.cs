@@ -131,11 +131,11 @@ namespace GaltaVan.LabAssistant.DataSets {
 							subDatas[c] = dataSets[c].getDataSet(key);
 						mergeDataSets((DataSet)nVal, subDatas);
 						break;
-					// A TIME value leaves nVal null, so the hasInfo step or addValue below
-					// receives null.
+					// A TIME value, or any type the comparison above does not know, is left out of
+					// the merge, as it is when more than one set is merged.
 					case DataType.TIME:
-						// Caveat. Can't be a column, so no data.
-						break;
+					default:
+						continue;
 					}
 
 					if(hasInfo) {
