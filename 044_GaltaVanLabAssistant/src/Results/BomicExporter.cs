@@ -231,6 +231,33 @@ namespace GaltaVan.LabAssistant.Results
 			}
 		}
 
+		/// <summary>
+		/// The baseline of the last section that starts at or before the time asked for (the first
+		/// section's before it), so one export range over several sections takes each one's own.
+		/// </summary>
+		private sealed class SectionsBaseline : BaselineFunction {
+			private SignalSection[] sections;
+
+			internal SectionsBaseline(SignalSection[] sections, string columnName) : base(columnName) {
+				this.sections = sections;
+			}
+
+			private BaselineFunction At(double x) {
+				int i = sections.Length - 1;
+				while (i > 0 && sections[i].StartTime > x)
+					i--;
+				return sections[i].BaselineFunction;
+			}
+
+			public override double evaluate(double x) {
+				return At(x).evaluate(x);
+			}
+
+			public override double integrate(double from, double to) {
+				return At(from).integrate(from, to);
+			}
+		}
+
 		internal sealed class SignalInfo {
 			private TableValue signalTable;
 			private string yColumnKey;
@@ -706,7 +733,7 @@ namespace GaltaVan.LabAssistant.Results
 				double t2 = Math.Min(endTime, t + delta);
 				double integral = DoubleVectorIntegrator.integrate(t, t2, timeColumn, yColumn, true, true);
 				if (baselineFunction != null) {
-					integral -= baselineFunction.integrate(t, t + delta);
+					integral -= baselineFunction.integrate(t, t2);
 				}
 				double avgUs = integral / (t2 - t);
 				if (avgUs < extremes.minHeatFlow)
@@ -751,6 +778,9 @@ namespace GaltaVan.LabAssistant.Results
 					// seconds give joules; NaN samples add nothing but still become the previous
 					// point.
 					energy += (prevValue + currValue) * (currTime - prevTime) / 2;
+					if (baselineFunction != null) {
+						energy -= baselineFunction.integrate(prevTime, currTime);
+					}
 					if (energy > maxEnergy) {
 						maxEnergy = energy;
 					}
@@ -787,7 +817,7 @@ namespace GaltaVan.LabAssistant.Results
 		}
 
 		private int ExportSection(string fileName, DataSet expInfo, SignalInfo signalInfo, 
-			IDoubleVector timeColumn, IDoubleVector yColumn, double startTime, double endTime, int delta, 
+			IDoubleVector timeColumn, IDoubleVector yColumn, BaselineFunction baselineFunction, double startTime, double endTime, int delta, 
 			Extremes extremes) {
 			int nDataInSection = 0;
 			// Files are written in code page 850 with CR LF line ends, as the legacy format
@@ -797,7 +827,7 @@ namespace GaltaVan.LabAssistant.Results
 				WriteSpecification(sw, expInfo, signalInfo.SampleInfo);
 				StringBuilder sb = new StringBuilder();
 				TableValue tv = signalInfo.SignalTable;
-				nDataInSection = AppendData(sb, timeColumn, yColumn, null, startTime, endTime, delta, extremes);
+				nDataInSection = AppendData(sb, timeColumn, yColumn, baselineFunction, startTime, endTime, delta, extremes);
 				// The PARAM and DATA blocks are written only when points exist, since their header
 				// needs the extremes from AppendData.
 				if (nDataInSection > 0) {
@@ -823,6 +853,9 @@ namespace GaltaVan.LabAssistant.Results
 			using (signalTable.Lock(LockType.READ)) {
 				IDoubleVector timeColumn = signalTable.getTimeColumn("time");
 				IDoubleVector yColumn = signalTable.getDoubleColumn(signalInfo.YColumnKey);
+				// The dialog offers baseline subtraction only for main sections that all have a
+				// baseline function.
+				BaselineFunction baseline = subtractBaseline ? new SectionsBaseline(sections, signalInfo.YColumnKey) : null;
 
 				if (!newFileOnGap) {
 					double startTime = sections[0].StartTime;
@@ -843,13 +876,13 @@ namespace GaltaVan.LabAssistant.Results
 						nData = (int) Math.Ceiling(totalDuration / delta) + 1;
 					}
 					Extremes exEx = new Extremes();
-					exEx.endEnergy = CalculateEnergies(timeColumn, yColumn, null, startTime, endTime, out exEx.maxEnergy, out exEx.minEnergy);
+					exEx.endEnergy = CalculateEnergies(timeColumn, yColumn, baseline, startTime, endTime, out exEx.maxEnergy, out exEx.minEnergy);
 					int iSection = 0;
 					for (double t = startTime; t < endTime; iSection++) {
 						// Each call writes at most DatasPerFile points, so the loop advances by
 						// what was written and gives the next file the next letter as extension:
 						// 65 is 'A', so files end in .A, .B, .C and so on.
-						int nDataInSection = ExportSection(baseFileName + '.' + (char)(iSection + 65), expInfo, signalInfo, timeColumn, yColumn, t, endTime, delta, exEx);
+						int nDataInSection = ExportSection(baseFileName + '.' + (char)(iSection + 65), expInfo, signalInfo, timeColumn, yColumn, baseline, t, endTime, delta, exEx);
 						// If a file wrote no points, t does not advance and the loop does not end,
 						// so each call is expected to yield at least one point while t < endTime.
 						t += nDataInSection * delta;
@@ -872,11 +905,11 @@ namespace GaltaVan.LabAssistant.Results
 						double startTime = sections[s].StartTime;
 						double endTime = sections[s].EndTime;
 						Extremes exEx = new Extremes();
-						exEx.endEnergy = CalculateEnergies(timeColumn, yColumn, null, startTime, endTime, out exEx.maxEnergy, out exEx.minEnergy);
+						exEx.endEnergy = CalculateEnergies(timeColumn, yColumn, baseline, startTime, endTime, out exEx.maxEnergy, out exEx.minEnergy);
 						for (double t = startTime; t < endTime; iSection++) {
 							// File letters keep counting across sections, so every section starts
 							// a new file but no name is reused.
-							int nDataInSection = ExportSection(baseFileName + '.' + (char)(iSection + 65), expInfo, signalInfo, timeColumn, yColumn, t, endTime, delta, exEx);
+							int nDataInSection = ExportSection(baseFileName + '.' + (char)(iSection + 65), expInfo, signalInfo, timeColumn, yColumn, baseline, t, endTime, delta, exEx);
 							t += nDataInSection * delta;
 						}
 					}
