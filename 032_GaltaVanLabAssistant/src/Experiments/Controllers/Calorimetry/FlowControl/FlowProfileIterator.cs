@@ -107,7 +107,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.FlowControl 
         }
 
         /// <summary>
-        /// Baseline moves to Isothermal on the same entry; any other phase moves to the next
+        /// Scanning moves to Isothermal on the same entry; Isothermal moves to the next
         /// complete entry in Scanning, and currTime marks the new phase start.
         /// </summary>
         public void Next() {
@@ -291,7 +291,7 @@ namespace GaltaVan.LabAssistant.Experiments.Controllers.Calorimetry.FlowControl 
         }
 
         /// <summary>
-        /// Baseline always reports true because Next only changes phase without advancing;
+        /// Scanning always reports true because Next only changes phase without advancing;
         /// otherwise only a later complete entry counts, matching what Next would skip to.
         /// </summary>
         public bool HasMoreEntries {
