@@ -126,8 +126,9 @@ private class TitrTableMatrix : TableMatrix
 
 	/// <summary>
 	/// Returns the grid row of the titration that runs next, or -1 once every row is used. Each
-	/// performed titration takes one row plus any intermediate rows after it. For example, with two
-	/// titrations performed and one intermediate row after the first, rows 0 to 2 are used and 3 is
+	/// performed titration takes its own row plus any intermediate (pending) rows just above it, so a
+	/// pending row after the last performed one is where the next titration goes. For example, with
+	/// two titrations performed and one intermediate row between them, rows 0 to 2 are used and 3 is
 	/// returned.
 	/// </summary>
 	int getTitrIndex(int x)
