@@ -73,6 +73,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations
             {
                 return;
             }
+            this.function.start();
             this.calibratedValue.subscribe(this.subscriber);
             this.calibrationTemperature.subscribe(this.subscriber);
             this.isStarted = true;
@@ -89,8 +90,6 @@ namespace GaltaVan.LabAssistant.Devices.Implementations
             }
             this.calibratedValue.unSubscribe(this.subscriber);
             this.calibrationTemperature.unSubscribe(this.subscriber);
-            // Stopping also stops the function, which start() does not restart, so a stop followed
-            // by start leaves the function unsubscribed.
             this.function.stop();
             this.isStarted = false;
         }

@@ -63,6 +63,26 @@ namespace GaltaVan.Tests.Tam4
 		}
 
 		[Test]
+		public void AConstantStoppedAndStartedAgainFollowsANewRangeCalibration()
+		{
+			PrimitiveTypes.registerTypes();
+			Thermometer thermometer = new Thermometer { temperature = 35.0 };
+			VectorValue range = RangeCalibration(25.0, 1.0, 35.0, 1.1);
+			TemperatureScaledConstant uToP = new TemperatureScaledConstant(
+				new TemperaturePolynomialInterpolator(range, "adData.uToP", 1), Calibration(2.0, 25.0), "uToP", thermometer);
+			Assert.AreEqual(2.2, uToP.getCorrectedConstant(AbsTime.Now), 1e-9);
+
+			uToP.stop();
+			uToP.start();
+			// A second point at 35 degrees: the fitted line then passes 1.2 there.
+			DataSet point = new DataSet();
+			point.addValue(new FloatValue(35.0), "temperature", null);
+			point.addValue(new FloatValue(1.3), "adData.uToP", null);
+			range.Add(point);
+			Assert.AreEqual(2.4, uToP.getCorrectedConstant(AbsTime.Now), 1e-9);
+		}
+
+		[Test]
 		public void AnOffsetIsShiftedByTheRangeCalibrationAndWithoutOneStaysAsCalibrated()
 		{
 			PrimitiveTypes.registerTypes();
