@@ -18,7 +18,7 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal
     /// Drives every listed calorimeter through the eight switch states, records one averaged
     /// multimeter reading per calorimeter and state, then fits resistance and D/A span for both
     /// heater sides. The timer, the multimeter listener thread and Start/Stop all touch shared
-    /// state; Start, Stop and the result step lock on this, the readout path does not.
+    /// state; Start, Stop, the result step and the readout path lock on this.
     /// </summary>
     public class HeaterCalibrator
     {
@@ -592,10 +592,12 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal
             }
 
             public void readout(double time, double value) {
-                if (!owner.isCalibrating)
-                    return;
+                lock (owner) {
+                    if (!owner.isCalibrating)
+                        return;
 
-                owner.InputReadout(time, value);
+                    owner.InputReadout(time, value);
+                }
             }
         }
 
