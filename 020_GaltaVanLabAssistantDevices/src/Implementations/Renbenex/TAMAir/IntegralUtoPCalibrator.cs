@@ -429,17 +429,19 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.TAMAir {
 		#region Public input methods
 
 		internal void InputURawDiff(Int32 indexChannel, AbsTime time, Double uDiffReadout) {
-			Int32 localIndex = indexChToLocalIndexMap[indexChannel];
-			if (localIndex < 0)
-				return;
+			lock (SyncRoot) {
+				Int32 localIndex = indexChToLocalIndexMap[indexChannel];
+				if (localIndex < 0)
+					return;
 
 
-			CalData cd = calDatas[localIndex];
-			// AddMeasured returning false marks that channel as finished. Each channel is counted
-			// once in nDone because doTrain is cleared at the same time.
-			if (cd.doTrain && !cd.Calculator.AddMeasured(time, uDiffReadout)) {
-				cd.doTrain = false;
-				nDone++;
+				CalData cd = calDatas[localIndex];
+				// AddMeasured returning false marks that channel as finished. Each channel is counted
+				// once in nDone because doTrain is cleared at the same time.
+				if (cd.doTrain && !cd.Calculator.AddMeasured(time, uDiffReadout)) {
+					cd.doTrain = false;
+					nDone++;
+				}
 			}
 
 			Sequencer s;
