@@ -134,6 +134,17 @@ namespace GaltaVan.LabAssistant.Embedded {
                 // Stops the timer before disposal so no tick calls the checker on a disposed
                 // control.
                 timerPreThermostatMonitor.Enabled = false;
+                // The device's state values outlive the control, so the light's handlers leave
+                // with it.
+                try {
+                    if (isScanning != null)
+                        isScanning.ValueChanged.Remove (new GaltaVan.DataSets.ValueChangedEventHandler (Value_ValueChanged)) ;
+                    if (isStable != null)
+                        isStable.ValueChanged.Remove (new GaltaVan.DataSets.ValueChangedEventHandler (Value_ValueChanged)) ;
+                } catch (Exception ex) {
+                    if (!ExceptionManager.IsCommunicationException (ex))
+                        ExceptionManager.UnexpectedException (ex);
+                }
                 if(components != null) {
                     components.Dispose();
                 }
