@@ -456,8 +456,9 @@ namespace GaltaVan.LabAssistant.Analysis.TableAlgebra {
 		private void ReplaceEvaluator(EvaluatorCreation evaluatorCreation) {
 			TableValue table = m_destTable;
 			// With no destination table there is nothing to lock or notify, so the new evaluator
-			// is dropped without being used or disposed.
+			// is disposed unused, which releases its source tables' handlers and idle executor.
 			if (table == null) {
+				evaluatorCreation.Dispose();
 				return;
 			}
 
