@@ -119,10 +119,10 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3 {
 					int pos = 0;
 					
 					// A duplicate (level, message) is not appended again. The existing entry only
-					// has its time reset.
+					// takes the new time.
 					if (m_entryIndices.TryGetValue(key, out pos)) {
 						DataSet dset = (DataSet)m_warningList[pos];
-						dset.SetTime("time", AbsTime.Undefined);
+						dset.SetTime("time", warning.Time);
 					}
 					else {
 						DataSet dset = new DataSet();

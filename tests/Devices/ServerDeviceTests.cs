@@ -123,6 +123,23 @@ namespace GaltaVan.Tests.Devices
 			Assert.AreEqual(1, list.Count);
 		}
 
+		[Test]
+		public void AWarningThatComesAgainTakesTheTimeItCameAt()
+		{
+			PrimitiveTypes.registerTypes();
+			VectorValue list = new VectorValue();
+			WarningServerImpl warnings = new WarningServerImpl(list, new ChannelDevice(Guid.NewGuid().ToString("N"), false), new WarnedDevice());
+			WarningServerCalibrationLog log = new WarningServerCalibrationLog(warnings, null);
+
+			log.AddWarningReport("Bad fit ch#1");
+			AbsTime before = AbsTime.Now;
+			log.AddWarningReport("Bad fit ch#1");
+			Assert.AreEqual(1, list.Count);
+			AbsTime time = ((DataSet)list[0]).GetTime("time");
+			Assert.IsTrue(time.Valid, "the warning lost its time");
+			Assert.IsTrue(time >= before, "the warning kept its first time");
+		}
+
 		/// <summary>Counts the times one device is delivered to it.</summary>
 		private class CountingSubscriber : ServerDeviceManager.DeviceSubscriber
 		{
