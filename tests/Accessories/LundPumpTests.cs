@@ -172,5 +172,29 @@ namespace GaltaVan.Tests.Accessories
 				foreach (string name in new[] { "userSlowForwardButton", "userSlowBackButton" })
 					Assert.IsFalse(form.Controls.Find(name, true).Single().Enabled, name + " is enabled");
 		}
+
+		[Test]
+		public void TheThreadPitchButtonStaysDisabledForAUnitThatCannotSetIt()
+		{
+			AppDomain domain = AppDomain.CreateDomain("LundPump", null, AppDomain.CurrentDomain.SetupInformation);
+			try
+			{
+				domain.DoCallBack(ThreadPitchButton);
+			}
+			finally
+			{
+				AppDomain.Unload(domain);
+			}
+		}
+
+		private static void ThreadPitchButton()
+		{
+			UserManagerProxy.InitCurrent(null);
+			new LundPumpServerDevice(new OldUnit());
+			LundPumpDevice pump = DeviceManager.Local.GetDevices().OfType<LundPumpDevice>().Single();
+			Assert.IsFalse(pump.CanSetThreadPitch);
+			using (LundPumpControlForm form = new LundPumpControlForm(pump))
+				Assert.IsFalse(form.Controls.Find("buttonSetThreadPitch", true).Single().Enabled);
+		}
 	}
 }

@@ -332,6 +332,10 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Accessories.Lun
                 UIUtil.setEnabledRecursive(this.injectGroup, true);
                 UIUtil.setEnabledRecursive(this.manualGroup, true);
                 UIUtil.setEnabledRecursive(this.settingsPage, true);
+                // The settings page's thread pitch stays as the device and the user level allow.
+                bool canSetThreadPitch = this.device.CanSetThreadPitch && LabAssistantSettings.UserLevel >= UserLevel.Intermediate;
+                this.buttonSetThreadPitch.Enabled = canSetThreadPitch;
+                this.editCurrentThreadPitch.Enabled = canSetThreadPitch;
                 updateActionButtons();
             }
         }
