@@ -1602,9 +1602,10 @@ namespace GaltaVan.LabAssistant.Analysis.ChemModel
 				/* Remove reactant if empty */
 				ReactionEdit re = (ReactionEdit) source;
 				string rs = re.getReactionText ();
-				// Clearing a reaction's text and leaving the field deletes that reaction and its
-				// id. Its entry in reactionsData is not removed here.
+				// Clearing a reaction's text and leaving the field deletes that reaction, its id
+				// and its entry in reactionsData, so the reactions after it keep their own data.
 				if (rs == null || rs.Length == 0) {
+					reactionsData.RemoveAt (index);
 					MolecularReaction[] nr = 
 						MemUtilities.realloc (reactions, reactions.Length - 1);
 					// The id array shrinks to reactions.Length, which is one less than before,
