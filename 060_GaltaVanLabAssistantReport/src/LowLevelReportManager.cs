@@ -373,7 +373,12 @@ namespace GaltaVan.LabAssistant.Report
 		internal void addDataObject(DataObject dataObject)
 		{
 			modificationCount++;
-			// Needs reportData to be set. Data objects raise no listener calls or events.
+			// A report without a data section gets one with its first data object. Data objects
+			// raise no listener calls or events.
+			if (reportData == null)
+			{
+				reportData = new ReportData();
+			}
 			reportData.dataObjects.Add(dataObject);
 		}
 

@@ -742,6 +742,18 @@ namespace GaltaVan.Tests.Reports
 			new LegendViewElement(AddBox(layout, "legend", new LegendLayoutObjectInfo(), 25)).Dispose();
 		}
 
+		[Test]
+		public void ADataObjectIsAddedToAReportMadeFromALayoutOnly()
+		{
+			ReportLayout layout = new ReportLayout();
+			LowLevelReportManager manager = new LowLevelReportManager(layout);
+			DataObject data = new DataObject();
+			data.name = layout.getNamingContext().getHandledName("data");
+			manager.addDataObject(data);
+			Assert.AreSame(data, manager.findDataObject("data"));
+			Assert.AreEqual(1, manager.getNumDataObjects());
+		}
+
 		/// <summary>The number of digits that a report prints of a value with its error.</summary>
 		class Digits : ReportBuilder
 		{
