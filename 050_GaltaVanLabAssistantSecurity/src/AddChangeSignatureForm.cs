@@ -78,7 +78,7 @@ namespace GaltaVan.LabAssistant.Security
             {
                 // Null until a successful Sign. The meaning and details are read at the moment of
                 // access, so read them before the form is disposed.
-                return signature == null ? null : new SigningInfo( signature, SigningType.BatchReleaseSignature, cbMeaning.Text, tbDetails.Text );
+                return signature == null ? null : new SigningInfo( signature, SigningType.Change, cbMeaning.Text, tbDetails.Text );
             }
         }
 

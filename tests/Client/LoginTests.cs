@@ -61,6 +61,26 @@ namespace GaltaVan.Tests.Client
 					return e.Message;
 				}
 			}
+
+			/// <summary>
+			/// What the change-signature dialog gives when the logged-in user signs with the
+			/// password, as a saved document's changes are signed.
+			/// </summary>
+			public string SignChanges(string name, string password)
+			{
+				LoginSession session = UserManagerProxy.LoginUser(UserManagerProxy.Current, name, password, null);
+				SessionTracker.SetGlobalSessionId(session.SessionId, null);
+				using (AddChangeSignatureForm form = new AddChangeSignatureForm())
+				{
+					form.Show();
+					System.Windows.Forms.Application.DoEvents();
+					form.Controls["tbPassword"].Text = password;
+					((System.Windows.Forms.Button) form.Controls["okButton"]).PerformClick();
+					if (form.SignatureResult != SignatureResult.Sign)
+						return "not signed";
+					return form.Signature.SigningType == SigningType.Change ? "change signature" : "other signature";
+				}
+			}
 		}
 
 		/// <summary>The service's settings, in the registry folder that Mono reads for this process.</summary>
@@ -103,6 +123,15 @@ namespace GaltaVan.Tests.Client
 				Assert.AreEqual("Failed to login user 'Administrator', please check that name and password are correct.",
 					OutsideTestContext(() => client.Login("Administrator", "wrong", null)));
 				Assert.AreEqual("logged in", OutsideTestContext(() => client.Login("Administrator", "secret", null)));
+			});
+		}
+
+		[Test, Timeout(90000)]
+		public void ChangesAreSignedWithAChangeSignature()
+		{
+			WithService(client =>
+			{
+				Assert.AreEqual("change signature", OutsideTestContext(() => client.SignChanges("Administrator", "secret")));
 			});
 		}
 
