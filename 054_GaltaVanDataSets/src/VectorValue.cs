@@ -322,10 +322,7 @@ namespace GaltaVan.DataSets {
     }
 
     void RemoveAt(int index, bool autolock) {
-      AcquiredLock wLock = null;
-      if (autolock && ShouldAutoWriteLock)
-	wLock = lockNonRecursive(LockType.WRITE);
-      try {
+      using (OptLockWriteNonRecursive(autolock)) {
 	flagModified();
 
 	// Any removal rules out an append delta.
@@ -341,10 +338,6 @@ namespace GaltaVan.DataSets {
 	}
 	addToChanges(new RemovedValue(index));
       }
-      finally {
-	if (wLock != null)
-	  wLock.Unlock();
-      }
     }
 
     public void RemoveAt(int index) {
@@ -356,20 +349,13 @@ namespace GaltaVan.DataSets {
     /// index matches the list at that time.
     /// </summary>
     public void Clear() {
-      AcquiredLock wLock = null;
-      if (ShouldAutoWriteLock)
-	wLock = lockNonRecursive(LockType.WRITE);
-      try {
+      using (OptLockWriteNonRecursive(true)) {
 	using (GroupLock.StaticSyncRoot.Lock()) {
 	  int max = values.Count;
 	  int i = max;
 	  while (--i >= 0)
 	    RemoveAt(i, false);
 	}
-      }
-      finally {
-	if (wLock != null)
-	  wLock.Unlock();
       }
     }
 
