@@ -2126,10 +2126,12 @@ namespace GaltaVan.LabAssistant.ResultsDb
                             
                             // A group or collection may already exist as a placeholder that was
                             // created earlier when a child referenced it. In that case the
-                            // placeholder is filled in, so the children it already holds are kept.
+                            // placeholder is filled in, so the children it already holds are kept,
+                            // and it is the record that goes on to its parent.
                             SearchableRecord oldRecord = (SearchableRecord)cachedRecords[newRecord.id];
                             if(oldRecord != null) {
                                 oldRecord.Init(newRecord);
+                                newRecord = oldRecord;
                             } else {
                                 cachedRecords[newRecord.id] = newRecord;
                             }
@@ -2228,11 +2230,21 @@ namespace GaltaVan.LabAssistant.ResultsDb
                 this.parentCollectionId = record.parentCollectionId;
 
                 // A group passes its collection id on to the children it already holds, because
-                // they belong to the same enclosing collection.
+                // they belong to the same enclosing collection; a collection passes its own id.
+                if(valueType == DbValueType.Group || valueType == DbValueType.Collection) {
+                    for(int i=0; i<children.Length; i++)
+                        children[i].SetParentCollectionId(valueType == DbValueType.Collection ? id : parentCollectionId);
+                    
+                }
+            }
+
+            void SetParentCollectionId(int collectionId)
+            {
+                // A group read before its parent may already hold children of the same collection.
+                this.parentCollectionId = collectionId;
                 if(valueType == DbValueType.Group) {
                     for(int i=0; i<children.Length; i++)
-                        children[i].parentCollectionId = parentCollectionId;
-                    
+                        children[i].SetParentCollectionId(collectionId);
                 }
             }
 
@@ -2241,12 +2253,12 @@ namespace GaltaVan.LabAssistant.ResultsDb
                 this.children = ArrayUtilities.Add(children,child);
                 child.parentId = id;
                 if(valueType == DbValueType.Collection) {
-                    child.parentCollectionId = id;
+                    child.SetParentCollectionId(id);
                 }
                 else {
                     // Children of a group or root inherit the nearest enclosing collection id,
                     // which is -1 at top level.
-                    child.parentCollectionId = parentCollectionId;
+                    child.SetParentCollectionId(parentCollectionId);
                 }
             }
         } 
@@ -2620,6 +2632,8 @@ namespace GaltaVan.LabAssistant.ResultsDb
 
                         cmdBuilder.Append("UPDATE Projects SET Projects.Name=");
                         cmdBuilder.AppendParameter(project.Name);
+                        cmdBuilder.Append(", Projects.ParentId=");
+                        cmdBuilder.AppendParameter(project.Parent.ProjectId.ToGuid());
                         cmdBuilder.Append(" WHERE ProjectIdentification=");
                         cmdBuilder.AppendParameter(project.ProjectIntId);
                         
@@ -2696,7 +2710,7 @@ namespace GaltaVan.LabAssistant.ResultsDb
                 
                 DbProjectInfo oldParent = proj.Parent;
                 // The cached parent is changed before the write, so that proj.Path produces the
-                // new path for the stored _project values.
+                // new path for the stored _project values and the new ParentId is stored.
                 proj.Parent = destProj;
                                 
                 try {
@@ -2762,6 +2776,7 @@ namespace GaltaVan.LabAssistant.ResultsDb
                     } catch(Exception e) {
                         ExceptionManager.UnexpectedException(e);
                         tran.Rollback();
+                        throw;
                     }
                 }
             }

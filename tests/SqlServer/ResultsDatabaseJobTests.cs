@@ -201,6 +201,20 @@ namespace GaltaVan.Tests.SqlServer
 				database.SetAccessControlList(fileId, new AccessControlList(new ACE[] { new ACE(EntryType.Deny, administrator,
 					new PermissionId[] { ResultsDbRights.Read }) }, new RoleEntry[0], true));
 				Assert.AreEqual(0, database.DoSearch(search, 100).Entries.Length);
+
+				// A project moved under another is found there when the database is opened again.
+				DbProjectId glycine = database.GetProjectId("/Glycine");
+				database.MoveProject(glycine, sucrose);
+				Assert.AreEqual("Sucrose/Glycine", new Database(connector).GetProjectPath(glycine));
+
+				// A rename that cannot be written, its file's values lost, fails instead of passing.
+				using(System.Data.IDbConnection connection = connector.OpenConnection())
+				{
+					System.Data.IDbCommand command = connection.CreateCommand();
+					command.CommandText = "DELETE FROM ValuePaths WHERE ValuePath <> -1";
+					command.ExecuteNonQuery();
+				}
+				Assert.Throws<DatabaseException>(() => database.RenameFile(new DbFileId(other.FileId), "Tea run.rslt"));
 			}
 		}
 

@@ -1,7 +1,9 @@
 using System;
 using System.Data;
 using System.Data.SqlClient;
+using System.Globalization;
 using System.IO;
+using System.Reflection;
 using GaltaVan.LabAssistant.ResultsDb;
 using NUnit.Framework;
 using SqlServer;
@@ -66,6 +68,33 @@ namespace GaltaVan.Tests.SqlServer
 			{
 				connector.CloseConnection(connection);
 			}
+		}
+
+		[Test]
+		public void ValuesReadBeforeTheirGroupAndCollectionKeepTheirPlace()
+		{
+			// Stored, and so read back, child first: a text in a group in a collection.
+			IDbConnection connection = connector.OpenConnection();
+			try
+			{
+				IDbCommand command = connection.CreateCommand();
+				command.CommandText = "INSERT INTO ValueIdentification(ValueIdentification, ParentValueIdentification, ValueKey, ValueType) VALUES(12, 11, 'name', 3)\r\n"
+					+ "INSERT INTO ValueIdentification(ValueIdentification, ParentValueIdentification, ValueKey, ValueType) VALUES(11, 10, 'sample', 2)\r\n"
+					+ "INSERT INTO ValueIdentification(ValueIdentification, ParentValueIdentification, ValueKey, ValueType) VALUES(10, -1, 'samples', 1)";
+				command.ExecuteNonQuery();
+			}
+			finally
+			{
+				connector.CloseConnection(connection);
+			}
+			Database database = new Database(connector);
+			((IDisposable)typeof(Database).GetField("backupTimer", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(database)).Dispose();
+
+			SearchableCollection samples = database.GetSearchableCollection(CultureInfo.InvariantCulture).GetCollection(10);
+			Assert.AreEqual("sample.name", samples.GetField(12, false).Path);
+			// A search joins the text through the collection that holds it.
+			MethodInfo parentCollection = typeof(Database).GetMethod("GetParentCollectionId", BindingFlags.Instance | BindingFlags.NonPublic);
+			Assert.AreEqual(10, parentCollection.Invoke(database, new object[] { 12 }));
 		}
 	}
 }
