@@ -52,6 +52,30 @@ namespace GaltaVan.Tests.Accessories
 			}
 		}
 
+		[Test]
+		public void AUSBHandlerIsSelectedForAPortByItsHandleOrKey()
+		{
+			PortManager portManager = new PortManager();
+			USBHandler usb = new USBHandler();
+			RegisteredPortHandler registered = portManager.AddHandler("USB", usb, "USB Bus");
+			portManager.Open();
+			portManager.SelectHandler(new ComPortHandle(90), registered);
+			portManager.SelectHandlerByKey(new ComPortHandle(91), "USB");
+			Assert.AreEqual(2, usb.Sessions);
+			portManager.SelectHandler(new ComPortHandle(90), null);
+			Assert.AreEqual(1, usb.Sessions);
+			portManager.Close();
+		}
+
+		private class USBHandler : IUSBPortHandler, IHandledUSBPortSession
+		{
+			public int Sessions;
+			public IHandledUSBPortSession OpenPort(IPortHandle port) { return this; }
+			void IHandledUSBPortSession.Open() { Sessions++; }
+			void IHandledUSBPortSession.Close() { Sessions--; }
+			public bool Failed { get { return false; } }
+		}
+
 		private static volatile bool stopping;
 
 		/// <summary>Answers the controller's frames on the line until the test stops and the port has closed.</summary>

@@ -740,34 +740,64 @@ namespace GaltaVan.LabAssistant.Server
 			}
 		}
 
-		private class RegisteredUSBHandler : RegisteredPortHandler
+		/// <summary>
+		/// Registered as a RegisteredHandler whose sessions are the USB handler's, so that a port
+		/// selects it and its key finds it as for the RS232 handlers.
+		/// </summary>
+		private class RegisteredUSBHandler : RegisteredHandler
 		{
 			private IUSBPortHandler portHandler;
 			private object key;
 			private string description;
 
 			internal RegisteredUSBHandler(IUSBPortHandler portHandler, object key, string description)
+				: base(new USBPortHandlerAdapter(portHandler), key, description)
 			{
 				this.portHandler = portHandler;
 				this.key = key;
 				this.description = description;
 			}
 
-			internal object Key
+			internal new object Key
 			{
 				get { return key; }
 			}
 			
-			internal string Description
+			internal new string Description
 			{
 				get { return description; }
 			}
 
-			internal IUSBPortHandler PortHandler
+			internal new IUSBPortHandler PortHandler
 			{
 				get { return portHandler; }
 			}
 		}        
+
+		/// <summary>
+		/// Opens a USB handler's session where a port manager opens an RS232 session.
+		/// </summary>
+		private class USBPortHandlerAdapter : IRS232PortHandler, IHandledRS232PortSession
+		{
+			private IUSBPortHandler portHandler;
+			private IHandledUSBPortSession session;
+
+			internal USBPortHandlerAdapter(IUSBPortHandler portHandler)
+			{
+				this.portHandler = portHandler;
+			}
+
+			public IHandledRS232PortSession OpenPort(IPortHandle portHandle)
+			{
+				USBPortHandlerAdapter adapter = new USBPortHandlerAdapter(portHandler);
+				adapter.session = portHandler.OpenPort(portHandle);
+				return adapter;
+			}
+
+			public void Open() { session.Open(); }
+			public void Close() { session.Close(); }
+			public bool Failed { get { return session.Failed; } }
+		}
 
 		/// <summary>
 		/// Owns at most one session for one port and opens it with the selected handler.
