@@ -145,12 +145,13 @@ namespace GaltaVan.LabAssistant.Server
 
                     Kernel.DisconnectNamedPipe(pipe);
                     dbgLogger.Info("Disconnected debug pipe");
-
-                    if (pipeToServer != WinBase.INVALID_HANDLE_VALUE)
-                        Kernel.CloseHandle(pipeToServer);
-                    if (pipe != WinBase.INVALID_HANDLE_VALUE)
-                        Kernel.CloseHandle(pipe);
                 }
+
+                // The pipes are closed whether or not a monitor connected, as each pass makes new ones.
+                if (pipeToServer != WinBase.INVALID_HANDLE_VALUE)
+                    Kernel.CloseHandle(pipeToServer);
+                if (pipe != WinBase.INVALID_HANDLE_VALUE)
+                    Kernel.CloseHandle(pipe);
 
                 // Waits 1 s before the next connection attempt, unless Stop has already been
                 // called.
