@@ -103,6 +103,18 @@ namespace GaltaVan.Com
                   subStreams.Remove( new GaltaVan.Util.MutableInt( idChannel ) );
               }
           }
+
+          /// <summary>
+          /// Closes a channel that the other end has closed, so that a reader waiting on it ends.
+          /// </summary>
+          internal void closeSubStream(int idChannel) {
+              SubStream subStream;
+              lock(subStreams) {
+                  subStream = (SubStream) subStreams[ new GaltaVan.Util.MutableInt( idChannel ) ];
+              }
+              if (subStream != null)
+                  subStream.Close();
+          }
           
           internal void run() {
         try {
@@ -353,14 +365,19 @@ namespace GaltaVan.Com
           
           /// <summary>
           /// Removes the channel and wakes any waiter so the receive thread can purge a pending
-          /// chunk.
+          /// chunk; a client's channel is then closed at the server too, and its id is free again.
+          /// Closing again does nothing, as the id may by then be another channel's.
           /// </summary>
           public override void Close() {
               base.Close();
+              if (this.isClosed)
+                  return;
               this.isClosed = true;
               this.subStreamer.removeSubStream(this.idChannel);
               lock (this)
                   Monitor.Pulse(this);
+              if (this.subStreamer.owner is Client)
+                  ((Client) this.subStreamer.owner).closeChannel(this.idChannel);
           }
           
           public override void Flush() {
@@ -426,6 +443,28 @@ namespace GaltaVan.Com
             subStreamer.write(ID_SIDEBAND, packet.Data, packet.start, packet.Length);
             Console.WriteLine("connect; Written");
             return duplexStream;
+        }
+
+        /// <summary>
+        /// Sends the close command before the id goes back, so that the server never sees an id
+        /// opened again before it is closed; a stream that has gone takes no command.
+        /// </summary>
+        internal void closeChannel(int idChannel) {
+            BuildBuffer bb = new BuildBuffer();
+            bb.appendInt32(COMMAND_CLOSE_CHANNEL);
+            bb.appendInt32(idChannel);
+            Packet packet = bb.toPacket();
+            try {
+                subStreamer.write(ID_SIDEBAND, packet.Data, packet.start, packet.Length);
+            }
+            catch (System.IO.IOException) {
+                return;
+            }
+            catch (ObjectDisposedException) {
+                return;
+            }
+            lock (this.idBag)
+                this.idBag.returnId(idChannel);
         }
 
         public string Name {
@@ -518,7 +557,7 @@ namespace GaltaVan.Com
                  }
                  case COMMAND_CLOSE_CHANNEL: {
                     int idChannel = reader.readInt32();
-                    subStreamer.removeSubStream(idChannel);
+                    subStreamer.closeSubStream(idChannel);
                     return;
                  }
                  default:
