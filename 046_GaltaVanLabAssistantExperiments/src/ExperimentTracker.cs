@@ -56,8 +56,8 @@ namespace GaltaVan.LabAssistant.Experiments
             internal ExperimentManager expManager;
             internal Guid expManagerId;
             /// <summary>
-            /// Scratch flag for UpdatePendingResumeExperiments. It is only meaningful during one
-            /// call of that method.
+            /// Scratch flag for UpdatePendingResumeExperiments and SetExpManagers. It is only
+            /// meaningful during one call of either method.
             /// </summary>
             internal bool inUse;
 
@@ -228,6 +228,10 @@ namespace GaltaVan.LabAssistant.Experiments
                     lock ( syncRoot )
                     {
                         alreadyInList = IndexOfExperiment( exp ) >= 0; // Experiment might have been added while we were trying to add it to the experiment manager.
+                        // A listed experiment is no longer in flight, so a later report of it is
+                        // not dropped.
+                        if ( alreadyInList )
+                            pendingAddEntries.Remove( entry );
                     }
                     if ( alreadyInList )
                         return;
@@ -247,12 +251,20 @@ namespace GaltaVan.LabAssistant.Experiments
                     }
                     else
                     {
-                        pendingAddEntries.Remove( entry );
+                        lock ( syncRoot )
+                            pendingAddEntries.Remove( entry );
                     }
+                }
+                else
+                {
+                    lock ( syncRoot )
+                        pendingAddEntries.Remove( entry );
                 }
             }
             catch ( Exception ex )
             {
+                lock ( syncRoot )
+                    pendingAddEntries.Remove( entry );
                 // Only exceptions that ExceptionManager classes as unexpected are rethrown; the
                 // rest end the add quietly.
                 if ( GaltaVan.Util.ExceptionManager.UnexpectedException( ex ) )
@@ -466,6 +478,10 @@ namespace GaltaVan.LabAssistant.Experiments
 
 			bool expsRemoved = false;
 			bool resumeExpsRemoved = false;
+            // Pending resume entries that no manager marks below are treated as gone, as oldExps
+            // is.
+            foreach ( PendingResumeExperimentEntry resumeEntry in pendingResumeEntries )
+                resumeEntry.inUse = false;
             for ( int mgrIndex = 0; mgrIndex < expManagers.Length; mgrIndex++ )
             {
                 try
@@ -506,6 +522,15 @@ namespace GaltaVan.LabAssistant.Experiments
                 foreach (Experiment exp in oldExps.Keys) 
 					RemoveExperiment(exp, false);
 			}
+
+            for ( int i = pendingResumeEntries.Length - 1; i >= 0; i-- )
+            {
+                if ( !pendingResumeEntries[i].inUse )
+                {
+                    pendingResumeEntries = ArrayUtilities.RemoveAt( pendingResumeEntries, i );
+                    resumeExpsRemoved = true;
+                }
+            }
 
 			if (expsRemoved && ExperimentSetChanged != null )
 				ExperimentSetChanged?.Invoke(this, System.EventArgs.Empty);
