@@ -9,6 +9,7 @@ using System.Windows.Forms;
 using Microsoft.Win32;
 using NUnit.Framework;
 using GaltaVan.LabAssistant.Devices;
+using GaltaVan.LabAssistant.Devices.DeviceTypes.Calorimeters;
 using GaltaVan.LabAssistant.Devices.DeviceTypes.Common;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimeter;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.MultiCal.Configurator;
@@ -197,6 +198,25 @@ namespace GaltaVan.Tests.Tam3
 				// The line through two points at one pressure has no finite slope.
 				Assert.IsFalse(wizard.FinishEnabled, "the sheet page took two equal pressures");
 			}
+		}
+
+		[Test]
+		public void TheCalorimetersInterfaceSelectsSeparateOrOnlyDifferentialMeasurement()
+		{
+			domain.DoCallBack(TheCalorimetersInterfaceSelectsSeparateOrOnlyDifferentialMeasurementRun);
+		}
+
+		private static void TheCalorimetersInterfaceSelectsSeparateOrOnlyDifferentialMeasurementRun()
+		{
+			CalorimeterServerDevice server = Tam3Emulation.WaitForDevice<CalorimeterServerDevice>(d => d.IdDevice == "6000");
+			Assert.IsNotNull(server, "no calorimeter device");
+			IDefineNonDifferentialMeasurementInterface measurement = new TAM3CalorimeterInterface(null, server.DeviceImpl);
+			// The server's flag is true for "Measure A-B" alone, as the calorimeter's settings page shows it.
+			Func<double> differential = () => server.CalData.getRawBoolean("persistentData.publicData.differentialMeasurement") ? 1 : 0;
+			measurement.SelectNonDifferentialMeasurement(NonDifferentialMeasurement.SeparateAndDifferential);
+			Assert.IsTrue(Tam3Emulation.WaitFor(differential, d => d == 0, 10) == 0, "A and B are not measured separately");
+			measurement.SelectNonDifferentialMeasurement(NonDifferentialMeasurement.OnlyDifferential);
+			Assert.IsTrue(Tam3Emulation.WaitFor(differential, d => d == 1, 10) == 1, "A-B is not measured alone");
 		}
 
 		[Test]

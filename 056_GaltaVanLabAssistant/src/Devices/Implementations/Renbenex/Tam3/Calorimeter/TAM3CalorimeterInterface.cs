@@ -468,16 +468,17 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Calorimete
 		// IDefineNonDifferential
 		// -----------------------------------------------------------------------
 		public void SelectNonDifferentialMeasurement(NonDifferentialMeasurement nonDifferentialMeasurement) {
-			// The setting is written straight into the device's persistent data value. Enum values
-			// other than the two cases leave it unchanged.
+			// The setting is written straight into the device's persistent data value, which is
+			// true for differential measurement alone. Enum values other than the two cases leave
+			// it unchanged.
 			BooleanValue ndValue = device.GetValue("persistentData.publicData.differentialMeasurement") as BooleanValue;
 
 			switch (nonDifferentialMeasurement) {
 				case NonDifferentialMeasurement.SeparateAndDifferential:
-					ndValue.Set(true);
+					ndValue.Set(false);
 					break;
 				case NonDifferentialMeasurement.OnlyDifferential:
-					ndValue.Set(false);
+					ndValue.Set(true);
 					break;
 			}
 		}
