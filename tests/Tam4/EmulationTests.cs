@@ -14,6 +14,8 @@ using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam3.Thermostat;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimeter;
 using GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.MultiCal;
 using GaltaVan.LabAssistant.Security;
+using GaltaVan.LabAssistant.Devices.Com.Rpc;
+using RawDynamicsCalibrator = GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimeter.RawDynamicsCalibrator;
 using GaltaVan.LabAssistant.Server.Device;
 using GaltaVan.LabAssistant.Server.MockBus;
 using GaltaVan.LabAssistant.Server.Server;
@@ -341,6 +343,47 @@ namespace GaltaVan.Tests.Tam4
 				Assert.AreNotEqual(0.0, sent, "the forced-on regulator sent no output");
 				Assert.LessOrEqual(sent, 1.0, "the regulator sent more than the DA's full scale");
 				Assert.Greater(sent, 0.99, "the regulator did not drive the DA to full scale");
+			}
+			finally
+			{
+				connector.senderOpen(false);
+				rs485Server.stop();
+				emulator.stop();
+				RemoteDeviceManager.removeSubscriber(product);
+			}
+		}
+
+		[Test]
+		public void ARawDynamicsCalibrationStopsWhenItsHeaterPowerCannotBeSet()
+		{
+			PrimitiveTypes.registerTypes();
+			UserManagerProxy.InitCurrent(null);
+			CalorimeterServerProduct product = new CalorimeterServerProduct();
+			RemoteDeviceManager.addSubscriber(product);
+
+			BusEmulator emulator = new BusEmulator();
+			MockThermostat bath = new MockThermostat(emulator.createClient(601), 601, 125);
+			emulator.AddRemoteDevice(bath);
+			bath.start();
+			MockCalorimeter.createCalorimeter(emulator, 254, 254, bath);
+			RS485Server rs485Server = new RS485Server(emulator.createServer(ServerAddress), true);
+			RPCConnector connector = RPCConnector.create(rs485Server);
+			emulator.start();
+			rs485Server.start();
+			connector.senderOpen(true);
+			try
+			{
+				CalorimeterServerDevice calorimeter = Tam3.Tam3Emulation.WaitForDevice<CalorimeterServerDevice>(d => d.IdDevice == "254");
+				Assert.IsNotNull(calorimeter, "the calorimeter product made no device for the emulated calorimeter");
+				RawDynamicsCalibrator calibrator = new RawDynamicsCalibrator(calorimeter.SupervisorServer, UserId.Empty, null);
+				calibrator.Start(true, false);
+				// The calorimeter's link fails, as its sender's failure marks it: each call is refused.
+				typeof(RPC).GetField("abort", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(calorimeter.SupervisorServer.calorimeterRPC, true);
+				// Lumps far apart pass each wait of the sequence up to the power steps.
+				CalibrationLumpListener lumps = (CalibrationLumpListener)typeof(RawDynamicsCalibrator).GetField("listener", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(calibrator);
+				for (int i = 1; i <= 3; i++)
+					lumps.input(1e6 * i, 0, 0);
+				Assert.IsFalse(calibrator.IsActive, "the calibration went on without its heater power");
 			}
 			finally
 			{

@@ -694,8 +694,12 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
 					double linearization = (power != 0.0) ? 1e6 : 1.0;
 					owner.server.calorimeterRPC.Calibrate(power, linearization);
 				} 
-				catch (RPCException) 
+				catch (RPCException e) 
 				{
+					// A power step that did not happen would spoil the results, so the
+					// calibration stops.
+					owner.server.device.ActionFailure("Failed to set heater power for calibration of dynamic correction time constants.", e);
+					owner.Stop();
 				}
 			}
 		}
@@ -718,6 +722,10 @@ namespace GaltaVan.LabAssistant.Devices.Implementations.Renbenex.Tam4.Calorimete
 			#region Implementation of Sequencer.Action
 			public void execute() 
 			{
+				// A calibration stopped by a failed power step in the same poll adds no override
+				// that nothing would remove.
+				if (!owner.isCalibrating)
+					return;
 				// currentGainHi is updated together with the override, so the TwinRaw samples that
 				// follow are labelled with the new gain.
 				owner.server.addGainOverride(owner, hiGain);
