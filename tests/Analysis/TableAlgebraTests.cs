@@ -101,6 +101,19 @@ namespace GaltaVan.Tests.Analysis
 		}
 
 		[Test]
+		public void SlidingWindowDifferentiatorWaitsForAFullWindowWhereThePartialOneDoesNot() {
+			TableValue source = Source(new double[] { 0, 1, 2, 3, 4 }, new double[] { 1, 3, 5, 7, 9 });
+			TableValue full = DifferentiatorFactory.CreateDifferentiator(new ExternalValue(source), "value", "time", false);
+			TableValue partial = DifferentiatorFactory.CreateDifferentiator(new ExternalValue(source), "value", "time", false);
+			DifferentiatorFactory.SetType(partial, DifferentiationType.SlidingWindowPartial);
+			// A window of 2 is full once a point older than 2 before the newest has left it.
+			DifferentiatorFactory.SetWidth(full, 2);
+			DifferentiatorFactory.SetWidth(partial, 2);
+			Assert.AreEqual(new double[] { 3, 4 }, Calculated(full)[0]);
+			Assert.AreEqual(new double[] { 1, 2, 3, 4 }, Calculated(partial)[0]);
+		}
+
+		[Test]
 		public void IndexCombinationEndsWithItsShortestSource() {
 			TableValue a = Source(new double[] { 0, 10, 20 }, new double[] { 1, 2, 3 });
 			TableValue b = Source(new double[] { 0, 10 }, new double[] { 10, 20 });

@@ -128,8 +128,9 @@ namespace GaltaVan.LabAssistant.Analysis.TableAlgebra.Implementations {
 			}
 
 			/// <summary>
-			/// Consumes source points until one gives a solvable fit; points before that give no
-			/// output, so output indices can run behind source indices.
+			/// Consumes source points until one gives a solvable fit (with rejectStart, one whose
+			/// window is full); points before that give no output, so output indices can run behind
+			/// source indices.
 			/// </summary>
 			protected override R2Eval? Step(int index) {
 				int count = m_sourceEvaluator.Count;
@@ -145,10 +146,11 @@ namespace GaltaVan.LabAssistant.Analysis.TableAlgebra.Implementations {
 						m_originCoord = entry.Coord;
 
 					m_windowFitter.addAbsolute(entry.Value, entry.Coord);
-					double[] coeffs = m_windowFitter.solve();
+					// With rejectStart, a fit gives output only once its window is full.
+					WindowFitter.Fit fit = m_windowFitter.solveAndRate();
 					double? derivVal = null;
-					if (coeffs != null)
-						derivVal = coeffs[1];
+					if (fit != null && (fit.isWindowFull || !m_rejectStart))
+						derivVal = fit.ratedFit.vector[1];
 
 					// A break in the connection ends the segment, and the next point starts a
 					// fresh fit so the window never spans a gap.
