@@ -103,5 +103,29 @@ namespace GaltaVan.Tests.Numerics
 			double expected = twin.CalculateApproxConvolution(0.02, 0.04);
 			Assert.AreEqual(expected, copy.CalculateApproxConvolution(0.02, 0.04), 1e-12 * Math.Abs(expected));
 		}
+
+		[Test]
+		public void PilferedSetGivesTheSourceDecayConvolutions() {
+			ApproximateLaplaceIntegralSet src = new ApproximateLaplaceIntegralSet(1, 2, 100, null, null);
+			for (int t = 0; t <= 50; t++)
+				src.Input(GaltaVan.Util.AbsTime.FromDouble(t), new double[] { Source1(t) });
+			ApproximateLaplaceIntegralSet dst = new ApproximateLaplaceIntegralSet(1, 2, 100, null, null);
+			dst.Pilfer(src, new int?[] { 0 });
+			double expected = src.GetDecayConvoIntegrator(0).CalculateApproxDecayConvolutionIntegral(20, 40);
+			Assert.AreNotEqual(0, expected);
+			Assert.AreEqual(expected, dst.GetDecayConvoIntegrator(0).CalculateApproxDecayConvolutionIntegral(20, 40), 1e-12 * Math.Abs(expected));
+		}
+
+		[Test]
+		public void PilferedSecondSetGivesTheSourceTwinConvolutions() {
+			ApproxExpData2 data = new ApproxExpData2(100, 2, 4, 0);
+			ApproximateLaplaceIntegralSet2 src = new ApproximateLaplaceIntegralSet2(2, data, null, null);
+			for (int t = 0; t <= 50; t++)
+				src.Input(t, new double[] { Source1(t), Source2(t) });
+			ApproximateLaplaceIntegralSet2 dst = new ApproximateLaplaceIntegralSet2(2, data, null, null);
+			dst.Pilfer(src, new int?[] { 0, 1 });
+			double expected = src.GetExpSqIntegrator(0, 1).CalculateApproxConvolution(0.02, 0.04);
+			Assert.AreEqual(expected, dst.GetExpSqIntegrator(0, 1).CalculateApproxConvolution(0.02, 0.04), 1e-12 * Math.Abs(expected));
+		}
 	}
 }

@@ -147,11 +147,13 @@ namespace GaltaVan.LabAssistant.Util.Dynamics
 					int index_src = indexSrc.Value;
 					m_laplaceIntegrators[index].CopyState(src.m_laplaceIntegrators[index_src]);
 					ApproxDecayIntegrator.CopyState(src.m_decayIntegrators[index_src], m_decayIntegrators[index]);
+					ApproxDecayConvoIntegrator.CopyState(src.m_decayConvoIntegrators[index_src], m_decayConvoIntegrators[index]);
 				}
 				else
 				{
 					m_laplaceIntegrators[index].Wipe(time, sumDeltaTime);
 					m_decayIntegrators[index].Wipe(time, sumDeltaTime);
+					m_decayConvoIntegrators[index].Clear();
 				}
 			}
 

@@ -30,6 +30,7 @@ namespace GaltaVan.LabAssistant.Util.Dynamics {
             int nSources, ApproxExpData2 approxExpData,
             MultiColumnFullHistory histories, double? fadeTimeConstant) {
             NumSources       = nSources;
+            Interval         = approxExpData.Interval;
             m_approxExpData  = approxExpData;
 			m_sourceHistories    = histories;
             FadeTimeConstant = fadeTimeConstant;
@@ -94,11 +95,12 @@ namespace GaltaVan.LabAssistant.Util.Dynamics {
 
             double timeLastInput = this.m_timeLastInput;
             double sumDeltaTime  = this.m_sumDeltaTime;
-            // The decay-decay integrator is never constructed in this class, so this copy relies
-            // on CopyState accepting both fields as they stand.
-            ApproxDecayDecayIntegrator.CopyState(
-                src.m_decayDecayIntegrator,
-                this.m_decayDecayIntegrator);
+            // The decay-decay integrator is never constructed in this class, so there is only
+            // one to copy if it ever is.
+            if (src.m_decayDecayIntegrator != null)
+                ApproxDecayDecayIntegrator.CopyState(
+                    src.m_decayDecayIntegrator,
+                    this.m_decayDecayIntegrator);
 
             /* For each destination source, if there's a corresponding source,
              * copy it. 
