@@ -105,6 +105,14 @@ namespace GaltaVan.Tests.Numerics
 		}
 
 		[Test]
+		public void DecayDecayIntegralOfAZeroTimeConstantIsZero() {
+			ApproxDecayDecayIntegrator integrator = new ApproxDecayDecayIntegrator(ApproxExpData.FromRange(100, 1, 2), ApproxExpData.FromRange(100, 1, 2));
+			for (int t = 0; t <= 50; t++)
+				integrator.Input(GaltaVan.Util.AbsTime.FromDouble(t));
+			Assert.AreEqual(0, integrator.CalculateApproxIntegral(0, 10));
+		}
+
+		[Test]
 		public void PilferedSetGivesTheSourceDecayConvolutions() {
 			ApproximateLaplaceIntegralSet src = new ApproximateLaplaceIntegralSet(1, 2, 100, null, null);
 			for (int t = 0; t <= 50; t++)

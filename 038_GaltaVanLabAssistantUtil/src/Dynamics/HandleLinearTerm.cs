@@ -370,9 +370,10 @@ namespace GaltaVan.LabAssistant.Util.Dynamics
 			int rows = integrals.GetLength(0);
 			int cols = integrals.GetLength(1);
 
-			// Locate closes integration indexes
-			int low1 = (int)Math.Floor(index1);
-			int low2 = (int)Math.Floor(index2);
+			// Locate closes integration indexes; a time constant of zero maps one past the last
+			// slot, so it is held at the last slot.
+			int low1 = Math.Min((int)Math.Floor(index1), rows - 1);
+			int low2 = Math.Min((int)Math.Floor(index2), cols - 1);
             
 			// Other integral values follows from this
 			double alpha = index1 - low1;
