@@ -180,6 +180,17 @@ namespace GaltaVan.Tests.Numerics
 			Assert.AreEqual(29, fit.Evaluate(12), 1e-6);
 		}
 
+		[Test, Timeout(10000)]
+		public void OverlappingPolyFilterKeepsALineWithANarrowWindow() {
+			// A width of 4 starts a fit at every sample; a line is fitted, and blended, exactly.
+			double[] data = new double[20];
+			for (int i = 0; i < data.Length; i++)
+				data[i] = 3 + 0.5 * i;
+			double[] filtered = OverlappingPolyFilter.Filter(4, 1, data);
+			for (int i = 0; i < data.Length; i++)
+				Assert.AreEqual(data[i], filtered[i], 1e-6, "sample " + i);
+		}
+
 		[Test]
 		public void RCPolyFitterForgetsOldValues() {
 			// With tau = 4 and q = exp(-1/4), the 20 recent 10s weigh sum q^j (j < 20) against

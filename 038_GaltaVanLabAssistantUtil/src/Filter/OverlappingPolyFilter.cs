@@ -62,9 +62,8 @@ namespace GaltaVan.LabAssistant.Util.Filter {
 				this.polyDegree = polyDegree;
 				halfWidth = windowWidth/2.0;
 				// Polynomials start every windowWidth/5 samples, so each point is covered by about
-				// five overlapping fits. windowWidth must be at least 5, or stepping is zero and
-				// the divisions fail.
-				stepping = windowWidth/5;
+				// five overlapping fits; below a width of 5 they start at every sample.
+				stepping = Math.Max( windowWidth/5, 1 );
 
 				// Create polys
 				ArrayList polynomList = new ArrayList();
