@@ -105,11 +105,16 @@ namespace GaltaVan.Tests.Numerics
 		}
 
 		[Test]
-		public void DecayDecayIntegralOfAZeroTimeConstantIsZero() {
+		public void IntegralsOfAZeroTimeConstantAreZero() {
 			ApproxDecayDecayIntegrator integrator = new ApproxDecayDecayIntegrator(ApproxExpData.FromRange(100, 1, 2), ApproxExpData.FromRange(100, 1, 2));
 			for (int t = 0; t <= 50; t++)
 				integrator.Input(GaltaVan.Util.AbsTime.FromDouble(t));
 			Assert.AreEqual(0, integrator.CalculateApproxIntegral(0, 10));
+			ApproximateLaplaceIntegralSet set = new ApproximateLaplaceIntegralSet(1, 2, 100, null, null);
+			for (int t = 0; t <= 50; t++)
+				set.Input(GaltaVan.Util.AbsTime.FromDouble(t), new double[] { Source1(t) });
+			Assert.AreEqual(0, set.GetDecayIntegrator(0).CalculateApproximateConvoIntegral(0));
+			Assert.AreEqual(0, set.GetDecayConvoIntegrator(0).CalculateApproxDecayConvolutionIntegral(0, 10));
 		}
 
 		[Test]

@@ -172,17 +172,16 @@ namespace GaltaVan.LabAssistant.Util.Dynamics
 				throw new System.ArgumentException("Time constant must be greater than or equal to zero");
 
 			// The fractional slot index is split into a lower slot and a weight toward the next
-			// one; the upper slot is clamped to the last one.
+			// one; both slots are clamped to the last one, which a time constant of zero maps past.
 			double slotIndex = approxExpUtil.CalculateSlotIndex(timeConstant);
 			int numSlots = integrals.Length;
-			int lowerSlotIndex = (int)System.Math.Floor(slotIndex);
+			int lowerSlotIndex = System.Math.Min((int)System.Math.Floor(slotIndex), numSlots - 1);
 			double hiWeight = slotIndex - lowerSlotIndex;
 			int upperSlotIndex = System.Math.Min(lowerSlotIndex + 1, numSlots - 1);
 			double loWeight = 1.0 - hiWeight;
 
 			// Slot 0 holds an unweighted integral, so its share is divided by timeConstant, and
-			// slot 1's share is rescaled from 1/MaxTimeConstant to 1/timeConstant. A timeConstant
-			// of zero reaches this with infinite weights.
+			// slot 1's share is rescaled from 1/MaxTimeConstant to 1/timeConstant.
 			if (lowerSlotIndex == 0)
 			{
 				// Take timeConstant into account so we get an approximate average.

@@ -273,9 +273,10 @@ namespace GaltaVan.LabAssistant.Util.Dynamics {
 			int nd = integrals.GetLength(0);
 			int nt = integrals.GetLength(1);
 			// Bilinear weights between neighbouring slots. In slot 0 the weights are rescaled by
-			// 1/tau, which ties them to MaxTimeConstant.
-			int indConvo = (int)Math.Floor(slotConvo);
-			int indDecay = (int)Math.Floor(slotDecay);
+			// 1/tau, which ties them to MaxTimeConstant. A time constant of zero maps one past the
+			// last slot, so it is held at the last slot.
+			int indConvo = Math.Min((int)Math.Floor(slotConvo), nd - 1);
+			int indDecay = Math.Min((int)Math.Floor(slotDecay), nt - 1);
 			double alphaConvo = slotConvo - indConvo;
 			int indConvoPlus = Math.Min(indConvo + 1, nd - 1);
 			double alphaConvoComp = 1 - alphaConvo;
