@@ -3491,6 +3491,7 @@ namespace GaltaVan.LabAssistant.ResultsDb
             if(needJoin) {
                 fromClause ="";
                 lastTableName = "V0";
+                int firstField = -1;
                 string tempTableLookup = "(SELECT MatchedValuePath";
                 if(hasRequestedCollection)
                     tempTableLookup += ", ValuePath_"+searchDefinition.RequestedCollectionId;
@@ -3529,13 +3530,15 @@ namespace GaltaVan.LabAssistant.ResultsDb
 
                         tempTableLookup += ", V" + i + ".Field_" + valueId;
 
-                        if(i > 0)
+                        if(firstField != -1)
                             fromClause += " INNER JOIN ";
+                        else
+                            firstField = i;
 
                         fromClause += "(SELECT "+TempTableName+".Id";
                         // Only the first subquery carries the temp table's path columns. The later
                         // ones contribute just Id and their field.
-                        if ( i == 0 )
+                        if ( i == firstField )
                             fromClause += ", " + tempTableFieldsT;
 
                         // Each requested field becomes a subquery Vi keyed by the temp table's
@@ -3552,8 +3555,8 @@ namespace GaltaVan.LabAssistant.ResultsDb
 
                         fromClause += " = IV.ValuePath) V"+i;
 
-                        if(i > 0) {
-                            fromClause += " ON " + lastTableName + ".Id = V" + i + ".Id";
+                        if(i > firstField) {
+                            fromClause += " ON V" + firstField + ".Id = V" + i + ".Id";
                         }
                     }
                 }

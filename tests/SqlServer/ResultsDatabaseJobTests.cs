@@ -115,6 +115,8 @@ namespace GaltaVan.Tests.SqlServer
 			string results = Path.Combine(folder, "run.rslt");
 			DataSet data = new DataSet();
 			data.addDataSet(null, "experimentInfo", "Experiment info").setString("operator", "Operator", "Ann");
+			data.addDataSet("experimentInfo.samples.0").setString("name", "Name", "Gly");
+			data.addDataSet("experimentInfo.samples.1").setString("name", "Name", "Suc");
 			ResultsDocument document = new ResultsDocument(data);
 			document.SaveAs(new DiskFile(results), new LabAssistantResultsFileWriter());
 
@@ -148,6 +150,20 @@ namespace GaltaVan.Tests.SqlServer
 				found = database.DoSearch(search, 100);
 				Assert.AreEqual(1, found.Entries.Length);
 				Assert.AreEqual("Ann", found.Entries[0].RequestedFields[0]);
+				// A file with two samples, Gly and Suc: the sample name asked for first is left out, as
+				// two criteria search the samples, and the operator asked for after it still comes.
+				SearchableCollection searchable = database.GetSearchableCollection(CultureInfo.InvariantCulture);
+				int samplesId = FindField(searchable, "experimentInfo.samples"), nameId = FindField(searchable, "name");
+				foreach(string name in new string[] { "gly", "suc" })
+				{
+					SearchCriterionCollection sample = new SearchCriterionCollection(samplesId);
+					sample.Add(new SearchStringFieldCriterion(nameId, name, StringMatch.Equals));
+					criteria.Add(sample);
+				}
+				search = new SearchDefinition(criteria, new int[] { nameId, operatorId });
+				found = database.DoSearch(search, 100);
+				Assert.AreEqual(1, found.Entries.Length);
+				Assert.AreEqual(new object[] { null, "Ann" }, found.Entries[0].RequestedFields);
 
 				search = new SearchDefinition();
 				search.AddFileFilter("sucrose*");
@@ -208,8 +224,8 @@ namespace GaltaVan.Tests.SqlServer
 		{
 			foreach(SearchableItem item in collection)
 			{
-				if(item is SearchableField && item.Path == path)
-					return ((SearchableField)item).FieldId;
+				if(item.Path == path)
+					return item is SearchableField ? ((SearchableField)item).FieldId : ((SearchableCollection)item).CollectionId;
 				if(item is SearchableCollection)
 				{
 					int id = FindField((SearchableCollection)item, path);
