@@ -3697,6 +3697,11 @@ namespace GaltaVan.LabAssistant.ResultsDb
                 if(searchItems.Count > 0)
                     searchSql = CreateCollectionSql(searchItems,requestedIntProjectIds,out returnedValuePaths);
 
+                // A criteria search keeps to the file filters too. Its matched path is the file's
+                // root path, which holds the _filename value.
+                if(searchSql != null && searchDefinition.GetFileFilters().Length > 0)
+                    searchSql += " INNER JOIN (SELECT ValuePath FROM StringValues WHERE ValueIdentification="+filenameValueId+" AND ("+CreateFileFilterSql(searchDefinition.GetFileFilters())+")) FF ON FF.ValuePath=Criterion0.MatchedValuePath";
+
                 if(searchSql == null) {
                     searchSql = "SELECT TOP "+MaxSelectRows+" ValuePaths.ValuePath AS MatchedValuePath FROM ValuePaths";
 

@@ -150,6 +150,10 @@ namespace GaltaVan.Tests.SqlServer
 				found = database.DoSearch(search, 100);
 				Assert.AreEqual(1, found.Entries.Length);
 				Assert.AreEqual("Ann", found.Entries[0].RequestedFields[0]);
+				// A file filter holds for a search by value too.
+				search.AddFileFilter("sucrose*");
+				Assert.AreEqual(0, database.DoSearch(search, 100).Entries.Length);
+
 				// A file with two samples, Gly and Suc: the sample name asked for first is left out, as
 				// two criteria search the samples, and the operator asked for after it still comes.
 				SearchableCollection searchable = database.GetSearchableCollection(CultureInfo.InvariantCulture);
