@@ -3506,6 +3506,7 @@ namespace GaltaVan.LabAssistant.ResultsDb
             if(needJoin) {
                 fromClause ="";
                 lastTableName = "V0";
+                int firstField = -1;
                 string tempTableLookup = "(SELECT MatchedValuePath";
                 if(hasRequestedCollection)
                     tempTableLookup += ", ValuePath_"+searchDefinition.RequestedCollectionId;
@@ -3544,13 +3545,15 @@ namespace GaltaVan.LabAssistant.ResultsDb
 
                         tempTableLookup += ", V" + i + ".Field_" + valueId;
 
-                        if(i > 0)
+                        if(firstField != -1)
                             fromClause += " INNER JOIN ";
+                        else
+                            firstField = i;
 
                         fromClause += "(SELECT "+TempTableName+".Id";
                         // Only the first subquery carries the temp table's path columns. The later
                         // ones contribute just Id and their field.
-                        if ( i == 0 )
+                        if ( i == firstField )
                             fromClause += ", " + tempTableFieldsT;
 
                         // Each requested field becomes a subquery Vi keyed by the temp table's
@@ -3567,8 +3570,8 @@ namespace GaltaVan.LabAssistant.ResultsDb
 
                         fromClause += " = IV.ValuePath) V"+i;
 
-                        if(i > 0) {
-                            fromClause += " ON " + lastTableName + ".Id = V" + i + ".Id";
+                        if(i > firstField) {
+                            fromClause += " ON V" + firstField + ".Id = V" + i + ".Id";
                         }
                     }
                 }
@@ -3708,6 +3711,11 @@ namespace GaltaVan.LabAssistant.ResultsDb
 
                 if(searchItems.Count > 0)
                     searchSql = CreateCollectionSql(searchItems,requestedIntProjectIds,out returnedValuePaths);
+
+                // A criteria search keeps to the file filters too. Its matched path is the file's
+                // root path, which holds the _filename value.
+                if(searchSql != null && searchDefinition.GetFileFilters().Length > 0)
+                    searchSql += " INNER JOIN (SELECT ValuePath FROM StringValues WHERE ValueIdentification="+filenameValueId+" AND ("+CreateFileFilterSql(searchDefinition.GetFileFilters())+")) FF ON FF.ValuePath=Criterion0.MatchedValuePath";
 
                 if(searchSql == null) {
                     searchSql = "SELECT TOP "+MaxSelectRows+" ValuePaths.ValuePath AS MatchedValuePath FROM ValuePaths";
