@@ -219,6 +219,7 @@ namespace GaltaVan.LabAssistant.Experiments
             // The state is always the ExperimentEntry queued by AddExperiment.
             ExperimentEntry entry = (ExperimentEntry)state;
             Experiment exp = entry.experiment;
+            bool published = false;
 
             try
             {
@@ -228,10 +229,6 @@ namespace GaltaVan.LabAssistant.Experiments
                     lock ( syncRoot )
                     {
                         alreadyInList = IndexOfExperiment( exp ) >= 0; // Experiment might have been added while we were trying to add it to the experiment manager.
-                        // A listed experiment is no longer in flight, so a later report of it is
-                        // not dropped.
-                        if ( alreadyInList )
-                            pendingAddEntries.Remove( entry );
                     }
                     if ( alreadyInList )
                         return;
@@ -248,28 +245,26 @@ namespace GaltaVan.LabAssistant.Experiments
                         // events it raises happen there.
                         GaltaVan.Util.DelegateDispatcher.MainThreadInvoker.BeginInvoke(
                             new AddCachedExperimentInvoker(AddCachedExperiment), new object[] { entry } );
+                        published = true;
                     }
-                    else
-                    {
-                        lock ( syncRoot )
-                            pendingAddEntries.Remove( entry );
-                    }
-                }
-                else
-                {
-                    lock ( syncRoot )
-                        pendingAddEntries.Remove( entry );
                 }
             }
             catch ( Exception ex )
             {
-                lock ( syncRoot )
-                    pendingAddEntries.Remove( entry );
                 // Only exceptions that ExceptionManager classes as unexpected are rethrown; the
                 // rest end the add quietly.
                 if ( GaltaVan.Util.ExceptionManager.UnexpectedException( ex ) )
                     throw;
             }         
+            finally
+            {
+                // An entry that is not published (already listed, not viewable, no client cache or
+                // a failure) is no longer in flight, so a later report of its experiment is not
+                // dropped.
+                if ( !published )
+                    lock ( syncRoot )
+                        pendingAddEntries.Remove( entry );
+            }
         }
 
 		delegate void AddCachedExperimentInvoker( ExperimentEntry entry );
